@@ -1,0 +1,11 @@
+namespace Alsatix.Chess;
+
+public enum ChessPieceKind
+{
+    Pawn,
+    Knight,
+    Bishop,
+    Rook,
+    Queen,
+    King
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Alsatix.Chess;
+
+public sealed record ChessSavedPosition(
+    string Fen,
+    IReadOnlyDictionary<string, int> Repetitions,
+    IReadOnlyList<ChessPly> History,
+    ChessOutcome Outcome);

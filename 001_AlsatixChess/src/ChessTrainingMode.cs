@@ -1,0 +1,8 @@
+namespace Alsatix.Chess;
+
+public enum ChessTrainingMode
+{
+    HumanWhite,
+    HumanBlack,
+    TwoPlayers
+}

@@ -1,0 +1,380 @@
+using System;
+using System.Threading.Tasks;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Alsatix.AccessibilityLab.Controls;
+using Alsatix.Client;
+using Alsatix.Contracts;
+using Alsatix.Localization;
+using Alsatix.Presentation.Services;
+using Alsatix.Presentation.ViewModels;
+
+namespace Alsatix.AccessibilityLab.Pages;
+
+public sealed partial class CouncilRoomPage : ContentPage
+{
+    private sealed partial class ayu
+    {
+        internal void A (Alsatix.Contracts.CouncilActivitiesSnapshot activities)
+        {
+            Alsatix.Contracts.CouncilDice dice = activities.Dice;
+            bool rolling = dice?.Phase == ada.ctq.th();
+            status.Text = Alsatix.Presentation.ViewModels.CouncilDiceText.Status(dice);
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription((Microsoft.Maui.Controls.BindableObject) status, status.Text);
+            ((Microsoft.Maui.Controls.VisualElement) last).IsVisible = !((object) dice?.LastRoll == null);
+            ((Microsoft.Maui.Controls.VisualElement) player).IsVisible = ((Microsoft.Maui.Controls.VisualElement) last).IsVisible;
+            player.Text = dice?.LastRoll?.PlayerName ?? ada.ctq.an();
+            Microsoft.Maui.Controls.Label lastLabel = last;
+            Alsatix.Contracts.CouncilDiceRoll roll = dice?.LastRoll;
+            lastLabel.Text = (object) roll != null ? string.Concat (new string[] {Alsatix.Presentation.ViewModels.CouncilDiceText.Variant (roll.Variant), ada.ctq.Gk (), string.Join<int> (Alsatix.Localization.L.Common_ListSeparator, (System.Collections.Generic.IEnumerable<int>) roll.Values), ada.ctq.aV (), roll.Free ? Alsatix.Localization.L.LoungeDicePanel_FreeRoll : Alsatix.Localization.L.LoungeDicePanel_Cost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), (decimal) roll.Cost))}) : ada.ctq.an();
+            Microsoft.Maui.Controls.Label speechLabel = last;
+            Alsatix.Contracts.CouncilDiceRoll spokenRoll = dice?.LastRoll;
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription((Microsoft.Maui.Controls.BindableObject) speechLabel, (object) spokenRoll != null ? Alsatix.Presentation.ViewModels.CouncilDiceText.Roll (dice, spokenRoll) : ada.ctq.an());
+            ((Microsoft.Maui.Controls.VisualElement) bombIcon).IsVisible = dice?.LastRoll?.Variant == ada.ctq.dn();
+            int[] values = System.Linq.Enumerable.ToArray<int> (System.Linq.Enumerable.Take<int> (System.Linq.Enumerable.Where<int> ((System.Collections.Generic.IEnumerable<int>) (dice?.LastRoll?.Values ?? System.Array.Empty<int>()), CouncilRoomPage.axi.frm ?? (CouncilRoomPage.axi.frm = new System.Func<int, bool> (CouncilRoomPage.axi.fqk.a))), 3));
+            ((Microsoft.Maui.Controls.VisualElement) faces).IsVisible = values.Length != 0;
+            if (!System.MemoryExtensions.SequenceEqual<int> ((System.ReadOnlySpan<int>) table.Values, (System.ReadOnlySpan<int>) values))
+            {
+                table.Values = values;
+                faces.Invalidate();
+            }
+
+            Alsatix.Contracts.CouncilDiceRoll currentRoll = dice?.LastRoll;
+            string key;
+            if ((object) currentRoll != null)
+            {
+                System.Nullable<System.ValueTuple<System.Guid, int>> previous = shownRoll;
+                shownRoll = new System.Nullable<System.ValueTuple<System.Guid, int>> (new System.ValueTuple<System.Guid, int> (dice.Id, currentRoll.Step));
+                if (previous.HasValue)
+                {
+                    System.ValueTuple<System.Guid, int> before = previous.GetValueOrDefault();
+                    System.Nullable<System.ValueTuple<System.Guid, int>> now = shownRoll;
+                    bool changed;
+                    if (!now.HasValue)
+                    {
+                        changed = true;
+                    }
+                    else
+                    {
+                        System.ValueTuple<System.Guid, int> after = now.GetValueOrDefault();
+                        changed = before.Item1 != after.Item1 || !(before.Item2 == after.Item2);
+                    }
+
+                    if (changed && !Alsatix.AccessibilityLab.Controls.CelebrationMotion.Reduced)
+                        new Microsoft.Maui.Controls.Animation (fvp ?? (fvp = new System.Action<double> (A)), 0.0, 1.0, Microsoft.Maui.Easing.CubicOut, (System.Action) null).Commit ((Microsoft.Maui.Controls.IAnimatable) faces, ada.ctq.tI(), 16u, 420u, (Microsoft.Maui.Easing) null, fvq ?? (fvq = new System.Action<double, bool> (A)), (System.Func<bool>) null);
+                }
+            }
+            else
+                shownRoll = new System.Nullable<System.ValueTuple<System.Guid, int>> ();
+
+            ((Microsoft.Maui.Controls.VisualElement) help).IsVisible = (object) dice != null && (object) dice.LastRoll == null;
+            for (int index = 0; index < buttons.Length; index++)
+            {
+                bool free = (object) dice != null ? System.Linq.Enumerable.ElementAtOrDefault<bool> ((System.Collections.Generic.IEnumerable<bool>) dice.FreeAvailable, index) : false;
+                int price = (object) dice != null ? System.Linq.Enumerable.ElementAtOrDefault<int> ((System.Collections.Generic.IEnumerable<int>) dice.Prices, index) : Alsatix.Contracts.CouncilActivityCatalog.DicePrices[index];
+                buttons[index].Text = string.Concat (labels[index], free ? Alsatix.Localization.L.LoungeDicePanel_FreeSuffix : Alsatix.Localization.L.LoungeDicePanel_CostSuffix (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), (decimal) price)));
+                Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) buttons[index], string.Concat (labels[index], free ? Alsatix.Localization.L.LoungeDicePanel_FirstFreeSpeech : Alsatix.Localization.L.LoungeDicePanel_NextCost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), (decimal) price))));
+                ((Microsoft.Maui.Controls.VisualElement) buttons[index]).IsVisible = rolling;
+                ((Microsoft.Maui.Controls.VisualElement) buttons[index]).IsEnabled = fvo._model.CanAct;
+            }
+
+            ((Microsoft.Maui.Controls.VisualElement) start).IsVisible = !rolling && fvo.ActivityManager;
+            ((Microsoft.Maui.Controls.VisualElement) start).IsEnabled = fvo._model.CanAct;
+            ((Microsoft.Maui.Controls.VisualElement) stop).IsVisible = rolling && fvo.ActivityManager;
+            ((Microsoft.Maui.Controls.VisualElement) stop).IsEnabled = fvo._model.CanAct;
+            fvo._activityNavigation?.Refresh();
+
+            key = $"{dice?.Id}{ada.ctq.Ii()}{dice?.Revision}";
+            if (key != layoutKey)
+            {
+                layoutKey = key;
+                ((Microsoft.Maui.Controls.BindableObject) fvo).Dispatcher.Dispatch (fvr ?? (fvr = new System.Action (C)));
+            }
+        }
+
+        internal void A (double progress)
+        {
+            table.Turn = (1.0 - progress) * -2.4;
+            table.Scale = (float) (0.55 + 0.45 * progress);
+            faces.Invalidate();
+        }
+
+        internal void A (double progress, bool cancelled)
+        {
+            table.Turn = 0.0;
+            table.Scale = 1f;
+            faces.Invalidate();
+        }
+
+        internal void C ()
+        {
+            if (fvo._sheetGeneration == generation)
+                fvo.N();
+        }
+
+        internal void c ()
+        {
+            fvo.a (true);
+        }
+    }
+
+    private sealed class ayv
+    {
+        public int index;
+
+        public CouncilRoomPage.ayu fvs;
+
+        internal System.Threading.Tasks.Task A ()
+        {
+            return fvs.fvo.C (index);
+        }
+    }
+
+    private sealed class ayw
+    {
+        public System.Collections.Generic.HashSet<System.Guid> previous;
+
+        internal bool A (Alsatix.Contracts.CouncilRocketChest chest)
+        {
+            return !previous.Contains (chest.Id);
+        }
+    }
+
+    private sealed class ayx
+    {
+        public System.Func<Alsatix.Presentation.Services.PersonActionItem, System.Threading.Tasks.Task> perform;
+    }
+
+    private sealed class ayy
+    {
+        public Alsatix.Presentation.Services.PersonActionGroup group;
+
+        public CouncilRoomPage.ayx fvt;
+
+        internal bool A (Alsatix.Presentation.Services.PersonActionItem item)
+        {
+            return item.Group == group;
+        }
+    }
+
+    private sealed class ayz
+    {
+        public Alsatix.Presentation.Services.PersonActionItem item;
+
+        public CouncilRoomPage.ayy fvu;
+
+        internal System.Threading.Tasks.Task A ()
+        {
+            return fvu.fvt.perform (item);
+        }
+    }
+
+    private sealed class aza
+    {
+        public int epoch;
+
+        public CouncilRoomPage fvv;
+
+        internal bool A ()
+        {
+            if (epoch == fvv._rocketEpoch && fvv._visible && fvv._rewardForeground)
+            {
+                Alsatix.Contracts.CouncilSnapshot snapshot = fvv._model.Snapshot;
+                if ((object) snapshot == null)
+                    return true;
+                System.Nullable<bool> giftEffects = snapshot.Governance?.GiftEffects;
+                bool disabled = false;
+                return !(giftEffects.GetValueOrDefault() == disabled && giftEffects.HasValue);
+            }
+            else
+                return false;
+        }
+
+        internal void A (double progress)
+        {
+            ((Microsoft.Maui.Controls.VisualElement) fvv._rocketFlight).Rotation = 2.2 * System.Math.Sin (progress * 3.1415926535897931 * 6.0) * (1.0 - progress);
+        }
+    }
+
+    private sealed class azb
+    {
+        public CouncilRoomPage fvw;
+
+        public Alsatix.Contracts.CouncilSnapshot snapshot;
+
+        public Alsatix.Contracts.CouncilEconomySnapshot economy;
+
+        public Microsoft.Maui.Controls.Label status;
+
+        public System.Collections.Generic.List<Microsoft.Maui.Controls.Button> buttons;
+
+        internal async void A ()
+        {
+            this.fvw.a (true);
+            await ((Microsoft.Maui.Controls.NavigableElement) this.fvw).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new ProductPreviewPage (ada.ctq.aaU()));
+        }
+
+        internal async void a ()
+        {
+            this.fvw.a (true);
+            await ((Microsoft.Maui.Controls.NavigableElement) this.fvw).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new StorePage (ada.ctq.hW()));
+        }
+
+        internal void B ()
+        {
+            this.status.Text = this.fvw._model.Status;
+            foreach (Microsoft.Maui.Controls.Button button in this.buttons)
+            {
+                bool enabled;
+                if (this.fvw._model.CanAct)
+                {
+                    Alsatix.Contracts.CouncilSnapshot current = this.fvw._model.Snapshot;
+                    if ((object) current == null)
+                        enabled = false;
+                    else
+                        enabled = current.IsOwner;
+                }
+                else
+                    enabled = false;
+                ((Microsoft.Maui.Controls.VisualElement) button).IsEnabled = enabled;
+            }
+        }
+    }
+
+    private sealed class aze
+    {
+        public Alsatix.Contracts.CouncilUpgradeQuote quote;
+
+        public CouncilRoomPage.azb fwf;
+
+        internal async System.Threading.Tasks.Task A ()
+        {
+            if (this.fwf.fvw._model.CanAct && this.fwf.snapshot.IsOwner && await ((Microsoft.Maui.Controls.Page) this.fwf.fvw).DisplayAlertAsync (Alsatix.Localization.L.LoungeEconomy_Title, Alsatix.Presentation.ViewModels.CouncilEconomyText.UpgradeConfirmation (this.quote), Alsatix.Localization.L.LoungeEconomy_Upgrade, Alsatix.Localization.L.Common_Back))
+            {
+                System.Nullable<System.Guid> viewer = this.fwf.fvw._visible ? this.fwf.fvw._model.Snapshot?.ViewerId : new System.Nullable<System.Guid>();
+                System.Guid viewerId = this.fwf.snapshot.ViewerId;
+                if ((viewer.HasValue ? viewer.GetValueOrDefault() == viewerId : false) && this.fwf.fvw._model.CanAct)
+                {
+                    Alsatix.Presentation.ViewModels.CouncilViewModel model = this.fwf.fvw._model;
+                    Alsatix.Contracts.CouncilCommand command = new Alsatix.Contracts.CouncilCommand(System.Guid.NewGuid(), Alsatix.Contracts.CouncilAction.UpgradeEconomy, this.fwf.fvw._id, null, null, null, null, this.quote.Tier.Id, 1, null, null, null, null, null, null, null, null, null, null, null, this.fwf.economy.Policy, this.quote.Diamonds, null, null);
+                    Alsatix.Contracts.CouncilResult result = await model.PerformAsync(command, false, false, true);
+                    if ((object) result != null && result.Success)
+                    {
+                        this.fwf.fvw.a (true);
+                        await this.fwf.fvw.u();
+                    }
+                }
+            }
+        }
+    }
+
+    private sealed partial class azg
+    {
+        public CouncilRoomPage fwm;
+
+        public Alsatix.Contracts.CouncilSnapshot snapshot;
+
+        public Alsatix.Contracts.CouncilRocketSnapshot rocket;
+
+        public Microsoft.Maui.Controls.Label fuel;
+
+        public Microsoft.Maui.Controls.ProgressBar meter;
+
+        public Microsoft.Maui.Controls.Label reset;
+
+        public Microsoft.Maui.Controls.Label title;
+
+        public Microsoft.Maui.Controls.Button launch;
+
+        public Microsoft.Maui.Controls.Label status;
+
+        public System.Collections.Generic.Dictionary<System.Guid, System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button>> rows;
+
+        public Microsoft.Maui.Controls.VerticalStackLayout chests;
+
+        public Microsoft.Maui.Controls.Label empty;
+
+        public System.Collections.Generic.Dictionary<System.Guid, Microsoft.Maui.Controls.Button> discovered;
+
+        public Microsoft.Maui.Controls.VerticalStackLayout discover;
+
+        public Microsoft.Maui.Controls.Label discoveryEmpty;
+
+        internal void B ()
+        {
+            CouncilRoomPage.azj scope = new CouncilRoomPage.azj();
+            scope.fww = this;
+            scope.current = this.fwm._model.Snapshot?.Rocket;
+            if ((object) scope.current == null)
+                return;
+            this.fuel.Text = Alsatix.Localization.L.LoungeRocket_Fuel (scope.current.Fuel, scope.current.Launched, 3);
+            this.meter.Progress = System.Math.Clamp ((double) scope.current.Fuel / 200000.0, 0.0, 1.0);
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) this.meter, Alsatix.Localization.L.LoungeRocket_FuelSpeech (scope.current.Fuel, 200000));
+            System.DateTimeOffset resetsAt = scope.current.ResetsAt;
+            this.reset.Text = Alsatix.Localization.L.LoungeRocket_Reset(resetsAt.ToOffset(System.TimeSpan.FromHours(3.0)));
+            System.Nullable<System.DateTimeOffset> titleUntil = scope.current.TitleUntil;
+            string text;
+            if (titleUntil.HasValue)
+                text = Alsatix.Localization.L.LoungeRocket_TitleUntil(titleUntil.GetValueOrDefault().ToOffset(System.TimeSpan.FromHours(3.0)));
+            else
+                text = ada.ctq.an();
+            this.title.Text = text;
+            ((Microsoft.Maui.Controls.VisualElement) this.launch).IsEnabled = this.fwm._model.CanAct && scope.current.Fuel >= 200000L && scope.current.Launched < 3;
+            this.status.Text = this.fwm._model.Status;
+            foreach (System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button> row in this.rows.Values)
+            {
+                ((Microsoft.Maui.Controls.VisualElement) row.Item1).IsVisible = false;
+                ((Microsoft.Maui.Controls.VisualElement) row.Item2).IsVisible = false;
+            }
+            Alsatix.Contracts.CouncilRocketChest[] list = scope.current.Chests;
+            for (int index = 0; index < list.Length; ++index)
+            {
+                CouncilRoomPage.azk item = new CouncilRoomPage.azk();
+                item.fwx = scope;
+                item.chest = list[index];
+                System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button> tuple;
+                if (!this.rows.TryGetValue(item.chest.Id, out tuple))
+                {
+                    Microsoft.Maui.Controls.Label label = Alsatix.AccessibilityLab.Controls.GameStyle.Label(ada.ctq.an(), 16.0, null, true);
+                    Microsoft.Maui.Controls.Button button = Alsatix.AccessibilityLab.Controls.CouncilVisual.A(Alsatix.Localization.L.LoungeRocket_Claim, string.Concat(ada.ctq.ti(), item.chest.Id.ToString()), new Func<Task>(item.A), true, false);
+                    tuple = new System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button>(label, button);
+                    this.rows.Add(item.chest.Id, tuple);
+                    ((Microsoft.Maui.Controls.Layout) this.chests).Add((Microsoft.Maui.IView) label);
+                    ((Microsoft.Maui.Controls.Layout) this.chests).Add((Microsoft.Maui.IView) button);
+                }
+                ((Microsoft.Maui.Controls.VisualElement) tuple.Item1).IsVisible = ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsVisible = true;
+                System.DateTimeOffset expiresAt = item.chest.ExpiresAt;
+                tuple.Item1.Text = Alsatix.Localization.L.LoungeRocket_Chest(item.chest.LauncherName, item.chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
+                tuple.Item2.Text = item.chest.Claimed ? Alsatix.Localization.L.LoungeRocket_Claimed : Alsatix.Localization.L.LoungeRocket_ClaimChest;
+                ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsEnabled = this.fwm._model.CanAct && !item.chest.Claimed && item.chest.Remaining > 0 && item.chest.ExpiresAt > System.DateTimeOffset.UtcNow;
+            }
+            ((Microsoft.Maui.Controls.VisualElement) this.empty).IsVisible = scope.current.Chests.Length == 0;
+            foreach (Microsoft.Maui.Controls.Button button in this.discovered.Values)
+                ((Microsoft.Maui.Controls.VisualElement) button).IsVisible = false;
+            list = scope.current.Discover;
+            for (int index = 0; index < list.Length; ++index)
+            {
+                CouncilRoomPage.azm item = new CouncilRoomPage.azm();
+                item.fxc = scope;
+                item.chest = list[index];
+                Microsoft.Maui.Controls.Button button;
+                if (!this.discovered.TryGetValue(item.chest.Id, out button))
+                {
+                    button = Alsatix.AccessibilityLab.Controls.CouncilVisual.A(ada.ctq.an(), string.Concat(ada.ctq.tJ(), item.chest.Id.ToString()), new Func<Task>(item.A), false, false);
+                    this.discovered.Add(item.chest.Id, button);
+                    ((Microsoft.Maui.Controls.Layout) this.discover).Add((Microsoft.Maui.IView) button);
+                }
+                ((Microsoft.Maui.Controls.VisualElement) button).IsVisible = true;
+                ((Microsoft.Maui.Controls.VisualElement) button).IsEnabled = this.fwm._model.CanAct && item.chest.ExpiresAt > System.DateTimeOffset.UtcNow;
+                System.DateTimeOffset expiresAt = item.chest.ExpiresAt;
+                button.Text = Alsatix.Localization.L.LoungeRocket_Visit(item.chest.RoomName, item.chest.LauncherName, item.chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
+            }
+            ((Microsoft.Maui.Controls.VisualElement) this.discoveryEmpty).IsVisible = scope.current.Discover.Length == 0;
+        }
+
+        internal void A (object sender, EventArgs args)
+        {
+            this.fwm._economyUpdate?.Invoke();
+        }
+    }
+}

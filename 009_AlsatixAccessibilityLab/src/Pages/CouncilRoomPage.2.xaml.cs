@@ -1,0 +1,426 @@
+using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Alsatix.AccessibilityLab.Controls;
+using Alsatix.AccessibilityLab.Services;
+using Alsatix.Contracts;
+using Alsatix.Presentation.Services;
+using Alsatix.Presentation.ViewModels;
+using Alsatix.Localization;
+
+namespace Alsatix.AccessibilityLab.Pages;
+
+public sealed partial class CouncilRoomPage
+{
+    private void CloseSheet(bool restoreFocus = true)
+    {
+        if (_sheet is null)
+        {
+            return;
+        }
+        _sheetGeneration++;
+        _root.Remove(_sheet);
+        _sheet = null;
+        _sheetContent = null;
+        CloseAddPicker();
+        ReleasePictureSheets();
+        if (_sheetScrim is not null)
+        {
+            _root.Remove(_sheetScrim);
+        }
+        foreach (var actions in _sheetActions)
+        {
+            actions.Dispose();
+        }
+        _sheetActions.Clear();
+        _musicBody = null;
+        _musicRows.Clear();
+        _progressBindings.Clear();
+        _progressStatus = null;
+        _economyUpdate = null;
+        _giftSentLine = null;
+        _giftWalletRefresh = null;
+        _giftBadges.Clear();
+        _ = _giftCombo.FlushAsync();
+        _activityBindings.Clear();
+        _activityClock?.Stop();
+        _activityClock = null;
+        foreach (var cell in _activityCells)
+        {
+            _activityNavigation?.Remove(cell);
+        }
+        _activityNavigation = null;
+        _activityCells = [];
+        _arrangeActivityGame = null;
+        _activityGameSheet = false;
+        _musicClock?.Stop();
+        _musicClock = null;
+        _sheetAccessibility?.Dispose();
+        _sheetAccessibility = null;
+        var target = _sheetReturnTarget;
+        _sheetReturnTarget = null;
+        var generation = _sheetGeneration;
+        if (restoreFocus && target is not null)
+        {
+            Dispatcher.Dispatch(() =>
+            {
+                if (_sheet is null && generation == _sheetGeneration)
+                {
+                    _ = AutomationFocus.SetToElementAsync(target);
+                }
+            });
+        }
+    }
+
+    private Task RefreshAsync()
+    {
+        lock (_refreshLock)
+        {
+            _refreshRequested = true;
+            _refreshTask ??= ReflectAsync();
+            return _refreshTask;
+        }
+    }
+
+    private async Task ReflectAsync()
+    {
+        try
+        {
+            while (true)
+            {
+                lock (_refreshLock)
+                {
+                    if (!_refreshRequested)
+                    {
+                        _refreshTask = null;
+                        return;
+                    }
+                    _refreshRequested = false;
+                }
+                await ReflectPassAsync(() =>
+                {
+                    lock (_refreshLock)
+                    {
+                        return _refreshRequested;
+                    }
+                });
+            }
+        }
+        catch
+        {
+            lock (_refreshLock)
+            {
+                _refreshRequested = false;
+                _refreshTask = null;
+            }
+        }
+    }
+
+    private async Task ActivateAsync(bool carried = false, bool entry = false)
+    {
+        _status.Text = entry ? L.LoungeDisplay_Connecting : L.LoungeDisplay_Updating;
+        _status.IsVisible = true;
+        UpdateCarry();
+        if (!carried)
+        {
+            await _carry.ActivateAsync();
+        }
+        await ApplyVoiceAsync(carried);
+        if (ReferenceEquals(_voice, _app.CouncilVoice) && entry)
+        {
+            _app.SetCouncilVoice(null);
+            _voice = _app.GetRequiredService<CouncilVoiceService>();
+            _voice.Rooms.RequestReceived = _ => _ = ShowNotificationAsync(() => ShowOpenRequests(true));
+            _voice.Rooms.FollowReceived = _ => _ = ShowNotificationAsync(() => ShowFollowNotifications(true));
+            _voice.SecretExpired += SecretExpired;
+            _voice.RemoteFilesFailed = () => AccessibilityAnnouncement.Request(_microphone, L.CouncilVoice_RemoteFilesFailed);
+        }
+    }
+
+    private void RefreshBlockedPeers(bool unmute = false)
+    {
+        var blocked = (_model.Snapshot?.BlockedPlayers ?? []).ToHashSet();
+        _pendingBlocks.ExceptWith(blocked);
+        blocked.UnionWith(_pendingBlocks);
+        var changed = _blockedPeers.Except(blocked).Concat(blocked.Except(_blockedPeers)).ToArray();
+        _blockedPeers.Clear();
+        _blockedPeers.UnionWith(blocked);
+        if (_voice is null)
+        {
+            return;
+        }
+        foreach (var peer in unmute ? blocked.ToArray() : changed)
+        {
+            _ = _voice.MutePeerAsync(peer, blocked.Contains(peer) || _mutedPeers.Contains(peer));
+        }
+    }
+
+    private void Refresh()
+    {
+        MainThread.BeginInvokeOnMainThread(Reflect);
+    }
+
+    private async Task RefreshPassAsync()
+    {
+        TimeSpan? delay = null;
+        try
+        {
+            var itemsChanged = await _model.RefreshAsync();
+            if (_sessionStopped)
+            {
+                return;
+            }
+            await _carry.ActivateAsync();
+            try
+            {
+                await SocialSuppressions.SyncBlockedAsync();
+            }
+            catch
+            {
+                // A late suppression response must not invalidate the refreshed room.
+            }
+            if (_sessionStopped)
+            {
+                return;
+            }
+            UpdateCarry();
+            await _media.UpdateAsync();
+            await ApplyVoiceAsync();
+            RefreshBlockedPeers();
+            MainThread.BeginInvokeOnMainThread(() => ReflectAsync(itemsChanged));
+            delay = NextProgressTime();
+            var rocket = NextRocketTime();
+            if (rocket is not null)
+            {
+                delay = delay is { } value && value <= rocket.Value ? value : rocket;
+            }
+        }
+        catch (Exception exception)
+        {
+            AppFaultLog.Automatic(nameof(RefreshPassAsync), exception);
+            var detail = DeviceDiagnostics.Detail(exception, exception.Message, GameRaceDetail);
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                _status.Text = string.IsNullOrWhiteSpace(detail) ? L.LoungeDisplay_RefreshFailed : detail;
+                _status.IsVisible = true;
+                NotifyStatus(L.LoungeDisplay_RefreshFailed);
+            });
+        }
+        if (_sessionStopped)
+        {
+            return;
+        }
+        try
+        {
+            _musicClock?.Stop();
+            _musicClock = null;
+            if (_sheetKind == "music")
+            {
+                if (delay is { } value)
+                {
+                    _musicClock = Dispatcher.CreateTimer();
+                    _musicClock.Interval = TimeSpan.FromMilliseconds(Math.Max(1, value.TotalMilliseconds + 250));
+                    _musicClock.Tick += (_, _) =>
+                    {
+                        _musicClock.Stop();
+                        _musicClock = null;
+                        _ = RunAsync(async () =>
+                        {
+                            await _model.RefreshAsync();
+                            if (_sheetKind == "music" && !_updating)
+                            {
+                                ShowMusic();
+                            }
+                        });
+                    };
+                    _musicClock.Start();
+                }
+            }
+        }
+        catch (Exception exception)
+        {
+            AppFaultLog.Automatic(nameof(RefreshPassAsync), exception);
+        }
+    }
+
+    private void UpdateCarry()
+    {
+        var present = !_leaving && _model.Present;
+        var roomName = present ? _model.Snapshot?.Room.Name : null;
+        var voiceActive = _voice is { } voice && (voice.Joined || voice.Reconnecting);
+        _backgroundSession.Update(roomName, voiceActive || (_media?.Listening ?? false), _voice?.MicrophoneEnabled ?? false);
+        var self = _model.Snapshot?.Members.FirstOrDefault(IsSelf);
+        var canSpeak = present && !_model.IsReconnecting && self is not null && self.Seat.HasValue &&
+            !self.Muted && !self.VoiceMuted && (_model.Snapshot?.VoiceAvailable ?? false);
+        _carry.Update(_model.Snapshot?.Room.Name ?? L.LoungeDisplay_Title, present, canSpeak, _voice);
+        if (!present)
+        {
+            _carry.Deactivate();
+        }
+    }
+
+    protected override bool OnBackButtonPressed()
+    {
+        if (_leaving)
+        {
+            return false;
+        }
+        _ = LeaveAsync();
+        return true;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        _visible = true;
+        _keepVoiceOnNavigation = false;
+        if (_sessionStopped)
+        {
+            return;
+        }
+        if (_sessionWindow is null && Window is { } window)
+        {
+            _sessionWindow = window;
+            window.Destroying += OnWindowDestroying;
+        }
+        StartPresentation();
+        _visibleFrame ??= new VisibleWindowFrame(_root);
+        try
+        {
+            if (!_model.RoomId.HasValue && _entryVoice.HasValue)
+            {
+                await _carry.ActivateAsync();
+                _ = ActivateAsync(entry: true);
+            }
+            if (!_model.RoomId.HasValue)
+            {
+                await _model.ActivateAsync(_id);
+                DeviceDiagnostics.Record("", "", _id.ToString(""));
+            }
+            else
+            {
+                await _model.RefreshAsync();
+            }
+            if (_sessionStopped)
+            {
+                return;
+            }
+            if (_model.Present)
+            {
+                await _carry.ActivateAsync();
+            }
+            UpdateCarry();
+            ApplyRoom();
+            await ActivateAsync();
+            if (_voice?.Joined != true && _voice?.Connecting != true)
+            {
+                Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(500), ConnectVoice);
+            }
+        }
+        catch (Exception exception)
+        {
+            AppFaultLog.Automatic("", exception);
+            _status.Text = L.LoungeRoom_RestoreFailed;
+            _status.IsVisible = true;
+        }
+    }
+
+    protected override void OnDisappearing()
+    {
+        _safetyActions?.Cancel();
+        SocialSoundSession.StopCouncilGameCues();
+        _visible = false;
+        StopPresentation();
+        _announcements.Clear();
+        CloseSheet(false);
+        if (!_keepVoiceOnNavigation && _voice is not null)
+        {
+            _ = _voice.SetMicrophoneAsync(false);
+        }
+        _activityStripClock?.Stop();
+        _activityStripClock = null;
+        StopActivityStrip();
+        _ = _giftCombo.FlushAsync();
+        _visibleFrame?.Dispose();
+        _visibleFrame = null;
+        if (_leaving)
+        {
+            _ = FinishLeavingAsync();
+        }
+        base.OnDisappearing();
+    }
+
+    private void CheckRockets()
+    {
+        var snapshot = _model.Snapshot;
+        var rocket = snapshot?.Rocket;
+        if (rocket is null)
+        {
+            _seenRockets = null;
+            return;
+        }
+        var previous = _seenRockets;
+        _seenRockets = rocket.Chests.Select(chest => chest.Id).ToHashSet();
+        if (previous is null || _rocketAnimating || !_visible || !_rewardForeground ||
+            snapshot!.Governance?.GiftEffects == false ||
+            !rocket.Chests.Any(chest => !previous.Contains(chest.Id)))
+        {
+            return;
+        }
+        _ = AnimateRocketAsync();
+    }
+
+    private Task ShowEconomy()
+    {
+        var snapshot = _model.Snapshot;
+        var economy = snapshot?.Economy;
+        if (snapshot is null || economy is null)
+        {
+            return Task.CompletedTask;
+        }
+        var body = new VerticalStackLayout { Spacing = 14 };
+        if (snapshot.IsOwner)
+        {
+            if (snapshot.Room.PromotedUntil is { } promotedUntil && promotedUntil > DateTimeOffset.UtcNow)
+            {
+                body.Add(GameStyle.Label(L.LoungeEconomy_PromotedUntil(promotedUntil.ToOffset(TimeSpan.FromHours(3))), 16, GameStyle.Gold, false));
+            }
+            body.Add(GameStyle.Button(L.LoungeEconomy_Promote, "", () => ShowPromotion(), true, false, false));
+            body.Add(GameStyle.Button(L.LoungeEconomy_Skins, "", () => ShowSkins(), true, false, false));
+        }
+        body.Add(GameStyle.Label(L.LoungeEconomy_CurrentPlan(CouncilEconomyText.TierName(economy.Tier)), 22, null, true));
+        body.Add(GameStyle.Label(CouncilEconomyText.Capacity(economy.Tier), 16, null, false));
+        body.Add(GameStyle.Label(L.LoungeEconomy_Rules, 14, GameStyle.Muted, false));
+        var buttons = new List<Button>();
+        foreach (var quote in economy.Upgrades)
+        {
+            var card = new VerticalStackLayout { Spacing = 8 };
+            card.Add(GameStyle.Label(CouncilEconomyText.TierName(quote.Tier), 19, null, true));
+            card.Add(GameStyle.Label(CouncilEconomyText.UpgradeDetails(quote.Tier), 15, null, false));
+            if (CouncilEconomy.Deputies(quote.Tier.Id) > 0)
+            {
+                card.Add(GameStyle.Label(L.LoungeEconomy_Deputies(CouncilEconomy.Deputies(quote.Tier.Id)), 15, null, false));
+            }
+            if (CouncilEconomy.HasWelcome(quote.Tier.Id))
+            {
+                card.Add(GameStyle.Label(L.LoungeEconomy_Welcome, 15, null, false));
+            }
+            var upgrade = CouncilVisual.ActionButton(
+                L.LoungeEconomy_UpgradeCost(GrowthAmountText.Amount("", (decimal)quote.Diamonds)),
+                "" + quote.Tier.Id, () => UpgradeAsync(quote), true, false);
+            card.Add(upgrade);
+            buttons.Add(upgrade);
+            body.Add(GameStyle.Surface(card, null, 14));
+        }
+        if (economy.Upgrades.Length == 0)
+        {
+            body.Add(GameStyle.Label(L.LoungeEconomy_Highest, 17, null, false));
+        }
+        var status = GameStyle.Label("", 14, GameStyle.Muted, false);
+        body.Add(status);
+        OpenSheet(L.LoungeEconomy_Title, body, null, null, null);
+        _economyUpdate = () => UpdateEconomy(economy, buttons, status);
+        _economyUpdate();
+        return Task.CompletedTask;
+    }
+}

@@ -1,0 +1,205 @@
+using System.Net.Http.Json;
+using Microsoft.Maui.Layouts;
+using Microsoft.Maui.Media;
+using Alsatix.Contracts;
+using Alsatix.Localization;
+using Alsatix.Matchmaking.Presentation;
+using Alsatix.RaceGames;
+
+namespace Alsatix.AccessibilityLab.Pages;
+
+public sealed partial class CouncilRoomPage : ContentPage
+{
+    private sealed class MemberRemovalScope
+    {
+        internal async Task RemoveAsync()
+        {
+            bool confirmed = await ((Page)owner.gge).DisplayAlertAsync(
+                L.LoungeCommunity_RemoveMember,
+                L.LoungeCommunity_RemoveConfirmation,
+                L.LoungePeople_Remove, L.Common_Back);
+            if (!confirmed)
+            {
+                return;
+            }
+            await owner.gge.A(CouncilAction.RemoveMember, new Guid?(member.PlayerId), null, null, null, null, 1, null);
+            owner.gge.a(true);
+        }
+
+        public CouncilMember member;
+
+        public CouncilRoomPage.bdz owner;
+    }
+
+    private sealed class CooperationPanel
+    {
+        internal void Update(CouncilProgressSnapshot snapshot)
+        {
+            panel.IsVisible = snapshot.Cooperation != null;
+            CouncilCooperation cooperation = snapshot.Cooperation;
+            if (cooperation == null)
+            {
+                return;
+            }
+            summary.Text = L.LoungeCooperation_Summary(
+                cooperation.Points, cooperation.Contributors,
+                cooperation.Contribution, 2000L);
+            goals.A(cooperation.Goals);
+            trophies.Text = cooperation.TrophyCount == 0L
+                ? L.LoungeCooperation_First
+                : L.LoungeCooperation_Trophies(
+                      cooperation.TrophyCount) + string.Join(Environment.NewLine,
+                  cooperation.Trophies.Select((CouncilTrophy trophy) =>
+                      L.LoungeCooperation_TrophyEntry(trophy.OccurredAt, trophy.ActivityId)));
+        }
+
+        public VerticalStackLayout panel;
+
+        public Label summary;
+
+        public GrowthList<CouncilCooperativeGoal> goals;
+
+        public Label trophies;
+    }
+
+    private sealed partial class bdz
+    {
+        internal async Task RecallInvitationAsync()
+        {
+            bool confirmed = await ((Page)gge).DisplayAlertAsync(
+                L.LoungeCommunity_RecallTitle,
+                L.LoungeCommunity_RecallConfirmation,
+                L.LoungeRoom_Send, L.Common_Back);
+            if (!confirmed)
+            {
+                return;
+            }
+            await gge.A(CouncilAction.CancelInvitation, null, null, null, null, null, 1, null);
+            gge.a(true);
+        }
+
+        internal async Task ClearArchiveAsync()
+        {
+            bool confirmed = await ((Page)gge).DisplayAlertAsync(
+                L.LoungeCommunity_ClearTitle,
+                L.LoungeCommunity_ClearConfirmation,
+                L.LoungeCommunity_Clear, L.Common_Back);
+            if (!confirmed)
+            {
+                return;
+            }
+            await gge.A(CouncilAction.ClearArchive, null, null, null, null, null, 1, null);
+            gge.a(true);
+        }
+    }
+
+    private sealed partial class beg
+    {
+        internal Task JoinAsync()
+        {
+            CouncilCrocodile crocodile = this.page._model.Snapshot?.Activities?.Crocodile;
+            if (crocodile == null)
+            {
+                return Task.CompletedTask;
+            }
+            return this.page.A(new CouncilActivityEdit(
+                CouncilLiveActivitySayeret.Ryvo,
+                CouncilCrocodileOperation.Join,
+                crocodile.Id,
+                null, null, null, null, 180, false, 0, null, null,
+                null, null, null, null));
+        }
+
+        internal Task LeaveAsync()
+        {
+            return this.page.a(CouncilCrocodileOperation.Leave,
+                L.LoungeCrocodilePanel_LeaveTitle,
+                L.LoungeCrocodilePanel_LeaveConfirm,
+                L.LoungeCrocodilePanel_Leave);
+        }
+
+        internal Task BeginAsync()
+        {
+            return this.page.a(CouncilCrocodileOperation.Begin,
+                L.LoungeCrocodilePanel_BeginTitle,
+                L.LoungeCrocodilePanel_BeginConfirm,
+                L.LoungeCrocodilePanel_Begin);
+        }
+
+        internal Task CreateAsync()
+        {
+            this.autoJoin = true;
+            return this.page.A(new CouncilActivityEdit(
+                CouncilLiveActivitySayeret.Ryvo,
+                CouncilCrocodileOperation.Create,
+                null, null, null, null, null, 180, false, 0, null, null,
+                null, null, null, null));
+        }
+
+        internal Task CancelAsync()
+        {
+            return this.page.a(CouncilCrocodileOperation.Cancel,
+                L.LoungeCrocodilePanel_CancelTitle,
+                L.LoungeCrocodilePanel_CancelConfirm,
+                L.LoungeCrocodilePanel_Cancel);
+        }
+
+        internal Task ShowRulesAsync()
+        {
+            return ((Page)this.page).DisplayAlertAsync(
+                L.LoungeCrocodilePanel_RyvoRules,
+                L.LoungeCrocodilePanel_RulesJoin + L.LoungeCrocodilePanel_RulesTeeth +
+                L.LoungeCrocodilePanel_RulesTime + L.LoungeCrocodilePanel_RulesLeave +
+                L.LoungeCrocodilePanel_RulesInput,
+                L.LoungeCrocodilePanel_Understood);
+        }
+
+        public CouncilRoomPage page;
+
+        public bool autoJoin;
+
+        public Label status;
+
+        public Label timer;
+
+        public Border jaw;
+
+        public Border result;
+
+        public Label resultText;
+
+        public Label last;
+
+        public Label total;
+
+        public Label remaining;
+
+        public string[] toothArt;
+
+        public Image[] teeth;
+
+        public Label[] marks;
+
+        public Button[] cells;
+
+        public (Guid MoveId, int Sequence)? shownMove;
+
+        public Label[] rows;
+
+        public Button join;
+
+        public Button leave;
+
+        public Button begin;
+
+        public Button start;
+
+        public Button stop;
+
+        public string layoutKey;
+
+        public long generation;
+
+        public Action update;
+    }
+}

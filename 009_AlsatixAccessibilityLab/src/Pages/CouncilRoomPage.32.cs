@@ -1,0 +1,322 @@
+using System.Linq;
+using Microsoft.Maui.Graphics;
+using Alsatix.AccessibilityLab.Controls;
+using Alsatix.Contracts;
+using Alsatix.Localization;
+using Alsatix.Presentation.Services;
+using Alsatix.Presentation.ViewModels;
+
+namespace Alsatix.AccessibilityLab.Pages;
+
+public sealed partial class CouncilRoomPage : ContentPage
+{
+    public async Task<Alsatix.Contracts.CouncilResult> PerformAsync(
+        Alsatix.Contracts.CouncilAction action,
+        Guid? target = null,
+        int? seat = null,
+        bool? enabled = null,
+        string? text = null,
+        string? item = null,
+        int quantity = 1,
+        long? replyTo = null)
+    {
+        return await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), action, _id, target,
+            seat, enabled, text, item, quantity, null, null, null,
+            null, null, null, null,
+            null, null, null, null,
+            null, null, null, replyTo),
+            false, false, true);
+    }
+
+    private async Task AnswerInvite(bool accept, bool today)
+    {
+        var invite = _invite;
+        if (invite is null)
+        {
+            return;
+        }
+        _answeredInvite = CouncilRoomPage.A(invite);
+        aB();
+        ModalAccessibilityScope.A(accept ? _microphone : _listen);
+        if (!await j())
+        {
+            return;
+        }
+        var note = today ? ada.ctq.Ua() : null;
+        var result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), Alsatix.Contracts.CouncilAction.SeatInvitation, _id,
+            null, null, accept, null, note, 1, null,
+            null, null, null, null,
+            null, null, null, null,
+            null, null, null, null,
+            null, null), false, true, true);
+        if (result is not null && result.Success && !accept)
+        {
+            _announcements.Enqueue(today ? L.LoungeInvite_NotTodaySent : L.LoungeInvite_DeclineSent);
+        }
+    }
+
+    private sealed partial class beg
+    {
+        internal void A(CouncilActivitiesSnapshot activities)
+        {
+            var match = new bei();
+            var crocodile = activities.Crocodile;
+            match.viewer = ggz._model.Snapshot.ViewerId;
+            var now = ggz.A(activities);
+            var registering = crocodile?.Phase == ada.ctq.dr();
+            var playing = crocodile?.Phase == ada.ctq.DS();
+            var secondsLeft = crocodile?.EndsAt is { } endsAt
+                ? Math.Max(0, (int)Math.Ceiling((endsAt - now).TotalSeconds))
+                : 0;
+            var self = crocodile?.Players.FirstOrDefault(match.A);
+            status.Text = CouncilCrocodileText.Status(crocodile, match.viewer, ggz.Height < 500);
+            SemanticProperties.SetDescription(status, CouncilCrocodileText.Status(crocodile, match.viewer, false));
+            timer.IsVisible = registering | playing;
+            timer.Text = registering ? L.LoungeCrocodilePanel_RegistrationTime(secondsLeft / MessageStep, secondsLeft % MessageStep)
+                : secondsLeft > 0 ? L.LoungeCrocodilePanel_Seconds(secondsLeft) : L.LoungeCrocodilePanel_Resolving;
+            jaw.IsVisible = crocodile is not null && !registering;
+            result.IsVisible = crocodile?.Phase == ada.ctq.QV();
+            if (result.IsVisible)
+            {
+                resultText.Text = CouncilCrocodileText.Status(crocodile, match.viewer, false);
+            }
+            status.IsVisible = !result.IsVisible;
+            last.IsVisible = crocodile?.LastMove is not null;
+            last.Text = crocodile?.LastMove is { } lastMove ? CouncilCrocodileText.Move(crocodile, lastMove) : ada.ctq.an();
+            var gameSecondsLeft = crocodile?.GameEndsAt is { } gameEndsAt
+                ? Math.Max(0, (int)Math.Ceiling((gameEndsAt - now).TotalSeconds))
+                : 0;
+            total.IsVisible = playing;
+            total.Text = L.LoungeCrocodilePanel_TimeLimit(gameSecondsLeft / MessageStep, gameSecondsLeft % MessageStep);
+            remaining.Text = crocodile?.Outcome == ada.ctq.tz()
+                ? L.LoungeCrocodilePanel_MouthClosed
+                : L.LoungeCrocodilePanel_TeethLeft(10 - (crocodile?.Pressed.Length ?? 0));
+            if (crocodile is not null)
+            {
+                for (var tooth = 0; tooth < cells.Length; tooth++)
+                {
+                    var pressed = crocodile.Pressed.Contains(tooth);
+                    var move = crocodile.LastMove;
+                    var art = move is not null && move.Result == ada.ctq.tz() && move.Tooth == tooth
+                        ? ada.ctq.ER()
+                        : pressed ? ada.ctq.UA() : ada.ctq.EO();
+                    if (toothArt[tooth] != art)
+                    {
+                        toothArt[tooth] = art;
+                        teeth[tooth].Source = art;
+                    }
+                    marks[tooth].IsVisible = !pressed;
+                    SemanticProperties.SetDescription(cells[tooth], CouncilCrocodileText.Tooth(crocodile, tooth));
+                    SemanticProperties.SetHint(cells[tooth], playing && !pressed && crocodile.Current == match.viewer && secondsLeft > 0
+                        ? L.LoungeCrocodilePanel_PressHint
+                        : L.LoungeCrocodilePanel_Inspect);
+                }
+            }
+            jaw.Stroke = playing && crocodile is not null && crocodile.Current == match.viewer ? GameStyle.Gold : Color.FromArgb(ada.ctq.Ep());
+            if (crocodile?.LastMove is { } mv)
+            {
+                var shown = shownMove;
+                shownMove = (crocodile.Id, mv.Step);
+                if (shown is { } prior && prior != (crocodile.Id, mv.Step)
+                    && !CelebrationMotion.Reduced)
+                {
+                    if (mv.Result == ada.ctq.tz())
+                    {
+                        CouncilRoomPage.A(jaw);
+                    }
+                    else if (mv.Tooth is int tooth && tooth < teeth.Length)
+                    {
+                        CouncilRoomPage.a(teeth[tooth]);
+                    }
+                }
+            }
+            else
+            {
+                shownMove = null;
+            }
+            for (var row = 0; row < rows.Length; row++)
+            {
+                var player = crocodile?.Players.ElementAtOrDefault(row);
+                var person = crocodile?.Registered.ElementAtOrDefault(row);
+                rows[row].IsVisible = registering ? person is not null : player is not null;
+                rows[row].Text = registering
+                    ? $"{row + 1}{ada.ctq.IJ()}{person?.Name}"
+                    : player is null ? ada.ctq.an()
+                    : $"{row + 1}{ada.ctq.IJ()}{player.Name}{ada.ctq.aV()}" + (player.Active
+                        ? crocodile?.Loser == player.PlayerId
+                            ? L.LoungeCrocodilePanel_Lost
+                            : crocodile?.Current == player.PlayerId
+                                ? L.LoungeCrocodilePanel_CurrentPlayer
+                                : L.LoungeCrocodilePanel_Participant
+                        : L.LoungeCrocodilePanel_Left);
+            }
+            var registered = crocodile?.Registered.Any(match.A) == true;
+            join.IsVisible = registering && !registered;
+            join.IsEnabled = ggz._model.CanAct && crocodile?.Registered.Length < 4 && secondsLeft > 0
+                && ggz._model.Snapshot.Members.FirstOrDefault(match.A) is { Muted: false };
+            if (autoJoin && registering)
+            {
+                autoJoin = false;
+                if (join.IsVisible && join.IsEnabled)
+                {
+                    join.SendClicked();
+                }
+            }
+            leave.IsVisible = (registering & registered) || (playing && (self?.Active ?? false));
+            leave.IsEnabled = ggz._model.CanAct;
+            leave.Text = playing ? L.LoungeCrocodilePanel_Withdraw : L.LoungeCrocodilePanel_CancelRegistration;
+            begin.IsVisible = registering && ggz.ActivityManager && (crocodile?.Organizer.PlayerId == match.viewer
+                || ggz._model.Snapshot.IsOwner);
+            begin.IsEnabled = ggz._model.CanAct && crocodile?.Registered.Length > 0 && secondsLeft > 0;
+            start.IsVisible = !registering && !playing && ggz.ActivityManager;
+            start.IsEnabled = ggz._model.CanAct;
+            start.Text = crocodile?.Phase == ada.ctq.QV()
+                ? L.LoungeGame_NewRound
+                : L.LoungeGame_Open;
+            stop.IsVisible = (registering | playing) && ggz.ActivityManager;
+            stop.IsEnabled = ggz._model.CanAct;
+            ggz._activityNavigation?.Refresh();
+            var key = $"{crocodile?.Id}{ada.ctq.Ii()}{crocodile?.Phase}{ada.ctq.Ii()}{crocodile?.Registered.Length}{ada.ctq.Ii()}{crocodile?.LastMove?.Result}{ada.ctq.Ii()}{crocodile?.Step}";
+            if (key != layoutKey)
+            {
+                layoutKey = key;
+                ggz.Dispatcher.Dispatch(gha ??= D);
+            }
+        }
+
+        internal void D()
+        {
+            if (ggz._sheetGeneration == generation)
+            {
+                ggz.N();
+            }
+        }
+
+        internal void d()
+        {
+            var compact = ggz.Height < 500;
+            Grid.SetColumnSpan(status, compact ? 1 : 2);
+            Grid.SetColumn(timer, compact ? 1 : 0);
+            Grid.SetRow(timer, compact ? 0 : 1);
+            status.Text = CouncilCrocodileText.Status(ggz._model.Snapshot?.Activities?.Crocodile,
+                ggz._model.Snapshot.ViewerId, compact);
+        }
+
+        internal void E() => ggz.a(true);
+    }
+
+    private sealed class beh
+    {
+        public int index;
+        public Button cell;
+        public CouncilRoomPage.beg ghb;
+
+        internal Task A() => ghb.ggz.a(index);
+
+        internal void A(object sender, EventArgs e)
+        {
+            var native = ((Microsoft.Maui.IElementHandler?)cell.Handler)?.PlatformView as Microsoft.UI.Xaml.Controls.Button;
+            if (native is not null)
+            {
+                native.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch;
+                native.VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Stretch;
+                native.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Transparent);
+            }
+        }
+    }
+
+    private sealed class bei
+    {
+        public System.Guid viewer;
+
+        internal bool A(Alsatix.Contracts.CouncilCrocodilePlayer player) => player.PlayerId == viewer;
+
+        internal bool A(Alsatix.Contracts.CouncilActivityPerson person) => person.PlayerId == viewer;
+
+        internal bool A(Alsatix.Contracts.CouncilMember member) => member.PlayerId == viewer;
+    }
+
+    private sealed class bej
+    {
+        public CouncilMember shown;
+
+        internal bool A(CouncilMember member) => member.PlayerId == shown.PlayerId;
+    }
+
+    private sealed class bek
+    {
+        public CouncilRoomPage ghc;
+        public CouncilMember member;
+        public View origin;
+
+        internal (string Label, Func<bool> Run) A(PersonActionItem action)
+        {
+            var entry = new bel();
+            entry.ghd = this;
+            entry.item = action;
+            return (entry.item.Label, new Func<bool>(entry.A));
+        }
+    }
+
+    private sealed class bel
+    {
+        public PersonActionItem item;
+        public CouncilRoomPage.bek ghd;
+        public Func<Task> ghe;
+
+        internal bool A() => CouncilRoomPage.A(ghe ??= new Func<Task>(a));
+
+        internal Task a() => ghd.ghc.A(ghd.member, item, ghd.origin);
+    }
+
+    private sealed class bem
+    {
+        public CouncilRoomPage ghf;
+        public int seat;
+
+        internal (string Label, Func<bool> Run) A(PersonActionItem action)
+        {
+            var entry = new ben();
+            entry.ghg = this;
+            entry.item = action;
+            return (entry.item.Label, new Func<bool>(entry.A));
+        }
+    }
+
+    private sealed class ben
+    {
+        public PersonActionItem item;
+        public CouncilRoomPage.bem ghg;
+        public Func<Task> ghh;
+
+        internal bool A() => CouncilRoomPage.A(ghh ??= new Func<Task>(a));
+
+        internal Task a() => ghg.ghf.A(ghg.seat, item);
+    }
+
+    private sealed class beo
+    {
+        public CouncilRoomPage ghi;
+        public CouncilMessage message;
+        public View origin;
+
+        internal (string Label, Func<bool> Run) A(PersonActionItem action)
+        {
+            var entry = new bep();
+            entry.ghj = this;
+            entry.item = action;
+            return (entry.item.Label, new Func<bool>(entry.A));
+        }
+    }
+
+    private sealed class bep
+    {
+        public PersonActionItem item;
+        public CouncilRoomPage.beo ghj;
+        public Func<Task> ghk;
+
+        internal bool A() => CouncilRoomPage.A(ghk ??= new Func<Task>(a));
+
+        internal Task a() => ghj.ghi.A(ghj.message, item, ghj.origin);
+    }
+}

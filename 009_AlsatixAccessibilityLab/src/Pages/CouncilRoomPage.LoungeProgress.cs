@@ -1,0 +1,410 @@
+#nullable enable
+using Microsoft.Maui.Graphics;
+using Alsatix.AccessibilityLab.Controls;
+using Alsatix.AccessibilityLab.Services;
+using Alsatix.Contracts;
+using Alsatix.Localization;
+using Alsatix.Presentation.Services;
+using Alsatix.Presentation.ViewModels;
+
+namespace Alsatix.AccessibilityLab.Pages;
+
+public sealed partial class CouncilRoomPage
+{
+    Task LoungeProgressAsync()
+    {
+        var snapshot = _model.Snapshot?.Progress;
+        if (snapshot is null)
+        {
+            return Task.CompletedTask;
+        }
+
+        VerticalStackLayout content = new() { Spacing = 16 };
+        List<Action<CouncilProgressSnapshot>> update = [];
+        Label room = GameStyle.Label(L.Table, 19, bold: true);
+        content.Add(room);
+        update.Add(s => room.Text = RoomDisplayText.MemberNameAndOrdinal(s.Member.Name, s.Member.Ordinal));
+        Label membership = GameStyle.Label(L.Table, 17, bold: true);
+        content.Add(membership);
+        update.Add(s => membership.Text = CouncilProgressText.Level(s.Level));
+        ProgressBar bar = new();
+        bar.SetAppThemeColor(ProgressBar.ProgressColorProperty, GameStyle.Teal, GameStyle.Gold);
+        content.Add(bar);
+        update.Add(s => bar.Progress = Math.Clamp(s.Progress, 0, 1));
+        Label summary = GameStyle.Label(L.Table, 14, GameStyle.Muted);
+        content.Add(summary);
+        update.Add(s => summary.Text = CouncilProgressText.Note(s.Level));
+        Label tier = GameStyle.Label(L.Table, 15, bold: true);
+        content.Add(tier);
+        update.Add(s => tier.Text = s.FilledGrowthBar);
+        content.Add(CouncilVisual.Button(L.LoungeProgress_Bag, "LoungeBag", LoungeGrowthAsync, true, false));
+        if (snapshot.OwnerRewards is not null)
+        {
+            content.Add(CouncilVisual.Button(
+                L.LoungeProgress_OwnerRewards,
+                "LoungeOwnerRewards",
+                OwnerRewardsAsync,
+                false,
+                false));
+        }
+
+        AddLoungeRoster(content, update);
+        content.Add(GameStyle.SectionTitle(L.LoungeProgress_DailyTasks));
+        foreach (var task in snapshot.Tasks)
+        {
+            VerticalStackLayout entry = new() { Spacing = 5 };
+            entry.Add(GameStyle.Label(CouncilProgressText.TaskName(task), 17, bold: true));
+            entry.Add(GameStyle.Label(CouncilProgressText.TaskDescription(task), 14, GameStyle.Muted));
+            Label count = GameStyle.Label(L.Table);
+            entry.Add(count);
+            update.Add(s =>
+            {
+                var progress = s.Tasks.FirstOrDefault(t => t.TaskId == task.TaskId);
+                count.Text = progress is null
+                    ? L.Table
+                    : L.Task_Progress(CouncilProgressText.TaskName(task), progress.Progress, progress.Target);
+            });
+            content.Add(GameStyle.Surface(entry));
+        }
+
+        content.Add(GameStyle.SectionTitle(L.LoungeProgress_MemberRewards));
+        foreach (var reward in snapshot.Rewards)
+        {
+            VerticalStackLayout entry = new() { Spacing = 5 };
+            entry.Add(GameStyle.Label(CouncilProgressText.RewardName(reward), 17, bold: true));
+            entry.Add(GameStyle.Label(
+                L.LoungeProgress_RewardDescription(
+                    GrowthCatalogText.Gift(reward.Gift),
+                    reward.Quantity,
+                    CouncilProgressText.RewardDescription(reward)),
+                14,
+                GameStyle.Muted));
+            Button claim = CouncilVisual.Button(
+                L.LoungeProgress_Claim,
+                "LoungeClaim-" + reward.Id.Replace(':', '-'),
+                () => ClaimRewardAsync(reward),
+                true,
+                false);
+            entry.Add(claim);
+            update.Add(s =>
+            {
+                var progress = s.Rewards.FirstOrDefault(r => r.Id == reward.Id);
+                claim.IsEnabled = progress?.Available == true;
+                claim.Text = (progress?.Claimed ?? reward.Claimed) ? L.LoungeProgress_Claimed : L.LoungeProgress_Claim;
+                claim.AccessibilityText(progress?.Available == true ? L.LoungeProgress_Claim : L.LoungeProgress_NotAvailable);
+            });
+            content.Add(GameStyle.Surface(entry));
+        }
+
+        content.Add(GameStyle.SectionTitle(L.LoungeProgress_ClubMembers));
+        Label ranking = GameStyle.Label(L.Table);
+        content.Add(ranking);
+        update.Add(s => ranking.Text = s.Ranking is { } rank
+            ? L.Growth_Ranking(rank.Position, rank.Period, rank.Score)
+            : L.Growth_RankingUnavailable);
+        content.Add(GameStyle.Label(L.LoungeProgress_MembershipRules, 14, GameStyle.Muted));
+        content.Add(GameStyle.Label(L.LoungeProgress_ClubRules, 14, GameStyle.Muted));
+        content.Add(GameStyle.Label(L.LoungeProgress_EntryRules, 14, GameStyle.Muted));
+        content.Add(new GameSoundToggle(_rewardAudio.Sounds, "LoungeSounds", L.LoungeProgress_Sounds, null));
+        Label? progressStatus = GameStyle.Label(L.Table, 14, GameStyle.Muted);
+        content.Add(progressStatus);
+        Show(L.LoungeProgress_Title, content);
+        _progressBindings = update;
+        _progressStatus = progressStatus;
+        UpdateProgress();
+        return Task.CompletedTask;
+    }
+
+    Task OwnerRewardsAsync()
+    {
+        var rewards = _model.Snapshot?.Progress?.OwnerRewards;
+        if (rewards is null)
+        {
+            return Task.CompletedTask;
+        }
+
+        VerticalStackLayout content = new() { Spacing = 14 };
+        content.Add(GameStyle.Label(L.LoungeProgress_OwnerShare(15), 15, GameStyle.Muted));
+        content.Add(GameStyle.Label(L.LoungeProgress_OwnerPoints(rewards.TotalPoints), 26, bold: true));
+        content.Add(GameStyle.Label(L.LoungeProgress_OwnerRules, 15, GameStyle.Muted));
+        content.Add(GameStyle.Label(L.LoungeProgress_OwnerConsumption(
+            rewards.TodayDiamonds,
+            rewards.SevenDayDiamonds,
+            rewards.RateBasisPoints / 100m), 17));
+        content.Add(GameStyle.Label(L.LoungeProgress_OwnerFormula, 14, GameStyle.Muted));
+        content.Add(GameStyle.Label(L.LoungeProgress_OwnerRates, 14, GameStyle.Muted));
+        content.Add(GameStyle.SectionTitle(L.LoungeProgress_Settlements));
+        if (rewards.History.Length == 0)
+        {
+            content.Add(GameStyle.Label(L.LoungeProgress_NoSettlements, 15, GameStyle.Muted));
+        }
+
+        foreach (var item in rewards.History)
+        {
+            content.Add(GameStyle.Label(L.LoungeProgress_OwnerSettlement(
+                item.Day.ToString("yyyy-MM-dd", UiText.Culture),
+                item.Points,
+                item.RoomNumber,
+                item.Diamonds,
+                item.RateBasisPoints / 100m,
+                item.RoomLevel), 16, bold: false));
+        }
+
+        Show(L.LoungeProgress_OwnerRewards, content);
+        return Task.CompletedTask;
+    }
+
+    Task LoungeGrowthAsync()
+    {
+        var snapshot = _model.Snapshot?.Progress;
+        if (snapshot is null)
+        {
+            return Task.CompletedTask;
+        }
+
+        var viewer = _model.Snapshot?.ViewerId ?? Guid.Empty;
+        VerticalStackLayout content = new() { Spacing = 14 };
+        List<Action<CouncilProgressSnapshot>> update = [];
+        content.Add(GameStyle.Label(L.LoungeProgress_BagRules, 14, GameStyle.Muted));
+        content.Add(CouncilVisual.Button(L.LoungeProgress_SendBag, "LoungeSendBag", () => SendRevenueBagAsync(), true, false));
+
+        var quantity = new Picker { Title = L.LoungeProgress_BuyQuantity, ItemsSource = new[] { "1", "16", "66", "166", "520" }, SelectedIndex = 0 };
+        SemanticProperties.SetDescription(quantity, L.LoungeProgress_QuantitySpeech);
+        content.Add(quantity);
+
+        foreach (var entry in snapshot.Bag)
+        {
+            var gift = entry.Gift;
+            VerticalStackLayout row = new() { Spacing = 8 };
+            row.Add(CouncilVisual.Image(gift.Asset + ".webp", 64));
+            Label count = GameStyle.Label(L.Table, 17, bold: true);
+            row.Add(count);
+            Button buy = CouncilVisual.Button(
+                L.Table,
+                "LoungeBuy-" + gift.Id,
+                () => SendGiftAsync(viewer, gift, quantity.SelectedItem is string value && int.TryParse(value, out var amount) ? amount : 1),
+                true,
+                false);
+            buy.ImageSource = gift.Currency == "diamonds" ? "diamond.png" : "coin.png";
+            buy.IsVisible = gift.Purchasable;
+            row.Add(buy);
+            update.Add(s =>
+            {
+                var stock = s.Bag.FirstOrDefault(g => g.Gift.Id == gift.Id);
+                count.Text = L.Growth_Count(stock?.Quantity ?? 0);
+            });
+            content.Add(GameStyle.Surface(row));
+        }
+
+        Label? growthStatus = GameStyle.Label(L.Table, 14, GameStyle.Muted);
+        content.Add(growthStatus);
+        Show(L.LoungeProgress_Bag, content);
+        _progressBindings = update;
+        _progressStatus = growthStatus;
+        UpdateProgress();
+        return Task.CompletedTask;
+    }
+
+    void StartRewardForeground()
+    {
+        _rewardForeground = true;
+        _chatSound.Activate();
+        _rewardWindow = Window;
+        if (_rewardWindow is not null)
+        {
+            _rewardWindow.Deactivated += StopRewardEffects;
+            _rewardWindow.Stopped += StopRewardEffects;
+            _rewardWindow.Activated += ResumeRewardEffects;
+            _rewardWindow.Resumed += ResumeRewardEffects;
+        }
+    }
+
+    void StopRewardSurface()
+    {
+        StopRewardEffects(this, EventArgs.Empty);
+        _previousClubMembers = null;
+        _seenRockets = null;
+        if (_rewardWindow is { } window)
+        {
+            window.Deactivated -= StopRewardEffects;
+            window.Stopped -= StopRewardEffects;
+            window.Activated -= ResumeRewardEffects;
+            window.Resumed -= ResumeRewardEffects;
+        }
+
+        _rewardWindow = null;
+    }
+
+    void StopRewardEffects(object? sender, EventArgs args)
+    {
+        StopGiftEffects();
+        _rewardForeground = false;
+        _rocketEpoch++;
+        _seenRockets = null;
+        _announcements.Clear();
+        _chatSound.Deactivate();
+        _rewardAudio.Stop();
+        _entryArt.CancelAnimations();
+        _entryEpoch++;
+        if (_entryBanner is not null)
+        {
+            _entryBanner.IsVisible = false;
+        }
+
+        if (_rocketFlight is not null)
+        {
+            _rocketFlight.CancelAnimations();
+            _rocketFlight.IsVisible = false;
+        }
+    }
+
+    void ResumeRewardEffects(object? sender, EventArgs args)
+    {
+        if (_visible)
+        {
+            _rewardForeground = true;
+            _chatSound.Activate();
+        }
+    }
+
+    SparkleLayer Sparkles()
+    {
+        _sparkles ??= new SparkleLayer();
+        _sparkles.ZIndex = MessageStep;
+        if (!ReferenceEquals(_root.Children.LastOrDefault(), _sparkles))
+        {
+            _root.Remove(_sparkles);
+            _root.Add(_sparkles);
+        }
+
+        return _sparkles;
+    }
+
+    GiftLaneView GiftLane()
+    {
+        if (_giftLane is null)
+        {
+            Color[] palette =
+            [
+                Color.FromArgb("#FFD166"),
+                Color.FromArgb("#06D6A0"),
+                Color.FromArgb("#EF476F"),
+                Color.FromArgb("#118AB2")
+            ];
+            _giftLane = new GiftLaneView((view, tier) => Reveal(view, tier, palette));
+            _giftLane.ZIndex = MessageStep - 5;
+            _giftLane.Margin = new Thickness(12, 0, 12, 0);
+            _giftLane.MaximumWidthRequest = 380;
+            _root.Add(_giftLane);
+        }
+
+        if (!ReferenceEquals(_root.Children.LastOrDefault(), _sparkles) && _sparkles is not null)
+        {
+            _root.Remove(_sparkles);
+            _root.Add(_sparkles);
+        }
+
+        UpdateGiftLanePosition();
+        return _giftLane;
+    }
+
+    void UpdateGiftLanePosition()
+    {
+        if (_giftLane is null)
+        {
+            return;
+        }
+
+        var bottom = _sheet is { } sheet
+            ? (sheet.HeightRequest > 0 ? sheet.HeightRequest : Height * .50) + 14
+            : (_dock.Height > 0 ? _dock.Height : 52) + 22;
+        _giftLane.Margin = new Thickness(12, 0, 12, bottom);
+    }
+
+    GiftArrival? Arrival(
+        CouncilSnapshot setup,
+        Guid sender,
+        string actor,
+        string item,
+        Guid? to,
+        long quantity)
+    {
+        var gift = setup.Gifts.FirstOrDefault(g => g.Id == item);
+        if (gift is null)
+        {
+            return null;
+        }
+
+        var avatar = GrowthVisual.Avatar(setup.Members.FirstOrDefault(m => m.MemberId == sender)?.Avatar);
+        var destination = to is { } target
+            ? setup.Members.FirstOrDefault(m => m.MemberId == target)?.Name
+                ?? _giftNames.GetValueOrDefault(target)
+                ?? L.Table
+            : L.Table;
+        return new GiftArrival(
+            $"{sender:N}:{item}:{to:N}",
+            actor,
+            avatar,
+            GrowthCatalogText.Gift(gift),
+            destination,
+            gift.Asset + ".webp",
+            quantity,
+            Tier(gift, quantity));
+    }
+
+    void StopGiftEffects()
+    {
+        _giftEpoch++;
+        _lastGift = null;
+        _giftArt.CancelAnimations();
+        _giftGlow.CancelAnimations();
+        _sparkles?.Stop();
+        _giftLane?.Stop();
+        if (_giftBanner is not null)
+        {
+            _giftBanner.CancelAnimations();
+            _giftBanner.IsVisible = false;
+        }
+    }
+
+    static int Tier(CouncilGift gift, long quantity)
+    {
+        var cost = gift.Price * Math.Max(1, quantity);
+        return gift.Currency == "diamonds"
+            ? cost >= 1000 ? 2 : cost >= 100 ? 1 : 0
+            : cost >= 1000 ? 1 : 0;
+    }
+
+    bool ShowEcho()
+    {
+        if (_echoSoundUntil < DateTimeOffset.UtcNow)
+        {
+            return false;
+        }
+
+        _echoSoundUntil = default;
+        return true;
+    }
+
+    void HandleGiftEcho(CouncilCommand command)
+    {
+        if (command.Action is not (CouncilAction.SendGift or CouncilAction.DeliverBag) ||
+            command.Item is not { } item ||
+            _model.Snapshot is not { } setup ||
+            setup.Governance?.GiftEffects == false ||
+            !_visible ||
+            !_rewardForeground ||
+            setup.Gifts.FirstOrDefault(gift => gift.Id == item) is not { } gift)
+        {
+            return;
+        }
+
+        _echoSoundUntil = DateTimeOffset.UtcNow.AddSeconds(15);
+        SocialSoundSession.Play(GameSound.GiftEcho, () => _visible && _rewardForeground);
+        var name = setup.Members.FirstOrDefault(member => member.MemberId == setup.ViewerId)?.Name ?? L.Table;
+        if (Tier(gift, command.Quantity) == 2)
+        {
+            ShowGiftBanner(name, gift, command.Quantity, command.RequestId.GetHashCode());
+        }
+    }
+}

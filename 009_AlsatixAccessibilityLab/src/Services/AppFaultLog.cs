@@ -1,0 +1,28 @@
+namespace Alsatix.AccessibilityLab.Services;
+
+/// <summary>
+/// Stable support record for failures whose typed exception text must not be
+/// copied into arbitrary audio, snack bars, or alerts. Specialized code may
+/// attach local context such as the exact board position that failed.
+/// </summary>
+static class AppFaultLog
+{
+    public static string? ChessContext { get; set; }
+
+    public static void Record(string id, Exception error) =>
+        DeviceDiagnostics.Publish(id, error);
+
+    public static void Report(string id, Exception error)
+    {
+        // Send only stable diagnostic codes, never settlement hashes or
+        // signatures. Normal announcements continue to use localized text.
+        if (id.StartsWith("chess.", StringComparison.OrdinalIgnoreCase)
+            && !string.IsNullOrEmpty(ChessContext))
+            DeviceDiagnostics.Publish("result.chess.protocol", "chess protocol failure",
+                data: ("chess_code",
+                    (object)string.Join(';', ChessContext!.Split(';')
+                        .Where(x => !x.TrimStart().StartsWith("match_identity_bound", StringComparison.Ordinal))
+                        .Take(3))));
+        DeviceDiagnostics.Publish(id, error);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Alsatix.Client;
+
+public sealed record LudoTeamIntent(
+    string Kind,
+    Guid? TeamId = null,
+    string? Code = null,
+    Guid? SearchId = null,
+    bool AllowBots = false,
+    string RulesVersion = "ludo-classic-teams-v1",
+    string? TimeControl = null);

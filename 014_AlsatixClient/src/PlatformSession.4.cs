@@ -1,0 +1,187 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.AspNetCore.SignalR.Client;
+using Alsatix.Contracts;
+
+namespace Alsatix.Client;
+
+public sealed partial class PlatformSession : IAsyncDisposable
+{
+    public async Task<bool> ObserveNextAsync(bool forPlay, CancellationToken token = default)
+    {
+        if (forPlay && (IsSpectating || _pendingSpectating is not null))
+        {
+            await CancelSpectatingAsync(token, releaseServerState: true).ConfigureAwait(false);
+        }
+
+        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        await SubscribeLifecycleAsync(token).ConfigureAwait(false);
+        if (_polling == null)
+        {
+            _polling = RunObservationAsync();
+        }
+        return true;
+    }
+
+    public async Task<QueueResult> EnterQueueAsync(
+        MatchmakingPreferences preferences,
+        bool manualDominoDraw,
+        CancellationToken token = default)
+    {
+        if (IsSpectating || _pendingSpectating is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.SpectateBeforeStartingMatch());
+        }
+
+        if (PendingTeam is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.RequestPartyBeforeQueueing());
+        }
+
+        if (IsSpectating)
+        {
+            throw new InvalidOperationException(AlsatixMessages.ObserveBeforeGameCommands());
+        }
+
+        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        await TryRefreshAskConsentContextAsync(token).ConfigureAwait(false);
+        _eliminatedObservation = null;
+        _eliminatedRules = null;
+        _pendingJoin ??= new JoinQueueRequest(Guid.NewGuid(), preferences)
+        {
+            ManualDominoDraw = manualDominoDraw,
+        };
+        if (_pendingJoin.Preferences != preferences)
+        {
+            throw new InvalidOperationException(AlsatixMessages.QueueRetryPreferencesChanged());
+        }
+
+        _ticketId = _pendingJoin.TicketId;
+        BeginPlayAttempt();
+        await TryRefreshAskConsentContextAsync().ConfigureAwait(false);
+
+        var result = await _transport.InvokeAsync<QueueResult>(PlatformEndpointContract.JoinQueue, [_pendingJoin], token).ConfigureAwait(false);
+
+        _pendingJoin = null;
+        ApplyLobby(result);
+        await FetchStateAsync(token).ConfigureAwait(false);
+        if (_polling == null)
+        {
+            _polling = RunObservationAsync();
+        }
+        return result;
+    }
+
+    public async Task<bool> ResumeMatchAsync(Guid expectedMatchId, CancellationToken token = default)
+    {
+        if (_pendingJoin is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.QueueRetryPreferencesChanged());
+        }
+
+        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        if (PendingCommand is not null && PendingCommand.AggregateId != expectedMatchId)
+        {
+            await TryRefreshAskConsentContextAsync(token).ConfigureAwait(false);
+        }
+
+        var result = await _transport.InvokeAsync<QueueResult>(PlatformEndpointContract.AcknowledgeQueueCancellation, [null], token).ConfigureAwait(false);
+        if (result.Ticket?.MatchId != expectedMatchId)
+        {
+            throw new InvalidOperationException(AlsatixMessages.UnknownQueueResult());
+        }
+        ApplyLobby(result);
+        await FetchStateAsync(token).ConfigureAwait(false);
+        if (_polling == null)
+        {
+            _polling = RunObservationAsync();
+        }
+        return true;
+    }
+
+    /// <summary>Submits one domino command against the current domino snapshot and reconciles it.</summary>
+    public async Task<CommandResult> SubmitDominoActionAsync(DominoAction action, CancellationToken token = default)
+    {
+        if (IsSpectating || _eliminatedObservation is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.ObserveBeforeGameCommands());
+        }
+
+        if (PendingCommand is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.ResolveDominoCommandFirst());
+        }
+
+        var snapshot = Snapshot ?? throw new InvalidOperationException(AlsatixMessages.UnknownQueueResult());
+        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        PendingCommand = new CommandRequest(
+            Guid.NewGuid(),
+            snapshot.View.MatchId,
+            snapshot.Version,
+            AlsatixApplicationMetadata.ProductionIdempotencyNamespace,
+            JsonSerializer.SerializeToElement(action, JsonSerializerOptions.Web))
+        {
+            ConsentPolicyVersion = action.Kind == DominoActionKind.Play ? TryPrepareAskConsent(snapshot.View.MatchId) : null,
+        };
+        ResetCommandConfirmation();
+        await TryRefreshAskConsentContextAsync().ConfigureAwait(false);
+        return await ReconcileCommandAsync(token).ConfigureAwait(false);
+    }
+
+    /// <summary>Submits one chess command against the current chess snapshot and reconciles it.</summary>
+    public async Task<CommandResult> SubmitChessActionAsync(ChessAction action, CancellationToken token = default)
+    {
+        if (IsSpectating || _eliminatedObservation is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.ObserveBeforeGameCommands());
+        }
+
+        if (PendingCommand is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.ResolveDominoCommandFirst());
+        }
+
+        var snapshot = ChessSnapshot ?? throw new InvalidOperationException(AlsatixMessages.UnknownQueueResult());
+        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        PendingCommand = new CommandRequest(
+            Guid.NewGuid(),
+            snapshot.View.MatchId,
+            snapshot.Version,
+            AlsatixApplicationMetadata.ProductionIdempotencyNamespace,
+            JsonSerializer.SerializeToElement(action, JsonSerializerOptions.Web))
+        {
+            ConsentPolicyVersion = action.Kind == ChessActionKind.Move ? TryPrepareAskConsent(snapshot.View.MatchId) : null,
+        };
+        ResetCommandConfirmation();
+        await TryRefreshAskConsentContextAsync().ConfigureAwait(false);
+        return await ReconcileCommandAsync(token).ConfigureAwait(false);
+    }
+
+    public async Task<CommandResult> SubmitRaceActionAsync(RaceAction action, CancellationToken token = default)
+    {
+        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        if (IsSpectating || _eliminatedObservation is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.ObserveBeforeGameCommands());
+        }
+
+        if (PendingCommand is not null)
+        {
+            throw new InvalidOperationException(AlsatixMessages.ResolveRaceCommandFirst());
+        }
+
+        var snapshot = RaceSnapshot ?? throw new InvalidOperationException(AlsatixMessages.ReadRaceSnapshotFirst());
+        PendingCommand = new CommandRequest(
+            Guid.NewGuid(),
+            snapshot.View.MatchId,
+            snapshot.Version,
+            AlsatixApplicationMetadata.ProductionIdempotencyNamespace,
+            JsonSerializer.SerializeToElement(action, JsonSerializerOptions.Web));
+        ResetCommandConfirmation();
+        await TryRefreshAskConsentContextAsync(token).ConfigureAwait(false);
+        return await ReconcileCommandAsync(token).ConfigureAwait(false);
+    }
+}

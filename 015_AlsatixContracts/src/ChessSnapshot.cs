@@ -1,0 +1,3 @@
+namespace Alsatix.Contracts;
+
+public sealed record ChessSnapshot(long Version, ChessView View);

@@ -1,0 +1,3 @@
+namespace Alsatix.Contracts;
+
+public sealed record CouncilLifecycleConfirmation(string Policy, long RoomNumber);

@@ -1,0 +1,17 @@
+using System;
+
+namespace Alsatix.Contracts;
+
+/// <summary>
+/// Outcome of a <see cref="CouncilCommand"/>.
+/// </summary>
+public sealed record CouncilResult(
+    Guid RequestId,
+    string Outcome,
+    Guid CouncilId,
+    long Version = 0,
+    CouncilVoiceTicket? Voice = null
+)
+{
+    public bool Success => Outcome is "Accepted" or "Replayed";
+}

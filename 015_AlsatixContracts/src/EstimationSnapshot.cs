@@ -1,0 +1,5 @@
+namespace Alsatix.Contracts;
+
+public sealed record EstimationSnapshot(
+    long Version,
+    EstimationView View);

@@ -1,0 +1,3 @@
+namespace Alsatix.Contracts;
+
+public sealed record JackarooSnapshot(long Version, JackarooView View);

@@ -1,0 +1,21 @@
+namespace Alsatix.Contracts;
+
+public sealed record PlayerMatchHistoryEntry(
+    Guid MatchId,
+    string GameCode,
+    string RulesVersion,
+    DateTimeOffset CompletedAt,
+    string Outcome,
+    bool RewardEligible);
+
+public sealed record PlayerMatchHistoryPage(
+    IReadOnlyList<PlayerMatchHistoryEntry> Matches,
+    string? NextCursor);
+
+public sealed record GrowthLeaderboardEntry(
+    int Rank,
+    Guid PlayerId,
+    string DisplayName,
+    string AvatarId,
+    int Level,
+    long WeeklyXp);

@@ -1,0 +1,3 @@
+namespace Alsatix.Contracts;
+
+public sealed record PrivateCommunicationCapabilities(bool Media, bool Calls);

@@ -1,0 +1,5 @@
+namespace Alsatix.Contracts;
+
+public sealed record RaceSnapshot(
+    long Version,
+    RaceView View);

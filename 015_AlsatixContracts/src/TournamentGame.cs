@@ -1,0 +1,6 @@
+namespace Alsatix.Contracts;
+
+public sealed record TournamentGame(
+    string RulesVersion,
+    string Name,
+    string[] TimeControls);

@@ -1,0 +1,5 @@
+namespace Alsatix.Contracts;
+
+public sealed record TournamentHonors(
+    TournamentChampion[] Recent,
+    TournamentLegend[] Top);

@@ -1,0 +1,3 @@
+namespace Alsatix.Contracts;
+
+public sealed record VipMembership(string PlanId, DateTimeOffset ExpiresAt, bool DailyClaimed);

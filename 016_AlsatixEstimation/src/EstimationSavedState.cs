@@ -1,0 +1,2 @@
+namespace Alsatix.Estimation;
+public sealed record EstimationSavedState(string RulesVersion,int CurrentPlayer,int Dealer,int Round,string Phase,int[] Scores,int[] Made,int[][] Hands,int[] Estimates,bool[] Passed,int Caller,int CallTricks,int Trump,int[] Tricks,int[] Trick,int Leader,bool[] Out,string RandomSecret,long RandomCounter,int[]? LastTrick=null,int?LastTrickLeader=null,int?LastTrickWinner=null,bool RoundOver=false,global::Alsatix.Contracts.EstimationRoundScore? LastRound=null,int? Winner=null,int ActionCount=0);

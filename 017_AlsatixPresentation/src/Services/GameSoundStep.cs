@@ -1,0 +1,3 @@
+namespace Alsatix.Presentation.Services;
+
+public sealed record GameSoundStep(GameSound Sound, int Milliseconds, double Volume = 1);

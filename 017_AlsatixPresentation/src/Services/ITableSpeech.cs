@@ -1,0 +1,8 @@
+namespace Alsatix.Presentation.Services;
+
+public interface ITableSpeech
+{
+    IEnumerable<TablePlayerIdentity> TablePlayers { get; }
+
+    IEnumerable<KeyValuePair<string, string>> SpeechPhrases => [];
+}

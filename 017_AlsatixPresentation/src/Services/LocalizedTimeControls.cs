@@ -1,0 +1,22 @@
+using Alsatix.Localization;
+
+namespace Alsatix.Presentation.Services;
+
+/// <summary>
+/// Translates stable time-control keys into the localized labels shown in the
+/// UI. An unfamiliar key still produces a localized label rather than leaking
+/// its internal spelling.
+/// </summary>
+public static class LocalizedTimeControls
+{
+	public static string Label(string code) => code switch
+	{
+		Alsatix.Contracts.TimeControls.Move30 => L.TimeControl_Move30,
+		Alsatix.Contracts.TimeControls.Move60 => L.TimeControl_Move60,
+		Alsatix.Contracts.TimeControls.Move90 => L.TimeControl_Move90,
+		Alsatix.Contracts.TimeControls.Chess5 => L.TimeControl_Chess5,
+		Alsatix.Contracts.TimeControls.Chess10 => L.TimeControl_Chess10,
+		Alsatix.Contracts.TimeControls.Chess15Increment => L.TimeControl_Chess15Increment,
+		_ => L.TimeControl_None
+	};
+}

@@ -1,0 +1,16 @@
+using Alsatix.Client;
+
+namespace Alsatix.Presentation.Services;
+
+public sealed record AnnouncementReceipt(
+    string MatchKind,
+    IReadOnlyList<AnnouncementObservation> Matches);
+
+public sealed record AnnouncementObservation(
+    string SendId,
+    string Source,
+    GameActionStamp Attempt,
+    int Length,
+    bool CompletionExpected,
+    long AgeMs,
+    int ReceiptMatches);

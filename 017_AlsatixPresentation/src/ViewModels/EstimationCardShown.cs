@@ -1,0 +1,3 @@
+namespace Alsatix.Presentation.ViewModels;
+
+public sealed record EstimationCardShown(int Seat, int CardId, int? TrickWinner);

@@ -1,0 +1,49 @@
+/*
+ * Turns server invite results into localized text: Accept maps the result code of an invite
+ * acceptance to its message, and State describes how far one invited friend has got in the
+ * tutorial.
+ */
+using Alsatix.Contracts;
+using static Alsatix.Localization.L;
+namespace Alsatix.Presentation.ViewModels;
+
+public static class InviteText
+{
+    /// <summary>
+    /// Codes are matched with when guards, so they need not be compile-time constants. Any
+    /// unrecognized code falls back to the busy status text.
+    /// </summary>
+    public static string Accept(string code) => code switch
+    {
+        var value when value == Domain.Origins.WelcomeInviteCode
+            => Invite_Accepted,
+        var value when value == Domain.Origins.WelcomeInviteUnknownCode
+            => Invite_Accept_UnknownCode,
+        var value when value == Domain.Origins.WelcomeInviteOwnCode
+            => Invite_Accept_OwnCode,
+        var value when value == Domain.Origins.WelcomeInviteAlreadyNewCode
+            => Invite_Accept_NotNew,
+        var value when value == Domain.Origins.WelcomeInviteDeviceRequiredCode
+            => Invite_Accept_DeviceRequired,
+        var value when value == Domain.Origins.WelcomeInviteDeviceUsedCode
+            => Invite_Accept_DeviceUsed,
+        var value when value == Domain.Origins.WelcomeInviteAlreadyInvitedCode
+            => Invite_Accept_AlreadyInvited,
+        _ => Growth_Status_Busy
+    };
+
+    /// <summary>
+    /// The listed states get fixed text, and any other state reports progress, for example 2
+    /// matches played with 3 required.
+    /// </summary>
+    public static string State(InviteFriendView friend, int required)
+        => friend.State switch
+        {
+            Domain.TutorialInviteStates.Ready => Invite_State_Ready,
+            Domain.TutorialInviteStates.Collected => Invite_State_Collected,
+            Domain.TutorialInviteStates.Expired => Invite_State_Expired,
+            Domain.TutorialInviteStates.DeviceRefused
+                => Invite_State_DeviceRefused,
+            _ => Invite_State_Playing(friend.Matches, required)
+        };
+}
