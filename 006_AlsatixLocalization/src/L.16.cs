@@ -3,7 +3,7 @@ using UiText = Alsatix.Localization.UiText;
 
 namespace Alsatix.Localization
 {
-    public static class L
+    public static partial class L
     {
         public static string Splendor_Yes => UiText.Get("Splendor.Yes");
         public static string Splendor_No => UiText.Get("Splendor.No");

@@ -1,6 +1,6 @@
 namespace Alsatix.Localization;
 
-public static class L
+public static partial class L
 {
     public static string Chat_SentStatus => UiText.Get("Chat.SentStatus");
     public static string Chat_TimestampStatus(string time, string status) =>

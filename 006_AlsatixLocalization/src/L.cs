@@ -1,6 +1,6 @@
 namespace Alsatix.Localization;
 
-public static class L
+public static partial class L
 {
     public static string Ads_PrivacyOptions => UiText.Get("Ads.PrivacyOptions");
     public static string Ads_PrivacyUnavailable => UiText.Get("Ads.PrivacyUnavailable");

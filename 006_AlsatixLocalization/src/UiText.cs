@@ -31,6 +31,15 @@ public static partial class UiText
     public static long Revision => Active.Pack?.Descriptor.Revision ?? 0;
     public static bool IsRightToLeft => Active.Pack is { } p ? p.Descriptor.Direction == "rtl" : Language == "ar";
     public static CultureInfo Culture => CultureInfo.GetCultureInfo(Language);
+    public static string Empty => "";
+    public static string Space => " ";
+    public static string RightToLeftMark => "\u200F";
+    public static string ListSeparator => Get("Common.ListSeparator");
+    public static string SentenceSeparator => Get("Common.SentenceSeparator");
+    public static string ListSuffix => Get("Common.ListSuffix");
+    public static string LabelSeparator => Get("Common.LabelSeparator");
+    public static string Dash => Get("Common.Dash");
+    public static string Bullet => Get("Common.Bullet");
 
     public static void Initialize(LanguageChoice choice) =>
         Volatile.Write(ref _active, new(choice.Language, LanguageCatalog.Installed.Find(choice.Language)));

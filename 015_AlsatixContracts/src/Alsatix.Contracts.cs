@@ -55,5 +55,4 @@ namespace Alsatix.Contracts
     /// </summary>
     public sealed record JackarooAction(JackarooActionKind Kind, JackarooPlay Play = null!);
 
-    public sealed record JackarooCardView(int Id, int Rank, string Suit);
 }

@@ -15,14 +15,6 @@ public sealed record BotChatReply(
     string? Error = null);
 
 /// <summary>
-/// A request for a bot's voice: text to speak within one match.
-/// </summary>
-public sealed record BotVoiceRequest(
-    Guid Id,
-    Guid MatchId,
-    string Text);
-
-/// <summary>
 /// The reply to a <see cref="BotVoiceRequest"/>, correlated back by id.
 /// </summary>
 public sealed record BotVoiceReply(

@@ -27,5 +27,5 @@ public sealed record TableChatResult(
     Guid RequestId,
     TableChatMessage? Message = null)
 {
-    public bool IsSuccess => Outcome is TableChatOutcome.Applied or TableChatOutcome.Duplicate;
+    public bool IsSuccess => Outcome is TableChatOutcome.Accepted or TableChatOutcome.Replayed;
 }

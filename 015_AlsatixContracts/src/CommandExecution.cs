@@ -13,7 +13,7 @@ public sealed record CommandResult(
     JsonElement? ReplyPayload,
     string? ErrorCode)
 {
-    public bool IsSuccess => Outcome is CommandOutcome.Applied or CommandOutcome.Duplicate;
+    public bool IsSuccess => Outcome is CommandOutcome.Accepted or CommandOutcome.Replayed;
 }
 
 public sealed record OutboxMessage(

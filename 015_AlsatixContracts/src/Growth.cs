@@ -31,11 +31,11 @@ public sealed record GrowthCommandResult(
     string? ErrorCode = null)
 {
     /// <summary>
-    /// Applied and Replayed both count as success. Every other GrowthOutcome value gives false,
+    /// Accepted and Replayed both count as success. Every other GrowthOutcome value gives false,
     /// including values added later. Being a public computed property, it is written out during
     /// serialization but never read back.
     /// </summary>
-    public bool IsSuccess => Outcome is GrowthOutcome.Applied or GrowthOutcome.Replayed;
+    public bool IsSuccess => Outcome is GrowthOutcome.Accepted or GrowthOutcome.Replayed;
 }
 
 /// <summary>

@@ -16,6 +16,3 @@ public sealed record GrowthCommand(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Gender = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? ShowGender = null);
 
-/// <summary>Owner-selected profile tokens. No booleans or prices are profile-writable.</summary>
-[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-public sealed record ProfileAppearance(string? AvatarId, string? FrameId, string? TitleId, string[]? BadgeIds);

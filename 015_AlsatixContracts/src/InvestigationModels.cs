@@ -88,7 +88,11 @@ public enum InvestigationFactKind
     MotiveSecret,
     MotiveAmong,
     Answer,
-    Liars
+    Liars,
+    CulpritIs,
+    SealedAt,
+    MotiveOf,
+    ProtectedMotive
 }
 
 /// <summary>

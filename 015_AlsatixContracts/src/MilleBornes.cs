@@ -10,7 +10,8 @@ public sealed record MilleBornesPlayerView(
     bool SpeedLimited = false, int TwoHundreds = 0,
     IReadOnlyList<MilleBornesCardKind>? Safeties = null,
     int CoupFourres = 0, int HandCount = 0,
-    string? DisplayName = null, string? CountryCode = null, TournamentTitle? Champion = null)
+    string? DisplayName = null, string? CountryCode = null, TournamentTitle? Champion = null,
+    bool CounterFlow = false)
 {
     /// <summary>The broadcast label, built from the display name and the
     /// country code.</summary>

@@ -27,7 +27,8 @@ public sealed record MilleBornesView(
     GameClock Clock = null,
     // Server-validated rejection, shown only to the actor who attempted the play. Invalid
     // requests must not fabricate an agreed last-action replay for other players.
-    System.Collections.Generic.IReadOnlyList<MilleBornesRejectedPlay> Rejections = null);
+    System.Collections.Generic.IReadOnlyList<MilleBornesRejectedPlay> Rejections = null,
+    int Reshuffles = 0);
 
 /// <summary>A Mille Bornes snapshot carrying its server-assigned event order.</summary>
 public sealed record MilleBornesSnapshot(long Version, MilleBornesView View);

@@ -3,26 +3,11 @@ using System.Text.Json.Serialization;
 
 namespace Alsatix.Contracts;
 
-public enum FarkleMoveKind
-{
-    Single,
-    Sequence,
-    Nine,
-    Triple
-}
-
 /// <summary>
 /// A validated scorable combination. Mask selects real physical dice, so two
 /// distinct single-one dice are never a pair.
 /// </summary>
 public sealed record FarkleMove(FarkleMoveKind Kind, int Mask = 0);
-
-public enum FarkleActionKind
-{
-    Pass,
-    Roll,
-    Bank
-}
 
 public sealed record FarkleAction(
     FarkleActionKind Kind,

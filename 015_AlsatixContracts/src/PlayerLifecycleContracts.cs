@@ -12,10 +12,3 @@ public sealed record PlayerMatchHistoryPage(
     IReadOnlyList<PlayerMatchHistoryEntry> Matches,
     string? NextCursor);
 
-public sealed record GrowthLeaderboardEntry(
-    int Rank,
-    Guid PlayerId,
-    string DisplayName,
-    string AvatarId,
-    int Level,
-    long WeeklyXp);

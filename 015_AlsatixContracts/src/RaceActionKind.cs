@@ -12,5 +12,7 @@ public enum RaceActionKind
     Resign,
     GoldenRoll,
     Rocket,
-    ChooseColour
+    ChooseColour,
+    ColourRoll,
+    RocketMove
 }

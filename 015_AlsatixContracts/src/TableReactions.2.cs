@@ -30,5 +30,5 @@ public sealed record TableReactionResult(
     string? ErrorCode = null)
 {
     /// <summary>Whether the reaction was applied, whether it is new or a replay of a retried request.</summary>
-    public bool IsSuccess => Outcome is TableReactionOutcome.Applied or TableReactionOutcome.DuplicateIgnored;
+    public bool IsSuccess => Outcome is TableReactionOutcome.Accepted or TableReactionOutcome.Replayed;
 }
