@@ -15,7 +15,7 @@ public static class JackarooBot
     public static JackarooPlay Choose(JackarooGame game)
     {
         var plays = game.LegalPlays();
-        if (plays.All(play => play.Kind == JackarooPlayKind.PassNoMove))
+        if (plays.All(play => play.Kind == JackarooPlayKind.Discard))
             return plays.OrderBy(play => Keep(play.CardId, game)).ThenBy(play => play.CardId).First();
         var tokens = game.Tokens;
         var saved = game.Save();
@@ -27,9 +27,9 @@ public static class JackarooBot
 
     private static int Score(JackarooPlay play, IReadOnlyList<JackarooTokenView> tokens, JackarooGame game)
     {
-        if (play.Kind == JackarooPlayKind.PassNoMove) return -1000;
-        if (play.Kind == JackarooPlayKind.Trade) return -40;
-        if (play.Kind == JackarooPlayKind.MoveOut) return 70;
+        if (play.Kind == JackarooPlayKind.Discard) return -1000;
+        if (play.Kind == JackarooPlayKind.Burn) return -40;
+        if (play.Kind == JackarooPlayKind.Enter) return 70;
         if (play.Kind == JackarooPlayKind.Swap)
         {
             var own = tokens[play.Token]; var other = tokens[play.OtherToken];
@@ -51,7 +51,7 @@ public static class JackarooBot
     // had advanced, with losing an own piece weighing more than capturing an opponent's.
     private static int Effect(JackarooPlay play, IReadOnlyList<JackarooTokenView> before, JackarooSavedState saved, int team)
     {
-        if (play.Kind is JackarooPlayKind.PassNoMove or JackarooPlayKind.Trade) return 0;
+        if (play.Kind is JackarooPlayKind.Discard or JackarooPlayKind.Burn) return 0;
         var trial = JackarooGame.Restore(saved);
         var result = trial.Play(play);
         if (!result.Accepted) return -Decisive;

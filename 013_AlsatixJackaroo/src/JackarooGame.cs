@@ -9,11 +9,11 @@ public sealed class JackarooGame
     JackarooSavedState _state;
 
     public string RulesVersion => _state.RulesVersion;
-    public bool IsDuel => RulesVersion == OnlineJackarooRules.JackarooDuelV1;
-    public bool IsComplex => RulesVersion is OnlineJackarooRules.JackarooComplexTeamsV1 or OnlineJackarooRules.JackarooComplexQuickTeamsV1 or OnlineJackarooRules.JackarooDuelV1;
+    public bool IsDuel => RulesVersion == OnlineJackarooRules.DuelVersion;
+    public bool IsComplex => RulesVersion is OnlineJackarooRules.ComplexVersion or OnlineJackarooRules.ComplexQuickVersion or OnlineJackarooRules.DuelVersion;
     public int PlayerCount => IsDuel ? 2 : 4;
     public int TrackLength => IsDuel ? 32 : 64;
-    public int Goal => RulesVersion == OnlineJackarooRules.JackarooBasicQuickTeamsV1 ? 1 : RulesVersion == OnlineJackarooRules.JackarooComplexQuickTeamsV1 ? 2 : 4;
+    public int Goal => RulesVersion == OnlineJackarooRules.BasicQuickVersion ? 1 : RulesVersion == OnlineJackarooRules.ComplexQuickVersion ? 2 : 4;
     public int CurrentPlayer => _state.CurrentPlayer;
     public int DealNumber => _state.DealNumber;
     public int? WinnerTeam => _state.WinnerTeam;
@@ -21,14 +21,14 @@ public sealed class JackarooGame
     public IReadOnlyList<JackarooTokenView> Tokens => _state.Positions.Select((p, id) => new JackarooTokenView(id, id / 4, id % 4, p)).ToArray();
     public IReadOnlyList<JackarooShortcutView> Shortcuts => IsDuel ? [new(12, 20), new(28, 4)] : [];
 
-    public JackarooGame(string rulesVersion = OnlineJackarooRules.JackarooBasicTeamsV1, byte[]? seed = null)
+    public JackarooGame(string rulesVersion = OnlineJackarooRules.BasicVersion, byte[]? seed = null)
     {
         if (!OnlineJackarooRules.Supports(rulesVersion))
             throw new ArgumentException("Unsupported jackaroo rules.", nameof(rulesVersion));
         seed ??= RandomNumberGenerator.GetBytes(32);
         if (seed.Length != 32)
             throw new ArgumentException("A 32-byte seed is required.", nameof(seed));
-        int players = rulesVersion == OnlineJackarooRules.JackarooDuelV1 ? 2 : 4;
+        int players = rulesVersion == OnlineJackarooRules.DuelVersion ? 2 : 4;
         int[] positions = Enumerable.Repeat(-1, players * 4).ToArray();
         if (players == 2)
         {
@@ -100,7 +100,7 @@ public sealed class JackarooGame
             yield break;
         }
         if (rank == 10 || (IsComplex && rank == 12 && red))
-            yield return new JackarooPlay(card, JackarooPlayKind.GiveCard);
+            yield return new JackarooPlay(card, JackarooPlayKind.Burn);
         if (rank == 13 && !IsComplex) yield break;
         if (IsComplex && rank == 12 && red) yield break;
         int steps = rank == 4 ? -4 : rank;
@@ -118,7 +118,7 @@ public sealed class JackarooGame
                 for (int a = 1; a < 7; a++)
                     foreach (bool firstShortcut in IsDuel ? new[] { false, true } : new[] { false })
                     foreach (bool secondShortcut in IsDuel ? new[] { false, true } : new[] { false })
-                        yield return new JackarooPlay(card, JackarooPlayKind.Seven, first, a, second, 7 - a, firstShortcut, secondShortcut);
+                        yield return new JackarooPlay(card, JackarooPlayKind.Split, first, a, second, 7 - a, firstShortcut, secondShortcut);
     }
 
     bool TryPlan(JackarooPlay play, out int[] positions, out bool[] enteredHome, out int captured, out bool reward)
@@ -131,7 +131,7 @@ public sealed class JackarooGame
             return false;
         int rank = play.CardId % 13 + 1;
         bool red = play.CardId / 13 < 2;
-        if (play.Kind == JackarooPlayKind.GiveCard)
+        if (play.Kind == JackarooPlayKind.Burn)
         {
             return (rank == 10 || (IsComplex && rank == 12 && red))
                 && play.Token == -1 && play.Steps == 0 && play.OtherToken == -1 && play.OtherSteps == 0
@@ -169,7 +169,7 @@ public sealed class JackarooGame
             positions[play.OtherToken] = (a - (play.OtherToken / 4 * 16) + TrackLength) % TrackLength;
             return true;
         }
-        if (play.Kind == JackarooPlayKind.Seven)
+        if (play.Kind == JackarooPlayKind.Split)
         {
             if (rank != 7 || play.Token == play.OtherToken || play.Steps is < 1 or > 6 || play.OtherSteps != 7 - play.Steps)
                 return false;
@@ -286,7 +286,7 @@ public sealed class JackarooGame
         var hands = _state.Hands.Select(h => h.ToArray()).ToArray();
         hands[actor] = hands[actor].Where(c => c != play.CardId).ToArray();
         int skipped = -1;
-        if (play.Kind == JackarooPlayKind.GiveCard)
+        if (play.Kind == JackarooPlayKind.Burn)
         {
             int receiver = (actor + 1) % PlayerCount;
             hands[receiver] = hands[receiver].Skip(1).ToArray();

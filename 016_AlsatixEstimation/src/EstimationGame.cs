@@ -8,6 +8,8 @@ using Alsatix.Contracts;
 namespace Alsatix.Estimation;
 
 public sealed class EstimationGame {
+    public const string Identifier = "estimation";
+    public const string SavedGameKey = "estimation.local.v1";
     public const string Calling = "calling";
     public const string Estimating = "estimating";
     public const string Playing = "playing";
@@ -66,14 +68,14 @@ public sealed class EstimationGame {
     private static int[][] Empty() => Enumerable.Range(0, 4).Select(_ => Array.Empty<int>()).ToArray();
 
     private static EstimationSavedState Clone(EstimationSavedState s) {
-        EstimationSavedState c = s with { Scores = s.Scores.ToArray(), Made = s.Made.ToArray() };
-        c.Hands = s.Hands.Select(h => h.ToArray()).ToArray();
-        c.Estimates = s.Estimates.ToArray();
-        c.Passed = s.Passed.ToArray();
-        c.Tricks = s.Tricks.ToArray();
-        c.Trick = s.Trick.ToArray();
-        c.Out = s.Out.ToArray();
-        c.LastTrick = s.LastTrick?.ToArray();
+        EstimationSavedState c = s with { Scores = s.Scores.ToArray(), Made = s.Made.ToArray(),
+        Hands = s.Hands.Select(h => h.ToArray()).ToArray(),
+        Estimates = s.Estimates.ToArray(),
+        Passed = s.Passed.ToArray(),
+        Tricks = s.Tricks.ToArray(),
+        Trick = s.Trick.ToArray(),
+        Out = s.Out.ToArray(),
+        LastTrick = s.LastTrick?.ToArray() };
         return c;
     }
 

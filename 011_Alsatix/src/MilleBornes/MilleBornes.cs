@@ -19,7 +19,7 @@ public static class MilleBornesBot
             var reaction = view.LegalPlays.FirstOrDefault();
             return reaction is null
                 ? new MilleBornesAction(MilleBornesActionKind.PassReaction)
-                : new MilleBornesAction(MilleBornesActionKind.Counter, reaction);
+                : new MilleBornesAction(MilleBornesActionKind.CoupFourre, reaction);
         }
 
         var self = view.Players.Single(p => p.ParticipantId == view.ViewerId);
@@ -72,6 +72,6 @@ public static class MilleBornesBot
     }
 }
 public sealed record MilleBornesBoard(int Distance = 0, bool Started = false, MilleBornesCardKind? Hazard = null,
-    bool SpeedLimited = false, int TwoHundreds = 0, MilleBornesCardKind[] Safeties = null, int CoupFourres = 0);
+    bool SpeedLimited = false, int TwoHundreds = 0, MilleBornesCardKind[] Safeties = null, int CoupFourres = 0, bool CounterFlow = false);
 
 public sealed record MilleBornesPendingAttack(int Attacker, int TargetPlayer, int CardId, int[] Passed);

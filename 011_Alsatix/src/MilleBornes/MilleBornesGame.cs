@@ -31,15 +31,15 @@ public sealed class MilleBornesGame
         (MilleBornesCardKind.Distance25, 10), (MilleBornesCardKind.Distance50, 10), (MilleBornesCardKind.Distance75, 10),
         (MilleBornesCardKind.Distance100, 12), (MilleBornesCardKind.Distance200, 4), (MilleBornesCardKind.Stop, 5),
         (MilleBornesCardKind.SpeedLimit, 4), (MilleBornesCardKind.OutOfFuel, 3), (MilleBornesCardKind.FlatTire, 3),
-        (MilleBornesCardKind.Accident, 3), (MilleBornesCardKind.Repairs, 14), (MilleBornesCardKind.EndOfSpeedLimit, 6),
-        (MilleBornesCardKind.Gasoline, 6), (MilleBornesCardKind.SpareTire, 6), (MilleBornesCardKind.Driving, 6),
+        (MilleBornesCardKind.Accident, 3), (MilleBornesCardKind.Roll, 14), (MilleBornesCardKind.EndOfLimit, 6),
+        (MilleBornesCardKind.Fuel, 6), (MilleBornesCardKind.SpareTire, 6), (MilleBornesCardKind.Repairs, 6),
         (MilleBornesCardKind.RightOfWay, 1), (MilleBornesCardKind.ExtraTank, 1), (MilleBornesCardKind.PunctureProof, 1), (MilleBornesCardKind.DrivingAce, 1),
     };
 
     // Optional counter-flow cards: three counter-flows and six counter-flow ends.
     private static readonly (MilleBornesCardKind Kind, int Count)[] CounterFlowDistribution =
     {
-        (MilleBornesCardKind.CounterFlowAttack, 3), (MilleBornesCardKind.EndOfCounterFlow, 6),
+        (MilleBornesCardKind.CounterFlow, 3), (MilleBornesCardKind.EndOfCounterFlow, 6),
     };
 
     /// <summary>
@@ -114,7 +114,7 @@ public sealed class MilleBornesGame
     public static bool IsHazard(MilleBornesCardKind kind) =>
         kind == MilleBornesCardKind.Stop
         || (kind >= MilleBornesCardKind.SpeedLimit && kind <= MilleBornesCardKind.Accident)
-        || kind == MilleBornesCardKind.CounterFlowAttack;
+        || kind == MilleBornesCardKind.CounterFlow;
     /// <summary>
     /// Relies on the four safeties being contiguous in the enum, from RightOfWay to DrivingAce.
     /// </summary>
@@ -122,7 +122,7 @@ public sealed class MilleBornesGame
 
     /// <summary>
     /// One safety can cover two hazards; for example, RightOfWay answers both Stop and SpeedLimit,
-    /// and DrivingAce answers both Accident and CounterFlowAttack. Any other kind throws, so
+    /// and DrivingAce answers both Accident and CounterFlow. Any other kind throws, so
     /// callers pass only hazard kinds.
     /// </summary>
     public static MilleBornesCardKind SafetyFor(MilleBornesCardKind hazard) => hazard switch
@@ -130,7 +130,7 @@ public sealed class MilleBornesGame
         MilleBornesCardKind.Stop or MilleBornesCardKind.SpeedLimit => MilleBornesCardKind.RightOfWay,
         MilleBornesCardKind.OutOfFuel => MilleBornesCardKind.ExtraTank,
         MilleBornesCardKind.FlatTire => MilleBornesCardKind.PunctureProof,
-        MilleBornesCardKind.Accident or MilleBornesCardKind.CounterFlowAttack => MilleBornesCardKind.DrivingAce,
+        MilleBornesCardKind.Accident or MilleBornesCardKind.CounterFlow => MilleBornesCardKind.DrivingAce,
         _ => throw new ArgumentOutOfRangeException(nameof(hazard)),
     };
 
@@ -217,17 +217,17 @@ public sealed class MilleBornesGame
         // Resigning is allowed at any time, even out of turn or during a reaction, as long as it
         // carries no card.
         if (action.Kind == MilleBornesActionKind.Resign) return action.Play is null ? null : "InvalidAction";
-        var playRequired = action.Kind is MilleBornesActionKind.Play or MilleBornesActionKind.Discard or MilleBornesActionKind.React;
-        // Play, Discard and React must name a card, and Draw, Pass and Resign must not.
+        var playRequired = action.Kind is MilleBornesActionKind.Play or MilleBornesActionKind.Discard or MilleBornesActionKind.CoupFourre;
+        // Play, Discard and CoupFourre must name a card, and Draw, PassReaction and Resign must not.
         if (!Enum.IsDefined(action.Kind) || playRequired != (action.Play is not null)) return "InvalidAction";
         if (playRequired && !_state.Hands[seat].Contains(action.Play!.CardId)) return "CardNotInHand";
         // During a reaction any responder who has not yet passed may act, whoever CurrentPlayer
-        // is, and only Pass or React is accepted.
+        // is, and only PassReaction or CoupFourre is accepted.
         if (Phase == "Reaction")
         {
-            if (action.Kind is not (MilleBornesActionKind.Pass or MilleBornesActionKind.React)) return "ReactionPending";
+            if (action.Kind is not (MilleBornesActionKind.PassReaction or MilleBornesActionKind.CoupFourre)) return "ReactionPending";
             if (!Responders().Contains(seat) || _state.Reaction!.Passed.Contains(seat)) return "NotReactionPlayer";
-            if (action.Kind == MilleBornesActionKind.Pass) return null;
+            if (action.Kind == MilleBornesActionKind.PassReaction) return null;
             var requestedSafety = action.Play!.TargetPlayer;
             // A counter must have no target and be exactly the safety for the pending hazard; for
             // example, a pending FlatTire accepts only PunctureProof.
@@ -247,10 +247,10 @@ public sealed class MilleBornesGame
             if (action.Play.TargetPlayer is not { } t || t < 0 || t >= PlayerCount || Withdrawn(t) || Team(t) == Team(seat)) return "InvalidTarget";
             var b = Board(t);
             if ((b.Safeties ?? []).Contains(SafetyFor(card.Kind))) return "ProtectedTarget";
-            // SpeedLimit and CounterFlowAttack only set flags, so they may land on a car that has
+            // SpeedLimit and CounterFlow only set flags, so they may land on a car that has
             // not started or is already stopped, as long as that flag is not already set.
             if (card.Kind == MilleBornesCardKind.SpeedLimit) return b.SpeedLimited ? "AlreadyLimited" : null;
-            if (card.Kind == MilleBornesCardKind.CounterFlowAttack) return b.CounterFlow ? "AlreadyCounterFlow" : null;
+            if (card.Kind == MilleBornesCardKind.CounterFlow) return b.CounterFlow ? "AlreadyCounterFlow" : null;
             // The other hazards need a car that has started and has no hazard yet, so they never
             // stack.
             return !b.Started || b.Hazard is not null ? "TargetNotMoving" : null;
@@ -277,25 +277,25 @@ public sealed class MilleBornesGame
         if (IsSafety(card.Kind)) return (me.Safeties ?? []).Contains(card.Kind) ? "AlreadyProtected" : null;
         return card.Kind switch
         {
-            MilleBornesCardKind.Repairs => (me.Hazard is not null || me.Started) && me.Hazard != MilleBornesCardKind.Stop ? "RollNotNeeded" : null,
-            MilleBornesCardKind.EndOfSpeedLimit => me.SpeedLimited ? null : "NoSpeedLimit",
+            MilleBornesCardKind.Roll => (me.Hazard is not null || me.Started) && me.Hazard != MilleBornesCardKind.Stop ? "RollNotNeeded" : null,
+            MilleBornesCardKind.EndOfLimit => me.SpeedLimited ? null : "NoSpeedLimit",
             MilleBornesCardKind.EndOfCounterFlow => me.CounterFlow ? null : "NoCounterFlow",
-            MilleBornesCardKind.Gasoline => me.Hazard == MilleBornesCardKind.OutOfFuel ? null : "NoFuelHazard",
+            MilleBornesCardKind.Fuel => me.Hazard == MilleBornesCardKind.OutOfFuel ? null : "NoFuelHazard",
             MilleBornesCardKind.SpareTire => me.Hazard == MilleBornesCardKind.FlatTire ? null : "NoFlatTire",
-            MilleBornesCardKind.Driving => me.Hazard == MilleBornesCardKind.Accident ? null : "NoAccident",
+            MilleBornesCardKind.Repairs => me.Hazard == MilleBornesCardKind.Accident ? null : "NoAccident",
             _ => "IllegalPlay",
         };
     }
 
     /// <summary>
-    /// Lists only card plays, never Draw, Discard or Pass. Hazards are expanded to every seat as a
+    /// Lists only card plays, never Draw, Discard or PassReaction. Hazards are expanded to every seat as a
     /// target, and Rejection filters out the invalid ones.
     /// </summary>
     public IReadOnlyList<MilleBornesPlay> LegalPlays(int seat)
     {
         if (seat < 0 || seat >= PlayerCount || Completed || Withdrawn(seat)) return [];
-        var kind = Phase == "Reaction" ? MilleBornesActionKind.React : MilleBornesActionKind.Play;
-        // During a reaction every card becomes a React candidate with no target, and Rejection
+        var kind = Phase == "Reaction" ? MilleBornesActionKind.CoupFourre : MilleBornesActionKind.Play;
+        // During a reaction every card becomes a CoupFourre candidate with no target, and Rejection
         // keeps only the matching safety.
         return Hand(seat).SelectMany(card => !IsHazard(card.Kind) || Phase == "Reaction"
             ? new[] { new MilleBornesPlay(card.Id, null) }
@@ -320,14 +320,14 @@ public sealed class MilleBornesGame
                 DrawCard(seat);
                 _state = _state with { Phase = "Play" };
                 break;
-            case MilleBornesActionKind.Pass:
+            case MilleBornesActionKind.PassReaction:
                 // Records the pass; once every responder has passed, the hazard takes effect;
                 // otherwise the turn moves to the first responder who has not yet passed.
                 _state = _state with { Reaction = _state.Reaction! with { Passed = [.._state.Reaction.Passed, seat] } };
                 if (Responders().All(p => _state.Reaction.Passed.Contains(p))) CompleteReaction();
                 else _state = _state with { CurrentPlayer = Responders().First(p => !_state.Reaction.Passed.Contains(p)) };
                 break;
-            case MilleBornesActionKind.React:
+            case MilleBornesActionKind.CoupFourre:
                 {
                     // The countered hazard moves to the discard pile.
                     var pending = _state.Reaction!;
@@ -349,7 +349,7 @@ public sealed class MilleBornesGame
             case MilleBornesActionKind.Play:
                 RemoveCard(seat, card!.Id, discard: false);
                 // Playing a hazard does not change the target's board yet; it stores the attack,
-                // hands the turn to the target and waits for Pass or React.
+                // hands the turn to the target and waits for PassReaction or CoupFourre.
                 if (IsHazard(card.Kind)) _state = _state with { Reaction = new(seat, action.Play!.TargetPlayer!.Value, card.Id, []), Phase = "Reaction", CurrentPlayer = action.Play.TargetPlayer.Value };
                 else
                 {
@@ -374,11 +374,11 @@ public sealed class MilleBornesGame
                     }
                     else
                     {
-                        // The remaining cards are remedies; Repairs, Gasoline, SpareTire and
-                        // Driving all clear the hazard and mark the car as started.
+                        // The remaining cards are remedies; Roll, Fuel, SpareTire and
+                        // Repairs all clear the hazard and mark the car as started.
                         SetBoard(seat, card.Kind switch
                         {
-                            MilleBornesCardKind.EndOfSpeedLimit => b with { SpeedLimited = false },
+                            MilleBornesCardKind.EndOfLimit => b with { SpeedLimited = false },
                             MilleBornesCardKind.EndOfCounterFlow => b with { CounterFlow = false },
                             _ => b with { Started = true, Hazard = null },
                         });
@@ -407,7 +407,7 @@ public sealed class MilleBornesGame
     }
 
     /// <summary>
-    /// The hazard's effect is applied to the target's team board; SpeedLimit and CounterFlowAttack
+    /// The hazard's effect is applied to the target's team board; SpeedLimit and CounterFlow
     /// become flags, and the rest go in the single Hazard slot. Play then moves on from the
     /// attacker.
     /// </summary>
@@ -419,7 +419,7 @@ public sealed class MilleBornesGame
         SetBoard(pending.TargetPlayer, kind switch
         {
             MilleBornesCardKind.SpeedLimit => board with { SpeedLimited = true },
-            MilleBornesCardKind.CounterFlowAttack => board with { CounterFlow = true },
+            MilleBornesCardKind.CounterFlow => board with { CounterFlow = true },
             _ => board with { Hazard = kind },
         });
         _state = _state with { Reaction = null };
@@ -490,7 +490,7 @@ public sealed class MilleBornesGame
             foreach (var safety in b.Safeties ?? []) Keep(id => CardKinds[id] == safety);
             if (b.Hazard is { } hazard) Keep(id => CardKinds[id] == hazard);
             if (b.SpeedLimited) Keep(id => CardKinds[id] == MilleBornesCardKind.SpeedLimit);
-            if (b.CounterFlow) Keep(id => CardKinds[id] == MilleBornesCardKind.CounterFlowAttack);
+            if (b.CounterFlow) Keep(id => CardKinds[id] == MilleBornesCardKind.CounterFlow);
         }
         var cards = _state.Discard.Concat(spent).ToArray();
         // With nothing to recycle, the deck stays empty and Reshuffles does not change, which lets
@@ -625,7 +625,7 @@ public sealed class MilleBornesGame
     private IReadOnlyList<MilleBornesRejectedPlay> RejectedPlays(int seat) => Hand(seat).SelectMany(card => !IsHazard(card.Kind) || Phase == "Reaction"
             ? new[] { new MilleBornesPlay(card.Id, null) }
             : Enumerable.Range(0, PlayerCount).Where(p => Team(p) != Team(seat) && !Withdrawn(p)).Select(target => new MilleBornesPlay(card.Id, target)))
-        .Select(play => (Play: play, Reason: Rejection(seat, new(Phase == "Reaction" ? MilleBornesActionKind.React : MilleBornesActionKind.Play, play))))
+        .Select(play => (Play: play, Reason: Rejection(seat, new(Phase == "Reaction" ? MilleBornesActionKind.CoupFourre : MilleBornesActionKind.Play, play))))
         .Where(item => item.Reason is not null).Select(item => new MilleBornesRejectedPlay(item.Play, item.Reason!)).ToArray();
 
     /// <summary>
@@ -673,7 +673,7 @@ public sealed class MilleBornesGame
     {
         // Checks seats, the phase, the reaction and completion flags for consistency, the
         // counters, the key length, hand sizes of at most seven, and board limits. Hazard must
-        // never hold SpeedLimit or CounterFlowAttack, since those are kept as flags.
+        // never hold SpeedLimit or CounterFlow, since those are kept as flags.
         if (!OnlineMilleBornesRules.Supports(RulesVersion) || PlayerCount is < 2 or > 4
             || TeamPlay && PlayerCount != 4 || _state.Withdrawn.Length != PlayerCount
             || _state.Boards.Length != (TeamPlay ? 2 : PlayerCount) || CurrentPlayer < 0 || CurrentPlayer >= PlayerCount
@@ -683,7 +683,7 @@ public sealed class MilleBornesGame
             || _state.Boards.Any(b => b.Distance < 0 || b.Distance > TargetDistance || b.Distance % 25 != 0
                 || b.TwoHundreds < 0 || b.TwoHundreds > TwoHundredLimit || b.CoupFourres is < 0 or > 4
                 || b.CounterFlow && !OnlineMilleBornesRules.CounterFlow(RulesVersion)
-                || b.Hazard is { } h && (!IsHazard(h) || h is MilleBornesCardKind.SpeedLimit or MilleBornesCardKind.CounterFlowAttack)
+                || b.Hazard is { } h && (!IsHazard(h) || h is MilleBornesCardKind.SpeedLimit or MilleBornesCardKind.CounterFlow)
                 || (b.Safeties ?? []).Any(s => !IsSafety(s)) || (b.Safeties ?? []).Distinct().Count() != (b.Safeties ?? []).Length))
         {
             throw new ArgumentException("Invalid Mille Bornes state.");
