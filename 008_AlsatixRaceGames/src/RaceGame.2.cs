@@ -86,7 +86,7 @@ public abstract class RaceGame
     public static RaceGame Restore(RaceSavedState state, IRaceDie? die = null) => state.Kind switch
     {
         RaceGameKind.Ludo => new LudoGame(state, die),
-        RaceGameKind.SnakesAndLadders => new SnakesGame(state, die),
+        RaceGameKind.Snakes => new SnakesGame(state, die),
         _ => throw new ArgumentException("Unsupported saved race game.", nameof(state))
     };
 

@@ -1,4 +1,4 @@
 namespace Alsatix.RaceGames;
 
 public interface IRaceDie { int Roll(); }
-public enum RaceGameKind { Ludo, SnakesAndLadders }
+public enum RaceGameKind { Ludo, Snakes }

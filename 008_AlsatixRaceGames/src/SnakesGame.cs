@@ -55,7 +55,7 @@ public sealed class SnakesGame : RaceGame
         foreach (var token in state.Tokens) _positions[token.Player] = token.Progress;
     }
 
-    public override RaceGameKind Kind => RaceGameKind.SnakesAndLadders;
+    public override RaceGameKind Kind => RaceGameKind.Snakes;
     public override int SnakesBoard => _board;
     public IReadOnlyDictionary<int, int> BoardJumps => JumpsFor(_board);
 

@@ -39,11 +39,11 @@ public sealed class BackgammonGame
         }
         return best.First;
     }
-    private static IReadOnlyList<BotTurn> BotTurns(BoardState initial, int player, int[] dice, int width)
+    private static IReadOnlyList<BotTurn> BotTurns(BoardState initial, int player, int[] rolled, int width)
     {
         var memo = new Dictionary<string, int>();
-        var maximum = Maximum(initial, player, dice, memo);
-        var frontier = new List<BotTurn> { new(initial, dice, new(0, 0, 1), BotValue(initial, player)) };
+        var maximum = Maximum(initial, player, rolled, memo);
+        var frontier = new List<BotTurn> { new(initial, rolled, new(0, 0, 1), BotValue(initial, player)) };
         var immediate = new List<BotTurn>();
         if (maximum == 0) return frontier;
         for (var ply = 0; ply < maximum && frontier.Count > 0; ply++)
@@ -221,6 +221,13 @@ public sealed class BackgammonGame
         else if (Off[player] == 15) { Winner = player; RemainingDice = Array.Empty<int>(); var opponent = 1 - player; WinPoints = Variant switch { BackgammonVariant.Mahbusa => Off[opponent] > 0 ? 1 : 2, BackgammonVariant.ThirtyOne => 15 - Off[opponent], _ => Off[opponent] > 0 ? 1 : Bar[opponent] > 0 || Enumerable.Range(1, 24).Any(p => Home(player, p) && Own(Points[p - 1], opponent)) ? 3 : 2 }; }
         else if (RemainingDice.Length == 0 || LegalMoves().Count == 0) Advance();
         return new(true, player, "Move", null, move, wasBlot, false, locked, settlement);
+    }
+
+    public bool Resign(int player)
+    {
+        if (player is < 0 or > 1 || Winner is not null) return false;
+        Winner = 1 - player; WinPoints = 1; Opening = false; RemainingDice = Array.Empty<int>();
+        return true;
     }
 
     public IReadOnlyList<BackgammonMove> LegalMoves()
