@@ -8,6 +8,12 @@ public sealed class ChessTrainingSession : IDisposable
     private long _generation;
     private bool _active;
 
+    public ChessTrainingSession(byte[]? seed = null)
+    {
+        _opponent = new ChessBot(seed);
+        Game = new();
+    }
+
     public ChessGame Game { get; private set; }
     public ChessTrainingMode Mode { get; private set; }
     public bool IsThinking { get; private set; }

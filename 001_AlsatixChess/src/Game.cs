@@ -5,8 +5,6 @@ public sealed record ChessPiece(ChessSide Side, ChessPieceKind Kind);
 /// <summary>A requested move.</summary>
 public sealed record ChessMove(string From, string To, ChessPieceKind? Promotion = null);
 
-public enum ChessEnding { None, Checkmate, Stalemate, InsufficientMaterial, FivefoldRepetition, SeventyFiveMoves, Resigned }
-
 /// <summary>Ending and, for a checkmate or resignation, the winner.</summary>
 public sealed record ChessOutcome(ChessEnding Ending, ChessSide? Winner = null)
 {
