@@ -128,7 +128,7 @@ public sealed class AccountClient : IDisposable
         // Never retain a browser capability for a foreign origin or another attempt identity.
         if (!Uri.TryCreate(attempt.AuthorizationUri, UriKind.Absolute, out var destination)
             || destination.GetLeftPart(UriPartial.Authority) != _http.BaseAddress!.GetLeftPart(UriPartial.Authority)
-            || destination.AbsolutePath != "v4/account/external-login/open"
+            || destination.AbsolutePath != "/v4/account/external-login/open"
             || destination.UserInfo.Length != 0 || destination.Fragment.Length != 0
             || !ExternalLoginProtocol.IsSecret(attempt.AttemptId)
             || destination.Query != "?attempt=" + attempt.AttemptId)

@@ -45,7 +45,7 @@ public sealed class AccountSecurityClient : IDisposable
         var token = await _token();
         ct.ThrowIfCancellationRequested();
         if (string.IsNullOrEmpty(token)) throw UserFacingError.Create(EnglishMessages.Security_SignInRequired);
-        using var request = new HttpRequestMessage(method, PublicApi.Prefix + path);
+        using var request = new HttpRequestMessage(method, PublicApi.Route + path);
         request.Headers.Authorization = new("Bearer", token);
         if (body is not null) request.Content = JsonContent.Create(body, body.GetType());
         var response = await _http.SendAsync(request, ct);

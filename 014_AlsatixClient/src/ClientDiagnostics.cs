@@ -135,6 +135,9 @@ public static class ClientDiagnostics
 
 	/// <summary>Locally random identity for the current app session. Never network or account identity.</summary>
 	public static string Session { get; } = Guid.NewGuid().ToString("N");
+
+	/// <summary>The native error domain and code an exception carries; none on this platform.</summary>
+	public static (string Domain, int Code)? Native(Exception error) => null;
 }
 
 /// <summary>Shared hostile-content limits and text cleaning for export and URL evidence.</summary>

@@ -29,7 +29,7 @@ public sealed class CouncilClient : IDisposable
 
     public Task<CouncilDirectory> DirectoryAsync(string tab, string? country, string? search, int page = 0,
         CancellationToken ct = default)
-        => Send<CouncilDirectory>(HttpMethod.Get, $"/api/council/directory?tab={Uri.EscapeDataString(tab)}" +
+        => Send<CouncilDirectory>(HttpMethod.Get, $"directory?tab={Uri.EscapeDataString(tab)}" +
             $"&search={Uri.EscapeDataString(search ?? "")}&page={page}" +
             (country is null ? "" : "&country=" + Uri.EscapeDataString(country)), null, ct);
 
@@ -45,7 +45,7 @@ public sealed class CouncilClient : IDisposable
             "&after=" + after.Value.ToString("D")), null, ct);
 
     public Task<CouncilResult> CommandAsync(CouncilCommand request, CancellationToken ct = default)
-        => Send<CouncilResult>(HttpMethod.Post, "/api/council/command", request, ct);
+        => Send<CouncilResult>(HttpMethod.Post, "command", request, ct);
 
     public Task<JsonElement> HeartbeatAsync(Guid id, CancellationToken ct = default)
         => Send<JsonElement>(HttpMethod.Post, $"{id:D}/heartbeat", null, ct);
@@ -81,10 +81,10 @@ public sealed class CouncilClient : IDisposable
         if (string.IsNullOrEmpty(token)) throw new CouncilClientException("not_found");
         using var request = new HttpRequestMessage(method, "api/council/" + path);
         request.Headers.Authorization = new("Bearer", token);
-        request.Headers.TryAddWithoutValidation("X-Lanromex-Version", ClientVersion.Current);
-        request.Headers.TryAddWithoutValidation("X-Lanromex-Platform", SignedClient.Platform);
-        request.Headers.TryAddWithoutValidation("X-Lanromex-Client", SignedClient.Name);
-        request.Headers.TryAddWithoutValidation("X-Lanromex-Build", SignedClient.Build);
+        request.Headers.TryAddWithoutValidation("X-Lanromex-Version", Alsatix.AccountApi.ClientVersion);
+        request.Headers.TryAddWithoutValidation("X-Lanromex-Platform", ClientBuild.Platform);
+        request.Headers.TryAddWithoutValidation("X-Lanromex-Client", Alsatix.AccountApi.ClientName);
+        request.Headers.TryAddWithoutValidation("X-Lanromex-Build", ClientBuild.Number.ToString(System.Globalization.CultureInfo.InvariantCulture));
         if (body is byte[] raw) request.Content = new ByteArrayContent(raw);
         else if (body is not null) request.Content = JsonContent.Create(body);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);

@@ -7,6 +7,7 @@ public static class DeviceBinding
 {
     public const string DeviceHeader = "X-Lanromex-Device";
     public const string IntegrityHeader = "X-Lanromex-Integrity";
+    public const string Scheme = "Bearer";
 
     public static string? Value { get; set; }
 
@@ -33,7 +34,7 @@ public static class DeviceBinding
             or "/api/admin/notices" or "/api/music/coins";
     }
 
-    internal static async Task Stamp(HttpRequestMessage request, CancellationToken ct)
+    internal static async Task Apply(HttpRequestMessage request, CancellationToken ct)
     {
         request.Headers.Remove(DeviceHeader);
         request.Headers.Remove(IntegrityHeader);

@@ -61,10 +61,10 @@ public sealed class GrowthClient : IDisposable
     public Task<WalletActivityPage> LedgerAsync(long? before = null, CancellationToken token = default) =>
         Get<WalletActivityPage>("v1/growth/me/ledger" + (before is null ? "" : "?before=" + before.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)), token);
     /// <summary>
-    /// Only PurchaseShopItem commands set attest, which makes Send add a device attestation.
+    /// Only Purchase commands set attest, which makes Send add a device attestation.
     /// </summary>
     public Task<GrowthCommandResult> CommandAsync(GrowthCommand command, CancellationToken token = default) =>
-        Send<GrowthCommandResult>(HttpMethod.Post, "v1/growth/commands", command, token, command.Kind == GrowthCommandKind.PurchaseShopItem);
+        Send<GrowthCommandResult>(HttpMethod.Post, "v1/growth/commands", command, token, command.Kind == GrowthCommandKind.Purchase);
 
     public async Task<GrowthReceiptStatus> ReceiptAsync(GrowthCommand command, CancellationToken token = default)
     {
@@ -142,7 +142,7 @@ public sealed class GrowthClient : IDisposable
         // retrieval stops the call before a request is built.
         token.ThrowIfCancellationRequested();
         if (string.IsNullOrEmpty(access)) throw UserFacingError.Create(L.Account_Required);
-        using var request = new HttpRequestMessage(method, "v1/" + path);
+        using var request = new HttpRequestMessage(method, path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access);
         // Serializing with the runtime type keeps properties that the declared object type would
         // drop.

@@ -7,4 +7,10 @@ public sealed record LudoTeamIntent(
     Guid? SearchId = null,
     bool AllowBots = false,
     string RulesVersion = "ludo-classic-teams-v1",
-    string? TimeControl = null);
+    string? TimeControl = null)
+{
+    public const string CreateKind = "create";
+    public const string JoinKind = "join";
+    public const string StartKind = "start";
+    public const string CancelKind = "cancel";
+}

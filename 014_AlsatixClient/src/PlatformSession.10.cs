@@ -25,9 +25,9 @@ public sealed partial class PlatformSession : IAsyncDisposable
         var match = _spectatorMatchId ?? _pendingSpectating?.MatchId;
         if (match is not null)
         {
-            await EnsureConnectedAsync(null).ConfigureAwait(false);
+            await EnsureConnectedAsync(token).ConfigureAwait(false);
             if (connect)
-                await AuthenticateIfPossibleAsync(token).ConfigureAwait(false);
+                await EnsureConnectedAsync(token).ConfigureAwait(false);
             if (match is { } followed && _transport.State == SessionConnectionState.Connected)
             {
                 try
@@ -35,7 +35,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                     using var source = CancellationTokenSource.CreateLinkedTokenSource(token);
                     source.CancelAfter(TimeSpan.FromSeconds(3));
                     _ = await _transport
-                        .InvokeAsync<SpectatingResult>(DominoCommandCodes.SpectateMatch, [followed], source.Token)
+                        .InvokeAsync<SpectatingResult>(SessionActionNames.Spectate, [followed], source.Token)
                         .WaitAsync(source.Token)
                         .ConfigureAwait(false);
                 }
@@ -95,9 +95,12 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 try
                 {
                     if (!changed && CanReadMatchOnly)
-                        await RefreshMatchOnlyAsync(_lifetime.Token).ConfigureAwait(false);
+                        await ConnectAndRefreshAsync(_lifetime.Token).ConfigureAwait(false);
                     else
+                    {
+                        await ConnectAndSyncAsync(_lifetime.Token).ConfigureAwait(false);
                         await RefreshAsync(_lifetime.Token).ConfigureAwait(false);
+                    }
                 }
                 catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
                 {
@@ -125,7 +128,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 await Task.Delay(interval, _lifetime.Token).ConfigureAwait(false);
                 if (!MatchOpen || _transport.State != SessionConnectionState.Connected || IsSending || IsRecoveringFromInterruption)
                 {
-                    SetMatchNetworkState(false);
+                    SetConnectionWeak(false);
                     continue;
                 }
 
@@ -134,7 +137,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 bool alive;
                 try
                 {
-                    await _transport.InvokeAsync<int>(DominoCommandCodes.Heartbeat, Array.Empty<object>(), source.Token).ConfigureAwait(false);
+                    await _transport.InvokeAsync<int>(AlsatixRoutes.MethodTicks, Array.Empty<object>(), source.Token).ConfigureAwait(false);
                     alive = true;
                 }
                 catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
@@ -145,7 +148,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 {
                     alive = false;
                 }
-                SetMatchNetworkState(!alive && _transport.State == SessionConnectionState.Connected);
+                SetConnectionWeak(!alive && _transport.State == SessionConnectionState.Connected);
             }
         }
         catch (OperationCanceledException)
@@ -158,7 +161,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         if (OnlineNinetyNineRules.Supports(rules))
         {
             var snapshot = await _transport
-                .InvokeAsync<NinetyNineSnapshot?>(OnlineNinetyNineCommandCodes.SnapshotForSpectator, [match], token)
+                .InvokeAsync<NinetyNineSnapshot?>(HubMethods.GetNinetyNine, [match], token)
                 .ConfigureAwait(false);
             return snapshot is not null && snapshot.View.MatchId == match &&
                 (binding is null || snapshot.View.ViewerId == binding.ViewerId) &&
@@ -169,7 +172,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         }
         if (!DominoRules.Supports(rules)) return null;
         var domino = await _transport
-            .InvokeAsync<DominoSnapshot?>(DominoCommandCodes.SnapshotForSpectator, [match], token)
+            .InvokeAsync<DominoSnapshot?>(HubMethods.GetSnapshot, [match], token)
             .ConfigureAwait(false);
         return domino is not null && domino.View.MatchId == match &&
             (binding is null || domino.View.ViewerId == binding.ViewerId) &&
@@ -189,8 +192,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
             {
                 _eliminatedObservation = null;
                 _eliminatedRules = null;
-                ClearMatchNetworkFailures();
-                NotifyMatchObservationCommitted();
+                SetConnectionWeak(false);
+                RaiseChanged();
                 return;
             }
             var binding = view.Domino is not null ? TableMatchBindings.From(view.Domino) : TableMatchBindings.From(view.NinetyNine!);
@@ -198,13 +201,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
             {
                 // Report the single final elimination view only.
                 _eliminatedFinished = true;
-                ApplyEliminatedView(view);
-                NotifyMatchObservationCommitted();
+                ApplyEliminated(view);
+                RaiseChanged();
                 return;
             }
 
             var reaction = await _transport
-                .InvokeAsync<TableReactionSnapshot?>(TableCommandCodes.ReadReactions, [match, 0L], token)
+                .InvokeAsync<TableReactionSnapshot?>(AlsatixHubContract.GetTableReactions, [match, 0L], token)
                 .ConfigureAwait(false);
             if (reaction?.Binding is null || !reaction.Binding.IsEliminatedObserver ||
                 !reaction.Binding.CanCommunicate || reaction.Binding.MatchId != match ||
@@ -212,12 +215,12 @@ public sealed partial class PlatformSession : IAsyncDisposable
             {
                 _eliminatedObservation = null;
                 _eliminatedRules = null;
-                ClearMatchNetworkFailures();
-                NotifyMatchObservationCommitted();
+                SetConnectionWeak(false);
+                RaiseChanged();
                 return;
             }
-            ApplyEliminatedView(view);
-            NotifyMatchObservationCommitted();
+            ApplyEliminated(view);
+            RaiseChanged();
         }
     }
 }

@@ -26,13 +26,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
         }
         else if (IsSpectating)
         {
-            await RefreshSpectatingAsync(token).ConfigureAwait(false);
+            await PollSpectatorSnapshotAsync(token).ConfigureAwait(false);
         }
         else if (_matchId is { } m)
         {
             if (BackgammonRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<BackgammonSnapshot>("GetBackgammon", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<BackgammonSnapshot>(HubMethods.GetBackgammon, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = BackgammonSnapshot;
@@ -50,13 +50,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         MilleBornesSnapshot = null;
                         SplendorSnapshot = null;
                         FarkleSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (OnlineFarkleRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<FarkleSnapshot>("GetFarkle", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<FarkleSnapshot>(HubMethods.GetFarkle, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = FarkleSnapshot;
@@ -74,13 +74,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         RaceSnapshot = null;
                         BackgammonSnapshot = null;
                         JackarooSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (OnlineSplendorRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<SplendorSnapshot>("GetSplendor", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<SplendorSnapshot>(HubMethods.GetSplendor, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = SplendorSnapshot;
@@ -98,13 +98,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         RaceSnapshot = null;
                         BackgammonSnapshot = null;
                         JackarooSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (OnlineMilleBornesRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<MilleBornesSnapshot>("GetMilleBornes", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<MilleBornesSnapshot>(HubMethods.GetMilleBornes, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = MilleBornesSnapshot;
@@ -122,13 +122,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         RaceSnapshot = null;
                         BackgammonSnapshot = null;
                         JackarooSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (OnlineNinetyNineRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<NinetyNineSnapshot>("GetNinetyNine", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<NinetyNineSnapshot>(HubMethods.GetNinetyNine, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = NinetyNineSnapshot;
@@ -146,13 +146,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         RaceSnapshot = null;
                         BackgammonSnapshot = null;
                         JackarooSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (OnlineScopaRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<ScopaSnapshot>("GetScopa", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<ScopaSnapshot>(HubMethods.GetScopa, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = ScopaSnapshot;
@@ -170,13 +170,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         RaceSnapshot = null;
                         BackgammonSnapshot = null;
                         JackarooSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (OnlineEstimationRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<EstimationSnapshot>("GetEstimation", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<EstimationSnapshot>(HubMethods.GetEstimation, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = EstimationSnapshot;
@@ -194,13 +194,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         RaceSnapshot = null;
                         BackgammonSnapshot = null;
                         JackarooSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (OnlineJackarooRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<JackarooSnapshot>("GetJackaroo", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<JackarooSnapshot>(HubMethods.GetJackaroo, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = JackarooSnapshot;
@@ -218,13 +218,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         ChessSnapshot = null;
                         RaceSnapshot = null;
                         BackgammonSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (OnlineRaceRules.Supports(Queue?.Preferences?.RulesVersion))
             {
-                var snap = await _transport.InvokeAsync<RaceSnapshot>("GetRace", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<RaceSnapshot>(HubMethods.GetRace, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = RaceSnapshot;
@@ -242,13 +242,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         SplendorSnapshot = null;
                         FarkleSnapshot = null;
                         BackgammonSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else if (Queue?.Preferences?.RulesVersion == OnlineChessRules.Version)
             {
-                var snap = await _transport.InvokeAsync<ChessSnapshot>("GetChess", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<ChessSnapshot>(HubMethods.GetChess, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = ChessSnapshot;
@@ -266,13 +266,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         BackgammonSnapshot = null;
                         Snapshot = null;
                         RaceSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }
             else
             {
-                var snap = await _transport.InvokeAsync<DominoSnapshot>("GetSnapshot", m, token).ConfigureAwait(false);
+                var snap = await _transport.InvokeAsync<DominoSnapshot>(HubMethods.GetSnapshot, [m], token).ConfigureAwait(false);
                 if (snap is not null && snap.View.MatchId == m)
                 {
                     var current = Snapshot;
@@ -290,7 +290,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                         SplendorSnapshot = null;
                         FarkleSnapshot = null;
                         BackgammonSnapshot = null;
-                        NotifyChanged();
+                        RaiseChanged();
                     }
                 }
             }

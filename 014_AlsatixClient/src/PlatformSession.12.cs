@@ -38,7 +38,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
 
                     if (IsRecoverableSpectatingError(polledSpectating.ErrorCode))
                     {
-                        await LeaveSpectatingAsync(polledSpectating.ErrorCode).ConfigureAwait(false);
+                        await EndSpectatingAsync(polledSpectating.ErrorCode).ConfigureAwait(false);
                         return;
                     }
                 }
@@ -47,9 +47,9 @@ public sealed partial class PlatformSession : IAsyncDisposable
             if (polledSnapshot is null)
             {
                 _spectatorBinding = null;
-                ClearSpectatingState();
-                SpectatingError ??= ErrorCodes.SpectatorSnapshotUnavailable;
-                NotifyStateChanged();
+                ClearSnapshots();
+                SpectatingError ??= SpectatorSnapshotUnavailable;
+                RaiseChanged();
             }
             else if (polledSnapshot.Binding.MatchId == matchId &&
                      polledSnapshot.Binding.IsSpectator &&
@@ -60,7 +60,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 _spectatorBinding = polledSnapshot.Binding;
                 SpectatingError = null;
                 Snapshot = polledSnapshot.Domino; ChessSnapshot = polledSnapshot.Chess; RaceSnapshot = polledSnapshot.Race; JackarooSnapshot = polledSnapshot.Jackaroo; NinetyNineSnapshot = polledSnapshot.NinetyNine; ScopaSnapshot = polledSnapshot.Scopa; EstimationSnapshot = polledSnapshot.Estimation; MilleBornesSnapshot = polledSnapshot.MilleBornes; SplendorSnapshot = polledSnapshot.Splendor; FarkleSnapshot = polledSnapshot.Farkle; BackgammonSnapshot = polledSnapshot.Backgammon;
-                NotifyStateChanged();
+                RaiseChanged();
             }
         }
     }
@@ -70,7 +70,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
     {
         if (_eliminatedObservation is not null)
         {
-            await RefreshEliminatedNotificationAsync(token).ConfigureAwait(false);
+            await RefreshEliminatedObservationAsync(token).ConfigureAwait(false);
             _lastReconciliation = DateTimeOffset.UtcNow;
             return;
         }
@@ -85,20 +85,20 @@ public sealed partial class PlatformSession : IAsyncDisposable
         }
 
         var queueResult = await _transport.InvokeAsync<QueueResult>(SessionActionNames.GetQueueStatus, [_ticketId], token).ConfigureAwait(false);
-        if (queueResult.Outcome == QueueOutcome.Missing && _ticketId is not null && _pendingJoin is null)
+        if (queueResult.Outcome == QueueOutcome.NotFound && _ticketId is not null && _pendingJoin is null)
         {
             queueResult = await _transport.InvokeAsync<QueueResult>(SessionActionNames.GetQueueStatus, [null], token).ConfigureAwait(false);
-            if (queueResult.Outcome == QueueOutcome.Missing && PendingCommand is null)
+            if (queueResult.Outcome == QueueOutcome.NotFound && PendingCommand is null)
             {
-                Queue = null; _matchId = _ticketId = null; Snapshot = null; ChessSnapshot = null; RaceSnapshot = null; FarkleSnapshot = null; SplendorSnapshot = null; NinetyNineSnapshot = null; ScopaSnapshot = null; EstimationSnapshot = null; MilleBornesSnapshot = null; JackarooSnapshot = null; BackgammonSnapshot = null; NotifyStateChanged();
+                Queue = null; _matchId = _ticketId = null; Snapshot = null; ChessSnapshot = null; RaceSnapshot = null; FarkleSnapshot = null; SplendorSnapshot = null; NinetyNineSnapshot = null; ScopaSnapshot = null; EstimationSnapshot = null; MilleBornesSnapshot = null; JackarooSnapshot = null; BackgammonSnapshot = null; RaiseChanged();
             }
         }
-        ApplyQueueResult(queueResult);
+        ApplyQueue(queueResult);
 
-        if (Queue is { Status: QueueTicketStatus.Leaving } && DateTimeOffset.UtcNow - _lastHeartbeat >= TimeSpan.FromSeconds(10))
+        if (Queue is { Status: QueueTicketStatus.Waiting } && DateTimeOffset.UtcNow - _lastHeartbeat >= TimeSpan.FromSeconds(10))
         {
             var heartbeat = await _transport.InvokeAsync<QueueResult>(SessionActionNames.Heartbeat, [Queue.TicketId], token).ConfigureAwait(false);
-            ApplyQueueResult(heartbeat);
+            ApplyQueue(heartbeat);
             _lastHeartbeat = DateTimeOffset.UtcNow;
         }
 
@@ -108,7 +108,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
             LastSettlement = settlement;
         }
 
-        await ReconcileCheckpointAsync(token).ConfigureAwait(false);
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
         _lastReconciliation = DateTimeOffset.UtcNow;
     }
     #endregion
@@ -126,17 +126,17 @@ public sealed partial class PlatformSession : IAsyncDisposable
         try
         {
             var result = await operation(timeout.Token).ConfigureAwait(false);
-            await ReconcileQueueAsync().ConfigureAwait(false);
+            await ConnectAndSyncAsync(timeout.Token).ConfigureAwait(false);
 
             var lastError = LastError;
-            if (lastError == ErrorCodes.DestinationChanged
-                || lastError == ErrorCodes.OperationTimedOut
-                || lastError == ErrorCodes.ConnectionInterrupted
-                || lastError == ErrorCodes.CheckpointSyncRequired
-                || lastError == ErrorCodes.ConnectionLost)
+            if (lastError == DestinationChanged
+                || lastError == OperationTimedOut
+                || lastError == ConnectionInterrupted
+                || lastError == CheckpointSyncRequired
+                || lastError == ConnectionLost)
             {
                 LastError = null;
-                NotifyStateChanged();
+                RaiseChanged();
             }
 
             return result;
@@ -144,24 +144,24 @@ public sealed partial class PlatformSession : IAsyncDisposable
         catch (OperationCanceledException)
             when (!cancellationToken.IsCancellationRequested && !_lifetime.IsCancellationRequested)
         {
-            LastError = ErrorCodes.OperationTimedOut;
-            NotifyStateChanged();
+            LastError = OperationTimedOut;
+            RaiseChanged();
             throw new TimeoutException(SessionStrings.OperationTimedOut);
         }
         catch (Exception exception) when (!timeout.IsCancellationRequested)
         {
             var message = _transport.State == SessionConnectionState.Reconnecting
-                ? ErrorCodes.ConnectionInterrupted
+                ? ConnectionInterrupted
                 : _checkpointFailed
-                    ? ErrorCodes.CheckpointSyncRequired
+                    ? CheckpointSyncRequired
                     : _transport.State == SessionConnectionState.Connected
                       && (exception is HttpRequestException or IOException)
-                        ? ErrorCodes.DestinationChanged
-                        : ErrorCodes.ConnectionLost;
+                        ? DestinationChanged
+                        : ConnectionLost;
             LastError = message;
             ConnectionState = _transport.State;
             if (exception is not InvalidOperationException ||
-                exception.Message != ErrorCodes.ConnectionInterrupted)
+                exception.Message != ConnectionInterrupted)
             {
                 try
                 {
@@ -171,7 +171,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 {
                 }
             }
-            NotifyStateChanged();
+            RaiseChanged();
             throw;
         }
         finally

@@ -14,14 +14,14 @@ public sealed partial class PlatformSession : IAsyncDisposable
     {
         CommandRequest request = PendingCommand!;
         IsSending = true;
-        B();
+        RaiseChanged();
         Stopwatch total = Stopwatch.StartNew();
         TimeSpan persist = default;
         TimeSpan hub = default;
         string outcome = ga.nd.Fl();
         try
         {
-            await b().ConfigureAwait(false);
+            await AfterAccessCheckpointAsync().ConfigureAwait(false);
             persist = total.Elapsed;
             CommandResult settlement = await _transport.InvokeAsync<CommandResult>(ga.nd.FM(),
                     new object[] { request }, token)
@@ -29,15 +29,15 @@ public sealed partial class PlatformSession : IAsyncDisposable
             hub = total.Elapsed;
             outcome = settlement.Outcome.ToString();
             // WrongVersion is retryable, not settlement.
-            if (settlement.Outcome != CommandOutcome.WrongVersion)
+            if (settlement.Outcome != CommandOutcome.VersionConflict)
             {
                 PendingCommand = null;
             }
 
             LastError = settlement.ErrorCode;
-            bool redrawn = A(request, settlement);
-            B();
-            await b().ConfigureAwait(false);
+            bool redrawn = TryApplyReply(request, settlement);
+            RaiseChanged();
+            await AfterAccessCheckpointAsync().ConfigureAwait(false);
             if (!redrawn)
             {
                 await EnsureSettledAsync(token).ConfigureAwait(false);
@@ -55,8 +55,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
             }
 
             LastError = ga.nd.FN();
-            B();
-            await b().ConfigureAwait(false);
+            RaiseChanged();
+            await AfterAccessCheckpointAsync().ConfigureAwait(false);
             await EnsureSettledAsync(token).ConfigureAwait(false);
             return new CommandResult(CommandOutcome.TransportError, request.CommandId,
                 request.AggregateId, null, null, ga.nd.Fn());
@@ -64,7 +64,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         finally
         {
             IsSending = false;
-            B();
+            RaiseChanged();
             // Must not throw into the action's own exception path.
             try
             {
@@ -96,38 +96,6 @@ public sealed partial class PlatformSession : IAsyncDisposable
         {
             throw new InvalidOperationException(ga.nd.aN());
         }
-    }
-
-    /// <summary>Sends the pending table chat request; it stays pending only on a version mismatch.</summary>
-    public async Task<TableChatResult> SendTableChatAsync(CancellationToken ct = default)
-    {
-        await b().ConfigureAwait(false);
-        TableChatResult result = await _transport.InvokeAsync<TableChatResult>(
-                ga.nd.FO(), new object[] { PendingChat }, ct)
-            .ConfigureAwait(false);
-        if (result.Outcome != TableChatOutcome.WrongVersion)
-        {
-            PendingChat = null;
-        }
-
-        await b().ConfigureAwait(false);
-        return result;
-    }
-
-    /// <summary>Sends the pending reaction request; it stays pending only on a version mismatch.</summary>
-    public async Task<TableReactionResult> SendTableReactionAsync(CancellationToken token = default)
-    {
-        await b().ConfigureAwait(false);
-        TableReactionResult result = await _transport.InvokeAsync<TableReactionResult>(
-                ga.nd.Fo(), new object[] { PendingReaction }, token)
-            .ConfigureAwait(false);
-        if (result.Outcome != TableReactionOutcome.WrongVersion)
-        {
-            PendingReaction = null;
-        }
-
-        await b().ConfigureAwait(false);
-        return result;
     }
 }
 

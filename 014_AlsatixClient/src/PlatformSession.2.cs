@@ -35,10 +35,10 @@ public sealed partial class PlatformSession : IAsyncDisposable
     public string? SpectatingError { get; private set; }
 
     public Task<IReadOnlyList<SpectatingTable>> ListSpectatingTablesAsync(CancellationToken ct = default)
-        => RunAsync<IReadOnlyList<SpectatingTable>>(ReadSpectatingTablesAsync, ct);
+        => InvokeSessionOperationAsync<IReadOnlyList<SpectatingTable>>(GetMySpectatingTablesAsync, ct);
 
     public Task LeaveSpectatingAsync(CancellationToken ct = default)
-        => RunAsync<bool>(LeaveSpectatingCoreAsync, ct);
+        => InvokeSessionOperationAsync<bool>(LeaveSpectatingCoreAsync, ct);
 
     private void ClearSnapshots()
     {
@@ -80,17 +80,6 @@ public sealed partial class PlatformSession : IAsyncDisposable
         return _chatVersion.GetValueOrDefault() == 1;
     }
 
-    private async Task<QueueResult> RefreshQueueAsync(CancellationToken token)
-    {
-        var ticket = _ticketId ?? throw new InvalidOperationException("");
-        await EnsureConnectedAsync(token).ConfigureAwait(false);
-        var result = await _transport.InvokeAsync<QueueResult>("", new object[] { ticket }, token).ConfigureAwait(false);
-        ApplyQueue(result);
-        if (result.Ticket?.Status is QueueTicketStatus.Cancelled or QueueTicketStatus.Expired) _pendingJoin = null;
-        await SyncMatchAsync(token).ConfigureAwait(false);
-        return result;
-    }
-
     private bool IsCurrentTeamPublication(long generation, Guid match, Guid team, ref PendingTeamPublication pending)
     {
         if (pending.version <= generation || match != pending.pending.AggregateId) return false;
@@ -112,9 +101,9 @@ public sealed partial class PlatformSession : IAsyncDisposable
         return Task.FromResult(true);
     }
 
-    private void EndInterruptionRecovery(ref PendingChatPublication pending)
+    private void EndInterruptionRecovery(long generation)
     {
-        if (pending.generation != Interlocked.Read(in _interruption)) return;
+        if (generation != Interlocked.Read(in _interruption)) return;
         IsRecoveringFromInterruption = false;
         RaiseChanged();
     }

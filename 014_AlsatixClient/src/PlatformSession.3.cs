@@ -18,7 +18,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
 {
     private async Task<bool> IsCommunicationVersionSupportedAsync(CancellationToken token)
     {
-        await C(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
         if (!_communicationVersion.HasValue)
         {
             try
@@ -35,27 +35,27 @@ public sealed partial class PlatformSession : IAsyncDisposable
 
     private async Task<bool> RefreshWithoutPlayAsync(CancellationToken token)
     {
-        await A(token, false).ConfigureAwait(false);
+        await RefreshAsync(token).ConfigureAwait(false);
         return true;
     }
 
     public async Task<IReadOnlyList<SpectatingTable>> GetMySpectatingTablesAsync(CancellationToken token = default)
     {
-        await C(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
         return await _transport.InvokeAsync<SpectatingTable[]>(HubMethods.GetMySpectatingTables, Array.Empty<object>(), token).ConfigureAwait(false);
     }
 
     private async Task<bool> ConnectAndRefreshAsync(CancellationToken token)
     {
-        await C(token).ConfigureAwait(false);
-        await c(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        await RefreshAsync(token).ConfigureAwait(false);
         return true;
     }
 
     private async Task<bool> ConnectAndSyncAsync(CancellationToken token)
     {
-        await C(token).ConfigureAwait(false);
-        await D(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        await ReconcileQueueBackgroundAsync(token).ConfigureAwait(false);
         return true;
     }
 
@@ -65,8 +65,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
         {
             throw new InvalidOperationException(Strings.Get(Strings.NoPendingCommand));
         }
-        await C(token).ConfigureAwait(false);
-        return await B(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        return await InvokePendingAsync(token).ConfigureAwait(false);
     }
 
     public async Task<TableChatResult> SendPendingChatAsync(CancellationToken token = default)
@@ -75,8 +75,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
         {
             throw new InvalidOperationException(Strings.Get(Strings.NoPendingCommand));
         }
-        await C(token).ConfigureAwait(false);
-        return await A(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        return await ExecutePendingChatAsync(token).ConfigureAwait(false);
     }
 
     public async Task<TableReactionResult> SendPendingReactionAsync(CancellationToken token = default)
@@ -85,8 +85,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
         {
             throw new InvalidOperationException(Strings.Get(Strings.NoPendingCommand));
         }
-        await C(token).ConfigureAwait(false);
-        return await a(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        return await ExecutePendingReactionAsync(token).ConfigureAwait(false);
     }
 
     private async Task<bool> ResumeMatchSessionAsync(CancellationToken token)
@@ -96,15 +96,15 @@ public sealed partial class PlatformSession : IAsyncDisposable
             return false;
         }
         var matchId = _matchId.Value;
-        await C(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
         var replayed = await _transport.InvokeAsync<bool>(HubMethods.ResumeTableMatchSession, new object[] { matchId }, token).ConfigureAwait(false);
-        await D(token).ConfigureAwait(false);
-        if (PendingCommand?.AggregateId == matchId && (replayed || a(matchId)))
+        await ReconcileQueueBackgroundAsync(token).ConfigureAwait(false);
+        if (PendingCommand?.AggregateId == matchId && (replayed || PendingCommandApplied(matchId)))
         {
             PendingCommand = null;
             LastError = null;
-            B();
-            await b().ConfigureAwait(false);
+            RaiseChanged();
+            await AfterAccessCheckpointAsync().ConfigureAwait(false);
         }
         return replayed;
     }

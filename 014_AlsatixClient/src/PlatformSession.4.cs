@@ -14,14 +14,14 @@ public sealed partial class PlatformSession : IAsyncDisposable
     {
         if (forPlay && (IsSpectating || _pendingSpectating is not null))
         {
-            await CancelSpectatingAsync(token, releaseServerState: true).ConfigureAwait(false);
+            await LeaveSpectatingCoreAsync(token).ConfigureAwait(false);
         }
 
-        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
-        await SubscribeLifecycleAsync(token).ConfigureAwait(false);
+        await EnsureSettledAsync(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
         if (_polling == null)
         {
-            _polling = RunObservationAsync();
+            _polling = RunLifecycleLoopAsync();
         }
         return true;
     }
@@ -46,8 +46,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
             throw new InvalidOperationException(AlsatixMessages.ObserveBeforeGameCommands());
         }
 
-        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
-        await TryRefreshAskConsentContextAsync(token).ConfigureAwait(false);
+        await EnsureSettledAsync(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
         _eliminatedObservation = null;
         _eliminatedRules = null;
         _pendingJoin ??= new JoinQueueRequest(Guid.NewGuid(), preferences)
@@ -60,17 +60,17 @@ public sealed partial class PlatformSession : IAsyncDisposable
         }
 
         _ticketId = _pendingJoin.TicketId;
-        BeginPlayAttempt();
-        await TryRefreshAskConsentContextAsync().ConfigureAwait(false);
+        RaiseChanged();
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
 
         var result = await _transport.InvokeAsync<QueueResult>(PlatformEndpointContract.JoinQueue, [_pendingJoin], token).ConfigureAwait(false);
 
         _pendingJoin = null;
-        ApplyLobby(result);
-        await FetchStateAsync(token).ConfigureAwait(false);
+        ApplyQueue(result);
+        await RefreshAsync(token).ConfigureAwait(false);
         if (_polling == null)
         {
-            _polling = RunObservationAsync();
+            _polling = RunLifecycleLoopAsync();
         }
         return result;
     }
@@ -82,10 +82,10 @@ public sealed partial class PlatformSession : IAsyncDisposable
             throw new InvalidOperationException(AlsatixMessages.QueueRetryPreferencesChanged());
         }
 
-        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        await EnsureSettledAsync(token).ConfigureAwait(false);
         if (PendingCommand is not null && PendingCommand.AggregateId != expectedMatchId)
         {
-            await TryRefreshAskConsentContextAsync(token).ConfigureAwait(false);
+            await EnsureConnectedAsync(token).ConfigureAwait(false);
         }
 
         var result = await _transport.InvokeAsync<QueueResult>(PlatformEndpointContract.AcknowledgeQueueCancellation, [null], token).ConfigureAwait(false);
@@ -93,11 +93,11 @@ public sealed partial class PlatformSession : IAsyncDisposable
         {
             throw new InvalidOperationException(AlsatixMessages.UnknownQueueResult());
         }
-        ApplyLobby(result);
-        await FetchStateAsync(token).ConfigureAwait(false);
+        ApplyQueue(result);
+        await RefreshAsync(token).ConfigureAwait(false);
         if (_polling == null)
         {
-            _polling = RunObservationAsync();
+            _polling = RunLifecycleLoopAsync();
         }
         return true;
     }
@@ -116,19 +116,19 @@ public sealed partial class PlatformSession : IAsyncDisposable
         }
 
         var snapshot = Snapshot ?? throw new InvalidOperationException(AlsatixMessages.UnknownQueueResult());
-        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        await EnsureSettledAsync(token).ConfigureAwait(false);
         PendingCommand = new CommandRequest(
             Guid.NewGuid(),
             snapshot.View.MatchId,
             snapshot.Version,
-            AlsatixApplicationMetadata.ProductionIdempotencyNamespace,
+            CommandTypes.DominoApply,
             JsonSerializer.SerializeToElement(action, JsonSerializerOptions.Web))
         {
-            ConsentPolicyVersion = action.Kind == DominoActionKind.Play ? TryPrepareAskConsent(snapshot.View.MatchId) : null,
+            ConsentPolicyVersion = action.Kind == DominoActionKind.Play ? ConsentPolicyVersionFor(snapshot.View.MatchId) : null,
         };
-        ResetCommandConfirmation();
-        await TryRefreshAskConsentContextAsync().ConfigureAwait(false);
-        return await ReconcileCommandAsync(token).ConfigureAwait(false);
+        RaiseChanged();
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        return await InvokePendingAsync(token).ConfigureAwait(false);
     }
 
     /// <summary>Submits one chess command against the current chess snapshot and reconciles it.</summary>
@@ -145,24 +145,24 @@ public sealed partial class PlatformSession : IAsyncDisposable
         }
 
         var snapshot = ChessSnapshot ?? throw new InvalidOperationException(AlsatixMessages.UnknownQueueResult());
-        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        await EnsureSettledAsync(token).ConfigureAwait(false);
         PendingCommand = new CommandRequest(
             Guid.NewGuid(),
             snapshot.View.MatchId,
             snapshot.Version,
-            AlsatixApplicationMetadata.ProductionIdempotencyNamespace,
+            CommandTypes.ChessApply,
             JsonSerializer.SerializeToElement(action, JsonSerializerOptions.Web))
         {
-            ConsentPolicyVersion = action.Kind == ChessActionKind.Move ? TryPrepareAskConsent(snapshot.View.MatchId) : null,
+            ConsentPolicyVersion = action.Kind == ChessActionKind.Move ? ConsentPolicyVersionFor(snapshot.View.MatchId) : null,
         };
-        ResetCommandConfirmation();
-        await TryRefreshAskConsentContextAsync().ConfigureAwait(false);
-        return await ReconcileCommandAsync(token).ConfigureAwait(false);
+        RaiseChanged();
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        return await InvokePendingAsync(token).ConfigureAwait(false);
     }
 
     public async Task<CommandResult> SubmitRaceActionAsync(RaceAction action, CancellationToken token = default)
     {
-        await WaitForCommandSettlementAsync(token).ConfigureAwait(false);
+        await EnsureSettledAsync(token).ConfigureAwait(false);
         if (IsSpectating || _eliminatedObservation is not null)
         {
             throw new InvalidOperationException(AlsatixMessages.ObserveBeforeGameCommands());
@@ -170,7 +170,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
 
         if (PendingCommand is not null)
         {
-            throw new InvalidOperationException(AlsatixMessages.ResolveRaceCommandFirst());
+            throw new InvalidOperationException(AlsatixMessages.ResolveDominoCommandFirst());
         }
 
         var snapshot = RaceSnapshot ?? throw new InvalidOperationException(AlsatixMessages.ReadRaceSnapshotFirst());
@@ -178,10 +178,10 @@ public sealed partial class PlatformSession : IAsyncDisposable
             Guid.NewGuid(),
             snapshot.View.MatchId,
             snapshot.Version,
-            AlsatixApplicationMetadata.ProductionIdempotencyNamespace,
+            CommandTypes.RaceApply,
             JsonSerializer.SerializeToElement(action, JsonSerializerOptions.Web));
-        ResetCommandConfirmation();
-        await TryRefreshAskConsentContextAsync(token).ConfigureAwait(false);
-        return await ReconcileCommandAsync(token).ConfigureAwait(false);
+        RaiseChanged();
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        return await InvokePendingAsync(token).ConfigureAwait(false);
     }
 }

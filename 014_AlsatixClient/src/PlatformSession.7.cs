@@ -24,21 +24,21 @@ public sealed partial class PlatformSession : IAsyncDisposable
             throw new InvalidOperationException("A spectating request for another table is already in flight.");
 
         await EnsureConnectedAsync(ct).ConfigureAwait(false);
-        await RegisterParticipantAsync(ct).ConfigureAwait(false);
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
 
         _pendingSpectating ??= new SpectatingRequest(
             match,
-            MaxBufferedEvents: 200,
-            IncludeHands: false,
-            AuthorityReceives: true,
-            TablechatReceives: true,
-            ReactionsReceive: true,
-            Sounds: true,
+            AcceptedFee: 200,
+            ResumeOnly: false,
+            SupportsNinetyNine: true,
+            SupportsSplendor: true,
+            SupportsFarkle: true,
+            SupportsClocks: true,
             12);
-        await RegisterParticipantAsync().ConfigureAwait(false);
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
 
         var result = await _transport.InvokeAsync<SpectatingResult>(
-            ClientEvents.RequestSpectating,
+            SessionActionNames.Spectate,
             [_pendingSpectating],
             ct).ConfigureAwait(false);
 
@@ -46,19 +46,19 @@ public sealed partial class PlatformSession : IAsyncDisposable
         if (!result.Success)
         {
             SpectatingError = result.ErrorCode;
-            await RegisterParticipantAsync().ConfigureAwait(false);
-            ApplyClientClosedForMode();
+            await AfterAccessCheckpointAsync().ConfigureAwait(false);
+            RaiseChanged();
             return result;
         }
 
         _spectatorMatchId = match;
         _spectatorBinding = null;
-        ClearClientClosed();
+        ClearSnapshots();
         SpectatingError = null;
-        await RegisterParticipantAsync().ConfigureAwait(false);
-        await StartPollingAsync(ct).ConfigureAwait(false);
-        _polling ??= PollLoopAsync();
-        ApplyClientClosedForMode();
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
+        await PollSpectatorSnapshotAsync(ct).ConfigureAwait(false);
+        _polling ??= RunLifecycleLoopAsync();
+        RaiseChanged();
         return result;
     }
 
@@ -92,13 +92,5 @@ public sealed partial class PlatformSession : IAsyncDisposable
         await EnsureConnectedAsync(ct).ConfigureAwait(false);
         return await _transport.InvokeAsync<TableGiftEntry[]>(
             ClientEvents.GetTableGifts, [match], ct).ConfigureAwait(false);
-    }
-
-    public async Task<TableGiftResult> SendTableGiftAsync(
-        TableGiftRequest request, CancellationToken ct = default)
-    {
-        await EnsureConnectedAsync(ct).ConfigureAwait(false);
-        return await _transport.InvokeAsync<TableGiftResult>(
-            ClientEvents.SendTableGift, [request], ct).ConfigureAwait(false);
     }
 }

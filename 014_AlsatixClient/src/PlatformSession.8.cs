@@ -9,15 +9,15 @@ namespace Alsatix.Client;
 
 public sealed partial class PlatformSession : IAsyncDisposable
 {
-    public async Task<TableGiftResult> SendGiftToTableAsync(
+    public async Task<TableGiftResult> SendTableGiftAsync(
         TableGiftRequest request,
         CancellationToken token = default)
     {
         if (PendingTableGift is not null && PendingTableGift != request)
             throw new InvalidOperationException(AlsatixText.Get("points.gift_in_flight"));
-        await EnsureLoadedAsync(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
         PendingTableGift = request;
-        await SavePendingAsync().ConfigureAwait(false);
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
         var result = await _transport.InvokeAsync<TableGiftResult>(
             AlsatixHubContract.SendGiftToTable,
             [request],
@@ -25,15 +25,15 @@ public sealed partial class PlatformSession : IAsyncDisposable
         PendingTableGift = null;
         try
         {
-            await SavePendingAsync().ConfigureAwait(false);
+            await AfterAccessCheckpointAsync().ConfigureAwait(false);
         }
         catch
         {
             PendingTableGift = request;
-            BuildState();
+            RaiseChanged();
             throw;
         }
-        BuildState();
+        RaiseChanged();
         return result;
     }
 
@@ -41,7 +41,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         Guid? teamId,
         CancellationToken token = default)
     {
-        await EnsureLoadedAsync(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
         var result = await _transport.InvokeAsync<LudoTeamResult>(
             AlsatixHubContract.JoinQueue,
             [teamId],
@@ -49,8 +49,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
         var ticket = result.Team?.Ticket;
         if (ticket is not null)
         {
-            ApplyQueueResult(new QueueResult(QueueOutcome.Queued, ticket, null));
-            await SyncQueueAsync(token).ConfigureAwait(false);
+            ApplyQueue(new QueueResult(QueueOutcome.Succeeded, ticket, null));
+            await RefreshAsync(token).ConfigureAwait(false);
         }
         return result;
     }
@@ -63,11 +63,11 @@ public sealed partial class PlatformSession : IAsyncDisposable
             throw new InvalidOperationException(AlsatixText.Get("team.pending_intent"));
         if (_pendingJoin is not null)
             throw new InvalidOperationException(AlsatixText.Get("team.pending_join"));
-        await EnsureLoadedAsync(token).ConfigureAwait(false);
-        await SavePendingAsync(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
         PendingTeam = intent;
-        BuildState();
-        await SavePendingAsync().ConfigureAwait(false);
+        RaiseChanged();
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
         var result = intent.Kind switch
         {
             LudoTeamIntent.CreateKind =>
@@ -91,34 +91,18 @@ public sealed partial class PlatformSession : IAsyncDisposable
             _ => throw new ArgumentException(
                 AlsatixText.Get("team.intent_invalid"), nameof(intent))
         };
-        if (result.Outcome != LudoTeamOutcome.Unresolved)
+        if (result.Outcome != LudoTeamOutcome.Busy)
             PendingTeam = null;
-        await SavePendingAsync().ConfigureAwait(false);
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
         var ticket = result.Team?.Ticket;
         if (ticket is not null)
         {
-            ApplyQueueResult(new QueueResult(QueueOutcome.Queued, ticket, null));
-            await SyncQueueAsync(token).ConfigureAwait(false);
+            ApplyQueue(new QueueResult(QueueOutcome.Succeeded, ticket, null));
+            await RefreshAsync(token).ConfigureAwait(false);
         }
         TeamChanged?.Invoke();
-        BuildState();
+        RaiseChanged();
         return result;
-    }
-
-    public async Task<TableReactionResult> CommitTableReactionAsync(
-        string code,
-        TableMatchBinding? scope = null,
-        CancellationToken token = default)
-    {
-        var binding = scope ?? TableBinding;
-        if (binding?.CanCommunicate != true)
-            return null!;
-        await EnsureLoadedAsync(token).ConfigureAwait(false);
-        var requestId = Guid.NewGuid();
-        return await _transport.InvokeAsync<TableReactionResult>(
-            AlsatixHubContract.CommitTableReaction,
-            [binding.MatchId, code, requestId],
-            token).ConfigureAwait(false);
     }
 
     public async Task<TableReactionSnapshot> GetTableReactionsAsync(
@@ -129,7 +113,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         var binding = scope ?? TableBinding;
         if (binding?.CanCommunicate != true)
             return null!;
-        await EnsureLoadedAsync(token).ConfigureAwait(false);
+        await EnsureConnectedAsync(token).ConfigureAwait(false);
         return await _transport.InvokeAsync<TableReactionSnapshot>(
             AlsatixHubContract.GetTableReactions,
             [binding.MatchId, afterSequence],

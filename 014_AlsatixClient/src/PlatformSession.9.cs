@@ -29,7 +29,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         }
         await EnsureConnectedAsync(cancellationToken).ConfigureAwait(false);
         PendingReaction = new TableReactionRequest(Guid.NewGuid(), binding.MatchId, binding.RulesVersion, binding.Version, code);
-        await PersistReconnectStateAsync().ConfigureAwait(false);
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
         return await ExecutePendingReactionAsync(cancellationToken).ConfigureAwait(false);
     }
 
@@ -72,19 +72,29 @@ public sealed partial class PlatformSession : IAsyncDisposable
     private async Task<TableReactionResult> ExecutePendingReactionAsync(CancellationToken cancellationToken)
     {
         await EnsureConnectedAsync(cancellationToken).ConfigureAwait(false);
-        return await _transport.InvokeAsync<TableReactionResult>(
+        var result = await _transport.InvokeAsync<TableReactionResult>(
             PlatformHubMethods.SendTableReaction,
             [PendingReaction!],
             cancellationToken).ConfigureAwait(false);
+        if (result.Outcome != TableReactionOutcome.VersionConflict)
+        {
+            PendingReaction = null;
+        }
+
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
+        return result;
     }
 
     private async Task<TableChatResult> ExecutePendingChatAsync(CancellationToken cancellationToken)
     {
         await EnsureConnectedAsync(cancellationToken).ConfigureAwait(false);
-        return await _transport.InvokeAsync<TableChatResult>(
+        var result = await _transport.InvokeAsync<TableChatResult>(
             PlatformHubMethods.SendTableChat,
             [PendingChat!],
             cancellationToken).ConfigureAwait(false);
+        PendingChat = null;
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
+        return result;
     }
 
     private async Task ConfigureServerKeepAliveAsync(CancellationToken token)
@@ -133,7 +143,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         }
 
         ConnectionState = SessionConnectionState.Reconnecting;
-        NotifyStateChanged();
+        RaiseChanged();
     }
 
     private async Task EndSpectatingAsync(string? error)
@@ -143,9 +153,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
         _spectatorBinding = null;
         SpectatingError = error;
         PendingReaction = null;
-        RefreshTableBinding();
-        await PersistReconnectStateAsync().ConfigureAwait(false);
-        NotifyStateChanged();
+        await AfterAccessCheckpointAsync().ConfigureAwait(false);
+        RaiseChanged();
         ClientDiagnostics.Record(
             "platform",
             "spectating_ended",
@@ -196,7 +205,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         if (_transport.State != SessionConnectionState.Connected)
         {
             ConnectionState = SessionConnectionState.Connecting;
-            NotifyStateChanged();
+            RaiseChanged();
             await _transport.StartAsync(token).ConfigureAwait(false);
         }
 

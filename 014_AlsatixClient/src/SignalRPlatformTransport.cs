@@ -344,8 +344,8 @@ public sealed class ServerOriginHandler : DelegatingHandler
         // reconstructing a request from its route and timestamps. A caller-provided value is replaced, which prevents
         // concurrent operations from sharing one trace identifier.
         string trace = DiagnosticTrace.Create();
-        request.Headers.Remove(AlsatixHeaders.Trace);
-        request.Headers.TryAddWithoutValidation(AlsatixHeaders.Trace, trace);
+        request.Headers.Remove(DiagnosticTrace.Header);
+        request.Headers.TryAddWithoutValidation(DiagnosticTrace.Header, trace);
         long started = Stopwatch.GetTimestamp();
         string route = DiagnosticText.Route(destination);
         ClientDiagnostics.Record("http", "started", "debug", trace, ("method", request.Method.Method), ("route", route));

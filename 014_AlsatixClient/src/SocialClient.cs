@@ -50,7 +50,7 @@ public sealed class SocialClient : IDisposable
     public async Task<byte[]> MediaAsync(Guid id, CancellationToken token = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, $"api/account/social/messages/media/{id}");
-        request.Headers.Authorization = new(AuthenticationScheme.Bearer, await _accessToken() ?? throw new AccountSessionExpiredException());
+        request.Headers.Authorization = new(DeviceBinding.Scheme, await _accessToken() ?? throw new AccountSessionExpiredException());
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
         if (response.StatusCode == HttpStatusCode.Unauthorized)
             throw new AccountSessionExpiredException();
@@ -93,9 +93,9 @@ public sealed class SocialClient : IDisposable
         var session = await _accessToken().ConfigureAwait(false); token.ThrowIfCancellationRequested();
         if (string.IsNullOrEmpty(session)) throw UserFacingError.Create(L.Client_Social_SignIn);
         using var request = new HttpRequestMessage(method, path);
-        request.Headers.Authorization = new(AuthenticationScheme.Bearer, session);
+        request.Headers.Authorization = new(DeviceBinding.Scheme, session);
         request.Headers.TryAddWithoutValidation(Alsatix.AccountApi.ClientHeader, Alsatix.AccountApi.ClientName);
-        request.Headers.TryAddWithoutValidation(Alsatix.AccountApi.ClientPlatformHeader, Alsatix.AccountApi.ClientPlatform);
+        request.Headers.TryAddWithoutValidation(AlsatixHeaders.Platform, ClientBuild.Platform);
         request.Headers.TryAddWithoutValidation(Alsatix.AccountApi.ClientVersionHeader, Alsatix.AccountApi.ClientVersion);
         request.Headers.TryAddWithoutValidation("<client-header>", Alsatix.AccountApi.ClientFeatures);
         request.Headers.TryAddWithoutValidation(Alsatix.AccountApi.ClientProtocolHeader, 12.ToString(System.Globalization.CultureInfo.InvariantCulture));

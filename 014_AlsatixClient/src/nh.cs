@@ -16,6 +16,11 @@ public static class ServiceEndpoint
         "https://16-59-39-93.sslip.io:8500",
         UriKind.Absolute);
 
+    /// <summary>The server this process uses: the ALSATIX_SERVER setting when it is set and accepted, else Production.</summary>
+    public static Uri Current { get; } = FromSetting(Environment.GetEnvironmentVariable("ALSATIX_SERVER"));
+
+    static Uri FromSetting(string? value) => Resolve(value ?? "", value is not null);
+
     public static Uri Resolve(string developmentAddress, bool allowDevelopmentOverride) =>
         allowDevelopmentOverride && TryParse(developmentAddress, out var development)
             ? development

@@ -5,5 +5,5 @@ namespace Alsatix.Contracts;
 
 public enum CommandOutcome
 {
-    Accepted, Replayed, Forbidden, NotFound, VersionConflict, CommandIdConflict, Busy, InvalidRequest, Rejected
+    Accepted, Replayed, Forbidden, NotFound, VersionConflict, CommandIdConflict, Busy, InvalidRequest, Rejected, TransportError
 }

@@ -1,0 +1,68 @@
+using System.Net;
+using System.Net.Http.Json;
+using Alsatix.Client;
+using Alsatix.Contracts;
+using Alsatix.Localization;
+using Microsoft.AspNetCore.SignalR.Client;
+
+namespace Alsatix.Tests.Client;
+
+public class ClientTests
+{
+    [Theory]
+    [InlineData("http://127.0.0.1:5080/", true, "http://127.0.0.1:5080/")]
+    [InlineData("http://example.com/", true, null)]
+    [InlineData("", false, null)]
+    public void ServerSettingTakesOnlyLoopbackHttp(string value, bool set, string? expected) =>
+        Assert.Equal(expected is null ? ServiceEndpoint.Production : new Uri(expected), ServiceEndpoint.Resolve(value, set));
+
+    [Fact]
+    public void ReconnectStopsOnceTheSessionHasExpired()
+    {
+        var policy = new SignalRPlatformTransport.ReconnectUntilSignedOut();
+        Assert.Null(policy.NextRetryDelay(new RetryContext { RetryReason = new IOException("closed", new AccountSessionExpiredException()) }));
+        Assert.Equal(TimeSpan.Zero, policy.NextRetryDelay(new RetryContext { RetryReason = new IOException("closed") }));
+    }
+
+    [Fact]
+    public async Task ConcurrentCallersShareOneRefresh()
+    {
+        var recovery = new AccountAccessRecovery();
+        var calls = 0;
+        var refreshed = new TaskCompletionSource<string>();
+        Task<string> Acquire(CancellationToken _) { Interlocked.Increment(ref calls); return refreshed.Task; }
+        var first = recovery.AcquireAsync(1, Acquire);
+        var second = recovery.AcquireAsync(1, Acquire);
+        refreshed.SetResult("token");
+        Assert.Equal(["token", "token"], await Task.WhenAll(first, second));
+        Assert.Equal(1, calls);
+    }
+
+    [Fact]
+    public async Task AnExpiredSessionIsNotRefreshedAgain()
+    {
+        var recovery = new AccountAccessRecovery();
+        var calls = 0;
+        Task<string> Acquire(CancellationToken _) { calls++; return Task.FromException<string>(new AccountSessionExpiredException()); }
+        await Assert.ThrowsAsync<AccountSessionExpiredException>(() => recovery.AcquireAsync(1, Acquire));
+        await Assert.ThrowsAsync<AccountSessionExpiredException>(() => recovery.AcquireAsync(1, Acquire));
+        Assert.Equal(1, calls);
+    }
+
+    [Fact]
+    public async Task ARefusedRefreshShowsItsKnownError()
+    {
+        var refused = new HttpResponseMessage(HttpStatusCode.BadRequest)
+        { Content = JsonContent.Create(new AccountError(AccountErrorCodes.InvalidCredentials, "server text")) };
+        using var client = new AccountClient(new Uri("http://127.0.0.1:5080/"), () => Task.FromResult<string?>(null), new Reply(refused));
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.RefreshAsync(new RefreshAccountSession("refresh")));
+        Assert.Equal(L.Account_Error_InvalidCredentials, error.Message);
+        Assert.True(UserFacingError.IsKnown(error));
+    }
+
+    sealed class Reply(HttpResponseMessage response) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(response);
+    }
+}
