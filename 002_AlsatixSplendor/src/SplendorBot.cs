@@ -20,7 +20,7 @@ public static class SplendorBot
         // copies, so me is never changed.
         double Score(SplendorMove m)
         {
-            if (m.Kind == SplendorMoveKind.NobleMove)
+            if (m.Kind == SplendorMoveKind.Noble)
             {
                 var n = v.Nobles.First(n => n.Id == m.NobleId);
                 // Adds 1/(1+shortfall) for each active opponent. An opponent short by one bonus in
@@ -28,7 +28,7 @@ public static class SplendorBot
                 return 100 + v.Players.Where(p => p.SeatIndex != v.CurrentPlayer && !p.Withdrawn).Sum(p => 1.0 / (1 + n.Cost.Select((x, c) => Math.Max(0, x - p.Bonuses[c])).Sum()));
             }
             int[] tokens = me.Tokens.ToArray(), bonuses = me.Bonuses.ToArray();
-            if (m.Kind == SplendorMoveKind.ReturnTokens)
+            if (m.Kind == SplendorMoveKind.Return)
             {
                 for (int c = 0; c < 6; c++) tokens[c] -= m.Tokens[c];
                 // Adds 2 when no slot 5 tokens are given back, which favours keeping the
@@ -50,7 +50,7 @@ public static class SplendorBot
                 // wildcards scores higher.
                 return win + (card.Points + noble) * 9 + lead + nobleLead + BestValue(tokens, bonuses) - m.Tokens[5] * 1.2;
             }
-            if (m.Kind == SplendorMoveKind.TakeTokens)
+            if (m.Kind == SplendorMoveKind.Take)
             {
                 for (int c = 0; c < 6; c++) tokens[c] += m.Tokens[c];
                 while (tokens.Sum() > 10) tokens[Enumerable.Range(0, 6).Where(c => tokens[c] > 0).Select(c => { int[] k = tokens.ToArray(); k[c]--; return (c, BestValue(k, bonuses) + (c == 5 ? -2 : 0)); }).OrderByDescending(x => x.Item2).First().c]--;

@@ -90,7 +90,7 @@ public sealed class SplendorGame
         var mine = _s.Seats[seat];
         switch (move.Kind)
         {
-            case SplendorMoveKind.Collect:
+            case SplendorMoveKind.Take:
                 Transfer(move.Tokens!, mine.Tokens, _s.Bank);
                 break;
             case SplendorMoveKind.Return:
@@ -120,11 +120,11 @@ public sealed class SplendorGame
     }
     private static bool ValidShape(SplendorMove m) => Enum.IsDefined(m.Kind) && m.Kind switch
     {
-        SplendorMoveKind.Collect or SplendorMoveKind.Return => m.CardId == -1 && m.Level == 0 && m.NobleId == -1 && m.Tokens?.Length == 6 && m.Tokens.All(t => t is >= 0 and <= 10),
+        SplendorMoveKind.Take or SplendorMoveKind.Return => m.CardId == -1 && m.Level == 0 && m.NobleId == -1 && m.Tokens?.Length == 6 && m.Tokens.All(t => t is >= 0 and <= 10),
         SplendorMoveKind.Buy => m.CardId is >= 0 and < 90 && m.Level == 0 && m.NobleId == -1 && m.Tokens?.Length == 6 && m.Tokens.All(t => t is >= 0 and <= 10),
         SplendorMoveKind.Reserve => m.NobleId == -1 && m.Tokens == null && (m.CardId is >= 0 and < 90 && m.Level == 0 || m.CardId == -1 && m.Level is >= 1 and <= 3),
         SplendorMoveKind.Noble => m.CardId == -1 && m.Level == 0 && m.NobleId is >= 0 and < 10 && m.Tokens == null,
-        SplendorMoveKind.AcknowledgeTimeout => m.CardId == -1 && m.Level == 0 && m.NobleId == -1 && m.Tokens == null,
+        SplendorMoveKind.Pass => m.CardId == -1 && m.Level == 0 && m.NobleId == -1 && m.Tokens == null,
         _ => false
     };
     public static bool Same(SplendorMove a, SplendorMove b) => a.Kind == b.Kind && a.CardId == b.CardId && a.Level == b.Level && a.NobleId == b.NobleId && (a.Tokens == null && b.Tokens == null || a.Tokens != null && b.Tokens != null && a.Tokens.SequenceEqual(b.Tokens));

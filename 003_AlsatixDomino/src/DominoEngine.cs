@@ -13,7 +13,7 @@ public static class DominoEngine
         if (matchId == Guid.Empty || participants.Count is not (2 or 3 or 4) || secret.Length != 32 || participants.Any(p => p.ParticipantId == Guid.Empty) || participants.All(p => p.IsBot) || participants.Select(p => p.ParticipantId).Distinct().Count() != participants.Count || !participants.Select(p => p.SeatIndex).Order().SequenceEqual(Enumerable.Range(0, participants.Count))) throw new DominoRuleException("InvalidParticipants");
         return new DominoState { MatchId = matchId, RulesVersion = rulesVersion, TeamPlay = participants.Count == 4, ShuffleSecret = Convert.ToBase64String(secret), Stock = Deck(), Players = participants.OrderBy(p => p.SeatIndex).Select(p => new DominoPlayer { ParticipantId = p.ParticipantId, SeatIndex = p.SeatIndex, IsBot = p.IsBot, Ready = p.IsBot, ManualDraw = !p.IsBot && p.ManualDraw }).ToList() };
     }
-    public static DominoState Apply(DominoState current, Guid actorId, DominoAction action, bool deferBots = false, DominoMoveSource moveSource = DominoMoveSource.Client)
+    public static DominoState Apply(DominoState current, Guid actorId, DominoAction action, bool deferBots = false, DominoMoveSource moveSource = DominoMoveSource.Player)
     {
         ArgumentNullException.ThrowIfNull(current);
         ArgumentNullException.ThrowIfNull(action);
@@ -35,10 +35,10 @@ public static class DominoEngine
                 actor.Ready = true;
                 if (activeForReady.All(p => p.Ready)) BeginRound(state);
                 break;
-            case DominoActionKind.DeclineMatch:
+            case DominoActionKind.CancelBeforeStart:
                 if (state.Status != "awaitingReady") throw new DominoRuleException("AlreadyStarted");
                 state.Status = "cancelled"; state.DeclinedById = actorId; state.TurnPlayerId = null; break;
-            case DominoActionKind.Withdraw:
+            case DominoActionKind.Resign:
                 if (state.Status == "awaitingReady") throw new DominoRuleException("NotStarted");
                 actor.HasWithdrawn = true;
                 actor.Eliminated = true;
@@ -63,11 +63,11 @@ public static class DominoEngine
                     state.Status = "completed"; state.WinnerId = opponent.ParticipantId; state.TurnPlayerId = null;
                 }
                 break;
-            case DominoActionKind.EndMatch:
+            case DominoActionKind.VoteToEnd:
                 actor.WantsToEnd = true;
                 if (state.Players.Where(p => !p.IsBot && !p.Eliminated).All(p => p.WantsToEnd)) { state.Status = "cancelled"; state.TurnPlayerId = null; }
                 break;
-            case DominoActionKind.CancelEndMatch:
+            case DominoActionKind.WithdrawEndVote:
                 actor.WantsToEnd = false;
                 break;
             default:
@@ -126,12 +126,12 @@ public static class DominoEngine
         state.TurnPlayerId = (active.FirstOrDefault(p => p.ParticipantId == (state.NextStarterId ?? state.LastWinnerId)) ?? active[0]).ParticipantId;
         state.NextStarterId = null;
         state.Status = "playing";
-        Record(state, new(0, DominoActionKind.Ready, state.TurnPlayerId.Value, null, DominoEnd.Right, null, 1, new(null, state.TurnPlayerId, DominoMoveSource.System, "round_started")));
+        Record(state, new(0, DominoActionKind.Ready, state.TurnPlayerId.Value, null, DominoEnd.Right, null, 1, new(null, state.TurnPlayerId, DominoMoveSource.Forced, "round_started")));
     }
-    private static void ApplyMove(DominoState state, Guid actorId, DominoAction action, DominoMoveSource source = DominoMoveSource.Client)
+    private static void ApplyMove(DominoState state, Guid actorId, DominoAction action, DominoMoveSource source = DominoMoveSource.Player)
     {
         var from = state.TurnPlayerId;
-        var reason = action.Kind == DominoActionKind.DrawSkip ? "no_legal_move_draw" : action.Kind == DominoActionKind.EndTurn ? state.Board.Count == 0 && DominoRules.RoundThirtyOne(state.RulesVersion) && !DominoRules.OpeningDraws(state.RulesVersion) ? "opening_requires_double" : state.DrawsThisTurn >= 2 && DominoRules.RoundThirtyOne(state.RulesVersion) ? "draw_limit" : "stock_empty" : "tile_played";
+        var reason = action.Kind == DominoActionKind.Draw ? "no_legal_move_draw" : action.Kind == DominoActionKind.Pass ? state.Board.Count == 0 && DominoRules.RoundThirtyOne(state.RulesVersion) && !DominoRules.OpeningDraws(state.RulesVersion) ? "opening_requires_double" : state.DrawsThisTurn >= 2 && DominoRules.RoundThirtyOne(state.RulesVersion) ? "draw_limit" : "stock_empty" : "tile_played";
         ApplyMoveCore(state, actorId, action);
         state.LastActions[^1] = state.LastActions[^1] with { TurnTrace = new(from, state.TurnPlayerId, source, reason) };
     }
@@ -179,19 +179,19 @@ public static class DominoEngine
                 else AdvanceTurn(state);
                 break;
             }
-            case DominoActionKind.DrawSkip:
+            case DominoActionKind.Draw:
             {
                 if (CanPlay(state, player)) throw new DominoRuleException("MoveAvailable");
                 if (MustPassWithoutDrawing(state)) throw new DominoRuleException("MustPass");
                 if (state.Stock.Count == 0) throw new DominoRuleException("StockEmpty");
                 var tile = state.Stock[0]; player.Hand.Add(tile); state.Stock.RemoveAt(0); state.DrawsThisTurn++;
-                Record(state, new(0, DominoActionKind.DrawSkip, actorId, null, DominoEnd.Right, tile, 0, null));
+                Record(state, new(0, DominoActionKind.Draw, actorId, null, DominoEnd.Right, tile, 0, null));
                 break;
             }
-            case DominoActionKind.EndTurn:
+            case DominoActionKind.Pass:
                 if (CanPlay(state, player)) throw new DominoRuleException("MoveAvailable");
                 if (state.Stock.Count > 0 && !MustPassWithoutDrawing(state)) throw new DominoRuleException("MustDraw");
-                Record(state, new(0, DominoActionKind.EndTurn, actorId, null, DominoEnd.Right, null, 0, null));
+                Record(state, new(0, DominoActionKind.Pass, actorId, null, DominoEnd.Right, null, 0, null));
                 AdvanceTurn(state); break;
             default: throw new DominoRuleException("InvalidMove");
         }
@@ -333,14 +333,14 @@ public static class DominoEngine
                 }
                 if (MustPassWithoutDrawing(state) || state.Stock.Count == 0)
                 {
-                    ApplyMove(state, player.ParticipantId, new(DominoActionKind.EndTurn, null, DominoEnd.Right), DominoMoveSource.System);
+                    ApplyMove(state, player.ParticipantId, new(DominoActionKind.Pass, null, DominoEnd.Right), DominoMoveSource.Forced);
                     continue;
                 }
             }
             if (state.Stock.Count > 0 && !CanPlay(state, player))
             {
                 if (!player.IsBot && player.ManualDraw) return; // human draws via their own action
-                ApplyMove(state, player.ParticipantId, new(DominoActionKind.DrawSkip, null, DominoEnd.Right), DominoMoveSource.System);
+                ApplyMove(state, player.ParticipantId, new(DominoActionKind.Draw, null, DominoEnd.Right), DominoMoveSource.Forced);
             }
             else
             {

@@ -13,8 +13,8 @@ public static class DominoTable
         {
             DominoEnd.Left => "الأيسر",
             DominoEnd.Right => "الأيمن",
-            DominoEnd.Top => "العلوي",
-            DominoEnd.Bottom => "السفلي",
+            DominoEnd.Up => "العلوي",
+            DominoEnd.Down => "السفلي",
             _ => throw new ArgumentOutOfRangeException(nameof(end))
         };
     }
@@ -39,7 +39,7 @@ public static class DominoTable
         {
             int spinner = Array.FindIndex(main, t => t.IsSpinner);
             if (spinner >= 0 && (fourFirst || (spinner > 0 && spinner < main.Length - 1)))
-                foreach (var side in new[] { DominoEnd.Top, DominoEnd.Bottom })
+                foreach (var side in new[] { DominoEnd.Up, DominoEnd.Down })
                 {
                     var t = board.LastOrDefault(t => t.Arm == side);
                     ends.Add(t == null
@@ -84,8 +84,8 @@ public static class DominoTable
         var main = board.Where(t => !t.Arm.HasValue).ToArray();
         int spinner = Array.FindIndex(main, t => t.IsSpinner);
         return spinner == 0 || spinner == main.Length - 1 ||
-               !board.Any(t => t.Arm == DominoEnd.Top) ||
-               !board.Any(t => t.Arm == DominoEnd.Bottom);
+               !board.Any(t => t.Arm == DominoEnd.Up) ||
+               !board.Any(t => t.Arm == DominoEnd.Down);
     }
 
     public static IReadOnlyList<DominoEnd> LegalEnds(IReadOnlyList<PlacedDomino> board, DominoTile tile, bool allFives, bool fourFirst = false)
@@ -132,7 +132,7 @@ public static class DominoTable
 
     public static PlacedDomino Place(List<PlacedDomino> board, DominoTile tile, DominoEnd end, bool allFives, bool fourFirst = false)
     {
-        if ((!allFives || board.Count == 0) && end is DominoEnd.Top or DominoEnd.Bottom) throw new DominoRuleException("EndMismatch");
+        if ((!allFives || board.Count == 0) && end is DominoEnd.Up or DominoEnd.Down) throw new DominoRuleException("EndMismatch");
         var requested = board.Count == 0 ? null : PlayableEnds(board, allFives, fourFirst).FirstOrDefault(e => e.End == end);
         if (board.Count > 0 && (requested == null || (tile.A != requested.Value && tile.B != requested.Value))) throw new DominoRuleException("EndMismatch");
         bool spinner = allFives && tile.A == tile.B && !board.Any(t => t.IsSpinner);
@@ -140,7 +140,7 @@ public static class DominoTable
             ? new PlacedDomino(tile.Id, tile.A, tile.B, default, spinner)
             : end == DominoEnd.Left
                 ? new PlacedDomino(tile.Id, tile.B == requested!.Value ? tile.A : tile.B, tile.B == requested!.Value ? tile.B : tile.A, default, spinner)
-                : new PlacedDomino(tile.Id, tile.A == requested!.Value ? tile.A : tile.B, tile.A == requested!.Value ? tile.B : tile.A, end is DominoEnd.Top or DominoEnd.Bottom ? (DominoEnd?)end : null, spinner);
+                : new PlacedDomino(tile.Id, tile.A == requested!.Value ? tile.A : tile.B, tile.A == requested!.Value ? tile.B : tile.A, end is DominoEnd.Up or DominoEnd.Down ? (DominoEnd?)end : null, spinner);
         Insert(board, placed, end);
         return placed;
     }
@@ -150,8 +150,8 @@ public static class DominoTable
         if (end == DominoEnd.Left) board.Insert(0, placed);
         else if (end == DominoEnd.Right)
         {
-            int spinner = board.FindIndex(t => t.IsSpinner && !t.Arm.HasValue);
-            board.Insert(spinner < 0 ? board.Count : spinner, placed);
+            int arm = board.FindIndex(t => t.Arm.HasValue);
+            board.Insert(arm < 0 ? board.Count : arm, placed);
         }
         else board.Add(placed);
     }
