@@ -4,6 +4,7 @@ namespace Alsatix.NinetyNine;
 
 public sealed class NinetyNineGame
 {
+    public const string Hearts = "Hearts", Diamonds = "Diamonds", Clubs = "Clubs", Spades = "Spades";
     private NinetyNineSavedState _state;
     public int PlayerCount => _state.Lives.Length;
     public int CurrentPlayer => _state.CurrentPlayer;
@@ -17,7 +18,7 @@ public sealed class NinetyNineGame
     public static NinetyNineCardView Card(int id)
     {
         if (id is < 0 or >= 52) throw new ArgumentOutOfRangeException(nameof(id));
-        return new NinetyNineCardView(id, id % 13 + 1, new[] { "Hearts", "Diamonds", "Clubs", "Spades" }[id / 13]);
+        return new NinetyNineCardView(id, id % 13 + 1, new[] { Hearts, Diamonds, Clubs, Spades }[id / 13]);
     }
     public NinetyNineGame(int players, byte[]? seed = null, string rulesVersion = "ninety-nine-v2")
     {

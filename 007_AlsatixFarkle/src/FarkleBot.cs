@@ -13,7 +13,7 @@ public static class FarkleBot
     {
         var moves = v.LegalPlays;
         if (moves.Count == 0) throw new InvalidOperationException("No legal move.");
-        var scoring = moves.Where(m=>m.Kind==FarkleMoveKind.KeepAndRoll).ToArray();
+        var scoring = moves.Where(m=>m.Kind==FarkleMoveKind.Select).ToArray();
         if (scoring.Length>0)
             return scoring.OrderByDescending(m=>FarkleScoring.Score(v.Dice,m.Mask)).ThenBy(m=>BitOperations.PopCount((uint)m.Mask)).First();
         var bank = moves.FirstOrDefault(m=>m.Kind==FarkleMoveKind.Bank);
