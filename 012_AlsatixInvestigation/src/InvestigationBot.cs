@@ -15,8 +15,8 @@ public static partial class InvestigationBot
     public static InvestigationBotLevel LevelFor(string rulesVersion)
     => OnlineInvestigationRules.Difficulty(rulesVersion) switch
     {
-        InvestigationDifficulty.Easy => InvestigationBotLevel.Novice,
-        InvestigationDifficulty.Hard => InvestigationBotLevel.Chief,
+        InvestigationDifficulty.Training => InvestigationBotLevel.Novice,
+        InvestigationDifficulty.Expert => InvestigationBotLevel.Chief,
         _ => InvestigationBotLevel.Detective,
     };
 
@@ -27,12 +27,12 @@ public static partial class InvestigationBot
     {
         // A negative seat, including the default of -1, means the player whose turn it is.
         seat = seat >= 0 ? seat : game.CurrentPlayer;
-        // If no level is given, it follows the rules version's difficulty, so Easy plays as Novice
-        // and Hard as Chief.
+        // If no level is given, it follows the rules version's difficulty, so Training plays as Novice
+        // and Expert as Chief.
         var mind = new Mind(game, seat, level ?? LevelFor(game.RulesVersion));
         // When keeping a tool the bot takes the highest ToolValue, and when discarding it drops
         // the lowest, so both phases rank by the same scale. The ranking comes from this Mind's
-        // knowledge, so the Informer's value changes once the method is known.
+        // knowledge, so the LabReport value changes once the method is known.
         return game.Phase switch
         {
             "accusing" => mind.Accuse(InvestigationMoveKind.Accuse),
@@ -108,29 +108,29 @@ public static partial class InvestigationBot
         private InvestigationDeck Wanted()
         {
             // Draws toward the first unknown part, culprit first and then method. For example,
-            // with the culprit known and the method not, the order is Method, Clue, Suspect. Once
+            // with the culprit known and the method not, the order is Scene, Motive, Where. Once
             // both are known it favours clues.
             var order = !CulpritKnown
-                ? new[] { InvestigationDeck.Suspect, InvestigationDeck.Clue, InvestigationDeck.Method }
+                ? new[] { InvestigationDeck.Where, InvestigationDeck.Motive, InvestigationDeck.Scene }
                 : !MethodKnown
-                    ? new[] { InvestigationDeck.Method, InvestigationDeck.Clue, InvestigationDeck.Suspect }
-                    : new[] { InvestigationDeck.Clue, InvestigationDeck.Suspect, InvestigationDeck.Method };
+                    ? new[] { InvestigationDeck.Scene, InvestigationDeck.Motive, InvestigationDeck.Where }
+                    : new[] { InvestigationDeck.Motive, InvestigationDeck.Where, InvestigationDeck.Scene };
             // Takes the first deck in that order that still has cards. If every deck is empty it
             // returns Suspect anyway.
-            return order.Where(d => _g.DeckCount(d) > 0).DefaultIfEmpty(InvestigationDeck.Suspect).First();
+            return order.Where(d => _g.DeckCount(d) > 0).DefaultIfEmpty(InvestigationDeck.Where).First();
         }
 
         public InvestigationMove Draw()
         {
             // An obstruction forces a draw from that deck while it still has cards.
-            if (_g.ObstructedTo(_seat) is { } from && _g.DeckCount(from) > 0) return new(InvestigationMoveKind.Draw, from);
+            if (_g.ObstructedTo(_seat) is { } from && _g.DeckCount(from) > 0) return new(InvestigationMoveKind.Investigate, from);
             // Draws a tool instead when all decks are empty, when the hand is empty with two or
             // more turns left, or when the case is solved and already sealed.
             if (!Enum.GetValues<InvestigationDeck>().Any(d => _g.DeckCount(d) > 0) ||
                 (_g.Hand(_seat).Count == 0 && _g.TurnsLeft(_seat) >= 2) ||
                 (Solved && _g.Sealed(_seat)))
-                return new(InvestigationMoveKind.DrawTool, default);
-            return new(InvestigationMoveKind.Draw, Wanted());
+                return new(InvestigationMoveKind.Equip, default);
+            return new(InvestigationMoveKind.Investigate, Wanted());
         }
 
         /// <summary>
@@ -152,20 +152,20 @@ public static partial class InvestigationBot
         }
 
         /// <summary>
-        /// The same scale ranks tools for keeping, discarding and holding. Informer drops to 2 once
-        /// the method is known, and Chain is worth holding only for Chief, the only level that
+        /// The same scale ranks tools for keeping, discarding and holding. LabReport drops to 2 once
+        /// the method is known, and Obstruction is worth holding only for Chief, the only level that
         /// plays it.
         /// </summary>
         public int ToolValue(int tool) => InvestigationGame.ToolKind(tool) switch
         {
-            InvestigationToolKind.TheoryOfTheCrime => 9,
-            InvestigationToolKind.Autopsy => 8,
-            InvestigationToolKind.ChainOfCustody or InvestigationToolKind.CustodyOfLaw => 7,
-            InvestigationToolKind.Informer => MethodKnown ? 2 : 7,
-            InvestigationToolKind.Blackout => 6,
-            InvestigationToolKind.Alibi => 5,
-            InvestigationToolKind.Leak => 3,
-            InvestigationToolKind.Chain => _level == InvestigationBotLevel.Chief ? 4 : 1,
+            InvestigationToolKind.Search => 9,
+            InvestigationToolKind.Interrogation => 8,
+            InvestigationToolKind.QuestionA or InvestigationToolKind.QuestionB => 7,
+            InvestigationToolKind.LabReport => MethodKnown ? 2 : 7,
+            InvestigationToolKind.Surveillance => 6,
+            InvestigationToolKind.Seal => 5,
+            InvestigationToolKind.Bait => 3,
+            InvestigationToolKind.Obstruction => _level == InvestigationBotLevel.Chief ? 4 : 1,
             _ => 2,
         };
 
@@ -202,7 +202,7 @@ public static partial class InvestigationBot
                 // world. If none does, any other suspect may be accused, and Tie picks among them.
                 var liars = others.Where(y => _worlds.Any(w => w.Lied(y))).ToArray();
                 var accused = liars.Length > 0 ? liars : others;
-                return new(InvestigationMoveKind.RunConfrontation, default, -1, -1, -1, suspect, accused[Tie(accused.Length)]);
+                return new(InvestigationMoveKind.Confront, default, -1, -1, -1, suspect, accused[Tie(accused.Length)]);
             }
             return null;
         }
@@ -230,49 +230,49 @@ public static partial class InvestigationBot
             var rivals = Enumerable.Range(0, _g.PlayerCount).Where(s => s != _seat && !_g.IsOut(s) && !_g.Attacked(s)).ToArray();
             switch (kind)
             {
-                case InvestigationToolKind.TheoryOfTheCrime:
+                case InvestigationToolKind.Search:
                     // Scores highest of all options, but only while unsolved and while the wanted
                     // deck has cards.
                     if (!Solved && _g.DeckCount(Wanted()) > 0)
                         return (new(InvestigationMoveKind.PlayTool, Wanted(), tool), 10);
                     break;
-                case InvestigationToolKind.Informer:
+                case InvestigationToolKind.LabReport:
                     if (!MethodKnown)
                         return (new(InvestigationMoveKind.PlayTool, default, tool), 6);
                     break;
-                case InvestigationToolKind.Autopsy:
+                case InvestigationToolKind.Interrogation:
                     // Takes the best question; if none is offered the default tuple has a null
                     // move and the tool is skipped. A question score of 1 gives 3 + 5 = 8.
                     if (!Solved) { var q = Questions(tool, kind).OrderByDescending(x => x.Score).FirstOrDefault(); return q.Move is null ? (null, 0) : (q.Move, 3 + 5 * q.Score); }
                     break;
-                case InvestigationToolKind.ChainOfCustody or InvestigationToolKind.CustodyOfLaw:
+                case InvestigationToolKind.QuestionA or InvestigationToolKind.QuestionB:
                     if (!Solved) { var q = Questions(tool, kind).OrderByDescending(x => x.Score).FirstOrDefault(); return q.Move is null ? (null, 0) : (q.Move, 3 + 5 * q.Score); }
                     break;
-                case InvestigationToolKind.Blackout:
+                case InvestigationToolKind.Surveillance:
                     if (!_g.Blackout && !Solved && rivals.Length > 0)
                     {
                         var deck = Wanted();
                         // Targets the rival holding the most file cards from the wanted deck; if
-                        // even that rival has none, Blackout is not played.
+                        // even that rival has none, Surveillance is not played.
                         var target = rivals.OrderByDescending(r => _g.File(r).Count(c => _g.Fact(c).Deck == deck)).First();
                         if (!_g.File(target).Any(c => _g.Fact(c).Deck == deck)) return (null, 0);
                         return (new(InvestigationMoveKind.PlayTool, deck, tool, target), 4);
                     }
                     break;
-                case InvestigationToolKind.Chain when _level == InvestigationBotLevel.Chief && rivals.Length > 0:
+                case InvestigationToolKind.Obstruction when _level == InvestigationBotLevel.Chief && rivals.Length > 0:
                 {
-                    // Chain watches the rival with the largest file, on the non-empty deck where
+                    // Obstruction binds the rival with the largest file, on the non-empty deck where
                     // that rival holds the most cards. If every deck is empty, FirstOrDefault
                     // falls back to the default deck.
                     var target = rivals.OrderByDescending(r => _g.File(r).Count).First();
                     var watched = Enum.GetValues<InvestigationDeck>().Where(d => _g.DeckCount(d) > 0).OrderByDescending(d => _g.File(target).Count(c => _g.Fact(c).Deck == d)).FirstOrDefault();
                     return (new(InvestigationMoveKind.PlayTool, watched, tool, target), 2);
                 }
-                case InvestigationToolKind.Leak:
+                case InvestigationToolKind.Bait:
                     if (_g.BaitCard(_seat) < 0 && _g.File(_seat).Count > 0)
                         return (new(InvestigationMoveKind.PlayTool, default, tool, -1, _g.File(_seat).OrderByDescending(c => Remaining(_g.Fact(c))).First()), 1.5);
                     break;
-                case InvestigationToolKind.Planted when _g.Hand(_seat).Count >= 5:
+                case InvestigationToolKind.TipOff when _g.Hand(_seat).Count >= 5:
                 {
                     // Needs at least five tool cards in hand. It removes the least informative
                     // file card that is not already public.
@@ -288,7 +288,7 @@ public static partial class InvestigationBot
             // Once a seal exists, a final accusation repeats it exactly, and the current knowledge
             // is ignored.
             if (_g.Seal(_seat) is { } seal && kind == InvestigationMoveKind.Accuse)
-                return new(kind, default, culprit: seal.Culprit, motive: seal.Motive, method: seal.Method);
+                return new(kind, default, Suspect: seal.Culprit, Value: seal.Motive, Place: seal.Method);
             int culprit, motive, method;
             if (_dom is not null)
             {
@@ -318,7 +318,7 @@ public static partial class InvestigationBot
             // A seal needs all three parts chosen; otherwise the turn simply ends.
             if (kind == InvestigationMoveKind.Seal && (culprit < 0 || motive < 0 || method < 0))
                 return new(InvestigationMoveKind.EndTurn, default);
-            return new(kind, default, culprit: culprit, motive: motive, method: method);
+            return new(kind, default, Suspect: culprit, Value: motive, Place: method);
         }
     }
 }

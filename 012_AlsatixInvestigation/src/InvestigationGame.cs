@@ -70,7 +70,7 @@ public sealed partial class InvestigationGame {
 	public bool Eased => _s.Eased;
 	public InvestigationPublic Public => new(_s.Case.Claims, _s.Case.Statements, _s.Case.Capability);
 	/// <summary>
-	/// The spare testimony is public only after a `SealedStatement` event has set `SpareRevealed`.
+	/// The spare testimony is public only after a `SecondTestimony` event has set `SpareRevealed`.
 	/// </summary>
 	public IReadOnlyList<InvestigationTestimony> ExtraStatements => _s.SpareRevealed ? [_s.Case.SpareTestimony] : [];
 	public IReadOnlyList<int> Hand(int seat) => _s.Hands[seat];
@@ -255,7 +255,7 @@ public sealed partial class InvestigationGame {
 		if (Finished) return InvestigationResult.Rejected(seat, "GameFinished");
 		if (_s.Out[seat]) return InvestigationResult.Rejected(seat, "PlayerWithdrew");
 		if (IsAccusing) {
-			if (move.Kind != InvestigationMoveKind.FinalAccusation) return InvestigationResult.Rejected(seat, "AccusationOnly");
+			if (move.Kind != InvestigationMoveKind.Accuse) return InvestigationResult.Rejected(seat, "AccusationOnly");
 			if (HasAccused(seat)) return InvestigationResult.Rejected(seat, "AlreadyAccused");
 			// For each part, -1 leaves it blank; 0 to 3 name a choice.
 			if (move.Suspect is < -1 or >= 4 || move.Value is < -1 or >= 4 || move.Place is < -1 or >= 4) return InvestigationResult.Rejected(seat, "IllegalPlay");
@@ -271,12 +271,12 @@ public sealed partial class InvestigationGame {
 		var error = move.Kind switch {
 			InvestigationMoveKind.Investigate => Investigate(seat, move.Deck),
 			InvestigationMoveKind.Equip => Equip(seat),
-			InvestigationMoveKind.KeepCard => KeepCard(seat, move.Card),
+			InvestigationMoveKind.Keep => KeepCard(seat, move.Card),
 			InvestigationMoveKind.PlayTool => PlayTool(seat, move),
 			InvestigationMoveKind.Confront => Confront(seat, move.Suspect, move.Suspect2),
-			InvestigationMoveKind.SealAccusation => SealAccusation(seat, move),
+			InvestigationMoveKind.Seal => SealAccusation(seat, move),
 			InvestigationMoveKind.EndTurn => EndTurn(seat),
-			InvestigationMoveKind.DiscardTool => DiscardTool(seat, move.Card),
+			InvestigationMoveKind.Discard => DiscardTool(seat, move.Card),
 			_ => "IllegalPlay",
 		};
 		return error is null ? Accepted(seat) : InvestigationResult.Rejected(seat, error);
@@ -387,7 +387,7 @@ public sealed partial class InvestigationGame {
 		switch (kind) {
 			// Blackout lasts for the rest of the round in which it is drawn.
 			case InvestigationEventKind.Blackout: _s.BlackoutRound = Round; break;
-			case InvestigationEventKind.WitnessStatement: {
+			case InvestigationEventKind.NewWitness: {
 				// Picks at random among the decks that still hold a fact, takes that deck's first
 				// fact (skipping event cards) and makes it public.
 				var decks = Enumerable.Range(0, 3).Where(d => _s.Decks[d].Any(IsFact)).ToArray();
@@ -399,13 +399,13 @@ public sealed partial class InvestigationGame {
 				}
 				break;
 			}
-			case InvestigationEventKind.SealedStatement:
+			case InvestigationEventKind.SecondTestimony:
 				// `ExtraStatements` feeds `Logic`, so the cache is dropped here as well as after
 				// the move.
 				_s.SpareRevealed = true;
 				_logic = null;
 				break;
-			case InvestigationEventKind.LabUpdate:
+			case InvestigationEventKind.Supplies:
 				// Every active seat draws one tool; withdrawn seats are skipped.
 				for (var seat = 0; seat < _s.Players; ++seat) if (!_s.Out[seat]) DrawTool(seat);
 				break;
@@ -427,14 +427,14 @@ public sealed partial class InvestigationGame {
 		bool Target(int target) => target >= 0 && target < _s.Players && target != seat && !_s.Out[target];
 		// Validate everything before paying the cost or the once-per-turn limit.
 		switch (kind) {
-			// ThePath needs a valid deck that is not empty.
-			case InvestigationToolKind.ThePath: if (!Deck(move.Deck) || _s.Decks[(int)move.Deck].Count == 0) return "EmptyDeck"; break;
+			// Search needs a valid deck that is not empty.
+			case InvestigationToolKind.Search: if (!Deck(move.Deck) || _s.Decks[(int)move.Deck].Count == 0) return "EmptyDeck"; break;
 			case InvestigationToolKind.Interrogation:
 				// Needs two different suspects and a place from 1 to 4.
 				if (!Suspect(move.Suspect) || !Suspect(move.Suspect2) || move.Suspect == move.Suspect2 || !Place(move.Place)) return "IllegalPlay";
 				break;
-			case InvestigationToolKind.Lab:
-			case InvestigationToolKind.Records:
+			case InvestigationToolKind.QuestionA:
+			case InvestigationToolKind.QuestionB:
 				// `Question` returning null means the move does not form an acceptable question.
 				if (Question(kind, move) is null) return "IllegalPlay";
 				break;
@@ -444,17 +444,17 @@ public sealed partial class InvestigationGame {
 				if (Blackout) return "Blackout";
 				if (_s.Attacked[move.Target]) return "AlreadyAttacked";
 				break;
-			case InvestigationToolKind.Tampering:
+			case InvestigationToolKind.Obstruction:
 				if (Target(move.Target) && _s.Attacked[move.Target]) return "AlreadyAttacked";
 				if (!Target(move.Target) || !Deck(move.Deck)) return "IllegalPlay";
 				break;
-			// Protection works only passively through `Shield` when its holder is attacked; it
+			// Seal works only passively through `Shield` when its holder is attacked; it
 			// cannot be played.
-			case InvestigationToolKind.Protection: return "PassiveTool";
+			case InvestigationToolKind.Seal: return "PassiveTool";
 			// Only one bait at a time, and it must be a card in the seat's own file.
-			case InvestigationToolKind.FalseLead: if (_s.Bait[seat] >= 0 || !_s.Files[seat].Contains(move.Card2)) return "IllegalPlay"; break;
+			case InvestigationToolKind.Bait: if (_s.Bait[seat] >= 0 || !_s.Files[seat].Contains(move.Card2)) return "IllegalPlay"; break;
 			// The released card must be in the seat's own file and not public yet.
-			case InvestigationToolKind.PublicRelease: if (!_s.Files[seat].Contains(move.Card2) || _s.PublicFacts.Contains(move.Card2)) return "IllegalPlay"; break;
+			case InvestigationToolKind.TipOff: if (!_s.Files[seat].Contains(move.Card2) || _s.PublicFacts.Contains(move.Card2)) return "IllegalPlay"; break;
 		}
 		// Only after every check passes is the token paid into the discard and the once-per-turn
 		// flag set.
@@ -462,7 +462,7 @@ public sealed partial class InvestigationGame {
 		_s.ToolDiscard.Add(move.Card);
 		_s.UsedTool = true;
 		switch (kind) {
-			case InvestigationToolKind.ThePath:
+			case InvestigationToolKind.Search:
 				Announce(new(0, "tool", seat, Deck: move.Deck, Tool: kind));
 				// Works like a second investigation but ignores obstruction; with two facts the
 				// phase becomes Keep.
@@ -475,54 +475,54 @@ public sealed partial class InvestigationGame {
 				// report is stored plain; if a non-culprit is asked, it is stored with `Negated`
 				// set.
 				var truthful = (world.Location[move.Suspect2] == move.Place) == (move.Suspect == world.Culprit);
-				var b = new InvestigationFact(InvestigationFactKind.Report, move.Suspect, move.Suspect2, move.Place, !truthful);
+				var b = new InvestigationFact(InvestigationFactKind.Answer, move.Suspect, move.Suspect2, move.Place, !truthful);
 				Note(seat, "interrogation", b);
-				Announce(new(0, "tool", seat, Tool: kind, Card: move.Suspect));
+				Announce(new(0, "tool", seat, Tool: kind, Suspect: move.Suspect));
 				Private(seat, "answer", b);
 				break;
 			}
 			// Announces one wrong method. It prefers a method that some world in `Logic.In` is
 			// still consistent with the seat's provable facts; if there is none, it picks any
 			// wrong method.
-			case InvestigationToolKind.AutopsyImage: {
+			case InvestigationToolKind.LabReport: {
 				var known = Logic.Knowledge(Provable(seat));
 				var candidates = Enumerable.Range(0, 4).Where(m => m != _s.Case.Method).ToArray();
 				var possible = candidates.Where(m => Logic.In(known).Any(w => w.Method == m)).ToArray();
 				var announced = possible.Length > 0 ? possible[NextRandom(possible.Length)] : candidates[NextRandom(candidates.Length)];
-				var b = new InvestigationFact(InvestigationFactKind.MethodExcluded, announced, 0, 0, true);
+				var b = new InvestigationFact(InvestigationFactKind.NotMethod, announced, 0, 0, true);
 				Note(seat, "lab", b);
 				Announce(new(0, "tool", seat, Tool: kind));
 				Private(seat, "lab", b);
 				break;
 			}
-			case InvestigationToolKind.Lab:
-			case InvestigationToolKind.Records: {
+			case InvestigationToolKind.QuestionA:
+			case InvestigationToolKind.QuestionB: {
 				var asked = Question(kind, move);
 				// The answer repeats the question, with `Negated` set when it does not hold in the
-				// true world. For a `RoomCount` question, `B` is instead replaced by the number of
+				// true world. For a `Count` question, `B` is instead replaced by the number of
 				// suspects whose location equals `A`.
 				var answer = asked with { Negated = !InvestigationLogic.Holds(asked, World, Public) };
-				if (asked.Kind == InvestigationFactKind.RoomCount) answer = asked with { B = World.Location.Count(l => l == asked.A) };
+				if (asked.Kind == InvestigationFactKind.Count) answer = asked with { B = World.Location.Count(l => l == asked.A) };
 				Note(seat, "official", answer);
 				Announce(new(0, "tool", seat, Tool: kind));
 				Private(seat, "official", answer);
 				break;
 			}
 			case InvestigationToolKind.Surveillance: Surveil(seat, move.Target, move.Deck); break;
-			case InvestigationToolKind.Tampering:
+			case InvestigationToolKind.Obstruction:
 				// The target is marked attacked even when the attack is blocked, so no one can
 				// attack them again until their own next turn.
 				_s.Attacked[move.Target] = true;
 				if (Shield(move.Target)) Announce(new(0, "tool", seat, Target: move.Target, Deck: move.Deck, Tool: kind, Blocked: true));
 				else { _s.Obstructed[move.Target] = (int)move.Deck; Announce(new(0, "tool", seat, Target: move.Target, Deck: move.Deck, Tool: kind)); }
 				break;
-			case InvestigationToolKind.FalseLead:
+			case InvestigationToolKind.Bait:
 				// Surveillance aimed at this seat will take this card instead of a random one.
 				_s.Bait[seat] = move.Card2;
 				Announce(new(0, "tool", seat));
 				Private(seat, "bait", Fact(move.Card2), move.Card2);
 				break;
-			case InvestigationToolKind.PublicRelease:
+			case InvestigationToolKind.TipOff:
 				_s.PublicFacts.Add(move.Card2);
 				Announce(new(0, "tool", seat, Tool: kind));
 				// Releasing a fact gives its player a replacement tool.
@@ -532,12 +532,12 @@ public sealed partial class InvestigationGame {
 		return null;
 	}
 	/// <summary>
-	/// Takes the first Protection token in the holder's hand into the discard. Tool ids are never
+	/// Takes the first Seal token in the holder's hand into the discard. Tool ids are never
 	/// negative, so -1 means there is none; `index` holds a tool id, not a position.
 	/// </summary>
 	private bool Shield(int target) {
 		// One protection token blocks one attack.
-		var index = _s.Hands[target].FirstOrDefault(t => ToolKind(t) == InvestigationToolKind.Protection, -1);
+		var index = _s.Hands[target].FirstOrDefault(t => ToolKind(t) == InvestigationToolKind.Seal, -1);
 		if (index < 0) return false;
 		_s.Hands[target].Remove(index);
 		_s.ToolDiscard.Add(index);
@@ -585,7 +585,7 @@ public sealed partial class InvestigationGame {
 		var knows = Logic.ProvesLiar(Logic.Knowledge(Provable(seat)), suspect);
 		// The public announcement gives the pair in ascending order, so it does not show which one
 		// was the suspect.
-		Announce(new InvestigationLastActionView(0, "confront", seat) with { Card = Math.Min(suspect, cover), Card2 = Math.Max(suspect, cover), Hit = knows });
+		Announce(new InvestigationLastActionView(0, "confront", seat) with { Suspect = Math.Min(suspect, cover), Suspect2 = Math.Max(suspect, cover), Accepted = knows });
 		if (!knows) { _s.Refused[seat]++; Private(seat, "confront", points: -1); return null; }
 		if (_s.ExposedRound[suspect] == 0) _s.ExposedRound[suspect] = Round;
 		// Worth 2 in the round a suspect is first exposed by anyone and 1 afterwards, with each
@@ -594,7 +594,7 @@ public sealed partial class InvestigationGame {
 		_s.ConfrontPoints[seat] += points;
 		_s.Proved[seat].Add(suspect);
 		// Record equality keeps a contradiction that was announced before from being added again.
-		var c = new InvestigationFact(InvestigationFactKind.Contradiction, Math.Min(suspect, cover), Math.Max(suspect, cover), 0, true);
+		var c = new InvestigationFact(InvestigationFactKind.Liars, Math.Min(suspect, cover), Math.Max(suspect, cover), 0, true);
 		if (!_s.Announcements.Contains(c)) _s.Announcements.Add(c);
 		Private(seat, "confront", card: suspect, points: points);
 		return null;
@@ -670,9 +670,9 @@ public sealed partial class InvestigationGame {
 		return _s.Phase switch {
 			Draw when _s.Obstructed[seat] >= 0 && _s.Decks[_s.Obstructed[seat]].Count > 0 => new(InvestigationMoveKind.Investigate, (InvestigationDeck)_s.Obstructed[seat]),
 			Draw => Enum.GetValues<InvestigationDeck>().Where(d => _s.Decks[(int)d].Count > 0).OrderBy(d => _s.Files[seat].Count(c => Fact(c).Deck == d)).ThenBy(d => d).Select(d => new InvestigationMove(InvestigationMoveKind.Investigate, d)).FirstOrDefault() ?? new(InvestigationMoveKind.Equip, 0),
-			Keep => new(InvestigationMoveKind.KeepCard, 0, _s.Drawn[0]),
-			KeepTool => new(InvestigationMoveKind.KeepCard, 0, _s.DrawnTools[0]),
-			Discard => new(InvestigationMoveKind.DiscardTool, 0, _s.Hands[seat][^1]),
+			Keep => new(InvestigationMoveKind.Keep, 0, _s.Drawn[0]),
+			KeepTool => new(InvestigationMoveKind.Keep, 0, _s.DrawnTools[0]),
+			Discard => new(InvestigationMoveKind.Discard, 0, _s.Hands[seat][^1]),
 			_ => new(InvestigationMoveKind.EndTurn, 0),
 		};
 	}
@@ -806,15 +806,15 @@ public sealed partial class InvestigationGame {
 			drawing ? _s.Drawn.Select(id => Card(id, "drawn")).ToArray() : [],
 			drawing ? _s.DrawnTools.Select(t => new InvestigationToolCardView(t, ToolKind(t))).ToArray() : [],
 			!mine ? [] : [.. _s.Proved[me]],
-			BaitCard: mine ? _s.Bait[me] : -1, Obstructed: mine ? ObstructedTo(me) : null,
-			Blackout: Blackout, MayUseTool: drawing && _s.UsedTool, CanConfront: drawing && _s.UsedConfrontation,
-			Sealed: mine ? _s.Seals[me] : null, Accusation: mine ? _s.Accusations[me] : null,
+			BaitCard: mine ? _s.Bait[me] : -1, ObstructedTo: mine ? ObstructedTo(me) : null,
+			BlackoutNow: Blackout, UsedTool: drawing && _s.UsedTool, UsedConfrontation: drawing && _s.UsedConfrontation,
+			MySeal: mine ? _s.Seals[me] : null, MyAccusation: mine ? _s.Accusations[me] : null,
 			Scores: Finished ? _s.Scores : [],
 			Winners: Finished ? _s.Winners : [],
 			WinnerIds: Finished ? _s.Winners.Select(seat => players.Single(p => p.SeatIndex == seat).ParticipantId).ToArray() : [],
 			Truth: truth,
 			AccusationDueAtUnixMs: IsAccusing ? accusationDueAtUnixMs : null,
-			LastAction: lastAction, RecentActions: recentActions, MyLastPrivateAction: mine ? _s.Private[me] : null,
+			LastAction: lastAction, RecentActions: recentActions, PrivateResult: mine ? _s.Private[me] : null,
 			Clock: clock);
 	}
 

@@ -25,8 +25,8 @@ public static class InvestigationGenerator
     public static InvestigationCaseData Generate(
         Func<int, int> random, InvestigationDifficulty difficulty, int players, bool eased = false)
     {
-        // Easing applies only at Dusk.
-        eased &= difficulty == InvestigationDifficulty.Dusk;
+        // Easing applies only at Standard.
+        eased &= difficulty == InvestigationDifficulty.Standard;
         // These three sizes, taken from the player count, set how many home, scene and motive
         // clues each pool holds.
         var (whereSize, sceneSize, motiveSize) = OnlineInvestigationRules.PoolSize(players);
@@ -54,9 +54,9 @@ public static class InvestigationGenerator
                 if (deduced is null || deduced.Value != world.Solution) continue;
                 // Minimal expects a pool that is already unique, which the checks above ensure.
                 var chain = Minimal(random, logic, pool);
-                if (difficulty == InvestigationDifficulty.Midnight)
+                if (difficulty == InvestigationDifficulty.Expert)
                 {
-                    // A midnight case needs at least six clues in its chain, and propagation alone
+                    // An expert case needs at least six clues in its chain, and propagation alone
                     // must not settle it.
                     if (chain.Length < 6) continue;
                     if (InvestigationLogic.Fixed(logic.Propagate(chain.Select(i => pool[i]).ToArray())) is not null)
@@ -83,8 +83,8 @@ public static class InvestigationGenerator
     static (InvestigationWorld, InvestigationPublic, InvestigationLogic)? Draft(
         Func<int, int> random, InvestigationDifficulty difficulty)
     {
-        // Twilight has no liar, which is marked by -1.
-        var honestTwilight = difficulty == InvestigationDifficulty.Twilight;
+        // Training has no liar, which is marked by -1.
+        var honestTwilight = difficulty == InvestigationDifficulty.Training;
         var culprit = random(4);
         var others = Enumerable.Range(0, 4).Where(x => x != culprit).ToArray();
         // The liar is never the culprit.
@@ -126,7 +126,7 @@ public static class InvestigationGenerator
         var pub = draftPub with { Statements = statements };
         var logic = new InvestigationLogic(pub, difficulty);
         // The worlds still consistent with the public claims, statements and capabilities must
-        // leave at least three possible culprits, or two at Twilight.
+        // leave at least three possible culprits, or two at Training.
         if (logic.Worlds.Select(w => w.Culprit).Distinct().Count() < (honestTwilight ? 2 : 3)) return null;
         // A speaker whose statement is false in every remaining world would give himself away.
         if (Enumerable.Range(0, 4).Any(x => logic.Worlds.All(w => w.Lied(x)))) return null;
@@ -134,7 +134,7 @@ public static class InvestigationGenerator
     }
 
     /// <summary>
-    /// Lists the sentences a speaker may say. Located, Missing, HolderNot and NotHolder never name
+    /// Lists the sentences a speaker may say. At, NotAt, Together and Apart never name
     /// the speaker himself. That gives 24 + 8 + 6 = 38 options.
     /// </summary>
     public static IEnumerable<InvestigationFact> SentenceOptions(int speaker)
@@ -143,76 +143,76 @@ public static class InvestigationGenerator
             for (var place = 1; place < 5; place++)
                 if (room != speaker)
                 {
-                    yield return new InvestigationFact(InvestigationFactKind.Located, room, place, 0, true, false);
-                    yield return new InvestigationFact(InvestigationFactKind.Missing, room, place, 0, true, false);
+                    yield return new InvestigationFact(InvestigationFactKind.At, room, place, 0, true, false);
+                    yield return new InvestigationFact(InvestigationFactKind.NotAt, room, place, 0, true, false);
                 }
         for (var place = 1; place < 5; place++)
         {
-            yield return new InvestigationFact(InvestigationFactKind.GoneFrom, place, 0, 0, true, false);
-            yield return new InvestigationFact(InvestigationFactKind.Moved, place, 0, 0, true, false);
+            yield return new InvestigationFact(InvestigationFactKind.Empty, place, 0, 0, true, false);
+            yield return new InvestigationFact(InvestigationFactKind.Occupied, place, 0, 0, true, false);
         }
         for (var negative = 0; negative < 4; negative++)
             for (var second = negative + 1; second < 4; second++)
                 if (negative != speaker && second != speaker)
                 {
-                    yield return new InvestigationFact(InvestigationFactKind.HolderNot, negative, second, 0, true, false);
-                    yield return new InvestigationFact(InvestigationFactKind.NotHolder, negative, second, 0, true, false);
+                    yield return new InvestigationFact(InvestigationFactKind.Together, negative, second, 0, true, false);
+                    yield return new InvestigationFact(InvestigationFactKind.Apart, negative, second, 0, true, false);
                 }
     }
 
     /// <summary>
     /// These are the people a sentence names, counted so that Draft can spread mentions evenly.
-    /// GoneFrom and Moved name nobody.
+    /// Empty and Occupied name nobody.
     /// </summary>
     static IEnumerable<int> Mentioned(InvestigationFact f) => f.Kind switch
     {
-        InvestigationFactKind.Located or InvestigationFactKind.Missing => [f.A],
-        InvestigationFactKind.HolderNot or InvestigationFactKind.NotHolder => [f.A, f.B],
+        InvestigationFactKind.At or InvestigationFactKind.NotAt => [f.A],
+        InvestigationFactKind.Together or InvestigationFactKind.Apart => [f.A, f.B],
         _ => [],
     };
 
     /// <summary>
     /// Lists the whole universe of clue facts, 148 in all. It includes kinds no speaker may say,
-    /// such as Held, Unlocked and Culprit.
+    /// such as Count, Trait and NotMethod.
     /// </summary>
     public static IEnumerable<InvestigationFact> Candidates()
     {
         for (var room = 0; room < 4; room++)
             for (var place = 1; place < 5; place++)
             {
-                yield return new(InvestigationFactKind.Located, room, place, 0, true, false);
-                yield return new(InvestigationFactKind.Missing, room, place, 0, true, false);
+                yield return new(InvestigationFactKind.At, room, place, 0, true, false);
+                yield return new(InvestigationFactKind.NotAt, room, place, 0, true, false);
             }
         for (var place = 1; place < 5; place++)
         {
-            yield return new(InvestigationFactKind.GoneFrom, place, 0, 0, true, false);
-            yield return new(InvestigationFactKind.Moved, place, 0, 0, true, false);
-            yield return new(InvestigationFactKind.Held, place, 1, 0, true, false);
-            yield return new(InvestigationFactKind.Held, place, 2, 0, true, false);
+            yield return new(InvestigationFactKind.Empty, place, 0, 0, true, false);
+            yield return new(InvestigationFactKind.Occupied, place, 0, 0, true, false);
+            yield return new(InvestigationFactKind.Count, place, 1, 0, true, false);
+            yield return new(InvestigationFactKind.Count, place, 2, 0, true, false);
         }
         for (var negative = 0; negative < 4; negative++)
             for (var second = negative + 1; second < 4; second++)
             {
-                yield return new(InvestigationFactKind.HolderNot, negative, second, 0, true, false);
-                yield return new(InvestigationFactKind.NotHolder, negative, second, 0, true, false);
+                yield return new(InvestigationFactKind.Together, negative, second, 0, true, false);
+                yield return new(InvestigationFactKind.Apart, negative, second, 0, true, false);
             }
         for (var first = 0; first < 2; first++)
             for (var second = 0; second < 2; second++)
-                yield return new(InvestigationFactKind.Unlocked, first, second, 0, true, false);
-        for (var place = 0; place < 4; place++) yield return new(InvestigationFactKind.Culprit, place, 0, 0, true, false);
+                yield return new(InvestigationFactKind.Trait, first, second, 0, true, false);
+        for (var place = 0; place < 4; place++) yield return new(InvestigationFactKind.NotMethod, place, 0, 0, true, false);
         for (var witness = 0; witness < 4; witness++)
         {
             for (var place = 0; place < 4; place++)
-                yield return new(InvestigationFactKind.WrongPlace, witness, place, 0, true, false);
+                yield return new(InvestigationFactKind.MotiveNot, witness, place, 0, true, false);
             for (var thing = 1; thing < 5; thing++)
             {
-                yield return new(InvestigationFactKind.Suspect, witness, thing, 0, true, false);
-                yield return new(InvestigationFactKind.CulpritChoice, witness, thing, 0, true, false);
+                yield return new(InvestigationFactKind.MotiveClaims, witness, thing, 0, true, false);
+                yield return new(InvestigationFactKind.MotiveSecret, witness, thing, 0, true, false);
             }
             for (var place = 0; place < 4; place++)
             {
-                yield return new(InvestigationFactKind.WhereNot, witness, place, 0, true, false);
-                yield return new(InvestigationFactKind.HolderIs, witness, place, 0, true, false);
+                yield return new(InvestigationFactKind.MotiveCan, witness, place, 0, true, false);
+                yield return new(InvestigationFactKind.MotiveCannot, witness, place, 0, true, false);
             }
         }
     }
@@ -245,24 +245,24 @@ public static class InvestigationGenerator
             if (InvestigationLogic.Count(knowledge!) == everything)
             {
                 // Certain and useless; kept only to pad the home deck.
-                if (fact.Deck is InvestigationDeck.Home) lists.Confirming.Add(fact);
+                if (fact.Deck is InvestigationDeck.Where) lists.Confirming.Add(fact);
                 continue;
             }
             if (worlds.Select(w => w.Culprit).Distinct().Count() == 1)
             {
                 // Names the culprit outright; kept only for the home deck.
-                if (fact.Deck is InvestigationDeck.Home) lists.Direct.Add(fact);
+                if (fact.Deck is InvestigationDeck.Where) lists.Direct.Add(fact);
                 continue;
             }
             // A scene fact that settles the method on its own is not used.
             if (fact.Deck is InvestigationDeck.Scene
                 && worlds.Select(w => w.Method).Distinct().Count() == 1) continue;
-            // Located facts become cameras whatever their deck. A Missing fact is a liar proof
+            // At facts become cameras whatever their deck. A NotAt fact is a liar proof
             // only when its place equals that person's claim.
-            if (fact.Kind is InvestigationFactKind.Located) lists.Cameras.Add(fact);
-            else if (fact.Kind is InvestigationFactKind.Missing && logic.Public.Claims[fact.A] == fact.B)
+            if (fact.Kind is InvestigationFactKind.At) lists.Cameras.Add(fact);
+            else if (fact.Kind is InvestigationFactKind.NotAt && logic.Public.Claims[fact.A] == fact.B)
                 lists.LiarProofs.Add(fact);
-            else if (fact.Deck is InvestigationDeck.Home) lists.Where.Add(fact);
+            else if (fact.Deck is InvestigationDeck.Where) lists.Where.Add(fact);
             else if (fact.Deck is InvestigationDeck.Scene) lists.Scene.Add(fact);
             else lists.Motive[fact.A].Add(fact);
         }
@@ -270,18 +270,18 @@ public static class InvestigationGenerator
     }
 
     /// <summary>
-    /// Relative odds of Pick choosing a fact. For example, Held at 13 is chosen over Moved at 5
+    /// Relative odds of Pick choosing a fact. For example, Count at 13 is chosen over Occupied at 5
     /// about 2.6 times as often, and unlisted kinds weigh 10.
     /// </summary>
     static int Weight(InvestigationFact f) => f.Kind switch
     {
-        InvestigationFactKind.Moved => 5,
-        InvestigationFactKind.Held => 13,
-        InvestigationFactKind.NotHolder => 8,
-        InvestigationFactKind.Unlocked => 12,
-        InvestigationFactKind.Culprit => 6,
-        InvestigationFactKind.Suspect => 12,
-        InvestigationFactKind.HolderIs => 8,
+        InvestigationFactKind.Occupied => 5,
+        InvestigationFactKind.Count => 13,
+        InvestigationFactKind.Apart => 8,
+        InvestigationFactKind.Trait => 12,
+        InvestigationFactKind.NotMethod => 6,
+        InvestigationFactKind.MotiveClaims => 12,
+        InvestigationFactKind.MotiveCannot => 8,
         _ => 10,
     };
 
@@ -293,16 +293,16 @@ public static class InvestigationGenerator
         InvestigationPublic pub, InvestigationDifficulty difficulty, int whereSize, int sceneSize, int motiveSize,
         bool eased = false)
     {
-        // Twilight uses two liar proofs, Dusk one (two when eased), and other difficulties none.
+        // Training uses two liar proofs, Standard one (two when eased), and other difficulties none.
         var liarProofs = difficulty switch
-        { InvestigationDifficulty.Twilight => 2, InvestigationDifficulty.Dusk => eased ? 2 : 1, _ => 0 };
-        var quiet = difficulty == InvestigationDifficulty.Twilight;
+        { InvestigationDifficulty.Training => 2, InvestigationDifficulty.Standard => eased ? 2 : 1, _ => 0 };
+        var quiet = difficulty == InvestigationDifficulty.Training;
         var cameras = Pick(random, usable.Cameras, quiet ? 3 : eased ? 2 : 1);
         var where = new List<InvestigationFact>();
         where.AddRange(cameras);
         where.AddRange(Pick(random, usable.LiarProofs, liarProofs));
         where.AddRange(Pick(random, usable.Where, whereSize - where.Count));
-        // Twilight pads with direct and confirming facts. If still short, it repeats its own facts
+        // Training pads with direct and confirming facts. If still short, it repeats its own facts
         // so the deck reaches full size.
         if (quiet)
         {

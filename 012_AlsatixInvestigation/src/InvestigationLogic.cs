@@ -57,7 +57,7 @@ public sealed class InvestigationLogic
     {
         foreach (var roles in Permutations())
         for (int culprit = 0; culprit < 4; culprit++)
-        foreach (int knave in difficulty == InvestigationDifficulty.Starter ? [-1] : Enumerable.Range(0, 4).Where(k => k != culprit))
+        foreach (int knave in difficulty == InvestigationDifficulty.Training ? [-1] : Enumerable.Range(0, 4).Where(k => k != culprit))
         foreach (int knaveLocation in knave >= 0 ? Enumerable.Range(1, 4).Where(p => p != pub.Claims[knave]) : [0])
         foreach (int method in Enumerable.Range(0, 4).Where(m => pub.CanUse(culprit, m)))
         {
@@ -73,23 +73,23 @@ public sealed class InvestigationLogic
         var l = w.Location;
         bool value = f.Kind switch
         {
-            InvestigationFactKind.LocationOf => l[f.A] == f.B,
-            InvestigationFactKind.NotLocationOf => l[f.A] != f.B,
-            InvestigationFactKind.LocationNot => !l.Contains(f.A),
-            InvestigationFactKind.LocationContains => l.Contains(f.A),
-            InvestigationFactKind.LocationCount => l.Count(x => x == f.A) == f.B,
-            InvestigationFactKind.SameLocationAs => l[f.A] == l[f.B],
-            InvestigationFactKind.DifferentLocationFrom => l[f.A] != l[f.B],
-            InvestigationFactKind.MotiveIs => OnlineInvestigationRules.Trait(w.Method, f.A) == f.B,
-            InvestigationFactKind.MotiveIsNot => w.Method != f.A,
-            InvestigationFactKind.HoldsObject => w.Holder(f.A) != f.B,
-            InvestigationFactKind.ObjectClaim => pub.Claims[w.Holder(f.A)] == f.B,
-            InvestigationFactKind.ObjectUseCapability => pub.CanUse(w.Holder(f.A), f.B),
-            InvestigationFactKind.ObjectCannotUseCapability => !pub.CanUse(w.Holder(f.A), f.B),
-            InvestigationFactKind.ObjectLocation => l[w.Holder(f.A)] == f.B,
-            InvestigationFactKind.ObjectOneOf => w.Holder(f.A) == f.B || w.Holder(f.A) == f.C,
-            InvestigationFactKind.SuspectLocation => ((l[f.B] == f.C) != (f.A == w.Culprit)) == f.Yes,
-            InvestigationFactKind.LiarInPair => w.Lied(f.A) || w.Lied(f.B),
+            InvestigationFactKind.At => l[f.A] == f.B,
+            InvestigationFactKind.NotAt => l[f.A] != f.B,
+            InvestigationFactKind.Empty => !l.Contains(f.A),
+            InvestigationFactKind.Occupied => l.Contains(f.A),
+            InvestigationFactKind.Count => l.Count(x => x == f.A) == f.B,
+            InvestigationFactKind.Together => l[f.A] == l[f.B],
+            InvestigationFactKind.Apart => l[f.A] != l[f.B],
+            InvestigationFactKind.Trait => OnlineInvestigationRules.Trait(w.Method, f.A) == f.B,
+            InvestigationFactKind.NotMethod => w.Method != f.A,
+            InvestigationFactKind.MotiveNot => w.Holder(f.A) != f.B,
+            InvestigationFactKind.MotiveClaims => pub.Claims[w.Holder(f.A)] == f.B,
+            InvestigationFactKind.MotiveCan => pub.CanUse(w.Holder(f.A), f.B),
+            InvestigationFactKind.MotiveCannot => !pub.CanUse(w.Holder(f.A), f.B),
+            InvestigationFactKind.MotiveSecret => l[w.Holder(f.A)] == f.B,
+            InvestigationFactKind.MotiveAmong => w.Holder(f.A) == f.B || w.Holder(f.A) == f.C,
+            InvestigationFactKind.Answer => ((l[f.B] == f.C) != (f.A == w.Culprit)) == f.Yes,
+            InvestigationFactKind.Liars => w.Lied(f.A) || w.Lied(f.B),
             _ => throw new ArgumentOutOfRangeException(nameof(f)),
         };
         // Negated flips the computed truth value.
@@ -138,7 +138,7 @@ public sealed class InvestigationLogic
         if (forcedCulprit >= 0) dom[forcedCulprit] = 1 << C;
         foreach (int suspect in notCulprit ?? []) dom[suspect] &= ~(1 << C);
         var claims = Public.Claims;
-        bool training = Difficulty == InvestigationDifficulty.Starter;
+        bool training = Difficulty == InvestigationDifficulty.Training;
         var cons = new List<Constraint>();
         for (int s = 0; s < 4; s++)
         {
@@ -236,23 +236,23 @@ public sealed class InvestigationLogic
         var claims = Public.Claims;
         return f.Kind switch
         {
-            InvestigationFactKind.LocationOf => ([Loc + f.A], v => v[0] == f.B),
-            InvestigationFactKind.NotLocationOf => ([Loc + f.A], v => v[0] != f.B),
-            InvestigationFactKind.LocationNot => (locations, v => !v.Contains(f.A)),
-            InvestigationFactKind.LocationContains => (locations, v => v.Contains(f.A)),
-            InvestigationFactKind.LocationCount => (locations, v => v.Count(x => x == f.A) == f.B),
-            InvestigationFactKind.SameLocationAs => ([Loc + f.A, Loc + f.B], v => v[0] == v[1]),
-            InvestigationFactKind.DifferentLocationFrom => ([Loc + f.A, Loc + f.B], v => v[0] != v[1]),
-            InvestigationFactKind.MotiveIs => ([Mu], v => OnlineInvestigationRules.Trait(v[0], f.A) == f.B),
-            InvestigationFactKind.MotiveIsNot => ([Mu], v => v[0] != f.A),
-            InvestigationFactKind.HoldsObject => ([Hold + f.A], v => v[0] != f.B),
-            InvestigationFactKind.ObjectClaim => ([Hold + f.A], v => claims[v[0]] == f.B),
-            InvestigationFactKind.ObjectUseCapability => ([Hold + f.A], v => Public.CanUse(v[0], f.B)),
-            InvestigationFactKind.ObjectCannotUseCapability => ([Hold + f.A], v => !Public.CanUse(v[0], f.B)),
-            InvestigationFactKind.ObjectLocation => ([Hold + f.A, ..locations], v => v[1 + v[0]] == f.B),
-            InvestigationFactKind.ObjectOneOf => ([Hold + f.A], v => v[0] == f.B || v[0] == f.C),
-            InvestigationFactKind.SuspectLocation => ([f.A, Loc + f.B], v => ((v[1] == f.C) != (v[0] == C)) == f.Yes),
-            InvestigationFactKind.LiarInPair => ([f.A, f.B], v => v[0] != H || v[1] != H),
+            InvestigationFactKind.At => ([Loc + f.A], v => v[0] == f.B),
+            InvestigationFactKind.NotAt => ([Loc + f.A], v => v[0] != f.B),
+            InvestigationFactKind.Empty => (locations, v => !v.Contains(f.A)),
+            InvestigationFactKind.Occupied => (locations, v => v.Contains(f.A)),
+            InvestigationFactKind.Count => (locations, v => v.Count(x => x == f.A) == f.B),
+            InvestigationFactKind.Together => ([Loc + f.A, Loc + f.B], v => v[0] == v[1]),
+            InvestigationFactKind.Apart => ([Loc + f.A, Loc + f.B], v => v[0] != v[1]),
+            InvestigationFactKind.Trait => ([Mu], v => OnlineInvestigationRules.Trait(v[0], f.A) == f.B),
+            InvestigationFactKind.NotMethod => ([Mu], v => v[0] != f.A),
+            InvestigationFactKind.MotiveNot => ([Hold + f.A], v => v[0] != f.B),
+            InvestigationFactKind.MotiveClaims => ([Hold + f.A], v => claims[v[0]] == f.B),
+            InvestigationFactKind.MotiveCan => ([Hold + f.A], v => Public.CanUse(v[0], f.B)),
+            InvestigationFactKind.MotiveCannot => ([Hold + f.A], v => !Public.CanUse(v[0], f.B)),
+            InvestigationFactKind.MotiveSecret => ([Hold + f.A, ..locations], v => v[1 + v[0]] == f.B),
+            InvestigationFactKind.MotiveAmong => ([Hold + f.A], v => v[0] == f.B || v[0] == f.C),
+            InvestigationFactKind.Answer => ([f.A, Loc + f.B], v => ((v[1] == f.C) != (v[0] == C)) == f.Yes),
+            InvestigationFactKind.Liars => ([f.A, f.B], v => v[0] != H || v[1] != H),
             _ => throw new ArgumentOutOfRangeException(nameof(f)),
         };
     }

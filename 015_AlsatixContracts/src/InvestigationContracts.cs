@@ -17,15 +17,15 @@ public sealed record InvestigationFact(InvestigationFactKind Kind, int A = 0, in
 	bool Yes = true, bool Negated = false)
 {
 	/// <summary>
-	/// Sorting relies on the enum's numeric order: CulpritIs through SealedAt go to Scene, MotiveOf
-	/// through ProtectedMotive go to Motive, and every other kind goes to Where. A member added
+	/// Sorting relies on the enum's numeric order: Trait through NotMethod go to Scene, MotiveNot
+	/// through MotiveAmong go to Motive, and every other kind goes to Where. A member added
 	/// between those bounds changes deck. JSON ignores this property because it is derived from
 	/// Kind.
 	/// </summary>
-	[JsonIgnore] public InvestigationDeck Deck => Kind is >= InvestigationFactKind.CulpritIs
-		and <= InvestigationFactKind.SealedAt ? InvestigationDeck.Scene :
-		Kind is >= InvestigationFactKind.MotiveOf
-		and <= InvestigationFactKind.ProtectedMotive ? InvestigationDeck.Motive : InvestigationDeck.Where;
+	[JsonIgnore] public InvestigationDeck Deck => Kind is >= InvestigationFactKind.Trait
+		and <= InvestigationFactKind.NotMethod ? InvestigationDeck.Scene :
+		Kind is >= InvestigationFactKind.MotiveNot
+		and <= InvestigationFactKind.MotiveAmong ? InvestigationDeck.Motive : InvestigationDeck.Where;
 }
 
 public static class OnlineInvestigationRules

@@ -88,11 +88,7 @@ public enum InvestigationFactKind
     MotiveSecret,
     MotiveAmong,
     Answer,
-    Liars,
-    CulpritIs,
-    SealedAt,
-    MotiveOf,
-    ProtectedMotive
+    Liars
 }
 
 /// <summary>
