@@ -47,6 +47,13 @@ public sealed class CouncilClient : IDisposable
     public Task<CouncilResult> CommandAsync(CouncilCommand request, CancellationToken ct = default)
         => Send<CouncilResult>(HttpMethod.Post, "command", request, ct);
 
+    /// <summary>Sends one attempt of a command; the attempt id is the caller's own record.</summary>
+    public Task<CouncilResult> CommandAsync(CouncilCommand request, string attemptId, CancellationToken ct = default)
+        => CommandAsync(request, ct);
+
+    /// <summary>Whether the server asked for the request to be tried again later.</summary>
+    public static bool IsTransient(CouncilClientException error) => error.RetryAfter is not null;
+
     public Task<JsonElement> HeartbeatAsync(Guid id, CancellationToken ct = default)
         => Send<JsonElement>(HttpMethod.Post, $"{id:D}/heartbeat", null, ct);
 
@@ -133,4 +140,13 @@ public sealed class CouncilClientException : Exception
 {
     public CouncilClientException(string code) : base(code) => Code = code;
     public string Code { get; }
+    public CouncilDelivery Delivery { get; init; }
+    public TimeSpan? RetryAfter { get; init; }
+}
+
+/// <summary>Whether the server took a command whose reply failed.</summary>
+public enum CouncilDelivery
+{
+    Unknown,
+    Accepted
 }

@@ -222,6 +222,21 @@ public sealed partial class PlatformSession : IAsyncDisposable
                     }
                 }
             }
+            else if (OnlineInvestigationRules.Supports(Queue?.Preferences?.RulesVersion))
+            {
+                var snap = await _transport.InvokeAsync<InvestigationSnapshot>(HubMethods.GetInvestigation, [m], token).ConfigureAwait(false);
+                if (snap is not null && snap.View.MatchId == m)
+                {
+                    var current = InvestigationSnapshot;
+                    if (current is null || current.View.MatchId != m
+                        || (current.Version <= snap.Version && (current.Version != snap.Version || !current.View.Players.SequenceEqual(snap.View.Players))))
+                    {
+                        ClearSnapshots();
+                        InvestigationSnapshot = snap;
+                        RaiseChanged();
+                    }
+                }
+            }
             else if (OnlineRaceRules.Supports(Queue?.Preferences?.RulesVersion))
             {
                 var snap = await _transport.InvokeAsync<RaceSnapshot>(HubMethods.GetRace, [m], token).ConfigureAwait(false);

@@ -90,7 +90,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
             queueResult = await _transport.InvokeAsync<QueueResult>(SessionActionNames.GetQueueStatus, [null], token).ConfigureAwait(false);
             if (queueResult.Outcome == QueueOutcome.NotFound && PendingCommand is null)
             {
-                Queue = null; _matchId = _ticketId = null; Snapshot = null; ChessSnapshot = null; RaceSnapshot = null; FarkleSnapshot = null; SplendorSnapshot = null; NinetyNineSnapshot = null; ScopaSnapshot = null; EstimationSnapshot = null; MilleBornesSnapshot = null; JackarooSnapshot = null; BackgammonSnapshot = null; RaiseChanged();
+                Queue = null; _matchId = _ticketId = null; Snapshot = null; ChessSnapshot = null; RaceSnapshot = null; FarkleSnapshot = null; SplendorSnapshot = null; NinetyNineSnapshot = null; ScopaSnapshot = null; EstimationSnapshot = null; MilleBornesSnapshot = null; JackarooSnapshot = null; BackgammonSnapshot = null; InvestigationSnapshot = null; RaiseChanged();
             }
         }
         ApplyQueue(queueResult);

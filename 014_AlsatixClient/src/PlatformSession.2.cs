@@ -53,6 +53,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         SplendorSnapshot = null;
         FarkleSnapshot = null;
         BackgammonSnapshot = null;
+        InvestigationSnapshot = null;
     }
 
     public TableGiftRequest? PendingTableGift { get; private set; }

@@ -120,6 +120,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         : SplendorSnapshot is { } splendor ? TableMatchBindings.From(splendor)
         : FarkleSnapshot is { } farkle ? TableMatchBindings.From(farkle)
         : BackgammonSnapshot is { } backgammon ? TableMatchBindings.From(backgammon)
+        : InvestigationSnapshot is { } investigation ? InvestigationBinding(investigation)
         : null;
 
     public ClientSessionCheckpoint CaptureCheckpoint() => new(_ticketId, _matchId, _pendingJoin, PendingCommand,

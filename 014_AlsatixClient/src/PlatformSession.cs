@@ -18,13 +18,13 @@ public sealed partial class PlatformSession : IAsyncDisposable
         var turnChanged = _ticketId != ticket.TicketId || Queue?.TicketId != ticket.TicketId;
         Queue = ticket; _ticketId = ticket.TicketId;
         if (_pendingJoin?.TicketId == ticket.TicketId) _pendingJoin = null;
-        if (ticket.MatchId is { } id) { if (_matchId != id) { Snapshot = null; ChessSnapshot = null; RaceSnapshot = null; JackarooSnapshot = null; NinetyNineSnapshot = null; ScopaSnapshot = null; EstimationSnapshot = null; MilleBornesSnapshot = null; SplendorSnapshot = null; FarkleSnapshot = null; BackgammonSnapshot = null; } _matchId = id; }
+        if (ticket.MatchId is { } id) { if (_matchId != id) { Snapshot = null; ChessSnapshot = null; RaceSnapshot = null; JackarooSnapshot = null; NinetyNineSnapshot = null; ScopaSnapshot = null; EstimationSnapshot = null; MilleBornesSnapshot = null; SplendorSnapshot = null; FarkleSnapshot = null; BackgammonSnapshot = null; InvestigationSnapshot = null; } _matchId = id; }
         else if (turnChanged || ticket.Status is QueueTicketStatus.Cancelled or QueueTicketStatus.Expired)
         {
             Snapshot = null; ChessSnapshot = null; RaceSnapshot = null; JackarooSnapshot = null;
             NinetyNineSnapshot = null; ScopaSnapshot = null; EstimationSnapshot = null;
             MilleBornesSnapshot = null; SplendorSnapshot = null; FarkleSnapshot = null;
-            BackgammonSnapshot = null; _matchId = null;
+            BackgammonSnapshot = null; InvestigationSnapshot = null; _matchId = null;
         }
         RaiseChanged();
     }
@@ -144,6 +144,11 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 case CommandTypes.BackgammonApply when BackgammonSnapshot is { } current && Follows(result, current.Version, current.View.MatchId, out var applied):
                     if (MergeReply<BackgammonView>(reply, current.View) is { } backgammon && SameMatchAndTeam(backgammon.MatchId, backgammon.ViewerId, current.View.MatchId, current.View.ViewerId))
                         BackgammonSnapshot = new BackgammonSnapshot(applied, backgammon);
+                    else return false;
+                    break;
+                case CommandTypes.InvestigationApply when InvestigationSnapshot is { } current && Follows(result, current.Version, current.View.MatchId, out var applied):
+                    if (MergeReply<InvestigationView>(reply, current.View) is { } investigation && SameMatchAndTeam(investigation.MatchId, investigation.ViewerId, current.View.MatchId, current.View.ViewerId))
+                        InvestigationSnapshot = new InvestigationSnapshot(applied, investigation);
                     else return false;
                     break;
                 default: return false;

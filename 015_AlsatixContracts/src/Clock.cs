@@ -10,6 +10,9 @@ public sealed record GameClock(
     long AutomaticMoves = 0,
     long? PausedMilliseconds = null)
 {
+    /// <summary>Controls that give each player a clock of their own (the chess ones).</summary>
+    public const string PlayerClockControlPrefix = "chess";
+
     public long? DueUnixMs => Deadline?.ToUnixTimeMilliseconds();
 }
 
@@ -17,6 +20,14 @@ public sealed record PlayerClock(Guid PlayerId, long Milliseconds);
 
 public static class GameTimeControls
 {
+    public const string NoLimit = "none";
+    public const string Move30 = "move-30";
+    public const string Move60 = "move-60";
+    public const string Move90 = "move-90";
+    public const string Chess5 = "chess-300";
+    public const string Chess10 = "chess-600";
+    public const string Chess15Increment = "chess-900-5";
+
     public static string[] Codes(bool chess) => chess
         ? ["none", "chess-300", "chess-600", "chess-900-5"]
         : ["none", "move-30", "move-60", "move-90"];

@@ -7,7 +7,7 @@ namespace Alsatix.Contracts;
 public enum CommunityAction
 {
     Message, Read, Preferences, Report, InviteCouncil, DismissInvitation,
-    InviteCouncilMany, Gift, ProfileGift, React, Delivered
+    InviteCouncilMany, Gift, ProfileGift, React, Delivered, DeleteForMe, DeleteForEveryone
 }
 
 public static class CommunityLimits

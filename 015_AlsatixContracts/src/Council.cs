@@ -6,6 +6,9 @@ public static class CouncilProgressCatalog
 {
     public const string PolicyVersion = "revo-council-progress-v1";
     public const string Header = "X-Revo-Council-Progress";
+    public const string TextTask = "texts", VoiceTask = "voice", InvitationTask = "invitations", GoldTask = "gold", DiamondTask = "diamonds";
+    public const string DailyRewardPrefix = "daily", LevelRewardPrefix = "level", ClubTaskRewardPrefix = "club";
+    public const string ClubTaskPersonal = "personal", ClubTaskTeam = "team", PersonalRewardNamePrefix = "Personal reward ";
     public const int MaxLevel = 30;
     public const int MaxRoomLevel = 60;
     public static long MemberThreshold(int level) => checked(100L * (level - 1) * (level - 1));

@@ -30,4 +30,8 @@ public sealed record CouncilCommand(
     long? ExpectedDiamonds = null,
     CouncilLifecycleConfirmation? Lifecycle = null,
     long? ReplyTo = null
-);
+)
+{
+    public DateTimeOffset? RequestedAt { get; init; }
+    public bool AlreadyConfirmed { get; init; }
+}

@@ -56,7 +56,15 @@ public enum CouncilAction
     RestoreRoom,
     InviteSeat,
     CancelSeatInvite,
-    AnswerSeatInvite
+    AnswerSeatInvite,
+    MediaPlay,
+    MediaPause,
+    MediaReplace,
+    ActivityStart,
+    ActivityCommit,
+    ImposterStart,
+    ImposterSelect,
+    ImposterDescribe
 }
 
 public static class CouncilMute

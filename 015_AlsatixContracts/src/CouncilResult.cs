@@ -10,7 +10,9 @@ public sealed record CouncilResult(
     string Outcome,
     Guid CouncilId,
     long Version = 0,
-    CouncilVoiceTicket? Voice = null
+    CouncilVoiceTicket? Voice = null,
+    CouncilSeatInvite? SeatInvite = null,
+    bool SeatInviteEnded = false
 )
 {
     public bool Success => Outcome is "Accepted" or "Replayed";

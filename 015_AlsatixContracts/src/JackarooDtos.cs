@@ -16,7 +16,10 @@ public sealed record JackarooShortcutView(int From, int To);
 /// <summary>The last logged action, for the ticker line.</summary>
 public sealed record JackarooLastActionView(
     long Sequence, string Kind, int Player,
-    int? CardId = null, JackarooPlay? Play = null, int Captured = 0, bool Bonus = false, int? WinnerTeam = null);
+    int? CardId = null, JackarooPlay? Play = null, int Captured = 0, bool Bonus = false, int? WinnerTeam = null)
+{
+    public const string KindExchange = "exchange";
+}
 
 /// <summary>One player seated at the table.</summary>
 public sealed record JackarooPlayerView(

@@ -21,4 +21,10 @@ public sealed record JackarooView(
     JackarooLastActionView? LastAction,
     IReadOnlyList<JackarooLastActionView> RecentActions,
     IReadOnlyList<JackarooShortcutView>? Shortcuts = null,
-    GameClock? Clock = null);
+    GameClock? Clock = null)
+{
+    public const string StatusWaiting = "Waiting";
+    public const string StatusPlaying = "Playing";
+    public const string StatusFinished = "Finished";
+    public const string StatusCancelled = "Cancelled";
+}

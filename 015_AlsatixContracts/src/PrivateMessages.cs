@@ -14,6 +14,7 @@ public sealed record PrivateMessage(
 {
     public PrivateMessageQuote? Reply { get; init; }
     public PrivateMessageReaction[] Reactions { get; init; } = [];
+    public bool Deleted { get; init; }
 }
 
 public sealed record PrivateMessageQuote(long Sequence, Guid Sender, string Text, string Kind,

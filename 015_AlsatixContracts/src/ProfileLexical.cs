@@ -52,6 +52,12 @@ public sealed record ProfileShowcase(ProfileGift[] Gifts, bool CanSendGift);
 
 public static class ProfileBadges
 {
+    public const string LevelApprovalPrefix = "level-title-";
+    public const string PositiveFamily = "wins";
+    public const string HumanFamily = "journey";
+    public const string WinnerFamily = "victories";
+    public const string VarietyFamily = "variety";
+
     public static ProfileBadge[] For(PlayerProfileView profile)
     {
         var juniorPlayedCount = profile.Stats.Sum(stats => Math.Max(0, stats.Played - stats.Withdrawals));

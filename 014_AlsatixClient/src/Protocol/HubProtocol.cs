@@ -25,6 +25,7 @@ public static class HubMethods
     public const string GetSplendor = "GetSplendor";
     public const string GetFarkle = "GetFarkle";
     public const string GetBackgammon = "GetBackgammon";
+    public const string GetInvestigation = "GetInvestigation";
 }
 
 public static class PlatformHubMethods
@@ -40,6 +41,8 @@ public static class PlatformEndpointContract
 {
     public const string JoinQueue = "JoinQueue";
     public const string AcknowledgeQueueCancellation = "AcknowledgeQueueCancellation";
+    public const string Cancel = "Cancel";
+    public const string Withdraw = "Withdraw";
 }
 
 public static class SessionActionNames
@@ -68,6 +71,7 @@ public static class AlsatixHubContract
     public const string StartTeamSearch = "StartTeamSearch";
     public const string CancelTeamSearch = "CancelTeamSearch";
     public const string GetTableReactions = "GetTableReactions";
+    public const string ReadTeam = "ReadTeam";
 }
 
 /// <summary>The command types a <see cref="Alsatix.Contracts.CommandRequest"/> carries, one per game.</summary>
@@ -84,6 +88,7 @@ public static class CommandTypes
     public const string SplendorApply = "SplendorApply";
     public const string JackarooApply = "JackarooApply";
     public const string BackgammonApply = "BackgammonApply";
+    public const string InvestigationApply = "InvestigationApply";
 }
 
 public static class AlsatixCommands
