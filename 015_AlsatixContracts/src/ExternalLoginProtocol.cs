@@ -7,6 +7,10 @@ public static class ExternalLoginProtocol
 {
     public const string MobileCallback = "net.alsatix.auth://callback";
 
+    /// <summary>Query names of the browser's return to the app: the state it was given and the one-time exchange handle.</summary>
+    public const string ReturnState = "state";
+    public const string Exchange = "exchange";
+
     public static string RandomSecret()
     {
         return Convert.ToHexString(RandomNumberGenerator.GetBytes(32));

@@ -27,6 +27,8 @@ public static class NotificationKinds
         _ => null,
     };
 
+    public const string Message = "message";
+    public const string GroupMessage = "group_message";
     public const string Preview = "message_preview";
 
     // The switches settings offers, in screen order.

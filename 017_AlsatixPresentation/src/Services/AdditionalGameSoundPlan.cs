@@ -19,7 +19,7 @@ namespace Alsatix.Presentation.Services;
 public static class AdditionalGameSoundPlan
 {
     /// <summary>
-    /// The spread takes every enum value from DisplayClick through DisplayNotification inclusive,
+    /// The spread takes every enum value from FarkleSingleOne through SplendorGem3 inclusive,
     /// so it depends on declaration order: a value declared between those two joins this list
     /// automatically.
     /// </summary>
@@ -43,7 +43,7 @@ public static class AdditionalGameSoundPlan
             GameSound.CueReserve,
             GameSound.CueBank,
             GameSound.CueHotDice,
-            .. Enum.GetValues<GameSound>().Where(static sound => sound is >= GameSound.DisplayClick and <= GameSound.DisplayNotification),
+            .. Enum.GetValues<GameSound>().Where(static sound => sound is >= GameSound.FarkleSingleOne and <= GameSound.SplendorGem3),
             GameSound.NinetyNineReverse,
         ];
 
@@ -120,8 +120,8 @@ public static class AdditionalGameSoundPlan
             var loss = viewerSeat >= 0 && viewerSeat < losses.Length ? losses[viewerSeat] : 0;
             // The viewer's own loss picks the tier first: 2 or more is heavy, 1 is light. If the
             // viewer lost nothing or is unseated, the table maximum decides. For example, losses
-            // [0,3] with the viewer at seat 0 give loss 0 and max 3, so ScoreHeavy.
-            steps.Add(GameBoardSoundCatalog.Step(loss >= 2 ? GameSound.ScoreHeavy : loss == 1 ? GameSound.ScoreLight : losses.Max() >= 2 ? GameSound.ScoreHeavy : GameSound.ScoreMedium));
+            // [0,3] with the viewer at seat 0 give loss 0 and max 3, so NinetyNineLoseTwo.
+            steps.Add(GameBoardSoundCatalog.Step(loss >= 2 ? GameSound.NinetyNineLoseTwo : loss == 1 ? GameSound.NinetyNineLoseYou : losses.Max() >= 2 ? GameSound.NinetyNineLoseTwo : GameSound.NinetyNineLoseOther));
         }
 
         if (after.Status == MatchStatus.Completed)
@@ -189,11 +189,11 @@ public static class AdditionalGameSoundPlan
 
         if (action.Move is { } move)
         {
-            // Any move kind other than Estimate or Choose falls back to the step sound.
+            // Any move kind other than Estimate or Call falls back to the step sound.
             steps.Add(move.Kind switch
             {
                 EstimationMoveKind.Estimate => new(GameSound.DominoPass, 450),
-                EstimationMoveKind.Choose => new(GameSound.JackarooCard, 450),
+                EstimationMoveKind.Call => new(GameSound.JackarooCard, 450),
                 _ => new(GameSound.BackgammonStep, 450),
             });
             // CallerSet and TrickWinner add cues only when the action also carries a move.
@@ -274,10 +274,10 @@ public static class AdditionalGameSoundPlan
                 Add(InvestigationStep(GameSound.InvestigationConfront), action);
                 // A refused accusation stops after the refusal sound. An accepted one adds the
                 // point cue, and adds the first-exposed cue only if the earlier snapshot had no
-                // FirstExposed announcement.
+                // Liars announcement.
                 if (!action.Accepted) { Add(InvestigationStep(GameSound.InvestigationRefused), action); break; }
                 Add(InvestigationStep(GameSound.InvestigationPointGained), action);
-                if (!before.Announcements.Any(static fact => fact.Kind == InvestigationFactKind.FirstExposed))
+                if (!before.Announcements.Any(static fact => fact.Kind == InvestigationFactKind.Liars))
                     Add(InvestigationStep(GameSound.InvestigationFirstExposed), action);
                 break;
             case Alsatix.Presentation.ViewModels.Actions.InvestigationExpose:
@@ -329,11 +329,11 @@ public static class AdditionalGameSoundPlan
         {
             // Gem takes rotate through three gem sounds by sequence; reserving and buying play the
             // card sound.
-            steps.Add(play.Kind is SplendorMoveKind.TakeDifferent or SplendorMoveKind.TakeTwo
+            steps.Add(play.Kind is SplendorMoveKind.Take
                 ? GameBoardSoundCatalog.Step(SplendorGems[(int)(after.LastAction.Sequence % SplendorGems.Length)])
                 : new(GameSound.JackarooCard, 700));
             if (play.Kind == SplendorMoveKind.Reserve) steps.Add(SupplementalSoundCatalog.Step(GameSound.CueReserve));
-            if (play.Kind == SplendorMoveKind.BuyReserved) steps.Add(SupplementalSoundCatalog.Step(GameSound.CueScore));
+            if (play.Kind == SplendorMoveKind.Buy) steps.Add(SupplementalSoundCatalog.Step(GameSound.CueScore));
         }
         // A noble counts as new when it is missing from the same participant's earlier list, with
         // null lists treated as empty. Before [A] and after [A,B] plays the bonus.
@@ -367,14 +367,14 @@ public static class AdditionalGameSoundPlan
         }
         else if (action.Play is not null)
         {
-            // Keep asks the catalog for a sound from the after-state dice and the kept mask. Every
+            // Select asks the catalog for a sound from the after-state dice and the kept mask. Every
             // other non-roll kind, including Bank, plays the step sound.
-            steps.Add(action.Play.Kind == FarkleMoveKind.Keep
+            steps.Add(action.Play.Kind == FarkleMoveKind.Select
                 ? GameBoardSoundCatalog.Step(GameBoardSoundCatalog.FarkleSet(after.Dice, action.Play.Mask))
                 : new(GameSound.BackgammonStep, 450));
             if (action.Play.Kind == FarkleMoveKind.Bank)
                 steps.Add(GameBoardSoundCatalog.Step(FarkleBanks[(int)(action.Sequence % FarkleBanks.Length)]));
-            if (action.Play.Kind == FarkleMoveKind.Keep && action.HotDice) steps.Add(GameBoardSoundCatalog.Step(GameSound.FarkleHotDice));
+            if (action.Play.Kind == FarkleMoveKind.Select && action.HotDice) steps.Add(GameBoardSoundCatalog.Step(GameSound.FarkleHotDice));
         }
         if (after.Status == MatchStatus.Completed)
         {

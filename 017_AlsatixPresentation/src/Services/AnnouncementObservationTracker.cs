@@ -1,5 +1,3 @@
-using Alsatix.Presentation.Localization;
-
 namespace Alsatix.Presentation.Services;
 
 /// <summary>

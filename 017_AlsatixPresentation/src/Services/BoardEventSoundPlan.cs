@@ -17,17 +17,17 @@ public static class BoardEventSoundPlan {
 		if (before.MatchId != after.MatchId || before.ViewerId != after.ViewerId || after.LastAction is not { } action
 			|| action.Sequence != (before.LastAction?.Sequence ?? 0L) + 1L) return [];
 		var steps = new System.Collections.Generic.List<GameSoundStep>();
-		if (action.Kind == om.apj.Dx()) steps.Add(new GameSoundStep(action.Golden ? GameSound.BackgammonGolden : GameSound.BackgammonRoll, action.Golden ? 2000 : 500, 1));
+		if (action.Kind == om.apj.Dx()) steps.Add(new GameSoundStep(action.Golden ? GameSound.MagicDice : GameSound.Dice, action.Golden ? 2000 : 500, 1));
 		else if (action.Kind == om.apj.DY() && action.Move is { } move) {
 			steps.Add(action.Locked ? GameBoardSoundCatalog.Step(GameSound.BackgammonLock)
-				: new GameSoundStep(action.Hit ? GameSound.BackgammonHit : GameSound.BackgammonMove, action.Hit ? 700 : 180, 1));
+				: new GameSoundStep(action.Hit ? GameSound.BackgammonHit : GameSound.BackgammonStep, action.Hit ? 700 : 180, 1));
 			if (move.From == 0) steps.Add(BoardSoundCatalog.Step(GameSound.CueReenter));
 			if (move.To == 25) steps.Add(BoardSoundCatalog.Step(GameSound.CueBearOff));
 		}
 		if (action.RoundPoints is not null && after.Status == om.apj.Q()) steps.Add(BoardSoundCatalog.Step(GameSound.CueRound));
 		if (after.Status == om.apj.BG() && before.Status != om.apj.BG()) {
 			int? seat = after.Players.FirstOrDefault(p => p.ParticipantId == after.ViewerId)?.SeatIndex;
-			steps.Add(new GameSoundStep(seat is null ? GameSound.BackgammonNeutral : after.Winner == seat ? GameSound.GameWon : GameSound.GameLost, 1600, 1));
+			steps.Add(new GameSoundStep(seat is null ? GameSound.CueRound : after.Winner == seat ? GameSound.Win : GameSound.Lose, 1600, 1));
 		}
 		else if (after.Status == om.apj.Q() && after.CurrentPlayer != action.Player && after.RemainingDice.Length == 0 && (action.Kind == om.apj.Dx() || (action.Kind == om.apj.DY() && before.CurrentPlayer == action.Player && before.RemainingDice.Length > 1)))
 			steps.Add(BoardSoundCatalog.Step(GameSound.CueBlocked));

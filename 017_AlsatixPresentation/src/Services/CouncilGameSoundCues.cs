@@ -63,7 +63,7 @@ public static class CouncilGameSoundCues
         {
             if (!before.TicTacToe.Board.SequenceEqual(tic.Board))
                 cues.Add(tic.LastMove is { } square && tic.Board.ElementAtOrDefault(square) == 2
-                    ? GameSound.GameTicTacToeO : GameSound.GameTicTacToeX);
+                    ? GameSound.SalonXoMark2 : GameSound.SalonXoMark1);
             PhaseChanged(ticBefore.Phase, tic.Phase);
             if (tic.Phase == ActivityPhase.Open)
                 TurnChanged(ticBefore.Phase == ActivityPhase.Open ? ticBefore.Players.ElementAtOrDefault(ticBefore.Turn)?.PlayerId : null,
@@ -102,8 +102,8 @@ public static class CouncilGameSoundCues
         {
             if (croc.LastMove is { } crocMove && crocMove.Step > (croBefore.LastMove?.Step ?? -1))
             {
-                if (crocMove.Result == CrocodileResult.Bite) { cues.Add(GameSound.SalonCrocodileBite); scene = true; }
-                else cues.Add(crocMove.Tooth is not null ? GameSound.SalonCrocodileEarned : GameSound.CrocodileFeed);
+                if (crocMove.Result == CrocodileActivity.Bite) { cues.Add(GameSound.SalonCrocodileBite); scene = true; }
+                else cues.Add(crocMove.Tooth is not null ? GameSound.SalonCrocodileTooth : GameSound.CrocodileFeed);
             }
             PhaseChanged(croBefore.Phase, croc.Phase);
             TurnChanged(croBefore.Current, croc.Current);

@@ -4,6 +4,10 @@ namespace Alsatix.Presentation.Services;
 
 public static partial class CouncilRights
 {
+    public static bool May(CouncilSnapshot s, CouncilPermission permission) =>
+        s.IsOwner || s.Members.FirstOrDefault(a => a.PlayerId == s.ViewerId)?.Role == CouncilRole.Moderator
+            && (s.Governance?.ModeratorPermissions ?? CouncilPermission.None).HasFlag(permission);
+
     public static bool IsDeputy(CouncilSnapshot s) =>
         s.Members.FirstOrDefault(a => a.PlayerId == s.ViewerId)?.IsDeputy == true;
 
@@ -14,7 +18,7 @@ public static partial class CouncilRights
     public static bool MayInvite(CouncilSnapshot s) =>
         s.InvitedPlayers is not null
         && (s.IsOwner || s.Governance is not null
-            && May(s, CouncilPermission.ManageMicrophones));
+            && May(s, CouncilPermission.Seats));
 
     public static CouncilMember[] Invitable(CouncilSnapshot s) =>
         MayInvite(s)
@@ -29,5 +33,5 @@ public static partial class CouncilRights
         || s.Governance?.MicAccess == CouncilAccess.Staff
             && (s.Room.Joined || s.CanManage)
         || s.Governance is not null
-            && May(s, CouncilPermission.ManageMicrophones);
+            && May(s, CouncilPermission.Seats);
 }

@@ -14,10 +14,10 @@ public sealed record DominoPlayback(
         if (before.MatchId != after.MatchId || before.ViewerId != after.ViewerId) return "";
         long boundary = before.RoundNumber == after.RoundNumber
             ? before.ActionSequence
-            : after.LastActions?.LastOrDefault(d => d.Kind == DominoActionKind.RoundWon)
+            : after.LastActions?.LastOrDefault(d => d.Kind == DominoActionKind.Ready)
                 ?.Sequence ?? after.ActionSequence;
         var action = after.LastActions?.LastOrDefault(d => d.Sequence > boundary && d.PlayerId != after.ViewerId
-                                                            && d.Kind is DominoActionKind.Place or DominoActionKind.Pass);
+                                                            && d.Kind is DominoActionKind.Play or DominoActionKind.Pass);
         if (action is null) return "";
         string name = after.Players.FirstOrDefault(p => p.ParticipantId == action.PlayerId)?.Label
                        ?? L.DominoSpeech_Opponent;
@@ -37,15 +37,15 @@ public sealed record DominoPlayback(
         if (drawn.Length > 24 || drawn.Length != after.ActionSequence - before.ActionSequence
             || drawn.Where((d, i) => d.Sequence != before.ActionSequence + i + 1).Any()) return null;
         var steps = new List<DominoPlaybackStep>();
-        if (drawn.Any(d => d.Kind == DominoActionKind.RoundWon))
+        if (drawn.Any(d => d.Kind == DominoActionKind.Ready))
         {
-            if (after.RoundNumber != before.RoundNumber + 1 || drawn[0].Kind != DominoActionKind.RoundWon
-                || drawn.Count(d => d.Kind == DominoActionKind.RoundWon) != 1 || after.Status != DominoMatchStatuses.Active)
+            if (after.RoundNumber != before.RoundNumber + 1 || drawn[0].Kind != DominoActionKind.Ready
+                || drawn.Count(d => d.Kind == DominoActionKind.Ready) != 1 || after.Status != DominoStatus.Active)
                 return null;
             var later = drawn.Skip(1).ToArray();
             var dealt = after.Hand.Where(t => !later.Any(d => d.Kind == DominoActionKind.Draw
                 && d.PlayerId == after.ViewerId && d.DrawnTile?.Id == t.Id)).ToArray();
-            if (later.Any(d => d.Kind == DominoActionKind.Place && d.PlayerId == after.ViewerId)) return null;
+            if (later.Any(d => d.Kind == DominoActionKind.Play && d.PlayerId == after.ViewerId)) return null;
             var view = after with {
                 ActionSequence = drawn[0].Sequence,
                 Board = [],
@@ -56,7 +56,7 @@ public sealed record DominoPlayback(
                     Score = p.Score - later.Where(d => d.Points > 0 && (d.PlayerId == p.ParticipantId
                         || after.TeamPlay && after.Players.Any(q => q.ParticipantId == d.PlayerId
                             && q.SeatIndex % 2 == p.SeatIndex % 2))).Sum(d => d.Points),
-                    HandCount = p.HandCount + later.Count(d => d.PlayerId == p.ParticipantId && d.Kind == DominoActionKind.Place)
+                    HandCount = p.HandCount + later.Count(d => d.PlayerId == p.ParticipantId && d.Kind == DominoActionKind.Play)
                         - later.Count(d => d.PlayerId == p.ParticipantId && d.Kind == DominoActionKind.Draw)})
                     .ToArray()};
             if (view.Players.Any(p => p.HandCount is not (0 or 7))
@@ -67,7 +67,7 @@ public sealed record DominoPlayback(
             steps.Add(new DominoPlaybackStep(view, DominoCue.Deal, 2000));
             if (replay is not null) steps.AddRange(replay.Steps);
             else steps.Add(new DominoPlaybackStep(after,
-                after.TurnPlayerId == after.ViewerId ? DominoCue.YourTurn : DominoCue.OpponentTurn, 180));
+                after.TurnPlayerId == after.ViewerId ? DominoCue.OwnTurn : DominoCue.Turn, 180));
             return steps.Sum(s => s.Milliseconds) <= 8500
                 ? new DominoPlayback(steps, replay?.DrawSummary ?? "") : null;
         }
@@ -95,7 +95,7 @@ public sealed record DominoPlayback(
                             Players = players.ToArray(), StockCount = stock, TurnPlayerId = action.PlayerId},
                         DominoCue.Draw, 280));
                     break;
-                case DominoActionKind.Place:
+                case DominoActionKind.Play:
                     if (action.Placed is not { } tile || board.Any(p => p.TileId == tile.TileId)
                         || players[index].HandCount <= 0) return null;
                     if (own && hand.RemoveAll(t => t.Id == tile.TileId) != 1) return null;
@@ -111,7 +111,7 @@ public sealed record DominoPlayback(
                         before with {Hand = hand.ToArray(), Board = board.ToArray(),
                             Players = players.ToArray(), StockCount = stock, TurnPlayerId = action.PlayerId},
                         DominoCue.Play, 340));
-                    if (players[index].HandCount == 1 && after.Status == DominoMatchStatuses.Active)
+                    if (players[index].HandCount == 1 && after.Status == DominoStatus.Active)
                         steps.Add(new DominoPlaybackStep(steps[^1].View, DominoCue.LastTile, 420));
                     break;
                 case DominoActionKind.Pass:
@@ -126,27 +126,27 @@ public sealed record DominoPlayback(
             || stock != after.StockCount
             || players.Any(p => after.Players.FirstOrDefault(q => q.ParticipantId == p.ParticipantId)?.HandCount != p.HandCount))
             return null;
-        bool closed = after.Status is DominoMatchStatuses.Closed or DominoMatchStatuses.Boneyard;
+        bool closed = after.Status is DominoStatus.RoundCompleted or DominoStatus.Completed;
         if (closed && (before.Status != after.Status || drawn.Length > 0))
         {
             int ownSeat = after.Players.FirstOrDefault(p => p.ParticipantId == after.ViewerId)?.SeatIndex ?? -1;
-            var winnerId = after.Status == DominoMatchStatuses.Boneyard
+            var winnerId = after.Status == DominoStatus.Completed
                 ? after.WinnerId : after.LastRoundResult?.WinnerId;
             bool winner = winnerId == after.ViewerId || (after.TeamPlay && winnerId is { } id
                 && after.Players.Any(p => p.ParticipantId == id && p.SeatIndex % 2 == ownSeat % 2));
             steps.Add(new DominoPlaybackStep(after, winnerId is null ? DominoCue.Tie
-                : ownSeat < 0 ? DominoCue.Finished : winner ? DominoCue.Won : DominoCue.Lost, 650));
+                : ownSeat < 0 ? DominoCue.Finished : winner ? DominoCue.Win : DominoCue.Lose, 650));
         }
-        else if (drawn.Length > 0 && after.Status == DominoMatchStatuses.Active
-                  && (drawn.Any(d => d.Kind is DominoActionKind.RoundWon or DominoActionKind.Place or DominoActionKind.Pass)
+        else if (drawn.Length > 0 && after.Status == DominoStatus.Active
+                  && (drawn.Any(d => d.Kind is DominoActionKind.Ready or DominoActionKind.Play or DominoActionKind.Pass)
                   || after.TurnPlayerId != before.TurnPlayerId))
             steps.Add(new DominoPlaybackStep(after,
-                after.TurnPlayerId == after.ViewerId ? DominoCue.YourTurn : DominoCue.OpponentTurn, 180));
+                after.TurnPlayerId == after.ViewerId ? DominoCue.OwnTurn : DominoCue.Turn, 180));
         if (steps.Count == 0 || steps.Sum(s => s.Milliseconds) > 8500) return null;
         var ownDraws = drawn.Where(d => d.PlayerId == before.ViewerId && d.Kind == DominoActionKind.Draw).ToArray();
         string total = L.DominoSpeech_TileCount(ownDraws.Length);
         string? drawSummary = ownDraws.Length == 0 ? "" : L.DominoSpeech_Drawn(total)
-            + (after.Status == DominoMatchStatuses.Active
+            + (after.Status == DominoStatus.Active
                 ? after.Hand.LastOrDefault(t => ownDraws.Any(d => d.DrawnTile?.Id == t.Id)
                     && DominoTable.LegalEnds(after.Board, t, after.RulesVersion).Count > 0) is { } playable
                     ? L.DominoSpeech_Playable(GameNumberSpeech.DominoPair(playable.A, playable.B))

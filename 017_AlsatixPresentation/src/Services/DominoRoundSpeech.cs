@@ -12,7 +12,7 @@ public static class DominoRoundSpeech
     public static string Result(DominoView view)
     {
         // Speak the round only once it has resolved and its result is known.
-        bool roundResolved = view.Status == DominoMatchStatus.RoundComplete || view.Status == DominoMatchStatus.Complete;
+        bool roundResolved = view.Status == DominoStatus.RoundCompleted || view.Status == DominoStatus.Completed;
         if (!roundResolved) return L.DominoSpeech_CurrentRound;
         var last = view.LastRoundResult;
         if (last is null) return L.DominoSpeech_CurrentRound;
@@ -35,7 +35,7 @@ public static class DominoRoundSpeech
             standings = standings.GroupBy(s => view.Players.First(p => p.ParticipantId == s.ParticipantId).SeatIndex % 2).Select(g => g.First());
 
         string bulletList = string.Join(
-            L.DominoSpeech_ListSeparator,
+            L.Common_ListSeparator,
             standings.Select(s =>
             {
                 string name = view.TeamPlay && !DominoRules.RoundThirtyOne(view.RulesVersion)

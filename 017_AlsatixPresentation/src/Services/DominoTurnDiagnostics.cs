@@ -33,7 +33,7 @@ public static class DominoTurnDiagnostics
                 ("bot", player?.IsBot), ("turn_before", Seat(after, trace?.Before)), ("turn_after", Seat(after, trace?.After)),
                 ("source", trace?.Source.ToString() ?? "legacy_state"),
                 ("reason", Reason(trace?.Reason)),
-                ("trace_matched_action", trace is not null && action.Kind != DominoActionKind.HandDecision ? trace.Before == action.PlayerId : (bool?)null),
+                ("trace_matched_action", trace is not null && action.Kind != DominoActionKind.Ready ? trace.Before == action.PlayerId : (bool?)null),
                 ("sequence_contiguous", contiguous));
         }
     }

@@ -8,5 +8,9 @@ public enum FriendTone
     /// <summary>Friend online.</summary>
     Online,
     /// <summary>Friend playing.</summary>
-    Playing
+    Playing,
+    /// <summary>Something waiting on the player, such as a table invitation.</summary>
+    Critical,
+    /// <summary>A blocked player.</summary>
+    Blocked
 }

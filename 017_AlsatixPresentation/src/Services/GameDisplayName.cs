@@ -37,7 +37,7 @@ public static class GameDisplayName
         "chess" => L.Games_Chess,
         var r when Alsatix.Contracts.BackgammonRules.Supports(r) => Backgammon(r),
         var r when Alsatix.Contracts.OnlineMilleBornesRules.Supports(r) =>
-            r == Alsatix.Contracts.OnlineMilleBornesRules.Teams ? L.Games_MilleTeams : L.Games_MilleBornes,
+            r == Alsatix.Contracts.OnlineMilleBornesRules.TeamsVersion ? L.Games_MilleTeams : L.Games_MilleBornes,
         var r when Alsatix.Contracts.OnlineNinetyNineRules.Supports(r) => "99",
         "scopa-15" => L.Games_ScopaFifteen,
         var r when Alsatix.Contracts.OnlineScopaRules.Supports(r) => L.Games_Scopa,
@@ -46,11 +46,11 @@ public static class GameDisplayName
         var r when Alsatix.Contracts.OnlineFarkleRules.Supports(r) => L.Games_FarkleTarget(Alsatix.Contracts.OnlineFarkleRules.Target(r)),
         var r when Alsatix.Contracts.DominoRules.IsAllFives(r) => L.Games_DominoFives,
         var r when Alsatix.Contracts.DominoRules.Supports(r) => L.Games_Domino,
-        JrBasic => L.Games_JackarooBasic,
-        JrQuick => L.Games_JackarooQuick,
-        JrComplex => L.Games_JackarooComplex,
-        JrComplexQuick => L.Games_JackarooComplexQuick,
-        JrDuel => L.Games_JackarooDuel,
+        Alsatix.Contracts.OnlineJackarooRules.BasicVersion => L.Games_JackarooBasic,
+        Alsatix.Contracts.OnlineJackarooRules.BasicQuickVersion => L.Games_JackarooQuick,
+        Alsatix.Contracts.OnlineJackarooRules.ComplexVersion => L.Games_JackarooComplex,
+        Alsatix.Contracts.OnlineJackarooRules.ComplexQuickVersion => L.Games_JackarooComplexQuick,
+        Alsatix.Contracts.OnlineJackarooRules.DuelVersion => L.Games_JackarooDuel,
         _ when Alsatix.Contracts.OnlineJackarooRules.Supports(rules) => L.Games_Jackaroo,
         _ => fallback ?? L.Games_Unsupported
     };
@@ -78,8 +78,8 @@ public static class GameDisplayName
     /// <summary>Codes stay stable; visible names may disambiguate Backgammon rule variants.</summary>
     public static string Backgammon(string rules) => rules switch
     {
-        BackgammonRules.ThirtyOne => L.Games_BackgammonThirtyOne,
-        BackgammonRules.Mahbusa => L.Games_BackgammonMahbusa,
+        BackgammonRules.ThirtyOneVersion => L.Games_BackgammonThirtyOne,
+        BackgammonRules.MahbusaVersion => L.Games_BackgammonMahbusa,
         _ => L.Games_Backgammon
     };
 }

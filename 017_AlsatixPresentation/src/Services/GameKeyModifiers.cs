@@ -10,6 +10,8 @@ public enum GameKeyModifiers
     Shift = 1,
     /// <summary>Control.</summary>
     Control = 2,
+    /// <summary>Control and Shift.</summary>
+    ControlShift = Control | Shift,
     /// <summary>Alt.</summary>
     Alt = 4,
     /// <summary>Windows key.</summary>

@@ -59,7 +59,7 @@ public sealed class GameReadingGesture
             }
             else
             {
-                var direction = dx > 0 ? GameReadingDirection.Right : GameReadingDirection.Left;
+                var direction = dx > 0 ? GameReadingDirection.Turn : GameReadingDirection.Summary;
                 if (Claimed.HasValue && Claimed.Value != direction)
                 {
                     Reset();

@@ -490,5 +490,147 @@ public enum GameSound
     /// <summary>Tournament reminder.</summary>
     TournamentReminder,
     /// <summary>Final or crown match.</summary>
-    TournamentFinal
+    TournamentFinal,
+    /// <summary>Crocodile fed without a tooth.</summary>
+    CrocodileFeed,
+    /// <summary>Spy game: the vote opens.</summary>
+    SalonSpyInvite,
+    /// <summary>Spy game: the spy is revealed.</summary>
+    SalonSpyRevealed,
+    /// <summary>Operation refused.</summary>
+    Rejected,
+    /// <summary>Investigation: the cards are dealt.</summary>
+    InvestigationDistribute,
+    /// <summary>Investigation: first card drawn.</summary>
+    InvestigationDraw1,
+    /// <summary>Investigation: second card drawn.</summary>
+    InvestigationDraw2,
+    /// <summary>Investigation: third card drawn.</summary>
+    InvestigationDraw3,
+    /// <summary>Investigation: search tool.</summary>
+    InvestigationSearch,
+    /// <summary>Investigation: interrogation tool.</summary>
+    InvestigationInterrogation,
+    /// <summary>Investigation: surveillance tool.</summary>
+    InvestigationSurveillance,
+    /// <summary>Investigation: a tool is blocked.</summary>
+    InvestigationShield,
+    /// <summary>Investigation: obstruction tool.</summary>
+    InvestigationObstruction,
+    /// <summary>Investigation: bait.</summary>
+    InvestigationBait,
+    /// <summary>Investigation: tip-off tool.</summary>
+    InvestigationTipOff,
+    /// <summary>Investigation: confrontation.</summary>
+    InvestigationConfront,
+    /// <summary>Investigation: point gained.</summary>
+    InvestigationPointGained,
+    /// <summary>Investigation: first liar exposed.</summary>
+    InvestigationFirstExposed,
+    /// <summary>Investigation: confrontation refused.</summary>
+    InvestigationRefused,
+    /// <summary>Investigation: point lost.</summary>
+    InvestigationPointLost,
+    /// <summary>Investigation result: a part guessed right.</summary>
+    CalibrationCorrect,
+    /// <summary>Investigation result: a part guessed wrong.</summary>
+    CalibrationMiss,
+    /// <summary>Investigation: accusation sealed.</summary>
+    InvestigationSeal,
+    /// <summary>Investigation: guardian accusation.</summary>
+    InvestigationAccusing,
+    /// <summary>Investigation: final accusation.</summary>
+    InvestigationAccuse,
+    /// <summary>Investigation: blackout.</summary>
+    InvestigationBlackout,
+    /// <summary>Harbour vault: alarm.</summary>
+    InvestigationVaultAlarm,
+    /// <summary>Harbour vault: vent.</summary>
+    InvestigationVaultVent,
+    /// <summary>Harbour vault: code.</summary>
+    InvestigationVaultCode,
+    /// <summary>Harbour vault: wall.</summary>
+    InvestigationVaultWall,
+    /// <summary>Harbour vault: drill.</summary>
+    InvestigationVaultDrill,
+    /// <summary>Observatory study: testimony.</summary>
+    InvestigationStudyTestimony,
+    /// <summary>Observatory study: balcony.</summary>
+    InvestigationStudyBalcony,
+    /// <summary>Observatory study: key.</summary>
+    InvestigationStudyKey,
+    /// <summary>Observatory study: passage.</summary>
+    InvestigationStudyPassage,
+    /// <summary>Observatory study: string.</summary>
+    InvestigationStudyString,
+    /// <summary>Embassy dossiers: witness.</summary>
+    InvestigationDossierWitness,
+    /// <summary>Embassy dossiers: supplies.</summary>
+    InvestigationDossierSupplies,
+    /// <summary>Embassy dossiers: hand.</summary>
+    InvestigationDossierHand,
+    /// <summary>Embassy dossiers: mail.</summary>
+    InvestigationDossierMail,
+    /// <summary>Embassy dossiers: photo.</summary>
+    InvestigationDossierPhoto,
+    /// <summary>Embassy dossiers: scanner.</summary>
+    InvestigationDossierScanner,
+    /// <summary>Museum gallery: testimony.</summary>
+    InvestigationGalleryTestimony,
+    /// <summary>Museum gallery: sculpture.</summary>
+    InvestigationGallerySculpture,
+    /// <summary>Museum gallery: hatch.</summary>
+    InvestigationGalleryHatch,
+    /// <summary>Museum gallery: workshop.</summary>
+    InvestigationGalleryWorkshop,
+    /// <summary>Museum gallery: crate.</summary>
+    InvestigationGalleryCrate,
+    /// <summary>Cruise ship: thunder.</summary>
+    InvestigationShipThunder,
+    /// <summary>Cruise ship: supplies.</summary>
+    InvestigationShipSupplies,
+    /// <summary>Cruise ship: suitcase.</summary>
+    InvestigationShipSuitcase,
+    /// <summary>Cruise ship: porthole.</summary>
+    InvestigationShipPorthole,
+    /// <summary>Cruise ship: dinner.</summary>
+    InvestigationShipDinner,
+    /// <summary>Cruise ship: outage key.</summary>
+    InvestigationShipOutageKey,
+    /// <summary>Police cable: testimony.</summary>
+    InvestigationWitnessTestimony,
+    /// <summary>Police cable: elevator.</summary>
+    InvestigationWitnessElevator,
+    /// <summary>Police cable: staff.</summary>
+    InvestigationWitnessStaff,
+    /// <summary>Police cable: room.</summary>
+    InvestigationWitnessRoom,
+    /// <summary>Police cable: car.</summary>
+    InvestigationWitnessCar,
+    /// <summary>Police cable: rental.</summary>
+    InvestigationWitnessRental,
+    /// <summary>Oud nursery: supplies.</summary>
+    InvestigationOudSupplies,
+    /// <summary>Oud nursery: testimony.</summary>
+    InvestigationOudTestimony,
+    /// <summary>Oud nursery: window box.</summary>
+    InvestigationOudWindowBox,
+    /// <summary>Oud nursery: key case.</summary>
+    InvestigationOudKeyCase,
+    /// <summary>Oud nursery: window oud.</summary>
+    InvestigationOudWindowOud,
+    /// <summary>Oud nursery: key oud.</summary>
+    InvestigationOudKeyOud,
+    /// <summary>Cup final: whistle.</summary>
+    InvestigationCupWhistle,
+    /// <summary>Cup final: tunnel cart.</summary>
+    InvestigationCupTunnelCart,
+    /// <summary>Cup final: card bag.</summary>
+    InvestigationCupCardBag,
+    /// <summary>Cup final: tunnel replica.</summary>
+    InvestigationCupTunnelReplica,
+    /// <summary>Cup final: card replica.</summary>
+    InvestigationCupCardReplica,
+    /// <summary>Investigation: the truth is revealed.</summary>
+    InvestigationReveal
 }

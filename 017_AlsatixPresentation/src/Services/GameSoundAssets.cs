@@ -21,7 +21,7 @@ public static class GameSoundAssets
         var name = sound.ToString();
         if (name.StartsWith("NinetyNine", StringComparison.Ordinal))
         {
-            return "ninety_nine_" + name[11..].ToLowerInvariant();
+            return "ninety_nine_" + name[10..].ToLowerInvariant();
         }
         foreach (var prefix in new[] { "MilleBornes", "TwentyFifty" })
         {

@@ -147,7 +147,7 @@ public static class GrowthRewardText
 
     private static GrowthDisplayInfo? ReadCatalog(GrowthRewardView reward)
     {
-        using var _ = Localization.UiText.UseLanguage(Localization.L.Culture);
+        using var _ = Localization.UiText.UseLanguage(Localization.UiText.Language);
         if (reward.Id == GrowthRewardIds.Daily
             && reward.Description == Localization.L.RewardContent_Daily_Description)
         {
@@ -176,7 +176,7 @@ public static class GrowthRewardText
 
     private static GrowthDisplayInfo? ReadCatalog(GrowthEventView item)
     {
-        using var _ = Localization.UiText.UseLanguage(Localization.L.Culture);
+        using var _ = Localization.UiText.UseLanguage(Localization.UiText.Language);
         if (item.Description.Length > 2500)
         {
             return null;

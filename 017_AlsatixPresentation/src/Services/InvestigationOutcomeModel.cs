@@ -135,7 +135,7 @@ public static class InvestigationAssist
         lines.Add(proved.Length == 0 ? L.Investigation_KnowNoProof : L.Investigation_KnowProved(string.Join(L.Common_ListSeparator, proved)));
         // Only announcements of kind Proved are repeated, and they get a line only when there are
         // any.
-        var broadcast = v.Announcements.Where(a => a.Kind == InvestigationFactKind.Proved).Select(a => InvestigationText.Fact(sc, a)).ToArray();
+        var broadcast = v.Announcements.Where(a => a.Kind == InvestigationFactKind.Liars).Select(a => InvestigationText.Fact(sc, a)).ToArray();
         if (broadcast.Length > 0) lines.Add(string.Join(" ", broadcast));
         lines.Add(L.Investigation_KnowFacts(v.File.Count(b => b.Source == L.Common_UnavailableValue), v.Notes.Count(b => b.Source != L.Common_UnavailableValue)));
         var suspected = Enumerable.Range(0, notebook.Suspects.Length).Where(i => notebook.Suspects[i] == InvestigationNotebook.Suspected).Select(i => InvestigationText.Suspect(sc, i)).ToArray();

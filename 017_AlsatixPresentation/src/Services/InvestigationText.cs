@@ -82,15 +82,15 @@ public static partial class InvestigationText
     public static string Event(InvestigationEventKind kind) => kind switch
     {
         InvestigationEventKind.Blackout => L.Investigation_EventBlackout,
-        InvestigationEventKind.Witness => L.Investigation_EventWitness,
-        InvestigationEventKind.Testimony => L.Investigation_EventTestimony,
+        InvestigationEventKind.NewWitness => L.Investigation_EventWitness,
+        InvestigationEventKind.SecondTestimony => L.Investigation_EventTestimony,
         _ => L.Investigation_EventSupplies,
     };
     public static string EventHelp(InvestigationEventKind kind) => kind switch
     {
         InvestigationEventKind.Blackout => L.Investigation_EventBlackoutHelp,
-        InvestigationEventKind.Witness => L.Investigation_EventWitnessHelp,
-        InvestigationEventKind.Testimony => L.Investigation_EventTestimonyHelp,
+        InvestigationEventKind.NewWitness => L.Investigation_EventWitnessHelp,
+        InvestigationEventKind.SecondTestimony => L.Investigation_EventTestimonyHelp,
         _ => L.Investigation_EventSuppliesHelp,
     };
     /// <summary>
@@ -98,10 +98,10 @@ public static partial class InvestigationText
     /// </summary>
     public static string QuestionName(InvestigationQuestionKind kind) => kind switch
     {
-        InvestigationQuestionKind.Anyone => L.Investigation_AskAnyoneAt,
+        InvestigationQuestionKind.AnyoneAt => L.Investigation_AskAnyoneAt,
         InvestigationQuestionKind.Together => L.Investigation_AskTogether,
-        InvestigationQuestionKind.Count => L.Investigation_AskCountAt,
-        InvestigationQuestionKind.Trait => L.Investigation_AskTrait,
+        InvestigationQuestionKind.CountAt => L.Investigation_AskCountAt,
+        InvestigationQuestionKind.MethodTrait => L.Investigation_AskTrait,
         InvestigationQuestionKind.MotiveAmong => L.Investigation_AskMotiveAmong,
         _ => L.Investigation_AskWasAt,
     };
@@ -114,7 +114,7 @@ public static partial class InvestigationText
     {
         InvestigationToolKind.Search => L.Investigation_ToolSearch,
         InvestigationToolKind.Interrogation => L.Investigation_ToolInterrogation,
-        InvestigationToolKind.Lab => L.Investigation_ToolLab,
+        InvestigationToolKind.LabReport => L.Investigation_ToolLab,
         InvestigationToolKind.Surveillance => L.Investigation_ToolSurveillance,
         InvestigationToolKind.Obstruction => L.Investigation_ToolObstruction,
         InvestigationToolKind.Seal => L.Investigation_ToolSeal,
@@ -128,7 +128,7 @@ public static partial class InvestigationText
     /// </summary>
     public static string ToolShort(InvestigationToolKind kind) =>
         kind is not (InvestigationToolKind.Search or InvestigationToolKind.Interrogation
-            or InvestigationToolKind.Lab or InvestigationToolKind.Surveillance
+            or InvestigationToolKind.LabReport or InvestigationToolKind.Surveillance
             or InvestigationToolKind.Obstruction or InvestigationToolKind.Seal
             or InvestigationToolKind.Bait or InvestigationToolKind.TipOff)
             ? L.Investigation_ToolQuestionShort : Tool(0, kind);
@@ -136,7 +136,7 @@ public static partial class InvestigationText
     {
         InvestigationToolKind.Search => L.Investigation_HelpSearch,
         InvestigationToolKind.Interrogation => L.Investigation_HelpInterrogation,
-        InvestigationToolKind.Lab => L.Investigation_HelpLab,
+        InvestigationToolKind.LabReport => L.Investigation_HelpLab,
         InvestigationToolKind.Surveillance => L.Investigation_HelpSurveillance,
         InvestigationToolKind.Obstruction => L.Investigation_HelpObstruction,
         InvestigationToolKind.Seal => L.Investigation_HelpSeal,
@@ -150,7 +150,7 @@ public static partial class InvestigationText
     public static string ToolGlyph(InvestigationToolKind kind) => kind switch
     {
         InvestigationToolKind.Search => "⌕", InvestigationToolKind.Interrogation => "◎",
-        InvestigationToolKind.Lab => "✦", InvestigationToolKind.Surveillance => "◌",
+        InvestigationToolKind.LabReport => "✦", InvestigationToolKind.Surveillance => "◌",
         InvestigationToolKind.Obstruction => "⨯", InvestigationToolKind.Seal => "▦",
         InvestigationToolKind.Bait => "◈", InvestigationToolKind.TipOff => "✉", _ => "?",
     };
@@ -170,19 +170,19 @@ public static partial class InvestigationText
         string P(int p) => Place(scenario, p);
         string M(int m) => Motive(scenario, m);
         string Meth(int m) => Method(scenario, m);
-        // Where/NotWhere, RoomEmpty/RoomUsed and Together/Apart are mirror pairs: a negated fact
+        // At/NotAt, Empty/Occupied and Together/Apart are mirror pairs: a negated fact
         // of one kind reads like the plain fact of its partner. Trait answers yes when B == 1
         // differs from Negated. For example, B 1 plain gives yes, B 1 negated gives no, and B 0
-        // negated gives yes. Said takes its answer from Yes rather than Negated.
+        // negated gives yes. Answer takes its answer from Yes rather than Negated.
         var body = f.Kind switch
         {
-            InvestigationFactKind.Where =>
+            InvestigationFactKind.At =>
                 f.Negated ? L.Investigation_FactNotAt(S(f.A), P(f.B)) : L.Investigation_FactAt(S(f.A), P(f.B)),
-            InvestigationFactKind.NotWhere =>
+            InvestigationFactKind.NotAt =>
                 f.Negated ? L.Investigation_FactAt(S(f.A), P(f.B)) : L.Investigation_FactNotAt(S(f.A), P(f.B)),
-            InvestigationFactKind.RoomEmpty =>
+            InvestigationFactKind.Empty =>
                 f.Negated ? L.Investigation_FactOccupied(P(f.A)) : L.Investigation_FactEmpty(P(f.A)),
-            InvestigationFactKind.RoomUsed =>
+            InvestigationFactKind.Occupied =>
                 f.Negated ? L.Investigation_FactEmpty(P(f.A)) : L.Investigation_FactOccupied(P(f.A)),
             InvestigationFactKind.Together =>
                 f.Negated ? L.Investigation_FactApart(S(f.A), S(f.B)) : L.Investigation_FactTogether(S(f.A), S(f.B)),
@@ -190,11 +190,11 @@ public static partial class InvestigationText
                 f.Negated ? L.Investigation_FactTogether(S(f.A), S(f.B)) : L.Investigation_FactApart(S(f.A), S(f.B)),
             InvestigationFactKind.Trait =>
                 L.Investigation_FactTrait(Trait(scenario, f.A), Answer((f.B == 1) != f.Negated)),
-            InvestigationFactKind.Method =>
+            InvestigationFactKind.NotMethod =>
                 f.Negated ? L.Investigation_FactMethodIs(Meth(f.A)) : L.Investigation_FactNotMethod(Meth(f.A)),
-            InvestigationFactKind.Motive => f.Negated
+            InvestigationFactKind.MotiveNot => f.Negated
                 ? L.Investigation_FactMotiveOf(M(f.A), S(f.B)) : L.Investigation_FactMotiveNot(M(f.A), S(f.B)),
-            InvestigationFactKind.CountAt =>
+            InvestigationFactKind.Count =>
                 L.Investigation_FactCount(P(f.A), f.B),
             InvestigationFactKind.MotiveClaims =>
                 L.Investigation_FactMotiveClaims(M(f.A), P(f.B)),
@@ -207,20 +207,20 @@ public static partial class InvestigationText
             InvestigationFactKind.MotiveAmong =>
                 f.Negated ? L.Investigation_FactMotiveNeither(M(f.A), S(f.B), S(f.C))
                           : L.Investigation_FactMotiveAmong(M(f.A), S(f.B), S(f.C)),
-            InvestigationFactKind.Said =>
+            InvestigationFactKind.Answer =>
                 L.Investigation_FactAnswer(S(f.A), S(f.B), P(f.C), Answer(f.Yes)),
             InvestigationFactKind.Liars =>
                 L.Investigation_FactLiars(S(f.A), S(f.B)),
             _ => "?",
         };
         // Lists the kinds whose Negated flag already chose the wording above. For every other
-        // kind, such as CountAt, Said or Liars, a negated fact is wrapped whole, so a negated
+        // kind, such as Count, Answer or Liars, a negated fact is wrapped whole, so a negated
         // count becomes the false template around the count sentence.
-        var phrased = f.Kind is InvestigationFactKind.Where or InvestigationFactKind.NotWhere
-            or InvestigationFactKind.RoomEmpty or InvestigationFactKind.RoomUsed
+        var phrased = f.Kind is InvestigationFactKind.At or InvestigationFactKind.NotAt
+            or InvestigationFactKind.Empty or InvestigationFactKind.Occupied
             or InvestigationFactKind.Together or InvestigationFactKind.Apart
-            or InvestigationFactKind.Trait or InvestigationFactKind.Method
-            or InvestigationFactKind.Motive or InvestigationFactKind.MotiveAmong;
+            or InvestigationFactKind.Trait or InvestigationFactKind.NotMethod
+            or InvestigationFactKind.MotiveNot or InvestigationFactKind.MotiveAmong;
         return f.Negated && !phrased ? L.Investigation_FactFalse(body) : body;
     }
     /// <summary>
@@ -239,31 +239,31 @@ public static partial class InvestigationText
         L.Investigation_Capability(Method(scenario, method),
             Suspect(scenario, who.Count > 0 ? who[0] : 0), Suspect(scenario, who.Count > 1 ? who[1] : 0));
     /// <summary>
-    /// Returns the raw, unclamped suspect indices that Fact passes to S for the same kind. Said
+    /// Returns the raw, unclamped suspect indices that Fact passes to S for the same kind. Answer
     /// with the same speaker and subject lists that suspect once, and kinds that name no suspect
     /// return an empty list.
     /// </summary>
     public static IReadOnlyList<int> Suspects(InvestigationFact f) => f.Kind switch
     {
-        InvestigationFactKind.Where or InvestigationFactKind.NotWhere => [f.A],
+        InvestigationFactKind.At or InvestigationFactKind.NotAt => [f.A],
         InvestigationFactKind.Together or InvestigationFactKind.Apart
             or InvestigationFactKind.Liars => [f.A, f.B],
-        InvestigationFactKind.Motive => [f.B],
+        InvestigationFactKind.MotiveNot => [f.B],
         InvestigationFactKind.MotiveAmong => [f.B, f.C],
-        InvestigationFactKind.Said => f.A == f.B ? [f.A] : [f.A, f.B],
+        InvestigationFactKind.Answer => f.A == f.B ? [f.A] : [f.A, f.B],
         _ => [],
     };
     /// <summary>
-    /// Places sit in different slots by kind: B for Where, NotWhere and motive claim or secret
-    /// facts, A for room and count facts, and C for Said. All other kinds return an empty list.
+    /// Places sit in different slots by kind: B for At, NotAt and motive claim or secret
+    /// facts, A for room and count facts, and C for Answer. All other kinds return an empty list.
     /// </summary>
     public static IReadOnlyList<int> Places(InvestigationFact f) => f.Kind switch
     {
-        InvestigationFactKind.Where or InvestigationFactKind.NotWhere
+        InvestigationFactKind.At or InvestigationFactKind.NotAt
             or InvestigationFactKind.MotiveClaims or InvestigationFactKind.MotiveSecret => [f.B],
-        InvestigationFactKind.RoomEmpty or InvestigationFactKind.RoomUsed
-            or InvestigationFactKind.CountAt => [f.A],
-        InvestigationFactKind.Said => [f.C],
+        InvestigationFactKind.Empty or InvestigationFactKind.Occupied
+            or InvestigationFactKind.Count => [f.A],
+        InvestigationFactKind.Answer => [f.C],
         _ => [],
     };
     /// <summary>

@@ -52,22 +52,22 @@ public static class JackarooBoard
 
         switch (play.Kind)
         {
-            case JackarooPlayKind.Start:
+            case JackarooPlayKind.Enter:
                 if (progress.ContainsKey(play.Token))
                 {
                     Bump(Cell(play.Token, 0, track), play.Token);
                     progress[play.Token] = 0;
                 }
                 break;
-            case JackarooPlayKind.MovingForward:
+            case JackarooPlayKind.Move:
                 bool queen = play.CardId % 13 + 1 == 13 && play.Steps == 13;
                 Advance(play.Token, play.Steps, queen, play.UseShortcut);
                 break;
-            case JackarooPlayKind.Eleven:
+            case JackarooPlayKind.Split:
                 Advance(play.Token, play.Steps, false, play.UseShortcut);
                 Advance(play.OtherToken, play.OtherSteps, false, play.OtherUseShortcut);
                 break;
-            case JackarooPlayKind.Seven when progress.TryGetValue(play.Token, out int a)
+            case JackarooPlayKind.Swap when progress.TryGetValue(play.Token, out int a)
                 && progress.TryGetValue(play.OtherToken, out int b) && a >= 0 && b >= 0:
                 int aCell = Cell(play.Token, a, track), bCell = Cell(play.OtherToken, b, track);
                 progress[play.Token] = ((bCell - play.Token / 4

@@ -42,9 +42,9 @@ public static class JackarooSoundPlan
 
             var play = action.Play;
             if(play is null) continue;
-            var cardSelection = play.Kind is JackarooPlayKind.Exchange or JackarooPlayKind.Rush;
+            var cardSelection = play.Kind is JackarooPlayKind.Swap or JackarooPlayKind.Burn;
             sounds.Add(new GameSoundStep(
-                cardSelection ? GameSound.JackarooCardSelect : GameSound.JackarooPreview, 150));
+                cardSelection ? GameSound.JackarooCard : GameSound.JackarooCard, 150));
             if(play.Kind == JackarooPlayKind.Swap)
             {
                 /*
@@ -53,7 +53,7 @@ public static class JackarooSoundPlan
                  */
                 sounds.Add(new GameSoundStep(GameSound.JackarooSwap, 1620));
             }
-            else if(play.Kind is JackarooPlayKind.Move or JackarooPlayKind.Split or JackarooPlayKind.Backward)
+            else if(play.Kind is JackarooPlayKind.Move or JackarooPlayKind.Split)
             {
                 var total = Math.Abs(play.Steps) + Math.Abs(play.OtherSteps);
                 for(int count = 0; count < Math.Clamp(total, 1, 13); count++)
@@ -89,13 +89,13 @@ public static class JackarooSoundPlan
         if(after.Status == "Finished" && before.Status != "Finished")
         {
             var listener = !after.Players.Any(p => p.ParticipantId == after.ViewerId);
-            sounds.Add(new GameSoundStep(listener ? GameSound.GameComplete :
-                after.WinnerIds.Contains(after.ViewerId) ? GameSound.Success : GameSound.Failure, 1000));
+            sounds.Add(new GameSoundStep(listener ? GameSound.CueFinish :
+                after.WinnerIds.Contains(after.ViewerId) ? GameSound.Win : GameSound.Lose, 1000));
         }
         else if(after.Status == "Playing" && sounds.Count > 0)
         {
             var myTurn = after.TurnPlayerId.HasValue && after.TurnPlayerId == after.ViewerId;
-            sounds.Add(new GameSoundStep(myTurn ? GameSound.Prompt : GameSound.Advance, 200));
+            sounds.Add(new GameSoundStep(myTurn ? GameSound.OwnTurn : GameSound.Turn, 200));
         }
 
         /*

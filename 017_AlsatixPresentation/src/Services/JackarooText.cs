@@ -38,15 +38,15 @@ public static class JackarooText
         return L.Jackaroo_Card(r, s);
     }
 
-    public static string Card(int id) => id is < 0 or >= 52 ? Cards.Empty : Card(new JackarooCardView(id, id % Reach + 1, Suits[id / Reach]));
+    public static string Card(int id) => id is < 0 or >= 52 ? UiText.Empty : Card(new JackarooCardView(id, id % Reach + 1, Suits[id / Reach]));
 
     public static string Mode(string rules) => rules switch
     {
-        JackarooRules.Basic => L.Jackaroo_Mode_Basic,
-        JackarooRules.BasicQuick => L.Jackaroo_Mode_BasicQuick,
-        JackarooRules.Complex => L.Jackaroo_Mode_Complex,
-        JackarooRules.ComplexQuick => L.Jackaroo_Mode_ComplexQuick,
-        JackarooRules.Duel => L.Jackaroo_Mode_Duel,
+        OnlineJackarooRules.BasicVersion => L.Jackaroo_Mode_Basic,
+        OnlineJackarooRules.BasicQuickVersion => L.Jackaroo_Mode_BasicQuick,
+        OnlineJackarooRules.ComplexVersion => L.Jackaroo_Mode_Complex,
+        OnlineJackarooRules.ComplexQuickVersion => L.Jackaroo_Mode_ComplexQuick,
+        OnlineJackarooRules.DuelVersion => L.Jackaroo_Mode_Duel,
         _ => L.Games_Jackaroo,
     };
 
@@ -61,7 +61,7 @@ public static class JackarooText
     public static string PieceInformation(JackarooView view, JackarooTokenView piece, int viewerSeat)
     {
         IReadOnlyList<string> near = Nearby(view, piece, viewerSeat);
-        return near.Count == 0 ? PieceAt(view, piece) : PieceAt(view, piece) + Chat.ListSeparator + string.Join(Chat.ListSeparator, near);
+        return near.Count == 0 ? PieceAt(view, piece) : PieceAt(view, piece) + UiText.ListSeparator + string.Join(UiText.ListSeparator, near);
     }
 
     public static string Surroundings(JackarooView view, JackarooTokenView piece, int viewerSeat)
@@ -77,7 +77,7 @@ public static class JackarooText
                 : L.Jackaroo_Near_StartOwn(Piece(blocker.Id, view.PlayerCount));
         }
         IReadOnlyList<string> half = Nearby(view, piece, viewerSeat);
-        return L.Jackaroo_Near_ToHome(track - piece.Progress) + Chat.ListSeparator + (half.Count == 0 ? L.Jackaroo_Near_None : string.Join(Chat.ListSeparator, half));
+        return L.Jackaroo_Near_ToHome(track - piece.Progress) + UiText.ListSeparator + (half.Count == 0 ? L.Jackaroo_Near_None : string.Join(UiText.ListSeparator, half));
     }
 
     private static bool OnTrack(JackarooTokenView token, int track) => token.Progress >= 0 && token.Progress < track;
@@ -134,7 +134,7 @@ public static class JackarooText
         string[] names = items.ToArray();
         return names.Length switch
         {
-            0 => Cards.Empty,
+            0 => UiText.Empty,
             1 => names[0],
             _ => L.Jackaroo_And(string.Join(L.Common_ListSeparator, names[..^1]), names[^1]),
         };
@@ -142,7 +142,7 @@ public static class JackarooText
 
     public static string Function(JackarooCardView card, string rules)
     {
-        bool complex = rules is JackarooRules.Complex or JackarooRules.ComplexQuick or JackarooRules.Duel;
+        bool complex = rules is OnlineJackarooRules.ComplexVersion or OnlineJackarooRules.ComplexQuickVersion or OnlineJackarooRules.DuelVersion;
         bool red = card.Suit is Cards.Hearts or Cards.Diamonds;
         return card.Rank switch
         {
@@ -154,7 +154,7 @@ public static class JackarooText
             7 => L.Jackaroo_Function_Seven,
             5 => L.Jackaroo_Function_Five,
             4 => L.Jackaroo_Function_Four,
-            2 when rules == JackarooRules.Duel => L.Jackaroo_Function_TwoDuel,
+            2 when rules == OnlineJackarooRules.DuelVersion => L.Jackaroo_Function_TwoDuel,
             _ => L.Jackaroo_Function_Number(card.Rank),
         };
     }
@@ -164,7 +164,7 @@ public static class JackarooText
         long last = previous.LastAction?.Sequence ?? 0;
         var actions = current.RecentActions.Where(action => action.Sequence > last).OrderBy(action => action.Sequence).ToArray();
         if (actions.Length == 0 && current.LastAction is { } one && one.Sequence > last) actions = new[] { one };
-        if (actions.Length == 0) return Cards.Empty;
+        if (actions.Length == 0) return UiText.Empty;
         bool contiguous = previous.MatchId == current.MatchId && actions.Select((action, index) => (action, index)).All(o => o.action.Sequence == last + o.index + 1);
         int count = current.PlayerCount;
         string Text(JackarooLastActionView action, IReadOnlyList<JackarooTokenView> board)
@@ -176,7 +176,7 @@ public static class JackarooText
                 {
                     JackarooLastActionKinds.Discard => L.Jackaroo_Said_Discard(name),
                     JackarooLastActionKinds.Resigned => L.Jackaroo_Said_Resigned(name),
-                    _ => Cards.Empty,
+                    _ => UiText.Empty,
                 };
             if (play.Kind == JackarooPlayKind.Discard) return L.Jackaroo_Said_Discard(name);
             string text = L.Jackaroo_Said_Play(name, Card(action.CardId ?? play.CardId), JackarooText.Play(current, board, play, action.Player, playerName));
@@ -201,7 +201,7 @@ public static class JackarooText
                 if (play is not null) space = JackarooBoard.Apply(space, play, current.TrackLength, current.Shortcuts).Tokens;
             }
         }
-        return string.Join(Chat.ListSeparator, lines.Where(line => line.Length > 0));
+        return string.Join(UiText.ListSeparator, lines.Where(line => line.Length > 0));
     }
 
     internal static int ProgressOf(JackarooPlayEffect effect, int token) => effect.Tokens.FirstOrDefault(o => o.Id == token)?.Progress ?? -1;

@@ -11,12 +11,12 @@ public static class LocalizedTimeControls
 {
 	public static string Label(string code) => code switch
 	{
-		Alsatix.Contracts.TimeControls.Move30 => L.TimeControl_Move30,
-		Alsatix.Contracts.TimeControls.Move60 => L.TimeControl_Move60,
-		Alsatix.Contracts.TimeControls.Move90 => L.TimeControl_Move90,
-		Alsatix.Contracts.TimeControls.Chess5 => L.TimeControl_Chess5,
-		Alsatix.Contracts.TimeControls.Chess10 => L.TimeControl_Chess10,
-		Alsatix.Contracts.TimeControls.Chess15Increment => L.TimeControl_Chess15Increment,
+		Alsatix.Contracts.GameTimeControls.Move30 => L.TimeControl_Move30,
+		Alsatix.Contracts.GameTimeControls.Move60 => L.TimeControl_Move60,
+		Alsatix.Contracts.GameTimeControls.Move90 => L.TimeControl_Move90,
+		Alsatix.Contracts.GameTimeControls.Chess5 => L.TimeControl_Chess5,
+		Alsatix.Contracts.GameTimeControls.Chess10 => L.TimeControl_Chess10,
+		Alsatix.Contracts.GameTimeControls.Chess15Increment => L.TimeControl_Chess15Increment,
 		_ => L.TimeControl_None
 	};
 }

@@ -1,16 +1,17 @@
 using Alsatix.Contracts;
 using Alsatix.Presentation.ViewModels;
 using Alsatix.RaceGames;
+using RaceTokenView = Alsatix.Presentation.ViewModels.RaceTokenView;
 
 namespace Alsatix.Presentation.Services;
 
 public sealed record LudoPlaybackStep(RaceLastActionView Action, IReadOnlyList<RaceTokenView> Before, IReadOnlyList<RaceTokenView> After, IReadOnlyList<RaceTokenView> Captured, RaceGameKind Kind = RaceGameKind.Ludo)
 {
-    public bool IsRocket => Kind == RaceGameKind.Ludo && (Action.Kind is WireKinds.RocketLanding or WireKinds.RocketFall);
+    public bool IsRocket => Kind == RaceGameKind.Ludo && (Action.Kind is nameof(RaceActionKind.RocketMove) or nameof(RaceActionKind.Rocket));
     public int MovementMilliseconds => Math.Max(Action.From < 0 ? 260 : Path.Count * LudoPlayback.CellMilliseconds, IsRocket ? SupplementalSoundCatalog.Step(GameSound.RocketLaunch).Milliseconds : 0);
-    public bool Rolls => Action.Kind is WireKinds.LudoRoll or WireKinds.SnakeRoll or WireKinds.SnakeSlide;
-    public GameSound RollSound => Action.Kind == WireKinds.SnakeRoll ? GameSound.MagicDice : GameSound.Dice;
-    public int RollMilliseconds => Action.Kind == WireKinds.SnakeRoll ? 2000 : 500;
+    public bool Rolls => Action.Kind is nameof(RaceActionKind.Roll) or nameof(RaceActionKind.GoldenRoll) or nameof(RaceActionKind.ColourRoll);
+    public GameSound RollSound => Action.Kind == nameof(RaceActionKind.GoldenRoll) ? GameSound.MagicDice : GameSound.Dice;
+    public int RollMilliseconds => Action.Kind == nameof(RaceActionKind.GoldenRoll) ? 2000 : 500;
     public IReadOnlyList<int> Path
     {
         get
@@ -49,14 +50,14 @@ public sealed record LudoPlayback(IReadOnlyList<LudoPlaybackStep> Steps, int Nex
         var steps = new List<LudoPlaybackStep>();
         foreach (var action in actions)
         {
-            if (action.Kind == WireKinds.Concede)
+            if (action.Kind == nameof(RaceActionKind.Resign))
             {
                 steps.Add(new LudoPlaybackStep(action, board.ToArray(), board.ToArray(), Array.Empty<RaceTokenView>(), kind));
                 continue;
             }
-            if (action.Kind is not (WireKinds.LudoRoll or WireKinds.SnakeRoll or WireKinds.SnakeSlide or WireKinds.LudoMove or WireKinds.RocketLanding or WireKinds.RocketFall))
+            if (action.Kind is not (nameof(RaceActionKind.Roll) or nameof(RaceActionKind.GoldenRoll) or nameof(RaceActionKind.ColourRoll) or nameof(RaceActionKind.Move) or nameof(RaceActionKind.RocketMove) or nameof(RaceActionKind.Rocket)))
                 return null;
-            if (action.Kind is WireKinds.RocketLanding or WireKinds.RocketFall
+            if (action.Kind is nameof(RaceActionKind.RocketMove) or nameof(RaceActionKind.Rocket)
                 ? kind != RaceGameKind.Ludo || action.Die is < 0 or > 6 || action.From < 0 || action.To - action.From is < 1 or > 8 || action.NoMove
                 : action.Die is < 1 or > 6)
                 return null;
@@ -72,7 +73,7 @@ public sealed record LudoPlayback(IReadOnlyList<LudoPlaybackStep> Steps, int Nex
                     var overshot = action.From + action.Die > 100;
                     var landing = overshot ? action.From : action.From + action.Die;
                     var to = !overshot && jumps.TryGetValue(landing, out var jumped) ? jumped : landing;
-                    if (action.Kind is not (WireKinds.LudoRoll or WireKinds.SnakeRoll) || action.From is < 0 or >= 100 || action.Landing != landing || action.To != to || action.NoMove != overshot || action.Captured != 0)
+                    if (action.Kind is not (nameof(RaceActionKind.Roll) or nameof(RaceActionKind.GoldenRoll)) || action.From is < 0 or >= 100 || action.Landing != landing || action.To != to || action.NoMove != overshot || action.Captured != 0)
                         return null;
                 }
                 else if (action.To is < 0 or > 56 || action.From >= action.To || (action.From < 0 && action.To != 0))
@@ -96,7 +97,7 @@ public sealed record LudoPlayback(IReadOnlyList<LudoPlaybackStep> Steps, int Nex
                         return null;
                 }
             }
-            else if (action.Captured != 0 || action.Kind is WireKinds.LudoMove or WireKinds.RocketLanding or WireKinds.RocketFall)
+            else if (action.Captured != 0 || action.Kind is nameof(RaceActionKind.Move) or nameof(RaceActionKind.RocketMove) or nameof(RaceActionKind.Rocket))
                 return null;
             steps.Add(new LudoPlaybackStep(action, captured, board.ToArray(), capturedViews, kind));
         }

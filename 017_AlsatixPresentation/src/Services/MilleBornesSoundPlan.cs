@@ -7,7 +7,7 @@ public static class MilleBornesSoundPlan
     public const double Others = 0.7;
     public static readonly GameSound[] Bank =
     [
-        .. Enum.GetValues<GameSound>().Where(sound => sound >= GameSound.MilleBornesPlay1 && sound <= GameSound.CardDraw2),
+        .. Enum.GetValues<GameSound>().Where(sound => sound >= GameSound.MilleBornesDrive25A && sound <= GameSound.MilleBornesDiscard2),
         GameSound.OwnTurn, GameSound.Win, GameSound.Lose, GameSound.CueFinish
     ];
 
@@ -21,15 +21,15 @@ public static class MilleBornesSoundPlan
         var steps = new List<GameSoundStep>();
         foreach (var action in actions)
             Add(steps, after, action);
-        if (after.Status == MilleBornesStatus.Finished)
+        if (after.Status == MilleBornesMatch.StatusCompleted)
         {
-            if (before.Status == MilleBornesStatus.Finished)
+            if (before.Status == MilleBornesMatch.StatusCompleted)
                 return steps;
             var finisher = after.Players.Any(player => player.Distance >= after.TargetDistance);
             if (finisher)
                 steps.Add(At(GameSound.MilleBornesFinish, 1));
             var sound = IsDraw(after) || !after.Players.Any(player => player.ParticipantId == after.ViewerId)
-                ? GameSound.Spectator
+                ? GameSound.CueFinish
                 : after.WinnerIds.Contains(after.ViewerId) ? GameSound.Win : GameSound.Lose;
             steps.Add(new GameSoundStep(sound, 500));
             return steps;
@@ -47,34 +47,34 @@ public static class MilleBornesSoundPlan
             || (action.Play?.TargetPlayer is { } target && IsSeat(view, target));
         var volume = own ? 1 : Others;
         var second = action.Sequence % 2 == 1;
-        if (action.Kind == MilleBornesActionKinds.Discard)
+        if (action.Kind == nameof(MilleBornesActionKind.Discard))
         {
-            steps.Add(At(second ? GameSound.CardDiscard2 : GameSound.CardDiscard1, volume));
+            steps.Add(At(second ? GameSound.MilleBornesDiscard2 : GameSound.MilleBornesDiscard1, volume));
             return;
         }
-        if (action.Kind == MilleBornesActionKinds.Draw)
+        if (action.Kind == nameof(MilleBornesActionKind.Draw))
         {
-            steps.Add(At(second ? GameSound.CardDraw2 : GameSound.CardDraw1, volume));
+            steps.Add(At(second ? GameSound.MilleBornesDraw2 : GameSound.MilleBornesDraw1, volume));
             return;
         }
-        if (action.Kind is MilleBornesActionKinds.Play or MilleBornesActionKinds.BlindDiscard)
+        if (action.Kind is nameof(MilleBornesActionKind.Play) or MilleBornesActionKinds.BlindDiscard)
         {
-            steps.Add(At(second ? GameSound.CardPlay2 : GameSound.CardPlay1, volume));
+            steps.Add(At(second ? GameSound.MilleBornesPlay2 : GameSound.MilleBornesPlay1, volume));
             if (action.CardKind is { } card)
                 steps.Add(At(Card(card, second), volume));
         }
     }
 
     private static Guid? TurnPlayer(MilleBornesView view) =>
-        view.Phase == MilleBornesPhase.RoundEnd ? null : view.TurnPlayerId;
+        view.Phase == MilleBornesMatch.PhaseCompleted ? null : view.TurnPlayerId;
 
     public static GameSound Card(MilleBornesCardKind card, bool second = false) => card switch
     {
-        MilleBornesCardKind.Distance25 => second ? GameSound.MilleBornesPlay2 : GameSound.MilleBornesPlay1,
-        MilleBornesCardKind.Distance50 => second ? GameSound.MilleBornesPlay4 : GameSound.MilleBornesPlay3,
-        MilleBornesCardKind.Distance75 => second ? GameSound.MilleBornesPlay6 : GameSound.MilleBornesPlay5,
-        MilleBornesCardKind.Distance100 => second ? GameSound.MilleBornesPlay8 : GameSound.MilleBornesPlay7,
-        MilleBornesCardKind.Distance200 => second ? GameSound.MilleBornesPlay10 : GameSound.MilleBornesPlay9,
+        MilleBornesCardKind.Distance25 => second ? GameSound.MilleBornesDrive25B : GameSound.MilleBornesDrive25A,
+        MilleBornesCardKind.Distance50 => second ? GameSound.MilleBornesDrive50B : GameSound.MilleBornesDrive50A,
+        MilleBornesCardKind.Distance75 => second ? GameSound.MilleBornesDrive75B : GameSound.MilleBornesDrive75A,
+        MilleBornesCardKind.Distance100 => second ? GameSound.MilleBornesDrive100B : GameSound.MilleBornesDrive100A,
+        MilleBornesCardKind.Distance200 => second ? GameSound.MilleBornesDrive200B : GameSound.MilleBornesDrive200A,
         MilleBornesCardKind.Roll => second ? GameSound.MilleBornesRoll2 : GameSound.MilleBornesRoll1,
         MilleBornesCardKind.Stop => GameSound.MilleBornesStop,
         MilleBornesCardKind.SpeedLimit => GameSound.MilleBornesLimit,
@@ -83,7 +83,7 @@ public static class MilleBornesSoundPlan
         MilleBornesCardKind.Fuel => GameSound.MilleBornesFuel,
         MilleBornesCardKind.FlatTire => GameSound.MilleBornesFlat,
         MilleBornesCardKind.SpareTire => GameSound.MilleBornesSpare,
-        MilleBornesCardKind.Accident => second ? GameSound.MilleBornesAccident2 : GameSound.MilleBornesAccident1,
+        MilleBornesCardKind.Accident => second ? GameSound.MilleBornesCrash2 : GameSound.MilleBornesCrash1,
         MilleBornesCardKind.Repairs => GameSound.MilleBornesRepair,
         MilleBornesCardKind.RightOfWay => GameSound.MilleBornesRightOfWay,
         MilleBornesCardKind.ExtraTank => GameSound.MilleBornesExtraTank,

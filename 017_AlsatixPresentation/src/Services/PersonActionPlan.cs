@@ -102,7 +102,7 @@ public static class PersonActionPlan
         if (manageable && member.RequestedSeat)
         {
             if (s.IsOwner || s.Governance is not null
-                && CouncilRights.May(s, CouncilPermission.ManageMicrophones))
+                && CouncilRights.May(s, CouncilPermission.Seats))
             {
                 items.Add(new(
                     PersonAction.AcceptSeat,
@@ -147,7 +147,7 @@ public static class PersonActionPlan
 
         bool manager = CouncilRights.CanManage(s, member);
         if (manager && member.Seat.HasValue
-            && CouncilRights.May(s, CouncilPermission.ManageMicrophones))
+            && CouncilRights.May(s, CouncilPermission.Seats))
         {
             items.Add(new(
                 PersonAction.RemoveFromSeat,
@@ -162,7 +162,7 @@ public static class PersonActionPlan
                 ? new(PersonAction.CancelMicInvite, L.PersonAction_CancelMicInvite, PersonActionGroup.Management)
                 : new(PersonAction.InviteMic, L.PersonAction_InviteMic, PersonActionGroup.Management));
         }
-        if (manager && CouncilRights.May(s, CouncilPermission.ManageModeration))
+        if (manager && CouncilRights.May(s, CouncilPermission.Mute))
         {
             if (member.Muted)
             {
@@ -206,7 +206,7 @@ public static class PersonActionPlan
                 PersonActionGroup.Management, false));
         }
         items.Add(Safety()[1]);
-        if (manager && CouncilRights.May(s, CouncilPermission.ManageBans))
+        if (manager && CouncilRights.May(s, CouncilPermission.Ban))
         {
             items.Add(new(
                 PersonAction.Ban,
@@ -238,7 +238,7 @@ public static class PersonActionPlan
                 L.PersonAction_InviteToSeat(seat + 1),
                 PersonActionGroup.Management));
         }
-        if (CouncilRights.May(s, CouncilPermission.ManageMicrophones))
+        if (CouncilRights.May(s, CouncilPermission.Seats))
         {
             items.Add(new(
                 PersonAction.LockSeat,
@@ -279,7 +279,7 @@ public static class PersonActionPlan
                 L.PersonAction_Reply,
                 PersonActionGroup.Main));
         if (manageable
-            && CouncilRights.May(s, CouncilPermission.ManageMessages))
+            && CouncilRights.May(s, CouncilPermission.ClearChat))
         {
             items.Add(new(
                 PersonAction.DeleteMessage,
@@ -293,7 +293,7 @@ public static class PersonActionPlan
                 L.PersonAction_Profile,
                 PersonActionGroup.Main));
             items.AddRange(Safety());
-            if (manageable && CouncilRights.May(s, CouncilPermission.ManageBans))
+            if (manageable && CouncilRights.May(s, CouncilPermission.Ban))
             {
                 items.Add(new(
                     PersonAction.Ban,

@@ -28,9 +28,9 @@ public static class PrivateChatText
     {
         if (gift is not null && gift.Quantity > 0 && attachment is null)
         {
-            var fallback = L.PrivateMessageText_GiftPrefix
+            var fallback = PrivateMessageText.GiftPrefix
                 + gift.Name
-                + L.PrivateMessageText_GiftSuffix
+                + PrivateMessageText.GiftSuffix
                 + gift.Quantity.ToString(CultureInfo.InvariantCulture);
             return text == fallback
                 ? L.Chat_GiftMessage(
@@ -41,15 +41,15 @@ public static class PrivateChatText
         if (gift is not null || attachment is null) return text;
         string? media = attachment.Kind switch
         {
-            PrivateMedia.Image => L.PrivateMessageText_ImagePrefix,
+            PrivateMedia.Image => PrivateMessageText.ImagePrefix,
             PrivateMedia.Voice when attachment.Seconds >= 0 =>
-                L.PrivateMessageText_VoicePrefix
+                PrivateMessageText.VoicePrefix
                     + attachment.Seconds.ToString(CultureInfo.InvariantCulture)
-                    + L.PrivateMessageText_VoiceSuffix,
+                    + PrivateMessageText.VoiceSuffix,
             _ => null
         };
         if (media is null || text != media
-            && !text.StartsWith(media + L.PrivateMessageText_MediaSeparator,
+            && !text.StartsWith(media + PrivateMessageText.MediaSeparator,
                 StringComparison.Ordinal))
         {
             return text;
@@ -64,12 +64,12 @@ public static class PrivateChatText
 
     public static string Reaction(string emoji) => emoji switch
     {
-        L.PrivateMessageText_MetaLike => L.ChatReaction_Like,
-        L.PrivateMessageText_MetaHeart => L.ChatReaction_Heart,
-        L.PrivateMessageText_MetaLaugh => L.ChatReaction_Laugh,
-        L.PrivateMessageText_MetaSurprise => L.ChatReaction_Surprise,
-        L.PrivateMessageText_MetaSad => L.ChatReaction_Sad,
-        L.PrivateMessageText_MetaThanks => L.ChatReaction_Thanks,
+        PrivateMessageText.MetaLike => L.ChatReaction_Like,
+        PrivateMessageText.MetaHeart => L.ChatReaction_Heart,
+        PrivateMessageText.MetaLaugh => L.ChatReaction_Laugh,
+        PrivateMessageText.MetaSurprise => L.ChatReaction_Surprise,
+        PrivateMessageText.MetaSad => L.ChatReaction_Sad,
+        PrivateMessageText.MetaThanks => L.ChatReaction_Thanks,
         _ => emoji
     };
 
@@ -80,7 +80,7 @@ public static class PrivateChatText
         bool delivered)
     {
         string time = sentAt.ToLocalTime().ToString(
-            L.PrivateMessageText_TimeFormat, UiText.Culture);
+            PrivateMessageText.TimeFormat, UiText.Culture);
         if (!own) return time;
         string status = read ? L.Chat_Read :
             delivered ? L.Chat_Delivered : L.Chat_SentStatus;

@@ -12,11 +12,11 @@ public static class ProfileBadgeText
     {
         (string Name, string Description)? literal = badge.Id switch
         {
-            "firstWin" => (L.Badges_FirstName, L.Badges_FirstDescription),
+            "first-game" => (L.Badges_FirstName, L.Badges_FirstDescription),
             "regular" => (L.Badges_RegularName, L.Badges_RegularDescription),
-            "victory" => (L.Badges_WinnerName, L.Badges_WinnerDescription),
+            "winner" => (L.Badges_WinnerName, L.Badges_WinnerDescription),
             "explorer" => (L.Badges_ExplorerName, L.Badges_ExplorerDescription),
-            "streak" => (L.Badges_ExperiencedName, L.Badges_ExperiencedDescription),
+            "level-ten" => (L.Badges_ExperiencedName, L.Badges_ExperiencedDescription),
             _ => null,
         };
         var value = literal;
@@ -27,7 +27,7 @@ public static class ProfileBadgeText
             if (milestone is not null)
                 value = (GrowthProgressText.Title(milestone), L.Badges_LevelDescription(milestone.Level));
         }
-        if (value is null && badge.Id.StartsWith(ProfileBadges.PositiveFamily + ".", StringComparison.Ordinal))
+        if (value is null && badge.Id.StartsWith(ProfileBadges.PositiveFamily + "-", StringComparison.Ordinal))
             value = (L.Badges_GameName(GameDisplayName.ForCode(badge.Id[5..])), L.Badges_GameDescription);
         if (value is null && badge.Tier is >= 1 and <= 4 && badge.Target >= 0)
         {

@@ -24,7 +24,7 @@ public static class RewardSections
 
     /// <summary>Whether the event is a trail stage, which keeps its own reveal order instead of sorting.</summary>
     public static bool IsTrail(GrowthEventView item) =>
-        item.Group == GrowthSnapshot.LevelTrailGroup;
+        item.Group == WeeklyChallenge.Group;
 
     /// <summary>Whether the event is a local-day mission rather than a weekly goal.</summary>
     public static bool IsDaily(GrowthEventView item) => item.EndsAt - item.StartsAt <= TimeSpan.FromHours(25);

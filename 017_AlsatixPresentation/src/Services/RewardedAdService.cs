@@ -20,7 +20,7 @@ public interface IRewardedAdPresenter
 /// when it proves that a server ticket exists; a phone/server capability disagreement cannot
 /// create additional server records.
 /// </summary>
-public sealed class RewardedAdLoadException : Exception
+public sealed class RewardedAdLoadException(RewardedAdOutcome outcome) : Exception
 {
-    public RewardedAdOutcome Outcome { get; }
+    public RewardedAdOutcome Outcome { get; } = outcome;
 }

@@ -1,7 +1,7 @@
 /*
  * Remembers the last state seen, whether a connection ever succeeded, and whether one has been
  * lost since, and maps each state change to zero, one or two sounds. For example, the sequence
- * Connected, Reconnecting, Unavailable, Connected yields nothing, then disconnect plus
+ * Connected, Reconnecting, Connecting, Connected yields nothing, then disconnect plus
  * reconnecting, then reconnecting, then reconnected.
  */
 namespace Alsatix.Presentation.Services;
@@ -51,7 +51,7 @@ public sealed class SocialConnectionCues
         var firstDrop = !_lost;
         _lost = true;
 
-        if (state is not (SessionConnectionState.Reconnecting or SessionConnectionState.Unavailable))
+        if (state is not (SessionConnectionState.Reconnecting or SessionConnectionState.Connecting))
         {
             // Any other non-connected state cues the disconnect once and stays silent on later
             // ones.

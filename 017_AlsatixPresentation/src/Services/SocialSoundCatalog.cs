@@ -8,7 +8,7 @@ public static class SocialSoundCatalog
         => All.FirstOrDefault(item => item.Sound == sound);
 
     /// <summary>Definitive social leases: reactions, every create-consequence, seats, connection, call, and gifts.</summary>
-    public static IReadOnlyList<SocialSoundInfo> All { get; } = Array.AsReadOnly(
+    public static IReadOnlyList<SocialSoundInfo> All { get; } = Array.AsReadOnly<SocialSoundInfo>(
     [
         new(GameSound.SocialApplause, () => Alsatix.Localization.L.SoundCue_SocialApplause, 1, 5150),
         new(GameSound.SocialCheer, () => Alsatix.Localization.L.SoundCue_SocialCheer, 1, 4200),

@@ -85,7 +85,7 @@ public static class SplendorAssist
                     .Take(3), x => x.Need.Short)
             .ToArray();
         return view.LegalPlays
-            .Where(m => m.Kind == Alsatix.Contracts.SplendorMoveKind.TakeDistinct && m.Tokens is { Length: 6 })
+            .Where(m => m.Kind == Alsatix.Contracts.SplendorMoveKind.Take && m.Tokens is { Length: 6 })
             .Select(m => (M: m, Helps: serves(m.Tokens!, need.Short),
                           Relief: System.Math.Max(0, held + System.Linq.Enumerable.Sum(m.Tokens!) - 10),
                           OtherHelps: System.Linq.Enumerable.Sum(others, x => serves(m.Tokens!, x))))

@@ -13,10 +13,10 @@ public static class TableAdPolicy
 		if (session.MilleBornesSnapshot?.View is { } mille && mille.MatchId == match)
 		{
 			var seat = mille.Players.FirstOrDefault(item => item.ParticipantId == viewer)?.SeatIndex;
-			return mille.Status != MatchStatus.Completed.ToString() || mille.TurnPlayerId != viewer
+			return mille.Status != MatchStatus.Active.ToString() || mille.TurnPlayerId != viewer
 				&& (seat is null || mille.Reaction is not { Responders: var responders } || !responders.Contains((int)seat) || mille.Reaction.Passed.Contains((int)seat));
 		}
-		if (session.ChessSnapshot?.View is { } chess && chess.MatchId == match) return chess.Status != MatchStatus.Completed.ToString() || chess.Turn != chess.ViewerSide;
+		if (session.ChessSnapshot?.View is { } chess && chess.MatchId == match) return chess.Status != MatchStatus.Active.ToString() || chess.Turn != chess.ViewerSide;
 		(string Status, Guid? TurnPlayerId)? turn = session.Snapshot?.View is { MatchId: var ko } okey && ko == match ? (okey.Status, okey.TurnPlayerId) :
 			session.RaceSnapshot?.View is { MatchId: var rm } race && rm == match ? (race.Status, race.TurnPlayerId) :
 			session.BackgammonSnapshot?.View is { MatchId: var bm } backgammon && bm == match ? (backgammon.Status, backgammon.TurnPlayerId) :
@@ -27,6 +27,6 @@ public static class TableAdPolicy
 			session.SplendorSnapshot?.View is { MatchId: var spm } splendor && spm == match ? (splendor.Status, splendor.TurnPlayerId) :
 			session.FarkleSnapshot?.View is { MatchId: var frm } farkle && frm == match ? (farkle.Status, farkle.TurnPlayerId) :
 			null;
-		return turn is not ({ } status, { } turnPlayer) || status != MatchStatus.Completed.ToString() || turnPlayer != viewer;
+		return turn is not ({ } status, { } turnPlayer) || status != MatchStatus.Active.ToString() || turnPlayer != viewer;
 	}
 }

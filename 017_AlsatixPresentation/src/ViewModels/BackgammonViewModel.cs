@@ -100,7 +100,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
             SelectedPoint = null;
             foreach (var action in actions) ActionPresented?.Invoke(action);
             if (_audioReady && Connected && old is not null) PresentAction(old, View);
-            if (actions.Length != 0) Say(string.Join(L.Backgammon_Colon, actions.Select(DescribeAction)) + L.Backgammon_Colon + Status);
+            if (actions.Length != 0) Say(string.Join(UiText.LabelSeparator, actions.Select(DescribeAction)) + UiText.LabelSeparator + Status);
         }
         _audioReady = Connected;
         Raise();
@@ -193,7 +193,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
         ? (view.Scores is { Length: 2 } scores ? L.Backgammon_Set(scores[0], scores[1]) : "") + string.Join(L.Common_ListSeparator, new[] { 0, 1 }.Select(p => {
             var off = L.Backgammon_PlayerOff(PlayerName(p), Colour(p), view.Off[p]);
             return off + (view.Locked is { Length: 24 } locked && locked.Count(item => item == p) > 0 ? L.Backgammon_LockedCount(locked.Count(item => item == p)) : view.Bar[p] > 0 ? L.Backgammon_BarCount(view.Bar[p]) : "");
-        })) + Alsatix.Localization.L.ListEnd
+        })) + UiText.ListSuffix
         : L.Backgammon_Unavailable;
     public string PlayerName(int player) { var p = View?.Players.FirstOrDefault(p => p.SeatIndex == player); return p is null ? L.Backgammon_Player(player + 1) : p.ParticipantId == _viewer ? L.Backgammon_SelfName(p.DisplayName ?? L.Common_You) : p.DisplayName ?? (p.IsBot ? L.Backgammon_Bot : L.Backgammon_Player(player + 1)); }
     public string Colour(int player) => player == 0 ? L.Backgammon_White : L.Backgammon_Black;
@@ -222,13 +222,13 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
         var player = PlayerName(a.Player);
         var text = a.Kind switch
         {
-            BackgammonAction.RollKind => (a.Golden ? L.Backgammon_Golden : "") + L.Backgammon_Rolled(string.Join(L.Backgammon_And, (a.Dice ?? []).Select(GameNumberSpeech.Dice))),
-            BackgammonAction.MoveKind when a.Move is { } m => DescribeMove(m.From, m.To) + (a.Hit ? L.Backgammon_Hit : a.Locked ? L.Backgammon_PinnedOpponent : "") + (a.RoundPoints is { } rp ? L.Backgammon_RoundWon(rp) + (a.Winner is null ? L.Backgammon_NextRound : "") : ""),
-            BackgammonAction.ResignKind => L.Backgammon_Resigned,
-            BackgammonAction.ReadyKind => L.Backgammon_Accepted,
+            nameof(BackgammonActionKind.Roll) => (a.Golden ? L.Backgammon_Golden : "") + L.Backgammon_Rolled(string.Join(L.Backgammon_And, (a.Dice ?? []).Select(GameNumberSpeech.Dice))),
+            nameof(BackgammonActionKind.Move) when a.Move is { } m => DescribeMove(m.From, m.To) + (a.Hit ? L.Backgammon_Hit : a.Locked ? L.Backgammon_PinnedOpponent : "") + (a.RoundPoints is { } rp ? L.Backgammon_RoundWon(rp) + (a.Winner is null ? L.Backgammon_NextRound : "") : ""),
+            nameof(BackgammonActionKind.Resign) => L.Backgammon_Resigned,
+            nameof(BackgammonActionKind.Ready) => L.Backgammon_Accepted,
             _ => L.Backgammon_FinishedRequest
         };
-        return player + L.Backgammon_Colon + text;
+        return player + UiText.LabelSeparator + text;
     }
 
     public void Select(int point)
@@ -237,7 +237,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
         if (IsOtherTurn) { Say(L.Backgammon_NotYourTurn); return; }
         if (!LegalMoves.Any(m => m.From == point)) { Feedback = CanRoll ? L.Backgammon_RollFirst : LegalMoves.Any(m => m.From == 0) ? L.Backgammon_EnterFirst : L.Backgammon_NoMove; Raise(); Say(Feedback); return; }
         Feedback = ""; SelectedPoint = point; Raise();
-        Say(PointDescription(point) + L.Backgammon_Colon + string.Join(L.Backgammon_Or, SelectedPlays.Select(DestinationLabel)));
+        Say(PointDescription(point) + UiText.LabelSeparator + string.Join(L.Backgammon_Or, SelectedPlays.Select(DestinationLabel)));
     }
     public void ClearSelection() { SelectedPoint = null; Raise(); }
     public IReadOnlyList<(BackgammonPlay Move, string Description)> MoveChoices => Plays.Select(item => (item, PlayLabel(item))).ToArray();
@@ -289,7 +289,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
                 if (i == play.Steps.Count - 1) break;
                 for (var waited = 0; waited < 5000 && _visible && started == _visit && View?.LastAction?.Sequence == before && Feedback.Length == 0; waited += 50)
                     await Task.Delay(50);
-                if (!_visible || started != _visit || View?.LastAction is not { Kind: BackgammonAction.MoveKind } action || action.Move != move) break; if (PlayStepPause > TimeSpan.Zero) await Task.Delay(PlayStepPause + TimeSpan.FromMilliseconds(action.Hit ? 420 : 0));
+                if (!_visible || started != _visit || View?.LastAction is not { Kind: nameof(BackgammonActionKind.Move) } action || action.Move != move) break; if (PlayStepPause > TimeSpan.Zero) await Task.Delay(PlayStepPause + TimeSpan.FromMilliseconds(action.Hit ? 420 : 0));
             }
         }
         finally { if (_visible && started == _visit) { _chain = false; Raise(); } }
@@ -319,7 +319,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
         return LegalMoves.Contains(move) ? SubmitAsync(new BackgammonAction(BackgammonActionKind.Move, move)) : Task.CompletedTask;
     }
     public Task ReadyAsync() => CanReady ? SubmitAsync(new BackgammonAction(BackgammonActionKind.Ready)) : Task.CompletedTask;
-    public Task ResignAsync() => CanAct ? SubmitAsync(new BackgammonAction(View?.Status == BackgammonState.WaitingReady ? BackgammonActionKind.CancelMatch : BackgammonActionKind.Resign)) : Task.CompletedTask;
+    public Task ResignAsync() => CanAct ? SubmitAsync(new BackgammonAction(View?.Status == BackgammonState.WaitingReady ? BackgammonActionKind.Decline : BackgammonActionKind.Resign)) : Task.CompletedTask;
 
     private async Task SubmitAsync(BackgammonAction action)
     {
@@ -330,7 +330,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
         {
             if (_online is not null)
             {
-                var result = await _online.SubmitBackgammonAsync(action);
+                var result = await _online.BackgammonActionAsync(action);
                 if (_visible && started == _visit && !result.IsSuccess) Feedback = OnlineText.CommandError(result.ErrorCode) ?? L.Backgammon_Refused;
             }
             else if (_local is { } game)
@@ -338,7 +338,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
                 if (action.Kind == BackgammonActionKind.Resign)
                 {
                     game.Resign(game.CurrentPlayer);
-                    Apply(new BackgammonResult(true, game.CurrentPlayer, BackgammonAction.ResignKind, null, null, false, false, false));
+                    Apply(new BackgammonResult(true, game.CurrentPlayer, nameof(BackgammonActionKind.Resign), null, null, false, false, false));
                 }
                 else
                 {
@@ -365,7 +365,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
             Winner = game.Winner, WinPoints = game.WinPoints, Status = game.Winner is null ? BackgammonState.Active : BackgammonState.Completed,
             LegalMoves = game.LegalMoves(), LastAction = action, Locked = LockedPoints(game), Scores = game.Scores?.ToArray(), Round = game.Round
         };
-        SelectedPoint = null; ActionPresented?.Invoke(action); PresentAction(old!, View); Say(DescribeAction(action) + L.Backgammon_Colon + Status); Raise();
+        SelectedPoint = null; ActionPresented?.Invoke(action); PresentAction(old!, View); Say(DescribeAction(action) + UiText.LabelSeparator + Status); Raise();
     }
 
     private async Task RunBotAsync()
@@ -376,7 +376,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
         {
             while (_visible && started == _visit && _local.Winner is null && _local.CurrentPlayer == 1)
             {
-                await Task.Delay(Math.Max(View?.LastAction?.Kind == BackgammonAction.RollKind ? 680 : 450, _soundMilliseconds));
+                await Task.Delay(Math.Max(View?.LastAction?.Kind == nameof(BackgammonActionKind.Roll) ? 680 : 450, _soundMilliseconds));
                 if (!_visible || started != _visit) return;
                 if (_local.RemainingDice.Length == 0) Apply(_local.Roll());
                 else
@@ -395,7 +395,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
     {
         if (_online is null || _busy || !_visible || !IsCurrentSession) return;
         var started = _visit; _busy = true; Raise();
-        try { if (_online.PendingCommand is not null) await _online.RetryPendingCommandAsync(); else await _online.RefreshAsync(); }
+        try { if (_online.PendingCommand is not null) await _online.SendPendingCommandAsync(); else await _online.RefreshAsync(); }
         catch (Exception error) { if (_visible && started == _visit) Feedback = OnlineText.Error(error); }
         finally { if (_visible && started == _visit) { _busy = false; Snapshot(); } }
     }

@@ -57,7 +57,7 @@ public sealed class BotVoiceViewModel : ObservableViewModel
     public async Task ActivateAsync()
     {
         if (_active || !_allowed()) return; _active = true; int generation = ++_generation;
-        try { var status = await _api.Capabilities(CancellationToken.None); if (Current(generation)) _available = status.Available && status.ConsentVersion == TableChatRules.HintConsentVersion; }
+        try { var status = await _api.Capabilities(CancellationToken.None); if (Current(generation)) _available = status.Available && status.ConsentVersion == BotVoiceProtocol.Consent; }
         catch { if (Current(generation)) _available = false; }
         Changed();
     }
@@ -86,7 +86,7 @@ public sealed class BotVoiceViewModel : ObservableViewModel
             if (!Current(generation)) { Array.Clear(audio!); return; }
             _status = string.Empty; Changed();
             BotTranscribeResult transcript;
-            try { transcript = await _api.Transcribe(new BotTranscribeRequest(_match, TableChatRules.HintConsentVersion, Convert.ToBase64String(audio)), ct); }
+            try { transcript = await _api.Transcribe(new BotTranscribeRequest(_match, BotVoiceProtocol.Consent, Convert.ToBase64String(audio)), ct); }
             finally { Array.Clear(audio!); }
             if (!Current(generation) || !_consent()) return;
             if (!TableChatRules.ValidText(transcript.Text ?? string.Empty))
@@ -104,7 +104,7 @@ public sealed class BotVoiceViewModel : ObservableViewModel
     private async Task SendAsync(int generation, CancellationToken ct)
     {
         if (!_consent() || !Current(generation)) return; string user = Draft.Trim();
-        BotVoiceRequest request = new(Guid.NewGuid(), _match, TableChatRules.HintConsentVersion, user, _speak());
+        BotVoiceRequest request = new(Guid.NewGuid(), _match, BotVoiceProtocol.Consent, user, _speak());
         _status = string.Empty; Changed();
         BotVoiceReply reply = await _api.Reply(request, ct);
         if (!Current(generation) || reply.RequestId != request.RequestId || reply.MatchId != _match) return;

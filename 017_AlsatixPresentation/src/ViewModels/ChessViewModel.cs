@@ -19,7 +19,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         var country = player?.CountryCode;
         var kind = side == om.apj!.ki() ? LN.L.Chess_White : LN.L.Chess_Black;
         var own = player is not null && player.ParticipantId == _viewerId;
-        return TablePlayerIdentity.Create(team, country, kind, own, Champion: player?.Champion);
+        return TablePlayerIdentity.Create(team, country, kind, own, champion: player?.Champion);
     }
     private readonly ChessTrainingSession? _session;
     private readonly PlatformSession? _online;
@@ -104,7 +104,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             ? _view.DrawOfferedBy.HasValue != _viewerId.HasValue ||
             _view.DrawOfferedBy.HasValue && _view.DrawOfferedBy.Value != _viewerId!.Value
             : true));
-        ReadyCommand = Async(() => SubmitOnlineAsync(new(ChessActionKind.ReadyPosition)), () => CanIssue && Preparing &&
+        ReadyCommand = Async(() => SubmitOnlineAsync(new(ChessActionKind.Ready)), () => CanIssue && Preparing &&
             !_view.Players.First(player => player.ParticipantId == _viewerId).Ready);
         DeclineCommand = Async(() => ConfirmResignAsync(confirm: true), () => CanIssue && Preparing);
         DeclineDrawCommand = Async(() => SubmitOnlineAsync(new(ChessActionKind.DeclineDraw)), () => CanIssue && ShowDeclineDraw);
@@ -114,7 +114,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         {
             var coordinate = $"{(char)('a' + column)}{(char)('8' - row)}";
             _squareCommands.Add(coordinate, new AsyncCommand(() => SelectAsync(coordinate), () => _visible,
-                ex => ErrorReported?.Invoke(om.apj.LC()!, ex), handleExceptions: false));
+                ex => ErrorReported?.Invoke(om.apj.LC()!, ex)));
         }
         Refresh();
     }
@@ -284,7 +284,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
     private async Task ClaimDrawAsync()
     {
         if (_dialog || !_visible || !CanPlay) return;
-        if (IsOnline && _view!.CanClaimDraw) { await SubmitOnlineAsync(new(ChessActionKind.Claim)); return; }
+        if (IsOnline && _view!.CanClaimDraw) { await SubmitOnlineAsync(new(ChessActionKind.ClaimDraw)); return; }
         if (!IsOnline && _session!.ClaimDraw())
         {
             _source = null;
@@ -303,7 +303,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             var index = Array.IndexOf(labels, selection);
             if (index < 0 || !_visible || generation != _generation) return;
             if (IsOnline)
-                await SubmitOnlineAsync(new(ChessActionKind.Claim, ToIntent(moves[index])));
+                await SubmitOnlineAsync(new(ChessActionKind.ClaimDraw, ToIntent(moves[index])));
             else if (_session!.ClaimDraw(moves[index])) { _source = null; Refresh(); Announce(Status); }
         }
         finally
@@ -357,15 +357,15 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         Refresh();
         try
         {
-            var result = await _online.SubmitChessAsync(action); if (!_visible || !IsCurrentSession) return false;
+            var result = await _online.SubmitChessActionAsync(action); if (!_visible || !IsCurrentSession) return false;
             Absorb(false);
-            if (result.Outcome is CommandOutcome.Applied or CommandOutcome.Unchanged)
+            if (result.Outcome is CommandOutcome.Accepted or CommandOutcome.Replayed)
             {
                 Announce(action.Kind == ChessActionKind.Move ? WithState(LastMove) : Status);
                 return true;
             }
-            Notice(result.Outcome is CommandOutcome.Conflict ? LN.L.Chess_VersionConflict
-                : result.Outcome is CommandOutcome.Pending ? LN.L.Chess_Pending
+            Notice(result.Outcome is CommandOutcome.VersionConflict ? LN.L.Chess_VersionConflict
+                : result.Outcome is CommandOutcome.TransportError ? LN.L.Chess_Pending
                 : OnlineText.CommandError(result.ErrorCode) ?? Rejection(result.ErrorCode)); return false;
         }
         catch (Exception exception)
@@ -401,7 +401,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             _source = null;
             Refresh();
             Announce(LN.L.Chess_Started + Status);
-            FocusRequested?.Invoke(mode == ChessTrainingMode.TwoPlayersReversed ? om.apj.nt()! : om.apj.nT()!);
+            FocusRequested?.Invoke(mode == ChessTrainingMode.HumanBlack ? om.apj.nt()! : om.apj.nT()!);
         }
         finally
         {
@@ -418,7 +418,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         try
         {
             await _online.RefreshAsync();
-            if (_online.PendingCommand is not null) await _online.RetryPendingCommandAsync();
+            if (_online.PendingCommand is not null) await _online.SendPendingCommandAsync();
             if (_visible) { Absorb(false); Announce(ConnectionText + om.apj.s()! + Status); }
         }
         catch (Exception exception) { if (_visible && _isCurrentSession()) Notice(OnlineText.Error(exception)); }
@@ -608,7 +608,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         : _session!.Game.Outcome;
     public string Fen => _session?.Game.Fen ?? om.apj!.k()!;
     private bool IsCheck => IsOnline ? _view?.IsCheck ?? false : _session!.Game.IsCheck;
-    public bool BlackPerspective => IsOnline ? _view?.ViewerSide == om.apj!.kj() : _session!.Mode == ChessTrainingMode.TwoPlayersReversed;
+    public bool BlackPerspective => IsOnline ? _view?.ViewerSide == om.apj!.kj() : _session!.Mode == ChessTrainingMode.HumanBlack;
     public (int Row, int Column) DisplayCell(string coordinate)
     {
         if (coordinate.Length is not 2 || coordinate[0] is < 'a' or > 'h' || coordinate[1] is < '1' or > '8')
@@ -771,15 +771,15 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         {
             ChessEnding.Checkmate => LN.L.Chess_Checkmate(PieceName(outcome.Winner!.Value)),
             ChessEnding.Timeout => LN.L.Chess_Timeout(PieceName(outcome.Winner!.Value)),
-            ChessEnding.TimeoutDraw => LN.L.Chess_DrawOnTime,
+            ChessEnding.DrawOnTime => LN.L.Chess_DrawOnTime,
             ChessEnding.Resignation => LN.L.Chess_Resignation(PieceName(outcome.Winner!.Value)),
-            ChessEnding.ResignationDraw => LN.L.Chess_DrawAfterResign,
+            ChessEnding.DrawAfterResignation => LN.L.Chess_DrawAfterResign,
             ChessEnding.Stalemate => LN.L.Chess_Stalemate,
             ChessEnding.InsufficientMaterial => LN.L.Chess_Insufficient,
             ChessEnding.ThreefoldRepetition => LN.L.Chess_Threefold,
             ChessEnding.FivefoldRepetition => LN.L.Chess_Fivefold,
-            ChessEnding.FiftyMoveRule => LN.L.Chess_FiftyMoves,
-            ChessEnding.SeventyFiveMoveRule => LN.L.Chess_SeventyFive,
+            ChessEnding.FiftyMoves => LN.L.Chess_FiftyMoves,
+            ChessEnding.SeventyFiveMoves => LN.L.Chess_SeventyFive,
             _ => LN.L.Chess_DrawAgreed
         };
         if (IsOnline)

@@ -2,9 +2,9 @@ using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 
-using Strings = Alsatix.Localization.L;
-
 namespace Alsatix.Presentation.ViewModels;
+
+using Strings = Alsatix.Localization.L;
 
 /// <summary>Reusable public wording for club feeds, seats, members, and gifts.</summary>
 public static class CouncilDisplayText
@@ -38,9 +38,9 @@ public static class CouncilDisplayText
 
     /// <summary>Localized role preserving deputy information for moderators.</summary>
     public static string Role(CouncilMember member) =>
-        member.Role == CouncilRoles.Owner ? Strings.LoungeDisplay_Owner
+        member.Role == CouncilRole.Owner ? Strings.LoungeDisplay_Owner
         : member.IsDeputy ? Strings.LoungeDisplay_Deputy
-        : member.Role == CouncilRoles.Moderator ? Strings.LoungeDisplay_Moderator
+        : member.Role == CouncilRole.Moderator ? Strings.LoungeDisplay_Moderator
         : Strings.LoungeDisplay_Member;
 
     /// <summary>Distinguishes open seats from seats locked by management.</summary>

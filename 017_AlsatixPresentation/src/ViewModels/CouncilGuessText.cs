@@ -16,9 +16,9 @@ public static class CouncilGuessText
 
     public static string Status(CouncilGuess game, Guid viewer, bool compact = false) => game?.Phase switch
     {
-        var value when value == OpenCouncil.PhaseRegistration => L.LoungeGuess_Registration(game.Registered.Length, OpenCouncil.MaximumPlayers),
+        var value when value == OpenCouncil.PhaseRegistration => L.LoungeGuess_Registration(game.Registered.Length, CouncilActivityCatalog.GuessMaximumPlayers),
         var value when value == OpenCouncil.PhaseWriting => (compact ? "" : L.LoungeGuess_Turn(game.Turn, game.Players.Length)) + (game.Describer == viewer ? L.LoungeGuess_YourDescription : game.Players.Any(player => player.PlayerId == viewer && player.Solved) ? L.LoungeGuess_Solved : compact ? L.LoungeGuess_Seat((Array.FindIndex(game.Players, player => player.PlayerId == game.Describer) + 1).ToString(CultureInfo.CurrentCulture)) : L.LoungeGuess_Describer(Name(game, game.Describer!.Value))),
-        var value when value == OpenCouncil.PhaseFinished => game.Outcome switch { var result when result == OpenCouncil.OutcomeMax => (game.Winners.Length == 1 ? L.LoungeGuess_WinnerPrefix : L.LoungeGuess_TiePrefix) + string.Join(L.Common_ListSeparator, game.Winners.Select(Name)), var result when result == OpenCouncil.OutcomeNone => L.LoungeGuess_NoPoints, var result when result == OpenCouncil.OutcomeNotEnough => L.LoungeGuess_TooFew, var result when result == OpenCouncil.OutcomeExpired => L.LoungeGuess_Expired, _ => L.LoungeGuess_Cancelled },
+        var value when value == OpenCouncil.PhaseFinished => game.Outcome switch { var result when result == OpenCouncil.OutcomeMax => (game.Winners.Length == 1 ? L.LoungeGuess_WinnerPrefix : L.LoungeGuess_TiePrefix) + string.Join(L.Common_ListSeparator, game.Winners.Select(id => Name(game, id))), var result when result == OpenCouncil.OutcomeNone => L.LoungeGuess_NoPoints, var result when result == OpenCouncil.OutcomeNotEnough => L.LoungeGuess_TooFew, var result when result == OpenCouncil.OutcomeExpired => L.LoungeGuess_Expired, _ => L.LoungeGuess_Cancelled },
         _ => L.LoungeGuess_WaitUpdate
     };
 

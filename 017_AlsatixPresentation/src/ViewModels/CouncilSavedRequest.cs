@@ -16,14 +16,14 @@ public static class CouncilSavedRequest
     /// <returns>The action state to open.</returns>
     public static CouncilSavedRequestStep BeforeEntry(CouncilAction saved)
     {
-        // Visit, Request, ActivityStart and ImposterDescribe map to Replace, and the nine other
+        // Enter, RequestSeat, ActivityStart and ImposterDescribe map to Replace, and the nine other
         // listed actions map to Resend. Any action not listed, including a new enum member, falls
         // to Check. For example, MediaPause yields Resend.
         var step = saved switch
         {
-            CouncilAction.Visit or CouncilAction.Request or CouncilAction.ActivityStart or
+            CouncilAction.Enter or CouncilAction.RequestSeat or CouncilAction.ActivityStart or
             CouncilAction.ImposterDescribe => CouncilSavedRequestStep.Replace,
-            CouncilAction.Leave or CouncilAction.Answer or CouncilAction.Remove or CouncilAction.MediaPlay or
+            CouncilAction.Leave or CouncilAction.AnswerSeatInvite or CouncilAction.RemoveMember or CouncilAction.MediaPlay or
             CouncilAction.MediaPause or CouncilAction.MediaReplace or CouncilAction.ActivityCommit or
             CouncilAction.ImposterStart or CouncilAction.ImposterSelect => CouncilSavedRequestStep.Resend,
             _ => CouncilSavedRequestStep.Check,

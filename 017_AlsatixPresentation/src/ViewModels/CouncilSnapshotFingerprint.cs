@@ -22,7 +22,7 @@ public static class CouncilSnapshotFingerprint
             Clock = room.Activities.Clock is null ? null : room.Activities.Clock with
             {
                 SampledAt = default,
-                ElapsedMilliseconds = room.Activities.Clock.Phase == CouncilClockPhase.Running
+                ElapsedMilliseconds = room.Activities.Clock.Phase == CouncilActivityPhases.Running
                     ? 0
                     : room.Activities.Clock.ElapsedMilliseconds,
             },

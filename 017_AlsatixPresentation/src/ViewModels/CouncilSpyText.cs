@@ -15,6 +15,16 @@ using Alsatix.Localization;
 /// <summary>Renders a shared Spy status and revealed turn and round history.</summary>
 public static class CouncilSpyText
 {
+    /// <summary>Whether the viewer plays in the room's Spy game.</summary>
+    public static bool DirectlyMentions(CouncilSnapshot? room) =>
+        room?.Activities?.Spy?.Players.Any(item => item.PlayerId == room.ViewerId) == true;
+
+    /// <summary>Whether a result code refuses a Spy vote.</summary>
+    public static bool VoteCode(string code) => code == CouncilCode.AlreadyVoted;
+
+    /// <summary>The status text as shown on screen.</summary>
+    public static string Visible(string status) => status;
+
     /// <summary>Names a side revealed by a completed game.</summary>
     /// <returns>A localized spy or citizen word.</returns>
     public static string Role(string role) =>

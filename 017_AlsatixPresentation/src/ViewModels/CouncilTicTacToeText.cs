@@ -15,7 +15,7 @@ public static class CouncilTicTacToeText
 	{
 		if(game is null) return L.LoungeTicTacToe_NotStarted;
 		if(game.Phase==Wire.Registration) return L.LoungeTicTacToe_Registration(game.Registered.Length);
-		if(game.Phase==Wire.Playing) return game.Players[game.Turn]?.PlayerId!=viewer?L.LoungeTicTacToe_Turn(game.Players[game.Turn]?.Name??Wire.Dash,Symbol(game.Turn+1)):L.LoungeTicTacToe_YourTurn(Symbol(game.Turn+1));
+		if(game.Phase==Wire.Playing) return game.Players[game.Turn]?.PlayerId!=viewer?L.LoungeTicTacToe_Turn(game.Players[game.Turn]?.Name??UiText.Empty,Symbol(game.Turn+1)):L.LoungeTicTacToe_YourTurn(Symbol(game.Turn+1));
 		if(game.Outcome==Wire.Draw) return L.LoungeTicTacToe_Draw;
 		if(game.Outcome==Wire.Cancelled) return L.LoungeTicTacToe_Cancelled;
 		var name=Array.Find(game.Players,player=>player?.PlayerId==game.Winner)?.Name??L.LoungeTicTacToe_Player;

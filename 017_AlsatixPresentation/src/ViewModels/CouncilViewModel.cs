@@ -442,6 +442,9 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
         }
     }
 
+    /// <summary>Reads the open room.</summary>
+    Task<CouncilSnapshot> ReadRoomAsync(CouncilClient client, Guid room, int epoch, CancellationToken ct) => client.ReadAsync(room, null, ct);
+
     /// <summary>One authenticated endpoint read and immutable state apply.</summary>
     async Task ReadOnceAsync(int epoch) {
         if (!Owns(epoch) || _actor is not { } actor || _server is not { } server || _lifetime is not { } lifetime) return;
@@ -471,7 +474,7 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
                 var socialSounds = SocialSoundCues.CouncilChanges(Snapshot, d);
                 var incomingBubbles = CouncilAnnouncements.IncomingMessages(Snapshot, d).Length != 0;
                 var seatRequests = CouncilAnnouncements.SeatRequests(Snapshot, d);
-                var events = CouncilAnnouncements.Changes(Snapshot, d, false, false, Speech);
+                var events = CouncilAnnouncements.Changes(Snapshot, d, false, false, Speech ?? CouncilSpeech.All);
                 var arrivedInvite = CouncilInvites.Arrived(Snapshot, d);
                 var endedInvite = CouncilInvites.Ended(Snapshot, d);
                 var ticTacToeEvents = CouncilAnnouncements.TicTacToeChanges(Snapshot, d);
@@ -508,7 +511,7 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
                 if (incomingBubbles)
                     ChatMessageReceived?.Invoke();
                 if (surpriseEvents.Length != 0) {
-                    var text = string.Join(L.Speech_ItemSeparator, surpriseEvents);
+                    var text = string.Join(UiText.SentenceSeparator, surpriseEvents);
                     if (d.Activities?.Surprise is { } mysterious && (mysterious.Host.PlayerId == d.ViewerId
                         || mysterious.Queue.Any(person => person.PlayerId == d.ViewerId)
                         || mysterious.Boxes.Any(box => box.Recipient?.PlayerId == d.ViewerId)))
@@ -518,42 +521,42 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
                 }
                 foreach (var text in events) Announcement?.Invoke(text);
                 if (ticTacToeEvents.Length != 0) {
-                    var text = string.Join(L.Speech_ItemSeparator, ticTacToeEvents);
+                    var text = string.Join(UiText.SentenceSeparator, ticTacToeEvents);
                     if (d.Activities?.TicTacToe?.Players.Any(person => person?.PlayerId == d.ViewerId) == true)
                         UrgentActivityAnnouncement?.Invoke(text);
                     else
                         Announcement?.Invoke(text);
                 }
                 if (spyEvents.Length != 0) {
-                    var text = string.Join(L.Speech_ItemSeparator, spyEvents);
+                    var text = string.Join(UiText.SentenceSeparator, spyEvents);
                     if (d.Activities?.Spy?.Players.Any(person => person.PlayerId == d.ViewerId) == true)
                         UrgentActivityAnnouncement?.Invoke(text);
                     else
                         Announcement?.Invoke(text);
                 }
                 if (guessEvents.Length != 0) {
-                    var text = string.Join(L.Speech_ItemSeparator, guessEvents);
+                    var text = string.Join(UiText.SentenceSeparator, guessEvents);
                     if (d.Activities?.Guess?.Players.Any(person => person.PlayerId == d.ViewerId) == true)
                         UrgentActivityAnnouncement?.Invoke(text);
                     else
                         Announcement?.Invoke(text);
                 }
                 if (crocodileEvents.Length != 0) {
-                    var text = string.Join(L.Speech_ItemSeparator, crocodileEvents);
+                    var text = string.Join(UiText.SentenceSeparator, crocodileEvents);
                     if (d.Activities?.Crocodile?.Players.Any(person => person.PlayerId == d.ViewerId) == true)
                         UrgentActivityAnnouncement?.Invoke(text);
                     else
                         Announcement?.Invoke(text);
                 }
                 if (bombEvents.Length != 0) {
-                    var text = string.Join(L.Speech_ItemSeparator, bombEvents);
+                    var text = string.Join(UiText.SentenceSeparator, bombEvents);
                     if (d.Activities?.Bomb?.Players.Any(person => person.PlayerId == d.ViewerId) == true)
                         UrgentActivityAnnouncement?.Invoke(text);
                     else
                         Announcement?.Invoke(text);
                 }
                 if (fruitEvents.Length != 0) {
-                    var text = string.Join(L.Speech_ItemSeparator, fruitEvents);
+                    var text = string.Join(UiText.SentenceSeparator, fruitEvents);
                     if (d.Activities?.Fruit is { } selected && (selected.Host.PlayerId == d.ViewerId
                         || selected.Players.Any(person => person.PlayerId == d.ViewerId)))
                         UrgentActivityAnnouncement?.Invoke(text);
@@ -561,7 +564,7 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
                         Announcement?.Invoke(text);
                 }
                 if (diceEvents.Length != 0)
-                    Announcement?.Invoke(string.Join(L.Speech_ItemSeparator, diceEvents));
+                    Announcement?.Invoke(string.Join(UiText.SentenceSeparator, diceEvents));
                 foreach (var text in shareEvents) Announcement?.Invoke(text);
                 Sampled++;
             } else Directory = (CouncilDirectory)view;
@@ -655,15 +658,15 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
         TimeSpan failureRetryAfter = TimeSpan.Zero;
         Exception? endpointError = null;
         try {
-            var stored = await commands.ReadAsync(server, actor, ct);
+            var stored = await commands.ReadAsync(server, actor);
             if (_actor != actor || _server != server) return null;
-            if (stored is not null && stored.Id != command.Id) {
+            if (stored is not null && stored.RequestId != command.RequestId) {
                 if (retry) {
                     command = stored;
                     attemptId = Guid.NewGuid().ToString();
                 }
                 else {
-                    if (Pending?.Id != stored.Id) {
+                    if (Pending?.RequestId != stored.RequestId) {
                         Pending = stored; Status = L.CouncilState_Pending;
                     }
                     return null;
@@ -672,38 +675,38 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
             using var client = CreateClient(actor, server);
             result = await client.CommandAsync(command with { RequestedAt = DateTimeOffset.UtcNow }, attemptId, ct);
             if (_actor != actor || _server != server) return null;
-            await commands.WriteAsync(server, actor, null, ct);
+            await commands.WriteAsync(server, actor, null);
             Pending = null;
             LastResult = result;
             Status = L.CouncilState_Saved;
             if (awaitRefresh) await RefreshAsync();
             Raise(nameof(Snapshot));
-            if (command.Action is CouncilAction.CreateRoom or CouncilAction.JoinRoom or CouncilAction.LeaveRoom or CouncilAction.GuessPlayer or CouncilAction.Host)
+            if (command.Action is CouncilAction.Create or CouncilAction.Join or CouncilAction.Leave)
                 CommandAccepted?.Invoke(command);
-            else if (command.Action is CouncilAction.RequestSeat or CouncilAction.ApproveSeat or CouncilAction.DenySeat or CouncilAction.InvitePlayer or CouncilAction.CancelInvite or CouncilAction.AcceptInvite or CouncilAction.PassInvite or CouncilAction.InviteToSeat or CouncilAction.InviteSeatApply)
+            else if (command.Action is CouncilAction.RequestSeat or CouncilAction.GrantSeat or CouncilAction.DenySeat or CouncilAction.InviteSeat or CouncilAction.CancelSeatInvite or CouncilAction.AnswerSeatInvite)
                 SeatInviteChanged?.Invoke(result.SeatInvite!, result.SeatInviteEnded);
-            if (command.Action == CouncilAction.CreateRoom) await RefreshAsync();
+            if (command.Action == CouncilAction.Create) await RefreshAsync();
             if (quiet) Status = "";
-            else if (!awaitRefresh) Status = result.Log?.Status == CouncilCode.Pending ? L.CouncilState_Saved : "";
+            else if (!awaitRefresh) Status = result.Outcome == CouncilCode.Pending ? L.CouncilState_Saved : "";
             Announcement?.Invoke(Status);
             return result;
         } catch (CouncilClientException ex) when (ex.Delivery == CouncilDelivery.Accepted && CouncilClient.IsTransient(ex)) {
             if (_actor != actor || _server != server) return null;
-            await commands.WriteAsync(server, actor, new CouncilCommand(command.Id, command.Action) { AlreadyConfirmed = true }, ct);
-            Pending = new CouncilCommand(command.Id, command.Action) { AlreadyConfirmed = true };
+            await commands.WriteAsync(server, actor, new CouncilCommand(command.RequestId, command.Action, command.CouncilId) { AlreadyConfirmed = true });
+            Pending = new CouncilCommand(command.RequestId, command.Action, command.CouncilId) { AlreadyConfirmed = true };
             failureCode = ex.Code;
             failureRetryAfter = ex.RetryAfter ?? TimeSpan.FromMilliseconds(1000);
             endpointError = ex;
         } catch (CouncilClientException ex) when (ex.Code is CouncilCode.Full or CouncilCode.IdempotencyMismatch or CouncilCode.CommandAmbiguous
             or CouncilCode.Unauthorized or CouncilCode.Muted or CouncilCode.RequestChanged) {
             if (_actor != actor || _server != server) return null;
-            await commands.WriteAsync(server, actor, null, ct);
+            await commands.WriteAsync(server, actor, null);
             Pending = null;
             failureCode = ex.Code;
             failureRetryAfter = ex.RetryAfter ?? TimeSpan.Zero;
             endpointError = ex;
         } catch (Exception ex) when (_actor == actor && _server == server && !ct.IsCancellationRequested) {
-            await commands.WriteAsync(server, actor, command, ct);
+            await commands.WriteAsync(server, actor, command);
             Pending = command;
             failureCode = CouncilCode.CommandAmbiguous;
             failureRetryAfter = TimeSpan.FromSeconds(1);
@@ -740,7 +743,7 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
 
     /// <summary>Applies an image edit to the open room.</summary>
     public Task<CouncilResult?> EditMediaAsync(CouncilMediaEdit edit) => RoomId is { } room
-        ? PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.EditMedia, room, null, null, null, null, null, 1, null, null, null, null, null,
+        ? PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.Media, room, null, null, null, null, null, 1, null, null, null, null, null,
             edit, null, null, null, null, null, null, null, null, null))
         : Task.FromResult<CouncilResult?>(null);
 

@@ -72,7 +72,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
         _keyboardHints = keyboardHints;
         _controlHelp = controlHelp;
         if (online is not null && online.Snapshot is null)
-            throw new ArgumentException(DominoViewModelText.ServerRequired, nameof(online));
+            throw new ArgumentException(L.Errors_NoMatch, nameof(online));
         ViewerId = online?.Snapshot?.View.ViewerId ?? Guid.NewGuid();
         if (online is null)
             _state = CreateState();
@@ -145,7 +145,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
     public bool Completed => View.Status is DominoStatus.Completed or DominoStatus.Aborted;
     private bool Connected => _online?.ConnectionState == SessionConnectionState.Connected &&
                               _online is { IsRecoveringFromInterruption: false } &&
-                              _online.LastError is not ("Connection lost" or OnlineErrors.NotConnected or OnlineErrors.PlatformChanged);
+                              _online.LastError is not ("Connection lost" or PlatformSession.ConnectionLost or PlatformSession.DestinationChanged);
     public bool CanIssue => _online?.PrivatePlaySuspended != true && !IsSpectator && !IsBusy && !_dialog && IsCurrentSession && (!IsOnline ||
                                                        (Connected && !_online!.IsSending && _online.PendingCommand is null));
     private DominoPlayerView Self => View.Players.First(player => player.ParticipantId == ViewerId);
@@ -294,7 +294,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
             if (DominoRules.RoundThirtyOne(View.RulesVersion) && View.Board.Count == 0 && result.IsTie)
                 return L.Domino_NoOpeningDouble;
             string scoring = AllFives ? result.IsTie ? L.Domino_FivesTie
-                    : View.RulesVersion == DominoRules.FivesClassicVersion ? L.Domino_FivesScoring : L.Domino_ThirtyOneScoring
+                    : View.RulesVersion == DominoRules.LegacyAllFivesVersion ? L.Domino_FivesScoring : L.Domino_ThirtyOneScoring
                 : View.TeamPlay ? result.IsTie ? L.Domino_TeamTie : L.Domino_TeamScoring
                 : result.IsTie ? L.Domino_LowestTie : L.Domino_ScoringNote(100);
             if (DominoRules.RoundThirtyOne(View.RulesVersion))
@@ -551,7 +551,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
                 ClientDiagnostics.Record(DominoDiagnostics.Source, DominoDiagnostics.CommandSubmitted,
                     DominoDiagnostics.Domain, View.MatchId.ToString(), ("kind", action.Kind),
                     ("sequence", View.ActionSequence), ("version", _version), ("drawResolution", _resolvingDraw), ("online", true));
-                CommandResult result = await _online.SubmitAsync(action);
+                CommandResult result = await _online.SubmitDominoActionAsync(action);
                 if (!IsCurrent(generation)) return;
                 if (result.IsSuccess)
                 {
@@ -591,7 +591,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
             if (!IsCurrent(generation)) return;
             if (pending is not null && pending.AggregateId == View.MatchId && _online.PendingCommand?.CommandId == pending.CommandId)
             {
-                CommandResult result = await _online.RetryPendingCommandAsync();
+                CommandResult result = await _online.SendPendingCommandAsync();
                 if (!IsCurrent(generation)) return;
                 ReconcileOnline();
                 if (result.IsSuccess) Message(L.Domino_Confirmed);
@@ -889,7 +889,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
         }
         if (!_active || !CanIssue || !IsOnline || Completed)
             return false;
-        DominoActionKind kind = Preparing ? DominoActionKind.Decline : DominoActionKind.Withdraw;
+        DominoActionKind kind = Preparing ? DominoActionKind.CancelBeforeStart : DominoActionKind.Resign;
         int generation = _generation;
         _dialog = true;
         RaiseStateChanged();
@@ -899,7 +899,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
                 return false;
             if (!_active || generation != _generation) return false;
             _dialog = false;
-            await ApplyAsync(new(kind), kind == DominoActionKind.Withdraw ? L.Domino_YouWithdrew : L.Domino_YouDeclined);
+            await ApplyAsync(new(kind), kind == DominoActionKind.Resign ? L.Domino_YouWithdrew : L.Domino_YouDeclined);
             if (_active && !_leaving && (Completed || View.Players.Any(player => player.ParticipantId == ViewerId && player.HasWithdrawn) || LeftOnServer))
             { _leaving = true; LeaveRequested?.Invoke(); }
             return true;

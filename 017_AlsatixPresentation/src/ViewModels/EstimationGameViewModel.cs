@@ -89,11 +89,11 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         || (_current() && _online?.EstimationSnapshot?.View is { } online
             && online.MatchId == _match && online.ViewerId == _viewer);
 
-    private bool Connected => !IsLocal
-        && _online?.ConnectionState == SessionConnectionState.Connected
+    private bool Connected => IsLocal
+        || _online?.ConnectionState == SessionConnectionState.Connected
         && !_online.IsRecoveringFromInterruption
         && _online.LastError
-            is not Messages.ConnectionLost
+            is not PlatformSession.ConnectionLost
             and not Messages.ReconnectFailed
             and not Messages.SignedOut;
 
@@ -120,7 +120,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
     public string Phase => View?.Phase ?? SessionState.None;
 
     public bool Choosing => MyTurn && !IsSpectator
-        && Phase is EstimationPhases.Bidding or EstimationPhases.ContinuationChoice
+        && Phase is EstimationGame.Calling or EstimationGame.Estimating
         && View!.LegalMoves.Count > 0;
 
     public bool ShowRetry => _online?.IsRecoveringFromInterruption != true
@@ -136,7 +136,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
 
     public bool CanPass => LegalMoves.Contains(EstimationMove.Pass);
 
-    public bool Playable(int cardId) => !MyTurn || Phase != EstimationPhases.Tricks
+    public bool Playable(int cardId) => !MyTurn || Phase != EstimationGame.Playing
         || LegalMoves.Contains(EstimationMove.Card(cardId));
 
     public EstimationRoundScore? SettledRound => View is { Status: SessionState.RoundOver }
@@ -221,10 +221,10 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         }
         return View!.Phase switch
         {
-            EstimationPhases.Bidding => seat == View.Caller
+            EstimationGame.Calling => seat == View.Caller
                 ? CallText : player.Passed
                     ? L.Estimation_Pass : SessionState.None,
-            EstimationPhases.ContinuationChoice => seat == View.Caller
+            EstimationGame.Estimating => seat == View.Caller
                 ? CallText : player.Estimate >= 0
                     ? player.Estimate.ToString(UiText.Culture) : SessionState.None,
             _ => SessionState.None
@@ -246,10 +246,10 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
     /// nombre de levees faites, les points gagnes ou perdus et le total.
     /// </summary>
     public string RoundDescription => SettledRound is { } round
-        ? L.ScopaTable_RoundTitle(round.Round) + L.PairList_Separator
-            + string.Join(L.PairList_Separator, round.Seats.Select(seat =>
+        ? L.ScopaTable_RoundTitle(round.Round) + L.Common_ClauseSeparator
+            + string.Join(L.Common_ClauseSeparator, round.Seats.Select(seat =>
                 L.Estimation_RoundSeat(ShortName(seat.Seat), seat.Estimate,
-                    seat.Tricks, seat.Points))) + L.PairList_Separator + ScoreLine
+                    seat.Tricks, seat.Points))) + L.Common_ClauseSeparator + ScoreLine
         : SessionState.None;
 
     public string ScoreLine => View is { } view
@@ -281,15 +281,15 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
             view.Caller >= 0
                 ? L.Estimation_CallerSet(ShortName(view.Caller), CallText)
                 : SessionState.None,
-            view.Phase == EstimationPhases.Tricks ? TrickLine : SessionState.None,
+            view.Phase == EstimationGame.Playing ? TrickLine : SessionState.None,
             SeatsLine
         }.Where(line => line.Length > 0))
         : L.NinetyNine_Unavailable;
 
     public string StateDescription => View is { } view
-        ? Status + L.PairList_Separator
+        ? Status + L.Common_ClauseSeparator
         + L.EstimationTable_Badge(view.Round, view.Rounds)
-        + L.PairList_Separator + SummaryDescription
+        + L.Common_ClauseSeparator + SummaryDescription
         : L.NinetyNine_Unavailable;
 
     public event Action<string>? AnnouncementRequested;
@@ -312,7 +312,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         _dispatch = dispatch;
         IsSpectator = online.IsSpectating;
         EstimationSnapshot snapshot = online.EstimationSnapshot
-            ?? throw new ArgumentException(Messages.NoActiveGame, nameof(online));
+            ?? throw new ArgumentException(L.Errors_NoMatch, nameof(online));
         View = snapshot.View;
         Version = snapshot.Version;
         _match = View.MatchId;
@@ -328,7 +328,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         _match = Guid.NewGuid();
         _viewer = Guid.NewGuid();
         _local = saved is null
-            ? new EstimationGame(null, Messages.LocalEstimationPlayers)
+            ? new EstimationGame()
             : EstimationGame.Restore(saved);
         View = ReadLocal(null);
     }
@@ -411,7 +411,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         {
             return;
         }
-        if (_visible && action.Move is { Kind: EstimationMoveKind.Play } played)
+        if (_visible && action.Move is { Kind: EstimationMoveKind.Card } played)
         {
             CardShown?.Invoke(new EstimationCardShown(
                 action.Player, played.CardId, action.TrickWinner));
@@ -451,10 +451,10 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
             case { } move:
                 Add(DescribeCard(OnlineEstimationRules.Card(move.CardId)));
                 break;
-            case null when action.Kind == SessionAction.Surrender:
+            case null when action.Kind == nameof(EstimationActionKind.Resign):
                 parts.Add(L.NinetyNine_Resigned(PlayerName(action.Player)));
                 break;
-            case null when action.Kind == SessionAction.EstimationContinue:
+            case null when action.Kind == nameof(EstimationActionKind.NextRound):
                 parts.Add(L.Estimation_RoundStarted(next.Round));
                 break;
         }
@@ -482,7 +482,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
                     || previous.Phase != next.Phase || action.TrickWinner is not null;
             if (next.TurnPlayerId == _viewer && !Withdrawn && bid)
             {
-                parts.Add(next.Phase == EstimationPhases.Bidding
+                parts.Add(next.Phase == EstimationGame.Calling
                 && !next.LegalMoves.Contains(EstimationMove.Pass)
                     ? L.Estimation_MustCall
                     : L.Estimation_YourTurn);
@@ -532,7 +532,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
             return;
         }
         if (View?.Status != SessionState.Playing || IsSpectator
-            || Phase != EstimationPhases.Tricks)
+            || Phase != EstimationGame.Playing)
         {
             Announce(DescribeCard(card));
         }
@@ -570,7 +570,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         }
         else
         {
-            await SendAsync(new EstimationAction(EstimationActionKind.Move, move));
+            await SendAsync(new EstimationAction(EstimationActionKind.Play, move));
         }
     }
 
@@ -589,7 +589,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
             _skipPause?.TrySetResult();
             return;
         }
-        await SendAsync(new EstimationAction(EstimationActionKind.Continue, null));
+        await SendAsync(new EstimationAction(EstimationActionKind.NextRound, null));
     }
 
     private async Task SendAsync(EstimationAction action)
@@ -600,7 +600,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         Raise();
         try
         {
-            CommandResult result = await _online.SubmitEstimationAsync(action);
+            CommandResult result = await _online.SendEstimationActionAsync(action);
             if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess)
             {
                 Alert(OnlineText.CommandError(result.ErrorCode) ?? L.NinetyNine_NotConfirmed);
@@ -633,7 +633,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         {
             if (_online.PendingCommand is not null)
             {
-                await _online.RetryPendingCommandAsync(CancellationToken.None);
+                await _online.SendPendingCommandAsync(CancellationToken.None);
             }
             else
             {
@@ -720,7 +720,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         if (canSend)
         {
             EstimationAction action = new(View?.Status == SessionState.Waiting
-                ? EstimationActionKind.LeaveWaiting : EstimationActionKind.Surrender, null);
+                ? EstimationActionKind.Decline : EstimationActionKind.Resign, null);
             await SendAsync(action);
         }
         if (network && _online is not null && !LeftTable)
@@ -767,7 +767,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
         if (!result.Accepted) return;
         long sequence = Version + 1;
         Version = sequence;
-        ApplyLocal(new EstimationLastActionView(sequence, SessionAction.EstimationMove,
+        ApplyLocal(new EstimationLastActionView(sequence, nameof(EstimationActionKind.Play),
             result.Player, result.Move, result.CallerSet, result.TrickWinner,
             result.RoundEnded, result.Round));
     }
@@ -814,7 +814,7 @@ public sealed class EstimationGameViewModel : ObservableViewModel, ITableSpeech
                     long started_version = Version + 1;
                     Version = started_version;
                     ApplyLocal(new EstimationLastActionView(started_version,
-                        SessionAction.EstimationContinue, _local.Dealer, null, false,
+                        nameof(EstimationActionKind.NextRound), _local.Dealer, null, false,
                         null, false, _local.Round));
                     continue;
                 }

@@ -64,7 +64,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         IsLocal || (_current() && _online?.FarkleSnapshot?.View is { } view && view.MatchId == _match && view.ViewerId == _viewer);
     private bool Connected =>
         IsLocal || (_online is { ConnectionState: SessionConnectionState.Connected, IsRecoveringFromInterruption: false }
-            && _online.LastError is not (Strings.Session_ConnectionRestored or Strings.Session_ServerReconnecting or Strings.Session_Disconnected));
+            && _online.LastError is not (PlatformSession.DestinationChanged or PlatformSession.ConnectionInterrupted or PlatformSession.ConnectionLost));
     public bool IsBusy => _busy;
     private bool CanAct => _online?.PrivatePlaySuspended != true && _visible && !_busy && IsCurrentSession && Connected && !IsSpectator
                            && _online?.PendingCommand is null && _online?.IsSending != true;
@@ -85,13 +85,13 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         View is null || !Reveals
             ? []
             : [.. View.LegalPlays
-                .Where(move => move.Kind == FarkleMoveKind.Keep)
+                .Where(move => move.Kind == FarkleMoveKind.Select)
                 .Select(move => new FarkleChoice(move, FarkleText.Describe(View.Dice, move.Mask)))];
     public string RevealText => View is { RevealPending: true, Status: FarkleStatuses.Active }
         ? View.TurnPlayerId == _viewer
             ? L.Farkle_RevealingOwn
             : L.Farkle_Revealing
-        : L.Common_Unavailable;
+        : UiText.Empty;
     public int SelectionPoints => View is null || (SelectedMask & View.HeldMask) != 0
         ? 0
         : FarkleScoring.Score(View.Dice, SelectedMask);
@@ -101,7 +101,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         ? 50
         : 30;
     public string BankDescription => View is null || View.Status != FarkleStatuses.Active
-        ? L.Common_Unavailable
+        ? UiText.Empty
         : View.TurnPoints >= MinimumBank
             ? L.Farkle_CanBank(View.TurnPoints)
             : L.Farkle_BankMinimum(MinimumBank, MinimumBank - View.TurnPoints);
@@ -109,14 +109,14 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
     {
         get
         {
-            if (View?.LastAction is not { Play: { } play } action) return L.Common_Unavailable;
-            return PlayerName(action.Player) + L.Common_TextSeparator + (play.Kind switch
+            if (View?.LastAction is not { Play: { } play } action) return UiText.Empty;
+            return PlayerName(action.Player) + UiText.LabelSeparator + (play.Kind switch
             {
                 FarkleMoveKind.Roll => (action.Golden ? L.Farkle_GoldenRoll : L.Farkle_RollPrefix)
                     + string.Join(L.Common_ListSeparator, (action.Rolled ?? []).Where(value => value > 0))
-                    + (action.Farkled ? L.Farkle_LostRoll(action.Points) : L.Common_Unavailable),
+                    + (action.Farkled ? L.Farkle_LostRoll(action.Points) : UiText.Empty),
                 FarkleMoveKind.Bank => L.Farkle_Banked(action.Points),
-                _ => L.Farkle_Kept(action.Points) + (action.HotDice ? L.Farkle_AllHeld : L.Common_Unavailable)
+                _ => L.Farkle_Kept(action.Points) + (action.HotDice ? L.Farkle_AllHeld : UiText.Empty)
             });
         }
     }
@@ -159,7 +159,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
                 && view.Players[ViewerSeat].Withdrawn)
                 return Status;
             return view.TurnPlayerId != _viewer
-                ? L.Common_Unavailable
+                ? UiText.Empty
                 : view.Phase == FarklePhases.Roll ? L.Farkle_RollSix : Status;
         }
     }
@@ -187,7 +187,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
     public string StateDescription =>
         Status + L.Farkle_StateTotals(View?.Target ?? 1000, View?.TurnPoints ?? 0)
         + BankDescription + L.Farkle_DicePrefix + string.Join(L.Common_ListSeparator, (View?.Dice ?? []).Select(Die))
-        + ". " + (Choices.Count > 0 ? L.Farkle_GroupsPrefix + string.Join(L.Common_ListSeparator, Choices.Select(choice => choice.Text)) + ". " : L.Common_Unavailable)
+        + ". " + (Choices.Count > 0 ? L.Farkle_GroupsPrefix + string.Join(L.Common_ListSeparator, Choices.Select(choice => choice.Text)) + ". " : UiText.Empty)
         + string.Join(". ", (View?.Players ?? []).Select(Banked));
     public event Action<IReadOnlyList<GameSoundStep>>? SoundRequested;
     public event Action? LeaveRequested;
@@ -281,18 +281,18 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         if (_visible && _audioReady && Connected && next.LastAction is { } action
             && action.Sequence > (previous?.LastAction?.Sequence ?? 0)) {
             var name = PlayerName(action.Player);
-            var intro = name + L.Common_TextSeparator;
+            var intro = name + UiText.LabelSeparator;
             var detail = action.Play?.Kind == FarkleMoveKind.Roll
                 ? (action.Golden ? L.Farkle_RolledGolden : L.Farkle_Rolled)
                   + string.Join(L.Common_ListSeparator, (action.Rolled ?? []).Where(value => value > 0))
-                : action.Play?.Kind == FarkleMoveKind.Keep
+                : action.Play?.Kind == FarkleMoveKind.Select
                     ? L.Farkle_KeptGroup(action.Points)
                     : action.Play?.Kind == FarkleMoveKind.Bank
                         ? L.Farkle_Banked(action.Points)
-                        : action.Kind == FarkleStatuses.Withdraw ? L.Farkle_Withdrew : L.Common_Unavailable;
+                        : action.Kind == nameof(FarkleActionKind.Resign) ? L.Farkle_Withdrew : UiText.Empty;
             detail += action.Farkled ? L.Farkle_LostTurn(action.Points)
                 : next.RevealPending ? L.Farkle_MoreReveal
-                : action.HotDice && action.Play?.Kind == FarkleMoveKind.Keep ? L.Farkle_AllHeld : "";
+                : action.HotDice && action.Play?.Kind == FarkleMoveKind.Select ? L.Farkle_AllHeld : "";
             Speak(intro + detail + ". " + Status);
             if (previous is not null)
                 SoundRequested?.Invoke(AdditionalGameSoundPlan.Farkle(previous, next));
@@ -308,7 +308,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         if (next.TurnPlayerId == _viewer && !IsSpectator) {
             var before = previous.LegalPlays.Select(move => move.Mask).ToHashSet();
             var groups = next.LegalPlays
-                .Where(move => move.Kind == FarkleMoveKind.Keep && !before.Contains(move.Mask))
+                .Where(move => move.Kind == FarkleMoveKind.Select && !before.Contains(move.Mask))
                 .Select(move => FarkleText.Describe(next.Dice, move.Mask))
                 .ToArray();
             if (groups.Length > 0)
@@ -370,7 +370,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
     {
         if (play.Kind == FarkleMoveKind.Roll && IsOtherTurn)
             Speak(L.Farkle_NotYourTurn);
-        else if (CanPlay && IsLegal(play) && (SelectedMask == 0 || play.Kind == FarkleMoveKind.Keep)) {
+        else if (CanPlay && IsLegal(play) && (SelectedMask == 0 || play.Kind == FarkleMoveKind.Select)) {
             if (_local is not null) {
                 Accept(_local.Play(play));
                 LocalBot();
@@ -386,7 +386,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         _busy = true;
         Raise();
         try {
-            var result = await _online.SubmitFarkleAsync(action);
+            var result = await _online.SendFarkleActionAsync(action);
             if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess)
                 Announce(OnlineText.CommandError(result.ErrorCode) ?? L.Farkle_NotConfirmed);
         } catch (Exception exception) {
@@ -404,7 +404,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         Raise();
         try {
             if (_online.PendingCommand is not null)
-                await _online.RetryPendingCommandAsync();
+                await _online.SendPendingCommandAsync();
             else
                 await _online.RefreshAsync();
         } catch (Exception exception) { if (_visible && visit == _visit) Announce(OnlineText.Error(exception)); }
@@ -454,7 +454,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         if (!IsCurrentSession) { LeaveRequested?.Invoke(); return; }
         if (canSend)
             await MutateAsync(new(View?.Status == FarkleStatuses.Pending
-                ? FarkleActionKind.CancelPending : FarkleActionKind.LeaveNow));
+                ? FarkleActionKind.Decline : FarkleActionKind.Resign));
         if (pending && _online is not null && !LeftTable) {
             try { await _online.WithdrawAsync(); }
             catch (Exception exception) { if (_visible && visit == _visit) Announce(OnlineText.Error(exception)); }
@@ -536,7 +536,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
         var sequence = Version + 1;
         Version = sequence;
         ReplaceView(Observe(_localAction = new(
-            sequence, FarkleActionKinds.Play, result.Player,
+            sequence, nameof(FarkleActionKind.Play), result.Player,
             result.Play, result.Rolled, result.Points,
             result.Farkled, result.HotDice)));
         LocalSaved?.Invoke(_local!.Save());
@@ -554,7 +554,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
     }
     private string Summary(FarklePlayerView player) =>
         L.Farkle_PlayerPoints(PlayerName(player.SeatIndex), player.Points)
-        + (player.Withdrawn ? L.Farkle_WithdrawnSuffix : L.Common_Unavailable);
+        + (player.Withdrawn ? L.Farkle_WithdrawnSuffix : UiText.Empty);
     private bool Withdrawn(FarklePlayerView player) =>
         player.ParticipantId == _viewer && player.Withdrawn;
 

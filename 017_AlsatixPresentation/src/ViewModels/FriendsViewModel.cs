@@ -16,6 +16,13 @@ public sealed class FriendsViewModel : SocialViewModel
     private HashSet<Guid>? _salonInvites;
     private long _announcementEpoch;
     public Func<bool>? InvitationNotificationsHandledGlobally { get; set; }
+    public FriendsViewModel(IOnlineServices services, IUserDialogs dialogs, Action<Action>? dispatch = null,
+        TimeSpan? pollInterval = null, ICommunityCommandStore? communityStore = null)
+        : base(services, dialogs, dispatch, pollInterval, communityStore)
+    {
+        SearchCommand = Command(SearchAsync);
+        RequestCommand = Command(RequestAsync);
+    }
     private long _searchRevision;
     public string UserName
     {
@@ -81,14 +88,14 @@ public sealed class FriendsViewModel : SocialViewModel
         }
     }
     public string? SearchRelationship(PlayerSearchResult player) =>
-        Snapshot?.Friends.Any(friend => friend.PlayerId == player.PlayerId) == true ? L.Friends_Friend :
-        Snapshot?.IncomingRequests.Any(friend => friend.PlayerId == player.PlayerId) == true ? L.Friends_IncomingRequest :
-        Snapshot?.OutgoingRequests.Any(friend => friend.PlayerId == player.PlayerId) == true ? L.Friends_RequestReceived :
+        Snapshot?.Friends.Any(friend => friend.PlayerId == player.PlayerId) == true ? FriendRelations.Friend :
+        Snapshot?.IncomingRequests.Any(friend => friend.PlayerId == player.PlayerId) == true ? FriendRelations.Incoming :
+        Snapshot?.OutgoingRequests.Any(friend => friend.PlayerId == player.PlayerId) == true ? FriendRelations.Outgoing :
         player.Relationship;
     public string? Relationship(Guid playerId) =>
-        Snapshot?.Friends.Any(friend => friend.PlayerId == playerId) == true ? L.Friends_Friend :
-        Snapshot?.IncomingRequests.Any(friend => friend.PlayerId == playerId) == true ? L.Friends_IncomingRequest :
-        Snapshot?.OutgoingRequests.Any(friend => friend.PlayerId == playerId) == true ? L.Friends_RequestReceived :
+        Snapshot?.Friends.Any(friend => friend.PlayerId == playerId) == true ? FriendRelations.Friend :
+        Snapshot?.IncomingRequests.Any(friend => friend.PlayerId == playerId) == true ? FriendRelations.Incoming :
+        Snapshot?.OutgoingRequests.Any(friend => friend.PlayerId == playerId) == true ? FriendRelations.Outgoing :
         null;
     public Task RequestSearchResultAsync(Guid playerId)
     {
@@ -109,20 +116,20 @@ public sealed class FriendsViewModel : SocialViewModel
         Snapshot?.Tables.Where(Relevant).ToArray() ?? Array.Empty<PrivateTableSnapshot>();
     private bool Relevant(PrivateTableSnapshot table)
     {
-        return table.Status == TableStatus.WaitingSeated || table.Status == TableStatus.Completed ||
-            (table.Status == TableStatus.Active && table.Members.Any(Own));
+        return table.Status == PrivateTableStates.Open || table.Status == PrivateTableStates.Completed ||
+            (table.Status == PrivateTableStates.Started && table.Members.Any(Own));
     }
     private bool Own(PrivateTableMember member) =>
-        member.Player.PlayerId == ActorId && member.Status == TableMemberStatus.Joined;
+        member.Player.PlayerId == ActorId && member.Status == TableMembershipStates.Joined;
     private bool Awaiting(PrivateTableMember member) =>
-        member.Player.PlayerId == ActorId && member.Status == TableMemberStatus.Invited;
+        member.Player.PlayerId == ActorId && member.Status == TableMembershipStates.Invited;
     public bool IsInvitation(PrivateTableSnapshot table) =>
-        table.Status == TableStatus.WaitingSeated && table.Members.Any(Awaiting);
+        table.Status == PrivateTableStates.Open && table.Members.Any(Awaiting);
     public int InvitationCount => Tables.Count(IsInvitation) +
         (Snapshot?.Community?.Invitations.Length ?? 0);
     public string TableAction(PrivateTableSnapshot table) => IsInvitation(table) ? L.Friends_JoinInvitation :
-        table.Status == TableStatus.Active ? L.Friends_ReturnSession :
-        table.Status == TableStatus.Completed ? L.Friends_EnterMatch : L.Friends_OpenWaitingTable;
+        table.Status == PrivateTableStates.Started ? L.Friends_ReturnSession :
+        table.Status == PrivateTableStates.Completed ? L.Friends_EnterMatch : L.Friends_OpenWaitingTable;
     public string Activity(SocialPerson person)
     {
         var parts = new List<string>();
@@ -130,12 +137,12 @@ public sealed class FriendsViewModel : SocialViewModel
         if (person.CouncilName is { } council) parts.Add(L.Friends_InLounge(council));
         if (parts.Count == 0) parts.Add(person.Online ? L.Friends_Online : L.Friends_Offline);
         if (person.PlayingRules is not null && person.MatchId is null) parts.Add(L.Friends_SpectatingUnavailable);
-        return string.Join(CompactMessage.Separator, parts);
+        return string.Join(UiText.ListSeparator, parts);
     }
     public IReadOnlyList<AccountProfile> VisibleFriends(string search, bool onlineOnly) =>
         (Snapshot?.Friends ?? Array.Empty<AccountProfile>())
         .Where(p => !onlineOnly || Person(p.PlayerId)?.Online == true)
-        .Where(p => Alsatix.Contracts.PlayerSearch.Matches($"{Person(p.PlayerId)?.Name}{CompactMessage.Separator}{Person(p.PlayerId)?.DisplayName}{CompactMessage.Separator}{p.UserName}", search) ||
+        .Where(p => Alsatix.Contracts.PlayerSearch.Matches($"{Person(p.PlayerId)?.Name}{UiText.ListSeparator}{Person(p.PlayerId)?.DisplayName}{UiText.ListSeparator}{p.UserName}", search) ||
             Alsatix.Contracts.PlayerSearch.Number(search) is { } number && Person(p.PlayerId)?.PublicNumber == number)
         .OrderByDescending(p => Person(p.PlayerId)?.Online == true)
         .ThenBy(p => Person(p.PlayerId)?.Name ?? p.Name,
@@ -203,8 +210,8 @@ public sealed class FriendsViewModel : SocialViewModel
         string players = L.Friends_PlayerCount(table.PlayerCount);
         string state = PrivateTableViewModel.HasParticipationEnded(Services.Platform?.TableBinding,
             table.MatchId, ActorId) ? L.Friends_ParticipationEnded :
-            table.Status == TableStatus.Active ? L.Friends_SessionContinues :
-            table.Status == TableStatus.Completed ? L.Friends_MatchStarted :
+            table.Status == PrivateTableStates.Started ? L.Friends_SessionContinues :
+            table.Status == PrivateTableStates.Completed ? L.Friends_MatchStarted :
             table.Members.Any(Awaiting) ? L.Friends_PendingInvitation : L.Friends_WaitingPlayers;
         if (Services.Platform?.TableBinding is { IsEliminatedObserver: true } observed &&
             observed.MatchId == table.MatchId) state = L.Friends_CanWatch;
@@ -220,8 +227,8 @@ public sealed class FriendsViewModel : SocialViewModel
             _salonInvites = null;
         }
         var requests = snapshot.IncomingRequests.Select(p => p.PlayerId).ToHashSet();
-        var invites = snapshot.Tables.Where(t => t.Status == TableStatus.WaitingSeated && t.Members.Any(m =>
-            m.Player.PlayerId == ActorId && m.Status == TableMemberStatus.Invited))
+        var invites = snapshot.Tables.Where(t => t.Status == PrivateTableStates.Open && t.Members.Any(m =>
+            m.Player.PlayerId == ActorId && m.Status == TableMembershipStates.Invited))
             .Select(t => t.TableId).ToHashSet();
         bool invitationUiVisible = InvitationNotificationsHandledGlobally?.Invoke() == true;
         if ((_knownRequests is not null && requests.Except(_knownRequests).Any()) ||
@@ -262,7 +269,7 @@ public sealed class FriendsViewModel : SocialViewModel
     }
     private void OnCatalogChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(PresentationServices.NetworkPresence) || Visible) return;
+        if (e.PropertyName != "NetworkPresence" || Visible) return;
         SearchBusy = false;
         ClearSearch();
         Raise(nameof(SearchBusy));

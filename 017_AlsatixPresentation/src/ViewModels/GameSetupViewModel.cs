@@ -35,8 +35,8 @@ public sealed class GameSetupViewModel : ObservableViewModel
     }
 
     public string RulesVersion => AllFives
-        ? TabletteRules.AllFivesTournament
-        : DominoRules.Current;
+        ? Alsatix.Contracts.DominoRules.AllFivesVersion
+        : Alsatix.Contracts.DominoRules.Version;
 
     public bool AllowBots
     {

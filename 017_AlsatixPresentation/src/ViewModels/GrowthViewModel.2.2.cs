@@ -23,6 +23,8 @@ public sealed partial class GrowthViewModel
     public IReadOnlyList<MomentComment> MomentComments { get; private set; } = [];
     /// <summary>True while a moment request awaits server confirmation.</summary>
     public bool HasPendingMoment => _pendingMoment is not null;
+    /// <summary>True when another moment or comment page can be requested.</summary>
+    public bool HasMoreSocialMoments => _socialMomentCursor is not null;
 
     private void ResetSocialMoments()
     {
@@ -109,7 +111,7 @@ public sealed partial class GrowthViewModel
             if (!IsCurrent(epoch)) return false;
             if (result.RequestId != command.RequestId)
                 throw UserFacingError.Mark(new HttpRequestException(L.Growth_Moments_Unconfirmed));
-            if (result.Outcome == Codes.StoryLimit)
+            if (result.Outcome == nameof(CommandOutcome.Busy))
             {
                 _error = L.Growth_Moments_Busy;
                 return false;
@@ -125,7 +127,7 @@ public sealed partial class GrowthViewModel
                     Codes.StoryLimit => L.Growth_Moments_Limit,
                     Codes.StoryMedia => L.Growth_Moments_ImageRejected,
                     Codes.NotFound => L.Growth_Moments_NotFound,
-                    CommandOutcome.NotEligible => L.Growth_Moments_Forbidden,
+                    nameof(CommandOutcome.Forbidden) => L.Growth_Moments_Forbidden,
                     _ => L.Growth_Moments_Failed
                 };
             AnnouncementRequested?.Invoke(_status);
@@ -152,7 +154,7 @@ public sealed partial class GrowthViewModel
         try
         {
             using var client = new SocialClient(server, async () => await _services.AccessTokenAsync(), null);
-            await client.FriendActionAsync(target, SocialAction.Block, _lifetime!.Token);
+            await client.FriendActionAsync(target, FriendActions.Block, _lifetime!.Token);
             if (IsCurrent(epoch))
             {
                 SocialMoments = [];

@@ -41,6 +41,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
     private string? _eventsPolicy;
     private long? _momentsCursor, _socialMomentCursor;
     private MomentCommand? _pendingMoment;
+    private bool _acceptingInvite;
 
     /// <summary>Creates the account/progress screen.</summary>
     public GrowthViewModel(IOnlineServices services, IGrowthCommandStore? store = null,
@@ -278,11 +279,18 @@ public sealed partial class GrowthViewModel : ObservableViewModel
     public IReadOnlyList<WalletActivityEntry> Ledger { get; private set; } = [];
     /// <summary>True when more confirmed match history can be requested.</summary>
     public bool HasMoreHistory => _historyCursor is not null;
+    /// <summary>True when more ledger entries can be requested.</summary>
+    public bool HasMoreLedger => _ledgerCursor is not null;
+    /// <summary>True when more public moments can be requested.</summary>
+    public bool HasMoreMoments => _momentsCursor is not null;
     /// <summary>Whether the public moment feed is part of this growth screen load.</summary>
     public bool IncludeMoments { get; set; }
     /// <summary>Current leaderboard.</summary>
     public GrowthLeaderboard? Leaderboard { get; private set; }
     public bool IncludeLeaderboard { get; set; }
+    public bool IncludeInvites { get; set; } = false;
+    /// <summary>The player's invite code, reward terms and invited friends.</summary>
+    public InviteSummary? Invites { get; private set; }
     /// <summary>True for a valid non-expired account token.</summary>
     public bool IsAuthenticated => _services.Player is not null && !_services.LoginExpired;
     /// <summary>True while any growth command is in flight.</summary>
@@ -428,6 +436,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
         _momentsCursor = null;
         ResetSocialMoments();
         Leaderboard = null;
+        Invites = null;
         ResetAd();
         _error = string.Empty;
         _status = IsAuthenticated ? string.Empty : L.Growth_Status_SignIn;
@@ -457,16 +466,18 @@ public sealed partial class GrowthViewModel : ObservableViewModel
             var inventory = IncludeInventory ? client.InventoryAsync(token)
                 : Task.FromResult(new InventorySnapshot(0, []));
             var social = IncludeSocialMoments ? RefreshSocialMomentsAsync(client, epoch, token) : Task.CompletedTask;
-            var moments = IncludeMoments ? client.MomentsAsync(cancellationToken: token)
+            var moments = IncludeMoments ? client.MomentsAsync(token: token)
                 : Task.FromResult(new RocketMomentsPage([], null));
             var events = IncludeEvents ? client.EventsAsync(token)
                 : Task.FromResult(new GrowthEvents(string.Empty, DateTimeOffset.UtcNow, [], null));
             var history = IncludeHistory ? client.HistoryAsync(actor, null, token) : Task.FromResult(new PlayerMatchHistoryPage([], null));
-            var ledger = IncludeLedger ? client.LedgerAsync(cancellationToken: token) : Task.FromResult(new WalletActivityPage([], null));
+            var ledger = IncludeLedger ? client.LedgerAsync(token: token) : Task.FromResult(new WalletActivityPage([], null));
             var leaders = IncludeLeaderboard ? client.LeaderboardAsync(token) : null;
+            var invites = IncludeInvites ? client.InvitesAsync(token) : null;
             var ads = RefreshAdStatusAsync(client, epoch, token);
             await Task.WhenAll(catalog, inventory, events, history, ledger, ads, moments, social);
             if (leaders is not null) await leaders;
+            if (invites is not null) await invites;
             if (!IsCurrent(epoch)) return;
             Moments = (await moments).Items; _momentsCursor = (await moments).Next;
             Catalog = await catalog; Inventory = (await inventory).Items; Events = (await events).Events; MissionCompletion = (await events).Completion;
@@ -475,6 +486,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
             _historyCursor = (await history).NextCursor;
             _ledgerCursor = (await ledger).NextBeforeSequence;
             if (leaders is not null) Leaderboard = await leaders;
+            if (invites is not null) Invites = await invites;
             _status = _pending is null ? string.Empty : L.Growth_Status_Pending;
         }
         catch (OperationCanceledException) when (!IsCurrent(epoch)) { }
@@ -503,7 +515,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
                 null, Profile?.Version, null, null, null, null, null, null, null, gender, showGender))
             : Task.CompletedTask;
     /// <summary>Buys one current eligible product if supported by the server's finite catalog.</summary>
-    public Task BuyAsync(string productId) => SendAsync(new(Guid.NewGuid(), GrowthCommandKind.Buy, productId,
+    public Task BuyAsync(string productId) => SendAsync(new(Guid.NewGuid(), GrowthCommandKind.Purchase, productId,
         ExpectedPolicyVersion: Catalog?.PolicyVersion));
     /// <summary>Redeems fragments to the total price shown by the current catalog quote item.</summary>
     public Task RedeemFragmentsAsync(string productId) => SendAsync(new(Guid.NewGuid(),
@@ -516,18 +528,55 @@ public sealed partial class GrowthViewModel : ObservableViewModel
     public Task UnequipAsync(string itemId) => SendAsync(new(Guid.NewGuid(), GrowthCommandKind.Unequip, itemId));
     /// <summary>Confirms the currently enabled non-zero server quote only.</summary>
     public Task CompleteMissionsAsync(DailyMissionCompletion quote) => quote == MissionCompletion && _eventsPolicy is not null
-        ? SendAsync(new(Guid.NewGuid(), GrowthCommandKind.CompleteMission, quote.QuoteId, ExpectedPolicyVersion: _eventsPolicy))
+        ? SendAsync(new(Guid.NewGuid(), GrowthCommandKind.CompleteDailyMissions, quote.QuoteId, ExpectedPolicyVersion: _eventsPolicy))
         : Task.CompletedTask;
     /// <summary>Equips an owned item by product/item ID.</summary>
     public Task EquipAsync(string itemId) => SendAsync(new(Guid.NewGuid(), GrowthCommandKind.Equip, itemId));
     /// <summary>Saves a complete profile appearance at the expected profile version.</summary>
     public Task SaveAppearanceAsync(ProfileAppearance appearance, long expectedVersion) => Snapshot?.Capabilities.ProfileAppearanceEnabled != true ? Task.CompletedTask
-        : SendAsync(new(Guid.NewGuid(), GrowthCommandKind.SaveAppearance, ExpectedProfileVersion: expectedVersion, Appearance: appearance));
+        : SendAsync(new(Guid.NewGuid(), GrowthCommandKind.UpdateAppearance, ExpectedVersion: expectedVersion, Appearance: appearance));
     /// <summary>Claims the eligible daily/level reward.</summary>
     public Task ClaimAsync(string rewardId) => SendAsync(new(Guid.NewGuid(), rewardId == Snapshot?.DailyReward.Id
-        ? GrowthCommandKind.ClaimDaily
-        : LevelRewards.Any(reward => reward.Id == rewardId) ? GrowthCommandKind.ClaimLevel : GrowthCommandKind.ClaimPromotion,
+        ? GrowthCommandKind.DailyReward
+        : LevelRewards.Any(reward => reward.Id == rewardId) ? GrowthCommandKind.LevelReward : GrowthCommandKind.EventReward,
         rewardId == Snapshot?.DailyReward.Id ? null : rewardId));
+    /// <summary>Claims the invite reward earned by one invited friend.</summary>
+    public Task ClaimInviteAsync(Guid friend) => SendAsync(new(Guid.NewGuid(), GrowthCommandKind.InviteReward,
+        friend.ToString()));
+    /// <summary>True while an entered invite code is being accepted.</summary>
+    public bool IsAcceptingInvite => _acceptingInvite;
+    /// <summary>Accepts another player's invite code; true when the server accepted it.</summary>
+    public async Task<bool> AcceptInviteCodeAsync(string code)
+    {
+        if (_acceptingInvite || !_visible || !IsAuthenticated || _actor is not { } actor || _server is not { } server) return false;
+        if (!InviteRules.TryParseCode(code, out _)) { ShowInviteResult(InviteText.Accept("invalid_code")); return false; }
+        var epoch = _epoch; var token = _lifetime!.Token;
+        _acceptingInvite = true; _error = string.Empty; Raise();
+        var accepted = false;
+        try
+        {
+            using var client = CreateClient(actor, server);
+            var result = await client.AcceptInviteAsync(code, token);
+            if (!IsCurrent(epoch)) return false;
+            accepted = result.IsAccepted;
+            ShowInviteResult(InviteText.Accept(result.Code));
+        }
+        catch (OperationCanceledException) when (!IsCurrent(epoch)) { }
+        catch (Exception ex)
+        { if (IsCurrent(epoch)) _error = OnlineText.Error(ex); }
+        finally
+        {
+            _acceptingInvite = false;
+            if (IsCurrent(epoch)) Raise();
+        }
+        if (accepted && IsCurrent(epoch)) await RefreshAsync();
+        return accepted;
+    }
+    private void ShowInviteResult(string text)
+    {
+        _status = text;
+        AnnouncementRequested?.Invoke(text);
+    }
     /// <summary>Requests the next authenticated confirmed-match history page.</summary>
     public Task LoadMoreHistoryAsync() => LoadHistoryAsync(true);
     /// <summary>Requests the next immutable transaction-ledger page.</summary>
@@ -606,32 +655,32 @@ public sealed partial class GrowthViewModel : ObservableViewModel
             await _store.WriteAsync(server, actor, null);
             if (!IsCurrent(epoch)) return;
             _pending = null;
-            if (result.Outcome is GrowthOutcome.Created && command.Kind is GrowthCommandKind.UpdateProfile
+            if (result.Outcome is GrowthOutcome.Accepted && command.Kind is GrowthCommandKind.UpdateProfile
                 && command.DisplayName is { } appliedName && result.Version is { } appliedVersion)
             {
                 var changed = Identities.Name(server, actor) != appliedName;
                 Identities.Observe(server, actor, appliedVersion, appliedName);
                 if (changed) _services.Platform?.InvalidatePublicIdentity(actor);
             }
-            if (result.IsSuccess && command.Kind is GrowthCommandKind.SaveAppearance or GrowthCommandKind.UpdateProfile)
+            if (result.IsSuccess && command.Kind is GrowthCommandKind.UpdateAppearance or GrowthCommandKind.UpdateProfile)
                 ConfirmedAppearance = command;
-            _status = result.IsSuccess ? command.Kind is GrowthCommandKind.SaveAppearance
+            _status = result.IsSuccess ? command.Kind is GrowthCommandKind.UpdateAppearance
                     or GrowthCommandKind.UpdateProfile
                 ? L.Growth_Status_AppearanceSaved : L.Growth_Status_Confirmed
-                : result.Outcome == GrowthOutcome.NotEligible && command.Kind is GrowthCommandKind.SaveAppearance
+                : result.Outcome == GrowthOutcome.NotEligible && command.Kind is GrowthCommandKind.UpdateAppearance
                 or GrowthCommandKind.UpdateProfile
                 ? L.Growth_Error_LockedAppearance : Problem(result.Outcome, result.ErrorCode);
             AnnouncementRequested?.Invoke(_status);
-            if (!retry && command.Kind is GrowthCommandKind.Buy or GrowthCommandKind.RedeemFragments
-                or GrowthCommandKind.SaveAppearance or GrowthCommandKind.UpdateProfile)
-                OperationSoundRequested?.Invoke(result.IsSuccess ? GameSound.Purchase : GameSound.Rejected);
-            if (result.Outcome == GrowthOutcome.Created && !retry)
+            if (!retry && command.Kind is GrowthCommandKind.Purchase or GrowthCommandKind.RedeemFragments
+                or GrowthCommandKind.UpdateAppearance or GrowthCommandKind.UpdateProfile)
+                OperationSoundRequested?.Invoke(result.IsSuccess ? GameSound.CuePurchase : GameSound.CueBlocked);
+            if (result.Outcome == GrowthOutcome.Accepted && !retry)
             {
                 GameSoundStep[] sounds = command.Kind switch
                 {
-                    GrowthCommandKind.ClaimDaily => [new(GameSound.RewardChest, 4000)],
-                    GrowthCommandKind.ClaimLevel => [new(GameSound.RewardLevel, 5500)],
-                    GrowthCommandKind.ClaimPromotion or GrowthCommandKind.CompleteMission => [new(GameSound.RewardClaim, 2250)],
+                    GrowthCommandKind.DailyReward => [new(GameSound.RewardChest, 4000)],
+                    GrowthCommandKind.LevelReward => [new(GameSound.RewardLevel, 5500)],
+                    GrowthCommandKind.EventReward or GrowthCommandKind.CompleteDailyMissions => [new(GameSound.RewardClaim, 2250)],
                     _ => []
                 };
                 if (sounds.Length != 0) SoundRequested?.Invoke(sounds);
@@ -661,10 +710,10 @@ public sealed partial class GrowthViewModel : ObservableViewModel
         {
             GrowthOutcome.NotEligible => L.Growth_Error_NotEligible,
             GrowthOutcome.NotOwned => L.Growth_Error_NotOwned,
-            GrowthOutcome.InsufficientBalance => L.Growth_Error_Insufficient,
+            GrowthOutcome.InsufficientFunds => L.Growth_Error_Insufficient,
             GrowthOutcome.VersionConflict => L.Growth_Error_Version,
-            GrowthOutcome.ModeConflict => L.Growth_Error_Mode,
-            GrowthOutcome.IdentityConflict => L.Growth_Error_Conflict,
+            GrowthOutcome.Unsupported => L.Growth_Error_Mode,
+            GrowthOutcome.RequestConflict => L.Growth_Error_Conflict,
             _ => L.Growth_Error_Failed
         };
     private void Raise()

@@ -205,7 +205,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// True only when the status matches the in-play value, the turn belongs to the viewer, and the
     /// viewer has neither withdrawn nor is spectating.
     /// </summary>
-    public bool MyTurn => View is { Status: var s, TurnPlayerId: var t } && s == aua.Q() && t == _viewer && !Withdrawn && !IsSpectator;
+    public bool MyTurn => View is { Status: var s, TurnPlayerId: var t } && s == MatchStatus.Active && t == _viewer && !Withdrawn && !IsSpectator;
 
     /// <summary>It is the viewer's move and they can act on it.</summary>
     public bool CanPlay => CanAct && MyTurn;
@@ -233,7 +233,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     {
         // The draw phase, the viewer's turn and cards left in the chosen deck all come first. The
         // deck enum is used directly as the index into DeckCounts.
-        if (!CanPlay || Phase != aua.Bg() || View!.DeckCounts[(int) deck] <= 0) return false;
+        if (!CanPlay || Phase != InvestigationGame.Draw || View!.DeckCounts[(int) deck] <= 0) return false;
         var blocked = View.ObstructedTo;
         // For example, with ObstructedTo set to deck 2 and counts {4, 5, 0}, deck 0 may still be
         // drawn because the forced deck is empty. With counts {4, 5, 1} only deck 2 may be drawn.
@@ -243,8 +243,8 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// <summary>
     /// Equipping is offered in the same draw phase as investigating.
     /// </summary>
-    public bool CanEquip => CanPlay && Phase == aua.Bg();
-    public bool Acting => CanPlay && Phase == aua.nM();
+    public bool CanEquip => CanPlay && Phase == InvestigationGame.Draw;
+    public bool Acting => CanPlay && Phase == InvestigationGame.Act;
     /// <summary>
     /// A confrontation is allowed once per turn and only while fewer than four suspects are proved.
     /// </summary>
@@ -259,7 +259,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// <summary>
     /// The discard phase accepts only DiscardAsync.
     /// </summary>
-    public bool Discarding => CanPlay && Phase == aua.nm();
+    public bool Discarding => CanPlay && Phase == InvestigationGame.Discard;
 
     /// <summary>Why a tool can't be played right now, naming the rule when it's the rule; <see langword="null"/> when it can.</summary>
     public string? ToolBlocked(InvestigationToolCardView tool)
@@ -270,16 +270,16 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         var v = View;
         if (v is null) return L.NinetyNine_Unavailable;
         if (!MyTurn) return L.NinetyNine_NotYourTurn.Trim();
-        if (Phase != aua.nM()) return PhasePrompt;
+        if (Phase != InvestigationGame.Act) return PhasePrompt;
         if (v.UsedTool) return L.Investigation_ToolUsed;
         // Watch and obstruction need a rival seat. A search needs some deck with cards. Bait needs
         // no bait already set and at least one own card. A tip-off needs an own card that isn't
         // yet public. A refuse card is passive, so it is never played by hand.
         return tool.Kind switch
         {
-            InvestigationToolKind.Refuse => L.Investigation_RefusePassive,
-            InvestigationToolKind.WatchTower when v.BlackoutNow => L.Investigation_RefuseBlackout,
-            InvestigationToolKind.WatchTower or InvestigationToolKind.Obstruct when Rivals.Count == 0 => L.Investigation_NoRival,
+            InvestigationToolKind.Seal => L.Investigation_RefusePassive,
+            InvestigationToolKind.Surveillance when v.BlackoutNow => L.Investigation_RefuseBlackout,
+            InvestigationToolKind.Surveillance or InvestigationToolKind.Obstruction when Rivals.Count == 0 => L.Investigation_NoRival,
             InvestigationToolKind.Search => v.DeckCounts.All(c => c == 0) ? L.Investigation_RefuseEmptyDeck : null,
             InvestigationToolKind.Bait when v.BaitCard >= 0 => L.Investigation_BaitSet,
             InvestigationToolKind.Bait when OwnCards.Count == 0 => L.Investigation_NoOwnCard,
@@ -313,12 +313,12 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// </summary>
     public string PhasePrompt => Phase switch
     {
-        var p when p == aua.Bg() => View?.ObstructedTo is { } b ? L.Investigation_PromptObstructed(InvestigationText.Deck(b)) : L.Investigation_PromptDraw,
-        var p when p == aua.nN() => L.Investigation_PromptKeep,
-        var p when p == aua.nn() => L.Investigation_PromptKeepTool,
-        var p when p == aua.nM() => L.Investigation_PromptAct,
-        var p when p == aua.nm() => L.Investigation_PromptDiscard,
-        var p when p == aua.Dx() => L.Investigation_PromptAccuse,
+        var p when p == InvestigationGame.Draw => View?.ObstructedTo is { } b ? L.Investigation_PromptObstructed(InvestigationText.Deck(b)) : L.Investigation_PromptDraw,
+        var p when p == InvestigationGame.Keep => L.Investigation_PromptKeep,
+        var p when p == InvestigationGame.KeepTool => L.Investigation_PromptKeepTool,
+        var p when p == InvestigationGame.Act => L.Investigation_PromptAct,
+        var p when p == InvestigationGame.Discard => L.Investigation_PromptDiscard,
+        var p when p == InvestigationGame.Accusing => L.Investigation_PromptAccuse,
         _ => aua.k(),
     };
 
@@ -330,9 +330,9 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     public string Status => View switch
     {
         null => L.NinetyNine_Unavailable,
-        { Status: var s } when s == aua.hj() => L.NinetyNine_Waiting,
-        { Status: var s } when s == aua.CB() => L.NinetyNine_Cancelled,
-        { Status: var s } when s == aua.BG() => View.WinnerIds.Contains(_viewer) ? L.NinetyNine_Won : L.NinetyNine_WinnerStatus(WinnerNames),
+        { Status: var s } when s == MatchStatus.Waiting => L.NinetyNine_Waiting,
+        { Status: var s } when s == MatchStatus.Cancelled => L.NinetyNine_Cancelled,
+        { Status: var s } when s == MatchStatus.Completed => View.WinnerIds.Contains(_viewer) ? L.NinetyNine_Won : L.NinetyNine_WinnerStatus(WinnerNames),
         { Status: var s } when s == aua.Ea() => View.MyAccusation is not null || ViewerSeat < 0 || Withdrawn ? L.Investigation_AccusationsWaiting : L.Investigation_PromptAccuse,
         _ => Withdrawn ? L.NinetyNine_EliminatedStatus : View.TurnPlayerId == _viewer ? L.Investigation_YourTurn(View.Round, RoundsEach) : L.NinetyNine_Turn(PlayerName(View.CurrentPlayer)),
     };
@@ -343,7 +343,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// </summary>
     public string Prompt => View is { } v ? v.Status switch
     {
-        var s when s == aua.Q() => MyTurn ? PhasePrompt : Withdrawn ? Status : aua.k(),
+        var s when s == MatchStatus.Active => MyTurn ? PhasePrompt : Withdrawn ? Status : aua.k(),
         var s when s == aua.Ea() => Status,
         _ => Status,
     } : Status;
@@ -361,8 +361,8 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// </summary>
     public TableResult? Result => View switch
     {
-        { Status: var s } when s == aua.CB() => new TableResult(TableOutcome.Ended, Status),
-        { Status: var s } when s == aua.BG() => View.WinnerIds.Contains(_viewer)
+        { Status: var s } when s == MatchStatus.Cancelled => new TableResult(TableOutcome.Ended, Status),
+        { Status: var s } when s == MatchStatus.Completed => View.WinnerIds.Contains(_viewer)
             ? new TableResult(View.WinnerIds.Count > 1 ? TableOutcome.Draw : TableOutcome.Won, TruthLine)
             : TableResult.For(ViewerSeat >= 0 && !IsSpectator, false, L.NinetyNine_Winner(WinnerNames) + aua.s() + TruthLine),
         _ => null,
@@ -407,7 +407,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// Once the game is finished the seat shows its score. Before that it shows how many file cards
     /// it holds and how many tools: 2 where, 1 scene and 3 motive cards read as 6 cards.
     /// </summary>
-    public string SeatShown(InvestigationPlayerView p) => View?.Status == aua.BG()
+    public string SeatShown(InvestigationPlayerView p) => View?.Status == MatchStatus.Completed
         ? L.Investigation_SeatScore(p.Score)
         : L.Investigation_SeatShown(p.WhereCount + p.SceneCount + p.MotiveCount, p.ToolCount);
 
@@ -439,7 +439,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         // A proof wins over a naming: a suspect who was named as a shadow is only marked named if
         // not already proved.
         if (v.Proved.Contains(suspect)) notes.Add(L.Investigation_RowProved);
-        else if (v.Announcements.Any(f => f.Kind == InvestigationFactKind.ShadowNamedA && (f.A == suspect || f.B == suspect))) notes.Add(L.Investigation_RowNamed);
+        else if (v.Announcements.Any(f => f.Kind == InvestigationFactKind.Liars && (f.A == suspect || f.B == suspect))) notes.Add(L.Investigation_RowNamed);
         // Mark 0 means no notebook mark, so nothing is added for it.
         if (Notebook.Suspects[suspect] != 0) notes.Add(InvestigationAssist.SuspectMark(v.Scenario, suspect, Notebook.Suspects[suspect]));
         return string.Join(aua.s(), notes);
@@ -507,7 +507,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             // action is skipped, the join of nothing is an empty string.
             return v.RecentActions.Count == 0
                 ? L.Investigation_LogEmpty
-                : string.Join(aua.HF(), v.RecentActions.TakeLast(12).Select(a => (a, Public(a, v))).Where(x => x.Item2.Length > 0).Select(x => x.Item1.Kind is var k && (k == aua.Dv() || k == aua.Dx() || k == aua.pr() || k == aua.ns()) ? x.Item2 : L.Race_BriefPlayer(ShortName(x.Item1.Player), x.Item2)));
+                : string.Join(aua.HF(), v.RecentActions.TakeLast(12).Select(a => (a, Public(a, v))).Where(x => x.Item2.Length > 0).Select(x => x.Item1.Kind is var k && (k == Actions.InvestigationRecord || k == InvestigationGame.Accusing || k == aua.pr() || k == aua.ns()) ? x.Item2 : L.Race_BriefPlayer(ShortName(x.Item1.Player), x.Item2)));
         }
     }
 
@@ -571,7 +571,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     }
 
     /// <summary>The match is over or the viewer has withdrawn.</summary>
-    private bool LeftTable => View is { Status: var s } && (s == aua.CB() || s == aua.BG()) || Withdrawn;
+    private bool LeftTable => View is { Status: var s } && (s == MatchStatus.Cancelled || s == MatchStatus.Completed) || Withdrawn;
 
     /// <summary>A spectator or a finished table leaves at once; otherwise the user confirms, and a seat still in play is conceded and withdrawn.</summary>
     private async Task LeaveVisitAsync()
@@ -605,7 +605,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             // seat, an ended table, or being offline.
             confirmed = await _dialogs.ConfirmAsync(L.Investigation_LeaveTitle,
                 IsLocal ? L.NinetyNine_LeavePractice
-                : playing ? View?.Status == aua.hj() ? L.NinetyNine_LeaveWaiting : L.NinetyNine_LeavePlaying
+                : playing ? View?.Status == MatchStatus.Waiting ? L.NinetyNine_LeaveWaiting : L.NinetyNine_LeavePlaying
                 : finished ? L.NinetyNine_LeaveFinished : L.NinetyNine_LeaveOffline, L.NinetyNine_Yes, L.NinetyNine_No);
         }
         finally
@@ -627,7 +627,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             return;
         }
         // A table still waiting for players gets its offer cancelled; a running game is resigned.
-        if (concede) await SubmitAsync(new InvestigationAction(View?.Status == aua.hj() ? InvestigationActionKind.CancelOffer : InvestigationActionKind.Resign));
+        if (concede) await SubmitAsync(new InvestigationAction(View?.Status == MatchStatus.Waiting ? InvestigationActionKind.Decline : InvestigationActionKind.Resign));
         // The withdrawal is skipped when the resignation already ended the table or withdrew the
         // seat.
         if (playing && _online is not null && !LeftTable)
@@ -654,7 +654,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         {
             // A stuck command is sent again. With nothing pending, a plain refresh brings the
             // snapshot back up to date.
-            if (_online.PendingCommand is not null) await _online.RetryPendingCommandAsync();
+            if (_online.PendingCommand is not null) await _online.SendPendingCommandAsync();
             else await _online.RefreshAsync();
         }
         catch (Exception e) { if (_visible && visit == _visit) Alert(OnlineText.Error(e)); }
@@ -676,11 +676,11 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// </summary>
     public string Coach => _coachShowing switch
     {
-        var s when s == aua.Bg() => L.Investigation_CoachDraw,
-        var s when s == aua.nN() => L.Investigation_CoachKeep,
-        var s when s == aua.DW() => L.Investigation_CoachKeepTool,
-        var s when s == aua.nM() => L.Investigation_CoachAct,
-        var s when s == aua.DY() => L.Investigation_CoachAccuse,
+        var s when s == InvestigationGame.Draw => L.Investigation_CoachDraw,
+        var s when s == InvestigationGame.Keep => L.Investigation_CoachKeep,
+        var s when s == Actions.InvestigationTool => L.Investigation_CoachKeepTool,
+        var s when s == InvestigationGame.Act => L.Investigation_CoachAct,
+        var s when s == Actions.InvestigationFinalAccuse => L.Investigation_CoachAccuse,
         _ => aua.k(),
     };
 
@@ -691,13 +691,13 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// step.
     /// </summary>
     private string? CoachStep => _guided && View is { } v ? v.Status == aua.Ea()
-        ? Accusing && v.MyAccusation is null ? aua.DY() : null
+        ? Accusing && v.MyAccusation is null ? Actions.InvestigationFinalAccuse : null
         : !MyTurn ? null : Phase switch
         {
-            var p when p == aua.Bg() => aua.Bg(),
-            var p when p == aua.nN() => aua.nN(),
-            var p when p == aua.nn() => aua.DW(),
-            var p when p == aua.nM() => aua.nM(),
+            var p when p == InvestigationGame.Draw => InvestigationGame.Draw,
+            var p when p == InvestigationGame.Keep => InvestigationGame.Keep,
+            var p when p == InvestigationGame.KeepTool => Actions.InvestigationTool,
+            var p when p == InvestigationGame.Act => InvestigationGame.Act,
             _ => null,
         } : null;
 
@@ -727,26 +727,26 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         // default text.
         return a.Kind switch
         {
-            var k when k == aua.Du() => L.Investigation_SayInvestigate(InvestigationText.Deck(a.Deck.GetValueOrDefault())),
-            var k when k == aua.DV() => L.Investigation_SayEquip,
-            var k when k == aua.DW() => a.Tool is { } tool ? tool switch
+            var k when k == Actions.InvestigationDraw => L.Investigation_SayInvestigate(InvestigationText.Deck(a.Deck.GetValueOrDefault())),
+            var k when k == Actions.InvestigationEvidence => L.Investigation_SayEquip,
+            var k when k == Actions.InvestigationTool => a.Tool is { } tool ? tool switch
             {
-                InvestigationToolKind.WatchTower when !a.Blocked => L.Investigation_SayWatch(target(a.Target), InvestigationText.Deck(a.Deck.GetValueOrDefault())),
-                InvestigationToolKind.WatchTower => L.Investigation_SayWatchBlocked(target(a.Target)),
-                InvestigationToolKind.Obstruct when !a.Blocked => L.Investigation_SayObstruct(target(a.Target), InvestigationText.Deck(a.Deck.GetValueOrDefault())),
-                InvestigationToolKind.Obstruct => L.Investigation_SayObstructBlocked(target(a.Target)),
-                InvestigationToolKind.Interrogate => L.Investigation_SayInterrogate(InvestigationText.Suspect(scenario, a.Suspect)),
+                InvestigationToolKind.Surveillance when !a.Blocked => L.Investigation_SayWatch(target(a.Target), InvestigationText.Deck(a.Deck.GetValueOrDefault())),
+                InvestigationToolKind.Surveillance => L.Investigation_SayWatchBlocked(target(a.Target)),
+                InvestigationToolKind.Obstruction when !a.Blocked => L.Investigation_SayObstruct(target(a.Target), InvestigationText.Deck(a.Deck.GetValueOrDefault())),
+                InvestigationToolKind.Obstruction => L.Investigation_SayObstructBlocked(target(a.Target)),
+                InvestigationToolKind.Interrogation => L.Investigation_SayInterrogate(InvestigationText.Suspect(scenario, a.Suspect)),
                 InvestigationToolKind.Search => L.Investigation_SaySearch(InvestigationText.Deck(a.Deck.GetValueOrDefault())),
                 InvestigationToolKind.TipOff => L.Investigation_SayTipOff,
                 _ => InvestigationText.Tool(scenario, tool),
             } : L.Investigation_SaySecretTool,
-            var k when k == aua.Dv() => a.Event is { } ev ? L.Investigation_SayEvent(InvestigationText.Event(ev), InvestigationText.EventHelp(ev)) : aua.k(),
-            var k when k == aua.DX() => a.Accepted
+            var k when k == Actions.InvestigationRecord => a.Event is { } ev ? L.Investigation_SayEvent(InvestigationText.Event(ev), InvestigationText.EventHelp(ev)) : aua.k(),
+            var k when k == Actions.InvestigationAccuse => a.Accepted
                 ? L.Investigation_SayExposed(InvestigationText.Suspect(scenario, a.Suspect), InvestigationText.Suspect(scenario, a.Suspect2))
                 : L.Investigation_SayConfrontRefused,
-            var k when k == aua.Dw() => L.Investigation_SaySealedShort,
-            var k when k == aua.Dx() => L.Investigation_SayAccusing,
-            var k when k == aua.DY() => L.Investigation_SayAccused,
+            var k when k == Actions.InvestigationExpose => L.Investigation_SaySealedShort,
+            var k when k == InvestigationGame.Accusing => L.Investigation_SayAccusing,
+            var k when k == Actions.InvestigationFinalAccuse => L.Investigation_SayAccused,
             var k when k == aua.Cb() => L.Investigation_SayTimeout,
             var k when k == aua.ns() => L.NinetyNine_Resigned(target(a.Player)),
             _ => aua.k(),
@@ -769,13 +769,13 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             var k when k == aua.ic() => L.Investigation_NoteOfficial(text()),
             var k when k == aua.nT() => v.Hand.FirstOrDefault(t => t.Id == r.Card) is { } kept ? L.Investigation_PrivateKeptTool(InvestigationText.Tool(v.Scenario, kept.Kind)) : aua.k(),
             var k when k == aua.bt() => L.Investigation_PrivateKept(text()),
-            var k when k == aua.Dy() => L.Investigation_PrivateBait(text()),
+            var k when k == Actions.InvestigationPeek => L.Investigation_PrivateBait(text()),
             var k when k == aua.nU() => L.Investigation_PrivateBlocked,
             var k when k == aua.nu() => L.Investigation_PrivateNothing,
             var k when k == aua.no() => L.Investigation_PrivateWatched(text()),
             var k when k == aua.nV() => L.Investigation_PrivateBaitTaken(text()),
             var k when k == aua.nQ() => L.Investigation_NoteWatchedBy(text()),
-            var k when k == aua.DX() => r.Points < 0 ? L.Investigation_PrivateRefused(r.Points) : L.Investigation_PrivateProved(InvestigationText.Suspect(v.Scenario, r.Card), r.Points),
+            var k when k == Actions.InvestigationAccuse => r.Points < 0 ? L.Investigation_PrivateRefused(r.Points) : L.Investigation_PrivateProved(InvestigationText.Suspect(v.Scenario, r.Card), r.Points),
             _ => aua.k(),
         };
     }
@@ -786,20 +786,20 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// its reason.
     /// </summary>
     public Task InvestigateAsync(InvestigationDeck deck) => !CanInvestigate(deck)
-        ? Refuse(View?.ObstructedTo is { } b && Phase == aua.Bg() ? L.Investigation_RefuseObstructed : NextStep())
+        ? Refuse(View?.ObstructedTo is { } b && Phase == InvestigationGame.Draw ? L.Investigation_RefuseObstructed : NextStep())
         : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Investigate, deck));
 
     public Task EquipAsync() => !CanEquip
-        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Equip, InvestigationDeck.Fact));
+        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Equip, InvestigationDeck.Where));
 
     /// <summary>
     /// Both keep phases, for a card or for a tool, accept the same Keep move.
     /// </summary>
-    public Task KeepAsync(int card) => !CanPlay || Phase != aua.nN() && Phase != aua.nn()
-        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Keep, InvestigationDeck.Fact, card));
+    public Task KeepAsync(int card) => !CanPlay || Phase != InvestigationGame.Keep && Phase != InvestigationGame.KeepTool
+        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Keep, InvestigationDeck.Where, card));
 
     public Task DiscardAsync(int card) => !Discarding
-        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Discard, InvestigationDeck.Fact, card));
+        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Discard, InvestigationDeck.Where, card));
 
     /// <summary>
     /// Whatever kind the caller set is overwritten, so a tool move always goes out as PlayTool.
@@ -812,17 +812,17 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// the cover.
     /// </summary>
     public Task ConfrontAsync(int suspect, int cover) => !CanConfront
-        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Confront, InvestigationDeck.Fact, -1, -1, -1, suspect, cover));
+        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Confront, InvestigationDeck.Where, -1, -1, -1, suspect, cover));
 
     /// <summary>
     /// Every refused seal gets the too-late reason, whatever actually blocked it.
     /// </summary>
     public Task SealAsync(int culprit, int motive, int method) => !CanSeal
         ? Refuse(L.Investigation_RefuseTooLate)
-        : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Seal, InvestigationDeck.Fact, Suspect: culprit, Motive: motive, Method: method));
+        : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Seal, InvestigationDeck.Where, Suspect: culprit, Value: motive, Place: method));
 
     public Task EndTurnAsync() => !CanEndTurn
-        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.EndTurn, InvestigationDeck.Fact));
+        ? Refuse(NextStep()) : SubmitAsync(new InvestigationMove(InvestigationMoveKind.EndTurn, InvestigationDeck.Where));
 
     /// <summary>
     /// Status already explains why the viewer can't accuse: waiting for others, not at the table,
@@ -830,7 +830,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// </summary>
     public Task AccuseAsync(int culprit, int motive, int method) => !CanAccuse
         ? Refuse(Status)
-        : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Accuse, InvestigationDeck.Fact, Suspect: culprit, Motive: motive, Method: method));
+        : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Accuse, InvestigationDeck.Where, Suspect: culprit, Value: motive, Place: method));
 
     /// <summary>
     /// Off-turn the status says whose turn it is. On-turn it gives the phase prompt, unless a
@@ -858,7 +858,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             }
             return;
         }
-        await SubmitAsync(new InvestigationAction(InvestigationActionKind.MakeMove, move));
+        await SubmitAsync(new InvestigationAction(InvestigationActionKind.Play, move));
     }
 
     private async Task SubmitAsync(InvestigationAction action)
@@ -1096,21 +1096,21 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         // refused.
         switch (a.Kind)
         {
-            case var k when k == aua.DX() && a.Accepted:
-                MomentShown?.Invoke(new InvestigationMoment(aua.nr(), InvestigationText.Fact(next.Scenario, new InvestigationFact(InvestigationFactKind.ShadowNamedA, a.Suspect, a.Suspect2, 0, true)), a.Player));
+            case var k when k == Actions.InvestigationAccuse && a.Accepted:
+                MomentShown?.Invoke(new InvestigationMoment(aua.nr(), InvestigationText.Fact(next.Scenario, new InvestigationFact(InvestigationFactKind.Liars, a.Suspect, a.Suspect2, 0, true)), a.Player));
                 break;
-            case var k when k == aua.DX():
+            case var k when k == Actions.InvestigationAccuse:
                 MomentShown?.Invoke(new InvestigationMoment(aua.nS(), L.Investigation_SayRefused(ShortName(a.Player)), a.Player));
                 break;
-            case var k when k == aua.Dv():
-                if (a.Event is { } ev) MomentShown?.Invoke(new InvestigationMoment(aua.Dv(), InvestigationText.Event(ev) + aua.Dn() + InvestigationText.EventHelp(ev), a.Player));
+            case var k when k == Actions.InvestigationRecord:
+                if (a.Event is { } ev) MomentShown?.Invoke(new InvestigationMoment(Actions.InvestigationRecord, InvestigationText.Event(ev) + aua.Dn() + InvestigationText.EventHelp(ev), a.Player));
                 break;
-            case var k when k == aua.Dw():
-                MomentShown?.Invoke(new InvestigationMoment(aua.Dw(), L.Investigation_SaySealed(ShortName(a.Player)), a.Player));
+            case var k when k == Actions.InvestigationExpose:
+                MomentShown?.Invoke(new InvestigationMoment(Actions.InvestigationExpose, L.Investigation_SaySealed(ShortName(a.Player)), a.Player));
                 break;
-            case var k when k == aua.Dx():
+            case var k when k == InvestigationGame.Accusing:
                 // Seat -1 marks a moment that belongs to the whole table rather than to one seat.
-                MomentShown?.Invoke(new InvestigationMoment(aua.Dx(), L.Investigation_SayAccusing, -1));
+                MomentShown?.Invoke(new InvestigationMoment(InvestigationGame.Accusing, L.Investigation_SayAccusing, -1));
                 break;
         }
     }
@@ -1125,16 +1125,16 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             var own = v.Players.FirstOrDefault(p => p.SeatIndex == group.Key)?.ParticipantId == _viewer;
             // For the viewer's own seat, only the table-wide kinds are read, because the viewer's
             // other moves are covered by the private result. Other seats have every action read.
-            var turn = group.Where(a => !own || a.Kind == aua.Dv() || a.Kind == aua.Dx() || a.Kind == aua.pr()).Select(a => Public(a, v)).Where(s => s.Length > 0).ToArray();
+            var turn = group.Where(a => !own || a.Kind == Actions.InvestigationRecord || a.Kind == InvestigationGame.Accusing || a.Kind == aua.pr()).Select(a => Public(a, v)).Where(s => s.Length > 0).ToArray();
             if (turn.Length > 0) lines.Add(own ? string.Join(aua.s(), turn) : L.Race_BriefPlayer(ShortName(group.Key), string.Join(L.Common_ListSeparator, turn)));
         }
         if (privateResult is not null) lines.Add(Private(privateResult, v));
         // Only one closing line is added: the end of the game with the truth, the call to accuse
         // when accusing has just begun and the viewer still can, or the start of the viewer's
         // turn.
-        if (v.Status == aua.BG() && previous.Status != aua.BG()) lines.Add($"{Status}{aua.s()}{TruthLine}");
+        if (v.Status == MatchStatus.Completed && previous.Status != MatchStatus.Completed) lines.Add($"{Status}{aua.s()}{TruthLine}");
         else if (v.Status == aua.Ea() && previous.Status != aua.Ea() && v.MyAccusation is null && ViewerSeat >= 0 && !Withdrawn) lines.Add(L.Investigation_PromptAccuse);
-        else if (MyTurn && (previous.TurnPlayerId != _viewer || previous.Status != aua.Q())) lines.Add(L.Investigation_YourTurn(v.Round, RoundsEach));
+        else if (MyTurn && (previous.TurnPlayerId != _viewer || previous.Status != MatchStatus.Active)) lines.Add(L.Investigation_YourTurn(v.Round, RoundsEach));
         return string.Join(aua.s(), lines);
     }
 
@@ -1169,10 +1169,10 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             seat == 0 ? _viewer : BotId(seat), seat, seat != 0, true, _local.IsOut(seat), 0, 0, 0, 0, 0, 0, false, false, false, 0, false,
             seat == 0 ? L.Common_You : L.NinetyNine_Bot(seat)))).ToArray();
         // Finished comes before accusing, and accusing before the ordinary in-play status.
-        var status = _local.Finished ? aua.BG() : _local.IsAccusing ? aua.Ea() : aua.Q();
+        var status = _local.Finished ? MatchStatus.Completed : _local.IsAccusing ? aua.Ea() : MatchStatus.Active;
         // A turn player is named only while in play. The newest renumbered action serves as the
         // last action.
-        return _local.View(_match, status, _viewer, 0, players, status == aua.Q() ? players[_local.CurrentPlayer].ParticipantId : null, null, _localRecent.LastOrDefault(), [.. _localRecent]);
+        return _local.View(_match, status, _viewer, 0, players, status == MatchStatus.Active ? players[_local.CurrentPlayer].ParticipantId : null, null, _localRecent.LastOrDefault(), [.. _localRecent]);
     }
 
     /// <summary>

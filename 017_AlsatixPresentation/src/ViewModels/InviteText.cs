@@ -15,19 +15,19 @@ public static class InviteText
     /// </summary>
     public static string Accept(string code) => code switch
     {
-        var value when value == Domain.Origins.WelcomeInviteCode
+        var value when value == InviteAcceptCodes.Accepted
             => Invite_Accepted,
-        var value when value == Domain.Origins.WelcomeInviteUnknownCode
+        var value when value == InviteAcceptCodes.UnknownCode
             => Invite_Accept_UnknownCode,
-        var value when value == Domain.Origins.WelcomeInviteOwnCode
+        var value when value == InviteAcceptCodes.OwnCode
             => Invite_Accept_OwnCode,
-        var value when value == Domain.Origins.WelcomeInviteAlreadyNewCode
+        var value when value == InviteAcceptCodes.NotNewAccount
             => Invite_Accept_NotNew,
-        var value when value == Domain.Origins.WelcomeInviteDeviceRequiredCode
+        var value when value == InviteAcceptCodes.DeviceRequired
             => Invite_Accept_DeviceRequired,
-        var value when value == Domain.Origins.WelcomeInviteDeviceUsedCode
+        var value when value == InviteAcceptCodes.DeviceUsed
             => Invite_Accept_DeviceUsed,
-        var value when value == Domain.Origins.WelcomeInviteAlreadyInvitedCode
+        var value when value == InviteAcceptCodes.AlreadyInvited
             => Invite_Accept_AlreadyInvited,
         _ => Growth_Status_Busy
     };
@@ -39,10 +39,10 @@ public static class InviteText
     public static string State(InviteFriendView friend, int required)
         => friend.State switch
         {
-            Domain.TutorialInviteStates.Ready => Invite_State_Ready,
-            Domain.TutorialInviteStates.Collected => Invite_State_Collected,
-            Domain.TutorialInviteStates.Expired => Invite_State_Expired,
-            Domain.TutorialInviteStates.DeviceRefused
+            InviteStates.Ready => Invite_State_Ready,
+            InviteStates.Collected => Invite_State_Collected,
+            InviteStates.Expired => Invite_State_Expired,
+            InviteStates.DeviceRefused
                 => Invite_State_DeviceRefused,
             _ => Invite_State_Playing(friend.Matches, required)
         };

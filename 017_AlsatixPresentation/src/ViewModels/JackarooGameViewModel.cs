@@ -32,8 +32,8 @@ public sealed class JackarooGameViewModel : ObservableViewModel, ITableSpeech
     {
         var player = View?.Players.FirstOrDefault(candidate => candidate.SeatIndex == seat);
         return TablePlayerIdentity.Create(player?.DisplayName, player?.CountryCode,
-            player?.ParticipantId == _viewer ? L.Common_You : L.Jackaroo_Player(seat + 1), own: player?.ParticipantId == _viewer,
-            playerName: PlayerName(seat), champion: player?.Champion) with
+            player?.ParticipantId == _viewer ? L.Common_You : L.Jackaroo_Player(seat + 1), self: player?.ParticipantId == _viewer,
+            legacyName: PlayerName(seat), champion: player?.Champion) with
         {
             PlayColour = View is { } view ? JackarooText.Colour(seat, view.PlayerCount) : null,
         };
@@ -72,7 +72,7 @@ public sealed class JackarooGameViewModel : ObservableViewModel, ITableSpeech
     private bool CanAct => !_online.PrivatePlaySuspended && !IsSpectator && _visible && !_busy && IsCurrentSession && Connected &&
         _online.PendingCommand is null && !_online.IsSending;
     public int ViewerSeat => View?.Players.FirstOrDefault(player => player.ParticipantId == _viewer)?.SeatIndex ?? -1;
-    public bool IsDuel => View?.RulesVersion == JackarooRules.DuelVersion;
+    public bool IsDuel => View?.RulesVersion == OnlineJackarooRules.DuelVersion;
     public bool CanPlay => CanAct && View?.Status == JackarooView.StatusPlaying && View.TurnPlayerId == _viewer;
     public bool CanReady => CanAct && View?.Status == JackarooView.StatusWaiting && View.Players.Any(player => player.ParticipantId == _viewer && !player.Ready);
     public bool CanResign => CanAct && View?.Status == JackarooView.StatusPlaying && View.Players.Any(player => player.ParticipantId == _viewer && !player.Withdrawn);
@@ -121,7 +121,7 @@ public sealed class JackarooGameViewModel : ObservableViewModel, ITableSpeech
         _dialogs = dialogs;
         _current = isCurrentSession ?? (() => true);
         _dispatch = dispatch ?? (action => action());
-        var snapshot = online.JackarooSnapshot ?? throw new ArgumentException(UiText.InvalidOnlineGameType, nameof(online));
+        var snapshot = online.JackarooSnapshot ?? throw new ArgumentException(L.Errors_NoMatch, nameof(online));
         View = snapshot.View;
         Version = snapshot.Version;
         _match = View.MatchId;
@@ -332,9 +332,9 @@ public sealed class JackarooGameViewModel : ObservableViewModel, ITableSpeech
             Raise();
             try
             {
-                var result = await _online.SubmitJackarooAsync(value);
+                var result = await _online.JackarooActionAsync(value);
                 if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess)
-                    Alert(OnlineText.CommandError(result.ErrorCode) ?? (result.Outcome == CommandOutcome.Unconfirmed ? L.Jackaroo_Error_Unconfirmed : L.Jackaroo_Error_Rejected));
+                    Alert(OnlineText.CommandError(result.ErrorCode) ?? (result.Outcome == CommandOutcome.TransportError ? L.Jackaroo_Error_Unconfirmed : L.Jackaroo_Error_Rejected));
             }
             catch (Exception exception) { if (_visible && visit == _visit) Alert(OnlineText.Error(exception)); }
             finally { if (_visible && visit == _visit) { _busy = false; Apply(); } }
@@ -349,7 +349,7 @@ public sealed class JackarooGameViewModel : ObservableViewModel, ITableSpeech
         Raise();
         try
         {
-            if (_online.PendingCommand is not null) await _online.RetryPendingCommandAsync();
+            if (_online.PendingCommand is not null) await _online.SendPendingCommandAsync();
             else await _online.RefreshAsync();
         }
         catch (Exception exception) { if (_visible && visit == _visit) Alert(OnlineText.Error(exception)); }

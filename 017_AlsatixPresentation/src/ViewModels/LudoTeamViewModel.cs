@@ -29,7 +29,7 @@ public sealed class LudoTeamViewModel : ObservableViewModel
     }
 
     /// <summary>Labels for the time control codes; a team match offers the first four.</summary>
-    public string[] TimeControlLabels => GameTimeControls.Codes().Select(LocalizedTimeControls.Label).ToArray();
+    public string[] TimeControlLabels => GameTimeControls.Codes(false).Select(LocalizedTimeControls.Label).ToArray();
 
     public int TimeControlIndex
     {
@@ -47,11 +47,11 @@ public sealed class LudoTeamViewModel : ObservableViewModel
     public bool HasPending => _session?.PendingTeam is not null;
 
     public bool CanCreate => Owns && !_busy && !HasPending
-        && Team?.Status is not (LudoTeamStatus.Open or LudoTeamStatus.Queued or LudoTeamStatus.Starting);
+        && Team?.Status is not (LudoTeamStatus.Open or LudoTeamStatus.Searching or LudoTeamStatus.Matched);
     public bool CanStart => Owns && !_busy && !HasPending && Team is { Status: LudoTeamStatus.Open } t
         && t.Members?.Count == 2 && t.LeaderId == _actor;
-    public bool CanLeave => Owns && !_busy && !HasPending && Team?.Status is LudoTeamStatus.Open or LudoTeamStatus.Queued;
-    public bool CanOpen => Owns && !_busy && Team?.Status is LudoTeamStatus.Queued or LudoTeamStatus.Starting;
+    public bool CanLeave => Owns && !_busy && !HasPending && Team?.Status is LudoTeamStatus.Open or LudoTeamStatus.Searching;
+    public bool CanOpen => Owns && !_busy && Team?.Status is LudoTeamStatus.Searching or LudoTeamStatus.Matched;
 
     /// <summary>The status line after a team action; plain refreshes stay silent.</summary>
     public event Action<string>? AnnouncementRequested;
@@ -127,27 +127,27 @@ public sealed class LudoTeamViewModel : ObservableViewModel
     public Task CreateAsync(bool bots)
     {
         if (!CanCreate) return Task.CompletedTask;
-        return SendAsync(new LudoTeamIntent(LudoTeamAction.Create, Guid.NewGuid(), null, null, bots, L.LudoTeam_Created, null));
+        return SendAsync(new LudoTeamIntent(LudoTeamIntent.CreateKind, Guid.NewGuid(), null, null, bots));
     }
 
     public Task JoinAsync(string code)
     {
         if (!CanCreate || string.IsNullOrWhiteSpace(code)) return Task.CompletedTask;
-        return SendAsync(new LudoTeamIntent(LudoTeamAction.Join, null, code.Trim().ToUpperInvariant(),
-            null, false, L.LudoTeam_Joined, null));
+        return SendAsync(new LudoTeamIntent(LudoTeamIntent.JoinKind, null, code.Trim().ToUpperInvariant(),
+            null, false));
     }
 
     public Task StartAsync()
     {
         if (!CanStart) return Task.CompletedTask;
-        return SendAsync(new LudoTeamIntent(LudoTeamAction.Start, Team!.TeamId, null, Guid.NewGuid(),
-            false, L.LudoTeam_SearchingStarted, _timeIndex == 0 ? null : GameTimeControls.Codes()[_timeIndex]));
+        return SendAsync(new LudoTeamIntent(LudoTeamIntent.StartKind, Team!.TeamId, null, Guid.NewGuid(),
+            false, TimeControl: _timeIndex == 0 ? null : GameTimeControls.Codes(false)[_timeIndex]));
     }
 
     public Task CloseAsync()
     {
         if (!CanLeave) return Task.CompletedTask;
-        return SendAsync(new LudoTeamIntent(LudoTeamAction.Close, Team!.TeamId, null, null, false, L.LudoTeam_Left, null));
+        return SendAsync(new LudoTeamIntent(LudoTeamIntent.CancelKind, Team!.TeamId));
     }
 
     /// <summary>When an intent's transport failed the session kept it; resending it keeps the next
@@ -180,7 +180,7 @@ public sealed class LudoTeamViewModel : ObservableViewModel
         Notify();
         try
         {
-            var result = await _session!.SendTeamAsync(intent);
+            var result = await _session!.ResolveLudoTeamAsync(intent);
             if (Owns && epoch == _epoch)
             {
                 ApplyResult(result);
@@ -201,19 +201,19 @@ public sealed class LudoTeamViewModel : ObservableViewModel
             ? L.LudoTeam_Pending
             : result.Outcome switch
             {
-                LudoTeamOutcome.Accepted or LudoTeamOutcome.AlreadyCurrent =>
+                LudoTeamOutcome.Succeeded or LudoTeamOutcome.AlreadyActive =>
                     Team?.Status switch
                     {
                         LudoTeamStatus.Open     => Team.Members.Count == 2 ? L.LudoTeam_Complete : L.LudoTeam_ShareCode,
-                        LudoTeamStatus.Queued   => L.LudoTeam_Searching,
-                        LudoTeamStatus.Starting => L.LudoTeam_Matched,
+                        LudoTeamStatus.Searching   => L.LudoTeam_Searching,
+                        LudoTeamStatus.Matched => L.LudoTeam_Matched,
                         _                       => L.LudoTeam_Closed
                     },
                 LudoTeamOutcome.NotFound          => L.LudoTeam_NotFound,
                 LudoTeamOutcome.Full              => L.LudoTeam_Full,
-                LudoTeamOutcome.NotLeader         => L.LudoTeam_LeaderRequired,
-                LudoTeamOutcome.AlreadyStarted    => L.LudoTeam_Started,
-                LudoTeamOutcome.ActiveMatch       => L.LudoTeam_Busy,
+                LudoTeamOutcome.LeaderRequired       => L.LudoTeam_LeaderRequired,
+                LudoTeamOutcome.MatchStarted      => L.LudoTeam_Started,
+                LudoTeamOutcome.Busy              => L.LudoTeam_Busy,
                 _                                  => L.LudoTeam_Failed
             };
     }

@@ -29,7 +29,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
     public bool IsSpectator { get; }
     public bool IsBusy => _busy;
     public bool IsCurrentSession => IsLocal || (_current() && _online?.MilleBornesSnapshot?.View is { } snapshot && snapshot.MatchId == _match && snapshot.ViewerId == _viewer);
-    private bool Connected => IsLocal || (_online is { ConnectionState: SessionConnectionState.Connected, IsRecoveringFromInterruption: false } && _online.LastError is not (OnlineText.ConnectionUnavailable or OnlineText.ServiceUnavailable or OnlineText.NoConnection));
+    private bool Connected => IsLocal || (_online is { ConnectionState: SessionConnectionState.Connected, IsRecoveringFromInterruption: false } && _online.LastError is not (PlatformSession.ConnectionInterrupted or PlatformSession.DestinationChanged or PlatformSession.ConnectionLost));
     private bool CanAct => _visible && !_busy && IsCurrentSession && Connected && !IsSpectator && _online?.PrivatePlaySuspended != true && _online?.PendingCommand is null && _online?.IsSending != true;
     public int ViewerSeat => View?.Players.FirstOrDefault(IsViewer)?.SeatIndex ?? -1;
     public bool CanRespond => CanAct && View is { Status: MilleBornesMatch.StatusActive, Reaction: { } reaction } && reaction.Responders.Contains(ViewerSeat) && !reaction.Passed.Contains(ViewerSeat);
@@ -67,7 +67,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
         => View?.Status == MilleBornesMatch.StatusCancelled
             ? new TableResult(TableOutcome.Ended, Status)
             : View?.Status == MilleBornesMatch.StatusCompleted
-                ? MilleBornesSoundPlan.IsDraw(View) ? new TableResult(TableOutcome.Draw, Status) : View.WinnerIds.Contains(_viewer) ? new TableResult(TableOutcome.Won, string.Empty) : TableResult.For(ViewerSeat >= 0 && !IsSpectator, won: false, Status)
+                ? MilleBornesSoundPlan.IsDraw(View) ? new TableResult(TableOutcome.Draw, Status) : View.WinnerIds.Contains(_viewer) ? new TableResult(TableOutcome.Won, string.Empty) : TableResult.For(ViewerSeat >= 0 && !IsSpectator, viewerWon: false, Status)
                 : null;
 
     public string SummaryDescription => View is null
@@ -124,7 +124,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
         _current = current;
         _dispatch = dispatch;
         IsSpectator = online.IsSpectating;
-        MilleBornesSnapshot snapshot = online.MilleBornesSnapshot ?? throw new ArgumentException(L.Mille_Error_State, nameof(online));
+        MilleBornesSnapshot snapshot = online.MilleBornesSnapshot ?? throw new ArgumentException(L.Errors_NoMatch, nameof(online));
         View = snapshot.View;
         Version = snapshot.Version;
         _match = View.MatchId;
@@ -198,7 +198,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
             if (CanRespond)
             {
                 MilleBornesPlay? auto = Answer;
-                _ = SubmitAsync(auto is null ? new MilleBornesAction(MilleBornesActionKind.Pass) : new MilleBornesAction(MilleBornesActionKind.Answer, auto));
+                _ = SubmitAsync(auto is null ? new MilleBornesAction(MilleBornesActionKind.PassReaction) : new MilleBornesAction(MilleBornesActionKind.CoupFourre, auto));
             }
             else _autoAnswered = -1;
         });
@@ -273,15 +273,15 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
                 MilleBornesMatch.PhaseDraw when item.Player == ViewerSeat && actions.Count == 1 =>
                     Draw(string.Join(L.Mille_ListSeparator, Hand.Where(candidate => previous.Hand.All(old => old.Id != candidate.Id)).Select(DescribeCard)), next),
                 "Discard" => L.Mille_Discarded(PlayerName(item.Player), item.CardKind is { } kind ? MilleBornesText.Card(kind) : L.Mille_Card_Unknown),
-                MilleBornesAction.AnswerKind when item.Player == ViewerSeat && actions.Count == 1 =>
+                nameof(MilleBornesActionKind.CoupFourre) when item.Player == ViewerSeat && actions.Count == 1 =>
                     Replacement(item, previous),
-                MilleBornesAction.AnswerKind or MilleBornesMatch.PhasePlay => Replacement(item),
+                nameof(MilleBornesActionKind.CoupFourre) or MilleBornesMatch.PhasePlay => Replacement(item),
                 "Resign" => L.Mille_Resigned(PlayerName(item.Player)),
                 _ => string.Empty
             };
             if (!string.IsNullOrWhiteSpace(announcement)) announcements.Add(announcement!);
         }
-        if (actions.Count > 1 && actions.Any(item => item.Player == ViewerSeat && item.Kind is MilleBornesMatch.PhaseDraw or MilleBornesAction.AnswerKind))
+        if (actions.Count > 1 && actions.Any(item => item.Player == ViewerSeat && item.Kind is MilleBornesMatch.PhaseDraw or nameof(MilleBornesActionKind.CoupFourre)))
         {
             string hand = string.Join(L.Mille_ListSeparator, Hand.Where(card => previous.Hand.All(old => old.Id != card.Id)).Select(DescribeCard));
             if (hand.Length > 0) announcements.Add(Draw(hand, next));
@@ -309,7 +309,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
     private string Replacement(MilleBornesLastActionView action)
     {
         string player = PlayerName(action.Player), card = action.CardKind is { } kind ? MilleBornesText.Card(kind) : L.Mille_Card_Unknown;
-        return action.Kind != MilleBornesAction.AnswerKind
+        return action.Kind != nameof(MilleBornesActionKind.CoupFourre)
             ? action.Play?.TargetPlayer is { } target ? L.Mille_PlayedAgainst(player, card, PlayerName(target)) : L.Mille_Played(player, card)
             : action.Play?.TargetPlayer is { } owner ? L.Mille_CounteredFor(player, card, PlayerName(owner)) : L.Mille_Countered(player, card);
     }
@@ -339,15 +339,15 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
         bool ambiguousTarget = action.Play?.TargetPlayer is null
             && Hand.FirstOrDefault(card => card.Id == action.Play?.CardId) is { } exactCard
             && MilleBornesGame.IsHazard(exactCard.Kind);
-        if (_local is not null && !ambiguousTarget) return LocalizedMilleBornesRejections.Reason(_local.Rejection(0, action) ?? MilleBornesMatch.ErrorIllegalAction);
+        if (_local is not null && !ambiguousTarget) return LocalizedMilleBornesRejections.Reason(_local.Rejection(0, action) ?? MilleBornesRejectionCodes.IllegalPlay);
         MilleBornesRejectedPlay? rejected =
             (ambiguousTarget ? View?.Rejections?.FirstOrDefault(rejection => rejection.Play.CardId == action.Play?.CardId)
                 : View?.Rejections?.FirstOrDefault(rejection => rejection.Play == action.Play))
             ?? View?.Rejections?.FirstOrDefault(rejection => rejection.Play.CardId == action.Play?.CardId);
         if (rejected is not null) return LocalizedMilleBornesRejections.Reason(rejected.Reason);
-        if (View?.Phase == MilleBornesMatch.PhaseRespond) return LocalizedMilleBornesRejections.Reason(MilleBornesMatch.ErrorReactionRequired);
+        if (View?.Phase == MilleBornesMatch.PhaseRespond) return LocalizedMilleBornesRejections.Reason(MilleBornesRejectionCodes.ReactionPending);
         if (View?.TurnPlayerId != _viewer) return L.Mille_Error_NotYourTurn;
-        return LocalizedMilleBornesRejections.Reason(View?.Phase == MilleBornesMatch.PhaseDraw ? MilleBornesMatch.ErrorDrawRequired : MilleBornesMatch.ErrorIllegalAction);
+        return LocalizedMilleBornesRejections.Reason(View?.Phase == MilleBornesMatch.PhaseDraw ? MilleBornesRejectionCodes.DrawFirst : MilleBornesRejectionCodes.IllegalPlay);
     }
 
     public async Task<IReadOnlyList<MilleBornesPlay>> ActivateCardAsync(int cardId)
@@ -355,7 +355,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
         GameActionTrace.Mark("mille.table.activate_card");
         if (!Hand.Any(card => card.Id == cardId)) { GameActionTrace.Reject("card_not_in_hand"); SpeakAlert(L.Mille_Error_CardNotInHand); return Array.Empty<MilleBornesPlay>(); }
         if (CanDraw) { await DrawAsync(); return Array.Empty<MilleBornesPlay>(); }
-        var kind = View?.Phase == MilleBornesMatch.PhaseRespond ? MilleBornesActionKind.Answer : MilleBornesActionKind.Play;
+        var kind = View?.Phase == MilleBornesMatch.PhaseRespond ? MilleBornesActionKind.CoupFourre : MilleBornesActionKind.Play;
         IReadOnlyList<MilleBornesPlay> plays = PlaysFor(cardId);
         if (plays.Count == 0) { GameActionTrace.Reject("no_legal_plays"); SpeakAlert(Rejection(new MilleBornesAction(kind, new MilleBornesPlay(cardId)))); return Array.Empty<MilleBornesPlay>(); }
         GameActionTrace.Mark("mille.table.play_choice", ("plays", plays.Count));
@@ -370,7 +370,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
 
     public async Task PlayAsync(MilleBornesPlay play)
     {
-        var action = new MilleBornesAction(View?.Phase == MilleBornesMatch.PhaseRespond ? MilleBornesActionKind.Answer : MilleBornesActionKind.Play, play);
+        var action = new MilleBornesAction(View?.Phase == MilleBornesMatch.PhaseRespond ? MilleBornesActionKind.CoupFourre : MilleBornesActionKind.Play, play);
         if (!PlaysFor(play.CardId).Contains(play)) { GameActionTrace.Reject("illegal_play"); SpeakAlert(Rejection(action)); return; }
         await SubmitAsync(action);
     }
@@ -399,7 +399,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
     private async Task SubmitAsync(MilleBornesAction action)
     {
         string? guard = ActionBlock();
-        if (guard is not null && action.Kind is not MilleBornesActionKind.Confirm and not MilleBornesActionKind.Resign)
+        if (guard is not null && action.Kind is not MilleBornesActionKind.Ready and not MilleBornesActionKind.Resign)
         {
             SpeakAlert(guard);
             return;
@@ -416,8 +416,8 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
         Raise();
         try
         {
-            CommandResult result = await _online.SubmitMilleBornesAsync(action);
-            if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess) SpeakAlert(LocalizedMilleBornesRejections.Reason(result.ErrorCode ?? MilleBornesMatch.ErrorIllegalAction));
+            CommandResult result = await _online.SendMilleBornesActionAsync(action);
+            if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess) SpeakAlert(LocalizedMilleBornesRejections.Reason(result.ErrorCode ?? MilleBornesRejectionCodes.IllegalPlay));
         }
         catch (Exception ex) { if (_visible && visit == _visit) SpeakAlert(OnlineText.Error(ex)); }
         finally { if (_visible && visit == _visit) { _busy = false; RefreshSnapshot(); } }
@@ -434,7 +434,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
         {
             if (_online.PendingCommand is not null)
             {
-                CommandResult result = await _online.RetryPendingCommandAsync();
+                CommandResult result = await _online.SendPendingCommandAsync();
                 if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess) SpeakAlert(LocalizedMilleBornesRejections.Reason(result.ErrorCode));
             }
             else
@@ -521,7 +521,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
 
     private void AdoptResult(MilleBornesResult result)
     {
-        if (!result.Accepted) { SpeakAlert(LocalizedMilleBornesRejections.Reason(result.Error ?? MilleBornesMatch.ErrorIllegalAction)); return; }
+        if (!result.Accepted) { SpeakAlert(LocalizedMilleBornesRejections.Reason(result.Error ?? MilleBornesRejectionCodes.IllegalPlay)); return; }
         MilleBornesLastActionView action = new(++Version, result.Action.Kind.ToString(), result.Player, result.Action.Play, result.CardKind, result.Distance);
         AdoptView(LocalView(0, action));
         LocalSaved?.Invoke(_local!.Save());

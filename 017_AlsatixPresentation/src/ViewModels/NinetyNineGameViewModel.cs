@@ -37,7 +37,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
             player?.CountryCode,
             player?.ParticipantId == _viewer ? Localization.L.Common_You : NinetyNine_Player(seat + 1),
             player?.ParticipantId == _viewer,
-            playerName: PlayerName(seat),
+            legacyName: PlayerName(seat),
             champion: player?.Champion);
     }
 
@@ -47,7 +47,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
     private void Announce(string text)
     {
         AlertRequested?.Invoke(text);
-        AnnouncementRequested?.Invoke(text.SpeechText(this));
+        AnnouncementRequested?.Invoke(this.SpeechText(text));
     }
     /// <summary>Current accepted redacted projection.</summary>
     public NinetyNineView? View { get; private set; }
@@ -63,7 +63,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
     public bool IsCurrentSession => IsLocal || _current() && _online?.NinetyNineSnapshot?.View is { } snapshot
         && snapshot.MatchId == _match && snapshot.ViewerId == _viewer;
     private bool Connected => IsLocal || _online is { ConnectionState: SessionConnectionState.Connected, IsRecoveringFromInterruption: false }
-        && _online.LastError is not (UiText.OnlineConnectionPerformanceMessage or UiText.OnlineConnectionTimeoutMessage or UiText.OnlineConnectionDisconnectedMessage);
+        && _online.LastError is not (PlatformSession.ConnectionInterrupted or PlatformSession.OperationTimedOut or PlatformSession.ConnectionLost);
     /// <summary>Whether table input is processing.</summary>
     public bool IsBusy => _busy;
     private bool CanAct => _online?.PrivatePlaySuspended != true && _visible && !_busy && IsCurrentSession && Connected && !IsSpectator
@@ -107,12 +107,12 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
     /// <summary>Current decision prompt.</summary>
     public string Prompt => View is not { Status: AuthoritativeStatuses.Active } v
         || ViewerSeat >= 0 && v.Players[ViewerSeat].Eliminated ? Status
-        : v.TurnPlayerId != _viewer ? Prompts.None : NinetyNine_PlayPrompt;
+        : v.TurnPlayerId != _viewer ? UiText.Empty : NinetyNine_PlayPrompt;
     /// <summary>Terminal result for dialogue and history.</summary>
     public TableResult? Result => View is not { } v ? null : v.Status switch
     {
         AuthoritativeStatuses.Cancelled => new TableResult(TableOutcome.Ended, Status),
-        AuthoritativeStatuses.Completed => v.WinnerIds.Contains(_viewer) ? new TableResult(TableOutcome.Won, Prompts.None)
+        AuthoritativeStatuses.Completed => v.WinnerIds.Contains(_viewer) ? new TableResult(TableOutcome.Won, UiText.Empty)
             : TableResult.For(ViewerSeat >= 0 && !IsSpectator, false, NinetyNine_Winner(PlayerName(v.Winner.GetValueOrDefault()))),
         _ => null,
     };
@@ -139,7 +139,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
         _current = current;
         _dispatch = dispatch;
         IsSpectator = online.IsSpectating;
-        var snapshot = online.NinetyNineSnapshot ?? throw new ArgumentException(UiText.OnlineTableUnavailableMessage, nameof(online));
+        var snapshot = online.NinetyNineSnapshot ?? throw new ArgumentException(L.Errors_NoMatch, nameof(online));
         View = snapshot.View;
         Version = snapshot.Version;
         _match = View.MatchId;
@@ -221,7 +221,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
             string message = action.Play is { } play
                 ? NinetyNine_Played(PlayerName(action.Player),
                     DescribeCard(NinetyNine.NinetyNineGame.Card(play.CardId)), action.After)
-                : action.Kind == "Withdraw" ? NinetyNine_Resigned(PlayerName(action.Player)) : Prompts.None;
+                : action.Kind == "Withdraw" ? NinetyNine_Resigned(PlayerName(action.Player)) : UiText.Empty;
             if (action.Losses is { } losses) for (int i = 0; i < losses.Length; i++)
                 if (losses[i] > 0) message += NinetyNine_LostLives(PlayerName(i), losses[i], value.Players[i].Lives);
             if (action.RoundEnded) message += NinetyNine_RoundEnded(action.Round);
@@ -259,7 +259,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
     public string DescribePlay(NinetyNinePlay p)
     {
         var v = View;
-        if (v is null) return Prompts.None;
+        if (v is null) return UiText.Empty;
         int next = NinetyNineGame.PreviewTotal(v.Total, p);
         int current = v.CurrentPlayer;
         var losses = NinetyNineGame.Penalties(v.Total, next, current,
@@ -353,7 +353,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
         _busy = true; Raise();
         try
         {
-            var result = await _online.SubmitNinetyNineAsync(action);
+            var result = await _online.SendNinetyNineActionAsync(action);
             if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess)
                 Announce(OnlineText.CommandError(result.ErrorCode) ?? NinetyNine_NotConfirmed);
         }
@@ -366,7 +366,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
     {
         if (!_visible || _busy || !IsCurrentSession || _online is null) return;
         long visit = _visit; _busy = true; Raise();
-        try { if (_online.PendingCommand is not null) await _online.RetryPendingCommandAsync();
+        try { if (_online.PendingCommand is not null) await _online.SendPendingCommandAsync();
             else await _online.RefreshAsync(); }
         catch (Exception error) { if (_visible && visit == _visit) Announce(OnlineText.Error(error)); }
         finally { if (_visible && visit == _visit) { _busy = false; Refresh(); } }
@@ -419,7 +419,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
         if (!confirmed || !_visible || visit != _visit) return;
         if (!IsCurrentSession) { LeaveRequested?.Invoke(); return; }
         if (submit) await SubmitAsync(new NinetyNineAction(View?.Status == AuthoritativeStatuses.Pending
-            ? NinetyNineActionKind.Leave : NinetyNineActionKind.Resign, null));
+            ? NinetyNineActionKind.Decline : NinetyNineActionKind.Resign, null));
         if (withdraw && _online is not null && !LeftTable)
         {
             try { await _online.WithdrawAsync(); }
@@ -482,7 +482,7 @@ public sealed class NinetyNineGameViewModel : ObservableViewModel, ITableSpeech
 
     private TablePlayerIdentity TablePlayer(NinetyNinePlayerView player) => SeatIdentity(player.SeatIndex);
     private string Standing(NinetyNinePlayerView player) => NinetyNine_PlayerLives(PlayerName(player.SeatIndex), player.Lives)
-        + (player.Eliminated ? NinetyNine_OutSuffix : Prompts.None);
+        + (player.Eliminated ? NinetyNine_OutSuffix : UiText.Empty);
     private string SeatText(NinetyNinePlayerView player) => PlayerName(player.SeatIndex) + UiText.Space
         + (player.Withdrawn ? NinetyNine_Withdrawn : player.Eliminated ? NinetyNine_Eliminated : NinetyNine_Lives(player.Lives));
     private bool Lost(NinetyNinePlayerView player) => player.ParticipantId == _viewer && player.Withdrawn;

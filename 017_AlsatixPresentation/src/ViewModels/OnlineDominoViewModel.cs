@@ -37,7 +37,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
     private bool _soundWaiting;
 
     public string[] TimeControlLabels =>
-        GameTimeControls.Codes(_rulesVersion == RuleSetCatalog.DominoFirstRuleSet)
+        GameTimeControls.Codes(_rulesVersion == TableRulesVersion.Chess)
             .Select(LocalizedTimeControls.Label).ToArray();
     public int TimeControlIndex
     {
@@ -51,7 +51,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
     }
     private string? TimeControl => _timeControlIndex == 0
         ? null : GameTimeControls.Codes(
-            _rulesVersion == RuleSetCatalog.DominoFirstRuleSet)[_timeControlIndex];
+            _rulesVersion == TableRulesVersion.Chess)[_timeControlIndex];
     public event Action<GameSound>? SoundRequested;
 
     /// <summary>Opens the known active private table associated with the public matchmaking queue.</summary>
@@ -77,7 +77,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
                           && !OnlineSplendorRules.Supports(rulesVersion)
                           && !OnlineNinetyNineRules.Supports(rulesVersion)
                           && !OnlineScopaRules.Supports(rulesVersion)
-                          && rulesVersion != RuleSetCatalog.EstimationBgAsiaRuleSet)
+                          && rulesVersion != OnlineEstimationRules.Version)
             throw new ArgumentOutOfRangeException(nameof(count));
         _count = count;
         _services = services;
@@ -85,17 +85,17 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
         _rulesVersion = rulesVersion;
         _manualDominoDraw = DominoRules.Supports(rulesVersion) && manualDominoDraw;
         _timeControlIndex = Math.Max(0, Array.IndexOf(
-            GameTimeControls.Codes(rulesVersion == RuleSetCatalog.DominoFirstRuleSet),
+            GameTimeControls.Codes(rulesVersion == TableRulesVersion.Chess),
             timeControl ?? GameTimeControls.NoLimit));
         _allowBots = true;
         _startRequested = startImmediately;
         JoinCommand = new AsyncCommand(() => SetQueueAsync(join: true),
-            () => CanJoin, enableConcurrent: true);
+            () => CanJoin, disableWhileExecuting: false);
         CancelCommand = new AsyncCommand(() => SetQueueAsync(join: false),
-            () => CanCancel, enableConcurrent: true);
-        RefreshCommand = new AsyncCommand(LoadAsync, () => CanRefresh, enableConcurrent: true);
+            () => CanCancel, disableWhileExecuting: false);
+        RefreshCommand = new AsyncCommand(LoadAsync, () => CanRefresh, disableWhileExecuting: false);
         ResumeCommand = new AsyncCommand(() => ResumeAsync(explicitRequest: true),
-            () => CanResume, enableConcurrent: true);
+            () => CanResume, disableWhileExecuting: false);
     }
 
     private PlatformSession? Current => ReferenceEquals(_session, _services.Platform)
@@ -111,7 +111,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
     /// restart, while a cancelled private table can no longer create a stale Resume button.
     /// </summary>
     private bool WithdrawnFromOngoingMatch =>
-        PrivateTableViewModel.MatchWithdrawn(Current?.TableBinding,
+        PrivateTableViewModel.HasParticipationEnded(Current?.TableBinding,
             Current?.TableBinding?.MatchId, _services.Player?.PlayerId);
     private string? MatchStatus =>
         Current?.Snapshot?.View.Status ?? Current?.ChessSnapshot?.View.Status
@@ -120,7 +120,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
         ?? Current?.NinetyNineSnapshot?.View.Status ?? Current?.ScopaSnapshot?.View.Status
         ?? Current?.EstimationSnapshot?.View.Status ?? Current?.JackarooSnapshot?.View.Status
         ?? Current?.BackgammonSnapshot?.View.Status;
-    private bool Finished => MatchStatus is GameStatus.Completed or GameStatus.Cancelled
+    private bool Finished => MatchStatus is Presentation.MatchStatus.Completed or Presentation.MatchStatus.Cancelled
         || WithdrawnFromOngoingMatch;
     private bool IsEliminatedObserver => Current?.TableBinding?.IsEliminatedObserver == true;
     private bool CanReopen => IsEliminatedObserver
@@ -148,11 +148,11 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
         || Current?.JackarooSnapshot != null || Current?.BackgammonSnapshot != null;
     private bool Connected => !_services.LoginExpired
         && Current?.ConnectionState == SessionConnectionState.Connected
-        && Current.LastError is not LocalizationKeys.NetworkOfflineMessage
-            and not LocalizationKeys.CommandAssetOfflineMessage
-            and not LocalizationKeys.AssetOfflineMessage;
-    private bool SearchFailed => Current?.LastError is LocalizationKeys.CommandNetworkMessage
-        or LocalizationKeys.CommandUnknownFailureMessage;
+        && Current.LastError is not PlatformSession.ConnectionLost
+            and not PlatformSession.ConnectionInterrupted
+            and not PlatformSession.DestinationChanged;
+    private bool SearchFailed => Current?.LastError is PlatformSession.OperationTimedOut
+        or PlatformSession.CheckpointSyncRequired;
     public bool Searching => _visible && _services.Player != null
         && !_services.LoginExpired && !SearchFailed
         && (Connected ? Waiting || _joining || (_startRequested && (_busy || CanJoin))
@@ -198,8 +198,8 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
         : Finished ? L.Search_ShowResult : L.Search_Resume;
     public bool ShowAccount => _services.Player == null || _services.LoginExpired;
     public bool ShowRefresh => CanRefresh && (!Connected || PendingSearch || !_reconciled
-        || Current?.LastError is LocalizationKeys.CommandNetworkMessage
-            or LocalizationKeys.CommandUnknownFailureMessage || (Matched && !HasMatchSnapshot));
+        || Current?.LastError is PlatformSession.OperationTimedOut
+            or PlatformSession.CheckpointSyncRequired || (Matched && !HasMatchSnapshot));
     public string RefreshText => !Connected && !PendingSearch
         ? L.Search_Reconnect : L.Search_Refresh;
     public bool ShowSearch => CanJoin && !_startRequested;
@@ -212,11 +212,11 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
         get
         {
             if (PendingSearch) return L.Search_PendingDetail;
-            if (Current?.LastError == LocalizationKeys.CommandNetworkMessage)
+            if (Current?.LastError == PlatformSession.OperationTimedOut)
             {
                 return L.Search_SaveFailedDetail;
             }
-            if (Current?.LastError == LocalizationKeys.CommandUnknownFailureMessage)
+            if (Current?.LastError == PlatformSession.CheckpointSyncRequired)
             {
                 return L.Search_UpdateFailedDetail;
             }
@@ -226,7 +226,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
             {
                 return IsEliminatedObserver ? L.Search_EliminatedDetail
                     : WithdrawnFromOngoingMatch ? L.Search_WithdrawnDetail
-                    : MatchStatus == GameStatus.Cancelled ? L.Search_CancelledDetail
+                    : MatchStatus == Presentation.MatchStatus.Cancelled ? L.Search_CancelledDetail
                     : L.Search_FinishedDetail;
             }
             if (Waiting) return L.Search_PreparingTable(ActiveGameName,
@@ -298,7 +298,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
             if (_session != null) _session.Changed -= OnSessionChanged;
             _session = session; _session.Changed += OnSessionChanged;
             PublishState();
-            await session.ConnectForPlayAsync();
+            await session.ObserveNextAsync(forPlay: true);
             if (IsCurrent(g) && IsCurrent(session, player)) _reconciled = true;
         }
         catch (Exception ex)
@@ -363,12 +363,12 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
                 }
             }
             QueueResult result = join
-                ? await session.JoinAsync(new MatchmakingPreferences(_count,
+                ? await session.EnterQueueAsync(new MatchmakingPreferences(_count,
                     _rulesVersion, true, TimeControl),
                     manualDominoDraw: _manualDominoDraw)
                 : await session.CancelAsync();
             if (!IsCurrent(g) || !IsCurrent(session, player)) return;
-            if (join && result.Outcome is not (QueueOutcome.Queued or QueueOutcome.Matched))
+            if (join && result.Outcome is not QueueOutcome.Succeeded)
             {
                 _needsGold = result.ErrorCode == GameCurrencies.InsufficientResourceMessage;
                 PublishFeedback(_needsGold ? L.Search_NotEnoughGold
@@ -469,7 +469,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
             : Waiting ? SearchingText
             : Finished ? OtherGame ? L.Search_Ready
                 : WithdrawnFromOngoingMatch ? L.Search_ParticipationEnded
-                : MatchStatus == GameStatus.Cancelled ? L.Search_MatchCancelled
+                : MatchStatus == Presentation.MatchStatus.Cancelled ? L.Search_MatchCancelled
                 : L.Search_MatchEnded
             : Matched && !OtherGame ? L.Search_TableReady : L.Search_Ready;
         if (Set(ref _status, state, nameof(Status)) && _visible) AnnouncementRequested?.Invoke(state);

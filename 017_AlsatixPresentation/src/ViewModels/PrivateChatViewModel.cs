@@ -23,7 +23,7 @@ public sealed class PrivateChatViewModel:SocialViewModel{
  /// LoadMessagesAsync calls run one after another.
  /// </summary>
  private long _readSent,_deliveredSent; private bool _acknowledging; private readonly System.Threading.SemaphoreSlim _messageReads=new(1,1);
- public PrivateChatViewModel(System.Guid peer)=>PeerId=peer;
+ public PrivateChatViewModel(IOnlineServices services,IUserDialogs dialogs,System.Guid peer,System.Action<System.Action>? dispatch=null,System.TimeSpan? pollInterval=null,ICommunityCommandStore? communityStore=null):base(services,dialogs,dispatch,pollInterval,communityStore)=>PeerId=peer;
  public Alsatix.Contracts.SocialPerson? Peer=>Snapshot?.Community.People.FirstOrDefault(p=>p.PlayerId==PeerId); public bool IsFriend=>Snapshot?.Friends.Any(p=>p.PlayerId==PeerId)==true;
  /// <summary>
  /// _messageEpoch records the LifecycleVersion of the last merged page, and -1 means nothing has
@@ -69,7 +69,7 @@ public sealed class PrivateChatViewModel:SocialViewModel{
  /// _readSent becomes 7 and _deliveredSent stays at 8.
  /// </summary>
  public async Task AcknowledgeAsync(long through,bool read)
- {if(_acknowledging || !Visible || !IsFriend || through<=(read?_readSent:_deliveredSent))return;_acknowledging=true;long epoch=LifecycleVersion;try{if(await QueryAsync(async(client,token)=>await client.CommunityAsync(new CommunityCommand(System.Guid.NewGuid(),read?CommunityAction.MarkRead:CommunityAction.MarkDelivered,PeerId,"",false,through),token))!=null&&epoch==LifecycleVersion){_deliveredSent=System.Math.Max(_deliveredSent,through);if(read)_readSent=System.Math.Max(_readSent,through);}}finally{_acknowledging=false;}}
+ {if(_acknowledging || !Visible || !IsFriend || through<=(read?_readSent:_deliveredSent))return;_acknowledging=true;long epoch=LifecycleVersion;try{if(await QueryAsync(async(client,token)=>await client.CommunityAsync(new CommunityCommand(System.Guid.NewGuid(),read?CommunityAction.Read:CommunityAction.Delivered,PeerId,"",false,through),token))!=null&&epoch==LifecycleVersion){_deliveredSent=System.Math.Max(_deliveredSent,through);if(read)_readSent=System.Math.Max(_readSent,through);}}finally{_acknowledging=false;}}
  public string Draft{get=>_draft;set=>Set(ref _draft,value,nameof(Draft));}
  /// <summary>
  /// Text and reply target are captured now, so the callback clears the draft and reply only if the
@@ -94,7 +94,7 @@ public sealed class PrivateChatViewModel:SocialViewModel{
  /// <summary>
  /// DefaultIfEmpty turns "no message from the peer" into 0, so no command is sent in that case.
  /// </summary>
- public Task MarkReadAsync(){var through=Messages.Where(message=>message.Sender==PeerId).Select(message=>message.Sequence).DefaultIfEmpty().Max(); return IsFriend && through>0 ? PerformCommunityAsync(new CommunityCommand(System.Guid.NewGuid(),CommunityAction.MarkRead,PeerId,"",false,through),null,true) : Task.CompletedTask;}
+ public Task MarkReadAsync(){var through=Messages.Where(message=>message.Sender==PeerId).Select(message=>message.Sequence).DefaultIfEmpty().Max(); return IsFriend && through>0 ? PerformCommunityAsync(new CommunityCommand(System.Guid.NewGuid(),CommunityAction.Read,PeerId,"",false,through),null,true) : Task.CompletedTask;}
  /// <summary>
  /// The 2,000,000-byte limit applies to the raw data before Base64 encoding, and the upload keeps a
  /// fixed id so retries send the same upload.

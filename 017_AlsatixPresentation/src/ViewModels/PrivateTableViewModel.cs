@@ -188,7 +188,7 @@ public sealed class PrivateTableViewModel : SocialViewModel
             _pendingCreate = null;
             if (snapshot.Tables.Any(table => table.TableId == id && table.Status == PrivateTableStates.Open)
                 && Snapshot?.Tables.All(table => table.TableId != id) == true) SocialSound(GameSound.SocialRoom);
-        }, surfaceFailure: true);
+        });
     }
     private async Task AcceptAsync()
     {
@@ -251,7 +251,7 @@ public sealed class PrivateTableViewModel : SocialViewModel
                 ?? person.Name), snapshot => SocialSound(GameSound.SocialRequestSent), true) : Task.CompletedTask;
     }
     private Task Do(string action, string success) => _tableId is { } id ? PerformAsync((c, token) => c.TableActionAsync(id, action, token,
-        _manualDominoDraw()), success, surfaceFailure: true) : Task.CompletedTask;
+        _manualDominoDraw()), success) : Task.CompletedTask;
     private async Task ConfirmExitAsync(string action)
     {
         if (_tableId is not { } id || !CanAct) return;
@@ -289,12 +289,12 @@ public sealed class PrivateTableViewModel : SocialViewModel
             if (!Current(tableId, match, version)) return;
             try
             {
-                await client.DiscoverMatchAsync(match);
+                await client.ResumeMatchAsync(match);
             }
             catch (InvalidOperationException error) when (error.Message == OnlinePlatformErrors.RoomMismatch
                 && (DominoRules.Supports(RulesVersion) || OnlineNinetyNineRules.Supports(RulesVersion)))
             {
-                await client.ObserveEliminatedMatchAsync(match, RulesVersion);
+                await client.ObserveEliminatedAsync(match, RulesVersion);
             }
 
             if (!Current(tableId, match, version)) return;
@@ -409,6 +409,7 @@ public sealed class PrivateTableViewModel : SocialViewModel
         }
     }
     public bool ShowRematch => IsHost && Membership == TableMembershipStates.Joined && Table?.Status == PrivateTableStates.Completed;
+    public bool CanReviewReplay => ShowRematch || CanConfigure;
     public PrivateTableConfiguration? ReplayConfiguration => Table is { } table ? new PrivateTableConfiguration(table.PlayerCount,
         table.RulesVersion, table.TimeControl, table.Members.Where(member => member.Status == TableMembershipStates.Joined)
             .OrderBy(member => member.SeatIndex).Select(member => member.Player.PlayerId).ToArray(), table.Options ?? new(TableOptionWire.DisconnectWait)) : null;
@@ -483,7 +484,7 @@ public sealed class PrivateTableViewModel : SocialViewModel
         var parts = new List<string> { MemberDetail(member), TeamPlay ? member.SeatIndex % 2 == 0 ? L.Private_TeamOne : L.Private_TeamTwo : L.Private_Seat(member.SeatIndex + 1) };
         if (IsOpen) parts.Add(member.Ready ? L.Private_Member_Ready : L.Private_Member_NotReady);
         else if (Table?.Runtime?.TemporaryBots.Contains(member.Player.PlayerId) == true) parts.Add(L.Private_Member_Bot);
-        return string.Join(L.Punctuation_ListSeparator, parts);
+        return string.Join(L.Common_ListSeparator, parts);
     }
     public Task SessionActionAsync(string action, Guid? target = null, PrivateTableConfiguration? configuration = null)
     {
@@ -501,7 +502,7 @@ public sealed class PrivateTableViewModel : SocialViewModel
             try { return await c.TableSessionAsync(tableId, command, token); }
             catch (SocialRequestException) { _pendingSession = null; Raise(nameof(HasPendingSession)); throw; }
         },
-        L.Private_Session_Updated, _ => { _pendingSession = null; Raise(nameof(HasPendingSession)); }, surfaceFailure: true);
+        L.Private_Session_Updated, _ => { _pendingSession = null; Raise(nameof(HasPendingSession)); });
     public async Task ConfigureAsync()
     {
         if (!CanConfigure || Table is not { } current) return; var epoch = LifecycleVersion; long revision = current.Revision;

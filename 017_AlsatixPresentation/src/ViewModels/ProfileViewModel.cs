@@ -10,7 +10,7 @@ public sealed class ProfileViewModel : ObservableViewModel {
 	private readonly GrowthViewModel _growth;
 	private bool _visible;
 	private long _generation;
-	private string _accountName = L.Get("Profile_AccountFallback"), _accountInfo = L.Get("Profile_Account");
+	private string _accountName = L.Profile_AccountFallback, _accountInfo = L.Profile_Account;
 	public string AccountName => _accountName;
 	public string AccountInfo => _accountInfo;
 

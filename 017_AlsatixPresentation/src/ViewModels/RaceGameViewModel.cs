@@ -8,7 +8,6 @@ using Alsatix.Presentation.Services;
 using Alsatix.RaceGames;
 using L = Alsatix.Localization.L;
 using RaceAction = Alsatix.RaceGames.RaceAction;
-using RaceActionKind = Alsatix.RaceGames.RaceActionKind;
 using RaceLastActionView = Alsatix.Contracts.RaceLastActionView;
 
 public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeech
@@ -99,17 +98,17 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
     private (string Roll, string Cost) ActionSpeech(RaceLastActionView action, bool own, bool rewardsCapture)
     {
         var die = GameNumberSpeech.Dice(action.Die);
-        var following = action.Kind is RaceActionKind.Roll or RaceActionKind.GoldenRoll or RaceActionKind.ColourRoll;
-        var roll = action.Kind == RaceActionKind.GoldenRoll ? L.Race_Golden : "";
+        var following = action.Kind is nameof(RaceActionKind.Roll) or nameof(RaceActionKind.GoldenRoll) or nameof(RaceActionKind.ColourRoll);
+        var roll = action.Kind == nameof(RaceActionKind.GoldenRoll) ? L.Race_Golden : "";
 
         if (action.Token is { } moved)
         {
             var owner = action.TokenPlayer ?? action.Player;
             var piece = (owner == action.Player ? "" : ShortColourName(ColourOf(owner)) + " ") + (moved + 1);
-            var moves = (action.Kind is RaceActionKind.AutomaticRocket or RaceActionKind.RocketMove
+            var moves = (action.Kind is nameof(RaceActionKind.Rocket) or nameof(RaceActionKind.RocketMove)
                 ? L.Race_RocketMoved + L.Common_ListSeparator : "")
                 + L.Race_BriefPiece(piece, ShortPosition(owner, action.To));
-            var bonus = action.Captured > 0 && rewardsCapture && action.Kind != RaceActionKind.AutomaticRocket
+            var bonus = action.Captured > 0 && rewardsCapture && action.Kind != nameof(RaceActionKind.Rocket)
                 || LandingProtectionText(action.To, action.Kind).Length > 0;
             var cost = bonus ? moves + L.Common_ListSeparator + L.Race_BriefBonus : moves;
             return (following ? roll + die : "", cost);
@@ -131,17 +130,17 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
     private string? ActionSpeech(RaceLastActionView action, bool own)
     {
         var name = PlayerName(action.Player);
-        if (action.Kind == RaceActionKind.Ready)
+        if (action.Kind == nameof(RaceActionKind.Ready))
             return L.Race_PlayerReady(name);
-        if (action.Kind == RaceActionKind.Decline)
+        if (action.Kind == nameof(RaceActionKind.Decline))
             return own ? L.Race_YouDeclined : L.Race_PlayerDeclined(name);
-        if (action.Kind == RaceActionKind.Withdraw)
+        if (action.Kind == nameof(RaceActionKind.Resign))
             return own ? L.Race_YouWithdrew : L.Race_PlayerWithdrew(name);
         if (action.ThirdSix)
             return L.Race_ThirdSix(name, GameNumberSpeech.Six);
-        if (action.Kind == RaceActionKind.ColourChoice && action.ChosenColour is { } chosen)
+        if (action.Kind == nameof(RaceActionKind.ChooseColour) && action.ChosenColour is { } chosen)
             return ColourSpeech(action.Player, chosen, own);
-        if (action.Kind == RaceActionKind.ColourRoll && action.Die == 6)
+        if (action.Kind == nameof(RaceActionKind.ColourRoll) && action.Die == 6)
             return (SeatedColours ? own ? L.Race_StartSixOwn : L.Race_StartSix(name)
                 : own ? L.Race_ChooseColorSentence : L.Race_ChoosingColor(name)).Trim();
         return null;
@@ -193,6 +192,27 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
         NewGameCommand = new(NewGameAsync);
         ReadStateCommand = new(ReadStateAsync);
         InitializeOnlineCommands();
+    }
+
+    public RaceGameViewModel(PlatformSession online, IUserDialogs dialogs, Func<bool>? isCurrentSession = null, Action<Action>? dispatch = null)
+    {
+        var snapshot = online.RaceSnapshot ?? throw new ArgumentException(L.Errors_NoMatch, nameof(online));
+        _online = online;
+        _view = snapshot.View;
+        _onlineVersion = snapshot.Version;
+        _matchId = _view.MatchId;
+        _viewerId = _view.ViewerId;
+        IsSpectator = online.IsSpectating;
+        Kind = OnlineRaceRules.IsSnakes(_view.RulesVersion) ? RaceGameKind.Snakes : RaceGameKind.Ludo;
+        PlayerCount = _view.PlayerCount;
+        _dialogs = dialogs; _dice = () => new RandomRaceDie(); _delay = Task.Delay;
+        _isCurrentSession = isCurrentSession ?? _isCurrentSession;
+        _dispatch = dispatch ?? _dispatch;
+        RollCommand = new(RollAsync, null, null, false);
+        NewGameCommand = new(NewGameAsync);
+        ReadStateCommand = new(ReadStateAsync);
+        InitializeOnlineCommands();
+        LoadHistory();
     }
 
     public bool BoardRockets
@@ -331,11 +351,11 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
         if (!CanChooseColour || !AvailableColours.Contains(colour)) { Announce(Status); return; }
         if (IsOnline)
         {
-            await SubmitOnlineActionAsync(new(Alsatix.Contracts.RaceActionKind.ColourRoll, ChosenColour: colour));
+            await SubmitOnlineActionAsync(new(Alsatix.Contracts.RaceActionKind.ChooseColour, Colour: colour));
             return;
         }
         var token = _lifetime!.Token;
-        await ExecuteLocalAsync(() => ((LudoGame)Game).ChooseColour(colour), RaceActionKind.ColourChoice, token);
+        await ExecuteLocalAsync(() => ((LudoGame)Game).ChooseColour(colour), nameof(RaceActionKind.ChooseColour), token);
         await ExecuteBotTurnsAsync(token);
     }
     public IReadOnlyList<RaceTokenView> Tokens => IsOnline ? OnlineTokens : [.. Game.Tokens.Select(Token)];
@@ -534,7 +554,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
         cancellation?.Cancel();
         cancellation?.Dispose();
     }
-    RaceGame CreateGame() => Kind == RaceGameKind.Snakes ? new SnakesGame(PlayerCount, _dice(), OnlineRaceRules.SnakesBoard(OnlineRaceRules.Version)) : new LudoGame(PlayerCount, _dice(), false, true, true, true, true, BoardRockets, true, _colourSixPlays, _seatedColours);
+    RaceGame CreateGame() => Kind == RaceGameKind.Snakes ? new SnakesGame(PlayerCount, _dice(), OnlineRaceRules.SnakesBoard(OnlineRaceRules.CurrentSnakes)) : new LudoGame(PlayerCount, _dice(), false, true, true, true, true, BoardRockets, true, _colourSixPlays, _seatedColours);
     async Task RollAsync()
     {
         if (!IsActive) return;
@@ -554,7 +574,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
             return;
         }
         var lifetime = _lifetime!.Token;
-        await ExecuteLocalAsync(RollChoice, RaceActionKind.Roll, lifetime);
+        await ExecuteLocalAsync(RollChoice, nameof(RaceActionKind.Roll), lifetime);
         await ExecuteBotTurnsAsync(lifetime);
     }
     async Task MoveAsync(int player, int number)
@@ -582,7 +602,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
         }
         var lifetime = _lifetime!.Token;
         await ExecuteLocalAsync(() => Game is LudoGame ludo ? ludo.MoveAndMoveOnlyChoices(number) : Game.Move(number),
-            RaceActionKind.Move, lifetime);
+            nameof(RaceActionKind.Move), lifetime);
         await ExecuteBotTurnsAsync(lifetime);
     }
     async Task NewGameAsync()
@@ -620,8 +640,8 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
             return;
         }
         // A colour choice or a colour roll is recorded under its own kind.
-        kind = result.ChosenColour is not null ? RaceActionKind.ColourChoice
-            : result.ColourRoll ? RaceActionKind.ColourRoll : kind;
+        kind = result.ChosenColour is not null ? nameof(RaceActionKind.ChooseColour)
+            : result.ColourRoll ? nameof(RaceActionKind.ColourRoll) : kind;
         var rolled = AgainstBots && result.Player == 0 ? L.Race_YouRolled(GameNumberSpeech.Dice(result.Die)) : L.Race_PlayerRolled(PlayerName(result.Player), GameNumberSpeech.Dice(result.Die));
         if (result.ChosenColour is { } chosen)
             _lastAction = ColourSpeech(result.Player, chosen, AgainstBots && result.Player == 0);
@@ -644,7 +664,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
                 : L.Race_RocketPiece(following.Token!.Value + 1,
                     PositionDescription(following.TokenPlayer ?? following.Player, following.To)))
                 + (following.Captured > 0 ? L.Race_CapturedCount(following.Captured) + (Game.CaptureBonus ? L.Race_CaptureBonus : "") : "")
-                + LandingProtectionText(following.To, RaceActionKind.Move);
+                + LandingProtectionText(following.To, nameof(RaceActionKind.Move));
         }
         _lastAction += " " + CaptureSpeech.Describe(tokens.Select(t => (t.Player, t.Number, t.Progress)), Tokens.Select(t => (t.Player, t.Number, t.Progress)), Colour);
         _history.Add(_lastAction);
@@ -653,7 +673,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
         [
             ToRaceAction(kind, result),
             .. (result.FollowingActions ?? []).Select(action =>
-                ToRaceAction(action.BoardRocket ? RaceActionKind.RocketMove : RaceActionKind.Move, action))
+                ToRaceAction(action.BoardRocket ? nameof(RaceActionKind.RocketMove) : nameof(RaceActionKind.Move), action))
         ];
         var playback = tokens.Count != 0
             ? LudoPlayback.Create(tokens, Tokens, actions,
@@ -698,18 +718,18 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
                 if (Game is LudoGame choosing && choosing.AwaitingColourChoice)
                 {
                     await ExecuteLocalAsync(() => choosing.ChooseColour(RaceBot.ChooseColour(choosing)),
-                        RaceActionKind.ColourChoice, lifetime);
+                        nameof(RaceActionKind.ChooseColour), lifetime);
                 }
                 else
                 {
-                    if (!Game.AwaitingMove) await ExecuteLocalAsync(RollFirst, RaceActionKind.Roll, lifetime);
+                    if (!Game.AwaitingMove) await ExecuteLocalAsync(RollFirst, nameof(RaceActionKind.Roll), lifetime);
                     if (Game.AwaitingMove)
                     {
                         await _delay(TimeSpan.FromMilliseconds(400), lifetime);
                         lifetime.ThrowIfCancellationRequested();
                         var choice = RaceBot.ChooseToken(Game);
                         await ExecuteLocalAsync(() => Game is LudoGame ludo ? ludo.MoveAndMoveOnlyChoices(choice) : Game.Move(choice),
-                            RaceActionKind.Move, lifetime);
+                            nameof(RaceActionKind.Move), lifetime);
                     }
                 }
             }
@@ -748,7 +768,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
     // The extra turn a Ludo piece earns by reaching home, when that rule
     // is on and the game goes on.
     string LandingProtectionText(int location, string kind) => Kind != RaceGameKind.Ludo || !RewardsHome
-        || location != 56 || Completed || kind == RaceActionKind.AutomaticRocket ? "" : L.Race_HomeBonus;
+        || location != 56 || Completed || kind == nameof(RaceActionKind.Rocket) ? "" : L.Race_HomeBonus;
     // Announcement of a colour choice, naming every other seat's colour.
     string ColourSpeech(int chooser, int chosen, bool own)
     {
@@ -782,10 +802,11 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
     public bool AwaitingMove => IsOnline ? _view?.AwaitingMove == true : Game.AwaitingMove;
     public int ViewerPlayer => IsOnline ? _view?.Players.FirstOrDefault(player => player.ParticipantId == _viewerId)?.SeatIndex ?? -1 : 0;
     public bool Preparing => IsOnline && _view?.Status == ViewStatus.Preparing;
+    public bool Completed => IsOnline ? _view?.Status is ViewStatus.Resolved or ViewStatus.Cancelled : Game.Winner is not null;
     public bool Withdrawn => IsOnline && _view?.Players.FirstOrDefault(player => player.ParticipantId == _viewerId)?.Withdrawn == true;
 
     bool Connected => _online is { ConnectionState: SessionConnectionState.Connected } && !_online.IsRecoveringFromInterruption
-        && _online.LastError is not (PlatformSession.ConnectionInterrupted or PlatformSession.ConnectionReestablished or PlatformSession.ResultsChanged);
+        && _online.LastError is not (PlatformSession.ConnectionInterrupted or PlatformSession.DestinationChanged or PlatformSession.CheckpointSyncRequired);
     bool CanIssueOnline => _online?.PrivatePlaySuspended != true && !IsSpectator && IsActive && !_busy && !IsPresenting && !_dialog
         && IsCurrentSession && Connected && _online!.PendingCommand is null && !_online.IsSending;
     public bool CanRoll => ColourChooser is null && (IsOnline
@@ -874,7 +895,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
         if (!IsCurrentSession)
         {
             var hadSession = _isCurrentSession() && _online!.RaceSnapshot?.View.MatchId != _matchId;
-            var leave = hadSession && (_online!.Queue?.Status is QueueTicketStatus.Queued or QueueTicketStatus.Matched
+            var leave = hadSession && (_online!.Queue?.Status is QueueTicketStatus.Waiting or QueueTicketStatus.Matched
                 || _online.RaceSnapshot is not null || _online.ChessSnapshot is not null || _online.Snapshot is not null);
             _invalidated = true;
             _view = null; _history.Clear(); _lastAction = "";
@@ -964,10 +985,10 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
         _busy = true; RaiseAll();
         try
         {
-            var result = await _online!.SubmitRaceAsync(action);
+            var result = await _online!.SubmitRaceActionAsync(action);
             if (ReferenceEquals(lifetime, _lifetime) && IsCurrentSession && !result.IsSuccess)
                 Alert(OnlineText.CommandError(result.ErrorCode)
-                    ?? (result.Outcome == CommandOutcome.Pending ? L.Race_Pending : L.Race_MoveRefused));
+                    ?? (result.Outcome == CommandOutcome.TransportError ? L.Race_Pending : L.Race_MoveRefused));
         }
         catch (Exception error)
         {
@@ -986,7 +1007,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
         _busy = true; RaiseAll();
         try
         {
-            if (_online!.PendingCommand is not null) await _online.RetryPendingCommandAsync();
+            if (_online!.PendingCommand is not null) await _online.SendPendingCommandAsync();
             else await _online.RefreshAsync();
         }
         catch (Exception error)
@@ -1027,7 +1048,7 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
             if (leave && IsActive && ReferenceEquals(lifetime, _lifetime)) RequestLeave();
             return;
         }
-        var action = Preparing ? Alsatix.Contracts.RaceActionKind.Decline : Alsatix.Contracts.RaceActionKind.Withdraw;
+        var action = Preparing ? Alsatix.Contracts.RaceActionKind.Decline : Alsatix.Contracts.RaceActionKind.Resign;
         _dialog = true; RaiseAll();
         bool confirmed;
         try
@@ -1086,22 +1107,22 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
     {
         var name = PlayerName(action.Player);
         var own = _view?.Players.FirstOrDefault(player => player.SeatIndex == action.Player)?.ParticipantId == _viewerId;
-        if (action.Kind == RaceActionKind.Ready)
+        if (action.Kind == nameof(RaceActionKind.Ready))
             return L.Race_PlayerReady(name);
-        if (action.Kind == RaceActionKind.Decline)
+        if (action.Kind == nameof(RaceActionKind.Decline))
             return own ? L.Race_YouDeclined : L.Race_PlayerDeclined(name);
-        if (action.Kind == RaceActionKind.Withdraw)
+        if (action.Kind == nameof(RaceActionKind.Resign))
             return own ? L.Race_YouWithdrew : L.Race_PlayerWithdrew(name);
         if (action.ThirdSix)
             return L.Race_ThirdSix(name, GameNumberSpeech.Six) + ".";
-        if (action.Kind == RaceActionKind.ColourChoice && action.ChosenColour is { } chosen)
+        if (action.Kind == nameof(RaceActionKind.ChooseColour) && action.ChosenColour is { } chosen)
             return ColourSpeech(action.Player, chosen, own);
         var rolled = own ? L.Race_YouRolled(GameNumberSpeech.Dice(action.Die)) : L.Race_PlayerRolled(name, GameNumberSpeech.Dice(action.Die));
-        if (action.Kind == RaceActionKind.ColourRoll)
+        if (action.Kind == nameof(RaceActionKind.ColourRoll))
             return rolled + (action.Die != 6 ? L.Race_NoSix
                 : SeatedColours ? own ? L.Race_StartSixOwn : L.Race_StartSix(name)
                 : own ? L.Race_ChooseColorSentence : L.Race_ChoosingColor(name));
-        if (action.Kind == RaceActionKind.GoldenRoll)
+        if (action.Kind == nameof(RaceActionKind.GoldenRoll))
             rolled = L.Race_Golden + rolled;
         var arrived = own ? L.Race_ArrivedOwn : L.Race_ArrivedOther;
         if (Kind == RaceGameKind.Snakes)
@@ -1112,14 +1133,14 @@ public sealed partial class RaceGameViewModel : ObservableViewModel, ITableSpeec
                 : L.Race_ArrivedOnline(arrived, action.To));
         if (action.Token is { } moved)
         {
-            var verb = action.Kind == RaceActionKind.RocketMove ? L.Race_RocketMoved
-                : action.Kind is RaceActionKind.Roll or RaceActionKind.GoldenRoll ? rolled + L.Race_AutomaticMoved
+            var verb = action.Kind == nameof(RaceActionKind.RocketMove) ? L.Race_RocketMoved
+                : action.Kind is nameof(RaceActionKind.Roll) or nameof(RaceActionKind.GoldenRoll) ? rolled + L.Race_AutomaticMoved
                 : action.AutomaticMove ? L.Race_AutomaticRoll(GameNumberSpeech.Dice(action.Die))
                 : own ? L.Race_YouMoved : L.Race_PlayerMoved(name);
             var owner = action.TokenPlayer ?? action.Player;
             return verb + L.Race_PlayerPieceMoved(moved + 1, PlayerName(owner), PositionDescription(owner, action.To))
                 + (action.Captured > 0 ? L.Race_CapturedCount(action.Captured)
-                    + (OnlineRaceRules.RewardsCapture(_view?.RulesVersion) && action.Kind != RaceActionKind.AutomaticRocket ? L.Race_CaptureBonus : "") : "")
+                    + (OnlineRaceRules.RewardsCapture(_view?.RulesVersion) && action.Kind != nameof(RaceActionKind.Rocket) ? L.Race_CaptureBonus : "") : "")
                 + LandingProtectionText(action.To, action.Kind);
         }
         return rolled + (action.RollAgain ? L.Race_RollAgain : action.NoMove ? L.Race_NoMove : "");

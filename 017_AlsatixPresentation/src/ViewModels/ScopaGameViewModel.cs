@@ -4,7 +4,6 @@ using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 using Alsatix.Scopa;
-using static Alsatix.Presentation.ViewModels.Rules;
 
 namespace Alsatix.Presentation.ViewModels;
 
@@ -79,9 +78,9 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         => IsLocal
         || _online is { ConnectionState: SessionConnectionState.Connected }
         && _online.IsRecoveringFromInterruption is false
-        && _online.LastError != OnlineText.OperationFailed
-           && _online.LastError != OnlineText.ConnectionLost
-           && _online.LastError != OnlineText.SignInRequired;
+        && _online.LastError != PlatformSession.OperationTimedOut
+           && _online.LastError != PlatformSession.ConnectionLost
+           && _online.LastError != AccountErrorCodes.AuthenticationRequired;
 
     public bool IsBusy => _busy;
 
@@ -148,9 +147,9 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         => View switch
         {
             null => Status,
-            { Status: ScopaStatus.AwaitingNextRound } => OnlineText.Empty,
+            { Status: ScopaStatus.AwaitingNextRound } => UiText.Empty,
             { Status: ScopaStatus.Playing } view => Withdrawn ? Status
-                : view.TurnPlayerId == _viewer ? L.NinetyNine_PlayPrompt : OnlineText.Empty,
+                : view.TurnPlayerId == _viewer ? L.NinetyNine_PlayPrompt : UiText.Empty,
             _ => Status,
         };
 
@@ -161,13 +160,13 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
             { Status: ScopaStatus.Complete } view => view.WinnerIds.Contains(_viewer)
                 ? new TableResult(TableOutcome.Won, ScoreLine)
                 : TableResult.For(ViewerSeat >= 0 && !IsSpectator, false,
-                    L.NinetyNine_Winner(WinnerName) + Rules.Separator + ScoreLine),
+                    L.NinetyNine_Winner(WinnerName) + UiText.Space + ScoreLine),
             _ => null,
         };
 
     private string WinnerName => View?.Winner is int seat
         ? SideName(View.Players.First(player => player.SeatIndex == seat).Side)
-        : OnlineText.Empty;
+        : UiText.Empty;
 
     public IReadOnlyList<int> Sides
         => View is { } v
@@ -180,12 +179,12 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         var view = View;
         if (view is null)
         {
-            return OnlineText.Empty;
+            return UiText.Empty;
         }
         var seats = view.Players.Where(player => player.Side == side).Select(player => player.SeatIndex).ToArray();
         if (seats.Length == 0)
         {
-            return OnlineText.Empty;
+            return UiText.Empty;
         }
         if (!view.TeamPlay)
         {
@@ -228,26 +227,26 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
 
     public string RoundDescription
         => SettledRound is not { } round
-            ? OnlineText.Empty
-            : L.ScopaTable_RoundTitle(round.Round) + Rules.NewLine
-                + string.Join(Rules.NewLine, RoundRows.Select(c => L.Scopa_Award(c.Item,
-                    string.Join(L.Common_ListSeparator, c.Values.Select((v, i) => L.Scopa_ScoreItem(RoundNames[i], v)))))) + Rules.Period;
+            ? UiText.Empty
+            : L.ScopaTable_RoundTitle(round.Round) + Environment.NewLine
+                + string.Join(Environment.NewLine, RoundRows.Select(c => L.Scopa_Award(c.Item,
+                    string.Join(L.Common_ListSeparator, c.Values.Select((v, i) => L.Scopa_ScoreItem(RoundNames[i], v)))))) + UiText.ListSuffix;
 
     public string ScoreLine
         => L.Scopa_Score(string.Join(L.Common_ListSeparator, Sides.Select(side => L.Scopa_ScoreItem(SideName(side), View!.Players.First(player => player.Side == side).Points))));
 
     private string TableLine
-        => TableCards.Count == 0 ? L.Scopa_TableEmpty + Rules.Period : L.Scopa_OnTable(JoinCards(TableCards));
+        => TableCards.Count == 0 ? L.Scopa_TableEmpty + UiText.ListSuffix : L.Scopa_OnTable(JoinCards(TableCards));
 
     public string SummaryDescription
         => View is { } v
-            ? TableLine + Rules.Separator + L.Scopa_Deck(v.DeckCount)
-                + Rules.Separator + ScoreLine
+            ? TableLine + UiText.Space + L.Scopa_Deck(v.DeckCount)
+                + UiText.Space + ScoreLine
             : L.NinetyNine_Unavailable;
 
     public string StateDescription
         => View is { } v
-            ? Status + Rules.NewLine + L.ScopaTable_Badge(v.Round, v.DeckCount) + Rules.NewLine + SummaryDescription
+            ? Status + Environment.NewLine + L.ScopaTable_Badge(v.Round, v.DeckCount) + Environment.NewLine + SummaryDescription
             : L.NinetyNine_Unavailable;
 
     /// <summary>The pause before each device bot plays.</summary>
@@ -267,7 +266,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         _current = current;
         _dispatch = dispatch;
         IsSpectator = online.IsSpectating;
-        var snapshot = online.ScopaSnapshot ?? throw new ArgumentException(OnlineText.OperationFailed, nameof(online));
+        var snapshot = online.ScopaSnapshot ?? throw new ArgumentException(L.Errors_NoMatch, nameof(online));
         View = snapshot.View;
         Version = snapshot.Version;
         _match = View.MatchId;
@@ -386,7 +385,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
 
     private string Announce(ScopaLastActionView action, ScopaView? previous, ScopaView incoming)
     {
-        var description = OnlineText.Empty;
+        var description = UiText.Empty;
         if (action.Play is { } play)
         {
             var card = DescribeCard(ScopaGame.Card(play.CardId));
@@ -402,25 +401,25 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
                 description += L.Scopa_Leftover(SideName(to));
             }
         }
-        else if (action.Kind == ActionKinds.Resignation)
+        else if (action.Kind == nameof(ScopaActionKind.Resign))
         {
             description = L.NinetyNine_Resigned(PlayerName(action.Player));
         }
-        else if (action.Kind == ActionKinds.NextRound)
+        else if (action.Kind == nameof(ScopaActionKind.NextRound))
         {
             description = L.Scopa_RoundStarted(incoming.Round) + TableLine;
         }
         if (action.RoundEnded && incoming.LastRound is { } scored)
         {
-            description += L.NinetyNine_RoundEnded(scored.Round) + Rules.Separator + RoundScoreDescription(scored);
+            description += L.NinetyNine_RoundEnded(scored.Round) + UiText.Space + RoundScoreDescription(scored);
         }
         var cards = Hand.Where(c => !(previous?.Hand.Any(old => old.Id == c.Id) ?? false)).ToArray();
         if (cards.Length != 0)
         {
             description += L.NinetyNine_NewCards + string.Join(L.Common_ListSeparator,
-                cards.Select(DescribeCard)) + Rules.Period;
+                cards.Select(DescribeCard)) + UiText.ListSuffix;
         }
-        return description + Rules.Separator + Status;
+        return description + UiText.Space + Status;
     }
 
     private string RoundScoreDescription(ScopaRoundScore score)
@@ -435,7 +434,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         {
             items.Add(AwardDescription(L.Scopa_ItemSevenOfDiamonds, score.SevenOfDiamondsTo));
         }
-        return string.Join(L.Common_ListSeparator, items) + Rules.NewLine + ScoreLine;
+        return string.Join(L.Common_ListSeparator, items) + Environment.NewLine + ScoreLine;
     }
 
     private string AwardDescription(string item, int? side)
@@ -503,12 +502,12 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         }
         if (View?.Status != ScopaStatus.Playing || IsSpectator)
         {
-            Speak(DescribeCard(card) + Rules.NewLine + Status);
+            Speak(DescribeCard(card) + Environment.NewLine + Status);
             return [];
         }
         if (View.TurnPlayerId != _viewer)
         {
-            Speak(L.NinetyNine_NotYourTurn + DescribeCard(card) + Rules.NewLine + Status);
+            Speak(L.NinetyNine_NotYourTurn + DescribeCard(card) + Environment.NewLine + Status);
             return [];
         }
         if (!CanPlay)
@@ -531,7 +530,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         else if (choices.Count > 1)
         {
             Speak(DescribeCard(card) + L.NinetyNine_ChoosePrefix
-                + string.Join(L.NinetyNine_OrSeparator, choices.Select(DescribePlay)) + Rules.Period);
+                + string.Join(L.NinetyNine_OrSeparator, choices.Select(DescribePlay)) + UiText.ListSuffix);
         }
         return choices;
     }
@@ -584,7 +583,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         Raise();
         try
         {
-            var result = await _online.SubmitScopaAsync(action);
+            var result = await _online.SendScopaActionAsync(action);
             if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess)
             {
                 Alert(OnlineText.CommandError(result.ErrorCode) ?? L.NinetyNine_NotConfirmed);
@@ -622,7 +621,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         {
             if (session.PendingCommand is not null)
             {
-                await session.RetryPendingCommandAsync();
+                await session.SendPendingCommandAsync();
             }
             else
             {
@@ -726,7 +725,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
         if (send)
         {
             await ActAsync(new ScopaAction(View?.Status == ScopaStatus.WaitingForPlayers
-                ? ScopaActionKind.Cancel : ScopaActionKind.Resign));
+                ? ScopaActionKind.Decline : ScopaActionKind.Resign));
         }
         if (ended && _online is { } session && !LeftTable)
         {
@@ -782,7 +781,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
             return;
         }
         var version = ++Version;
-        Deliver(new ScopaLastActionView(version, ActionKinds.Play, result.Player, result.Play,
+        Deliver(new ScopaLastActionView(version, nameof(ScopaActionKind.Play), result.Player, result.Play,
             result.Sweep, result.RoundEnded, result.Round, result.Leftover, result.LeftoverSide));
     }
 
@@ -816,7 +815,7 @@ public sealed class ScopaGameViewModel : ObservableViewModel, ITableSpeech
                     }
                     _local.StartNextRound();
                     Version++;
-                    Deliver(new ScopaLastActionView(Version, ActionKinds.NextRound, _local.Dealer, null,
+                    Deliver(new ScopaLastActionView(Version, nameof(ScopaActionKind.NextRound), _local.Dealer, null,
                         false, false, _local.Round, 0, null));
                     continue;
                 }

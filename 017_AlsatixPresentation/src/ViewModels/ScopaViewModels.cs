@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Alsatix.Contracts;
-using Alsatix.Contracts.Visual;
 using Alsatix.Presentation.Services;
 using Alsatix.Scopa;
 

@@ -507,7 +507,7 @@ public abstract class SocialViewModel : ObservableViewModel
             command.Action switch
             {
                 CommunityAction.Report => L.Social_ReportSaved,
-                CommunityAction.GiftPlaceholder =>
+                CommunityAction.Gift =>
                     L.Social_GiftConfirmed,
                 _ => L.Social_RequestConfirmed,
             },
@@ -522,13 +522,13 @@ public abstract class SocialViewModel : ObservableViewModel
                         _soundedCommunity.Clear();
                         _soundedCommunity.Add(command.RequestId);
                     }
-                    if (command.Action is CommunityAction.CasualInvite
-                        or CommunityAction.RoundRematch)
+                    if (command.Action is CommunityAction.InviteCouncil
+                        or CommunityAction.InviteCouncilMany)
                     {
                         SocialSound(GameSound.SocialRequestSent);
                     }
-                    else if (command.Action is CommunityAction.GiftPlaceholder
-                        or CommunityAction.GiftExchange)
+                    else if (command.Action is CommunityAction.Gift
+                        or CommunityAction.ProfileGift)
                     {
                         SocialSound(GameSound.SocialGiftSent);
                     }

@@ -225,7 +225,7 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
             PlatformSession session = await _connect();
             if (_target is { } match)
             {
-                IReadOnlyList<SpectatingTable> single = await session.FindSpectatingTableAsync(match);
+                IReadOnlyList<SpectatingTable> single = await session.RefreshSpectatableTablesAsync(match);
                 // Returning here skips the retry scheduling further down, although the `finally`
                 // block still records the attempt as failed.
                 if (!_active || visit != _visit || !_current(session))
@@ -329,7 +329,7 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
             // a different match: rejoining the match already held needs no leave.
             if (session.IsSpectating && session.SpectatorMatchId != match)
                 await session.LeaveSpectatingAsync();
-            SpectatingResult result = await session.JoinSpectatingAsync(match);
+            SpectatingResult result = await session.RequestSpectatingAsync(match);
             // A late reply is dropped here, even though the server may already have accepted the
             // join.
             if (!_active || visit != _visit || !_current(session))

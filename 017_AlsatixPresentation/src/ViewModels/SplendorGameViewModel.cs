@@ -150,7 +150,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         => IsLocal ||
         (_online is { ConnectionState: SessionConnectionState.Connected, IsRecoveringFromInterruption: false }
             and not { LastError: ErrorCodes.AccessDenied
-                or ErrorCodes.SessionChanged or ErrorCodes.AuthenticationRequired });
+                or ErrorCodes.SessionChanged or AccountErrorCodes.AuthenticationRequired });
     public bool IsBusy => _busy;
     /// <summary>
     /// Gathers every precondition for sending anything. In practice _online is null, so
@@ -214,7 +214,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
     /// </summary>
     public bool IsLegal(SplendorMove m) => View != null && (m.Kind switch
     {
-        SplendorMoveKind.Buy => View.Phase == SplendorStatus.Playing
+        SplendorMoveKind.Buy => View.Phase == SplendorStatus.Action
             && SplendorOptions.ValidPayment(View, m.CardId, m.Tokens),
         SplendorMoveKind.Return => SplendorOptions.ValidReturn(View, m.Tokens),
         _ => View.LegalPlays.Any(x => SplendorGame.Same(x, m)),
@@ -484,11 +484,11 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
             // A play reads as the player followed by the move, and a resignation reads as its own
             // sentence. Any other action kind contributes no text.
             var text = action.Play is { } move
-                ? PlayerName(action.Player) + L.Splendor_Did + AnnounceMove(move) + "." : action.Kind == SplendorActionKind.Resign
+                ? PlayerName(action.Player) + L.Splendor_Did + AnnounceMove(move) + "." : action.Kind == nameof(SplendorActionKind.Resign)
                 ? L.Splendor_Resigned(PlayerName(action.Player)) : "";
             // A noble visit is any noble in a player's list that the same seat did not hold in the
             // previous view.
-            text += L.Social_StatusSeparator + string.Join(L.Social_StatusSeparator,
+            text += L.Common_ClauseSeparator + string.Join(L.Common_ClauseSeparator,
                 v.Players.SelectMany(p => (p.Nobles ?? System.Array.Empty<int>())
                     .Where(n => previous?.Players[p.SeatIndex].Nobles?.Contains(n) != true)
                     .Select(n => L.Splendor_NobleVisit(PlayerName(p.SeatIndex)))));
@@ -499,7 +499,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
             // hears their own prompt, the result or the end of the game. TargetNote adds any
             // target news.
             Announce(text + (v.Status == SplendorStatus.Playing && v.TurnPlayerId != _viewer
-                ? "" : L.Social_StatusSeparator + Status) + TargetNote(previous, v, action));
+                ? "" : L.Common_ClauseSeparator + Status) + TargetNote(previous, v, action));
             // Sound plans compare two views, so the first adopted view produces none.
             if (previous != null)
                 SoundRequested?.Invoke(Presentation.Services.AdditionalGameSoundPlan.Splendor(previous, v));
@@ -707,7 +707,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         // affordable, then no take found by SplendorAssist.TakeFor. Each refusal speaks its reason
         // instead of playing.
         if (View is not { } v || Me is not { } me) return;
-        if (!CanPlay || v.Phase != SplendorStatus.Playing) { Announce(Status); return; }
+        if (!CanPlay || v.Phase != SplendorStatus.Action) { Announce(Status); return; }
         if (Target is null) { Announce(L.Splendor_NoTarget); return; }
         if (SplendorAssist.Need(me, Target).Ready) { Announce(L.Splendor_TargetReady); return; }
         if (SplendorAssist.TakeFor(v, me, Target) is not { } move) { Announce(L.Splendor_NothingForTarget); return; }
@@ -738,7 +738,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         // A turn start means the viewer's turn in the normal phase, after a view where it was
         // someone else's turn.
         var turnStarts = v.Status == SplendorStatus.Playing && v.TurnPlayerId == _viewer
-            && v.Phase == SplendorStatus.Playing && previous?.TurnPlayerId != _viewer;
+            && v.Phase == SplendorStatus.Action && previous?.TurnPlayerId != _viewer;
         // Otherwise the target's need is spoken only after the viewer's own gem take.
         if (!turnStarts && (e.Player != ViewerSeat || e.Play is not { Kind: SplendorMoveKind.Take }))
             return "";
@@ -770,7 +770,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
     public System.Collections.Generic.IReadOnlyList<(string Text, System.Action Do)> GemActions(int color)
     {
         // Only coloured gems 0 to 4, in the normal phase, while playable.
-        if (!CanPlay || View is not { Phase: SplendorStatus.Playing } || color is < 0 or > 4)
+        if (!CanPlay || View is not { Phase: SplendorStatus.Action } || color is < 0 or > 4)
             return System.Array.Empty<(string, System.Action)>();
         var list = new System.Collections.Generic.List<(string, System.Action)>();
         // The pair is offered only when the rules list it as legal.
@@ -785,7 +785,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
     public System.Collections.Generic.IReadOnlyList<(string Text, System.Action Do)> DeckActions(int level)
     {
         // A hidden reserve from a deck is listed with a negative card id and the deck level.
-        if (!CanPlay || View is not { Phase: SplendorStatus.Playing }
+        if (!CanPlay || View is not { Phase: SplendorStatus.Action }
             || View.LegalPlays.FirstOrDefault(m => m.Kind == SplendorMoveKind.Reserve && m.CardId < 0 && m.Level == level) is not { } reserve)
             return System.Array.Empty<(string, System.Action)>();
         return new[] { (L.Splendor_DeckReserve(level), new System.Action(() => _ = PlayAsync(reserve))) };
@@ -873,7 +873,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
             Announce(L.Splendor_ReturnTokens + DescribeTokens(draft)
                 + (SelectedMove == null ? L.Splendor_AdjustReturn : L.Splendor_ConfirmReturn));
         }
-        else if (v.Phase == SplendorStatus.Playing && color != 5)
+        else if (v.Phase == SplendorStatus.Action && color != 5)
         {
             SelectedCardId = null;
             // Coloured gems cycle 0, 1, 2, 0. A move is captured only when the whole draft equals
@@ -917,7 +917,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
             Raise();
             Announce(L.Splendor_ReturnPick(DescribeTokens(_draft), excess - _draft.Sum()));
         }
-        else if (v.Phase == SplendorStatus.Playing)
+        else if (v.Phase == SplendorStatus.Action)
         {
             // Gold cannot be taken, and an empty bank colour not already in the draft is only
             // spoken.
@@ -945,7 +945,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         // Only while playable in the normal phase. The purchase comes first, reading as free when
         // its payment totals zero, then the reservation, which mentions gold while the bank holds
         // any.
-        if (!CanPlay || View is not { Phase: SplendorStatus.Playing }) return System.Array.Empty<(string, SplendorMove)>();
+        if (!CanPlay || View is not { Phase: SplendorStatus.Action }) return System.Array.Empty<(string, SplendorMove)>();
         var list = new System.Collections.Generic.List<(string, SplendorMove)>();
         if (View.LegalPlays.FirstOrDefault(m => m.Kind == SplendorMoveKind.Buy && m.CardId == id) is { } buy)
             list.Add((buy.Tokens.Sum() == 0 ? L.Splendor_BuyFree : L.Splendor_BuyOption(DescribeTokens(buy.Tokens)), buy));
@@ -962,7 +962,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         // A card with no legal choice is only spoken; the unavailable note is added when the
         // viewer could otherwise act.
         if (CardChoices(id) is { Count: 0 })
-        { Announce(CardSpeech(card) + (CanPlay && v.Phase == SplendorStatus.Playing
+        { Announce(CardSpeech(card) + (CanPlay && v.Phase == SplendorStatus.Action
             ? L.SplendorTable_CardUnavailable : "")); return; }
         await OpenCardAsync(id);
     }
@@ -1009,7 +1009,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         if (level is < 1 or > 3) return;
         // Only a listed hidden reserve of this level can be played; otherwise the deck is just
         // spoken.
-        var reserve = CanPlay && v.Phase == SplendorStatus.Playing
+        var reserve = CanPlay && v.Phase == SplendorStatus.Action
             ? v.LegalPlays.FirstOrDefault(m => m.Kind == SplendorMoveKind.Reserve && m.CardId < 0 && m.Level == level) : null;
         if (reserve == null) { Announce(DeckSpeech(level)); return; }
         var visit = _visit;
@@ -1104,7 +1104,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         Raise();
         try
         {
-            var result = await _online.SubmitSplendorAsync(action);
+            var result = await _online.SplendorActionAsync(action);
             // Failures are alerted only on the same visit and session, using the code's text or a
             // generic fallback.
             if (_visible && visit == _visit && IsCurrentSession && !result.IsSuccess)
@@ -1128,7 +1128,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         {
             // An unconfirmed command is resent; otherwise the snapshot is refreshed.
             if (_online.PendingCommand != null)
-                await _online.RetryPendingCommandAsync();
+                await _online.SendPendingCommandAsync();
             else
                 await _online.RefreshAsync();
         }
@@ -1210,7 +1210,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         // A waiting table is left; a running game is resigned.
         if (canSend)
             await Submit(new SplendorAction(View?.Status == SplendorStatus.Waiting
-                ? SplendorActionKind.Leave : SplendorActionKind.Resign, null));
+                ? SplendorActionKind.Decline : SplendorActionKind.Resign, null));
         // Withdrawal follows only when the action has not already taken the viewer off the table.
         if (seated && _online != null && !LeftTable)
         {
@@ -1280,7 +1280,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         // Bumping Version gives the action a higher sequence, so Adopt announces it; version 4
         // becomes sequence 5.
         var sequence = Version + 1; Version = sequence;
-        var action = new SplendorLastActionView(sequence, SplendorActionKind.Play, d.Player, d.Play);
+        var action = new SplendorLastActionView(sequence, nameof(SplendorActionKind.Play), d.Player, d.Play);
         Adopt(LocalView(action));
         // The save is raised after every accepted move, bots' included.
         LocalSaved?.Invoke(_local.Save());

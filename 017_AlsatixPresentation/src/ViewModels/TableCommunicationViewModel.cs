@@ -53,7 +53,7 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
         if (!IsCurrent(generation)) return;
         _chatSupported = supported;
         if (!supported) return;
-        var snapshot = await _platform.ReadTableChatAsync(_chatSequence, binding: _privateSession ? _binding : null);
+        var snapshot = await _platform.GetChatSnapshotAsync(after: _chatSequence, scope: _privateSession ? _binding : null);
         if (!IsCurrent(generation)) return;
         if (snapshot == null) { _chatSupported = false; ResetChatTranscript(); return; }
         var binding = snapshot.Binding;
@@ -97,8 +97,8 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
         NotifyChat();
         try
         {
-            var result = retry ? await _platform.RetryTableChatAsync() :
-                await _platform.SendTableChatAsync(text, binding: _privateSession ? _binding : null);
+            var result = retry ? await _platform.SendPendingChatAsync() :
+                await _platform.SendChatAsync(text, scope: _privateSession ? _binding : null);
             if (!IsCurrent(generation)) return;
             if (result.IsSuccess)
             {
@@ -108,13 +108,13 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
             }
             else
             {
-                if (result.Outcome == TableChatOutcome.Closed) { _serverDenied = true; ResetChatTranscript(); await Voice.DeactivateAsync(true); }
+                if (result.Outcome == TableChatOutcome.Forbidden) { _serverDenied = true; ResetChatTranscript(); await Voice.DeactivateAsync(true); }
                 _chatStatus = result.Outcome switch
                 {
                     TableChatOutcome.RateLimited => L.Table_Chat_RateLimited,
-                    TableChatOutcome.Closed => L.Table_Chat_Unavailable,
-                    TableChatOutcome.InvalidMessage => L.Table_Chat_Invalid,
-                    TableChatOutcome.Conflict => L.Table_Chat_Conflict,
+                    TableChatOutcome.Forbidden => L.Table_Chat_Unavailable,
+                    TableChatOutcome.InvalidRequest => L.Table_Chat_Invalid,
+                    TableChatOutcome.RequestConflict => L.Table_Chat_Conflict,
                     _ => L.Table_Chat_Unconfirmed,
                 };
             }
@@ -261,14 +261,14 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
     public bool CanGift => ShowGift && !_busy && _platform.PendingTableGift == null;
     public bool HasPendingGift => _gameMatch is { } id && _platform.PendingTableGift?.MatchId == id;
     public Task<AccountProfile[]> InviteFriendsAsync() =>
-        CanInvite ? _platform.TableInviteFriendsAsync(_gameMatch!.Value) : Task.FromResult(Array.Empty<AccountProfile>());
+        CanInvite ? _platform.GetSpectatingListAsync(_gameMatch!.Value) : Task.FromResult(Array.Empty<AccountProfile>());
     public async Task<bool> InviteAsync(Guid[] friends, bool all = false)
     {
         if (!CanInvite) return false;
         var generation = _generation; _busy = true; Notify();
         try
         {
-            var response = await _platform.InviteSpectatorsAsync(new SpectatingInvite(_gameMatch!.Value, friends, all));
+            var response = await _platform.InviteSpectatingAsync(new SpectatingInvite(_gameMatch!.Value, friends, all));
             if (!IsCurrent(generation)) return false;
             _error = response.Success
                 ? response.Sent > 0 ? L.Table_Invite_Sent(response.Sent) : L.Table_Invite_NoNew
@@ -315,7 +315,7 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
         if (!HasCurrentGame || _gameMatch is not { } id) return;
         try
         {
-            var gifts = await _platform.ReadTableGiftsAsync(id);
+            var gifts = await _platform.GetTableGiftsAsync(id);
             if (!IsCurrent(generation)) return;
             if (gifts.LastOrDefault() is not { } latest) { _giftsLoaded = true; return; }
             LatestGiftText = latest.Currency == S.bh()
@@ -451,8 +451,8 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
                     _supported = supported; _protocolChecked = true;
                 }
                 if (!_supported) return;
-                var snapshot = await _platform.ReadTableReactionsAsync(_sequence,
-                    binding: _privateSession ? _binding : null);
+                var snapshot = await _platform.GetTableReactionsAsync(afterSequence: _sequence,
+                    scope: _privateSession ? _binding : null);
                 if (!IsCurrent(generation)) return;
                 if (snapshot == null)
                 {
@@ -461,8 +461,8 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
                 }
                 if (!_privateSession && snapshot.Binding is { IsSpectator: true, PrivateTableId: { } spectated })
                 {
-                    var spectator = await _platform.ReadTableReactionsAsync(0,
-                        binding: snapshot.Binding with
+                    var spectator = await _platform.GetTableReactionsAsync(afterSequence: 0,
+                        scope: snapshot.Binding with
                         {
                             MatchId = spectated, RulesVersion = S.oE(),
                             Status = S.gs()
@@ -499,7 +499,7 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
                     _sequence = 0; _loaded = false; Reactions.Clear(); ResetChatTranscript();
                     await Voice.ChangeScopeAsync(privateId, true);
                     if (!IsCurrent(generation)) return;
-                    snapshot = await _platform.ReadTableReactionsAsync(0, binding: _binding);
+                    snapshot = await _platform.GetTableReactionsAsync(afterSequence: 0, scope: _binding);
                     if (!IsCurrent(generation)) return;
                     if (snapshot == null) { _serverDenied = true; await Voice.DeactivateAsync(false); return; }
                     await RestorePrivateListeningAsync(generation);
@@ -588,9 +588,9 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
         catch { AnnouncementRequested?.Invoke(L.Reaction_SettingUnconfirmed); }
         finally { _busy = false; Notify(); }
     }
-    public Task SendReactionAsync(string code) => SendReactionAsync(() => _platform.SendTableReactionAsync(code,
-        binding: _privateSession ? _binding : null));
-    private Task RetryReactionAsync() => SendReactionAsync(() => _platform.RetryTableReactionAsync(), true);
+    public Task SendReactionAsync(string code) => SendReactionAsync(() => _platform.SendReactionAsync(code,
+        scope: _privateSession ? _binding : null));
+    private Task RetryReactionAsync() => SendReactionAsync(() => _platform.SendPendingReactionAsync(), true);
     private async Task SendReactionAsync(Func<Task<TableReactionResult>> action, bool retry = false)
     {
         if (retry ? !IsAvailable || _busy || _platform.PendingReaction == null : !CanSend) return;
@@ -605,14 +605,14 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
                 _error = result.ErrorCode == S.LW() ? L.Reaction_NotOwned : result.Outcome switch
                 {
                     TableReactionOutcome.RateLimited => L.Reaction_RateLimited,
-                    TableReactionOutcome.Changed => L.Reaction_Changed,
-                    TableReactionOutcome.Closed => L.Reaction_Left,
+                    TableReactionOutcome.VersionConflict => L.Reaction_Changed,
+                    TableReactionOutcome.Forbidden => L.Reaction_Left,
                     _ => L.Reaction_Unconfirmed
                 };
-                if (result.Outcome == TableReactionOutcome.Changed)
+                if (result.Outcome == TableReactionOutcome.VersionConflict)
                     await _platform.RefreshAsync();
                 if (IsCurrent(generation)) AnnouncementRequested?.Invoke(_error);
-                if (result.Outcome == TableReactionOutcome.Closed)
+                if (result.Outcome == TableReactionOutcome.Forbidden)
                 {
                     _serverDenied = true; Reactions.Clear(); ResetChatTranscript(); await Voice.DeactivateAsync(true);
                 }

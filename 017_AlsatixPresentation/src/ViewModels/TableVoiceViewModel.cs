@@ -265,7 +265,7 @@ public sealed class TableVoiceViewModel : ObservableViewModel
                 row = new(peer, () => _active && _allowed() && !_busy && Joined, () => OperationAsync(() => _service.SetPeerMutedAsync(peer.PlayerId, !_service.State.Peers.First(value => value.PlayerId == peer.PlayerId).Muted)));
                 Peers.Add(row);
             }
-            row.Set(peer);
+            row.Apply(peer);
         }
         Raise(string.Empty);
         JoinCommand.NotifyCanExecuteChanged();

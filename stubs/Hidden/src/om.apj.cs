@@ -262,4 +262,5 @@ public sealed class apj
     public string GR() => "";
     public string Gr() => "";
     public string GS() => "";
+    public string gv() => "";
 }

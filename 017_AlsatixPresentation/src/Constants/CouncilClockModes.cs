@@ -1,0 +1,7 @@
+namespace Alsatix.Presentation;
+
+/// <summary>The modes of a council clock (CouncilClock.Mode).</summary>
+public static class CouncilClockModes
+{
+    public const string Timer = "timer";
+}

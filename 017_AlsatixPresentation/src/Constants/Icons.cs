@@ -1,0 +1,10 @@
+namespace Alsatix.Presentation;
+
+/// <summary>Image files of the table voice buttons.</summary>
+public static class Icons
+{
+    public const string MicOn = "microphone.png";
+    public const string MicOff = "microphone-off.png";
+    public const string SoundOn = "sound-on.png";
+    public const string SoundOff = "sound-off.png";
+}

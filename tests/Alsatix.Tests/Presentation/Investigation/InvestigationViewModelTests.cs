@@ -1,0 +1,60 @@
+using System.Text.Json;
+using Alsatix.Contracts;
+using Alsatix.Investigation;
+using Alsatix.Presentation;
+using Alsatix.Presentation.Services;
+using Alsatix.Presentation.ViewModels;
+
+namespace Alsatix.Tests.Presentation.Investigation;
+
+// The offline investigation driven through its view model as its page drives it: the human's legal moves, the bot's answers.
+public class InvestigationViewModelTests
+{
+    sealed class Dialogs : IUserDialogs
+    {
+        public Task<bool> ConfirmAsync(string title, string message, string accept, string cancel) => Task.FromResult(true);
+        public Task<string?> ChooseAsync(string title, string cancel, params string[] choices) => Task.FromResult<string?>(choices[0]);
+        public Task AlertAsync(string title, string message, string close) => Task.CompletedTask;
+    }
+
+    static Task Step(InvestigationGameViewModel model)
+    {
+        var view = model.View!;
+        if (model.CanAccuse) return model.AccuseAsync(0, 0, 0);
+        return view.Phase switch
+        {
+            InvestigationGame.Draw => Enum.GetValues<InvestigationDeck>().Where(model.CanInvestigate).Select(model.InvestigateAsync).FirstOrDefault() ?? model.EquipAsync(),
+            InvestigationGame.Keep => model.KeepAsync(view.Drawn[0].Id),
+            InvestigationGame.KeepTool => model.KeepAsync(view.DrawnTools[0].Id),
+            InvestigationGame.Discard => model.DiscardAsync(view.Hand[0].Id),
+            _ => model.EndTurnAsync(),
+        };
+    }
+
+    [Fact]
+    public async Task PracticeTurnIsAnsweredByTheBotThenSavedResumedAndPlayedToTheEnd()
+    {
+        InvestigationLocalSave? saved = null;
+        var alerts = new List<string>();
+        var model = new InvestigationGameViewModel(new Dialogs(), action => action(), InvestigationGameViewModel.NewPractice(2, OnlineInvestigationRules.Version)) { BotDelay = TimeSpan.Zero };
+        model.LocalSaved += save => saved = save;
+        model.AlertRequested += alerts.Add;
+        model.Enter();
+        Assert.True(model.CanPlay);
+        do await Step(model); while (model.View!.Turn < 2);
+        Assert.True(model.CanPlay);
+        Assert.Contains(model.View.RecentActions, action => action.Player == 1);
+        model.Leave();
+
+        var resumed = new InvestigationGameViewModel(new Dialogs(), action => action(), JsonSerializer.Deserialize<InvestigationLocalSave>(JsonSerializer.Serialize(saved))!) { BotDelay = TimeSpan.Zero };
+        resumed.AlertRequested += alerts.Add;
+        Assert.Equal(model.View.Turn, resumed.View!.Turn);
+        Assert.Equal(model.View.File.Select(card => card.Id), resumed.View.File.Select(card => card.Id));
+        resumed.Enter();
+        for (var moves = 0; resumed.Result is null && moves < 200; moves++) await Step(resumed);
+        Assert.Empty(alerts);
+        Assert.Equal(MatchStatus.Completed, resumed.View.Status);
+        Assert.Equal(2, resumed.View.Scores.Count);
+        Assert.NotNull(resumed.View.Truth);
+    }
+}
