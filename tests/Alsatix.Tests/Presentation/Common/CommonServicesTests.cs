@@ -50,6 +50,7 @@ public class CommonServicesTests
         queue.Enqueue("two");
         queue.Enqueue("urgent", priority: true);
         settle.SetResult();
+        SpinWait.SpinUntil(() => spoken.Count == 3, TimeSpan.FromSeconds(5));
         Assert.Equal(new[] { "urgent", "one", "two" }, spoken);
 
         var held = new TaskCompletionSource();
