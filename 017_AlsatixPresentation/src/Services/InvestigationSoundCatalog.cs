@@ -35,9 +35,9 @@ public static class InvestigationSoundCatalog
     /// <summary>
     /// Entries are matched by scenario code, not by position, so their order need not follow
     /// InvestigationScenarios.All, and a scenario with no entry gets empty or null answers from
-    /// every lookup except the Blackout fallback in Event. Static initializers run in text order, so
+    /// every lookup except the Ending fallback in Event. Static initializers run in text order, so
     /// this array must stay above AllCaseSounds, which reads it while the type initializes and
-    /// would otherwise see null. Only the Ship entry lists a Blackout sound. Each FirstMethod
+    /// would otherwise see null. Only the CruiseShip entry lists an Ending sound. Each FirstMethod
     /// must be followed in the GameSound enum by the case's other three method sounds, since those
     /// are reached by adding 1 to 3 to it.
     /// </summary>
@@ -91,16 +91,16 @@ public static class InvestigationSoundCatalog
     public static GameSound? Event(int scenario, InvestigationEventKind kind)
     {
         // An unknown scenario makes Find return null, and the empty fallback lets the loop run
-        // zero times, so such a scenario still reaches the Blackout rule below instead of throwing.
+        // zero times, so such a scenario still reaches the Ending rule below instead of throwing.
         foreach (var (eventKind, sound) in Find(scenario)?.Events ?? [])
         {
             // The first pair with the asked kind wins; no entry lists a kind twice, so the order
             // of pairs within an entry does not change the answer.
             if (eventKind == kind) return sound;
         }
-        // With no listed sound, Blackout falls back to the blackout cue and every other kind gives
-        // null. For example, Vault's NewWitness gives its vault alarm, its SecondTestimony gives null
-        // and its Blackout gives InvestigationBlackout, while Ship's Blackout gives its own
+        // With no listed sound, Ending falls back to the blackout cue and every other kind gives
+        // null. For example, HarborVault's Opening gives its vault alarm, its Evidence gives null
+        // and its Ending gives InvestigationBlackout, while CruiseShip's Ending gives its own
         // thunder sound.
         return kind == InvestigationEventKind.Blackout ? GameSound.InvestigationBlackout : null;
     }
@@ -113,7 +113,7 @@ public static class InvestigationSoundCatalog
         var found = Find(scenario);
         // Only methods 0 to 3 exist for a case, the same four counted in Case.Sounds, so 4 or -1
         // gives null rather than an enum value outside the case's block. Otherwise method 2 of
-        // Vault gives the GameSound two places after InvestigationVaultVent.
+        // HarborVault gives the GameSound two places after InvestigationVaultVent.
         return found is null || method is < 0 or >= 4 ? null : (GameSound)((int)found.FirstMethod + method);
     }
 

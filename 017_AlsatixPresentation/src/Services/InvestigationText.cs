@@ -170,10 +170,10 @@ public static partial class InvestigationText
         string P(int p) => Place(scenario, p);
         string M(int m) => Motive(scenario, m);
         string Meth(int m) => Method(scenario, m);
-        // At/NotAt, Empty/Occupied and Together/Apart are mirror pairs: a negated fact
+        // Where/NotWhere, RoomEmpty/RoomUsed and Together/Apart are mirror pairs: a negated fact
         // of one kind reads like the plain fact of its partner. Trait answers yes when B == 1
         // differs from Negated. For example, B 1 plain gives yes, B 1 negated gives no, and B 0
-        // negated gives yes. Answer takes its answer from Yes rather than Negated.
+        // negated gives yes. Said takes its answer from Yes rather than Negated.
         var body = f.Kind switch
         {
             InvestigationFactKind.At =>
@@ -214,7 +214,7 @@ public static partial class InvestigationText
             _ => "?",
         };
         // Lists the kinds whose Negated flag already chose the wording above. For every other
-        // kind, such as Count, Answer or Liars, a negated fact is wrapped whole, so a negated
+        // kind, such as CountAt, Said or Liars, a negated fact is wrapped whole, so a negated
         // count becomes the false template around the count sentence.
         var phrased = f.Kind is InvestigationFactKind.At or InvestigationFactKind.NotAt
             or InvestigationFactKind.Empty or InvestigationFactKind.Occupied
@@ -239,7 +239,7 @@ public static partial class InvestigationText
         L.Investigation_Capability(Method(scenario, method),
             Suspect(scenario, who.Count > 0 ? who[0] : 0), Suspect(scenario, who.Count > 1 ? who[1] : 0));
     /// <summary>
-    /// Returns the raw, unclamped suspect indices that Fact passes to S for the same kind. Answer
+    /// Returns the raw, unclamped suspect indices that Fact passes to S for the same kind. Said
     /// with the same speaker and subject lists that suspect once, and kinds that name no suspect
     /// return an empty list.
     /// </summary>
@@ -254,8 +254,8 @@ public static partial class InvestigationText
         _ => [],
     };
     /// <summary>
-    /// Places sit in different slots by kind: B for At, NotAt and motive claim or secret
-    /// facts, A for room and count facts, and C for Answer. All other kinds return an empty list.
+    /// Places sit in different slots by kind: B for Where, NotWhere and motive claim or secret
+    /// facts, A for room and count facts, and C for Said. All other kinds return an empty list.
     /// </summary>
     public static IReadOnlyList<int> Places(InvestigationFact f) => f.Kind switch
     {

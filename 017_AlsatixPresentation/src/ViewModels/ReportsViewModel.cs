@@ -42,6 +42,7 @@ public sealed class ReportsViewModel : ObservableViewModel
     public bool Visible => _lifetime is { IsCancellationRequested: false };
     public bool CanAct => Visible && _allowed && !_busy && !services.LoginExpired;
     public bool CanReview => CanAct && _pending is null;
+    public bool HasPending => _pending is not null;
     public bool HasNext => _next is not null;
     public bool HasPrevious => _previous.Count > 0;
     public bool Allowed => _allowed;
