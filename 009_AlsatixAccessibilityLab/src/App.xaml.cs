@@ -30,14 +30,14 @@ namespace Alsatix.AccessibilityLab
             window.Destroying += (_, _) => WindowsUiFaults.WindowClosed = true;
             AppearanceSettings.AttachWindow(window);
             BackgroundMusicSession.Attach(window, this);
-            ForegroundScreenSession.Attach(window);
-            GameExitSession.Attach(window);
+            ForegroundScreenSession.Track(window);
+            GameExitSession.Track(window);
             GameResumeSession.Attach(window);
             PrivateCallSession.Attach(window);
             PushNotificationSession.Attach(window);
             SocialSoundSession.Attach(window);
-            InvitationSession.Attach(window);
-            AppUpdateSession.Attach(window);
+            InvitationSession.Start(window);
+            AppUpdateSession.Start(window);
             LanguageSettings.Attach(window);
             PerformanceDiagnostics.Attach(window);
             WindowsKeyboardSession.Attach(window);

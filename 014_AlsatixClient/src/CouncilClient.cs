@@ -63,6 +63,9 @@ public sealed class CouncilClient : IDisposable
     public Task<CouncilVoiceTicket> VoiceAsync(Guid id, CancellationToken ct = default)
         => Send<CouncilVoiceTicket>(HttpMethod.Post, $"{id:D}/voice", null, ct);
 
+    public Task<CouncilVoiceTicket> ShareVoiceAsync(Guid id, CancellationToken ct = default)
+        => Send<CouncilVoiceTicket>(HttpMethod.Post, $"{id:D}/share", null, ct);
+
     public Task<CouncilMediaItem> UploadMediaAsync(Guid room, Guid id, string kind, string name,
         byte[] bytes, CancellationToken ct = default)
         => Send<CouncilMediaItem>(HttpMethod.Put,

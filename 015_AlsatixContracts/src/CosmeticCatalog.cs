@@ -5,6 +5,7 @@ public sealed record CosmeticStyle(string Id, string Title, string Category, str
 public static class CosmeticCatalog
 {
     public const string FragmentId = "style_fragment";
+    public const string Garden = "garden", Ocean = "ocean", Moon = "moon";
     public static readonly CosmeticStyle[] Styles = [
         new("dice_wood","نرد خشبي","DiceSkin","dice","#E7C18F","#8B5A30","#352114",780,1400),
         new("dice_jade","نرد اليشم","DiceSkin","dice","#C4F3DB","#287C61","#113A2C",780,1400),

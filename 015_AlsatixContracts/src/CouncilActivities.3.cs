@@ -39,5 +39,7 @@ public static class CouncilActivityCatalog
     public const string SurpriseRules = "dorrilix-council-surprise-v1";
     public static readonly string[] DiceVariants = ["classic", "triple", "bomb"];
     public static readonly int[] DicePrices = [5, 9, 5];
-    public static readonly string[] Kinds = ["poll", "clock", "topic", "singing", "tictactoe", "spy", "guess", "crocodile", "bomb", "fruit", "dice", "surprise", "share"];
+    public const string Poll = "poll", Clock = "clock", Topic = "topic", Singing = "singing", TicTacToe = "tictactoe", Spy = "spy",
+        Guess = "guess", Crocodile = "crocodile", Bomb = "bomb", Fruit = "fruit", Dice = "dice", Surprise = "surprise", Share = "share";
+    public static readonly string[] Kinds = [Poll, Clock, Topic, Singing, TicTacToe, Spy, Guess, Crocodile, Bomb, Fruit, Dice, Surprise, Share];
 }

@@ -88,5 +88,6 @@ public enum CouncilPermission
     /// 127 is 1+2+4+8+16+32+64. A new flag such as 128 stays outside All unless All is raised, and
     /// Seats | Ban is 5.
     /// </summary>
-    All = 127
+    All = 127,
+    Transfer = 128
 }

@@ -18,7 +18,10 @@ public sealed record ProfileAppearance(
     string AvatarId,
     string FrameId,
     string TitleId,
-    string[] BadgeIds);
+    string[] BadgeIds)
+{
+    public const string NoFrame = "", AutomaticTitle = "auto", NoTitle = "none", NoBadge = "";
+}
 
 /// <summary>
 /// Result of a growth operation. The request ID is preserved so the caller can

@@ -28,6 +28,7 @@ public static class NotificationKinds
     };
 
     public const string Message = "message";
+    public const string Invitation = "invitation";
     public const string GroupMessage = "group_message";
     public const string Preview = "message_preview";
 

@@ -4,6 +4,8 @@ namespace Alsatix.Contracts;
 public static class TableReactions
 {
     public const int ProtocolVersion = 1;
+    public const string Hello = "hello", Smile = "smile", Laugh = "laugh", Clap = "clap", Heart = "heart", Wow = "wow",
+        Thanks = "thanks", GoodLuck = "goodluck", Cheer = "cheer", Trophy = "trophy", Coffee = "coffee", Flower = "flower";
     /// <summary>Plain reaction codes.</summary>
     public static IReadOnlyList<string> Codes { get; } = Array.AsReadOnly(new[]
     {

@@ -30,7 +30,7 @@ internal sealed class AccountCredentialsForm : ContentView
             IsTextPredictionEnabled = false,
             IsSpellCheckEnabled = false,
         };
-        name.SetBinding(Entry.TextProperty, static (AccountViewModel m) => m.Name, BindingMode.TwoWay);
+        name.SetBinding(Entry.TextProperty, static (AccountViewModel m) => m.UserName, BindingMode.TwoWay);
         name.SetBinding(VisualElement.IsEnabledProperty, static (AccountViewModel m) => m.CanEdit, BindingMode.Default);
         SemanticProperties.SetDescription(name, L.Account_UsernameSpeech);
         Name = name;
@@ -72,7 +72,7 @@ internal sealed class AccountCredentialsForm : ContentView
 
         // The guidance line below the fields.
         var guidance = GameStyle.Label(L.Account_Guidance, 14, GameStyle.Muted, false);
-        guidance.SetBinding(VisualElement.IsVisibleProperty, static (AccountViewModel m) => m.RecordExists, BindingMode.Default);
+        guidance.SetBinding(VisualElement.IsVisibleProperty, static (AccountViewModel m) => m.CanSwitchMode, BindingMode.Default);
         stack.Children.Add(guidance);
         if (beforeButtons is not null)
         {
@@ -80,11 +80,11 @@ internal sealed class AccountCredentialsForm : ContentView
         }
 
         var signIn = Action(L.Account_SignIn, RefreshHarness.SignInButtonAutomationId, login, hero: true);
-        LiveLanguage.Bind(signIn, Button.TextProperty, "LoginLabel");
+        signIn.SetLocalizedBinding(Button.TextProperty, nameof(AccountViewModel.LoginText));
         stack.Children.Add(signIn);
 
         var registerButton = Action(L.Account_Register, RefreshHarness.RegisterButtonAutomationId, register, primary: true);
-        registerButton.SetBinding(VisualElement.IsVisibleProperty, static (AccountViewModel m) => m.RecordExists, BindingMode.Default);
+        registerButton.SetBinding(VisualElement.IsVisibleProperty, static (AccountViewModel m) => m.CanSwitchMode, BindingMode.Default);
         stack.Children.Add(registerButton);
 
         Content = stack;

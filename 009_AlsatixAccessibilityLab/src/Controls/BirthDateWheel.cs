@@ -11,7 +11,7 @@ public sealed class BirthDateWheel : Picker
     {
         Title = title;
         AutomationId = id;
-        FontFamily = GameStyle.Mono();
+        FontFamily = Alsatix.Accessibility.AlsatixFonts.Mono;
         FontSize = 15;
         HorizontalTextAlignment = TextAlignment.Center;
         HorizontalOptions = LayoutOptions.Fill;

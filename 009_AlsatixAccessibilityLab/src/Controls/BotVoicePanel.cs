@@ -35,7 +35,7 @@ public sealed class BotVoicePanel : ContentView
     {
         _table = table;
         _actor = table.Binding.ViewerId;
-        _server = OnlineServices.Current.Server ?? ServiceEndpoint.Production;
+        _server = OnlineServices.Current.Server ?? ServiceEndpoint.Current;
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
         IsVisible = false;
@@ -66,7 +66,7 @@ public sealed class BotVoicePanel : ContentView
         BotVoiceViewModel model = _model = new BotVoiceViewModel(_api, audio, _table.Binding.MatchId, IsLive,
             () => BotVoicePreferences.Speak, () => BotVoicePreferences.Consented(_actor));
         BindingContext = model;
-        SetBinding(IsVisibleProperty, new Binding(nameof(BotVoiceViewModel.IsAvailable)));
+        SetBinding(IsVisibleProperty, new Binding(nameof(BotVoiceViewModel.Available)));
         var content = new VerticalStackLayout { Spacing = 8, Behaviors = { new LanguageDirectionBehavior() } };
         content.Add(GameStyle.SectionTitle(L.Bot_Chat_Title, 22));
         Entry input = new Entry
@@ -75,7 +75,7 @@ public sealed class BotVoicePanel : ContentView
             MaxLength = 400,
             ReturnType = ReturnType.Send,
             MinimumHeightRequest = 52,
-            AutomationId = AccessibilityIds.SocialChatInput
+            AutomationId = AutomationIds.SocialChatInput
         };
         SemanticProperties.SetDescription(input, L.Bot_Chat_Description);
         input.SetBinding(Entry.TextProperty, nameof(BotVoiceViewModel.Draft), BindingMode.TwoWay);
@@ -83,7 +83,7 @@ public sealed class BotVoicePanel : ContentView
         input.Completed += async (_, _) => { if (!model.Busy && TableChatRules.ValidText(model.Draft)) await SpeakAsync(model); };
         content.Add(input);
         var send = GameStyle.Button(L.Bot_Chat_Speak, nameof(BotVoiceViewModel.ActAsync), () => { }, false, false, false);
-        LiveLanguage.A(send, Button.TextProperty, nameof(L.Bot_Chat_Speak));
+        LiveLanguage.SetLocalizedBinding(send, Button.TextProperty, nameof(L.Bot_Chat_Speak));
         send.SetBinding(IsEnabledProperty, nameof(BotVoiceViewModel.CanAct));
         SemanticProperties.SetHint(send, OperatingSystem.IsWindows()
             ? L.WindowsRelease_RecordHint : L.Bot_Chat_Gesture);
@@ -95,17 +95,17 @@ public sealed class BotVoicePanel : ContentView
             async stillHeld => { if (await PrepareAsync(model, true) && stillHeld() && IsLive() && model == _model) await model.RecordAsync(); },
             model.ReleaseRecording,
             model.Cancel);
-        var status = GameStyle.Label(nameof(BotVoiceViewModel.Hint), 14, GameStyle.Muted, false);
-        LiveLanguage.A(status, Label.TextProperty, nameof(L.Bot_Chat_Hint));
+        var status = GameStyle.Label(nameof(BotVoiceViewModel.Status), 14, GameStyle.Muted, false);
+        LiveLanguage.SetLocalizedBinding(status, Label.TextProperty, nameof(L.Bot_Chat_Hint));
         // The hint is shown only while it has something to say.
-        status.SetBinding(IsVisibleProperty, nameof(BotVoiceViewModel.HintIsVisible));
+        status.SetBinding(IsVisibleProperty, nameof(BotVoiceViewModel.HasStatus));
         content.Add(status);
         VerticalStackLayout messages = new VerticalStackLayout { Spacing = 6 };
         BindableLayout.SetItemsSource(messages, model.Messages);
         BindableLayout.SetItemTemplate(messages, new DataTemplate(() =>
         {
-            Label label = GameStyle.Label(nameof(BotVoiceViewModel.Hint), 16, null, false);
-            LiveLanguage.A(label, Label.TextProperty, nameof(BotVoiceViewModel.CommentText));
+            Label label = GameStyle.Label(nameof(BotVoiceViewModel.Status), 16, null, false);
+            LiveLanguage.SetLocalizedBinding(label, Label.TextProperty, Binding.SelfPath);
             return label;
         }));
         content.Add(new ScrollView { Content = messages, MaximumHeightRequest = 180 });
@@ -120,7 +120,7 @@ public sealed class BotVoicePanel : ContentView
 
     private void Announce(string text)
     {
-        GameInteractionSession.Current?.a(text);
+        GameInteractionSession.Current?.AnnounceSocial(text);
     }
 
     private async Task SpeakAsync(BotVoiceViewModel model)
@@ -175,13 +175,13 @@ public sealed class BotVoicePanel : ContentView
         }
         bool askMicrophone = voice;
         if (askMicrophone)
-            askMicrophone = await MicrophoneAccess.A() != PermissionStatus.Granted;
+            askMicrophone = await MicrophoneAccess.GetStatusAsync() != PermissionStatus.Granted;
         if (askMicrophone)
         {
             _askingConsent = true;
             try
             {
-                if (await MicrophoneAccess.a() != PermissionStatus.Granted)
+                if (await MicrophoneAccess.CheckOrRequestAsync() != PermissionStatus.Granted)
                 {
                     model.SetHint(L.Bot_Chat_Permission);
                     return false;
@@ -227,7 +227,7 @@ public sealed class BotVoicePanel : ContentView
     {
         _comment?.Cancel();
         _commentAudio?.Stop();
-        _holdGesture?.B();
+        _holdGesture?.Cancel();
         _model?.Cancel();
     }
 
@@ -236,7 +236,7 @@ public sealed class BotVoicePanel : ContentView
     {
         if (_model?.Recording is true)
         {
-            _holdGesture?.B();
+            _holdGesture?.Cancel();
             // The explanation already playing is not stopped here.
             _model.CloseEditor();
         }
@@ -260,7 +260,7 @@ public sealed class BotVoicePanel : ContentView
             if (api == null) return;
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(comment.Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
-            BotCommentVoiceReply reply = await api.Comment(new BotCommentVoiceRequest(message.MatchId, message.Sequence, ApplicationLanguagePolicy.Current, true, BotVoicePreferences.Speak), timeout.Token);
+            BotCommentVoiceReply reply = await api.Comment(new BotCommentVoiceRequest(message.MatchId, message.Sequence, BotVoiceProtocol.Consent, true, BotVoicePreferences.Speak), timeout.Token);
             if (reply.Suppressed || !IsLive() || !_table.AnnounceSocial
                 || !BotVoicePreferences.Consented(_actor) || (_model?.Busy ?? false)
                 || DateTimeOffset.UtcNow - message.SentAt > TimeSpan.FromSeconds(20))

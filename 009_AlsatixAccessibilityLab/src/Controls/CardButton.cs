@@ -9,10 +9,10 @@ public sealed class CardButton : Grid
     public CardButton(View content,string id,Action action,double padding=12)
     {
         Prepare(content);
-        _surface=content.Card(padding);
+        _surface=GameStyle.Surface(content,padding:padding);
         _surface.StrokeShape=new RoundRectangle{CornerRadius=16};
         Add(_surface);
-        _button=GameStyle.Button(AppResources.ClearHand,id,action);
+        _button=GameStyle.Button(string.Empty,id,action);
         _button.SetAppThemeColor(VisualElement.BackgroundColorProperty,Colors.Transparent,Colors.Transparent);
         _button.SetAppThemeColor(Button.BorderColorProperty,Colors.Transparent,Colors.Transparent);
         _button.BorderWidth=2;_button.Padding=0;_button.CornerRadius=16;

@@ -23,7 +23,7 @@ public sealed class CouncilCarryPanel : VerticalStackLayout
         IsVisible = false;
         Add(_status);
         _microphone = GameStyle.Button("", "Toggle the lounge microphone on this device.",
-            async () => await RunAsync(static session => session.ToggleMicrophoneAsync()));
+            async () => await RunAsync(static session => session.MicrophoneAsync()));
         _listen = GameStyle.Button("", "Toggle this body's voice audio without sending its microphone.",
             async () => await RunAsync(static session => session.ToggleListeningAsync()));
         _table = GameStyle.Button("", "Hold or release the microphone for the current whole table.", async () =>
@@ -36,7 +36,7 @@ public sealed class CouncilCarryPanel : VerticalStackLayout
             });
         });
         _return = GameStyle.Button(L.Table_Carry_Return, "Leave the speech table and return to the home launcher. The continuous lounge carries on.",
-            async () => await RunAsync(static session => session.ReturnAsync()));
+            async () => await RunAsync(static session => session.ReturnToRoomAsync()));
         Add(_microphone); Add(_listen); Add(_table); Add(_return);
         Add(GameStyle.Label(L.Table_Carry_Explanation, 14, GameStyle.OnFelt));
         Loaded += (_, _) =>

@@ -1,4 +1,5 @@
 using Alsatix.Contracts;
+using Alsatix.Presentation;
 using Alsatix.Presentation.ViewModels;
 using L = Alsatix.Localization.L;
 
@@ -23,21 +24,21 @@ public sealed class CouncilGovernanceEditor : VerticalStackLayout
     public CouncilGovernanceEditor(CouncilGovernance? options, int maximumSeats = 15, string tier = "legacy")
     {
         _modes = CouncilCatalog.Modes.Where(mode => CouncilCatalog.SeatsFor(mode) <= maximumSeats).ToArray();
-        _initial = options ?? new CouncilGovernance(_modes[0], CouncilCatalog.Everyone, CouncilCatalog.Approval, null, CouncilPermission.Microphones | CouncilPermission.Mute | CouncilPermission.Ban, 0, true, true, false, false, true, null);
+        _initial = options ?? new CouncilGovernance(_modes[0], CouncilAccess.Free, CouncilAccess.Approval, null, CouncilPermission.Seats | CouncilPermission.Mute | CouncilPermission.Ban, 0, true, true, false, false, true, null);
         Spacing = 12;
         _welcome.Text = _initial.Welcome;
         _welcome.IsEnabled = CouncilEconomy.HasWelcome(tier);
         Field(L.LoungeGovernance_WelcomeTier, _welcome);
         Add(GameStyle.SectionTitle(L.LoungeGovernance_Mics, 22));
         Field(L.LoungeGovernance_Layout, _mode, [.. _modes.Select(CouncilDisplayText.Mode)], Array.IndexOf(_modes, _initial.Mode));
-        Field(L.LoungeGovernance_WhoWrites, _chat, [L.LoungeGovernance_Everyone, L.LoungeGovernance_MembersModerators, L.LoungeGovernance_Moderators], Array.IndexOf(new[] { CouncilCatalog.Everyone, CouncilCatalog.Members, CouncilCatalog.Moderators }, _initial.ChatAccess));
-        Field(L.LoungeGovernance_Sit, _mic, [L.LoungeGovernance_Approval, L.LoungeGovernance_MembersDirect, L.LoungeGovernance_EveryoneDirect], Array.IndexOf(new[] { CouncilCatalog.Approval, CouncilCatalog.Members, CouncilCatalog.Everyone }, _initial.MicAccess));
+        Field(L.LoungeGovernance_WhoWrites, _chat, [L.LoungeGovernance_Everyone, L.LoungeGovernance_MembersModerators, L.LoungeGovernance_Moderators], Array.IndexOf(new[] { CouncilAccess.Free, CouncilAccess.Staff, CouncilAccess.Moderators }, _initial.ChatAccess));
+        Field(L.LoungeGovernance_Sit, _mic, [L.LoungeGovernance_Approval, L.LoungeGovernance_MembersDirect, L.LoungeGovernance_EveryoneDirect], Array.IndexOf(new[] { CouncilAccess.Approval, CouncilAccess.Staff, CouncilAccess.Free }, _initial.MicAccess));
         Field(L.LoungeGovernance_BlockedWords, _words);
         _words.Text = string.Join('\n', _initial.BlockedWords ?? []);
         Add(GameStyle.Label(L.LoungeGovernance_SeatWarning, 14, GameStyle.Muted));
         Add(GameStyle.SectionTitle(L.LoungeGovernance_Permissions, 22));
         foreach (var (permission, text) in new[] {
-            (CouncilPermission.Microphones, L.LoungeGovernance_ManageMics),
+            (CouncilPermission.Seats, L.LoungeGovernance_ManageMics),
             (CouncilPermission.Mute, L.LoungeGovernance_Mute),
             (CouncilPermission.Ban, L.LoungeGovernance_Ban),
             (CouncilPermission.Members, L.LoungeGovernance_ManageMembers),
@@ -58,8 +59,8 @@ public sealed class CouncilGovernanceEditor : VerticalStackLayout
     {
         Welcome = string.IsNullOrWhiteSpace(_welcome.Text) ? null : _welcome.Text.Trim(),
         Mode = _modes[Math.Max(0, _mode.SelectedIndex)],
-        ChatAccess = new[] { CouncilCatalog.Everyone, CouncilCatalog.Members, CouncilCatalog.Moderators }[Math.Max(0, _chat.SelectedIndex)],
-        MicAccess = new[] { CouncilCatalog.Approval, CouncilCatalog.Members, CouncilCatalog.Everyone }[Math.Max(0, _mic.SelectedIndex)],
+        ChatAccess = new[] { CouncilAccess.Free, CouncilAccess.Staff, CouncilAccess.Moderators }[Math.Max(0, _chat.SelectedIndex)],
+        MicAccess = new[] { CouncilAccess.Approval, CouncilAccess.Staff, CouncilAccess.Free }[Math.Max(0, _mic.SelectedIndex)],
         AutoRemoveDays = new[] { 0, 7, 30, 90 }[Math.Max(0, _inactive.SelectedIndex)],
         BlockedWords = (_words.Text ?? string.Empty).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
         ModeratorPermissions = _permissions.Aggregate(_initial.ModeratorPermissions & CouncilPermission.Transfer, (current, item) => item.Value.IsToggled ? current | item.Key : current),

@@ -6,7 +6,7 @@ using Microsoft.Maui.Layouts;
 using Alsatix.AccessibilityLab.Pages;
 using Alsatix.Contracts;
 using Alsatix.Localization;
-using Alsatix.Presentation.Utilities;
+using Alsatix.Presentation;
 using Alsatix.Presentation.ViewModels;
 
 namespace Alsatix.AccessibilityLab.Controls;
@@ -15,7 +15,7 @@ internal sealed partial class CouncilSeatView : Grid
 {
     readonly Button _button;
     readonly Image _art;
-    readonly Image _role = CouncilVisual.Symbol(CouncilVisual.RobotPath, 22);
+    readonly Image _role = CouncilVisual.Picture(CouncilVisual.RobotPath, 22);
     readonly Label _name;
     readonly Label _badge;
     readonly Border _circle;
@@ -25,17 +25,18 @@ internal sealed partial class CouncilSeatView : Grid
     string? _artFile;
     string? _roleFile;
     bool? _speaking, _empty;
+    const string SpeechGlowAnimation = "CouncilSeatSpeechGlow";
 
     internal Button FocusTarget => _button;
     internal void Actions(string name, IEnumerable<(string Label, Func<bool> Visible)> actions,
-        object? id = null) => _actions.Add(name, actions, id);
+        object? id = null) => _actions.Set(name, actions, id);
 
     internal CouncilSeatView(int seat, Func<Task> action)
     {
         RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         RowSpacing = 3;
-        _art = CouncilVisual.Symbol(CouncilVisual.EmptyPath, 50);
+        _art = CouncilVisual.Picture(CouncilVisual.EmptyPath, 50);
         _circle = new()
         {
             Content = _art,
@@ -110,7 +111,7 @@ internal sealed partial class CouncilSeatView : Grid
         Add(seatVisual);
         Add(_badge);
         Add(_role);
-        Add(_name, 0, 1);
+        this.Add(_name, 0, 1);
 
         _button = CouncilVisual.Button(CouncilVisual.Dash, CouncilVisual.CouncilButtonIdPrefix + seat, action, false, false);
         _button.SetAppThemeColor(VisualElement.BackgroundColorProperty, Colors.Transparent, Colors.Transparent);
@@ -130,7 +131,7 @@ internal sealed partial class CouncilSeatView : Grid
 
     internal void SetSeat(int seat, CouncilMember? member, bool voice, bool speaking)
     {
-        string? file = member is not null ? GrowthVisual.Art(member.Avatar)
+        string? file = member is not null ? GrowthVisual.AvatarArt(member.Avatar)
             : voice ? CouncilVisual.QuestionMarkPath : null;
         if (file is not null && file != _artFile)
         {
@@ -145,9 +146,9 @@ internal sealed partial class CouncilSeatView : Grid
         _circle.StrokeThickness = member is null ? 1.2 : 2;
         _name.Text = member?.Name ?? (seat + 1).ToString(UiText.Culture);
         string? role = member is not null && (member.Muted || member.VoiceMuted) ? CouncilVisual.MutedMicrophonePath
-            : member?.Role == SeatRole.Host ? SeatRole.Host
+            : member?.Role == CouncilRole.Owner ? CouncilRole.Owner
             : member?.IsDeputy == true ? CouncilVisual.DeputyPath
-            : member?.Role == SeatRole.Moderator ? SeatRole.Moderator : null;
+            : member?.Role == CouncilRole.Moderator ? CouncilRole.Moderator : null;
         _role.IsVisible = role is not null;
         if (role is not null)
         {

@@ -12,6 +12,18 @@ internal static class CouncilVisual
 
     internal static Color Cream => Color.FromArgb(AppColorPalette.Cream);
 
+    internal const string RobotPath = "council_robot.png";
+    internal const string EmptyPath = "council_seat.png";
+    internal const string QuestionMarkPath = "council_question.png";
+    internal const string RolePrefix = "council_role_";
+    internal const string MutedMicrophonePath = "muted";
+    internal const string DeputyPath = "deputy";
+    internal const string IconExtension = ".png";
+    internal const string CouncilButtonIdPrefix = "CouncilSeat_";
+    internal const string Plus = "+";
+    internal const string SymbolFont = GameStyle.Fonts.Heavy;
+    internal static string Dash => Alsatix.Localization.UiText.Dash;
+
     internal static string Country(string code)
         => TablePlayerIdentity.CountryName(code);
 
@@ -25,6 +37,8 @@ internal static class CouncilVisual
             ? Alsatix.Presentation.Services.GrowthCatalogText.Title(cosmetic, item.Title)
             : cosmetic == CosmeticCatalog.Garden ? L.LoungeDisplay_Garden : cosmetic == CosmeticCatalog.Ocean ? L.LoungeDisplay_Ocean : L.LoungeDisplay_Moon;
     }
+
+    internal static string Background(string theme) => $"council_{theme}{Brand.PngSuffix}";
 
     internal static string Avatar(string cosmetic) => cosmetic.StartsWith("url:") ? "\U0001F464" + cosmetic + "\u2B1C" : "\u2B1B" + cosmetic + "\u2B1C";
     internal static string Marker(string cosmetic) => cosmetic is CosmeticCatalog.Garden or CosmeticCatalog.Ocean or CosmeticCatalog.Moon ? "\u2B1B" + cosmetic + "\U00002753" : Avatar(cosmetic);
@@ -44,7 +58,7 @@ internal static class CouncilVisual
     }
 
     internal static Button Button(string text, string description, Func<Task> action, bool primary = false, bool compact = false)
-        => GameStyle.Button(text, description, async () => await SafeAction(action), primary: primary, compact: compact);
+        => GameStyle.Button(text, description, async () => await SafeAction(action), highlighted: primary);
 
     internal static Button DarkButton(Button button)
     {

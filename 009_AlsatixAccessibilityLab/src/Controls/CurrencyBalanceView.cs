@@ -2,9 +2,7 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
-using Alsatix.AccessibilityLab.Pages.Games;
 using Alsatix.Localization;
-using Alsatix.Presentation.Utilities;
 
 namespace Alsatix.AccessibilityLab.Controls;
 
@@ -14,6 +12,9 @@ public sealed partial class CurrencyBalanceView : ContentView
     readonly Button _action;
     readonly string _currencyName;
     readonly string _destination;
+    const string BalanceIconFile = "balance.png";
+    const string DiamondIconFile = AlsatixAssets.Growth.DiamondIcon;
+    const string GoldIconFile = AlsatixAssets.Growth.GoldIcon;
 
     public CurrencyBalanceView(bool diamonds, string id, string destination, Action open)
     {
@@ -39,10 +40,10 @@ public sealed partial class CurrencyBalanceView : ContentView
         visual.Add(Icon(BalanceIconFile, 24));
         _amount = new()
         {
-            Text = UiText.EmptyMeter,
+            Text = UiText.Dash,
             TextColor = Color.FromArgb(GameLessonSchema.Current.Colors.Events.BalanceText),
             FontSize = 16,
-            FontFamily = GameStyle.DisplayScriptFontName,
+            FontFamily = GameStyle.Fonts.Heavy,
             HorizontalTextAlignment = TextAlignment.Center,
             VerticalTextAlignment = TextAlignment.Center,
             LineBreakMode = LineBreakMode.NoWrap,
@@ -55,7 +56,7 @@ public sealed partial class CurrencyBalanceView : ContentView
         _action = new Button
         {
             AutomationId = id,
-            Text = CouncilVisual.Dash,
+            Text = UiText.Dash,
             Padding = 0,
             MinimumHeightRequest = 48,
             BackgroundColor = Colors.Transparent,
@@ -75,7 +76,7 @@ public sealed partial class CurrencyBalanceView : ContentView
 
     public void Update(long? amount)
     {
-        string text = amount?.ToString(GameLessonSchema.Current.Formats.EscudosValue, UiText.Culture) ?? UiText.EmptyMeter;
+        string text = amount?.ToString(GameLessonSchema.Current.Formats.EscudosValue, UiText.Culture) ?? UiText.Dash;
         _amount.Text = text;
         _amount.FontSize = text.Length > 9 ? 11
             : text.Length > 6 ? 13 : 16;

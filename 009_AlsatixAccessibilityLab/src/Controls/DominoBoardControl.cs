@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using NumberFormats = Alsatix.Domino.Services.NumberFormats;
 using Alsatix.Domino;
 using Alsatix.Presentation.Services;
 using Alsatix.Localization;

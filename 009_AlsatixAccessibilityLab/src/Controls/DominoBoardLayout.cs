@@ -99,8 +99,8 @@ public static class DominoBoardLayout
 
         Add(indexed.Take(spinnerPosition).Reverse().Select(p => p.index), 2, true);
         Add(indexed.Skip(spinnerPosition + 1).Select(p => p.index), 0, false);
-        Add(board.Select((piece, index) => (piece, index)).Where(p => p.piece.Arm == DominoEnd.FourArmsUp).Select(p => p.index), 3, false);
-        Add(board.Select((piece, index) => (piece, index)).Where(p => p.piece.Arm == DominoEnd.FourArmsDown).Select(p => p.index), 1, false);
+        Add(board.Select((piece, index) => (piece, index)).Where(p => p.piece.Arm == DominoEnd.Up).Select(p => p.index), 3, false);
+        Add(board.Select((piece, index) => (piece, index)).Where(p => p.piece.Arm == DominoEnd.Down).Select(p => p.index), 1, false);
 
         double minimumX = raw.Min(p => p.X), minimumY = raw.Min(p => p.Y);
         double contentWidth = raw.Max(p => p.X + p.Width) - minimumX;

@@ -65,7 +65,7 @@ public sealed class FarkleDieView : Grid
             : grouped ? string.Empty
             : L.FarkleDie_Choose;
         Button.BorderWidth = selected ? 3 : 0;
-        Button.BorderColor = selected ? Color.FromArgb(GameStyle.Gold) : Colors.Transparent;
+        Button.BorderColor = selected ? GameStyle.Gold : Colors.Transparent;
         _state.Opacity = held ? 0.7 : 1.0;
         Button.IsEnabled = true;
         SemanticProperties.SetDescription(Button, L.FarkleDie_Description(_index + 1, hidden ? L.FarkleDie_Soon : value == 0 ? L.FarkleDie_Unrolled : $"{value}", held ? L.FarkleDie_HeldSuffix : grouped ? string.Empty : selected ? L.FarkleDie_SelectedSuffix : string.Empty));
@@ -92,7 +92,7 @@ public sealed class FarkleDieView : Grid
             var f = _owner._frame;
             float drift = size * 0.14f;
             DiceArt.Draw(canvas, new PointF(rect.Center.X + (float)(f?.X ?? 0) * drift, rect.Center.Y + (float)(f?.Y ?? 0) * drift), size, _owner._value,
-                GameCosmetics.Dice(GameCosmetics.Selected(_owner, AppAction.DiceChosen), DiceStyle.Photo),
+                GameCosmetics.Dice(GameCosmetics.Selected(_owner, GameCosmetics.DiceSet), DiceStyle.Photo),
                 f?.RotX ?? 0, f?.RotY ?? 0, f?.RotZ ?? _owner._twist, (float)(f?.Lift ?? 0), _owner._held, _owner._hidden || _owner._value == 0);
         }
     }

@@ -4,6 +4,8 @@ namespace Alsatix.AccessibilityLab.Controls;
 
 public readonly record struct BoardPosition(int Row, int Column);
 
+public enum BoardDirection { Left, Right, Up, Down }
+
 public static class SpatialNavigation
 {
     public static BoardPosition Move(BoardPosition current, BoardDirection direction, IEnumerable<BoardPosition> positions)

@@ -31,7 +31,7 @@ public sealed partial class GameNavigationGroup
     public void Add(Button button, int row, int column)
     {
         _positions.Add(button, new(row, column));
-        WindowsKeyboardRegions.Remember(button, this);
+        WindowsKeyboardRegions.RegisterButton(button, this);
         _current ??= button;
         button.Focused += Focused;
         button.PropertyChanged += Changed;
@@ -49,7 +49,7 @@ public sealed partial class GameNavigationGroup
         button.HandlerChanged -= HandlerChanged;
         button.HandlerChanging -= HandlerChanging;
         _positions.Remove(button);
-        WindowsKeyboardRegions.Forget(button);
+        WindowsKeyboardRegions.RemoveButton(button);
         Track();
         if (_current == button)
         {
@@ -242,6 +242,33 @@ public sealed partial class GameNavigationGroup
     }
 
     private void NativeLoaded(object sender, RoutedEventArgs e) => Refresh();
+
+    /// An arrow key without modifiers moves to the nearest focusable button of the group in
+    /// that direction, mirrored for right-to-left layouts.
+    private void KeyDown(object sender, KeyRoutedEventArgs e)
+    {
+        var button = _native.FirstOrDefault(entry => entry.Value == sender as WinButton).Key;
+        if (e.Handled || button is null || !_positions.TryGetValue(button, out var from)) return;
+        foreach (var modifier in new[] { VirtualKey.Shift, VirtualKey.Control, VirtualKey.Menu })
+        {
+            if ((InputKeyboardSource.GetKeyStateForCurrentThread(modifier) & CoreVirtualKeyStates.Down) != 0) return;
+        }
+        var mirrored = (sender as FrameworkElement)?.FlowDirection == Microsoft.UI.Xaml.FlowDirection.RightToLeft;
+        BoardDirection? direction = e.Key switch
+        {
+            VirtualKey.Left => mirrored ? BoardDirection.Right : BoardDirection.Left,
+            VirtualKey.Right => mirrored ? BoardDirection.Left : BoardDirection.Right,
+            VirtualKey.Up => BoardDirection.Up,
+            VirtualKey.Down => BoardDirection.Down,
+            _ => null
+        };
+        if (direction is null) return;
+        e.Handled = true;
+        var reachable = _positions.Where(entry => Focusable(entry.Key)).ToArray();
+        var target = SpatialNavigation.Move(from, direction.Value, reachable.Select(entry => entry.Value));
+        var next = reachable.FirstOrDefault(entry => entry.Value == target).Key;
+        if (next is not null && next != button) Focus(next);
+    }
 
     private void NativeFocused(object sender, RoutedEventArgs e)
     {

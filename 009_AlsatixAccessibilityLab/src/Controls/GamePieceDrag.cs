@@ -62,7 +62,7 @@ internal sealed class GamePieceDrag
             }
             catch (Exception failure)
             {
-                AppFaultLog.Capture(Alsatix.Localization.L.TabAccessibilityLab, failure);
+                AppFaultLog.Record(Alsatix.Localization.L.TabAccessibilityLab, failure);
             }
             finally
             {

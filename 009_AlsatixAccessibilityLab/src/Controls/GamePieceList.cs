@@ -97,7 +97,7 @@ internal sealed class GamePieceList
 
         _panel = GameStyle.Surface(_scroll, padding: 18);
 
-        Alsatix.AccessibilityLab.Services.WindowsKeyboardRegions.Configure(_panel, Alsatix.Localization.L.PieceList_Title);
+        Alsatix.AccessibilityLab.Services.WindowsKeyboardRegions.RegisterCommands(_panel, Alsatix.Localization.L.PieceList_Title);
         _panel.Margin = 8; _panel.MaximumWidthRequest = 650;
 
         _panel.HorizontalOptions = LayoutOptions.Center; _panel.VerticalOptions = LayoutOptions.Center;
@@ -140,7 +140,7 @@ internal sealed class GamePieceList
 
             _body.Add(GameStyle.SectionTitle(_labels.Title, 22));
 
-            _body.Add(GameStyle.Button(_labels.Close, _prefix + "close", () => Close(), primary: false, faint: false, visible: false));
+            _body.Add(GameStyle.Button(_labels.Close, _prefix + "close", () => Close(), secondary: true));
 
             foreach (var group in items.GroupBy(x => x.Group))
 
@@ -157,9 +157,9 @@ internal sealed class GamePieceList
                     var button = GameStyle.Button(item.Text, _prefix + "piece-" + captured, () =>
 
                     {
-                        if (_current() && _rows.TryGetValue(captured, out var row)) row.Actions!.Reveal();
+                        if (_current() && _rows.TryGetValue(captured, out var row)) row.Actions!.Open();
                     },
-                        primary: false, faint: false, visible: false);
+                        secondary: true);
                     button.MinimumHeightRequest = 52; _body.Add(button);
 
                     _rows.Add(captured, (button, "", null));
@@ -248,7 +248,7 @@ internal sealed class GamePieceList
 
             {
 
-                Alsatix.AccessibilityLab.Services.AppFaultLog.Write("Game piece list row navigation", ex);
+                Alsatix.AccessibilityLab.Services.AppFaultLog.Record("Game piece list row navigation", ex);
 
             }
 

@@ -34,7 +34,7 @@ public sealed class GameSoundToggle : Grid
 
             sounds.Enabled = e.Value;
 
-            Preferences.Default.Set(Alsatix.AccessibilityLab.Services.AccessibilityFeedback.SoundEffectsKey, e.Value);
+            Preferences.Default.Set(Alsatix.AccessibilityLab.Services.GameSoundEffects.EnabledPreferenceKey, e.Value);
 
             if (!e.Value) sounds.Stop();
 

@@ -122,6 +122,7 @@ public static class GameStyle
         public const string Text = "RyvoText";
         public const string Bold = "RyvoBold";
         public const string Heavy = "RyvoHeavy";
+        public const string Display = "RyvoDisplay";
     }
 
     public const double Touch = 48;
@@ -148,43 +149,43 @@ public static class GameStyle
 
     public static void BindTableBackground(Microsoft.Maui.Controls.VisualElement target, bool race = false)
         => target.SetAppTheme(Microsoft.Maui.Controls.VisualElement.BackgroundProperty,
-            Brush(race ? Alsatix.Domino.L.Domino_Title : Alsatix.Farkle.L.Farkle_Title,
-                race ? Alsatix.Domino.L.Domino_LobbyPlaying : Alsatix.Farkle.L.Farkle_LobbyPlaying),
-            Brush(race ? Alsatix.NinetyNine.L.NinetyNine_Title : Alsatix.RaceGames.Shared.L.RaceGames_Title,
-                race ? Alsatix.NinetyNine.L.NinetyNine_LobbyPlaying : Alsatix.RaceGames.Shared.L.RaceGames_LobbyPlaying));
+            Brush(race ? Alsatix.Hidden.Domino.L.Domino_Title : Alsatix.Hidden.Farkle.L.Farkle_Title,
+                race ? Alsatix.Hidden.Domino.L.Domino_LobbyPlaying : Alsatix.Hidden.Farkle.L.Farkle_LobbyPlaying),
+            Brush(race ? Alsatix.Hidden.NinetyNine.L.NinetyNine_Title : Alsatix.Hidden.RaceGames.Shared.L.RaceGames_Title,
+                race ? Alsatix.Hidden.NinetyNine.L.NinetyNine_LobbyPlaying : Alsatix.Hidden.RaceGames.Shared.L.RaceGames_LobbyPlaying));
 
     public static void BindLobbyBackground(Microsoft.Maui.Controls.VisualElement target, bool quiet = false)
         => target.SetAppTheme(Microsoft.Maui.Controls.VisualElement.BackgroundProperty,
-            quiet ? new Microsoft.Maui.Controls.SolidColorBrush(Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Splendor.L.Splendor_Lobby))
-                : Brush(Alsatix.Farkle.L.Farkle_Lobby, Alsatix.Splendor.L.Splendor_App),
-            quiet ? new Microsoft.Maui.Controls.SolidColorBrush(Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Domino.L.Domino_Playing))
-                : Brush(Alsatix.Domino.L.Domino_Lobby, Alsatix.Scopa.L.Scopa_Title));
+            quiet ? new Microsoft.Maui.Controls.SolidColorBrush(Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Splendor.L.Splendor_Lobby))
+                : Brush(Alsatix.Hidden.Farkle.L.Farkle_Lobby, Alsatix.Hidden.Splendor.L.Splendor_App),
+            quiet ? new Microsoft.Maui.Controls.SolidColorBrush(Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Domino.L.Domino_Playing))
+                : Brush(Alsatix.Hidden.Domino.L.Domino_Lobby, Alsatix.Hidden.Scopa.L.Scopa_Title));
 
     public static (Microsoft.Maui.Graphics.Color Top, Microsoft.Maui.Graphics.Color Bottom) GameColours(string game) => game switch
     {
-        Alsatix.RaceGames.Shared.L.Game_ID => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.RaceGames.Shared.L.RaceGames_Top), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.RaceGames.Shared.L.RaceGames_Bottom)),
-        Alsatix.Domino.L.Game_ID => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Domino.L.Domino_Subtitle), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Domino.L.Domino_Victory)),
-        Alsatix.Chess.L.Game_ID => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Chess.L.Chess_Title), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Chess.L.Chess_Happy)),
-        Alsatix.NinetyNine.L.Game_ID => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.NinetyNine.L.NinetyNine_Heading), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.NinetyNine.L.NinetyNine_Subtitle)),
-        Alsatix.Splendor.L.Game_ID_Starter => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Splendor.L.Splendor_Starter), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Splendor.L.Splendor_Starter2)),
-        Alsatix.RaceGames.Shared.L.Game_ID2 => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.RaceGames.Shared.L.RaceGames_Top2), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.RaceGames.Shared.L.RaceGames_Bottom2)),
-        Alsatix.Scopa.L.Game_ID_Starter => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Scopa.L.Scopa_Starter), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Scopa.L.Scopa_Starter2)),
-        Alsatix.Splendor.L.Game_ID => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Splendor.L.Splendor_Lead), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Splendor.L.Splendor_Lead2)),
-        Alsatix.Farkle.L.Game_ID => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Farkle.L.Farkle_Heading), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Farkle.L.Farkle_Farkled)),
-        Alsatix.Domino.L.Game_ID_Starter => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Domino.L.Domino_Starter), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Domino.L.Domino_Starter2)),
-        Alsatix.Scopa.L.Game_ID => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Scopa.L.Scopa_Reveal), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Scopa.L.Scopa_TheScopa)),
-        Alsatix.Estimation.L.Game_ID => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Estimation.L.Estimation_Title), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Estimation.L.Estimation_HandFormation)),
-        _ => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Chess.L.Chess_ArtHaveFirstChoice), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Chess.L.Chess_ArtHaveFirstChoice2))
+        Alsatix.Presentation.GameIds.Ludo => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.RaceGames.Shared.L.RaceGames_Top), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.RaceGames.Shared.L.RaceGames_Bottom)),
+        Alsatix.Presentation.GameIds.Domino39 => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Domino.L.Domino_Subtitle), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Domino.L.Domino_Victory)),
+        Alsatix.Presentation.GameIds.Chess => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Chess.L.Chess_Title), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Chess.L.Chess_Happy)),
+        Alsatix.Presentation.GameIds.NinetyNine => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.NinetyNine.L.NinetyNine_Heading), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.NinetyNine.L.NinetyNine_Subtitle)),
+        Alsatix.Hidden.Splendor.L.Game_ID_Starter => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Splendor.L.Splendor_Starter), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Splendor.L.Splendor_Starter2)),
+        Alsatix.Presentation.GameIds.Snakes => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.RaceGames.Shared.L.RaceGames_Top2), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.RaceGames.Shared.L.RaceGames_Bottom2)),
+        Alsatix.Presentation.GameIds.ScopaFifteen => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Scopa.L.Scopa_Starter), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Scopa.L.Scopa_Starter2)),
+        Alsatix.Presentation.GameIds.Splendor => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Splendor.L.Splendor_Lead), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Splendor.L.Splendor_Lead2)),
+        Alsatix.Presentation.GameIds.Farkle => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Farkle.L.Farkle_Heading), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Farkle.L.Farkle_Farkled)),
+        Alsatix.Presentation.GameIds.DominoFives => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Domino.L.Domino_Starter), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Domino.L.Domino_Starter2)),
+        Alsatix.Presentation.GameIds.Scopa => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Scopa.L.Scopa_Reveal), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Scopa.L.Scopa_TheScopa)),
+        Alsatix.Presentation.GameIds.Estimation => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Estimation.L.Estimation_Title), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Estimation.L.Estimation_HandFormation)),
+        _ => (Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Chess.L.Chess_ArtHaveFirstChoice), Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Chess.L.Chess_ArtHaveFirstChoice2))
     };
 
     public static string GameArt(string game) => game switch
     {
-        Alsatix.Chess.L.Game_ID or Alsatix.Domino.L.Game_ID or Alsatix.Estimation.L.Game_ID or Alsatix.Farkle.L.Game_ID or Alsatix.Scopa.L.Game_ID or Alsatix.NinetyNine.L.Game_ID or Alsatix.Splendor.L.Game_ID or Alsatix.RaceGames.Shared.L.Game_ID2
-            => Alsatix.Chess.L.Chess_ArtHaveFirstChoice3 + game + Alsatix.Chess.L.Chess_ArtHaveFirstChoice4,
-        Alsatix.Domino.L.Game_ID_Starter => Alsatix.Chess.L.Chess_Art,
-        Alsatix.Scopa.L.Game_ID_Starter => Alsatix.Chess.L.Chess_Art2,
-        Alsatix.Splendor.L.Game_ID_Starter => Alsatix.Chess.L.Chess_Art3,
-        _ => Alsatix.Chess.L.Chess_Happy2
+        Alsatix.Presentation.GameIds.Chess or Alsatix.Presentation.GameIds.Domino39 or Alsatix.Presentation.GameIds.Estimation or Alsatix.Presentation.GameIds.Farkle or Alsatix.Presentation.GameIds.Scopa or Alsatix.Presentation.GameIds.NinetyNine or Alsatix.Presentation.GameIds.Splendor or Alsatix.Presentation.GameIds.Snakes
+            => Alsatix.Hidden.Chess.L.Chess_ArtHaveFirstChoice3 + game + Alsatix.Hidden.Chess.L.Chess_ArtHaveFirstChoice4,
+        Alsatix.Presentation.GameIds.DominoFives => Alsatix.Hidden.Chess.L.Chess_Art,
+        Alsatix.Presentation.GameIds.ScopaFifteen => Alsatix.Hidden.Chess.L.Chess_Art2,
+        Alsatix.Hidden.Splendor.L.Game_ID_Starter => Alsatix.Hidden.Chess.L.Chess_Art3,
+        _ => Alsatix.Hidden.Chess.L.Chess_Happy2
     };
 
     public static void BindGameBackground(Microsoft.Maui.Controls.VisualElement target, string game)
@@ -245,13 +246,13 @@ public static class GameStyle
         var button = Button(Alsatix.Localization.L.Ui_Generic_DotDotDot, id, action, secondary: !gold, highlighted: gold);
         if (!gold)
             button.SetAppThemeColor(Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty,
-                Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Domino.L.Domino_OfflineOpponentStatusConn),
-                Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Domino.L.Domino_MultiplayerPlaying));
+                Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Domino.L.Domino_OfflineOpponentStatusConn),
+                Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Domino.L.Domino_MultiplayerPlaying));
         button.ImageSource = image;
         button.Padding = 8;
         button.WidthRequest = button.HeightRequest = button.MinimumHeightRequest = button.MinimumWidthRequest = Touch;
         button.CornerRadius = 15;
-        button.Shadow = Lift(new Microsoft.Maui.Controls.SolidColorBrush(Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Estimation.L.Estimation_Plays1Card)),
+        button.Shadow = Lift(new Microsoft.Maui.Controls.SolidColorBrush(Microsoft.Maui.Graphics.Color.FromArgb(Alsatix.Hidden.Estimation.L.Estimation_Plays1Card)),
             0.24f, 1, new Microsoft.Maui.Graphics.Point(0, 3));
         Microsoft.Maui.Controls.SemanticProperties.SetDescription(button, description);
         return button;
@@ -283,7 +284,7 @@ public static class GameStyle
     public static Microsoft.Maui.Controls.Label Title(string text, double size = 28)
     {
         var label = Label(text, size, null, true);
-        label.FontFamily = Alsatix.Localization.L.Ui_Generic_RyvoDisplay;
+        label.FontFamily = Fonts.Display;
         Microsoft.Maui.Controls.SemanticProperties.SetHeadingLevel(label, Microsoft.Maui.SemanticHeadingLevel.Level1);
         return label;
     }
@@ -291,7 +292,7 @@ public static class GameStyle
     public static Microsoft.Maui.Controls.Label SectionTitle(string text, double size = 22)
     {
         var label = Label(text, size, null, true);
-        label.FontFamily = Alsatix.Localization.L.Ui_Generic_RyvoDisplay;
+        label.FontFamily = Fonts.Display;
         Microsoft.Maui.Controls.SemanticProperties.SetHeadingLevel(label, Microsoft.Maui.SemanticHeadingLevel.Level2);
         return label;
     }
@@ -303,6 +304,13 @@ public static class GameStyle
         button.SetAppThemeColor(Microsoft.Maui.Controls.Button.TextColorProperty, Ink, selected ? Ink : DarkInk);
         Microsoft.Maui.Controls.SemanticProperties.SetDescription(
             button, selected ? Alsatix.Localization.L.Common_SelectedSpeech(label) : label);
+    }
+
+    // Shown to sight only: the control that carries the same words speaks them.
+    public static T SeenOnly<T>(T view) where T : Microsoft.Maui.Controls.View
+    {
+        Microsoft.Maui.Controls.AutomationProperties.SetIsInAccessibleTree(view, false);
+        return view;
     }
 
     public static Microsoft.Maui.Controls.Label GroupTitle(string text)
@@ -379,10 +387,10 @@ public static class GameStyle
 
     private static void ApplyVisualStates(Microsoft.Maui.Controls.Button button, bool darkPalette)
     {
-        var groups = new Microsoft.Maui.Controls.VisualStateGroup { Name = Microsoft.Maui.Controls.VisualStateManager.CommonStates.CommonStates };
+        var groups = new Microsoft.Maui.Controls.VisualStateGroup { Name = nameof(Microsoft.Maui.Controls.VisualStateManager.CommonStates) };
         groups.States.Add(new Microsoft.Maui.Controls.VisualState { Name = Microsoft.Maui.Controls.VisualStateManager.CommonStates.Normal });
         groups.States.Add(new Microsoft.Maui.Controls.VisualState { Name = Microsoft.Maui.Controls.VisualStateManager.CommonStates.PointerOver });
-        groups.States.Add(new Microsoft.Maui.Controls.VisualState { Name = Microsoft.Maui.Controls.VisualStateManager.CommonStates.Pressed });
+        groups.States.Add(new Microsoft.Maui.Controls.VisualState { Name = "Pressed" });
         groups.States.Add(new Microsoft.Maui.Controls.VisualState { Name = Microsoft.Maui.Controls.VisualStateManager.CommonStates.Focused });
         var disabled = new Microsoft.Maui.Controls.VisualState { Name = Microsoft.Maui.Controls.VisualStateManager.CommonStates.Disabled };
         if ((bool)button.GetValue(QuietDisabledProperty))
@@ -414,4 +422,28 @@ public static class GameStyle
         BindBrush(card, Microsoft.Maui.Controls.Border.StrokeProperty, Line);
         return card;
     }
+
+    // The backgammon board's flat paint, used where no supplied art is loaded.
+    public const string BoardWalnutRgb = "#5C3A21";
+    public const string BoardWalnutDarkRgb = "#3B2416";
+    public const string BoardMapleRgb = "#E4C18E";
+    public const string BoardMapleShadeRgb = "#C9A26A";
+    public const string BoardPointDarkRgb = "#6B2E1F";
+    public const string BoardPointLightRgb = "#F3E3C3";
+    public const string BoardBrassRgb = "#B8913A";
+    public const string BoardWhiteCheckerRgb = "#F4EFE4";
+    public const string BoardBlackCheckerRgb = "#2A211B";
+    public const string BoardTargetRgb = "#7BCFC4";
+    public const string BoardTrayFaceRgb = "#2E1D12";
+    public const string BoardCheckerLockStrokeRgb = "#A9403D";
+    public const string CheckerRimLightRgb = "#CFC6B5";
+    public const string CheckerRimWhiteRgb = "#0F0C0A";
+    public const string BoardCheckerDepthWhiteTieRgb = "#D8CFBF";
+    public const string BoardCheckerDepthWalnutRgb = "#120D09";
+    public const string BoardCheckerTrayBearRgb = "#4A3A30";
+    public const string BoardCheckerTrayFeltRgb = "#D8CFBF";
+    public const string BoardCheckerTrayWhiteRgb = "#918170";
+    public const string BoardCheckerTrayBlackRgb = "#000000";
+    public readonly static Microsoft.Maui.Graphics.Color BoardCheckerBlack
+        = Microsoft.Maui.Graphics.Color.FromArgb("#2A211B");
 }

@@ -95,7 +95,7 @@ internal sealed class GiftLaneView : Grid
         {
             if (_places[i] is { } placed)
             {
-                ViewExtensions.CancelAnimations(placed);
+                placed.CancelAnimations();
                 Children.Remove(placed);
                 _places[i] = null;
             }
@@ -130,7 +130,7 @@ internal sealed class GiftLaneView : Grid
 
         var banner = new Banner(gift, quantity);
         _places[free] = banner;
-        Add(banner, 0, 1 - free);
+        this.Add(banner, 0, 1 - free);
         banner.FadeAndRise(Sign());
 
         if (gift.Tier > 0)
@@ -372,7 +372,7 @@ internal sealed class GiftLaneView : Grid
 
         public Task FadeAndRise(double sign)
         {
-            var fade = CelebrationMotion.FadeSlideIn(this, sign * 260, 0, 320);
+            var fade = CelebrationMotion.Enter(this, sign * 260, 0, 320);
 
             if (!CelebrationMotion.Reduced)
             {
@@ -420,7 +420,7 @@ internal sealed class GiftLaneView : Grid
         public Task Fall()
         {
             _glow.AbortAnimation("gift-glow");
-            return CelebrationMotion.FallAway(this, 0, -14, 240);
+            return CelebrationMotion.Exit(this, 0, -14, 240);
         }
     }
 }

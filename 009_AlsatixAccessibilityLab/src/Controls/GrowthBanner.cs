@@ -32,7 +32,7 @@ public sealed class GrowthBanner : Grid
         AutomationProperties.SetIsInAccessibleTree(name, false);
         AutomationProperties.SetIsInAccessibleTree(_status, false);
         var visual = new Grid { ColumnSpacing = 12, ColumnDefinitions = { new ColumnDefinition(new GridLength(52)), new ColumnDefinition(GridLength.Star) } };
-        visual.Add(GrowthVisual.Make(icon, 52));
+        visual.Add(GrowthVisual.Art(icon, 52));
         visual.Add(new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center, Children = { name, _status } }, 1, 0);
         Add(new Border { Content = visual, Padding = new Thickness(14, 12), StrokeThickness = 0,
             StrokeShape = new RoundRectangle { CornerRadius = 20 },

@@ -32,7 +32,7 @@ public sealed class GrowthTabs : ContentView
             var index = i;
             grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             var title = titles[i];
-            var button = GameStyle.Button(title, $"{idPrefix}Tab{i}", () => Select(index), center: true, focusBorder: false);
+            var button = GameStyle.Button(title, $"{idPrefix}Tab{i}", () => Select(index));
             button.FontSize = 15;
             button.Padding = new Thickness(6, 8);
             button.MinimumHeightRequest = 48;
@@ -42,7 +42,7 @@ public sealed class GrowthTabs : ContentView
             var count = new Label
             {
                 FontSize = 12,
-                FontFamily = GameStyle.Bold,
+                FontFamily = GameStyle.Fonts.Bold,
                 TextColor = Colors.White,
                 HorizontalTextAlignment = TextAlignment.Center,
                 VerticalTextAlignment = TextAlignment.Center,
@@ -76,7 +76,7 @@ public sealed class GrowthTabs : ContentView
         border.StrokeShape = new RoundRectangle { CornerRadius = 15 };
         Content = border;
         Refresh();
-        WindowsKeyboardRegions.Add(_buttons);
+        WindowsKeyboardRegions.RegisterTabGroup(_buttons);
     }
 
     public event Action? Changed;
@@ -115,13 +115,13 @@ public sealed class GrowthTabs : ContentView
             var ready = _ready[i];
             _badges[i].IsVisible = ready > 0;
             // Counts above 99 are capped so the badge keeps its size.
-            _counts[i].Text = ready > 99 ? $"{GrowthVisual.Quantity(99)}+" : GrowthVisual.Quantity(ready);
+            _counts[i].Text = ready > 99 ? $"{GrowthVisual.FormatWhole(99)}+" : GrowthVisual.FormatWhole(ready);
             GameStyle.BindColor(button, VisualElement.BackgroundColorProperty, selected ? GameStyle.Gold : GameStyle.Panel);
             button.SetAppThemeColor(Button.TextColorProperty, GameStyle.Ink, selected ? GameStyle.Ink : GameStyle.DarkInk);
             var name = selected ? L.Growth_Controls_Selected(_titles[i]) : _titles[i];
             if (ready > 0)
             {
-                name = L.Growth_Controls_Count(name, GrowthVisual.Quantity(ready), CountNoun);
+                name = L.Growth_Controls_Count(name, GrowthVisual.FormatWhole(ready), CountNoun);
             }
             SemanticProperties.SetDescription(button, name);
         }

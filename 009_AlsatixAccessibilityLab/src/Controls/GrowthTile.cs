@@ -17,7 +17,7 @@ public sealed class GrowthTile : Grid
     {
         _title = title;
         MinimumHeightRequest = 108;
-        var art = GrowthVisual.First(icon, 46);
+        var art = GrowthVisual.Art(icon, 46);
         art.HorizontalOptions = LayoutOptions.Center;
         var label = GameStyle.Label(title, 15, bold: true);
         label.HorizontalTextAlignment = _note.HorizontalTextAlignment = TextAlignment.Center;
@@ -47,7 +47,7 @@ public sealed class GrowthTile : Grid
         };
         AutomationProperties.SetIsInAccessibleTree(_attention, false);
         Add(_attention);
-        _button = GameStyle.Button(string.Empty, id, action, focusBorder: false);
+        _button = GameStyle.Button(string.Empty, id, action);
         _button.SetAppThemeColor(Button.BackgroundColorProperty, Colors.Transparent, Colors.Transparent);
         _button.SetAppThemeColor(Button.BorderColorProperty, Colors.Transparent, Colors.Transparent);
         _button.BorderWidth = 2;

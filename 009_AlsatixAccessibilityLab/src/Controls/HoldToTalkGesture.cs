@@ -66,6 +66,8 @@ internal sealed class HoldToTalkGesture : IDisposable
     /// <summary>A stack reshuffle: nothing is unloaded, but the fingers' geometry has changed.</summary>
     public void Suspend() => StopScreenReaderHolding();
 
+    public void Cancel() => StopScreenReaderHolding();
+
     public void Dispose()
     {
         _button.HandlerChanged -= OnHandlerChanged;

@@ -45,6 +45,12 @@ internal static class InvestigationStyle
         AutomationProperties.SetIsInAccessibleTree(l, false);
         return l;
     }
+    /// <summary>A heading or line of the page's own text, read where it stands.</summary>
+    public static Label Text(string text, double size = 15, Color? color = null, bool bold = false) => new()
+    {
+        Text = text, FontSize = size, TextColor = color ?? Ink,
+        FontAttributes = bold ? FontAttributes.Bold : FontAttributes.None, LineBreakMode = LineBreakMode.WordWrap,
+    };
     /// <summary>A control laid over its own row: clear and edgeless, so the paper behind it
     /// still paints.</summary>
     public static Button Hit(string id, Action press)

@@ -24,7 +24,7 @@ internal sealed class InvestigationToolCard : Border
         _name = InvestigationStyle.Text(string.Empty, 12, bold: true);
         CardId = cardId;
         // The button id joins the two values as strings, so id "tool" with card 3 gives "tool3".
-        Button = InvestigationStyle.TouchButton(id + cardId, press);
+        Button = InvestigationStyle.Hit(id + cardId, press);
         _glyph.HorizontalTextAlignment = _name.HorizontalTextAlignment = TextAlignment.Center;
         _name.MaxLines = 2;
         _name.LineBreakMode = LineBreakMode.TailTruncation;

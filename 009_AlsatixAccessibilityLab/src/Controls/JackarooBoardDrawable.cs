@@ -99,7 +99,7 @@ public sealed class JackarooBoardDrawable : IDrawable
                 c.DrawLine(to.X, to.Y, to.X - ux * a - uy * a * .5f, to.Y - uy * a + ux * a * .5f); }
         }
         c.SaveState(); c.Translate(side * .405f, side * .355f); c.Rotate(-10); DrawCard(c, new RectF(0, 0, side * .16f, side * .22f), null, false, false); c.RestoreState();
-        if (state.LastAction?.CardId is { } card) { int rank = card % 13 + 1; string suit = new[] { AccessibilityAudioCatalog.CardSymbols.Hearts, AccessibilityAudioCatalog.CardSymbols.Diamonds, AccessibilityAudioCatalog.CardSymbols.Clubs, AccessibilityAudioCatalog.CardSymbols.Spades }[Math.Clamp(card / 13, 0, 3)]; c.SaveState(); c.Translate(side * .48f, side * .38f); c.Rotate(10); DrawCard(c, new RectF(0, 0, side * .16f, side * .22f), new JackarooCardView(card, rank, suit), false, false); c.RestoreState(); }
+        if (state.LastAction?.CardId is { } card) { int rank = card % 13 + 1; string suit = new[] { Card.Hearts, Card.Diamonds, Card.Clubs, Card.Spades }[Math.Clamp(card / 13, 0, 3)]; c.SaveState(); c.Translate(side * .48f, side * .38f); c.Rotate(10); DrawCard(c, new RectF(0, 0, side * .16f, side * .22f), new JackarooCardView(card, rank, suit), false, false); c.RestoreState(); }
         foreach (var p in Positions(state, side)) Pawn(c, p.Centre, p.Diameter / 2, Colours[ColourIndex(p.Token.Player, state.PlayerCount)], _legal(p.Token.Id), _focused(p.Token.Id), _selected() == p.Token.Id);
         c.RestoreState();
     }
@@ -139,13 +139,13 @@ public sealed class JackarooBoardDrawable : IDrawable
             return;
         }
         c.Font = Microsoft.Maui.Graphics.Font.DefaultBold;
-        c.FontColor = card.Suit == AccessibilityAudioCatalog.CardSymbols.Hearts || card.Suit == AccessibilityAudioCatalog.CardSymbols.Diamonds
+        c.FontColor = card.Suit == Card.Hearts || card.Suit == Card.Diamonds
             ? Color.FromArgb(AccessibilityAudioCatalog.LuxuryColours.Coral) : GameStyle.Ink;
         c.FontSize = Math.Max(8, r.Width * .27f);
         string rank = card.Rank switch { 1 => AccessibilityAudioCatalog.CardSymbols.Ace, 11 => AccessibilityAudioCatalog.CardSymbols.Jack, 12 => AccessibilityAudioCatalog.CardSymbols.Queen, 13 => AccessibilityAudioCatalog.CardSymbols.King, _ => card.Rank.ToString() };
         c.DrawString(rank, r.X + 5, r.Y + 4, r.Width - 12, r.Height * .30f, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, Microsoft.Maui.Graphics.TextFlow.ClipBounds, 0);
         c.FontSize = Math.Max(10, r.Width * .53f);
-        string suit = card.Suit == AccessibilityAudioCatalog.CardSymbols.Hearts ? AccessibilityAudioCatalog.LuxuryEmoji.RedHeart : card.Suit == AccessibilityAudioCatalog.CardSymbols.Diamonds ? AccessibilityAudioCatalog.LuxuryEmoji.OrangeDiamond : card.Suit == AccessibilityAudioCatalog.CardSymbols.Clubs ? AccessibilityAudioCatalog.LuxuryEmoji.GreenClubs : AccessibilityAudioCatalog.LuxuryEmoji.BlackSpades;
+        string suit = card.Suit == Card.Hearts ? AccessibilityAudioCatalog.LuxuryEmoji.RedHeart : card.Suit == Card.Diamonds ? AccessibilityAudioCatalog.LuxuryEmoji.OrangeDiamond : card.Suit == Card.Clubs ? AccessibilityAudioCatalog.LuxuryEmoji.GreenClubs : AccessibilityAudioCatalog.LuxuryEmoji.BlackSpades;
         c.DrawString(suit, r.X + 3, r.Y + r.Height * .25f, r.Width - 8, r.Height * .57f, Microsoft.Maui.Graphics.HorizontalAlignment.Center, Microsoft.Maui.Graphics.VerticalAlignment.Center, Microsoft.Maui.Graphics.TextFlow.ClipBounds, 0);
     }
 }

@@ -16,7 +16,7 @@ internal static class KeyboardReadingText
             AutomationId = automationId,
             IsReadOnly = true,
             AutoSize = EditorAutoSizeOption.TextChanges,
-            FontFamily = GameStyle.Font,
+            FontFamily = GameStyle.Fonts.Text,
             FontSize = 17,
             BackgroundColor = Colors.Transparent,
             MinimumHeightRequest = 48,

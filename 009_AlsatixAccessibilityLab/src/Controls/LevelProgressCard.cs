@@ -24,7 +24,7 @@ public sealed class LevelProgressCard : ContentView
         _xp.HorizontalTextAlignment = TextAlignment.End;
         _xp.VerticalTextAlignment = TextAlignment.End;
         var header = new Grid { ColumnSpacing = 10, ColumnDefinitions = { new(new GridLength(46)), new(GridLength.Star), new(GridLength.Auto) } };
-        header.Add(GrowthVisual.First("pixel_growth.png", 46));
+        header.Add(GrowthVisual.Art("pixel_growth.png", 46));
         _level.VerticalOptions = LayoutOptions.Center;
         header.Add(_level, 1, 0);
         header.Add(_xp, 2, 0);
@@ -34,7 +34,7 @@ public sealed class LevelProgressCard : ContentView
             ColumnSpacing = 6,
             ColumnDefinitions = { new(new GridLength(24)), new(GridLength.Star) }
         };
-        boostRow.Add(GrowthVisual.First("pixel_xp_boost.png", 24));
+        boostRow.Add(GrowthVisual.Art("pixel_xp_boost.png", 24));
         _boost.VerticalOptions = LayoutOptions.Center;
         boostRow.Add(_boost, 1, 0);
         _boostRow = new Border
@@ -51,7 +51,7 @@ public sealed class LevelProgressCard : ContentView
             body.Add(actions);
         }
 
-        Content = GrowthVisual.Surface(body, 14);
+        Content = GrowthVisual.Card(body, 14);
     }
 
     /// <summary>Refreshes the card, including the next-title line; hides it when there is no progress.</summary>
@@ -63,8 +63,8 @@ public sealed class LevelProgressCard : ContentView
             return;
         }
         var max = progress.NextLevelXp == 0;
-        _level.Text = L.Profile_Header_Level(GrowthVisual.Quantity(progress.Level));
-        _xp.Text = max ? L.Growth_Controls_Maximum : L.Growth_Controls_Progress(GrowthVisual.Quantity(progress.LevelXp), GrowthVisual.Quantity(progress.NextLevelXp));
+        _level.Text = L.Profile_Header_Level(GrowthVisual.FormatWhole(progress.Level));
+        _xp.Text = max ? L.Growth_Controls_Maximum : L.Growth_Controls_Progress(GrowthVisual.FormatWhole(progress.LevelXp), GrowthVisual.FormatWhole(progress.NextLevelXp));
         _track.Progress = max ? 1 : (double)progress.LevelXp / progress.NextLevelXp;
         _next.Text = GrowthProgressText.NextTitleBrief(progress.Level);
         _boostRow.IsVisible = boost is not null;

@@ -103,8 +103,8 @@ public sealed class MatchClockPanel : Border
                 if (clock is not null && previous is not null && clock.AutomaticMoves > previous.AutomaticMoves
                     && _session.ChessSnapshot is null)
                 {
-                    SocialSoundSession.Play(GameSound.ClockTimeout);
-                    GameInteractionSession.Current?.Announce(L.MatchClock_Timeout);
+                    SocialSoundSession.Play(GameSound.CueClockTimeout);
+                    GameInteractionSession.Current?.Report(L.MatchClock_Timeout);
                 }
             }
             Refresh();
@@ -119,7 +119,7 @@ public sealed class MatchClockPanel : Border
         var visible = Owns && _clock is not null;
         IsVisible = visible && !_quiet;
         if (!visible || _clock is not { } clock) return;
-        if (_session.IsPrivateMatchPaused) { _time.Text = L.MatchClock_Paused; SemanticProperties.SetDescription(_time, _time.Text); return; }
+        if (_session.PrivatePlaySuspended) { _time.Text = L.MatchClock_Paused; SemanticProperties.SetDescription(_time, _time.Text); return; }
         var now = Now;
         if (clock.Control.StartsWith("chess", StringComparison.Ordinal))
         {
@@ -136,8 +136,8 @@ public sealed class MatchClockPanel : Border
         if (remaining is > 0 and <= 10000 && clock.ActivePlayer == _viewer && clock.Deadline != _warned)
         {
             _warned = clock.Deadline;
-            SocialSoundSession.Play(GameSound.ClockWarning);
-            GameInteractionSession.Current?.Announce(L.MatchClock_Warning);
+            SocialSoundSession.Play(GameSound.CueClockWarning);
+            GameInteractionSession.Current?.Report(L.MatchClock_Warning);
         }
         if (remaining is > 0 and <= 5000 && clock.ActivePlayer == _viewer)
         {
@@ -146,7 +146,7 @@ public sealed class MatchClockPanel : Border
             {
                 _tickDeadline = clock.Deadline;
                 _tickSecond = second;
-                SocialSoundSession.Play(GameSound.ClockTick);
+                SocialSoundSession.Play(GameSound.CueClockTick);
             }
         }
         SemanticProperties.SetDescription(_time, _time.Text);

@@ -63,7 +63,7 @@ public sealed class MatchStartOptions : VerticalStackLayout
     public static Button StartButton(string id, Action start)
     {
         var b = GameStyle.Button(L.MatchStart_Play, id, start);
-        ScreenReaderFocus.Focus(b, 600);
+        Services.ScreenReaderFocus.FocusIntent(b, 600);
         return b;
     }
 }

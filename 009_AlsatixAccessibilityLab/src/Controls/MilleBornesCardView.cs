@@ -44,7 +44,7 @@ public sealed class MilleBornesCardView : Grid
         Button.Pressed += (_, _) => Lift(true);
         Button.Released += (_, _) => Lift(false);
         Button.Clicked += (_, _) => { if (!_playable) Shake(); };
-        Add(Button, 0, 0);
+        this.Add(Button, 0, 0);
         Grid.SetRowSpan(Button, 2);
         _halo = new DecorativeGraphicsView { Drawable = new Glow(_paint), Margin = -Halo, Opacity = 0 };
         _chrome = new DecorativeGraphicsView { Drawable = _paint };
@@ -54,20 +54,20 @@ public sealed class MilleBornesCardView : Grid
             BackgroundColor = Color.FromArgb("#0D1008"), Opacity = 0,
             Margin = new Thickness(5, 5, 5, 0), VerticalOptions = LayoutOptions.Start,
             StrokeShape = new RoundRectangle { CornerRadius = 8 } };
-        _name = new Label { FontFamily = GameStyle.AccentFont, FontSize = 13,
+        _name = new Label { FontFamily = GameStyle.Fonts.Heavy, FontSize = 13,
             TextColor = Chrome.NameInk, HorizontalTextAlignment = TextAlignment.Center,
             VerticalTextAlignment = TextAlignment.Center, Margin = new Thickness(4, 3, 4, 6),
             MaxLines = 3, LineBreakMode = LineBreakMode.WordWrap,
             Behaviors = { new LanguageDirectionBehavior() } };
         // Ghost the longest kind name (pitstop) so the label reserve, and through
         // it the art, is identical for every card in every hand.
-        var ghost = new Label { Text = "pitstop", FontFamily = GameStyle.AccentFont, FontSize = 13,
+        var ghost = new Label { Text = "pitstop", FontFamily = GameStyle.Fonts.Heavy, FontSize = 13,
             Opacity = 0, Margin = _name.Margin };
-        Add(_halo, 0, 0); Grid.SetRowSpan(_halo, 2);
-        Add(_chrome, 0, 0); Grid.SetRowSpan(_chrome, 2);
-        Add(_art, 0, 0);
-        Add(_veil, 0, 0);
-        Add(ghost, 0, 1); Add(_name, 0, 1);
+        this.Add(_halo, 0, 0); Grid.SetRowSpan(_halo, 2);
+        this.Add(_chrome, 0, 0); Grid.SetRowSpan(_chrome, 2);
+        this.Add(_art, 0, 0);
+        this.Add(_veil, 0, 0);
+        this.Add(ghost, 0, 1); this.Add(_name, 0, 1);
         // Pass input through and keep the chrome/art out of the accessibility tree:
         // the button owns both.
         foreach (View v in new View[] { _halo, _chrome, _art, _veil, ghost, _name })
@@ -86,7 +86,7 @@ public sealed class MilleBornesCardView : Grid
         if (_kind != kind)
         {
             _kind = kind;
-            _paint.Family = MilleBornesRoadDrawable.Lore(kind);
+            _paint.Family = MilleBornesRoadDrawable.Palette(kind);
             _art.Source = _paint.Family == ' ' ? null
                 : "card_mb_" + kind.ToLowerInvariant() + ".jpg";
             _chrome.Invalidate();

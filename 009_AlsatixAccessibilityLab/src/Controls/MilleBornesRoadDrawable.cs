@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Maui.Graphics;
+using Alsatix.Contracts;
 
 namespace Alsatix.AccessibilityLab.Controls;
 
@@ -135,7 +136,7 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 		foreach (var effect in Effects)
 		{
 			var elapsed = Time - effect.Start;
-			if (elapsed is < 0 or >= effect.Length) continue;
+			if (elapsed < 0 || elapsed >= effect.Length) continue;
 			if (elapsed < effect.Held) state = state with { IsCurrent = player.Seat == effect.Actor };
 			if (effect.Seat != player.Seat) continue;
 			if (effect.Before is { } before && elapsed < effect.Reveal)
@@ -381,11 +382,11 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			else if (effect.Kind == MilleBornesRoadEffectKind.Attack && effect.Seat == seat && elapsed >= effect.Reveal)
 			{
 				var strike = 1 - Span(elapsed, effect.Reveal, effect.Reveal + 0.46);
-				var size = effect.Card == Hazard.ACCIDENT ? 4.6 : 2.8;
+				var size = effect.Card == nameof(MilleBornesCardKind.Accident) ? 4.6 : 2.8;
 				x += (float)(size * strike * strike * Math.Sin((elapsed - effect.Reveal) * 46));
-				if (effect.Card is Hazard.STOP or Hazard.SPEED_LIMIT)
+				if (effect.Card is nameof(MilleBornesCardKind.Stop) or nameof(MilleBornesCardKind.SpeedLimit))
 					turn -= (float)(3.2 * Math.Sin(Span(elapsed, effect.Reveal, effect.Reveal + 0.34) * Math.PI));
-				if (effect.Card == Hazard.ACCIDENT)
+				if (effect.Card == nameof(MilleBornesCardKind.Accident))
 					turn += (float)(4 * strike * Math.Sin((elapsed - effect.Reveal) * 30));
 			}
 			else if (effect.Kind is MilleBornesRoadEffectKind.Land or MilleBornesRoadEffectKind.Remedy && effect.Seat == seat)
@@ -409,10 +410,10 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 		var motion = Motion(p.Seat);
 		var scale = width / 100;
 		var colour = p.Withdrawn ? Color.FromArgb("#686868") : SeatColours[p.Seat % SeatColours.Length];
-		var flat = p.Hazard == Hazard.FLAT_TIRE;
-		var crashed = p.Hazard == Hazard.ACCIDENT;
-		var dry = p.Hazard == Hazard.OUT_OF_GAS;
-		var stopped = p.Hazard == Hazard.STOP;
+		var flat = p.Hazard == nameof(MilleBornesCardKind.FlatTire);
+		var crashed = p.Hazard == nameof(MilleBornesCardKind.Accident);
+		var dry = p.Hazard == nameof(MilleBornesCardKind.OutOfFuel);
+		var stopped = p.Hazard == nameof(MilleBornesCardKind.Stop);
 		c.SaveState();
 		c.Translate(x + motion.X, ground + motion.Y);
 		if (p.Withdrawn) c.Alpha = 0.62f;
@@ -516,13 +517,13 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 		var motion = Motion(p.Seat);
 		x += motion.X;
 		string? waiting = Pending is not null && Pending.Value.Seat == p.Seat &&
-			Pending.Value.Card != p.Hazard && (Pending.Value.Card != Hazard.SPEED_LIMIT || !p.SpeedLimited) ? Pending.Value.Card : null;
+			Pending.Value.Card != p.Hazard && (Pending.Value.Card != nameof(MilleBornesCardKind.SpeedLimit) || !p.SpeedLimited) ? Pending.Value.Card : null;
 		var answering = waiting is null ? null : Effects.FirstOrDefault(e => e.Kind == MilleBornesRoadEffectKind.Attack && e.Seat == p.Seat &&
 			e.Card == waiting && Time >= e.Start && Time - e.Start < e.Length);
 		if (answering is not null && Time - answering.Start < answering.Reveal) waiting = null;
-		var playedYellow = p.Hazard != null || waiting != null && waiting != Hazard.SPEED_LIMIT;
-		var barriers = (playedYellow ? 1 : 0) + (p.SpeedLimited || waiting == Hazard.SPEED_LIMIT ? 1 : 0);
-		if (p.Hazard == Hazard.ACCIDENT)
+		var playedYellow = p.Hazard != null || waiting != null && waiting != nameof(MilleBornesCardKind.SpeedLimit);
+		var barriers = (playedYellow ? 1 : 0) + (p.SpeedLimited || waiting == nameof(MilleBornesCardKind.SpeedLimit) ? 1 : 0);
+		if (p.Hazard == nameof(MilleBornesCardKind.Accident))
 			Scorch(c, x - width * 0.32f, ground - width * 0.44f, width * 0.07f);
 		if (p.Hazard is { } yellow)
 		{
@@ -538,11 +539,11 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 				var slot = playedYellow ? Anchor(g, lane, x, ground, width, 0, 1) : Anchor(g, lane, x, ground, width, 1, 2);
 				place.X = slot.X + (place.X - slot.X) * resting;
 			}
-			Mark(c, Hazard.SPEED_LIMIT, place.X, place.Y, place.Size * (float)Arrives(p.Seat, Hazard.SPEED_LIMIT), Red);
+			Mark(c, nameof(MilleBornesCardKind.SpeedLimit), place.X, place.Y, place.Size * (float)Arrives(p.Seat, nameof(MilleBornesCardKind.SpeedLimit)), Red);
 		}
 		if (waiting is not null)
 		{
-			var wait = Anchor(g, lane, x, ground, width, waiting == Hazard.SPEED_LIMIT ? barriers - 1 : 0, barriers);
+			var wait = Anchor(g, lane, x, ground, width, waiting == nameof(MilleBornesCardKind.SpeedLimit) ? barriers - 1 : 0, barriers);
 			var (cx, cy, r) = wait;
 			var size = r * WaitingWidth;
 			var tilt = WaitingTurn;
@@ -566,14 +567,14 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 		{
 			var elapsed = Time - effect.Start;
 			if (effect.Seat != seat || elapsed < 0 || elapsed >= effect.Length ||
-				effect.Card is Hazard.SPEED_LIMIT or Remedy.END_OF_LIMIT) continue;
+				effect.Card is nameof(MilleBornesCardKind.SpeedLimit) or nameof(MilleBornesCardKind.EndOfLimit)) continue;
 			if (playedYellow &&
 				(effect.Kind == MilleBornesRoadEffectKind.Attack && elapsed >= effect.Reveal ||
 				effect.Kind == MilleBornesRoadEffectKind.Land && !effect.Waited))
 				return (float)Arrive(Span(elapsed, effect.Reveal, effect.Reveal + 0.22));
 			if (!playedYellow && effect.Kind is MilleBornesRoadEffectKind.Land or MilleBornesRoadEffectKind.Remedy)
 			{
-				if (effect.Before?.Hazard is null && effect.Turned is null or Hazard.SPEED_LIMIT) continue;
+				if (effect.Before?.Hazard is null && effect.Turned is null or nameof(MilleBornesCardKind.SpeedLimit)) continue;
 				return (float)Arrive(Span(elapsed, effect.Reveal + 0.06, effect.Reveal + 0.4));
 			}
 		}
@@ -610,7 +611,7 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 		c.FillColor = colour.WithAlpha(alpha);
 		c.FillCircle(x, y, size);
 		c.FillColor = Cream.WithAlpha(alpha);
-		c.FillCircle(x, y, size * (card is Hazard.SPEED_LIMIT or Remedy.END_OF_LIMIT ? 0.72f : 0.8f));
+		c.FillCircle(x, y, size * (card is nameof(MilleBornesCardKind.SpeedLimit) or nameof(MilleBornesCardKind.EndOfLimit) ? 0.72f : 0.8f));
 		Sign(c, card, x, y, size * 1.34f, Ink.WithAlpha(alpha), colour.WithAlpha(alpha), Cream.WithAlpha(alpha));
 	}
 
@@ -642,10 +643,10 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 
 	internal static char Palette(string card) => card switch
 	{
-		Hazard.STOP or Hazard.SPEED_LIMIT or Hazard.OUT_OF_GAS or Hazard.FLAT_TIRE or Hazard.ACCIDENT => 'h',
-		Remedy.GO or Remedy.GASOLINE or Remedy.END_OF_LIMIT or Remedy.SPARE_WHEEL or Remedy.REPAIR => 'r',
-		Safety.DRIVING_ACE or Safety.RIGHT_OF_WAY or Safety.EXTRA_TANK or Safety.PUNCTURE_PROOF => 's',
-		_ => card.StartsWith(Distance.PREFIX, StringComparison.Ordinal) ? 'd' : ' '
+		nameof(MilleBornesCardKind.Stop) or nameof(MilleBornesCardKind.SpeedLimit) or nameof(MilleBornesCardKind.OutOfFuel) or nameof(MilleBornesCardKind.FlatTire) or nameof(MilleBornesCardKind.Accident) => 'h',
+		nameof(MilleBornesCardKind.Roll) or nameof(MilleBornesCardKind.Fuel) or nameof(MilleBornesCardKind.EndOfLimit) or nameof(MilleBornesCardKind.SpareTire) or nameof(MilleBornesCardKind.Repairs) => 'r',
+		nameof(MilleBornesCardKind.DrivingAce) or nameof(MilleBornesCardKind.RightOfWay) or nameof(MilleBornesCardKind.ExtraTank) or nameof(MilleBornesCardKind.PunctureProof) => 's',
+		_ => card.StartsWith("Distance", StringComparison.Ordinal) ? 'd' : ' '
 	};
 
 	private static void Sign(ICanvas c, string card, float x, float y, float size, Color colour, Color ground, Color cream)
@@ -654,26 +655,26 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 		c.StrokeLineCap = LineCap.Round;
 		switch (card)
 		{
-		case Hazard.STOP or Remedy.GO:
+		case nameof(MilleBornesCardKind.Stop) or nameof(MilleBornesCardKind.Roll):
 			c.FillColor = colour;
 			c.FillRoundedRectangle(x - half * 0.42f, y - half * 0.98f, half * 0.84f, half * 1.96f, half * 0.3f);
 			for (int slot = -1; slot <= 1; slot++)
 			{
-				var lit = card == Hazard.STOP ? slot == -1 : slot == 1;
-				c.FillColor = lit ? (card == Hazard.STOP ? Color.FromArgb("#fff4de") : Color.FromArgb("#9fd0ff")).WithAlpha(colour.Alpha) : cream.WithAlpha(0.3f * colour.Alpha);
+				var lit = card == nameof(MilleBornesCardKind.Stop) ? slot == -1 : slot == 1;
+				c.FillColor = lit ? (card == nameof(MilleBornesCardKind.Stop) ? Color.FromArgb("#fff4de") : Color.FromArgb("#9fd0ff")).WithAlpha(colour.Alpha) : cream.WithAlpha(0.3f * colour.Alpha);
 				c.FillCircle(x, y + slot * half * 0.6f, half * (lit ? 0.27f : 0.2f));
 			}
 			break;
-		case Hazard.SPEED_LIMIT or Remedy.END_OF_LIMIT:
-			Score(c, 50, x, y + half * 0.42f, half * 0.84f, half * 1.16f, card == Remedy.END_OF_LIMIT ? colour.WithAlpha(0.5f * colour.Alpha) : colour);
-			if (card == Remedy.END_OF_LIMIT)
+		case nameof(MilleBornesCardKind.SpeedLimit) or nameof(MilleBornesCardKind.EndOfLimit):
+			Score(c, 50, x, y + half * 0.42f, half * 0.84f, half * 1.16f, card == nameof(MilleBornesCardKind.EndOfLimit) ? colour.WithAlpha(0.5f * colour.Alpha) : colour);
+			if (card == nameof(MilleBornesCardKind.EndOfLimit))
 			{
 				c.StrokeColor = colour;
 				c.StrokeSize = Math.Max(1.3f, half * 0.2f);
 				c.DrawLine(x - half * 0.62f, y + half * 0.62f, x + half * 0.62f, y - half * 0.62f);
 			}
 			break;
-		case Remedy.GASOLINE or Hazard.OUT_OF_GAS or Safety.EXTRA_TANK:
+		case nameof(MilleBornesCardKind.Fuel) or nameof(MilleBornesCardKind.OutOfFuel) or nameof(MilleBornesCardKind.ExtraTank):
 			var lift = new PathF();
 			lift.MoveTo(x, y - half * 0.96f);
 			lift.CurveTo(x + half * 0.22f, y - half * 0.58f, x + half * 0.7f, y - half * 0.06f, x + half * 0.7f, y + half * 0.3f);
@@ -681,7 +682,7 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			lift.CurveTo(x - half * 0.38f, y + half * 0.96f, x - half * 0.7f, y + half * 0.72f, x - half * 0.7f, y + half * 0.3f);
 			lift.CurveTo(x - half * 0.7f, y - half * 0.06f, x - half * 0.22f, y - half * 0.58f, x, y - half * 0.96f);
 			lift.Close();
-			if (card == Hazard.OUT_OF_GAS)
+			if (card == nameof(MilleBornesCardKind.OutOfFuel))
 			{
 				c.StrokeColor = colour;
 				c.StrokeSize = Math.Max(1.3f, half * 0.22f);
@@ -693,25 +694,25 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			{
 				c.FillColor = colour;
 				c.FillPath(lift);
-				c.FillColor = (card == Remedy.GASOLINE ? Amber : cream).WithAlpha(colour.Alpha);
+				c.FillColor = (card == nameof(MilleBornesCardKind.Fuel) ? Amber : cream).WithAlpha(colour.Alpha);
 				c.FillCircle(x - half * 0.08f, y + half * 0.34f, half * 0.3f);
 			}
 			break;
-		case Safety.PUNCTURE_PROOF or Remedy.SPARE_WHEEL or Hazard.FLAT_TIRE:
+		case nameof(MilleBornesCardKind.PunctureProof) or nameof(MilleBornesCardKind.SpareTire) or nameof(MilleBornesCardKind.FlatTire):
 			c.FillColor = colour;
 			c.FillCircle(x, y, half * 0.96f);
 			c.FillColor = cream;
 			c.FillCircle(x, y, half * 0.46f);
 			c.FillColor = colour;
 			c.FillCircle(x, y, half * 0.17f);
-			if (card != Hazard.FLAT_TIRE) break;
+			if (card != nameof(MilleBornesCardKind.FlatTire)) break;
 			c.FillColor = cream;
 			c.FillRectangle(x - half, y + half * 0.64f, half * 2, half * 0.5f);
 			c.StrokeColor = ground;
 			c.StrokeSize = Math.Max(1.3f, half * 0.24f);
 			c.DrawLine(x - half * 0.8f, y + half * 0.8f, x + half * 0.8f, y + half * 0.8f);
 			break;
-		case Hazard.ACCIDENT:
+		case nameof(MilleBornesCardKind.Accident):
 		{
 			var star = new PathF();
 			for (var angle = 0; angle < 16; angle++)
@@ -728,7 +729,7 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			c.FillCircle(x, y, half * 0.34f);
 			break;
 		}
-		case Remedy.REPAIR:
+		case nameof(MilleBornesCardKind.Repairs):
 			c.StrokeColor = colour;
 			c.StrokeSize = Math.Max(1.6f, half * 0.34f);
 			c.DrawLine(x - half * 0.42f, y + half * 0.42f, x + half * 0.34f, y - half * 0.34f);
@@ -742,7 +743,7 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			c.StrokeLineCap = LineCap.Butt;
 			c.DrawLine(x + half * 0.5f, y - half * 0.5f, x + half * 0.96f, y - half * 0.96f);
 			break;
-		case Safety.RIGHT_OF_WAY:
+		case nameof(MilleBornesCardKind.RightOfWay):
 		{
 			var diamond = new PathF();
 			diamond.MoveTo(x, y - half);
@@ -762,7 +763,7 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			c.FillPath(rim);
 			break;
 		}
-		case Safety.DRIVING_ACE:
+		case nameof(MilleBornesCardKind.DrivingAce):
 			c.StrokeColor = colour;
 			c.StrokeSize = Math.Max(1.4f, half * 0.3f);
 			c.DrawCircle(x, y, half * 0.8f);
@@ -773,7 +774,7 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			c.FillCircle(x, y - half * 0.02f, half * 0.26f);
 			break;
 		default:
-			if (card.StartsWith(Distance.PREFIX, StringComparison.Ordinal) &&
+			if (card.StartsWith("Distance", StringComparison.Ordinal) &&
 				int.TryParse(card.AsSpan(8), out var distance))
 				Score(c, distance, x, y + half * 0.44f, half * 0.88f, half * 1.8f, colour);
 			break;
@@ -829,7 +830,7 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			}
 			break;
 		case MilleBornesRoadEffectKind.Go:
-			Badge(c, elapsed < effect.Reveal ? Hazard.STOP : Remedy.GO, cx, cy, scale, (float)(1 - Span(elapsed, 0.56, 0.76)));
+			Badge(c, elapsed < effect.Reveal ? nameof(MilleBornesCardKind.Stop) : nameof(MilleBornesCardKind.Roll), cx, cy, scale, (float)(1 - Span(elapsed, 0.56, 0.76)));
 			if (elapsed >= effect.Reveal)
 			{
 				Ripple(c, x, hand, size * (0.3f + 0.5f * (float)Arrive(Span(elapsed, effect.Reveal, effect.Reveal + 0.42))),
@@ -872,17 +873,17 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 			c.FillColor = Red.WithAlpha((float)(1 - impact) * 0.26f);
 			c.FillRectangle(g.Inner.X, row.Top, g.Inner.Width, row.Height);
 			Ripple(c, x, hand, size * (0.3f + 0.5f * (float)Arrive(impact)), Cream, (float)(1 - impact) * 0.9f, 3);
-			if (effect.Card is Hazard.ACCIDENT or Hazard.FLAT_TIRE)
-				Burst(c, x - size * (effect.Card == Hazard.ACCIDENT ? 0.46f : 0.3f),
-					ground - (effect.Card == Hazard.ACCIDENT ? size * 0.26f : 3), impact, 9, size * 0.42f,
+			if (effect.Card is nameof(MilleBornesCardKind.Accident) or nameof(MilleBornesCardKind.FlatTire))
+				Burst(c, x - size * (effect.Card == nameof(MilleBornesCardKind.Accident) ? 0.46f : 0.3f),
+					ground - (effect.Card == nameof(MilleBornesCardKind.Accident) ? size * 0.26f : 3), impact, 9, size * 0.42f,
 					effect.Seat * 17 + 3, [Amber, Colors.White, Color.FromArgb("#f97316")]);
-			if (effect.Card == Hazard.ACCIDENT)
+			if (effect.Card == nameof(MilleBornesCardKind.Accident))
 				Scorch(c, x - size * 0.3f, ground - size * 0.46f - 8 * (float)impact, size * 0.1f * (1 + (float)impact * 0.5f), (float)(1 - impact) * 0.7f);
 			break;
 		}
 		case MilleBornesRoadEffectKind.Land:
 		{
-			var limiting = effect.Card == Hazard.SPEED_LIMIT;
+			var limiting = effect.Card == nameof(MilleBornesCardKind.SpeedLimit);
 			var barriers = (position.State.Hazard is not null ? 1 : 0) + (position.State.SpeedLimited ? 1 : 0);
 			var place = Anchor(g, row, x, ground, size, limiting ? Math.Max(0, barriers - 1) : 0, Math.Max(1, barriers));
 			c.StrokeColor = Cream.WithAlpha((float)(1 - Span(elapsed, 0, 0.36)) * 0.9f);
@@ -906,9 +907,9 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 				var swept = effect.Before;
 				if (swept is not null && absorbed < 1)
 				{
-					var card = effect.Card == Remedy.END_OF_LIMIT ? Hazard.SPEED_LIMIT : swept.Hazard;
+					var card = effect.Card == nameof(MilleBornesCardKind.EndOfLimit) ? nameof(MilleBornesCardKind.SpeedLimit) : swept.Hazard;
 					var barriers = (swept.Hazard is not null ? 1 : 0) + (swept.SpeedLimited ? 1 : 0);
-					var place = Anchor(g, row, x, ground, size, card == Hazard.SPEED_LIMIT ? Math.Max(0, barriers - 1) : 0, Math.Max(1, barriers));
+					var place = Anchor(g, row, x, ground, size, card == nameof(MilleBornesCardKind.SpeedLimit) ? Math.Max(0, barriers - 1) : 0, Math.Max(1, barriers));
 					if (card is not null) Mark(c, card, place.X, place.Y - 13 * (float)Arrive(absorbed), place.Size * (1 + 0.25f * (float)absorbed), Red, (float)(1 - absorbed));
 				}
 				Burst(c, x, hand, absorbed, 7, size * 0.5f, effect.Seat * 13 + 1, [Color.FromArgb("#fef3c7"), Colors.White], true);
@@ -948,12 +949,12 @@ internal sealed class MilleBornesRoadDrawable : IDrawable
 				if (effect.Before is { SpeedLimited: true } && !position.State.SpeedLimited && elapsed >= effect.Reveal)
 				{
 					var limit = Anchor(g, row, x, ground, size, swept - 1, swept);
-					Mark(c, Hazard.SPEED_LIMIT, limit.X, limit.Y, limit.Size * (1 + 0.6f * cleared), Red, 1 - cleared);
+					Mark(c, nameof(MilleBornesCardKind.SpeedLimit), limit.X, limit.Y, limit.Size * (1 + 0.6f * cleared), Red, 1 - cleared);
 				}
 				if (effect.Turned is { } displaced)
 				{
 					var settled = (position.State.Hazard != null ? 1 : 0) + (position.State.SpeedLimited ? 1 : 0) + 1;
-					var dock = Anchor(g, row, x, ground, size, displaced == Hazard.SPEED_LIMIT ? settled - 1 : 0, settled);
+					var dock = Anchor(g, row, x, ground, size, displaced == nameof(MilleBornesCardKind.SpeedLimit) ? settled - 1 : 0, settled);
 					Badge(c, displaced, dock.X, dock.Y, dock.Size * WaitingWidth * (1 + 0.6f * cleared), 1 - cleared, WaitingTurn - 30 * cleared);
 				}
 			}

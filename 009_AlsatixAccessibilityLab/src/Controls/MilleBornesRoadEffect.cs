@@ -1,6 +1,8 @@
 using System;
 
 namespace Alsatix.AccessibilityLab.Controls {
+internal enum MilleBornesRoadEffectKind { Drive, Go, Attack, Land, Remedy, Safety }
+
 /// <summary>One animated game action</summary>
 /// <param name="Kind">Kind of effect</param>
 /// <param name="Card">Played card</param>

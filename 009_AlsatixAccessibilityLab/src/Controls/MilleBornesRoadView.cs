@@ -89,8 +89,8 @@ public sealed class MilleBornesRoadView : GraphicsView
                 var current = players.First(p => p.Seat == old.Seat);
                 if (current.Hazard is { } hazard && hazard != old.Hazard && !Has(old.Seat, hazard))
                     local.Add((old.Seat, hazard));
-                if (current.SpeedLimited && !old.SpeedLimited && !Has(old.Seat, Cards.SpeedLimit))
-                    local.Add((old.Seat, Cards.SpeedLimit));
+                if (current.SpeedLimited && !old.SpeedLimited && !Has(old.Seat, nameof(MilleBornesCardKind.SpeedLimit)))
+                    local.Add((old.Seat, nameof(MilleBornesCardKind.SpeedLimit)));
             }
         _quiet = false;
         var prior = _art.Players.Count;
@@ -109,7 +109,7 @@ public sealed class MilleBornesRoadView : GraphicsView
                 seat,
                 seat,
                 _art.Time,
-                MilleBornesRoadEffect.Length(MilleBornesRoadEffectKind.Land, 0, false),
+                MilleBornesRoadEffect.Duration(MilleBornesRoadEffectKind.Land, 0, false),
                 0,
                 0,
                 null,
@@ -132,7 +132,7 @@ public sealed class MilleBornesRoadView : GraphicsView
     {
         if (sequence <= _sequence) return Task.CompletedTask;
         _sequence = sequence;
-        var effect = Effect(actorSeat, targetSeat, kind ?? Cards.Bravo, distanceBefore, distanceAfter);
+        var effect = Effect(actorSeat, targetSeat, kind ?? "", distanceBefore, distanceAfter);
         if (effect is null || reduceMotion || Handler is null || cancellationToken.IsCancellationRequested)
         {
             Invalidate();
@@ -180,7 +180,7 @@ public sealed class MilleBornesRoadView : GraphicsView
         };
         var current = After(actor);
         if (current is null) return null;
-        switch (MilleBornesRoadDrawable.Role(card))
+        switch (MilleBornesRoadDrawable.Palette(card))
         {
             case 'd':
                 if (after <= from) return null;
@@ -190,18 +190,18 @@ public sealed class MilleBornesRoadView : GraphicsView
                 if (to is not int substantiveSeat || After(substantiveSeat) is not { } victim) return null;
                 var before = Before(substantiveSeat, ref scene) ?? victim with
                 {
-                    Hazard = card == Cards.SpeedLimit ? victim.Hazard : null,
-                    SpeedLimited = card != Cards.SpeedLimit && victim.SpeedLimited,
+                    Hazard = card == nameof(MilleBornesCardKind.SpeedLimit) ? victim.Hazard : null,
+                    SpeedLimited = card != nameof(MilleBornesCardKind.SpeedLimit) && victim.SpeedLimited,
                 };
                 return Effect(MilleBornesRoadEffectKind.Attack, substantiveSeat, before, ref scene);
             case 'r':
             {
                 var removed = Before(actor, ref scene);
                 var substantive = removed is not null;
-                if (card == Cards.Go)
+                if (card == nameof(MilleBornesCardKind.Roll))
                 {
                     var end = removed is not null
-                        && removed.Hazard == Cards.RedLight && current.Hazard is null;
+                        && removed.Hazard == nameof(MilleBornesCardKind.Stop) && current.Hazard is null;
                     var start = removed?.Hazard is null
                         && current.Hazard is null && current.Distance == 0 && !_started.Contains(actor);
                     if (!end && !start) return null;
@@ -212,10 +212,10 @@ public sealed class MilleBornesRoadView : GraphicsView
                 {
                     substantive = card switch
                     {
-                        Cards.Repaired => removed.Hazard == Cards.Accident && current.Hazard != Cards.Accident,
-                        Cards.Fuel => removed.Hazard == Cards.OutOfFuel && current.Hazard != Cards.OutOfFuel,
-                        Cards.Spare => removed.Hazard == Cards.FlatTire && current.Hazard != Cards.FlatTire,
-                        Cards.EndOfLimit => removed.SpeedLimited && !current.SpeedLimited,
+                        nameof(MilleBornesCardKind.Repairs) => removed.Hazard == nameof(MilleBornesCardKind.Accident) && current.Hazard != nameof(MilleBornesCardKind.Accident),
+                        nameof(MilleBornesCardKind.Fuel) => removed.Hazard == nameof(MilleBornesCardKind.OutOfFuel) && current.Hazard != nameof(MilleBornesCardKind.OutOfFuel),
+                        nameof(MilleBornesCardKind.SpareTire) => removed.Hazard == nameof(MilleBornesCardKind.FlatTire) && current.Hazard != nameof(MilleBornesCardKind.FlatTire),
+                        nameof(MilleBornesCardKind.EndOfLimit) => removed.SpeedLimited && !current.SpeedLimited,
                         _ => false,
                     };
                 }
@@ -229,11 +229,9 @@ public sealed class MilleBornesRoadView : GraphicsView
                 string? turned = _answered is { Seat: var answeredSeat, Card: var attack }
                     && answeredSeat == actor && _art.Pending is null
                     && Environment.TickCount64 - _answeredAt < 400
-                    && current.Hazard != attack && (attack != Cards.SpeedLimit || !current.SpeedLimited)
+                    && current.Hazard != attack && (attack != nameof(MilleBornesCardKind.SpeedLimit) || !current.SpeedLimited)
                     ? attack : null;
-                var safetyEffect = Effect(MilleBornesRoadEffectKind.Safety, actor, safeActor, ref scene).Copy();
-                safetyEffect.Turned = turned;
-                return safetyEffect;
+                return Effect(MilleBornesRoadEffectKind.Safety, actor, safeActor, ref scene) with { Turned = turned };
             default:
                 return null;
         }
@@ -242,7 +240,7 @@ public sealed class MilleBornesRoadView : GraphicsView
     private MilleBornesRoadEffect Effect(
         MilleBornesRoadEffectKind kind, int seat, MilleBornesRoadPlayer? before, ref Scene scene, bool winner = false) =>
         new(kind, scene.Card, scene.Actor, seat, scene.Now,
-            MilleBornesRoadEffect.Length(kind, scene.To - scene.From, winner), scene.From, scene.To, before);
+            MilleBornesRoadEffect.Duration(kind, scene.To - scene.From, winner), scene.From, scene.To, before);
 
     private bool Has(int seat, string card)
     {

@@ -39,7 +39,7 @@ public sealed class OnlineStrip : ContentView
             var person = people[index];
 
             if (!_views.TryGetValue(person.Id, out var item)) {
-                var avatar = Pages.GrowthVisual.Avatar(person.Avatar, 52);
+                var avatar = Pages.GrowthVisual.Art(person.Avatar, 52);
 
                 var ring = new Border {
                     Content = avatar,
@@ -86,8 +86,8 @@ public sealed class OnlineStrip : ContentView
             item.Name.Text = person.Name;
             item.State.Text = person.State;
 
-            if (person.Tone == FriendTone.Presence)
-                item.State.SetAppThemeColor(Label.TextColorProperty, Color.FromArgb(AppTheme.GameAccent()), GameStyle.Gold);
+            if (person.Tone == FriendTone.Playing)
+                item.State.SetAppThemeColor(Label.TextColorProperty, Color.FromArgb(GameTheme.AccentHex), GameStyle.Gold);
             else
                 GameStyle.BindColor(item.State, Label.TextColorProperty, GameStyle.Teal);
         }

@@ -3,6 +3,8 @@ using Alsatix.Contracts;
 using Alsatix.Presentation.Services;
 using System.Linq;
 using static Alsatix.Localization.L;
+using Microsoft.Maui.Controls.Shapes;
+using Microsoft.Maui.Layouts;
 
 namespace Alsatix.AccessibilityLab.Controls;
 
@@ -11,21 +13,21 @@ public sealed class PlayerProfileHeader : ContentView
 {
     readonly Button _copy;
     private readonly Image _wall = new() { HeightRequest = 145, Aspect = Aspect.AspectFit, HorizontalOptions = LayoutOptions.Fill };
-    private readonly Image _avatar = Pages.GrowthVisual.A(GrowthArt.Room, 100);
-    private readonly Image _frame = Pages.GrowthVisual.A(GrowthArt.Crown, 112);
+    private readonly Image _avatar = Pages.GrowthVisual.Art(AvatarCatalog.DefaultArt, 100);
+    private readonly Image _frame = Pages.GrowthVisual.Art(AlsatixAssets.Growth.ProfileFrameArt, 112);
     private readonly Border _identityCard = new() { Padding = 12, StrokeThickness = 0,
         StrokeShape = new RoundRectangle { CornerRadius = 18 } };
-    private readonly Label _name = Pages.GrowthVisual.A(AppText.Empty, 24, null, true);
-    private readonly Image _rocketCard = Pages.GrowthVisual.A(GrowthArt.RocketCard, 200);
-    private readonly Label _rocketTitle = Pages.GrowthVisual.A(AppText.Empty, 17, GameStyle.Gold);
-    private readonly Label _title = Pages.GrowthVisual.A(AppText.Empty, 17, null, true);
-    private readonly Label _tournament = Pages.GrowthVisual.A(AppText.Empty, 17, GameStyle.Gold, true);
-    private readonly Label _level = Pages.GrowthVisual.A(AppText.Empty, 16);
-    private readonly Label _country = Pages.GrowthVisual.A(AppText.Empty, 15, GameStyle.Muted);
-    private readonly Label _gender = Pages.GrowthVisual.A(AppText.Empty, 15, GameStyle.Muted);
-    private readonly Label _bio = Pages.GrowthVisual.A(AppText.Empty, 15, GameStyle.Muted);
-    private readonly Label _number = Pages.GrowthVisual.A(AppText.Empty, 15, GameStyle.Muted);
-    private readonly Label _featured = Pages.GrowthVisual.A(AppText.Empty, 16);
+    private readonly Label _name = Pages.GrowthVisual.Text(AppText.Empty, 24, null, true);
+    private readonly Image _rocketCard = Pages.GrowthVisual.Art(GrowthArt.RocketCard, 200);
+    private readonly Label _rocketTitle = Pages.GrowthVisual.Text(AppText.Empty, 17, GameStyle.Gold);
+    private readonly Label _title = Pages.GrowthVisual.Text(AppText.Empty, 17, null, true);
+    private readonly Label _tournament = Pages.GrowthVisual.Text(AppText.Empty, 17, GameStyle.Gold, true);
+    private readonly Label _level = Pages.GrowthVisual.Text(AppText.Empty, 16);
+    private readonly Label _country = Pages.GrowthVisual.Text(AppText.Empty, 15, GameStyle.Muted);
+    private readonly Label _gender = Pages.GrowthVisual.Text(AppText.Empty, 15, GameStyle.Muted);
+    private readonly Label _bio = Pages.GrowthVisual.Text(AppText.Empty, 15, GameStyle.Muted);
+    private readonly Label _number = Pages.GrowthVisual.Text(AppText.Empty, 15, GameStyle.Muted);
+    private readonly Label _featured = Pages.GrowthVisual.Text(AppText.Empty, 16);
     readonly View _numberRow;
     readonly Border _countryChip;
     readonly Border _genderChip;
@@ -68,14 +70,14 @@ public sealed class PlayerProfileHeader : ContentView
         layout.Add( numberRow );
         layout.Add(_bio );layout.Add(_featured);
         _gender.AutomationId = "Profile.Gender";
-        Content = Pages.GrowthVisual.A(layout, 16);
+        Content = Pages.GrowthVisual.Card(layout, 16);
         Update(null);
     }
 
     private static Border Chip(Label label)
     {
         label.FontSize = 15;
-        label.FontFamily = GameStyle.BodyFont;
+        label.FontFamily = GameStyle.Fonts.Text;
         GameStyle.BindColor( label, Label.TextColorProperty, GameStyle.Ink );
         var chip = new Border { Content = label, Padding = new Thickness(12, 5),
             Margin = new Thickness(4, 3), StrokeThickness = 0 };
@@ -93,10 +95,10 @@ public sealed class PlayerProfileHeader : ContentView
         var catalog = profile.Cosmetics?.Select(CosmeticCatalog.Find)
             .FirstOrDefault(style => style?.Category == GrowthArt.Wallpaper);
         _wall.IsVisible = catalog != null; _wall.Source = catalog == null ? null :
-            GrowthArt.WallpaperId + catalog.Id + GrowthArt.Png;
-        _avatar.Source = Pages.GrowthVisual.A(profile.AvatarId);
+            AlsatixAssets.Growth.AssetPrefix + catalog.Id + AlsatixAssets.Growth.ArtExtension;
+        _avatar.Source = Pages.GrowthVisual.AvatarArt(profile.AvatarId);
         _frame.IsVisible = !string.IsNullOrEmpty(profile.FrameId);
-        if (_frame.IsVisible) _frame.Source = Pages.GrowthVisual.A(profile.FrameId!, GrowthArt.Gold);
+        if (_frame.IsVisible) _frame.Source = Pages.GrowthVisual.PurchaseArt(profile.FrameId!, GrowthArt.Gold);
         _name.Text = profile.DisplayName;
         var tournament = profile.TournamentAwards?.FirstOrDefault(title => title.Selected &&
             title.ExpiresAt > DateTimeOffset.UtcNow);
@@ -133,7 +135,7 @@ public sealed class PlayerProfileHeader : ContentView
         _number.Text = PublicPlayerNumber.Format(profile.PublicNumber);
         SemanticProperties.SetDescription(_number, Profile_Header_Number(PublicPlayerNumber.Spoken(profile.PublicNumber)));
         SemanticProperties.SetDescription(_copy, Profile_Header_CopyPlayer(profile.DisplayName));
-        _featured.Text = string.Join(GrowthArt.After, ProfileCustomization.Featured(profile).Select(badge => ProfileBadgeText.Localize(badge).Name));
+        _featured.Text = string.Join(Common_ListSeparator, ProfileCustomization.Featured(profile).Select(badge => ProfileBadgeText.Localize(badge).Name));
         _featured.IsVisible = !string.IsNullOrWhiteSpace(_featured.Text);
     }
 

@@ -139,7 +139,7 @@ public sealed class PlayerSeatView : Border
             Content = _body;
         }
         // Registered after the content exists.
-        Alsatix.AccessibilityLab.Services.WindowsKeyboardRegions.Attach(this, _name);
+        Alsatix.AccessibilityLab.Services.WindowsKeyboardRegions.AddFocusAnchor(this, _name);
     }
 
     public void SetAccessory(View view)

@@ -30,7 +30,7 @@ public sealed class PlayingCardView : Grid
         _selection.HorizontalTextAlignment=TextAlignment.Center;_selection.MinimumHeightRequest=24;_selection.InputTransparent=true;
         Microsoft.Maui.Controls.AutomationProperties.SetIsInAccessibleTree(_selection,false);
         if(compact){_selection.IsVisible=false;return;}
-        Add(_selection,0,1);
+        this.Add(_selection,0,1);
     }
 
     public void SetCardWidth(double width, double minimum = 72, double maximum = 108)

@@ -30,7 +30,7 @@ public sealed class PrivateMatchSessionPanel:ContentView
             return element as Page;
         }
         var dialogs=new PanelDialogs(OwningPage);
-        _model=new PrivateTableViewModel(OnlineServices.Current,dialogs,null,null,invokeOnMainThread:action=>MainThread.BeginInvokeOnMainThread(action),activeSessionRetryInterval:TimeSpan.FromSeconds(5),matchIntegrationAssemblyQualifiedGameType:GameAssets.IntegrationTypeName(GameKind.Scopa),communication.GameMatchId??communication.Binding.MatchId);
+        _model=new PrivateTableViewModel(OnlineServices.Current,dialogs,null,null,dispatch:action=>MainThread.BeginInvokeOnMainThread(action),pollInterval:TimeSpan.FromSeconds(5),matchId:communication.GameMatchId??communication.Binding.MatchId);
         _model.AnnouncementRequested+=announcement=>communication.AnnounceSession(announcement);
         _body.Add(GameStyle.SectionTitle(L.Table_Session_Title,17));
         _body.Add(_state);_body.Add(_policy);
@@ -38,7 +38,7 @@ public sealed class PrivateMatchSessionPanel:ContentView
         _approve=Action(L.Table_Session_Approve,"private-table-session-approve",()=>_model.SessionActionAsync("ApprovePause"));
         _resume=Action(L.Table_Session_Resume,"private-table-session-resume",()=>_model.SessionActionAsync("Resume"));
         _reclaim=Action(L.Table_Session_Reclaim,"private-table-session-reclaim",()=>_model.SessionActionAsync("Reclaim"));
-        _lobby=Action(L.Table_Session_Open,"private-table-session-open",async()=>{if(_model.Table is not {} table||OwningPage() is not {} page)return;TableVoiceService.Announce(table.TableId);await page.Navigation.PushAsync(new Pages.PrivateTablePage(table.TableId,isHost:table.Status==NinetyNineRealtime.ReadyStatus));});
+        _lobby=Action(L.Table_Session_Open,"private-table-session-open",async()=>{if(_model.Table is not {} table||OwningPage() is not {} page)return;TableVoiceService.PrepareHandoff(table.TableId);await page.Navigation.PushAsync(new Pages.PrivateTablePage(table.TableId));});
         _retry=Action(L.Table_Session_Check,"private-table-session-retry",_model.RetrySessionAsync);
         _body.IsVisible=false;Content=_body;
         _model.PropertyChanged+=(_,_)=>Refresh();

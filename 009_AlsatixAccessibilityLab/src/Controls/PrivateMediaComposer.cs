@@ -4,6 +4,7 @@ using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
+using Alsatix.Presentation;
 
 namespace Alsatix.AccessibilityLab.Controls;
 
@@ -36,7 +37,7 @@ public sealed class PrivateMediaComposer : ContentView
         _showCall = showCall;
         _compactRecord = compactRecord;
         _model = model;
-        _audio = new BotVoiceAudio(async d => await TableVoiceService.Announce(this, d), 30);
+        _audio = new BotVoiceAudio(async d => await TableVoiceService.Apply(this, d), 30);
         _record = GameStyle.Button(L.ChatMedia_Record, GameAppIcons.Record, async () =>
         {
             if (_capture != null) { _audio.FinishRecording(); return; }
@@ -106,7 +107,7 @@ public sealed class PrivateMediaComposer : ContentView
                 _preview.IsVisible = false;
                 _decision = null;
                 if (!send || epoch != _epoch || !_visible || !_model.IsFriend || actor != _model.ActorId) return;
-                await _model.SendMediaAsync(PrivateAttachmentKind.Photo, image, caption.Text ?? "");
+                await _model.SendMediaAsync(PrivateMedia.Image, image, caption.Text ?? "");
             }
             catch { _hint.Text = L.ChatMedia_PhotoFailed; }
             finally
@@ -140,7 +141,7 @@ public sealed class PrivateMediaComposer : ContentView
         Refresh();
     }
 
-    private bool Ready => _visible && !_busy && CanAct && _model.IsFriend &&
+    private bool Ready => _visible && !_busy && _model.CanAct && _model.IsFriend &&
                           !_model.MediaBusy && !_model.HasPendingMedia &&
                           PrivateCallSession.Current?.Busy != true;
     private void Refresh()
@@ -162,7 +163,7 @@ public sealed class PrivateMediaComposer : ContentView
         _photo.IsEnabled = Ready;
         _call.IsEnabled = Ready;
         _retry.IsVisible = _model.HasPendingMedia;
-        _retry.IsEnabled = CanAct && !_model.MediaBusy && _model.IsFriend;
+        _retry.IsEnabled = _model.CanAct && !_model.MediaBusy && _model.IsFriend;
         _discard.IsVisible = _model.HasPendingMedia;
         _discard.IsEnabled = !_model.MediaBusy;
         _stop.IsVisible = _capture != null || _playing;
@@ -215,20 +216,20 @@ public sealed class PrivateMediaComposer : ContentView
         _busy = true;
         try
         {
-            var access = await MicrophoneAccess.Request();
+            var access = await MicrophoneAccess.GetStatusAsync();
             if (access != PermissionStatus.Granted)
-                access = await MicrophoneAccess.RequestSystem();
+                access = await MicrophoneAccess.CheckOrRequestAsync();
             if (!_visible || epoch != _epoch) return;
             if (access != PermissionStatus.Granted)
             {
-                SocialSoundSession.Play(GameSound.Error);
+                SocialSoundSession.Play(GameSound.SocialMicError);
                 _hint.Text = L.ChatMedia_PermissionDenied;
                 return;
             }
         }
         catch (Exception e)
         {
-            DeviceDiagnostics.Record(L.PhotoCapture_MicrophonePermissionFailed, e);
+            DeviceDiagnostics.Fault(L.PhotoCapture_MicrophonePermissionFailed, e);
             _hint.Text = L.ChatMedia_RecordFailed;
             return;
         }
@@ -248,7 +249,7 @@ public sealed class PrivateMediaComposer : ContentView
             try
             {
                 if (cancel.IsCancellationRequested || !_visible || epoch != _epoch || !_model.IsFriend) return;
-                await _model.SendMediaAsync(PrivateAttachmentKind.Voice, voice, "");
+                await _model.SendMediaAsync(PrivateMedia.Voice, voice, "");
             }
             finally { Array.Clear(voice); }
         }
@@ -265,7 +266,7 @@ public sealed class PrivateMediaComposer : ContentView
     public async Task OpenAsync(PrivateAttachment attachment)
     {
         if (!_visible || !_model.IsFriend || PrivateCallSession.Current?.Busy == true) return;
-        if (attachment.Kind == PrivateAttachmentKind.Voice && PlayingAttachmentId == attachment.Id) { _audio.Stop(); return; }
+        if (attachment.Kind == PrivateMedia.Voice && PlayingAttachmentId == attachment.Id) { _audio.Stop(); return; }
         if (_busy) return; _busy = true; Refresh();
         byte[]? data = null;
         try
@@ -273,7 +274,7 @@ public sealed class PrivateMediaComposer : ContentView
             var epoch = _epoch;
             data = await _model.ReadMediaAsync(attachment.Id);
             if (data == null || !_visible || epoch != _epoch || !_model.IsFriend) return;
-            if (attachment.Kind == PrivateAttachmentKind.Voice)
+            if (attachment.Kind == PrivateMedia.Voice)
             {
                 SetPlaying(attachment.Id);
                 await _audio.PlayAsync(data, CancellationToken.None); return;

@@ -1,7 +1,7 @@
 using Microsoft.Maui.Graphics;
 using Alsatix.Presentation.ViewModels;
 using Alsatix.RaceGames;
-using ada = Alsatix.Presentation.AccessibilityAnnouncementAlwaysPublishAttribute;
+using BoardHues = Alsatix.Presentation.AccessibilityAnnouncementAlwaysPublishAttribute;
 
 namespace Alsatix.AccessibilityLab.Controls;
 
@@ -68,7 +68,7 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
         var margin = Inset(side);
         var cell = (side - margin * 2) / (kind == RaceGameKind.Ludo ? 15 : 10);
         var placements = new List<RacePawnPlacement>();
-        if (kind == RaceGameKind.SnakesLadders)
+        if (kind == RaceGameKind.Snakes)
         {
             foreach (var overlap in tokensView.GroupBy(token => token.Progress))
             {
@@ -124,7 +124,7 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
     public void Draw(ICanvas canvas, RectF dirtyRect)
     {
         if (!float.IsFinite(dirtyRect.Width) || !float.IsFinite(dirtyRect.Height)) return;
-        var traySpace = model.Kind == RaceGameKind.SnakesLadders ? StartTrayHeight : 0;
+        var traySpace = model.Kind == RaceGameKind.Snakes ? StartTrayHeight : 0;
         var side = Math.Min(dirtyRect.Width, dirtyRect.Height - traySpace);
         if (side <= 24) return;
         var margin = Inset(side);
@@ -145,15 +145,15 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
         }
         else DrawSnakes(canvas, boardSide / 10, model.Jumps);
         canvas.RestoreState();
-        if (model.Kind == RaceGameKind.SnakesLadders && model.Tokens.Any(token => token.Progress == 0))
+        if (model.Kind == RaceGameKind.Snakes && model.Tokens.Any(token => token.Progress == 0))
         {
-            canvas.FillColor = Color.FromArgb(ada.BuildAccent()).WithAlpha(0.5f);
+            canvas.FillColor = Color.FromArgb(BoardHues.BuildAccent()).WithAlpha(0.5f);
             canvas.FillRoundedRectangle(side / 2 - 73, side + 2, 146, 29, 14);
         }
         var placements = motion?.Invoke(side) ?? PawnPositions(model, side, turns?.Invoke() ?? 0);
         foreach (var placement in placements)
         {
-            if (placement.Glow > 0) { canvas.StrokeColor = Color.FromArgb(ada.BuildGold()).WithAlpha(placement.Glow); canvas.StrokeSize = 2 + placement.Glow * 2; canvas.DrawCircle(placement.X, placement.Y, placement.Diameter * (0.6f + placement.Glow * 0.5f)); }
+            if (placement.Glow > 0) { canvas.StrokeColor = Color.FromArgb(BoardHues.BuildGold()).WithAlpha(placement.Glow); canvas.StrokeSize = 2 + placement.Glow * 2; canvas.DrawCircle(placement.X, placement.Y, placement.Diameter * (0.6f + placement.Glow * 0.5f)); }
             DrawPawn(canvas, placement.X, placement.Y, placement.Diameter / 2, placement.Token.Colour, placement.Token.Legal, isFocused?.Invoke(placement.Token.Player, placement.Token.Number) ?? false, tokenSkin?.Invoke());
         }
         canvas.RestoreState();
@@ -165,16 +165,16 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
 
     static void DrawPremiumFrame(ICanvas canvas, float side, float margin)
     {
-        canvas.FillColor = Color.FromArgb(ada.buntaba()).WithAlpha(0.55f);
+        canvas.FillColor = Color.FromArgb(BoardHues.buntaba()).WithAlpha(0.55f);
         canvas.FillRoundedRectangle(1, 4, side - 2, side - 5, margin * 1.7f);
         canvas.SaveState();
-        Gradient(canvas, new RectF(0, 0, side, side - 3), Color.FromArgb(ada.BuildAccentApply()), Color.FromArgb(ada.buntaba()));
+        Gradient(canvas, new RectF(0, 0, side, side - 3), Color.FromArgb(BoardHues.BuildAccentApply()), Color.FromArgb(BoardHues.buntaba()));
         canvas.FillRoundedRectangle(0, 0, side, side - 3, margin * 1.7f);
         canvas.RestoreState();
-        canvas.StrokeColor = Color.FromArgb(ada.BuildAccentApply());
+        canvas.StrokeColor = Color.FromArgb(BoardHues.BuildAccentApply());
         canvas.StrokeSize = 1.5f;
         canvas.DrawRoundedRectangle(2, 2, side - 4, side - 7, margin * 1.4f);
-        canvas.FillColor = Color.FromArgb(ada.buntabaD());
+        canvas.FillColor = Color.FromArgb(BoardHues.buntabaD());
         canvas.FillRoundedRectangle(margin - 2, margin - 2, side - margin * 2 + 4, side - margin * 2 + 4, 3);
         canvas.FillColor = Face;
         canvas.FillRectangle(margin, margin, side - margin * 2, side - margin * 2);
@@ -188,16 +188,16 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
             canvas.SaveState();
             canvas.Translate((point.Column + 0.5f) * cell, (point.Row + 0.5f) * cell);
             canvas.Rotate(45);
-            canvas.FillColor = Color.FromArgb(ada.Versao());
+            canvas.FillColor = Color.FromArgb(BoardHues.Versao());
             canvas.FillCircle(0, 0, cell * 0.43f);
-            canvas.FillColor = Color.FromArgb(ada.buntabacdD());
+            canvas.FillColor = Color.FromArgb(BoardHues.buntabacdD());
             var rocket = new PathF();
             rocket.MoveTo(0, -cell * 0.39f); rocket.CurveTo(-cell * 0.28f, -cell * 0.15f, -cell * 0.2f, cell * 0.22f, -cell * 0.13f, cell * 0.22f);
             rocket.LineTo(cell * 0.13f, cell * 0.22f); rocket.CurveTo(cell * 0.2f, cell * 0.22f, cell * 0.28f, -cell * 0.15f, 0, -cell * 0.39f); rocket.Close();
             canvas.FillPath(rocket);
-            canvas.FillColor = Color.FromArgb(ada.buntabacdDa());
+            canvas.FillColor = Color.FromArgb(BoardHues.buntabacdDa());
             canvas.FillCircle(0, -cell * 0.07f, cell * 0.075f);
-            canvas.StrokeColor = Color.FromArgb(ada.buntabacdDapply());
+            canvas.StrokeColor = Color.FromArgb(BoardHues.buntabacdDapply());
             canvas.StrokeSize = Math.Max(1, cell * 0.07f);
             canvas.DrawLine(0, cell * 0.27f, 0, cell * 0.4f);
             canvas.RestoreState();
@@ -236,16 +236,16 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
             var (row,column)=Track[index];
             canvas.FillColor = index % 13 == 0 ? PlayerColours[index / 13] : Face;
             canvas.FillRectangle(column * cell, row * cell, cell, cell);
-            canvas.StrokeColor = Color.FromArgb(ada.dotinha()); canvas.StrokeSize = Math.Max(.6f, cell*.025f);
+            canvas.StrokeColor = Color.FromArgb(BoardHues.dotinha()); canvas.StrokeSize = Math.Max(.6f, cell*.025f);
             canvas.DrawRectangle(column * cell, row * cell, cell, cell);
-            if (LudoGame.IsSafe(index)) DrawStar(canvas, (column+.5f)*cell,(row+.5f)*cell,cell*.29f, index%13==0 ? Colors.White.WithAlpha(.85f) : Color.FromArgb(ada.dotinhapply()));
+            if (LudoGame.IsSafe(index)) DrawStar(canvas, (column+.5f)*cell,(row+.5f)*cell,cell*.29f, index%13==0 ? Colors.White.WithAlpha(.85f) : Color.FromArgb(BoardHues.dotinhapply()));
         }
         for (var colour = 0; colour < 4; colour++)
         {
             for (var progress = 51; progress <= 56; progress++)
             {
                 var (row, column) = LudoPosition(colour, progress);
-                canvas.FillColor = PlayerColours[colour]; canvas.FillRectangle(column*cell,row*cell,cell,cell); canvas.StrokeColor=Color.FromArgb(ada.dotinhaA());canvas.DrawRectangle(column*cell,row*cell,cell,cell);
+                canvas.FillColor = PlayerColours[colour]; canvas.FillRectangle(column*cell,row*cell,cell,cell); canvas.StrokeColor=Color.FromArgb(BoardHues.dotinhaA());canvas.DrawRectangle(column*cell,row*cell,cell,cell);
             }
             var points = colour switch { 0 => new[]{(6f,6f),(6f,9f),(7.5f,7.5f)}, 1 => new[]{(6f,6f),(9f,6f),(7.5f,7.5f)}, 2 => new[]{(9f,6f),(9f,9f),(7.5f,7.5f)}, _ => new[]{(6f,9f),(9f,9f),(7.5f,7.5f)} };
             var path = new PathF();
@@ -289,13 +289,13 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
         for (var number = 1; number <= 100; number++)
         {
             var (row, column) = SnakesGame.Cell(number); var x = column*cell; var y=row*cell;
-            canvas.FillColor = number==100 ? Color.FromArgb(ada.buntacccrl()) : (row+column)%2==0 ? Color.FromArgb(ada.buntarel()) : Color.FromArgb(ada.buntareld());
+            canvas.FillColor = number==100 ? Color.FromArgb(BoardHues.buntacccrl()) : (row+column)%2==0 ? Color.FromArgb(BoardHues.buntarel()) : Color.FromArgb(BoardHues.buntareld());
             canvas.FillRectangle(x,y,cell,cell); canvas.StrokeSize=Math.Max(.6f,cell*.03f); canvas.StrokeColor=Colors.White.WithAlpha(.55f);
             canvas.DrawLine(x+.5f,y+.5f,x+cell-.5f,y+.5f); canvas.DrawLine(x+.5f,y+.5f,x+.5f,y+cell-.5f);
-            canvas.StrokeColor=Color.FromArgb(ada.buntarelu).WithAlpha(.22f);canvas.DrawLine(x+.5f,y+cell-.5f,x+cell-.5f,y+cell-.5f);canvas.DrawLine(x+cell-.5f,y+.5f,x+cell-.5f,y+cell-.5f);
+            canvas.StrokeColor=Color.FromArgb(BoardHues.buntarelu).WithAlpha(.22f);canvas.DrawLine(x+.5f,y+cell-.5f,x+cell-.5f,y+cell-.5f);canvas.DrawLine(x+cell-.5f,y+.5f,x+cell-.5f,y+cell-.5f);
         }
         canvas.SaveState();
-        canvas.SetFillPaint(new RadialGradientPaint { StartColor=Colors.Transparent,EndColor=Color.FromArgb(ada.buntarel()).WithAlpha(.16f),Center=new Point(.5,.5),Radius=.75 },new RectF(0,0,cell*10,cell*10));canvas.FillRectangle(0,0,cell*10,cell*10);
+        canvas.SetFillPaint(new RadialGradientPaint { StartColor=Colors.Transparent,EndColor=Color.FromArgb(BoardHues.buntarel()).WithAlpha(.16f),Center=new Point(.5,.5),Radius=.75 },new RectF(0,0,cell*10,cell*10));canvas.FillRectangle(0,0,cell*10,cell*10);
         canvas.RestoreState();
         foreach (var jump in jumps.Where(item => item.Value > item.Key)) DrawJump(canvas,jump.Key,jump.Value,cell);
         var clear=ReferenceEquals(jumps,SnakesGame.JumpsFor(4)); var skinIndex=0;
@@ -307,7 +307,7 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
             if (margin<1 || height<1) continue;
             canvas.FontColor=BoardInk;canvas.FontSize=Math.Max(7,cell*.27f);canvas.DrawString(number.ToString(),(column+.06f)*cell,(row+.035f)*cell,margin,height,HorizontalAlignment.Left,VerticalAlignment.Top,TextFlow.ClipBounds,0);
         }
-        DrawStar(canvas,cell*.5f,cell*.62f,cell*.28f,Color.FromArgb(ada.dotageday()));
+        DrawStar(canvas,cell*.5f,cell*.62f,cell*.28f,Color.FromArgb(BoardHues.dotageday()));
     }
 
     static void DrawJump(ICanvas canvas, int start, int end, float cell)
@@ -324,15 +324,15 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
         {
             var x=from.X+(to.X-from.X)*rung/rungs; var y=from.Y+(to.Y-from.Y)*rung/rungs;
             canvas.StrokeColor=Colors.Black.WithAlpha(.18f); canvas.StrokeSize=width*.95f; canvas.DrawLine(x+railX+shadowX,y+railY+shadowY,x-railX+shadowX,y-railY+shadowY);
-            canvas.StrokeColor=Color.FromArgb(ada.obradu); canvas.StrokeSize=width*.8f; canvas.DrawLine(x+railX,y+railY,x-railX,y-railY);
-            canvas.StrokeColor=Color.FromArgb(ada.obradupD); canvas.StrokeSize=Math.Max(1,width*.28f); canvas.DrawLine(x+railX,y+railY-width*.18f,x-railX,y-railY-width*.18f);
+            canvas.StrokeColor=Color.FromArgb(BoardHues.obradu); canvas.StrokeSize=width*.8f; canvas.DrawLine(x+railX,y+railY,x-railX,y-railY);
+            canvas.StrokeColor=Color.FromArgb(BoardHues.obradupD); canvas.StrokeSize=Math.Max(1,width*.28f); canvas.DrawLine(x+railX,y+railY-width*.18f,x-railX,y-railY-width*.18f);
         }
         foreach(var rail in new[]{1f,-1f})
         {
             var startX=from.X+railX*rail; var startY=from.Y+railY*rail; var endX=to.X+railX*rail; var endY=to.Y+railY*rail;
-            canvas.StrokeColor=Color.FromArgb(ada.obradu); canvas.StrokeSize=width*1.25f; canvas.DrawLine(startX,startY,endX,endY);
-            canvas.StrokeColor=Color.FromArgb(ada.obradup); canvas.StrokeSize=width; canvas.DrawLine(startX,startY,endX,endY);
-            canvas.StrokeColor=Color.FromArgb(ada.obradupD).WithAlpha(.9f); canvas.StrokeSize=Math.Max(1,width*.3f); canvas.DrawLine(startX-width*.2f,startY-width*.2f,endX-width*.2f,endY-width*.2f);
+            canvas.StrokeColor=Color.FromArgb(BoardHues.obradu); canvas.StrokeSize=width*1.25f; canvas.DrawLine(startX,startY,endX,endY);
+            canvas.StrokeColor=Color.FromArgb(BoardHues.obradup); canvas.StrokeSize=width; canvas.DrawLine(startX,startY,endX,endY);
+            canvas.StrokeColor=Color.FromArgb(BoardHues.obradupD).WithAlpha(.9f); canvas.StrokeSize=Math.Max(1,width*.3f); canvas.DrawLine(startX-width*.2f,startY-width*.2f,endX-width*.2f,endY-width*.2f);
         }
         canvas.StrokeLineCap=LineCap.Butt;
     }
@@ -351,7 +351,7 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
         canvas.StrokeLineCap=LineCap.Butt; canvas.FillColor=colours.Eye.WithAlpha(.9f);
         for(var index=4;index<26;index+=3)canvas.FillCircle(points[index].X,points[index].Y,Thickness(index,cell)*.3f);
         var head=points[0];var neck=points[2];var angle=MathF.Atan2(head.Y-neck.Y,head.X-neck.X)*180/MathF.PI;var width=Thickness(0,cell);
-        canvas.SaveState();canvas.Translate(head.X,head.Y);canvas.Rotate(angle);canvas.StrokeColor=Color.FromArgb(ada.buntapD());
+        canvas.SaveState();canvas.Translate(head.X,head.Y);canvas.Rotate(angle);canvas.StrokeColor=Color.FromArgb(BoardHues.buntapD());
         canvas.StrokeSize=Math.Max(1,cell*.03f);canvas.StrokeLineCap=LineCap.Round;canvas.DrawLine(width*1.2f,0,width*2.05f,0);canvas.DrawLine(width*2.05f,0,width*2.4f,-width*.32f);canvas.DrawLine(width*2.05f,0,width*2.4f,width*.32f);
         canvas.FillColor=colours.Dark;canvas.FillEllipse(-width*1.05f,-width*1.02f,width*2.5f,width*2.04f);canvas.FillColor=colours.Primary;canvas.FillEllipse(-width*.9f,-width*.84f,width*2.2f,width*1.68f);
         canvas.FillColor=Colors.White;canvas.FillCircle(width*.55f,-width*.46f,width*.3f);canvas.FillCircle(width*.55f,width*.46f,width*.3f);canvas.FillColor=BoardInk;canvas.FillCircle(width*.65f,-width*.46f,width*.15f);canvas.FillCircle(width*.65f,width*.46f,width*.15f);
@@ -362,17 +362,17 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
     internal static void DrawPawn(ICanvas canvas, float centerX, float centerY, float radius, int playerIndex, bool disabled, bool current, string? skinId = null)
     {
         if (!float.IsFinite(centerX) || !float.IsFinite(centerY) || !float.IsFinite(radius) || radius <= 0 || playerIndex is < 0 or >= 4) return;
-        if (disabled || current) { canvas.FillColor = (current ? Colors.White : Color.FromArgb(ada.fiortcode)).WithAlpha(.5f); canvas.FillCircle(centerX, centerY, radius * 1.27f); canvas.StrokeColor = current ? Color.FromArgb(ada.fiortap) : Color.FromArgb(ada.fiortde); canvas.StrokeSize = 2; canvas.DrawCircle(centerX, centerY, radius * 1.25f); }
+        if (disabled || current) { canvas.FillColor = (current ? Colors.White : Color.FromArgb(BoardHues.fiortcode)).WithAlpha(.5f); canvas.FillCircle(centerX, centerY, radius * 1.27f); canvas.StrokeColor = current ? Color.FromArgb(BoardHues.fiortap) : Color.FromArgb(BoardHues.fiortde); canvas.StrokeSize = 2; canvas.DrawCircle(centerX, centerY, radius * 1.25f); }
         canvas.FillColor = Colors.Black.WithAlpha(.28f); canvas.FillCircle(centerX, centerY + radius * .16f, radius * 1.05f);
         var colour = PlayerColours[playerIndex]; canvas.FillColor = Mix(colour, Colors.Black, .42f); canvas.FillCircle(centerX, centerY + radius * .07f, radius);
         canvas.SaveState(); Gradient(canvas, new RectF(centerX - radius, centerY - radius, radius * 2, radius * 2), Mix(colour, Colors.White, .38f), Mix(colour, Colors.Black, .13f)); canvas.FillCircle(centerX, centerY - radius * .08f, radius * .9f); canvas.RestoreState();
         canvas.StrokeColor = Mix(colour, Colors.White, .55f); canvas.StrokeSize = Math.Max(1, radius * .1f); canvas.DrawCircle(centerX, centerY - radius * .08f, radius * .88f); canvas.StrokeColor = Mix(colour, Colors.Black, .2f); canvas.StrokeSize = Math.Max(.75f, radius * .06f); canvas.DrawCircle(centerX, centerY - radius * .08f, radius * .65f);
         canvas.FillColor = Colors.White.WithAlpha(.25f); canvas.FillEllipse(centerX - radius * .51f, centerY - radius * .65f, radius * .85f, radius * .4f);
         var skin = Alsatix.Contracts.CosmeticCatalog.Find(skinId);
-        if (skin?.Category == ada.fiortaF) { canvas.StrokeColor = Color.FromArgb(skin.Primary); canvas.StrokeSize = Math.Max(1.5f, radius * .15f); canvas.DrawCircle(centerX, centerY - radius * .08f, radius * .82f); if (skin.Id == ada.fiortadN) { canvas.DrawLine(centerX - radius * .35f, centerY - radius * .32f, centerX, centerY - radius * .58f); canvas.DrawLine(centerX, centerY - radius * .58f, centerX + radius * .35f, centerY - radius * .32f); } }
+        if (skin?.Category == BoardHues.fiortaF) { canvas.StrokeColor = Color.FromArgb(skin.Primary); canvas.StrokeSize = Math.Max(1.5f, radius * .15f); canvas.DrawCircle(centerX, centerY - radius * .08f, radius * .82f); if (skin.Id == BoardHues.fiortadN) { canvas.DrawLine(centerX - radius * .35f, centerY - radius * .32f, centerX, centerY - radius * .58f); canvas.DrawLine(centerX, centerY - radius * .58f, centerX + radius * .35f, centerY - radius * .32f); } }
         if (disabled)
         {
-            canvas.StrokeColor = playerIndex == 2 ? Color.FromArgb(ada.fiortM) : Colors.White;
+            canvas.StrokeColor = playerIndex == 2 ? Color.FromArgb(BoardHues.fiortM) : Colors.White;
             canvas.StrokeSize = Math.Max(1.5f, radius * .14f);
             canvas.DrawLine(centerX - radius * .32f, centerY - radius * .02f, centerX - radius * .07f, centerY + radius * .2f);
             canvas.DrawLine(centerX - radius * .07f, centerY + radius * .2f, centerX + radius * .37f, centerY - radius * .3f);

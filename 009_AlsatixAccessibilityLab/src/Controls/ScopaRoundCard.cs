@@ -18,7 +18,7 @@ internal sealed class ScopaRoundCard : Border
     public ScopaRoundCard(Action next)
     {
         _title.HorizontalTextAlignment = _countdown.HorizontalTextAlignment = TextAlignment.Center;
-        _next = GameStyle.Button(L.ScopaTable_NextNow, GameStyle.Gold, next);
+        _next = GameStyle.Button(L.ScopaTable_NextNow, "Scopa.NextRound", next, highlighted: true);
         foreach (var skip in new View[] { _rows, _countdown })
         {
             AutomationProperties.SetIsInAccessibleTree(skip, false);
@@ -31,7 +31,7 @@ internal sealed class ScopaRoundCard : Border
         GameStyle.BindBrush(this, StrokeProperty, GameStyle.Line);
         VerticalOptions = LayoutOptions.Center; HorizontalOptions = LayoutOptions.Center;
         MaximumWidthRequest = 440; IsVisible = false;
-        Shadow = GameStyle.Lift(new SolidColorBrush(Colors.Black));
+        Shadow = GameStyle.Lift(new SolidColorBrush(Colors.Black), 0.3f, 14, new Point(0, 4));
     }
 
     /// <summary>Show a tally: one column per listed side, one row per round, plus the seconds

@@ -45,16 +45,16 @@ internal sealed class SeatDiceBar : Grid
 		ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
 		ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
 
-		Chip = new TableSeatChip(accent, secondLine: true)
+		Chip = new TableSeatChip(accent, inline: true)
 		{
 			VerticalOptions = LayoutOptions.Center,
 			NameLines = RowNameLines
 		};
-		LiveLanguage.A(Chip);
+		LiveLanguage.BindFlowDirection(Chip);
 		Add(Chip);
 
 		Dice = new DecorativeGraphicsView { Drawable = drawable };
-		DiceTrayArt.A(Dice, trayWidth, trayHeight);
+		DiceTrayArt.Size(Dice, trayWidth, trayHeight);
 
 		Caption = GameStyle.Label(string.Empty, 13, GameStyle.OnFelt, bold: true);
 		Caption.HorizontalTextAlignment = TextAlignment.Center;
@@ -156,7 +156,7 @@ internal sealed class SeatDiceBar : Grid
 
 	private void SizeTray(double w, double height)
 	{
-		DiceTrayArt.A(Dice, w, height);
+		DiceTrayArt.Size(Dice, w, height);
 		if (_roll is { } r)
 		{
 			r.WidthRequest = Dice.WidthRequest;

@@ -8,6 +8,7 @@ using Microsoft.Maui.Graphics;
 using Label = Microsoft.Maui.Controls.Label;
 using Alsatix.AccessibilityLab.Pages;
 using Alsatix.Localization;
+using Alsatix.Presentation.Services;
 
 namespace Alsatix.AccessibilityLab.Controls;
 public sealed class SocialCard : ContentView
@@ -19,22 +20,25 @@ public sealed class SocialCard : ContentView
     readonly Image _portrait;
     readonly Label _presence;
     readonly HorizontalStackLayout _presenceRow;
-    readonly Label _title, _detail;
+    readonly Label _title, _detail, _status, _activity;
     readonly Grid _header;
     readonly VerticalStackLayout _identity;
-    Button _primary, _more;
-    Func<Task> _open;
+    Button _primary, _more, _shortcut;
+    Func<Task> _open, _showMore, _shortcutAction;
     ItemActions _quick;
     string _primaryAction;
     public VerticalStackLayout Actions { get; } = new() { Spacing = 8 };
 
     public SocialCard(string id)
     {
-        _portrait = GrowthVisual.Player(default, 52);
+        _portrait = GrowthVisual.Art(GrowthVisual.AvatarArt(string.Empty), 52);
         _presence = GameStyle.Label(L.SocialCard_Online, 13, GameStyle.Teal, true);
         _presenceRow = new() { Spacing = 6, IsVisible = false };
         _title = GameStyle.Label(string.Empty, 20, GameStyle.Ink, true);
         _detail = GameStyle.Label(string.Empty, 15, GameStyle.Muted);
+        _status = GameStyle.Label(string.Empty, 15, GameStyle.Teal);
+        _activity = GameStyle.Label(string.Empty, 13, GameStyle.Muted);
+        _status.IsVisible = _activity.IsVisible = false;
         _header = new() { ColumnSpacing = 12 };
         _header.ColumnDefinitions.Add(new(GridLength.Auto));
         _header.ColumnDefinitions.Add(new(GridLength.Star));
@@ -49,7 +53,7 @@ public sealed class SocialCard : ContentView
         GameStyle.BindBrush(dot, Shape.FillProperty, GameStyle.Teal);
         _presenceRow.Add(dot);
         _presenceRow.Add(_presence);
-        _identity.Add(_title); _identity.Add(_presenceRow); _identity.Add(_detail);
+        _identity.Add(_title); _identity.Add(_presenceRow); _identity.Add(_status); _identity.Add(_detail); _identity.Add(_activity);
         _header.Add(_identity, 1);
         column.Add(_header); column.Add(Actions);
         Content = GameStyle.Surface(column, null, 18);
@@ -77,10 +81,40 @@ public sealed class SocialCard : ContentView
 
     public void SetMore(string description, Func<Task> show)
     {
-        _more = GameStyle.IconButton(MoreIcon, description, AutomationId + MoreId, () => show());
+        _showMore = show;
+        if (_more != null)
+        {
+            SetMoreDescription(description);
+            return;
+        }
+        _more = GameStyle.IconButton(MoreIcon, description, AutomationId + MoreId, () => _showMore());
         _more.VerticalOptions = LayoutOptions.Start;
         _header.Add(_more, 2);
         ApplyQuickActions();
+    }
+
+    public void AddButton(Button button) => Actions.Add(button);
+
+    /// <summary>The one direct action of the row; a null label hides it.</summary>
+    public void SetShortcut(string label, string spoken, Func<Task> action)
+    {
+        _shortcutAction = action;
+        if (_shortcut == null)
+        {
+            _shortcut = GameStyle.Button(string.Empty, AutomationId + "Shortcut", async () => { if (_shortcutAction != null) await _shortcutAction(); }, true);
+            Actions.Insert(0, _shortcut);
+        }
+        _shortcut.IsVisible = label != null;
+        _shortcut.Text = label ?? string.Empty;
+        SemanticProperties.SetDescription(_shortcut, spoken ?? label ?? string.Empty);
+    }
+
+    public void SetActivity(string when, int unread, string unreadText)
+    {
+        _activity.Text = string.Join(L.Common_ListSeparator, new[] { when, unreadText }.Where(part => !string.IsNullOrEmpty(part)));
+        _activity.IsVisible = _activity.Text.Length > 0;
+        _activity.FontAttributes = unread > 0 ? FontAttributes.Bold : FontAttributes.None;
+        Refresh();
     }
 
     public void SetQuickActions(string title, IEnumerable<(string, Func<bool>)> actions)
@@ -100,11 +134,11 @@ public sealed class SocialCard : ContentView
             AutomationProperties.SetIsInAccessibleTree(_more, true);
     }
 
-    public void SetPortrait(string avatar, bool online)
+    public void SetPortrait(string avatar, bool online = false)
     {
         _portrait.IsVisible = avatar != null;
         if (avatar != null)
-            _portrait.Source = GrowthVisual.Player(avatar);
+            _portrait.Source = avatar;
         _presenceRow.IsVisible = online;
         Refresh();
     }
@@ -117,6 +151,20 @@ public sealed class SocialCard : ContentView
         Refresh();
     }
 
+    public void Update(string title, string status, FriendTone tone, string detail)
+    {
+        if (_status.Text != status) _status.Text = status;
+        _status.IsVisible = status.Length > 0;
+        GameStyle.BindColor(_status, Label.TextColorProperty, tone switch
+        {
+            FriendTone.Idle or FriendTone.Blocked => GameStyle.Muted,
+            FriendTone.Critical => GameStyle.Danger,
+            FriendTone.Playing => GameStyle.Gold,
+            _ => GameStyle.Teal
+        });
+        Update(title, detail);
+    }
+
     public void SetMoreDescription(string description)
     {
         if (_more != null) SemanticProperties.SetDescription(_more, description);
@@ -126,7 +174,7 @@ public sealed class SocialCard : ContentView
     {
         if (_primary == null)
             return;
-        var parts = new[] { _title.Text, _presenceRow.IsVisible ? L.SocialCard_Online : string.Empty, (_detail.Text ?? string.Empty).Replace(" - ", L.Common_ListSeparator) }.Where(part => !string.IsNullOrWhiteSpace(part));
+        var parts = new[] { _title.Text, _presenceRow.IsVisible ? L.SocialCard_Online : string.Empty, _status.Text, (_detail.Text ?? string.Empty).Replace(" - ", L.Common_ListSeparator), _activity.Text }.Where(part => !string.IsNullOrWhiteSpace(part));
         SemanticProperties.SetDescription(_primary, string.Join(L.Common_ListSeparator, parts) + ", " + _primaryAction);
     }
 

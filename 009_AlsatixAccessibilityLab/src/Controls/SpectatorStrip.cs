@@ -138,7 +138,7 @@ public sealed class SpectatorStrip : VerticalStackLayout
                     TextColor = Colors.White,
                     AutomationId = Ada.CY8bKbuL + id.ToString(Ada.CY8bKbty)
                 };
-                var portrait = Pages.GrowthVisual.SizedPortrait(Pages.GrowthVisual.PortraitSource(person.AvatarId), 32);
+                var portrait = Pages.GrowthVisual.Art(Pages.GrowthVisual.AvatarArt(person.AvatarId), 32);
                 portrait.VerticalOptions = LayoutOptions.Start;
                 portrait.Margin = new Thickness(0, 4, 0, 0);
                 var host = new Grid { WidthRequest = 48, HeightRequest = 62 };
@@ -152,7 +152,7 @@ public sealed class SpectatorStrip : VerticalStackLayout
             var speaking = _model.Voice.Peers.FirstOrDefault(peer => peer.PlayerId == person.PlayerId);
             var isViewer = person.PlayerId == binding.ViewerId;
             button.Text = isViewer ? L.Common_You : person.DisplayName.Split(' ')[0];
-            _cards[person.PlayerId].Portrait.Source = Pages.GrowthVisual.PortraitSource(person.AvatarId);
+            _cards[person.PlayerId].Portrait.Source = Pages.GrowthVisual.AvatarArt(person.AvatarId);
             button.BorderColor = speaking?.Speaking == true || isViewer && _model.Voice.MicrophoneEnabled ? Color.FromArgb(Ada.CY8bKbuN) : Color.FromArgb(Ada.CY8bKbuJ);
             var state = person.MicrophoneAllowed
                 ? isViewer ? _model.Voice.MicrophoneEnabled ? L.Table_Voice_PeerLive : L.Table_Spectator_MicOff : speaking?.StateText ?? L.Table_Spectator_Watching
@@ -160,11 +160,11 @@ public sealed class SpectatorStrip : VerticalStackLayout
             SemanticProperties.SetDescription(button, L.Table_Spectator_Description(person.DisplayName, state));
             if (!_actions.ContainsKey(person.PlayerId))
             {
-                _actions[person.PlayerId] = new PieceAccessibilityActions(button, (L.Table_Spectator_Options, () =>
+                _actions[person.PlayerId] = new PieceAccessibilityActions(button, [(L.Table_Spectator_Options, () =>
                 {
                     SelectSpectator(person.PlayerId);
                     return true;
-                }));
+                })]);
             }
         }
         var selected = audience.FirstOrDefault(person => person.PlayerId == _selected);

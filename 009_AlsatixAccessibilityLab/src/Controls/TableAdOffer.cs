@@ -10,7 +10,7 @@ namespace Alsatix.AccessibilityLab.Controls;
 public sealed class TableAdOffer : VerticalStackLayout
 {
     private readonly Func<bool> _allowed;
-    private readonly Label _summary = GameStyle.Label(L.Unavailable, 14, GameStyle.Muted);
+    private readonly Label _summary = GameStyle.Label(L.Common_UnavailableValue, 14, GameStyle.Muted);
     private readonly Button _watch;
     private GrowthViewModel? _model;
     private bool _open;
@@ -42,7 +42,7 @@ public sealed class TableAdOffer : VerticalStackLayout
         }
         catch (Exception exception)
         {
-            AppFaultLog.Write(L.App_AdvertisementUnavailable, exception);
+            AppFaultLog.Record("table-ad", exception);
         }
         Update();
     }

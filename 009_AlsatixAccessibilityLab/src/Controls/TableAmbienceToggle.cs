@@ -19,7 +19,7 @@ public sealed class TableAmbienceToggle : Grid
             Preferences.Default.Set(preferenceKey, args.Value);
             ambience.Refresh();
         };
-        SetColumn(toggle, 1);
+        Grid.SetColumn(toggle, 1);
         Add(toggle);
     }
 }

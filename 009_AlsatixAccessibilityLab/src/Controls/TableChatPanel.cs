@@ -14,15 +14,15 @@ public sealed class TableChatPanel : VerticalStackLayout
     public TableChatPanel(TableCommunicationViewModel model)
     {
         _model = model;
-        WindowsKeyboardRegions.Mark(this, L.Table_Chat_Title);
+        WindowsKeyboardRegions.RegisterCommands(this, L.Table_Chat_Title);
         BindingContext = model;
         Spacing = 8;
-        LiveLanguage.Apply(this);
+        LiveLanguage.BindFlowDirection(this);
 
         var toggle = GameStyle.Button(L.Table_Chat_Title, "gameChatToggle", () => { }, true);
         _toggle = toggle;
         toggle.Command = model.ToggleChatCommand;
-        toggle.SetBinding(VisualElement.IsVisibleProperty, nameof(TableCommunicationViewModel.ShowChatToggle));
+        toggle.SetBinding(VisualElement.IsVisibleProperty, nameof(TableCommunicationViewModel.ChatAvailable));
         Add(toggle);
 
         var content = new VerticalStackLayout { Spacing = 8 };
@@ -31,12 +31,12 @@ public sealed class TableChatPanel : VerticalStackLayout
         BindableLayout.SetItemTemplate(messages, new DataTemplate(() =>
         {
             var text = GameStyle.Label(L.Unavailable, 16);
-            LiveLanguage.Bind(text, Label.TextProperty, ChatMessageItem.PresentationPathProperty);
+            LiveLanguage.SetLocalizedBinding(text, Label.TextProperty, nameof(TableChatEntry.SpokenText));
             text.LineBreakMode = LineBreakMode.WordWrap;
             return text;
         }));
         BindableLayout.SetEmptyView(messages, GameStyle.Label(L.Table_Chat_Empty, 15, GameStyle.Muted));
-        WindowsKeyboardRegions.Mark(this, () =>
+        WindowsKeyboardRegions.RegisterMessageLog(this, () =>
         {
             TableChatEntry[] all = model.ChatMessages.ToArray();
             return Enumerable.Reverse(all)
@@ -59,10 +59,10 @@ public sealed class TableChatPanel : VerticalStackLayout
             MinimumHeightRequest = 52,
             AutomationId = "gameChatInput",
         };
-        WindowsKeyboardRegions.MarkTextEntry(_input);
+        WindowsKeyboardRegions.RegisterWriting(_input);
         SemanticProperties.SetDescription(_input, L.Table_Chat_Description);
-        _input.SetBinding(Entry.TextProperty, nameof(TableCommunicationViewModel.Draft), BindingMode.TwoWay);
-        _input.SetBinding(VisualElement.IsEnabledProperty, nameof(TableCommunicationViewModel.CanSend));
+        _input.SetBinding(Entry.TextProperty, nameof(TableCommunicationViewModel.ChatDraft), BindingMode.TwoWay);
+        _input.SetBinding(VisualElement.IsEnabledProperty, nameof(TableCommunicationViewModel.CanWriteChat));
         content.Add(_input);
 
         var send = GameStyle.Button(L.Table_Chat_Send, "gameChatSend", () => { });
@@ -71,11 +71,11 @@ public sealed class TableChatPanel : VerticalStackLayout
 
         var retry = GameStyle.Button(L.Table_Chat_Check, "gameChatRetry", () => { }, true);
         retry.Command = model.RetryChatCommand;
-        retry.SetBinding(VisualElement.IsVisibleProperty, nameof(TableCommunicationViewModel.CanRetryChat));
+        retry.SetBinding(VisualElement.IsVisibleProperty, nameof(TableCommunicationViewModel.ShowChatRetry));
         content.Add(retry);
 
         var requirement = GameStyle.Label(L.Unavailable, 14, GameStyle.Muted);
-        LiveLanguage.Bind(requirement, Label.TextProperty, nameof(TableCommunicationViewModel.ChatRequirementText));
+        LiveLanguage.SetLocalizedBinding(requirement, Label.TextProperty, nameof(TableCommunicationViewModel.ChatStatus));
         content.Add(requirement);
 
         var border = GameStyle.Surface(content);

@@ -36,12 +36,12 @@ public sealed class TableCommunicationPanel : ContentView
     {
         _embedded = embedded;
         BindingContext = model;
-        LiveLanguage.New(this);
+        LiveLanguage.BindFlowDirection(this);
         _toggle = GameStyle.Button(Alsatix.Localization.L.Table_Options, "ToggleExpandBindable", () =>
         {
             if (_expanded) Collapse(); else SetExpanded(true);
         }, true, false, false);
-        _close = GameStyle.Button(AccessibilityLab.AppStrings.Close, "CloseCommand", () => Collapse(), true, false, false);
+        _close = GameStyle.Button(Alsatix.Localization.L.Common_Close, "CloseCommand", () => Collapse(), true, false, false);
         _close.WidthRequest = 48;
         _close.MinimumHeightRequest = 48;
         _close.Padding = 0;
@@ -86,8 +86,8 @@ public sealed class TableCommunicationPanel : ContentView
                 if (_expanded && emotes.IsVisible && emotes.IsEnabled) emotes.Focus();
             };
             if (TableReactions.RequiresJoy(choice.Code))
-                button.SetBinding(VisualElement.IsVisibleProperty, "AvatarAvailable");
-            button.SetBinding(VisualElement.IsEnabledProperty, "CanSendReaction");
+                button.SetBinding(VisualElement.IsVisibleProperty, nameof(TableCommunicationViewModel.JoyStickers));
+            button.SetBinding(VisualElement.IsEnabledProperty, nameof(TableCommunicationViewModel.CanSend));
             picker.Add(button, index % 4, index / 4);
             firstReaction ??= button;
         }
@@ -118,14 +118,14 @@ public sealed class TableCommunicationPanel : ContentView
         AutomationProperties.SetIsInAccessibleTree(image, false);
         image.SetBinding(Image.SourceProperty, "ProgressAvatar");
         var text = GameStyle.Label("", 14, GameStyle.OnFelt, true);
-        LiveLanguage.New(text, Label.TextProperty, "PlayerProgress");
+        LiveLanguage.SetLocalizedBinding(text, Label.TextProperty, "PlayerProgress");
         status.Add(image);
         status.Add(text);
         Add(status);
 
         var retry = GameStyle.Button(Alsatix.Localization.L.Table_ReactionCheck, "RetryReactionBindable", () => { }, true, false, false);
         retry.Command = model.RetryReactionCommand;
-        retry.SetBinding(VisualElement.IsVisibleProperty, "CanRetryReactionAfterError");
+        retry.SetBinding(VisualElement.IsVisibleProperty, nameof(TableCommunicationViewModel.ShowRetry));
         Add(retry);
 
         Add(new CouncilCarryPanel(model.Voice));
@@ -144,8 +144,8 @@ public sealed class TableCommunicationPanel : ContentView
         ((Grid)content).Add(GameStyle.Surface(_social.InvitationPicker, null, 12));
         _social.InvitationPicker.Parent!.SetBinding(IsVisibleProperty, new Binding("ShowSocialOptions", source: _social.InvitationPicker));
         var socialStatus = GameStyle.Label("", 14, GameStyle.OnFelt, false);
-        LiveLanguage.New(socialStatus, Label.TextProperty, "SocialOptionsStatus");
-        socialStatus.SetBinding(IsVisibleProperty, "SocialOptionsStatusVisibility");
+        LiveLanguage.SetLocalizedBinding(socialStatus, Label.TextProperty, nameof(TableCommunicationViewModel.Status));
+        socialStatus.SetBinding(IsVisibleProperty, nameof(TableCommunicationViewModel.ShowStatus));
         Add(socialStatus);
         var socialSpeech = GameStyle.Button(Alsatix.Localization.L.Table_SocialSpeechOff, "SocialSpeechLabel", () => { }, true, false, false);
         socialSpeech.Clicked += (_, _) =>
@@ -155,7 +155,7 @@ public sealed class TableCommunicationPanel : ContentView
 
             if (!model.AnnounceSocial)
             {
-                GameInteractionSession.Current?.Interrupt();
+                GameInteractionSession.Current?.FlushSocial();
             }
         };
 
@@ -234,7 +234,7 @@ public sealed class TableCommunicationPanel : ContentView
 
     public void Reset()
     {
-        _social.Close();
+        _social.CloseInvitations();
         _chat.CloseChat();
         _botVoice.CloseEditor();
     }
@@ -243,7 +243,7 @@ public sealed class TableCommunicationPanel : ContentView
         MainThread.BeginInvokeOnMainThread(() => TableTopBar.Current?.ShowNotice(text, 5000));
 
     static void SocialNotice(string text) =>
-        MainThread.BeginInvokeOnMainThread(() => GameInteractionSession.Current?.Announce(text));
+        MainThread.BeginInvokeOnMainThread(() => GameInteractionSession.Current?.AnnounceSocial(text));
 
     void ChatMessageReceived() => MainThread.BeginInvokeOnMainThread(() =>
     {
@@ -253,8 +253,8 @@ public sealed class TableCommunicationPanel : ContentView
 
     void ModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (_showingInvitations && sender is TableCommunicationViewModel model && !model.IsAvailable) _social.Close();
-        if (e.PropertyName == nameof(TableCommunicationViewModel.SocialOptionsStatus)) Measure();
+        if (_showingInvitations && sender is TableCommunicationViewModel model && !model.IsAvailable) _social.CloseInvitations();
+        if (e.PropertyName == nameof(TableCommunicationViewModel.Status)) Measure();
     }
 
     void SetExpanded(bool expanded)
@@ -270,7 +270,7 @@ public sealed class TableCommunicationPanel : ContentView
     {
         // Contextual friend and invitation options first return from the
         // invitation picker to the main table options.
-        if (_social.Close()) return true;
+        if (_social.CloseInvitations()) return true;
         if (_embedded || !_expanded) return false;
         _chat.CloseChat();
         _botVoice.CloseEditor();

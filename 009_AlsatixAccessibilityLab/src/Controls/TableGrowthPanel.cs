@@ -11,7 +11,7 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.AccessibilityLab.Pages;
 using Alsatix.RaceGames;
 using GameSoundStep = Alsatix.Presentation.Services.GameSoundStep;
-using MatchCategory = Alsatix.Contracts.MatchCategory;
+using RaceAction = Alsatix.Contracts.RaceAction;
 
 namespace Alsatix.AccessibilityLab.Controls;
 
@@ -22,7 +22,7 @@ public sealed class TableGrowthPanel : VerticalStackLayout
     private readonly Label _summary = GameStyle.Label(string.Empty, 15, GameStyle.OnFelt, false);
     private readonly Button _summaryRetry;
     private readonly TableSoundPlayer _rewardAudio =
-        new TableSoundPlayer([GameSound.RewardCelebration], withFillEffect: false);
+        new TableSoundPlayer([GameSound.RewardLevel]);
     private CancellationTokenSource _summaryLifetime;
     private Window _window;
     private bool _summaryLoading;
@@ -52,10 +52,10 @@ public sealed class TableGrowthPanel : VerticalStackLayout
         _viewerId = online.TableBinding?.ViewerId;
         _server = OnlineServices.Current.Server;
         _terms.HorizontalTextAlignment = _summary.HorizontalTextAlignment = TextAlignment.Center;
-        _summaryRetry = GameStyle.Button(L.Table_Growth_Retry, GameStyle.Secondary, () => _ = LoadTerminalSummaryAsync());
+        _summaryRetry = GameStyle.Button(L.Table_Growth_Retry, "tableGrowthRetry", () => _ = LoadTerminalSummaryAsync(), secondary: true);
         _summary.IsVisible = _summaryRetry.IsVisible = false;
-        _golden = GameStyle.Button(L.Table_Growth_GoldenDie, GameStyle.Primary, () => _ = UseGoldenDieAsync());
-        _rocket = GameStyle.Button(L.Table_Growth_Rocket, GameStyle.Secondary, () => _ = UseRocketAsync());
+        _golden = GameStyle.Button(L.Table_Growth_GoldenDie, "tableGrowthGoldenDie", () => _ = UseGoldenDieAsync());
+        _rocket = GameStyle.Button(L.Table_Growth_Rocket, "tableGrowthRocket", () => _ = UseRocketAsync(), secondary: true);
         _tools.Add(_golden); _tools.Add(_rocket);
         Add(_tools);
         _tools.IsVisible = false;
@@ -219,15 +219,15 @@ public sealed class TableGrowthPanel : VerticalStackLayout
             _online.TableBinding?.Status == AlsatixMatchStatus.Playing && _growth.Snapshot?.Capabilities.GameplayConsumablesEnabled == true;
         var myLiveTurn = race is not null ? race.TurnPlayerId == _viewerId && !race.AwaitingMove :
             backgammon is not null ? backgammon.TurnPlayerId == _viewerId && !backgammon.Opening && backgammon.RemainingDice.Length == 0 :
-            farkle is not null && farkle.TurnPlayerId == _viewerId && farkle.LegalPlays.Contains(new FarkleMove(FarkleMoveKind.RollDice));
+            farkle is not null && farkle.TurnPlayerId == _viewerId && farkle.LegalPlays.Contains(new FarkleMove(FarkleMoveKind.Roll));
         var canUseTools = Owns && _tools.IsVisible && !_working && !_growth.IsBusy && _growth.HasData && myLiveTurn && _online.PendingCommand is null &&
-            !_online.IsSending && _online.ConnectionState == SessionConnectionState.Connected && _online.LastError != L.Table_Error && _online.LastError != L.Table_ErrorUnavailable && _online.LastError != L.Table_ErrorInvalid;
-        var golden = _growth.Inventory.FirstOrDefault(i => i.ItemId == Alsatix.Presentation.Services.GrowthProgressText.GoldenDieItemId)?.Quantity ?? 0;
-        var rocket = _growth.Inventory.FirstOrDefault(i => i.ItemId == Alsatix.Presentation.Services.GrowthProgressText.RocketItemId)?.Quantity ?? 0;
+            !_online.IsSending && _online.ConnectionState == SessionConnectionState.Connected && _online.LastError != PlatformSession.ConnectionLost && _online.LastError != PlatformSession.DestinationChanged && _online.LastError != PlatformSession.CheckpointSyncRequired;
+        var golden = _growth.Inventory.FirstOrDefault(i => i.ItemId == om.apj.Fv())?.Quantity ?? 0;
+        var rocket = _growth.Inventory.FirstOrDefault(i => i.ItemId == om.apj.FW())?.Quantity ?? 0;
         _golden.Text = L.Table_Growth_GoldenStock(golden);
         _rocket.Text = L.Table_Growth_RocketStock(rocket);
         _golden.IsEnabled = canUseTools && golden > 0;
-        _rocket.IsVisible = race?.GameKind == GameKinds.Ludo;
+        _rocket.IsVisible = race?.GameKind == nameof(RaceGameKind.Ludo);
         _rocket.IsEnabled = canUseTools && _rocket.IsVisible && rocket > 0 && race.Tokens.Any(t => t.Player == (race.MovingPlayer ?? race.CurrentPlayer) && t.Progress is >= 0 and < 56);
 
         GameCosmetics.Apply(_page, _growth.Inventory);
@@ -280,7 +280,7 @@ public sealed class TableGrowthPanel : VerticalStackLayout
                 _toolsAllowed = terms.GameplayConsumablesEnabled;
                 _termsLoaded = true;
                 _terms.Text = (terms.TableEntryGold == 0 ? L.Table_Growth_Free : L.Table_Growth_Entry(terms.TableEntryGold)) +
-                    (terms.TableEntryGold > 0 && terms.MatchWinGold == 0 && terms.MatchLossGold == 0 ? L.Common_Separator + L.Table_Growth_NoEndGold : terms.EveryPlayerPays ? L.Common_Separator + L.Table_Growth_EveryonePays(terms.MatchLossGold) : L.Common_Separator + (terms.RewardEligible ? L.Table_Growth_Win(terms.MatchWinGold) : L.Table_Growth_NoReward) + (terms.MatchLossGold > 0 ? L.Common_Separator + L.Table_Growth_Loss(terms.MatchLossGold) : string.Empty)) + (terms.XpRemainingToday == 0 && terms.RewardEligible ? L.Common_Separator + L.Table_Growth_Limit : string.Empty);
+                    (terms.TableEntryGold > 0 && terms.MatchWinGold == 0 && terms.MatchLossGold == 0 ? L.Common_ListSeparator + L.Table_Growth_NoEndGold : terms.EveryPlayerPays ? L.Common_ListSeparator + L.Table_Growth_EveryonePays(terms.MatchLossGold) : L.Common_ListSeparator + (terms.RewardEligible ? L.Table_Growth_Win(terms.MatchWinGold) : L.Table_Growth_NoReward) + (terms.MatchLossGold > 0 ? L.Common_ListSeparator + L.Table_Growth_Loss(terms.MatchLossGold) : string.Empty)) + (terms.XpRemainingToday == 0 && terms.RewardEligible ? L.Common_ListSeparator + L.Table_Growth_Limit : string.Empty);
             }
         }
         catch
@@ -317,15 +317,15 @@ public sealed class TableGrowthPanel : VerticalStackLayout
             var value = index + 1;
             var rule = backgammon is not null ? L.Table_Growth_BackgammonRule :
                 farkle is not null ? L.Table_Growth_FarkleRule :
-                race?.View.GameKind == GameKinds.Ludo ? L.Table_Growth_LudoRule : L.Table_Growth_SnakesRule;
+                race?.View.GameKind == nameof(RaceGameKind.Ludo) ? L.Table_Growth_LudoRule : L.Table_Growth_SnakesRule;
             if (!await _page.DisplayAlertAsync(L.Table_Growth_ConfirmTitle,
                     L.Table_Growth_Confirm(value, rule), L.Table_Growth_UseRoll, L.Common_Cancel) ||
                 !StillCurrent()) return;
             var result = race is not null
-                ? await _online.SubmitRaceAsync(new RaceAction(RaceActionKind.UseGoldenDie, ForcedDie: value))
+                ? await _online.SubmitRaceActionAsync(new RaceAction(RaceActionKind.GoldenRoll, GoldenDie: value))
                 : backgammon is not null
-                    ? await _online.SubmitBackgammonAsync(new BackgammonAction(BackgammonActionKind.UseGoldenDie, ForcedDie: value))
-                    : await _online.SubmitFarkleAsync(new FarkleAction(FarkleActionKind.UseGoldenDie, new FarkleMove(default), ForcedDie: value));
+                    ? await _online.BackgammonActionAsync(new BackgammonAction(BackgammonActionKind.Roll, GoldenDie: value))
+                    : await _online.SendFarkleActionAsync(new FarkleAction(FarkleActionKind.Play, new FarkleMove(FarkleMoveKind.Roll), GoldenDie: value));
             if (!result.IsSuccess && Owns && visit == _visit) await _page.DisplayAlertAsync(L.Table_Growth_DieTitle, L.Table_Growth_RollUnconfirmed, L.Common_Ok);
             if (Owns && visit == _visit) await _growth.RefreshAsync();
         }
@@ -344,7 +344,7 @@ public sealed class TableGrowthPanel : VerticalStackLayout
         string DieLabel(int value)
         {
             var snakes = race?.View;
-            if (snakes is not null && snakes.GameKind == GameKinds.Snakes)
+            if (snakes is not null && snakes.GameKind == nameof(RaceGameKind.Snakes))
             {
                 var target = snakes.Tokens.First(t => t.Player == snakes.CurrentPlayer).Progress + value;
                 if (target > 100) return L.Table_Growth_Overshoot(value);
@@ -356,7 +356,7 @@ public sealed class TableGrowthPanel : VerticalStackLayout
             }
             if (farkle is not null && value is 1 or 5)
                 return L.Table_Growth_SingleDie(value);
-            if (race?.View.GameKind == GameKinds.Ludo && value == 6)
+            if (race?.View.GameKind == nameof(RaceGameKind.Ludo) && value == 6)
                 return L.Table_Growth_LudoSix;
             var board = backgammon?.View;
             if (board is not null && board.Bar[board.CurrentPlayer] > 0)
@@ -386,7 +386,7 @@ public sealed class TableGrowthPanel : VerticalStackLayout
             var index = Array.IndexOf(labels, choice); if (index < 0) return;
             var number = tokens[index].Number;
             if (!Owns || visit != _visit || view != _online.RaceSnapshot?.View) return;
-            var result = await _online.SubmitRaceAsync(new(RaceActionKind.IncomingRocket, number));
+            var result = await _online.SubmitRaceActionAsync(new(RaceActionKind.Rocket, number));
             if (!result.IsSuccess && Owns && visit == _visit)
                 await _page.DisplayAlertAsync(L.Table_Growth_Tool, L.Table_Growth_ToolUnconfirmed, L.Common_Ok);
             if (Owns) await _growth.RefreshAsync();
@@ -414,12 +414,12 @@ public sealed class TableGrowthPanel : VerticalStackLayout
             _matchSummary = result;
             _summary.Text = GrowthProgressText.Summary(result);
             _summary.IsVisible = true;
-            TableResultCard.Current?.ArmCompletionReceipt(
+            TableResultCard.Current?.SetReward(
                 result.GrantedXp > 0 ? L.Table_Growth_Earned(result.GrantedXp) : null);
-            var key = L.Preferences_GrowthSummaryKeyPrefix + Convert.ToHexString(
-                System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{_server}{L.Auth_KeySeparator}{_viewerId}")))[..24];
+            var key = AppText.GrowthSummaryKeyPrefix + Convert.ToHexString(
+                System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{_server}{AppText.KeySeparator}{_viewerId}")))[..24];
             var announced = Microsoft.Maui.Storage.Preferences.Default.Get(key, string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
-            var id = matchId.ToString(L.Match_JoinCode_FormatKey);
+            var id = matchId.ToString(AppText.MatchIdFormat);
             if (announced.Contains(id)) return;
             await Task.Delay(500, cancellation);
             // Wait for pending speech before announcing the result.
@@ -430,14 +430,14 @@ public sealed class TableGrowthPanel : VerticalStackLayout
             if (session is null || !session.CanRead) return;
             if (result.UnlockedTitles.Count > 0)
             {
-                _rewardAudio.Play([new GameSoundStep(GameSound.RewardCelebration, 1200)]);
+                _rewardAudio.Play([new GameSoundStep(GameSound.RewardLevel, 1200)]);
                 await Task.Delay(1200, cancellation);
                 _rewardAudio.Stop();
             }
             if (!Owns || visit != _visit || !session.CanRead) return;
-            session.AnnounceCompletionResult(_summary.Text);
+            session.Report(_summary.Text);
             announced.Add(id);
-            Microsoft.Maui.Storage.Preferences.Default.Set(key, string.Join(L.CommandLine_CommaTrimSeparator, announced.TakeLast(50)));
+            Microsoft.Maui.Storage.Preferences.Default.Set(key, string.Join(AppText.CommaSeparator, announced.TakeLast(50)));
         }
         catch (OperationCanceledException) { }
         catch

@@ -1,6 +1,7 @@
 namespace Alsatix.AccessibilityLab.Controls;
 
 using CountryFlagCatalog = Alsatix.Presentation.Services.CountryFlagCatalog;
+using TablePlayerIdentity = Alsatix.Presentation.Services.TablePlayerIdentity;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls.Shapes;
 using Alsatix.AccessibilityLab.Services;
@@ -34,9 +35,9 @@ public sealed class TableOptionsSheet : ContentView
         _end = new VerticalStackLayout { Spacing = 12 };
         _players = new VerticalStackLayout { Spacing = 8, IsVisible = false };
         _gameId = id;
-        WindowsKeyboardRegions.Apply(this, AppRegions.ActiveTable);
+        WindowsKeyboardRegions.RegisterCommands(this, AppRegions.ActiveTable);
         IsVisible = false;
-        LiveLanguage.Apply(this);
+        LiveLanguage.BindFlowDirection(this);
         Margin = new Thickness(6, 0, 6, 0);
 
         BoxView grabber = new() { WidthRequest = 40, HeightRequest = 5, CornerRadius = 3,
@@ -45,7 +46,7 @@ public sealed class TableOptionsSheet : ContentView
         AutomationProperties.SetIsInAccessibleTree(grabber, false);
         Label title = GameStyle.SectionTitle(L.Table_Options, 18);
         title.VerticalTextAlignment = TextAlignment.Center;
-        _close = GameStyle.Button("✕", $"{id}-options-close", () => Close(), toolTip: true);
+        _close = GameStyle.Button("✕", $"{id}-options-close", () => Close());
         _close.WidthRequest = 44; _close.MinimumHeightRequest = 44; _close.Padding = 0; _close.FontSize = 22;
         SemanticProperties.SetDescription(_close, L.Table_CloseAndReturn);
         Grid header = new() { ColumnSpacing = 8 };
@@ -58,10 +59,10 @@ public sealed class TableOptionsSheet : ContentView
         if (communication is not null)
         {
             _items.Add(new PrivateMatchSessionPanel(communication));
-            Social = new TableCommunicationPanel(communication, KeyboardNavigationEnabled: true);
+            Social = new TableCommunicationPanel(communication, embedded: true);
             Social.RevealRequested += view => _ = RevealAfterLayoutAsync(view);
             _items.Add(Social);
-            _ad = new TableAdOffer(static () => OnlineServices.Current.Platform is not { } platform || TableAdPolicy.ViewerMayWatch(platform));
+            _ad = new TableAdOffer(static () => OnlineServices.Current.Platform is not { } platform || Alsatix.Presentation.Services.TableAdPolicy.ViewerMayWatch(platform));
         }
         // People and game rules follow the spoken/input communication controls; the keyboard help
         // sits at the foot of the panel, under everything it describes.
@@ -106,9 +107,9 @@ public sealed class TableOptionsSheet : ContentView
         HandleSizeChanged();
         OpenChanged?.Invoke(true);
         _ = _scroll.ScrollToAsync(0, 0, false);   // always start at the top; users scroll within it
-        Button initialFocus = Social?.Microphone is { } micro && ScreenReaderFocus.TryFocus(micro) ? micro : _close;
+        Button initialFocus = Social?.Microphone is { } micro && ScreenReaderFocus.IsEffectivelyVisible(micro) ? micro : _close;
         initialFocus.Focus();
-        ScreenReaderFocus.Speak(initialFocus, 350);      // announce the first control, as NVDA does after a real Tab
+        ScreenReaderFocus.EnsureFocus(initialFocus, 350);      // announce the first control, as NVDA does after a real Tab
     }
 
     public void Close(bool returnFocus = true)
@@ -135,7 +136,7 @@ public sealed class TableOptionsSheet : ContentView
         foreach (TableParticipantView person in shown)
         {
             TablePlayerIdentity identity = TablePlayerIdentity.Create(person.DisplayName, person.CountryCode, L.Common_Player);
-            Button profile = GameStyle.Button(L.Table_Profile(identity.Name), $"table-player-{person.SeatIndex}", () => OpenProfileAsync(person.PlayerId, identity.Name), toolTip: true);
+            Button profile = GameStyle.Button(L.Table_Profile(identity.Name), $"table-player-{person.SeatIndex}", () => OpenProfileAsync(person.PlayerId, identity.Name));
             profile.ImageSource = CountryFlagCatalog.Source(person.CountryCode);
             profile.ContentLayout = new Button.ButtonContentLayout(Button.ButtonContentLayout.ImagePosition.Right, 8);
             SemanticProperties.SetDescription(profile, L.Table_Profile(identity.Description));

@@ -35,7 +35,7 @@ internal sealed class TableResultCard : Grid
             l.IsVisible = false;
             AutomationProperties.SetIsInAccessibleTree(l, false);
         }
-        Button close = GameStyle.Button(leave is null ? L.Common_Close : L.Common_Continue, id + "_confirm", leave ?? Leave, primary: leave is null, secondary: leave is not null);
+        Button close = GameStyle.Button(leave is null ? L.Common_Close : L.Common_Continue, id + "_confirm", leave ?? Leave, secondary: leave is not null);
         close.Margin = new Thickness(0, 6, 0, 0);
         _card = GameStyle.Surface(new VerticalStackLayout { Spacing = 8, Children = { _emblemView, _title, _detail, _reward, close } }, padding: 18);
         _card.MaximumWidthRequest = 320;
@@ -81,7 +81,7 @@ internal sealed class TableResultCard : Grid
         if (!wasHidden)
             return;
         IsVisible = true;
-        CelebrationMotion.Arrive(_card, 0, 26, 380);
+        CelebrationMotion.Enter(_card, 0, 26, 380);
         if (win)
             Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(240), FireSparks);
     }
@@ -136,7 +136,7 @@ internal sealed class TableResultCard : Grid
                 canvas.FillCircle(centerX, centerY, inner);
                 canvas.RestoreState();
             }
-            if (Outcome == TableOutcome.Allowed)
+            if (Outcome == TableOutcome.Ended)
             {
                 canvas.StrokeColor = Colors.White.WithAlpha(0.9f);
                 canvas.StrokeSize = 3;
@@ -155,7 +155,7 @@ internal sealed class TableResultCard : Grid
                     star.LineTo(point);
             }
             star.Close();
-            if (Outcome == TableOutcome.Poor)
+            if (Outcome == TableOutcome.Draw)
             {
                 canvas.StrokeColor = Colors.White.WithAlpha(0.9f);
                 canvas.StrokeSize = 2.5f;
@@ -174,14 +174,14 @@ internal sealed class TableResultCard : Grid
     {
         if (!IsVisible || _shown is not { Outcome: TableOutcome.Won } || Width <= 0 || Height <= 0)
             return;
-        _sparks.SpillFrom(new PointF((float)Width / 2, (float)Height / 2 - 70), Sparks, 34, Environment.TickCount, 230, 240, 1.15);
+        _sparks.Burst(new PointF((float)Width / 2, (float)Height / 2 - 70), Sparks, 34, Environment.TickCount, 230, 240, 1.15);
     }
 
     private async void Leave()
     {
         _dismissed = true;
         _sparks.Clear();
-        await CelebrationMotion.Depart(_card, 0, 14, 280);
+        await CelebrationMotion.Exit(_card, 0, 14, 280);
         if (_dismissed)
             IsVisible = false;
     }

@@ -20,7 +20,7 @@ public sealed class TableSeatStrip : Grid
             ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             TableSeatChip chip = new(accent(i));
             _chips.Add(i, chip);
-            Add(chip, i, 0);
+            this.Add(chip, i, 0);
         }
     }
 
@@ -102,7 +102,7 @@ public sealed class TableSeatChip : Border
         TapGestureRecognizer tap = new();
         tap.Tapped += (_, _) => Tapped?.Invoke();
         GestureRecognizers.Add(tap);
-        Alsatix.AccessibilityLab.Services.WindowsKeyboardRegions.Register(this, _name, () => Tapped?.Invoke());
+        Alsatix.AccessibilityLab.Services.WindowsKeyboardRegions.AddFocusAnchor(this, _name, () => Tapped?.Invoke());
         ApplyState(false, false);
     }
 

@@ -40,15 +40,15 @@ internal sealed class TableSocialActions : VerticalStackLayout
         _invite.SetBinding(IsVisibleProperty, nameof(TableCommunicationViewModel.CanInvite));
         _invite.SetBinding(IsEnabledProperty, nameof(TableCommunicationViewModel.CanInvite));
         var gift = GameStyle.Button(L.Table_Gift_Title, "TableActionSendGiftButton", () => _ = ShowGiftPickerAsync(), secondary: true);
-        gift.SetBinding(IsVisibleProperty, nameof(TableCommunicationViewModel.CanRetryGift));
-        gift.SetBinding(IsEnabledProperty, nameof(TableCommunicationViewModel.CanRetryGift));
+        gift.SetBinding(IsVisibleProperty, nameof(TableCommunicationViewModel.CanGift));
+        gift.SetBinding(IsEnabledProperty, nameof(TableCommunicationViewModel.CanGift));
         replacement.Add(gift);
         Add(replacement);
         var retry = GameStyle.Button(L.Table_Gift_Check, "TableActionRetryGiftButton", () => _ = model.RetryGiftAsync(), secondary: true);
-        retry.SetBinding(IsVisibleProperty, nameof(TableCommunicationViewModel.CanRetryGift));
+        retry.SetBinding(IsVisibleProperty, nameof(TableCommunicationViewModel.HasPendingGift));
         Add(retry);
         var note = GameStyle.Label(string.Empty, 13, GameStyle.OnFelt);
-        LiveLanguage.A(note, Label.TextProperty, nameof(TableCommunicationViewModel.Status));
+        LiveLanguage.SetLocalizedBinding(note, Label.TextProperty, nameof(TableCommunicationViewModel.Status));
         Add(note);
         Loaded += (_, _) => { _model.IdentityChanged -= OnIdentityChanged; _model.IdentityChanged += OnIdentityChanged; };
         Unloaded += (_, _) => { _model.IdentityChanged -= OnIdentityChanged; CloseInvitations(); };
@@ -125,7 +125,7 @@ internal sealed class TableSocialActions : VerticalStackLayout
         }
         catch (Exception exception)
         {
-            AppFaultLog.a("PvP friend picker could not be loaded", exception);
+            AppFaultLog.Record("PvP friend picker could not be loaded", exception);
             if (generation != _inviteGeneration) return;
             status.Text = L.Table_Invite_LoadFailed;
             _picker.Add(GameStyle.Button(L.Common_Retry, "TableInviteRetryButton", () => _ = ShowFriendPickerAsync(), secondary: true));
@@ -147,7 +147,7 @@ internal sealed class TableSocialActions : VerticalStackLayout
                 : Array.IndexOf(names, await page.DisplayActionSheetAsync(L.Table_Gift_ChoosePlayer, L.Common_Cancel, null, names));
             if (player < 0) return;
             var gifts = CouncilCatalog.Gifts;
-            var labels = gifts.Select(g => g.Currency == Currency.Gold
+            var labels = gifts.Select(g => g.Currency == Alsatix.Contracts.GrowthCatalog.Gold
                 ? L.Table_Gift_PriceGold(g.Name, g.Price)
                 : L.Table_Gift_PriceDiamonds(g.Name, g.Price)).ToArray();
             var index = Array.IndexOf(labels, await page.DisplayActionSheetAsync(L.Table_Gift_Choose, L.Common_Cancel, null, labels));
@@ -161,7 +161,7 @@ internal sealed class TableSocialActions : VerticalStackLayout
                 Handler is not null)
                 await _model.GiftAsync(players[player].PlayerId, gift);
         }
-        catch (Exception exception) { AppFaultLog.a("Game gift picker could not finish", exception); }
+        catch (Exception exception) { AppFaultLog.Record("Game gift picker could not finish", exception); }
         finally { _busy = false; }
     }
 }

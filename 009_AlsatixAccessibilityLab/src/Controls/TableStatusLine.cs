@@ -12,12 +12,12 @@ internal sealed class TableStatusLine : Label
 {
     private int _alert;
     private bool _alerting;
-    private string _prompt = Strings.Empty;
+    private string _prompt = string.Empty;
 
     public TableStatusLine(double reserve = 44)
     {
         FontSize = 17;
-        FontFamily = Theme.Sans;
+        FontFamily = GameStyle.Fonts.Text;
         TextColor = GameStyle.OnFelt;
         LineBreakMode = LineBreakMode.WordWrap;
         MaxLines = 2;
@@ -33,7 +33,7 @@ internal sealed class TableStatusLine : Label
         get => _prompt;
         set
         {
-            _prompt = value ?? Strings.Empty;
+            _prompt = value ?? string.Empty;
             if (!_alerting)
             {
                 Text = _prompt;

@@ -47,12 +47,12 @@ public sealed class TableTopBar : Grid
         ColumnDefinitions.Add(new ColumnDefinition(new GridLength(48)));
         AutomationProperties.SetIsInAccessibleTree(_balance, false);
         LeaveButton = GameStyle.IconButton(
-            L.Icon_Close,
+            Alsatix.Presentation.Icons.Close,
             L.Table_Leave,
             id + ".Leave",
             leave);
         OptionsButton = GameStyle.IconButton(
-            L.Icon_Options,
+            Alsatix.Presentation.Icons.Options,
             L.Table_Options,
             id + ".Options",
             options);
@@ -63,7 +63,7 @@ public sealed class TableTopBar : Grid
         SemanticProperties.SetHeadingLevel(_title, SemanticHeadingLevel.Level1);
 
         // A problem and an ordinary notice both say one line under the game's own name.
-        _problemText = GameStyle.Label(Strings.Empty, 12, GameStyle.Ink, true);
+        _problemText = GameStyle.Label(string.Empty, 12, GameStyle.Ink, true);
         _problemText.TextColor = GameStyle.Ink;
         _problemText.MaxLines = 1;
         _problemText.LineBreakMode = LineBreakMode.TailTruncation;
@@ -116,7 +116,7 @@ public sealed class TableTopBar : Grid
         this.Add(_balance, 1, 0);
         this.Add(secondLine, 2, 0);
         this.Add(OptionsButton, 4, 0);
-        Alsatix.AccessibilityLab.Services.WindowsKeyboardRegions.SetRegion(this, Scopes.Top);
+        Alsatix.AccessibilityLab.Services.WindowsKeyboardRegions.RegisterCommands(this, Scopes.Top);
         _replay = GameStyle.Button(
             L.Table_Replay,
             id + ".Replay",
@@ -168,10 +168,10 @@ public sealed class TableTopBar : Grid
         {
             return;
         }
-        var talk = TableVoicePanel.Button(voice, _id + ".Talk");
-        talk.SetBinding(IsVisibleProperty, nameof(voice.ControlsVisible));
+        var talk = TableVoicePanel.MakeMicrophone(voice, _id + ".Talk");
+        talk.SetBinding(IsVisibleProperty, nameof(voice.ShowMicrophone));
         // The balancing column follows the talk button, so the title stays centred.
-        _balance.SetBinding(IsVisibleProperty, new Binding(nameof(TableVoiceViewModel.Controls), source: talk));
+        _balance.SetBinding(IsVisibleProperty, new Binding(nameof(IsVisible), source: talk));
         MicrophoneButton = talk;
         Grid.SetColumn(talk, 3);
         Children.Insert(Children.IndexOf(OptionsButton), talk);
@@ -235,7 +235,7 @@ public sealed class TableTopBar : Grid
         var hasProblem = problem is not null;
         _dot.Fill = new SolidColorBrush(_problemValue is null ? GameStyle.Teal : GameStyle.Danger);
         _problem.IsVisible = hasProblem;
-        _problemText.Text = hasProblem ? problem : Strings.Empty;
+        _problemText.Text = hasProblem ? problem : string.Empty;
         Grid.SetRowSpan(_title, hasProblem ? 1 : 2);
         _title.VerticalTextAlignment = hasProblem ? TextAlignment.End : TextAlignment.Center;
     }

@@ -24,11 +24,11 @@ public sealed class TableVoicePanel : VerticalStackLayout
     {
         BindingContext = model;
         Spacing = 6;
-        LiveLanguage.Attach(this);
+        LiveLanguage.BindFlowDirection(this);
 
-        Label status = GameStyle.Label(AppLanguage.Current, 14, GameStyle.OnFelt);
-        status.SetLocalized(Label.TextProperty, nameof(Table_Voice_Status));
-        status.SetBinding(IsVisibleProperty, nameof(TableVoiceViewModel.IsVisible));
+        Label status = GameStyle.Label(string.Empty, 14, GameStyle.OnFelt);
+        status.SetLocalizedBinding(Label.TextProperty, nameof(TableVoiceViewModel.Status));
+        status.SetBinding(IsVisibleProperty, nameof(TableVoiceViewModel.ShowStatus));
         Add(status);
 
         HorizontalStackLayout row = new() { Spacing = 8, HorizontalOptions = LayoutOptions.Center };
@@ -40,11 +40,11 @@ public sealed class TableVoicePanel : VerticalStackLayout
         }
 
         Button hearing = GameStyle.IconButton(
-            model.HearingImage, model.HearingText, Table_Voice_Hearing, () => { }, enabled: true);
+            model.HearingImage, model.HearingText, Table_Voice_Hearing, () => { });
         hearing.Padding = 8;
         hearing.Command = model.HearingCommand;
         hearing.SetBinding(Button.ImageSourceProperty, nameof(TableVoiceViewModel.HearingImage));
-        hearing.SetLocalized(SemanticProperties.DescriptionProperty, GameStyle.HearingDescription);
+        hearing.SetLocalizedBinding(SemanticProperties.DescriptionProperty, nameof(TableVoiceViewModel.HearingText));
         row.Add(hearing);
         Add(row);
 
@@ -67,13 +67,13 @@ public sealed class TableVoicePanel : VerticalStackLayout
             foreach (TableVoicePeerViewModel peer in model.Peers.Where(p => !rows.ContainsKey(p.PlayerId)))
             {
                 VerticalStackLayout rowLayout = new VerticalStackLayout { Spacing = 4, BindingContext = peer };
-                Label name = GameStyle.Label(AppLanguage.Current, 15, GameStyle.Ink, bold: true);
-                name.SetLocalized(Label.TextProperty, nameof(TableVoicePeerViewModel.PlayerName));
-                Label state = GameStyle.Label(AppLanguage.Current, 14, GameStyle.Muted);
-                state.SetLocalized(Label.TextProperty, nameof(TableVoicePeerViewModel.StatusText));
-                Button toggle = GameStyle.Button(AppLanguage.Current,
+                Label name = GameStyle.Label(string.Empty, 15, GameStyle.Ink, bold: true);
+                name.SetLocalizedBinding(Label.TextProperty, nameof(TableVoicePeerViewModel.Name));
+                Label state = GameStyle.Label(string.Empty, 14, GameStyle.Muted);
+                state.SetLocalizedBinding(Label.TextProperty, nameof(TableVoicePeerViewModel.StateText));
+                Button toggle = GameStyle.Button(string.Empty,
                     $"{Table_Voice_Hearing}: {peer.PlayerId}", () => { }, secondary: true);
-                toggle.SetLocalized(Button.TextProperty, nameof(TableVoicePeerViewModel.MuteText));
+                toggle.SetLocalizedBinding(Button.TextProperty, nameof(TableVoicePeerViewModel.MuteText));
                 toggle.Command = peer.MuteCommand;
                 rowLayout.Add(name);
                 rowLayout.Add(state);
@@ -98,7 +98,7 @@ public sealed class TableVoicePanel : VerticalStackLayout
         VerticalStackLayout participants = new VerticalStackLayout { Spacing = 8, BindingContext = model };
         participants.Add(GameStyle.SectionTitle(Table_Voice_Participants, 18));
         participants.Add(peers);
-        participants.SetBinding(IsVisibleProperty, nameof(TableVoiceViewModel.IsActive));
+        participants.SetBinding(IsVisibleProperty, nameof(TableVoiceViewModel.ShowControls));
         ParticipantControls = participants;
     }
 
@@ -107,10 +107,10 @@ public sealed class TableVoicePanel : VerticalStackLayout
     internal static Button MakeMicrophone(TableVoiceViewModel model, string hint)
     {
         Button mic = GameStyle.IconButton(
-            model.PrimaryImage, model.PrimaryText, hint, () => { }, enabled: true);
+            model.PrimaryImage, model.PrimaryText, hint, () => { });
         mic.BindingContext = model;
         mic.SetBinding(Button.ImageSourceProperty, nameof(TableVoiceViewModel.PrimaryImage));
-        mic.SetLocalized(SemanticProperties.DescriptionProperty, nameof(TableVoiceViewModel.PrimaryText));
+        mic.SetLocalizedBinding(SemanticProperties.DescriptionProperty, nameof(TableVoiceViewModel.PrimaryText));
         mic.Command = model.PrimaryCommand;
         mic.Padding = 8;
         return mic;

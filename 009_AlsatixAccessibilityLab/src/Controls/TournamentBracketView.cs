@@ -3,7 +3,6 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using Alsatix.Contracts;
 using Alsatix.Localization;
-using Alsatix.RaceGames.Client.Services;
 using Alsatix.AccessibilityLab.Services;
 
 namespace Alsatix.AccessibilityLab.Controls;
@@ -119,7 +118,7 @@ internal sealed class TournamentBracketView : ContentView
             }
             var roundLabel = new Label
             {
-                Text = roundName(r), FontSize = 13, FontFamily = GameStyle.SemiboldFamily, HorizontalTextAlignment = TextAlignment.Center,
+                Text = roundName(r), FontSize = 13, FontFamily = GameStyle.Fonts.Bold, HorizontalTextAlignment = TextAlignment.Center,
                 LineBreakMode = LineBreakMode.TailTruncation,
             };
             roundLabel.SetAppThemeColor(Label.TextColorProperty, GameStyle.Muted, GameStyle.DarkMuted);
@@ -133,7 +132,7 @@ internal sealed class TournamentBracketView : ContentView
             var y = above[0].Y + CardHeight + Header + 8.0;
             var bronzeLabel = new Label
             {
-                Text = L.Tournaments_BronzeFixture, FontSize = 13, FontFamily = GameStyle.SemiboldFamily, HorizontalTextAlignment = TextAlignment.Center,
+                Text = L.Tournaments_BronzeFixture, FontSize = 13, FontFamily = GameStyle.Fonts.Bold, HorizontalTextAlignment = TextAlignment.Center,
                 LineBreakMode = LineBreakMode.TailTruncation,
             };
             bronzeLabel.SetAppThemeColor(Label.TextColorProperty, GameStyle.Muted, GameStyle.DarkMuted);
@@ -167,7 +166,7 @@ internal sealed class TournamentBracketView : ContentView
         content.Add(Name(f?.First, f is not null, f, actor, name, narrow));
         content.Add(line, row: 1);
         content.Add(Name(f?.Second, f is not null, f, actor, name, narrow), row: 2);
-        var winner = f?.Status == TournamentStatus.Finished.ToString();
+        var winner = f?.Status == TournamentStatuses.Completed;
         var border = new Border
         {
             Content = content,
@@ -194,7 +193,7 @@ internal sealed class TournamentBracketView : ContentView
             FontSize = narrow ? 12 : 13,
             MaxLines = 1,
             LineBreakMode = LineBreakMode.TailTruncation,
-            FontFamily = pill || won ? GameStyle.SemiboldFamily : null,
+            FontFamily = pill || won ? GameStyle.Fonts.Bold : null,
             VerticalTextAlignment = TextAlignment.Center,
             Opacity = lost || !contested ? 0.6 : 1,
             HorizontalTextAlignment = TextAlignment.Start,

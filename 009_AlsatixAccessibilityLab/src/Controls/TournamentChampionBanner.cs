@@ -14,7 +14,7 @@ internal sealed class TournamentChampionBanner : ContentView
     private readonly Label _text = new()
     {
         FontSize = 15,
-        FontFamily = GameStyle.Font,
+        FontFamily = GameStyle.Fonts.Text,
         TextColor = GameStyle.Ink,
         LineBreakMode = LineBreakMode.WordWrap,
         VerticalTextAlignment = TextAlignment.Center,
@@ -38,7 +38,7 @@ internal sealed class TournamentChampionBanner : ContentView
         };
         row.Add(icon);
         row.Add(_text, 1, 0);
-        _open = GameStyle.Button(Localization.L.TournamentHonors_BannerAction, Localization.L.TournamentHonors_BannerHint, OpenAsync, false, false, false);
+        _open = GameStyle.Button(Alsatix.Localization.L.TournamentHonors_BannerAction, "TournamentChampionBanner", OpenAsync, false, false, false);
         _open.SetAppThemeColor(VisualElement.BackgroundColorProperty, Colors.Transparent, Colors.Transparent);
         _open.BorderWidth = 0;
         _open.CornerRadius = 16;
@@ -51,7 +51,7 @@ internal sealed class TournamentChampionBanner : ContentView
                     Content = row,
                         Padding = new Thickness(12, 8), StrokeThickness = 0,
                     StrokeShape = new RoundRectangle { CornerRadius = 16 },
-                        Background = GameStyle.Gradient(GameStyle.Gold, GameStyle.Red),
+                        Background = GameStyle.Gradient(GameStyle.Gold, GameStyle.Danger),
                 },
                 _open,
             },

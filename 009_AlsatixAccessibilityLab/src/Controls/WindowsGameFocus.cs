@@ -118,4 +118,12 @@ internal static class WindowsGameFocus
                && WindowsGameFocus.IsAvailable(view);
     }
 }
+#else
+namespace Alsatix.AccessibilityLab.Controls;
+
+// Off Windows there is no native focus to keep across a board redraw.
+internal static class WindowsGameFocus
+{
+    internal static IDisposable? Capture(Microsoft.Maui.Controls.Page page) => null;
+}
 #endif

@@ -30,7 +30,7 @@ public sealed class AboutPage : ClubPage
         Body.Add(GameStyle.Button(L.About_Contact, ada.ctq.sC(), () => Open(new ContactPage())));
         Body.Add(GameStyle.Button(L.Privacy_Title, ada.ctq.sc(), () => Open(new PrivacyPage())));
         Body.Add(GameStyle.Button(L.About_Licenses, ada.ctq.sD(), () => Open(new AppLicensesPage())));
-        Body.Add(GameStyle.Button(L.About_Share, ada.ctq.sd(), async () => await AppShare.RecommendAsync()));
+        Body.Add(GameStyle.Button(L.About_Share, ada.ctq.sd(), async () => await AppShare.ShareAsync()));
         if (OperatingSystem.IsWindows())
         {
             Body.Add(GameStyle.Button(L.WindowsUpdate_Check, ada.ctq.sE(), () => Open(new WindowsUpdatePage())));

@@ -2,8 +2,10 @@ using System.ComponentModel;
 using System.Windows.Input;
 using Microsoft.Maui.Controls;
 using Alsatix.AccessibilityLab.Controls;
+using Alsatix.AccessibilityLab.Services;
 using Alsatix.Localization;
 using Alsatix.Presentation;
+using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -22,7 +24,8 @@ public sealed class AccountPage : ClubPage
     public AccountPage() : base(L.Settings_Account)
     {
 #pragma warning disable MAUI0001
-        _viewModel = AppServices.Account;
+        _viewModel = new AccountViewModel((IOnlineServices)OnlineServices.Current, new PageDialogs(this),
+            action => MainThread.BeginInvokeOnMainThread(action));
         _providers = new VerticalStackLayout { Spacing = 12 };
 #pragma warning restore MAUI0001
         Body.Add(_providers);
@@ -116,6 +119,6 @@ public sealed class AccountPage : ClubPage
 
     private void OpenRecovery()
     {
-        Open(new AccountRecoveryPage(autoRequest: false));
+        Open(new AccountRecoveryPage());
     }
 }

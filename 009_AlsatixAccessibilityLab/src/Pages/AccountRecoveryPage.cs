@@ -36,7 +36,7 @@ public sealed class AccountRecoveryPage : ClubPage
             bindingEmail ? L.Recovery_SetupDescription : L.Recovery_Description, 17, GameStyle.Muted, false));
 
         var statusLabel = GameStyle.Label(string.Empty, 15, GameStyle.Muted, true);
-        LiveLanguage.Bind(statusLabel, Label.TextProperty, "Status");
+        statusLabel.SetLocalizedBinding(Label.TextProperty, "Status");
         Body.Add(statusLabel);
 
         // Stage 1 fields.
@@ -44,7 +44,7 @@ public sealed class AccountRecoveryPage : ClubPage
         emailStage.SetBinding(IsVisibleProperty, new Binding(
             nameof(AccountRecoveryViewModel.ShowEmail), source: _model));
         _email = Field(L.Recovery_Email, GameAutomation.RecoveryEmail,
-            nameof(AccountRecoveryViewModel.EmailAddress), Keyboard.Email);
+            nameof(AccountRecoveryViewModel.Email), Keyboard.Email);
         _email.MaxLength = 254;
         // The value is an address, not prose — an RTL UI must not put its
         // punctuation at the reading start.
@@ -111,9 +111,9 @@ public sealed class AccountRecoveryPage : ClubPage
         passwordStage.Add(GameStyle.Label(L.Recovery_PasswordHint, 17, GameStyle.Muted, false));
         passwordStage.Add(GameStyle.Label(L.Recovery_NewPassword, 17, null, true));
         _password = Field(L.Recovery_NewPassword, GameAutomation.RecoveryPassword,
-            nameof(AccountRecoveryViewModel.NewPassword), Keyboard.Text, password: true);
+            nameof(AccountRecoveryViewModel.Password), Keyboard.Text, password: true);
         var confirm = Field(L.Recovery_ConfirmPassword, GameAutomation.RecoveryConfirmPassword,
-            nameof(AccountRecoveryViewModel.ConfirmPassword), Keyboard.Text, password: true);
+            nameof(AccountRecoveryViewModel.Confirmation), Keyboard.Text, password: true);
         _password.ReturnType = ReturnType.Next;
         _password.Completed += (_, _) => confirm.Focus();
         confirm.Completed += (_, _) => _model.CompleteAsync();
@@ -131,7 +131,7 @@ public sealed class AccountRecoveryPage : ClubPage
         var completedLabel = GameStyle.Label(
             string.Empty, 17, GameStyle.Muted, false);
         completedLabel.AutomationId = GameAutomation.RecoveryCompleted;
-        LiveLanguage.Bind(completedLabel, Label.TextProperty, nameof(AccountRecoveryViewModel.Completed));
+        completedLabel.SetLocalizedBinding(Label.TextProperty, nameof(AccountRecoveryViewModel.Completed));
         card.Add(completedLabel);
 
         var ringIndicator = new ActivityIndicator
@@ -139,9 +139,9 @@ public sealed class AccountRecoveryPage : ClubPage
             Color = GameStyle.Ink
         };
         ringIndicator.SetBinding(ActivityIndicator.IsRunningProperty, new Binding(
-            nameof(AccountRecoveryViewModel.Busy), source: _model));
+            nameof(AccountRecoveryViewModel.IsBusy), source: _model));
         ringIndicator.SetBinding(IsVisibleProperty, new Binding(
-            nameof(AccountRecoveryViewModel.Busy), source: _model));
+            nameof(AccountRecoveryViewModel.IsBusy), source: _model));
         // Hidden from assistive technology: no name, no role, no duplicate
         // announcement.
         AutomationProperties.SetExcludedWithChildren(ringIndicator, true);
@@ -153,18 +153,18 @@ public sealed class AccountRecoveryPage : ClubPage
         Body.Add(surface);
 
         var again = GameStyle.Button(L.Recovery_ChangeEmail, GameAutomation.RecoveryAgain,
-            _model.StartAgain, primary: true);
+            _model.StartAgain, true);
         again.SetBinding(VisualElement.IsEnabledProperty, new Binding(
-            nameof(AccountRecoveryViewModel.Busy), converter: GameSettings.Negation, source: _model));
+            nameof(AccountRecoveryViewModel.CanEdit), source: _model));
 
         var retry = GameStyle.Button(L.Common_Refresh, GameAutomation.RecoveryRetry,
-            async () => await _model.ReloadAsync(), primary: true);
+            async () => await _model.ReloadAsync(), true);
         retry.SetBinding(VisualElement.IsEnabledProperty, new Binding(
-            nameof(AccountRecoveryViewModel.Busy), converter: GameSettings.Negation, source: _model));
+            nameof(AccountRecoveryViewModel.CanEdit), source: _model));
 
         _back = GameStyle.Button(
             bindingEmail ? L.Common_Back : L.Recovery_BackToLogin, GameAutomation.RecoveryBack,
-            async () => await Navigation.PopAsync(), primary: true);
+            async () => await Navigation.PopAsync(), true);
 
         Body.Add(again);
         Body.Add(retry);
@@ -178,7 +178,7 @@ public sealed class AccountRecoveryPage : ClubPage
 
         _model.AnnouncementRequested += Announce;
         _model.FocusRequested += FocusStage;
-        ScreenReaderFocus.FocusWhenShown(_email, 600);
+        ScreenReaderFocus.FocusIntent(_email, 600);
 
         _timer = Dispatcher.CreateTimer();
         _timer.Interval = TimeSpan.FromSeconds(1);
@@ -201,7 +201,7 @@ public sealed class AccountRecoveryPage : ClubPage
         };
         entry.SetBinding(Entry.TextProperty, new Binding(path, BindingMode.TwoWay, source: _model));
         entry.SetBinding(IsEnabledProperty, new Binding(
-            nameof(AccountRecoveryViewModel.Busy), converter: GameSettings.Negation, source: _model));
+            nameof(AccountRecoveryViewModel.CanEdit), source: _model));
 
         if (password)
         {
@@ -219,7 +219,7 @@ public sealed class AccountRecoveryPage : ClubPage
     {
         var button = GameStyle.Button(text, id, async () => await action(), primary);
         button.SetBinding(VisualElement.IsEnabledProperty, new Binding(
-            nameof(AccountRecoveryViewModel.CanSubmit), source: _model));
+            nameof(AccountRecoveryViewModel.CanAct), source: _model));
         return button;
     }
 
@@ -264,6 +264,6 @@ public sealed class AccountRecoveryPage : ClubPage
             AccountRecoveryStep.Password => _password,
             _ => _back
         };
-        ScreenReaderFocus.Focus(target, delayMs: 350);
+        ScreenReaderFocus.EnsureFocus(target, 350);
     }
 }

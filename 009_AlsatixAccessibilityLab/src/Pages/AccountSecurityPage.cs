@@ -8,7 +8,7 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
-using T = Alsatix.AccessibilityLab.Controls.GameStyle;
+using Gs = Alsatix.AccessibilityLab.Controls.GameStyle;
 namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed class AccountSecurityPage : ClubPage
@@ -20,29 +20,29 @@ public sealed class AccountSecurityPage : ClubPage
     private readonly Switch _presence = new() { AutomationId = "AccountShowsPresence" };
     private readonly Switch _invites = new() { AutomationId = "AccountAllowsCouncilInvites" };
     private readonly Switch _seatInvites = new() { AutomationId = "AccountAllowsSeatInvites" };
-    private readonly Label _status = T.Label("", 15, T.Muted);
+    private readonly Label _status = Gs.Label("", 15, Gs.Muted);
     private AccountPrivacyPreferences? _shown;
     private bool _visible, _renderQueued;
 
     public AccountSecurityPage() : base(L.Security_Title)
     {
-        Body.Add(T.Title(L.Security_Title, 28));
+        Body.Add(Gs.Title(L.Security_Title, 28));
         Body.Add(_status);
-        Body.Add(T.Button(L.Recovery_SetupAction, AutomationIds.AccountRecovery.Setup, () => Open(new AccountRecoveryPage(true))));
-        Body.Add(T.Button(L.Common_Refresh, AutomationIds.AccountRefresh, async () => await _model.RefreshAsync()));
+        Body.Add(Gs.Button(L.Recovery_SetupAction, AutomationIds.AccountRecovery.Setup, () => Open(new AccountRecoveryPage(true))));
+        Body.Add(Gs.Button(L.Common_Refresh, AutomationIds.AccountRefresh, async () => await _model.RefreshAsync()));
         VerticalStackLayout preferences = new() { Spacing = 12 };
         preferences.Add(Labeled(L.Security_Presence, _presence));
-        preferences.Add(T.Label(L.Security_PresenceDescription, 14, T.Muted));
+        preferences.Add(Gs.Label(L.Security_PresenceDescription, 14, Gs.Muted));
         preferences.Add(Labeled(L.Security_Invites, _invites));
         preferences.Add(Labeled(L.Security_SeatInvites, _seatInvites));
-        preferences.Add(T.Label(L.Security_SeatInvitesDescription, 14, T.Muted));
-        _save = T.Button(L.Security_Save, AutomationIds.AccountSavePrivacy, async () =>
+        preferences.Add(Gs.Label(L.Security_SeatInvitesDescription, 14, Gs.Muted));
+        _save = Gs.Button(L.Security_Save, AutomationIds.AccountSavePrivacy, async () =>
             await _model.SaveAsync(_presence.IsToggled, _invites.IsToggled, _seatInvites.IsToggled));
         preferences.Add(_save);
-        Body.Add(T.Surface(preferences));
-        Body.Add(T.SectionTitle(L.Security_Devices, 22));
-        Body.Add(T.Label(L.Security_DevicesDescription, 14, T.Muted));
-        _label = T.Button(L.Security_NameDevice, AutomationIds.AccountNameDevice, NameDeviceAsync);
+        Body.Add(Gs.Surface(preferences));
+        Body.Add(Gs.SectionTitle(L.Security_Devices, 22));
+        Body.Add(Gs.Label(L.Security_DevicesDescription, 14, Gs.Muted));
+        _label = Gs.Button(L.Security_NameDevice, AutomationIds.AccountNameDevice, NameDeviceAsync);
         Body.Add(_label);
         _sessions = new GrowthList<AccountDeviceSession>(
             session => session.Id.ToString(), CreateRow, UpdateRow);
@@ -55,7 +55,7 @@ public sealed class AccountSecurityPage : ClubPage
         Grid row = new() { ColumnSpacing = 12 };
         row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
-        row.Add(T.Label(text, 17, bold: true));
+        row.Add(Gs.Label(text, 17, bold: true));
         Grid.SetColumn(control, 1);
         row.Add(control);
         SemanticProperties.SetDescription(control, text);
@@ -100,7 +100,7 @@ public sealed class AccountSecurityPage : ClubPage
         }
         _presence.IsEnabled = _invites.IsEnabled = _seatInvites.IsEnabled =
         _label.IsEnabled = _save.IsEnabled = _model.CanAct;
-        _sessions.Update(_model.View?.Sessions ?? []);
+        _sessions.Sync(_model.View?.Sessions ?? []);
     }
 
     private View CreateRow(AccountDeviceSession session)
@@ -116,19 +116,19 @@ public sealed class AccountSecurityPage : ClubPage
 
     private sealed class SessionCard : ContentView
     {
-        private readonly Label _name = T.Label("", 18, bold: true);
-        private readonly Label _dates = T.Label("", 14, T.Muted);
+        private readonly Label _name = Gs.Label("", 18, bold: true);
+        private readonly Label _dates = Gs.Label("", 14, Gs.Muted);
         private readonly Button _revoke;
 
         public SessionCard(Guid sessionId, Func<Task> revoke)
         {
-            _revoke = T.Button(L.Security_End, AutomationIds.AccountEnd + sessionId,
+            _revoke = Gs.Button(L.Security_End, AutomationIds.AccountEnd + sessionId,
                 async () => await revoke());
             VerticalStackLayout details = new() { Spacing = 8 };
             details.Children.Add(_name);
             details.Children.Add(_dates);
             details.Children.Add(_revoke);
-            Content = T.Surface(details);
+            Content = Gs.Surface(details);
         }
 
         public void Show(AccountDeviceSession session, bool enabled)
@@ -161,7 +161,7 @@ public sealed class AccountSecurityPage : ClubPage
         Uri? server = OnlineServices.Current.Server;
         string name = await DisplayPromptAsync(L.Security_DeviceName,
             L.Security_DeviceNameDescription, L.Common_Save, L.Common_Back,
-            initialValue: DeviceInfo.Current.Platform + L.Security_DeviceSeparator
+            initialValue: DeviceInfo.Current.Platform + L.Common_ListSeparator
                 + DeviceInfo.Current.Model, maxLength: 96);
         if (!_visible || OnlineServices.Current.Player?.PlayerId != player ||
             server != OnlineServices.Current.Server ||

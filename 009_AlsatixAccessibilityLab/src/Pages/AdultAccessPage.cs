@@ -23,7 +23,7 @@ public sealed class AdultAccessPage : ContentPage
     static DateOnly Today => DateOnly.FromDateTime(DateTime.UtcNow);
 
     protected override bool OnBackButtonPressed()
-        => GameExitSession.BlockedReturn(this);
+        => GameExitSession.Request(this);
 
     public AdultAccessPage()
     {
@@ -116,7 +116,7 @@ public sealed class AdultAccessPage : ContentPage
                         L.Onboarding_Privacy,
                         strings.Privacy,
                         async () => await Browser.Default.OpenAsync(Endpoints.PrivacyUrl),
-                        flat: true)
+                        secondary: true)
                 }
             }
         };
@@ -150,7 +150,7 @@ public sealed class AdultAccessPage : ContentPage
             return;
         }
         if (Window?.Page == this)
-            ScreenReaderFocus.MoveTo(_day, 350);
+            ScreenReaderFocus.EnsureFocus(_day, 350);
     }
 
     async void OnContinueClicked()

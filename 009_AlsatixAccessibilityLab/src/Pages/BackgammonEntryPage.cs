@@ -14,24 +14,23 @@ public sealed class BackgammonEntryPage : ClubPage
 
     internal static string Instructions => L.Backgammon_Rules;
 
-    public BackgammonEntryPage()
+    public BackgammonEntryPage() : base(L.Games_Backgammon)
     {
         Title = L.ChooseGame;
 
-        var heading = Label(L.ChooseGame);
-        heading.SemanticProperties.HeadingLevel = SemanticHeadingLevel.Level1;
-        AddCentered(heading);
+        var heading = GameStyle.Title(L.ChooseGame);
+        SemanticProperties.SetHeadingLevel(heading, SemanticHeadingLevel.Level1);
+        Body.Add(heading);
 
-        var intro = Label(L.GamesWithLobby + " " + L.NetworkRequired);
-        StyleMessage(intro);
-        AddCentered(intro);
+        var intro = GameStyle.Label(L.GamesWithLobby + " " + L.NetworkRequired, 17, GameStyle.Muted);
+        Body.Add(intro);
 
-        var kinds = BackgammonText.MatchLengths.ToArray();
+        var kinds = BackgammonRules.AllVersions.ToArray();
         var chosen = kinds[0];
         var buttons = new Button[kinds.Length];
         for (var i = 0; i < buttons.Length; i++)
-            buttons[i] = GameStyle.Choice(GameDisplayName.Backgammon(kinds[i]),
-                L.ChooseGame + " " + GameDisplayName.Backgammon(kinds[i]));
+            buttons[i] = GameStyle.Button(GameDisplayName.Backgammon(kinds[i]),
+                "Games.Backgammon." + kinds[i], () => { }, true);
         try
         {
             var previous = Preferences.Default.Get(KindKey, chosen);
@@ -39,9 +38,8 @@ public sealed class BackgammonEntryPage : ClubPage
         }
         catch { }
 
-        var rules = Label(BackgammonText.Guide(chosen) ?? Instructions);
-        StyleMessage(rules);
-        AddCentered(rules);
+        var rules = GameStyle.Label(BackgammonText.Guide(chosen) ?? Instructions, 17, GameStyle.Muted);
+        Body.Add(rules);
 
         void Select()
         {
@@ -60,21 +58,17 @@ public sealed class BackgammonEntryPage : ClubPage
                 try { Preferences.Default.Set(KindKey, kind); } catch { }
                 Select();
             };
-            AddCentered(buttons[i]);
+            Body.Add(buttons[i]);
         }
 
-        var start = new MatchStartOptions(L.ChooseGame, new BackgammonSettings(chosen).RulesVersion);
-        AddCentered(start);
-        AddCentered(GameStyle.Primary(GeneratedText.Create("Jouer en ligne", "Play online"),
-            GeneratedText.Create("Cree un salon en ligne depuis cet ecran.", "Creates an online room from this screen."),
-            new AsyncBusyAction(_ => OnlineGameNavigation.OnlineAsync(2, true, true, start.TimeControl)).Click, "Games.Backgammon.Online"));
-        AddCentered(GameStyle.Primary(GeneratedText.Create("Créer un salon privé", "Create a private table"),
-            GeneratedText.Create("Réservé à la version ordinaire BOTH.", "BOTH ordinary version only."),
-            async () => { await OnlineGameNavigation.OpenPrivateTableAsync(2, 1, start.TimeControl); }, "Games.Backgammon.PrivateTable"));
-        AddCentered(GameStyle.Primary(L.PlayLocal,
-            L.PlayLocal + " " + GameDisplayName.Backgammon(chosen) + ". " + L.NoLobby,
-            () => Open(new BackgammonGamePage(false, chosen))));
-        AddCentered(GameStyle.Back(this));
-        GameStyle.Seal(this);
+        var start = new MatchStartOptions(Alsatix.Presentation.GameIds.Backgammon);
+        Body.Add(start);
+        Body.Add(GameStyle.Button(L.BackgammonEntry_PlayOnline, "Games.Backgammon.Online",
+            async () => await OnlineGameNavigation.OnlineAsync(2, true, true, start.TimeControl), false, true));
+        Body.Add(GameStyle.Button(L.BackgammonEntry_CreatePrivateTable, "Games.Backgammon.PrivateTable",
+            async () => { await OnlineGameNavigation.OpenPrivateTableAsync(2, 1, start.TimeControl); }, false, true));
+        Body.Add(GameStyle.Button(L.PlayLocal, "Games.Backgammon.Local",
+            () => Open(new BackgammonGamePage(false, chosen)), false, true));
+        Body.Add(GameStyle.Button(L.Common_Back, "Games.Backgammon.Back", async () => await Navigation.PopAsync(), true));
     }
 }

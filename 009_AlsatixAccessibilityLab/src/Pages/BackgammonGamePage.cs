@@ -3,6 +3,7 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using Microsoft.Maui;
@@ -23,9 +24,9 @@ public sealed class BackgammonGamePage : ContentPage
     private readonly GameNavigationGroup _navigation;
     private readonly Dictionary<int, Button> _points = new();
     private readonly Dictionary<int, (string Stamp, PieceAccessibilityActions Actions)> _nativeActions = new();
-    private (string Stamp, PieceAccessibilityActions? Actions) _diceActions = (L.T("Common_Empty"), null);
+    private (string Stamp, PieceAccessibilityActions? Actions) _diceActions = ("", null);
     private readonly TableStatusLine _status = new(44);
-    private readonly Label _feedback = GameStyle.Label(L.T("Common_Empty"), 14, GameStyle.OnFelt);
+    private readonly Label _feedback = GameStyle.Label("", 14, GameStyle.OnFelt);
     private readonly TableResultCard _result;
     private readonly Button _roll;
     private readonly Button _bar;
@@ -56,14 +57,14 @@ public sealed class BackgammonGamePage : ContentPage
     private bool _exitPrompt;
     private bool _tall;
     private readonly TableSoundPlayer _audio = new(
-        [GameSound.YourTurn, GameSound.Move, GameSound.Hit, GameSound.Blot, GameSound.Roll, GameSound.Bearing, GameSound.EnterBar,
-        GameSound.Double, GameSound.PlayerJoined, GameSound.PlayerResigned, GameSound.ReactionReceived], false);
+        [GameSound.OwnTurn, GameSound.BackgammonStep, GameSound.BackgammonHit, GameSound.BackgammonLock, GameSound.Dice, GameSound.CueBearOff, GameSound.CueReenter,
+        GameSound.MagicDice, GameSound.SocialSeated, GameSound.SocialSeatLeft, GameSound.SocialApplause], false);
     private BackgammonFlight? _flight;
     private BackgammonDrag? _drag;
     private BackgammonLanding? _landing;
     private bool _visible;
     private bool _leaving;
-    private string _moveSignature = L.T("Common_Empty");
+    private string _moveSignature = "";
     private readonly TableVoiceService? _voice;
     private readonly TableCommunicationViewModel? _communication;
     // A new appearance waits for any earlier deactivation before activating again.
@@ -89,7 +90,7 @@ public sealed class BackgammonGamePage : ContentPage
     {
     }
 
-    public BackgammonGamePage(PlatformSession online) : this(online, true, online.BackgammonSnapshot?.View.RulesVersion ?? BackgammonRules.Standard)
+    public BackgammonGamePage(PlatformSession online) : this(online, true, online.BackgammonSnapshot?.View.RulesVersion ?? BackgammonRules.Version)
     {
     }
 
@@ -97,7 +98,7 @@ public sealed class BackgammonGamePage : ContentPage
     {
         _online = online;
         Title = L.Games_Backgammon;
-        LiveLanguage.Attach(this);
+        LiveLanguage.BindFlowDirection(this);
         GameStyle.BindTableBackground(this, true);
         Shell.SetNavBarIsVisible(this, false);
         Shell.SetTabBarIsVisible(this, false);
@@ -115,10 +116,10 @@ public sealed class BackgammonGamePage : ContentPage
             _communication = new TableCommunicationViewModel(online, _voice, () => _model.IsCurrentSession, MainThread.BeginInvokeOnMainThread, null);
             _root.Add(_voice.Host);
         }
-        _sheet = new TableOptionsSheet(GameStyle.Gold, _communication);
+        _sheet = new TableOptionsSheet(Alsatix.Presentation.GameIds.Backgammon, _communication);
         string variant = GameDisplayName.Backgammon(rulesVersion);
         Title = variant;
-        _top = new TableTopBar(online == null ? L.BackgammonTable_Practice(variant) : variant, GameStyle.Gold,
+        _top = new TableTopBar(online == null ? L.BackgammonTable_Practice(variant) : variant, "Backgammon",
             async () => await ConfirmExitAsync(),
             () => _sheet.Toggle(_top.OptionsButton));
         _sheet.OpenChanged += open =>
@@ -138,7 +139,7 @@ public sealed class BackgammonGamePage : ContentPage
             () => _upperThrow, () => false, () => IsCurrentPlayerVisible(OpponentSeat()), () => GameCosmetics.Dice(GameCosmetics.Selected(this, GameCosmetics.DiceSet), DiceStyle.Photo)), 120, 48);
         _lower = new SeatDiceBar(GameStyle.Gold, new PlayerDiceDrawable(() => BackgammonSeatDice.For(_model.View, OwnSeat()),
             () => _lowerThrow, () => _model.CanRoll && !_rolling, () => IsCurrentPlayerVisible(OwnSeat()), () => GameCosmetics.Dice(GameCosmetics.Selected(this, GameCosmetics.DiceSet), DiceStyle.Photo)), 120, 48);
-        _lower.AddAction(L.BackgammonTable_Roll, L.BackgammonTable_MoveCheckers);
+        _lower.ReserveCaptionWidths(L.BackgammonTable_Roll, L.BackgammonTable_MoveCheckers);
         _upper.Chip.Tapped += () => _sheet.OpenProfile(OpponentSeat());
         _lower.Chip.Tapped += () => _sheet.OpenProfile(OwnSeat());
         _root.Add(_upper, 0, 1);
@@ -152,7 +153,7 @@ public sealed class BackgammonGamePage : ContentPage
         TableGrowthPanel? growth = null;
         if (online != null) _content.Add(growth = new TableGrowthPanel(this, online, null, true, onlineControls, false));
         _growth = growth!;
-        _retry = GameStyle.Button(L.BackgammonTable_Retry, GameStyle.Gold, async () => await _model.RetryAsync(), false);
+        _retry = GameStyle.Button(L.BackgammonTable_Retry, "Backgammon.Retry", async () => await _model.RetryAsync(), false);
         _retry.VerticalOptions = LayoutOptions.Center;
         _board = new DecorativeGraphicsView
         {
@@ -198,9 +199,9 @@ public sealed class BackgammonGamePage : ContentPage
 
         _roll = new Button { AutomationId = "Backgammon.Roll" };
         _roll.Clicked += async (_, _) => { if (!_rolling) await _model.RollAsync(); };
-        WindowsKeyboardRegions.Set(_roll, L.T("Game_AccessibilityDiceAction"));
-        _lower.AddTarget(_roll);
-        _clear = GameStyle.Button(L.BackgammonTable_Clear, GameStyle.Gold, () => _model.ClearSelection(), true);
+        WindowsKeyboardRegions.RegisterCommands(_roll, L.Game_AccessibilityDiceAction);
+        _lower.AddRollButton(_roll);
+        _clear = GameStyle.Button(L.BackgammonTable_Clear, "Backgammon.Clear", () => _model.ClearSelection(), true);
         _movesScroll = new ScrollView { Orientation = ScrollOrientation.Horizontal, Content = _moves, IsVisible = false, VerticalOptions = LayoutOptions.Center };
         Grid moveLine = new()
         {
@@ -215,23 +216,23 @@ public sealed class BackgammonGamePage : ContentPage
         _infoRow.Add(_retry);
         _root.Add(_lower, 0, 4);
 
-        _sheet.AddGameItem(new GameSoundToggle(_sounds, L.R(GameSounds.Toggle)));
+        _sheet.AddGameItem(new GameSoundToggle(_sounds, "Backgammon.Sounds"));
         if (online != null && !online.IsSpectating)
         {
-            _sheet.AddGameItem(GameStyle.Button(L.BackgammonTable_Store, GameStyle.Gold, OpenStore, true));
+            _sheet.AddGameItem(GameStyle.Button(L.BackgammonTable_Store, "Backgammon.Store", OpenStore, true));
         }
         if (onlineControls != null) _sheet.AddEndItem(onlineControls);
         _sheet.AddRules(L.BackgammonTable_Rules(variant), (Alsatix.Presentation.Services.BackgammonText.Guide(rulesVersion) ?? BackgammonEntryPage.Instructions + L.BackgammonTable_BoardHelp) + L.BackgammonTable_MoveHelp + Alsatix.AccessibilityLab.Services.GameControlHelp.TurnGesture);
         if (online != null)
         {
-            _withdraw = GameStyle.Button(online.IsSpectating ? L.BackgammonTable_LeaveSpectating : L.BackgammonTable_Withdraw, GameStyle.Gold, async () =>
+            _withdraw = GameStyle.Button(online.IsSpectating ? L.BackgammonTable_LeaveSpectating : L.BackgammonTable_Withdraw, "Backgammon.Withdraw", async () =>
             {
                 _sheet.Close(false);
                 await ConfirmExitAsync();
             }, true);
             _sheet.AddEndItem(_withdraw);
         }
-        _result = new TableResultCard(GameStyle.Gold, online == null ? null : () => _ = ConfirmExitAsync());
+        _result = new TableResultCard("Backgammon", online == null ? null : () => _ = ConfirmExitAsync());
         _root.Add(_result, 0, 2); Grid.SetRowSpan(_result, 3);
         _root.Add(_sheet, 0, 5);
         if (_communication != null)
@@ -262,8 +263,8 @@ public sealed class BackgammonGamePage : ContentPage
         _playScroll.SizeChanged += (_, _) => RearrangeForWidth();
         foreach (View child in _content.Children.OfType<View>().Where(child => child != _boardArea)) child.SizeChanged += (_, _) => RearrangeForWidth();
         TableArt.Loaded += OnArtLoaded;
-        _finish = new TableFinishExit(this, () => _online != null && _model.View?.Status is BackgammonRules.Won or BackgammonRules.Resigned, () => _rolling || _flight != null || _drag != null || _sheet.IsOpen || PieceListOpen || _exitPrompt || _leaving, () => _ = ConfirmExitAsync(), _top);
-        GameInteractionSession.Attach(this, _model, () => _model.TurnAnnouncement, () => _model.View?.Status == BackgammonRules.Playing, () => _model.SummaryDescription, () => !PieceListOpen && _model.IsCurrentSession);
+        _finish = new TableFinishExit(this, () => _online != null && _model.View?.Status is BackgammonState.Completed, () => _rolling || _flight != null || _drag != null || _sheet.IsOpen || PieceListOpen || _exitPrompt || _leaving, () => _ = ConfirmExitAsync(), _top);
+        GameInteractionSession.Attach(this, _model, () => _model.TurnAnnouncement, () => _model.View?.Status == BackgammonState.Active, () => _model.SummaryDescription, () => !PieceListOpen && _model.IsCurrentSession);
         Render();
     }
 
@@ -276,20 +277,20 @@ public sealed class BackgammonGamePage : ContentPage
     private bool IsCurrentPlayerVisible(int seat)
     {
         BackgammonView? view = _model.View;
-        return view != null && view.Status == BackgammonRules.Playing && !view.Opening && view.CurrentPlayer == seat;
+        return view != null && view.Status == BackgammonState.Active && !view.Opening && view.CurrentPlayer == seat;
     }
 
     private void Present(BackgammonLastAction action)
     {
         if (!_visible || _windowStopped) return;
         bool landed = AdoptLanding(action);
-        bool opening = _openingShown && action.Kind == BackgammonRules.Opening;
-        if (action.Kind == BackgammonRules.Opening) _openingShown = false;
+        bool opening = _openingShown && action.Kind == nameof(BackgammonActionKind.Roll);
+        if (action.Kind == nameof(BackgammonActionKind.Roll)) _openingShown = false;
         if (action.Sequence != _model.View?.LastAction?.Sequence) return;
         this.AbortAnimation("Flight");
         _flight = null;
         StopThrow();
-        if (action.Kind == BackgammonRules.Opening && action.Dice is { Length: 2 } rolled)
+        if (action.Kind == nameof(BackgammonActionKind.Roll) && action.Dice is { Length: 2 } rolled)
         {
             _rolling = true;
             int seed = (int)action.Sequence;
@@ -412,7 +413,7 @@ public sealed class BackgammonGamePage : ContentPage
     private void OnBoardPress(PointF touch)
     {
         if (!_model.IsCurrentSession) return;
-        int? point = BackgammonBoardDrawable.Point(Geometry, touch.X, touch.Y, _model.ViewerSeat == 1);
+        int? point = BackgammonBoardDrawable.PointAt(Geometry, touch.X, touch.Y, _model.ViewerSeat == 1);
         long started = Environment.TickCount64;
         _press = (point, touch.X, touch.Y, started, false, false);
         if (point is { } from && !_rolling && _model.LegalMoves.Any(move => move.From == from)) PlayLift(true);
@@ -456,7 +457,7 @@ public sealed class BackgammonGamePage : ContentPage
         if (drag != null)
         {
             _board.Invalidate();
-            int? target = BackgammonBoardDrawable.Point(Geometry, touch.X, touch.Y, _model.ViewerSeat == 1);
+            int? target = BackgammonBoardDrawable.PointAt(Geometry, touch.X, touch.Y, _model.ViewerSeat == 1);
             if (target == null || !_model.SelectedPlays.Any(play => play.To == target)) target = NearestDestination(touch, drag.From);
             if (target is { } to && _model.SelectedPlays.Any(play => play.To == to)) await PlayAsync(drag.From, to);
         }
@@ -512,7 +513,7 @@ public sealed class BackgammonGamePage : ContentPage
     // An invisible, transparent button over a point, bar or tray, with no visual state of its own.
     private static Button PointButton(string automationId)
     {
-        Button button = new() { Text = L.T("Common_Empty"), AutomationId = automationId, BackgroundColor = Colors.Transparent, BorderColor = Colors.Transparent, Padding = 0d, MinimumWidthRequest = 0, MinimumHeightRequest = 0 };
+        Button button = new() { Text = "", AutomationId = automationId, BackgroundColor = Colors.Transparent, BorderColor = Colors.Transparent, Padding = 0d, MinimumWidthRequest = 0, MinimumHeightRequest = 0 };
         VisualStateGroup states = new() { Name = "CommonStates" };
         foreach (string name in new[] { VisualStateManager.CommonStates.Normal, VisualStateManager.CommonStates.PointerOver, VisualStateManager.CommonStates.Focused, "Pressed", VisualStateManager.CommonStates.Disabled })
             states.States.Add(new VisualState { Name = name });
@@ -587,11 +588,11 @@ public sealed class BackgammonGamePage : ContentPage
         _content.Padding = sideBySide ? new Thickness(4) : new Thickness(10, 4, 10, 6);
         if (sideBySide)
         {
-            _upper.SetAlwaysPair(railWidth, false);
-            _lower.SetAlwaysPair(railWidth, true);
+            _upper.ApplyBoardLayout(railWidth, false);
+            _lower.ApplyBoardLayout(railWidth, true);
             return;
         }
-        _upper.RestoreOrientation(); _lower.RestoreOrientation();
+        _upper.ResetLayout(); _lower.ResetLayout();
     }
 
     private void ArrangeNavigation()
@@ -607,35 +608,40 @@ public sealed class BackgammonGamePage : ContentPage
         _navigation.Refresh();
     }
 
+    private static void SetGridCell(View view, int row, int rowSpan, int column)
+    {
+        Grid.SetRow(view, row); Grid.SetRowSpan(view, rowSpan); Grid.SetColumn(view, column);
+    }
+
     private TableSeatChip SeatChip(int seat) => (seat == Math.Max(0, _model.ViewerSeat) ? _lower : _upper).Chip;
 
     private void Render()
     {
-        using IDisposable scope = WindowsGameFocus.Enter(this);
-        _finish?.Apply();
+        using IDisposable? scope = WindowsGameFocus.Capture(this);
+        _finish?.Check();
         _top.SetProblem(_model.ConnectionProblem);
         BackgammonView? current = _model.View;
         if (current != null && current.Opening) _openingShown = true;
         bool retry = _model.ShowRetry, feedback = !retry && !string.IsNullOrEmpty(_model.Feedback);
         _status.Prompt = _model.Prompt;
-        _result.Apply(_model.Result);
+        _result.Show(_model.Result);
         _feedback.Text = _model.Feedback; _feedback.IsVisible = feedback;
         IReadOnlyList<(BackgammonPlay Play, string Label)> choices = _rolling ? Array.Empty<(BackgammonPlay Play, string Label)>() : _model.MoveChoices;
         _roll.IsEnabled = _model.IsCurrentSession;
         _roll.IsVisible = _model.View != null;
         ReconcilePlayActions(choices);
-        string command = _rolling ? L.T("Common_Empty") : _model.CanRoll ? L.BackgammonTable_Roll : (_model.MyTurn && _model.LegalMoves.Count > 0 ? L.BackgammonTable_MoveCheckers : L.T("Common_Empty"));
+        string command = _rolling ? "" : _model.CanRoll ? L.BackgammonTable_Roll : (_model.MyTurn && _model.LegalMoves.Count > 0 ? L.BackgammonTable_MoveCheckers : "");
         _lower.Caption.Text = command; _lower.Caption.IsVisible = command.Length > 0;
         _lower.Dice.Opacity = _model.IsOtherTurn ? 0.72 : 1;
         SemanticProperties.SetDescription(_roll, _model.OwnDiceDescription);
         _clear.IsVisible = _model.SelectedPoint.HasValue && !retry && !feedback;
         _retry.IsVisible = retry;
         if (_sheet.Social is { } social) social.IsVisible = _model.IsCurrentSession;
-        if (_withdraw != null) _withdraw.IsVisible = _online?.IsSpectating == true || _model.View?.Status is BackgammonRules.Playing or BackgammonRules.WaitingForPlayers;
+        if (_withdraw != null) _withdraw.IsVisible = _online?.IsSpectating == true || _model.View?.Status is BackgammonState.Active or BackgammonState.WaitingReady;
         if (current != null) foreach (int seat in new[] { 0, 1 })
         {
-            bool acting = current.CurrentPlayer == seat && current.Status == BackgammonRules.Playing;
-            SeatChip(seat).Update(_model.SeatIdentity(seat), current.Scores is { Length: 2 } scores ? L.BackgammonTable_SetSeat(scores[seat], current.Off[seat]) : L.BackgammonTable_Seat(_model.Colour(seat), current.Off[seat]), acting);
+            bool acting = current.CurrentPlayer == seat && current.Status == BackgammonState.Active;
+            SeatChip(seat).Update(_model.SeatIdentity(seat), current.Scores is { Length: 2 } scores ? L.BackgammonTable_SetSeat(scores[seat], current.Off[seat]) : L.BackgammonTable_Seat(_model.Colour(seat), current.Off[seat]), acting, false);
         }
         SemanticProperties.SetDescription(_off, _model.PointInformation(25));
         SemanticProperties.SetDescription(_bar, _model.PointInformation(0));
@@ -664,7 +670,7 @@ public sealed class BackgammonGamePage : ContentPage
         }
         _movesScroll.IsVisible = selected.Count > 0 && !retry && !feedback;
         _status.IsVisible = selected.Count == 0 && !retry && !feedback;
-        _touch.IsVisible = _model.IsCurrentSession && !GameInteractionSession.IsActive();
+        _touch.IsVisible = _model.IsCurrentSession && !GameInteractionSession.CurrentScreenReaderDispatches();
         _board.Invalidate(); _upper.Dice.Invalidate(); _lower.Dice.Invalidate();
         _navigation.Refresh();
     }
@@ -718,7 +724,7 @@ public sealed class BackgammonGamePage : ContentPage
         message = TableSpeech.SpeechText(_model, message, false);
         if (!_visible || _windowStopped) return;
         _sounds.GiveSpeechPriority(message);
-        GameInteractionSession.Announced(message);
+        GameInteractionSession.Speak(message);
         SemanticScreenReader.Default.Announce(message);
     }
 
@@ -732,14 +738,14 @@ public sealed class BackgammonGamePage : ContentPage
             for (int waits = 0; waits < 50 && _model.IsBusy && _visible; waits++) await Task.Delay(100);
             if (!_visible) return;
             bool spectating = _online?.IsSpectating == true;
-            bool active = _model.View?.Status is BackgammonRules.Playing or BackgammonRules.WaitingForPlayers;
+            bool active = _model.View?.Status is BackgammonState.Active or BackgammonState.WaitingReady;
             if (spectating || !active || !_model.IsCurrentSession)
             {
                 if (spectating && _model.IsCurrentSession) await _online!.LeaveSpectatingAsync();
                 _leaving = true; await Navigation.PopAsync(); return;
             }
-            bool offline = _online != null && _online.ConnectionState != SessionConnectionState.Online;
-            string question = _online == null ? L.BackgammonTable_LeavePractice : offline ? L.BackgammonTable_LeaveOffline : _model.View?.Status == BackgammonRules.WaitingForPlayers ? L.BackgammonTable_LeaveWaiting : L.BackgammonTable_LeavePlaying;
+            bool offline = _online != null && _online.ConnectionState != SessionConnectionState.Connected;
+            string question = _online == null ? L.BackgammonTable_LeavePractice : offline ? L.BackgammonTable_LeaveOffline : _model.View?.Status == BackgammonState.WaitingReady ? L.BackgammonTable_LeaveWaiting : L.BackgammonTable_LeavePlaying;
             if (!await DisplayAlertAsync(L.BackgammonTable_LeaveTitle, question, L.BackgammonTable_Yes, L.BackgammonTable_No) || !_visible) return;
             if (_online != null && !offline)
             {
@@ -764,7 +770,7 @@ public sealed class BackgammonGamePage : ContentPage
         get
         {
             BackgammonView? server = _online?.BackgammonSnapshot?.View;
-            return server != null && server.MatchId == _model.View?.MatchId && server.Status is BackgammonRules.Won or BackgammonRules.Resigned;
+            return server != null && server.MatchId == _model.View?.MatchId && server.Status is BackgammonState.Completed;
         }
     }
 
@@ -775,9 +781,9 @@ public sealed class BackgammonGamePage : ContentPage
         base.OnAppearing(); _visible = true; _windowStopped = false;
         OnlineServices.Current.Changed += OnlineChanged;
         _model.Enter();
-        Render(); RearrangeForWidth(); TableOrientation.Apply();
+        Render(); RearrangeForWidth(); TableOrientation.Enter();
         _sounds.PrepareAsync();
-        TableArt.Load(); TableArt.Reveal();
+        TableArt.Load(); TableArt.LoadDice();
         if (Shell.Current is Shell shell) shell.Navigating += OnShellNavigating;
         if (Window is { } window) { _voiceWindow = window; window.Stopped += OnWindowStopped; window.Resumed += OnWindowResumed; window.Destroying += OnWindowDestroying; }
         await _communicationStop;
@@ -796,7 +802,7 @@ public sealed class BackgammonGamePage : ContentPage
         _navigationReady = false;
         ClosePieceList(false);
         OnBoardCancel();
-        TableOrientation.Release();
+        TableOrientation.Leave();
         _visible = false; StopThrow();
         this.AbortAnimation("Flight"); _flight = null; _landing = null; _audio.Stop();
         _model.Leave();
@@ -807,7 +813,7 @@ public sealed class BackgammonGamePage : ContentPage
         foreach (TableSeatChip chip in new[] { _upper.Chip, _lower.Chip }) chip.ClearReaction();
         foreach ((string, PieceAccessibilityActions) item in _nativeActions.Values) item.Item2.Dispose();
         _nativeActions.Clear();
-        _diceActions.Actions?.Dispose(); _diceActions = (L.T("Common_Empty"), null);
+        _diceActions.Actions?.Dispose(); _diceActions = ("", null);
         base.OnDisappearing();
     }
 
@@ -828,7 +834,7 @@ public sealed class BackgammonGamePage : ContentPage
     private async void OnWindowResumed(object? sender, EventArgs e)
     {
         _windowStopped = false;
-        TableOrientation.Apply();
+        TableOrientation.Enter();
         Render();
         await _communicationStop;
         if (_visible && !_windowStopped && _model.IsCurrentSession) _communication?.Activate();
@@ -892,8 +898,8 @@ public sealed class BackgammonGamePage : ContentPage
     private bool ShowPieceListAction()
     {
         if (!_visible || _windowStopped || !_model.IsCurrentSession) return false;
-        _pieceBrowser ??= new GamePieceList(_overlayHost, _gameContent!, () => _visible && !_windowStopped && _model.IsCurrentSession, GamePieceLists, MarkReviewClose, () => Height, GameStyle.Gold, null);
-        return _pieceBrowser.Toggle();
+        _pieceBrowser ??= new GamePieceList(_overlayHost, _gameContent!, () => _visible && !_windowStopped && _model.IsCurrentSession, GamePieceLists, MarkReviewClose, () => Height, "BackgammonPieceList", null);
+        return _pieceBrowser.Open();
     }
 
     private void RefreshNamedPieceList() => _pieceBrowser?.Refresh();

@@ -21,7 +21,7 @@ internal sealed class BadgeCollection : VerticalStackLayout
     {
         var badges = profile == null ? [] : ProfileBadgeText.For(profile);
         _summary.Text = profile == null ? string.Empty : L.Badges_Summary(badges.Count(badge => badge.Earned), badges.Length);
-        _rows.Set(badges.OrderByDescending(badge => badge.Tier > 0).ThenBy(badge => badge.Family).ThenBy(badge => badge.Tier));
+        _rows.Sync(badges.OrderByDescending(badge => badge.Tier > 0).ThenBy(badge => badge.Family).ThenBy(badge => badge.Tier));
     }
 
     private static View BuildCard(ProfileBadge badge) => new BadgeCard();
@@ -29,7 +29,7 @@ internal sealed class BadgeCollection : VerticalStackLayout
     {
         private readonly Label name = GameStyle.Label(string.Empty, 20, null, true), detail = GameStyle.Label(string.Empty, 15, GameStyle.Muted);
         private readonly ProgressBar progress = new() { HeightRequest = 6, ProgressColor = GameStyle.Teal };
-        private readonly Image art = GrowthVisual.Image(AlsatixAssets.Growth.MedallionSkull, 54);
+        private readonly Image art = GrowthVisual.Art(AlsatixAssets.Growth.MedallionSkull, 54);
         public BadgeCard()
         {
             var layout = new Grid { ColumnSpacing = 12 };
@@ -37,7 +37,7 @@ internal sealed class BadgeCollection : VerticalStackLayout
             layout.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             layout.Add(art);
             layout.Add(new VerticalStackLayout { Spacing = 6, Children = { name, detail, progress } }, 1, 0);
-            Content = GrowthVisual.Surface(layout, 12);
+            Content = GrowthVisual.Card(layout, 12);
         }
 
         public void Set(ProfileBadge badge)

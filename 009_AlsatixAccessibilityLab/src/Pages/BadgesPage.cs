@@ -14,5 +14,5 @@ public sealed class BadgesPage : GrowthPage
         Body.Add(_badges);
     }
 
-    protected override void Render() => _badges.Update(Model.Profile);
+    protected override void Render() => _badges.Set(Model.Profile);
 }

@@ -24,7 +24,7 @@ public sealed class BlockedPlayersPage : SocialPage
     {
         Title = L.Friends_Blocked;
         var heading = Label(L.Friends_Blocked);
-        heading.SemanticProperties.HeadingLevel = SemanticHeadingLevel.Level1;
+        SemanticProperties.SetHeadingLevel(heading, SemanticHeadingLevel.Level1);
         AddCentered(heading);
         var help = Label(L.Friends_BlockedHelp);
         StyleMessage(help);
@@ -32,11 +32,11 @@ public sealed class BlockedPlayersPage : SocialPage
 
         _content = new VerticalStackLayout { Spacing = Spacing };
         _count = Label("");
-        _count.SemanticProperties.HeadingLevel = SemanticHeadingLevel.Level2;
+        SemanticProperties.SetHeadingLevel(_count, SemanticHeadingLevel.Level2);
         _content.Add(_count);
-        _list = new GrowthList<AccountProfile>(Row, Update, person => person.PlayerId.ToString());
-        _list.HeadingLevel = SemanticHeadingLevel.Level2;
-        _empty = ListPager.EmptyState(L.Friends_BlockedEmpty);
+        _list = new GrowthList<AccountProfile>(person => person.PlayerId.ToString(), Row, Update);
+        SemanticProperties.SetHeadingLevel(_list, SemanticHeadingLevel.Level2);
+        _empty = GrowthVisual.EmptyState(L.Blocked_Empty);
         _content.Add(_empty);
         _content.Add(_list);
         AddCentered(_content);
@@ -46,7 +46,7 @@ public sealed class BlockedPlayersPage : SocialPage
     protected override void RenderSnapshot(SocialSnapshot snapshot)
     {
         var items = Model.Blocked;
-        _list.Set(items);
+        _list.Sync(items);
         _list.IsVisible = items.Count > 0;
         _empty.IsVisible = items.Count == 0;
         _count.Text = items.Count == 0 ? Empty : L.Friends_BlockedCount(items.Count);
@@ -56,29 +56,29 @@ public sealed class BlockedPlayersPage : SocialPage
 
     protected override void ClearSnapshot()
     {
-        _list.Set([]);
+        _list.Sync([]);
         _content.IsVisible = false;
     }
 
     // One unblock action per row; its description names the person.
     private View Row(AccountProfile person)
     {
-        var row = new SocialRow("BlockedPlayers.Row." + person.PlayerId);
+        var row = new SocialCard("BlockedPlayers.Row." + person.PlayerId);
         var unblock = ActionButton(L.Friends_Unblock, "BlockedPlayers.Unblock." + person.PlayerId,
             () => Model.UnblockAsync(person));
-        unblock.SemanticProperties.SetDescription(L.Accessibility_Detail(L.Friends_Unblock, Model.Name(person)));
+        SemanticProperties.SetDescription(unblock, L.Accessibility_Detail(L.Friends_Unblock, Model.Name(person)));
         row.AddButton(unblock);
         return row;
     }
 
     private void Update(View container, AccountProfile person)
     {
-        var row = (SocialRow)container;
+        var row = (SocialCard)container;
         var matched = Model.Person(person.PlayerId);
         row.Update(PlayerIdentity.Label(Model.Name(person), matched?.CountryCode), L.Friends_BlockedHelp,
             FriendTone.Blocked, matched is null ? Empty : L.Friends_Level(matched.Level));
-        row.SetPortrait(GrowthVisual.Avatar(matched?.Avatar), false);
-        if (row.Buttons.Children.FirstOrDefault() is Button unblock)
-            unblock.SemanticProperties.SetDescription(L.Accessibility_Detail(L.Friends_Unblock, Model.Name(person)));
+        row.SetPortrait(GrowthVisual.AvatarArt(matched?.Avatar), false);
+        if (row.Actions.Children.FirstOrDefault() is Button unblock)
+            SemanticProperties.SetDescription(unblock, L.Accessibility_Detail(L.Friends_Unblock, Model.Name(person)));
     }
 }

@@ -38,9 +38,9 @@ public sealed partial class ChessLabPage : ClubPage
 
 	private readonly ChessViewModel _model;
 	private readonly PlatformSession? _online;
-	private readonly TableVoiceService _voiceService;
+	private readonly TableVoiceService? _voiceService;
 	private readonly TableCommunicationViewModel? _communication;
-	private readonly TableTopBar _top = new();
+	private readonly TableTopBar _top;
 	private readonly TableOptionsSheet _sheet;
 	private readonly TableFinishExit _finish;
 	private readonly ScrollView _pageScroll = new();
@@ -69,8 +69,8 @@ public sealed partial class ChessLabPage : ClubPage
 	private readonly TableSoundPlayer _audio;
 	private bool _windowStopped;
 	private readonly TableStatusLine _status = new();
-	private readonly TableResultCard _result = new();
-	private readonly Label _lastMove = GameStyle.WrappedSupport(L.ChessTable_LastMove);
+	private readonly TableResultCard _result;
+	private readonly Label _lastMove = GameStyle.Label(L.ChessTable_LastMove, 15, GameStyle.OnFelt);
 	private readonly Picker _mode;
 	private readonly Button _resign;
 	private readonly Button _claim;
@@ -81,8 +81,160 @@ public sealed partial class ChessLabPage : ClubPage
 	private bool _visible;
 	private bool _navigationReady;
 
-	public ChessLabPage() : this(mode: ChessTrainingMode.Practice) { }
+	public ChessLabPage() : this(mode: ChessTrainingMode.HumanWhite) { }
 	public ChessLabPage(ChessTrainingMode mode) : this(onlineSession: null, mode) { }
+
+	public ChessLabPage(PlatformSession? onlineSession, ChessTrainingMode mode)
+		: base(onlineSession is null ? L.ChessTable_PracticeTitle : L.ChessTable_OnlineTitle)
+	{
+		_online = onlineSession;
+		Shell.SetTabBarIsVisible(this, false);
+		Shell.SetNavBarIsVisible(this, false);
+		GameStyle.BindTableBackground(this);
+		var viewer = onlineSession?.ChessSnapshot?.View.ViewerId;
+		bool Current() => onlineSession == OnlineServices.Current.Platform && viewer == OnlineServices.Current.Player?.PlayerId;
+		ChessTrainingSession? session = null;
+		if (onlineSession is null)
+		{
+			session = new ChessTrainingSession();
+			session.Reset(mode);
+		}
+		_model = new ChessViewModel(new PageDialogs(this), session, onlineSession, Current, MainThread.BeginInvokeOnMainThread)
+		{
+			NewGameModeIndex = (int)mode
+		};
+		BindingContext = _model;
+		_announcements = new LabAnnouncements();
+		_audio = new TableSoundPlayer([GameSound.ChessMove, GameSound.ChessCapture, GameSound.ChessCastle, GameSound.ChessPromote,
+			GameSound.ChessCheck, GameSound.ChessWin, GameSound.ChessDrawLose, GameSound.ChessDrawOffer, GameSound.CueFinish, GameSound.CueDraw]);
+		void Announce(string text)
+		{
+			if (_visible && !_windowStopped) _announcements.Publish(LabEvent.New(LabEventKind.Instruction, text));
+		}
+		_model.AnnouncementRequested += Announce;
+		_model.NoticeRequested += text => _status.Show(text);
+		_model.SoundRequested += steps =>
+		{
+			if (_visible && !_windowStopped && _model.IsCurrentSession) _audio.Play(steps);
+		};
+		_model.FocusRequested += coordinate =>
+		{
+			if (_squares.TryGetValue(coordinate, out var square)) _navigation.Focus(square.Button);
+		};
+		_model.ErrorReported += AppFaultLog.Record;
+		_model.LeaveRequested += ReturnToReplacementAsync;
+		_model.PropertyChanged += (_, _) =>
+		{
+			RefreshDisplayPerspective();
+			RefreshModel();
+		};
+		if (onlineSession is not null)
+		{
+			_voiceService = new TableVoiceService(OnlineServices.Current);
+			_communication = new TableCommunicationViewModel(onlineSession, _voiceService, Current, MainThread.BeginInvokeOnMainThread);
+			_communication.AnnouncementRequested += Announce;
+			_communication.ReactionReceived += reaction =>
+			{
+				var player = _online?.ChessSnapshot?.View.Players.FirstOrDefault(p => p.ParticipantId == reaction.SenderId);
+				if (_visible && player is not null) (player.Side == "White" ? _whiteSeat : _blackSeat).ShowReaction(reaction.ImageName);
+			};
+			_communication.Voice.PropertyChanged += (_, _) => RefreshVoiceSeats();
+		}
+
+		_navigation = new GameNavigationGroup(() => Detached(_model.CancelSelectionCommand));
+		_sheet = new TableOptionsSheet(ChessGame.Id, _communication);
+		_top = new TableTopBar(Title, ChessGame.Id, () => Detached(_model.LeaveCommand), () => _sheet.Toggle(_top!.OptionsButton));
+		_sheet.OpenChanged += open =>
+		{
+			_top.SetOptionsOpen(open);
+			_navigation.Refresh();
+		};
+		_result = new TableResultCard(ChessGame.Id, onlineSession is null ? null : () => Detached(_model.LeaveCommand));
+		_finish = new TableFinishExit(this, () => _model.IsOnline && _model.Completed, () => _sheet.IsOpen,
+			() => Detached(_model.LeaveCommand), _top);
+
+		_whiteSeat.SetAccessory(_whiteCaptured);
+		_blackSeat.SetAccessory(_blackCaptured);
+		BuildBoard();
+		_boardViewport.Content = _board;
+		_zoom = GameStyle.Button(L.ChessTable_ZoomBoard, "ChessZoom", () =>
+		{
+			_largeBoard = !_largeBoard;
+			ApplyBoardSize();
+		}, secondary: true);
+		_resign = Command("ChessResign", L.Chess_Resign, _model.ResignCommand);
+		_resign.SetBinding(IsVisibleProperty, nameof(ChessViewModel.ShowResign));
+		_claim = Command("ChessClaimDraw", L.ChessTable_ClaimDraw, _model.ClaimDrawCommand);
+		_claim.SetBinding(IsVisibleProperty, nameof(ChessViewModel.ShowClaimDraw));
+		_agreement = Command("ChessAgreement", _model.AgreementText, _model.AgreeDrawCommand);
+		_agreement.SetBinding(Button.TextProperty, nameof(ChessViewModel.AgreementText));
+		_agreement.SetBinding(IsVisibleProperty, nameof(ChessViewModel.ShowAgreementOption));
+		var declineDraw = Command("ChessDeclineDraw", L.ChessTable_DeclineDraw, _model.DeclineDrawCommand);
+		declineDraw.SetBinding(IsVisibleProperty, nameof(ChessViewModel.ShowDeclineDraw));
+		_retry = Command("ChessRetryBot", L.ChessTable_RetryBot, _model.RetryBotCommand);
+		_retry.SetBinding(IsVisibleProperty, nameof(ChessViewModel.RetryVisible));
+		var retryOnline = Command("ChessRetry", L.ChessTable_Retry, _model.RetryOnlineCommand);
+		retryOnline.SetBinding(IsVisibleProperty, nameof(ChessViewModel.ShowOnlineRetry));
+		var ready = Command("ChessReady", _model.ReadyText, _model.ReadyCommand, true);
+		ready.SetBinding(IsVisibleProperty, nameof(ChessViewModel.Preparing));
+		var decline = Command("ChessDecline", L.Chess_Cancel, _model.DeclineCommand);
+		decline.SetBinding(IsVisibleProperty, nameof(ChessViewModel.Preparing));
+		var back = Command("ChessReturn", L.ChessTable_Return, _model.LeaveCommand);
+		back.SetBinding(IsVisibleProperty, nameof(ChessViewModel.ShowReturn));
+		var actions = new FlexLayout
+		{
+			Wrap = Microsoft.Maui.Layouts.FlexWrap.Wrap,
+			JustifyContent = Microsoft.Maui.Layouts.FlexJustify.Center,
+			Children = { ready, decline, _retry, retryOnline, _claim, _agreement, declineDraw, _resign, back }
+		};
+		actions.SetBinding(IsVisibleProperty, new MultiBinding
+		{
+			Converter = new AnyVisible(),
+			Bindings =
+			{
+				new Binding(nameof(ChessViewModel.Preparing)), new Binding(nameof(ChessViewModel.RetryVisible)),
+				new Binding(nameof(ChessViewModel.ShowOnlineRetry)), new Binding(nameof(ChessViewModel.ShowClaimDraw)),
+				new Binding(nameof(ChessViewModel.ShowAgreementOption)), new Binding(nameof(ChessViewModel.ShowDeclineDraw)),
+				new Binding(nameof(ChessViewModel.ShowResign)), new Binding(nameof(ChessViewModel.ShowReturn))
+			}
+		});
+		_lastMove.SetBinding(Label.TextProperty, nameof(ChessViewModel.LastMove));
+
+		_playLayout.RowDefinitions = [new(GridLength.Auto), new(GridLength.Auto), new(GridLength.Auto), new(GridLength.Auto), new(GridLength.Auto)];
+		_topSeat.HorizontalOptions = _bottomSeat.HorizontalOptions = LayoutOptions.Center;
+		_playLayout.Add(_topSeat, 0, 0);
+		_playLayout.Add(_boardViewport, 0, 1);
+		_playLayout.Add(_bottomSeat, 0, 2);
+		_playLayout.Add(_lastMove, 0, 3);
+		_playLayout.Add(actions, 0, 4);
+		Body.Add(_status);
+		Body.Add(_playLayout);
+
+		_mode = new Picker
+		{
+			Title = L.ChessTable_Mode,
+			ItemsSource = new[] { L.ChessTable_HumanWhite, L.ChessTable_HumanBlack, L.ChessTable_TwoPlayers }
+		};
+		_mode.SetBinding(Picker.SelectedIndexProperty, nameof(ChessViewModel.NewGameModeIndex));
+		SemanticProperties.SetDescription(_mode, L.ChessTable_ModeSpeech);
+		var newGame = Command("ChessNewGame", L.Chess_NewGame, _model.NewGameCommand, true);
+		if (_model.ShowLocalSetup)
+			_sheet.AddGameItem(new GameOptionsSection(L.ChessTable_NewGameHeading, "ChessNewGameOptions",
+				new VerticalStackLayout { Spacing = 8, Children = { _mode, newGame } }));
+		_sheet.AddGameItem(_zoom);
+		_sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, "ChessSounds"));
+		_sheet.AddGameItem(GameStyle.Button(L.ChessTable_Help, "ChessHelp", ShowHelp, secondary: true));
+		if (onlineSession is not null && !_model.IsSpectator)
+			_sheet.AddGameItem(GameStyle.Button(L.ChessTable_Store, "ChessStore", RequestLeaveAsync, secondary: true));
+		AddFrame(_top, _sheet);
+		AddOverlay(_result);
+		SizeChanged += (_, _) => ApplyBoardSize();
+		_boardViewport.SizeChanged += (_, _) => ApplyBoardSize();
+		GameInteractionSession.Attach(this, _model, () => _model.TurnAnnouncement,
+			() => _model.IsCurrentSession && !_model.Completed, () => _model.Status);
+		RefreshDisplayPerspective();
+		RefreshModel();
+	}
 
 	protected override async void OnAppearing()
 	{
@@ -235,8 +387,8 @@ public sealed partial class ChessLabPage : ClubPage
 				var cell = new Grid { RowSpacing = 0, ColumnSpacing = 0 };
 				cell.Add(image);
 				cell.Add(button);
-				_pieceDrag.Attach(button, coordinate, () => _model.BeginDrag(coordinate), () => image.Source);
-				_pieceDrag.Attach(button, source => _model.CanDrop(source, coordinate), async source => await _model.DropAsync(source, coordinate).ConfigureAwait(true));
+				_pieceDrag.MakeDraggable(button, coordinate, () => _model.BeginDrag(coordinate), () => image.Source);
+				_pieceDrag.MakeDropTarget(button, source => _model.CanDrop(source, coordinate), async source => await _model.DropAsync(source, coordinate).ConfigureAwait(true));
 				var square = new Square(coordinate, r, c, button, image, cell);
 				_squares.Add(coordinate, square);
 				_navigation.Add(button, r, c);
@@ -312,8 +464,8 @@ public sealed partial class ChessLabPage : ClubPage
 	{
 		_playLayout.IsVisible = _model.IsCurrentSession;
 		_status.Prompt = _model.Prompt;
-		_result.Completed(_model.Result);
-		_finish?.Refresh();
+		_result.Show(_model.Result);
+		_finish?.Check();
 		_top.SetProblem(_model.ConnectionProblem);
 		if (_sheet.Social is { } social) social.IsVisible = _model.IsCurrentSession && !_model.Completed;
 		if (!_model.IsCurrentSession) return;
@@ -337,8 +489,8 @@ public sealed partial class ChessLabPage : ClubPage
 			var material = _model.Material.For(side == "White" ? ChessSide.White : ChessSide.Black);
 			item.Seat.Update(identity, assigned ? color : L.ChessTable_NoClock, state, isTurn, false, material.Description);
 		}
-		_whiteCaptured.Update(_model.Material.White);
-		_blackCaptured.Update(_model.Material.Black);
+		_whiteCaptured.Show(_model.Material.White);
+		_blackCaptured.Show(_model.Material.Black);
 		RefreshVoiceSeats();
 	}
 
@@ -411,7 +563,7 @@ public sealed partial class ChessLabPage : ClubPage
 
 	private static Button Command(string automation, string label, System.Windows.Input.ICommand command, bool primary = false)
 	{
-		var button = GameStyle.Button(automation, label, () => { }, primary);
+		var button = GameStyle.Button(label, automation, () => { }, highlighted: primary);
 		button.Command = command;
 		return button;
 	}

@@ -20,7 +20,7 @@ public abstract class ClubPage : ContentPage
     {
         Title = title;
         GameStyle.BindColor(this, BackgroundColorProperty, GameStyle.Paper);
-        Services.LiveLanguage.Apply(this);
+        Services.LiveLanguage.BindFlowDirection(this);
         var scroll = PageScroll = new ScrollView { Content = Body, Padding = new Thickness(32, 24, 32, 40) };
         _frame = new Grid { RowDefinitions = { new RowDefinition(GridLength.Star) }, Children = { scroll } };
         Content = _frame;

@@ -2,6 +2,7 @@ using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.ViewModels;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -19,25 +20,28 @@ public sealed class CouncilEditorPage : ClubPage
     private readonly Picker _theme = new();
     private readonly Label _status = new();
     private readonly Button _save;
-    private readonly CouncilGovernanceEditor _governance = new();
+    private readonly CouncilGovernanceEditor _governance = new(null);
     private bool _countrySelectedByPlayer;
     private bool _applyingSuggestedCountry;
     private string[] _countryCodes = [];
-    public CouncilEditorPage() : base(L.LoungeEditor_NewTitle)
+    public CouncilEditorPage(CouncilViewModel model, CouncilSnapshot? room = null) : base(L.LoungeEditor_Create)
     {
-        _model = LabShell.Model!.CreateCouncil();
+        _model = model;
+        _room = room;
+        _expectedVersion = room?.Room.Version;
         _private.Toggled += (_, events) => _password.IsVisible = events.Value;
-        _save = new() { Text = L.Common_SaveDraft, AutomationId = "CouncilPrimaryAction" };
+        _save = new() { Text = L.LoungeEditor_Save, AutomationId = "CouncilPrimaryAction" };
         _save.Clicked += async (_, _) => await SaveAsync();
         _country.SelectedIndexChanged += (_, _) => { if (!_applyingSuggestedCountry) _countrySelectedByPlayer = true; };
         Label("Name", _name); Label("Country", _country); Label("Theme", _theme);
-        Body.Add(GameStyle.Title(_room is null ? L.LoungeEditor_Title : L.LoungeEditor_EditTitle));
+        _theme.ItemsSource = CouncilCatalog.Themes.Select(CouncilVisual.Title).ToArray();
+        Body.Add(GameStyle.Title(_room is null ? L.LoungeEditor_Heading : L.LoungeEditor_Settings));
         var preview = new Image { WidthRequest = 152, HeightRequest = 76, Aspect = Aspect.AspectFill };
         _theme.SelectedIndexChanged += (_, _) => { if (_theme.SelectedIndex >= 0) preview.Source = CouncilVisual.Background(CouncilCatalog.Themes[_theme.SelectedIndex]); };
         Body.Add(GameStyle.Label(L.Council_ThemeExplanation, 14, GameStyle.Muted, false));
         Body.Add(preview);
-        Label(L.Council_Description, _notice); Label(L.Council_Password, _password);
-        Body.Add(new HorizontalStackLayout { Children = { GameStyle.Label(L.Council_Private), _private } });
+        Label(L.LoungeEditor_Notice, _notice); Label(L.LoungeEditor_PasswordPlaceholder, _password);
+        Body.Add(new HorizontalStackLayout { Children = { GameStyle.Label(L.LoungeEditor_Private), _private } });
         Body.Add(_governance);
         Body.Add(_status);
         var retry = GameStyle.Button(L.Common_Retry, Icon.Fixed, async () => await RetryAsync());
@@ -50,7 +54,7 @@ public sealed class CouncilEditorPage : ClubPage
             {
                 _applyingSuggestedCountry = true;
                 _countryCodes = directory.Countries.Concat(_room is null ? [] : [_room.Room.Country]).Distinct().ToArray();
-                _country.ItemsSource = _countryCodes.Select(CouncilVisual.CountryLabel).ToArray();
+                _country.ItemsSource = _countryCodes.Select(CouncilVisual.Country).ToArray();
                 _country.SelectedIndex = Array.IndexOf(_countryCodes, _room?.Room.Country ?? directory.SuggestedCountry);
                 _applyingSuggestedCountry = false;
             }
@@ -88,12 +92,12 @@ public sealed class CouncilEditorPage : ClubPage
         if (_theme.SelectedIndex < 0 || !_model.CanAct || (_room is null && !await DisplayAlertAsync(L.LoungeEditor_ConfirmTitle, L.LoungeEditor_Confirm, L.LoungeEditor_CreateAction, L.Common_Back))) return;
         if (!_model.CanAct) return;
         var settings = new CouncilSettings(_name.Text ?? string.Empty, _country.SelectedIndex >= 0 ? _countryCodes[_country.SelectedIndex] : string.Empty, CouncilCatalog.Themes[_theme.SelectedIndex], _notice.Text ?? string.Empty, _private.IsToggled, string.IsNullOrEmpty(_password.Text) ? null : _password.Text);
-        var result = await _model.PerformAsync(new(Guid.NewGuid(), _room is null ? CouncilAction.Create : CouncilAction.Update, _room?.Room.Id ?? Guid.NewGuid(), ExpectedVersion: _expectedVersion, Settings: settings, GovernanceSettings: _governance.Value, IdempotencyKey: _room is null ? L.LoungeEditor_CreateIdempotency : null, ActivityLimit: _room is null ? 50 : null), displaySuccess: false, displayFailure: false, recordDurableOutcome: true);
+        var result = await _model.PerformAsync(new(Guid.NewGuid(), _room is null ? CouncilAction.Create : CouncilAction.Update, _room?.Room.Id ?? Guid.NewGuid(), ExpectedVersion: _expectedVersion, Settings: settings, Governance: _governance.Value), false, false, true);
         if (result?.Success == true)
         {
             await LeaveAsync(result.CouncilId);
         }
-        else if (result?.Outcome == CouncilOutcome.VersionConflict)
+        else if (result?.Outcome == CouncilCode.VersionConflict)
         {
             await _model.RefreshAsync();
             _expectedVersion = _model.Snapshot?.Room.Version ?? _expectedVersion;

@@ -10,6 +10,7 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
+using Alsatix.AccessibilityLab.Controls;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -26,6 +27,17 @@ internal sealed class CouncilInvitationDetailsPage : ClubPage
     /// expired.
     /// </summary>
     private bool SameAccount=>_actor==OnlineServices.Current.Player?.PlayerId && _server==OnlineServices.Current.Server && !OnlineServices.Current.LoginExpired;
+
+    public CouncilInvitationDetailsPage(PlayerInvitation invitation) : base(L.PendingLoungeInvitation_Title)
+    {
+        _invitationId=invitation.Id;
+        _actor=OnlineServices.Current.Player?.PlayerId;
+        _server=OnlineServices.Current.Server;
+        _description=GameStyle.Label(InvitationText.Describe(invitation));
+        _enter=GameStyle.Button(L.PendingLoungeInvitation_Enter,"CouncilInvitationEnter",()=>EnterCouncil(invitation));
+        Body.Add(_description);
+        Body.Add(_enter);
+    }
 
     private void Refresh()
     {

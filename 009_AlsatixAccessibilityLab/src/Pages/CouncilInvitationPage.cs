@@ -20,21 +20,32 @@ public sealed class CouncilInvitationPage : SocialPage
     readonly Button _send=Accessible("Invite");
     readonly SearchBar _search=new()
     {
-        Placeholder=L.LoungeInvitation_SearchPlaceholder,
-        TextColor=AppTheme.CurrentColorSet.Text,
-        PlaceholderColor=AppTheme.CurrentColorSet.TextMuted,
-        CancelButtonColor=AppTheme.CurrentColorSet.Primary,
-        BackgroundColor=AppTheme.CurrentColorSet.Panel,
+        Placeholder=L.LoungeInvitation_Search,
+        TextColor=GameStyle.Ink,
+        PlaceholderColor=GameStyle.Muted,
+        CancelButtonColor=GameStyle.Teal,
+        BackgroundColor=GameStyle.Panel,
     };
     FriendsViewModel Model=>(FriendsViewModel)ViewModel;
     bool _sending;
 
-    public CouncilInvitationPage()
+    public CouncilInvitationPage(Guid room,string name)
         : base(services=>new FriendsViewModel(OnlineServices.Current,services,MainThread.BeginInvokeOnMainThread,null,CommunityServices.Store),initialMaximumAge:TimeSpan.Zero,commandStore:CommunityServices.Store)
     {
-        Title=L.Council_InvitationTitle;
+        _room=room;
+        Title=L.LoungeInvitation_Title;
         _search.TextChanged+=(_,_)=>ApplyFilter();
         _send.Margin=new Thickness(0,0,0,76);
+        _send.Clicked+=async(_,_)=>await LoadAsync();
+        SemanticProperties.SetDescription(_search,L.LoungeInvitation_SearchSpeech);
+        Body.Add(GameStyle.Title(L.LoungeInvitation_Heading(name)));
+        Body.Add(Label(L.LoungeInvitation_Explanation));
+        Body.Add(_search);
+        Body.Add(ActionButton(L.LoungeInvitation_SelectAll,"CouncilInvitation_SelectAll",SelectVisible));
+        Body.Add(_people);
+        Body.Add(_status);
+        Body.Add(_send);
+        Body.Add(SecondaryActions());
         Refresh();
     }
     async Task LoadAsync()
@@ -49,7 +60,7 @@ public sealed class CouncilInvitationPage : SocialPage
         try
         {
             var accepted=false;
-            await Model.PerformCommunityAsync(new(Guid.NewGuid(),CommunityAction.InviteParticipant,_room,"",false,0,_room,ids),snapshot=>accepted=true,false);
+            await Model.PerformCommunityAsync(new(Guid.NewGuid(),CommunityAction.InviteCouncilMany,_room,"",false,0,_room,ids),snapshot=>accepted=true,false);
             if(accepted&&Model.Visible&&sender==OnlineServices.Current.Player?.PlayerId&&server==OnlineServices.Current.Server)
                 foreach(var id in ids){_sent.Add(id);if(_choices.TryGetValue(id,out var item)){item.Choice.IsEnabled=false;item.Choice.IsChecked=false;}}
             if(Model.Visible&&sender==OnlineServices.Current.Player?.PlayerId&&server==OnlineServices.Current.Server)
@@ -77,7 +88,7 @@ public sealed class CouncilInvitationPage : SocialPage
             choice.CheckedChanged+=(_,_)=>Refresh();
             var row=new Grid{ColumnDefinitions={new(GridLength.Auto),new(GridLength.Star)},ColumnSpacing=10};
             row.Add(choice);
-            row.Add(GameStyle.Button(name,AppResources.Testable("CouncilInvitation_Person")+person.PlayerId,()=>{if(choice.IsEnabled)choice.IsChecked=!choice.IsChecked;}),1,0);
+            row.Add(GameStyle.Button(name,"CouncilInvitation_Person"+person.PlayerId,()=>{if(choice.IsEnabled)choice.IsChecked=!choice.IsChecked;}),1,0);
             _people.Add(row);
             _choices.Add(person.PlayerId,(row,choice));
         }
@@ -95,7 +106,7 @@ public sealed class CouncilInvitationPage : SocialPage
         foreach(var value in _choices.Values)
             value.Item1.IsVisible=value.Item1 is Grid grid&&grid.Children.OfType<Button>().Any(button=>(button.Text??"").Contains(_search.Text?.Trim()??"",StringComparison.CurrentCultureIgnoreCase));
     }
-    protected override void ClearSnapshot(){_people.Clear();_choices.Clear();_sent.Clear();_status.Text=AppResources.Empty;}
+    protected override void ClearSnapshot(){_people.Clear();_choices.Clear();_sent.Clear();_status.Text=Empty;}
     Task SelectVisible()
     {
         foreach(var value in _choices.Values)if(value.Item2.IsEnabled)value.Item2.IsChecked=true;

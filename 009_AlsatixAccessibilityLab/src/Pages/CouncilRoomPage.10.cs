@@ -3,12 +3,10 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using Alsatix.AccessibilityLab.Controls;
-using Alsatix.AccessibilityLab.Platforms;
-using Alsatix.AccessibilityLab.ViewModels;
-using Alsatix.AccessibilityLab.Views;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.ViewModels;
+using Alsatix.Presentation.Services;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -19,17 +17,17 @@ public sealed partial class CouncilRoomPage : ContentPage
         var snapshot = _model.Snapshot;
         if (snapshot is null) return Task.CompletedTask;
         var recipients = snapshot.Members.Concat(selectedMember is null ? [] : [selectedMember])
-            .Where(member => member.PlayerId != snapshot.ViewerPlayerId)
+            .Where(member => member.PlayerId != snapshot.ViewerId)
             .DistinctBy(member => member.PlayerId)
             .ToArray();
         var overlay = new VerticalStackLayout { Spacing = 10 };
         if (recipients.Length == 0)
         {
             overlay.Add(GameStyle.Label(L.LoungeRoom_InviteForGifts, 17, GameStyle.Muted, false));
-            Present(L.LoungeRoom_Gifts, overlay);
+            Sheet(L.LoungeRoom_Gifts, overlay);
             return Task.CompletedTask;
         }
-        var recipient = Math.Max(0, recipientId is { } id ? Array.FindIndex(recipients, candidate => candidate.PlayerId == id) : Array.FindIndex(recipients, candidate => candidate.IsPremium));
+        var recipient = Math.Max(0, recipientId is { } id ? Array.FindIndex(recipients, candidate => candidate.PlayerId == id) : Array.FindIndex(recipients, candidate => candidate.Seat is not null));
         var count = 0;
         var bag = withBag && snapshot.Progress is not null;
         var kind = 0;
@@ -47,7 +45,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             var person = recipients[index];
             var face = new Microsoft.Maui.Controls.Image
             {
-                Source = GrowthVisual.Avatar(person.Avatar), WidthRequest = 44, HeightRequest = 44,
+                Source = GrowthVisual.AvatarArt(person.Avatar), WidthRequest = 44, HeightRequest = 44,
                 Aspect = Aspect.AspectFill, InputTransparent = true,
                 Clip = new EllipseGeometry { Center = new Point(22, 22), RadiusX = 22, RadiusY = 22 }
             };
@@ -90,7 +88,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             foreach (var (title, fromBag) in new[] { (L.LoungeRoom_BuyAndSend, false), (L.LoungeRoom_FromBag, true) })
             {
                 var choice = fromBag;
-                var tab = Tab(title, choice ? CouncilVisual.Copy.Gift : CouncilVisual.Copy.Diamonds, () =>
+                var tab = Tab(title, choice ? "gifts-bag" : "gifts-buy", () =>
                 {
                     if (bag == choice) return;
                     bag = choice;
@@ -106,7 +104,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         foreach (var (kindTitle, kindIndex) in new[] { L.LoungeRoom_All, L.LoungeRoom_Classic, L.LoungeRoom_Club, L.LoungeRoom_Rocket }.Select((title, index) => (title, index)))
         {
             kindGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-            var tab = Tab(kindTitle, CouncilVisual.Copy.SmallGift + GiftKinds[kindIndex],
+            var tab = Tab(kindTitle, "gifts-kind-" + GiftKinds[kindIndex],
                 () => { if (kind != kindIndex) { kind = kindIndex; refresh(); } }, true);
             kindGrid.Add(tab, kindIndex, 0);
             kindTabs.Add(tab);
@@ -119,8 +117,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         var waiting = new Queue<CouncilGift>(snapshot.Gifts);
         void Notify(int batch)
         {
-            var completions = _model.GiftCompletions;
-            foreach (var (id, badge) in _giftBadges) badge.Text = completions.TryGetValue(id, out var count) ? count.ToString() : IconFont.Heart;
+            foreach (var (id, badge) in _giftBadges) badge.Text = _giftCombo.Key?.GiftId == id ? _giftCombo.Streak.ToString(UiText.Culture) : IconFont.Heart;
             while (batch-- > 0 && waiting.Count > 0) tiles.Add(Tile(waiting.Dequeue()));
         }
         Notify(16);
@@ -131,30 +128,30 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             var index = slot;
             picks.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-            var tab = Tab(IconFont.Heart + GrowthVisual.Copy(GiftCounts[index]), L.LoungeGifts_Count(GiftCounts[index]), () => { count = index; refresh(); }, true);
+            var tab = Tab(IconFont.Heart + GrowthVisual.FormatWhole(GiftCounts[index]), L.LoungeGifts_Count(GiftCounts[index]), () => { count = index; refresh(); }, true);
             picks.Add(tab, index, 0);
             countTabs.Add(tab);
         }
         var sent = GameStyle.Label(string.Empty, 15, GameStyle.Ink, true);
         sent.MinimumHeightRequest = 24;
-        _giftSentLine = text => { sent.Text = text; AnnouncementCoordinator.Announce(sent, AccessibilityAnnouncement.Message(text, AccessibilityAnnouncementPriority.IndependentStatus)); };
-        var gold = GameStyle.Label(L.Common_LoadingEllipsis, 14, GameStyle.Ink, true);
-        var diamonds = GameStyle.Label(L.Common_LoadingEllipsis, 14, GameStyle.Ink, true);
+        _giftSentLine = text => { sent.Text = text; Announce(text); };
+        var gold = GameStyle.Label(L.Common_Loading, 14, GameStyle.Ink, true);
+        var diamonds = GameStyle.Label(L.Common_Loading, 14, GameStyle.Ink, true);
         gold.VerticalTextAlignment = diamonds.VerticalTextAlignment = TextAlignment.Center;
         var balance = new HorizontalStackLayout
         {
             Spacing = 5, VerticalOptions = LayoutOptions.Center, Children =
             {
-                CouncilVisual.Icon(IconFont.Gold, 16), gold,
+                GameStyle.Label(IconFont.Gold, 16), gold,
                 new BoxView { WidthRequest = 6, Color = Colors.Transparent },
-                CouncilVisual.Icon(IconFont.Diamond, 16), diamonds
+                GameStyle.Label(IconFont.Diamond, 16), diamonds
             }
         };
         SemanticProperties.SetDescription(balance, L.LoungeGifts_BalanceUnknown);
-        var buy = CouncilVisual.Button(L.LoungeGifts_TopUp, CouncilVisual.Copy.Plus, () => OpenStore(), false, false);
+        var buy = CouncilVisual.Button(L.LoungeGifts_TopUp, "gifts-top-up", new RoomMenuScope { s = snapshot, page = this }.OpenStoreAsync, false, false);
         buy.FontSize = 13; buy.Padding = new Thickness(12, 4);
         buy.MinimumHeightRequest = 44; buy.CornerRadius = 22;
-        var send = CouncilVisual.Button(L.LoungeRoom_Send, CouncilVisual.Copy.Gift, GiveCurrentGift, true, false);
+        var send = CouncilVisual.Button(L.LoungeRoom_Send, "gifts-send", _giftCombo.FlushAsync, true, false);
         send.MinimumHeightRequest = 48; send.CornerRadius = 24;
         send.Padding = new Thickness(22, 6); send.FontSize = 17;
         var bottom = new Grid { ColumnSpacing = 8 };
@@ -167,12 +164,12 @@ public sealed partial class CouncilRoomPage : ContentPage
         overlay.Add(notice);
         (bool, int, int)? tabsShown = null;
         var kindShown = -1;
-        Present(L.LoungeRoom_Gifts, overlay, footer: gifting);
+        Sheet(L.LoungeRoom_Gifts, overlay, footer: gifting);
         _progressStatus = notice;
         _progressBindings = bindings;
         refresh = Render;
         Render();
-        RefreshAvailability();
+        UpdateSelection();
         var epoch = _sheetGeneration;
         if (waiting.Count > 0)
             Dispatcher.Dispatch(() => Task.Run(async () =>
@@ -183,7 +180,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                     await Dispatcher.DispatchAsync(() => { Notify(16); kindShown = -1; refresh(); });
                 }
             }));
-        _giftWalletRefresh = () => _ = UpdateWallet(gold, diamonds, balance, epoch);
+        _giftWalletRefresh = () => _ = RefreshWalletAsync(epoch, gold, diamonds, balance);
         _giftWalletRefresh();
         return Task.CompletedTask;
 
@@ -209,11 +206,11 @@ public sealed partial class CouncilRoomPage : ContentPage
             count = Math.Clamp(count, 0, GiftCounts.Length - 1);
             if ((bag, count, kind) != tabsShown)
             {
-                foreach (var cell in countTabs) cell.IsEnabled = snapshot.Progress?.CanAffordGifts(GiftCounts[countTabs.IndexOf(cell)]) != false;
-                var fromBag = bag && snapshot.Progress?.CanAffordGiftsWithBag(GiftCounts[count]) == true;
+                foreach (var cell in countTabs) cell.IsEnabled = _model.CanGift;
+                var fromBag = bag && snapshot.Progress?.Bag.Any(item => item.Quantity >= GiftCounts[count]) == true;
                 var showBalance = snapshot.Progress is not null && !bag;
                 buy.IsVisible = showBalance;
-                send.IsEnabled = snapshot.Progress is not null && (fromBag || snapshot.Progress.CanAffordGifts(GiftCounts[count]));
+                send.IsEnabled = snapshot.Progress is not null && (fromBag || _model.CanGift);
                 balance.IsVisible = showBalance;
                 tabsShown = (bag, count, kind);
             }
@@ -223,7 +220,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 var visible = 0;
                 foreach (var (gift, cell, _) in tiles)
                 {
-                    var open = kind == 0 || gift.Kind == kind - 1;
+                    var open = kind == 0 || string.Equals(gift.Category, GiftKinds[kind], StringComparison.OrdinalIgnoreCase);
                     cell.IsVisible = open;
                     if (!open) continue;
                     Grid.SetColumn(cell, visible % 4);
@@ -233,6 +230,17 @@ public sealed partial class CouncilRoomPage : ContentPage
             }
             foreach (var tile in tiles) tile.SetState();
             UpdateSelection();
+        }
+
+        (CouncilGift Gift, View Cell, Action SetState) Tile(CouncilGift gift)
+        {
+            var cell = CouncilVisual.Button(GrowthCatalogText.Gift(gift), "gift-" + gift.Id, () =>
+            {
+                _giftCombo.Press(new GiftComboKey(gift.Id, recipients[recipient].PlayerId, bag), GiftCounts[count]);
+                return Task.CompletedTask;
+            });
+            grid.Add(cell);
+            return (gift, cell, () => cell.IsEnabled = _model.CanGift);
         }
     }
 
@@ -245,8 +253,8 @@ public sealed partial class CouncilRoomPage : ContentPage
 
     static Color NeutralLine()
     {
-        if (!IsDark()) return Color.FromArgb(L.ColorValue_NeutralLine);
-        return Color.FromArgb(L.ColorValue_DarkNeutralLine);
+        if (!IsDark()) return Color.FromArgb(AppColorPalette.Border);
+        return Color.FromArgb(AppColorPalette.DarkBorder);
     }
 
     static Button Tab(string title, string automationId, Action onTap, bool compact = false)
@@ -266,7 +274,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         GameStyle.BindColor(cell, BackgroundColorProperty, selected ? GameStyle.Gold : GameStyle.Panel);
         cell.SetAppThemeColor(Button.TextColorProperty, GameStyle.Ink, selected ? GameStyle.Ink : GameStyle.DarkInk);
         cell.BorderWidth = selected ? 0 : 1;
-        cell.SetAppThemeColor(Button.BorderColorProperty, Color.FromArgb(L.ColorValue_NeutralLine), Color.FromArgb(L.ColorValue_DarkNeutralLine));
+        cell.SetAppThemeColor(Button.BorderColorProperty, Color.FromArgb(AppColorPalette.Border), Color.FromArgb(AppColorPalette.DarkBorder));
         SemanticProperties.SetDescription(cell, selected ? L.Growth_Controls_Selected(cell.ClassId!) : cell.ClassId!);
     }
 
@@ -278,27 +286,6 @@ public sealed partial class CouncilRoomPage : ContentPage
         touch.BorderWidth = 0; touch.Padding = 0;
         touch.MinimumHeightRequest = touch.MinimumWidthRequest = 44;
         touch.HorizontalOptions = touch.VerticalOptions = LayoutOptions.Fill;
-        touch.HandlerChanged += (_, _) => BindTooltip(touch);
-    }
-
-    async Task UpdateWallet(Label gold, Label diamonds, View balance, int epoch)
-    {
-        try
-        {
-            var response = _model.Snapshot?.Progress ?? await _progressClient.GetCurrentAsync();
-            await Dispatcher.DispatchAsync(() =>
-            {
-                if (epoch != _sheetGeneration) return;
-                _model.ApplyGifting(response);
-                _giftSentLine?.Invoke(L.LoungeGifts_Received(response.GiftsReceived));
-                gold.Text = IconFont.Gold + GiftCosts.CurrencyAbbreviation(response.Balance);
-                diamonds.Text = IconFont.Diamond + GiftCosts.CurrencyAbbreviation(response.BalanceDiamonds);
-                balance.IsVisible = true;
-                foreach (var binding in _progressBindings)
-                    binding(response);
-            });
-        }
-        catch (ApiException exception) { await Dispatcher.DispatchAsync(() => { if (epoch == _sheetGeneration) _progressStatus?.Text = L.LoungeProgress_LoadFailed(GrowthFacts.Product(exception.Message)); }); }
-        catch (HttpRequestException) { await Dispatcher.DispatchAsync(() => { if (epoch == _sheetGeneration) _progressStatus?.Text = L.LoungeProgress_NetworkFailed; }); }
+        touch.HandlerChanged += (_, _) => ToolTipProperties.SetText(touch, SemanticProperties.GetDescription(touch));
     }
 }

@@ -8,7 +8,9 @@ using Microsoft.Maui.Storage;
 using Alsatix.AccessibilityLab.Controls;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.ViewModels;
+using Alsatix.AccessibilityLab.Services;
 using Alsatix.Presentation.Services;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -49,7 +51,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             _inviteTrack.WidthRequest = track.Width * Math.Clamp((_inviteDeadline - now).TotalSeconds / total, 0, 1);
         }
         if (seconds > 0) { return; }
-        _answeredInvite = InviteKey(_invite);
+        _answeredInvite = GuessKey(_invite);
         HideInviteCard();
         if (_visible && _rewardForeground) { _announcements.Enqueue(L.LoungeInvite_Ended); }
     }
@@ -58,15 +60,6 @@ public sealed partial class CouncilRoomPage : ContentPage
         _invite = null;
         _inviteClock?.Stop();
         if (_inviteCard is not null) { _inviteCard.IsVisible = false; }
-    }
-    async Task AnswerInviteAsync(bool accept, bool today = false)
-    {
-        try
-        {
-            HideInviteCard();
-            await _model.AnswerInviteAsync(accept, today);
-        }
-        catch (Exception ex) { await DisplayAlertAsync(L.Common_Error, ex.Message, L.Common_Ok); }
     }
     void OfferInviteCandidates(CouncilSnapshot s, int seat)
     {
@@ -78,133 +71,19 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         foreach (var member in candidates.Take(MessageStep))
         {
-            var button = CouncilVisual.CouncilButton(member.Name, L.Common_PlayerIdLabel + member.PlayerId, async () =>
+            var button = CouncilVisual.Button(member.Name, L.Friends_PlayerId(member.PlayerId.ToString()), async () =>
             {
                 try
                 {
-                    await _model.InviteMemberAsync(member.PlayerId, seat);
+                    await PerformAsync(CouncilAction.InviteSeat, member.PlayerId, seat);
                 }
                 catch (Exception ex) { await DisplayAlertAsync(L.Common_Error, ex.Message, L.Common_Ok); }
             }, false, false);
-            button.ImageSource = GrowthVisual.Avatar(member.Avatar);
+            button.ImageSource = GrowthVisual.AvatarArt(member.Avatar);
             button.ContentLayout = new Button.ButtonContentLayout(Button.ButtonContentLayout.ImagePosition.Left, 12);
             choices.Add(button);
         }
-        Open(L.LoungeInvite_ChoosePerson(seat + 1), choices);
-    }
-    async Task ChoosePersonAsync()
-    {
-        var s = _model.Snapshot;
-        if (s is null || !_model.CanAct) { return; }
-        if (s.IsAdminRole(s.PlayerId) && !s.MemberHasPermission(s.PlayerId, CouncilPermission.StructureGraph))
-        {
-            OfferInviteCandidates(s, 0);
-            return;
-        }
-        var choices = new VerticalStackLayout { Spacing = 8 };
-        foreach (var member in s.Members)
-        {
-            var manageable = CouncilRights.CanEdit(s, member);
-            var canInvite = CouncilRights.CanInviteCandidates(s, member);
-            if (!manageable && !canInvite) { continue; }
-            var button = CouncilVisual.CouncilButton(member.Name, L.Common_PlayerIdLabel + member.PlayerId, () => ShowPersonAsync(member), false, false);
-            button.ImageSource = GrowthVisual.Avatar(member.Avatar);
-            button.ContentLayout = new Button.ButtonContentLayout(Button.ButtonContentLayout.ImagePosition.Left, 12);
-            choices.Add(button);
-        }
-        foreach (var invite in s.SeatInvitations.Values.OrderBy(i => i.SeatIndex).Where(_model.CanCancelSeatInvitation))
-        {
-            var button = CouncilVisual.CouncilButton(L.LoungeInvite_PendingRow(invite.SeatIndex + 1, invite.Name), L.LoungeInvite_Cancel, () => CancelInvitationAsync(invite), true);
-            choices.Add(button);
-        }
-        Open(L.LoungeRoom_People, choices);
-    }
-    async Task ShowPersonAsync(CouncilMember member, int? seat = null)
-    {
-        try { await _model.RefreshCommunityReputationAsync(); }
-        catch { }
-        var s = _model.Snapshot;
-        if (s is null) { return; }
-        var body = new VerticalStackLayout { Spacing = 12 };
-        body.Add(GrowthVisual.Badge("Common", "#5A554B"));
-        if (member.Membership is { Stage: not CouncilMemberStage.Full } ms)
-        {
-            body.Add(GameStyle.Label($"Status: {L.CouncilMembershipState(ms.Stage)}", 15, GameStyle.Muted));
-        }
-        if (s.MemberHasPermission(s.PlayerId, CouncilPermission.CommunityReputations) && CouncilPublicMemberView.ShowsReputation(s, member))
-        {
-            var reputation = _model.Reputation(member);
-            var value = reputation?.Reputation ?? 0;
-            var tier = reputation is not null && reputation.PlayerId != 0 ? KnownCommunityMember.Tier(value, true) : PendingCouncilSpeech.UnknownCommunityTier;
-            body.Add(GameStyle.Label(L.LoungeCommunity_MemberReputation(tier, value), 16, null, false));
-        }
-        body.Add(GameStyle.Label(
-            $"{L.LoungePublic_Reputations}: {member.SeatsOwned}/{CouncilDefaults.MaxMemberSeatsPerPerson}\n{L.Common_PlayerIdLabel}{member.PlayerId}", 15, GameStyle.Muted));
-        if (_model.CanAct && s.MemberHasPermission(s.PlayerId, CouncilPermission.MemberElections) && !member.PendingRemoval)
-        {
-            var candidate = s.Elections.FirstOrDefault(e => e.Candidates.Any(c => c.PlayerId == member.PlayerId));
-            if (candidate is not null)
-            {
-                var counted = candidate.CandidateVotes(member.PlayerId).Sum(v => s.ElectionVoteWeight(member, v.Value));
-                body.Add(GameStyle.Label(L.LoungeInternal_CandidateVoteRow(member.Name, Alsatix.Presentation.Services.CouncilInternalText.VoteTotal(s.VoteCountingMode, counted)), 15, GameStyle.Muted));
-                if (candidate.Active)
-                {
-                    body.Add(CouncilVisual.CouncilButton(L.LoungeInternal_MarkVote(member.Name), Alsatix.Presentation.Services.CouncilInternalText.VoteMarking(s.VoteCountingMode), () => RunAction(() => _model.MarkVoteAsync(member.PlayerId, candidate.Topic), false), false));
-                    body.Add(CouncilVisual.CouncilButton(L.LoungeInternal_WithdrawVote(member.Name), L.LoungeInternal_WithdrawVote(member.Name), () => RunAction(() => _model.WithdrawVoteAsync(member.PlayerId, candidate.Topic), false), false));
-                }
-            }
-        }
-        if (_model.CanAct && s.MemberHasPermission(s.PlayerId, CouncilPermission.StructureGraph) && member.Active)
-        {
-            body.Add(CouncilVisual.CouncilButton(L.LoungeMember_Graph, L.LoungeMember_GraphChange, () => RunSheetAction(() => _model.SetGraphMemberAsync(member.PlayerId)), false));
-        }
-        if (!_model.CanAct)
-        {
-            Open(member.Name, body);
-            return;
-        }
-        if (CouncilRights.CanEdit(s, member))
-        {
-            body.Add(CouncilVisual.CouncilButton(L.LoungeMember_ChangeRole, member.Name, async () =>
-            {
-                var roleChoices = CouncilRights.AssignableRoles(s, member);
-                var names = roleChoices.Select(role => s.Roles.TryGetValue(role, out var named) ? named.Name : role).ToArray();
-                var option = await DisplayActionSheetAsync(L.LoungeMember_ChangeRole, L.Common_Cancel, null, names);
-                var index = Array.IndexOf(names, option);
-                if (index >= 0) { await RunActionAsync(() => _model.SetRoleAsync(member.PlayerId, roleChoices[index])); }
-            }, false));
-            if (member.Active)
-            {
-                body.Add(CouncilVisual.CouncilButton(L.LoungeMember_Remove, L.LoungeMember_Remove, () => ConfirmRemoveAsync(member), true));
-            }
-            else if (member.PendingRemoval)
-            {
-                body.Add(CouncilVisual.CouncilButton(L.LoungeMember_CancelRemoval, member.Name, () => RunActionAsync(() => _model.CancelRemovalAsync(member.PlayerId)), false));
-            }
-        }
-        if (seat is not null && CouncilRights.CanInviteCandidates(s, member))
-        {
-            body.Add(CouncilVisual.CouncilButton(L.LoungeInvite_Button, L.LoungeInvite_Pick, () => RunSheetActionAsync(() => _model.InviteMemberAsync(member.PlayerId, seat)), false));
-        }
-        Open(member.Name, body);
-    }
-    async Task RefreshInvitationsAsync()
-    {
-        if (Navigation.ModalStack.LastOrDefault() is not null || Shell.Current?.Navigation.ModalStack.LastOrDefault() is not null || Application.Current?.Windows.Any(w => w.Page?.Navigation.ModalStack.LastOrDefault() is not null) == true)
-        {
-            _ = Task.Delay(3000).ContinueWith(_ => Dispatcher.Dispatch(() => _ = RefreshInvitationsAsync()));
-            return;
-        }
-        try
-        {
-            await _model.ReceiveCouncilInvitationsAsync();
-            var invite = _model.Snapshot?.SeatInvitations.Values.OrderByDescending(i => i.CreatedAt).Where(InvitePresenter.AnswerableInVisibleRoom).FirstOrDefault();
-            if (invite is not null) { ShowInvite(invite); return; }
-        }
-        catch (Exception ex) { Alsatix.AccessibilityLab.Services.LauncherLog.Record("council.invite", ex.Message); }
-        _invite = null;
-        _inviteClock?.Stop();
-        if (_inviteCard is not null) { _inviteCard.IsVisible = false; }
+        Sheet(L.LoungeInvite_ChoosePerson(seat + 1), choices);
     }
     Services.CouncilMediaService MediaPlayer()
     {
@@ -212,10 +91,10 @@ public sealed partial class CouncilRoomPage : ContentPage
         _media = new Services.CouncilMediaService(Services.OnlineServices.Current);
         _root.Add(_media.Host);
         _media.Changed += SyncMediaFromBackground;
-        _media.TrackEnded += MediaTrackEnded;
+        _media.TrackEnded += SyncMediaFromBackground;
         return _media;
     }
-    void SyncMediaFromBackground() => MainThread.BeginInvokeOnMainThread(SyncLiveControls);
+    void SyncMediaFromBackground() => MainThread.BeginInvokeOnMainThread(RefreshMusicPanel);
     Task StopMediaAsync() => _media?.StopAsync() ?? Task.CompletedTask;
     void OnSnapshotChanged()
     {
@@ -239,7 +118,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             var player = MediaPlayer();
             await player.UpdateAsync(media, _model.MediaSampleAgeMs);
         }
-        catch (Exception ex) { Alsatix.AccessibilityLab.Services.LauncherLog.Record("council.media.sync", ex.Message); }
+        catch (Exception ex) { DeviceDiagnostics.Record("council.media.sync", ex.Message); }
     }
     void ShowPicture()
     {
@@ -255,7 +134,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         SemanticProperties.SetDescription(image, picture.Name);
         body.Add(image);
         body.Add(GameStyle.Label(picture.Name, 17));
-        Open(L.LoungeRoom_Picture, body, _roomPicture);
+        Sheet(L.LoungeRoom_Picture, body, _roomPicture);
     }
     Task ManagePictureAsync()
     {
@@ -263,49 +142,13 @@ public sealed partial class CouncilRoomPage : ContentPage
         if (s is null || !s.IsOwner) { return Task.CompletedTask; }
         var body = new VerticalStackLayout { Spacing = 12 };
         body.Add(GameStyle.Label(L.LoungeMedia_PictureLimits, 15));
-        body.Add(CouncilVisual.CouncilButton(L.LoungeMedia_PickPicture, CouncilMediaText.ChooseImageSpeech, () => BrowsePictureAsync(CouncilMediaText.PictureKind), true, false));
+        body.Add(CouncilVisual.Button(L.LoungeMedia_PickPicture, L.LoungeMedia_PicturePicker, () => AddMediaAsync("picture"), true, false));
         if (s.Media?.Picture is not null)
         {
-            body.Add(CouncilVisual.CouncilButton(L.LoungeMedia_RemovePicture, CouncilMediaText.RemoveImageSpeech, async () =>
-            {
-                try { await _model.RemovePictureAsync(); await DialogueAlertAsync(L.LoungeMedia_Removed); }
-                catch (Exception ex) { await DialogueAlertAsync(L.Common_Error, L.LoungeMedia_Message(ex.Message)); }
-            }, false, false));
+            body.Add(CouncilVisual.Button(L.LoungeMedia_RemovePicture, L.LoungeMedia_RemovePicture, () => RemovePictureAsync(s), false, false));
         }
-        Open(L.LoungeRoom_Picture, body);
+        Sheet(L.LoungeRoom_Picture, body);
         return Task.CompletedTask;
-    }
-    async Task BrowsePictureAsync(string kind)
-    {
-        if (Systems.ActiveScreenReader.Current.IsActive)
-        {
-            const string copyAndLink = "copy and link";
-            var method = await DialogueChoiceAsync(L.LoungeMedia_PictureTitle, L.LoungeMedia_PictureMethodQuestion, L.Common_Cancel, L.LoungeMedia_ChooseFile, copyAndLink);
-            if (method == L.Common_Cancel) { return; }
-            if (method == copyAndLink)
-            {
-                var copied = await Clipboard.Default.GetTextAsync();
-                if (string.IsNullOrWhiteSpace(copied))
-                {
-                    await DialogueAlertAsync(L.Common_Error, L.LoungeMedia_ClipboardEmpty);
-                    return;
-                }
-                if (!System.Uri.TryCreate(copied.Trim(), UriKind.Absolute, out var link))
-                {
-                    await DialogueAlertAsync(L.Common_Error, L.LoungeMedia_ClipboardNeedsUrl);
-                    return;
-                }
-                await ImportPictureAsync(async () => new CouncilDownloadedFile(
-                    await new HttpClient().GetByteArrayAsync(link), Path.GetFileName(link.AbsolutePath)), kind);
-                return;
-            }
-        }
-        try
-        {
-            var file = await MediaPicker.Default.PickPhotoAsync();
-            if (file is not null) { await ImportPictureAsync(async () => new CouncilDownloadedFile(await File.ReadAllBytesAsync(file.FullPath), file.FileName), kind); }
-        }
-        catch (Exception ex) { await DialogueAlertAsync(L.Common_Error, L.LoungeMedia_Message(ex.Message)); }
     }
     Task ManageMusicAsync()
     {
@@ -320,39 +163,39 @@ public sealed partial class CouncilRoomPage : ContentPage
         body.Add(_musicTitle);
         body.Add(_musicState);
         body.Add(_musicLocal);
-        _musicListen = CouncilVisual.CouncilButton("", "", () => ToggleListeningAsync(), true, false);
+        _musicListen = CouncilVisual.Button("", "", () => ListenMusicAsync(), true, false);
         body.Add(_musicListen);
-        var volume = new Slider { Minimum = 0, Maximum = 100, Value = (_media?.Volume ?? Preferences.Default.Get(PreferenceKeys.CouncilMusicVolume, 1d)) * 100, AutomationId = "music-volume" };
+        var volume = new Slider { Minimum = 0, Maximum = 100, Value = (_media?.Volume ?? Preferences.Default.Get(VoiceEngineScript.VolumePreference, 1d)) * 100, AutomationId = "music-volume" };
         SemanticProperties.SetDescription(volume, L.LoungeMedia_VolumeSpeech);
         var volumeText = GameStyle.Label(L.LoungeMedia_Volume(volume.Value), 14);
         body.Add(volumeText);
         body.Add(volume);
         volume.ValueChanged += (_, e) =>
         {
-            var value = Math.Round(e.NewValue / Systems.UserSettings.VolumeStep) * Systems.UserSettings.VolumeStep;
+            var value = Math.Round(e.NewValue);
             var speech = L.LoungeMedia_Volume(value);
             volumeText.Text = speech;
-            Services.OnlineServices.Current.TrySpeak(speech);
+            SemanticScreenReader.Default.Announce(speech);
         };
         _musicManageButtons.Clear();
-        if (HasPermission(_model.Snapshot, CouncilPermission.AddMedia))
+        if (May(_model.Snapshot, CouncilPermission.Music))
         {
-            body.Add(ManageButton(L.LoungeMedia_AddMusic, AddMusicId, () => AddMusicAsync()));
+            body.Add(ManageButton(L.LoungeMedia_AddMusic, AddMusicId, () => AddMediaAsync("audio")));
             body.Add(GameStyle.Label(L.LoungeMedia_AudioLimits, 14));
-            _musicPlay = ManageButton(L.LoungeMedia_PlayAll, "playback", () => RunMediaAsync(_model.Snapshot?.Media?.Playing == true ? ClientCommand.CouncilMediaPause : ClientCommand.CouncilMediaPlay));
+            _musicPlay = ManageButton(L.LoungeMedia_PlayAll, "playback", () => RunMediaAsync(_model.Snapshot?.Media?.Playing == true ? SecureText.PauseAction() : SecureText.PlayAction()));
             body.Add(_musicPlay);
             var transport = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) }, ColumnSpacing = 8 };
-            transport.Add(ManageButton(L.LoungeMedia_Previous, "previous", () => RunMediaAsync(ClientCommand.CouncilMediaPrevious)), 0, 0);
-            transport.Add(ManageButton(L.LoungeMedia_Next, "next", () => RunMediaAsync(ClientCommand.CouncilMediaNext)), 1, 0);
+            transport.Add(ManageButton(L.LoungeMedia_Previous, "previous", () => RunMediaAsync(SecureText.PreviousAction())), 0, 0);
+            transport.Add(ManageButton(L.LoungeMedia_Next, "next", () => RunMediaAsync(SecureText.NextAction())), 1, 0);
             body.Add(transport);
-            body.Add(ManageButton(L.LoungeMedia_Stop, "stop", () => RunMediaAsync(ClientCommand.CouncilMediaStop)));
-            body.Add(ManageButton(L.LoungeMedia_Seek, "seek", () => EditMediaPositionAsync()));
-            body.Add(ManageButton(L.LoungeMedia_Repeat, "repeat", () => ToggleLoopAsync()));
+            body.Add(ManageButton(L.LoungeMedia_Stop, "stop", () => RunMediaAsync(SecureText.StopAction())));
+            body.Add(ManageButton(L.LoungeMedia_Seek, "seek", () => ChangePositionAsync()));
+            body.Add(ManageButton(L.LoungeMedia_Repeat, "repeat", () => MusicModeAsync()));
         }
         else _musicPlay = null;
         _musicList = new VerticalStackLayout { Spacing = 10 };
         body.Add(_musicList);
-        Open(L.LoungeRoom_Music, body);
+        Sheet(L.LoungeRoom_Music, body);
         _musicBody = body;
         RefreshMusicPanel();
         _musicClock = Dispatcher.CreateTimer();
@@ -366,7 +209,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         return Task.CompletedTask;
         Button ManageButton(string text, string id, Func<Task> action)
         {
-            var button = CouncilVisual.CouncilButton(text, id, action, false, false);
+            var button = CouncilVisual.Button(text, id, action, false, false);
             _musicManageButtons.Add(button);
             return button;
         }
@@ -378,9 +221,9 @@ public sealed partial class CouncilRoomPage : ContentPage
             RefreshMusicPanel();
             await StopMediaAsync();
             await SyncMediaPlayerAsync();
-            await _model.ExecuteCouncilMediaCommandAsync(operation, id);
+            await _model.EditMediaAsync(new CouncilMediaEdit(operation, id, 0, _model.Snapshot?.Media?.Revision ?? 0));
         }
-        catch (Exception ex) { await DialogueAlertAsync(L.Common_Error, L.LoungeMedia_Message(ex.Message)); }
+        catch (Exception ex) { await DisplayAlertAsync(L.Common_Error, L.LoungeMedia_Message(ex.Message), L.Common_Ok); }
     }
     void RefreshMusicPanel()
     {
@@ -393,7 +236,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         if (_musicPlay is not null) { _musicPlay.Text = media.Playing ? L.LoungeMedia_PauseAll : L.LoungeMedia_PlayAll; }
         foreach (var button in _musicManageButtons)
         {
-            button.IsEnabled = _model.CanAct && HasPermission(snapshot, CouncilPermission.AddMedia)
+            button.IsEnabled = _model.CanAct && May(snapshot, CouncilPermission.Music)
                 && (button.AutomationId == AddMusicId || media.Playlist.Length > 0);
         }
         var ids = media.Playlist.Select(i => i.Id).ToHashSet();
@@ -407,11 +250,11 @@ public sealed partial class CouncilRoomPage : ContentPage
             var item = media.Playlist[index];
             if (!_musicRows.TryGetValue(item.Id, out var row))
             {
-                row = CouncilVisual.CouncilButton(CouncilMediaText.TrackLabel(item), "track-" + item.Id, () => RunMediaAsync(ClientCommand.CouncilMediaPlayItem, item.Id), false, false);
+                row = CouncilVisual.Button(CouncilMediaText.TrackLabel(item), "track-" + item.Id, () => RunMediaAsync(CouncilMediaTrackActions.Select, item.Id), false, false);
                 _musicRows.Add(item.Id, row);
                 _musicList!.Add(row);
             }
-            row.IsEnabled = _model.CanAct && HasPermission(snapshot, CouncilPermission.AddMedia);
+            row.IsEnabled = _model.CanAct && May(snapshot, CouncilPermission.Music);
             SemanticProperties.SetDescription(row, CouncilMediaText.TrackSpeech(item, item.Id == media.CurrentId));
             var position = Array.IndexOf(media.Playlist, item);
             var shown = _musicList!.IndexOf(row);
@@ -419,7 +262,6 @@ public sealed partial class CouncilRoomPage : ContentPage
             _musicList.RemoveAt(shown);
             _musicList.Insert(position, row);
         }
-        QueueMediaGains();
     }
     void UpdateMusicPositionText()
     {

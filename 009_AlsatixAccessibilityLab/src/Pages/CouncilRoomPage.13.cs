@@ -20,26 +20,25 @@ public sealed partial class CouncilRoomPage : ContentPage
 		noise.Toggled += (_, _) =>
 		{
 			if (_voice != null)
-				_voice.NoiseSuppression = noise.IsToggled;
+				_ = _voice.SetNoiseSuppressionAsync(noise.IsToggled);
 		};
 		content.Add(GameStyle.Label(L.LoungeMedia_Noise, 17, bold: true));
 		content.Add(noise);
 		content.Add(GameStyle.Label(L.LoungeMedia_NoiseExplanation, 14));
 		var diagnostics = GameStyle.Label(L.LoungeMedia_DiagnosticExplanation, 15);
 		content.Add(diagnostics);
-		content.Add(CouncilVisual.A(L.LoungeMedia_Diagnose, ada.ctq.Gh(), async () =>
+		content.Add(CouncilVisual.Button(L.LoungeMedia_Diagnose, ada.ctq.Gh(), async () =>
 		{
 			if (_voice != null)
-				await _voice.RefreshDiagnosticsAsync().ConfigureAwait(false);
+				diagnostics.Text = await _voice.DiagnoseAsync();
 		}));
-		content.Add(CouncilVisual.A(L.LoungeMedia_Reconnect, ada.ctq.GI(), async () =>
+		content.Add(CouncilVisual.Button(L.LoungeMedia_Reconnect, ada.ctq.GI(), async () =>
 		{
-			if (_voice != null)
-				await _voice.ReconnectMediaAsync().ConfigureAwait(false);
+			await RetryListenAsync();
 		}));
 		content.Add(GameStyle.Label(L.LoungeMedia_AudioHelp, 14));
 		AddSpeechChoices(content);
-		A(L.LoungeRoom_AudioSettings, content, null, null, null);
+		Sheet(L.LoungeRoom_AudioSettings, content, null, null, null);
 		return Task.CompletedTask;
 	}
 
@@ -71,7 +70,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 		var choices = new List<(CouncilSpeech Choice, Button Button)>();
 		foreach (var choice in Enum.GetValues<CouncilSpeech>())
 		{
-			var button = CouncilVisual.A(SpeechLabel(choice), ada.ctq.GJ() + choice.ToString().ToLowerInvariant(), async () => await SelectSpeechAsync(choice));
+			var button = CouncilVisual.Button(SpeechLabel(choice), ada.ctq.GJ() + choice.ToString().ToLowerInvariant(), async () => await SelectSpeechAsync(choice));
 			choices.Add((choice, button));
 			content.Add(button);
 		}
@@ -106,8 +105,8 @@ public sealed partial class CouncilRoomPage : ContentPage
 		content.Add(GameStyle.Label(L.LoungeMembership_VirtualCurrency, 14, GameStyle.Muted));
 		var status = GameStyle.Label(ada.ctq.an(), 14, GameStyle.Muted);
 		content.Add(status);
-		content.Add(CouncilVisual.A(L.LoungeMembership_SaveFee, ada.ctq.GK(), async () => await SaveMembershipFeeAsync(snapshot, fee, status), true));
-		A(L.LoungeMembership_FeeTitle, content, null, null, null);
+		content.Add(CouncilVisual.Button(L.LoungeMembership_SaveFee, ada.ctq.GK(), new bbh { fee = fee, status = status, gba = this, s = snapshot }.A, true));
+		Sheet(L.LoungeMembership_FeeTitle, content, null, null, null);
 		return Task.CompletedTask;
 	}
 
@@ -123,14 +122,14 @@ public sealed partial class CouncilRoomPage : ContentPage
 			MinimumHeightRequest = 0,
 			Text = ada.ctq.an(),
 		};
-		SemanticProperties.SetDescription(open, message.Name + ada.ctq.Gk() + C(message));
+		SemanticProperties.SetDescription(open, message.Name + ada.ctq.Gk() + RenderedText(message));
 		open.Clicked += async (_, _) => await ShowMessageActionsAsync(message);
 		body.VerticalOptions = LayoutOptions.Start;
 		var reply = GameStyle.Label(L.PersonAction_Reply, 13, Color.FromArgb(ada.ctq.EV()), true);
 		reply.Padding = new Thickness(4, 5, 12, 5);
 		reply.HorizontalOptions = LayoutOptions.Start;
 		var tap = new TapGestureRecognizer();
-		tap.Tapped += async (_, _) => await ReplyToAsync(message);
+		tap.Tapped += (_, _) => SetReply(message);
 		reply.GestureRecognizers.Add(tap);
 		AutomationProperties.SetIsInAccessibleTree(reply, false);
 		var row = new Grid
@@ -189,18 +188,18 @@ public sealed partial class CouncilRoomPage : ContentPage
 		}
 
 		var before = _presenceBefore;
-		_presenceBefore = snapshot.Members.ToDictionary(m => m.MemberId, m => m.Name);
+		_presenceBefore = snapshot.Members.ToDictionary(m => m.PlayerId, m => m.Name);
 		if (before == null || !_visible || !_rewardForeground)
 			return;
-		var arrivals = snapshot.Members.Where(m => !before.ContainsKey(m.MemberId)).Select(m => m.Name).ToArray();
-		var departures = before.Where(x => !snapshot.Members.Any(m => m.MemberId == x.Key)).Select(x => x.Value).ToArray();
+		var arrivals = snapshot.Members.Where(m => !before.ContainsKey(m.PlayerId)).Select(m => m.Name).ToArray();
+		var departures = before.Where(x => !snapshot.Members.Any(m => m.PlayerId == x.Key)).Select(x => x.Value).ToArray();
 		// Bursts are grouped, and only the three most recent pending notices are kept.
 		if (arrivals.Length > 1) _presenceLines.Enqueue(L.LoungeAnnouncement_EnteredMany(arrivals.Length));
 		else if (arrivals.Length == 1) _presenceLines.Enqueue(L.LoungeAnnouncement_Entered(arrivals[0]));
 		if (departures.Length > 1) _presenceLines.Enqueue(L.LoungeAnnouncement_LeftMany(departures.Length));
 		else if (departures.Length == 1) _presenceLines.Enqueue(L.LoungeAnnouncement_Left(departures[0]));
 		while (_presenceLines.Count > 3) _presenceLines.Dequeue();
-		if (!_presenceRunning && _presenceLines.Count > 0) AnnouncePresenceAsync();
+		if (!_presenceRunning && _presenceLines.Count > 0) _ = ShowPresenceLinesAsync();
 	}
 
 	void RefreshProgress()

@@ -4,6 +4,7 @@ using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 
 public sealed partial class CouncilRoomPage : ContentPage
@@ -12,10 +13,10 @@ public sealed partial class CouncilRoomPage : ContentPage
 	{
 		if (snapshot is null)
 		{
-			ResetGiftEffects();
+			StopGiftEffects();
 			return;
 		}
-		var newest = snapshot.Messages.LastOrDefault(message => message.Gift is not null);
+		var newest = snapshot.Messages.LastOrDefault(message => message.Kind == CouncilMessageKinds.Gift);
 		var previous = _lastGift;
 		_lastGift = Math.Max(previous ?? 0, newest?.Sequence ?? 0);
 		if (snapshot.Governance?.GiftEffects == false)
@@ -24,26 +25,26 @@ public sealed partial class CouncilRoomPage : ContentPage
 				_giftBanner.IsVisible = false;
 			_giftArt.CancelAnimations();
 			_sparkles?.Clear();
-			_giftLane?.Clear();
+			_giftLane?.Wipe();
 			return;
 		}
 		if (previous is null || newest is null || newest.Sequence <= previous.Value || !_visible || !_rewardForeground)
 			return;
-		var fresh = snapshot.Messages.Where(message => message.Gift is not null && message.Item is not null && message.Sequence > previous).ToArray();
+		var fresh = snapshot.Messages.Where(message => message.Kind == CouncilMessageKinds.Gift && message.Item is not null && message.Sequence > previous).ToArray();
 		if (fresh.Length > 0)
-			HapticPreferences.Shake(fresh.Any(message => message.Item!.Tier == 2) ? 320 : 110);
+			HapticPreferences.Shake(fresh.Any(message => snapshot.Gifts.FirstOrDefault(gift => gift.Id == message.Item) is { } gift && Tier(gift, message.Quantity) == 2) ? 320 : 110);
 		// Only one spectacle owns the stage, but every gift fans across the ribbon.
-		foreach (var message in snapshot.Messages.Where(message => message.Gift is not null && message.Sequence > previous).OrderBy(message => message.Sequence))
+		foreach (var message in snapshot.Messages.Where(message => message.Kind == CouncilMessageKinds.Gift && message.Sequence > previous).OrderBy(message => message.Sequence))
 		{
 			if (message.Item is not { } item)
 				continue;
-			var arrival = GiftArrival(snapshot, message.PlayerId, message.Name, item, message.Target, message.Quantity);
+			var arrival = Arrival(snapshot, message.PlayerId, message.Name, item, message.Target, message.Quantity);
 			if (arrival is null)
 				continue;
-			EnsureGiftLane().Launch(arrival);
+			GiftLane().Show(arrival);
 			if (arrival.Tier == 2)
 			{
-				var gift = snapshot.Gifts.FirstOrDefault(candidate => candidate.Id == item.GiftId);
+				var gift = snapshot.Gifts.FirstOrDefault(candidate => candidate.Id == item);
 				if (gift is not null)
 					ShowGift(message.Name, gift, message.Quantity, message.Sequence);
 			}
@@ -64,9 +65,9 @@ public sealed partial class CouncilRoomPage : ContentPage
 			row.Add(artFrame);
 			row.Add(_giftText, 1);
 			_giftText.VerticalOptions = LayoutOptions.Center;
-			_giftBanner = Controls.CouncilVisual.Card(row, 18, 12);
+			_giftBanner = Controls.CouncilVisual.PanelBorder(row, 18, 12);
 			_giftBanner.InputTransparent = true;
-			_giftBanner.Background = Controls.GameStyle.Gradient(Controls.GameStyle.Cyan, Controls.GameStyle.Gold);
+			_giftBanner.Background = Controls.GameStyle.Gradient(Controls.GameStyle.Teal, Controls.GameStyle.Gold);
 			_giftBanner.HorizontalOptions = LayoutOptions.Fill;
 			_giftBanner.VerticalOptions = LayoutOptions.Center;
 			_giftBanner.Margin = new Thickness(16);
@@ -76,72 +77,14 @@ public sealed partial class CouncilRoomPage : ContentPage
 			_root.Add(_giftBanner);
 		}
 		var epoch = ++_giftEpoch;
-		var tier = GiftTier(gift, quantity);
+		var tier = Tier(gift, quantity);
 		_giftArt.CancelAnimations();
 		_giftGlow.CancelAnimations();
 		_giftBanner.VerticalOptions = _sheet is null ? LayoutOptions.Center : LayoutOptions.Start;
 		_giftBanner.Margin = _sheet is null ? new Thickness(16) : new Thickness(16, 72, 16, 16);
 		_giftArt.Source = gift.Asset + ".svg";
 		_giftText.Text = $"{sender} sent {gift.Name} x{quantity}";
-		_ = AnimateGift(epoch, tier, seed);
-	}
-
-	// Tier chooses minimal motion, confetti, or a short full-screen spectacle.
-	async Task AnimateGift(int epoch, int tier, long seed)
-	{
-		if (_giftBanner is null || epoch != _giftEpoch || !_visible || _giftBanner.Parent is null)
-			return;
-		var compact = tier == 0;
-		var louder = tier >= 2;
-		var scale = compact ? 1.06 : louder ? 1.2 : 1.12;
-		_giftArt.RotationY = 0;
-		_giftArt.RotationX = 0;
-		_giftArt.Rotation = 0;
-		_giftArt.Scale = 1;
-		_giftGlow.Scale = 0.86;
-		_giftGlow.Opacity = 0;
-		_giftBanner.Scale = compact ? 0.78 : louder ? 0.58 : 0.7;
-		_giftBanner.Opacity = 0;
-		await Task.WhenAll(_giftBanner.FadeToAsync(1, compact ? 140u : 220u), _giftBanner.ScaleToAsync(scale, compact ? 150u : 300u, Easing.CubicOut));
-		var glow = _giftGlow.FadeToAsync(louder ? 0.48 : compact ? 0.24 : 0.34, louder ? 420u : 320u);
-		if (compact)
-		{
-			// Small and first-time gifts stay calm: a small bounce, no flying spectacle.
-			await _giftArt.RelAnimate("gift-burst", progress => _giftArt.Scale = 1 + Math.Sin(progress * Math.PI) * 0.1, length: 360);
-			await glow;
-		}
-		else if (tier == 1)
-		{
-			// Mid-range gifts: a quick turn and a short sparkle shower.
-			_ = (_sparkles?.BurstAsync(14L, longer: true));
-			var spin = _giftArt.RelRotateTo(360, 1100, Easing.CubicOut);
-			var lift = _giftArt.RelAnimate("gift-lift", progress => _giftArt.Scale = 1.12 + Math.Sin(progress * Math.PI) * 0.12, length: 1100);
-			await Task.WhenAll(spin, lift, glow);
-		}
-		else
-		{
-			// Legendary gifts: coin, card or watch flips into a long firework opening.
-			var horizontal = seed % 2 == 0;
-			_sparkles?.SetFireworkWarning(true);
-			await _giftArt.RelAnimate("gift-flip-warn", progress => { if (horizontal) _giftArt.RotationY = Math.Sin(progress * Math.PI) * 18; else _giftArt.RotationX = Math.Sin(progress * Math.PI) * 18; }, length: 520, easing: Easing.CubicInOut);
-			_ = (_sparkles?.FireworksAsync(seed, 2));
-			var flip = _giftArt.RelRotateTo(horizontal ? 720 : 0, 1500, Easing.CubicOut);
-			var flipY = _giftArt.RelRotateYTo(horizontal ? 0 : 720, 1500, Easing.CubicOut);
-			var lift = _giftArt.RelAnimate("gift-lift", progress => _giftArt.Scale = 1.2 + Math.Sin(progress * Math.PI) * 0.18, length: 1500);
-			await Task.WhenAll(flip, flipY, lift, glow);
-		}
-		if (epoch != _giftEpoch || _giftBanner.Parent is null)
-			return;
-		// Once the effect has been seen, stop spending animation on it.
-		await Task.WhenAll(_giftArt.RelAnimate("gift-rest", _ => { }, length: compact ? 2400 : louder ? 4600 : 4200), _giftGlow.RelAnimate("gift-glow", _ => { }, length: compact ? 2400 : louder ? 4600 : 4200));
-		_giftArt.CancelAnimations();
-		_giftGlow.CancelAnimations();
-		var ending = Task.WhenAll(_giftBanner.FadeToAsync(0, 180), _giftBanner.ScaleToAsync(0.92, 180));
-		if (!compact)
-			_ = _sparkles?.FadeAsync();
-		await ending;
-		if (epoch == _giftEpoch && _giftBanner is not null)
-			_giftBanner.IsVisible = false;
+		_ = PlayGiftBannerAsync(epoch, tier, seed);
 	}
 
 	void ObserveMembership(CouncilSnapshot snapshot)
@@ -171,7 +114,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 			return;
 		if (own)
 			_ownEntranceShown = true;
-		var arrival = snapshot.Members.Where(member => previous is null ? member.Self : !member.Self && !previous.Contains(member.PlayerId)).OrderByDescending(member => member.Club.Level).FirstOrDefault();
+		var arrival = snapshot.Members.Where(member => previous is null ? Mine(member) : !Mine(member) && !previous.Contains(member.PlayerId)).OrderByDescending(member => member.Club?.Level ?? 0).FirstOrDefault();
 		if (arrival is null)
 			return;
 		if (_entryBanner is null)
@@ -186,7 +129,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 			_entrySweep = new Grid();
 			_entrySweep.Add(row);
 			_entrySweep.Add(_entryLight);
-			_entryBanner = Controls.CouncilVisual.Card(_entrySweep, 20, 6);
+			_entryBanner = Controls.CouncilVisual.PanelBorder(_entrySweep, 20, 6);
 			_entryBanner.Padding = new Thickness(8, 4, 14, 4);
 			_entryBanner.InputTransparent = true;
 			_entryBanner.VerticalOptions = LayoutOptions.Start;
@@ -207,45 +150,13 @@ public sealed partial class CouncilRoomPage : ContentPage
 		var epoch = ++_entryEpoch;
 		// Short, cheerful entrance for free-form room effects and the club level.
 		var palette = style is null ? new Microsoft.Maui.Graphics.Color[] { Microsoft.Maui.Graphics.Color.FromArgb("#8F7AE3"), Microsoft.Maui.Graphics.Color.FromArgb("#F5B942"), Microsoft.Maui.Graphics.Color.FromArgb("#D96A2B") } : new Microsoft.Maui.Graphics.Color[] { Microsoft.Maui.Graphics.Color.FromArgb(style.Primary), Microsoft.Maui.Graphics.Color.FromArgb(style.Ink), Microsoft.Maui.Graphics.Color.FromArgb("#F5B942") };
-		_ = AnimateEntry(epoch, style, palette, arrival.PlayerId.GetHashCode(), GiftSoundCatalog.ForEntrance(style?.Id, arrival.Club?.Level ?? 0));
-	}
-
-	async Task AnimateEntry(int epoch, CosmeticStyle? style, Microsoft.Maui.Graphics.Color[] palette, int seed, GameSound? sound)
-	{
-		if (_entryBanner is null || epoch != _entryEpoch || !_visible)
-			return;
-		_entryArt.RotationY = _entryArt.RotationX = _entryArt.Rotation = 0;
-		_entryBanner.Scale = .68;
-		_entryBanner.Opacity = 0;
-		await _entryBanner.FadeToAsync(1, 220);
-		await Task.WhenAll(_entryBanner.RelRotateTo(0, 380), _entryBanner.RelScaleTo(1.16, 430));
-		if (_sparkles is not null)
-		{
-			// First-entry and milestone effects lean on the token colours so each reads unique.
-			if (style is null || style.Id.Contains("debut", StringComparison.Ordinal) || style.Id.Contains("arrival", StringComparison.Ordinal))
-				_ = _sparkles.ConfettiAsync([Microsoft.Maui.Graphics.Color.FromArgb("#F5B942"), Microsoft.Maui.Graphics.Color.FromArgb("#E85D8E"), Microsoft.Maui.Graphics.Color.FromArgb("#FFF1C2")], seed, 32);
-			else
-				await _sparkles.BurstAsync(40, palette);
-		}
-		var sweep = _entrySweep is null ? Task.CompletedTask : Task.WhenAll(_entrySweep.RelScaleXTo(.95, 520, Easing.CubicInOut), _entrySweep.RelScaleYTo(1.04, 520, Easing.CubicInOut), _entryLight?.RelFadeTo(.8, 120) ?? Task.CompletedTask);
-		var sweepDone = (Task)await Task.WhenAny(sweep, Task.Delay(560));
-		if (sweepDone != sweep)
-			_entrySweep?.CancelAnimations();
-		if (epoch != _entryEpoch || _entryBanner.Parent is null)
-			return;
-		if (sound is not null || style is not null)
-			_rewardAudio.Play([new GameSoundStep(sound ?? GameSound.RareDing, 900, 1)]);
-		await Task.WhenAll(_entryArt.RelAnimate("entry-rest", _ => { }, length: 2600), _entryBanner.RelAnimate("entry-rest", _ => { }, length: 2600));
-		_entryArt.CancelAnimations();
-		await _entryBanner.FadeToAsync(0, 180);
-		if (epoch == _entryEpoch && _entryBanner is not null)
-			_entryBanner.IsVisible = false;
+		_ = PlayEntryBannerAsync(epoch, style, palette, arrival.PlayerId.GetHashCode(), GiftSoundCatalog.ForEntrance(style?.Id, arrival.Club?.Level ?? 0));
 	}
 
 	void ObserveRewards(CouncilResult? result, string formatted)
 	{
 		if (result?.Outcome == "win" && _visible && _rewardForeground)
-			_rewardAudio.Play([new GameSoundStep(formatted.StartsWith(L.RewardStatus_Coins, StringComparison.Ordinal) ? GameSound.Coins : GameSound.RareDing, 900, 1)]);
+			_rewardAudio.Play([new GameSoundStep(formatted.StartsWith(CouncilProgressCatalog.DailyRewardPrefix, StringComparison.Ordinal) ? GameSound.RewardClaim : GameSound.RewardLevel, 900, 1)]);
 	}
 
 	View CreateReplyBar()
@@ -256,7 +167,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 		_replyText.MaxLines = 2;
 		_replyText.LineBreakMode = LineBreakMode.TailTruncation;
 		_replyText.VerticalTextAlignment = TextAlignment.Center;
-		var close = Controls.CouncilVisual.Action("✕", L.Chat_CancelReply, GameStyle.ActedGreen, ClearReply, 48);
+		var close = Controls.CouncilVisual.Button("✕", L.Chat_CancelReply, () => { SetReply(null); return Task.CompletedTask; });
 		close.Padding = 14;
 		_replyBar.Add(accent);
 		_replyBar.Add(_replyText, 1);
@@ -271,7 +182,6 @@ public sealed partial class CouncilRoomPage : ContentPage
 		_replyText.Text = message is null ? "" : L.Chat_Reply(message.Name, Excerpt(message.Text));
 		if (message is null)
 			return;
-		SetMenu(false);
 		_compose.Focus();
 		SemanticScreenReader.Default.Announce(_replyText.Text);
 	}
@@ -316,7 +226,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 			HorizontalOptions = LayoutOptions.Start
 		};
 		var tap = new TapGestureRecognizer();
-		tap.Tapped += (_, _) => _ = PulseQuote(quote.Sequence);
+		tap.Tapped += (_, _) => _ = JumpToMessageAsync(quote.Sequence);
 		body.GestureRecognizers.Add(tap);
 		AutomationProperties.SetIsInAccessibleTree(body, false);
 		return body;
@@ -328,7 +238,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 	{
 		if (!snapshot.VoiceAvailable)
 			return false;
-		var self = snapshot.Members.FirstOrDefault(member => member.Self);
+		var self = snapshot.Members.FirstOrDefault(Mine);
 		return self is not null && self.Seat is int seat && !self.Muted && !self.VoiceMuted && seat < snapshot.LockedSeats.Length && !snapshot.LockedSeats[seat];
 	}
 }

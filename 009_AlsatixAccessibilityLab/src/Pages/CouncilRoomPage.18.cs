@@ -6,7 +6,6 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
-using Alsatix.Matchmaking.Presentation;
 using Alsatix.Presentation.Services;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -69,12 +68,12 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task RunAction(PersonActionItem item)
         {
-            return page.RunSeatActionAsync(seat, item);
+            return page.ApplySeatActionAsync(seat, item);
         }
 
         internal Task RunMenuAction(PersonActionItem item)
         {
-            return page.RunSeatActionAsync(seat, item);
+            return page.ApplySeatActionAsync(seat, item);
         }
     }
     private sealed class ClearSeatsScope
@@ -89,13 +88,13 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             if (member.Seat.HasValue && member.PlayerId != s.ViewerId && member.PlayerId != s.Room.OwnerId)
             {
-                return CouncilRoomPage.Outranks(s, member);
+                return CouncilRoomPage.CanManage(s, member);
             }
             return false;
         }
         internal async Task ConfirmClearAsync()
         {
-            if (await page.DisplayAlertAsync(L.LoungeRoom_ClearSeats, L.LoungeRoom_ClearConfirmation(clearable, s.IsOwner ? L.LoungeRoom_KeepOwner : (CouncilRoomPage.ViewerIsDeputy(s) ? L.LoungeRoom_KeepDeputies : L.LoungeRoom_KeepModerators)), L.LoungeRoom_ClearAll, L.Common_Cancel) && (await page.SendCouncilActionAsync(CouncilAction.ClearSeats)) is { Success: true })
+            if (await page.DisplayAlertAsync(L.LoungeRoom_ClearSeats, L.LoungeRoom_ClearConfirmation(clearable, s.IsOwner ? L.LoungeRoom_KeepOwner : (CouncilRoomPage.IsDeputy(s) ? L.LoungeRoom_KeepDeputies : L.LoungeRoom_KeepModerators)), L.LoungeRoom_ClearAll, L.Common_Cancel) && (await page.PerformAsync(CouncilAction.ClearSeats)) is { Success: true })
             {
                 page.CloseSheet(true);
                 SemanticScreenReader.Default.Announce(L.LoungeRoom_SeatsCleared);
@@ -103,7 +102,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         internal Task ShowHelp()
         {
-            return page.OpenRouteAsync(ada.ctq.IE());
+            return LabShell.NavigateToSectionAsync(ada.ctq.IE());
         }
     }
     private sealed class ClearSeatMemberScope
@@ -114,7 +113,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task Open()
         {
-            return clearScope.page.ShowMemberAsync(m);
+            return clearScope.page.ShowMember(m);
         }
     }
     private sealed class MemberMenuScope
@@ -136,7 +135,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async Task LockAsync()
         {
-            await page.SendCouncilActionAsync(CouncilAction.LockRoom, null, null, null, null, code);
+            await page.PerformAsync(CouncilAction.Configure, null, null, null, null, code);
             page.CloseSheet(true);
         }
     }
@@ -187,12 +186,12 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task OpenPrimaryRoute()
         {
-            return page.OpenRouteAsync(ada.ctq.Ry());
+            return LabShell.NavigateToSectionAsync(ada.ctq.Ry());
         }
 
         internal Task OpenSecondaryRoute()
         {
-            return page.OpenRouteAsync(ada.ctq.tg());
+            return LabShell.NavigateToSectionAsync(ada.ctq.tg());
         }
         internal Task ShowBanned()
         {
@@ -209,9 +208,9 @@ public sealed partial class CouncilRoomPage : ContentPage
                 UnbanScope unban = new UnbanScope();
                 unban.scope = this;
                 unban.m = banned[k];
-                content.Add(CouncilVisual.ActionButton(L.LoungeRoom_Unban(unban.m.Name), ada.ctq.tH() + unban.m.PlayerId, unban.UnbanAsync));
+                content.Add(CouncilVisual.Button(L.LoungeRoom_Unban(unban.m.Name), ada.ctq.tH() + unban.m.PlayerId, unban.UnbanAsync));
             }
-            page.ShowSheet(L.LoungeRoom_Banned, content);
+            page.Sheet(L.LoungeRoom_Banned, content);
             return Task.CompletedTask;
         }
     }
@@ -233,7 +232,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async Task UnbanAsync()
         {
-            await scope.page.SendCouncilActionAsync(CouncilAction.Unban, m.PlayerId);
+            await scope.page.PerformAsync(CouncilAction.Unban, m.PlayerId);
             scope.page.CloseSheet(true);
         }
     }
@@ -253,19 +252,19 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal void OnTapped(object sender, EventArgs e)
         {
-            page.OnSheetBackdropTapped();
+            page.CloseSheet(true);
         }
 
         internal void OnSwiped(object sender, EventArgs e)
         {
-            page.OnSheetHandleSwiped();
+            page.CloseSheet(true);
         }
 
         internal void FocusClose()
         {
             if (page._sheet != null && generation == page._sheetGeneration)
             {
-                page.LayoutSheet();
+                page.SizeActivitySheet();
                 ModalAccessibilityScope.Focus(close);
             }
         }
@@ -326,12 +325,13 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task StartRoundAsync()
         {
-            return page.EditActivityAsync(new CouncilActivityEdit(ada.ctq.dN(), ada.ctq.BQ(), null, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
+            return page.ApplyActivityEditAsync(new CouncilActivityEdit(ada.ctq.dN(), ada.ctq.BQ(), null, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
         }
 
         internal Task CloseActivity()
         {
-            return page.CloseActivityAsync();
+            page.CloseSheet(true);
+            return Task.CompletedTask;
         }
 
         internal Task ShowRules()

@@ -13,7 +13,7 @@ namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed partial class CouncilRoomPage : ContentPage
 {
-    private sealed partial class ayu
+    private sealed partial class DicePanelScope
     {
         internal void A (Alsatix.Contracts.CouncilActivitiesSnapshot activities)
         {
@@ -31,7 +31,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             Alsatix.Contracts.CouncilDiceRoll spokenRoll = dice?.LastRoll;
             Microsoft.Maui.Controls.SemanticProperties.SetDescription((Microsoft.Maui.Controls.BindableObject) speechLabel, (object) spokenRoll != null ? Alsatix.Presentation.ViewModels.CouncilDiceText.Roll (dice, spokenRoll) : ada.ctq.an());
             ((Microsoft.Maui.Controls.VisualElement) bombIcon).IsVisible = dice?.LastRoll?.Variant == ada.ctq.dn();
-            int[] values = System.Linq.Enumerable.ToArray<int> (System.Linq.Enumerable.Take<int> (System.Linq.Enumerable.Where<int> ((System.Collections.Generic.IEnumerable<int>) (dice?.LastRoll?.Values ?? System.Array.Empty<int>()), CouncilRoomPage.axi.frm ?? (CouncilRoomPage.axi.frm = new System.Func<int, bool> (CouncilRoomPage.axi.fqk.a))), 3));
+            int[] values = System.Linq.Enumerable.ToArray<int> (System.Linq.Enumerable.Take<int> (System.Linq.Enumerable.Where<int> ((System.Collections.Generic.IEnumerable<int>) (dice?.LastRoll?.Values ?? System.Array.Empty<int>()), static value => value is >= 1 and <= 6), 3));
             ((Microsoft.Maui.Controls.VisualElement) faces).IsVisible = values.Length != 0;
             if (!System.MemoryExtensions.SequenceEqual<int> ((System.ReadOnlySpan<int>) table.Values, (System.ReadOnlySpan<int>) values))
             {
@@ -61,7 +61,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                     }
 
                     if (changed && !Alsatix.AccessibilityLab.Controls.CelebrationMotion.Reduced)
-                        new Microsoft.Maui.Controls.Animation (fvp ?? (fvp = new System.Action<double> (A)), 0.0, 1.0, Microsoft.Maui.Easing.CubicOut, (System.Action) null).Commit ((Microsoft.Maui.Controls.IAnimatable) faces, ada.ctq.tI(), 16u, 420u, (Microsoft.Maui.Easing) null, fvq ?? (fvq = new System.Action<double, bool> (A)), (System.Func<bool>) null);
+                        new Microsoft.Maui.Controls.Animation (new System.Action<double> (A), 0.0, 1.0, Microsoft.Maui.Easing.CubicOut, (System.Action) null).Commit ((Microsoft.Maui.Controls.IAnimatable) faces, ada.ctq.tI(), 16u, 420u, (Microsoft.Maui.Easing) null, new System.Action<double, bool> (A), (System.Func<bool>) null);
                 }
             }
             else
@@ -75,20 +75,20 @@ public sealed partial class CouncilRoomPage : ContentPage
                 buttons[index].Text = string.Concat (labels[index], free ? Alsatix.Localization.L.LoungeDicePanel_FreeSuffix : Alsatix.Localization.L.LoungeDicePanel_CostSuffix (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), (decimal) price)));
                 Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) buttons[index], string.Concat (labels[index], free ? Alsatix.Localization.L.LoungeDicePanel_FirstFreeSpeech : Alsatix.Localization.L.LoungeDicePanel_NextCost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), (decimal) price))));
                 ((Microsoft.Maui.Controls.VisualElement) buttons[index]).IsVisible = rolling;
-                ((Microsoft.Maui.Controls.VisualElement) buttons[index]).IsEnabled = fvo._model.CanAct;
+                ((Microsoft.Maui.Controls.VisualElement) buttons[index]).IsEnabled = page._model.CanAct;
             }
 
-            ((Microsoft.Maui.Controls.VisualElement) start).IsVisible = !rolling && fvo.ActivityManager;
-            ((Microsoft.Maui.Controls.VisualElement) start).IsEnabled = fvo._model.CanAct;
-            ((Microsoft.Maui.Controls.VisualElement) stop).IsVisible = rolling && fvo.ActivityManager;
-            ((Microsoft.Maui.Controls.VisualElement) stop).IsEnabled = fvo._model.CanAct;
-            fvo._activityNavigation?.Refresh();
+            ((Microsoft.Maui.Controls.VisualElement) start).IsVisible = !rolling && page.ActivityManager;
+            ((Microsoft.Maui.Controls.VisualElement) start).IsEnabled = page._model.CanAct;
+            ((Microsoft.Maui.Controls.VisualElement) stop).IsVisible = rolling && page.ActivityManager;
+            ((Microsoft.Maui.Controls.VisualElement) stop).IsEnabled = page._model.CanAct;
+            page._activityNavigation?.Refresh();
 
             key = $"{dice?.Id}{ada.ctq.Ii()}{dice?.Revision}";
             if (key != layoutKey)
             {
                 layoutKey = key;
-                ((Microsoft.Maui.Controls.BindableObject) fvo).Dispatcher.Dispatch (fvr ?? (fvr = new System.Action (C)));
+                ((Microsoft.Maui.Controls.BindableObject) page).Dispatcher.Dispatch (new System.Action (C));
             }
         }
 
@@ -108,13 +108,13 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal void C ()
         {
-            if (fvo._sheetGeneration == generation)
-                fvo.N();
+            if (page._sheetGeneration == generation)
+                page.SizeActivitySheet();
         }
 
         internal void c ()
         {
-            fvo.a (true);
+            page.CloseSheet (true);
         }
     }
 
@@ -122,11 +122,11 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         public int index;
 
-        public CouncilRoomPage.ayu fvs;
+        public CouncilRoomPage.DicePanelScope fvs;
 
         internal System.Threading.Tasks.Task A ()
         {
-            return fvs.fvo.C (index);
+            return fvs.page.RollDiceAsync (index);
         }
     }
 
@@ -210,13 +210,13 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async void A ()
         {
-            this.fvw.a (true);
+            this.fvw.CloseSheet (true);
             await ((Microsoft.Maui.Controls.NavigableElement) this.fvw).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new ProductPreviewPage (ada.ctq.aaU()));
         }
 
         internal async void a ()
         {
-            this.fvw.a (true);
+            this.fvw.CloseSheet (true);
             await ((Microsoft.Maui.Controls.NavigableElement) this.fvw).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new StorePage (ada.ctq.hW()));
         }
 
@@ -256,12 +256,12 @@ public sealed partial class CouncilRoomPage : ContentPage
                 if ((viewer.HasValue ? viewer.GetValueOrDefault() == viewerId : false) && this.fwf.fvw._model.CanAct)
                 {
                     Alsatix.Presentation.ViewModels.CouncilViewModel model = this.fwf.fvw._model;
-                    Alsatix.Contracts.CouncilCommand command = new Alsatix.Contracts.CouncilCommand(System.Guid.NewGuid(), Alsatix.Contracts.CouncilAction.UpgradeEconomy, this.fwf.fvw._id, null, null, null, null, this.quote.Tier.Id, 1, null, null, null, null, null, null, null, null, null, null, null, this.fwf.economy.Policy, this.quote.Diamonds, null, null);
+                    Alsatix.Contracts.CouncilCommand command = new Alsatix.Contracts.CouncilCommand(System.Guid.NewGuid(), Alsatix.Contracts.CouncilAction.Upgrade, this.fwf.fvw._id, null, null, null, null, this.quote.Tier.Id, 1, null, null, null, null, null, null, null, null, null, null, null, this.fwf.economy.Policy, this.quote.Diamonds, null, null);
                     Alsatix.Contracts.CouncilResult result = await model.PerformAsync(command, false, false, true);
                     if ((object) result != null && result.Success)
                     {
-                        this.fwf.fvw.a (true);
-                        await this.fwf.fvw.u();
+                        this.fwf.fvw.CloseSheet (true);
+                        await this.fwf.fvw.RefreshAfterCommandAsync();
                     }
                 }
             }
@@ -302,74 +302,68 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal void B ()
         {
-            CouncilRoomPage.azj scope = new CouncilRoomPage.azj();
-            scope.fww = this;
-            scope.current = this.fwm._model.Snapshot?.Rocket;
-            if ((object) scope.current == null)
+            Alsatix.Contracts.CouncilRocketSnapshot current = this.fwm._model.Snapshot?.Rocket;
+            if ((object) current == null)
                 return;
-            this.fuel.Text = Alsatix.Localization.L.LoungeRocket_Fuel (scope.current.Fuel, scope.current.Launched, 3);
-            this.meter.Progress = System.Math.Clamp ((double) scope.current.Fuel / 200000.0, 0.0, 1.0);
-            Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) this.meter, Alsatix.Localization.L.LoungeRocket_FuelSpeech (scope.current.Fuel, 200000));
-            System.DateTimeOffset resetsAt = scope.current.ResetsAt;
+            this.fuel.Text = Alsatix.Localization.L.LoungeRocket_Fuel (current.Fuel, current.Launched, 3);
+            this.meter.Progress = System.Math.Clamp ((double) current.Fuel / 200000.0, 0.0, 1.0);
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) this.meter, Alsatix.Localization.L.LoungeRocket_FuelSpeech (current.Fuel, 200000));
+            System.DateTimeOffset resetsAt = current.ResetsAt;
             this.reset.Text = Alsatix.Localization.L.LoungeRocket_Reset(resetsAt.ToOffset(System.TimeSpan.FromHours(3.0)));
-            System.Nullable<System.DateTimeOffset> titleUntil = scope.current.TitleUntil;
+            System.Nullable<System.DateTimeOffset> titleUntil = current.TitleUntil;
             string text;
             if (titleUntil.HasValue)
                 text = Alsatix.Localization.L.LoungeRocket_TitleUntil(titleUntil.GetValueOrDefault().ToOffset(System.TimeSpan.FromHours(3.0)));
             else
                 text = ada.ctq.an();
             this.title.Text = text;
-            ((Microsoft.Maui.Controls.VisualElement) this.launch).IsEnabled = this.fwm._model.CanAct && scope.current.Fuel >= 200000L && scope.current.Launched < 3;
+            ((Microsoft.Maui.Controls.VisualElement) this.launch).IsEnabled = this.fwm._model.CanAct && current.Fuel >= 200000L && current.Launched < 3;
             this.status.Text = this.fwm._model.Status;
             foreach (System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button> row in this.rows.Values)
             {
                 ((Microsoft.Maui.Controls.VisualElement) row.Item1).IsVisible = false;
                 ((Microsoft.Maui.Controls.VisualElement) row.Item2).IsVisible = false;
             }
-            Alsatix.Contracts.CouncilRocketChest[] list = scope.current.Chests;
+            Alsatix.Contracts.CouncilRocketChest[] list = current.Chests;
             for (int index = 0; index < list.Length; ++index)
             {
-                CouncilRoomPage.azk item = new CouncilRoomPage.azk();
-                item.fwx = scope;
-                item.chest = list[index];
+                Alsatix.Contracts.CouncilRocketChest chest = list[index];
                 System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button> tuple;
-                if (!this.rows.TryGetValue(item.chest.Id, out tuple))
+                if (!this.rows.TryGetValue(chest.Id, out tuple))
                 {
                     Microsoft.Maui.Controls.Label label = Alsatix.AccessibilityLab.Controls.GameStyle.Label(ada.ctq.an(), 16.0, null, true);
-                    Microsoft.Maui.Controls.Button button = Alsatix.AccessibilityLab.Controls.CouncilVisual.A(Alsatix.Localization.L.LoungeRocket_Claim, string.Concat(ada.ctq.ti(), item.chest.Id.ToString()), new Func<Task>(item.A), true, false);
+                    Microsoft.Maui.Controls.Button button = Alsatix.AccessibilityLab.Controls.CouncilVisual.Button(Alsatix.Localization.L.LoungeRocket_Claim, string.Concat(ada.ctq.ti(), chest.Id.ToString()), () => this.fwm.OpenRocketChestAsync(current, chest), true, false);
                     tuple = new System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button>(label, button);
-                    this.rows.Add(item.chest.Id, tuple);
+                    this.rows.Add(chest.Id, tuple);
                     ((Microsoft.Maui.Controls.Layout) this.chests).Add((Microsoft.Maui.IView) label);
                     ((Microsoft.Maui.Controls.Layout) this.chests).Add((Microsoft.Maui.IView) button);
                 }
                 ((Microsoft.Maui.Controls.VisualElement) tuple.Item1).IsVisible = ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsVisible = true;
-                System.DateTimeOffset expiresAt = item.chest.ExpiresAt;
-                tuple.Item1.Text = Alsatix.Localization.L.LoungeRocket_Chest(item.chest.LauncherName, item.chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
-                tuple.Item2.Text = item.chest.Claimed ? Alsatix.Localization.L.LoungeRocket_Claimed : Alsatix.Localization.L.LoungeRocket_ClaimChest;
-                ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsEnabled = this.fwm._model.CanAct && !item.chest.Claimed && item.chest.Remaining > 0 && item.chest.ExpiresAt > System.DateTimeOffset.UtcNow;
+                System.DateTimeOffset expiresAt = chest.ExpiresAt;
+                tuple.Item1.Text = Alsatix.Localization.L.LoungeRocket_Chest(chest.LauncherName, chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
+                tuple.Item2.Text = chest.Claimed ? Alsatix.Localization.L.LoungeRocket_Claimed : Alsatix.Localization.L.LoungeRocket_ClaimChest;
+                ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsEnabled = this.fwm._model.CanAct && !chest.Claimed && chest.Remaining > 0 && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
             }
-            ((Microsoft.Maui.Controls.VisualElement) this.empty).IsVisible = scope.current.Chests.Length == 0;
+            ((Microsoft.Maui.Controls.VisualElement) this.empty).IsVisible = current.Chests.Length == 0;
             foreach (Microsoft.Maui.Controls.Button button in this.discovered.Values)
                 ((Microsoft.Maui.Controls.VisualElement) button).IsVisible = false;
-            list = scope.current.Discover;
+            list = current.Discover;
             for (int index = 0; index < list.Length; ++index)
             {
-                CouncilRoomPage.azm item = new CouncilRoomPage.azm();
-                item.fxc = scope;
-                item.chest = list[index];
+                Alsatix.Contracts.CouncilRocketChest chest = list[index];
                 Microsoft.Maui.Controls.Button button;
-                if (!this.discovered.TryGetValue(item.chest.Id, out button))
+                if (!this.discovered.TryGetValue(chest.Id, out button))
                 {
-                    button = Alsatix.AccessibilityLab.Controls.CouncilVisual.A(ada.ctq.an(), string.Concat(ada.ctq.tJ(), item.chest.Id.ToString()), new Func<Task>(item.A), false, false);
-                    this.discovered.Add(item.chest.Id, button);
+                    button = Alsatix.AccessibilityLab.Controls.CouncilVisual.Button(ada.ctq.an(), string.Concat(ada.ctq.tJ(), chest.Id.ToString()), () => this.fwm.EnterChestCouncilAsync(chest), false, false);
+                    this.discovered.Add(chest.Id, button);
                     ((Microsoft.Maui.Controls.Layout) this.discover).Add((Microsoft.Maui.IView) button);
                 }
                 ((Microsoft.Maui.Controls.VisualElement) button).IsVisible = true;
-                ((Microsoft.Maui.Controls.VisualElement) button).IsEnabled = this.fwm._model.CanAct && item.chest.ExpiresAt > System.DateTimeOffset.UtcNow;
-                System.DateTimeOffset expiresAt = item.chest.ExpiresAt;
-                button.Text = Alsatix.Localization.L.LoungeRocket_Visit(item.chest.RoomName, item.chest.LauncherName, item.chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
+                ((Microsoft.Maui.Controls.VisualElement) button).IsEnabled = this.fwm._model.CanAct && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
+                System.DateTimeOffset expiresAt = chest.ExpiresAt;
+                button.Text = Alsatix.Localization.L.LoungeRocket_Visit(chest.RoomName, chest.LauncherName, chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
             }
-            ((Microsoft.Maui.Controls.VisualElement) this.discoveryEmpty).IsVisible = scope.current.Discover.Length == 0;
+            ((Microsoft.Maui.Controls.VisualElement) this.discoveryEmpty).IsVisible = current.Discover.Length == 0;
         }
 
         internal void A (object sender, EventArgs args)

@@ -22,8 +22,6 @@ public sealed partial class CouncilRoomPage
         _root.Remove(_sheet);
         _sheet = null;
         _sheetContent = null;
-        CloseAddPicker();
-        ReleasePictureSheets();
         if (_sheetScrim is not null)
         {
             _root.Remove(_sheetScrim);
@@ -66,7 +64,7 @@ public sealed partial class CouncilRoomPage
             {
                 if (_sheet is null && generation == _sheetGeneration)
                 {
-                    _ = AutomationFocus.SetToElementAsync(target);
+                    ScreenReaderFocus.EnsureFocus(target);
                 }
             });
         }
@@ -97,13 +95,7 @@ public sealed partial class CouncilRoomPage
                     }
                     _refreshRequested = false;
                 }
-                await ReflectPassAsync(() =>
-                {
-                    lock (_refreshLock)
-                    {
-                        return _refreshRequested;
-                    }
-                });
+                await RefreshPassAsync();
             }
         }
         catch
@@ -118,23 +110,14 @@ public sealed partial class CouncilRoomPage
 
     private async Task ActivateAsync(bool carried = false, bool entry = false)
     {
-        _status.Text = entry ? L.LoungeDisplay_Connecting : L.LoungeDisplay_Updating;
+        _status.Text = entry ? L.LoungeRoom_Connecting : L.LoungeDisplay_Updating;
         _status.IsVisible = true;
         UpdateCarry();
         if (!carried)
         {
-            await _carry.ActivateAsync();
+            await _carry.MakeCurrentAsync();
         }
-        await ApplyVoiceAsync(carried);
-        if (ReferenceEquals(_voice, _app.CouncilVoice) && entry)
-        {
-            _app.SetCouncilVoice(null);
-            _voice = _app.GetRequiredService<CouncilVoiceService>();
-            _voice.Rooms.RequestReceived = _ => _ = ShowNotificationAsync(() => ShowOpenRequests(true));
-            _voice.Rooms.FollowReceived = _ => _ = ShowNotificationAsync(() => ShowFollowNotifications(true));
-            _voice.SecretExpired += SecretExpired;
-            _voice.RemoteFilesFailed = () => AccessibilityAnnouncement.Request(_microphone, L.CouncilVoice_RemoteFilesFailed);
-        }
+        await StartVoiceAsync(entry, carried);
     }
 
     private void RefreshBlockedPeers(bool unmute = false)
@@ -157,7 +140,7 @@ public sealed partial class CouncilRoomPage
 
     private void Refresh()
     {
-        MainThread.BeginInvokeOnMainThread(Reflect);
+        MainThread.BeginInvokeOnMainThread(Render);
     }
 
     private async Task RefreshPassAsync()
@@ -165,29 +148,21 @@ public sealed partial class CouncilRoomPage
         TimeSpan? delay = null;
         try
         {
-            var itemsChanged = await _model.RefreshAsync();
+            await _model.RefreshAsync();
             if (_sessionStopped)
             {
                 return;
             }
-            await _carry.ActivateAsync();
-            try
-            {
-                await SocialSuppressions.SyncBlockedAsync();
-            }
-            catch
-            {
-                // A late suppression response must not invalidate the refreshed room.
-            }
+            await _carry.MakeCurrentAsync();
             if (_sessionStopped)
             {
                 return;
             }
             UpdateCarry();
-            await _media.UpdateAsync();
-            await ApplyVoiceAsync();
+            await SyncMediaPlayerAsync();
+            await StartVoiceAsync(false, false);
             RefreshBlockedPeers();
-            MainThread.BeginInvokeOnMainThread(() => ReflectAsync(itemsChanged));
+            MainThread.BeginInvokeOnMainThread(Render);
             delay = NextProgressTime();
             var rocket = NextRocketTime();
             if (rocket is not null)
@@ -197,13 +172,13 @@ public sealed partial class CouncilRoomPage
         }
         catch (Exception exception)
         {
-            AppFaultLog.Automatic(nameof(RefreshPassAsync), exception);
-            var detail = DeviceDiagnostics.Detail(exception, exception.Message, GameRaceDetail);
+            AppFaultLog.Record(nameof(RefreshPassAsync), exception);
+            var detail = NetworkFaultDetails.Describe(exception);
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 _status.Text = string.IsNullOrWhiteSpace(detail) ? L.LoungeDisplay_RefreshFailed : detail;
                 _status.IsVisible = true;
-                NotifyStatus(L.LoungeDisplay_RefreshFailed);
+                Announce(L.LoungeDisplay_RefreshFailed);
             });
         }
         if (_sessionStopped)
@@ -214,7 +189,7 @@ public sealed partial class CouncilRoomPage
         {
             _musicClock?.Stop();
             _musicClock = null;
-            if (_sheetKind == "music")
+            if (_musicBody is not null)
             {
                 if (delay is { } value)
                 {
@@ -224,12 +199,12 @@ public sealed partial class CouncilRoomPage
                     {
                         _musicClock.Stop();
                         _musicClock = null;
-                        _ = RunAsync(async () =>
+                        _ = SafeSafetyAction(async () =>
                         {
                             await _model.RefreshAsync();
-                            if (_sheetKind == "music" && !_updating)
+                            if (_musicBody is not null)
                             {
-                                ShowMusic();
+                                RefreshMusicPanel();
                             }
                         });
                     };
@@ -239,7 +214,7 @@ public sealed partial class CouncilRoomPage
         }
         catch (Exception exception)
         {
-            AppFaultLog.Automatic(nameof(RefreshPassAsync), exception);
+            AppFaultLog.Record(nameof(RefreshPassAsync), exception);
         }
     }
 
@@ -248,14 +223,14 @@ public sealed partial class CouncilRoomPage
         var present = !_leaving && _model.Present;
         var roomName = present ? _model.Snapshot?.Room.Name : null;
         var voiceActive = _voice is { } voice && (voice.Joined || voice.Reconnecting);
-        _backgroundSession.Update(roomName, voiceActive || (_media?.Listening ?? false), _voice?.MicrophoneEnabled ?? false);
-        var self = _model.Snapshot?.Members.FirstOrDefault(IsSelf);
+        _backgroundSession.Report(roomName, voiceActive || (_media?.Listening ?? false), _voice?.MicrophoneEnabled ?? false);
+        var self = _model.Snapshot?.Members.FirstOrDefault(Mine);
         var canSpeak = present && !_model.IsReconnecting && self is not null && self.Seat.HasValue &&
             !self.Muted && !self.VoiceMuted && (_model.Snapshot?.VoiceAvailable ?? false);
         _carry.Update(_model.Snapshot?.Room.Name ?? L.LoungeDisplay_Title, present, canSpeak, _voice);
         if (!present)
         {
-            _carry.Deactivate();
+            _carry.Release();
         }
     }
 
@@ -265,7 +240,7 @@ public sealed partial class CouncilRoomPage
         {
             return false;
         }
-        _ = LeaveAsync();
+        _ = ConfirmLeaveAsync();
         return true;
     }
 
@@ -281,15 +256,15 @@ public sealed partial class CouncilRoomPage
         if (_sessionWindow is null && Window is { } window)
         {
             _sessionWindow = window;
-            window.Destroying += OnWindowDestroying;
+            window.Destroying += OnSessionWindowDestroying;
         }
-        StartPresentation();
+        StartRewardForeground();
         _visibleFrame ??= new VisibleWindowFrame(_root);
         try
         {
             if (!_model.RoomId.HasValue && _entryVoice.HasValue)
             {
-                await _carry.ActivateAsync();
+                await _carry.MakeCurrentAsync();
                 _ = ActivateAsync(entry: true);
             }
             if (!_model.RoomId.HasValue)
@@ -307,19 +282,19 @@ public sealed partial class CouncilRoomPage
             }
             if (_model.Present)
             {
-                await _carry.ActivateAsync();
+                await _carry.MakeCurrentAsync();
             }
             UpdateCarry();
-            ApplyRoom();
+            Render();
             await ActivateAsync();
             if (_voice?.Joined != true && _voice?.Connecting != true)
             {
-                Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(500), ConnectVoice);
+                Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(500), () => _ = StartVoiceAsync(false, false));
             }
         }
         catch (Exception exception)
         {
-            AppFaultLog.Automatic("", exception);
+            AppFaultLog.Record("", exception);
             _status.Text = L.LoungeRoom_RestoreFailed;
             _status.IsVisible = true;
         }
@@ -330,7 +305,7 @@ public sealed partial class CouncilRoomPage
         _safetyActions?.Cancel();
         SocialSoundSession.StopCouncilGameCues();
         _visible = false;
-        StopPresentation();
+        StopRewardSurface();
         _announcements.Clear();
         CloseSheet(false);
         if (!_keepVoiceOnNavigation && _voice is not null)
@@ -339,13 +314,12 @@ public sealed partial class CouncilRoomPage
         }
         _activityStripClock?.Stop();
         _activityStripClock = null;
-        StopActivityStrip();
         _ = _giftCombo.FlushAsync();
         _visibleFrame?.Dispose();
         _visibleFrame = null;
         if (_leaving)
         {
-            _ = FinishLeavingAsync();
+            _ = StopSessionAsync();
         }
         base.OnDisappearing();
     }
@@ -367,7 +341,7 @@ public sealed partial class CouncilRoomPage
         {
             return;
         }
-        _ = AnimateRocketAsync();
+        _ = PlayRocketAsync();
     }
 
     private Task ShowEconomy()
@@ -378,6 +352,7 @@ public sealed partial class CouncilRoomPage
         {
             return Task.CompletedTask;
         }
+        var scope = new azb { fvw = this, snapshot = snapshot, economy = economy };
         var body = new VerticalStackLayout { Spacing = 14 };
         if (snapshot.IsOwner)
         {
@@ -385,13 +360,13 @@ public sealed partial class CouncilRoomPage
             {
                 body.Add(GameStyle.Label(L.LoungeEconomy_PromotedUntil(promotedUntil.ToOffset(TimeSpan.FromHours(3))), 16, GameStyle.Gold, false));
             }
-            body.Add(GameStyle.Button(L.LoungeEconomy_Promote, "", () => ShowPromotion(), true, false, false));
-            body.Add(GameStyle.Button(L.LoungeEconomy_Skins, "", () => ShowSkins(), true, false, false));
+            body.Add(GameStyle.Button(L.LoungeEconomy_Promote, "", scope.A, true, false, false));
+            body.Add(GameStyle.Button(L.LoungeEconomy_Skins, "", scope.a, true, false, false));
         }
         body.Add(GameStyle.Label(L.LoungeEconomy_CurrentPlan(CouncilEconomyText.TierName(economy.Tier)), 22, null, true));
         body.Add(GameStyle.Label(CouncilEconomyText.Capacity(economy.Tier), 16, null, false));
         body.Add(GameStyle.Label(L.LoungeEconomy_Rules, 14, GameStyle.Muted, false));
-        var buttons = new List<Button>();
+        var buttons = scope.buttons = new List<Button>();
         foreach (var quote in economy.Upgrades)
         {
             var card = new VerticalStackLayout { Spacing = 8 };
@@ -405,9 +380,9 @@ public sealed partial class CouncilRoomPage
             {
                 card.Add(GameStyle.Label(L.LoungeEconomy_Welcome, 15, null, false));
             }
-            var upgrade = CouncilVisual.ActionButton(
+            var upgrade = CouncilVisual.Button(
                 L.LoungeEconomy_UpgradeCost(GrowthAmountText.Amount("", (decimal)quote.Diamonds)),
-                "" + quote.Tier.Id, () => UpgradeAsync(quote), true, false);
+                "" + quote.Tier.Id, new aze { quote = quote, fwf = scope }.A, true, false);
             card.Add(upgrade);
             buttons.Add(upgrade);
             body.Add(GameStyle.Surface(card, null, 14));
@@ -416,10 +391,10 @@ public sealed partial class CouncilRoomPage
         {
             body.Add(GameStyle.Label(L.LoungeEconomy_Highest, 17, null, false));
         }
-        var status = GameStyle.Label("", 14, GameStyle.Muted, false);
+        var status = scope.status = GameStyle.Label("", 14, GameStyle.Muted, false);
         body.Add(status);
-        OpenSheet(L.LoungeEconomy_Title, body, null, null, null);
-        _economyUpdate = () => UpdateEconomy(economy, buttons, status);
+        Sheet(L.LoungeEconomy_Title, body, null, null, null);
+        _economyUpdate = scope.B;
         _economyUpdate();
         return Task.CompletedTask;
     }

@@ -8,6 +8,7 @@ using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using UiButton = Microsoft.Maui.Controls.Button;
@@ -16,19 +17,28 @@ namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed partial class CouncilRoomPage : ContentPage
 {
-    sealed partial class azo
+    sealed partial class FruitPanelScope
     {
+        public CouncilRoomPage page = null!;
+        public Label status = null!, timer = null!, host = null!, hint = null!, proposal = null!, result = null!, players = null!, endingText = null!;
+        public Image artwork = null!;
+        public View ending = null!;
+        public Grid grid = null!;
+        public UiButton[] buttons = null!;
+        public UiButton join = null!, leave = null!, begin = null!, start = null!, stop = null!;
+        public string? layoutKey;
+        public int generation;
         internal void A(CouncilActivitiesSnapshot activities)
         {
             FruitViewerScope scope = new();
             scope.game = activities.Fruit;
-            scope.viewer = fxi._model.Snapshot.ViewerId;
-            DateTimeOffset currentTime = fxi.A(activities);
-            bool registering = scope.game?.Phase == CouncilFruitText.Registration;
-            bool publishing = scope.game?.Phase == CouncilFruitText.Drawing;
+            scope.viewer = page._model.Snapshot.ViewerId;
+            DateTimeOffset currentTime = page.EstimatedServerNow(activities);
+            bool registering = scope.game?.Phase == OpenCouncil.PhaseRegistration;
+            bool publishing = scope.game?.Phase == OpenCouncil.PhaseWriting;
             bool hosting = scope.game?.Host.PlayerId == scope.viewer;
             bool choosing = scope.game?.Chooser == scope.viewer;
-            status.Text = CouncilFruitText.Status(scope.game, scope.viewer, fxi.Height < 500);
+            status.Text = CouncilFruitText.Status(scope.game, scope.viewer, page.Height < 500);
             SemanticProperties.SetDescription(status, CouncilFruitText.Status(scope.game, scope.viewer, false));
             int seconds = scope.game?.EndsAt is DateTimeOffset endsAt
                 ? Math.Max(0, (int)Math.Ceiling((endsAt - currentTime).TotalSeconds))
@@ -42,7 +52,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             host.Text = hosting ? L.LoungeFruitPanel_Hosting : L.LoungeFruitPanel_Host(scope.game?.Host.Name ?? "");
             hint.IsVisible = publishing;
             hint.Text = publishing ? hosting ? L.LoungeFruitPanel_HostHint : choosing ? L.LoungeFruitPanel_ChooserHint : L.LoungeFruitPanel_WaitingHint : "";
-            ending.IsVisible = scope.game?.Phase == CouncilFruitText.Finished;
+            ending.IsVisible = scope.game?.Phase == OpenCouncil.PhaseFinished;
             if (ending.IsVisible)
             {
                 endingText.Text = CouncilFruitText.Status(scope.game, scope.viewer, false);
@@ -93,60 +103,60 @@ public sealed partial class CouncilRoomPage : ContentPage
             players.Text = scope.game is null
             ? ""
             : registering
-            ? string.Join(" · ", scope.game.Registered.Select(axi.fqk.B))
+            ? string.Join(" · ", scope.game.Registered.Select(person => person.Name))
             : string.Join(" · ", scope.game.Players.Select(scope.PlayerLine));
             bool registered = scope.game?.Registered.Any(scope.IsViewer) == true;
             join.IsVisible = registering && !registered;
-            join.IsEnabled = fxi._model.CanAct
+            join.IsEnabled = page._model.CanAct
             && scope.game?.Registered.Length < 25 && seconds > 0
-            && fxi._model.Snapshot.Members.FirstOrDefault(scope.IsViewer) is { Muted: false };
+            && page._model.Snapshot.Members.FirstOrDefault(scope.IsViewer) is { Muted: false };
             leave.IsVisible = registering && registered || publishing && scope.game?.Players.Any(scope.IsActiveViewer) == true;
-            leave.IsEnabled = fxi._model.CanAct;
+            leave.IsEnabled = page._model.CanAct;
             leave.Text = publishing
             ? L.LoungeFruitPanel_Withdraw : L.LoungeFruitPanel_CancelRegistration;
-            begin.IsVisible = registering && fxi.ActivityManager && (hosting || fxi._model.Snapshot.IsOwner);
-            begin.IsEnabled = fxi._model.CanAct
+            begin.IsVisible = registering && page.ActivityManager && (hosting || page._model.Snapshot.IsOwner);
+            begin.IsEnabled = page._model.CanAct
             && scope.game?.Registered.Length >= 2 && seconds > 0;
-            start.IsVisible = !registering && !publishing && fxi.ActivityManager;
-            start.IsEnabled = fxi._model.CanAct;
-            start.Text = scope.game?.Phase == CouncilFruitText.Finished ? L.LoungeGame_NewRound : L.LoungeGame_Open;
-            stop.IsVisible = (registering || publishing) && fxi.ActivityManager;
-            stop.IsEnabled = fxi._model.CanAct;
-            fxi._activityNavigation?.Refresh();
+            start.IsVisible = !registering && !publishing && page.ActivityManager;
+            start.IsEnabled = page._model.CanAct;
+            start.Text = scope.game?.Phase == OpenCouncil.PhaseFinished ? L.LoungeGame_NewRound : L.LoungeGame_Open;
+            stop.IsVisible = (registering || publishing) && page.ActivityManager;
+            stop.IsEnabled = page._model.CanAct;
+            page._activityNavigation?.Refresh();
             string key = $"{scope.game?.Id}:{scope.game?.Revision}";
             if (key != layoutKey)
             {
                 layoutKey = key;
-                ((BindableObject)fxi).Dispatcher.Dispatch(fxj ?? (fxj = new Action(D)));
+                ((BindableObject)page).Dispatcher.Dispatch(new Action(D));
             }
         }
         internal void D()
         {
-            if (fxi._sheetGeneration == generation)
+            if (page._sheetGeneration == generation)
             {
-                fxi.N();
+                page.SizeActivitySheet();
             }
         }
         internal void d()
         {
-            bool compact = fxi.Height < 500;
+            bool compact = page.Height < 500;
             Grid.SetColumnSpan(status, compact ? 1 : 2);
             Grid.SetColumn(timer, compact ? 1 : 0);
             Grid.SetRow(timer, compact ? 0 : 1);
-            status.Text = CouncilFruitText.Status(fxi._model.Snapshot?.Activities?.Fruit, fxi._model.Snapshot.ViewerId, compact);
+            status.Text = CouncilFruitText.Status(page._model.Snapshot?.Activities?.Fruit, page._model.Snapshot.ViewerId, compact);
         }
         internal void E()
         {
-            fxi.a(true);
+            page.CloseSheet(true);
         }
     }
     sealed class azp
     {
         public int index;
-        public azo fxk = null!;
+        public FruitPanelScope fxk = null!;
         internal Task A()
         {
-            return fxk.fxi.c(index);
+            return fxk.page.CutFruitAsync(index);
         }
     }
     sealed class FruitViewerScope
@@ -157,7 +167,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return $"{index + 1}. {player.Name} · " + (game!.Winner == player.PlayerId
                 ? L.LoungeFruitPanel_Winner
-                : player.Status == CouncilFruitText.Left ? L.LoungeFruitPanel_Left : player.Status == CouncilFruitText.Eliminated ? L.LoungeFruitPanel_Eliminated : L.LoungeFruitPanel_Active);
+                : player.Status == OpenCouncil.StatusLeft ? L.LoungeFruitPanel_Left : player.Status == OpenCouncil.StatusEliminated ? L.LoungeFruitPanel_Eliminated : L.LoungeFruitPanel_Active);
         }
         internal bool IsViewer(CouncilActivityPerson person)
         {
@@ -169,88 +179,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         internal bool IsActiveViewer(CouncilFruitPlayer player)
         {
-            return player.PlayerId == viewer && player.Status == CouncilFruitText.Drawing;
-        }
-    }
-    sealed class azr
-    {
-        public CouncilRoomPage fxl = null!;
-        public GameSound sound;
-        internal async void A()
-        {
-            if (fxl._model.Snapshot is not { Activities: { } activities } snapshot)
-            {
-                return;
-            }
-            if (fxl._visible && fxl._rewardForeground)
-            {
-                HapticPreferences.Shake(350);
-            }
-            bool lost = sound != GameSound.CrocodileSnap
-                ? activities.Bomb?.Loser == snapshot.ViewerId
-                : activities.Crocodile?.Loser == snapshot.ViewerId;
-            if (!lost)
-            {
-                return;
-            }
-            try
-            {
-                if (!await fxl.j())
-                {
-                    return;
-                }
-                await fxl._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.BeginGame, fxl._id, null, null, null,
-                    null, CouncilProtocol.Version, 1, null, null, null, null, null, null, null, null, null, null, null, null, null,
-                    null, null), false, true, true);
-            }
-            catch (Exception error)
-            {
-                AppFaultLog.a("restart_game_failed", error);
-            }
-        }
-    }
-    sealed partial class azt
-    {
-        public CouncilSnapshot s = null!;
-        public Guid chosen;
-        public int recipient;
-        public Action refresh = null!;
-        public bool bag;
-        public int kind;
-        public Queue<CouncilGift> waiting = null!;
-        public CouncilRoomPage fxr = null!;
-        public string? selected;
-        public int count;
-        public List<(CouncilGift Gift, View Tile, Action Refresh)> tiles = null!;
-        public List<Action<CouncilProgressSnapshot>> bindings = null!;
-        public Label sent = null!;
-        public List<Action> chips = null!;
-        public (bool SourceShown, int KindShown, int CountShown)? tabsShown;
-        public List<(UiButton Button, bool Source)> sourceTabs = null!;
-        public List<UiButton> kindTabs = null!;
-        public List<UiButton> countTabs = null!;
-        public int kindShown;
-        public Grid grid = null!;
-        public UiButton send = null!;
-        public CouncilMember[] recipients = null!;
-        public int epoch;
-        public Label gold = null!;
-        public Label diamonds = null!;
-        public HorizontalStackLayout balance = null!;
-        internal bool A(CouncilMember member)
-        {
-            return member.PlayerId != s.ViewerId;
-        }
-        internal bool a(CouncilMember member)
-        {
-            return member.PlayerId == chosen;
-        }
-        internal void A(int limit)
-        {
-            while (limit-- > 0 && waiting.TryDequeue(out CouncilGift? gift))
-            {
-                A(gift);
-            }
+            return player.PlayerId == viewer && player.Status != OpenCouncil.StatusLeft && player.Status != OpenCouncil.StatusEliminated;
         }
     }
 }

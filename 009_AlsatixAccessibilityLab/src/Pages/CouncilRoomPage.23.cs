@@ -9,6 +9,7 @@ using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.ViewModels;
+using CA = ada.ctq;
 namespace Alsatix.AccessibilityLab.Pages;
 public sealed partial class CouncilRoomPage:ContentPage{
  private sealed partial class AccessTokenScope{
@@ -46,7 +47,7 @@ public sealed partial class CouncilRoomPage:ContentPage{
   public int generation;
   internal Task ToggleWordAsync(){
    reveal=!reveal;
-   page.B();
+   page.RefreshActivities();
    if(reveal){
     var secret=page._model.Snapshot?.Activities?.Guess?.Word;
     if(secret!=null)SemanticScreenReader.Default.Announce(L.LoungeGuessPanel_PrivateWord(CouncilWordText.Display(secret)));
@@ -57,28 +58,28 @@ public sealed partial class CouncilRoomPage:ContentPage{
    var g=page._model.Snapshot?.Activities?.Guess;
    if(g==null||g.Id!=shownGame||g.Step!=shownStep)return;
    var text=input.Text;
-   await page.A(new CouncilActivityEdit(CA.dl(),g.Describer==page._model.Snapshot.ViewerId?CA.aav():CA.dl(),g.Id,null,text,null,null,180,false,0,null,null,null,null,g.Step,null),()=>{if(input.Text==text)input.Text=CA.an();return Task.CompletedTask;});
+   await page.ApplyActivityEditAsync(new CouncilActivityEdit(CA.dl(),g.Describer==page._model.Snapshot.ViewerId?CA.aav():CA.dl(),g.Id,null,text,null,null,180,false,0,null,null,null,null,g.Step,null),()=>{if(input.Text==text)input.Text=CA.an();return Task.CompletedTask;});
   }
   internal Task EndAsync(){
-   return page.b(CA.tL(),L.LoungeGuessPanel_EndTitle,L.LoungeGuessPanel_EndConfirm,L.LoungeGuessPanel_End);
+   return page.ConfirmGuessActionAsync(CA.tL(),L.LoungeGuessPanel_EndTitle,L.LoungeGuessPanel_EndConfirm,L.LoungeGuessPanel_End);
   }
   internal Task DoneAsync(){
    var g=page._model.Snapshot?.Activities?.Guess;
    if(g==null)return Task.CompletedTask;
-   return page.A(new CouncilActivityEdit(CA.dl(),CA.rl(),g.Id,null,null,null,null,180,false,0,null,null,null,null,null,null),null);
+   return page.ApplyActivityEditAsync(new CouncilActivityEdit(CA.dl(),CA.rl(),g.Id,null,null,null,null,180,false,0,null,null,null,null,null,null),null);
   }
   internal Task LeaveAsync(){
-   return page.b(CA.dR(),L.LoungeGuessPanel_LeaveTitle,L.LoungeGuessPanel_LeaveConfirm,L.LoungeGuessPanel_Leave);
+   return page.ConfirmGuessActionAsync(CA.dR(),L.LoungeGuessPanel_LeaveTitle,L.LoungeGuessPanel_LeaveConfirm,L.LoungeGuessPanel_Leave);
   }
   internal Task BeginAsync(){
-   return page.b(CA.dq(),L.LoungeGuessPanel_StartTitle,L.LoungeGuessPanel_StartConfirm,L.LoungeGuessPanel_Begin);
+   return page.ConfirmGuessActionAsync(CA.dq(),L.LoungeGuessPanel_StartTitle,L.LoungeGuessPanel_StartConfirm,L.LoungeGuessPanel_Begin);
   }
   internal Task OpenAsync(){
    autoJoin=true;
-   return page.A(new CouncilActivityEdit(CA.dl(),CA.BQ(),null,null,null,null,null,180,false,0,null,null,null,null,null,null),null);
+   return page.ApplyActivityEditAsync(new CouncilActivityEdit(CA.dl(),CA.BQ(),null,null,null,null,null,180,false,0,null,null,null,null,null,null),null);
   }
   internal Task CancelAsync(){
-   return page.b(CA.gR(),L.LoungeGuessPanel_CancelTitle,L.LoungeGuessPanel_CancelConfirm,L.LoungeGuessPanel_Cancel);
+   return page.ConfirmGuessActionAsync(CA.gR(),L.LoungeGuessPanel_CancelTitle,L.LoungeGuessPanel_CancelConfirm,L.LoungeGuessPanel_Cancel);
   }
   internal Task ShowRulesAsync(){
    return page.DisplayAlertAsync(L.LoungeGuessPanel_RyvoRules,string.Concat(new[]{L.LoungeGuessPanel_RulesJoin,L.LoungeGuessPanel_RulesClues,L.LoungeGuessPanel_RulesPoints,L.LoungeGuessPanel_RulesLeave,L.LoungeGuessPanel_RulesCurrency}),L.LoungeGuessPanel_Understood);
@@ -98,7 +99,7 @@ public sealed partial class CouncilRoomPage:ContentPage{
    var describing=playing&&g?.Describer==viewer;
    var guessing=playing&&me!=null&&me.Active&&!me.Solved&&!describing;
    var member=page._model.Snapshot.Members.FirstOrDefault(m=>m.PlayerId==viewer);
-   var seconds=g?.EndsAt is DateTimeOffset endsAt?Math.Max(0,(int)Math.Ceiling((endsAt-page.A(activities)).TotalSeconds)):0;
+   var seconds=g?.EndsAt is DateTimeOffset endsAt?Math.Max(0,(int)Math.Ceiling((endsAt-page.EstimatedServerNow(activities)).TotalSeconds)):0;
    status.IsVisible=g!=null;
    status.Text=g==null?CA.an():CouncilGuessText.Status(g,viewer,page.Height<500d);
    ending.IsVisible=g?.Phase==CA.QV();
@@ -127,8 +128,8 @@ public sealed partial class CouncilRoomPage:ContentPage{
    microphone.Text=(page._voice?.MicrophoneEnabled??false)?L.LoungeGuessPanel_CloseMic:L.LoungeGuessPanel_OpenMic;
    done.IsVisible=describing;
    done.IsEnabled=page._model.CanAct&&seconds>0;
-   clues.Text=g!=null&&g.Clues.Length!=0?string.Join(CA.bF(),g.Clues.Select(new Func<CouncilGuessClue,int,string>(axi.fqk.A))):playing?L.LoungeGuessPanel_WaitingClue:L.LoungeGuessPanel_Prepare;
-   var players=g==null?Array.Empty<CouncilGuessPlayer>():g.Phase==CA.QV()?g.Players.OrderByDescending(new Func<CouncilGuessPlayer,bool>(axi.fqk.A)).ThenByDescending(new Func<CouncilGuessPlayer,int>(axi.fqk.a)).ThenBy(new Func<CouncilGuessPlayer,int>(axi.fqk.B)).ToArray():g.Players;
+   clues.Text=g!=null&&g.Clues.Length!=0?string.Join(CA.bF(),g.Clues.Select((clue,index)=>$"{index+1}. {clue.Text}")):playing?L.LoungeGuessPanel_WaitingClue:L.LoungeGuessPanel_Prepare;
+   var players=g==null?Array.Empty<CouncilGuessPlayer>():g.Phase==CA.QV()?g.Players.OrderByDescending(p=>p.Solved).ThenByDescending(p=>p.Points).ThenBy(p=>p.Seat).ToArray():g.Players;
    for(int i=0;i<rows.Length;i++){
     var person=g?.Registered.ElementAtOrDefault(i);
     var player=players.ElementAtOrDefault(i);
@@ -160,10 +161,10 @@ public sealed partial class CouncilRoomPage:ContentPage{
    }
   }
   void RefreshSheet(){
-   if(page._sheetGeneration==generation)page.N();
+   if(page._sheetGeneration==generation)page.SizeActivitySheet();
   }
   internal void OnTextChanged(object? sender,TextChangedEventArgs e){
-   page.B();
+   page.RefreshActivities();
   }
   internal void AdaptToHeight(){
    var compact=page.Height<500d;
@@ -179,7 +180,7 @@ public sealed partial class CouncilRoomPage:ContentPage{
   public int seat;
   public CouncilMember member;
   internal Task TakeAsync(){
-   return page.A(member,seat);
+   return page.PerformAsync(CouncilAction.GrantSeat,member.PlayerId,seat);
   }
  }
  private sealed class ImageBytes{
@@ -192,7 +193,7 @@ public sealed partial class CouncilRoomPage:ContentPage{
   public CouncilRoomPage page;
   public CouncilSnapshot s;
   internal Task CloseAsync(){
-   return page.B(CA.tl());
+   return page.PerformAsync(CouncilAction.Close,null,null,null,CA.tl());
   }
  }
 }

@@ -1,6 +1,7 @@
 using Alsatix.AccessibilityLab.Controls;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.ViewModels;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -41,15 +42,15 @@ public sealed partial class CouncilRoomPage : ContentPage
         return button;
     }
 
-    private Task PlayMusicAsync() => StartMusicAsync(SecureText.PlayAction());
-    private Task PauseMusicAsync() => MusicCommandAsync(_model.Snapshot?.Media?.Playing == true ? SecureText.PauseAction() : SecureText.ResumeAction(), null);
-    private Task StopMusicAsync() => MusicCommandAsync(SecureText.StopAction(), null);
-    private Task NextTrackAsync() => MusicCommandAsync(SecureText.NextAction(), null);
-    private Task PreviousTrackAsync() => MusicCommandAsync(SecureText.PreviousAction(), null);
+    private Task PlayMusicAsync() => RunMediaAsync(SecureText.PlayAction());
+    private Task PauseMusicAsync() => RunMediaAsync(_model.Snapshot?.Media?.Playing == true ? SecureText.PauseAction() : SecureText.ResumeAction(), null);
+    private Task StopMusicAsync() => RunMediaAsync(SecureText.StopAction(), null);
+    private Task NextTrackAsync() => RunMediaAsync(SecureText.NextAction(), null);
+    private Task PreviousTrackAsync() => RunMediaAsync(SecureText.PreviousAction(), null);
 
     private async Task ListenMusicAsync()
     {
-        var service = Music();
+        var service = MediaPlayer();
         if (service.Listening)
             await service.StopAsync();
         else
@@ -57,7 +58,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             await _model.RefreshAsync();
             if (_model.Present && _model.Snapshot?.Media is { } media) await service.ListenAsync(_id, media, _model.MediaSampleAgeMs);
         }
-        Rebuild();
+        RefreshMusicPanel();
     }
 
     private async Task MusicModeAsync()
@@ -66,7 +67,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             return;
         var choices = CouncilMediaText.RepeatChoices;
         var response = await DisplayActionSheetAsync(L.LoungeMedia_RepeatTitle, L.Common_Back, null,
-            choices.Select(choice => choice.Name).ToArray());
+            choices.Select(choice => choice.Label).ToArray());
         if (CouncilMediaText.SelectedCode(choices, response) is not { } code
             || _model.Snapshot?.ViewerId != snapshot.ViewerId)
             return;
@@ -76,7 +77,7 @@ public sealed partial class CouncilRoomPage : ContentPage
     private Task TrackAsync(CouncilMediaItem item)
     {
         if (_model.Snapshot is not { } snapshot || snapshot.Media is not { } media
-            || !HasPermission(snapshot, CouncilPermission.SelectDirectMusicMedia))
+            || !May(snapshot, CouncilPermission.Music))
             return Task.CompletedTask;
         return TrackActionsAsync();
 
@@ -85,11 +86,11 @@ public sealed partial class CouncilRoomPage : ContentPage
             var choices = CouncilMediaText.TrackChoices;
             var title = L.Common_Back;
             var response = await DisplayActionSheetAsync(item.Name, title, null,
-                choices.Select(choice => choice.Name).ToArray());
+                choices.Select(choice => choice.Label).ToArray());
             if (CouncilMediaText.SelectedCode(choices, response) is not { } code
                 || _model.Snapshot?.ViewerId != snapshot.ViewerId)
                 return;
-            if (code == SecureText.DeleteAction() && !await DisplayAlertAsync(L.LoungeMedia_DeleteTrack,
+            if (code == CouncilMediaTrackActions.Remove && !await DisplayAlertAsync(L.LoungeMedia_DeleteTrack,
                 L.LoungeMedia_DeleteConfirmation(item.Name), L.LoungeMedia_Delete, L.Common_Back))
                 return;
             if (_model.Snapshot?.ViewerId != snapshot.ViewerId)
@@ -98,11 +99,4 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
     }
 
-    private async void VolumeChanged(object? sender, ValueChangedEventArgs e)
-    {
-        volumeText.Text = L.LoungeMedia_Volume(e.NewValue);
-        await Music().SetVolumeAsync(e.NewValue / 100d);
-    }
-
-    private void VolumeCommitted(object? sender, EventArgs e) => SaveMusicVolume();
 }

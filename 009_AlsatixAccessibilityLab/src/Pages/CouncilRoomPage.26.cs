@@ -6,22 +6,12 @@ using Microsoft.Maui.Accessibility;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using MauiApplication = Microsoft.Maui.Controls.Application;
-using Alsatix.AccessibilityLab.Configuration;
 using Alsatix.AccessibilityLab.Controls;
-using Alsatix.AccessibilityLab.Games.Chess;
-using Alsatix.AccessibilityLab.Games.Domino;
-using Alsatix.AccessibilityLab.Games.Estimation;
-using Alsatix.AccessibilityLab.Games.Farkle;
-using Alsatix.AccessibilityLab.Games.NinetyNine;
-using Alsatix.AccessibilityLab.Games.Scopa;
-using Alsatix.AccessibilityLab.Games.Splendor;
-using Alsatix.AccessibilityLab.Protocol.Editor;
 using Alsatix.AccessibilityLab.Services;
-using Alsatix.AccessibilityLab.Systems;
 using Alsatix.Client;
 using Alsatix.Contracts;
+using Alsatix.Presentation;
 using Alsatix.Localization;
-using Alsatix.Presentation.Backend;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 
@@ -41,11 +31,11 @@ public sealed partial class CouncilRoomPage : ContentPage
                 99
             } [Math.Max(
                 0,
-                gcu.quantity.SelectedIndex)];
-            var policy = gcu.gct._model.Snapshot?.Progress?.PolicyVersion;
+                quantity.SelectedIndex)];
+            var policy = page._model.Snapshot?.Progress?.PolicyVersion;
             if (policy == null)
                 return;
-            var confirmed = await gcu.gct
+            var confirmed = await page
                 .DisplayAlertAsync(
                 L.LoungeProgress_AddBag,
                 L.LoungeProgress_BuyStock(
@@ -58,16 +48,16 @@ public sealed partial class CouncilRoomPage : ContentPage
                 L.Common_Back);
             if (!confirmed)
                 return;
-            if (!gcu.gct._visible)
+            if (!page._visible)
                 return;
-            var otherViewer = (gcu.gct._model.Snapshot?.ViewerId != gcu.viewer);
-            if (otherViewer || !gcu.gct._model.CanAct)
+            var otherViewer = (page._model.Snapshot?.ViewerId != viewer);
+            if (otherViewer || !page._model.CanAct)
                 return;
-            await gcu.gct._model.PerformAsync(
+            await page._model.PerformAsync(
                 new CouncilCommand(
                     Guid.NewGuid(),
-                    CouncilAction.Buy,
-                    gcu.gct._id,
+                    CouncilAction.BuyGiftStock,
+                    page._id,
                     null,
                     null,
                     null,
@@ -101,8 +91,8 @@ public sealed partial class CouncilRoomPage : ContentPage
         public CelebrationBurst() { }
         internal void Play(VisualElement source, int tier)
         {
-            page.ao().A(
-                CelebrationMotion.A(source, page._root),
+            page.Sparkles().Burst(
+                CelebrationMotion.Centre(source, page._root),
                 palette,
                 tier == 2 ? 34 : 18,
                 Environment.TickCount,
@@ -136,9 +126,9 @@ public sealed partial class CouncilRoomPage : ContentPage
         public CouncilSnapshot snapshot;
         public Func<CouncilMessage, bool> targetFilter;
         public MessageWindow() { }
-        internal bool IsIncomingReward(CouncilMessage message) { return message.Kind == CouncilMessageKind.Reward && message.Sequence > previous && message.PlayerId != snapshot.ViewerId; }
+        internal bool IsIncomingReward(CouncilMessage message) { return message.Kind == CouncilMessageKinds.Gift && message.Sequence > previous && message.PlayerId != snapshot.ViewerId; }
         internal bool TargetsViewer(CouncilMessage message) { return message.Target == snapshot.ViewerId; }
-        internal bool IsIncomingRewardForBanner(CouncilMessage message) { return message.Kind == CouncilMessageKind.Reward && message.Sequence > previous && message.PlayerId != snapshot.ViewerId; }
+        internal bool IsIncomingRewardForBanner(CouncilMessage message) { return message.Kind == CouncilMessageKinds.Gift && message.Sequence > previous && message.PlayerId != snapshot.ViewerId; }
     }
     sealed class GiftLookup
     {
@@ -152,7 +142,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         public CouncilSnapshot snapshot;
         public HashSet<Guid> previous;
         public EntryCandidates() { }
-        internal bool Matches(CouncilMember member) { return (own ? member.PlayerId == snapshot.ViewerId : member.PlayerId != snapshot.ViewerId && !previous.Contains(member.PlayerId)) && (member.Club is { Level: >= 10, Lit: true } || member.Cosmetics?.Any(axi.fsl ??= axi.fqk.a) == true); }
+        internal bool Matches(CouncilMember member) { return (own ? member.PlayerId == snapshot.ViewerId : member.PlayerId != snapshot.ViewerId && !previous.Contains(member.PlayerId)) && (member.Club is { Level: >= 10, Lit: true } || member.Cosmetics?.Any(cosmetic => CosmeticCatalog.Find(cosmetic) is not null) == true); }
     }
     sealed class EntryAnimation
     {
@@ -163,7 +153,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         internal bool IsCurrent() { return epoch == page._entryEpoch && page._visible && page._rewardForeground; }
         internal void SetOffset(double value) { page._entryArt.TranslationX = value; }
         internal void SetScale(double value) { page._entryArt.Scale = value; }
-        internal void SetBounce(double value) { page._entryArt.TranslationY = style.Id == CosmeticStore.CardbackAtSundown || style.Id == CosmeticStore.CardbackPixlbet ? -3 * Math.Sin(value * Math.PI * 2) : style.Id == CosmeticStore.CardbackDarts ? .7 * Math.Sin(value * Math.PI * 120) : -1.6 * Math.Abs(Math.Sin(value * Math.PI * 6)); }
+        internal void SetBounce(double value) { page._entryArt.TranslationY = style.Id == "vehicle_carriage" || style.Id == "vehicle_airship" ? -3 * Math.Sin(value * Math.PI * 2) : style.Id == "vehicle_sportscar" ? .7 * Math.Sin(value * Math.PI * 120) : -1.6 * Math.Abs(Math.Sin(value * Math.PI * 6)); }
         internal void SetSlide(double value) { page._entryArt.TranslationX = value; }
     }
     sealed class QuoteTap
@@ -171,10 +161,10 @@ public sealed partial class CouncilRoomPage : ContentPage
         public CouncilRoomPage page;
         public CouncilMessageQuote quote;
         public QuoteTap() { }
-        internal void OnTapped(object sender, TappedEventArgs e) { page.B(quote.Sequence); }
+        internal void OnTapped(object sender, TappedEventArgs e) { _ = page.JumpToMessageAsync(quote.Sequence); }
     }
 
-    sealed class ViewerMatch
+    sealed partial class ViewerMatch
     {
         public CouncilSnapshot s;
         public ViewerMatch() { }
@@ -190,26 +180,26 @@ public sealed partial class CouncilRoomPage : ContentPage
         public Button mute;
         public Label note;
         public SharePanel() { }
-        internal Task StartAsync() { return page.b(true); }
+        internal Task StartAsync() { return page.StartShareAsync(); }
         internal async Task ToggleMuteAsync()
         {
             if (page._voice != null)
                 await page._voice.SetShareMutedAsync(!page._voice.ShareMuted);
-            page.B();
+            page.RefreshActivities();
         }
         internal void Refresh(CouncilActivitiesSnapshot activities) {
             var snapshot = page._model.Snapshot;
             var share = activities.Share;
             var own = share != null && share.Sharer.PlayerId == snapshot?.ViewerId;
             state.Text = snapshot == null ? string.Empty : CouncilShareText.Status(snapshot);
-            start.IsVisible = share == null && AudioShareSources.Supported && snapshot != null && page.d(snapshot);
+            start.IsVisible = share == null && AudioShareSources.Supported && snapshot != null && snapshot.Members.FirstOrDefault(page.Mine)?.Seat is not null;
             start.IsEnabled = page._model.CanAct && !page._shareStarting;
             stop.IsVisible = own;
-            stopOther.IsVisible = share != null && !own && snapshot != null && CouncilRoomPage.A(snapshot, CouncilPermission.ShareAdmin);
+            stopOther.IsVisible = share != null && !own && snapshot != null && CouncilRoomPage.May(snapshot, CouncilPermission.Activities);
             if (share != null) stopOther.Text = L.LoungeShare_StopOther(share.Sharer.Name);
             mute.IsVisible = share != null && !own && page._voice?.Joined == true;
             mute.Text = page._voice?.ShareMuted == true ? L.LoungeShare_Unmute : L.LoungeShare_Mute;
-            note.Text = share != null || snapshot == null ? string.Empty : !AudioShareSources.Supported ? L.LoungeShare_Unsupported : !snapshot.VoiceAvailable ? L.LoungeVoice_Unavailable : !page.d(snapshot) ? L.LoungeShare_NeedSeat : string.Empty;
+            note.Text = share != null || snapshot == null ? string.Empty : !AudioShareSources.Supported ? L.LoungeShare_Unsupported : !snapshot.VoiceAvailable ? L.LoungeVoice_Unavailable : snapshot.Members.FirstOrDefault(page.Mine)?.Seat is null ? L.LoungeShare_NeedSeat : string.Empty;
             note.IsVisible = note.Text.Length > 0;
         }
     }
@@ -218,7 +208,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         public CouncilRoomPage page;
         public string text;
         public VoiceSpeech() { }
-        internal void Speak() { page._voice?.B(text); }
+        internal void Speak() { page.Announce(text); }
     }
     sealed partial class SpyPanel
     {
@@ -245,14 +235,14 @@ public sealed partial class CouncilRoomPage : ContentPage
         public int sheetGeneration;
         public Action update;
         public SpyPanel() { }
-        internal Task ToggleWordAsync() { reveal = !reveal; page.B(); if (reveal && page._model.Snapshot?.Activities?.Spy?.Word is { } secret) SemanticScreenReader.Default.Announce(L.LoungeSpyPanel_PrivateWord(CouncilWordText.Display(secret))); return Task.CompletedTask; }
-        internal Task DescribeAsync() { var spy = page._model.Snapshot?.Activities?.Spy; return spy == null || spy.Id != shownGame || spy.Step != shownStep ? Task.CompletedTask : page.A(new(CouncilActivityActions.Spy, CouncilSpyActions.DescribeClue, spy.Id, null, clue.Text, null, null, 180, false, 0, null, null, null, null, shownStep, null), null); }
-        internal Task FinishDescribingAsync() { var spy = page._model.Snapshot?.Activities?.Spy; return spy == null || spy.Id != shownGame || spy.Step != shownStep ? Task.CompletedTask : page.A(new(CouncilActivityActions.Spy, CouncilSpyActions.DescribeClue, spy.Id, null, null, null, null, 180, false, 0, null, null, null, null, shownStep, null), null); }
-        internal Task GuessAsync() { var spy = page._model.Snapshot?.Activities?.Spy; return spy == null ? Task.CompletedTask : page.A(new(CouncilActivityActions.Spy, CouncilSpyActions.Guess, spy.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null); }
-        internal Task LeaveAsync() { return page.C(CouncilActivityActions.Leave, L.LoungeSpyPanel_LeaveTitle, L.LoungeSpyPanel_LeaveConfirm, L.LoungeSpyPanel_Leave); }
-        internal Task BeginAsync() { return page.C(CouncilActivityActions.Begin, L.LoungeSpyPanel_BeginTitle, L.LoungeSpyPanel_BeginConfirm, L.LoungeSpyPanel_Begin); }
-        internal Task JoinAsync() { autoJoin = true; return page.A(new(CouncilActivityActions.Spy, CouncilSpyActions.Join, null, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null); }
-        internal Task CancelAsync() { return page.C(CouncilActivityActions.Cancel, L.LoungeSpyPanel_Cancel, L.LoungeSpyPanel_CancelConfirm, L.LoungeSpyPanel_Cancel); }
+        internal Task ToggleWordAsync() { reveal = !reveal; page.RefreshActivities(); if (reveal && page._model.Snapshot?.Activities?.Spy?.Word is { } secret) SemanticScreenReader.Default.Announce(L.LoungeSpyPanel_PrivateWord(CouncilWordText.Display(secret))); return Task.CompletedTask; }
+        internal Task DescribeAsync() { var spy = page._model.Snapshot?.Activities?.Spy; return spy == null || spy.Id != shownGame || spy.Step != shownStep ? Task.CompletedTask : page.ApplyActivityEditAsync(new(CouncilActivityCatalog.Spy, CouncilActivityActions.Describe, spy.Id, null, clue.Text, null, null, 180, false, 0, null, null, null, null, shownStep, null), null); }
+        internal Task FinishDescribingAsync() { var spy = page._model.Snapshot?.Activities?.Spy; return spy == null || spy.Id != shownGame || spy.Step != shownStep ? Task.CompletedTask : page.ApplyActivityEditAsync(new(CouncilActivityCatalog.Spy, CouncilActivityActions.Describe, spy.Id, null, null, null, null, 180, false, 0, null, null, null, null, shownStep, null), null); }
+        internal Task GuessAsync() { var spy = page._model.Snapshot?.Activities?.Spy; return spy == null ? Task.CompletedTask : page.ApplyActivityEditAsync(new(CouncilActivityCatalog.Spy, CouncilActivityActions.Guess, spy.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null); }
+        internal Task LeaveAsync() { return page.ConfirmSpyActionAsync(CouncilActivityActions.Leave, L.LoungeSpyPanel_LeaveTitle, L.LoungeSpyPanel_LeaveConfirm, L.LoungeSpyPanel_Leave); }
+        internal Task BeginAsync() { return page.ConfirmSpyActionAsync(CouncilActivityActions.Begin, L.LoungeSpyPanel_BeginTitle, L.LoungeSpyPanel_BeginConfirm, L.LoungeSpyPanel_Begin); }
+        internal Task JoinAsync() { autoJoin = true; return page.ApplyActivityEditAsync(new(CouncilActivityCatalog.Spy, CouncilActivityActions.Join, null, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null); }
+        internal Task CancelAsync() { return page.ConfirmSpyActionAsync(CouncilActivityActions.Cancel, L.LoungeSpyPanel_Cancel, L.LoungeSpyPanel_CancelConfirm, L.LoungeSpyPanel_Cancel); }
         internal Task ShowRulesAsync() { return page.DisplayAlertAsync(L.LoungeSpyPanel_RulesTitle, L.LoungeSpyPanel_RulesJoin + L.LoungeSpyPanel_RulesTurns + L.LoungeSpyPanel_RulesTie + L.LoungeSpyPanel_RulesWin + L.LoungeSpyPanel_RulesLeave, L.LoungeSpyPanel_Understood); }
     }
 }

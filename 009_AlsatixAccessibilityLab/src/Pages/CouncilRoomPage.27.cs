@@ -12,7 +12,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
     private sealed partial class SpyPanel {
         internal void Update(CouncilActivitiesSnapshot activities) {
             var game = activities.Spy;
-            var viewer = gdo._model.Snapshot.ViewerId;
+            var viewer = page._model.Snapshot.ViewerId;
             if (game?.Id != shownGame) {
                 shownGame = game?.Id;
                 reveal = false;
@@ -26,15 +26,15 @@ public sealed partial class CouncilRoomPage : ContentPage {
             var phase = game?.Phase;
             var playing = phase == ada.ctq.tq() || phase == ada.ctq.tR();
             var self = game?.Players.FirstOrDefault(player => player.PlayerId == viewer);
-            var member = gdo._model.Snapshot.Members.FirstOrDefault(m => m.PlayerId == viewer);
+            var member = page._model.Snapshot.Members.FirstOrDefault(m => m.PlayerId == viewer);
             var remaining = game?.EndsAt is DateTimeOffset endsAt
-                ? Math.Max(0, (int)Math.Ceiling((endsAt - gdo.ActivityNow(activities)).TotalSeconds))
+                ? Math.Max(0, (int)Math.Ceiling((endsAt - page.EstimatedServerNow(activities)).TotalSeconds))
                 : 0;
             var speaking = game?.Phase == ada.ctq.tq() && game.Speaker == viewer && (self?.Alive ?? false);
 
             status.Text = game is null
                 ? L.LoungeSpyPanel_Title
-                : gdo.Height < 500d ? CouncilSpyText.CompactStatus(game, viewer) : CouncilSpyText.Status(game, viewer);
+                : page.Height < 500d ? CouncilSpyText.CompactStatus(game, viewer) : CouncilSpyText.Status(game, viewer);
             ending.IsVisible = game?.Phase == ada.ctq.QV();
             if (ending.IsVisible)
                 endingText.Text = CouncilSpyText.Status(game!, viewer);
@@ -56,10 +56,10 @@ public sealed partial class CouncilRoomPage : ContentPage {
             word.Text = word.IsVisible ? L.LoungeSpyPanel_PrivateWord(CouncilWordText.Display(game!.Word)) : ada.ctq.an();
 
             clue.IsVisible = describe.IsVisible = done.IsVisible = speaking;
-            clue.IsEnabled = done.IsEnabled = gdo._model.CanAct && remaining > 0;
-            describe.IsEnabled = gdo._model.CanAct && remaining > 0 && !string.IsNullOrWhiteSpace(clue.Text);
+            clue.IsEnabled = done.IsEnabled = page._model.CanAct && remaining > 0;
+            describe.IsEnabled = page._model.CanAct && remaining > 0 && !string.IsNullOrWhiteSpace(clue.Text);
             microphone.IsVisible = playing && (self?.Alive ?? false);
-            microphone.Text = gdo._voice?.MicrophoneEnabled ?? false ? L.LoungeSpyPanel_CloseMic : L.LoungeSpyPanel_OpenMic;
+            microphone.Text = page._voice?.MicrophoneEnabled ?? false ? L.LoungeSpyPanel_CloseMic : L.LoungeSpyPanel_OpenMic;
 
             for (var i = 0; i < rows.Length; i++) {
                 var player = game?.Players.ElementAtOrDefault(i);
@@ -96,7 +96,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
             var joined = game?.Registered.Any(person => person.PlayerId == viewer) ?? false;
             join.IsVisible = registering && !joined;
             join.IsEnabled = registering
-                && gdo._model.CanAct
+                && page._model.CanAct
                 && member is { Seat: not null, Muted: false }
                 && game!.Registered.Length < 10
                 && remaining > 0;
@@ -107,43 +107,43 @@ public sealed partial class CouncilRoomPage : ContentPage {
             }
             seatHint.IsVisible = registering && member?.Seat is null;
             leave.IsVisible = registering && joined || playing && (self?.Alive ?? false);
-            leave.IsEnabled = gdo._model.CanAct;
+            leave.IsEnabled = page._model.CanAct;
             leave.Text = registering ? L.LoungeSpyPanel_CancelRegistration : L.LoungeSpyPanel_Withdraw;
-            begin.IsVisible = registering && gdo.ActivityManager
-                && (game?.Organizer.PlayerId == viewer || gdo._model.Snapshot.IsOwner);
-            begin.IsEnabled = registering && gdo._model.CanAct && game!.Registered.Length >= 4 && remaining > 0;
-            start.IsVisible = !registering && !playing && gdo.ActivityManager;
-            start.IsEnabled = gdo._model.CanAct;
+            begin.IsVisible = registering && page.ActivityManager
+                && (game?.Organizer.PlayerId == viewer || page._model.Snapshot.IsOwner);
+            begin.IsEnabled = registering && page._model.CanAct && game!.Registered.Length >= 4 && remaining > 0;
+            start.IsVisible = !registering && !playing && page.ActivityManager;
+            start.IsEnabled = page._model.CanAct;
             start.Text = game?.Phase == ada.ctq.QV() ? L.LoungeGame_NewRound : L.LoungeGame_Open;
-            stop.IsVisible = (registering || playing) && gdo.ActivityManager;
-            stop.IsEnabled = gdo._model.CanAct;
+            stop.IsVisible = (registering || playing) && page.ActivityManager;
+            stop.IsEnabled = page._model.CanAct;
 
             var key = $"{game?.Id}{ada.ctq.Ii()}{game?.Phase}{ada.ctq.Ii()}{game?.Registered.Length}{ada.ctq.Ii()}{game?.Clues.Length}{ada.ctq.Ii()}{game?.LastResult?.Round}{ada.ctq.Ii()}{game?.LastResult?.Runoff}{ada.ctq.Ii()}{speaking}{ada.ctq.Ii()}{reveal}";
             if (key != layoutKey) {
                 layoutKey = key;
-                gdo.Dispatcher.Dispatch(gdp ??= new Action(RelayoutIfCurrent));
+                page.Dispatcher.Dispatch(update ??= new Action(RelayoutIfCurrent));
             }
         }
 
         internal void RelayoutIfCurrent() {
-            if (gdo._sheetGeneration == sheetGeneration)
-                gdo.RebuildSheet();
+            if (page._sheetGeneration == sheetGeneration)
+                page.SizeActivitySheet();
         }
 
         internal void OnClueTextChanged(object sender, TextChangedEventArgs e) {
-            gdo.RefreshSpyPanel();
+            page.RefreshActivities();
         }
 
         internal void ApplyCompactLayout() {
-            var compact = gdo.Height < 500d;
+            var compact = page.Height < 500d;
             Grid.SetColumnSpan(status, compact ? 1 : 2);
             Grid.SetColumn(timer, compact ? 1 : 0);
             Grid.SetRow(timer, compact ? 0 : 1);
-            var game = gdo._model.Snapshot?.Activities?.Spy;
+            var game = page._model.Snapshot?.Activities?.Spy;
             if (game is not null)
                 status.Text = compact
-                    ? CouncilSpyText.CompactStatus(game, gdo._model.Snapshot!.ViewerId)
-                    : CouncilSpyText.Status(game, gdo._model.Snapshot!.ViewerId);
+                    ? CouncilSpyText.CompactStatus(game, page._model.Snapshot!.ViewerId)
+                    : CouncilSpyText.Status(game, page._model.Snapshot!.ViewerId);
         }
     }
 
@@ -152,7 +152,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
         public SpyPanel panel;
 
         internal Task SelectAsync() {
-            return panel.gdo.SelectSpyPlayerAsync(index);
+            return panel.page.VoteSpyPlayerAsync(index);
         }
     }
 
@@ -197,14 +197,14 @@ public sealed partial class CouncilRoomPage : ContentPage {
             var surprise = page._model.Snapshot?.Activities?.Surprise;
             if (surprise is null)
                 return Task.CompletedTask;
-            return page.SubmitActivityAsync(new CouncilActivityEdit(ada.ctq.dQ(), ada.ctq.rl(), surprise.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
+            return page.ApplyActivityEditAsync(new CouncilActivityEdit(ada.ctq.dQ(), ada.ctq.rl(), surprise.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
         }
 
         internal Task LeaveAsync() {
             var surprise = page._model.Snapshot?.Activities?.Surprise;
             if (surprise is null)
                 return Task.CompletedTask;
-            return page.SubmitActivityAsync(new CouncilActivityEdit(ada.ctq.dQ(), ada.ctq.dR(), surprise.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
+            return page.ApplyActivityEditAsync(new CouncilActivityEdit(ada.ctq.dQ(), ada.ctq.dR(), surprise.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
         }
 
         internal Task ShowRulesAsync() {

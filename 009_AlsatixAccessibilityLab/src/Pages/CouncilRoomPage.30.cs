@@ -17,24 +17,24 @@ public sealed partial class CouncilRoomPage
             {
                 return Task.CompletedTask;
             }
-            return pg.SendAction(new CouncilActivityEdit(BombActivity, StopAction, bomb.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
+            return pg.ApplyActivityEditAsync(new CouncilActivityEdit(CouncilActivityCatalog.Bomb, CouncilActivityActions.Stop, bomb.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
         }
 
         /// <summary>Asks before leaving registration or withdrawing from play.</summary>
-        internal Task Leave() => pg.ChoiceAlert(LeaveAction, L.LoungeBombPanel_LeaveTitle, L.LoungeBombPanel_LeaveConfirm, L.LoungeBombPanel_Leave);
+        internal Task Leave() => pg.BrakeBombAsync(CouncilActivityActions.Leave, L.LoungeBombPanel_LeaveTitle, L.LoungeBombPanel_LeaveConfirm, L.LoungeBombPanel_Leave);
 
         /// <summary>Asks before closing registration and starting play.</summary>
-        internal Task Begin() => pg.ChoiceAlert(BeginAction, L.LoungeBombPanel_BeginTitle, L.LoungeBombPanel_BeginConfirm, L.LoungeBombPanel_Begin);
+        internal Task Begin() => pg.BrakeBombAsync(CouncilActivityActions.Begin, L.LoungeBombPanel_BeginTitle, L.LoungeBombPanel_BeginConfirm, L.LoungeBombPanel_Begin);
 
         /// <summary>Opens registration and joins it once it is visible.</summary>
         internal Task Join()
         {
             autoJoin = true;
-            return pg.SendAction(new CouncilActivityEdit(BombActivity, StartAction, null, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
+            return pg.ApplyActivityEditAsync(new CouncilActivityEdit(CouncilActivityCatalog.Bomb, CouncilActivityActions.Start, null, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
         }
 
         /// <summary>Asks before cancelling the registration.</summary>
-        internal Task Cancel() => pg.ChoiceAlert(CancelAction, L.LoungeBombPanel_CancelTitle, L.LoungeBombPanel_CancelConfirm, L.LoungeBombPanel_Cancel);
+        internal Task Cancel() => pg.BrakeBombAsync(CouncilActivityActions.Cancel, L.LoungeBombPanel_CancelTitle, L.LoungeBombPanel_CancelConfirm, L.LoungeBombPanel_Cancel);
 
         /// <summary>Shows the game rules.</summary>
         internal Task Rules() => pg.DisplayAlertAsync(L.LoungeBombPanel_RyvoRules, L.LoungeBombPanel_RulesJoin + L.LoungeBombPanel_RulesFuse + L.LoungeBombPanel_RulesPass + L.LoungeBombPanel_RulesLeave + L.LoungeBombPanel_RulesInput, L.LoungeBombPanel_Understood);
@@ -44,9 +44,9 @@ public sealed partial class CouncilRoomPage
         {
             CouncilBomb? bomb = activities.Bomb;
             Guid viewer = pg._model.Snapshot.ViewerId;
-            DateTimeOffset now = pg.ServerNow(activities);
-            bool inRegistration = bomb?.Phase == CouncilBombPhase.Registration;
-            bool playing = bomb?.Phase == CouncilBombPhase.Active;
+            DateTimeOffset now = pg.EstimatedServerNow(activities);
+            bool inRegistration = bomb?.Phase == BombTable.Registration;
+            bool playing = bomb?.Phase == BombTable.Live;
             CouncilBombPlayer? viewerPlayer = bomb?.Players.FirstOrDefault(p => p.PlayerId == viewer);
             bool viewerHolds = playing && bomb?.Holder == viewer;
 
@@ -62,27 +62,27 @@ public sealed partial class CouncilRoomPage
                     : L.LoungeBombPanel_HiddenFuse;
 
             artwork.IsVisible = !playing || pg.Height >= 500;
-            string newArt = bomb?.Outcome == 1 ? CouncilBombEmoji.Safe : CouncilBombEmoji.Bomb;
+            string newArt = bomb?.Outcome == BombStatus.Draw ? CouncilBombEmoji.Safe : CouncilBombEmoji.Bomb;
             if (art != newArt) { art = newArt; artwork.Source = newArt; }
-            string mood = bomb?.Outcome == 1 ? CouncilBombEmoji.SafeArt : playing ? (viewerHolds ? CouncilBombEmoji.HoldingArt : CouncilBombEmoji.HeldArt) : CouncilBombEmoji.Hands;
+            string mood = bomb?.Outcome == BombStatus.Draw ? CouncilBombEmoji.SafeArt : playing ? (viewerHolds ? CouncilBombEmoji.HoldingArt : CouncilBombEmoji.HeldArt) : CouncilBombEmoji.Hands;
 
             if (scene != mood)
             {
                 bool first = scene == null;
                 scene = mood;
-                artwork.AbortAnimation(L.CouncilRoom_Section);
+                artwork.AbortAnimation(BombArtAnimation);
                 artwork.Scale = 1; artwork.Rotation = 0;
                 if (!CelebrationMotion.Reduced)
                 {
                     if (mood == CouncilBombEmoji.SafeArt && !first)
                         new Animation(x => artwork.Scale = x, .3, 1, Easing.SpringOut)
-                            .Commit(artwork, L.CouncilRoom_Section, 16, 520, finished: (_, _) => artwork.Scale = 1);
+                            .Commit(artwork, BombArtAnimation, 16, 520, finished: (_, _) => artwork.Scale = 1);
                     else if (mood == CouncilBombEmoji.HoldingArt || mood == CouncilBombEmoji.HeldArt)
                     {
                         bool held = mood == CouncilBombEmoji.HoldingArt;
                         new Animation(x => { artwork.Scale = 1 + (held ? .08 : .04) * Math.Sin(x * Math.PI); if (held) artwork.Rotation = 5 * Math.Sin(x * Math.PI * 4); },
                             0, 1)
-                            .Commit(artwork, L.CouncilRoom_Section, 16, 1000, finished: (_, _) => { artwork.Scale = 1; artwork.Rotation = 0; }, repeat: () => scene == mood && pg._sheet != null && pg._sheetGeneration == generation);
+                            .Commit(artwork, BombArtAnimation, 16, 1000, finished: (_, _) => { artwork.Scale = 1; artwork.Rotation = 0; }, repeat: () => scene == mood && pg._sheet != null && pg._sheetGeneration == generation);
                     }
                 }
             }
@@ -90,7 +90,7 @@ public sealed partial class CouncilRoomPage
             hint.Text = playing ? (viewerHolds ? L.LoungeBombPanel_HoldingHint : L.LoungeBombPanel_WaitingHint) : L.CouncilStaging_Follow;
             targets.IsVisible = bomb != null && !inRegistration;
 
-            result.IsVisible = bomb?.Phase == CouncilBombPhase.Ended;
+            result.IsVisible = bomb?.Phase == BombTable.Finished;
             if (result.IsVisible)
             {
                 resultText.Text = CouncilBombText.Status(bomb, viewer);
@@ -118,19 +118,19 @@ public sealed partial class CouncilRoomPage
                 if (player is not null)
                 {
                     string plan = player.Active ? player.PlayerId == bomb!.Loser ? L.LoungeBombPanel_Lost : player.PlayerId == bomb!.Holder ? L.LoungeBombPanel_Holder : L.LoungeBombPanel_Seat(player.Seat + 1) : L.LoungeBombPanel_Left;
-                    buttons[index].Text = player.Name + L.Words.Colon + (viewerHolds && player.Active && player.PlayerId != viewer ? L.LoungeBombPanel_PassTo : plan);
+                    buttons[index].Text = player.Name + UiText.LabelSeparator + (viewerHolds && player.Active && player.PlayerId != viewer ? L.LoungeBombPanel_PassTo : plan);
                     bool self = playing && player.PlayerId == bomb!.Holder;
                     buttons[index].BorderWidth = self ? 3 : 1;
                     if (self)
                     {
-                        buttons[index].SetAppThemeColor(Button.BorderColorProperty, Microsoft.Maui.Graphics.Color.FromArgb(HeldBorderLight), Microsoft.Maui.Graphics.Color.FromArgb(HeldBorderDark));
+                        buttons[index].SetAppThemeColor(Button.BorderColorProperty, Microsoft.Maui.Graphics.Color.FromArgb(AppColorPalette.AccentBorder), Microsoft.Maui.Graphics.Color.FromArgb(AppColorPalette.AccentDarkBorder));
                     }
                     else
                     {
                         buttons[index].SetAppThemeColor(Button.BorderColorProperty, GameStyle.Teal, GameStyle.DarkAction);
                     }
                     buttons[index].Opacity = player.Active ? 1 : .55;
-                    SemanticProperties.SetDescription(buttons[index], player.Name + L.LoungeBombPanel_Status + plan);
+                    SemanticProperties.SetDescription(buttons[index], player.Name + L.Common_ClauseSeparator + plan);
                     SemanticProperties.SetHint(
                         buttons[index],
                         viewerHolds && player.Active && player.PlayerId != viewer
@@ -139,7 +139,7 @@ public sealed partial class CouncilRoomPage
                 }
             }
             registration.IsVisible = inRegistration;
-            registration.Text = bomb is { Registered.Length: > 0 } b ? string.Join(L.Words.ListSeparator, b.Registered.Select((p, index) => (index + 1) + L.Words.Colon + p.Name)) : L.LoungeBombPanel_Waiting;
+            registration.Text = bomb is { Registered.Length: > 0 } b ? string.Join(UiText.ListSeparator, b.Registered.Select((p, index) => (index + 1) + UiText.LabelSeparator + p.Name)) : L.LoungeBombPanel_Waiting;
             bool alreadyRegistered = bomb?.Registered.Any(p => p.PlayerId == viewer) == true;
             CouncilMember? seatRef = pg._model.Snapshot.Members.FirstOrDefault(m => m.PlayerId == viewer);
             join.IsVisible = inRegistration && !alreadyRegistered;
@@ -164,14 +164,14 @@ public sealed partial class CouncilRoomPage
             begin.IsEnabled = pg._model.CanAct && bomb?.Registered.Length >= 2 && registrationRemaining > 0;
             start.IsVisible = !inRegistration && !playing && pg.ActivityManager;
             start.IsEnabled = pg._model.CanAct;
-            start.Text = bomb?.Phase == CouncilBombPhase.Ended ? L.LoungeGame_NewRound : L.LoungeGame_Open;
+            start.Text = bomb?.Phase == BombTable.Finished ? L.LoungeGame_NewRound : L.LoungeGame_Open;
             stop.IsVisible = (inRegistration || playing) && pg.ActivityManager;
             stop.IsEnabled = pg._model.CanAct;
             pg._activityNavigation?.Refresh();
 
             {
                 string key = bomb?.Id + "|" + bomb?.Step + "|" + bomb?.Registered.Length + "|" + viewerHolds;
-                if (key != layoutKey) { layoutKey = key; pg.Dispatcher.Dispatch(() => { if (pg._sheetGeneration == generation) pg.Normalize(); }); }
+                if (key != layoutKey) { layoutKey = key; pg.Dispatcher.Dispatch(() => { if (pg._sheetGeneration == generation) pg.SizeActivitySheet(); }); }
             }
         }
 
@@ -183,17 +183,17 @@ public sealed partial class CouncilRoomPage
             Grid.SetColumn(timer, shortHeight ? 1 : 0);
             Grid.SetRow(timer, shortHeight ? 0 : 1);
             status.Text = CouncilBombText.Status(pg._model.Snapshot?.Activities?.Bomb, pg._model.Snapshot.ViewerId, shortHeight);
-            artwork.IsVisible = pg._model.Snapshot?.Activities?.Bomb?.Phase != CouncilBombPhase.Active || !shortHeight;
+            artwork.IsVisible = pg._model.Snapshot?.Activities?.Bomb?.Phase != BombTable.Live || !shortHeight;
         }
 
         /// <summary>Closes the panel.</summary>
-        internal void Close() => pg.HideSheet(true);
+        internal void Close() => pg.CloseSheet(true);
     }
 
     /// <summary>Closes the sheet and opens the room invitation.</summary>
     private async Task ShowInvitation(CouncilSnapshot s)
     {
-        HideSheet(true);
+        CloseSheet(true);
         await Navigation.PushAsync(new CouncilInvitationPage(_id, s.Room.Name));
     }
 
@@ -204,12 +204,12 @@ public sealed partial class CouncilRoomPage
             VerticalStackLayout stack = new() { Spacing = 10 };
             foreach (CouncilMember m in s.RegisteredMembers ?? [])
             {
-                stack.Add(AccessibilityLab.Controls.GameStyle.Label(m.Name + (m.Role == CouncilRole.Owner ? L.Words.Colon + L.LoungeRoom_OwnerLabel : m.IsDeputy ? L.Words.Colon + L.LoungeDisplay_Deputy : m.Role == CouncilRole.Moderator ? L.Words.Colon + L.LoungeDisplay_Moderator : string.Empty), 17, isSection: true));
-                if (m.PlayerId != s.ViewerId && m.PlayerId != s.Room.OwnerId && CanModerate(s, m))
-                    stack.Add(AccessibilityLab.Controls.CouncilVisual.A(L.LoungeCommunity_RemoveNamed(m.Name), "css:" + m.PlayerId, () => MemberAction(m), false, false));
+                stack.Add(AccessibilityLab.Controls.GameStyle.Label(m.Name + (m.Role == CouncilRole.Owner ? UiText.LabelSeparator + L.LoungeRoom_OwnerLabel : m.IsDeputy ? UiText.LabelSeparator + L.LoungeDisplay_Deputy : m.Role == CouncilRole.Moderator ? UiText.LabelSeparator + L.LoungeDisplay_Moderator : string.Empty), 17, bold: true));
+                if (m.PlayerId != s.ViewerId && m.PlayerId != s.Room.OwnerId && CanManage(s, m))
+                    stack.Add(AccessibilityLab.Controls.CouncilVisual.Button(L.LoungeCommunity_RemoveNamed(m.Name), "css:" + m.PlayerId, new MemberRemovalScope { member = m, owner = new bdz { gge = this } }.RemoveAsync, false, false));
             }
             if ((s.RegisteredMembers?.Length ?? 0) == 0) stack.Add(AccessibilityLab.Controls.GameStyle.Label(L.LoungeCommunity_NoMembers, 17));
-            SheetAdd(L.LoungeCommunity_Members, stack, null, null, null);
+            Sheet(L.LoungeCommunity_Members, stack, null, null, null);
         }
         return Task.CompletedTask;
     }
@@ -224,7 +224,7 @@ public sealed partial class CouncilRoomPage
                 stack.Add(AccessibilityLab.Controls.GameStyle.Label(CouncilPanelText.AuditEntry(a), 15));
             }
             if ((s.Audit?.Length ?? 0) == 0) stack.Add(AccessibilityLab.Controls.GameStyle.Label(L.LoungeCommunity_NoAudit, 17));
-            SheetAdd(L.LoungeCommunity_Audit, stack, null, null, null);
+            Sheet(L.LoungeCommunity_Audit, stack, null, null, null);
         }
         return Task.CompletedTask;
     }

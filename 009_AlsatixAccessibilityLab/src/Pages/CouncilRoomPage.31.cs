@@ -2,8 +2,8 @@ using System.Net.Http.Json;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Media;
 using Alsatix.Contracts;
+using Alsatix.Presentation;
 using Alsatix.Localization;
-using Alsatix.Matchmaking.Presentation;
 using Alsatix.RaceGames;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -22,8 +22,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 return;
             }
-            await owner.gge.A(CouncilAction.RemoveMember, new Guid?(member.PlayerId), null, null, null, null, 1, null);
-            owner.gge.a(true);
+            await owner.gge.PerformAsync(CouncilAction.RemoveMember, new Guid?(member.PlayerId), null, null, null, null, 1, null);
+            owner.gge.CloseSheet(true);
         }
 
         public CouncilMember member;
@@ -44,13 +44,13 @@ public sealed partial class CouncilRoomPage : ContentPage
             summary.Text = L.LoungeCooperation_Summary(
                 cooperation.Points, cooperation.Contributors,
                 cooperation.Contribution, 2000L);
-            goals.A(cooperation.Goals);
+            goals.Sync(cooperation.Goals);
             trophies.Text = cooperation.TrophyCount == 0L
                 ? L.LoungeCooperation_First
                 : L.LoungeCooperation_Trophies(
                       cooperation.TrophyCount) + string.Join(Environment.NewLine,
                   cooperation.Trophies.Select((CouncilTrophy trophy) =>
-                      L.LoungeCooperation_TrophyEntry(trophy.OccurredAt, trophy.ActivityId)));
+                      L.LoungeCooperation_TrophyEntry(trophy.Week, trophy.Name)));
         }
 
         public VerticalStackLayout panel;
@@ -64,6 +64,8 @@ public sealed partial class CouncilRoomPage : ContentPage
 
     private sealed partial class bdz
     {
+        public CouncilRoomPage gge;
+
         internal async Task RecallInvitationAsync()
         {
             bool confirmed = await ((Page)gge).DisplayAlertAsync(
@@ -74,8 +76,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 return;
             }
-            await gge.A(CouncilAction.CancelInvitation, null, null, null, null, null, 1, null);
-            gge.a(true);
+            await gge.PerformAsync(CouncilAction.RecallMembers, null, null, null, null, null, 1, null);
+            gge.CloseSheet(true);
         }
 
         internal async Task ClearArchiveAsync()
@@ -88,8 +90,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 return;
             }
-            await gge.A(CouncilAction.ClearArchive, null, null, null, null, null, 1, null);
-            gge.a(true);
+            await gge.PerformAsync(CouncilAction.ClearChat, null, null, null, null, null, 1, null);
+            gge.CloseSheet(true);
         }
     }
 
@@ -102,9 +104,9 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 return Task.CompletedTask;
             }
-            return this.page.A(new CouncilActivityEdit(
-                CouncilLiveActivitySayeret.Ryvo,
-                CouncilCrocodileOperation.Join,
+            return this.page.ApplyActivityEditAsync(new CouncilActivityEdit(
+                CouncilActivityCatalog.Crocodile,
+                CouncilActivityActions.Join,
                 crocodile.Id,
                 null, null, null, null, 180, false, 0, null, null,
                 null, null, null, null));
@@ -112,7 +114,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task LeaveAsync()
         {
-            return this.page.a(CouncilCrocodileOperation.Leave,
+            return this.page.CutCrocodileAsync(CouncilActivityActions.Leave,
                 L.LoungeCrocodilePanel_LeaveTitle,
                 L.LoungeCrocodilePanel_LeaveConfirm,
                 L.LoungeCrocodilePanel_Leave);
@@ -120,7 +122,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task BeginAsync()
         {
-            return this.page.a(CouncilCrocodileOperation.Begin,
+            return this.page.CutCrocodileAsync(CouncilActivityActions.Begin,
                 L.LoungeCrocodilePanel_BeginTitle,
                 L.LoungeCrocodilePanel_BeginConfirm,
                 L.LoungeCrocodilePanel_Begin);
@@ -129,16 +131,16 @@ public sealed partial class CouncilRoomPage : ContentPage
         internal Task CreateAsync()
         {
             this.autoJoin = true;
-            return this.page.A(new CouncilActivityEdit(
-                CouncilLiveActivitySayeret.Ryvo,
-                CouncilCrocodileOperation.Create,
+            return this.page.ApplyActivityEditAsync(new CouncilActivityEdit(
+                CouncilActivityCatalog.Crocodile,
+                CouncilActivityActions.Create,
                 null, null, null, null, null, 180, false, 0, null, null,
                 null, null, null, null));
         }
 
         internal Task CancelAsync()
         {
-            return this.page.a(CouncilCrocodileOperation.Cancel,
+            return this.page.CutCrocodileAsync(CouncilActivityActions.Cancel,
                 L.LoungeCrocodilePanel_CancelTitle,
                 L.LoungeCrocodilePanel_CancelConfirm,
                 L.LoungeCrocodilePanel_Cancel);

@@ -35,15 +35,15 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return;
         }
-        _answeredInvite = CouncilRoomPage.A(invite);
-        aB();
+        _answeredInvite = GuessKey(invite);
+        HideInviteCard();
         ModalAccessibilityScope.A(accept ? _microphone : _listen);
-        if (!await j())
+        if (!await WaitUntilReadyAsync())
         {
             return;
         }
         var note = today ? ada.ctq.Ua() : null;
-        var result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), Alsatix.Contracts.CouncilAction.SeatInvitation, _id,
+        var result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), Alsatix.Contracts.CouncilAction.AnswerSeatInvite, _id,
             null, null, accept, null, note, 1, null,
             null, null, null, null,
             null, null, null, null,
@@ -61,15 +61,15 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             var match = new bei();
             var crocodile = activities.Crocodile;
-            match.viewer = ggz._model.Snapshot.ViewerId;
-            var now = ggz.A(activities);
+            match.viewer = page._model.Snapshot.ViewerId;
+            var now = page.EstimatedServerNow(activities);
             var registering = crocodile?.Phase == ada.ctq.dr();
             var playing = crocodile?.Phase == ada.ctq.DS();
             var secondsLeft = crocodile?.EndsAt is { } endsAt
                 ? Math.Max(0, (int)Math.Ceiling((endsAt - now).TotalSeconds))
                 : 0;
             var self = crocodile?.Players.FirstOrDefault(match.A);
-            status.Text = CouncilCrocodileText.Status(crocodile, match.viewer, ggz.Height < 500);
+            status.Text = CouncilCrocodileText.Status(crocodile, match.viewer, page.Height < 500);
             SemanticProperties.SetDescription(status, CouncilCrocodileText.Status(crocodile, match.viewer, false));
             timer.IsVisible = registering | playing;
             timer.Text = registering ? L.LoungeCrocodilePanel_RegistrationTime(secondsLeft / MessageStep, secondsLeft % MessageStep)
@@ -122,11 +122,11 @@ public sealed partial class CouncilRoomPage : ContentPage
                 {
                     if (mv.Result == ada.ctq.tz())
                     {
-                        CouncilRoomPage.A(jaw);
+                        _ = CouncilRoomPage.ShakeAsync(jaw);
                     }
                     else if (mv.Tooth is int tooth && tooth < teeth.Length)
                     {
-                        CouncilRoomPage.a(teeth[tooth]);
+                        _ = CouncilRoomPage.PulseToothAsync(teeth[tooth]);
                     }
                 }
             }
@@ -152,8 +152,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             }
             var registered = crocodile?.Registered.Any(match.A) == true;
             join.IsVisible = registering && !registered;
-            join.IsEnabled = ggz._model.CanAct && crocodile?.Registered.Length < 4 && secondsLeft > 0
-                && ggz._model.Snapshot.Members.FirstOrDefault(match.A) is { Muted: false };
+            join.IsEnabled = page._model.CanAct && crocodile?.Registered.Length < 4 && secondsLeft > 0
+                && page._model.Snapshot.Members.FirstOrDefault(match.A) is { Muted: false };
             if (autoJoin && registering)
             {
                 autoJoin = false;
@@ -163,46 +163,46 @@ public sealed partial class CouncilRoomPage : ContentPage
                 }
             }
             leave.IsVisible = (registering & registered) || (playing && (self?.Active ?? false));
-            leave.IsEnabled = ggz._model.CanAct;
+            leave.IsEnabled = page._model.CanAct;
             leave.Text = playing ? L.LoungeCrocodilePanel_Withdraw : L.LoungeCrocodilePanel_CancelRegistration;
-            begin.IsVisible = registering && ggz.ActivityManager && (crocodile?.Organizer.PlayerId == match.viewer
-                || ggz._model.Snapshot.IsOwner);
-            begin.IsEnabled = ggz._model.CanAct && crocodile?.Registered.Length > 0 && secondsLeft > 0;
-            start.IsVisible = !registering && !playing && ggz.ActivityManager;
-            start.IsEnabled = ggz._model.CanAct;
+            begin.IsVisible = registering && page.ActivityManager && (crocodile?.Organizer.PlayerId == match.viewer
+                || page._model.Snapshot.IsOwner);
+            begin.IsEnabled = page._model.CanAct && crocodile?.Registered.Length > 0 && secondsLeft > 0;
+            start.IsVisible = !registering && !playing && page.ActivityManager;
+            start.IsEnabled = page._model.CanAct;
             start.Text = crocodile?.Phase == ada.ctq.QV()
                 ? L.LoungeGame_NewRound
                 : L.LoungeGame_Open;
-            stop.IsVisible = (registering | playing) && ggz.ActivityManager;
-            stop.IsEnabled = ggz._model.CanAct;
-            ggz._activityNavigation?.Refresh();
+            stop.IsVisible = (registering | playing) && page.ActivityManager;
+            stop.IsEnabled = page._model.CanAct;
+            page._activityNavigation?.Refresh();
             var key = $"{crocodile?.Id}{ada.ctq.Ii()}{crocodile?.Phase}{ada.ctq.Ii()}{crocodile?.Registered.Length}{ada.ctq.Ii()}{crocodile?.LastMove?.Result}{ada.ctq.Ii()}{crocodile?.Step}";
             if (key != layoutKey)
             {
                 layoutKey = key;
-                ggz.Dispatcher.Dispatch(gha ??= D);
+                page.Dispatcher.Dispatch(update ??= D);
             }
         }
 
         internal void D()
         {
-            if (ggz._sheetGeneration == generation)
+            if (page._sheetGeneration == generation)
             {
-                ggz.N();
+                page.SizeActivitySheet();
             }
         }
 
         internal void d()
         {
-            var compact = ggz.Height < 500;
+            var compact = page.Height < 500;
             Grid.SetColumnSpan(status, compact ? 1 : 2);
             Grid.SetColumn(timer, compact ? 1 : 0);
             Grid.SetRow(timer, compact ? 0 : 1);
-            status.Text = CouncilCrocodileText.Status(ggz._model.Snapshot?.Activities?.Crocodile,
-                ggz._model.Snapshot.ViewerId, compact);
+            status.Text = CouncilCrocodileText.Status(page._model.Snapshot?.Activities?.Crocodile,
+                page._model.Snapshot.ViewerId, compact);
         }
 
-        internal void E() => ggz.a(true);
+        internal void E() => page.CloseSheet(true);
     }
 
     private sealed class beh
@@ -211,7 +211,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         public Button cell;
         public CouncilRoomPage.beg ghb;
 
-        internal Task A() => ghb.ggz.a(index);
+        internal Task A() => ghb.page.PressCrocodileToothAsync(index);
 
         internal void A(object sender, EventArgs e)
         {
@@ -264,9 +264,9 @@ public sealed partial class CouncilRoomPage : ContentPage
         public CouncilRoomPage.bek ghd;
         public Func<Task> ghe;
 
-        internal bool A() => CouncilRoomPage.A(ghe ??= new Func<Task>(a));
+        internal bool A() => CouncilRoomPage.Queue(ghe ??= new Func<Task>(a));
 
-        internal Task a() => ghd.ghc.A(ghd.member, item, ghd.origin);
+        internal Task a() => ghd.ghc.RunMemberActionAsync(ghd.member, item, ghd.origin);
     }
 
     private sealed class bem
@@ -289,9 +289,9 @@ public sealed partial class CouncilRoomPage : ContentPage
         public CouncilRoomPage.bem ghg;
         public Func<Task> ghh;
 
-        internal bool A() => CouncilRoomPage.A(ghh ??= new Func<Task>(a));
+        internal bool A() => CouncilRoomPage.Queue(ghh ??= new Func<Task>(a));
 
-        internal Task a() => ghg.ghf.A(ghg.seat, item);
+        internal Task a() => ghg.ghf.ApplySeatActionAsync(ghg.seat, item);
     }
 
     private sealed class beo
@@ -315,8 +315,8 @@ public sealed partial class CouncilRoomPage : ContentPage
         public CouncilRoomPage.beo ghj;
         public Func<Task> ghk;
 
-        internal bool A() => CouncilRoomPage.A(ghk ??= new Func<Task>(a));
+        internal bool A() => CouncilRoomPage.Queue(ghk ??= new Func<Task>(a));
 
-        internal Task a() => ghj.ghi.A(ghj.message, item, ghj.origin);
+        internal Task a() => ghj.ghi.RunMessageActionAsync(ghj.message, item, ghj.origin);
     }
 }

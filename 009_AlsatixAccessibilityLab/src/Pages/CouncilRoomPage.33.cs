@@ -1,5 +1,6 @@
 using Microsoft.Maui.Accessibility;
 using Alsatix.Contracts;
+using Alsatix.Presentation;
 using Alsatix.Localization;
 using Alsatix.Presentation.ViewModels;
 
@@ -37,19 +38,19 @@ public sealed partial class CouncilRoomPage : ContentPage
         var viewer = _model.Snapshot!.ViewerId;
         if (
             !_model.CanAct
-            || fruit.Phase != CouncilActivityStatus.Running
+            || fruit.Phase != CouncilActivityPhases.Running
             || item.Removed
-            || fruit.EndsAt <= EffectiveNow(_model.Snapshot.Activities)
+            || fruit.EndsAt <= EstimatedServerNow(_model.Snapshot.Activities)
             || (fruit.Host.PlayerId != viewer && fruit.Chooser != viewer)
         )
         {
-            SemanticScreenReader.Default.Announce(CouncilFruitText.Item(fruit, item) + L.Settings_Separator + CouncilFruitText.Status(fruit, viewer, false));
+            SemanticScreenReader.Default.Announce(CouncilFruitText.Item(fruit, item) + L.Common_ClauseSeparator + CouncilFruitText.Status(fruit, viewer, false));
             return;
         }
 
         if (fruit.Host.PlayerId != viewer)
         {
-            await Act(new CouncilActivityEdit("fruit-request-open", "fruit-request-open", fruit.Id, Proposed: index, Step: fruit.Step), null);
+            await ApplyActivityEditAsync(new CouncilActivityEdit("fruit-request-open", "fruit-request-open", fruit.Id, Choice: index, Step: fruit.Step), null);
             return;
         }
 
@@ -74,7 +75,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             return;
         }
 
-        await Act(new CouncilActivityEdit("fruit-open", "fruit-open", fruit.Id, Proposed: index, Step: fruit.Step), null);
+        await ApplyActivityEditAsync(new CouncilActivityEdit("fruit-open", "fruit-open", fruit.Id, Choice: index, Step: fruit.Step), null);
     }
 
     async Task ChooseSurpriseAsync(int index)
@@ -95,13 +96,13 @@ public sealed partial class CouncilRoomPage : ContentPage
         var viewer = _model.Snapshot!.ViewerId;
         bool host = surprise.Host.PlayerId == viewer;
         if (!_model.CanAct
-            || surprise.Phase != CouncilActivityStatus.Running
+            || surprise.Phase != CouncilActivityPhases.Running
             || item.Opened
-            || surprise.EndsAt <= EffectiveNow(activities)
+            || surprise.EndsAt <= EstimatedServerNow(activities)
             || surprise.Current is null
             || (!host && surprise.Current.PlayerId != viewer))
         {
-            SemanticScreenReader.Default.Announce(CouncilSurpriseText.Box(item) + L.Settings_Separator + CouncilSurpriseText.Status(surprise, viewer));
+            SemanticScreenReader.Default.Announce(CouncilSurpriseText.Box(item) + L.Common_ClauseSeparator + CouncilSurpriseText.Status(surprise, viewer));
             return;
         }
 
@@ -123,13 +124,13 @@ public sealed partial class CouncilRoomPage : ContentPage
             return;
         }
 
-        await Act(new CouncilActivityEdit("surprise-choice", host ? "surprise-open" : "surprise-choice", surprise.Id, Proposed: index, Step: surprise.Step), null);
+        await ApplyActivityEditAsync(new CouncilActivityEdit("surprise-choice", host ? "surprise-open" : "surprise-choice", surprise.Id, Choice: index, Step: surprise.Step), null);
     }
 
     async Task StopDiceAsync()
     {
         CouncilDice? dice = _model.Snapshot?.Activities?.Dice;
-        if (dice is null || dice.Phase != CouncilActivityStatus.Running || !_model.CanAct || !ActivityManager)
+        if (dice is null || dice.Phase != CouncilActivityPhases.Running || !_model.CanAct || !ActivityManager)
         {
             return;
         }
@@ -147,7 +148,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             return;
         }
 
-        await Act(new CouncilActivityEdit("dice-stop", "dice-stop", dice.Id, dice.Revision), SendDiceStopAsync);
+        await ApplyActivityEditAsync(new CouncilActivityEdit("dice-stop", "dice-stop", dice.Id, dice.Revision), RefreshAsync);
     }
 
     async Task BrakeBombAsync(string action, string title, string text, string accept)
@@ -169,7 +170,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             return;
         }
 
-        await Act(new CouncilActivityEdit("bomb-edit", action, bomb.Id, bomb.Revision, Step: bomb.Step), null);
+        await ApplyActivityEditAsync(new CouncilActivityEdit("bomb-edit", action, bomb.Id, bomb.Revision, Step: bomb.Step), null);
     }
 
     async Task CutCrocodileAsync(string action, string title, string text, string accept)
@@ -191,6 +192,6 @@ public sealed partial class CouncilRoomPage : ContentPage
             return;
         }
 
-        await Act(new CouncilActivityEdit("crocodile-cut", action, crocodile.Id, crocodile.Revision, Step: crocodile.Step), null);
+        await ApplyActivityEditAsync(new CouncilActivityEdit("crocodile-cut", action, crocodile.Id, crocodile.Revision, Step: crocodile.Step), null);
     }
 }

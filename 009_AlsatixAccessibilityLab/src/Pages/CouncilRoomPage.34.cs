@@ -24,7 +24,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         int generation = _sheetGeneration;
         Guid viewerId = _model.Snapshot.ViewerId;
-        if(CouncilRoomPage.A(action, fruit.Phase) &&
+        if(RequiresConfirmation(action, fruit.Phase) &&
            (!(await DisplayAlertAsync(title,
                                       text,
                                       accept,
@@ -33,9 +33,9 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return;
         }
-        await A(new CouncilActivityEdit(ActivityKind: CouncilKind.Fruit,
+        await ApplyActivityEditAsync(new CouncilActivityEdit(Kind: CouncilActivityCatalog.Fruit,
                                         Action: action,
-                                        ActivityId: fruit.Id,
+                                        Id: fruit.Id,
                                         Revision: fruit.Revision,
                                         Step: fruit.Step));
     }
@@ -49,7 +49,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         int generation = _sheetGeneration;
         Guid viewerId = _model.Snapshot.ViewerId;
-        if(CouncilRoomPage.A(action, guess.Phase) &&
+        if(RequiresConfirmation(action, guess.Phase) &&
            (!(await DisplayAlertAsync(title,
                                       text,
                                       accept,
@@ -58,9 +58,9 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return;
         }
-        await A(new CouncilActivityEdit(ActivityKind: CouncilKind.Guess,
+        await ApplyActivityEditAsync(new CouncilActivityEdit(Kind: CouncilActivityCatalog.Guess,
                                         Action: action,
-                                        ActivityId: guess.Id,
+                                        Id: guess.Id,
                                         Revision: guess.Revision,
                                         Step: guess.Step));
     }
@@ -74,7 +74,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         int generation = _sheetGeneration;
         Guid viewerId = _model.Snapshot.ViewerId;
-        if(CouncilRoomPage.A(action, spy.Phase) &&
+        if(RequiresConfirmation(action, spy.Phase) &&
            (!(await DisplayAlertAsync(title,
                                       text,
                                       accept,
@@ -83,9 +83,9 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return;
         }
-        await A(new CouncilActivityEdit(ActivityKind: CouncilKind.Spy,
+        await ApplyActivityEditAsync(new CouncilActivityEdit(Kind: CouncilActivityCatalog.Spy,
                                         Action: action,
-                                        ActivityId: spy.Id,
+                                        Id: spy.Id,
                                         Revision: spy.Revision));
     }
 
@@ -98,7 +98,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         int generation = _sheetGeneration;
         Guid viewerId = _model.Snapshot.ViewerId;
-        if(CouncilRoomPage.A(action, ticTacToe.Phase) &&
+        if(RequiresConfirmation(action, ticTacToe.Phase) &&
            (!(await DisplayAlertAsync(title,
                                       text,
                                       accept,
@@ -107,16 +107,16 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return;
         }
-        await A(new CouncilActivityEdit(ActivityKind: CouncilKind.TicTacToe,
+        await ApplyActivityEditAsync(new CouncilActivityEdit(Kind: CouncilActivityCatalog.TicTacToe,
                                         Action: action,
-                                        ActivityId: ticTacToe.Id,
+                                        Id: ticTacToe.Id,
                                         Revision: ticTacToe.Revision));
     }
 
     /// <summary>Deletes a comment and announces the removal.</summary>
     private async Task DeleteCommentAsync(CouncilMessage message)
     {
-        CouncilResult res = await A(CouncilAction.CouncilCommentDelete,
+        CouncilResult res = await PerformAsync(CouncilAction.DeleteMessage,
                                     null,
                                     null,
                                     null,
@@ -127,7 +127,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return;
         }
-        a(message.Sequence);
+        RemoveMessage(message.Sequence);
         SemanticScreenReader.Default.Announce(L.LoungePeople_CommentDeleted);
     }
 
@@ -144,27 +144,27 @@ public sealed partial class CouncilRoomPage : ContentPage
         try
         {
             long restorePrice = CouncilLifecyclePolicy.RestorePrice(snapshot.Room.Tier);
-            if(!(await CouncilLifecycleDialogs.A(this,
+            if(!(await CouncilLifecycleDialogs.Confirm(this,
                                                  snapshot.Room.Name,
                                                  snapshot.Room.Number,
                                                  restorePrice)))
             {
                 return;
             }
-            CouncilCommand command = CouncilLifecycleDialogs.A(CouncilAction.CouncilDelete,
+            CouncilCommand command = CouncilLifecycleDialogs.Command(CouncilAction.DeleteRoom,
                                                                _id,
                                                                snapshot.Room.Number,
                                                                snapshot.Room.Version,
                                                                restorePrice);
             CouncilResult res = await _model.PerformAsync(command,
-                                                          requireMirror: false,
-                                                          announceEach: false,
-                                                          outOfCore: true);
+                                                          false,
+                                                          false,
+                                                          true);
             if(res == null || !res.Success)
             {
                 return;
             }
-            await ac();
+            await RefreshAfterCommandAsync();
         }
         finally
         {

@@ -45,7 +45,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
             if (_entryVoice is { } entryVoice)
             {
-                _voice.RestoreEntry(_id, entryVoice.Item1, entryVoice.Item2);
+                _voice.OfferTicket(_id, entryVoice.Item1, entryVoice.Item2);
                 _entryVoice = null;
             }
 
@@ -53,17 +53,16 @@ public sealed partial class CouncilRoomPage : ContentPage
             _voice.Changed += OnVoiceChanged;
 
             await _voice.JoinAsync(_id);
-            SetVoiceAttempted(true);
             OnVoiceChanged();
             if (_voice.Joined && _visible)
             {
-                BatteryAdvice.Show(this);
+                _ = BatteryAdvice.MaybeShow(this);
             }
             else if (!_voice.Joined && _voice.JoinFailureRetryable && _visible && !_leaving && !_sessionStopped
                 && _listenIntent.RetryAfterFailure())
             {
-                DeviceDiagnostics.Log(ada.ctq.Qa(), ada.ctq.Ub(), _id.ToString(ada.ctq.Bj()));
-                Dispatcher.DispatchDelayed(TimeSpan.FromSeconds(3), RetryVoiceJoin);
+                DeviceDiagnostics.Record(ada.ctq.Qa(), ada.ctq.Ub(), _id.ToString(ada.ctq.Bj()));
+                Dispatcher.DispatchDelayed(TimeSpan.FromSeconds(3), RetryVoiceIfOpen);
             }
         }
         catch (Exception ex)
@@ -109,7 +108,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
             if (choice == L.LoungeRoom_KeepAndPlay)
             {
-                await KeepPlayingAsync();
+                await ReturnToLoungeAsync();
                 return;
             }
 
@@ -138,7 +137,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         if (_model.Present)
         {
-            var result = await SendActionAsync(CouncilAction.Leave, null, null, null, null, null, 1, null);
+            var result = await PerformAsync(CouncilAction.Leave, null, null, null, null, null, 1, null);
             if (result is null || !result.Success)
             {
                 return;
@@ -146,11 +145,11 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
 
         _leaving = true;
-        _carry.Clear();
+        _carry.Release();
         CloseSheet(false);
         _backgroundSession.Dispose();
-        await StopVoiceAsync();
-        await FinishLeavingAsync();
+        await LeaveRoomCoreAsync();
+        await StopSessionAsync();
         await Navigation.PopAsync();
     }
 
@@ -158,11 +157,11 @@ public sealed partial class CouncilRoomPage : ContentPage
     private async Task LeaveNowAsync()
     {
         _leaving = true;
-        _carry.Clear();
+        _carry.Release();
         CloseSheet(false);
         _backgroundSession.Dispose();
-        await StopVoiceAsync();
-        await FinishLeavingAsync();
+        await LeaveRoomCoreAsync();
+        await StopSessionAsync();
         await Navigation.PopAsync();
     }
 }

@@ -21,12 +21,13 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         _rocketAnimating = true;
         int epoch = _rocketEpoch;
+        bool Animate() => epoch == _rocketEpoch && _visible;
         try
         {
             await _rewardAudio.Sounds.PrepareAsync();
             if (!Animate()) return;
 
-            _rewardAudio.Play(SupplementalSoundCatalog.Step(GameSound.ThrowReady));
+            _rewardAudio.Play([new GameSoundStep(GameSound.RocketLaunch, 900, 1d)]);
 
             _rocketFlight ??= new Image
             {
@@ -52,7 +53,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 await Task.Delay(700);
                 if (!Animate()) return;
                 if (await _rocketFlight.FadeToAsync(0, 220) || !Animate()) return;
-                _rewardAudio.Play(new GameSoundStep(GameSound.Error, 900, 1d));
+                _rewardAudio.Play([new GameSoundStep(GameSound.Rejected, 900, 1d)]);
                 return;
             }
 
@@ -82,8 +83,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             for (int i = 0; !launch.IsCompleted && i < 80; i++)
             {
                 if (!Animate()) return;
-                PointF point = CelebrationMotion.ParticleOrigin(_rocketFlight, _root);
-                Fireworks().BurstEmbers(
+                PointF point = CelebrationMotion.Centre(_rocketFlight, _root);
+                Sparkles().Confetti(
                     new PointF(point.X, point.Y + (float)_rocketFlight.Height * 0.42f),
                     new PointF(0, 120),
                     flame2, 3, epoch * 97 + i);
@@ -91,7 +92,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             }
             if (await launch || !Animate()) return;
 
-            var peak = CelebrationMotion.ParticleOrigin(_rocketFlight, _root);
+            var peak = CelebrationMotion.Centre(_rocketFlight, _root);
             Color[] colors =
             [
                 Color.FromArgb(AccessibilityUi.ResultCardGradientStart()),
@@ -99,20 +100,20 @@ public sealed partial class CouncilRoomPage : ContentPage
                 Color.FromArgb(AccessibilityUi.ResultCardGradientEnd()),
                 Color.FromArgb(AccessibilityUi.CouncilRocketPalette5())
             ];
-            Fireworks().Burst(peak, colors, 40, epoch * 31 + 5,
+            Sparkles().Burst(peak, colors, 40, epoch * 31 + 5,
                 320, 220, 1.4);
 
-            _rewardAudio.Play(GiftSoundCatalog.Step(GameSound.Rocket));
+            _rewardAudio.Play([new GameSoundStep(GameSound.RocketBurst, 900, 1d)]);
 
             if (await _rocketFlight.FadeToAsync(0, 200) || !Animate()) return;
 
             await Task.Delay(260);
             if (!Animate()) return;
-            Fireworks().Burst(new PointF(peak.X - 60, peak.Y + 40), colors, 22, epoch * 31 + 9,
+            Sparkles().Burst(new PointF(peak.X - 60, peak.Y + 40), colors, 22, epoch * 31 + 9,
                 240, 220, 1.2);
-            Fireworks().Burst(new PointF(peak.X + 60, peak.Y + 30), colors, 22, epoch * 31 + 13,
+            Sparkles().Burst(new PointF(peak.X + 60, peak.Y + 30), colors, 22, epoch * 31 + 13,
                 240, 220, 1.2);
-            _rewardAudio.Play(new GameSoundStep(GameSound.Error, 900, 1d));
+            _rewardAudio.Play([new GameSoundStep(GameSound.Rejected, 900, 1d)]);
         }
         catch (Exception ex)
         {
@@ -132,11 +133,11 @@ public sealed partial class CouncilRoomPage : ContentPage
 
     private async Task InviteLoungeMemberAsync(CouncilMember member, int? seat)
     {
-        if (!await PerformPeopleMutationAsync()) return;
-        var result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.InviteLoungeMember, _id, member.PlayerId, seat, Motion: 1), submit: false, autoStart: true, autoSeat: true);
+        if (!await WaitUntilReadyAsync()) return;
+        var result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.InviteSeat, _id, member.PlayerId, seat), false, true, true);
         if (result?.Success == true)
         {
-            RefreshLaunch(true);
+            _ = RefreshAsync();
             _announcements.Enqueue(L.LoungeInvite_Sent(member.Name));
         }
     }
@@ -158,7 +159,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         _nearBottom = false;
         bool hasHidden = anchored.Messages.Length > _messageWindow;
         _messageWindow += MessageStep;
-        if (hasHidden) RenderMessages();
+        if (hasHidden) Render();
         else await _model.LoadOlderAsync();
         if (anchorSequence is long anchor && _messageViews.TryGetValue(anchor, out var view)) Dispatcher.Dispatch(() => _chat.ScrollToAsync(view, ScrollToPosition.Start, false));
     }
@@ -167,6 +168,6 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         if (_model.Snapshot?.Media is { } latest)
             await _model.EditMediaAsync(new CouncilMediaEdit(operation, id, 0, latest.Revision, null));
-        RefreshMedia();
+        RefreshMusicPanel();
     }
 }

@@ -14,12 +14,12 @@ public sealed partial class CouncilRoomPage : ContentPage
         var snapshot = _model.Snapshot;
         if (snapshot is null)
             return;
-        var member = a(snapshot, shown);
-        if (!A(A(snapshot, member), item, L.LoungeAction_PlayerChanged))
+        var member = Fresh(snapshot, shown);
+        if (!Ready(CouncilMemberActions(snapshot, member), item, L.LoungeAction_PlayerChanged))
             return;
         if (origin is not null && _sheet is null)
             _sheetReturnTarget = origin;
-        await A(snapshot, member, item.Action);
+        await CouncilMemberAction(snapshot, member, item.Action);
     }
 
     private async Task ToggleMembershipAsync()
@@ -34,7 +34,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         if (!await DisplayAlertAsync(snapshot.Room.Joined ? L.LoungeMembership_LeaveTitle : L.LoungeMembership_Title, CouncilPanelText.MembershipConfirmation(snapshot), snapshot.Room.Joined ? L.LoungeMembership_Leave : snapshot.MembershipFee == 0 ? L.LoungeMembership_Join : L.LoungeMembership_PayJoin, L.Common_Back) || !_visible || _model.Snapshot?.ViewerId != snapshot.ViewerId || !_model.CanAct)
             return;
-        CouncilResult? result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.MembershipChanged, _id, default(Guid?), default(int?), !snapshot.Room.Joined, null, null, 1, null, default(long?), default(long?), null, null, null, default(int?), snapshot.MembershipFee, default(bool?), null, null, null, default(long?), null, default(long?)), false, false, true);
+        CouncilResult? result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.Join, _id, default(Guid?), default(int?), !snapshot.Room.Joined, null, null, 1, null, default(long?), default(long?), null, null, null, default(int?), snapshot.MembershipFee, default(bool?), null, null, null, default(long?), null, default(long?)), false, false, true);
         if (result?.Outcome == ada.ctq.UG())
             await _model.RefreshAsync();
     }
@@ -42,18 +42,18 @@ public sealed partial class CouncilRoomPage : ContentPage
     private async Task RunMessageActionAsync(Alsatix.Contracts.CouncilMessage message, PersonActionItem item, View? origin)
     {
         var snapshot = _model.Snapshot;
-        if (snapshot is null || !A(PersonActionPlan.CouncilMessage(snapshot, message, _voice?.Joined ?? false, A(message.PlayerId)), item, L.LoungeAction_MessageChanged))
+        if (snapshot is null || !Ready(PersonActionPlan.CouncilMessage(snapshot, message, _voice?.Joined ?? false, SafetyMuted(message.PlayerId)), item, L.LoungeAction_MessageChanged))
             return;
         if (_sheet is null)
             _sheetReturnTarget = origin;
-        if (item.Action == PersonAction.CopyText)
+        if (item.Action == PersonAction.CopyMessage)
         {
-            B(message);
+            CopyMessageText(message);
             return;
         }
-        if (item.Action == PersonAction.Reply)
+        if (item.Action == PersonAction.ReplyMessage)
         {
-            await a(message);
+            SetReply(message);
             return;
         }
         if (item.Action == PersonAction.Report)
@@ -69,19 +69,19 @@ public sealed partial class CouncilRoomPage : ContentPage
                     await _voice.MutePeerAsync(message.PlayerId, true);
                 _pendingBlocks.Add(message.PlayerId);
                 _blockedPeers.Add(message.PlayerId);
-                g();
+                RefreshBlockedPeers();
             }
             return;
         }
         var member = snapshot.Members.FirstOrDefault(member => member.PlayerId == message.PlayerId) ?? new CouncilMember(message.PlayerId, message.Name, ada.ctq.an(), ada.ctq.UH(), default(int?), false, false, false, default(int?), null, false, false, null, false);
-        await A(snapshot, member, item.Action);
+        await CouncilMemberAction(snapshot, member, item.Action);
     }
 
     private async Task ReturnToLoungeAsync()
     {
         if (!_model.Present)
             return;
-        a(false);
+        CloseSheet(false);
         _keepVoiceOnNavigation = true;
         await LabShell.NavigateToSectionAsync(ada.ctq.ad());
         if (_visible)
@@ -96,10 +96,10 @@ public sealed partial class CouncilRoomPage : ContentPage
             return;
         if (!_model.CanAct || bomb.Phase != ada.ctq.DS() || bomb.Holder != _model.Snapshot!.ViewerId || !player.Active || player.PlayerId == bomb.Holder)
             SemanticScreenReader.Default.Announce(player.Name + ada.ctq.IJ() + CouncilBombText.Status(bomb, _model.Snapshot!.ViewerId, false));
-        else if (bomb.PassAvailableAt is { } pass && pass > A(_model.Snapshot.Activities))
+        else if (bomb.PassAvailableAt is { } pass && pass > EstimatedServerNow(_model.Snapshot.Activities))
             SemanticScreenReader.Default.Announce(L.LoungeBombPanel_WaitBeforePass);
         else
-            await A(new CouncilActivityEdit(ada.ctq.dn(), ada.ctq.Ui(), bomb.Id, default(long?), default(string), default(string[]), new[] { player.PlayerId }, 180, false, 0, default(int?), default(int?), null, null, bomb.Step, null), null!);
+            await ApplyActivityEditAsync(new CouncilActivityEdit(ada.ctq.dn(), ada.ctq.Ui(), bomb.Id, default(long?), default(string), default(string[]), new[] { player.PlayerId }, 180, false, 0, default(int?), default(int?), null, null, bomb.Step, null), null!);
     }
 
     private async Task PauseRoomAsync()
@@ -111,9 +111,9 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 if (!await DisplayAlertAsync(L.LoungeRoom_Pause, L.LoungeLifecycle_PauseConfirm, L.LoungeLifecycle_Pause, L.Common_Cancel))
                     return;
-                CouncilResult? result = await _model.PerformAsync(CouncilLifecycleDialogs.A(CouncilAction.Pause, _id, snapshot.Room.Number, snapshot.Room.Version, default(long?)), false, false, true);
+                CouncilResult? result = await _model.PerformAsync(CouncilLifecycleDialogs.Command(CouncilAction.PauseRoom, _id, snapshot.Room.Number, snapshot.Room.Version, default(long?)), false, false, true);
                 if (result?.Success == true)
-                    await ac();
+                    await RefreshAfterCommandAsync();
             }
             finally
             {

@@ -2,8 +2,8 @@ using Microsoft.Maui.Accessibility;
 using Microsoft.Maui.Controls;
 using Alsatix.AccessibilityLab.Controls;
 using Alsatix.Client;
-using Alsatix.Client.Services;
 using Alsatix.Contracts;
+using Alsatix.Presentation;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
@@ -31,10 +31,10 @@ public sealed partial class CouncilRoomPage
         Guid? next = null;
         var loading = false;
         var loadMore = new Func<Task>(() => Task.CompletedTask);
-        var more = CouncilVisual.Button(L.LoungePeople_More, MoreAutomationId, () => loadMore(), secondary: false, full: false);
+        var more = CouncilVisual.Button(L.LoungePeople_More, MoreAutomationId, () => loadMore(), false, false);
         layout.Add(more);
 
-        ShowSheet(kind == CouncilPeopleKinds.Registered ? L.LoungePeople_Registered : kind == CouncilPeopleKinds.Banned ? L.LoungeRoom_Banned : L.LoungePeople_Present, layout);
+        Sheet(kind == CouncilPeopleKinds.Registered ? L.LoungePeople_Registered : kind == CouncilPeopleKinds.Banned ? L.LoungeRoom_Banned : L.LoungePeople_Present, layout);
         var generation = _sheetGeneration;
         loadMore = async () =>
         {
@@ -45,7 +45,7 @@ public sealed partial class CouncilRoomPage
 
             loading = true;
             more.IsEnabled = false;
-            var snapshot = await _session.GetCouncilPageAsync(kind, search.Text, next);
+            var snapshot = await _model.ReadPeopleAsync(kind, search.Text, next);
             if (generation != _sheetGeneration)
             {
                 loading = false;
@@ -67,61 +67,59 @@ public sealed partial class CouncilRoomPage
                     continue;
                 }
 
-                var typed = GameStyle.Entry(member.Name, false);
+                var typed = new Entry { Text = member.Name };
                 typed.IsReadOnly = true;
                 typed.AutomationId = $"MemberName{member.PlayerId:N}";
-                var menu = GameStyle.PillButton(L.LoungeCouncil_ItemMenu(member.Name), true);
+                var menu = new Button { Text = L.LoungeCouncil_ItemMenu(member.Name) };
                 menu.AutomationId = $"MemberMenu{member.PlayerId:N}";
                 menu.Clicked += async (_, _) =>
                 {
-                    var actions = await _session.GetCouncilActionsAsync(member.PlayerId);
+                    var actions = _model.Snapshot is { } room ? CouncilMemberActions(room, member) : null;
                     if (generation != _sheetGeneration)
                     {
                         return;
                     }
 
-                    if (actions is null || actions.Count == 0)
+                    if (actions is null || actions.Length == 0)
                     {
-                        status.Text = L.LoungeCouncil_Empty;
+                        status.Text = L.LoungePeople_Empty;
                         return;
                     }
 
                     var sheet = new VerticalStackLayout { Spacing = 10 };
                     foreach (var action in actions)
                     {
-                        var label = $"CouncilAction_{action}";
-                        var activate = GameStyle.Button(L.Get(label), true);
-                        activate.AutomationId = $"Member{action}{member.PlayerId:N}";
-                        activate.Clicked += async (_, _) => await ActivateCouncilMemberActionAsync(snapshot, member, action);
+                        var label = action.Label;
+                        var activate = new Button { Text = label };
+                        activate.AutomationId = $"Member{action.Action}{member.PlayerId:N}";
+                        activate.Clicked += async (_, _) => await RunMemberActionAsync(member, action, null);
                         sheet.Add(activate);
                     }
 
-                    ShowSheet(member.Name, sheet);
+                    Sheet(member.Name, sheet);
                 };
-                rows.Add(CouncilVisual.Row(
-                    "\uD83D\uDC64",
-                    typed,
-                    null,
-                    CouncilMemberDetail(kind, member),
-                    menu,
-                    L.LoungeCouncil_Item(member.Name)));
+                rows.Add(new HorizontalStackLayout
+                {
+                    Spacing = 8,
+                    Children = { typed, menu },
+                });
             }
 
-            if (snapshot.Members.Count == 0 && loaded.Count == 0)
+            if (snapshot.Members.Length == 0 && loaded.Count == 0)
             {
                 rows.Add(GameStyle.Label(L.LoungePeople_Empty, 15, GameStyle.Muted));
             }
 
-            status.Text = snapshot.TotalCount == 0
+            status.Text = loaded.Count == 0
                 ? L.LoungePeople_Empty
-                : L.LoungePeople_Count(snapshot.Members.Count, snapshot.TotalCount);
-            more.Text = L.LoungePeople_Count(snapshot.Members.Count, snapshot.TotalCount);
-            more.AutomationId = snapshot.NextCursor is null ? EndAutomationId : MoreAutomationId;
-            next = snapshot.NextCursor;
+                : L.LoungePeople_Loaded(loaded.Count);
+            more.Text = L.LoungePeople_More;
+            more.AutomationId = snapshot.Next is null ? EndAutomationId : MoreAutomationId;
+            next = snapshot.Next;
             more.IsEnabled = next is not null;
             loading = false;
         };
-        search.SearchButtonPressed += (_, _) => _ = RefreshSheetAsync(PermissionGeneration);
+        search.SearchButtonPressed += (_, _) => { next = null; loaded.Clear(); rows.Clear(); _ = loadMore(); };
         await loadMore();
     }
 
@@ -129,29 +127,29 @@ public sealed partial class CouncilRoomPage
     {
         switch (action)
         {
-            case PersonAction.Admit:
+            case PersonAction.AcceptSeat:
                 if (member.RequestedSeatIndex is not int requestedSeat)
                 {
                     SemanticScreenReader.Default.Announce(L.LoungeAction_ChooseAgain);
                     return;
                 }
 
-                if ((await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.SetApprovalState, member.PlayerId, requestedSeat))) is { Success: true })
+                if ((await PerformAsync(CouncilAction.GrantSeat, member.PlayerId, requestedSeat)) is { Success: true })
                 {
-                    _ = RefreshSheetAsync(PermissionGeneration);
+                    _ = RefreshAsync();
                 }
                 break;
-            case PersonAction.Deny:
-                await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.DenyApproval, member.PlayerId));
-                _ = RefreshSheetAsync(PermissionGeneration);
+            case PersonAction.DenySeat:
+                await PerformAsync(CouncilAction.DenySeat, member.PlayerId);
+                _ = RefreshAsync();
                 break;
-            case PersonAction.StepDown:
-                await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.StepDown, null));
-                _ = RefreshSheetAsync(PermissionGeneration);
+            case PersonAction.LeaveSeat:
+                await PerformAsync(CouncilAction.LeaveSeat, null);
+                _ = RefreshAsync();
                 break;
             case PersonAction.Report:
-                await SafetyActions.ReportAsync(member.PlayerId, member.Name, member.Name);
-                _ = RefreshSheetAsync(PermissionGeneration);
+                await SafetyActions.ReportAsync(member.PlayerId, member.Name);
+                _ = RefreshAsync();
                 break;
             case PersonAction.Block:
                 if (await SafetyActions.BlockAsync(member.PlayerId, member.Name))
@@ -163,17 +161,16 @@ public sealed partial class CouncilRoomPage
 
                     _pendingBlocks.Add(member.PlayerId);
                     _blockedPeers.Add(member.PlayerId);
-                    _ = RefreshSheetAsync(PermissionGeneration);
-                    RefreshPeople();
+                    _ = RefreshAsync();
                 }
                 break;
-            case PersonAction.CommonGames:
-                await ShowCommonGamesAsync(snapshot, member);
+            case PersonAction.Profile:
+                await Navigation.PushAsync(new PublicPlayerPage(member.PlayerId, member.Name));
                 break;
-            case PersonAction.MessagePrivately:
-                await ShowPrivateMessageAsync(member.PlayerId, false, member);
+            case PersonAction.Gift:
+                await RefreshGifts(member.PlayerId, false, member);
                 break;
-            case PersonAction.MuteMicrophone:
+            case PersonAction.MuteLocal:
                 var wasBlocked = _blockedPeers.Contains(member.PlayerId);
                 var muted = wasBlocked || !_mutedPeers.Contains(member.PlayerId);
                 if (_voice is not null)
@@ -193,48 +190,47 @@ public sealed partial class CouncilRoomPage
                     }
                 }
 
-                _ = RefreshSheetAsync(PermissionGeneration);
+                _ = RefreshAsync();
                 SemanticScreenReader.Default.Announce(muted ? L.LoungeAction_LocalMute(member.Name) : L.LoungeAction_LocalUnmute(member.Name));
-                RefreshPeople();
                 break;
-            case PersonAction.Remove when member.Seat is int seat:
-                if ((await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.RemovePresence, member.PlayerId, seat))) is { Success: true })
+            case PersonAction.RemoveFromSeat when member.Seat is int seat:
+                if ((await PerformAsync(CouncilAction.RemoveFromSeat, member.PlayerId, seat)) is { Success: true })
                 {
-                    _ = RefreshSheetAsync(PermissionGeneration);
+                    _ = RefreshAsync();
                     SemanticScreenReader.Default.Announce(L.LoungeAction_Removed(member.Name));
                 }
                 break;
             case PersonAction.Unmute:
-                await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.SetEmbodiedMute, member.PlayerId, null, false));
-                _ = RefreshSheetAsync(PermissionGeneration);
+                await PerformAsync(CouncilAction.Mute, member.PlayerId, null, false);
+                _ = RefreshAsync();
                 break;
             case PersonAction.MuteVoice:
-                if ((await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.SetEmbodiedMute, member.PlayerId, null, !member.VoiceMuted, null, CouncilMuteChannels.Voice))) is { Success: true })
+                if ((await PerformAsync(CouncilAction.Mute, member.PlayerId, null, !member.VoiceMuted, null, CouncilMute.Voice)) is { Success: true })
                 {
-                    _ = RefreshSheetAsync(PermissionGeneration);
+                    _ = RefreshAsync();
                     SemanticScreenReader.Default.Announce(member.VoiceMuted ? L.LoungeAction_VoiceRestored(member.Name) : L.LoungeAction_VoiceMuted(member.Name));
                 }
                 break;
             case PersonAction.MuteText:
-                if ((await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.SetEmbodiedMute, member.PlayerId, null, !member.TextMuted, null, CouncilMuteChannels.Text))) is { Success: true })
+                if ((await PerformAsync(CouncilAction.Mute, member.PlayerId, null, !member.TextMuted, null, CouncilMute.Text)) is { Success: true })
                 {
-                    _ = RefreshSheetAsync(PermissionGeneration);
+                    _ = RefreshAsync();
                     SemanticScreenReader.Default.Announce(member.TextMuted ? L.LoungeAction_TextRestored(member.Name) : L.LoungeAction_TextMuted(member.Name));
                 }
                 break;
-            case PersonAction.Privilege:
-                await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.SetCouncillor, member.PlayerId, null, member.Role != LoungeRoomRoles.Councillor));
-                _ = RefreshSheetAsync(PermissionGeneration);
+            case PersonAction.Moderator:
+                await PerformAsync(CouncilAction.Moderator, member.PlayerId, null, member.Role != CouncilRole.Moderator);
+                _ = RefreshAsync();
                 break;
             case PersonAction.Deputy:
-                await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.SetDeputy, member.PlayerId, null, !member.IsDeputy));
-                _ = RefreshSheetAsync(PermissionGeneration);
+                await PerformAsync(CouncilAction.Deputy, member.PlayerId, null, !member.IsDeputy);
+                _ = RefreshAsync();
                 break;
-            case PersonAction.Seat:
-                await ChooseSeatAsync(member, null);
+            case PersonAction.InviteMic:
+                await PerformAsync(CouncilAction.InviteSeat, member.PlayerId);
                 break;
-            case PersonAction.BanSheet:
-                await RemoveAndPreserveBanSheetAsync(member);
+            case PersonAction.CancelMicInvite:
+                await PerformAsync(CouncilAction.CancelSeatInvite, member.PlayerId);
                 break;
             case PersonAction.Ban:
                 if (!await DisplayAlertAsync(L.LoungeAction_BanTitle, L.LoungeAction_BanConfirm(member.Name), L.LoungeAction_Ban, L.Common_Cancel))
@@ -242,9 +238,9 @@ public sealed partial class CouncilRoomPage
                     return;
                 }
 
-                if ((await _session.ExecuteCouncilAsync(new CouncilRequest(CouncilAction.BanMember, member.PlayerId))) is { Success: true })
+                if ((await PerformAsync(CouncilAction.Ban, member.PlayerId)) is { Success: true })
                 {
-                    _ = RefreshSheetAsync(PermissionGeneration);
+                    _ = RefreshAsync();
                     SemanticScreenReader.Default.Announce(L.LoungeAction_Banned(member.Name));
                 }
                 break;

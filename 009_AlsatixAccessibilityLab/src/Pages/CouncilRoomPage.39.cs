@@ -27,13 +27,13 @@ public sealed partial class CouncilRoomPage
         {
             var file = await FilePicker.Default.PickAsync(new PickOptions
             {
-                PickerTitle = kind == "Audio" ? L.LoungeMedia_AudioPicker : L.LoungeMedia_PicturePicker,
+                PickerTitle = kind == "audio" ? L.LoungeMedia_AudioPicker : L.LoungeMedia_PicturePicker,
                 FileTypes = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
                 {
-                    [DevicePlatform.Android] = kind == "Audio" ? ["audio/mpeg", "audio/mp3", "audio/wav", "audio/x-wav", "audio/wave", "audio/flac", "audio/x-flac", "audio/ogg", "audio/aac", "audio/mp4", "audio/x-m4a", "audio/webm"] : ["image/jpeg", "image/png"],
-                    [DevicePlatform.WinUI] = kind == "Audio" ? new[] { ".mp3", ".wav", ".flac" } : new[] { ".jpg", ".jpeg", ".png" },
-                    [DevicePlatform.iOS] = kind == "Audio" ? ["public.mp3", "com.microsoft.waveform-audio", "public.audio"] : ["public.jpeg", "public.png"],
-                    [DevicePlatform.MacCatalyst] = kind == "Audio" ? ["public.mp3", "com.microsoft.waveform-audio", "public.audio"] : ["public.jpeg", "public.png"]
+                    [DevicePlatform.Android] = kind == "audio" ? ["audio/mpeg", "audio/mp3", "audio/wav", "audio/x-wav", "audio/wave", "audio/flac", "audio/x-flac", "audio/ogg", "audio/aac", "audio/mp4", "audio/x-m4a", "audio/webm"] : ["image/jpeg", "image/png"],
+                    [DevicePlatform.WinUI] = kind == "audio" ? new[] { ".mp3", ".wav", ".flac" } : new[] { ".jpg", ".jpeg", ".png" },
+                    [DevicePlatform.iOS] = kind == "audio" ? ["public.mp3", "com.microsoft.waveform-audio", "public.audio"] : ["public.jpeg", "public.png"],
+                    [DevicePlatform.MacCatalyst] = kind == "audio" ? ["public.mp3", "com.microsoft.waveform-audio", "public.audio"] : ["public.jpeg", "public.png"]
                 })
             });
             if (file is null || _model.Snapshot?.ViewerId != snapshot.ViewerId || !_model.CanAct)
@@ -53,19 +53,19 @@ public sealed partial class CouncilRoomPage
             }
             var title = new string(Path.GetFileNameWithoutExtension(file.FileName).Where(static character => !char.IsControl(character)).Take(80).ToArray()).Trim();
             if (title.Length == 0)
-                title = kind == "Audio" ? L.LoungeMedia_UnnamedTrack : L.LoungeRoom_Picture;
+                title = kind == "audio" ? L.LoungeMedia_UnnamedTrack : L.LoungeRoom_Picture;
             if (_model.Snapshot?.ViewerId != snapshot.ViewerId || !_model.CanAct)
                 return;
             await _model.UploadMediaAsync(snapshot.ViewerId, kind, title, blob.ToArray());
             if (_model.Snapshot?.ViewerId == snapshot.ViewerId)
             {
-                ae();
+                RefreshMusicPanel();
                 await DisplayAlertAsync(L.LoungeMedia_Title, _model.Status.Length > 0 ? _model.Status : L.LoungeMedia_Saved, L.Common_Ok);
             }
         }
         catch (Exception error)
         {
-            AppFaultLog.a("loungeMediaUpload", error);
+            AppFaultLog.Record("loungeMediaUpload", error);
             if (_model.Snapshot?.ViewerId == snapshot.ViewerId)
                 await DisplayAlertAsync(L.LoungeMedia_OpenFailed, L.LoungeMedia_TryLocalFile, L.Common_Ok);
         }
@@ -78,13 +78,13 @@ public sealed partial class CouncilRoomPage
         var activities = _model.Snapshot!.Activities!;
         if (!_model.CanAct || ticTacToe.Phase != "Playing" ||
             ticTacToe.Players[ticTacToe.Turn]?.PlayerId != _model.Snapshot.ViewerId ||
-            ticTacToe.TurnEndsAt is { } turnEnds && turnEnds <= A(activities) ||
+            ticTacToe.TurnEndsAt is { } turnEnds && turnEnds <= EstimatedServerNow(activities) ||
             ticTacToe.Board[cell] is not 0)
         {
             SemanticScreenReader.Default.Announce(CouncilTicTacToeText.Cell(ticTacToe, cell) + ", " + CouncilTicTacToeText.Status(ticTacToe, _model.Snapshot.ViewerId));
             return;
         }
-        await A(new CouncilActivityEdit("MoveTicTacToe", "TicTacToe", ticTacToe.Id, ticTacToe.Revision, null, null, null, 180, false, 0, cell));
+        await ApplyActivityEditAsync(new CouncilActivityEdit("MoveTicTacToe", "TicTacToe", ticTacToe.Id, ticTacToe.Revision, null, null, null, 180, false, 0, cell));
     }
     async Task PopMarkAsync(VisualElement mark)
     {

@@ -35,7 +35,7 @@ public sealed partial class CouncilRoomPage
             bool ceremony = style?.Category == ada.ctq.hV();
             _entryArt.CancelAnimations();
             _entryLight?.CancelAnimations();
-            Task rise = CelebrationMotion.Rise(banner, reduced ? 0 : 70, 0, 460);
+            Task rise = CelebrationMotion.Enter(banner, reduced ? 0 : 70, 0, 460);
             if (!reduced)
             {
                 var id = style?.Id;
@@ -86,7 +86,7 @@ public sealed partial class CouncilRoomPage
                 }
                 SparkleLayer sparkles = Sparkles();
                 VisualElement sourceElement = _entryArt.IsVisible ? _entryArt : _entryText;
-                PointF at = CelebrationMotion.CenterOf(sourceElement, _root);
+                PointF at = CelebrationMotion.Centre(sourceElement, _root);
                 sparkles.Burst(
                     at,
                     palette,
@@ -117,7 +117,7 @@ public sealed partial class CouncilRoomPage
                     (uint)(hide ? 380 : 520)
                 );
             }
-            await CelebrationMotion.Sink(
+            await CelebrationMotion.Exit(
                 banner,
                 reduced ? 0 : -40,
                 0,
@@ -147,7 +147,7 @@ public sealed partial class CouncilRoomPage
             _giftArt.Rotation = reduced ? 0 : -12;
             _giftGlow.Opacity = 0;
             _giftGlow.Scale = .7;
-            Task rise = CelebrationMotion.Rise(banner, 0, 26, 420);
+            Task rise = CelebrationMotion.Enter(banner, 0, 26, 420);
             if (!reduced)
             {
                 new Animation(x => _giftArt.Scale = x, .55, 1, Easing.SpringOut).Commit(
@@ -177,7 +177,7 @@ public sealed partial class CouncilRoomPage
                     Color.FromArgb(ada.ctq.Gr()),
                     Color.FromArgb(ada.ctq.uB()),
                 };
-                PointF at = CelebrationMotion.CenterOf(
+                PointF at = CelebrationMotion.Centre(
                     _giftArt,
                     _root
                 );
@@ -212,7 +212,7 @@ public sealed partial class CouncilRoomPage
             await Task.Delay(tier == 2 ? 3200 : 2600);
             if (epoch != _giftEpoch)
                 return;
-            await CelebrationMotion.Sink(banner, 0, 18, 280);
+            await CelebrationMotion.Exit(banner, 0, 18, 280);
         }
         catch (Exception error)
         {
@@ -231,21 +231,21 @@ public sealed partial class CouncilRoomPage
             || game.Current != _model.Snapshot!.ViewerId
             || game.EndsAt
                 is { } deadline
-                && deadline <= ActivityNow(_model.Snapshot.Activities)
+                && deadline <= EstimatedServerNow(_model.Snapshot.Activities)
             || game.Pressed.Contains(tooth)
         )
         {
             SemanticScreenReader.Default.Announce($"{CouncilCrocodileText.Tooth(game, tooth)}{ada.ctq.IJ()}{CouncilCrocodileText.Status(game, _model.Snapshot!.ViewerId, false)}");
             return;
         }
-        await RecordActivityAsync(
+        await ApplyActivityEditAsync(
             new CouncilActivityEdit(
                 ada.ctq.dP(),
                 ada.ctq.MQ(),
                 game.Id,
-                Tooth:
+                Choice:
                 tooth,
-                StepIndex:
+                Step:
                 game.Step
             ),
             null
@@ -259,7 +259,7 @@ public sealed partial class CouncilRoomPage
     {
         if (member.PlayerId != s.ViewerId)
         {
-            MarkNavigating(true);
+            _keepVoiceOnNavigation = true;
             try
             {
                 await Navigation.PushAsync(new PublicPlayerPage(member.PlayerId, member.Name));
@@ -308,6 +308,6 @@ public sealed partial class CouncilRoomPage
                     17
                 )
             );
-        ShowSheet(L.LoungeAction_Profile, content);
+        Sheet(L.LoungeAction_Profile, content);
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using Microsoft.Maui.Controls;
 using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
+using Alsatix.Presentation;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 
@@ -13,9 +14,9 @@ public sealed partial class CouncilRoomPage : ContentPage
     private async Task CreateTicTacToeForSlotAsync(int slot)
     {
         CouncilSnapshot? snapshot = _model.Snapshot;
-        CouncilActivityListItem? game = snapshot?.Activities?.TicTacToe;
-        if (game is null || game.Phase != CouncilActivityPhase.Planning || !A(game) || !_model.CanAct) return;
-        CouncilActivityPerson[] choices = [.. game.Registered.Where(person => (person.Slot ?? 0) != slot)];
+        CouncilTicTacToe? game = snapshot?.Activities?.TicTacToe;
+        if (game is null || game.Phase != CouncilTicTacToePhases.Registration || !Organizes(game) || !_model.CanAct) return;
+        CouncilActivityPerson[] choices = [.. game.Registered.Where(new OpponentFilter { game = game, slot = slot }.IsNotOpponent)];
         if (choices.Length == 0) return;
         string[] labels = choices.Select((person, index) => (index + 1).ToString(System.Globalization.CultureInfo.CurrentCulture) + " - " + person.Name).ToArray();
         int visualGeneration = _sheetGeneration;
@@ -23,47 +24,47 @@ public sealed partial class CouncilRoomPage : ContentPage
         string? picked = await DisplayActionSheetAsync(L.LoungeTicTacToePanel_SelectPlayer(slot + 1), L.Common_Back, null, labels);
         int index = Array.IndexOf(labels, picked);
         if (index < 0 || !_visible || _sheetGeneration != visualGeneration || _model.Snapshot?.ViewerId != expectedViewer) return;
-        await A(new CouncilActivityEdit(ada.ctq.@do(), ada.ctq.HZ(), game.Id, game.Revision, PlayerIds: [choices[index].PlayerId], Slot: slot));
+        await ApplyActivityEditAsync(new CouncilActivityEdit(ada.ctq.@do(), ada.ctq.HZ(), game.Id, game.Revision, Targets: [choices[index].PlayerId], Step: slot));
     }
 
     private async Task SubmitCommentAsync()
     {
         string text = _compose.Text;
-        if (string.IsNullOrWhiteSpace(text) || !await j()) return;
+        if (string.IsNullOrWhiteSpace(text) || !await WaitUntilReadyAsync()) return;
         CouncilMessage? reply = _replyingTo;
-        CouncilResult? result = await A(CouncilAction.SubmitComment, body: text, replyTo: reply?.Sequence);
+        CouncilResult? result = await PerformAsync(CouncilAction.Message, text: text, replyTo: reply?.Sequence);
         if (result is null || !result.Success) return;
         if (_compose.Text == text) _compose.Text = string.Empty;
-        if (ReferenceEquals(_replyingTo, reply)) B(null);
-        await RefreshCurrentAsync(true);
+        if (ReferenceEquals(_replyingTo, reply)) SetReply(null);
+        await RefreshAsync();
     }
 
     /// <summary>Сповіщений дар показується лише після підтвердженої дії.</summary>
     private async Task<bool> SendGiftAsync(GiftComboKey key, int count)
     {
-        if (!await j()) return false;
+        if (!await WaitUntilReadyAsync()) return false;
         CouncilSnapshot? snapshot = _model.Snapshot;
         if (snapshot is null) return false;
         CouncilGift? gift = snapshot.Gifts.FirstOrDefault(item => item.Id == key.GiftId);
         if (gift is null) return false;
         string recipient = snapshot.Members.FirstOrDefault(member => member.PlayerId == key.Recipient)?.Name ?? _giftNames.GetValueOrDefault(key.Recipient) ?? L.LoungeRoom_MemberFallback;
-        CouncilResult? result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), key.FromBag ? CouncilAction.SendGiftFromBag : CouncilAction.SendGift, _id, key.Recipient, Gift: gift.Id, Count: count, GiftPrice: gift.Price, GiftCurrency: gift.Currency, FromBag: key.FromBag, PolicyVersion: snapshot.Progress?.PolicyVersion), false, true, true);
+        CouncilResult? result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), key.FromBag ? CouncilAction.SendBagGift : CouncilAction.Gift, _id, key.Recipient, Item: gift.Id, Quantity: count, ExpectedGiftPrice: gift.Price, ExpectedGiftCurrency: gift.Currency, GiftFromBag: key.FromBag, ExpectedProgressPolicy: snapshot.Progress?.PolicyVersion), false, true, true);
         if (result is null || !result.Success)
         {
-            _giftLane?.Show(string.Format("{0}/{1}/{2}", snapshot.ViewerId, key.GiftId, key.Recipient));
+            _giftLane?.Close(string.Format("{0}/{1}/{2}", snapshot.ViewerId, key.GiftId, key.Recipient));
             return false;
         }
         string line = L.LoungeRoom_GiftSent(GrowthCatalogText.Gift(gift), count, recipient);
         _giftSentLine?.Invoke(line);
         if (_visible && _rewardForeground) _announcements.Enqueue(line);
-        _ = Dispatcher.DispatchDelayed(TimeSpan.FromSeconds(1.2), () => _ = Navigation.PopToRootAsync());
+        _ = Dispatcher.DispatchDelayed(TimeSpan.FromSeconds(1.2), () => CloseSheet(true));
         return true;
     }
 
     private async void RefreshSafely()
     {
-        try { await R(); }
-        catch (Exception ex) { AppFaultLog.Written(L.Common_NetworkError, ex); }
+        try { await RefreshAsync(); }
+        catch (Exception ex) { AppFaultLog.Record("CouncilRefresh", ex); }
     }
 
     private async Task ShowPresenceLinesAsync()
@@ -84,7 +85,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 _ = await pill.FadeToAsync(0, 220);
             }
         }
-        catch (Exception ex) { AppFaultLog.Written(L.LoungeRoom_PresenceChanged, ex); }
+        catch (Exception ex) { AppFaultLog.Record("CouncilPresence", ex); }
         finally
         {
             pill.IsVisible = false;

@@ -1,6 +1,5 @@
 using Alsatix.AccessibilityLab;
 using Alsatix.AccessibilityLab.Services;
-using Alsatix.AccessibilityLab.ViewModels;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.ViewModels;
@@ -23,14 +22,14 @@ public sealed partial class CouncilRoomPage : ContentPage
             _announcements.Enqueue(L.LoungeShare_Unsupported);
             return;
         }
-        if (!HasSeat(session))
+        if (session.Members.FirstOrDefault(Mine)?.Seat is null)
         {
             _announcements.Enqueue(L.LoungeShare_NeedSeat);
             return;
         }
         _shareStarting = true;
         _shareRetried = false;
-        RefreshShareState();
+        RefreshActivities();
         _announcements.Enqueue(L.LoungeShare_Starting);
         AudioShareSource? source = null;
         try
@@ -40,7 +39,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 if (_voice?.Joined != true)
                 {
                     _listenIntent.Retry();
-                    await JoinVoiceAsync(true, false);
+                    await StartVoiceAsync(true, false);
                 }
                 if (_voice?.Joined != true)
                 {
@@ -54,16 +53,16 @@ public sealed partial class CouncilRoomPage : ContentPage
                     return;
                 }
                 var result = await _model.PerformAsync(new CouncilCommand(
-                    Guid.NewGuid(), CouncilAction.ActivityEdit, _id,
+                    Guid.NewGuid(), CouncilAction.Activity, _id,
                     Activity: new CouncilActivityEdit(ada.ctq.dK(), ada.ctq.BQ(), null, null,
                         PolicyVersion: activities.PolicyVersion)), false, false, true);
                 if (result is not { Success: true })
                     return;
                 _shareSource = source;
                 source = null;
-                _shareSource.Block += OnShareBlock;
+                _shareSource.Block += OnShareFrame;
                 _shareSource.Ended += OnShareEnded;
-                await _shareSource.StartAsync();
+                await _shareSource.ReadyAsync();
                 if (_voice is null || !await _voice.StartShareAsync())
                 {
                     await StopShareAsync(true);
@@ -82,7 +81,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             if (source is not null)
                 await source.DisposeAsync();
             _shareStarting = false;
-            RefreshShareState();
+            RefreshActivities();
         }
     }
 
@@ -92,7 +91,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         if (_sessionStopped)
             return;
         _sessionStopped = _leaving = true;
-        _carry.Clear();
+        _carry.Release();
         if (_sessionWindow is not null)
         {
             _sessionWindow.Destroying -= OnSessionWindowDestroying;
@@ -100,8 +99,8 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         _model.Deactivate();
         _backgroundSession.Dispose();
-        await StopInteractiveAudioAsync();
-        await StopRoomMediaAsync();
+        await LeaveRoomCoreAsync();
+        await StopMediaAsync();
         if (_voice is not null)
         {
             _voice.Changed -= OnVoiceChanged;
@@ -110,7 +109,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         if (_media is not null)
         {
-            _media.Changed -= RefreshMedia;
+            _media.Changed -= SyncMediaFromBackground;
             await _media.DisposeAsync();
             _media = null;
         }
@@ -122,7 +121,7 @@ public sealed partial class CouncilRoomPage : ContentPage
     private async Task ClearShareAsync()
     {
         if (_model.Snapshot?.Activities is { Share: { } share } activities && _model.CanAct)
-            await EditActivityAsync(new CouncilActivityEdit(
+            await ApplyActivityEditAsync(new CouncilActivityEdit(
                 ada.ctq.dK(),
                 ada.ctq.gR(),
                 share.Id,
@@ -137,9 +136,8 @@ public sealed partial class CouncilRoomPage : ContentPage
         _shareSource = null;
         if (source is not null)
         {
-            source.Block -= OnShareBlock;
+            source.Block -= OnShareFrame;
             source.Ended -= OnShareEnded;
-            source.Cancel(ada.ctq.IW());
             try { await source.DisposeAsync(); }
             catch (Exception ex) { AppFaultLog.Record(ada.ctq.uE(), ex); }
         }
@@ -149,12 +147,12 @@ public sealed partial class CouncilRoomPage : ContentPage
             session.ViewerId)
         {
             await _model.PerformAsync(new CouncilCommand(
-                Guid.NewGuid(), CouncilAction.ActivityEdit, _id,
+                Guid.NewGuid(), CouncilAction.Activity, _id,
                 Activity: new CouncilActivityEdit(ada.ctq.dK(), ada.ctq.gR(), session.Activities.Share.Id,
                     session.Activities.Share.Revision,
                     PolicyVersion: session.Activities.PolicyVersion)), false, false, true);
         }
-        RefreshShareState();
+        RefreshActivities();
     }
 
     private async Task LeaveRoomCoreAsync()

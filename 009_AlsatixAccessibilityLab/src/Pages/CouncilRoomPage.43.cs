@@ -19,11 +19,11 @@ public sealed partial class CouncilRoomPage : ContentPage
         if (voice is { Connecting: true })
         {
             _listenIntent.Mute();
-            await p();
+            await LeaveRoomCoreAsync();
             return;
         }
         _listenIntent.Retry();
-        await A(false, false);
+        await StartVoiceAsync(false, false);
     }
 
     private async Task ToggleMicrophoneAsync()
@@ -39,7 +39,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         if (_voice?.Joined != true)
         {
-            await O();
+            await StartVoiceAsync(false, false);
         }
         try
         {
@@ -50,7 +50,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         catch (InvalidOperationException ex)
         {
-            AppFaultLog.a(ada.ctq.ue(), ex);
+            AppFaultLog.Record(ada.ctq.ue(), ex);
             _status.Text = L.LoungeRoom_MicBusy;
             _status.IsVisible = true;
             Microsoft.Maui.Accessibility.SemanticScreenReader.Default.Announce(_status.Text);
@@ -97,7 +97,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 _pictureId = null;
             }
-            AppFaultLog.a(ada.ctq.uF(), ex);
+            AppFaultLog.Record(ada.ctq.uF(), ex);
         }
     }
 
@@ -119,7 +119,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             && player.PlayerId != viewer
             && spy.VoteTargets.Contains(player.PlayerId)
             && spy.Players.Any(candidate => candidate.PlayerId == viewer)
-            && !(spy.EndsAt <= A(_model.Snapshot.Activities))
+            && !(spy.EndsAt <= EstimatedServerNow(_model.Snapshot.Activities))
             && _model.CanAct;
         if (!canVote)
         {
@@ -132,7 +132,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return;
         }
-        await A(new CouncilActivityEdit(ada.ctq.dp(), ada.ctq.uf(), spy.Id, null, null, null, new[] { player.PlayerId }, 180, false, 0, null, null, null, null, spy.Step, null), null);
+        await ApplyActivityEditAsync(new CouncilActivityEdit(ada.ctq.dp(), ada.ctq.uf(), spy.Id, null, null, null, new[] { player.PlayerId }, 180, false, 0, null, null, null, null, spy.Step, null), null);
     }
 
     private async Task<bool> WaitUntilReadyAsync()
@@ -146,14 +146,14 @@ public sealed partial class CouncilRoomPage : ContentPage
 
     private async Task WithdrawInviteAsync(CouncilMember member)
     {
-        if (!await j())
+        if (!await WaitUntilReadyAsync())
         {
             return;
         }
-        CouncilResult? result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.WithdrawInvite, _id, member.PlayerId, null, null, null, null, 1), false, true, true);
+        CouncilResult? result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.CancelSeatInvite, _id, member.PlayerId, null, null, null, null, 1), false, true, true);
         if (result is { Success: true })
         {
-            a(true);
+            CloseSheet(true);
             _announcements.Enqueue(L.LoungeInvite_Withdrawn(member.Name));
         }
     }

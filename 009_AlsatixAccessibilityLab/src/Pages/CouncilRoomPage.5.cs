@@ -10,7 +10,7 @@ namespace Alsatix.AccessibilityLab.Pages;
 public sealed partial class CouncilRoomPage : ContentPage
 {
     private readonly List<ItemActions> _sheetActions = [];
-    private readonly List<Action<CouncilActivitiesSnapshot>> _activityBindings = [];
+    private List<Action<CouncilActivitiesSnapshot>> _activityBindings = [];
     private readonly Grid _activityStrip = new()
     {
         ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
@@ -88,11 +88,11 @@ public sealed partial class CouncilRoomPage : ContentPage
         _progressBindings = [];
         _rewardAudio = new TableSoundPlayer(
         [
-            GameSound.TreasureQuest,
-            GameSound.Celebration,
-            GameSound.YourTurn,
-            GameSound.NewMatch,
-            GameSound.Notify
+            GameSound.RewardChest,
+            GameSound.RewardLevel,
+            GameSound.OwnTurn,
+            GameSound.SocialTableStarted,
+            GameSound.SocialOfficialMessage
         ]);
         _entryText = GameStyle.Label(string.Empty, 13, GameStyle.Gold, true);
         _entryArt = new Image
@@ -141,25 +141,24 @@ public sealed partial class CouncilRoomPage : ContentPage
             _entryVoice = (entryVoice, DateTimeOffset.UtcNow);
         _announcements = new LiveAnnouncementQueue(SpeakAnnouncement, null, TimeSpan.FromMilliseconds(350));
 
-        _carry = new CouncilCarrySession(id, PickUpAsync, MicrophoneAsync, OwnAndCarryAsync, ChangeCarryAsync);
-        _giftCombo = new GiftCombo((key, i) => CouncilServices.SendGiftAsync(id, key.Gift, i, key.Audience,
-            key.TargetPeerKey), null);
+        _carry = new CouncilCarrySession(id, ReturnToCouncilAsync, ToggleMicrophoneAsync, RetryListenAsync, StopSessionAsync);
+        _giftCombo = new GiftCombo(SendGiftAsync, null);
         _giftCombo.Changed += () => Dispatcher.Dispatch(() =>
         {
-            int count = _giftCombo.MatchCount;
+            int count = _giftCombo.Streak;
             _giftText.Text = count > 1
-                ? string.Format(L.LoungeRoom_GiftSent.EffectiveValue, count)
-                : GiftText(GiftText());
+                ? string.Create(UiText.Culture, $"\u00D7{count}")
+                : _giftText.Text;
         });
         _id = id;
         Title = L.LoungeDisplay_Title;
-        this.ApplyLiveLanguage();
+        this.BindFlowDirection();
         SafeAreaEdges = SafeAreaEdges.All;
         BackgroundMusicSession.BlockOn(this);
         _backgroundSession = new CouncilBackgroundSession(
-            () => CouncilServices.OpenWebsocketAsync(_id),
-            silently => SyncGiftCatalogAsync(silently),
-            () => Dispatcher.DispatchDelayed(TimeSpan.FromSeconds(1), PrimeBackgroundLoungeAsync));
+            () => MuteAsync(),
+            interrupted => _voice?.SetAudioInterruptedAsync(interrupted) ?? Task.CompletedTask,
+            () => _ = StopSessionAsync());
         Shell.SetNavBarIsVisible(this, false);
         Shell.SetTabBarIsVisible(this, false);
         AutomationProperties.SetIsInAccessibleTree(_background, false);
@@ -212,21 +211,21 @@ public sealed partial class CouncilRoomPage : ContentPage
             },
             ColumnSpacing = 8
         };
-        _roomPicture.Clicked += PictureClicked;
+        _roomPicture.Clicked += (_, _) => ShowPicture();
         titleBar.Add(_roomPicture);
         titleBar.Add(identity, 1);
-        var titleFrame = CouncilVisual.Round(titleBar, 26, 4);
+        var titleFrame = CouncilVisual.PanelBorder(titleBar, 26, 4);
         titleFrame.Padding = new Thickness(4, 4, 14, 4);
         titleFrame.HorizontalOptions = LayoutOptions.Start;
         titleFrame.SetAppThemeColor(VisualElement.BackgroundColorProperty, Color.FromArgb("#5EF8E26A"), Color.FromArgb("#72101010"));
         top.Add(titleFrame);
-        _follow = CouncilVisual.Action("follow.png", L.LoungeRoom_Follow, "action-follow", () => ToggleFollowAsync(), 42);
+        _follow = CouncilVisual.ActionButton("follow.png", L.LoungeRoom_Follow, "action-follow", () => ToggleFollowAsync(), 42);
         top.Add(_follow, 1);
-        _listen = CouncilVisual.Action("sound-off.png", L.LoungeRoom_Sound, "action-listen", () => ToggleSoundAsync(), 42);
+        _listen = CouncilVisual.ActionButton("sound-off.png", L.LoungeRoom_Sound, "action-listen", () => ToggleListeningAsync(), 42);
         top.Add(_listen, 2);
-        _options = CouncilVisual.Action("settings.png", L.LoungeRoom_Options, "action-options", () => ShowOptionsAsync(), 42);
+        _options = CouncilVisual.ActionButton("settings.png", L.LoungeRoom_Options, "action-options", () => ShowOptions(), 42);
         top.Add(_options, 3);
-        top.Add(CouncilVisual.Action("leave.png", L.LoungeRoom_Leave, "action-back", () => LeaveAsync(), 42), 4);
+        top.Add(CouncilVisual.ActionButton("leave.png", L.LoungeRoom_Leave, "action-back", () => ConfirmLeaveAsync(), 42), 4);
         content.Add(top);
 
         var tools = new Grid
@@ -240,7 +239,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             },
             ColumnSpacing = 6
         };
-        _ranking = CouncilVisual.Action(string.Empty, "ranking.png", () => ShowRankingAsync(), wide: false);
+        _ranking = CouncilVisual.Button(string.Empty, "ranking.png", () => ShowRanking(), compact: true);
         _ranking.ImageSource = "ranking.png";
         _ranking.FontSize = 17;
         _ranking.Padding = new Thickness(10, 4);
@@ -248,7 +247,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         _ranking.BackgroundColor = Color.FromArgb("#5EF8E26A");
         _ranking.BorderWidth = 0;
         _ranking.HorizontalOptions = LayoutOptions.Start;
-        _members = CouncilVisual.Action(string.Empty, "people.png", () => ShowMembersAsync(), wide: false);
+        _members = CouncilVisual.Button(string.Empty, "people.png", () => RenderSnapshot(), compact: true);
         _members.ImageSource = "people.png";
         _members.FontSize = 15;
         _members.Padding = new Thickness(8, 4);
@@ -260,7 +259,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         _ranking.CornerRadius = 18;
         _ranking.MinimumHeightRequest = 40;
         tools.Add(_ranking);
-        tools.Add(activityStrip(), 1);
+        tools.Add(Activity(), 1);
         tools.Add(_members, 3);
         content.Add(tools, 0, 1);
 
@@ -283,32 +282,32 @@ public sealed partial class CouncilRoomPage : ContentPage
         for (int look = 0; look < _seats.Length; look++)
         {
             int seat = look;
-            _seats[look] = new CouncilSeatView(seat, () => SitAsync(seat));
+            _seats[look] = new CouncilSeatView(seat, () => Perch(seat));
             _seatGrid.Add(_seats[look], look % 5, look / 5);
-            _seats[look].SetMember(seat, null, false);
+            _seats[look].SetSeat(seat, null, false, false);
             _seats[look].IsVisible = seat < 10;
         }
-        _older = CouncilVisual.Action(L.LoungeRoom_Older, "collapse.png", () => ToggleOlderAsync(), wide: false);
+        _older = CouncilVisual.Button(L.LoungeRoom_Older, "collapse.png", () => LoadOlderMessagesAsync(), compact: true);
         _older.FontSize = 13;
         _older.MinimumHeightRequest = 44;
         _older.IsVisible = false;
         content.Add(_seatGrid, 0, 2);
-        content.Add(pageLeaderboard(), 0, 3);
+        content.Add(BuildSupporterFaces(), 0, 3);
         var chatArea = new VerticalStackLayout { Spacing = 10 };
         chatArea.Add(_welcome);
-        chatArea.Add(CouncilVisual.Round(_notice, 18, 10));
+        chatArea.Add(CouncilVisual.PanelBorder(_notice, 18, 10));
         _joining = new Grid
         {
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
             ColumnSpacing = 8,
             Behaviors = { new LanguageDirectionBehavior() }
         };
-        _join = CouncilVisual.Action(L.LoungeRoom_Join, "join.png", () => JoinAsync(), wide: false);
+        _join = CouncilVisual.Button(L.LoungeRoom_Join, "join.png", () => ToggleMembershipAsync(), compact: true);
         _join.ImageSource = "people.png";
         _join.FontSize = 13;
         _join.Padding = 6;
-        var follow = CouncilVisual.Action(L.LoungeRoom_FollowRoom, "follow.png", () => FollowRoomAsync(),
-            wide: false);
+        var follow = CouncilVisual.Button(L.LoungeRoom_FollowRoom, "follow.png", () => ToggleFollowAsync(),
+            compact: true);
         follow.ImageSource = "follow.png";
         follow.FontSize = 13;
         follow.Padding = 6;
@@ -318,8 +317,8 @@ public sealed partial class CouncilRoomPage : ContentPage
         chatArea.Add(_older);
         chatArea.Add(_messages);
         _chatAnchor.Add(chatArea, 0, 1);
-        _latest = CouncilVisual.Action(L.Chat_Latest, "collapse.png", () => JumpToLatestAsync(),
-            wide: false);
+        _latest = CouncilVisual.Button(L.Chat_Latest, "collapse.png", () => ScrollToLatestAsync(true),
+            compact: true);
         _latest.FontSize = 13;
         _latest.MinimumHeightRequest = 44;
         _latest.Padding = new Thickness(14, 4);
@@ -333,9 +332,9 @@ public sealed partial class CouncilRoomPage : ContentPage
             VerticalScrollBarVisibility = ScrollBarVisibility.Never,
             AutomationId = "council-chat-scroll"
         };
-        _chat.Scrolled += ChatScrolled;
-        _chat.SizeChanged += ChatViewportChanged;
-        _messages.SizeChanged += MessagesSizeChanged;
+        _chat.Scrolled += OnChatScrolled;
+        _chat.SizeChanged += OnChatSizeChanged;
+        _messages.SizeChanged += OnChatContentSizeChanged;
 
         var moreAbove = new BoxView
         {
@@ -359,7 +358,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         var statusBlock = new VerticalStackLayout { Spacing = 3 };
         statusBlock.Add(_status);
-        _retry = CouncilVisual.Action(L.LoungeRoom_Check, "back.png", () => RecoverAsync(), wide: false);
+        _retry = CouncilVisual.Button(L.LoungeRoom_Check, "back.png", () => RetryPendingAsync(), compact: true);
         statusBlock.Add(_retry);
         content.Add(statusBlock, 0, 5);
 
@@ -375,36 +374,28 @@ public sealed partial class CouncilRoomPage : ContentPage
             ColumnSpacing = 4
         };
         _dock = controls;
-        _microphone = CouncilVisual.Action("microphone.png", L.LoungeRoom_MicOff, "action-microphone",
-            MicrophoneAsync, 46);
+        _microphone = CouncilVisual.ActionButton("microphone.png", L.LoungeRoom_MicOff, "action-microphone",
+            ToggleMicrophoneAsync, 46);
 
         SemanticProperties.SetDescription(_compose, L.LoungeRoom_Message);
-        _compose.Focused += ComposeFocused;
-        _compose.Unfocused += ComposeUnfocused;
+        _compose.Focused += OnComposeFocused;
+        _compose.Unfocused += OnComposeUnfocused;
 
-        WindowsKeyboardRegions.RouteArrows(_compose);
-        WindowsKeyboardRegions.Convey(_chat, () => _messages.Children
-            .OfType<View>()
-            .Where(child => child.IsVisible)
-            .Select(child => (child.AutomationId, CouncilViews.Body(child), Rendered(child)))
-            .Where(message => message.Item1.StartsWith("council-message-", StringComparison.Ordinal)
-                && message.Item2 is not null)
-            .Select(message => new WindowsKeyboardRegions.LoggedMessage(
-                message.AutomationId, message.Item2!.Text, message.Item3))
-            .ToArray());
+        WindowsKeyboardRegions.RegisterWriting(_compose);
+        WindowsKeyboardRegions.RegisterMessageLog(_chat, RecentMessages);
 
         // MaxLength alone stops keying but not paste; clamp pasted text the
         // same way as live typing so no code path can transmit more
-        _compose.TextChanged += (_, _) =>
+        _compose.TextChanged += (_, e) =>
         {
             if ((_compose.Text ?? string.Empty).Length > _compose.MaxLength)
                 _compose.Text = (_compose.Text ?? string.Empty)[.._compose.MaxLength];
-            UpdateComposeCount();
+            OnComposeTextChanged(_compose, e);
         };
         AutomationProperties.SetIsInAccessibleTree(_composeCount, false);
         _composeCount.IsVisible = false;
         _composeCount.Margin = new Thickness(10, 0, 10, 2);
-        _compose.HandlerChanged += stageIme;
+        _compose.HandlerChanged += OnComposeHandlerChanged;
 
         var composeColumn = new Grid
         {
@@ -420,23 +411,23 @@ public sealed partial class CouncilRoomPage : ContentPage
                 new RowDefinition(GridLength.Auto)
             }
         };
-        composeColumn.Add(replyBar());
+        composeColumn.Add(CreateReplyBar());
         Grid.SetColumnSpan(_replyBar, 2);
         composeColumn.Add(_compose, 0, 1);
         composeColumn.Add(_composeCount, 0, 2);
-        var send = CouncilVisual.Action("paper-airplane.png", L.LoungeRoom_SendMessage, "action-send",
-            () => ComposeAsync(), 44);
+        var send = CouncilVisual.ActionButton("paper-airplane.png", L.LoungeRoom_SendMessage, "action-send",
+            () => SubmitCommentAsync(), 44);
         send.Padding = 11;
         send.VerticalOptions = LayoutOptions.End;
         composeColumn.Add(send, 1, 1);
         Grid.SetRowSpan(send, 2);
-        _reactions = CouncilVisual.Action("reaction.png", L.LoungeRoom_ReactionsSpeech, "action-reactions",
-            () => ShowReactionsAsync(), 46);
+        _reactions = CouncilVisual.ActionButton("reaction.png", L.LoungeRoom_ReactionsSpeech, "action-reactions",
+            () => ShowReactions(), 46);
         controls.Add(_reactions);
-        var composeFrame = CouncilVisual.Round(composeColumn, 22);
+        var composeFrame = CouncilVisual.PanelBorder(composeColumn, 22);
         controls.Add(composeFrame, 1, 0);
         controls.Add(_microphone, 2, 0);
-        _gifts = CouncilVisual.Action("gift.png", L.LoungeRoom_SendGift, "action-gift", () => GiftAsync(), 46);
+        _gifts = CouncilVisual.ActionButton("gift.png", L.LoungeRoom_SendGift, "action-gift", () => ShowGifts(), 46);
         _gifts.Background = new LinearGradientBrush(
             [
                 new GradientStop(Color.FromArgb("#F8E26A"), 0), new GradientStop(Color.FromArgb("#C8102E"), .6f),
@@ -454,15 +445,26 @@ public sealed partial class CouncilRoomPage : ContentPage
         _root.Add(content);
         Content = _root;
 
-        _model.SocialSoundRequested += PlayAsync;
-        _model.ChatMessageReceived += ChatMessageReceived;
-        _model.CommandAccepted += CommandAccepted;
-        _model.PropertyChanged += ModelChanged;
+        _model.SocialSoundRequested += OnSoundRequested;
+        _model.ChatMessageReceived += PlayChatSoundLater;
+        _model.CommandAccepted += OnCommand;
+        _model.PropertyChanged += Changed;
         _model.Announcement += Announce;
-        _model.SeatRequestAnnouncement += SeatRequest;
+        _model.SeatRequestAnnouncement += Announce;
         _model.UrgentActivityAnnouncement += AnnounceUrgent;
-        _model.SeatInviteChanged += seatInviteChanged;
-        _model.Speech = CreateSpeech();
-        SizeChanged += SeatWidthChanged;
+        _model.SeatInviteChanged += OnSeatInvite;
+        _model.Speech = ReadSpeechMode();
+        SizeChanged += (_, _) => SizeSeatColumns();
+
+        View overflowArrow()
+        {
+            var arrow = GameStyle.Label("\u2304", 22, CouncilVisual.Cream, true);
+            arrow.HorizontalOptions = LayoutOptions.End;
+            arrow.VerticalOptions = LayoutOptions.End;
+            arrow.InputTransparent = true;
+            arrow.SetBinding(IsVisibleProperty, new Binding(nameof(IsVisible), source: _latest));
+            AutomationProperties.SetIsInAccessibleTree(arrow, false);
+            return arrow;
+        }
     }
 }

@@ -7,6 +7,7 @@ using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
+using Alsatix.Presentation;
 using Alsatix.Presentation.ViewModels;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -17,9 +18,9 @@ public sealed partial class CouncilRoomPage : ContentPage
 	{
 		lock (_changeGate)
 		{
-			if (e.PropertyName == nameof(CouncilViewModel.Committed)) _renderQueued = _mediaQueued = true;
-			else if (e.PropertyName == nameof(CouncilViewModel.Visible)) _renderQueued = true;
-			else if (e.PropertyName == nameof(CouncilViewModel.Sample)) _sampleQueued = true;
+			if (e.PropertyName == nameof(CouncilViewModel.Snapshot)) _renderQueued = _mediaQueued = true;
+			else if (e.PropertyName == "Text") _renderQueued = true;
+			else if (e.PropertyName == "Effects") _sampleQueued = true;
 			if (_changeQueued) return;
 			_changeQueued = true;
 		}
@@ -37,17 +38,17 @@ public sealed partial class CouncilRoomPage : ContentPage
 			sample = _sampleQueued;
 			_renderQueued = _mediaQueued = _sampleQueued = _changeQueued = false;
 		}
-		UpdateHeader();
-		if (_model.Snapshot is null) _carry.Clear();
-		if (_model.Snapshot is null) { FillMessageGap(); CloseInlineComposers(); }
-		if (media) Chat(false);
+		UpdateActivities();
+		if (_model.Snapshot is null) _carry.Release();
+		if (_model.Snapshot is null) { OnChatSizeChanged(this, EventArgs.Empty); SetReply(null); }
+		if (media) _ = SyncMediaPlayerAsync();
 		else
 		{
-			if (sample) Economy();
-			Window();
+			if (sample) _economyUpdate?.Invoke();
+			UpdateCarry();
 		}
-		Dock();
-		var mine = _model.Snapshot?.Members.FirstOrDefault(member => member.IsViewer);
+		Dock(_model.Snapshot);
+		var mine = _model.Snapshot?.Members.FirstOrDefault(Mine);
 		var speaking = !_model.IsReconnecting && mine is { Seat: not null, Muted: false, VoiceMuted: false };
 		if (_voiceSeat != mine?.Seat || (_voiceCanSpeak && !speaking)) _voice?.SetMicrophoneAsync(false);
 		if (_visible && _voiceSeat is not null && mine is not null)
@@ -69,31 +70,26 @@ public sealed partial class CouncilRoomPage : ContentPage
 		_retry.IsVisible = _model.SessionEnded || _model.Pending is not null;
 		_retry.IsEnabled = !_model.IsBusy;
 		if (render) Render();
-		if (media) Media(false);
+		if (media) RefreshMusicPanel();
 	}
 
 	void Render()
 	{
 		using var operation = UiOperationTracker.Current.Begin("render council room");
 		_voiceJoinedShown = _voice?.Joined == true;
-		AccessibilityContent();
-		RenderStatic();
 		CouncilSnapshot? snapshot = _model.Snapshot;
-		if (snapshot is null) ShowUnavailable(); else ShowActive(snapshot);
-		Seats(snapshot);
+		if (snapshot is not null) ArrangeSeats(snapshot);
 		Dock(snapshot);
-		Members(snapshot);
-		RemoveGone();
+		UpdatePresence(snapshot);
 		snapshot = _model.Snapshot;
 		if (snapshot is null)
 		{
-			ClearSentPictures(true);
 			_messages.Clear();
 			_messageViews.Clear();
 			_chatPlaced = false;
 			_latest.IsVisible = false;
-			FillMessageGap();
-			foreach (var actions in _messageActions.Values) actions.Actions.Dispose();
+			OnChatSizeChanged(this, EventArgs.Empty);
+			foreach (var actions in _messageActions.Values) actions.Item1.Dispose();
 			_messageActions.Clear();
 			_name.Text = L.LoungeDisplay_Title;
 			_number.Text = string.Empty;
@@ -107,8 +103,8 @@ public sealed partial class CouncilRoomPage : ContentPage
 				_listen.IsEnabled = _microphone.IsEnabled = _compose.IsEnabled = false;
 			for (var index = 0; index < _seats.Length; index++)
 			{
-				_seats[index].Present(index, null, true, false);
-				_seats[index].SetActions(null, [], null);
+				_seats[index].SetSeat(index, null, false, false);
+				_seats[index].Actions(string.Empty, [], null);
 				_seats[index].IsEnabled = false;
 			}
 			return;
@@ -123,17 +119,17 @@ public sealed partial class CouncilRoomPage : ContentPage
 		_background.IsVisible = snapshot.Governance?.EyeComfort != true;
 		_root.BackgroundColor = Color.FromArgb("#F2F6FF");
 		_gifts.IsEnabled = snapshot.Governance?.AllowGifts != false;
-		var pending = snapshot.IsOwner ? snapshot.Members.Count(member => member.ApprovalRequested) : 0;
+		var pending = snapshot.IsOwner ? snapshot.Members.Count(member => member.RequestedSeat) : 0;
 		_members.Text = snapshot.Room.Online.ToString(UiText.Culture) + (pending > 0 ? L.LoungeRoom_PendingRequests(pending) : string.Empty);
 		SemanticProperties.SetDescription(_members, L.LoungeRoom_PeopleSpeech(snapshot.Room.Online,
 			pending > 0 ? L.LoungeRoom_ReviewRequests(pending) : L.LoungeRoom_ViewPeople));
 		_ranking.Text = snapshot.Room.Points.ToString("N0", UiText.Culture);
 		SemanticProperties.SetDescription(_ranking, L.LoungeRoom_RankingSpeech(snapshot.Room.Points) +
 			(snapshot.Ranking.Length > 0
-				? ListPunctuation.Sentence() + L.LoungeRoom_TopSupporters(string.Join(ListPunctuation.Separator(),
+				? UiText.SentenceSeparator + L.LoungeRoom_TopSupporters(string.Join(L.Common_ListSeparator,
 					snapshot.Ranking.Take(3).Select(item => $"{item.Name} {item.Points.ToString("N0", UiText.Culture)}")))
 				: string.Empty));
-		Economy(snapshot);
+		_economyUpdate?.Invoke();
 		SemanticProperties.SetDescription(_follow,
 			snapshot.Room.Followed ? L.LoungeRoom_Unfollow : L.LoungeRoom_Follow);
 		_follow.Opacity = snapshot.Room.Followed ? 1 : 0.75;
@@ -146,19 +142,18 @@ public sealed partial class CouncilRoomPage : ContentPage
 			: snapshot.MembershipFee == 0
 				? L.LoungeRoom_FreeMembership
 				: L.LoungeRoom_JoinPrice(GrowthAmountText.Amount(
-					GrowthAmountText.PlainPrice(L.LoungeRoom_Joined), snapshot.MembershipFee));
+					GrowthCatalog.Diamonds, snapshot.MembershipFee));
 		SemanticProperties.SetDescription(_join,
 			snapshot.Room.Joined ? L.LoungeRoom_YourMembership
 			: snapshot.MembershipFee == 0 ? L.LoungeRoom_JoinFree
 			: L.LoungeRoom_JoinPriceSpeech(GrowthAmountText.Amount(
-				GrowthAmountText.PlainPrice(L.LoungeRoom_Joined), snapshot.MembershipFee)));
+				GrowthCatalog.Diamonds, snapshot.MembershipFee)));
 		var rendered = snapshot.Messages.Length > _messageWindow
 			? snapshot.Messages[^_messageWindow..] : snapshot.Messages;
-		var messages = rendered.Where(message => _visible
-			&& (Settings.Default.CouncilCatchMediaOnly == false || CouncilMessageNavigation.IsMediaStart(schema: message.Schema, content: message.Content)))
+		var messages = rendered.Where(message => _visible)
 			.ToArray();
 		_older.IsVisible = snapshot.OlderMessages != null || messages.Length < snapshot.Messages.Length;
-		var mine = snapshot.Members.FirstOrDefault(member => member.IsViewer);
+		var mine = snapshot.Members.FirstOrDefault(Mine);
 		var ownerPresent = snapshot.Members.Any(member => member.Role == CouncilRole.Owner);
 		if (!snapshot.IsOwner && _ownerPresent is { } previousOwnerPresent && ownerPresent != previousOwnerPresent && _visible)
 			_announcements.Enqueue(ownerPresent ? L.LoungeRoom_OwnerReturned : L.LoungeRoom_OwnerOffline);
@@ -169,7 +164,6 @@ public sealed partial class CouncilRoomPage : ContentPage
 		_compose.IsEnabled = mine?.Muted != true && _model.CanGift;
 		if ((mine is null || mine.Seat is null || mine.Muted || mine.VoiceMuted)
 			&& (_voice?.MicrophoneEnabled ?? false)) _voice.SetMicrophoneAsync(false);
-		Standing(snapshot);
 		var wanted = messages.Select(message => message.Sequence).ToHashSet();
 		foreach (var sequence in _messageViews.Keys.Where(item => !wanted.Contains(item)).ToArray()) RemoveMessage(sequence);
 		var frontier = _messageViews.Count == 0 ? long.MinValue : _messageViews.Keys.Max();
@@ -182,9 +176,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 			var item = messages[index];
 			if (!_messageViews.ContainsKey(item.Sequence))
 			{
-				var content = Content(item);
-				if (item.Kind == CouncilMessageKind.Photo && item.PlayerId != snapshot.ViewerId)
-					content = Camera(item, content);
+				var content = BuildMessageRow(item, Bubble(item));
 				_messages.Insert(Math.Min(index, _messages.Count), content);
 				_messageViews.Add(item.Sequence, content);
 				if (item.Sequence > frontier)
@@ -196,8 +188,8 @@ public sealed partial class CouncilRoomPage : ContentPage
 			if (!_messageActions.TryGetValue(item.Sequence, out var actions)) continue;
 			if (!plans.TryGetValue(item.PlayerId, out var plan))
 				plans[item.PlayerId] = plan = PersonActionPlan.CouncilMessage(snapshot, item,
-					allowWhenOnMute, Customized(item.PlayerId));
-			actions.Actions.SetActions(item.Name, Offset(plan, item, actions.Dock), null);
+					allowWhenOnMute, SafetyMuted(item.PlayerId));
+			actions.Item1.Set(item.Name, MessageActions(plan, item, actions.Item2), null);
 		}
 		if (!added) return;
 		if ((!_chatPlaced || _nearBottom) || mineAdded)
@@ -208,36 +200,8 @@ public sealed partial class CouncilRoomPage : ContentPage
 		else _latest.IsVisible = true;
 	}
 
-	void ScrollToLatest() => Dispatcher.Dispatch(ScrollToEnd);
+	void ScrollToLatest() => Dispatcher.Dispatch(() => _ = ScrollToLatestAsync(false));
 
-	async Task ShowFull(bool animated)
-	{
-		if (_model.Snapshot is null) return;
-		PrepareFull();
-		try
-		{
-			var width = await App.WaitForKeyboardRegionWidth(null, this, width =>
-				width == KeyboardRegionWidth.LeftHalf ? WindowSizing.DefaultSidebarWidth :
-				width == KeyboardRegionWidth.Full ? WindowSizing.DefaultWidth : WindowSizing.DefaultSidebarWidth);
-			var status = await WindowSizing.Free(this, width);
-			if (status != WindowSizeStatus.Success)
-				throw new InvalidOperationException(status == WindowSizeStatus.NotDesktopWindow
-					? L.LoungeEconomy_Window_OnlyWindows
-					: status == WindowSizeStatus.PlatformError
-						? L.LoungeRoom_ExpandedError : L.LoungeRoom_ExpandedUnavailable);
-		}
-		catch (Exception exception) when (App.CanForegroundDetails(this))
-		{
-			await DisplayAlertAsync(L.LoungeRoom_ExpandUnavailable,
-				WindowSizing.Message(exception, L.LoungeEconomy_Window_OnlyWindows, L.LoungeRoom_ExpandedError,
-					L.LoungeRoom_ExpandedUnavailable),
-				L.LoungeRoom_Close);
-		}
-		catch (Exception) when (App.CanForeground(this)) { }
-		finally { await FinishFull(animated); }
-	}
-
-	Task HideFull() => CloseAsync();
 	void ResizeKeyboard()
 	{
 		var shrink = _compose.IsFocused && _fullHeight > 0 && Height > 0 && Height < _fullHeight - 120;

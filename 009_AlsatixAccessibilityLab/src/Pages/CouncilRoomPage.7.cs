@@ -4,9 +4,11 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using GameStyle = Alsatix.AccessibilityLab.Controls.GameStyle;
+using Shapes = Microsoft.Maui.Controls.Shapes;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -15,7 +17,7 @@ public sealed partial class CouncilRoomPage : ContentPage
     private View Bubble(CouncilMessage message)
     {
         var author = _model.Snapshot?.Members.FirstOrDefault(m => m.PlayerId == message.PlayerId);
-        var fromProprietor = message.Kind == CouncilMessage.KindLounge;
+        var fromProprietor = message.Kind == CouncilMessageKinds.Gift;
         var name = GameStyle.Label(message.Name, 13, fromProprietor ? Color.FromArgb("#FFD700") : NameColor(message.PlayerId, author), true);
         name.MaxLines = 1;
         name.LineBreakMode = LineBreakMode.TailTruncation;
@@ -31,15 +33,15 @@ public sealed partial class CouncilRoomPage : ContentPage
             plaque.VerticalTextAlignment = TextAlignment.Center;
             row.Add(plaque);
             if (_model.Snapshot?.Governance?.GiftEffects != false)
-                row.Add(CouncilVisual.Item($"{CouncilTokens.ItemURI}{message.Item}{CouncilTokens.DefaultItemSuffix}", 36), 1, 0);
+                row.Add(CouncilVisual.Picture(GiftAsset(message.Item), 36), 1, 0);
             stack.Add(row);
         }
-        else if (message.Kind == CouncilMessage.KindGift)
+        else if (message.Kind == CouncilMessageKinds.Gift)
         {
             // A gift entry is picture + name, never words of its own: inside a speech bubble the name
             // would render twice, and that noise is exactly what entries are for avoiding.
             var line = new HorizontalStackLayout { Spacing = 6 };
-            line.Add(CouncilVisual.Item($"{CouncilTokens.ItemURI}{message.Item}{CouncilTokens.DefaultItemSuffix}", 34));
+            line.Add(CouncilVisual.Picture(GiftAsset(message.Item), 34));
             var giftName = GameStyle.Label(ItemName(message.Item), 13, CouncilVisual.Cream);
             giftName.VerticalTextAlignment = TextAlignment.Center;
             line.Add(giftName);
@@ -49,7 +51,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             // A “speaks” person in chat carries the same cutout as on the floor—the yap card was
             // lost from the person when speech moved to the chat column (the speaker, not the bubble).
-            var chatYap = YapBubble(message);
+            var chatYap = RenderQuote(message);
             if (chatYap is not null) stack.Add(chatYap);
             var text = GameStyle.Label(message.Text, 15, CouncilVisual.Cream);
             stack.Add(text);
@@ -86,7 +88,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             bubble.Stroke = Color.FromArgb("#132229");
         }
         else
-            bubble.SetAppThemeColor(VisualElement.BackgroundColorProperty, Color.FromArgb(CouncilTokens.BubbleLightBackground), Color.FromArgb(CouncilTokens.BubbleDarkBackground));
+            bubble.SetAppThemeColor(VisualElement.BackgroundColorProperty, Color.FromArgb(AppColorPalette.Window), Color.FromArgb(AppColorPalette.Charcoal));
         if (_messageFolds.ContainsKey(message.Sequence))
         {
             var fold = new TapGestureRecognizer();
@@ -94,8 +96,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             bubble.GestureRecognizers.Add(fold);
         }
         // Whatever a member has tried on is theirs to show off—here, where everyone reads.
-        var style = author?.Cosmetics?.Select(CosmeticCatalog.Find).FirstOrDefault(s => s is not null && s.HasWearable());
-        if (message.Kind == CouncilMessage.KindText && style is not null)
+        var style = author?.Cosmetics?.Select(CosmeticCatalog.Find).FirstOrDefault(s => s is not null && s.Slot == "bubble");
+        if (message.Kind == CouncilMessageKinds.Chat && style is not null)
         {
             bubble.Background = new SolidColorBrush(Color.FromArgb(style.Primary));
             foreach (var label in stack.Children.OfType<Label>().Concat(stack.Children.OfType<Border>().Select(b => b.Content).OfType<Label>()))
@@ -103,7 +105,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         var avatar = new Microsoft.Maui.Controls.Image
         {
-            Source = GrowthVisual.Avatar(author?.Avatar),
+            Source = GrowthVisual.AvatarArt(author?.Avatar ?? string.Empty),
             WidthRequest = 30,
             HeightRequest = 30,
             Aspect = Aspect.AspectFill,
@@ -116,7 +118,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         var club = author?.Club;
         if (club is not null && club.Level > 0)
         {
-            var number = new Label { Text = club.Level.ToString(UiText.Culture), FontSize = 9, FontFamily = UiTokens.Mono, TextColor = Colors.White, HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center };
+            var number = new Label { Text = club.Level.ToString(UiText.Culture), FontSize = 9, FontFamily = Alsatix.Accessibility.AlsatixFonts.Mono, TextColor = Colors.White, HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center };
             plate.Add(new Border
             {
                 Content = number,
@@ -146,7 +148,7 @@ public sealed partial class CouncilRoomPage : ContentPage
     private Color NameColor(Guid id, CouncilMember? author)
     {
         if (id == _model.Snapshot?.Room.OwnerId) return Color.FromArgb("#FFD700");
-        if (author?.Role == CouncilMember.RoleOperator) return Color.FromArgb(CouncilTokens.OperatorNameColor);
+        if (author?.Role == CouncilRole.Moderator) return Color.FromArgb(AppColorPalette.AccentBorder);
         var hash = 0;
         foreach (var b in id.ToByteArray()) hash = hash * 31 + b;
         return Color.FromArgb(NameColours[(hash & int.MaxValue) % NameColours.Length]);
@@ -159,40 +161,18 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         if (!_messageFolds.TryGetValue(sequence, out var pair)) return;
         // Touch layout only. The room still owns the complete text for speech and automation.
-        var collapsed = pair.Text.MaxLines > 0;
-        pair.Text.LineBreakMode = collapsed ? LineBreakMode.WordWrap : LineBreakMode.TailTruncation;
-        pair.Text.MaxLines = collapsed ? -1 : 5;
-        pair.Fold.Text = collapsed ? L.LoungeRoom_ShowLess : L.LoungeRoom_ShowMore;
+        var collapsed = pair.Item1.MaxLines > 0;
+        pair.Item1.LineBreakMode = collapsed ? LineBreakMode.WordWrap : LineBreakMode.TailTruncation;
+        pair.Item1.MaxLines = collapsed ? -1 : 5;
+        pair.Item2.Text = collapsed ? L.LoungeRoom_ShowLess : L.LoungeRoom_ShowMore;
     }
 
     private async Task<CouncilResult> Act(CouncilAction action, Guid? target = null, int? seat = null, bool? enabled = null,
         string? text = null, string? item = null, int quantity = 1, long? replyTo = null)
     {
-        var result = await _model.Act(action, target: target, seat: seat, enabled: enabled, text: text, item: item, quantity: quantity, replyTo: replyTo);
-        if (!result.Succeeded) await ShowError(result.Code, L.LoungeRoom_Failure);
+        var result = await PerformAsync(action, target, seat, enabled, text, item, quantity, replyTo);
+        if (!result.Success) await ShowError(result.Outcome, L.LoungeDisplay_ActionFailed);
         return result;
-    }
-
-    private async Task<bool> Drain()
-    {
-        var succeeded = await _model.DrainGiftQueue();
-        if (!succeeded) await ShowError("room-unavailable", L.LoungeRoom_Failure);
-        return succeeded;
-    }
-
-    private async Task<bool> SendGift(GiftComboKey key, int count)
-    {
-        if (!_model.OwnsGreeting(count)) return await Drain();
-        // The whole batch is one result, one server event and one reconnect outcome. The desk stays
-        // closed until the snapshot and command log have both caught up on a fresh socket.
-        var result = await _model.Act(CouncilAction.SendGift, text: Regift.PayloadFor(key, _model.Snapshot!.Room.OwnerId),
-                                      item: key.GiftId, quantity: count);
-        if (result.Succeeded)
-            return true;
-        if (result.Code is CouncilFailureCodes.GiftMutingUnavailable or CouncilFailureCodes.GiftMutingMissing)
-            return (await Act(CouncilAction.SendGift, text: key.GiftId, item: key.GiftId, quantity: count)).Succeeded;
-        await ShowError(result.Code, L.LoungeRoom_Failure);
-        return false;
     }
 
     private void DrawCounts()
@@ -204,8 +184,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             && (snapshot.Governance?.GiftEffects ?? true))
         {
             var sender = snapshot.Members.FirstOrDefault(m => m.PlayerId == snapshot.ViewerId)?.Name ?? L.LoungeRoom_MemberFallback;
-            if (EffectFor(snapshot, snapshot.ViewerId, sender, key.GiftId, key.Recipient, streak) is { } arrival)
-                GiftOverlay().Show(arrival, streak);
+            if (Arrival(snapshot, snapshot.ViewerId, sender, key.GiftId, key.Recipient, streak) is { } arrival)
+                GiftLane().ShowAdjust(arrival, streak);
         }
 
         foreach (var (giftId, badge) in _giftBadges)
@@ -233,7 +213,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         if (snap is null) return Task.CompletedTask;
         _sheetReturnTarget = _seats[seat].FocusTarget;
         var occupant = snap.Members.FirstOrDefault(m => m.Seat == seat);
-        if (occupant is not null) return ShowPerson(occupant);
+        if (occupant is not null) return ShowMember(occupant);
         if (snap.LockedSeats[seat] && !snap.CanManage)
         {
             SemanticScreenReader.Default.Announce(L.LoungeRoom_SeatLocked);
@@ -241,10 +221,10 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         var sheet = new VerticalStackLayout { Spacing = 12 };
         var plans = PersonActionPlan.CouncilSeat(snap, seat);
-        AddActions(sheet, [.. plans.Where(action => action.Kind != PersonActionKind.PinToLounge)], PerformPersonAction);
-        sheet.Add(GameStyle.Label(CanTakeSeat(snap) ? L.LoungeRoom_SitNotice : L.LoungeRoom_RequestNotice, 15, GameStyle.Muted));
-        AddActions(sheet, [.. plans.Where(action => action.Kind == PersonActionKind.PinToLounge)], PerformPersonAction);
-        Show(L.LoungeRoom_Seat(seat + 1), sheet);
+        MenuSection(sheet, [.. plans.Where(action => action.Action != PersonAction.LockSeat)], item => ApplySeatActionAsync(seat, item));
+        sheet.Add(GameStyle.Label(CanSitDirectly(snap) ? L.LoungeRoom_SitNotice : L.LoungeRoom_RequestNotice, 15, GameStyle.Muted));
+        MenuSection(sheet, [.. plans.Where(action => action.Action == PersonAction.LockSeat)], item => ApplySeatActionAsync(seat, item));
+        Sheet(L.LoungeRoom_Seat(seat + 1), sheet);
         return Task.CompletedTask;
     }
 }

@@ -4,6 +4,7 @@ using Microsoft.Maui.Graphics;
 using Alsatix.AccessibilityLab.Controls;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.ViewModels;
 using static Alsatix.Presentation.ViewModels.CouncilDisplayText;
 
@@ -13,32 +14,31 @@ public sealed partial class CouncilRoomPage : ContentPage {
     private Task RenderSnapshot() {
         if (_model.Snapshot is not { } snapshot) return Task.CompletedTask;
         var content = new VerticalStackLayout { Spacing = 8 };
-        var clearable = snapshot.Members.Count(member =>
-            member.PlayerId != ExcludedPlayerId() && member.Role == OwnerRole() || member.InvisibleGhost);
-        if (Has(snapshot, CouncilPermission.ManageMembers) && clearable > 0)
+        var clearable = snapshot.Members.Count(new ClearSeatsScope { s = snapshot, page = this }.CanClear);
+        if (May(snapshot, CouncilPermission.Seats) && clearable > 0)
             content.Add(CouncilVisual.Button(L.LoungeRoom_ClearCount(clearable), ClearCountAutomation(),
-                () => ConfirmClear(clearable)));
-        content.Add(CouncilVisual.Button(L.LoungeRoom_BrowsePeople, BrowsePeopleAutomation(), ShowHere));
+                new ClearSeatsScope { s = snapshot, page = this, clearable = clearable }.ConfirmClearAsync));
+        content.Add(CouncilVisual.Button(L.LoungeRoom_BrowsePeople, BrowsePeopleAutomation(), () => BrowsePeopleAsync(CouncilPeopleKinds.Present)));
         var peopleButtons = new List<(Button Button, CouncilMember Member)>();
         foreach (var member in snapshot.Members.Take(100)
-                     .OrderByDescending(member => member.PlayerId == snapshot.OwnerId)
+                     .OrderByDescending(member => member.PlayerId == snapshot.Room.OwnerId)
                      .ThenBy(member => member.Role)) {
             var who = member;
             var role = member.RequestedSeat
                 ? member.RequestedSeatIndex.HasValue
                     ? L.LoungeRoom_RequestedSeat(member.RequestedSeatIndex.Value + 1)
-                    : Separator() + L.LoungeRoom_RequestedMic
-                : member.Role == OwnerRole() ? Separator() + L.LoungeRoom_OwnerLabel
-                : member.IsDeputy ? Separator() + L.LoungeDisplay_Deputy
-                : member.Role == ModeratorRole() ? Separator() + L.LoungeDisplay_Moderator
+                    : L.Common_ListSeparator + L.LoungeRoom_RequestedMic
+                : member.Role == CouncilRole.Owner ? L.Common_ListSeparator + L.LoungeRoom_OwnerLabel
+                : member.IsDeputy ? L.Common_ListSeparator + L.LoungeDisplay_Deputy
+                : member.Role == CouncilRole.Moderator ? L.Common_ListSeparator + L.LoungeDisplay_Moderator
                 : "";
             var invitedBadge = (snapshot.InvitedPlayers?.Contains(who.PlayerId) ?? false)
-                ? Separator() + L.LoungeInvite_Invited
+                ? L.Common_ListSeparator + L.LoungeInvite_Invited
                 : "";
             var button = CouncilVisual.Button(
-                member.Name + role + invitedBadge + CouncilMuteText.For(member), MemberAutomationPrefix() + who.PlayerId,
+                member.Name + role + invitedBadge + CouncilMuteText.MuteSuffix(member), MemberAutomationPrefix() + who.PlayerId,
                 () => ShowMember(who));
-            button.ImageSource = GrowthVisual.AvatarImage(member.Avatar);
+            button.ImageSource = GrowthVisual.AvatarArt(member.Avatar);
             peopleButtons.Add((button, member));
             content.Add(button);
         }
@@ -46,21 +46,21 @@ public sealed partial class CouncilRoomPage : ContentPage {
             L.LoungeRoom_PeopleTitle(snapshot.Room.Online),
             content,
             _members);
-        foreach (var (button, member) in peopleButtons) _ = Presence(button, member);
+        foreach (var (button, member) in peopleButtons) AddCouncilMemberAction(button, member);
         return Task.CompletedTask;
     }
 
     private Task ShowMember(CouncilMember visibleMember) {
         if (_model.Snapshot is not { } snapshot) return Task.CompletedTask;
-        var member = Member(snapshot, visibleMember);
+        var member = Fresh(snapshot, visibleMember);
         var stack = new VerticalStackLayout { Spacing = 10 };
-        stack.Add(CouncilVisual.Avatar(GrowthVisual.AvatarImage(member.Avatar), 76));
+        stack.Add(CouncilVisual.Picture(GrowthVisual.AvatarArt(member.Avatar), 76));
         if (member.Club is { } club)
             stack.Add(GameStyle.Label(L.LoungeRoom_ClubDetails(club.Level,
                     Badge(club.Level, club.Badge),
                     club.Lit ? L.LoungeDisplay_Lit : L.LoungeDisplay_Dim, club.Points), 17,
-                primary: true));
-        AddActions(stack, Actions(snapshot, member), _people.PerformAsync);
+                bold: true));
+        MenuSection(stack, CouncilMemberActions(snapshot, member), item => RunMemberActionAsync(member, item, null));
         Sheet(member.Name, stack);
         return Task.CompletedTask;
     }
@@ -73,14 +73,14 @@ public sealed partial class CouncilRoomPage : ContentPage {
         var index = 1;
         foreach (var ranking in rankings)
             stack.Add(GameStyle.Label(string.Create(UiText.Culture, $"{index++}. {ranking.Name} {ranking.Points:N0}"), 18,
-                primary: true));
+                bold: true));
         Sheet(L.LoungeRoom_Supporters, stack, _ranking);
         return Task.CompletedTask;
     }
 
     private Task ShowGifts() {
         _sheetReturnTarget = _gifts;
-        return ShowGifts(null, false);
+        return RefreshGifts(null, false);
     }
 
     private static string ReactionName(string? code) => code switch {
@@ -108,7 +108,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
         foreach (var code in codes) {
             var current = code;
             var button = CouncilVisual.Button(ReactionName(current), ReactionAutomationPrefix() + current,
-                () => _people.SendReactionAsync(current));
+                () => PerformAsync(CouncilAction.Reaction, text: current));
             button.ImageSource = ReactionImagePrefix() + current + ReactionImageSuffix();
             stack.Add(button);
         }
@@ -119,35 +119,35 @@ public sealed partial class CouncilRoomPage : ContentPage {
     private Task ShowOptions() {
         if (_model.Snapshot is not { } snapshot) return Task.CompletedTask;
         var stack = new VerticalStackLayout { Spacing = 10 };
-        stack.Add(CouncilVisual.Button(L.LoungeRoom_CopyId, CopyIdAutomation(), CopyId));
-        stack.Add(CouncilVisual.Button(L.LoungeRoom_RequestMic, RequestMicAutomation(), RequestMic));
-        stack.Add(CouncilVisual.Button(L.LoungeRoom_Games, GamesAutomation(), ShowRoomGameEntry));
+        stack.Add(CouncilVisual.Button(L.LoungeRoom_CopyId, CopyIdAutomation(), new RoomMenuScope { s = snapshot, page = this }.CopyIdAsync));
+        stack.Add(CouncilVisual.Button(L.LoungeRoom_RequestMic, RequestMicAutomation(), new RoomMenuScope { s = snapshot, page = this }.ChooseSeat));
+        stack.Add(CouncilVisual.Button(L.LoungeRoom_Games, GamesAutomation(), ReturnToLoungeAsync));
         if (snapshot.Activities is not null)
             stack.Add(CouncilVisual.Button(L.LoungeRoom_Activities, ActivitiesAutomation(), ShowActivities));
-        stack.Add(CouncilVisual.Button(L.LoungeRoom_Music, MusicAutomation(), ShowMusic));
+        stack.Add(CouncilVisual.Button(L.LoungeRoom_Music, MusicAutomation(), ManageMusicAsync));
         if (snapshot.Progress is not null)
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_ClubTasks, ClubTasksAutomation(), ShowTasks));
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_ClubTasks, ClubTasksAutomation(), LoungeProgressAsync));
         if (snapshot.Economy is not null)
             stack.Add(CouncilVisual.Button(L.LoungeRoom_Upgrades, UpgradesAutomation(), ShowEconomy));
         if (snapshot.Rocket is not null)
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_RocketChest, RocketChestAutomation(), ShowRocket));
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_RocketChest, RocketChestAutomation(), ShowRocketAsync));
         if (snapshot.Progress is not null)
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_GiftBag, GiftBagAutomation(), ShowInventory));
-        stack.Add(CouncilVisual.Button(L.LoungeRoom_AudioSettings, AudioSettingsAutomation(), ShowAudio));
-        stack.Add(CouncilVisual.Button(L.LoungeRoom_Store, StoreAutomation(), ShowStore));
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_GiftBag, GiftBagAutomation(), LoungeGrowthAsync));
+        stack.Add(CouncilVisual.Button(L.LoungeRoom_AudioSettings, AudioSettingsAutomation(), ShowAudioSettings));
+        stack.Add(CouncilVisual.Button(L.LoungeRoom_Store, StoreAutomation(), new RoomMenuScope { s = snapshot, page = this }.OpenStoreAsync));
         if (snapshot.IsOwner)
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_Settings, SettingsAutomation(), ShowSettings));
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_Settings, SettingsAutomation(), new RoomMenuScope { s = snapshot, page = this }.EditRoomAsync));
         if (snapshot.IsOwner)
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_Picture, PictureAutomation(), ChangePicture));
-        AddConfiguredRooms(stack, snapshot);
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_Picture, PictureAutomation(), ManagePictureAsync));
+        AddCouncilActions(stack, snapshot);
         if (snapshot.CanManage)
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_BrowseMemberships, MembershipsAutomation(), Memberships));
-        if (Has(snapshot, CouncilPermission.Ban))
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_BrowseBanned, BrowseBannedAutomation(), ShowBanned));
-        if (Has(snapshot, CouncilPermission.Ban))
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_Banned, BannedAutomation(), Banned));
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_BrowseMemberships, MembershipsAutomation(), () => ShowMembersSheet(snapshot)));
+        if (May(snapshot, CouncilPermission.Ban))
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_BrowseBanned, BrowseBannedAutomation(), () => BrowsePeopleAsync(CouncilPeopleKinds.Banned)));
+        if (May(snapshot, CouncilPermission.Ban))
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_Banned, BannedAutomation(), new RoomMenuScope { s = snapshot, page = this }.ShowBanned));
         if (snapshot.IsOwner)
-            stack.Add(CouncilVisual.Button(L.LoungeRoom_Pause, PauseAutomation(), Pause));
+            stack.Add(CouncilVisual.Button(L.LoungeRoom_Pause, PauseAutomation(), PauseRoomAsync));
         Sheet(L.LoungeRoom_Options, stack, _options);
         return Task.CompletedTask;
     }
@@ -155,7 +155,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
     private void Sheet(string title, View body, View? returnFocus = null,
         View? header = null, View? footer = null) {
         var requestedReturnFocus = returnFocus ?? _sheetReturnTarget ?? _options;
-        Close(false);
+        CloseSheet(false);
         _sheetReturnTarget = requestedReturnFocus;
         var content = new VerticalStackLayout { Spacing = 14 };
         var titleRow = new Grid {
@@ -163,7 +163,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
                 new ColumnDefinition(48) },
         };
         titleRow.Add(GameStyle.SectionTitle(title, 22));
-        var close = CouncilVisual.Button("", CloseSheetAutomation(), () => Close());
+        var close = CouncilVisual.Button("", CloseSheetAutomation(), new SheetScope { page = this }.Close);
         close.ImageSource = CloseIcon();
         close.Padding = 14;
         close.WidthRequest = close.HeightRequest = 48;
@@ -206,7 +206,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
             SizeActivitySheet();
         };
         _sheetAccessibility = new(_roomLayout, false);
-        _root.Add(CreateBarrier());
+        _root.Add(CouncilSheetScrim());
         _sheet.ZIndex = 45;
         _sheet.SizeChanged += delegate {
             SizeActivitySheet();

@@ -6,7 +6,6 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
-using Alsatix.Windows;
 
 using Microsoft.Maui.Dispatching;
 
@@ -24,8 +23,8 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
 
         var view = new VerticalStackLayout { Spacing = 14 };
-        view.Add(CouncilVisual.Command(L.LoungeRocket_Moments, Speak.Fb, () => KnowGameAsync(L.LoungeRocket_Moments, "rocket-moments", nameof(VoiceCommand.RocketMoments), VoiceCommand.RocketMoments, L.LoungeRocket_Scene), false));
-        view.Add(CouncilVisual.Artwork(CouncilArtwork.RocketLaunch, 100));
+        view.Add(CouncilVisual.Button(L.LoungeRocket_Moments, Speak.Fb, ShowRocketMomentsAsync, false));
+        view.Add(new Image { Source = GrowthArt.RocketCard, HeightRequest = 100, Aspect = Aspect.AspectFit });
         var fuel = GameStyle.Label(Speak.An, 22, null, true);
         var meter = new ProgressBar { ProgressColor = GameStyle.Gold };
         var reset = GameStyle.Label(Speak.An, 14, GameStyle.Muted);
@@ -36,10 +35,9 @@ public sealed partial class CouncilRoomPage : ContentPage
         view.Add(title);
         view.Add(GameStyle.Label(L.LoungeRocket_FuelRules, 14, GameStyle.Muted));
         view.Add(GameStyle.Label(L.LoungeRocket_RewardRules, 14, GameStyle.Muted));
-        var launch = CouncilVisual.Command(L.LoungeRocket_Launch, Speak.Fc, () =>
+        var launch = CouncilVisual.Button(L.LoungeRocket_Launch, Speak.Fc, () =>
         {
-            if (_model.BeginRocket() is null) { SetActivityStatus(L.LoungeRocket_NotEnoughFuel); return Task.CompletedTask; }
-            return OpenRocket();
+            return LaunchRocketAsync(snapshot!.ViewerId, _model.Snapshot?.Rocket ?? rocket);
         }, true);
         view.Add(launch);
         view.Add(GameStyle.SectionTitle(L.LoungeRocket_Chests, 22));
@@ -56,13 +54,14 @@ public sealed partial class CouncilRoomPage : ContentPage
         discover.Add(discoveryEmpty);
         Label status;
         view.Add(status = GameStyle.Label(Speak.An, 14, GameStyle.Muted));
-        SetRoot(L.LoungeRocket_Title, view, null, null, null);
+        Sheet(L.LoungeRocket_Title, view, null, null, null);
 
-        _economyUpdate = () => MatchDispatcher.Dispatch(UpdateEconomy);
+        var scope = new azg { fwm = this, snapshot = snapshot!, rocket = rocket, fuel = fuel, meter = meter, reset = reset, title = title, launch = launch, status = status, rows = rows, chests = chests, empty = empty, discovered = discovered, discover = discover, discoveryEmpty = discoveryEmpty };
+        _economyUpdate = scope.B;
         _economyUpdate();
         _activityClock = Dispatcher.CreateTimer();
         _activityClock.Interval = TimeSpan.FromSeconds(1);
-        _activityClock.Tick += OnActivityClockTick;
+        _activityClock.Tick += scope.A;
         _activityClock.Start();
         return Task.CompletedTask;
     }
@@ -70,10 +69,11 @@ public sealed partial class CouncilRoomPage : ContentPage
     private Task ShowFruitPanelAsync()
     {
         var snapshot = _model.Snapshot;
-        if (snapshot?.Activities?.SupportedKinds?.Contains(CouncilActivityKinds.FruitSlots) != true)
+        if (snapshot?.Activities?.SupportedKinds?.Contains(CouncilActivityCatalog.Fruit) != true)
         {
             return Task.CompletedTask;
         }
+        var scope = new FruitPanelScope { page = this };
         var view = new VerticalStackLayout { Spacing = 12 };
         var layout = new List<Action<CouncilActivitiesSnapshot>>();
         var panel = new Grid { ColumnSpacing = 12, RowSpacing = 4, FlowDirection = UiText.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight };
@@ -86,7 +86,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         Grid.SetColumnSpan(status, 2);
         var timer = GameStyle.Label(Speak.An, 16, GameStyle.Teal, true);
         panel.Add(timer, 0, 1);
-        var artwork = new Image { Source = CouncilArtwork.FruitMachine, HeightRequest = 96, Aspect = Aspect.AspectFit, InputTransparent = true };
+        var artwork = new Image { Aspect = Aspect.AspectFit, InputTransparent = true };
         AutomationProperties.SetIsInAccessibleTree(artwork, false);
         view.Add(artwork);
         var host = GameStyle.Label(Speak.An, 16, null, true);
@@ -102,7 +102,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         for (var i = 0; i < buttons.Length; i++)
         {
             var index = i;
-            buttons[i] = CouncilVisual.Command(Speak.An, Speak.Fd + index, () => Press(index), false);
+            buttons[i] = CouncilVisual.Button(Speak.An, Speak.Fd + index, new azp { index = index, fxk = scope }.A, false);
             buttons[i].FontSize = 17;
             buttons[i].Padding = 10;
             buttons[i].MinimumHeightRequest = 76;
@@ -110,89 +110,35 @@ public sealed partial class CouncilRoomPage : ContentPage
         view.Add(grid);
         var result = GameStyle.Label(Speak.An, 16, null);
         view.Add(result);
-        var ending = Compact(Speak.FE, out var endingText);
+        var endingText = GameStyle.Label(Speak.FE, 18, GameStyle.Gold, true);
+        var ending = CouncilVisual.PanelBorder(endingText);
         view.Insert(0, ending);
         var players = GameStyle.Label(Speak.An, 15, null);
         view.Add(players);
         Button join, leave, begin, start, stop;
-        view.Add(join = CouncilVisual.Command(L.LoungeGame_Join, Speak.Fe, () => Mutate(L.LoungeGame_Join, _model.Join, false), true));
-        view.Add(leave = CouncilVisual.Command(L.LoungeFruitPanel_CancelRegistration, Speak.FF, () => Mutate(L.LoungeFruitPanel_CancelRegistration, _model.Leave, false)));
-        view.Add(begin = CouncilVisual.Command(L.LoungeGame_Begin, Speak.Ff, () => Mutate(L.LoungeGame_Begin, (snapshot, viewer) => _model.Begin(snapshot, viewer, L.LoungeFruitPanel_MachineStarted), false), true));
-        view.Add(start = CouncilVisual.Command(L.LoungeGame_Open, Speak.FG, () => Mutate(L.LoungeGame_Open, (_, viewer) => _model.Start(viewer), false), true));
-        view.Add(stop = CouncilVisual.Command(L.LoungeFruitPanel_StopAll, Speak.Fg, () => Mutate(L.LoungeFruitPanel_StopAll, (snapshot, viewer) => _model.Stop(snapshot, viewer, L.LoungeFruitPanel_AllStopped), false)));
-        view.Add(Centered(CouncilVisual.Command(L.LoungeGame_Rules, Speak.FH, () => KnowGameAsync(L.LoungeGame_Rules, "fruit-rules", nameof(VoiceCommand.FruitRules), VoiceCommand.FruitRules, L.LoungeFruitPanel_Rules))));
-        string? layoutKey = null;
-        var generation = 0;
-        layout.Add(Apply);
-        SetRoot(L.LoungeFruitPanel_Title, view, layout, panel);
+        view.Add(join = CouncilVisual.Button(L.LoungeGame_Join, Speak.Fe, JoinFruitAsync, true));
+        view.Add(leave = CouncilVisual.Button(L.LoungeFruitPanel_CancelRegistration, Speak.FF, LeaveFruitAsync));
+        view.Add(begin = CouncilVisual.Button(L.LoungeGame_Begin, Speak.Ff, StartFruitAsync, true));
+        view.Add(start = CouncilVisual.Button(L.LoungeGame_Open, Speak.FG, CreateFruitAsync, true));
+        view.Add(stop = CouncilVisual.Button(L.LoungeFruitPanel_StopAll, Speak.Fg, CancelFruitAsync));
+        var rules = CouncilVisual.Button(L.LoungeGame_Rules, Speak.FH, ShowFruitRulesAsync);
+        rules.HorizontalOptions = LayoutOptions.Center;
+        view.Add(rules);
+        (scope.status, scope.timer, scope.artwork, scope.host, scope.hint, scope.proposal, scope.grid, scope.buttons, scope.result, scope.ending, scope.endingText, scope.players) = (status, timer, artwork, host, hint, proposal, grid, buttons, result, ending, endingText, players);
+        (scope.join, scope.leave, scope.begin, scope.start, scope.stop) = (join, leave, begin, start, stop);
+        layout.Add(scope.A);
+        ShowActivityPanel(L.LoungeFruitPanel_Title, view, layout, panel);
         _activityGameSheet = true;
-        generation = _sheetGeneration;
-        _arrangeActivityGame = ArrangeActivityCells;
+        scope.generation = _sheetGeneration;
+        _arrangeActivityGame = scope.d;
         _activityCells = buttons;
-        _activityNavigation = new GameNavigationGroup(() => Mutate(L.LoungeFruitPanel_StopAll, (snapshot, viewer) => _model.Stop(snapshot, viewer, L.LoungeFruitPanel_AllStopped)));
+        _activityNavigation = new GameNavigationGroup(scope.E);
         for (var i = 0; i < buttons.Length; i++)
         {
             _activityNavigation.Add(buttons[i], i / 2, 1 - (i % 2));
         }
-        ArrangeActivityGame();
+        _arrangeActivityGame();
         return Task.CompletedTask;
-    }
-
-    private async Task RevealChestAsync(int index)
-    {
-        var task = _chestTask;
-        if (task is null || _emote == true)
-        {
-            return;
-        }
-        bool confirm;
-        try
-        {
-            confirm = await task;
-        }
-        finally
-        {
-            if (ReferenceEquals(_chestTask, task))
-            {
-                _chestTask = null;
-            }
-        }
-
-        var refreshed = await _model.RefreshAsync();
-        if (!refreshed)
-        {
-            VoiceSession.AnnounceWhenEnabled(L.LoungeRocket_SyncFailed);
-            return;
-        }
-        if (!confirm)
-        {
-            DisplaySnapshot(_model.Snapshot!);
-            return;
-        }
-
-        var reveal = _model.BeginChestReveal(index);
-        if (reveal is null)
-        {
-            VoiceSession.AnnounceWhenEnabled(_model.Status);
-            DisplaySnapshot(_model.Snapshot!);
-            return;
-        }
-
-        VoiceSession.AnnounceWhenEnabled(L.LoungeRocket_MedalReveal, reveal.Medal);
-        if (_model.IsChestMutationCurrent(reveal))
-        {
-            _model.FinishChestReveal(reveal);
-        }
-        VoiceSession.AnnounceWhenEnabled(L.LoungeRocket_Public, reveal.Medal);
-        DisplaySnapshot(_model.Snapshot!);
-    }
-
-    private async Task ConfirmChestAsync(string action, string title, string text, string accept)
-    {
-        var acceptTask = CreateAcceptTask(accept);
-        _chestTask = acceptTask;
-        await VoiceSession.Ask(BuildChestPrompt(action, title, text, accept), () => acceptTask,
-            IsAccessibleBackNavigation, IsUnownedLifecycleIndicator);
     }
 
     private void StopTurnTimer()
@@ -209,20 +155,11 @@ public sealed partial class CouncilRoomPage : ContentPage
             StopTurnTimer();
             return;
         }
-        if (CouncilGameSoundCues.LastSeconds(deadline, Timing(activities)) is not { } secondsLeft || _tickedSecond == (deadline, secondsLeft))
+        if (CouncilGameSoundCues.LastSeconds(deadline, EstimatedServerNow(activities)) is not { } secondsLeft || _tickedSecond == (deadline, secondsLeft))
         {
             return;
         }
         _tickedSecond = (deadline, secondsLeft);
-        SocialSoundSession.Play(GameSound.TimerTick, () => _visible);
-    }
-
-    private void OnNavigationSound(GameSound sound)
-    {
-        if (sound is not (GameSound.WidgetArrowUp or GameSound.WidgetArrowDown))
-        {
-            return;
-        }
-        MainThread.BeginInvokeOnMainThread(() => OnWidgetArrow(sound));
+        SocialSoundSession.Play(GameSound.CueClockTick, () => _visible);
     }
 }

@@ -25,21 +25,23 @@ public sealed partial class CouncilRoomPage
         }
         VerticalStackLayout stack = new() { Spacing = 14 };
         List<Action<CouncilActivitiesSnapshot>> rearrange = [];
+        SharePanel? panel = null;
         stack.Add(GameStyle.Label(L.LoungeShare_Intro, 15, GameStyle.Muted));
-        Label state = GameStyle.Label("", 17, isBold: true);
+        Label state = GameStyle.Label("", 17, bold: true);
         stack.Add(state);
-        Button start = CouncilVisual.ActionButton(L.LoungeShare_Start, "CouncilShareStart", () => StartShareAsync(), true, false);
+        Button start = CouncilVisual.Button(L.LoungeShare_Start, "CouncilShareStart", () => StartShareAsync(), true, false);
         stack.Add(start);
-        Button stop = CouncilVisual.ActionButton(L.LoungeShare_Stop, "CouncilShareStop", () => StopOwnShareAsync(), true, false);
+        Button stop = CouncilVisual.Button(L.LoungeShare_Stop, "CouncilShareStop", () => StopShareAsync(true), true, false);
         stack.Add(stop);
-        Button stopOther = CouncilVisual.ActionButton("", "CouncilShareStopOther", () => StopOtherShareAsync(), true, false);
+        Button stopOther = CouncilVisual.Button("", "CouncilShareStopOther", () => ClearShareAsync(), true, false);
         stack.Add(stopOther);
-        Button mute = CouncilVisual.ActionButton(L.LoungeShare_Mute, "CouncilShareMute", () => ToggleShareMuteAsync(), true, false);
+        Button mute = CouncilVisual.Button(L.LoungeShare_Mute, "CouncilShareMute", () => panel!.ToggleMuteAsync(), true, false);
         stack.Add(mute);
         Label note = GameStyle.Label("", 15, GameStyle.Muted);
         stack.Add(note);
-        rearrange.Add(s => Apply(state, start, stop, stopOther, mute, note, s));
-        ShowActivitySurface(L.LoungeShare_Title, stack, rearrange, null);
+        panel = new SharePanel { page = this, state = state, start = start, stop = stop, stopOther = stopOther, mute = mute, note = note };
+        rearrange.Add(panel.Refresh);
+        ShowActivityPanel(L.LoungeShare_Title, stack, rearrange, null);
         return Task.CompletedTask;
     }
 
@@ -49,12 +51,12 @@ public sealed partial class CouncilRoomPage
     private void OnShareFrame(byte[] pcm, int length)
     {
         string text = System.Convert.ToBase64String(pcm, 0, length);
-        MainThread.BeginInvokeOnMainThread(() => CouncilVoiceService.SetScreenshotAsync(text));
+        MainThread.BeginInvokeOnMainThread(() => _voice?.PostShareFrame(text));
     }
 
     private void QueueActivityRefresh()
     {
-        MainThread.BeginInvokeOnMainThread(RefreshActivity);
+        MainThread.BeginInvokeOnMainThread(RefreshActivities);
     }
 
     /// <summary>
@@ -130,7 +132,7 @@ public sealed partial class CouncilRoomPage
             row.Add(border);
         }
         tap = new TapGestureRecognizer();
-        tap.Tapped += OnSupportersTapped;
+        tap.Tapped += (_, _) => _ = ShowRanking();
         row.GestureRecognizers.Add(tap);
         AutomationProperties.SetIsInAccessibleTree(row, false);
         AutomationProperties.SetExcludedWithChildren(row, true);
@@ -152,8 +154,8 @@ public sealed partial class CouncilRoomPage
             }
             else
             {
-                CouncilMember? member = s.Members.FirstOrDefault(m => m.PlayerId == s.Ranking[i]);
-                string file = GrowthVisual.AvatarFile(member?.Avatar);
+                CouncilMember? member = s.Members.FirstOrDefault(m => m.PlayerId == s.Ranking[i].PlayerId);
+                string file = GrowthVisual.AvatarArt(member?.Avatar ?? string.Empty);
                 if (file != this._supporterFiles[i])
                 {
                     this._supporterFiles[i] = file;

@@ -21,22 +21,17 @@ public sealed partial class CouncilRoomPage
 
         VerticalStackLayout content = new() { Spacing = 16 };
         List<Action<CouncilProgressSnapshot>> update = [];
-        Label room = GameStyle.Label(L.Table, 19, bold: true);
+        Label room = GameStyle.Label(string.Empty, 19, bold: true);
         content.Add(room);
-        update.Add(s => room.Text = RoomDisplayText.MemberNameAndOrdinal(s.Member.Name, s.Member.Ordinal));
-        Label membership = GameStyle.Label(L.Table, 17, bold: true);
+        Label membership = GameStyle.Label(string.Empty, 17, bold: true);
         content.Add(membership);
-        update.Add(s => membership.Text = CouncilProgressText.Level(s.Level));
         ProgressBar bar = new();
         bar.SetAppThemeColor(ProgressBar.ProgressColorProperty, GameStyle.Teal, GameStyle.Gold);
         content.Add(bar);
-        update.Add(s => bar.Progress = Math.Clamp(s.Progress, 0, 1));
-        Label summary = GameStyle.Label(L.Table, 14, GameStyle.Muted);
+        Label summary = GameStyle.Label(string.Empty, 14, GameStyle.Muted);
         content.Add(summary);
-        update.Add(s => summary.Text = CouncilProgressText.Note(s.Level));
-        Label tier = GameStyle.Label(L.Table, 15, bold: true);
+        Label tier = GameStyle.Label(string.Empty, 15, bold: true);
         content.Add(tier);
-        update.Add(s => tier.Text = s.FilledGrowthBar);
         content.Add(CouncilVisual.Button(L.LoungeProgress_Bag, "LoungeBag", LoungeGrowthAsync, true, false));
         if (snapshot.OwnerRewards is not null)
         {
@@ -48,22 +43,16 @@ public sealed partial class CouncilRoomPage
                 false));
         }
 
-        AddLoungeRoster(content, update);
+        AddCooperation(content, update);
         content.Add(GameStyle.SectionTitle(L.LoungeProgress_DailyTasks));
         foreach (var task in snapshot.Tasks)
         {
             VerticalStackLayout entry = new() { Spacing = 5 };
             entry.Add(GameStyle.Label(CouncilProgressText.TaskName(task), 17, bold: true));
             entry.Add(GameStyle.Label(CouncilProgressText.TaskDescription(task), 14, GameStyle.Muted));
-            Label count = GameStyle.Label(L.Table);
+            Label count = GameStyle.Label(string.Empty);
             entry.Add(count);
-            update.Add(s =>
-            {
-                var progress = s.Tasks.FirstOrDefault(t => t.TaskId == task.TaskId);
-                count.Text = progress is null
-                    ? L.Table
-                    : L.Task_Progress(CouncilProgressText.TaskName(task), progress.Progress, progress.Target);
-            });
+            update.Add(s => TaskCount(s, task, count));
             content.Add(GameStyle.Surface(entry));
         }
 
@@ -82,36 +71,28 @@ public sealed partial class CouncilRoomPage
             Button claim = CouncilVisual.Button(
                 L.LoungeProgress_Claim,
                 "LoungeClaim-" + reward.Id.Replace(':', '-'),
-                () => ClaimRewardAsync(reward),
+                () => Claim(reward),
                 true,
                 false);
             entry.Add(claim);
-            update.Add(s =>
-            {
-                var progress = s.Rewards.FirstOrDefault(r => r.Id == reward.Id);
-                claim.IsEnabled = progress?.Available == true;
-                claim.Text = (progress?.Claimed ?? reward.Claimed) ? L.LoungeProgress_Claimed : L.LoungeProgress_Claim;
-                claim.AccessibilityText(progress?.Available == true ? L.LoungeProgress_Claim : L.LoungeProgress_NotAvailable);
-            });
+            update.Add(s => Reward(s, reward, claim));
             content.Add(GameStyle.Surface(entry));
         }
 
         content.Add(GameStyle.SectionTitle(L.LoungeProgress_ClubMembers));
-        Label ranking = GameStyle.Label(L.Table);
+        Label ranking = GameStyle.Label(string.Empty);
         content.Add(ranking);
-        update.Add(s => ranking.Text = s.Ranking is { } rank
-            ? L.Growth_Ranking(rank.Position, rank.Period, rank.Score)
-            : L.Growth_RankingUnavailable);
+        update.Add(s => Progress(s, room, membership, bar, summary, tier, ranking));
         content.Add(GameStyle.Label(L.LoungeProgress_MembershipRules, 14, GameStyle.Muted));
         content.Add(GameStyle.Label(L.LoungeProgress_ClubRules, 14, GameStyle.Muted));
         content.Add(GameStyle.Label(L.LoungeProgress_EntryRules, 14, GameStyle.Muted));
         content.Add(new GameSoundToggle(_rewardAudio.Sounds, "LoungeSounds", L.LoungeProgress_Sounds, null));
-        Label? progressStatus = GameStyle.Label(L.Table, 14, GameStyle.Muted);
+        Label? progressStatus = GameStyle.Label(string.Empty, 14, GameStyle.Muted);
         content.Add(progressStatus);
-        Show(L.LoungeProgress_Title, content);
+        Sheet(L.LoungeProgress_Title, content);
         _progressBindings = update;
         _progressStatus = progressStatus;
-        UpdateProgress();
+        RefreshProgress();
         return Task.CompletedTask;
     }
 
@@ -150,7 +131,7 @@ public sealed partial class CouncilRoomPage
                 item.RoomLevel), 16, bold: false));
         }
 
-        Show(L.LoungeProgress_OwnerRewards, content);
+        Sheet(L.LoungeProgress_OwnerRewards, content);
         return Task.CompletedTask;
     }
 
@@ -166,9 +147,9 @@ public sealed partial class CouncilRoomPage
         VerticalStackLayout content = new() { Spacing = 14 };
         List<Action<CouncilProgressSnapshot>> update = [];
         content.Add(GameStyle.Label(L.LoungeProgress_BagRules, 14, GameStyle.Muted));
-        content.Add(CouncilVisual.Button(L.LoungeProgress_SendBag, "LoungeSendBag", () => SendRevenueBagAsync(), true, false));
+        content.Add(CouncilVisual.Button(L.LoungeProgress_SendBag, "LoungeSendBag", SendGift, true, false));
 
-        var quantity = new Picker { Title = L.LoungeProgress_BuyQuantity, ItemsSource = new[] { "1", "16", "66", "166", "520" }, SelectedIndex = 0 };
+        var quantity = new Picker { Title = L.LoungeProgress_BuyQuantity, ItemsSource = new[] { "1", "5", "10", "20", "99" }, SelectedIndex = 0 };
         SemanticProperties.SetDescription(quantity, L.LoungeProgress_QuantitySpeech);
         content.Add(quantity);
 
@@ -176,32 +157,28 @@ public sealed partial class CouncilRoomPage
         {
             var gift = entry.Gift;
             VerticalStackLayout row = new() { Spacing = 8 };
-            row.Add(CouncilVisual.Image(gift.Asset + ".webp", 64));
-            Label count = GameStyle.Label(L.Table, 17, bold: true);
+            row.Add(CouncilVisual.Picture(gift.Asset + ".webp", 64));
+            Label count = GameStyle.Label(string.Empty, 17, bold: true);
             row.Add(count);
             Button buy = CouncilVisual.Button(
-                L.Table,
+                string.Empty,
                 "LoungeBuy-" + gift.Id,
-                () => SendGiftAsync(viewer, gift, quantity.SelectedItem is string value && int.TryParse(value, out var amount) ? amount : 1),
+                new GiftPurchase { page = this, gift = gift, quantity = quantity, viewer = viewer }.BuyAsync,
                 true,
                 false);
             buy.ImageSource = gift.Currency == "diamonds" ? "diamond.png" : "coin.png";
             buy.IsVisible = gift.Purchasable;
             row.Add(buy);
-            update.Add(s =>
-            {
-                var stock = s.Bag.FirstOrDefault(g => g.Gift.Id == gift.Id);
-                count.Text = L.Growth_Count(stock?.Quantity ?? 0);
-            });
+            update.Add(s => Gift(s, gift, count, buy));
             content.Add(GameStyle.Surface(row));
         }
 
-        Label? growthStatus = GameStyle.Label(L.Table, 14, GameStyle.Muted);
+        Label? growthStatus = GameStyle.Label(string.Empty, 14, GameStyle.Muted);
         content.Add(growthStatus);
-        Show(L.LoungeProgress_Bag, content);
+        Sheet(L.LoungeProgress_Bag, content);
         _progressBindings = update;
         _progressStatus = growthStatus;
-        UpdateProgress();
+        RefreshProgress();
         return Task.CompletedTask;
     }
 
@@ -291,7 +268,7 @@ public sealed partial class CouncilRoomPage
                 Color.FromArgb("#EF476F"),
                 Color.FromArgb("#118AB2")
             ];
-            _giftLane = new GiftLaneView((view, tier) => Reveal(view, tier, palette));
+            _giftLane = new GiftLaneView(new CelebrationBurst { page = this, palette = palette }.Play);
             _giftLane.ZIndex = MessageStep - 5;
             _giftLane.Margin = new Thickness(12, 0, 12, 0);
             _giftLane.MaximumWidthRequest = 380;
@@ -335,12 +312,12 @@ public sealed partial class CouncilRoomPage
             return null;
         }
 
-        var avatar = GrowthVisual.Avatar(setup.Members.FirstOrDefault(m => m.MemberId == sender)?.Avatar);
+        var avatar = GrowthVisual.AvatarArt(setup.Members.FirstOrDefault(m => m.PlayerId == sender)?.Avatar ?? string.Empty);
         var destination = to is { } target
-            ? setup.Members.FirstOrDefault(m => m.MemberId == target)?.Name
+            ? setup.Members.FirstOrDefault(m => m.PlayerId == target)?.Name
                 ?? _giftNames.GetValueOrDefault(target)
-                ?? L.Table
-            : L.Table;
+                ?? L.LoungeRoom_MemberFallback
+            : L.LoungeRoom_All;
         return new GiftArrival(
             $"{sender:N}:{item}:{to:N}",
             actor,
@@ -358,8 +335,8 @@ public sealed partial class CouncilRoomPage
         _lastGift = null;
         _giftArt.CancelAnimations();
         _giftGlow.CancelAnimations();
-        _sparkles?.Stop();
-        _giftLane?.Stop();
+        _sparkles?.Clear();
+        _giftLane?.Wipe();
         if (_giftBanner is not null)
         {
             _giftBanner.CancelAnimations();
@@ -388,7 +365,7 @@ public sealed partial class CouncilRoomPage
 
     void HandleGiftEcho(CouncilCommand command)
     {
-        if (command.Action is not (CouncilAction.SendGift or CouncilAction.DeliverBag) ||
+        if (command.Action is not (CouncilAction.Gift or CouncilAction.SendBagGift) ||
             command.Item is not { } item ||
             _model.Snapshot is not { } setup ||
             setup.Governance?.GiftEffects == false ||
@@ -400,11 +377,11 @@ public sealed partial class CouncilRoomPage
         }
 
         _echoSoundUntil = DateTimeOffset.UtcNow.AddSeconds(15);
-        SocialSoundSession.Play(GameSound.GiftEcho, () => _visible && _rewardForeground);
-        var name = setup.Members.FirstOrDefault(member => member.MemberId == setup.ViewerId)?.Name ?? L.Table;
+        SocialSoundSession.Play(GameSound.SocialGiftSent, () => _visible && _rewardForeground);
+        var name = setup.Members.FirstOrDefault(member => member.PlayerId == setup.ViewerId)?.Name ?? L.LoungeRoom_MemberFallback;
         if (Tier(gift, command.Quantity) == 2)
         {
-            ShowGiftBanner(name, gift, command.Quantity, command.RequestId.GetHashCode());
+            ShowGift(name, gift, command.Quantity, command.RequestId.GetHashCode());
         }
     }
 }

@@ -25,14 +25,14 @@ public sealed partial class CouncilRoomPage : ContentPage
             diagnostics.Text = L.LoungeMedia_ReadingConnection;
             diagnostics.Text = gai._voice == null ? L.LoungeMedia_ListenFirst : await gai._voice.DiagnoseAsync();
             SemanticScreenReader.Default.Announce(diagnostics.Text);
-            gai.N();
+            gai.SizeActivitySheet();
         }
 
         internal async Task a()
         {
-            await gai.p();
+            await gai.LeaveRoomCoreAsync();
             if (gai._model.Present)
-                await gai.n();
+                await gai.RetryListenAsync();
         }
     }
 
@@ -41,7 +41,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         public string kind;
         public CouncilRoomPage gax;
 
-        internal Task A() => gax.A(kind);
+        internal Task A() => gax.BrowsePeopleAsync(kind);
     }
 
     private sealed class bbf
@@ -54,8 +54,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             foreach (var (choice, button) in choices)
             {
                 var selected = choice == gay._model.Speech;
-                CouncilVisual.A(button, selected);
-                SemanticProperties.SetDescription(button, selected ? L.Growth_Controls_Selected(CouncilRoomPage.A(choice)) : CouncilRoomPage.A(choice));
+                CouncilVisual.Accent(button, selected);
+                SemanticProperties.SetDescription(button, selected ? L.Growth_Controls_Selected(CouncilRoomPage.SpeechLabel(choice)) : CouncilRoomPage.SpeechLabel(choice));
             }
         }
     }
@@ -70,7 +70,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             gaz.gay._model.Speech = choice;
             try { Preferences.Default.Set(ada.ctq.Gi(), (int)choice); } catch { }
             gaz.A();
-            SemanticScreenReader.Default.Announce(L.LoungeSpeech_Chosen(CouncilRoomPage.A(choice)));
+            SemanticScreenReader.Default.Announce(L.LoungeSpeech_Chosen(CouncilRoomPage.SpeechLabel(choice)));
             return Task.CompletedTask;
         }
     }
@@ -88,7 +88,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             if (
                 !int.TryParse(
                     string.Concat(
-                        (fee.Text ?? ada.ctq.an()).Trim().Select(axi.fqk.B)
+                        (fee.Text ?? ada.ctq.an()).Trim().Select(c => c is >= '\u0660' and <= '\u0669' ? (char)('0' + c - '\u0660') : c)
                     ),
                     NumberStyles.None,
                     CultureInfo.InvariantCulture,
@@ -106,7 +106,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 return;
             var result = await gba._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.SetMembershipFee, gba._id, MembershipFee: amount, ExpectedMembershipFee: s.MembershipFee), false, false, true);
             if (result is { Success: true })
-                gba.a(true);
+                gba.CloseSheet(true);
             else
             {
                 status.Text = gba._model.Status;
@@ -124,12 +124,12 @@ public sealed partial class CouncilRoomPage : ContentPage
         internal void A(object? sender, EventArgs e)
         {
             if (gbg._messageFolds.ContainsKey(message.Sequence))
-                gbg.A(message.Sequence);
-            else if (gbg.b(message) is { } quote)
-                gbg.B(quote.Sequence);
+                gbg.ToggleFold(message.Sequence);
+            else if (gbg.VisibleReply(message) is { } quote)
+                _ = gbg.JumpToMessageAsync(quote.Sequence);
         }
 
-        internal void A(object? sender, TappedEventArgs e) => gbg.B(message);
+        internal void A(object? sender, TappedEventArgs e) => _ = gbg.ShowMessageActionsAsync(message);
     }
 
     private sealed class bbk
@@ -179,9 +179,9 @@ public sealed partial class CouncilRoomPage : ContentPage
                     {
                         var name = person.member.Name;
                         var suffix = person.member.RequestedSeatIndex is not int seatIndex ? ada.ctq.an() : L.LoungePeople_SeatRequested(seatIndex + 1);
-                        var seat = CouncilVisual.A(name + suffix, ada.ctq.aax() + person.member.PlayerId, new Func<Task>(person.A), false, false);
+                        var seat = CouncilVisual.Button(name + suffix, ada.ctq.aax() + person.member.PlayerId, new Func<Task>(person.A), false, false);
                         if (kind == ada.ctq.IE())
-                            gbh.A(seat, person.member);
+                            gbh.AddCouncilMemberAction(seat, person.member);
                         rows.Add(seat);
                     }
                 }
@@ -189,7 +189,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 more.IsVisible = next != null;
                 more.Text = L.LoungePeople_More;
                 status.Text = loaded.Count == 0 ? L.LoungePeople_Empty : L.LoungePeople_Loaded(loaded.Count);
-                gbh.N();
+                gbh.SizeActivitySheet();
             }
             finally
             {
@@ -212,10 +212,10 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async Task A()
         {
-            var confirmed = await I.A(L.LoungePeople_RemoveConfirm, ada.ctq.IO(), ada.ctq.Ty());
+            var confirmed = await gbq.gbh.DisplayAlertAsync(string.Empty, L.LoungePeople_RemoveConfirmation(member.Name), ada.ctq.IO(), ada.ctq.Ty());
             if (!confirmed)
                 return;
-            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.RemoveFromRoom, gbq.gbh._id, TargetPlayerId: member.PlayerId));
+            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.RemoveMember, gbq.gbh._id, Target: member.PlayerId));
             if (result is { Success: true })
             {
                 gbq.next = null;
@@ -229,10 +229,10 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async Task a()
         {
-            var confirmed = await I.A(L.LoungePeople_KickConfirm, ada.ctq.HD() + ada.ctq.Nh(), ada.ctq.Ty());
+            var confirmed = await gbq.gbh.DisplayAlertAsync(string.Empty, L.LoungePeople_KickConfirm, ada.ctq.HD() + ada.ctq.Nh(), ada.ctq.Ty());
             if (!confirmed)
                 return;
-            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.KickFromSeat, gbq.gbh._id, TargetPlayerId: member.PlayerId));
+            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.RemoveFromSeat, gbq.gbh._id, Target: member.PlayerId));
             if (result is { Success: true })
             {
                 gbq.next = null;
@@ -246,10 +246,10 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async Task B()
         {
-            var confirmed = await I.A(L.LoungePeople_RejectConfirm, ada.ctq.ILp(), ada.ctq.Ty());
+            var confirmed = await gbq.gbh.DisplayAlertAsync(string.Empty, L.LoungePeople_RejectConfirm, ada.ctq.ILp(), ada.ctq.Ty());
             if (!confirmed)
                 return;
-            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.RejectSeatRequest, gbq.gbh._id, TargetPlayerId: member.PlayerId));
+            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.DenySeat, gbq.gbh._id, Target: member.PlayerId));
             if (result is { Success: true })
             {
                 gbq.next = null;

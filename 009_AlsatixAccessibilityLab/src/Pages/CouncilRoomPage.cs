@@ -10,13 +10,8 @@ namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed partial class CouncilRoomPage : ContentPage
 {
-    private readonly List<ItemActions> _sheetActions;
     private PlayerSafetyActions? _safetyActions;
-    private List<Action<CouncilActivitiesSnapshot>>? _activityBindings;
     private IDispatcherTimer? _activityClock;
-    private readonly Grid _activityStrip;
-    private readonly HorizontalStackLayout _activityChips;
-    private readonly Dictionary<string, Button> _activityChipButtons;
     private Button _activityStripButton;
     private IDispatcherTimer? _activityStripClock;
 
@@ -395,13 +390,13 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         return PersonActionPlan.Quick(CouncilMemberActions(s, member)).Select(item => (
             item.Label,
-            new Func<bool>(() => { _ = CouncilAction(member, item, origin); return true; }))).ToArray();
+            new Func<bool>(() => { _ = RunMemberActionAsync(member, item, origin); return true; }))).ToArray();
     }
 
     private (string Label, Func<bool> Action)[] SeatActions(CouncilSnapshot s, int seat) =>
         PersonActionPlan.CouncilSeat(s, seat).Select(item => (
             item.Label,
-            new Func<bool>(() => { _ = CouncilSeatActionAsync(seat, item); return true; }))).ToArray();
+            new Func<bool>(() => { _ = ApplySeatActionAsync(seat, item); return true; }))).ToArray();
 
     private (string Label, Func<bool> Action)[] MessageActions(
             PersonActionItem[] items,
@@ -409,7 +404,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             View origin) =>
         items.Select(item => (
             item.Label,
-            new Func<bool>(() => { _ = CouncilMessageActionAsync(message, item, origin); return true; }))).ToArray();
+            new Func<bool>(() => { _ = RunMessageActionAsync(message, item, origin); return true; }))).ToArray();
 
     private void AddCouncilMemberAction(Button button, CouncilMember member)
     {
@@ -439,103 +434,16 @@ public sealed partial class CouncilRoomPage : ContentPage
         return false;
     }
 
-    private async Task CouncilAction(CouncilMember shown, PersonActionItem item, View? origin = null)
-    {
-        if (_model.Snapshot is not { } snapshot)
-        {
-            return;
-        }
-        var member = Fresh(snapshot, shown);
-        Func<Task> announce = () =>
-        {
-            Announce(member.Muted && (item.Action == PersonAction.IncreaseVoice || item.Action == PersonAction.DecreaseVoice)
-                ? L.MutedPersonVolume
-                : item.Label);
-            return Task.CompletedTask;
-        };
-        await CouncilMemberAction(snapshot, member, item.Action);
-        MainThread.BeginInvokeOnMainThread(() =>
-        {
-            announce();
-            _ = RefreshChangedSnapshotAsync(origin);
-        });
-    }
-
-    private async Task CouncilMessageActionAsync(CouncilMessage message, PersonActionItem item, View origin)
-    {
-        if (_model.Snapshot is not { } snapshot)
-        {
-            return;
-        }
-        var context = _chatView?.CreateMessageContext(CouncilRoomChat.RemoveFindMessage) ??
-            new CouncilRoomChat().CreateMessageContext(CouncilRoomChat.RemoveFindMessage);
-        if (await PersonActionMethods.Message(context, message, item))
-        {
-            return;
-        }
-        var previous = Fresh(snapshot, CouncilMember(snapshot, message));
-        var line = MessageEcho(message);
-        var action = await PostAndRefreshAsync(snapshot, () => CouncilMemberAction(snapshot, previous, item.Action));
-        if (MessageAnnounced(item) && line is not null && !_mutedPeers.Contains(previous.PlayerId) &&
-            _model.Snapshot?.Messages == action.Snapshot.Messages)
-        {
-            AnnounceMessage(line);
-        }
-        await UpdateChangedSnapshot(action, origin);
-    }
-
-    private async Task CouncilSeatActionAsync(int seat, PersonActionItem item)
-    {
-        if (_model.Snapshot is not { } snapshot)
-        {
-            return;
-        }
-        if (seat == _voiceSeat && CouncilMemberIntent(item.Action) is { } intent &&
-            await SafetyActions.ActAsync(intent, SafetyActions.CouncilMemberName(snapshot, _voiceSeat.Value)))
-        {
-            return;
-        }
-        if (item.Action == PersonAction.UnblockPlayer &&
-            await SafetyActions.UnblockAsync(BlockedName(seat)))
-        {
-            return;
-        }
-        if (item.Action is PersonAction.InviteToSeat or PersonAction.CancelSeatInvitation)
-        {
-            await ChangeSeatInvitationAsync(seat, item.Action == PersonAction.CancelSeatInvitation);
-            return;
-        }
-        var player = seat >= 0 && seat < snapshot.Seats.Count ? snapshot.Seats[seat] : null;
-        await RunWaitingAsync(
-            CouncilAccessibilityAnnouncements.Waiting(item.Action),
-            async () =>
-            {
-                await PerformCouncilMemberActionAsync(snapshot, player, item.Action);
-                await RefreshSnapshotAsync();
-                Announce(item.Label);
-            });
-    }
-
     private async Task CouncilMemberAction(CouncilSnapshot snapshot, CouncilMember member, PersonAction action)
     {
-        var intent = CouncilMemberIntent(action);
-        if (intent.HasValue)
-        {
-            await AppEnvironment.Session!.SendMemberIntentAsync(
-                snapshot.CouncilId,
-                intent.Value,
-                member.InstallationId,
-                member.PlayerId);
-            return;
-        }
-        await PerformCouncilMemberActionAsync(snapshot, member, action);
+        await ActivateCouncilMemberActionAsync(snapshot, member, action);
     }
 
     private static void MenuSection(VerticalStackLayout column, PersonActionItem[] items, Func<PersonActionItem, Task> perform)
     {
-        foreach (var group in new[] { PersonActionGroup.Profile, PersonActionGroup.Management, PersonActionGroup.Row })
+        foreach (var group in new[] { PersonActionGroup.Main, PersonActionGroup.Management, PersonActionGroup.Danger })
         {
-            var own = items.Where(item => CouncilPersonItems.MenuItem(item.Label) == group).ToArray();
+            var own = items.Where(item => item.Group == group).ToArray();
             if (own.Length == 0)
             {
                 continue;
@@ -548,11 +456,11 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 var row = CouncilVisual.Button(
                     item.Label,
-                    ActionAutomationId(item.Action),
+                    item.Action.ToString(),
                     () => perform(item),
-                    item.Action is PersonAction.ViewProfile or PersonAction.SendGift,
-                    group == PersonActionGroup.Row);
-                if (group == PersonActionGroup.Row)
+                    item.Action is PersonAction.Profile or PersonAction.Gift,
+                    group == PersonActionGroup.Danger);
+                if (group == PersonActionGroup.Danger)
                 {
                     row.Margin = new Thickness(0, 8, 0, 0);
                 }
@@ -566,7 +474,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         _activityStripButton = CouncilVisual.Button(
             L.LoungeRoom_Activities,
             ada.ctq.dI(),
-            () => OpenActivity(),
+            () => ShowActivities(),
             true,
             false);
         _activityStripButton.FontSize = 13;
@@ -590,7 +498,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         _activityStrip.IsVisible = activities is not null;
         var chips = activities is null
             ? Array.Empty<CouncilActivityChip>()
-            : CouncilActivityStrip.Running(activities, MusicPlaying(activities), _model.Snapshot?.ViewerId);
+            : CouncilActivityStrip.Running(activities, EstimatedServerNow(activities), _model.Snapshot?.ViewerId);
         if (_activityStripButton is not null)
         {
             SemanticProperties.SetDescription(_activityStripButton, CouncilActivityStrip.Description(chips));
@@ -602,7 +510,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             foreach (var chip in chips)
             {
                 var kind = chip.Kind;
-                var button = CouncilVisual.Button(chip.Text, ada.ctq.di() + kind, () => OpenActivity(kind), false, false);
+                var button = CouncilVisual.Button(chip.Text, ada.ctq.di() + kind, () => OpenTool(kind), false, false);
                 button.FontSize = 13;
                 button.Padding = new Thickness(10, 4);
                 button.MinimumHeightRequest = 44;
@@ -622,7 +530,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 }
             }
         }
-        var urgent = _visible && chips.Any(chip => chip.Kind == GameActivityDelivery.TurnKind);
+        var urgent = _visible && activities?.Poll is { Finished: false };
         if (urgent && _activityStripClock is null)
         {
             _activityStripClock = Dispatcher.CreateTimer();

@@ -10,6 +10,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using Alsatix.AccessibilityLab.Controls;
+using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation.ViewModels;
@@ -22,19 +23,19 @@ public sealed partial class CouncilRoomPage : ContentPage
     private Task OpenTool(string tool)
         => tool switch
         {
-            _ when tool == ada.ctq.dK() => ar(),
-            _ when tool == ada.ctq.dm() => C(),
-            _ when tool == ada.ctq.dk() => c(),
-            _ when tool == ada.ctq.dL() => D(),
-            _ when tool == ada.ctq.dO() => d(),
-            _ when tool == ada.ctq.dN() => s(),
-            _ when tool == ada.ctq.@do() => aW(),
-            _ when tool == ada.ctq.dp() => aU(),
-            _ when tool == ada.ctq.dl() => y(),
-            _ when tool == ada.ctq.dP() => f(),
-            _ when tool == ada.ctq.dn() => E(),
-            _ when tool == ada.ctq.dM() => v(),
-            _ when tool == ada.ctq.dQ() => aV(),
+            _ when tool == ada.ctq.dK() => ShowSharePanelAsync(),
+            _ when tool == ada.ctq.dm() => ShowPoll(),
+            _ when tool == ada.ctq.dk() => ShowClock(),
+            _ when tool == ada.ctq.dL() => ShowTopic(),
+            _ when tool == ada.ctq.dO() => ShowSinging(),
+            _ when tool == ada.ctq.dN() => ShowActivities(),
+            _ when tool == ada.ctq.@do() => ShowActivities(),
+            _ when tool == ada.ctq.dp() => ShowActivities(),
+            _ when tool == ada.ctq.dl() => ShowActivities(),
+            _ when tool == ada.ctq.dP() => ShowActivities(),
+            _ when tool == ada.ctq.dn() => ShowActivities(),
+            _ when tool == ada.ctq.dM() => ShowFruitPanelAsync(),
+            _ when tool == ada.ctq.dQ() => ShowActivities(),
             _ => ShowActivities(),
         };
 
@@ -68,7 +69,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             },
             ColumnSpacing = 12d,
         };
-        row.Add(CouncilVisual.A(icon, 48d));
+        row.Add(CouncilVisual.Picture(icon, 48d));
         row.Add(text, 1, 0);
         var banner = new Border
         {
@@ -91,7 +92,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
     private bool ActivityManager
         => _model.Snapshot is { } snapshot
-        && this.A(snapshot, CouncilPermission.ManageActivities);
+        && May(snapshot, CouncilPermission.Activities);
 
     // Shared clocks extrapolate on this client from the last server sample.
     private DateTimeOffset EstimatedServerNow(CouncilActivitiesSnapshot snapshot)
@@ -117,7 +118,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         catch (Exception bb)
         {
             await MainThread.InvokeOnMainThreadAsync(() =>
-                GameStyle.ShowAlert(this.A(bb as HttpRequestException ?? (Exception)bb.InnerException!)));
+                DisplayAlertAsync(L.LoungeDisplay_Title, NetworkFaultDetails.Describe(bb), L.Common_Ok));
         }
     }
 
@@ -134,20 +135,20 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         var status = GameStyle.Label(ada.ctq.an(), 14d, GameStyle.Muted, false);
         body.Add(status);
-        bindings.Add(status.A);
-        A(title, body, null, fixedSummary, null);
+        bindings.Add(new StatusPanel { status = status, page = this }.Render);
+        Sheet(title, body, null, fixedSummary, null);
         _activityBindings = bindings;
         RefreshActivities();
         _activityClock = Dispatcher.CreateTimer();
         _activityClock.Interval = TimeSpan.FromSeconds(1);
-        _activityClock.Tick += status.A;
+        _activityClock.Tick += (_, _) => RefreshActivities();
         _activityClock.Start();
     }
 
     private async Task StartActivity(CouncilActivityEdit edit, Func<Task>? after = null)
         => await RunActivity(async () =>
         {
-            await _model.A(edit);
+            await ApplyActivityEditAsync(edit);
             if (after is not null) await after();
         });
 
@@ -158,10 +159,10 @@ public sealed partial class CouncilRoomPage : ContentPage
         body.Add(GroupTitle(L.LoungeActivity_ToolsGroup, null));
         (string Title, string Icon, Func<Task> Open)[] tools =
         [
-            (L.LoungeActivity_Poll, ada.ctq.dm(), C),
-            (L.LoungeActivity_Clock, ada.ctq.dk(), c),
-            (L.LoungeActivity_Topic, ada.ctq.dL(), D),
-            (L.LoungeActivity_Singing, ada.ctq.dO(), d),
+            (L.LoungeActivity_Poll, ada.ctq.dm(), ShowPoll),
+            (L.LoungeActivity_Clock, ada.ctq.dk(), ShowClock),
+            (L.LoungeActivity_Topic, ada.ctq.dL(), ShowTopic),
+            (L.LoungeActivity_Singing, ada.ctq.dO(), ShowSinging),
         ];
         for (var i = 0; i < tools.Length; i++)
         {
@@ -169,19 +170,19 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         if (ShareOffered)
         {
-            body.Add(ActivityButton(L.LoungeShare_Title, ada.ctq.dK(), ada.ctq.dV(), ar));
+            body.Add(ActivityButton(L.LoungeShare_Title, ada.ctq.dK(), ada.ctq.dV(), ShowSharePanelAsync));
         }
         var supported = _model.Snapshot?.Activities?.SupportedKinds;
         var games = new (string Kind, string Title, Func<Task> Open)[]
         {
-            (ada.ctq.@do(), L.LoungeActivity_TicTacToe, aW),
-            (ada.ctq.dp(), L.LoungeActivity_Spy, aU),
-            (ada.ctq.dl(), L.LoungeActivity_Guess, y),
-            (ada.ctq.dP(), L.LoungeActivity_Crocodile, f),
-            (ada.ctq.dn(), L.LoungeActivity_Bomb, E),
-            (ada.ctq.dM(), L.LoungeActivity_Fruit, v),
-            (ada.ctq.dN(), L.LoungeActivity_Dice, s),
-            (ada.ctq.dQ(), L.LoungeActivity_Surprise, aV),
+            (ada.ctq.@do(), L.LoungeActivity_TicTacToe, ShowActivities),
+            (ada.ctq.dp(), L.LoungeActivity_Spy, ShowActivities),
+            (ada.ctq.dl(), L.LoungeActivity_Guess, ShowActivities),
+            (ada.ctq.dP(), L.LoungeActivity_Crocodile, ShowActivities),
+            (ada.ctq.dn(), L.LoungeActivity_Bomb, ShowActivities),
+            (ada.ctq.dM(), L.LoungeActivity_Fruit, ShowFruitPanelAsync),
+            (ada.ctq.dN(), L.LoungeActivity_Dice, ShowActivities),
+            (ada.ctq.dQ(), L.LoungeActivity_Surprise, ShowActivities),
         }.Where(game => supported is null || supported.Contains(game.Kind)).ToArray();
         if (games.Length != 0)
         {
@@ -193,14 +194,14 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         var summary = GameStyle.Label(ada.ctq.an(), 15d, null, false);
         body.Add(summary);
-        bindings.Add(summary.A);
+        bindings.Add(new ActivitySummary { summary = summary, page = this }.Render);
         ShowActivityPanel(L.LoungeActivity_Title, body, bindings);
         return Task.CompletedTask;
     }
 
     private static Button ActivityButton(string title, string icon, string id, Func<Task> open)
     {
-        var button = CouncilVisual.A(title, id, open, true, false);
+        var button = CouncilVisual.Button(title, id, open, true, false);
         button.ImageSource = ada.ctq.dJ() + icon + ada.ctq.dj();
         button.ContentLayout = new Button.ButtonContentLayout(Button.ButtonContentLayout.ImagePosition.Left, 12d);
         return button;

@@ -60,7 +60,7 @@ public sealed class CouncilsPage : ContentPage
             Room = room;
             _art = new Image
             {
-                Source = CouncilVisual.ThemeImage(room.Theme),
+                Source = CouncilVisual.Background(room.Theme),
                 Aspect = Aspect.AspectFill,
                 HeightRequest = 154,
                 InputTransparent = true
@@ -70,14 +70,14 @@ public sealed class CouncilsPage : ContentPage
             header.Add(_art);
             _count = GameStyle.Label(room.Online.ToString(UiText.Culture), 13, Colors.White, true);
             var onlineContent = new HorizontalStackLayout { Spacing = 4 };
-            onlineContent.Add(CouncilVisual.Image(Brand.CouncilOnline, 14));
+            onlineContent.Add(CouncilVisual.Picture(Brand.CouncilOnline, 14));
             onlineContent.Add(_count);
-            var online = CouncilVisual.Panel(onlineContent, Brand.CouncilOnlineCapsule);
+            var online = CouncilVisual.RowCosmetic(onlineContent, Brand.CouncilOnlineCapsule);
             online.HorizontalOptions = LayoutOptions.End;
             online.VerticalOptions = LayoutOptions.Start;
             header.Add(online);
             _promoted = room.PromotedUntil is { } promotedUntil && promotedUntil > DateTimeOffset.UtcNow;
-            _featured = CouncilVisual.Panel(GameStyle.Label(L.LoungeDirectory_Featured, 13, GameStyle.Gold, true), Brand.CouncilFeaturedChip);
+            _featured = CouncilVisual.RowCosmetic(GameStyle.Label(L.LoungeDirectory_Featured, 13, GameStyle.Gold, true), Brand.CouncilFeaturedChip);
             _featured.HorizontalOptions = LayoutOptions.Start;
             _featured.VerticalOptions = LayoutOptions.Start;
             _featured.IsVisible = _promoted;
@@ -95,7 +95,7 @@ public sealed class CouncilsPage : ContentPage
                 },
                 ColumnSpacing = 4
             };
-            _flag = CouncilVisual.Image(CouncilVisual.Flag(room.Country), 20);
+            _flag = CouncilVisual.Picture(CouncilVisual.Flag(room.Country), 20);
             titleRow.Add(_title);
             titleRow.Add(_flag, 1, 0);
             var meta = new VerticalStackLayout { Padding = new Thickness(10, 8), Spacing = 2 };
@@ -114,7 +114,7 @@ public sealed class CouncilsPage : ContentPage
             GameStyle.BindColor(button, VisualElement.BackgroundColorProperty, GameStyle.Panel);
             GameStyle.BindBrush(button, Border.StrokeProperty, GameStyle.Line);
             View.Add(button);
-            _hit = CouncilVisual.Text(Common.None, $"{Brand.CouncilOpenPrefix}{room.Number}", () => enter(Room), false);
+            _hit = CouncilVisual.AccentButton(AppText.Empty, $"{Brand.CouncilOpenPrefix}{room.Number}", () => enter(Room), false);
             _hit.SetAppThemeColor(VisualElement.BackgroundColorProperty, Colors.Transparent, Colors.Transparent);
             _hit.BorderWidth = 0;
             AutomationProperties.SetExcludedWithChildren(stack, true);
@@ -128,7 +128,7 @@ public sealed class CouncilsPage : ContentPage
             if (room == Room && promoted == _promoted) return;
             var previous = Room;
             Room = room;
-            if (previous.Theme != room.Theme) _art.Source = CouncilVisual.ThemeImage(room.Theme);
+            if (previous.Theme != room.Theme) _art.Source = CouncilVisual.Background(room.Theme);
             if (previous.Online != room.Online) _count.Text = room.Online.ToString(UiText.Culture);
             if (previous.Name != room.Name) _title.Text = room.Name;
             if (previous.Notice != room.Notice) _notice.Text = room.Notice;
@@ -139,7 +139,7 @@ public sealed class CouncilsPage : ContentPage
 
         private void Refresh()
         {
-            var speech = L.LoungeDirectory_CardSpeech(Room.Name, CouncilVisual.Name(Room.Country),
+            var speech = L.LoungeDirectory_CardSpeech(Room.Name, CouncilVisual.Country(Room.Country),
                 L.Lounge_Present(Room.Online),
                 Room.Private ? L.LoungeDirectory_Private : L.LoungeDirectory_Public, Room.Notice);
             if (SemanticProperties.GetDescription(_hit) != speech) SemanticProperties.SetDescription(_hit, speech);
@@ -149,7 +149,7 @@ public sealed class CouncilsPage : ContentPage
     public CouncilsPage(string? notificationSearch = null)
     {
         Title = L.LoungeDirectory_Title;
-        LiveLanguage.Apply(this);
+        LiveLanguage.BindFlowDirection(this);
         GameStyle.BindLobbyBackground(this);
         Shell.SetNavBarIsVisible(this, false);
         var page = new Grid
@@ -165,12 +165,12 @@ public sealed class CouncilsPage : ContentPage
         foreach (var item in new[] { (CouncilTab.Discover, L.LoungeDirectory_Discover), (CouncilTab.Popular, L.LoungeDirectory_Popular), (CouncilTab.Mine, L.LoungeDirectory_Mine) })
         {
             var key = item.Item1;
-            var button = CouncilVisual.Text(item.Item2, $"{Brand.CouncilTabPrefix}{key}", () => SelectTab(key), key == _selected);
+            var button = CouncilVisual.AccentButton(item.Item2, $"{Brand.CouncilTabPrefix}{key}", () => SelectTab(key), key == _selected);
             _tabs.Add(key, button);
             page.Add(button, column++, 0);
         }
-        WindowsKeyboardRegions.Attach(_tabs.Values);
-        page.Add(CouncilVisual.Icon(Brand.CouncilSearch, L.LoungeDirectory_SearchToggle, Brand.CouncilSearchToggle, () => { _search.IsVisible = !_search.IsVisible; if (_search.IsVisible) _search.Focus(); return Task.CompletedTask; }, 46), 3, 0);
+        WindowsKeyboardRegions.RegisterTabGroup(_tabs.Values);
+        page.Add(CouncilVisual.ActionButton(Brand.CouncilSearch, L.LoungeDirectory_SearchToggle, Brand.CouncilSearchToggle, () => { _search.IsVisible = !_search.IsVisible; if (_search.IsVisible) _search.Focus(); return Task.CompletedTask; }, 46), 3, 0);
         _search.SearchButtonPressed += Search;
         _search.TextChanged += SearchText;
         if (!string.IsNullOrWhiteSpace(notificationSearch))
@@ -180,17 +180,17 @@ public sealed class CouncilsPage : ContentPage
             _search.IsVisible = true;
         }
         SemanticProperties.SetDescription(_search, L.LoungeDirectory_SearchSpeech);
-        WindowsKeyboardRegions.Attach(this, Search);
-        WindowsKeyboardRegions.Attach(page, page);
-        WindowsKeyboardRegions.Attach(_cards, _cards);
-        WindowsKeyboardRegions.Attach(_discovery, _discovery);
-        _retry = CouncilVisual.Text(L.LoungeDirectory_Check, Brand.CouncilRetry, Retry, false);
-        _account = CouncilVisual.Text(L.LoungeDirectory_SignIn, Brand.CouncilSignIn, async () => await Navigation.PushAsync(new AccountPage()));
-        _create = CouncilVisual.Text(CreateText, Brand.CouncilCreateTop, Create);
+        WindowsKeyboardRegions.RegisterSearch(this, Search);
+        WindowsKeyboardRegions.RegisterCommands(page, page);
+        WindowsKeyboardRegions.RegisterCommands(_cards, _cards);
+        WindowsKeyboardRegions.RegisterCommands(_discovery, _discovery);
+        _retry = CouncilVisual.AccentButton(L.LoungeDirectory_Check, Brand.CouncilRetry, Retry, false);
+        _account = CouncilVisual.AccentButton(L.LoungeDirectory_SignIn, Brand.CouncilSignIn, async () => await Navigation.PushAsync(new AccountPage()), true);
+        _create = CouncilVisual.AccentButton(CreateText, Brand.CouncilCreateTop, Create, true);
         _create.IsVisible = false;
         _create.MinimumHeightRequest = 64;
         _create.FontSize = 20;
-        var headerImage = CouncilVisual.Image(Brand.CouncilHeader, 100);
+        var headerImage = CouncilVisual.Picture(Brand.CouncilHeader, 100);
         headerImage.HeightRequest = 30;
         headerImage.WidthRequest = -1;
         headerImage.HorizontalOptions = LayoutOptions.Fill;
@@ -205,29 +205,29 @@ public sealed class CouncilsPage : ContentPage
         foreach (var item in new[] { (CouncilTab.Recent, L.LoungeDirectory_Recent), (CouncilTab.Member, L.LoungeDirectory_Membership), (CouncilTab.Follow, L.LoungeDirectory_Following), (CouncilTab.Friends, L.LoungeDirectory_Friends) })
         {
             var key = item.Item1;
-            var button = CouncilVisual.Text(item.Item2, $"{Brand.CouncilFilterPrefix}{key}", () => { SelectFilter(key); _model.Page = 0; return _model.RefreshAsync(); }, false);
+            var button = CouncilVisual.AccentButton(item.Item2, $"{Brand.CouncilFilterPrefix}{key}", () => { SelectFilter(key); _model.Page = 0; return _model.RefreshAsync(); }, false);
             button.FontSize = 13;
             button.MinimumWidthRequest = 72;
             _mine.Add(button);
         }
-        WindowsKeyboardRegions.Attach(_mine.Children.OfType<Button>());
+        WindowsKeyboardRegions.RegisterTabGroup(_mine.Children.OfType<Button>());
         _mineScroll = new ScrollView { Content = _mine, Orientation = ScrollOrientation.Horizontal, IsVisible = false };
         _body.Add(_mineScroll);
         _body.Add(_closedRooms);
         _discovery.Add(GameStyle.Label(L.LoungeDirectory_Quick, 17, CouncilVisual.Cream, true));
         var quick = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) }, ColumnSpacing = 12 };
-        var folders = CouncilVisual.Text(L.LoungeDirectory_New, Brand.CouncilFoldersShortcut, () => { _model.Tab = CouncilTab.New; _model.Page = 0; return _model.RefreshAsync(); }, false);
+        var folders = CouncilVisual.AccentButton(L.LoungeDirectory_New, Brand.CouncilFoldersShortcut, () => { _model.Tab = CouncilTab.New; _model.Page = 0; return _model.RefreshAsync(); }, false);
         folders.ImageSource = Brand.CouncilOnline;
         folders.MinimumHeightRequest = 60;
         folders.FontSize = 15;
         folders.Padding = 8;
-        CouncilVisual.Menu(folders);
-        var friends = CouncilVisual.Text(L.LoungeDirectory_FindFriends, Brand.CouncilFriendsShortcut, () => { _model.Tab = CouncilTab.Friends; _model.Page = 0; return _model.RefreshAsync(); }, false);
+        CouncilVisual.DarkButton(folders);
+        var friends = CouncilVisual.AccentButton(L.LoungeDirectory_FindFriends, Brand.CouncilFriendsShortcut, () => { _model.Tab = CouncilTab.Friends; _model.Page = 0; return _model.RefreshAsync(); }, false);
         friends.ImageSource = Brand.OnlineSocialMenu;
         friends.MinimumHeightRequest = 60;
         friends.FontSize = 15;
         friends.Padding = 8;
-        CouncilVisual.Menu(friends);
+        CouncilVisual.DarkButton(friends);
         quick.Add(folders);
         quick.Add(friends, 1, 0);
         _discovery.Add(quick);
@@ -240,7 +240,7 @@ public sealed class CouncilsPage : ContentPage
             }
         };
         countryHeader.Add(GameStyle.Label(L.LoungeDirectory_Country, 17, CouncilVisual.Cream, true));
-        var more = CouncilVisual.Text(L.LoungeDirectory_More, Brand.CouncilCountriesMore, SelectCountry, false);
+        var more = CouncilVisual.AccentButton(L.LoungeDirectory_More, Brand.CouncilCountriesMore, SelectCountry, false);
         more.BackgroundColor = Colors.Transparent;
         more.BorderWidth = 0;
         more.FontSize = 15;
@@ -267,7 +267,7 @@ public sealed class CouncilsPage : ContentPage
         var index = 0;
         foreach (var code in new[] { CouncilCountry.Chinese, CouncilCountry.Uk, CouncilCountry.Us, CouncilCountry.PuertoRico, CouncilCountry.Mexico, CouncilCountry.Brazil })
         {
-            var button = CouncilVisual.Text(CouncilVisual.Name(code), $"{Brand.CouncilCountryPrefix}{code}", () => { _model.Country = _model.Country == code ? null : code; _model.Page = 0; return _model.RefreshAsync(); }, false);
+            var button = CouncilVisual.AccentButton(CouncilVisual.Country(code), $"{Brand.CouncilCountryPrefix}{code}", () => { _model.Country = _model.Country == code ? null : code; _model.Page = 0; return _model.RefreshAsync(); }, false);
             button.ImageSource = $"flag_{code.ToLowerInvariant()}{Brand.PngSuffix}";
             button.FontSize = 13;
             button.Padding = 2;
@@ -275,18 +275,18 @@ public sealed class CouncilsPage : ContentPage
             button.BackgroundColor = Colors.Transparent;
             countries.Add(button, index % 3, index++ / 3);
         }
-        _discovery.Add(CouncilVisual.Panel(countries, 18, 10));
+        _discovery.Add(CouncilVisual.PanelBorder(countries, 18, 10));
         _body.Add(_discovery);
         _cards.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         _cards.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         _body.Add(_cards);
-        _empty.Add(CouncilVisual.Image(Brand.CouncilEmpty, 126));
+        _empty.Add(CouncilVisual.Picture(Brand.CouncilEmpty, 126));
         var emptyLabel = GameStyle.Label(L.LoungeDirectory_Empty, 17, CouncilVisual.Cream, true);
         emptyLabel.HorizontalTextAlignment = TextAlignment.Center;
         _empty.Add(emptyLabel);
-        _empty.Add(CouncilVisual.Text(L.LoungeDirectory_Create, Brand.CouncilCreateEmpty, Create));
+        _empty.Add(CouncilVisual.AccentButton(L.LoungeDirectory_Create, Brand.CouncilCreateEmpty, Create, true));
         _body.Add(_empty);
-        _more = CouncilVisual.Text(L.LoungeDirectory_MoreLounges, Brand.CouncilMoreLounges, async () => { _model.Page++; await _model.RefreshAsync(); }, false);
+        _more = CouncilVisual.AccentButton(L.LoungeDirectory_MoreLounges, Brand.CouncilMoreLounges, async () => { _model.Page++; await _model.RefreshAsync(); }, false);
         _body.Add(_more);
         var content = new Grid { RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) } };
         content.Add(page);
@@ -300,7 +300,7 @@ public sealed class CouncilsPage : ContentPage
     {
         _selected = tab;
         foreach (var item in _tabs)
-            CouncilVisual.Text(item.Value, item.Key == tab);
+            CouncilVisual.Accent(item.Value, item.Key == tab);
         _mineScroll.IsVisible = _mine.IsVisible = tab == CouncilTab.Mine;
         _create.IsVisible = tab == CouncilTab.Mine;
         _discovery.IsVisible = tab == CouncilTab.Discover;
@@ -315,13 +315,13 @@ public sealed class CouncilsPage : ContentPage
     {
         _model.Tab = tab;
         foreach (var button in _mine.Children.OfType<Button>())
-            CouncilVisual.Text(button, button.AutomationId == Brand.CouncilFilterPrefix + tab);
+            CouncilVisual.Accent(button, button.AutomationId == Brand.CouncilFilterPrefix + tab);
     }
 
     private async Task SelectCountry()
     {
         var countries = _model.Directory?.Countries ?? CouncilCatalog.Countries;
-        var labels = countries.Select(CouncilVisual.Name).ToArray();
+        var labels = countries.Select(CouncilVisual.Country).ToArray();
         var choice = await DisplayActionSheetAsync(L.LoungeDirectory_ChooseCountry, L.Common_Cancel, null, [L.LoungeDirectory_AllCountries, .. labels]);
         var index = Array.IndexOf(labels, choice);
         if (choice is null || choice == L.Common_Cancel || (choice != L.LoungeDirectory_AllCountries && index < 0)) return;
@@ -392,7 +392,7 @@ public sealed class CouncilsPage : ContentPage
     {
         var action = _model.Pending?.Action;
         var result = await _model.RetryAsync();
-        if (result?.Success == true && action is CouncilAction.Create or CouncilAction.Join or CouncilAction.RequestReopen or CouncilAction.ConfirmRestore)
+        if (result?.Success == true && action is CouncilAction.Create or CouncilAction.Join or CouncilAction.ReopenRoom or CouncilAction.RestoreRoom)
             await Open(result.CouncilId, result.Voice);
     }
 
@@ -414,11 +414,11 @@ public sealed class CouncilsPage : ContentPage
                 if (code is null) return;
             }
         }
-        DeviceDiagnostics.Track(Brand.DiagnosticsCouncils, Brand.DiagnosticsJoin, room.Id.ToString(Brand.GuidFormat));
+        DeviceDiagnostics.Record(Brand.DiagnosticsCouncils, Brand.DiagnosticsJoin, room.Id.ToString(Brand.GuidFormat));
         var result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.Join, room.Id, null, null, null, code, null, 1,
             null, null, null, null, null, null, null, null, null, null, null, null, null, null, null), false, false, false);
         if (result is null || !result.Success) return;
-        DeviceDiagnostics.Track(Brand.DiagnosticsCouncils, Brand.DiagnosticsJoined, room.Id.ToString(Brand.GuidFormat),
+        DeviceDiagnostics.Record(Brand.DiagnosticsCouncils, Brand.DiagnosticsJoined, room.Id.ToString(Brand.GuidFormat),
             (Brand.DiagnosticsVoice, (object)(result.Voice is not null)));
         await Open(room.Id, result.Voice);
     }
@@ -451,7 +451,7 @@ public sealed class CouncilsPage : ContentPage
                 CouncilLifecycleState.Paused => L.LoungeLifecycle_PausedState,
                 CouncilLifecycleState.Admin => L.LoungeLifecycle_AdminState,
                 CouncilLifecycleState.Legacy => L.LoungeLifecycle_LegacyState,
-                _ => L.LoungeLifecycle_DeletedFee(GrowthAmountText.Amount(GrowthServices.DiamondName, room.RestoreDiamonds))
+                _ => L.LoungeLifecycle_DeletedFee(GrowthAmountText.Amount(GrowthCatalog.Diamonds, room.RestoreDiamonds))
             }, 16));
             if (room.RestoreUntil is { } deadline)
                 card.Add(GameStyle.Label(L.LoungeLifecycle_Deadline(deadline.ToOffset(TimeSpan.FromHours(3))), 14, GameStyle.Muted));
@@ -460,20 +460,20 @@ public sealed class CouncilsPage : ContentPage
                 "pending" => L.LoungeLifecycle_PendingState,
                 "approved" => L.LoungeLifecycle_ApprovedState,
                 "declined" => L.LoungeLifecycle_RejectedState,
-                _ => Common.None
+                _ => AppText.Empty
             };
             if (state.Length > 0) card.Add(GameStyle.Label(state, 16));
             if (!string.IsNullOrWhiteSpace(room.DecisionReason))
                 card.Add(GameStyle.Label(L.LoungeLifecycle_SupportReply(room.DecisionReason), 15));
-            if (room.State == CouncilLifecycleState.Paused) Action(L.LoungeLifecycle_Reopen, CouncilAction.RequestReopen);
-            if (room.State == CouncilLifecycleState.Paused) Action(L.LoungeLifecycle_Delete, CouncilAction.RequestDelete);
-            if (room.CanRequestRestore) Action(L.LoungeLifecycle_RequestRestore, CouncilAction.RequestRestore);
-            if (room.Review == "approved") Action(L.LoungeLifecycle_RestorePrice(GrowthAmountText.Amount(GrowthServices.DiamondName, room.RestoreDiamonds)), CouncilAction.ConfirmRestore);
+            if (room.State == CouncilLifecycleState.Paused) Action(L.LoungeLifecycle_Reopen, CouncilAction.ReopenRoom);
+            if (room.State == CouncilLifecycleState.Paused) Action(L.LoungeLifecycle_Delete, CouncilAction.DeleteRoom);
+            if (room.CanRequestRestore) Action(L.LoungeLifecycle_RequestRestore, CouncilAction.RequestRoomRestore);
+            if (room.Review == "approved") Action(L.LoungeLifecycle_RestorePrice(GrowthAmountText.Amount(GrowthCatalog.Diamonds, room.RestoreDiamonds)), CouncilAction.RestoreRoom);
             _closedRooms.Add(GameStyle.Surface(card, null, 24));
 
             void Action(string label, CouncilAction action)
             {
-                card.Add(CouncilVisual.Text(label, $"{Brand.CouncilLifecyclePrefix}{action}{Brand.NumberSeparator}{room.Number}",
+                card.Add(CouncilVisual.AccentButton(label, $"{Brand.CouncilLifecyclePrefix}{action}{Brand.NumberSeparator}{room.Number}",
                     () => Lifecycle(room, action), false));
             }
         }
@@ -485,21 +485,21 @@ public sealed class CouncilsPage : ContentPage
         _lifecycleWorking = true;
         try
         {
-            if (action == CouncilAction.RequestDelete)
+            if (action == CouncilAction.DeleteRoom)
             {
-                if (await CouncilLifecycleDialogs.DeleteAsync(this, room.Name, room.Number, room.DeleteRestoreDiamonds))
+                if (await CouncilLifecycleDialogs.Confirm(this, room.Name, room.Number, room.DeleteRestoreDiamonds))
                     await _model.PerformAsync(CouncilLifecycleDialogs.Command(action, room.Id, room.Number, room.Version, room.DeleteRestoreDiamonds), false, false, true);
                 return;
             }
             var message = action switch
             {
-                CouncilAction.RequestReopen => L.LoungeLifecycle_ReopenConfirm,
-                CouncilAction.RequestRestore => L.LoungeLifecycle_RequestConfirm(GrowthAmountText.Amount(GrowthServices.DiamondName, room.RestoreDiamonds)),
-                _ => L.LoungeLifecycle_RestoreConfirm(room.Name, GrowthAmountText.Amount(GrowthServices.DiamondName, room.RestoreDiamonds))
+                CouncilAction.ReopenRoom => L.LoungeLifecycle_ReopenConfirm,
+                CouncilAction.RequestRoomRestore => L.LoungeLifecycle_RequestConfirm(GrowthAmountText.Amount(GrowthCatalog.Diamonds, room.RestoreDiamonds)),
+                _ => L.LoungeLifecycle_RestoreConfirm(room.Name, GrowthAmountText.Amount(GrowthCatalog.Diamonds, room.RestoreDiamonds))
             };
             if (!await DisplayAlertAsync(L.LoungeLifecycle_YourLounge, message, L.LoungeLifecycle_Confirm, L.Common_Cancel)) return;
             var result = await _model.PerformAsync(CouncilLifecycleDialogs.Command(action, room.Id, room.Number, room.Version, room.RestoreDiamonds), false, false, true);
-            if (result?.Success == true && action is CouncilAction.RequestReopen or CouncilAction.ConfirmRestore) await Open(room.Id);
+            if (result?.Success == true && action is CouncilAction.ReopenRoom or CouncilAction.RestoreRoom) await Open(room.Id);
         }
         finally
         {
@@ -509,7 +509,7 @@ public sealed class CouncilsPage : ContentPage
 
     private async void Search(object? sender, EventArgs e)
     {
-        _model.Search = _search.Text ?? Common.None;
+        _model.Search = _search.Text ?? AppText.Empty;
         _model.Page = 0;
         await _model.RefreshAsync();
     }
@@ -517,7 +517,7 @@ public sealed class CouncilsPage : ContentPage
     private async void SearchText(object? sender, TextChangedEventArgs e)
     {
         if (!string.IsNullOrEmpty(e.NewTextValue) || _model.Search.Length <= 0) return;
-        _model.Search = Common.None;
+        _model.Search = AppText.Empty;
         _model.Page = 0;
         await _model.RefreshAsync();
     }

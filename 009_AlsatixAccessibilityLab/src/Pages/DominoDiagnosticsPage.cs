@@ -21,9 +21,32 @@ public sealed class DominoDiagnosticsPage : LabPage
     private CancellationTokenSource? _pendingUpdate;
     private LabEvent? _lastUpdate;
 
+    public DominoDiagnosticsPage() : base(L.DominoLab_Title, L.DominoLab_Intro)
+    {
+        _tiles = [];
+        _extraTiles = new([("4-4", 4, 4), ("5-0", 5, 0)]);
+        _hand = new VerticalStackLayout { Spacing = 8 };
+        _selection = Text(L.DominoLab_NoSelection);
+        _updateState = Text(L.DominoLab_NoUpdate);
+        Body.Add(Heading(L.DominoLab_Hand));
+        Body.Add(_hand);
+        Add("6-6", 6, 6);
+        Add("6-3", 6, 3);
+        Add("2-5", 2, 5);
+        Body.Add(_selection);
+        Body.Add(ActionButton(L.DominoLab_Try, "DominoLab.Try", PlayHand_Click));
+        Body.Add(ActionButton(L.DominoLab_Add, "DominoLab.Add", AddTile_Click));
+        Body.Add(Heading(L.DominoLab_FocusTest));
+        Body.Add(Text(L.DominoLab_DelayedHint));
+        Body.Add(ActionButton(L.DominoLab_Schedule, "DominoLab.Schedule", ScheduleUpdate_Click));
+        Body.Add(ActionButton(L.DominoLab_Replay, "DominoLab.Replay", RepeatUpdate_Click));
+        Body.Add(_updateState);
+        AddAnnouncementPanel();
+    }
+
     private void Add(string id, int first, int second)
     {
-        Button button = ActionButton(string.Empty, Localize(Strings.DominoLab_TileName, id), (_, _) => Select(id));
+        Button button = ActionButton(string.Empty, "DominoLab.Tile." + id, (_, _) => Select(id));
         button.FlowDirection = FlowDirection.LeftToRight;
         var tile = new Tile(id, first, second) { Button = button };
         _tiles.Add(id, tile);
@@ -139,7 +162,7 @@ public sealed class DominoDiagnosticsPage : LabPage
         private int First { get; }
         private int Second { get; }
         public string Name => L.DominoLab_Name(First, Second);
-        public string Face => $"{First}{Localize(Strings.DominoLab_FaceSeparator)}{Second}";
+        public string Face => $"{First}{Alsatix.Domino.Domain.DominoRules.CentreDashGlyph}{Second}";
         public bool Updated { get; set; }
         public bool Tried { get; set; }
         public required Button Button { get; init; }

@@ -12,6 +12,7 @@ using Alsatix.Localization;
 using Alsatix.Presentation;
 using Alsatix.Presentation.ViewModels;
 using Alsatix.Presentation.Services;
+using DominoGameStatus = Alsatix.Presentation.DominoStatus;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -80,6 +81,220 @@ public sealed partial class DominoLabPage : ClubPage
     bool _fitQueued, _navigationReady, _renderQueued;
 
     DominoView View => _vm.View;
+
+    public DominoLabPage(int playerCount, PlatformSession? online, string id)
+        : base(online is null ? L.DominoTable_PracticeTitle : L.DominoTable_OnlineTitle)
+    {
+        Shell.SetTabBarIsVisible(this, false);
+        Shell.SetNavBarIsVisible(this, false);
+        GameStyle.BindTableBackground(this);
+        var viewer = online?.Snapshot?.View.ViewerId;
+        bool Current() => online == OnlineServices.Current.Platform && viewer == OnlineServices.Current.Player?.PlayerId;
+        _vm = new DominoViewModel(new PageDialogs(this), playerCount, online, Current, MainThread.BeginInvokeOnMainThread,
+            controlHelp: GameControlHelp.Domino, manualDraw: DominoInputPreferences.ManualDraw);
+        BindingContext = _vm;
+        _initialDeal = online is null;
+        _soundPlayer = new DominoSoundPlayer();
+        _vm.PlayDominoAsync = _soundPlayer.PlayAsync;
+        _announcements = new LabAnnouncements();
+        _chainReading = new DominoChainReading();
+        _pieceDrag = new GamePieceDrag();
+        _status = new TableStatusLine();
+        _vm.Announcement += OnAnnouncement;
+        _vm.AlertRequested += text =>
+        {
+            if (_visible) _status.Show(text);
+        };
+        _vm.ClearChainRequested += () => _chainReading.Clear();
+        _vm.FocusRequested += FocusTarget;
+        _vm.LeaveRequested += LeaveTable;
+        _vm.PlaybackFailed += error => AppFaultLog.Record(id + ".playback", error);
+        _vm.PropertyChanged += OnViewModelPropertyChanged;
+        if (online is not null)
+        {
+            _voiceService = new TableVoiceService(OnlineServices.Current);
+            _communication = new TableCommunicationViewModel(online, _voiceService, Current, MainThread.BeginInvokeOnMainThread);
+            _voice = _communication.Voice;
+            _communication.AnnouncementRequested += Announce;
+            _communication.ReactionReceived += reaction =>
+            {
+                if (_visible && _seats.TryGetValue(reaction.SenderId, out var seat)) seat.ShowReaction(reaction.ImageName);
+                else if (_visible && reaction.SenderId == _vm.PerspectivePlayerId) _selfSeat!.ShowReaction(reaction.ImageName);
+            };
+            _voice.PropertyChanged += (_, _) => UpdateVoice();
+        }
+
+        _navigation = new GameNavigationGroup(CancelSelection)
+        {
+            HasSelection = () => _vm.SelectedTileId is not null || _chainReading.TileId is not null,
+            NumberPressed = StepChainReading
+        };
+        _sheet = new TableOptionsSheet(id, _communication);
+        _top = new TableTopBar(Title, id, () => _ = _vm.RequestLeaveAsync(), () => _sheet.Toggle(_top!.OptionsButton));
+        _sheet.OpenChanged += open =>
+        {
+            _top.SetOptionsOpen(open);
+            UpdateDockBar();
+            _navigation.Refresh();
+            QueueFit();
+        };
+        _top.AddReadState(() => _vm.TableDescription, Announce);
+        _finish = online is null ? null : new TableFinishExit(this, () => _vm.Completed, () => _sheet.IsOpen, LeaveTable, _top);
+        _pageScroll = PageScroll;
+
+        _draw = CommandButton(L.DominoTable_DrawTile, id + ".Draw", _vm.DrawCommand, true);
+        _pass = CommandButton(L.DominoTable_Pass, id + ".Pass", _vm.PassCommand, true);
+        _turnActions = new VerticalStackLayout { Spacing = 6, Children = { _draw, _pass } };
+        _ready = CommandButton(L.DominoTable_NextNow, id + ".Ready", _vm.ReadyCommand, true);
+        _newGame = CommandButton(L.DominoTable_NewMatch, id + ".NewGame", _vm.NewGameCommand);
+        _retryOnline = CommandButton(L.DominoTable_Reconnect, id + ".Retry", _vm.RetryCommand);
+        _suggest = CommandButton(L.DominoTable_Suggest, id + ".Suggest", _vm.SuggestCommand);
+        _options = CommandButton(L.Table_Options, id + ".Options", _vm.OptionsCommand);
+        _left = CommandButton(string.Empty, id + ".Left", _vm.PlayLeftCommand);
+        _right = CommandButton(string.Empty, id + ".Right", _vm.PlayRightCommand);
+        _cancelSelection = GameStyle.Button(L.DominoTable_ClearSelection, id + ".CancelSelection", CancelSelection, true);
+        _zoom = GameStyle.Button(L.DominoTable_LargeSize, id + ".Zoom", ToggleZoom, true);
+        _ends = new Grid { ColumnSpacing = 8, RowSpacing = 6 };
+        _ends.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+        _ends.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+        _ends.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        _ends.Add(_left, 0, 0);
+        _ends.Add(_right, 1, 0);
+        if (_vm.AllFives)
+        {
+            _ends.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            foreach (var end in new[] { DominoEnd.Up, DominoEnd.Down })
+            {
+                var button = GameStyle.Button(L.DominoTable_End(DominoText.EndName(end)), id + "." + end, () => _ = _vm.PlayAsync(end), true);
+                _branchEnds.Add(end, button);
+                _ends.Add(button, end == DominoEnd.Up ? 0 : 1, 1);
+            }
+        }
+        AddDropTarget(_left, DominoEnd.Left);
+        AddDropTarget(_right, DominoEnd.Right);
+        foreach (var (end, button) in _branchEnds) AddDropTarget(button, end);
+
+        _chainPainter = new DominoTileArtwork();
+        _handPainter = new DominoTileArtwork();
+        _chainArtwork = Artwork(_chainPainter);
+        _handArtwork = Artwork(_handPainter);
+        _chain = new AbsoluteLayout { HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.Start };
+        _emptyBoard = GameStyle.Label(string.Empty, 15, GameStyle.OnFelt);
+        _emptyBoard.HorizontalOptions = LayoutOptions.Center;
+        _emptyBoard.VerticalOptions = LayoutOptions.Center;
+        _chainFrame = new Grid { Children = { _chainArtwork, _chain, _emptyBoard } };
+        _chainViewport = new ScrollView { Content = _chainFrame, Orientation = ScrollOrientation.Neither };
+        _hand = new Grid { ColumnSpacing = 4, RowSpacing = 4, Margin = new Thickness(4) };
+        _handFrame = new Grid { Children = { _handArtwork, _hand } };
+        _selfSeat = new PlayerSeatView(compact: true);
+        _trainingNewGameSlot = new ContentView();
+        _resultNewGameSlot = new ContentView();
+        (_dock, _handRack, _dockBar, _choiceCard) = BuildDock();
+
+        _seatLayout = new Grid { ColumnSpacing = 4, RowSpacing = 6 };
+        _seatLayout.Add(_chainViewport);
+        var sequence = 0;
+        foreach (var seat in _vm.Seats)
+        {
+            var seatView = new PlayerSeatView(compact: true);
+            var across = _vm.Seats.Count < 2 || (_vm.Seats.Count == 3 && sequence == 1);
+            var hand = new DominoOpponentHandView(!across, Announce);
+            var dock = new Grid { RowSpacing = 2, Children = { seatView } };
+            dock.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            dock.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            dock.Add(hand, 0, 1);
+            _seats.Add(seat.Id, seatView);
+            _opponentHands.Add(seat.Id, hand);
+            _opponentDocks.Add(seat.Id, dock);
+            _opponentPositions.Add(seat.Id, across ? L.DominoTable_Opposite : sequence == 0 ? L.DominoTable_RightSeat : L.DominoTable_LeftSeat);
+            _seatLayout.Add(dock);
+            sequence++;
+        }
+
+        _roundBadge = GameStyle.Label(string.Empty, 14, GameStyle.Gold, true);
+        _roundInfo = GameStyle.Label(string.Empty, 14, GameStyle.OnFelt);
+        _handInfo = GameStyle.Label(string.Empty, 14, GameStyle.OnFelt);
+        _tableHeading = new Grid { ColumnSpacing = 8 };
+        _tableHeading.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+        _tableHeading.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+        _tableHeading.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+        _tableHeading.Add(_roundBadge, 0, 0);
+        _tableHeading.Add(_roundInfo, 1, 0);
+        _tableHeading.Add(_trainingNewGameSlot, 2, 0);
+        _table = new Grid { RowSpacing = 6 };
+        _table.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        _table.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        _table.Add(_tableHeading, 0, 0);
+        _table.Add(_seatLayout, 0, 1);
+        _tableSurface = new Border { Content = _table, Padding = 8, StrokeThickness = 1,
+            StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(18) } };
+        _play = new VerticalStackLayout { Spacing = 8 };
+        if (online is not null) _play.Add(_clock = new MatchClockPanel(this, online));
+        _play.Add(_tableSurface);
+        _play.Add(_handInfo);
+        _playLayout = new Grid { Children = { _play } };
+
+        _resultTitle = GameStyle.Title(string.Empty, 22);
+        _resultNote = GameStyle.Label(string.Empty, 15);
+        _nextRound = GameStyle.Label(string.Empty, 14, GameStyle.Teal, true);
+        _standings = new Grid { ColumnSpacing = 12, RowSpacing = 4 };
+        _standings.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+        _standings.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+        _standings.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+        _resultCard = GameStyle.Surface(new VerticalStackLayout { Spacing = 8,
+            Children = { _resultTitle, _resultNote, _standings, _nextRound, _ready } }, padding: 14);
+
+        Body.Spacing = 8;
+        Body.Add(_status);
+        Body.Add(_playLayout);
+        Body.Add(_resultCard);
+        Body.Add(_retryOnline);
+        BindTexts();
+        foreach (var button in new[] { _ready, _newGame })
+        {
+            button.PropertyChanged += OnButtonPropertyChanged;
+            button.PropertyChanging += OnButtonPropertyChanging;
+        }
+
+        _sheet.AddGameItem(_zoom);
+        if (!_vm.IsOnline) _sheet.AddGameItem(_suggest);
+        _sheet.AddGameItem(_options);
+        _sheet.AddGameItem(new GameSoundToggle(_soundPlayer.Sounds, id + ".Sounds", L.DominoTable_Sounds));
+        if (online is not null && !_vm.IsSpectator)
+            _sheet.AddGameItem(GameStyle.Button(L.DominoTable_Store, id + ".Store", OpenStore, true));
+        _sheet.AddRules(L.DominoTable_Rules, L.Domino_Rules);
+        if (online is not null && !_vm.IsSpectator)
+        {
+            var withdraw = CommandButton(L.DominoTable_Withdraw, id + ".Withdraw", _vm.WithdrawCommand);
+            withdraw.SetBinding(VisualElement.IsVisibleProperty, nameof(DominoViewModel.ShowWithdraw));
+            _sheet.AddEndItem(withdraw);
+        }
+        AddFrame(_top, _sheet);
+        AddDock(_dock, _choiceCard);
+        SizeChanged += (_, _) =>
+        {
+            _contentWidth = Math.Max(0, Width - (Width >= 960 ? 40 : 12));
+            ApplyPagePadding();
+        };
+        _pageScroll.SizeChanged += (_, _) => QueueFit();
+        _tableHeading.SizeChanged += (_, _) => QueueFit();
+        GameInteractionSession.Attach(this, _vm, () => _vm.TurnAnnouncement,
+            () => _vm.IsCurrentSession && View.Status == DominoGameStatus.Active, () => _vm.TableDescription);
+    }
+
+    /// <summary>Shows the end choices while a playable tile is selected.</summary>
+    void J()
+    {
+        var ends = _vm.PlayChoices.Select(choice => choice.End).ToHashSet();
+        _left.IsVisible = ends.Contains(DominoEnd.Left);
+        _right.IsVisible = ends.Contains(DominoEnd.Right);
+        foreach (var (end, button) in _branchEnds) button.IsVisible = ends.Contains(end);
+        ShowChoiceCard(_vm.SelectedTileId is not null && ends.Count > 0);
+        foreach (var tile in View.Hand)
+            if (_handButtons.TryGetValue(tile.Id, out var button))
+                SemanticProperties.SetDescription(button, L.DominoTable_Tile(GameNumberSpeech.DominoPair(tile.A, tile.B),
+                    tile.Id == _vm.SelectedTileId ? L.DominoTable_Selected : string.Empty));
+    }
 
     /// <summary>
     /// Builds the player's dock: the hand rack above a control row with the
@@ -272,25 +487,25 @@ public sealed partial class DominoLabPage : ClubPage
 
     void BindTexts()
     {
-        LiveLanguage.A(_roundInfo, Label.TextProperty, LabResources.DominoTable_PositionInfo);
-        LiveLanguage.A(_handInfo, Label.TextProperty, LabResources.DominoTable_PositionHand);
-        LiveLanguage.A(_retryOnline, Button.TextProperty, LabResources.DominoTable_Retry);
+        LiveLanguage.SetLocalizedBinding(_roundInfo, Label.TextProperty, LabResources.DominoTable_PositionInfo);
+        LiveLanguage.SetLocalizedBinding(_handInfo, Label.TextProperty, LabResources.DominoTable_PositionHand);
+        LiveLanguage.SetLocalizedBinding(_retryOnline, Button.TextProperty, LabResources.DominoTable_Retry);
         _retryOnline.SetBinding(VisualElement.IsVisibleProperty, LabResources.Button_IsEnabled);
-        LiveLanguage.A(_left, Button.TextProperty, LabResources.DominoTable_Left);
-        LiveLanguage.A(_right, Button.TextProperty, LabResources.DominoTable_Right);
-        LiveLanguage.A(_emptyBoard, Label.TextProperty, LabResources.DominoTable_StartText);
-        LiveLanguage.A(_resultTitle, Label.TextProperty, LabResources.DominoTable_ResultTitle);
-        LiveLanguage.A(_resultNote, Label.TextProperty, LabResources.DominoTable_ResultNote);
+        LiveLanguage.SetLocalizedBinding(_left, Button.TextProperty, LabResources.DominoTable_Left);
+        LiveLanguage.SetLocalizedBinding(_right, Button.TextProperty, LabResources.DominoTable_Right);
+        LiveLanguage.SetLocalizedBinding(_emptyBoard, Label.TextProperty, LabResources.DominoTable_StartText);
+        LiveLanguage.SetLocalizedBinding(_resultTitle, Label.TextProperty, LabResources.DominoTable_ResultTitle);
+        LiveLanguage.SetLocalizedBinding(_resultNote, Label.TextProperty, LabResources.DominoTable_ResultNote);
         var converter = new TableSpeechConverter(_vm);
         foreach (var (label, source) in new (Label Label, string Source)[] { (_roundInfo, LabResources.DominoTable_PositionInfo), (_handInfo, LabResources.DominoTable_PositionHand), (_resultTitle, LabResources.DominoTable_ResultTitle), (_resultNote, LabResources.DominoTable_ResultNote) })
         {
-            LiveLanguage.A(label, SemanticProperties.DescriptionProperty, new Binding(source, converter: converter));
+            LiveLanguage.SetLocalizedBinding(label, SemanticProperties.DescriptionProperty, new Binding(source, converter: converter));
         }
         _nextRound.SetBinding(VisualElement.IsVisibleProperty, LabResources.DominoTable_Start_NextRound);
         _resultCard.SetBinding(VisualElement.IsVisibleProperty, LabResources.DominoTable_Result_View);
-        LiveLanguage.A(_ready, Button.TextProperty, LabResources.DominoTable_Ready);
+        LiveLanguage.SetLocalizedBinding(_ready, Button.TextProperty, LabResources.DominoTable_Ready);
         _ready.SetBinding(VisualElement.IsVisibleProperty, LabResources.DominoTable_Start_NextRound);
-        LiveLanguage.A(_newGame, Button.TextProperty, LabResources.App_NewGame);
+        LiveLanguage.SetLocalizedBinding(_newGame, Button.TextProperty, LabResources.App_NewGame);
         _playLayout.SetBinding(VisualElement.IsVisibleProperty, LabResources.DominoTable_Layout);
         _dock.SetBinding(VisualElement.IsVisibleProperty, LabResources.DominoTable_Layout);
     }
@@ -319,7 +534,7 @@ public sealed partial class DominoLabPage : ClubPage
         await _soundPlayer.Sounds.PrepareAsync();
         if (!_visible || _stopped) return;
         _vm.Activate();
-        if (_initialDeal && !_vm.IsOnline) _soundPlayer.Sounds.Play(GameSound.TableSlap);
+        if (_initialDeal && !_vm.IsOnline) _soundPlayer.Sounds.Play(GameSound.DominoDeal);
         _initialDeal = false;
     }
 
@@ -407,12 +622,12 @@ public sealed partial class DominoLabPage : ClubPage
     {
         if (_communication is not null && (!_vm.IsCurrentSession || _vm.Completed)) _ = _communication.DeactivateAsync();
         if (string.IsNullOrEmpty(e.PropertyName)) { QueueRender(); return; }
-        if (e.PropertyName == nameof(DominoViewModel.ActiveHandPosition))
+        if (e.PropertyName == nameof(DominoViewModel.SelectedTileId))
         {
             GameActionTrace.Mark("Selection changed");
             if (_visible && !_stopped && !_vm.IsBusy)
             {
-                if (_vm.SelectedTileId is not null) _soundPlayer.Sounds.Play(GameSound.TableChip);
+                if (_vm.SelectedTileId is not null) _soundPlayer.Sounds.Play(GameSound.DominoSelect);
             }
             J();
             RestoreFocus();
@@ -421,7 +636,7 @@ public sealed partial class DominoLabPage : ClubPage
 
     void OnAnnouncement(string text, bool repeat)
     {
-        GameActionTrace.Mark("Table announcement", new ("visible", _visible), new ("stopped", _stopped));
+        GameActionTrace.Mark("Table announcement", ("visible", _visible), ("stopped", _stopped));
         text = TableSpeech.SpeechText(_vm, text);
         if (_visible && !_stopped)
         {
@@ -433,7 +648,7 @@ public sealed partial class DominoLabPage : ClubPage
     // Coalesce the burst of per-property broadcasts into one seating/hand/board refresh per dispatch.
     void QueueRender()
     {
-        GameActionTrace.Mark("Render table update", new ("queued", _renderQueued));
+        GameActionTrace.Mark("Render table update", ("queued", _renderQueued));
         if (_renderQueued) return;
         var trace = GameActionTrace.Capture();
         _renderQueued = true;
@@ -463,7 +678,7 @@ public sealed partial class DominoLabPage : ClubPage
                 return;
             }
         }
-        if (target == DominoFocusTarget.ChainEnd && _vm.PlayChoices.FirstOrDefault() is { } choice)
+        if (target == DominoFocusTarget.PlayChoices && _vm.PlayChoices.FirstOrDefault() is { } choice)
         {
             var button = choice.End == DominoEnd.Left ? _left : choice.End == DominoEnd.Right ? _right : _branchEnds.GetValueOrDefault(choice.End);
             if (button is not null)
@@ -490,7 +705,7 @@ public sealed partial class DominoLabPage : ClubPage
     {
         _sheet.Close(false);
         try { await Navigation.PushAsync(new StorePage()); }
-        catch (Exception error) { AppFaultLog.a(LabResources.App_Store_OpenFailed, error); }
+        catch (Exception error) { AppFaultLog.Record(LabResources.App_Store_OpenFailed, error); }
     }
 
     async void LeaveTable()
@@ -535,7 +750,7 @@ public sealed partial class DominoLabPage : ClubPage
 
     void AddDropTarget(View view, DominoEnd preferredEnd)
     {
-        _pieceDrag.A(view,
+        _pieceDrag.MakeDropTarget(view,
             detail => int.TryParse(detail, out var id) && _vm.CanDrop(id, preferredEnd),
             detail => _vm.DropAsync(int.Parse(detail), preferredEnd));
     }
@@ -647,11 +862,11 @@ public sealed partial class DominoLabPage : ClubPage
 
     void Render()
     {
-        using var _ = WindowsGameFocus.A(this);
+        using var _ = WindowsGameFocus.Capture(this);
         using var __ = UiOperationTracker.Current.Begin("DominoPresentation");
         _playLayout.IsVisible = _dock.IsVisible = _vm.IsCurrentSession;
         _status.Prompt = _vm.Prompt;
-        _finish?.A();
+        _finish?.Check();
         _top.SetProblem(_vm.ConnectionProblem);
         if (_sheet.Social is { } social) social.IsVisible = _vm.IsCurrentSession && !_vm.Completed;
         var view = View;
@@ -721,7 +936,7 @@ public sealed partial class DominoLabPage : ClubPage
             if (!_handButtons.TryGetValue(tile.Id, out var button))
             {
                 button = TileButton("TableDomino_" + tile.Id, () => ActivateTile(tile.Id));
-                _pieceDrag.A(button, tile.Id.ToString(), () => _vm.BeginDrag(tile.Id), () => ImageSource.FromFile($"domino_tile_{tile.A}_{tile.B}.svg"));
+                _pieceDrag.MakeDraggable(button, tile.Id.ToString(), () => _vm.BeginDrag(tile.Id), () => ImageSource.FromFile($"domino_tile_{tile.A}_{tile.B}.svg"));
                 button.FlowDirection = FlowDirection.LeftToRight;
                 _handButtons.Add(tile.Id, button);
                 _hand.Insert(index, button);
@@ -820,7 +1035,7 @@ public sealed partial class DominoLabPage : ClubPage
             {
                 var id = placement.TileId;
                 button = TileButton("TableChainTile_" + id, () => ReadChainTile(id));
-                _pieceDrag.A(button,
+                _pieceDrag.MakeDropTarget(button,
                     detail => int.TryParse(detail, out var handTile) && MatchingEnds(id, handTile).Length > 0,
                     detail => DropOnChainTileAsync(id, int.Parse(detail)));
                 button.FlowDirection = FlowDirection.LeftToRight;
@@ -908,16 +1123,16 @@ public sealed partial class DominoLabPage : ClubPage
         _chainArtwork.Invalidate();
 
         var handLayout = GameViewportLayout.DominoHand(boardWidth, view.Hand.Count);
-        var columns = handLayout.Columns;
+        var columns = handLayout.Count;
         var visibleColumns = Math.Min(columns, Math.Max(1, view.Hand.Count));
-        var handWidth = visibleColumns * handLayout.TileWidth + (visibleColumns - 1) * 4;
+        var handWidth = visibleColumns * handLayout.Size + (visibleColumns - 1) * 4;
         _hand.ColumnDefinitions.Clear();
         _hand.RowDefinitions.Clear();
-        for (var column = 0; column < visibleColumns; column++) _hand.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(handLayout.TileWidth)));
+        for (var column = 0; column < visibleColumns; column++) _hand.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(handLayout.Size)));
         var rows = (view.Hand.Count + columns - 1) / columns;
-        for (var row = 0; row < rows; row++) _hand.RowDefinitions.Add(new RowDefinition(new GridLength(handLayout.TileHeight)));
+        for (var row = 0; row < rows; row++) _hand.RowDefinitions.Add(new RowDefinition(new GridLength(handLayout.Width)));
         _handFrame.WidthRequest = handWidth;
-        _handFrame.HeightRequest = rows * handLayout.TileHeight + Math.Max(0, rows - 1) * 4;
+        _handFrame.HeightRequest = rows * handLayout.Width + Math.Max(0, rows - 1) * 4;
 
         _handRack.IsVisible = view.Hand.Count > 0;
         var row0 = (int)arenaHeight + 28;
@@ -934,15 +1149,15 @@ public sealed partial class DominoLabPage : ClubPage
             if (!_handButtons.TryGetValue(tile.Id, out var button)) continue;
             Grid.SetRow(button, index / columns);
             Grid.SetColumn(button, index % columns);
-            button.WidthRequest = handLayout.TileWidth;
-            button.HeightRequest = handLayout.TileHeight;
+            button.WidthRequest = handLayout.Size;
+            button.HeightRequest = handLayout.Width;
             var column = index % columns;
             var row = index / columns;
-            var x = column * (handLayout.TileWidth + 4.0);
-            var y = row * (handLayout.TileHeight + 4.0);
+            var x = column * (handLayout.Size + 4.0);
+            var y = row * (handLayout.Width + 4.0);
             handArtwork.Add(new(tile.A, tile.B, new((float)x + 4, (float)y + 4,
-                (float)handLayout.TileWidth - 8, (float)handLayout.TileHeight - 8), true, tile.Id == _vm.SelectedTileId));
-            _navigation.SetPosition(button, row0 + 90 + (int)(y + handLayout.TileHeight / 2), (int)((boardWidth - handWidth) / 2 + x + handLayout.TileWidth / 2));
+                (float)handLayout.Size - 8, (float)handLayout.Width - 8), true, tile.Id == _vm.SelectedTileId));
+            _navigation.SetPosition(button, row0 + 90 + (int)(y + handLayout.Width / 2), (int)((boardWidth - handWidth) / 2 + x + handLayout.Size / 2));
         }
         _handPainter.Faces = handArtwork;
         _handArtwork.Invalidate();
@@ -970,7 +1185,7 @@ public sealed partial class DominoLabPage : ClubPage
             var standing = standings[i];
             _standings.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
             var name = GameStyle.Label(standing.Name, 15);
-            SemanticProperties.SetDescription(name, TableSpeech.SpeechText(_vm, standing.Name, surname: true));
+            SemanticProperties.SetDescription(name, TableSpeech.SpeechText(_vm, standing.Name, includeCountry: true));
             _standings.Add(name, 0, i + 1);
             var added = GameStyle.Label(standing.Added, 15, GameStyle.Teal, true);
             if (standing.PreviouslyEliminated)

@@ -30,7 +30,7 @@ public abstract class MatchSearchPage : ClubPage
     private const double TickVolume = 0.35;
     private readonly OnlineDominoViewModel _model;
     private readonly SearchPulse _pulse;
-    private readonly GameSoundEffects _ticker = new([GameSound.MenuNavigate], CommunityAudioRole.ActiveParticipant);
+    private readonly GameSoundEffects _ticker = new([GameSound.SocialSearchTick], SocialSoundSettings.Key);
     private readonly Label _details;
     private readonly Label _feedback;
     private readonly Button _cancel;
@@ -81,15 +81,15 @@ public abstract class MatchSearchPage : ClubPage
         _pulse = new SearchPulse(GameStyle.GameArt(family));
         Body.Add(_pulse);
         // The pulse beats each time the ticker loop starts.
-        _ticker.LoopStarted += _pulse.Beat;
+        _ticker.LoopStarted += _pulse.Resume;
         var titleLabel = GameStyle.Title(PrivateTableViewModel.NameForRules(rulesVersion), 24);
         titleLabel.TextColor = GameStyle.GameTitle;
-        var search = GameStyle.Label(AppThemeText.Primary, 22, Colors.White, bold: true);
-        LiveLanguage.Bind(search, Label.TextProperty, nameof(OnlineDominoViewModel.Summary));
-        _details = GameStyle.Label(AppThemeText.Primary, 15, GameStyle.OnFelt);
-        LiveLanguage.Bind(_details, Label.TextProperty, nameof(OnlineDominoViewModel.Details));
-        _feedback = GameStyle.Label(AppThemeText.Primary, 15, Colors.White, bold: true);
-        LiveLanguage.Bind(_feedback, Label.TextProperty, nameof(OnlineDominoViewModel.Feedback));
+        var search = GameStyle.Label(string.Empty, 22, Colors.White, bold: true);
+        LiveLanguage.SetLocalizedBinding(search, Label.TextProperty, nameof(OnlineDominoViewModel.Status));
+        _details = GameStyle.Label(string.Empty, 15, GameStyle.OnFelt);
+        LiveLanguage.SetLocalizedBinding(_details, Label.TextProperty, nameof(OnlineDominoViewModel.Details));
+        _feedback = GameStyle.Label(string.Empty, 15, Colors.White, bold: true);
+        LiveLanguage.SetLocalizedBinding(_feedback, Label.TextProperty, nameof(OnlineDominoViewModel.Feedback));
         foreach (var label in new[] { titleLabel, search, _details, _feedback })
         {
             label.HorizontalTextAlignment = TextAlignment.Center;
@@ -105,24 +105,24 @@ public abstract class MatchSearchPage : ClubPage
             if (!primary) Quick(button);
             button.Command = command;
             button.SetBinding(VisualElement.IsVisibleProperty, visibleWhen);
-            if (textProperty != null) LiveLanguage.Bind(button, Button.TextProperty, textProperty);
+            if (textProperty != null) LiveLanguage.SetLocalizedBinding(button, Button.TextProperty, textProperty);
             actions.Add(button);
         }
 
-        AddCommand(L.Search_Again, "again", _model.JoinCommand, "ShowJoin", "JoinButtonLabel", primary: true);
+        AddCommand(L.Search_Again, "again", _model.JoinCommand, nameof(OnlineDominoViewModel.ShowSearch), nameof(OnlineDominoViewModel.SearchText), primary: true);
         var gold = Quick(GameStyle.Button(
             L.Search_GetGold, $"{id}_gold", () => Open(new RewardsPage())));
-        gold.SetBinding(VisualElement.IsVisibleProperty, "AvailableGoldControlsVisible");
+        gold.SetBinding(VisualElement.IsVisibleProperty, nameof(OnlineDominoViewModel.ShowGetGold));
         actions.Add(gold);
         _cancel = Quick(GameStyle.Button(
             L.Search_CancelWaiting, $"{id}_cancel", () => CancelSearchAsync()));
-        LiveLanguage.Bind(_cancel, Button.TextProperty, nameof(OnlineDominoViewModel.CancelButtonLabel));
+        LiveLanguage.SetLocalizedBinding(_cancel, Button.TextProperty, nameof(OnlineDominoViewModel.CancelText));
         actions.Add(_cancel);
-        AddCommand(L.Search_Resume, "resume", _model.ResumeCommand, "ShowResume", "ResumeButtonLabel");
-        AddCommand(L.Search_Reconnect, "reconnect", _model.RefreshCommand, "ShowReconnect", "ReconnectButtonLabel");
+        AddCommand(L.Search_Resume, "resume", _model.ResumeCommand, nameof(OnlineDominoViewModel.ShowResume), nameof(OnlineDominoViewModel.ResumeText));
+        AddCommand(L.Search_Reconnect, "reconnect", _model.RefreshCommand, nameof(OnlineDominoViewModel.ShowRefresh), nameof(OnlineDominoViewModel.RefreshText));
         var home = Quick(GameStyle.Button(
             L.Search_OpenAccount, $"{id}_account", () => Open(new AccountPage())));
-        home.SetBinding(VisualElement.IsVisibleProperty, "ShowAccount");
+        home.SetBinding(VisualElement.IsVisibleProperty, nameof(OnlineDominoViewModel.ShowAccount));
         actions.Add(home);
 
         _back = Quick(GameStyle.Button(
@@ -171,7 +171,7 @@ public abstract class MatchSearchPage : ClubPage
         if (wanted)
         {
             _pulse.Start();
-            _ = _ticker.PlayLoop(GameSound.MenuNavigate, TickVolume, () => _ticking);
+            _ticker.PlayLoop(GameSound.SocialSearchTick, TickVolume, () => _ticking);
         }
         else
         {
@@ -282,7 +282,7 @@ public abstract class MatchSearchPage : ClubPage
 }
 
 /// <summary>Maps rules versions and live sessions to their game pages.</summary>
-internal static class OnlineGameNavigation
+internal static partial class OnlineGameNavigation
 {
     public static string DisplayName(string rulesVersion) => GameDisplayName.ForRules(rulesVersion);
 
@@ -297,12 +297,11 @@ internal static class OnlineGameNavigation
         OnlineRaceRules.IsLudoTeams(rulesVersion) ? new OnlineRacePage(RaceGameKind.Ludo, 4, allowBots, startImmediately, rulesVersion, timeControl)
         : OnlineRaceRules.IsLudoSolo(rulesVersion) ? new OnlineRacePage(RaceGameKind.Ludo, count, allowBots, startImmediately, rulesVersion, timeControl)
         : OnlineRaceRules.IsSnakes(rulesVersion) ? new OnlineRacePage(RaceGameKind.Snakes, count, allowBots, startImmediately, rulesVersion, timeControl)
-        : rulesVersion == OnlineChessPage.RuleSystem ? new OnlineChessPage(startImmediately, timeControl)
+        : rulesVersion == OnlineChessRules.Version ? new OnlineChessPage(startImmediately, timeControl)
         : (OnlineMilleBornesRules.Supports(rulesVersion)
            || OnlineNinetyNineRules.Supports(rulesVersion)
            || OnlineScopaRules.Supports(rulesVersion)
            || OnlineEstimationRules.Supports(rulesVersion)
-           || rulesVersion == BelotePage.RuleSystem
            || BackgammonRules.Supports(rulesVersion)) ? new OnlineRacePage(RaceGameKind.Ludo, BackgammonRules.Supports(rulesVersion) ? 2 : count, allowBots, startImmediately, rulesVersion, timeControl)
         : OnlineFarkleRules.Supports(rulesVersion) ? new OnlineRacePage(RaceGameKind.Ludo, count, allowBots, startImmediately, rulesVersion, timeControl)
         : DominoRules.Supports(rulesVersion) ? new OnlineDominoPage(count, allowBots, startImmediately, rulesVersion, timeControl)
@@ -337,12 +336,12 @@ internal static class OnlineGameNavigation
         : session.BackgammonSnapshot is { } backgammon && backgammon.View.ViewerId == player.PlayerId ? new BackgammonGamePage(session)
         : session.JackarooSnapshot is { } jackaroo && jackaroo.View.ViewerId == player.PlayerId ? new JackarooGamePage(session)
         : session.RaceSnapshot is { } race && race.View.ViewerId == player.PlayerId ? new RaceGamePage(session)
-        : session.ChessSnapshot is { } chess && chess.View.ViewerId == player.PlayerId ? new ChessLabPage(session, ChessTrainingMode.Oyun)
+        : session.ChessSnapshot is { } chess && chess.View.ViewerId == player.PlayerId ? new ChessLabPage(session, ChessTrainingMode.HumanWhite)
         : session.Snapshot is { } domino && domino.View.ViewerId == player.PlayerId ? new DominoLabPage(domino.View.Players.Count, session, "domino")
         : throw UserFacingError.Create(L.Errors_MatchViewMissing);
 }
 
 /// <summary>Search page for online race games and the other rules routed through it.</summary>
 public sealed class OnlineRacePage(RaceGameKind kind, int count, bool allowBots = false, bool startImmediately = true, string? rulesVersion = null, string? timeControl = null)
-    : MatchSearchPage(rulesVersion is null ? kind == RaceGameKind.Ludo ? L.Search_LudoTitle : L.Search_SnakesTitle : OnlineGameNavigation.DisplayName(rulesVersion), OnlineRaceRules.QueueKind,
+    : MatchSearchPage(rulesVersion is null ? kind == RaceGameKind.Ludo ? L.Search_LudoTitle : L.Search_SnakesTitle : OnlineGameNavigation.DisplayName(rulesVersion), "race",
         count, allowBots, startImmediately, rulesVersion ?? OnlineGameNavigation.RulesFor(kind), timeControl);

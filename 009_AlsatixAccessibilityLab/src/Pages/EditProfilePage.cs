@@ -29,12 +29,12 @@ public sealed class EditProfilePage:GrowthPage
    return;}
   // The full catalogue fills in once the catalog fetch lands, without rebuilding the list
   // or losing the player's pick.
-  var avatars=(Model.Catalog?.FreeAvatarIds??[]).Concat(Model.Inventory.Where(i=>i.Category==Constants.AvatarCatalogCategory&&i.Quantity>0).Select(i=>i.AssetId))
+  var avatars=(Model.Catalog?.FreeAvatarIds??[]).Concat(Model.Inventory.Where(i=>i.Category==GrowthCategories.Avatar&&i.Quantity>0).Select(i=>i.AssetId))
                                                  .Append(profile.AvatarId).Distinct().ToArray();
   if(!_avatarIds.AsSpan().SequenceEqual(avatars))
   {var picked=_avatar.SelectedIndex>=0&&_avatar.SelectedIndex<_avatarIds.Length?_avatarIds[_avatar.SelectedIndex]:profile.AvatarId;
    _avatarIds=avatars;
-   _avatar.ItemsSource=avatars.Select(GrowthVisual.AvatarLabel).ToArray();
+   _avatar.ItemsSource=avatars.Select(GrowthVisual.AvatarName).ToArray();
    _avatar.SelectedIndex=Array.IndexOf(avatars,picked);}
   if(!_viewer.HasValue||_viewer.Value!=profile.PlayerId)
   {_genderEdited=_showGenderEdited=false;
@@ -46,7 +46,7 @@ public sealed class EditProfilePage:GrowthPage
    _countryPicker.SelectedIndex=Array.IndexOf(_countries,profile.CountryCode);}
   // Gender reloads when the profile's value changes or the reset landed — never on every
   // render while the player has a selection in flight.
-  var genderNow=profile.Gender??Constants.GenderPreferNotSpecified;
+  var genderNow=profile.Gender??Alsatix.Contracts.ProfileGender.Unspecified;
   if(!_genderEdited||(_genderPicker.SelectedIndex>=0&&Alsatix.Contracts.ProfileGender.Selections[_genderPicker.SelectedIndex]==genderNow))
   {_loadingGender=true;
    _loadedGender=genderNow;
@@ -63,15 +63,15 @@ public sealed class EditProfilePage:GrowthPage
  protected override void OnAppearing(){_editing=true;base.OnAppearing();}
  protected override void OnDisappearing(){_editing=false;base.OnDisappearing();}
  void UpdateControls()
- {var name=Alsatix.Contracts.ProfileNameRules.Normalize(_name.Text??Constants.EmptyText);
+ {var name=Alsatix.Contracts.ProfileNameRules.Normalize(_name.Text??string.Empty);
   bool changed=Model.Profile is{} profile&&Alsatix.Contracts.ProfileNameRules.Changes(profile.DisplayName,name);
   long? cost=Model.Snapshot?.Capabilities.NameChangeDiamonds;
   bool covered=cost is>0&&Model.Wallet is{} wallet&&wallet.Diamonds>=cost.Value;
   _nameCost.Text=Model.Profile is null?string.Empty:
                  cost is not>0?L.Profile_Edit_NameUnavailable
                    :L.Profile_Edit_NameCost(cost.Value,Model.Wallet?.Diamonds??0)
-                    +(changed&&!covered?Constants.Space+L.Profile_Edit_Insufficient
-                      :!changed?Constants.Space+L.Profile_Edit_Free:Constants.EmptyText);
+                    +(changed&&!covered?" "+L.Profile_Edit_Insufficient
+                      :!changed?" "+L.Profile_Edit_Free:string.Empty);
   // The label states the price before confirmation; an active charge states it on the
   // button too, so the moment of commitment names the amount.
   _save.Text=changed&&cost is>0?L.Profile_Edit_SavePaid(cost.Value):L.Profile_Edit_Save;
@@ -81,14 +81,14 @@ public sealed class EditProfilePage:GrowthPage
  async Task SaveAsync()
  {if(!_editing||_confirming||!Model.CanAct||Model.Profile is not{} shown||_avatar.SelectedIndex<0||_avatar.SelectedIndex>=_avatarIds.Length)
    return;
-  var name=Alsatix.Contracts.ProfileNameRules.Normalize(_name.Text??Constants.EmptyText);
+  var name=Alsatix.Contracts.ProfileNameRules.Normalize(_name.Text??string.Empty);
   bool changed=Alsatix.Contracts.ProfileNameRules.Changes(shown.DisplayName,name);
   if(changed&&!Alsatix.Contracts.ProfileNameRules.IsValid(name))return;
   long? charge=changed?Model.Snapshot?.Capabilities.NameChangeDiamonds:null;
   if(changed&&(charge is not(>0)||Model.Wallet is not{} wallet||wallet.Diamonds<charge.Value))return;
   var avatarId=_avatarIds[_avatar.SelectedIndex];
   var country=_countryPicker.SelectedIndex>=0?_countries[_countryPicker.SelectedIndex]:null;
-  var bio=_bio.Text??Constants.EmptyText;
+  var bio=_bio.Text??string.Empty;
   // Gender commits only when the picker is visible and the player actually touched it,
   // so a hidden catalogue value is never erased by an unrelated profile save.
   var gender=_genderField.IsVisible&&_genderEdited&&_genderPicker.SelectedIndex>=0?Alsatix.Contracts.ProfileGender.Selections[_genderPicker.SelectedIndex]:null;
@@ -116,28 +116,28 @@ public sealed class EditProfilePage:GrowthPage
                                  _genderEdited=Alsatix.Contracts.ProfileGender.Selections[_genderPicker.SelectedIndex]!=_loadedGender;UpdateControls();}
  void OnShowGenderChanged(object? _,CheckedChangedEventArgs __){if(!_loadingGender)_showGenderEdited=_showGender.IsChecked!=_loadedShowGender;}
  void OnAvatarChanged(object? _,EventArgs __)
- {if(_avatar.SelectedIndex>=0&&_avatar.SelectedIndex<_avatarIds.Length)_preview.Source=GrowthVisual.Avatar(_avatarIds[_avatar.SelectedIndex]);}
+ {if(_avatar.SelectedIndex>=0&&_avatar.SelectedIndex<_avatarIds.Length)_preview.Source=GrowthVisual.AvatarArt(_avatarIds[_avatar.SelectedIndex]);}
  async void Save(){await SaveAsync();}
  void OnTextChanged(object? _,TextChangedEventArgs __)=>UpdateControls();
- void OpenStore()=>Open(new StorePage(Constants.AvatarCatalogCategory));public EditProfilePage():base(L.Profile_Edit)
- {var bio=GameStyle.Entry(L.Profile_Edit_Bio,3);_bio=bio;var first=GameStyle.Entry(L.Profile_Edit_Name);_name=first;
-  _preview=new Image{Source=GrowthVisual.Avatar(Constants.EmptyText)};_preview.HorizontalOptions=LayoutOptions.Center;
+ void OpenStore()=>Open(new StorePage(GrowthCategories.Avatar));public EditProfilePage():base(L.Profile_Edit)
+ {var bio=new Entry{Placeholder=L.Profile_Edit_Bio};_bio=bio;var first=new Entry{Placeholder=L.Profile_Edit_Name};_name=first;
+  _preview=new Image{Source=GrowthVisual.AvatarArt(string.Empty)};_preview.HorizontalOptions=LayoutOptions.Center;
   var avatar=new Picker{Title=L.Profile_Edit_Avatar};_avatar=avatar;
-  var countryPicker=new Picker{Title=L.Profile_Editor_Country};_countryPicker=countryPicker;
-  foreach(var code in _countries)countryPicker.Items.Add(GrowthVisual.CountryName(code));
+  var countryPicker=new Picker{Title=L.Profile_Edit_Country};_countryPicker=countryPicker;
+  foreach(var code in _countries)countryPicker.Items.Add(Alsatix.Presentation.Services.TablePlayerIdentity.CountryName(code));
   _nameCost=GameStyle.Label(string.Empty,16,GameStyle.Muted);
-  _save=GameStyle.Button(L.Profile_Edit_Save,GameStyle.Primary,Save);
-  var back=GameStyle.Button(L.Common_Back,GameStyle.Regular,()=>Attempt(()=>Back?.Invoke()));var store=GameStyle.Button(L.Profile_Edit_Store,Constants.AvatarCatalogCategory,OpenStore,commerce:true);var home=GameStyle.Button(L.Common_Main);
-  var genderPicker=new Picker{Title=L.Profile_Editor_Gender};_genderPicker=genderPicker;
+  _save=GameStyle.Button(L.Profile_Edit_Save,"ProfileEditSave",Save);
+  var back=GameStyle.Button(L.Common_Back,"ProfileEditBack",async()=>await Navigation.PopAsync(),true);var store=GameStyle.Button(L.Profile_Edit_MoreAvatars,GrowthCategories.Avatar,OpenStore,false,true);var home=GameStyle.Button(L.Common_Main,"ProfileEditHome",async()=>await Navigation.PopToRootAsync(),true);
+  var genderPicker=new Picker{Title=L.Profile_Edit_Gender};_genderPicker=genderPicker;
   foreach(var value in Alsatix.Contracts.ProfileGender.Selections)
-   genderPicker.Items.Add(value==Constants.GenderNotApplicableLabel?L.Profile_Editor_Gender_NotApplicable:L.ResourceManager.GetString(Alsatix.Contracts.ProfileGender.LabelKeys[value],Alsatix.Localization.UiText.Culture)??value);
+   genderPicker.Items.Add(value==Alsatix.Contracts.ProfileGender.Unspecified?L.Profile_Gender_Unspecified:Alsatix.Presentation.Services.LocalizedProfileGender.Label(value));
   // The field sits where it shows on the own card — beside the bio — and renders only when
   // the catalogue rule is on, the same gate the server's Capabilities answer uses.
   _genderField=new VerticalStackLayout{Spacing=4}; _genderField.Add(GameStyle.Label(L.Profile_Edit_Gender,16)); _genderField.Add(genderPicker);
-  _showGender=new CheckBox{IsChecked=true,Color=GameStyle.Primary};
-  var avatars=Button(L.Profile_Edit_Avatars,GrowthVisual.AvatarCategory,[_preview,_avatar]);
-  var countryLabel=GameStyle.Label(L.Profile_Editor_Country,16);
-  var countryRow=new HorizontalStackLayout{Spacing=6}; countryRow.Add(_countryPicker); countryRow.Add(GameStyle.StatusChip(L.Profile_Editor_Country_Header));
-  Body.Add(GrowthVisual.Title(L.Profile_Edit_Title,null,null));Body.Add(first);Body.Add(avatars);Body.Add(_genderField);Body.Add(bio);
-  Body.Add(countryLabel);Body.Add(countryRow);Body.Add(card(_showGender,L.Profile_Edit_ShowGender));
+  _showGender=new CheckBox{IsChecked=true,Color=GameStyle.Teal};
+  var avatars=new VerticalStackLayout{Spacing=6,Children={GameStyle.Label(L.Profile_Edit_Avatar,16),_preview,_avatar}};
+  var countryLabel=GameStyle.Label(L.Profile_Edit_CountryLabel,16);
+  var countryRow=new HorizontalStackLayout{Spacing=6}; countryRow.Add(_countryPicker); countryRow.Add(GameStyle.Badge(L.Profile_Edit_CountryDescription,GameStyle.Mint,GameStyle.Ink));
+  Body.Add(GrowthVisual.Header(L.Profile_Edit,null,null));Body.Add(first);Body.Add(avatars);Body.Add(_genderField);Body.Add(bio);
+  Body.Add(countryLabel);Body.Add(countryRow);Body.Add(new HorizontalStackLayout{Spacing=8,Children={_showGender,GameStyle.Label(L.Profile_Edit_ShowGender,16)}});
   Body.Add(_nameCost);Body.Add(_save);Body.Add(store);Body.Add(back);Body.Add(home);avatar.SelectedIndexChanged+=OnAvatarChanged;first.TextChanged+=OnTextChanged;bio.TextChanged+=OnTextChanged;_genderPicker.SelectedIndexChanged+=OnSelectionChanged;_showGender.CheckedChanged+=OnShowGenderChanged;_countryPicker.SelectedIndexChanged+=OnSelectionChanged;}}

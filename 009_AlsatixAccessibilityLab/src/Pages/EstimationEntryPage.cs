@@ -24,17 +24,17 @@ public sealed class EstimationEntryPage : ClubPage {
         stack.Add(GameStyle.Label(L.EstimationEntry_FourPlayers, 15, GameStyle.Muted));
         var start = new MatchStartOptions(Alsatix.Estimation.EstimationGame.Identifier);
         stack.Add(start);
-        _online = MatchStartOptions.StartButton(L.Fidanken_Start, () => Open(OnlineGameNavigation.Create(Alsatix.Estimation.EstimationGame.Identifier, 4, matchmake: true, timeControlInput: start.TimeControl)));
-        _friends = GameStyle.Button(L.NinetyNineEntry_Friends, () => Open(new PrivateTablePage(preferredPlayers: 4)));
+        _online = MatchStartOptions.StartButton(L.Fidanken_Start, () => Open(OnlineGameNavigation.CreatePage(Alsatix.Estimation.EstimationGame.Identifier, 4, true, false, start.TimeControl)));
+        _friends = GameStyle.Button(L.NinetyNineEntry_Friends, "estimation.friends", () => Open(new PrivateTablePage(playerCount: 4)));
         _online.IsEnabled = _friends.IsEnabled = false;
         stack.Add(_online);
         stack.Add(new TableStartNotice());
         stack.Add(_friends);
         stack.Add(_availability);
-        _resume = GameStyle.Button(L.NinetyNineEntry_Resume, Restore);
+        _resume = GameStyle.Button(L.NinetyNineEntry_Resume, "estimation.resume", Restore);
         stack.Add(_resume);
-        stack.Add(GameStyle.Button(L.NinetyNineEntry_NewPractice, NewGame));
-        stack.Add(GameStyle.Button(L.EstimationTable_Rules, () => Open(new EstimationRulesPage())));
+        stack.Add(GameStyle.Button(L.NinetyNineEntry_NewPractice, "estimation.practice", NewGame));
+        stack.Add(GameStyle.Button(L.EstimationTable_Rules, "estimation.rules", () => Open(new EstimationRulesPage())));
         Body.Add(GameStyle.Surface(stack));
     }
 
@@ -83,7 +83,7 @@ public sealed class EstimationEntryPage : ClubPage {
 
     async void NewGame() {
         if (Preferences.Default.ContainsKey(Alsatix.Estimation.EstimationGame.SavedGameKey) && !await DisplayAlertAsync(L.NinetyNineEntry_NewTitle, L.NinetyNineEntry_Replace, L.NinetyNineEntry_Yes, L.NinetyNineEntry_No)) return;
-        var saved = new Alsatix.Estimation.EstimationGame(timeControlInput: TimeControl.PracticeDisplay).Save();
+        var saved = new Alsatix.Estimation.EstimationGame().Save();
         Microsoft.Maui.Storage.Preferences.Default.Set(Alsatix.Estimation.EstimationGame.SavedGameKey, JsonSerializer.Serialize(saved));
         Open(new EstimationGamePage(saved));
     }

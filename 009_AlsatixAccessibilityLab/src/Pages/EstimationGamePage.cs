@@ -6,9 +6,8 @@ using Alsatix.AccessibilityLab.Controls;
 using Alsatix.Contracts;
 using Alsatix.Estimation;
 using Alsatix.AccessibilityLab.Services;
-using Alsatix.Estimation.Online;
 using Alsatix.Localization;
-using Alsatix.AccessibilityLab.Services.Games;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 
@@ -31,8 +30,8 @@ public sealed partial class EstimationGamePage : ClubPage
     private readonly Label[] _tags = new Label[4];
     private readonly Border[] _said = new Border[4];
     private readonly Label[] _saidText = new Label[4];
-    private readonly string[] _saidShown = Enumerable.Repeat(L.Common_None, 4).ToArray();
-    private readonly TableSeatStrip _seats = new();
+    private readonly string[] _saidShown = Enumerable.Repeat("", 4).ToArray();
+    private readonly TableSeatStrip _seats;
     private readonly TableTopBar _top;
     private readonly TableOptionsSheet _sheet;
     private readonly TableFinishExit? _finish;
@@ -70,6 +69,142 @@ public sealed partial class EstimationGamePage : ClubPage
     public EstimationGamePage(PlatformSession? online) : this(online, null) { }
     public EstimationGamePage(EstimationSavedState saved) : this(null, saved) { }
 
+    private EstimationGamePage(PlatformSession? online, EstimationSavedState? saved) : base(TitleFor(online))
+    {
+        Shell.SetTabBarIsVisible(this, false);
+        Shell.SetNavBarIsVisible(this, false);
+        GameStyle.BindGameBackground(this, EstimationGame.Identifier);
+        var viewer = online?.EstimationSnapshot?.View.ViewerId;
+        _model = online is null
+            ? new EstimationGameViewModel(new PageDialogs(this), MainThread.BeginInvokeOnMainThread, saved)
+            : new EstimationGameViewModel(online, new PageDialogs(this),
+                () => ReferenceEquals(online, OnlineServices.Current.Platform) && OnlineServices.Current.Player?.PlayerId == viewer,
+                MainThread.BeginInvokeOnMainThread);
+        _model.LocalSaved += state =>
+        {
+            try { Preferences.Default.Set(SaveKey, JsonSerializer.Serialize(state)); }
+            catch (Exception error) { AppFaultLog.Record("EstimationSave", error); }
+        };
+        _model.AnnouncementRequested += Announce;
+        _model.AlertRequested += message => { if (_visible) _status.Show(message); };
+        _model.LeaveRequested += LeaveTable;
+        _model.CardShown += OnCardShown;
+        _model.PropertyChanged += (_, _) => RequestRender();
+        _audio = new TableSoundPlayer(AdditionalGameSoundPlan.Bank);
+        _model.SoundRequested += steps => { if (_visible && !_windowStopped && _model.IsCurrentSession) _audio.Play(steps); };
+        _navigation = new GameNavigationGroup(() => { }) { HasSelection = () => false };
+        if (online is not null)
+        {
+            _voice = new TableVoiceService(OnlineServices.Current);
+            _communication = new TableCommunicationViewModel(online, _voice, () => _model.IsCurrentSession, MainThread.BeginInvokeOnMainThread);
+            _communication.AnnouncementRequested += Announce;
+            _communication.ReactionReceived += reaction =>
+            {
+                if (!_visible || !_model.IsCurrentSession) return;
+                var participant = _communication.Binding.Players.FirstOrDefault(player => player.PlayerId == reaction.SenderId);
+                if (participant is not null && _seats.Seats.TryGetValue(participant.SeatIndex, out var chip)) chip.ShowReaction(reaction.ImageName);
+            };
+            _communication.Voice.PropertyChanged += (_, _) => ShowVoiceStates();
+        }
+        _sheet = new TableOptionsSheet(EstimationGame.Identifier, _communication);
+        _top = new TableTopBar(TitleFor(online), "Estimation", () => _ = _model.LeaveAsync(), () => _sheet.Toggle(_top.OptionsButton));
+        _sheet.OpenChanged += open =>
+        {
+            _top.SetOptionsOpen(open);
+            _navigation.Refresh();
+        };
+        _top.AddReadState(() => _model.StateDescription, Announce);
+        _seats = new TableSeatStrip(4, _ => GameStyle.Gold);
+        foreach (var (seat, chip) in _seats.Seats) chip.Tapped += () => _sheet.OpenProfile(seat);
+
+        _badge = GameStyle.Label("", 15, GameStyle.OnFelt, true);
+        _info = GameStyle.Label("", 15, GameStyle.Muted);
+        _callNumber = GameStyle.Label("", 22, GameStyle.Ink, true);
+        _callSuit = new DecorativeGraphicsView { Drawable = new SuitDrawable(() => _callSuitShown), WidthRequest = 24, HeightRequest = 24 };
+        _callPlate = new Border
+        {
+            IsVisible = false, Padding = new Thickness(8, 2), BackgroundColor = Colors.White, StrokeShape = new RoundRectangle { CornerRadius = 10 },
+            Content = new HorizontalStackLayout { Spacing = 4, Children = { _callNumber, _callSuit } }
+        };
+        AutomationProperties.SetIsInAccessibleTree(_callPlate, false);
+        _tableHeading = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } };
+        _tableHeading.Add(_badge, 0, 0);
+        _tableHeading.Add(_callPlate, 1, 0);
+        _felt = new AbsoluteLayout { FlowDirection = FlowDirection.LeftToRight };
+        for (int place = 0; place < 4; place++)
+        {
+            _tags[place] = GameStyle.Label("", 12, GameStyle.OnFelt, true);
+            AutomationProperties.SetIsInAccessibleTree(_tags[place], false);
+            _felt.Add(_tags[place]);
+            _saidText[place] = GameStyle.Label("", 14, GameStyle.Ink, true);
+            _saidText[place].HorizontalTextAlignment = TextAlignment.Center;
+            _said[place] = new Border
+            {
+                IsVisible = false, BackgroundColor = Colors.White, Padding = new Thickness(6, 2), ZIndex = 4,
+                StrokeShape = new RoundRectangle { CornerRadius = 12 }, Content = _saidText[place]
+            };
+            AutomationProperties.SetIsInAccessibleTree(_said[place], false);
+            _felt.Add(_said[place]);
+        }
+        _tableStop = new Button { AutomationId = "estimation-table", Text = "", BackgroundColor = Colors.Transparent, BorderWidth = 0 };
+        _navigation.Add(_tableStop, 0, 0);
+        _arena = new Grid { Children = { _felt, _tableStop } };
+        _arena.SizeChanged += (_, _) => LayoutArena();
+        _table = new Grid { RowSpacing = 6, RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) } };
+        _table.Add(_tableHeading, 0, 0);
+        _table.Add(_arena, 0, 1);
+        _tableSurface = new Border { Content = _table, Padding = 8, StrokeThickness = 1, Stroke = GameStyle.Gold.WithAlpha(.4f), StrokeShape = new RoundRectangle { CornerRadius = 18 } };
+        _roundCard = new EstimationRoundCard(() => _ = _model.RequestNextRoundAsync());
+        _tableHost = new Grid { Children = { _tableSurface, _roundCard } };
+        _tableHost.SizeChanged += (_, _) => RequestFit();
+
+        _choiceBody = new VerticalStackLayout { Spacing = 8 };
+        _choices = new Border { IsVisible = false, Padding = 10, StrokeThickness = 0, Content = _choiceBody };
+        _hand = new Grid { ColumnSpacing = HandGap, RowSpacing = HandGap, HorizontalOptions = LayoutOptions.Center, FlowDirection = FlowDirection.LeftToRight };
+        for (int column = 0; column < HandColumns; column++) _hand.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(HandCardMaximum)));
+        for (int row = 0; row < 2; row++) _hand.RowDefinitions.Add(new RowDefinition(new GridLength(HandCardMaximum * CardRatio)));
+        _dock = new Border
+        {
+            Padding = 8, StrokeThickness = 2, Stroke = GameStyle.Gold.WithAlpha(.3f), StrokeShape = new RoundRectangle { CornerRadius = 18 },
+            Content = new VerticalStackLayout { Spacing = 8, Children = { _choices, _hand } }
+        };
+        _status = new TableStatusLine(44);
+        _retry = GameStyle.Button(L.Common_Retry, "estimation-retry", () => _ = _model.RetryAsync(), true);
+
+        Body.Add(_seats);
+        Body.Add(_tableHost);
+        Body.Add(_status);
+        Body.Add(_retry);
+        Body.Add(_dock);
+        if (_voice is not null) Body.Add(_voice.Host);
+
+        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, "estimation-sounds"));
+        if (online is not null && !online.IsSpectating)
+            _sheet.AddGameItem(GameStyle.Button(L.Navigation_Store, "estimation-store", OpenStore, true));
+        _sheet.AddGameItem(_info);
+        _sheet.AddRules(L.EstimationTable_Rules, L.Estimation_Rules);
+        if (online is not null && !online.IsSpectating)
+        {
+            _withdraw = GameStyle.Button(L.Table_Withdraw, "estimation-withdraw", () =>
+            {
+                _sheet.Close(false);
+                _ = _model.LeaveAsync();
+            }, true);
+            _sheet.AddEndItem(_withdraw);
+        }
+        _result = new TableResultCard("Estimation", online is null ? null : () => _ = _model.LeaveAsync());
+        _pageScroll = PageScroll;
+        AddFrame(_top, _sheet);
+        AddOverlay(_result);
+        SizeChanged += (_, _) => AdaptToWidth();
+        _pageScroll.SizeChanged += (_, _) => RequestFit();
+        if (online is not null)
+            _finish = new TableFinishExit(this, () => _model.View?.Status is SessionState.Finished or SessionState.Cancelled,
+                () => _sheet.IsOpen || _leaving || _sweeping, LeaveTable, _top);
+        GameInteractionSession.Attach(this, _model, () => _model.Prompt, () => _model.View?.Status == SessionState.Playing,
+            () => _model.StateDescription, () => _model.IsCurrentSession);
+    }
+
     private static string TitleFor(PlatformSession? online)
     {
         return online is not null ? L.Games_Estimation : L.EstimationTable_Practice;
@@ -85,25 +220,25 @@ public sealed partial class EstimationGamePage : ClubPage
 
     private void Render()
     {
-        using var focus = WindowsGameFocus.A(this);
-        _finish?.A();
+        using var focus = WindowsGameFocus.Capture(this);
+        _finish?.Check();
         var v = _model.View;
         _top.SetProblem(_model.ConnectionProblem);
         _status.Prompt = _model.Prompt;
-        _result.A(_model.Result);
+        _result.Show(_model.Result);
         _retry.IsVisible = _model.ShowRetry;
         _retry.IsEnabled = !_model.IsBusy;
         if (_sheet.Social is { } social) social.IsVisible = _model.IsCurrentSession;
         if (_withdraw is not null)
         {
             string? status = v?.Status;
-            _withdraw.IsVisible = (status == EstimationView.TrickPhase || status == EstimationView.ChoiceActive || status == EstimationView.AuctionPhase) && !v.Players.Any(p => p.ParticipantId == v.ViewerId && p.Withdrawn);
+            _withdraw.IsVisible = (status == SessionState.Playing || status == SessionState.RoundOver || status == SessionState.Waiting) && !v.Players.Any(p => p.ParticipantId == v.ViewerId && p.Withdrawn);
         }
         _dock.IsVisible = v is not null && !_model.IsSpectator;
         if (v is null)
         {
-            _badge.Text = _info.Text = L.Common_None;
-            _roundCard.A();
+            _badge.Text = _info.Text = "";
+            _roundCard.Close();
             _callPlate.IsVisible = _choices.IsVisible = false;
             foreach (var seat in _seats.Seats.Values) seat.IsVisible = false;
             ClearTable();
@@ -115,9 +250,9 @@ public sealed partial class EstimationGamePage : ClubPage
             if (!_seats.Seats.TryGetValue(player.SeatIndex, out var chip)) continue;
             chip.IsVisible = true;
             var said = _model.Said(player.SeatIndex);
-            var score = said.Length > 0 ? said : player.Estimate >= 0 && v.Status == EstimationView.TrickPhase ? L.EstimationTable_TricksOf(player.Tricks, player.Estimate) : L.EstimationTable_SeatPoints(player.Score);
-            var marks = string.Join(L.Common_ListSeparator, new[] { player.SeatIndex == v.Caller ? L.EstimationTable_Caller : L.Common_None, said.Length == 0 && player.Estimate >= 0 && v.Status == EstimationView.TrickPhase ? L.EstimationTable_SeatPoints(player.Score) : L.Common_None }.Where(value => value.Length > 0));
-            chip.Update(_model.SeatIdentity(player.SeatIndex), score, player.SeatIndex == v.CurrentPlayer && v.Status == EstimationView.TrickPhase, player.Withdrawn, L.NinetyNineTable_Withdrawn, marks);
+            var score = said.Length > 0 ? said : player.Estimate >= 0 && v.Status == SessionState.Playing ? L.EstimationTable_TricksOf(player.Tricks, player.Estimate) : L.EstimationTable_SeatPoints(player.Score);
+            var marks = string.Join(L.Common_ListSeparator, new[] { player.SeatIndex == v.Caller ? L.EstimationTable_Caller : "", said.Length == 0 && player.Estimate >= 0 && v.Status == SessionState.Playing ? L.EstimationTable_SeatPoints(player.Score) : "" }.Where(value => value.Length > 0));
+            chip.Update(_model.SeatIdentity(player.SeatIndex), score, player.SeatIndex == v.CurrentPlayer && v.Status == SessionState.Playing, player.Withdrawn, L.NinetyNineTable_Withdrawn, marks);
         }
         ShowCall(v); ShowSaid(v); ShowHand(v); ShowTrick(v); ShowChoices(v); ShowRoundCard();
         _navigation.Refresh();
@@ -191,7 +326,7 @@ public sealed partial class EstimationGamePage : ClubPage
 
     private void ShowCall(EstimationView view)
     {
-        bool shown = view.Caller >= 0 && (view.Status == EstimationView.TrickPhase || view.Status == EstimationView.ChoiceActive);
+        bool shown = view.Caller >= 0 && (view.Status == SessionState.Playing || view.Status == SessionState.RoundOver);
         if (_callPlate.IsVisible != shown) _callPlate.IsVisible = shown;
         if (shown)
         {
@@ -212,9 +347,9 @@ public sealed partial class EstimationGamePage : ClubPage
         foreach (var player in view.Players)
         {
             int place = Place(player.SeatIndex);
-            var tag = place == 0 && !_model.IsSpectator ? L.Common_None : _model.ShortName(player.SeatIndex);
+            var tag = place == 0 && !_model.IsSpectator ? "" : _model.ShortName(player.SeatIndex);
             if (_tags[place].Text != tag) _tags[place].Text = tag;
-            var said = _model.Choosing ? L.Common_None : _model.Said(player.SeatIndex);
+            var said = _model.Choosing ? "" : _model.Said(player.SeatIndex);
             if (_saidShown[place] == said) continue;
             _saidShown[place] = said;
             var mark = _said[place];
@@ -291,7 +426,7 @@ public sealed partial class EstimationGamePage : ClubPage
     {
         // Motion owns the trick until it has settled.
         if (_sweeping) return;
-        var cards = view.Status == EstimationView.TrickPhase ? view.Trick : Array.Empty<EstimationTrickCard>();
+        var cards = view.Status == SessionState.Playing ? view.Trick : Array.Empty<EstimationTrickCard>();
         foreach (var seat in _trick.Keys.Where(seat => !cards.Any(card => card.Seat == seat && card.Card.Id == _trick[seat].Card)).ToArray())
         {
             _felt.Remove(_trick[seat].View);
@@ -376,15 +511,15 @@ public sealed partial class EstimationGamePage : ClubPage
     }
     private void ShowChoices(EstimationView view)
     {
-        var choosing = _model.Choosing && view.Status == EstimationView.TrickPhase;
+        var choosing = _model.Choosing && view.Status == SessionState.Playing;
         var moves = choosing ? _model.LegalMoves : Array.Empty<EstimationMove>();
-        var shown = choosing ? $"{view.Phase}:{view.Round}:{string.Join(',', moves.Select(move => (int)move.Kind * 1000 + move.Tricks * 10 + move.Trump))}" : L.Common_None;
+        var shown = choosing ? $"{view.Phase}:{view.Round}:{string.Join(',', moves.Select(move => (int)move.Kind * 1000 + move.Tricks * 10 + move.Trump))}" : "";
         if (shown == _choiceShown) { if (choosing) _choices.Opacity = _model.CanPlay ? 1 : .6; return; }
         _choiceShown = shown;
         foreach (var item in Descendants<Button>(_choiceBody)) _navigation.Remove(item);
         _choiceBody.Clear();
         if (!choosing) { _choices.AbortAnimation("choices-in"); _choices.IsVisible = false; return; }
-        if (view.Phase == EstimationView.CallPhase) ShowCalls(moves); else ShowDeclarations(moves);
+        if (view.Phase == EstimationGame.Calling) ShowCalls(moves); else ShowDeclarations(moves);
         _choices.IsVisible = true;
         _choices.Opacity = 1;
         if (!GameMotionPreferences.Reduced)
@@ -393,7 +528,7 @@ public sealed partial class EstimationGamePage : ClubPage
             new Animation(delegate(double value) { _choices.Scale = .9 + .1 * value; _choices.Opacity = value; }).Commit(_choices, "choices-in", 16, 220, Easing.CubicOut, delegate { _choices.Scale = 1; _choices.Opacity = 1; });
         }
         var first = Descendants<Button>(_choiceBody).FirstOrDefault();
-        if (first is not null) ScreenReaderFocus.a(first, 250);
+        if (first is not null) ScreenReaderFocus.EnsureFocus(first, 250);
     }
     private static IEnumerable<T> Descendants<T>(Element root) where T : Element
     {
@@ -407,7 +542,7 @@ public sealed partial class EstimationGamePage : ClubPage
         button.MinimumHeightRequest = button.HeightRequest = 46;
         button.CornerRadius = 23;
         button.FontSize = 17;
-        button.FontFamily = AccessibilityText.EmphasisFont;
+        button.FontFamily = GameStyle.Fonts.Heavy;
         SemanticProperties.SetDescription(button, description);
         return button;
     }
@@ -441,7 +576,7 @@ public sealed partial class EstimationGamePage : ClubPage
         var tricks = new HorizontalStackLayout { Spacing = 6 };
         var numberChips = new Dictionary<int, Button>();
         var trumpChips = new Dictionary<int, (Button Button, View Glyph)>();
-        var call = GameStyle.Button(L.Common_None, T.u, delegate { _model.PlayAsync(EstimationMove.Call(_pickedTricks, _pickedTrump)); }, false, true, false);
+        var call = GameStyle.Button("", T.u, delegate { _model.PlayAsync(EstimationMove.Call(_pickedTricks, _pickedTrump)); }, false, true, false);
         call.MinimumHeightRequest = 48;
         call.CornerRadius = 24;
         call.Padding = new Thickness(18, 6);
@@ -472,7 +607,7 @@ public sealed partial class EstimationGamePage : ClubPage
         for (var trump = 0; trump <= 4; trump++)
         {
             var suit = trump;
-            var tile = CreateChip(L.Common_None, T.w + suit, delegate { _pickedTrump = suit; Refresh(); }, EstimationGameViewModel.TrumpName(suit));
+            var tile = CreateChip("", T.w + suit, delegate { _pickedTrump = suit; Refresh(); }, EstimationGameViewModel.TrumpName(suit));
             GameStyle.QuietDisabled(tile);
             var glyph = new DecorativeGraphicsView
             {
@@ -515,7 +650,7 @@ public sealed partial class EstimationGamePage : ClubPage
     {
         var stack = new HorizontalStackLayout { Spacing = 6 };
         var sorted = 0;
-        foreach (var chosen in moves.Where(move => move.Kind == EstimationMoveKind.Declaration).OrderBy(move => move.Tricks))
+        foreach (var chosen in moves.Where(move => move.Kind == EstimationMoveKind.Estimate).OrderBy(move => move.Tricks))
         {
             var bid = CreateChip(chosen.Tricks.ToString(UiText.Culture), T.y + chosen.Tricks, delegate { _model.PlayAsync(chosen); }, L.EstimationTable_EstimateAction(chosen.Tricks));
             MarkChip(bid, false);
@@ -587,9 +722,9 @@ public sealed partial class EstimationGamePage : ClubPage
     {
         _badge.IsVisible = _model.SettledRound is null;
         if (_model.SettledRound is { } round)
-            _roundCard.A(L.ScopaTable_RoundTitle(round.Round), _model.RoundLines, _model.RoundDescription, _model.CanRequestNextRound, L.ScopaTable_NextIn(_model.NextRoundSeconds));
+            _roundCard.Show(L.ScopaTable_RoundTitle(round.Round), _model.RoundLines, _model.RoundDescription, _model.CanRequestNextRound, L.ScopaTable_NextIn(_model.NextRoundSeconds));
         else
-            _roundCard.A();
+            _roundCard.Close();
     }
     private void RequestFit()
     {
@@ -634,7 +769,7 @@ public sealed partial class EstimationGamePage : ClubPage
         _handRound = -1;
         foreach (var view in _trick.Values) _felt.Remove(view.View);
         _trick.Clear();
-        for (int i = 0; i < _said.Length; i++) { _said[i].IsVisible = false; _saidShown[i] = L.Common_None; _tags[i].Text = L.Common_None; }
+        for (int i = 0; i < _said.Length; i++) { _said[i].IsVisible = false; _saidShown[i] = ""; _tags[i].Text = ""; }
     }
     private async void OpenStore()
     {
@@ -645,7 +780,7 @@ public sealed partial class EstimationGamePage : ClubPage
         }
         catch (Exception error)
         {
-            AppFaultLog.a(T.aBb, error);
+            AppFaultLog.Record(T.aBb, error);
         }
     }
 
@@ -654,7 +789,7 @@ public sealed partial class EstimationGamePage : ClubPage
         text = TableSpeech.SpeechText(_model, text);
         if (!_visible || _windowStopped) return;
         _audio.Sounds.GiveSpeechPriority(text);
-        GameInteractionSession.A(text);
+        GameInteractionSession.Speak(text);
         SemanticScreenReader.Default.Announce(text);
     }
 
@@ -702,7 +837,7 @@ public sealed partial class EstimationGamePage : ClubPage
     private void OnCountdownTick(object? sender, EventArgs e)
     {
         if (_visible && _model.SettledRound is not null)
-            _roundCard.A(L.ScopaTable_NextIn(_model.NextRoundSeconds));
+            _roundCard.Countdown(L.ScopaTable_NextIn(_model.NextRoundSeconds));
     }
     protected override void OnNavigatedTo(NavigatedToEventArgs args)
     {

@@ -8,6 +8,8 @@ using Alsatix.Farkle;
 using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
+using FarkleStatuses = Alsatix.Presentation.FarkleStatuses;
+using FarklePhases = Alsatix.Presentation.FarklePhases;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -71,7 +73,7 @@ public sealed class FarkleGamePage : ContentPage
     private FarkleGamePage(PlatformSession? online, FarkleSavedState? saved)
     {
         Title = L.FarkleEntry_Name;
-        LiveLanguage.Apply(this);
+        LiveLanguage.BindFlowDirection(this);
         Shell.SetTabBarIsVisible(this, false);
         Shell.SetNavBarIsVisible(this, false);
         GameStyle.BindTableBackground(this);
@@ -86,13 +88,13 @@ public sealed class FarkleGamePage : ContentPage
                 fn => MainThread.BeginInvokeOnMainThread(fn));
         _model.LocalSaved += state =>
         {
-            try { Preferences.Default.Set(GamePages.Key, System.Text.Json.JsonSerializer.Serialize(state)); }
+            try { Preferences.Default.Set(FarkleEntryPage.SaveKey, System.Text.Json.JsonSerializer.Serialize(state)); }
             catch { Announce(L.FarkleTable_SaveFailed); }
         };
         _model.AnnouncementRequested += Announce;
         _model.LeaveRequested += () => _ = LeaveAsync();
-        _model.AlertRequested += message => { if (_visible) _status.Pulse(message); };
-        _result = new TableResultCard(L.HandOfCards, online is null ? null : () => _ = _model.LeaveAsync());
+        _model.AlertRequested += message => { if (_visible) _status.Show(message); };
+        _result = new TableResultCard("Farkle", online is null ? null : () => _ = _model.LeaveAsync());
         _model.SoundRequested += steps => { if (_visible && !_windowStopped && _model.IsCurrentSession) _audio.Play(steps); };
         _model.PropertyChanged += (_, _) => QueueRender();
         _handNavigation = new GameNavigationGroup(_model.ClearSelection)
@@ -127,13 +129,13 @@ public sealed class FarkleGamePage : ContentPage
             };
             _communication.Voice.PropertyChanged += (_, _) => UpdateCommunication();
         }
-        _sheet = new TableOptionsSheet(L.HandOfCards, _communication);
+        _sheet = new TableOptionsSheet("Farkle", _communication);
         _sheet.OpenChanged += open =>
         {
             _top.SetOptionsOpen(open);
             _handNavigation.Refresh();
         };
-        _top = new TableTopBar(online is null ? L.FarkleTable_Practice : L.FarkleEntry_Name, L.HandOfCards, () => _ = _model.LeaveAsync(),
+        _top = new TableTopBar(online is null ? L.FarkleTable_Practice : L.FarkleEntry_Name, "Farkle", () => _ = _model.LeaveAsync(),
             () => _sheet.Toggle(_top.OptionsButton));
         _top.AddReadState(() => _model.StateDescription, Announce, Array.Empty<(string, Func<bool>)>());
         root.Add(_top);
@@ -153,7 +155,7 @@ public sealed class FarkleGamePage : ContentPage
         _total.HorizontalTextAlignment = TextAlignment.Center;
         _status = new TableStatusLine(24);
         _play.Add(_status);
-        _retry = GameStyle.Button(L.FarkleTable_Retry, "", () => _ = _model.RetryAsync(), primary: true);
+        _retry = GameStyle.Button(L.FarkleTable_Retry, "", () => _ = _model.RetryAsync(), highlighted: true);
         _play.Add(_retry);
         VerticalStackLayout? growthRecords = online is null ? null : new VerticalStackLayout { Spacing = 4 };
         TableGrowthPanel? growth = null;
@@ -190,10 +192,10 @@ public sealed class FarkleGamePage : ContentPage
         _playScroll = new ScrollView { Content = _play };
         root.Add(_playScroll, 0, 2);
 
-        _keep = GameStyle.Button(L.FarkleTable_Keep, "", () => _ = _model.PlayAsync(new FarkleMove(FarkleMoveKind.Keep, _model.SelectedMask)), false, true);
+        _keep = GameStyle.Button(L.FarkleTable_Keep, "", () => _ = _model.PlayAsync(new FarkleMove(FarkleMoveKind.Select, _model.SelectedMask)), false, true);
         _clear = GameStyle.Button(L.FarkleTable_Clear, "", _model.ClearSelection, true);
         _roll = GameStyle.Button(L.FarkleTable_Roll, "", () => _ = _model.PlayAsync(new FarkleMove(FarkleMoveKind.Roll, 0)), false, true);
-        WindowsKeyboardRegions.Remove(_roll, GameWindowsRegion.Name);
+        WindowsKeyboardRegions.RegisterCommands(_roll, AccessibilityRoles.RoundTimings);
         _bank = GameStyle.Button(L.FarkleTable_Bank, "", () => _ = _model.PlayAsync(new FarkleMove(FarkleMoveKind.Bank, 0)));
         var actions = new Grid
         {
@@ -208,8 +210,8 @@ public sealed class FarkleGamePage : ContentPage
         actions.Add(_roll, 0, 1);
         actions.Add(_bank, 1, 1);
         root.Add(actions, 0, 3);
-        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds));
-        if (online is not null) _sheet.AddGameItem(GameStyle.Button(L.FarkleTable_Store, L.TableStore_Play, () => _ = OpenStoreAsync(), primary: true));
+        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, "Farkle.Sounds"));
+        if (online is not null) _sheet.AddGameItem(GameStyle.Button(L.FarkleTable_Store, "Farkle.Store", () => _ = OpenStoreAsync(), highlighted: true));
         if (growthRecords is not null) _sheet.AddEndItem(growthRecords);
         _sheet.AddRules(L.FarkleTable_Rules, L.Farkle_Rules);
         if (online is not null)
@@ -218,7 +220,7 @@ public sealed class FarkleGamePage : ContentPage
             {
                 _sheet.Close(false);
                 await _model.LeaveAsync();
-            }, primary: true);
+            }, highlighted: true);
             _sheet.AddEndItem(_withdraw);
         }
         root.Add(_result, 0, 2);
@@ -227,12 +229,12 @@ public sealed class FarkleGamePage : ContentPage
         root.Add(_sheet, 0, 4);
         Content = root;
         _finish = new TableFinishExit(this,
-            () => !_model.IsLocal && _model.View?.Status is FarkleStatus.Finished or FarkleStatus.Abandoned,
+            () => !_model.IsLocal && _model.View?.Status is FarkleStatuses.Completed or FarkleStatuses.Cancelled,
             () => _sheet.IsOpen || _leaving, () => _ = _model.LeaveAsync(), _top);
         Render();
         GameInteractionSession.Attach(this, _model,
             () => _model.Status,
-            () => _model.IsCurrentSession && _model.View?.Status == FarkleStatus.Playing,
+            () => _model.IsCurrentSession && _model.View?.Status == FarkleStatuses.Active,
             () => _model.SummaryDescription);
     }
 
@@ -249,20 +251,20 @@ public sealed class FarkleGamePage : ContentPage
 
     private void Render()
     {
-        using var gameFocus = WindowsGameFocus.Hold(this);
-        _finish?.Evaluate();
+        using var gameFocus = WindowsGameFocus.Capture(this);
+        _finish?.Check();
         var view = _model.View;
         _top.SetProblem(_model.ConnectionProblem);
         _status.Prompt = _model.Prompt;
-        _result.Update(_model.Result);
+        _result.Show(_model.Result);
         _retry.IsVisible = _model.ShowRetry;
         _retry.IsEnabled = !_model.IsBusy;
         if (_sheet.Social is { } social) social.IsVisible = _model.IsCurrentSession;
         if (_withdraw is not null)
-            _withdraw.IsVisible = (view?.Status is FarkleStatus.Playing or FarkleStatus.Finished)
+            _withdraw.IsVisible = (view?.Status is FarkleStatuses.Active or FarkleStatuses.Completed)
                                   && _model.ViewerSeat >= 0 && !view.Players[_model.ViewerSeat].Withdrawn;
         _diceGrid.IsVisible = view is not null;
-        _keep.IsEnabled = _model.CanPlay && _model.IsLegal(new FarkleMove(FarkleMoveKind.Keep, _model.SelectedMask));
+        _keep.IsEnabled = _model.CanPlay && _model.IsLegal(new FarkleMove(FarkleMoveKind.Select, _model.SelectedMask));
         _keep.IsVisible = _clear.IsVisible = !_model.Reveals;
         _reveal.Text = _model.RevealText;
         _reveal.IsVisible = _reveal.Text.Length > 0;
@@ -291,19 +293,19 @@ public sealed class FarkleGamePage : ContentPage
         _bank.Text = L.FarkleTable_BankPoints(view.TurnPoints);
         SemanticProperties.SetDescription(_bank, L.FarkleTable_BankSpeech(view.TurnPoints));
         var heldCount = 6 - System.Numerics.BitOperations.PopCount((uint)view.HeldMask);
-        _roll.Text = view.Phase == FarklePhase.HotDice ? L.FarkleTable_RollSix : view.HeldMask == 63 ? L.FarkleTable_HotRoll : L.FarkleTable_Risk(heldCount);
-        SemanticProperties.SetDescription(_roll, view.Phase == FarklePhase.HotDice ? L.FarkleTable_RollSixSpeech : view.HeldMask == 63 ? L.FarkleTable_HotRollSpeech : L.FarkleTable_RiskSpeech(heldCount));
+        _roll.Text = view.Phase == FarklePhases.Roll ? L.FarkleTable_RollSix : view.HeldMask == 63 ? L.FarkleTable_HotRoll : L.FarkleTable_Risk(heldCount);
+        SemanticProperties.SetDescription(_roll, view.Phase == FarklePhases.Roll ? L.FarkleTable_RollSixSpeech : view.HeldMask == 63 ? L.FarkleTable_HotRollSpeech : L.FarkleTable_RiskSpeech(heldCount));
         foreach (var player in view.Players)
             if (_seats.Seats.TryGetValue(player.SeatIndex, out var chip))
             {
                 chip.IsVisible = true;
                 chip.Update(_model.SeatIdentity(player.SeatIndex), L.FarkleTable_Points(player.Points),
-                    player.SeatIndex == view.CurrentPlayer && view.Status == FarkleStatus.Playing, player.Withdrawn,
+                    player.SeatIndex == view.CurrentPlayer && view.Status == FarkleStatuses.Active, player.Withdrawn,
                     player.Withdrawn ? L.FarkleTable_Withdrawn : null);
             }
         _heldLabel.IsVisible = view.HeldMask != 0;
         _heldLabel.Text = view.HeldMask == 63 ? L.FarkleTable_AllHeld : L.FarkleTable_Held;
-        var rolled = view.Phase == FarklePhase.HotDice && view.HeldMask == 0 && view.LastAction is { Farkled: true, Rolled: { Length: 6 } crashed }
+        var rolled = view.Phase == FarklePhases.Roll && view.HeldMask == 0 && view.LastAction is { Farkled: true, Rolled: { Length: 6 } crashed }
             ? crashed
             : view.Dice;
         var held = 0;
@@ -318,7 +320,7 @@ public sealed class FarkleGamePage : ContentPage
             Grid.SetColumn(_dice[index], column);
             _handNavigation.SetPosition(_dice[index].Button, row, column);
             _dice[index].Update(rolled[index], keep, (_model.SelectedMask & (1 << index)) != 0,
-                _model.CanPlay && view.Phase is FarklePhase.Poised or FarklePhase.HotDice, (view.HiddenMask & (1 << index)) != 0, _model.Reveals, _model.OwnTurn);
+                _model.CanPlay && view.Phase is FarklePhases.Keep or FarklePhases.Roll, (view.HiddenMask & (1 << index)) != 0, _model.Reveals, _model.OwnTurn);
             _dice[index].SetTwist(keep || rolled[index] == 0 ? 0 : DiceThrowMotion.RestTwist(index, DiceSeed(view)));
         }
         _handNavigation.Refresh();
@@ -339,7 +341,7 @@ public sealed class FarkleGamePage : ContentPage
             foreach (var choice in choices)
             {
                 var move = choice.Move;
-                var button = GameStyle.Button(choice.Text, GameTestIds.FarkleChoice + move.Mask, () => _ = _model.PlayAsync(move), false, true);
+                var button = GameStyle.Button(choice.Text, "Farkle.Choice." + move.Mask, () => _ = _model.PlayAsync(move), false, true);
                 button.Margin = new Thickness(4);
                 SemanticProperties.SetDescription(button, L.FarkleTable_KeepGroup(choice.Text));
                 _choices.Add(button);
@@ -356,7 +358,7 @@ public sealed class FarkleGamePage : ContentPage
             var model = page._model;
             var pickup = page._flight is null && model.OwnTurn && model.CanPlay && model.SelectedMask == 0
                          && model.IsLegal(new FarkleMove(FarkleMoveKind.Roll, 0));
-            DiceTrayArt.Draw(canvas, DiceTrayArt.Rect(rect), pickup);
+            DiceTrayArt.Shell(canvas, DiceTrayArt.Inner(rect), pickup, pickup);
         }
     }
 
@@ -365,7 +367,7 @@ public sealed class FarkleGamePage : ContentPage
         public void Draw(ICanvas canvas, RectF rect)
         {
             if (page._flight is not { } flight || rect.Width <= 0 || rect.Height <= 0) return;
-            var style = GameCosmetics.Dice(GameCosmetics.Selected(page, GameCosmeticSlots.DiceStyle), DiceStyle.Photo);
+            var style = GameCosmetics.Dice(GameCosmetics.Selected(page, GameCosmetics.DiceSet), DiceStyle.Photo);
             var flying = new List<(float Lift, Action Draw)>();
             for (var index = 0; index < 6; index++)
             {
@@ -402,7 +404,7 @@ public sealed class FarkleGamePage : ContentPage
         if (GameMotionPreferences.Reduced || (shakingMask == 0 && unveiled == 0)) return;
         if (shakingMask != 0)
         {
-            AbortAnimation("FarkleThrow");
+            this.AbortAnimation("FarkleThrow");
             CleanupDiceThrow();
             var thrower = view.LastAction?.Player ?? view.CurrentPlayer;
             _flight = (shakingMask, DiceSeed(view), 0, _model.ViewerSeat < 0 || thrower == _model.ViewerSeat ? 1 : -1);
@@ -416,7 +418,7 @@ public sealed class FarkleGamePage : ContentPage
             }, 0, 1).Commit(this, "FarkleThrow", 16, 500, Easing.Linear, (_, _) => CleanupDiceThrow());
             return;
         }
-        AbortAnimation("FarkleUnveil");
+        this.AbortAnimation("FarkleUnveil");
         new Animation(progress =>
         {
             var rest = (1 - progress) * (1 - progress);
@@ -458,7 +460,7 @@ public sealed class FarkleGamePage : ContentPage
         message = TableSpeech.SpeechText(_model, message);
         if (!_visible || _windowStopped) return;
         _audio.Sounds.GiveSpeechPriority(message);
-        GameInteractionSession.Remember(message);
+        GameInteractionSession.Speak(message);
         SemanticScreenReader.Default.Announce(message);
     }
 
@@ -484,7 +486,7 @@ public sealed class FarkleGamePage : ContentPage
         _windowStopped = false;
         OnlineServices.Current.Changed += AccountChanged;
         TableArt.Loaded += RedrawDice;
-        TableArt.EnsureLoaded();
+        _ = TableArt.LoadDice();
         if (Shell.Current is not null) Shell.Current.Navigating += RequestLeave;
         if (Window is { } window)
         {

@@ -31,14 +31,93 @@ public sealed partial class FriendGroupsPage : ClubPage
     private FriendGroupMessage[] _history = [];
     private long _last;
     private bool _loaded;
-    private string Key => OnlineServices.Current.OwnerScope() + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(_server?.ToString() + OnlineServices.Current.Environment + _actor)));
-    private GroupCard CreateGroupCard(FriendGroupSummary g) { var card = new GroupCard(); card.Open.Clicked += async (_, _) => { if (card.Value?.Membership == SocialStrings.Invited) { await SubmitAsync(new (Guid.NewGuid(), g.Id, FriendGroupAction.InviteAccept, "")); } else Open(new FriendGroupsPage(g.Id)); }; card.Decline.Clicked += async (_, _) => await SubmitAsync(new (Guid.NewGuid(), g.Id, FriendGroupAction.InviteDecline, "")); return card; }
+    private string Key => "groups.pending." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(_server?.ToString() + _actor)));
+    public FriendGroupsPage(Guid? groupId = null) : base(L.Groups_Title)
+    {
+        _groupId = groupId;
+        _audio = new TableSoundPlayer([GameSound.ChatMessage]);
+        Body.Add(GameStyle.Title(groupId is null ? L.Groups_Title : L.Groups_Group));
+        _status = GameStyle.Label(groupId is null ? L.Groups_Help : string.Empty, 17, GameStyle.Muted);
+        Body.Add(_status);
+        _retry = GameStyle.Button(L.Groups_Retry, "Groups_Retry", OnRetry);
+        Body.Add(_retry);
+        var refresh = GameStyle.Button(L.Common_Refresh, "Groups_Refresh", static () => { }, true);
+        refresh.Clicked += OnRefreshRequested;
+        _groups = new GrowthList<FriendGroupSummary>(group => group.Id.ToString(), CreateGroupView, (view, group) => ((GroupCard)view).Show(group));
+        _messages = new GrowthList<FriendGroupMessage>(message => message.Sequence.ToString(), _ => new MessageCard(), BindMessage);
+        _options = GameStyle.Button(L.Groups_MembersOptions, "Groups_Options", OnOptions, true);
+        _older = GameStyle.Button(L.Chat_Older, "Groups_Older", OnOlder, true);
+        _latest = GameStyle.Button(L.Groups_Latest, "Groups_Latest", OnLatest, true);
+        _input = new Entry { Placeholder = L.Groups_Draft, MaxLength = CommunityLimits.MessageLength, ReturnType = ReturnType.Send };
+        SemanticProperties.SetDescription(_input, L.Groups_InputSpeech);
+        _input.Completed += OnSendCompleted;
+        _send = GameStyle.Button(L.Chat_Send, "Groups_Send", OnSend);
+        if (groupId is null)
+        {
+            Body.Add(GameStyle.Button(L.Groups_Create, "Groups_Create", OnCreate));
+            Body.Add(_groups);
+        }
+        else
+        {
+            Body.Add(_options);
+            Body.Add(_older);
+            Body.Add(_messages);
+            Body.Add(_latest);
+            Body.Add(_input);
+            Body.Add(_send);
+            WindowsKeyboardRegions.RegisterMessageLog(_messages, RecentMessages);
+        }
+        Body.Add(refresh);
+        _retry.IsVisible = _older.IsVisible = _latest.IsVisible = false;
+        _input.IsEnabled = _send.IsEnabled = false;
+    }
+
+    private async Task RefreshAsync(bool older)
+    {
+        if (_refreshing || !Current || _client is not { } client || _life is not { } life) return;
+        _refreshing = true;
+        try
+        {
+            if (_groupId is not { } id)
+            {
+                var groups = await client.GroupsAsync(life.Token);
+                if (!Current || _life != life) return;
+                _groups.Sync(groups);
+                _status.Text = groups.Length == 0 ? L.Groups_Empty : L.Groups_Help;
+                _loaded = true;
+                return;
+            }
+            var before = older ? _view?.Before : null;
+            if (older && before is null) return;
+            var view = await client.GroupAsync(id, before, life.Token);
+            if (!Current || _life != life) return;
+            _view = view;
+            Title = view.Group.Name;
+            var heard = _loaded && !older && view.Messages.Any(IsNewFromOthers);
+            if (older) _browsingHistory = true;
+            _history = (older || _browsingHistory ? _history.Concat(view.Messages) : view.Messages)
+                .DistinctBy(message => message.Sequence).OrderBy(message => message.Sequence).ToArray();
+            _last = Math.Max(_last, view.Messages.Select(message => message.Sequence).DefaultIfEmpty().Max());
+            _messages.Sync(_history);
+            if (heard && _foreground) _audio.Sounds.Play(GameSound.ChatMessage);
+            _older.IsVisible = view.Before is not null;
+            _latest.IsVisible = _browsingHistory;
+            _input.IsEnabled = _send.IsEnabled = !_busy;
+            _status.Text = L.Groups_HistoryNote(FriendRows.Members(view.Group.Members));
+            _loaded = true;
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { if (Current && _life == life) _status.Text = SocialErrorText.Message(ex); }
+        finally { _refreshing = false; }
+    }
+
+    private GroupCard CreateGroupCard(FriendGroupSummary g) { var card = new GroupCard(); card.Open.Clicked += async (_, _) => { if (card.Value?.Membership == GroupMemberships.Invited) { await SubmitAsync(new (Guid.NewGuid(), g.Id, FriendGroupAction.Accept, "")); } else Open(new FriendGroupsPage(g.Id)); }; card.Decline.Clicked += async (_, _) => await SubmitAsync(new (Guid.NewGuid(), g.Id, FriendGroupAction.Decline, "")); return card; }
     private bool Current => _life is { IsCancellationRequested: false } && OnlineServices.Current.Player?.PlayerId == _actor && OnlineServices.Current.Server == _server;
     protected override async void OnAppearing()
     {
         base.OnAppearing(); _life?.Cancel(); var life = _life = new CancellationTokenSource(); _foreground = true;
         _window = Window; if (_window is { } window) { window.Stopped += OnWindowHidden; window.Deactivated += OnWindowHidden; window.Activated += OnWindowShown; window.Resumed += OnWindowShown; }
-        try { var services = OnlineServices.Current; await services.InitializeAsync(); if (life.IsCancellationRequested) return; services.Changed += OnServicesChanged; var player = services.Player; var server = services.Server; if (player is null || server is null) { _status.Text = L.Groups_SignIn; return; } if (_actor != player.PlayerId || _server != server) { _history = []; _messages.A(_history); _groups.A([]); _loaded = false; _last = 0; } _actor = player.PlayerId; _server = server; if (_groupId is { } group) NotificationActivity.A(this, _actor, SocialKinds.FriendGroupMessage, group); _client = new(server, async () => { if (!Current || _life != life || services.Player?.PlayerId != player.PlayerId || services.Server != server) return null; var token = await services.AccessTokenAsync(); return Current && _life == life && services.Player?.PlayerId == player.PlayerId && services.Server == server ? token : null; }); await RefreshAsync(false); PollAsync(life.Token);
+        try { var services = OnlineServices.Current; await services.InitializeAsync(); if (life.IsCancellationRequested) return; services.Changed += OnServicesChanged; var player = services.Player; var server = services.Server; if (player is null || server is null) { _status.Text = L.Groups_SignIn; return; } if (_actor != player.PlayerId || _server != server) { _history = []; _messages.Sync(_history); _groups.Sync([]); _loaded = false; _last = 0; } _actor = player.PlayerId; _server = server; if (_groupId is { } group) NotificationActivity.Visible(this, _actor, NotificationKinds.GroupMessage, group); _client = new(server, async () => { if (!Current || _life != life || services.Player?.PlayerId != player.PlayerId || services.Server != server) return null; var token = await services.AccessTokenAsync(); return Current && _life == life && services.Player?.PlayerId == player.PlayerId && services.Server == server ? token : null; }); await RefreshAsync(false); PollAsync(life.Token);
             _audio.Sounds.PrepareAsync();
             try { var platform = await services.GetPlatformAsync(); if (!Current || _life != life) return; _platform = platform; platform.PublicIdentityChanged += OnPublicIdentityChanged; await platform.ConnectAsync(life.Token); }
             catch { }
@@ -50,16 +129,16 @@ public sealed partial class FriendGroupsPage : ClubPage
         public GroupCard()
         {
             var header = new Grid { ColumnSpacing = 10, ColumnDefinitions = { new (48), new (GridLength.Star) } };
-            header.Add(GrowthVisual.A("growth/teen/groups-header-watercolor.png", 48));
+            header.Add(GrowthVisual.Art("growth/teen/groups-header-watercolor.png", 48));
             header.Add(new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center, Children = { name, detail } }, 1);
             foreach (var button in new[] { Open, Decline }) { button.FontSize = 15; button.Padding = new(14, 8); button.MinimumHeightRequest = 48; }
             var actions = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new (GridLength.Star), new (GridLength.Auto) } }; actions.Add(Open); actions.Add(Decline, 1);
-            var surface = GameStyle.Surface(new VerticalStackLayout { Spacing = 10, Children = { header, actions } }, radius: 12);
+            var surface = GameStyle.Surface(new VerticalStackLayout { Spacing = 10, Children = { header, actions } }, null, 12);
             surface.StrokeShape = new RoundRectangle { CornerRadius = 16 };
             Content = surface;
         }
-        public void Show(FriendGroupSummary g) { Value = g; name.Text = g.Name; var pending = g.Membership == SocialStrings.Invited; detail.Text = pending ? L.Groups_PendingDetail(FriendRows.Members(g.Members)) : g.Unread > 0 ? L.Groups_Unread(g.Unread, FriendRows.Members(g.Members)) : FriendRows.Members(g.Members);
-            detail.FontFamily = pending || g.Unread > 0 ? GameStyle.FontBody : GameStyle.FontSans; GameStyle.BindColor(detail, Label.TextColorProperty, pending || g.Unread > 0 ? GameStyle.Teal : GameStyle.Muted); Open.Text = pending ? L.Groups_Accept : L.Groups_OpenGroup; Decline.IsVisible = pending;
+        public void Show(FriendGroupSummary g) { Value = g; name.Text = g.Name; var pending = g.Membership == GroupMemberships.Invited; detail.Text = pending ? L.Groups_PendingDetail(FriendRows.Members(g.Members)) : g.Unread > 0 ? L.Groups_Unread(g.Unread, FriendRows.Members(g.Members)) : FriendRows.Members(g.Members);
+            detail.FontFamily = pending || g.Unread > 0 ? GameStyle.Fonts.Bold : GameStyle.Fonts.Text; GameStyle.BindColor(detail, Label.TextColorProperty, pending || g.Unread > 0 ? GameStyle.Teal : GameStyle.Muted); Open.Text = pending ? L.Groups_Accept : L.Groups_OpenGroup; Decline.IsVisible = pending;
             SemanticProperties.SetDescription(Open, L.Groups_OpenSpeech(Open.Text, g.Name, detail.Text)); SemanticProperties.SetDescription(Decline, L.Groups_DeclineSpeech(g.Name));
         } }
     private sealed class MessageCard : ContentView { private readonly Border bubble; private readonly Label sender = GameStyle.Label("", 13, GameStyle.Teal, true), text = GameStyle.Label(""), time = GameStyle.Label("", 13, GameStyle.Muted);
@@ -83,7 +162,7 @@ public sealed partial class FriendGroupsPage : ClubPage
             : [L.Groups_Members, L.Groups_Leave];
         var choice = await DisplayActionSheetAsync(L.Groups_Options, L.Common_Back, null, choices);
         if (!Current) return;
-        if (choice == L.Groups_Members) await DisplayAlertAsync(L.Groups_Members, string.Join(UiText.Separator, view.Members.Select(member => member.Status == SocialStrings.Invited ? L.Groups_InvitedName(member.Name) : member.Name)), L.Common_Ok);
+        if (choice == L.Groups_Members) await DisplayAlertAsync(L.Groups_Members, string.Join(UiText.ListSeparator, view.Members.Select(member => member.Status == GroupMemberships.Invited ? L.Groups_InvitedName(member.Name) : member.Name)), L.Common_Ok);
         else if (choice == L.Groups_Rename)
         {
             var name = await DisplayPromptAsync(L.Groups_Name, L.Groups_ClearName, L.Common_Save, L.Common_Back, maxLength: 40, initialValue: view.Group.Name);
@@ -133,7 +212,7 @@ public sealed partial class FriendGroupsPage : ClubPage
             if (Current && _life == life)
             {
                 _retry.IsVisible = false; _status.Text = L.Groups_Done;
-                if (command.Action == FriendGroupAction.Send && command.GroupId == _groupId && _input.Text?.Trim() == command.Text) _input.Text = "";
+                if (command.Action == FriendGroupAction.Message && command.GroupId == _groupId && _input.Text?.Trim() == command.Text) _input.Text = "";
                 if (command.GroupId == _groupId && (command.Action == FriendGroupAction.Leave || command.Action == FriendGroupAction.Close)) await Navigation.PopAsync();
             }
         }
@@ -147,7 +226,7 @@ public sealed partial class FriendGroupsPage : ClubPage
     {
         if (_groupId is not { } group || string.IsNullOrWhiteSpace(_input.Text)) return;
         var text = _input.Text.Trim();
-        if (await SubmitAsync(new(Guid.NewGuid(), group, FriendGroupAction.Send, text)) && _input.Text?.Trim() == text) _input.Text = "";
+        if (await SubmitAsync(new(Guid.NewGuid(), group, FriendGroupAction.Message, text)) && _input.Text?.Trim() == text) _input.Text = "";
     }
     private async Task RetryPendingAsync()
     {
@@ -157,7 +236,7 @@ public sealed partial class FriendGroupsPage : ClubPage
     }
     protected override void OnDisappearing()
     {
-        NotificationActivity.A(this);
+        NotificationActivity.Leave(this);
         _life?.Cancel(); _client?.Dispose(); _client = null; _foreground = false; _audio.Stop(); OnlineServices.Current.Changed -= OnServicesChanged;
         if (_platform is not null) { _platform.PublicIdentityChanged -= OnPublicIdentityChanged; _platform = null; }
         if (_window is { } window) { window.Stopped -= OnWindowHidden; window.Deactivated -= OnWindowHidden; window.Activated -= OnWindowShown; window.Resumed -= OnWindowShown; _window = null; }
@@ -185,14 +264,14 @@ public sealed partial class FriendGroupsPage : ClubPage
     private WindowsKeyboardRegions.LoggedMessage ToLoggedMessage(FriendGroupMessage g)
     {
         var key = g.Sequence.ToString();
-        var description = WindowsKeyboardRegions.B(_messages.A(key)) is { } view ? SemanticProperties.GetDescription(view) : null;
-        return new(string.IsNullOrEmpty(description) ? $"{g.SenderName}: {g.Text}" : description, () => WindowsKeyboardRegions.B(_messages.A(key)));
+        var description = _messages.ViewFor(key) is { } view ? SemanticProperties.GetDescription(view) : null;
+        return new(string.IsNullOrEmpty(description) ? $"{g.SenderName}: {g.Text}" : description, () => _messages.ViewFor(key)!);
     }
     private void ResetIfSessionChanged()
     {
         if (OnlineServices.Current.Player?.PlayerId == _actor && OnlineServices.Current.Server == _server && !OnlineServices.Current.LoginExpired) return;
         _life?.Cancel(); _history = []; _view = null;
-        _messages.A(_history); _groups.A([]);
+        _messages.Sync(_history); _groups.Sync([]);
         _input.Text = ""; _input.IsEnabled = _send.IsEnabled = false;
         _status.Text = L.Groups_SessionChanged;
     }
@@ -210,7 +289,7 @@ public sealed partial class FriendGroupsPage : ClubPage
             var name = identity.Name(server, player);
             _history = _history.Select(g => g.Sender == player ? g with { SenderName = name } : g).ToArray();
             if (_view is { } view) _view = view with { Members = view.Members.Select(m => m.PlayerId == player ? m with { Name = name } : m).ToArray() };
-            _messages.A(_history);
+            _messages.Sync(_history);
         }
         catch { }
     });

@@ -3,6 +3,7 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using System.ComponentModel;
@@ -47,6 +48,113 @@ public sealed partial class FriendsPage : SocialPage
     readonly GroupsFeed _groups;
 
     FriendsViewModel Model => (FriendsViewModel)ViewModel;
+
+    public FriendsPage(bool showInvitations = false)
+        : base(dialogs => new FriendsViewModel((IOnlineServices)OnlineServices.Current, dialogs,
+            action => MainThread.BeginInvokeOnMainThread(action), null, CommunityServices.Store))
+    {
+        Title = L.Friends_PageTitle;
+        _groups = new GroupsFeed(Refresh);
+        Model.PropertyChanged += ModelChanged;
+        AddCentered(GameStyle.Title(L.Friends_Heading));
+        var help = Label(L.Friends_Help);
+        StyleMessage(help);
+        AddCentered(help);
+
+        _tabs = new GrowthTabs("Friends", showInvitations ? InvitationsTab : FriendsTab,
+            L.Friends_YourFriends, L.Friends_Chats, L.Friends_Invitations);
+        _tabs.Changed += ShowSection;
+        _activeTable = new GrowthBanner("table.png", L.Friends_ActiveTable, "Friends_ActiveTable", OpenActiveTable) { IsVisible = false };
+
+        _addToggle = GameStyle.Button(L.Friends_Add, "Friends_Add", ToggleAdd, true);
+        var searchHelp = Label(L.Friends_SearchHelp);
+        StyleMessage(searchHelp);
+        _name = new Entry { Placeholder = L.Friends_SearchPlaceholder, AutomationId = "Friends_Search", ReturnType = ReturnType.Search, MaxLength = 64 };
+        SemanticProperties.SetDescription(_name, L.Friends_SearchSpeech);
+        _name.SetBinding(Entry.TextProperty, nameof(FriendsViewModel.UserName), BindingMode.TwoWay);
+        _name.Completed += SearchCompleted;
+        _searchButton = GameStyle.Button(L.Friends_Search, "Friends_SearchButton", Search);
+        _searchMessage = Label("");
+        StyleMessage(_searchMessage);
+        _searchResults = new GrowthList<PlayerSearchResult>(result => result.PlayerId.ToString(), CreateSearchRow, UpdateSearchRow);
+        _addPanel = GameStyle.Surface(new VerticalStackLayout { Spacing = Spacing, Children = { searchHelp, _name, _searchButton, _searchMessage, _searchResults } });
+        _onlineTitle = GameStyle.SectionTitle(L.Friends_OnlineHeading);
+        _online = new OnlineStrip(OpenFriendChat);
+        _friendsTitle = GameStyle.SectionTitle("");
+        _summary = Label("");
+        StyleMessage(_summary);
+        _filter = new Entry { Placeholder = L.Friends_Filter, AutomationId = "Friends_Filter" };
+        SemanticProperties.SetDescription(_filter, L.Friends_FilterSpeech);
+        _filter.TextChanged += FilterChanged;
+        _onlineFilter = GameStyle.Button(L.Friends_OnlineOnly, "Friends_OnlineFilter", ToggleOnlineOnly, true);
+        _friendsEmptyText = Label(L.Friends_EmptyFriends);
+        StyleMessage(_friendsEmptyText);
+        _friendsEmpty = _friendsEmptyText;
+        _friends = new GrowthList<AccountProfile>(person => person.PlayerId.ToString(), CreateFriendRow, UpdateFriendRow);
+        _blockedToggle = GameStyle.Button("", "Friends_BlockedCount", OpenBlockedPlayers, true);
+        _recentTitle = GameStyle.SectionTitle(L.Friends_Recent);
+        _recent = new GrowthList<SocialPerson>(person => person.PlayerId.ToString(), CreateRecentRow, UpdateRecentRow);
+        _friendsSection = new VerticalStackLayout
+        {
+            Spacing = Spacing,
+            Children = { _addToggle, _addPanel, _onlineTitle, _online, _friendsTitle, _summary, _filter, _onlineFilter,
+                _friendsEmpty, _friends, _blockedToggle, _recentTitle, _recent }
+        };
+
+        _chatsEmpty = GrowthVisual.EmptyState(L.Friends_EmptyChats);
+        _chats = new GrowthList<ChatEntry>(entry => (entry.IsGroup ? "Group_" : "Chat_") + entry.Id, CreateChatRow, UpdateChatRow);
+        _chatsSection = new VerticalStackLayout
+        {
+            Spacing = Spacing,
+            Children = { GameStyle.Button(L.Friends_Groups, "Friends_GroupList", OpenGroupList, true), _chatsEmpty, _chats }
+        };
+
+        _invitationsSection = new VerticalStackLayout { Spacing = Spacing };
+        _inboxItems = new GrowthList<PlayerInvitation>(invitation => invitation.Id.ToString(), CreateInboxRow,
+            (view, invitation) => ((SocialCard)view).Update(InvitationText.Describe(invitation), invitation.SenderName ?? ""));
+        _inboxTitle = AddInvitationSection(L.Friends_Invitations, _inboxItems);
+        _incoming = new GrowthList<AccountProfile>(person => person.PlayerId.ToString(), CreateIncomingRow, UpdateIncomingRow);
+        _incomingTitle = AddInvitationSection(L.Friends_Requests, _incoming);
+        _tables = new GrowthList<PrivateTableSnapshot>(table => table.TableId.ToString(), CreateTableRow, UpdateTableRow);
+        _tablesTitle = AddInvitationSection(L.Friends_GameInvitations, _tables);
+        _salonInvites = new GrowthList<SalonInvitation>(invite => invite.Id.ToString(), CreateSalonRow,
+            (view, invite) => ((SocialCard)view).Update(invite.CouncilName, L.Friends_InvitedBy(invite.SenderName)));
+        _salonTitle = AddInvitationSection(L.Friends_LoungeInvitations, _salonInvites);
+        _groupInvites = new GrowthList<FriendGroupSummary>(group => group.Id.ToString(), CreateGroupInviteRow,
+            (view, group) => ((SocialCard)view).Update(group.Name, L.Friends_GroupInvitation));
+        _groupInvitesTitle = AddInvitationSection(L.Friends_GroupInvitations, _groupInvites);
+        _outgoing = new GrowthList<AccountProfile>(person => person.PlayerId.ToString(), CreateOutgoingRow, UpdateOutgoingRow);
+        _outgoingTitle = AddInvitationSection(L.Friends_SentRequests, _outgoing);
+        _invitationsEmpty = GrowthVisual.EmptyState(L.Friends_EmptyInvitations);
+        _invitationsSection.Add(_invitationsEmpty);
+
+        _reports = GameStyle.Button(L.Friends_Reports, "Friends_Reports", () => _ = OpenReports(), true);
+        _blockedEntry = GameStyle.Button(L.Blocked_Title, "Friends_Blocked", OpenBlocked, true);
+        var more = new VerticalStackLayout
+        {
+            Spacing = Spacing,
+            Children =
+            {
+                GameStyle.Button(L.Friends_PrivateTable, "Friends_NewTable", NewTable),
+                GameStyle.Button(L.Friends_Spectating, "Friends_Spectating", OpenSpectating, true),
+                GameStyle.Button(L.Friends_ManageGroups, "Friends_Groups", OpenGroups, true),
+                GameStyle.Button(L.Friends_OfficialInbox, "Friends_OfficialInbox", OpenOfficialInbox, true),
+                _reports, _blockedEntry
+            }
+        };
+        _content = new VerticalStackLayout
+        {
+            Spacing = Spacing, IsVisible = false,
+            Children = { _activeTable, _tabs, _friendsSection, _chatsSection, _invitationsSection, more }
+        };
+        AddCentered(_content);
+        AddCentered(SecondaryActions());
+        ShowSection();
+    }
+
+    PersonActionItem[] FriendActions(AccountProfile person) => Model.Person(person.PlayerId) is { } known
+        ? PersonActionPlan.Friend(known.CouncilId is not null, known.MatchId is not null)
+        : PersonActionPlan.Friend(false, false);
 
     sealed class GroupsFeed
     {
@@ -134,12 +242,12 @@ public sealed partial class FriendsPage : SocialPage
         return heading;
     }
 
-    void ShowProfileRow(SocialRow row, AccountProfile profile, string status)
+    void ShowProfileRow(SocialCard row, AccountProfile profile, string status)
     {
         var person = Model.Person(profile.PlayerId);
         row.Update(PlayerIdentity.Label(person?.Name ?? profile.Name, person?.CountryCode), status,
-                   FriendTone.Neutral, person is null ? "" : L.Friends_Level(person.Level));
-        row.SetPortrait(GrowthVisual.Portrait(person?.Avatar));
+                   FriendTone.Idle, person is null ? "" : L.Friends_Level(person.Level));
+        row.SetPortrait(GrowthVisual.AvatarArt(person?.Avatar));
     }
 
     PrivateTableSnapshot? ActiveTable() => Model.Tables.FirstOrDefault(IsActive);
@@ -181,7 +289,7 @@ public sealed partial class FriendsPage : SocialPage
         var active = ActiveTable();
         _activeTable.IsVisible = active is not null;
         if (active is not null)
-            _activeTable.SetStatus(Model.TableAction(active) + ListSeparator + Model.TableDetail(active), false);
+            _activeTable.SetStatus(Model.TableAction(active) + L.Common_ListSeparator + Model.TableDetail(active), false);
         RenderLists();
     }
 
@@ -193,10 +301,10 @@ public sealed partial class FriendsPage : SocialPage
             var community = snapshot.Community;
             var people = community is null ? Array.Empty<SocialPerson>()
                 : community.People.Where(person => community.RecentPlayers.Contains(person.PlayerId)).ToArray();
-            _recent.SetItems(people);
+            _recent.Sync(people);
             _recentTitle.IsVisible = _recent.IsVisible = people.Length > 0;
         }
-        else if (_tabs.Selected == ChatsTab) _chats.SetItems(ChatEntries());
+        else if (_tabs.Selected == ChatsTab) _chats.Sync(ChatEntries());
         else
         {
             var session = InvitationSession.Current;
@@ -207,17 +315,17 @@ public sealed partial class FriendsPage : SocialPage
                 ? snapshot.Community?.Invitations ?? Array.Empty<SalonInvitation>()
                 : Array.Empty<SalonInvitation>();
             var groups = FriendRows.GroupInvitations(_groups.Groups);
-            _inboxItems.SetItems(inbox ?? Array.Empty<PlayerInvitation>());
+            _inboxItems.Sync(inbox ?? Array.Empty<PlayerInvitation>());
             _inboxTitle.IsVisible = _inboxItems.IsVisible = inbox is { Length: > 0 };
-            _incoming.SetItems(snapshot.IncomingRequests);
+            _incoming.Sync(snapshot.IncomingRequests);
             _incomingTitle.IsVisible = _incoming.IsVisible = snapshot.IncomingRequests.Count > 0;
-            _tables.SetItems(tables);
+            _tables.Sync(tables);
             _tablesTitle.IsVisible = _tables.IsVisible = tables.Length > 0;
-            _salonInvites.SetItems(salon);
+            _salonInvites.Sync(salon);
             _salonTitle.IsVisible = _salonInvites.IsVisible = salon.Length > 0;
-            _groupInvites.SetItems(groups);
+            _groupInvites.Sync(groups);
             _groupInvitesTitle.IsVisible = _groupInvites.IsVisible = groups.Count > 0;
-            _outgoing.SetItems(snapshot.OutgoingRequests);
+            _outgoing.Sync(snapshot.OutgoingRequests);
             _outgoingTitle.IsVisible = _outgoing.IsVisible = snapshot.OutgoingRequests.Count > 0;
             _invitationsEmpty.IsVisible = inbox is not { Length: > 0 } &&
                 snapshot.IncomingRequests.Count == 0 && snapshot.OutgoingRequests.Count == 0 &&
@@ -228,7 +336,7 @@ public sealed partial class FriendsPage : SocialPage
     /// <summary>Opens the Invitations tab from elsewhere in the app.</summary>
     public void ShowInvitations() => _tabs.Select(InvitationsTab);
 
-    Task OpenInvitation(Guid id) => InvitationSession.Current?.OpenAsync(id) ?? Task.CompletedTask;
+    Task OpenInvitation(Guid id) => InvitationSession.Current?.LoadAndOpenAsync(id) ?? Task.CompletedTask;
 
     async Task HideInvitation(Guid id)
     {
@@ -236,7 +344,7 @@ public sealed partial class FriendsPage : SocialPage
         if (session is null) return;
         try
         {
-            await session.HideAsync(id);
+            await session.FindAndOpenAsync(id);
             SemanticScreenReader.Default.Announce(L.Friends_InvitationHidden);
         }
         catch (Exception throwable) { Model.ReportError(throwable); }
@@ -257,10 +365,10 @@ public sealed partial class FriendsPage : SocialPage
     {
         _reports.IsVisible = false; _groups.Cancel(); _groups.Clear(); _content.IsVisible = false; _name.Text = _filter.Text = "";
         _onlineOnly = false;
-        _friends.SetItems(Array.Empty<AccountProfile>()); _incoming.SetItems(Array.Empty<AccountProfile>());
-        _outgoing.SetItems(Array.Empty<AccountProfile>()); _tables.SetItems(Array.Empty<PrivateTableSnapshot>());
-        _recent.SetItems(Array.Empty<SocialPerson>()); _chats.SetItems(Array.Empty<ChatEntry>()); _salonInvites.SetItems(Array.Empty<SalonInvitation>());
-        _groupInvites.SetItems(Array.Empty<FriendGroupSummary>()); _online.Update(Array.Empty<(Guid, string, string, string, FriendTone)>()); _inboxItems.SetItems(Array.Empty<PlayerInvitation>());
+        _friends.Sync(Array.Empty<AccountProfile>()); _incoming.Sync(Array.Empty<AccountProfile>());
+        _outgoing.Sync(Array.Empty<AccountProfile>()); _tables.Sync(Array.Empty<PrivateTableSnapshot>());
+        _recent.Sync(Array.Empty<SocialPerson>()); _chats.Sync(Array.Empty<ChatEntry>()); _salonInvites.Sync(Array.Empty<SalonInvitation>());
+        _groupInvites.Sync(Array.Empty<FriendGroupSummary>()); _online.Update(Array.Empty<(Guid, string, string, string, FriendTone)>()); _inboxItems.Sync(Array.Empty<PlayerInvitation>());
     }
 
     void RenderLists()
@@ -269,7 +377,7 @@ public sealed partial class FriendsPage : SocialPage
         if (_friends is not null && snapshot is not null)
         {
             var friends = Model.VisibleFriends(_filter.Text ?? "", _onlineOnly);
-            _friends.SetItems(friends);
+            _friends.Sync(friends);
             var people = snapshot.Friends.Select(PersonOf).Where(person => person is not null && person.Online)
                 .Select(person => person!)
                 .OrderByDescending(person => person.PlayingRules != null).ThenBy(person => person.Name,
@@ -298,7 +406,7 @@ public sealed partial class FriendsPage : SocialPage
         _searchMessage.IsVisible = Model.SearchMessage.Length > 0;
         _searchButton.Text = Model.SearchBusy ? L.Friends_Searching : L.Friends_Search;
         _searchButton.IsEnabled = Model.CanAct && !Model.SearchBusy;
-        _searchResults.SetItems(Model.SearchResults);
+        _searchResults.Sync(Model.SearchResults);
         _searchResults.IsVisible = Model.SearchResults.Length != 0;
     }
 
@@ -396,9 +504,9 @@ public sealed partial class FriendsPage : SocialPage
     {
         switch (action)
         {
-            case PersonAction.Request: return request();
-            case PersonAction.Accept: return Model.FriendActionAsync(person, "Accept", L.Friends_Accepted);
-            case PersonAction.Reject: return Model.FriendActionAsync(person, "Reject", L.Friends_Rejected);
+            case PersonAction.AddFriend: return request();
+            case PersonAction.AcceptFriend: return Model.FriendActionAsync(person, Alsatix.Presentation.FriendActions.Accept, L.Friends_Accepted);
+            case PersonAction.RejectFriend: return Model.FriendActionAsync(person, Alsatix.Presentation.FriendActions.Decline, L.Friends_Rejected);
             case PersonAction.Report: return Report(person);
             default: return Task.CompletedTask;
         }
@@ -434,10 +542,10 @@ public sealed partial class FriendsPage : SocialPage
         switch (action)
         {
             case PersonAction.Profile: if (known is not null) Open(new PublicPlayerPage(known)); break;
-            case PersonAction.Play: Open(new PrivateTablePage(null, person)); break;
-            case PersonAction.Council: if (known?.CouncilId is { } council) await CommunityNavigation.EnterCouncilAsync(this, council); break;
-            case PersonAction.Watch: if (known?.MatchId is { } match) Open(new SpectatingPage(match)); break;
-            case PersonAction.SetPreferences: await SetPreferences(person); break;
+            case PersonAction.InvitePlay: Open(new PrivateTablePage(null, person)); break;
+            case PersonAction.FriendSalon: if (known?.CouncilId is { } council) await CommunityNavigation.EnterCouncilAsync(this, council); break;
+            case PersonAction.FriendMatch: if (known?.MatchId is { } match) Open(new SpectatingPage(match)); break;
+            case PersonAction.Preferences: await SetPreferences(person); break;
             case PersonAction.Report: await Report(person); break;
             case PersonAction.Unfriend: await Model.UnfriendAsync(person); break;
             case PersonAction.Block: await Model.BlockAsync(person); break;
@@ -458,8 +566,8 @@ public sealed partial class FriendsPage : SocialPage
         if ((mute != L.Friends_Unmute && mute != L.Friends_Mute) ||
             !situation.CanAct || current != Model.ActorId || server != OnlineServices.Current.Server) return;
         await Model.PerformCommunityAsync(new CommunityCommand(Guid.NewGuid(),
-            CommunityAction.SetFriendPreferences, profile.PlayerId, TargetNote: entered,
-            TargetMuted: mute == L.Friends_Mute));
+            CommunityAction.Preferences, profile.PlayerId, Text: entered,
+            Muted: mute == L.Friends_Mute));
     }
 
     async Task Report(AccountProfile person)
@@ -472,7 +580,7 @@ public sealed partial class FriendsPage : SocialPage
         if (message is null || !situation.CanAct || current != Model.ActorId ||
             server != OnlineServices.Current.Server) return;
         await Model.PerformCommunityAsync(new CommunityCommand(Guid.NewGuid(),
-            CommunityAction.ReportPlayer, person.PlayerId, message));
+            CommunityAction.Report, person.PlayerId, message));
     }
 
     void Refresh()
@@ -508,7 +616,7 @@ public sealed partial class FriendsPage : SocialPage
 
     View CreateSearchRow(PlayerSearchResult result)
     {
-        var row = new SocialRow(nameof(PlayerSearchResult) + result.PlayerId);
+        var row = new SocialCard(nameof(PlayerSearchResult) + result.PlayerId);
         row.SetPrimary(L.Friends_OpenProfile, () =>
         {
             Open(new PublicPlayerPage(result.PlayerId, result.DisplayName));
@@ -519,21 +627,21 @@ public sealed partial class FriendsPage : SocialPage
 
     void UpdateSearchRow(View view, PlayerSearchResult result)
     {
-        var row = (SocialRow)view;
+        var row = (SocialCard)view;
         var relation = Model.SearchRelationship(result);
         var found = new AccountProfile(result.PlayerId, result.DisplayName, result.DisplayName);
         var state = PersonActionPlan.RelationState(relation);
         row.Update(PlayerIdentity.Label(result.DisplayName, result.CountryCode), state,
-            state.Length > 0 ? FriendTone.Positive : FriendTone.Neutral,
+            state.Length > 0 ? FriendTone.Online : FriendTone.Idle,
             L.Friends_PlayerId(PublicPlayerNumber.Format(result.PublicNumber)));
-        row.SetPortrait(GrowthVisual.Portrait(result.Avatar));
+        row.SetPortrait(GrowthVisual.AvatarArt(result.Avatar));
         row.SetShortcut(PersonActionPlan.RelationShortcut(relation),
-                        relation == nameof(SocialRelation.IncomingRequest)
+                        relation == FriendRelations.Incoming
                             ? L.Friends_AcceptRequest(result.DisplayName)
                             : L.Friends_SendRequest(result.DisplayName, string.Join(L.Common_ListSeparator,
                                 PublicPlayerNumber.Format(result.PublicNumber).Select(digit => digit.ToString()))),
                         () => Perform(() => PerformAction(found,
-                            relation == nameof(SocialRelation.IncomingRequest) ? PersonAction.Accept : PersonAction.Request,
+                            relation == FriendRelations.Incoming ? PersonAction.AcceptFriend : PersonAction.AddFriend,
                             () => Model.RequestSearchResultAsync(result.PlayerId))));
         row.SetQuickActions(result.DisplayName, QuickActions(PersonActionPlan.SearchResult(relation),
             action => PerformAction(found, action, () => Model.RequestSearchResultAsync(result.PlayerId))));
@@ -558,7 +666,7 @@ public sealed partial class FriendsPage : SocialPage
 
     View CreateFriendRow(AccountProfile person)
     {
-        var row = new SocialRow($"Friend_{person.PlayerId}");
+        var row = new SocialCard($"Friend_{person.PlayerId}");
         row.SetPrimary(L.Friends_OpenChat, () =>
         {
             Open(new PrivateChatPage(person));
@@ -570,7 +678,7 @@ public sealed partial class FriendsPage : SocialPage
 
     void UpdateFriendRow(View view, AccountProfile profile)
     {
-        var row = (SocialRow)view;
+        var row = (SocialCard)view;
         var person = Model.Person(profile.PlayerId);
         var name = person?.Name ?? profile.Name;
         var status = person is null ? ""
@@ -580,7 +688,7 @@ public sealed partial class FriendsPage : SocialPage
                   ? "\u00A0" + crown.Title : "");
         row.Update(PlayerIdentity.Label(name, person?.CountryCode), person is null ? "" : Model.Activity(person),
             FriendRows.Tone(person), status);
-        row.SetPortrait(GrowthVisual.Portrait(person?.Avatar), person?.Online ?? false);
+        row.SetPortrait(GrowthVisual.AvatarArt(person?.Avatar), person?.Online ?? false);
         row.SetPrimary(L.Friends_OpenChat, () =>
         {
             Open(new PrivateChatPage(profile with { DisplayName = name }));
@@ -596,7 +704,7 @@ public sealed partial class FriendsPage : SocialPage
 
     View CreateRecentRow(SocialPerson person)
     {
-        var row = new SocialRow("Recent_" + person.PlayerId);
+        var row = new SocialCard("Recent_" + person.PlayerId);
         row.SetPrimary(L.Friends_OpenProfile, () =>
         {
             Open(new PublicPlayerPage(person));
@@ -607,16 +715,16 @@ public sealed partial class FriendsPage : SocialPage
 
     void UpdateRecentRow(View view, SocialPerson person)
     {
-        var row = (SocialRow)view; var rel = Model.Relationship(person.PlayerId);
+        var row = (SocialCard)view; var rel = Model.Relationship(person.PlayerId);
         row.Update(person.Name, PersonActionPlan.RelationState(rel),
-                   rel is nameof(SocialRelation.Friend) or nameof(SocialRelation.IncomingRequest)
-                   ? FriendTone.Positive : FriendTone.Neutral, L.Friends_Level(person.Level));
-        row.SetPortrait(GrowthVisual.Portrait(person.Avatar));
+                   rel is FriendRelations.Friend or FriendRelations.Incoming
+                   ? FriendTone.Online : FriendTone.Idle, L.Friends_Level(person.Level));
+        row.SetPortrait(GrowthVisual.AvatarArt(person.Avatar));
         row.SetShortcut(PersonActionPlan.RelationShortcut(rel),
-            rel == nameof(SocialRelation.IncomingRequest) ? L.Friends_AcceptRequest(person.Name) : L.Friends_AddPerson(person.Name),
+            rel == FriendRelations.Incoming ? L.Friends_AcceptRequest(person.Name) : L.Friends_AddPerson(person.Name),
             () => Perform(() => PerformAction(person,
-                Model.Relationship(person.PlayerId) == nameof(SocialRelation.IncomingRequest)
-                    ? PersonAction.Accept : PersonAction.Request)));
+                Model.Relationship(person.PlayerId) == FriendRelations.Incoming
+                    ? PersonAction.AcceptFriend : PersonAction.AddFriend)));
         row.SetMore(L.Friends_PersonOptions(person.Name), () => PersonOptions(person));
         row.SetQuickActions(person.Name, QuickActions(PersonActionPlan.RecentPlayer(rel), action => PerformAction(person, action)));
     }
@@ -639,26 +747,26 @@ public sealed partial class FriendsPage : SocialPage
 
     View CreateChatRow(ChatEntry entry)
     {
-        var row = new SocialRow((entry.IsGroup ? "Group_" : "Chat_") + entry.Id);
+        var row = new SocialCard((entry.IsGroup ? "Group_" : "Chat_") + entry.Id);
         row.SetPrimary(entry.IsGroup ? L.Friends_OpenGroup : L.Friends_OpenChat, () => OpenChat(entry));
         return row;
     }
 
     void UpdateChatRow(View view, ChatEntry entry)
     {
-        var row = (SocialRow)view;
+        var row = (SocialCard)view;
         var now = DateTimeOffset.Now;
         var unread = entry.Unread > 0 ? L.Friends_UnreadCount(entry.Unread) : "";
         if (entry.Group is { } group)
         {
-            row.Update(group.Name, FriendRows.Members(group.Members), FriendTone.Neutral, "");
+            row.Update(group.Name, FriendRows.Members(group.Members), FriendTone.Idle, "");
             row.SetPortrait("circle.png");
         }
         else if (entry.Conversation is { } conversation)
         {
             var person = Model.Person(conversation.PlayerId);
-            row.Update(person?.Name ?? L.Friends_FallbackName, "", FriendTone.Neutral, PrivateChatText.Body(conversation));
-            row.SetPortrait(GrowthVisual.Portrait(person?.Avatar), person?.Online ?? false);
+            row.Update(person?.Name ?? L.Friends_FallbackName, "", FriendTone.Idle, PrivateChatText.Body(conversation));
+            row.SetPortrait(GrowthVisual.AvatarArt(person?.Avatar), person?.Online ?? false);
         }
         row.SetActivity(FriendRows.When(entry.UpdatedAt, now), entry.Unread, unread);
         row.SetPrimary(entry.IsGroup ? L.Friends_OpenGroup : L.Friends_OpenChat, () => OpenChat(entry));
@@ -670,7 +778,7 @@ public sealed partial class FriendsPage : SocialPage
 
     View CreateInboxRow(PlayerInvitation invitation)
     {
-        var row = new SocialRow($"{nameof(PlayerInvitation)}_{invitation.Id}");
+        var row = new SocialCard($"{nameof(PlayerInvitation)}_{invitation.Id}");
         row.SetPrimary(L.Friends_OpenInvitationSpeech, () => OpenInvitation(invitation.Id));
         row.SetShortcut(L.Friends_View, L.Friends_ViewInvitationSpeech, () => OpenInvitation(invitation.Id));
         row.SetMore(L.Friends_InvitationOptions, () => InvitationOptions(invitation.Id));
@@ -680,37 +788,37 @@ public sealed partial class FriendsPage : SocialPage
 
     View CreateIncomingRow(AccountProfile person)
     {
-        var row = new SocialRow($"IncomingRequest_{person.PlayerId}");
+        var row = new SocialCard($"IncomingRequest_{person.PlayerId}");
         row.SetPrimary(L.Friends_OpenProfile, () =>
         {
             Open(new PublicPlayerPage(person.PlayerId, Model.Person(person.PlayerId)?.Name ?? person.Name));
             return Task.CompletedTask;
         });
-        row.AddButton(FriendButton(L.Friends_Accept, person, "Accept", L.Friends_Accepted));
-        row.AddButton(FriendButton(L.Friends_Reject, person, "Reject", L.Friends_Rejected, true));
+        row.AddButton(FriendButton(L.Friends_Accept, person, Alsatix.Presentation.FriendActions.Accept, L.Friends_Accepted));
+        row.AddButton(FriendButton(L.Friends_Reject, person, Alsatix.Presentation.FriendActions.Decline, L.Friends_Rejected, true));
         row.SetMore(L.Friends_RequestOptions(person.Name), () => Perform(() => Model.MoreAsync(person, false)));
         return row;
     }
 
     void UpdateIncomingRow(View view, AccountProfile profile)
     {
-        var row = (SocialRow)view;
+        var row = (SocialCard)view;
         var person = Model.Person(profile.PlayerId);
         var name = person?.Name ?? profile.Name;
         row.Update(PlayerIdentity.Label(name, person?.CountryCode), L.Friends_WantsFriendship,
-            FriendTone.Positive, person is null ? "" : L.Friends_Level(person.Level));
-        row.SetPortrait(GrowthVisual.Portrait(person?.Avatar), person?.Online ?? false);
+            FriendTone.Online, person is null ? "" : L.Friends_Level(person.Level));
+        row.SetPortrait(GrowthVisual.AvatarArt(person?.Avatar), person?.Online ?? false);
         row.SetQuickActions(name, QuickActions(PersonActionPlan.IncomingRequest(), action => action switch
         {
-            PersonAction.Accept => Model.FriendActionAsync(profile, "Accept", L.Friends_Accepted),
-            PersonAction.Reject => Model.FriendActionAsync(profile, "Reject", L.Friends_Rejected),
+            PersonAction.AcceptFriend => Model.FriendActionAsync(profile, Alsatix.Presentation.FriendActions.Accept, L.Friends_Accepted),
+            PersonAction.RejectFriend => Model.FriendActionAsync(profile, Alsatix.Presentation.FriendActions.Decline, L.Friends_Rejected),
             _ => Model.MoreAsync(profile, false)
         }));
     }
 
     View CreateTableRow(PrivateTableSnapshot table)
     {
-        var row = new SocialRow($"Table_{table.TableId}");
+        var row = new SocialCard($"Table_{table.TableId}");
         row.SetPrimary("", () =>
         {
             Open(new PrivateTablePage(table.TableId, rulesVersion: table.RulesVersion));
@@ -722,7 +830,7 @@ public sealed partial class FriendsPage : SocialPage
 
     void UpdateTableRow(View view, PrivateTableSnapshot table)
     {
-        var row = (SocialRow)view; var action = Model.TableAction(table);
+        var row = (SocialCard)view; var action = Model.TableAction(table);
         row.Update(L.Friends_TableName(table.Host.Name), Model.IsInvitation(table)
             ? L.Friends_GameInvitation : "", FriendTone.Critical, Model.TableDetail(table));
         row.SetPrimary(L.Friends_Activate(action), () =>
@@ -739,23 +847,23 @@ public sealed partial class FriendsPage : SocialPage
 
     View CreateSalonRow(SalonInvitation invite)
     {
-        var row = new SocialRow($"{nameof(SalonInvitation)}_{invite.Id}");
+        var row = new SocialCard($"{nameof(SalonInvitation)}_{invite.Id}");
         row.SetPrimary(L.Friends_EnterLoungeSpeech, () => CommunityNavigation.EnterCouncilAsync(this, invite.CouncilId));
         row.SetPortrait("mirror.png");
         row.AddButton(ActionButton(L.Friends_EnterLounge, $"OpenSalonInvitation:{invite.Id}",
             () => CommunityNavigation.EnterCouncilAsync(this, invite.CouncilId)));
         row.AddButton(ActionButton(L.Friends_Hide, $"HideSalonInvitation:{invite.Id}",
             () => Model.PerformCommunityAsync(new CommunityCommand(Guid.NewGuid(),
-                    CommunityAction.RespondToInvitation, invite.Id, "")), true));
+                    CommunityAction.DismissInvitation, invite.Id, "")), true));
         row.SetQuickActions(invite.CouncilName, QuickActions(PersonActionPlan.SalonInvitation(),
             action => Model.PerformCommunityAsync(new CommunityCommand(Guid.NewGuid(),
-                CommunityAction.RespondToInvitation, invite.Id, ""))));
+                CommunityAction.DismissInvitation, invite.Id, ""))));
         return row;
     }
 
     View CreateGroupInviteRow(FriendGroupSummary group)
     {
-        var row = new SocialRow("GroupInvitation_" + group.Id);
+        var row = new SocialCard("GroupInvitation_" + group.Id);
         row.SetPrimary(L.Friends_OpenGroupInvitationsSpeech, () =>
         {
             Open(new FriendGroupsPage());
@@ -772,20 +880,20 @@ public sealed partial class FriendsPage : SocialPage
 
     View CreateOutgoingRow(AccountProfile person)
     {
-        var row = new SocialRow($"OutgoingRequest_{person.PlayerId}");
-        row.AddButton(FriendButton(L.Friends_CancelRequest, person, "CancelRequest",
+        var row = new SocialCard($"OutgoingRequest_{person.PlayerId}");
+        row.AddButton(FriendButton(L.Friends_CancelRequest, person, Alsatix.Presentation.FriendActions.Cancel,
             L.Friends_RequestCancelled, true));
         return row;
     }
 
     void UpdateOutgoingRow(View view, AccountProfile person) =>
-        ShowProfileRow((SocialRow)view, person, L.Friends_AwaitingAcceptance);
+        ShowProfileRow((SocialCard)view, person, L.Friends_AwaitingAcceptance);
 
     void OpenBlockedPlayers() => Open(new BlockedPlayersPage());
 
     bool IsActive(PrivateTableSnapshot table) => !Model.IsInvitation(table) &&
-        table.Status is nameof(PrivateTableStatus.Equilibrage) or nameof(PrivateTableStatus.Playing);
+        table.Status is PrivateTableStates.Open or PrivateTableStates.Started;
     SocialPerson? PersonOf(AccountProfile profile) => Model.Person(profile.PlayerId);
     (Guid, string, string, string, FriendTone) OnlineEntry(SocialPerson person) => (person.PlayerId, person.Name,
-        GrowthVisual.Portrait(person.Avatar), Model.Activity(person), FriendRows.Tone(person));
+        GrowthVisual.AvatarArt(person.Avatar), Model.Activity(person), FriendRows.Tone(person));
 }

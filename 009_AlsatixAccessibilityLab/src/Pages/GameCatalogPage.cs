@@ -7,6 +7,7 @@ using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 using Alsatix.RaceGames;
 using static Alsatix.Localization.L;
+using GameIds = Alsatix.Presentation.GameIds;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -28,18 +29,18 @@ public sealed class GameCatalogPage : ClubPage
             1,
             "bundled",
             [
-                new(Games.Domino, "bundled", L.GameCatalog_Domino, L.GameCatalog_DominoIntro, [2, 4], true, true),
-                new(Games.Chess, "bundled", L.GameCatalog_Chess, L.GameCatalog_ChessIntro, [2], true, false),
-                new(Games.Ludo, "bundled", L.GameCatalog_Ludo, RaceGamePage.Rules(RaceGameKind.Ludo, true, true, true, true, true, true, true), [2, 4], true, true),
-                new(Games.Snakes, "bundled", L.GameCatalog_Snakes, RaceGamePage.Rules(RaceGameKind.Snakes, true, true, true, true, true, true, false), [2, 4], true, true),
-                new(Games.Mille, "bundled", L.GameCatalog_MilleBornes, Alsatix.Localization.L.Mille_Rules_Text, [2, 3, 4], true, true),
-                new(Games.NinetyNine, "bundled", Games.NinetyNine0, NinetyNine_Rules, [2, 3, 4], true, true),
-                new(Games.Scopa, "bundled", Games_Scopa, Scopa_Rules, [2, 3, 4], true, true),
-                new(Games.ScopaFifteen, "bundled", Games_ScopaFifteen, Scopa_RulesFifteen, [2, 3, 4], true, true),
-                new(Games.Estimation, "bundled", Games_Estimation, Estimation_Rules, [4], true, true),
-                new(Games.Splendor, "bundled", L.GameCatalog_Splendor, Splendor_Rules, [2, 3, 4], true, true),
-                new(Games.Farkle, "bundled", L.GameCatalog_Farkle, Farkle_Rules, [2, 3, 4], true, true),
-                new(Games.Jackaroo, "bundled", L.GameCatalog_Jackaroo, L.GameCatalog_JackarooIntro, [2, 4], true, true)
+                new(GameIds.Domino39, "bundled", L.GameCatalog_Domino, L.GameCatalog_DominoIntro, [2, 4], true, true),
+                new(GameIds.Chess, "bundled", L.GameCatalog_Chess, L.GameCatalog_ChessIntro, [2], true, false),
+                new(GameIds.Ludo, "bundled", L.GameCatalog_Ludo, RaceGamePage.Rules(RaceGameKind.Ludo, true, true, true, true, true, true, true), [2, 4], true, true),
+                new(GameIds.Snakes, "bundled", L.GameCatalog_Snakes, RaceGamePage.Rules(RaceGameKind.Snakes, true, true, true, true, true, true, false), [2, 4], true, true),
+                new(GameIds.MilleBornes, "bundled", L.GameCatalog_MilleBornes, Alsatix.Localization.L.Mille_Rules_Text, [2, 3, 4], true, true),
+                new(GameIds.NinetyNine, "bundled", Games_NinetyNine, NinetyNine_Rules, [2, 3, 4], true, true),
+                new(GameIds.Scopa, "bundled", Games_Scopa, Scopa_Rules, [2, 3, 4], true, true),
+                new(GameIds.ScopaFifteen, "bundled", Games_ScopaFifteen, Scopa_RulesFifteen, [2, 3, 4], true, true),
+                new(GameIds.Estimation, "bundled", Games_Estimation, Estimation_Rules, [4], true, true),
+                new(GameIds.Splendor, "bundled", L.GameCatalog_Splendor, Splendor_Rules, [2, 3, 4], true, true),
+                new(GameIds.Farkle, "bundled", L.GameCatalog_Farkle, Farkle_Rules, [2, 3, 4], true, true),
+                new(GameIds.Jackaroo, "bundled", L.GameCatalog_Jackaroo, L.GameCatalog_JackarooIntro, [2, 4], true, true)
             ]);
         Apply(_bundled);
     }

@@ -12,17 +12,17 @@ namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed class GameEntryPage : ClubPage
 {
-    public GameEntryPage(bool chess = false)
+    public GameEntryPage(bool chess = false) : base(L.GameEntry_Title)
     {
         Title = L.GameEntry_Title;
-        var model = new GameSetupViewModel(),
-            start = new MatchStartOptions();
-        model.PlayerCount = Preferences.Default.Get(ReleaseFlags.DominoPlayersPrefKey, 2);
+        var model = new GameSetupViewModel();
+        var start = new MatchStartOptions(chess ? Alsatix.Presentation.GameIds.Chess : Alsatix.Presentation.GameIds.Domino39, chess);
+        model.SizeIndex = Preferences.Default.Get(ReleaseFlags.DominoPlayersPrefKey, 2) == 4 ? 1 : 0;
         model.AllFives = Preferences.Default.Get(ReleaseFlags.AllFivesPrefKey, false);
         model.ManualDraw = DominoInputPreferences.ManualDraw;
         BindingContext = model;
-        var two = WideButton(L.GameEntry_TwoPlayers, this, () => { });
-        var four = WideButton(L.GameEntry_FourPlayers, this, () => { });
+        var two = WideButton(L.GameEntry_TwoPlayers, this, () => model.SizeIndex = 0);
+        var four = WideButton(L.GameEntry_FourPlayers, this, () => model.SizeIndex = 1);
         var classic = WideButton(L.GameEntry_Standard, this, () => model.AllFives = false);
         var fives = WideButton(L.GameEntry_Fives, this, () => model.AllFives = true);
 
@@ -79,9 +79,20 @@ public sealed class GameEntryPage : ClubPage
                 model.RulesVersion,
                 false))),
             WideButton(L.GameEntry_ChessPractice, this, () =>
-                Open(new ChessLabPage(ChessTrainingMode.Practice))),
+                Open(new ChessLabPage(ChessTrainingMode.HumanWhite))),
             WideButton(L.GameEntry_HostTournament, this, () =>
                 LabShell.NavigateToSectionAsync(LabSection.Tournaments))
         } } };
+    }
+
+    private static readonly Thickness PageMargin = new(20);
+
+    private static Label Instruction(string text) => GameStyle.Label(text, 17);
+
+    private static Button WideButton(string text, Page page, Action action)
+    {
+        var button = GameStyle.Button(text, text, action, secondary: true);
+        button.HorizontalOptions = LayoutOptions.Fill;
+        return button;
     }
 }

@@ -28,7 +28,7 @@ public abstract class GrowthPage : ContentPage
         Body = new VerticalStackLayout { Spacing = 14, MaximumWidthRequest = 760, HorizontalOptions = LayoutOptions.Fill };
         _status = GameStyle.Label("", 14, GameStyle.OnFelt);
         _error = GameStyle.Label("", 15, GameStyle.OnFelt);
-        _audio = new(new GameSound[] { GameSound.Booted, GameSound.SocialInviteSent, GameSound.SocialInviteFailed });
+        _audio = new(new GameSound[] { GameSound.RewardChest, GameSound.RewardClaim, GameSound.RewardLevel });
         Title = title;
         Model.IncludeCatalog = this is StorePage or WalletPage or ProductPreviewPage or EditProfilePage or ProfileAppearancePage or RewardsPage or InventoryPage;
         Model.IncludeInventory = this is ProductPreviewPage or ProfilePage or EditProfilePage or ProfileAppearancePage or StorePage or InventoryPage;
@@ -37,17 +37,17 @@ public abstract class GrowthPage : ContentPage
         Model.IncludeEvents = this is RewardsPage;
         Model.IncludeHistory = this is MatchHistoryPage;
         Model.IncludeLedger = this is WalletPage;
-        LiveLanguage.Track(this);
+        this.BindFlowDirection();
         GameStyle.BindLobbyBackground(this);
         BindingContext = Model;
         Model.OperationSoundRequested += PlayOperationSound;
         var column = new VerticalStackLayout { Spacing = 6, Padding = new Thickness(16, 6) };
-        column.BackgroundColor = Color.FromArgb(GameStyle.LobbyBackground);
-        _retry = GameStyle.Button(L.Growth_Page_Retry, GameStyle.Primary, async () =>
+        column.BackgroundColor = Color.FromArgb(Palette.FeltDeep);
+        _retry = GameStyle.Button(L.Growth_Page_Retry, "GrowthRetry", async () =>
         {
             await Model.RetryPendingAsync();
         }, true, false, false);
-        _signIn = GameStyle.Button(L.Account_SignIn, GameStyle.Quiet, OpenAccount, false, true, false);
+        _signIn = GameStyle.Button(L.Account_SignIn, "GrowthSignIn", OpenAccount, false, true, false);
         column.Add(_status);
         column.Add(_error);
         column.Add(_retry);
@@ -70,7 +70,7 @@ public abstract class GrowthPage : ContentPage
     protected Alsatix.Presentation.ViewModels.GrowthViewModel Model { get; }
     protected VerticalStackLayout Body { get; }
     protected abstract void Render();
-    protected View RewardSoundToggle() => GrowthVisual.Bound(new GameSoundToggle(_audio.Sounds, GameStyle.Primary, L.Growth_Page_Sound), 16);
+    protected View RewardSoundToggle() => GrowthVisual.Card(new GameSoundToggle(_audio.Sounds, "GrowthSound", L.Growth_Page_Sound), 16);
     protected async void Reveal(View section)
     {
         try { if (_visible) await _scroll.ScrollToAsync(section, ScrollToPosition.Start, false); }

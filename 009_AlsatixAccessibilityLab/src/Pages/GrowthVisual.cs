@@ -39,30 +39,30 @@ internal static class GrowthVisual
     internal static string AvatarName(string id)
         => id switch
         {
-            AvatarCatalog.SunId => Localization.L.Avatar_Sun,
-            AvatarCatalog.MoonId => Localization.L.Avatar_Moon,
-            AvatarCatalog.LeafId => Localization.L.Avatar_Leaf,
-            AvatarCatalog.StarId => Localization.L.Avatar_Star,
-            AvatarCatalog.CrownId => Localization.L.Avatar_Crown,
-            _ => Localization.L.Avatar_Default,
+            AvatarCatalog.SunId => Alsatix.Localization.L.Avatar_Sun,
+            AvatarCatalog.MoonId => Alsatix.Localization.L.Avatar_Moon,
+            AvatarCatalog.LeafId => Alsatix.Localization.L.Avatar_Leaf,
+            AvatarCatalog.StarId => Alsatix.Localization.L.Avatar_Star,
+            AvatarCatalog.CrownId => Alsatix.Localization.L.Avatar_Crown,
+            _ => Alsatix.Localization.L.Avatar_Default,
         };
 
     internal static string PurchaseArt(string assetId, string category)
     {
-        if (assetId.StartsWith(GrowthCatalog.AssetPrefix, StringComparison.Ordinal)) return assetId + GrowthCatalog.ArtExtension;
+        if (assetId.StartsWith(AlsatixAssets.Growth.AssetPrefix, StringComparison.Ordinal)) return assetId + AlsatixAssets.Growth.ArtExtension;
         return category switch
         {
             "DiceSkin" or "ChatBubble" => "dotnet_bot.scopacoratasplash.png",
-            "CouncilGift" or "XpCards" => assetId + GrowthCatalog.ArtExtension,
-            "StickerPack" => GrowthCatalog.StickerPackArt,
+            "CouncilGift" or "XpCards" => assetId + AlsatixAssets.Growth.ArtExtension,
+            "StickerPack" => AlsatixAssets.Growth.StickerPackArt,
             "Avatar" => AvatarArt(assetId),
-            "ProfileFrame" => GrowthCatalog.ProfileFrameArt,
-            "GameplayConsumable" => assetId == GrowthCatalog.StickyTokensPackId ? GrowthCatalog.StickyTokensArt
-                : assetId == GrowthCatalog.VigorShotPackId ? GrowthCatalog.VigorShotArt
-                : GrowthCatalog.ConsumableArt,
-            "BoardSkin" => assetId == GrowthCatalog.BoardSkinAId ? GrowthCatalog.BoardSkinAArt
-                : assetId == GrowthCatalog.BoardSkinBId ? GrowthCatalog.BoardSkinBArt
-                : GrowthCatalog.BoardSkinArt,
+            "ProfileFrame" => AlsatixAssets.Growth.ProfileFrameArt,
+            "GameplayConsumable" => assetId == AlsatixAssets.Growth.StickyTokensPackId ? AlsatixAssets.Growth.StickyTokensArt
+                : assetId == AlsatixAssets.Growth.VigorShotPackId ? AlsatixAssets.Growth.VigorShotArt
+                : AlsatixAssets.Growth.ConsumableArt,
+            "BoardSkin" => assetId == AlsatixAssets.Growth.BoardSkinAId ? AlsatixAssets.Growth.BoardSkinAArt
+                : assetId == AlsatixAssets.Growth.BoardSkinBId ? AlsatixAssets.Growth.BoardSkinBArt
+                : AlsatixAssets.Growth.BoardSkinArt,
             _ => "dotnet_bot.scopacoratasplash.png",
         };
     }
@@ -70,27 +70,27 @@ internal static class GrowthVisual
     internal static string CategoryName(string category)
         => category switch
         {
-            "DominoSkin" => Localization.L.Store_Category_DominoSkin,
-            "JackarooSkin" => Localization.L.Store_Category_JackarooSkin,
-            "WallDecor" => Localization.L.Store_Category_WallDecor,
-            "RoomTheme" => Localization.L.Store_Category_RoomTheme,
-            "RoyalVehicle" => Localization.L.Store_Category_RoyalVehicle,
-            "SpecialId" => Localization.L.Store_Category_SpecialId,
-            "RoomPromotion" => Localization.L.Store_Category_RoomPromotion,
-            "DiceSkin" => Localization.L.Store_Category_DiceSkin,
-            "TokenSkin" => Localization.L.Store_Category_TokenSkin,
-            "ChatBubble" => Localization.L.Store_Category_ChatBubble,
-            "ProfileCard" => Localization.L.Store_Category_ProfileCard,
-            "EntryEffect" => Localization.L.Store_Category_EntryEffect,
-            "Fragment" => Localization.L.Store_Category_Fragment,
-            "CouncilGift" => Localization.L.Store_Category_CouncilGift,
-            "XpCards" => Localization.L.Profile_XpCards,
-            "Avatar" => Localization.L.Store_Category_Avatar,
-            "BoardSkin" => Localization.L.Store_Category_BoardSkin,
-            "ProfileFrame" => Localization.L.Store_Category_ProfileFrame,
-            "StickerPack" => Localization.L.Store_Category_StickerPack,
-            "GameplayConsumable" => Localization.L.Store_Category_GameplayConsumable,
-            _ => Localization.L.Store_Category_Other,
+            "DominoSkin" => Alsatix.Localization.L.Store_Category_DominoSkin,
+            "JackarooSkin" => Alsatix.Localization.L.Store_Category_JackarooSkin,
+            "WallDecor" => Alsatix.Localization.L.Store_Category_WallDecor,
+            "RoomTheme" => Alsatix.Localization.L.Store_Category_RoomTheme,
+            "RoyalVehicle" => Alsatix.Localization.L.Store_Category_RoyalVehicle,
+            "SpecialId" => Alsatix.Localization.L.Store_Category_SpecialId,
+            "RoomPromotion" => Alsatix.Localization.L.Store_Category_RoomPromotion,
+            "DiceSkin" => Alsatix.Localization.L.Store_Category_DiceSkin,
+            "TokenSkin" => Alsatix.Localization.L.Store_Category_TokenSkin,
+            "ChatBubble" => Alsatix.Localization.L.Store_Category_ChatBubble,
+            "ProfileCard" => Alsatix.Localization.L.Store_Category_ProfileCard,
+            "EntryEffect" => Alsatix.Localization.L.Store_Category_EntryEffect,
+            "Fragment" => Alsatix.Localization.L.Store_Category_Fragment,
+            "CouncilGift" => Alsatix.Localization.L.Store_Category_CouncilGift,
+            "XpCards" => Alsatix.Localization.L.Profile_XpCards,
+            "Avatar" => Alsatix.Localization.L.Store_Category_Avatar,
+            "BoardSkin" => Alsatix.Localization.L.Store_Category_BoardSkin,
+            "ProfileFrame" => Alsatix.Localization.L.Store_Category_ProfileFrame,
+            "StickerPack" => Alsatix.Localization.L.Store_Category_StickerPack,
+            "GameplayConsumable" => Alsatix.Localization.L.Store_Category_GameplayConsumable,
+            _ => Alsatix.Localization.L.Store_Category_Other,
         };
 
     internal static string GameName(string code) => GameDisplayName.ForCode(code);
@@ -98,28 +98,28 @@ internal static class GrowthVisual
     internal static double TextScale => 1.0;
 
     internal static string CurrencyName(string c)
-        => c.Equals(GrowthCatalog.GoldCurrency, StringComparison.OrdinalIgnoreCase) ? Localization.L.Currency_Gold
-         : c.Equals(GrowthCatalog.DiamondCurrency, StringComparison.OrdinalIgnoreCase) ? Localization.L.Currency_Diamonds
+        => c.Equals(GrowthCatalog.Gold, StringComparison.OrdinalIgnoreCase) ? Alsatix.Localization.L.Currency_Gold
+         : c.Equals(GrowthCatalog.Diamonds, StringComparison.OrdinalIgnoreCase) ? Alsatix.Localization.L.Currency_Diamonds
          : c;
 
-    internal static string FormatWhole(long amount) => amount.ToString("N0", Localization.UiText.Culture);
+    internal static string FormatWhole(long amount) => amount.ToString("N0", Alsatix.Localization.UiText.Culture);
 
     internal static string Amount(string currency, long amount) => GrowthAmountText.Amount(currency, amount);
 
     internal static string Speech(GrowthReward rewards, GrowthCatalog? catalog = null)
     {
         return string.Join(
-            Localization.L.Mille_ListSeparator,
+            Alsatix.Localization.L.Mille_ListSeparator,
             rewards.Currencies.Select(c => Amount(c.Currency, c.Amount)).Concat(
                 rewards.Items.Select(i =>
                 {
                     GrowthProduct? product = catalog?.Products.FirstOrDefault(p => p.Id == i.ItemId);
-                    return Localization.L.Store_RewardItem(i.Quantity, ProductName(product));
+                    return Alsatix.Localization.L.Store_RewardItem(i.Quantity, ProductName(product));
                 })));
     }
 
     private static string ProductName(GrowthProduct? product)
-        => product is null ? Localization.L.Store_ItemFallback : GrowthCatalogText.Title(product.Id, product.Title);
+        => product is null ? Alsatix.Localization.L.Store_ItemFallback : GrowthCatalogText.Title(product.Id, product.Title);
 
     internal static Label Text(string text, double size = 18.0, Color? color = null, bool bold = false)
     {
@@ -135,7 +135,8 @@ internal static class GrowthVisual
 
     internal static Border Card(View content, double radius = 16)
     {
-        Border border = GameStyle.Surface(content, radius: radius);
+        Border border = GameStyle.Surface(content);
+        border.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = radius };
         border.Shadow = GameStyle.Lift(new SolidColorBrush(Color.FromArgb("#CC143B22")), 0.18f, 2f, new Point(0, 3));
         return border;
     }
@@ -169,8 +170,36 @@ internal static class GrowthVisual
     internal static View EmptyState(string message)
         => Card(Text(message, 16.0, GameStyle.Muted), 20);
 
+    internal const string Percent = "P0";
+
+    internal const string PlaceholderAsset = "dotnet_bot.scopacoratasplash.png";
+
+    internal static string CategoryColor(string category) => Palette.FeltDeep;
+
+    internal static View Header(string title, string? subtitle, string? automationId)
+    {
+        var stack = new VerticalStackLayout { Spacing = 4 };
+        Label heading = GameStyle.Title(title, 26);
+        if (automationId is not null) heading.AutomationId = automationId;
+        stack.Add(heading);
+        if (subtitle is not null) stack.Add(GameStyle.Label(subtitle, 15, GameStyle.Muted));
+        return stack;
+    }
+
+    internal static View Section(string title, string help, View content)
+        => Card(new VerticalStackLayout { Spacing = 10, Children = { GameStyle.SectionTitle(title, 20), GameStyle.Label(help, 15, GameStyle.Muted), content } });
+
+    internal static Button Primary(string text, string help) => Command(text, help, true);
+
+    internal static Button Command(string text, string help, bool primary = false)
+    {
+        Button button = GameStyle.Button(text, text, static () => { }, !primary, primary);
+        SemanticProperties.SetHint(button, help);
+        return button;
+    }
+
     private static string CurrencyIcon(string currency)
-        => currency.Equals(GrowthCatalog.GoldCurrency, StringComparison.OrdinalIgnoreCase) ? GrowthCatalog.GoldIcon : GrowthCatalog.DiamondIcon;
+        => currency.Equals(GrowthCatalog.Gold, StringComparison.OrdinalIgnoreCase) ? AlsatixAssets.Growth.GoldIcon : AlsatixAssets.Growth.DiamondIcon;
 
     internal static View RewardChips(GrowthReward rewards, GrowthCatalog? catalog)
     {
@@ -182,7 +211,7 @@ internal static class GrowthVisual
         {
             GrowthProduct? product = catalog?.Products.FirstOrDefault(p => p.Id == item.ItemId);
             Add(product is null ? "dotnet_bot.scopacoratasplash.png" : PurchaseArt(product.AssetId, product.Category),
-                $"×{FormatWhole(item.Quantity)}", Localization.L.Store_RewardSpeech(ProductName(product), item.Quantity), row);
+                $"×{FormatWhole(item.Quantity)}", Alsatix.Localization.L.Store_RewardSpeech(ProductName(product), item.Quantity), row);
         }
         return row;
     }
@@ -198,7 +227,7 @@ internal static class GrowthVisual
         foreach (CurrencyAmount currency in rewards.Currencies)
         {
             var cell = new VerticalStackLayout { Spacing = 1, Padding = 3, WidthRequest = 84 };
-            cell.Add(Art(currency.Currency.Equals(GrowthCatalog.GoldCurrency, StringComparison.OrdinalIgnoreCase) ? GrowthCatalog.GoldArt : GrowthCatalog.DiamondArt, 48));
+            cell.Add(Art(currency.Currency.Equals(GrowthCatalog.Gold, StringComparison.OrdinalIgnoreCase) ? AlsatixAssets.Growth.GoldArt : AlsatixAssets.Growth.DiamondArt, 48));
             Label amount = Text(FormatWhole(currency.Amount), 15.0, bold: true);
             SemanticProperties.SetDescription(amount, Amount(currency.Currency, currency.Amount));
             cell.Add(amount);
@@ -210,7 +239,7 @@ internal static class GrowthVisual
             var cell = new VerticalStackLayout { Spacing = 1, Padding = 3, WidthRequest = 84 };
             cell.Add(Art(product is null ? "dotnet_bot.scopacoratasplash.png" : PurchaseArt(product.AssetId, product.Category), 48));
             Label text = Text($"×{FormatWhole(item.Quantity)}", 15.0, bold: true);
-            SemanticProperties.SetDescription(text, Localization.L.Store_RewardSpeech(ProductName(product), item.Quantity));
+            SemanticProperties.SetDescription(text, Alsatix.Localization.L.Store_RewardSpeech(ProductName(product), item.Quantity));
             cell.Add(text);
             grid.Add(cell);
         }

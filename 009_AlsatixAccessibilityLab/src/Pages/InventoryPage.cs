@@ -60,7 +60,7 @@ public sealed class InventoryPage : GrowthPage
             .Where(item => (category == string.Empty || item.Category == category)
                 && (_state.SelectedIndex != 1 || item.Equipped))
             .ToArray();
-        _items.Replace(items);
+        _items.Sync(items);
         _empty.IsVisible = Model.HasData && items.Length == 0;
         _appearance.IsVisible = Model.Snapshot?.Capabilities.ProfileAppearanceEnabled == true;
         _appearance.IsEnabled = Model.CanAct;
@@ -111,7 +111,7 @@ public sealed class InventoryPage : GrowthPage
         }
         public void Apply(InventoryItemView item, bool actionsEnabled, bool previewable)
         {
-            _art.Source = GrowthVisual.Asset(item.AssetId, item.Category);
+            _art.Source = GrowthVisual.PurchaseArt(item.AssetId, item.Category);
             _title.Text = GrowthCatalogText.Title(item.ItemId, item.Title);
             _preview.IsVisible = previewable;
             var details = new List<string>();

@@ -46,12 +46,12 @@ public sealed class InvestigationEntryPage : ClubPage
     /// Index 0 maps to training, 2 to expert, and 1 or -1 to standard; these strings are matched
     /// against _served.
     /// </summary>
-    private string Rules => _level.SelectedIndex switch { 0 => "investigation-training", 2 => "investigation-expert", _ => "investigation-standard" };
+    private string Rules => _level.SelectedIndex switch { 0 => OnlineInvestigationRules.TrainingVersion, 2 => OnlineInvestigationRules.ExpertVersion, _ => OnlineInvestigationRules.Version };
 
     public InvestigationEntryPage() : base(L.Games_Investigation)
     {
-        GameStyle.BindGameBackground(this, GameCatalog.Investigation);
-        var icon = new Image { Source = GameStyle.GameArt(GameCatalog.Investigation), HeightRequest = 150, Aspect = Aspect.AspectFit };
+        GameStyle.BindGameBackground(this, Presentation.GameIds.Investigation);
+        var icon = new Image { Source = GameStyle.GameArt(Presentation.GameIds.Investigation), HeightRequest = 150, Aspect = Aspect.AspectFit };
         AutomationProperties.SetIsInAccessibleTree(icon, false);
         Body.Add(icon);
         var title = GameStyle.SeenOnly(GameStyle.Title(L.Games_Investigation, 30));
@@ -73,11 +73,11 @@ public sealed class InvestigationEntryPage : ClubPage
         // availability depends only on Rules.
         _count.SelectedIndexChanged += (_, _) => { try { Preferences.Default.Set(CountKey, _count.SelectedIndex); } catch { } };
         _level.SelectedIndexChanged += (_, _) => { try { Preferences.Default.Set(LevelKey, _level.SelectedIndex); } catch { } _intro.Text = HelpText(); UpdateAvailability(); };
-        var start = new MatchStartOptions(GameCatalog.Investigation);
+        var start = new MatchStartOptions(Presentation.GameIds.Investigation);
         setup.Add(start);
         // Players and Rules are read when the button is pressed, so the current picker choices
         // apply.
-        _online = MatchStartOptions.StartButton(L.Online_StartNow, () => Open(OnlineGameNavigation.Create(Rules, Players, true, true, start.TimeControl)));
+        _online = MatchStartOptions.StartButton(L.Online_StartNow, () => Open(OnlineGameNavigation.CreatePage(Rules, Players, true, true, start.TimeControl)));
         _friends = GameStyle.Button(L.NinetyNineEntry_Friends, "investigation.friends", () => Open(new PrivateTablePage(null, null, Players, Rules, false)));
         // Both buttons stay off until the catalog check for this visit enables them.
         _online.IsEnabled = _friends.IsEnabled = false;
@@ -89,7 +89,7 @@ public sealed class InvestigationEntryPage : ClubPage
         setup.Add(_resume);
         setup.Add(GameStyle.Button(L.Investigation_EntryPractice, "investigation.practice.start", async () => await Start(Players, Rules, false)));
         // The lesson ignores the pickers and always uses two players with training rules.
-        setup.Add(GameStyle.Button(L.Investigation_EntryLearn, "investigation.practice.guided", async () => await Start(2, "investigation-training", true)));
+        setup.Add(GameStyle.Button(L.Investigation_EntryLearn, "investigation.practice.guided", async () => await Start(2, OnlineInvestigationRules.TrainingVersion, true)));
         setup.Add(GameStyle.Button(L.Investigation_RulesTitle, "investigation.rules", () => Open(new InvestigationRulesPage())));
         Body.Add(GameStyle.Surface(setup));
     }
@@ -120,7 +120,7 @@ public sealed class InvestigationEntryPage : ClubPage
         {
             // A missing save deserializes from an empty string and throws, so it reaches the
             // restore-failed message like malformed JSON does.
-            var local = JsonSerializer.Deserialize<InvestigationLocalSave>(Preferences.Default.Get(InvestigationGameViewModel.SaveKey, string.Empty));
+            var local = JsonSerializer.Deserialize<InvestigationLocalSave>(Preferences.Default.Get(InvestigationGamePage.SaveKey, string.Empty));
             if (local?.Game is null)
             {
                 throw new JsonException();
@@ -141,7 +141,7 @@ public sealed class InvestigationEntryPage : ClubPage
         // The new source is kept in a local, so the checks after each await test this visit and
         // not a later one.
         _visit?.Cancel(); _visit?.Dispose(); var visit = _visit = new();
-        _resume.IsVisible = Preferences.Default.ContainsKey(InvestigationGameViewModel.SaveKey);
+        _resume.IsVisible = Preferences.Default.ContainsKey(InvestigationGamePage.SaveKey);
         // Clearing _served stops a picker change during the refresh from using the previous
         // visit's result.
         _online.IsEnabled = _friends.IsEnabled = false; _served = null;
@@ -168,7 +168,7 @@ public sealed class InvestigationEntryPage : ClubPage
             // Standard and expert are both served only when a catalog entry matches the game id,
             // has a supported rules version and is online; otherwise the empty set makes
             // UpdateAvailability report unsupported.
-            _served = catalog.Games.Any(g => g.GameId == GameCatalog.Investigation && OnlineInvestigationRules.Supports(g.RulesVersion) && g.Online) ? new HashSet<string> { "investigation-standard", "investigation-expert" } : new HashSet<string>();
+            _served = catalog.Games.Any(g => g.GameId == Presentation.GameIds.Investigation && OnlineInvestigationRules.Supports(g.RulesVersion) && g.Online) ? new HashSet<string> { OnlineInvestigationRules.Version, OnlineInvestigationRules.ExpertVersion } : new HashSet<string>();
             UpdateAvailability();
         }
         catch (Exception)
@@ -199,13 +199,13 @@ public sealed class InvestigationEntryPage : ClubPage
     private async Task Start(int players, string rules, bool guided)
     {
         // Declining the prompt keeps the existing save untouched.
-        if (Preferences.Default.ContainsKey(InvestigationGameViewModel.SaveKey) && !await DisplayAlertAsync(L.NinetyNineEntry_NewTitle, L.NinetyNineEntry_Replace, L.NinetyNineEntry_Yes, L.NinetyNineEntry_No))
+        if (Preferences.Default.ContainsKey(InvestigationGamePage.SaveKey) && !await DisplayAlertAsync(L.NinetyNineEntry_NewTitle, L.NinetyNineEntry_Replace, L.NinetyNineEntry_Yes, L.NinetyNineEntry_No))
         {
             return;
         }
         var state = InvestigationGameViewModel.NewPractice(players, rules, guided);
         // The state is saved before the page opens, so Resume can find it later.
-        Preferences.Default.Set(InvestigationGameViewModel.SaveKey, JsonSerializer.Serialize(state));
+        Preferences.Default.Set(InvestigationGamePage.SaveKey, JsonSerializer.Serialize(state));
         Open(new InvestigationGamePage(state));
     }
 }

@@ -26,7 +26,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         // Each entry holds the button text, a short key such as "equip", the click action, and
         // whether the button is styled as primary.
         var actions = new List<(string Name, string Help, System.Action Act, bool Primary)>();
-        if (_model.MyTurn && view.Phase == Alsatix.Contracts.InvestigationPhase.Tools)
+        if (_model.MyTurn && view.Phase == Alsatix.Investigation.InvestigationGame.Draw)
         {
             // In the tools phase the three decks are offered in this fixed order. Each label
             // carries the deck glyph, its name and view.DeckCounts indexed by the deck's int
@@ -34,21 +34,21 @@ public sealed partial class InvestigationGamePage : ClubPage
             // Weapon makes only the weapon button primary.
             foreach (var deck in new[]
             {
-                Alsatix.Contracts.InvestigationDeck.Room,
-                Alsatix.Contracts.InvestigationDeck.Suspect,
-                Alsatix.Contracts.InvestigationDeck.Weapon,
+                Alsatix.Contracts.InvestigationDeck.Where,
+                Alsatix.Contracts.InvestigationDeck.Scene,
+                Alsatix.Contracts.InvestigationDeck.Motive,
             })
                 actions.Add((Alsatix.Localization.L.Investigation_InvestigateDeck(
                     Alsatix.Presentation.Services.InvestigationText.DeckGlyph(deck) + " " +
                         Alsatix.Presentation.Services.InvestigationText.Deck(deck),
                     view.DeckCounts[(int)deck]),
                     "investigate:" + (int)deck,
-                    () => InvestigateDeck(deck),
+                    () => _ = _model.InvestigateAsync(deck),
                     view.ObstructedTo is { } o && o == deck));
             actions.Add((Alsatix.Localization.L.Investigation_Equip, "equip",
                 () => Equip(), false));
         }
-        else if (_model.MyTurn && view.Phase == Alsatix.Contracts.InvestigationPhase.Confronting)
+        else if (_model.MyTurn && view.Phase == Alsatix.Investigation.InvestigationGame.Act)
         {
             // Confront is offered at most once per turn; it disappears once view.UsedConfrontation
             // is true.
@@ -62,7 +62,7 @@ public sealed partial class InvestigationGamePage : ClubPage
             // End turn is always offered while confronting on the player's turn, and it is the
             // primary button.
             actions.Add((Alsatix.Localization.L.Investigation_EndTurn, "end-turn",
-                () => ConfirmEndTurn(), true));
+                () => Finish(), true));
         }
         else if (_model.Accusing && view.MyAccusation is null)
         {
@@ -183,7 +183,7 @@ public sealed partial class InvestigationGamePage : ClubPage
     {
         var scenario = view.Scenario;
         // This pair, which calls ReadReader, ends most action lists below.
-        var exit = (Alsatix.Localization.L.Mille_Action_ReadTable, (System.Func<bool>)ReadReader);
+        var exit = (Alsatix.Localization.L.Mille_Action_ReadTable, (System.Func<bool>)BackOut);
 
         // Hand cards: discard or play, and the way back to the table.
         foreach (var o in view.Hand)
@@ -251,7 +251,7 @@ public sealed partial class InvestigationGamePage : ClubPage
 
         // One playable tool of each kind.
         var tools = view.Hand
-            .Where(tool => CanPlayReader(tool))
+            .Where(tool => Usable(tool))
             .GroupBy(tool => tool.Kind)
             .Select(group => group.First())
             .ToArray();
@@ -260,14 +260,14 @@ public sealed partial class InvestigationGamePage : ClubPage
         foreach (var ownFact in _ownFacts)
         {
             var button = ownFact.Button;
-            var fact = ownFact.Id;
+            var fact = ownFact.Card;
             var definitions = new List<(string, System.Func<bool>)>();
             foreach (var kind in tools)
             {
                 // A ClueCard tool needs the fact among _model.OwnCards; any other kind needs it
                 // among _model.TipOffCards. binding is true when the fact is absent, and then that
                 // tool is skipped.
-                var binding = (kind.Kind == Alsatix.Contracts.InvestigationToolKind.ClueCard ? _model.OwnCards : _model.TipOffCards)
+                var binding = (kind.Kind == Alsatix.Contracts.InvestigationToolKind.Bait ? _model.OwnCards : _model.TipOffCards)
                     .All(card => card.Id != fact);
                 if (binding)
                     continue;
@@ -304,14 +304,14 @@ public sealed partial class InvestigationGamePage : ClubPage
         // Only the names form the signature. When the names are unchanged, the earlier delegates
         // and the objects they captured stay in use.
         var segment = string.Join("|", definitions.Select(d => d.Name));
-        if (_pieceActions.TryGetValue(key, out var current) && current.State == segment)
+        if (_pieceActions.TryGetValue(key, out var current) && current.Label == segment)
             return;
         // The old actions are disposed before new ones are built, and an empty list leaves the key
         // absent.
         ForgetPieceActions(key);
         if (definitions.Length != 0)
             _pieceActions[key] = (segment, new Controls.PieceAccessibilityActions(element,
-                DescribePiece, definitions));
+                SpeechText, definitions));
     }
 
     /// <summary>
@@ -384,7 +384,7 @@ public sealed partial class InvestigationGamePage : ClubPage
     /// </summary>
     private System.Threading.Tasks.Task PlayPlain(Alsatix.Contracts.InvestigationToolCardView tool)
         => _model.PlayToolAsync(new Alsatix.Contracts.InvestigationMove(
-            Alsatix.Contracts.InvestigationMoveKind.PlayTool, Alsatix.Contracts.InvestigationDeck.Room,
+            Alsatix.Contracts.InvestigationMoveKind.PlayTool, Alsatix.Contracts.InvestigationDeck.Where,
             tool.Id, -1, -1, -1, -1, -1, -1));
 
     /// <summary>
@@ -424,11 +424,11 @@ public sealed partial class InvestigationGamePage : ClubPage
         {
             // In reader mode no dialog opens. Each pick takes the option whose value equals its
             // default, and the plan is confirmed with those values inside RunGuarded.
-            RunGuarded(() => plan.Confirm(plan.Picks.Select(p => p.Options.First(o => o.Value == p.Default).Value).ToArray()));
+            RunGuarded(() => plan.Confirm(plan.Picks.Select(p => p.Choices.First(o => o.Value == p.Default).Value).ToArray()));
             return;
         }
         // Otherwise Ask presents the picks with the plan's id, title, help, validation, confirm
         // callback and cancel flag.
-        Ask(plan.Id, plan.Title, plan.Help, plan.Picks, plan.Validate, plan.Confirm, plan.Cancellable);
+        Form(plan.Id, plan.Title, plan.Help, plan.Picks, plan.Validate, plan.Confirm, plan.Cancellable);
     }
 }

@@ -18,7 +18,7 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
-using Alsatix.Presentation.Models;
+using Alsatix.Investigation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using Microsoft.Maui.Accessibility;
@@ -43,14 +43,14 @@ public sealed partial class InvestigationGamePage : ClubPage
         OnlineServices.Current.Changed += OnAccountChanged;
         Shell shell = Shell.Current;
         if (shell is not null)
-            shell.Navigating += OnShellNavigating;
+            shell.Navigating += NavigationAway;
         Window? window = Window;
         if (window is not null)
         {
             _voiceWindow = window;
-            window.Stopped += OnWindowStopped;
-            window.Resumed += OnWindowResumed;
-            window.Destroying += OnWindowDestroying;
+            window.Stopped += HostStopped;
+            window.Resumed += HostResumed;
+            window.Destroying += HostDestroying;
         }
         // The timer is created once and reused on later appearances; removing the handler before
         // adding it keeps a repeated appearance from running Ticker_Tick twice per tick.
@@ -66,7 +66,7 @@ public sealed partial class InvestigationGamePage : ClubPage
             return;
         _bed?.Start();
         _model.Enter();
-        RefreshParticipants();
+        RefreshVoices();
         // Waits for the stored communication stop to finish first, then activates only if the page
         // is still shown, the window running and the session current.
         await _communicationStop!;
@@ -101,8 +101,8 @@ public sealed partial class InvestigationGamePage : ClubPage
     /// </summary>
     Pick PickFromDeck(InvestigationView view) =>
         new(L.Investigation_PickDeck,
-            new[] { InvestigationDeck.Place, InvestigationDeck.Motive, InvestigationDeck.Method }
-                .Select(deck => new Choice(InvestigationText.Deck(view.Scenario, deck), (int)deck)).ToArray(),
+            new[] { InvestigationDeck.Where, InvestigationDeck.Motive, InvestigationDeck.Scene }
+                .Select(deck => new Choice(InvestigationText.Deck(deck), (int)deck)).ToArray(),
             int.MinValue, false);
 
     static Pick PickSuspect(string title, int scenario) =>
@@ -136,14 +136,14 @@ public sealed partial class InvestigationGamePage : ClubPage
     }
 
     Pick PickRival() =>
-        new(L.Investigation_PickRival, _model.Rivals.Select(RivalChoice).ToArray(), int.MinValue, false);
+        new(L.Investigation_PickRival, _model.Rivals.Select(ChoiceOf).ToArray(), int.MinValue, false);
 
     /// <summary>
     /// Cards are the only wide pick, since their labels are longer than the single names of the
     /// other groups.
     /// </summary>
     Pick PickCard(IReadOnlyList<InvestigationFactCardView> cards) =>
-        new(L.Investigation_PickCard, cards.Select(CardChoice).ToArray(), int.MinValue, true);
+        new(L.Investigation_PickCard, cards.Select(ChoiceOf).ToArray(), int.MinValue, true);
 
     /// <summary>The state a form was built for; a form whose state has moved on is closed.</summary>
     string FormSource(InvestigationView view)
@@ -151,7 +151,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         // The two null checks add True or False, so keeping a seal or making an accusation changes
         // the string just as a new turn or phase does; RenderForms closes a non-keep form when
         // this string differs from the one it was built with.
-        string source = view.Status + L.Separator + view.Turn + L.Separator + view.Phase + L.Separator + view.UsedTool + L.Separator + view.UsedConfrontation + L.Separator + (view.MySeal is null) + L.Separator + (view.MyAccusation is null);
+        string source = view.Status + InvestigationWords.PartSeparator + view.Turn + InvestigationWords.PartSeparator + view.Phase + InvestigationWords.PartSeparator + view.UsedTool + InvestigationWords.PartSeparator + view.UsedConfrontation + InvestigationWords.PartSeparator + (view.MySeal is null) + InvestigationWords.PartSeparator + (view.MyAccusation is null);
         return source;
     }
 
@@ -266,7 +266,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         Announce(title + ". " + detail);
         Button? first = _formButtons.FirstOrDefault();
         if (first is not null)
-            ScreenReaderFocus.FocusLater(first, 300);
+            ScreenReaderFocus.EnsureFocus(first, 300);
     }
 
     /// <summary>A border plain to the reader and gold to sight for the held choice, then what the screen reader says for it.</summary>
@@ -314,27 +314,27 @@ public sealed partial class InvestigationGamePage : ClubPage
             return;
         }
         // The keep form is left out here because it is tracked by its own context string below.
-        if (_formId.Length > 0 && _formId != InvestigationGameJson.KeepPhase && FormSource(view) != _formContext)
+        if (_formId.Length > 0 && _formId != InvestigationGame.Keep && FormSource(view) != _formContext)
             HideForm();
         // A keep form only exists on the player's own turn during the keep or tool phase.
-        bool keeping = _model.MyTurn && (view.Phase == InvestigationGameJson.KeepPhase || view.Phase == InvestigationGameJson.ToolPhase);
+        bool keeping = _model.MyTurn && (view.Phase == InvestigationGame.Keep || view.Phase == InvestigationGame.KeepTool);
         // Turn, phase and the drawn ids make up the context, so a new turn, a phase change or a
         // different draw rebuilds the form, while an unchanged draw leaves it and its focus alone.
         string context = keeping
-            ? "keep" + view.Turn + L.Separator + view.Phase + L.Separator + string.Join(",", view.Drawn.Select(card => card.Id)) + string.Join(",", view.DrawnTools.Select(tool => tool.Id))
+            ? "keep" + view.Turn + InvestigationWords.PartSeparator + view.Phase + InvestigationWords.PartSeparator + string.Join(",", view.Drawn.Select(card => card.Id)) + string.Join(",", view.DrawnTools.Select(tool => tool.Id))
             : string.Empty;
         if (keeping)
         {
-            if (_formId != InvestigationGameJson.KeepPhase || _formContext != context)
+            if (_formId != InvestigationGame.Keep || _formContext != context)
             {
                 ClearForm();
-                _formId = InvestigationGameJson.KeepPhase;
+                _formId = InvestigationGame.Keep;
                 _formContext = context;
-                Label heading = InvestigationStyle.Text(view.Phase == InvestigationGameJson.KeepPhase ? L.Investigation_PromptKeep : L.Investigation_PromptKeepTool, 17, null, true);
+                Label heading = InvestigationStyle.Text(view.Phase == InvestigationGame.Keep ? L.Investigation_PromptKeep : L.Investigation_PromptKeepTool, 17, null, true);
                 MarkHeading(heading);
                 _formBody.Add(heading);
                 int row = 80;
-                if (view.Phase == InvestigationGameJson.KeepPhase)
+                if (view.Phase == InvestigationGame.Keep)
                 {
                     // Each drawn fact becomes its own navigation row with one line to keep.
                     foreach (InvestigationFactCardView card in view.Drawn)
@@ -342,7 +342,7 @@ public sealed partial class InvestigationGamePage : ClubPage
                         int id = card.Id;
                         string text = _model.FactText(card.Fact);
                         var line = new InvestigationLine("keep-fact-" + id, () => KeepFact(id));
-                        line.Show(InvestigationText.DeckGlyph(card.Fact.Deck), text, L.Investigation_KeepItem(text), false, false);
+                        line.Update(InvestigationText.DeckGlyph(card.Fact.Deck), text, L.Investigation_KeepItem(text), false, false);
                         _formBody.Add(line);
                         _formButtons.Add(line.Hit);
                         _navigation.Add(line.Hit, row++, 0);
@@ -355,7 +355,7 @@ public sealed partial class InvestigationGamePage : ClubPage
                     {
                         int id = tool.Id;
                         var toolCard = new InvestigationToolCard(id, "keep-tool", () => KeepTool(id)) { Margin = new Thickness(4) };
-                        toolCard.Show(tool.Kind, L.Investigation_KeepItem(InvestigationText.Tool(view.Scenario, tool.Kind) + ". " + InvestigationText.ToolHelp(view.Scenario, tool.Kind)), true, false);
+                        toolCard.Set(tool.Kind, L.Investigation_KeepItem(InvestigationText.Tool(view.Scenario, tool.Kind) + ". " + InvestigationText.ToolHelp(view.Scenario, tool.Kind)), true, false);
                         tools.Add(toolCard);
                         _formButtons.Add(toolCard.Button);
                         // All tools share one row, and each takes the child count right after it
@@ -367,17 +367,17 @@ public sealed partial class InvestigationGamePage : ClubPage
                 _form.IsVisible = true;
                 Button? first = _formButtons.FirstOrDefault();
                 if (first is not null)
-                    ScreenReaderFocus.FocusLater(first, 300);
+                    ScreenReaderFocus.EnsureFocus(first, 300);
             }
         }
-        else if (_formId == InvestigationGameJson.KeepPhase)
+        else if (_formId == InvestigationGame.Keep)
         {
             HideForm();
         }
         // The accusation opens by itself only while no other form is open, so a pending keep form
         // holds it back until it closes.
-        if (_model.CanAccuse && _formId.Length == 0 && view.Status == InvestigationGameJson.OpenStatus)
-            OpenAccusation();
+        if (_model.CanAccuse && _formId.Length == 0 && view.Status == InvestigationGame.Accusing)
+            Accuse();
         // Resetting to int.MaxValue means the next accusation announces both the fifteen and five
         // second marks again.
         if (!_model.Accusing || view.MyAccusation is not null)
@@ -392,7 +392,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         InvestigationView? view = _model.View;
         // Only the open accusation form of an open game, before this player has accused, is
         // counted down.
-        if (view is null || view.Status != InvestigationGameJson.OpenStatus || view.MyAccusation is not null || _formTitle is null || _formId != InvestigationGameJson.AccuseId)
+        if (view is null || view.Status != InvestigationGame.Accusing || view.MyAccusation is not null || _formTitle is null || _formId != AccuseId)
             return;
         int seconds = _model.AccusationSecondsLeft;
         string title = _formTitleText + " " + L.Investigation_SecondsLeft(seconds);
@@ -478,8 +478,8 @@ public sealed partial class InvestigationGamePage : ClubPage
         // Speech is given priority over the case sounds before it is said, and every utterance is
         // recorded for diagnostics.
         _audio.Sounds.GiveSpeechPriority(text);
-        GameInteractionSession.Say(text);
-        ScreenReaderAnnouncementDiagnostics.Record(text, nameof(InvestigationGamePage));
+        GameInteractionSession.Speak(text);
+        ScreenReaderAnnouncementDiagnostics.Announce(text, nameof(InvestigationGamePage));
     }
 
     void OnAccountChanged()
@@ -511,7 +511,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         // Case sounds are preloaded only when sounds are enabled, and their loading is not
         // awaited.
         if (_audio.Sounds.Enabled)
-            _ = _audio.Sounds.PrepareAsync(InvestigationSoundCatalog.CaseSounds(scenario));
+            _ = _audio.Sounds.PrepareAsync();
     }
 
     void RefreshVoices()
@@ -523,7 +523,7 @@ public sealed partial class InvestigationGamePage : ClubPage
             // Seats with no chip are skipped; outside the current session each voice state is
             // cleared by passing null.
             if (_seats.Seats.TryGetValue(participant.SeatIndex, out TableSeatChip? chip))
-                chip.UpdateVoice(_model.IsCurrentSession ? _communication.Voice.Peers.FirstOrDefault(peer => peer.SeatIndex == participant.SeatIndex)?.StateText : null);
+                chip.UpdateVoice(_model.IsCurrentSession ? _communication.Voice.Peers.FirstOrDefault(peer => peer.PlayerId == participant.PlayerId)?.StateText : null);
         }
     }
 }

@@ -24,10 +24,12 @@ public sealed partial class InvestigationGamePage : ClubPage
 {
     private static readonly InvestigationDeck[] Decks =
     {
-        InvestigationDeck.Body, InvestigationDeck.BloodAndDesire, InvestigationDeck.Poison,
+        InvestigationDeck.Where, InvestigationDeck.Scene, InvestigationDeck.Motive,
     };
 
     private static bool Guided => false;
+
+    private const string AccuseId = "accuse", DecideId = "decide", FlipId = "flip";
 
     /// <summary>
     /// The flags are cleared and the handlers unhooked first, so a navigation or window event
@@ -40,7 +42,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         _audio.Stop();
         _bed?.Stop();
         _ticker?.Stop();
-        OnlineServices.Current.Changed -= Notifications;
+        OnlineServices.Current.Changed -= OnAccountChanged;
         if (Shell.Current is { } shell)
             shell.Navigating -= NavigationAway;
         if (_voiceWindow is { } hostWindow)
@@ -85,7 +87,7 @@ public sealed partial class InvestigationGamePage : ClubPage
     // Idempotent, so it stands for both the window's close and a visit
     // that ended through the page
     private Task ReleaseMicrophoneAsync() =>
-        _voiceDisposal ??= DisposeVoiceAsync();
+        _voiceDisposal ??= ShutDownAsync();
 
     /// <summary>
     /// Runs only when the page has left the navigation stack, not when another page is pushed above
@@ -129,7 +131,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         // fall through to leaving the table.
         if (_form.IsVisible && _formId is not ("" or DecideId or FlipId))
         {
-            CloseForm();
+            HideForm();
             return true;
         }
         // Only once leaving is allowed does back reach the base page; otherwise it is consumed and
@@ -142,20 +144,20 @@ public sealed partial class InvestigationGamePage : ClubPage
 
     private void BuildReaderBar()
     {
-        _turnItem = Item(ClubText.Language.YourAction(), _model.Status, ReadTurn);
-        _caseItem = Item(ClubText.Language.YourAction(), _model.CaseTitle, () =>
+        _turnItem = Item(L.Investigation_YourAction, _model.Status, ReadTurn);
+        _caseItem = Item(L.Investigation_YourAction, _model.Title, () =>
             Speak(_model.CaseText));
         _readerBar = new VerticalStackLayout { Spacing = 2, IsVisible = false };
         _readerBar.Add(_turnItem);
         _readerBar.Add(_caseItem);
-        _readerBar.Add(Item(L.Investigation_Testimonies, InvestigationText.ReaderPanel(0), () =>
-            Run(TestimonyDoneAsync)));
-        _readerBar.Add(Item(L.Investigation_MyFile, InvestigationText.ReaderPanel(1), () =>
-            Run(FileDoneAsync)));
-        _readerBar.Add(Item(L.Investigation_Methods, InvestigationText.ReaderPanel(2), () =>
-            Run(() => PayforDoneAsync(true))));
-        _readerBar.Add(Item(L.Investigation_Motives, InvestigationText.Panels[3], () =>
-            Run(() => PayforDoneAsync(false))));
+        _readerBar.Add(Item(L.Investigation_Testimonies, "investigation-reader-panel-0", () =>
+            RunGuarded(ShowTestimonies)));
+        _readerBar.Add(Item(L.Investigation_MyFile, "investigation-reader-panel-1", () =>
+            RunGuarded(ShowFile)));
+        _readerBar.Add(Item(L.Investigation_Methods, "investigation-reader-panel-2", () =>
+            RunGuarded(() => ChooseClue(true))));
+        _readerBar.Add(Item(L.Investigation_Motives, "investigation-reader-panel-3", () =>
+            RunGuarded(() => ChooseClue(false))));
         _readerBar.Add(Item(L.Investigation_WhatIKnow, _model.WhatIKnow, () =>
             Speak(_model.WhatIKnow)));
         _readerBar.Add(Item(L.Investigation_CaseLog, _model.CaseLog, () =>
@@ -175,7 +177,7 @@ public sealed partial class InvestigationGamePage : ClubPage
             // Clearing both contexts lets the same holding be offered again when reader mode next
             // returns.
             _asking = false;
-            _askedContext = _dismissedContext = InvestigationText.None;
+            _askedContext = _dismissedContext = "";
             PostNews();
         }
     }
@@ -204,7 +206,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         if (view is { } current && (_model.CanPlay || _model.CanAccuse))
         {
             // A person reading their hand on purpose is asked again
-            _askedContext = _dismissedContext = InvestigationText.None;
+            _askedContext = _dismissedContext = "";
             OfferMove(current);
             return;
         }
@@ -217,9 +219,9 @@ public sealed partial class InvestigationGamePage : ClubPage
     /// </summary>
     private string HoldingKey(InvestigationView view) =>
         DeckKey(view)
-        + InvestigationText.Key + string.Join(InvestigationText.Sep, view.Drawn.Select(c => c.Id))
-        + InvestigationText.Key + string.Join(InvestigationText.Sep, view.DrawnTools.Select(c => c.Id))
-        + InvestigationText.Key + view.Hand.Count;
+        + InvestigationWords.Key + string.Join(InvestigationWords.Sep, view.Drawn.Select(c => c.Id))
+        + InvestigationWords.Key + string.Join(InvestigationWords.Sep, view.DrawnTools.Select(c => c.Id))
+        + InvestigationWords.Key + view.Hand.Count;
 
     // The move is asked for only in reader mode, on a visible page, with
     // nothing else open and something to play or accuse.
@@ -238,7 +240,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         if (key == _askedContext || key == _dismissedContext)
             return;
         _askQueued = true;
-        Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(600), () => AskMove());
+        Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(600), () => AskQuestion());
     }
 
     // Queued news goes first ; the text is added only when it is not
@@ -251,7 +253,7 @@ public sealed partial class InvestigationGamePage : ClubPage
             // With news "A drew." and text "B.", the result is "A drew.", Gap, "B."; if the news
             // already holds "B.", the news alone is returned.
             if (text.Length != 0 && !news.Contains(text.Trim()))
-                return news + InvestigationText.Gap + text;
+                return news + InvestigationWords.Gap + text;
             return news;
         }
         return text;
@@ -262,13 +264,13 @@ public sealed partial class InvestigationGamePage : ClubPage
     {
         // The text is marked as said even when no news is waiting, and with no news it is returned
         // even if said before; the once-check only stops a repeat from being appended to news.
-        var first = _saidOnce.Add(InvestigationText.OnceKey + text);
+        var first = _saidOnce.Add(InvestigationWords.OnceKey + text);
         var news = JoinStory();
         if (news.Length == 0)
             return text;
         if (!first || text.Length <= 0 || news.Contains(text.Trim()))
             return news;
-        return news + InvestigationText.Gap + text;
+        return news + InvestigationWords.Gap + text;
     }
 
     private void Heard(string text)
@@ -286,7 +288,7 @@ public sealed partial class InvestigationGamePage : ClubPage
     {
         // The counter advances on every call, even when nothing is queued.
         _newsVisit++;
-        var story = string.Join(InvestigationText.Gap, _news);
+        var story = string.Join(InvestigationWords.Gap, _news);
         _news.Clear();
         // The array copy allows entries to be removed while looping; each heard text is dropped
         // from the story wherever it appears and then forgotten.
@@ -294,12 +296,12 @@ public sealed partial class InvestigationGamePage : ClubPage
         {
             if (heard.Length > 0 && story.Contains(heard, StringComparison.Ordinal))
             {
-                story = story.Replace(heard, InvestigationText.None, StringComparison.Ordinal);
+                story = story.Replace(heard, "", StringComparison.Ordinal);
                 _alreadyHeard.Remove(heard);
             }
         }
         // Splitting on spaces and rejoining collapses the empty runs the removals leave behind.
-        return string.Join(InvestigationText.Gap,
+        return string.Join(InvestigationWords.Gap,
             story.Split(' ', StringSplitOptions.RemoveEmptyEntries));
     }
 
@@ -324,19 +326,19 @@ public sealed partial class InvestigationGamePage : ClubPage
     }
 
     private string Reasons(InvestigationScoreLine line) =>
-        _model.AccusationLine(line) + InvestigationText.Gap + _model.ScoreLine(line);
+        _model.AccusationLine(line) + InvestigationWords.Gap + _model.ScoreLine(line);
 
     private void Equip() => _model.EquipAsync();
 
     private void Finish() => _model.EndTurnAsync();
 
-    private bool BackOut() => Attempt(() => Speak(_model.StateDescription));
+    private bool BackOut() => RunWhileVisible(() => Speak(_model.StateDescription));
 
     /// <summary>
     /// Only the two tool kinds count, and only when ToolBlocked gives no reason.
     /// </summary>
     private bool Usable(InvestigationToolCardView tool) =>
-        tool.Kind is InvestigationToolKind.PriorityAlibi or InvestigationToolKind.CameraLens
+        tool.Kind is InvestigationToolKind.Bait or InvestigationToolKind.TipOff
         && _model.ToolBlocked(tool) == null;
 
     private string SpeechText(string text) =>
@@ -369,6 +371,4 @@ public sealed partial class InvestigationGamePage : ClubPage
     /// </summary>
     private sealed record Plan(string Id, string Title, string Help, IReadOnlyList<Pick> Picks,
         Func<int[], string> Validate, Func<int[], Task> Confirm, bool Cancellable = true);
-
-    private sealed partial record Choice(string Label, int Value, string? Spoken = null);
 }

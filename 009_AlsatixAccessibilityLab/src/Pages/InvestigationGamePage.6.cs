@@ -83,9 +83,9 @@ public sealed partial class InvestigationGamePage : ClubPage
                 // A preset Selected value counts as answered only while it is still one of the
                 // choices, so that pick is never asked; if every pick is preset and invalid, the
                 // three attempts repeat without prompting.
-                if (pick.Selected >= 0 && pick.Choices.Any(c => c.Value == pick.Selected))
+                if (pick.Default >= 0 && pick.Choices.Any(c => c.Value == pick.Default))
                 {
-                    answers[i] = pick.Selected;
+                    answers[i] = pick.Default;
                     continue;
                 }
                 // The help text is appended only when _saidOnce.Add reports a new key for this
@@ -99,7 +99,7 @@ public sealed partial class InvestigationGamePage : ClubPage
                     ? string.Join(afa.dav.Cn(), new[] { problem ?? afa.dav.aO(), heading }.Where(s => s.Length > 0)) + afa.dav.Cn()
                     : afa.dav.aO();
                 first = false;
-                int index = await ChooseAsync(PlanPrompt(lead + pick.Title), pick.Choices.Select(c => c.Title), plan.Cancellable, stillValid);
+                int index = await ChooseAsync(PlanPrompt(lead + pick.Title), pick.Choices.Select(c => c.Label), plan.Cancellable, stillValid);
                 if (index < 0)
                     return false;
                 answers[i] = pick.Choices[index].Value;
@@ -163,12 +163,12 @@ public sealed partial class InvestigationGamePage : ClubPage
             foreach (InvestigationToolCardView card in v.Hand)
             {
                 int id = card.Id;
-                acts.Add((InvestigationText.Tool(scenario, card.Kind), AsAct(() => DiscardToolAsync(id))));
+                acts.Add((InvestigationText.Tool(scenario, card.Kind), AsAct(() => _model.DiscardAsync(id))));
             }
         }
         else if (phase == afa.dav.Xk())
         {
-            foreach (InvestigationToolCardView card in v.Hand.Where(t => _model.CanPlay(t)))
+            foreach (InvestigationToolCardView card in v.Hand.Where(t => _model.ToolBlocked(t) is null))
             {
                 InvestigationToolCardView chosen = card;
                 acts.Add((L.NinetyNineTable_PlayAction(InvestigationText.Tool(scenario, card.Kind)), () => PlayToolAsync(v, chosen)));
@@ -199,7 +199,7 @@ public sealed partial class InvestigationGamePage : ClubPage
     /// </summary>
     async Task<int> ChooseAsync(string title, IEnumerable<string> labels, bool cancellable, Func<bool>? stillValid)
     {
-        string[] options = Labels(labels);
+        string[] options = labels.ToArray();
         while (_visible && !_windowStopped && (stillValid?.Invoke() ?? true))
         {
             string picked = await DisplayActionSheetAsync(title, cancellable ? L.Investigation_Cancel : null, null, options);
@@ -221,7 +221,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         _audio.Dispose();
         _bed?.Dispose();
         _bed = null;
-        StopListening();
+        StopCommunication();
         // Communication must finish stopping before the voice connection is disposed.
         await _communicationStop;
         if (_voice != null)

@@ -37,15 +37,15 @@ public sealed partial class InvestigationGamePage : ClubPage
         }
         foreach(var c in v.PublicFacts)file.Add((L.Investigation_CardPublic(_model.FactText(c.Fact)),c.Fact));
         foreach(var a in v.Announcements)file.Add((_model.FactText(a),a));
-        if(file.Count==0){Say(L.Investigation_FileEmpty);return;}
-        var r=await Choose(Heading(L.Investigation_MyFile),file.Select(x=>x.Text),true);
-        if(r>=0)Say(file[r].Text+" – "+_model.RelatedText(file[r].Fact));
+        if(file.Count==0){Speak(L.Investigation_FileEmpty);return;}
+        var r=await ChooseAsync(L.Investigation_MyFile,file.Select(x=>x.Text),true,null);
+        if(r>=0)Speak(file[r].Text+" – "+_model.RelatedText(file[r].Fact));
     }
     private async Task ShowTestimonies()
     {
         var v=_model.View;if(v is null)return;var s=v.Scenario;
-        string Person(int p)=>s.Participants.FirstOrDefault(x=>x.Place==p)?.Label??"";
-        var t=await Choose(Heading(L.Investigation_Testimonies),Enumerable.Range(0,4).Select(Person),true);
+        string Person(int p)=>InvestigationText.Suspect(s,p);
+        var t=await ChooseAsync(L.Investigation_Testimonies,Enumerable.Range(0,4).Select(Person),true,null);
         var suspect=t;if(suspect<0)return;
         var phrases=new List<(string Text,Func<Task>Run)>();
         // The suspect is never offered as a mark on itself: for suspect 1 the phrases cover 2 and
@@ -53,11 +53,11 @@ public sealed partial class InvestigationGamePage : ClubPage
         foreach(var p in new[]{1,2,0}.Where(x=>x!=suspect))
         {
             var phrase=p;
-            phrases.Add((InvestigationAssist.SuspectMark(s,suspect,phrase),()=>_model.ToggleProof(suspect,phrase)));
+            phrases.Add((InvestigationAssist.SuspectMark(s,suspect,phrase),()=>{_model.SetSuspect(suspect,phrase);return Task.CompletedTask;}));
         }
         if(_model.CanConfront&&!v.Proved.Contains(suspect))
-            phrases.Add((L.Investigation_Confront,async()=>await _model.Confront((InvestigationPerson)suspect)));
-        var r=await Choose(Person(suspect),phrases.Select(x=>x.Text),true);
+            phrases.Add((L.Investigation_Confront,()=>{Confront(suspect);return Task.CompletedTask;}));
+        var r=await ChooseAsync(Person(suspect),phrases.Select(x=>x.Text),true,null);
         if(r>=0)await phrases[r].Run();
     }
     private async Task RunGuarded(Func<Task> body)
@@ -65,46 +65,39 @@ public sealed partial class InvestigationGamePage : ClubPage
         // Returns at once while another prompt is open, so overlapping commands cannot stack
         // menus.
         if(_asking)return;_asking=true;
-        try{await body();}catch(Exception e){AppFaultLog.Write("Investigation",e);}
+        try{await body();}catch(Exception e){AppFaultLog.Record("Investigation",e);}
         finally{_asking=false;}
         if(_visible)Focus();
-        UpdateLayout();
+        QueueRender();
     }
     private async Task AskQuestion()
     {
         _askQueued=false;
-        if(!MayAsk||_model.View is not {} view){UpdateLayout();return;}
-        var context=Signature(view);
+        if(!MayAsk||_model.View is not {} view){QueueRender();return;}
+        var context=view.Signature();
         // A context that was already asked, or one the player dismissed, is not asked again until
         // the signature changes.
-        if(context==_askedContext||context==_dismissedContext){UpdateLayout();return;}
+        if(context==_askedContext||context==_dismissedContext){QueueRender();return;}
         _asking=true;_askedContext=context;
         try{
-            var answer=await Ask(view);
+            var answer=await OfferTurnAsync(view);
             // False marks the context as dismissed; null clears the asked context so the same
             // state can be asked again.
             if(answer is false)_dismissedContext=context;
             else if(answer is null)_askedContext="";
         }
-        catch(Exception e){AppFaultLog.Write("InvestigationQuestion",e);}
+        catch(Exception e){AppFaultLog.Record("InvestigationQuestion",e);}
         finally{_asking=false;}
         if(_visible)Focus();
-        UpdateLayout();
+        QueueRender();
     }
     private async Task ChooseClue(bool methods)
     {
         var v=_model.View;if(v is null)return;var s=v.Scenario;
-        var r=await Choose(Heading(methods?L.Investigation_Methods:L.Investigation_Motives),Enumerable.Range(0,methods?4:4).Select(i=>methods?s.Methods.FirstOrDefault(x=>x.Index==i)?.Label??"":s.Undercovers.FirstOrDefault(x=>(int)x.Person==i)?.Label??""),true);
+        var r=await ChooseAsync(methods?L.Investigation_Methods:L.Investigation_Motives,Enumerable.Range(0,methods?4:4).Select(i=>methods?InvestigationText.Method(s,i):InvestigationText.Motive(s,i)),true,null);
         if(r>=0){if(methods)_model.ToggleMethod(r);else _model.ToggleMotive(r);}
     }
-    private async void OnWindowStopped()
-    {
-        _visible=false;
-        _windowStopped=true;
-        _model.Leave();
-        await StopActivityAsync();
-    }
-    private async void OnWindowResumed()
+    private async void HostResumed(object? sender, EventArgs e)
     {
         _windowStopped=false;
         if(_visible){_bed?.Start();_model.Enter();}

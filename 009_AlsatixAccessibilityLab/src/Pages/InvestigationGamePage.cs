@@ -16,9 +16,9 @@ using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Presentation;
-using Alsatix.Presentation.Respect;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
+using Alsatix.Investigation;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -148,12 +148,6 @@ public sealed partial class InvestigationGamePage : ClubPage
     private readonly HashSet<string> _saidOnce = new();
     private readonly List<string> _alreadyHeard = new();
     /// <summary>
-    /// Read from settings on every access; Render compares it with _readerMode and calls
-    /// ApplyReaderMode only when the setting has changed.
-    /// </summary>
-    private static bool Guided => App.CurrentSettings.Get(AccessibilityStyle.Key) == AccessibilityStyle.Guided;
-
-    /// <summary>
     /// Online play passes a session and no local save.
     /// </summary>
     public InvestigationGamePage(PlatformSession online) : this(online, null)
@@ -196,15 +190,15 @@ public sealed partial class InvestigationGamePage : ClubPage
     {
         // The focus scope is disposed on every exit from Render, including the early return for a
         // null view.
-        using (WindowsGameFocus.Keep(this))
+        using (WindowsGameFocus.Capture(this))
         {
-            _finish?.Refresh();
+            _finish?.Check();
             InvestigationView view = _model.View;
             // Ambience changes only when the scenario changes, not on every render.
             if ((view?.Scenario ?? -1) != _bedScenario)
             {
                 _bedScenario = view?.Scenario ?? -1;
-                UpdateAmbience();
+                RefreshAmbience();
             }
 
             _top.SetProblem(_model.ConnectionProblem);
@@ -224,16 +218,16 @@ public sealed partial class InvestigationGamePage : ClubPage
                 string status = view?.Status;
                 // With a null view the status is null, so open is false and the && short-circuits
                 // before view.Players is touched.
-                bool open = status == InvestigationWords.StatusPlaying
-                    || status == InvestigationWords.StatusAccusing
-                    || status == InvestigationWords.StatusWaiting;
+                bool open = status == MatchStatus.Active
+                    || status == InvestigationGame.Accusing
+                    || status == MatchStatus.Waiting;
                 _withdraw.IsVisible = open && !view.Players.Any(p => ViewerWithdrew(view, p));
             }
 
             // The dock appears only for a seated, non-spectating viewer while the case is playing
             // or accusing.
             _dock.IsVisible = view != null && !_model.IsSpectator && _model.ViewerSeat >= 0
-                && (view.Status == InvestigationWords.StatusPlaying || view.Status == InvestigationWords.StatusAccusing);
+                && (view.Status == MatchStatus.Active || view.Status == InvestigationGame.Accusing);
 
             // With no view every seat chip is hidden, and rendering stops before the reader,
             // navigation and news steps run.
@@ -250,7 +244,7 @@ public sealed partial class InvestigationGamePage : ClubPage
             if (guided != _readerMode)
             {
                 _readerMode = guided;
-                ApplyReaderMode();
+                ApplyMode();
             }
 
             RenderBriefing(view);
@@ -258,13 +252,13 @@ public sealed partial class InvestigationGamePage : ClubPage
             RenderBoard(view);
             RenderFile(view);
             RenderReveal(view);
-            RenderMoment(view);
-            RenderActions(view);
-            RenderHand(view);
-            RenderForm(view);
+            RefreshActions(view);
+            RefreshHand(view);
+            RefreshReader(view);
+            RenderForms(view);
             if (_readerMode)
             {
-                UpdateReaderBar(view);
+                Label(view);
                 CollectNews(view);
             }
 
@@ -277,7 +271,7 @@ public sealed partial class InvestigationGamePage : ClubPage
                 _dockLit = lit;
                 _dock.Stroke = lit ? GameStyle.Gold : GameStyle.Gold.WithAlpha(0.3f);
             }
-            SpeakNews();
+            PostNews();
         }
     }
 
@@ -292,7 +286,7 @@ public sealed partial class InvestigationGamePage : ClubPage
     {
         // The briefing shows only on turn 0 of a playing case and only until the flag for this
         // match is stored.
-        bool show = view.Status == InvestigationWords.StatusPlaying && view.Turn == 0
+        bool show = view.Status == MatchStatus.Active && view.Turn == 0
             && !Preferences.Default.Get(BriefKey, false);
         // Text is set and announced only when the briefing goes from hidden to shown, so later
         // renders do not repeat the announcement.
@@ -319,11 +313,11 @@ public sealed partial class InvestigationGamePage : ClubPage
         // focus moves to the first suspect row.
         if (_readerMode)
         {
-            ScreenReaderFocus.Move(_turnItem, 250);
+            ScreenReaderFocus.EnsureFocus(_turnItem, 250);
             Render();
             return;
         }
-        ScreenReaderFocus.Move(_rows[0].Row, 250);
+        ScreenReaderFocus.EnsureFocus(_rows[0].Row, 250);
     }
 
     private void RenderSeats(InvestigationView view)
@@ -336,7 +330,7 @@ public sealed partial class InvestigationGamePage : ClubPage
             {
                 chip.IsVisible = true;
                 chip.Update(_model.SeatIdentity(player.SeatIndex), _model.SeatShown(player),
-                    player.SeatIndex == view.CurrentPlayer && view.Status == InvestigationWords.StatusPlaying,
+                    player.SeatIndex == view.CurrentPlayer && view.Status == MatchStatus.Active,
                     player.Withdrawn, L.NinetyNineTable_Withdrawn, _model.SeatSpoken(player));
             }
         }
@@ -453,7 +447,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         {
             AddFileHeader(L.Investigation_MyFile, ref row);
             if (view.File.Count == 0)
-                _file.Add(InvestigationStyle.Line(L.Investigation_FileEmpty, 14, InvestigationStyle.Faded, false));
+                _file.Add(InvestigationStyle.Text(L.Investigation_FileEmpty, 14, InvestigationStyle.Faded, false));
             // Numbering is 1-based, so the third card in the file is spoken as item 3.
             int number = 0;
             foreach (InvestigationFactCardView card in view.File)
@@ -514,8 +508,8 @@ public sealed partial class InvestigationGamePage : ClubPage
     {
         // The reveal needs both the solved status and the truth; a solved view without a truth is
         // treated as unsolved.
-        bool solved = view.Status == InvestigationWords.StatusSolved && view.Truth != null;
-        string shown = solved ? InvestigationViewSignature.Reveal(view) : "";
+        bool solved = view.Status == MatchStatus.Completed && view.Truth != null;
+        string shown = solved ? view.Signature() : "";
         if (shown == _revealShown)
             return;
         _revealShown = shown;
@@ -527,22 +521,22 @@ public sealed partial class InvestigationGamePage : ClubPage
         Label title = GameStyle.SectionTitle(L.Investigation_HowSolved, 18);
         title.TextColor = InvestigationStyle.Ink;
         _revealBody.Add(title);
-        _revealBody.Add(InvestigationStyle.Line(_model.TruthLine, 16, InvestigationStyle.Stamp, true));
+        _revealBody.Add(InvestigationStyle.Text(_model.TruthLine, 16, InvestigationStyle.Stamp, true));
         if (_model.KeeperLine.Length > 0)
-            _revealBody.Add(InvestigationStyle.Line(_model.KeeperLine, 14, null, false));
+            _revealBody.Add(InvestigationStyle.Text(_model.KeeperLine, 14, null, false));
         // Scores are listed by descending ScoreOrder, and the spoken text below uses the same
         // order.
-        foreach (InvestigationScoreLine score in view.Scores.OrderByDescending(s => ScoreOrder(s)))
+        foreach (InvestigationScoreLine score in view.Scores.OrderByDescending(s => s.Total))
         {
-            _revealBody.Add(InvestigationStyle.Line(_model.AccusationLine(score), 14, null, true));
-            _revealBody.Add(InvestigationStyle.Line(_model.ScoreLine(score), 13, InvestigationStyle.Faded, false));
+            _revealBody.Add(InvestigationStyle.Text(_model.AccusationLine(score), 14, null, true));
+            _revealBody.Add(InvestigationStyle.Text(_model.ScoreLine(score), 13, InvestigationStyle.Faded, false));
         }
 
         // Empty parts, such as a missing keeper line, are dropped before joining, so no blank
         // separators are spoken.
         string spoken = string.Join(InvestigationWords.RevealSeparator,
             new[] { L.Investigation_HowSolved, _model.TruthLine, _model.KeeperLine }
-                .Concat(view.Scores.OrderByDescending(s => ScoreOrder(s)).Select(s => ScoreSpoken(s)))
+                .Concat(view.Scores.OrderByDescending(s => s.Total).Select(s => Reasons(s)))
                 .Where(line => !string.IsNullOrEmpty(line)));
         // The reveal is read as one accessible element, and its child labels are taken out of the
         // tree so the screen reader does not read them a second time.

@@ -37,13 +37,13 @@ public sealed class InviteFriendsPage : GrowthPage
     public InviteFriendsPage() : base(L.Invite_Title)
     {
         Model.IncludeInvites = true;
-        Body.Add(GrowthVisual.Header(L.Invite_Title, null, Reward));
-        _share = GameStyle.Button(L.Invite_Share, Gift, async () => await ShareAsync());
+        Body.Add(GrowthVisual.Header(L.Invite_Title, null, "InviteFriends"));
+        _share = GameStyle.Button(L.Invite_Share, "InviteShare", async () => await ShareAsync());
         foreach (var label in new[] { _reward, _code, _month }) label.HorizontalTextAlignment = TextAlignment.Center;
         // The reward text is kept out of the screen-reader tree because Render folds it into the
         // share button's description, so it would otherwise be read twice.
         AutomationProperties.SetIsInAccessibleTree(_reward, false);
-        _code.AutomationId = GrowthVisual.CodeId;
+        _code.AutomationId = "InviteCode";
         Body.Add(GrowthVisual.Card(new VerticalStackLayout
         {
             Spacing = 10,
@@ -54,7 +54,7 @@ public sealed class InviteFriendsPage : GrowthPage
         _entry = new Entry
         {
             Placeholder = L.Invite_EnterPlaceholder,
-            AutomationId = GrowthVisual.InviteEntryId,
+            AutomationId = "InviteEntry",
             Keyboard = Keyboard.Numeric,
             MaxLength = 20,
             MinimumHeightRequest = 50,
@@ -68,13 +68,13 @@ public sealed class InviteFriendsPage : GrowthPage
         // flight, non-blank text). The lambda reads _sendCode only when it fires, so assigning it
         // on the next line is enough.
         _entry.Completed += async (_, _) => { if (_sendCode.IsEnabled) await SendAsync(); };
-        _sendCode = GameStyle.Button(L.Invite_EnterSend, Paper, async () => await SendAsync(), true, false, false);
+        _sendCode = GameStyle.Button(L.Invite_EnterSend, "InviteSend", async () => await SendAsync(), true, false, false);
         enter.Add(enterLabel);
         enter.Add(_entry);
         enter.Add(_sendCode);
         _enterCard = GrowthVisual.Card(enter);
         Body.Add(_enterCard);
-        _friendsTitle = GrowthVisual.Section(L.Invite_Friends, softGold: true);
+        _friendsTitle = GameStyle.SectionTitle(L.Invite_Friends);
         AutomationProperties.SetIsInAccessibleTree(_friendsTitle, false);
         Body.Add(_friendsTitle);
         // Rows are identified by the player id in 32-digit "N" form. NewFriendRow creates a row
@@ -84,11 +84,11 @@ public sealed class InviteFriendsPage : GrowthPage
             Spacing = 10
         };
         Body.Add(_friends);
-        _empty = GrowthVisual.Output(L.Invite_Empty);
+        _empty = GrowthVisual.EmptyState(L.Invite_Empty);
         Body.Add(_empty);
         // The label starts empty because Render sets it from _showRules; each tap flips the flag
         // and re-renders.
-        _rulesToggle = GameStyle.Button(string.Empty, Paper, () =>
+        _rulesToggle = GameStyle.Button(string.Empty, "InviteRules", () =>
         {
             _showRules = !_showRules;
             Render();
@@ -97,7 +97,7 @@ public sealed class InviteFriendsPage : GrowthPage
         _rules = GrowthVisual.Card(_rulesText);
         Body.Add(_rules);
         Body.Add(RewardSoundToggle());
-        ScreenReaderFocus.SpeakSoon(_share);
+        ScreenReaderFocus.FocusIntent(_share);
     }
 
     protected override void Render()
@@ -107,7 +107,7 @@ public sealed class InviteFriendsPage : GrowthPage
         // or Code 0 disables the button.
         _share.IsEnabled = data is { Code: > 0 } && !_sharing;
         // Before invite data loads, the default reward is shown.
-        var reward = GrowthVisual.CoinText(data?.Reward ?? InviteRules.Reward);
+        var reward = GrowthVisual.Speech(data?.Reward ?? InviteRules.Reward);
         _reward.Text = L.Invite_Subtitle(reward);
         SemanticProperties.SetDescription(_share, L.Accessibility_Detail(L.Invite_Share, _reward.Text));
         _code.IsVisible = data is { Code: > 0 };
@@ -129,12 +129,12 @@ public sealed class InviteFriendsPage : GrowthPage
         // A, Ready B, InProgress C, Ready D] becomes B, D, C, A.
         var friends = (data?.Friends ?? []).OrderBy(friend => friend.State switch
         {
-            InviteState.ReadyToClaim => 0,
-            InviteState.InProgress => 1,
+            InviteStates.Ready => 0,
+            InviteStates.Playing => 1,
             _ => 2
         }).ToArray();
         _friendsTitle.IsVisible = friends.Length > 0;
-        _friends.Set(friends);
+        _friends.Sync(friends);
         // The empty message appears only once data has loaded, not while Invites is still null.
         _empty.IsVisible = data is not null && friends.Length == 0;
         _rulesToggle.Text = _showRules ? L.Invite_HideRules : L.Invite_Rules;
@@ -222,12 +222,12 @@ public sealed class InviteFriendsPage : GrowthPage
 
         public void Set(InviteFriendView friend, int required, bool canAct)
         {
-            var ready = friend.State == InviteState.ReadyToClaim;
+            var ready = friend.State == InviteStates.Ready;
             var state = InviteText.State(friend, required);
-            _avatar.Source = GrowthVisual.Avatar(friend.AvatarId);
+            _avatar.Source = GrowthVisual.AvatarArt(friend.AvatarId);
             _name.Text = friend.DisplayName;
             _state.Text = state;
-            _track.IsVisible = friend.State == InviteState.InProgress;
+            _track.IsVisible = friend.State == InviteStates.Playing;
             // Match progress as a fraction; 2 of 3 matches gives about 0.667. A required count of
             // zero or less gives 0 instead of dividing by zero.
             _track.Progress = required <= 0 ? 0 : (double)friend.Matches / required;
@@ -235,7 +235,7 @@ public sealed class InviteFriendsPage : GrowthPage
             // A ready row still shows its claim button when the player cannot act, but the button
             // is disabled.
             _claim.IsEnabled = ready && canAct;
-            var reward = GrowthVisual.CoinText(InviteRules.Reward);
+            var reward = GrowthVisual.Speech(InviteRules.Reward);
             SemanticProperties.SetDescription(_claim, L.Invite_ClaimSpeech(friend.DisplayName, reward));
             SemanticProperties.SetDescription(_name, L.Accessibility_Detail(friend.DisplayName, state));
             // When ready, the name leaves the accessible tree because the claim button's
@@ -253,7 +253,7 @@ public sealed class InviteFriendsPage : GrowthPage
             }
             // Claimed, expiring and expired invites are dimmed to 0.78 opacity; all other states
             // stay fully opaque.
-            _card.Opacity = friend.State is InviteState.Claimed or InviteState.PendingExpiry or InviteState.Expired ? 0.78 : 1;
+            _card.Opacity = friend.State is InviteStates.Collected or InviteStates.DeviceRefused or InviteStates.Expired ? 0.78 : 1;
         }
     }
 }

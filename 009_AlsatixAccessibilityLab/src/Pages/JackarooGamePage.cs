@@ -16,10 +16,10 @@ public sealed partial class JackarooGamePage : ContentPage
     private readonly JackarooGameViewModel _model;
     private readonly TableSoundPlayer _audio = new(
         Enum.GetValues<GameSound>().Where(sound => sound.ToString().StartsWith(
-            "jackaroo", StringComparison.Ordinal))
-            .Concat([GameSound.MyTurn, GameSound.Select, GameSound.Illegal,
-                GameSound.CannotMove, GameSound.WrongGame, GameSound.Waiting,
-                GameSound.CardPlayed]), false);
+            "Jackaroo", StringComparison.Ordinal))
+            .Concat([GameSound.OwnTurn, GameSound.Turn, GameSound.Capture,
+                GameSound.Home, GameSound.CueFinish, GameSound.Win,
+                GameSound.Lose]), false);
     private readonly GameNavigationGroup _boardNavigation;
     private readonly GameNavigationGroup _handNavigation;
     private readonly Dictionary<int, Button> _tokens = [];
@@ -40,7 +40,7 @@ public sealed partial class JackarooGamePage : ContentPage
     private readonly Picker _choice = new()
     {
         Title = L.Jackaroo_Page_ChoosePlay,
-        AutomationId = AutomationIdentifiers.JackarooChoice, MinimumHeightRequest = 50
+        AutomationId = "Jackaroo.Choice", MinimumHeightRequest = 50
     };
     private readonly TableStatusLine _status = new(44);
     private readonly TableResultCard _result;
@@ -91,10 +91,10 @@ public sealed partial class JackarooGamePage : ContentPage
             ?? throw new ArgumentException("A Jackaroo snapshot is required.", nameof(online));
         var viewerId = snapshot.View.ViewerId;
         Title = L.Games_Jackaroo;
-        LiveLanguage.Apply(this);
+        LiveLanguage.BindFlowDirection(this);
         Shell.SetTabBarIsVisible(this, false);
         Shell.SetNavBarIsVisible(this, false);
-        GameStyle.BindTableBackground(this, piece: true);
+        GameStyle.BindTableBackground(this, race: true);
         _model = new JackarooGameViewModel(online, new PageDialogs(this),
             () => ReferenceEquals(online,
                 OnlineServices.Current.Platform)
@@ -104,10 +104,10 @@ public sealed partial class JackarooGamePage : ContentPage
         _model.LeaveRequested += Leave;
         _model.AlertRequested += message =>
         {
-            if (_visible) _status.Announce(message, 4500);
+            if (_visible) _status.Show(message, 4500);
         };
         _result = new TableResultCard(
-            AccessibilityText.Info, () => _ = _model.LeaveAsync());
+            Presentation.GameIds.Jackaroo, () => _ = _model.LeaveAsync());
         _model.SoundRequested += steps =>
         {
             if (_visible && !_windowStopped && _model.IsCurrentSession)
@@ -117,15 +117,15 @@ public sealed partial class JackarooGamePage : ContentPage
         _boardNavigation = new GameNavigationGroup(ClearSelection)
         {
             HasSelection = () => _visible && _model.IsCurrentSession
-                && _model.View?.Status == Jackaroo.StatusPlaying
+                && _model.View?.Status == JackarooView.StatusPlaying
         };
         _handNavigation = new GameNavigationGroup(ClearSelection)
         {
             HasSelection = () => _visible && _model.IsCurrentSession
-                && _model.View?.Status == Jackaroo.StatusPlaying
+                && _model.View?.Status == JackarooView.StatusPlaying
         };
-        WindowsKeyboardRegions.AttachWithPositions(
-            _hand, AccessibilityText.Info);
+        WindowsKeyboardRegions.RegisterCommands(
+            _hand, Presentation.GameIds.Jackaroo);
         _voice = new TableVoiceService(OnlineServices.Current);
         _communication = new TableCommunicationViewModel(online, _voice,
             () => ReferenceEquals(online, OnlineServices.Current.Platform)
@@ -142,7 +142,7 @@ public sealed partial class JackarooGamePage : ContentPage
                 seat.ShowReaction(reaction.ImageName);
         };
         _communication.Voice.PropertyChanged += (_, _) => UpdatePlayerVoices();
-        _sheet = new TableOptionsSheet(AccessibilityText.Info, _communication);
+        _sheet = new TableOptionsSheet(Presentation.GameIds.Jackaroo, _communication);
 
         var root = new Grid();
         root.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -152,7 +152,7 @@ public sealed partial class JackarooGamePage : ContentPage
         root.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         root.Add(_voice.Host);
         _top = new TableTopBar(
-            L.Games_Jackaroo, AccessibilityText.Info, RequestBack,
+            L.Games_Jackaroo, Presentation.GameIds.Jackaroo, RequestBack,
             () => _sheet.Toggle(_top.OptionsButton));
         _sheet.OpenChanged += open =>
         {
@@ -170,7 +170,7 @@ public sealed partial class JackarooGamePage : ContentPage
             ]);
         root.Add(_top);
         _play.Add(_status);
-        _retry = GameStyle.Button(L.Common_Retry, AutomationIdentifiers.JackarooRetry,
+        _retry = GameStyle.Button(L.Common_Retry, "Jackaroo.Retry",
             () => _ = _model.RetryAsync());
         _play.Add(_retry);
         var preferences = new VerticalStackLayout { Spacing = 4 };
@@ -219,14 +219,14 @@ public sealed partial class JackarooGamePage : ContentPage
                     && _boardNavigation.IsFocused(focused),
                 () => _selectedToken,
                 id => _model.LegalPlays.Any(play => play.Token == id),
-                () => GameCosmetics.Selected(this, AccessibilityText.Info))
+                () => GameCosmetics.Selected(this, Presentation.GameIds.Jackaroo))
         };
         AutomationProperties.SetIsInAccessibleTree(_board, false);
         _boardArea.Add(_board);
         for (var id = 0; id < snapshot.View.PlayerCount * 4; id++)
         {
             var tokenId = id;
-            var token = Control(AutomationIdentifiers.JackarooToken + id);
+            var token = Control("Jackaroo.Token" + id);
             token.Clicked += (_, _) => Select(tokenId);
             token.Focused += (_, _) => _board.Invalidate();
             token.Unfocused += (_, _) => _board.Invalidate();
@@ -264,12 +264,12 @@ public sealed partial class JackarooGamePage : ContentPage
             GameStyle.Panel);
         GameStyle.BindColor(_choice, Picker.TextColorProperty, GameStyle.Ink);
         _playButton = GameStyle.Button(  L.Jackaroo_Page_Play,
-            AutomationIdentifiers.JackarooPlay, () => _ = PlayAsync(), false, true);
+            "Jackaroo.Play", () => _ = PlayAsync(), false, true);
         _playButton.Padding = new Thickness(8, 10);
         playRow.Add(_choice);
         playRow.Add(_playButton, 1, 0);
         _clear = GameStyle.Button(  L.Jackaroo_Page_Clear,
-            AutomationIdentifiers.JackarooClear, ClearSelection);
+            "Jackaroo.Clear", ClearSelection);
         _actions = new VerticalStackLayout
         {
             Spacing = 4,
@@ -284,11 +284,11 @@ public sealed partial class JackarooGamePage : ContentPage
         };
         root.Add(_playScroll, 0, 2);
         _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds,
-            AutomationIdentifiers.JackarooSounds));
+            "Jackaroo.Sounds"));
         if (!_model.IsSpectator)
         {
             _sheet.AddGameItem(GameStyle.Button(
-                L.Navigation_Store, AutomationIdentifiers.JackarooStore,
+                L.Navigation_Store, "Jackaroo.Store",
                 OpenStore, true));
         }
         _sheet.AddGameItem(GameStyle.Label(
@@ -298,7 +298,7 @@ public sealed partial class JackarooGamePage : ContentPage
         _sheet.AddRules(L.Jackaroo_Page_RulesTitle, L.Jackaroo_Page_Rules +
             GameControlHelp.TurnGesture);
         _withdraw = GameStyle.Button(L.Table_Withdraw,
-            AutomationIdentifiers.JackarooWithdraw, async () =>
+            "Jackaroo.Withdraw", async () =>
             {
                 _sheet.Close(false);
                 await _model.LeaveAsync();
@@ -311,8 +311,8 @@ public sealed partial class JackarooGamePage : ContentPage
         _overlayHost.Add(root);
         Content = _overlayHost;
         _finish = new TableFinishExit(
-            this, () => _model.View?.Status is Jackaroo.StatusFinished
-                or Jackaroo.StatusCancelled,
+            this, () => _model.View?.Status is JackarooView.StatusFinished
+                or JackarooView.StatusCancelled,
             () => !_sheet.IsOpen && !_leaving && !_choosing
                 && !_choosingPlay && !PieceListOpen, () => _ = _model.LeaveAsync(),
             _top);
@@ -324,7 +324,7 @@ public sealed partial class JackarooGamePage : ContentPage
         GameInteractionSession.Attach(this, _model,
             () => _model.TurnAnnouncement,
             () => _model.IsCurrentSession
-                && _model.View?.Status == Jackaroo.StatusPlaying,
+                && _model.View?.Status == JackarooView.StatusPlaying,
             () => _model.SummaryDescription,
             () => !PieceListOpen);
     }
@@ -347,17 +347,17 @@ public sealed partial class JackarooGamePage : ContentPage
 
     private void RenderCore()
     {
-        using var scope = WindowsGameFocus.Enter(this);
-        _finish?.Evaluate();
+        using var scope = WindowsGameFocus.Capture(this);
+        _finish?.Check();
         var ready = _model.IsCurrentSession && _model.View != null;
         _play.IsVisible = ready;
         _actions.IsVisible = ready;
         _sheet.Social?.IsVisible = ready;
-        _withdraw.IsVisible = _model.View?.Status is Jackaroo.StatusPlaying
-            or Jackaroo.StatusReady;
+        _withdraw.IsVisible = _model.View?.Status is JackarooView.StatusPlaying
+            or JackarooView.StatusWaiting;
         _top.SetProblem(_model.ConnectionProblem);
         _status.Prompt = _model.Prompt;
-        _result.Update(ready ? _model.Result : null);
+        _result.Show(ready ? _model.Result : null);
         _retry.IsVisible = _model.ShowRetry;
         _retry.IsEnabled = !_model.IsBusy;
         _preparation.IsVisible = true;
@@ -380,14 +380,14 @@ public sealed partial class JackarooGamePage : ContentPage
                     ? L.Jackaroo_Seat_YourTeam(count)
                 : L.Jackaroo_Seat_OtherTeam(count);
             var state = player.Withdrawn ? L.Jackaroo_Seat_Withdrawn
-                : view.Status == Jackaroo.StatusReady
+                : view.Status == JackarooView.StatusWaiting
                     ? (player.Ready ? L.Jackaroo_Seat_Ready
                         : L.Jackaroo_Seat_Preparing)
                 : player.SeatIndex == view.CurrentPlayer
-                  && view.Status == Jackaroo.StatusPlaying ? L.Jackaroo_Seat_Turn : "";
+                  && view.Status == JackarooView.StatusPlaying ? L.Jackaroo_Seat_Turn : "";
             seat.Update(_model.SeatIdentity(player.SeatIndex), team, state,
                 player.SeatIndex == view.CurrentPlayer
-                && view.Status == Jackaroo.StatusPlaying, player.Withdrawn,
+                && view.Status == JackarooView.StatusPlaying, player.Withdrawn,
                 Presentation.Services.JackarooText.ColourName(
                     player.SeatIndex, view.PlayerCount));
         }
@@ -579,7 +579,7 @@ public sealed partial class JackarooGamePage : ContentPage
         }
         catch (Exception error)
         {
-            AppFaultLog.Write("Jackaroo choice closed", error);
+            AppFaultLog.Record("Jackaroo choice closed", error);
             return;
         }
         finally { _choosingPlay = false; }
@@ -593,7 +593,7 @@ public sealed partial class JackarooGamePage : ContentPage
         if (plays.Count == 0)
         {
             var blocked = _model.MoveBlocked();
-            _status.Announce(blocked, 4500);
+            _status.Show(blocked, 4500);
             Announce(blocked);
             return;
         }
@@ -627,7 +627,7 @@ public sealed partial class JackarooGamePage : ContentPage
         }
         catch (Exception error)
         {
-            AppFaultLog.Write("Jackaroo piece menu closed", error);
+            AppFaultLog.Record("Jackaroo piece menu closed", error);
             return;
         }
         finally { _choosingPlay = false; }
@@ -641,6 +641,22 @@ public sealed partial class JackarooGamePage : ContentPage
         _plays = [];
         UpdateSelection();
         _board.Invalidate();
+    }
+
+    private void UpdateSelection()
+    {
+        var card = _model.Hand.FirstOrDefault(item => item.Id == _model.SelectedCardId);
+        _plays = card is null ? [] : _model.LegalPlays
+            .Where(play => play.CardId == card.Id && (_selectedToken is null || play.Token == _selectedToken)).ToArray();
+        _choosing = true;
+        _choice.ItemsSource = _plays.Select(play => _model.DescribePlay(play, false)).ToArray();
+        _choice.SelectedIndex = _plays.Length == 1 ? 0 : -1;
+        _choosing = false;
+        var name = card is null ? "" : Presentation.Services.JackarooText.Card(card);
+        _selection.Text = card is null ? "" : _plays.Length == 0 ? L.Jackaroo_Page_Selection_None(name)
+            : _plays.All(play => play.Kind == JackarooPlayKind.Discard) ? L.Jackaroo_Page_Selection_Discard(name)
+            : L.Jackaroo_Page_Selection_Choose(name);
+        UpdatePlayButton();
     }
 
     private void UpdatePlayButton()
@@ -668,7 +684,7 @@ public sealed partial class JackarooGamePage : ContentPage
         _pieceBrowser ??= new GamePieceList(_overlayHost, _gameContent,
             () => _visible && !_windowStopped && _model.IsCurrentSession
                 && _model.View != null,
-            Items, () => FocusSelectedCard(), () => Height, AccessibilityText.Info,
+            Items, () => FocusSelectedCard(), () => Height, Presentation.GameIds.Jackaroo,
             new GamePieceListLabels(L.Jackaroo_List_Title,
                 L.Jackaroo_List_Close, L.Jackaroo_Menu_NextPiece,
                 L.Jackaroo_Menu_PreviousPiece, L.Jackaroo_Menu_ToHand));
@@ -738,7 +754,7 @@ public sealed partial class JackarooGamePage : ContentPage
             }
             catch (Exception error)
             {
-                AppFaultLog.Write("Jackaroo focus move failed", error);
+                AppFaultLog.Record("Jackaroo focus move failed", error);
                 if (_visible) Announce(L.Jackaroo_Focus_Failed);
             }
         });
@@ -803,7 +819,7 @@ public sealed partial class JackarooGamePage : ContentPage
         }
         catch (Exception error)
         {
-            AppFaultLog.Write("Jackaroo store failed to open", error);
+            AppFaultLog.Record("Jackaroo store failed to open", error);
         }
     }
 
@@ -824,7 +840,7 @@ public sealed partial class JackarooGamePage : ContentPage
     {
         if (!_visible || _windowStopped) return;
         _audio.Sounds.GiveSpeechPriority(text);
-        GameInteractionSession.Announce(text);
+        GameInteractionSession.Speak(text);
         SemanticScreenReader.Default.Announce(text);
     }
 
@@ -1016,7 +1032,7 @@ public sealed partial class JackarooGamePage : ContentPage
             _card = card;
             WidthRequest = 61;
             HeightRequest = 88;
-            Button = Control(AutomationIdentifiers.JackarooCard + card.Id);
+            Button = Control("Jackaroo.Card" + card.Id);
             Button.Clicked += (_, _) => select();
             _art = new GraphicsView
             {

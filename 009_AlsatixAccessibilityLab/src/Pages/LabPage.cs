@@ -2,6 +2,7 @@ namespace Alsatix.AccessibilityLab.Pages;
 
 using System;
 using Microsoft.Maui.Controls;
+using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
 using Alsatix.Localization;
 
@@ -29,7 +30,7 @@ public abstract class LabPage : ContentPage
     protected LabPage(string title, string description)
     {
         this.Title = title;
-        LiveLanguage.Attach(this);
+        LiveLanguage.BindFlowDirection(this);
         Shell.SetNavBarIsVisible(this, false);
 
         this.Body.Add(this.Heading(title));
@@ -73,7 +74,7 @@ public abstract class LabPage : ContentPage
     protected Label Heading(string text)
     {
         Label label = this.Text(text);
-        label.FontFamily = UiTypography.BoldFamily();
+        label.FontFamily = GameStyle.Fonts.Bold;
         SemanticProperties.SetHeadingLevel(label, SemanticHeadingLevel.Level1);
         return label;
     }

@@ -12,11 +12,11 @@ using Alsatix.Localization;
 /// </summary>
 public sealed class LeaderboardPage : GrowthPage
 {
-    private readonly Label _period = GrowthVisual.Label(Fmt.List, 14, GameStyle.OnFelt, false);
-    private readonly Label _own = GrowthVisual.Label(Fmt.List, 17, null, true);
+    private readonly Label _period = GameStyle.Label(Fmt.List, 14, GameStyle.OnFelt, false);
+    private readonly Label _own = GameStyle.Label(Fmt.List, 17, null, true);
     private readonly View _ownCard;
     private readonly GrowthList<GrowthLeaderboardEntry> _players;
-    private readonly View _empty = GrowthVisual.List(L.Leaderboard_Empty);
+    private readonly View _empty = GrowthVisual.EmptyState(L.Leaderboard_Empty);
 
     public LeaderboardPage()
         : base(L.Leaderboard_Title)
@@ -35,7 +35,7 @@ public sealed class LeaderboardPage : GrowthPage
         this.Body.Add(this._empty);
         this._period.AutomationId = UiAutomationIds.GrowthLeaderboardPeriod;
         this._own.AutomationId = UiAutomationIds.GrowthOwnRank;
-        ScreenReaderFocus.Focus(this._period, 600);
+        ScreenReaderFocus.FocusIntent(this._period, 600);
     }
 
     protected override void Render()
@@ -50,7 +50,7 @@ public sealed class LeaderboardPage : GrowthPage
         this._own.Text = board?.Viewer is { } viewer
             ? L.Leaderboard_OwnRank(viewer.Rank, viewer.WeeklyXp.ToString(Fmt.DecimalDefinition, UiText.Culture))
             : board is null ? Fmt.List : L.Leaderboard_NoOwnXp;
-        this._players.Replace(board?.Entries ?? []);
+        this._players.Sync(board?.Entries ?? []);
         this._empty.IsVisible = board is not null && board.Entries.Count == 0;
     }
 
@@ -100,7 +100,7 @@ public sealed class LeaderboardPage : GrowthPage
             this._rank.Text = c.Rank.ToString(UiText.Culture);
             this._name.Text = c.DisplayName;
             this._detail.Text = L.Leaderboard_Detail(c.Level, c.WeeklyXp.ToString(Fmt.DecimalDefinition, UiText.Culture));
-            this._avatar.Source = GrowthVisual.Avatar(c.AvatarId);
+            this._avatar.Source = GrowthVisual.AvatarArt(c.AvatarId);
             this._card.Describe(string.Join(L.Common_ListSeparator,
             [
                 L.Leaderboard_Rank(c.Rank),

@@ -28,14 +28,7 @@ public sealed class LobbyPage : ClubPage
     /// Every Include flag is set false; this page reads only Wallet and Profile from the view
     /// model.
     /// </summary>
-    private readonly GrowthViewModel _growth = new()
-    {
-        IncludeCatalog = false,
-        IncludeInventory = false,
-        IncludeLedger = false,
-        IncludeHistory = false,
-        IncludeEvents = false
-    };
+    private readonly GrowthViewModel _growth = GrowthServices.CreateViewModel();
 
     /// <summary>
     /// Each card shows one balance and opens its own destination; Apply refreshes both from the
@@ -73,25 +66,27 @@ public sealed class LobbyPage : ClubPage
     /// </summary>
     private static System.ValueTuple<string, Func<string>, Func<Page>>[] Games => new System.ValueTuple<string, Func<string>, Func<Page>>[]
     {
-        (GameNames.Ludo, () => L.Games_Ludo, () => new RaceGameEntryPage(RaceGameKind.Ludo)),
-        (GameNames.Domino, () => L.Games_Domino, () => new GameEntryPage()),
-        (GameNames.Investigation, () => L.Games_Investigation, () => new InvestigationEntryPage()),
-        (GameNames.Chess, () => L.Games_Chess, () => new GameEntryPage(chess: true)),
-        (GameNames.Snakes, () => L.Games_Snakes, () => new RaceGameEntryPage(RaceGameKind.Snakes)),
-        (GameNames.Jackaroo, () => L.Games_Jackaroo, () => new JackarooEntryPage()),
-        (GameNames.Backgammon, () => L.Games_Backgammon, () => new BackgammonEntryPage()),
-        (GameNames.NinetyNine, () => L.Games_NinetyNine, () => new NinetyNineEntryPage()),
-        (GameNames.Splendor, () => L.Games_Splendor, () => new SplendorEntryPage()),
-        (GameNames.Farkle, () => L.Games_Farkle, () => new FarkleEntryPage()),
-        (GameNames.MilleBornes, () => L.Games_MilleBornes, () => new MilleBornesEntryPage()),
-        (GameNames.Scopa, () => L.Games_Scopa, () => new ScopaEntryPage()),
-        (GameNames.Estimation, () => L.Games_Estimation, () => new EstimationEntryPage()),
+        (Presentation.GameIds.Ludo, () => L.Games_Ludo, () => new RaceGameEntryPage(RaceGameKind.Ludo)),
+        (Presentation.GameIds.Domino39, () => L.Games_Domino, () => new GameEntryPage()),
+        (Presentation.GameIds.Investigation, () => L.Games_Investigation, () => new InvestigationEntryPage()),
+        (Presentation.GameIds.Chess, () => L.Games_Chess, () => new GameEntryPage(chess: true)),
+        (Presentation.GameIds.Snakes, () => L.Games_Snakes, () => new RaceGameEntryPage(RaceGameKind.Snakes)),
+        (Presentation.GameIds.Jackaroo, () => L.Games_Jackaroo, () => new JackarooEntryPage()),
+        (Presentation.GameIds.Backgammon, () => L.Games_Backgammon, () => new BackgammonEntryPage()),
+        (Presentation.GameIds.NinetyNine, () => L.Games_NinetyNine, () => new NinetyNineEntryPage()),
+        (Presentation.GameIds.Splendor, () => L.Games_Splendor, () => new SplendorEntryPage()),
+        (Presentation.GameIds.Farkle, () => L.Games_Farkle, () => new FarkleEntryPage()),
+        (Presentation.GameIds.MilleBornes, () => L.Games_MilleBornes, () => new MilleBornesEntryPage()),
+        (Presentation.GameIds.Scopa, () => L.Games_Scopa, () => new ScopaEntryPage()),
+        (Presentation.GameIds.Estimation, () => L.Games_Estimation, () => new EstimationEntryPage()),
     };
 
-    public LobbyPage() : base(L.Brand_Name)
+    public LobbyPage() : base(L.App_Title)
     {
         // The metric is disposed when the constructor returns, so it times the whole layout build.
-        using var metric = Alsatix.Client.UiOperationTracker.Current.Begin(Alsatix.Client.UiPerformanceMetrics.HomeRender);
+        using var metric = Alsatix.Client.UiOperationTracker.Current.Begin(UiPerformanceMetrics.HomeRender);
+        _growth.IncludeCatalog = _growth.IncludeInventory = _growth.IncludeLedger = _growth.IncludeHistory =
+            _growth.IncludeEvents = false;
         Shell.SetNavBarIsVisible(this, false);
         GameStyle.BindLobbyBackground(this, true);
         Grid canvas;
@@ -152,7 +147,7 @@ public sealed class LobbyPage : ClubPage
         {
             Text = "1",
             FontSize = 10,
-            FontFamily = GameStyle.NumberFont,
+            FontFamily = GameStyle.Fonts.Bold,
             TextColor = Color.FromArgb("#F4E0AA"),
             BackgroundColor = Color.FromArgb("#09090E"),
             Padding = new Thickness(3, 0),
@@ -168,7 +163,7 @@ public sealed class LobbyPage : ClubPage
         // it; otherwise the card opens the store page.
         _gems = WebsiteTopUp.Available
             ? new CurrencyBalanceView(true, "#5BC8F0",
-                L.TopUp_Website, async () => await WebsiteTopUp.OpenAsync())
+                L.TopUp_Website, async () => await WebsiteTopUp.Open())
             : new CurrencyBalanceView(true, "#5BC8F0",
                 L.Home_OpenStore, () => Open(new StorePage()));
         account.Add(profile, 0);
@@ -181,7 +176,7 @@ public sealed class LobbyPage : ClubPage
             Margin = new Thickness(10, 0),
             VerticalOptions = LayoutOptions.Center
         };
-        var title = GameStyle.Label(L.Brand_Name, 27, bold: true);
+        var title = GameStyle.Label(L.App_Title, 27, bold: true);
         title.CharacterSpacing = -1;
         var brandTagline = GameStyle.Label(L.Home_Tagline, 14, GameStyle.Muted);
         brandTagline.VerticalOptions = LayoutOptions.Center;
@@ -203,10 +198,10 @@ public sealed class LobbyPage : ClubPage
             ],
             ColumnSpacing = 6
         };
-        _rewards = GameStyle.Button(L.Home_Rewards, "#3D2A08", () => Open(new RewardsPage()),
-            primary: true);
-        var leaderboard = GameStyle.Button(L.Home_Ranking, GameStyle.Panel, () => Open(new LeaderboardPage()),
-            primary: true);
+        _rewards = GameStyle.Button(L.Home_Rewards, "home.rewards", () => Open(new RewardsPage()),
+            highlighted: true);
+        var leaderboard = GameStyle.Button(L.Home_Ranking, "home.ranking", () => Open(new LeaderboardPage()),
+            highlighted: true);
         // Both buttons get the same size, a 44-unit minimum height and light/dark theme colors,
         // set after construction so they take effect on top of whatever GameStyle.Button applied.
         foreach (var button in new[] { _rewards, leaderboard })
@@ -227,7 +222,7 @@ public sealed class LobbyPage : ClubPage
             {
                 TextColor = Color.FromArgb("#3D2A08"),
                 FontSize = 10,
-                FontFamily = GameStyle.NumberFont
+                FontFamily = GameStyle.Fonts.Bold
             },
             BackgroundColor = Color.FromArgb("#F0C850"),
             StrokeThickness = 0,
@@ -323,7 +318,7 @@ public sealed class LobbyPage : ClubPage
         // SizeChanged does the work.
         ResponsiveGames(null, EventArgs.Empty);
 
-        var spectate = GameStyle.Button(L.Home_Spectating, Light,
+        var spectate = GameStyle.Button(L.Home_Spectating, "home.spectating",
             () => Open(new SpectatingPage()), true, false, false);
         spectate.Margin = new Thickness(0, 6);
         _official = new OfficialInboxShortcut(() => Open(new OfficialInboxPage()));
@@ -334,14 +329,14 @@ public sealed class LobbyPage : ClubPage
             InvitationSession session = InvitationSession.Current;
             if (session is not null && session.Supported)
             {
-                await session.OpenWelcomeAsync();
+                await session.OpenAsync();
             }
             else
             {
                 Open(new FriendsPage(true));
             }
         }
-        var invitations = GameStyle.Button(L.Home_Invitations, "#799CB3", OpenFriends,
+        var invitations = GameStyle.Button(L.Home_Invitations, "home.invitations", OpenFriends,
             true, false, false);
         var links = new VerticalStackLayout { Spacing = 4 };
         links.Add(invitations);
@@ -387,15 +382,15 @@ public sealed class LobbyPage : ClubPage
     /// </summary>
     private void Apply()
     {
-        using var metric = Alsatix.Client.UiOperationTracker.Current.Begin(Alsatix.Client.UiPerformanceMetrics.HomeRefresh);
+        using var metric = Alsatix.Client.UiOperationTracker.Current.Begin(UiPerformanceMetrics.HomeRefresh);
         _gold.Update(_growth.Wallet?.Gold);
         _gems.Update(_growth.Wallet?.Diamonds);
         var active = _growth.Profile;
         // Keep every game's Website-recharge targeting in step with the signed-in account.
-        WebsiteTopUp.Account(active);
+        WebsiteTopUp.Observe(active);
         // Refreshing MAUI ImageSource objects causes the profile glyph to flash even when the
         // payload is identical. Replace the image only when its semantic source changes.
-        var avatar = GrowthVisual.AvatarSource(active?.AvatarId);
+        var avatar = GrowthVisual.AvatarArt(active?.AvatarId);
         if (_shownAvatar != avatar)
         {
             _shownAvatar = avatar;
@@ -512,12 +507,12 @@ public sealed class LobbyPage : ClubPage
     private void RenderRewardBadge()
     {
         var count = AppBadges.Current.Rewards;
-        _rewardsCount.Text = AppBadges.FormatBadges(count);
+        _rewardsCount.Text = AppBadges.SidebarText(count);
         _rewardsBadge.IsVisible = count > 0;
         if (count > 0)
         {
             SemanticProperties.SetDescription(
-                _rewards, L.Home_Rewards + L.Common_ListSeparator + L.Navigation_BadgeNew(AppBadges.FormatBadges(count)));
+                _rewards, L.Home_Rewards + L.Common_ListSeparator + L.Navigation_BadgeNew(AppBadges.SidebarText(count)));
         }
         else
         {

@@ -154,11 +154,11 @@ public sealed class MatchmakingLabPage : LabPage
         _twoPlayers.IsEnabled = _fourPlayers.IsEnabled = _allowBots.IsEnabled = _presenter.CanBeginRequest;
         _cancel.IsEnabled = _presenter.CanCancel;
         _deliver.IsEnabled = _presenter.IsConnected && _scenario.Current is not null;
-        _addHuman.IsEnabled = _scenario.Current?.Status == QueueTicketStatus.Offered;
+        _addHuman.IsEnabled = _scenario.Current?.Status == QueueTicketStatus.Waiting;
         _connection.Text = _presenter.IsConnected ? L.MatchmakingLab_Disconnect : L.MatchmakingLab_Reconnect;
 
         QueueTicketSnapshot? confirmed = _presenter.Snapshot;
-        bool ready = confirmed is { Status: QueueTicketStatus.Filled };
+        bool ready = confirmed is { Status: QueueTicketStatus.Matched };
         int requestedCount = _presenter.Request?.Preferences.PlayerCount ?? (_fourPlayers.IsChecked ? 4 : 2);
         for (int index = 0; index < _seats.Length; index++)
         {
@@ -205,6 +205,30 @@ public sealed class MatchmakingLabPage : LabPage
             L.MatchmakingLab_Cancelled,
         _ => L.MatchmakingLab_NoLocalMatch,
     };
+
+    private const string MatchmakingCountGroup = "MatchmakingLab.Count";
+    private const string TwoPlayersId = "MatchmakingLab.Two";
+    private const string FourPlayersId = "MatchmakingLab.Four";
+    private const string AllowBotsId = "MatchmakingLab.AllowBots";
+    private const string StartId = "MatchmakingLab.Start";
+    private const string FriendsId = "MatchmakingLab.Friends";
+    private const string StatusId = "MatchmakingLab.Status";
+    private const string WaitId = "MatchmakingLab.Wait";
+    private const string ReadWaitId = "MatchmakingLab.ReadWait";
+    private const string CancelId = "MatchmakingLab.Cancel";
+    private const string SeatIdPrefix = "MatchmakingLab.Seat";
+    private const string ReadinessId = "MatchmakingLab.Readiness";
+    private const string ReadyId = "MatchmakingLab.Ready";
+    private const string OtherReadyId = "MatchmakingLab.OtherReady";
+    private const string CancelMatchId = "MatchmakingLab.CancelMatch";
+    private const string ScenarioId = "MatchmakingLab.Scenario";
+    private const string DeliverId = "MatchmakingLab.Deliver";
+    private const string AddHumanId = "MatchmakingLab.AddHuman";
+    private const string AdvanceId = "MatchmakingLab.Advance";
+    private const string OldReplyId = "MatchmakingLab.OldReply";
+    private const string ConnectionId = "MatchmakingLab.Connection";
+    private const string ResetId = "MatchmakingLab.Reset";
+    private const string ScenarioTimeFormat = "HH:mm:ss";
 
     /// <inheritdoc/>
     protected override void ApplyTextSize()

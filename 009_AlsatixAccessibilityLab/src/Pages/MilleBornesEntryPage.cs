@@ -1,4 +1,4 @@
-using Alsatix.AccessibilityLab.Constants;
+using Alsatix.Presentation;
 using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
@@ -21,11 +21,11 @@ public sealed class MilleBornesEntryPage : ClubPage
     public MilleBornesEntryPage()
         : base(L.Games_MilleBornes)
     {
-        GameStyle.BindGameBackground(this, GameIdentifiers.MilleBornes);
+        GameStyle.BindGameBackground(this, GameIds.MilleBornes);
 
         Image screenshot = new()
         {
-            Source = GameAssets.MilleBornes.Screenshot,
+            Source = GameStyle.GameArt(GameIds.MilleBornes),
             HeightRequest = 150,
             Aspect = Aspect.AspectFit,
         };
@@ -64,11 +64,11 @@ public sealed class MilleBornesEntryPage : ClubPage
                 count.SelectedIndex = 2;
             }
         };
-        MatchStartOptions start = new(GameIdentifiers.MilleBornes, false);
+        MatchStartOptions start = new(GameIds.MilleBornes, false);
         controls.Add(start);
         _online = MatchStartOptions.StartButton(L.Mille_Entry_Online, () =>
         {
-            Open(OnlineGameNavigation.ForMatch(
+            Open(OnlineGameNavigation.CreatePage(
                 mode.SelectedIndex == 1 ? "Team" : "Individual",
                 count.SelectedIndex + 2,
                 true,
@@ -114,7 +114,7 @@ public sealed class MilleBornesEntryPage : ClubPage
             {
                 return;
             }
-            bool supported = catalog.Games.Any(game => game.GameId == GameIdentifiers.MilleBornes
+            bool supported = catalog.Games.Any(game => game.GameId == GameIds.MilleBornes
                 && OnlineMilleBornesRules.Supports(game.RulesVersion)
                 && game.Online);
             _online.IsEnabled = _friends.IsEnabled = supported;

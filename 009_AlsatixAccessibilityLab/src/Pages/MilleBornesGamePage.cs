@@ -4,6 +4,7 @@ using Microsoft.Maui.Controls;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using Alsatix.AccessibilityLab.Services;
@@ -23,7 +24,7 @@ public sealed class MilleBornesGamePage : ContentPage {
     private readonly TableTopBar _top;
     private readonly TableOptionsSheet _sheet;
     private readonly TableFinishExit _finish;
-    private readonly Label _info = GameStyle.Label(L.AccessibilityLab_Game_Empty, 15, GameStyle.Muted, false);
+    private readonly Label _info = GameStyle.Label("", 15, GameStyle.Muted, false);
     private readonly Button? _withdraw;
     private readonly Grid _hand = new() { ColumnSpacing = 8, RowSpacing = 8, FlowDirection = FlowDirection.LeftToRight };
     private readonly VerticalStackLayout _play = new() { Spacing = 12, Padding = 14 };
@@ -52,11 +53,11 @@ public sealed class MilleBornesGamePage : ContentPage {
     private bool _navigationReady;
 
     public MilleBornesGamePage(PlatformSession online) {
-        using var startup = UiOperationTracker.Current.Begin(AccessibilityLabOperationKind.Startup);
-        _audio = new TableSoundPlayer(MilleBornesSoundPlan.Bank, restorePersistedEnabled: true);
+        using var startup = UiOperationTracker.Current.Begin("MilleBornes.Startup");
+        _audio = new TableSoundPlayer(MilleBornesSoundPlan.Bank);
         _street = new TableAmbience(StreetKey, 0.6, () => _audio.Sounds.Enabled && Preferences.Default.Get("SoundsEnabled", true));
         Title = L.Games_MilleBornes;
-        LiveLanguage.Apply(this);
+        LiveLanguage.BindFlowDirection(this);
         Shell.SetTabBarIsVisible(this, false);
         Shell.SetNavBarIsVisible(this, false);
         GameStyle.BindTableBackground(this);
@@ -70,7 +71,7 @@ public sealed class MilleBornesGamePage : ContentPage {
         _model.SpeechPending = () => GameInteractionSession.SpeechPending;
         _model.AlertRequested += text => {
             GameActionTrace.Mark("MilleBornes.Alert", ("Visible", _visible), ("WindowStopped", _windowStopped));
-            if (_visible) _status.Flash(text, 4500);
+            if (_visible) _status.Show(text, 4500);
         };
         _result = new TableResultCard(L.Navigation_Options, () => _ = _model.LeaveAsync());
         _model.SoundRequested += steps => { if (_visible && !_windowStopped && _model.IsCurrentSession) _audio.Play(steps); };
@@ -85,9 +86,9 @@ public sealed class MilleBornesGamePage : ContentPage {
         _handNavigation = new GameNavigationGroup(_model.ClearSelection) {
             HasSelection = () => _model.SelectedCardId is not null
         };
-        WindowsKeyboardRegions.Apply(_hand, L.AccessibilityLab_Board_Window_Description);
-        _discard = GameStyle.Button(L.Mille_Action_Discard, ending: true,
-            onClicked: () => {
+        WindowsKeyboardRegions.RegisterCommands(_hand, L.AccessibilityLab_Board_Window_Description);
+        _discard = GameStyle.Button(L.Mille_Action_Discard, "Mille.Discard",
+            () => {
                 if (_discarding) {
                     _discarding = false;
                     Render();
@@ -100,9 +101,9 @@ public sealed class MilleBornesGamePage : ContentPage {
                 _discarding = true;
                 Announce(L.Mille_Action_ChooseDiscard);
                 Render();
-            });
+            }, true);
         _status = new TableStatusLine(44);
-        _retry = GameStyle.Button(L.Common_Retry, ending: true, onClicked: () => _ = _model.RetryAsync());
+        _retry = GameStyle.Button(L.Common_Retry, "Mille.Retry", () => _ = _model.RetryAsync(), true);
 
         var content = new Grid { RowDefinitions =
         { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) } };
@@ -136,7 +137,7 @@ public sealed class MilleBornesGamePage : ContentPage {
         _play.Add(_status);
         _play.Add(_retry);
         VerticalStackLayout sounds = new() { Spacing = 4 };
-        var growth = new TableGrowthPanel(this, online, advanced: true, more: sounds);
+        var growth = new TableGrowthPanel(this, online, null, true, sounds);
         _play.Add(growth);
 
         _turn.Add(_discard);
@@ -150,36 +151,36 @@ public sealed class MilleBornesGamePage : ContentPage {
         _playScroll = new ScrollView { Content = _play };
         content.Add(_playScroll, 0, 2);
 
-        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, L.Common_CardSounds, onChanged: _street.Refresh));
+        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, "Mille.Sounds", L.Common_CardSounds, _street.Refresh));
         _sheet.AddGameItem(new TableAmbienceToggle(_street, "SoundsEnabled",
             L.Table_StreetDescription, L.Mille_StreetSound));
         if (!_model.IsSpectator)
-            _sheet.AddGameItem(GameStyle.Button(L.Navigation_Store, ending: true, onClicked: async () => {
+            _sheet.AddGameItem(GameStyle.Button(L.Navigation_Store, "Mille.Store", async () => {
                 _sheet.Close();
                 try { await Navigation.PushAsync(new StorePage()); }
-                catch (Exception error) { AppFaultLog.Handle("Unable to open the accessibility game store.", error); }
-            }));
+                catch (Exception error) { AppFaultLog.Record("Unable to open the accessibility game store.", error); }
+            }, true));
         _sheet.AddGameItem(_info);
         _sheet.AddEndItem(sounds);
         _sheet.AddRules(L.Mille_RulesTitle, L.Mille_Rules_Text);
         if (!_model.IsSpectator) {
-            _withdraw = GameStyle.Button(L.Table_Withdraw, ending: true, onClicked: async () => {
+            _withdraw = GameStyle.Button(L.Table_Withdraw, "Mille.Withdraw", async () => {
                 _sheet.Close();
                 await _model.LeaveAsync();
-            });
+            }, true);
             _sheet.AddEndItem(_withdraw);
         }
 
         content.Add(_result, 0, 2);
         content.Add(_sheet, 0, 4);
         Content = content;
-        _finish = new TableFinishExit(this, () => _model.View?.Status is MilleStatus.Ended or MilleStatus.Abandoned,
+        _finish = new TableFinishExit(this, () => _model.View?.Status is MilleBornesMatch.StatusCompleted or MilleBornesMatch.StatusCancelled,
                 () => _sheet.IsOpen || _leaving || _choosingPlay,
                 () => _model.LeaveAsync(),
                 _top);
         Render();
         GameInteractionSession.Attach(this, _model, () => _model.Status,
-            () => _model.IsCurrentSession && _model.View?.Status == MilleStatus.Active,
+            () => _model.IsCurrentSession && _model.View?.Status == MilleBornesMatch.StatusActive,
             () => _model.SummaryDescription);
     }
 
@@ -196,9 +197,9 @@ public sealed class MilleBornesGamePage : ContentPage {
     }
 
     private void Render() {
-        using var operation = UiOperationTracker.Current.Begin(AccessibilityLabOperationKind.Render);
-        using var focus = WindowsGameFocus.Preserve(this);
-        _finish?.Refresh();
+        using var operation = UiOperationTracker.Current.Begin("MilleBornes.Render");
+        using var focus = WindowsGameFocus.Capture(this);
+        _finish?.Check();
         var view = _model.View;
         _top.SetProblem(_model.ConnectionProblem);
         _status.Prompt = _model.Prompt;
@@ -209,19 +210,19 @@ public sealed class MilleBornesGamePage : ContentPage {
         _retry.IsEnabled = !_model.IsBusy;
         if (_sheet.Social is { } social) social.IsVisible = _model.IsCurrentSession;
         if (_withdraw is not null)
-            _withdraw.IsVisible = view?.Status is MilleStatus.Active or MilleStatus.Waiting &&
+            _withdraw.IsVisible = view?.Status is MilleBornesMatch.StatusActive or MilleBornesMatch.StatusWaiting &&
                 !view.Players.Any(player => player.ParticipantId == view.ViewerId && player.Withdrawn);
         _hand.IsVisible = view is not null && !_model.IsSpectator;
         if (view is null) {
             _discard.IsVisible = false;
-            _info.Text = L.AccessibilityLab_Game_Empty;
+            _info.Text = "";
             foreach (var chip in _seats.Seats.Values) chip.IsVisible = false;
             ClearHand();
             _road.Update(Array.Empty<MilleBornesRoadPlayer>(), -1, 1000, null, null);
             return;
         }
         _turn.IsVisible = !_model.IsSpectator;
-        _discard.IsVisible = !_model.IsSpectator && view.Status == MilleStatus.Active;
+        _discard.IsVisible = !_model.IsSpectator && view.Status == MilleBornesMatch.StatusActive;
         _discard.Text = _discarding ? L.Mille_Action_CancelDiscard : L.Mille_Action_Discard;
         _discard.Opacity = _model.CanPlay ? 1 : 0.55;
         _info.Text = L.Mille_DeckCount(view.DeckCount);
@@ -229,7 +230,7 @@ public sealed class MilleBornesGamePage : ContentPage {
                 player.SeatIndex, player.DisplayName ?? _model.PlayerName(player.SeatIndex), player.Distance,
                 player.Hazard?.ToString(), player.SpeedLimited,
                 (player.Safeties ?? Array.Empty<MilleBornesCardKind>()).Select(kind => kind.ToString()).ToArray(),
-                player.SeatIndex == MilleBornesRoadProjection.Seat(view, view.CurrentPlayer) && view.Status == MilleStatus.Active,
+                player.SeatIndex == MilleBornesRoadProjection.Seat(view, view.CurrentPlayer) && view.Status == MilleBornesMatch.StatusActive,
                 player.Withdrawn)).ToArray(),
             MilleBornesRoadProjection.Seat(view, _model.ViewerSeat), view.TargetDistance,
             view.Reaction is { } reaction ? MilleBornesRoadProjection.Seat(view, reaction.TargetPlayer) : null,
@@ -238,8 +239,8 @@ public sealed class MilleBornesGamePage : ContentPage {
             if (_seats.Seats.TryGetValue(player.SeatIndex, out var seat)) {
                 seat.IsVisible = true;
                 seat.Update(_model.SeatIdentity(player.SeatIndex), L.Mille_Distance(player.Distance),
-                    player.SeatIndex == view.CurrentPlayer && view.Status == MilleStatus.Active, player.Withdrawn,
-                    player.Withdrawn ? L.Mille_State_Withdrawn : L.AccessibilityLab_Game_Empty,
+                    player.SeatIndex == view.CurrentPlayer && view.Status == MilleBornesMatch.StatusActive, player.Withdrawn,
+                    player.Withdrawn ? L.Mille_State_Withdrawn : "",
                     MilleBornesText.PlayerState(player, false));
             }
 
@@ -367,7 +368,7 @@ public sealed class MilleBornesGamePage : ContentPage {
         value = TableSpeech.SpeechText(_model, value);
         if (_visible && !_windowStopped) {
             _audio.Sounds.GiveSpeechPriority(value);
-            GameInteractionSession.RecordSpeech(value);
+            GameInteractionSession.Speak(value);
             ScreenReaderAnnouncementDiagnostics.Announce(value, "MilleBornesAnnounce");
         }
     }

@@ -37,32 +37,32 @@ internal sealed class MissionRow : ContentView
         _go.FontSize = 13; _go.Padding = new Thickness(12, 6); _go.MinimumHeightRequest = 48;
         _progress.Add(_go, 2, 0);
         _claim = GameStyle.Button(L.Rewards_Claim, "MissionClaim-" + safe, async () => await claim(_id), false, true);
-        CardButton.A(_detail); CardButton.A(_count); CardButton.A(_done);
-        _card = GrowthVisual.A(new VerticalStackLayout { Spacing = 8, Children = { head, _detail, _progress,
+        CardButton.Prepare(_detail); CardButton.Prepare(_count); CardButton.Prepare(_done);
+        _card = GrowthVisual.Card(new VerticalStackLayout { Spacing = 8, Children = { head, _detail, _progress,
             _claim } }, 14);
         Content = _card;
     }
-    public void A(GrowthEventView e, bool eligible, GrowthCatalog catalog)
+    public void Show(GrowthEventView e, bool eligible, GrowthCatalog catalog)
     {
         e = GrowthRewardText.Localize(e);
         _id = e.Id; _destination = e.Destination; _title.Text = e.Title;
-        if (!Equals(_lastReward, e.Reward)) { _lastReward = e.Reward; var art = GrowthVisual.a(e.Reward, catalog); CardButton.A(art); _reward.Content = art; }
-        var claimed = e.Claimed && !(RewardSections.IsActivity(e) && e.Progress < e.Target), unlocked = e.Eligible && !claimed,
+        if (!Equals(_lastReward, e.Reward)) { _lastReward = e.Reward; var art = GrowthVisual.RewardChips(e.Reward, catalog); CardButton.Prepare(art); _reward.Content = art; }
+        bool claimed = e.Claimed && !(RewardSections.IsActivity(e) && e.Progress < e.Target), unlocked = e.Eligible && !claimed,
             next = !unlocked && !claimed && e.Target > 0 && e.Progress >= e.Target;
         var hint = claimed ? string.Empty : next ? L.Rewards_PreviousStage : RewardSections.Hint(e);
         _detail.Text = hint; _detail.IsVisible = hint.Length > 0;
         _progress.IsVisible = !claimed;
-        _count.Text = L.Rewards_Progress(GrowthVisual.A(e.Progress), GrowthVisual.A(e.Target)); _track.Progress = e.Target > 0 ? (double)e.Progress / e.Target : 0;
+        _count.Text = L.Rewards_Progress(GrowthVisual.FormatWhole(e.Progress), GrowthVisual.FormatWhole(e.Target)); _track.Progress = e.Target > 0 ? (double)e.Progress / e.Target : 0;
         _reward.IsVisible = !claimed; _done.IsVisible = claimed;
         _claim.IsVisible = unlocked; _claim.IsEnabled = eligible && unlocked;
-        _claim.Text = RewardSections.IsActivity(e) ? L.Rewards_ClaimBundle(GrowthVisual.A(e.Reward, catalog)) : L.Rewards_Claim;
+        _claim.Text = RewardSections.IsActivity(e) ? L.Rewards_ClaimBundle(GrowthVisual.Speech(e.Reward, catalog)) : L.Rewards_Claim;
         _go.IsVisible = _destination is not null && !unlocked && !claimed && !next; _go.IsEnabled = eligible;
-        _go.Text = _destination == Routes.GroupLounges ? L.Rewards_Lounges : L.Rewards_Play;
+        _go.Text = _destination == LabSection.Lounges ? L.Rewards_Lounges : L.Rewards_Play;
         _card.Stroke = new SolidColorBrush(unlocked ? GameStyle.Gold : Colors.Transparent);
         if (unlocked) _card.StrokeThickness = 2;
         else { _card.StrokeThickness = 1; GameStyle.BindBrush(_card, Border.StrokeProperty, GameStyle.Line); }
         _card.Opacity = claimed ? 0.78 : 1;
-        var reward = GrowthVisual.A(e.Reward, catalog);
+        var reward = GrowthVisual.Speech(e.Reward, catalog);
         var state = hint.Length > 0 ? e.Title + L.Common_ListSeparator + hint.TrimEnd('.') : e.Title;
         var speech = L.Rewards_MissionSpeech(state, claimed ? L.Rewards_Collected : unlocked ? L.Rewards_Ready : _count.Text!, reward);
         SemanticProperties.SetDescription(_title, speech);

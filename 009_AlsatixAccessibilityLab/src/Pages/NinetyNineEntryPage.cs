@@ -4,6 +4,7 @@ using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.NinetyNine;
+using GameIds = Alsatix.Presentation.GameIds;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -17,10 +18,10 @@ public sealed class NinetyNineEntryPage : ClubPage
 	private readonly Button _resume;
 	private CancellationTokenSource? _visit;
 
-	public NinetyNineEntryPage() : base(R.NinetyNineTitle)
+	public NinetyNineEntryPage() : base(L.Games_NinetyNine)
 	{
-		GameStyle.BindGameBackground(this, R.GameId);
-		Image hero = new() { Source = R.Banner, HeightRequest = 150, Aspect = Aspect.AspectFit };
+		GameStyle.BindGameBackground(this, GameIds.NinetyNine);
+		Image hero = new() { Source = GameStyle.GameArt(GameIds.NinetyNine), HeightRequest = 150, Aspect = Aspect.AspectFit };
 		AutomationProperties.SetIsInAccessibleTree(hero, false);
 		Body.Add(hero);
 		Label title = GameStyle.Title(L.NinetyNineEntry_Heading, 30); title.TextColor = GameStyle.GameTitle; Body.Add(title);
@@ -28,20 +29,20 @@ public sealed class NinetyNineEntryPage : ClubPage
 		Picker count = new() { Title = L.NinetyNineEntry_Players, ItemsSource = new[] { L.NinetyNineEntry_Two, L.NinetyNineEntry_Three, L.NinetyNineEntry_Four }, SelectedIndex = 0, MinimumHeightRequest = 50 };
 		SemanticProperties.SetDescription(count, L.NinetyNineEntry_PlayersSpeech);
 		settings.Add(count); settings.Add(GameStyle.Label(L.NinetyNineEntry_Intro, 17));
-		MatchStartOptions start = new(R.GameId);
+		MatchStartOptions start = new(GameIds.NinetyNine);
 		settings.Add(start);
-		_online = MatchStartOptions.StartButton(R.Online, () => Open(OnlineGameNavigation.Create(R.GameId, count.SelectedIndex + 2, true, true, start.TimeControl)));
-		_friends = GameStyle.Button(L.NinetyNineEntry_Friends, R.Friends, () => Open(new PrivateTablePage(desiredSeats: count.SelectedIndex + 2, gameId: R.GameId, registerNewGame: false))); _online.IsEnabled = _friends.IsEnabled = false;
+		_online = MatchStartOptions.StartButton("NinetyNine.Online", () => Open(OnlineGameNavigation.Create(OnlineNinetyNineRules.Current, count.SelectedIndex + 2, true, true, start.TimeControl)));
+		_friends = GameStyle.Button(L.NinetyNineEntry_Friends, "NinetyNine.Friends", () => Open(new PrivateTablePage(playerCount: count.SelectedIndex + 2, rulesVersion: OnlineNinetyNineRules.Current, managementFocus: false))); _online.IsEnabled = _friends.IsEnabled = false;
 		settings.Add(_online); settings.Add(new TableStartNotice()); settings.Add(_friends); settings.Add(_availability);
-		_resume = GameStyle.Button(L.NinetyNineEntry_Resume, R.Resume, () => Resume()); settings.Add(_resume);
-		settings.Add(GameStyle.Button(L.NinetyNineEntry_NewPractice, R.NewPractice, async () =>
+		_resume = GameStyle.Button(L.NinetyNineEntry_Resume, "NinetyNine.Resume", () => Resume()); settings.Add(_resume);
+		settings.Add(GameStyle.Button(L.NinetyNineEntry_NewPractice, "NinetyNine.NewPractice", async () =>
 		{
 			if (Preferences.Default.ContainsKey(SaveKey) && !await DisplayAlertAsync(L.NinetyNineEntry_NewTitle, L.NinetyNineEntry_Replace, L.NinetyNineEntry_Yes, L.NinetyNineEntry_No)) return;
 			NinetyNineSavedState state = new NinetyNineGame(count.SelectedIndex + 2).Save();
 			Preferences.Default.Set(SaveKey, JsonSerializer.Serialize(state));
 			Open(new NinetyNineGamePage(state));
 		}));
-		settings.Add(GameStyle.Button(L.NinetyNineEntry_Rules, R.Rules, () => Open(new NinetyNineRulesPage())));
+		settings.Add(GameStyle.Button(L.NinetyNineEntry_Rules, "NinetyNine.Rules", () => Open(new NinetyNineRulesPage())));
 		Body.Add(GameStyle.Surface(settings));
 	}
 
@@ -66,7 +67,7 @@ public sealed class NinetyNineEntryPage : ClubPage
 		{
 			GameCatalog catalog = await GameCatalogService.RefreshAsync(server, visit.Token);
 			if (visit.IsCancellationRequested || server != OnlineServices.Current.Server) return;
-			bool supported = catalog.Games.Any(c => c.GameId == R.GameId && OnlineNinetyNineRules.Supports(c.RulesVersion) && c.Online);
+			bool supported = catalog.Games.Any(c => c.GameId == GameIds.NinetyNine && OnlineNinetyNineRules.Supports(c.RulesVersion) && c.Online);
 			_online.IsEnabled = _friends.IsEnabled = supported; _availability.Text = supported ? L.NinetyNineEntry_Online : L.NinetyNineEntry_Unsupported;
 		}
 		catch (Exception) { if (!visit.IsCancellationRequested) _availability.Text = L.NinetyNineEntry_CheckFailed; }

@@ -12,6 +12,7 @@ using Alsatix.Localization;
 using Alsatix.NinetyNine;
 using Alsatix.Presentation.ViewModels;
 using Alsatix.Presentation.Services;
+using AuthoritativeStatuses = Alsatix.Presentation.AuthoritativeStatuses;
 namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed class NinetyNineGamePage : ContentPage
@@ -51,8 +52,8 @@ public sealed class NinetyNineGamePage : ContentPage
     public NinetyNineGamePage(NinetyNineSavedState? saved) : this(null, saved) { }
     NinetyNineGamePage(PlatformSession? online, NinetyNineSavedState? saved)
     {
-        Title = L.NinetyNine;
-        LiveLanguage.Apply(this);
+        Title = L.Games_NinetyNine;
+        LiveLanguage.BindFlowDirection(this);
         Shell.SetTabBarIsVisible(this, false);
         Shell.SetNavBarIsVisible(this, false);
         GameStyle.BindTableBackground(this, true);
@@ -64,21 +65,21 @@ public sealed class NinetyNineGamePage : ContentPage
                 new PageDialogs(this), () => OnlineServices.Current.Platform == online && OnlineServices.Current.Player?.PlayerId == viewer,
                 MainThread.BeginInvokeOnMainThread);
         _model.LocalSaved += state => {
-            try { Preferences.Default.Set(LocalStorage.NinetyNine, JsonSerializer.Serialize(state)); }
+            try { Preferences.Default.Set(NinetyNineEntryPage.SaveKey, JsonSerializer.Serialize(state)); }
             catch { Announce(L.NinetyNineTable_SaveFailed); }
         };
         _model.AnnouncementRequested += Announce;
         _model.LeaveRequested += CompleteLeave;
         _model.AlertRequested += message => {
-            if (_visible) _status.Announce(message, 4500);
+            if (_visible) _status.Show(message, 4500);
         };
-        _result = new(L.GameOptions, online is null ? null : () => _model.LeaveAsync());
+        _result = new("NinetyNine", online is null ? null : () => _model.LeaveAsync());
         _model.SoundRequested += steps => {
             if (_visible && !_windowStopped && _model.IsCurrentSession) _audio.Play(steps);
         };
         _model.PropertyChanged += (_, _) => QueueRender();
         _handNavigation = new(_model.ClearSelection) { HasSelection = () => _model.IsCurrentSession };
-        WindowsKeyboardRegions.Set(_hand, L.YourTurn);
+        WindowsKeyboardRegions.RegisterCommands(_hand, AccessibilityRoles.RoundShot);
         var screen = new Grid
         {
             RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto),
@@ -93,8 +94,8 @@ public sealed class NinetyNineGamePage : ContentPage
             _communication.ReactionReceived += OnReactionReceived;
             _communication.Voice.PropertyChanged += OnVoicePropertyChanged;
         }
-        _sheet = new(L.GameOptions, _communication);
-        _top = new(online is null ? L.NinetyNineTable_Practice : L.NinetyNine, L.GameOptions,
+        _sheet = new("NinetyNine", _communication);
+        _top = new(online is null ? L.NinetyNineTable_Practice : L.Games_NinetyNine, "NinetyNine",
             async () => await _model.LeaveAsync(), () => _sheet.Toggle(_top.OptionsButton));
         _sheet.OpenChanged += OnOptionsSheetChanged;
         _top.AddReadState(() => _model.StateDescription, Announce);
@@ -104,7 +105,7 @@ public sealed class NinetyNineGamePage : ContentPage
         foreach (var (seat, chip) in _seats.Seats) chip.Tapped += () => _sheet.OpenProfile(seat);
         _total.HorizontalTextAlignment = _direction.HorizontalTextAlignment = TextAlignment.Center;
         _play.Add(_status);
-        _retry = GameStyle.Button(L.NinetyNineTable_Retry, L.Retry, async () => await _model.RetryAsync(), true, false, false);
+        _retry = GameStyle.Button(L.NinetyNineTable_Retry, "NinetyNine.Retry", async () => await _model.RetryAsync(), true, false, false);
         _play.Add(_retry);
         var progress = online is null ? null : new VerticalStackLayout { Spacing = 4 };
         TableGrowthPanel? growth = null;
@@ -117,12 +118,12 @@ public sealed class NinetyNineGamePage : ContentPage
         _play.SizeChanged += (_, _) => LayoutHand();
         _playScroll = new ScrollView { Content = _play };
         screen.Add(_playScroll, 0, 2);
-        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, L.Sound));
-        if (online is not null && !_model.IsSpectator) _sheet.AddGameItem(GameStyle.Button(L.NinetyNineTable_Store, L.Store, () => _ = OpenStoreAsync(), true, false, false));
+        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, "NinetyNine.Sounds"));
+        if (online is not null && !_model.IsSpectator) _sheet.AddGameItem(GameStyle.Button(L.NinetyNineTable_Store, "NinetyNine.Store", () => _ = OpenStoreAsync(), true, false, false));
         _sheet.AddGameItem(_info);
         if (progress is not null) _sheet.AddEndItem(progress);
         _sheet.AddRules(L.NinetyNineTable_Rules, L.NinetyNine_Rules + L.NinetyNineTable_PressRule);
-        if (online is not null && !_model.IsSpectator) _withdraw = GameStyle.Button(L.NinetyNineTable_Withdraw, L.Withdraw, async () => {
+        if (online is not null && !_model.IsSpectator) _withdraw = GameStyle.Button(L.NinetyNineTable_Withdraw, "NinetyNine.Withdraw", async () => {
             _sheet.Close();
             await _model.LeaveAsync();
         }, true, false, false);
@@ -130,12 +131,12 @@ public sealed class NinetyNineGamePage : ContentPage
         screen.Add(_result, 0, 2);
         screen.Add(_sheet, 0, 4);
         Content = screen;
-        _finish = new(this, () => !_model.IsLocal && _model.View?.Status is GameStatus.Finished or GameStatus.Abandoned,
+        _finish = new(this, () => !_model.IsLocal && _model.View?.Status is AuthoritativeStatuses.Completed or AuthoritativeStatuses.Cancelled,
             () => _sheet.IsOpen || _leaving || _choosingPlay,
             () => _ = _model.LeaveAsync(), _top);
         Render();
         GameInteractionSession.Attach(this, _model, () => _model.Status,
-            () => _model.IsCurrentSession && _model.View?.Status == GameStatus.Active,
+            () => _model.IsCurrentSession && _model.View?.Status == AuthoritativeStatuses.Active,
             () => _model.SummaryDescription);
     }
     void QueueRender()
@@ -149,17 +150,17 @@ public sealed class NinetyNineGamePage : ContentPage
     }
     void Render()
     {
-        using var _ = WindowsGameFocus.Preserve(this);
-        _finish?.Take();
+        using var focus = WindowsGameFocus.Capture(this);
+        _finish?.Check();
         var v = _model.View;
         _top.SetProblem(_model.ConnectionProblem);
         _status.Prompt = _model.Prompt;
-        _result.Set(_model.Result);
+        _result.Show(_model.Result);
         _retry.IsVisible = _model.ShowRetry;
         _retry.IsEnabled = !_model.IsBusy;
         if (_sheet.Social is not null) _sheet.Social.IsVisible = _model.IsCurrentSession;
         if (_withdraw is not null)
-            _withdraw.IsVisible = v?.Status is GameStatus.Active or GameStatus.Paused
+            _withdraw.IsVisible = v?.Status is AuthoritativeStatuses.Active
                 && !v.Players.Any(player => player.ParticipantId == v.ViewerId && (player.Eliminated || player.Withdrawn));
         _hand.IsVisible = v is not null && !_model.IsSpectator;
         if (v is null)
@@ -178,7 +179,7 @@ public sealed class NinetyNineGamePage : ContentPage
             if (!_seats.Seats.TryGetValue(player.SeatIndex, out var chip)) continue;
             chip.IsVisible = true;
             chip.Update(_model.SeatIdentity(player.SeatIndex),
-                L.NinetyNineTable_Seat(player.Lives, player.HandCount), player.SeatIndex == v.CurrentPlayer && v.Status == GameStatus.Active,
+                L.NinetyNineTable_Seat(player.Lives, player.HandCount), player.SeatIndex == v.CurrentPlayer && v.Status == AuthoritativeStatuses.Active,
                 player.Eliminated || player.Withdrawn,
                 player.Withdrawn ? L.NinetyNineTable_Withdrawn : L.NinetyNineTable_Eliminated);
         }
@@ -228,11 +229,11 @@ public sealed class NinetyNineGamePage : ContentPage
         if (_cardActions.Remove(cardId, out current)) current.Handlers.Dispose();
         if (key.Length == 0)
             return;
-        _cardActions[cardId] = (key, new(button, plays.Select(play => (L.NinetyNineTable_PlayAction(_model.DescribePlay(play)), () => {
+        _cardActions[cardId] = (key, new(button, plays.Select(play => (L.NinetyNineTable_PlayAction(_model.DescribePlay(play)), new Func<bool>(() => {
             if (!_visible || !_model.PlaysFor(cardId).Contains(play)) return false;
             Dispatcher.Dispatch(() => _ = _model.PlayAsync(play));
             return true;
-        })).ToArray()));
+        }))).ToArray()));
     }
     async Task ActivateCardAsync(int cardId)
     {
@@ -278,7 +279,7 @@ public sealed class NinetyNineGamePage : ContentPage
         message = TableSpeech.SpeechText(_model, message);
         if (_visible && !_windowStopped) {
             _audio.Sounds.GiveSpeechPriority(message);
-            GameInteractionSession.Announce(message);
+            GameInteractionSession.Speak(message);
             SemanticScreenReader.Default.Announce(message);
         }
     }
@@ -414,6 +415,6 @@ public sealed class NinetyNineGamePage : ContentPage
     {
         _sheet.Close();
         try { await Navigation.PushAsync(new StorePage()); }
-        catch (Exception ex) { AppFaultLog.Write("ninety-nine store", ex); }
+        catch (Exception ex) { AppFaultLog.Record("ninety-nine store", ex); }
     }
 }

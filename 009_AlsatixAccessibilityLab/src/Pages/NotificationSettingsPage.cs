@@ -18,13 +18,14 @@ public sealed class NotificationSettingsPage : ClubPage
     private Uri? _server;
     private bool _busy;
 
-    public NotificationSettingsPage()
+    public NotificationSettingsPage() : base(L.Notifications_Title)
     {
-        Title = L.Notifications;
-        var title = GameStyle.Label(L.Notifications, 38, FontAttributes.Bold);
+        Title = L.Notifications_Title;
+        var title = GameStyle.Label(L.Notifications_Title, 38, null, true);
         title.Margin = new Thickness(0, 8, 0, 0);
         _status = GameStyle.Label(L.Notifications_Loading, 20);
-        _retry = GameStyle.Button(L.Common_Retry, async () => await LoadAsync(), new Thickness(0, 0, 0, 24));
+        _retry = GameStyle.Button(L.Common_Retry, "Notifications.Retry", async () => await LoadAsync());
+        _retry.Margin = new Thickness(0, 0, 0, 24);
         _retry.IsVisible = false;
         _settings = new() { Spacing = 8, IsEnabled = false };
         Content = new ScrollView
@@ -89,7 +90,7 @@ public sealed class NotificationSettingsPage : ClubPage
         };
         SemanticProperties.SetDescription(toggle, description);
         var label = GameStyle.Label(description, 17);
-        SemanticProperties.SetDescription(label, UiAutomationIds.NotificationsPage);
+        SemanticProperties.SetDescription(label, L.Notifications_Description);
         AutomationProperties.SetIsInAccessibleTree(label, false);
         var row = new Grid { ColumnSpacing = 12 };
         row.ColumnDefinitions.Add(new(GridLength.Star));
@@ -112,7 +113,7 @@ public sealed class NotificationSettingsPage : ClubPage
                     : await client.SetNotificationPreferenceAsync(new(category, args.Value), life.Token);
                 if (Active(life))
                 {
-                    NotificationPreferencesStore.Set(_actor, result);
+                    NotificationPreferencesStore.Save(_actor, result);
                     _status.Text = L.Notifications_Saved;
                     _settings.IsEnabled = true;
                 }
@@ -120,7 +121,7 @@ public sealed class NotificationSettingsPage : ClubPage
             catch (OperationCanceledException) when (life.IsCancellationRequested) { }
             catch (Exception ex)
             {
-                AppFaultLog.Write("notifications.update", ex);
+                AppFaultLog.Report("notifications.update", ex);
                 if (Active(life))
                 {
                     _status.Text = L.Notifications_Failed;
@@ -163,27 +164,27 @@ public sealed class NotificationSettingsPage : ClubPage
             var preferences = await client.NotificationPreferencesAsync(life.Token);
             var groups = await client.GroupsAsync(life.Token);
             if (!Active(life)) return;
-            NotificationPreferencesStore.Set(_actor, preferences);
+            NotificationPreferencesStore.Save(_actor, preferences);
             foreach (var category in NotificationKinds.Categories)
                 Add(Alsatix.Presentation.Services.NotificationText.Category(category), category,
                     preferences.Enabled(category), life);
             _settings.Add(GameStyle.Label(L.Notifications_OwnerHelp, 17, GameStyle.Muted));
-            Add(L.Notifications_Preview, UiAutomationIds.NotificationPreview, preferences.MessagePreview, life);
+            Add(L.Notifications_Preview, NotificationKinds.Preview, preferences.MessagePreview, life);
             _settings.Add(GameStyle.Label(L.Notifications_PreviewHelp, 17, GameStyle.Muted));
-            if (groups.Any(group => group.Membership == UiAutomationIds.GroupRoleOwner))
+            if (groups.Any(group => group.Membership == GroupMemberships.Owner))
             {
                 _settings.Add(GameStyle.SectionTitle(L.Notifications_GroupControls, 22));
-                foreach (var group in groups.Where(group => group.Membership == UiAutomationIds.GroupRoleOwner))
+                foreach (var group in groups.Where(group => group.Membership == GroupMemberships.Owner))
                     Add(group.Name, UiAutomationIds.GroupCategoryPrefix + group.Id,
                         preferences.Enabled(UiAutomationIds.GroupCategoryPrefix + group.Id), life, group.Id);
             }
-            _status.Text = UiAutomationIds.NotificationsPage;
+            _status.Text = L.Notifications_Description;
             _settings.IsEnabled = true;
         }
         catch (OperationCanceledException) when (life.IsCancellationRequested) { }
         catch (Exception ex)
         {
-            AppFaultLog.Write("notifications.render", ex);
+            AppFaultLog.Report("notifications.render", ex);
             if (!life.IsCancellationRequested)
             {
                 _status.Text = L.Notifications_LoadFailed;

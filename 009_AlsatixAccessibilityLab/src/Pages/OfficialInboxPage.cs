@@ -1,5 +1,6 @@
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
+using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
 using Alsatix.Client;
 using Alsatix.Contracts;
@@ -22,6 +23,76 @@ public sealed partial class OfficialInboxPage : ClubPage
     private Guid? _pendingMessage;
     private OfficialReply? _pendingReply;
     private Guid? _selected;
+
+    public OfficialInboxPage(Guid? selected = null) : base(L.OfficialInbox_Title)
+    {
+        _selected = selected;
+        Body.Add(GameStyle.Title(L.OfficialInbox_Heading));
+        Body.Add(GameStyle.Label(L.OfficialInbox_Intro, 17, GameStyle.Muted));
+        _status = GameStyle.Label(L.OfficialInbox_Loading, 17);
+        Body.Add(_status);
+        Body.Add(GameStyle.Button(L.OfficialInbox_RequestHelp, "OfficialInbox_Support", Support, true));
+        Body.Add(GameStyle.Button(L.OfficialInbox_Latest, "OfficialInbox_Latest", Load, true));
+        _messages = new VerticalStackLayout { Spacing = 12 };
+        Body.Add(_messages);
+        _older = GameStyle.Button(L.OfficialInbox_Older, "OfficialInbox_Older", Older, true);
+        _older.IsVisible = false;
+        Body.Add(_older);
+    }
+
+    private async Task ReloadAsync()
+    {
+        if (_busy || !Current || _client is null || _life is not { } life) return;
+        _busy = true;
+        try
+        {
+            var inbox = _selected is { } selected
+                ? await _client.Find(selected, life.Token)
+                : await _client.Read(_before, life.Token);
+            if (!Current || !ReferenceEquals(life, _life)) return;
+            if (_before is null) _messages.Clear();
+            foreach (var message in inbox.Messages) _messages.Add(MessageCard(message, life));
+            _next = inbox.NextBefore;
+            _older.IsVisible = _selected is null && _next is not null;
+            _status.Text = _messages.Count == 0 ? L.OfficialInbox_Empty : L.OfficialInbox_Unread(inbox.Unread);
+        }
+        catch (Exception ex) { if (Current && ReferenceEquals(life, _life)) _status.Text = ex.Message; }
+        finally { if (ReferenceEquals(life, _life)) _busy = false; }
+    }
+
+    private View MessageCard(OfficialMessage message, CancellationTokenSource life)
+    {
+        var title = GameStyle.Label(message.ReadAt is null ? message.Title + L.OfficialInbox_NewSuffix : message.Title, 18, null, true);
+        var stack = new VerticalStackLayout
+        {
+            Spacing = 8,
+            Children =
+            {
+                title,
+                GameStyle.Label(message.Body, 16),
+                GameStyle.Label(message.CreatedAt.ToLocalTime().ToString("g", Alsatix.Localization.UiText.Culture), 14, GameStyle.Muted),
+                GameStyle.Button(L.OfficialInbox_Reply, "OfficialInbox_Reply_" + message.Id, async () => await Reply(message, life), true)
+            }
+        };
+        if (message.ReadAt is null)
+        {
+            Button? read = null;
+            read = GameStyle.Button(L.OfficialInbox_MarkRead, "OfficialInbox_Read_" + message.Id, async () =>
+            {
+                if (!Current || _client is null) return;
+                try
+                {
+                    await _client.MarkRead(message.Id, life.Token);
+                    if (!Current || !ReferenceEquals(life, _life)) return;
+                    title.Text = message.Title;
+                    read!.IsVisible = false;
+                }
+                catch (Exception ex) { if (Current && ReferenceEquals(life, _life)) _status.Text = ex.Message; }
+            }, true);
+            stack.Add(read);
+        }
+        return GameStyle.Surface(stack);
+    }
 
     private bool Current =>
         _life is { IsCancellationRequested: false } &&

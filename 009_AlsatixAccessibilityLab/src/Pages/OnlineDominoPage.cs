@@ -9,7 +9,7 @@ public sealed class OnlineDominoPage : MatchSearchPage
         string? rulesVersion = "domino-double6-loss100-v1",
         string? timeControl = null)
         : base(Alsatix.Localization.L.Search_DominoTitle,
-            Alsatix.AccessibilityLab.Catalog.DisplayName(DominoGame.Id), count, allowBots,
+            OnlineGameNavigation.DisplayName(rulesVersion ?? Alsatix.Contracts.DominoRules.Version), count, allowBots,
             startImmediately, rulesVersion, timeControl)
     {
     }

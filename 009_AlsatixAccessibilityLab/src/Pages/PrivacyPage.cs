@@ -20,6 +20,18 @@ public sealed class PrivacyPage:ClubPage
  private bool _busy,_visible;private long _visit;
  private static string Key(Uri server)=>
   "deletion.receipts."+Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(server.AbsoluteUri)));
+ public PrivacyPage():base(Privacy_Title)
+ {
+  Body.Add(GameStyle.Title(Privacy_Title));
+  Body.Add(GameStyle.Label(Privacy_Description,17,GameStyle.Muted));
+  Body.Add(GameStyle.Label(Deletion_Description,17));
+  _status=GameStyle.Label(Deletion_NoRequest,17);
+  _delete=GameStyle.Button(Deletion_Request,"deletion.request",OnDeleteClicked,danger:true);
+  _history=new VerticalStackLayout{Spacing=12};
+  Body.Add(_status);Body.Add(_delete);
+  Body.Add(GameStyle.Button(Deletion_Check,"deletion.check",OnRefreshClicked,true));
+  Body.Add(_history);
+ }
  protected override async void OnAppearing()
  {
   base.OnAppearing();_visible=true;var visit=++_visit;

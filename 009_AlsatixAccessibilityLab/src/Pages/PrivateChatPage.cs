@@ -7,6 +7,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 
@@ -40,6 +41,167 @@ public sealed partial class PrivateChatPage : SocialPage
     private bool _nearBottom = true;
     private long _latest;
 
+    public PrivateChatPage(AccountProfile peer)
+        : base(dialogs => new PrivateChatViewModel((IOnlineServices)Services.OnlineServices.Current, dialogs, peer.PlayerId,
+            action => MainThread.BeginInvokeOnMainThread(action), null, CommunityServices.Store))
+    {
+        Title = L.Chat_Title;
+        _avatar = GrowthVisual.Art(GrowthVisual.AvatarArt(""), 48);
+        _name = GameStyle.Label(peer.Name, 20, null, true);
+        _state = GameStyle.Label("", 15, GameStyle.Muted);
+        _call = ActionButton(L.Chat_Call, "Chat_Call", StartCallAsync);
+        var options = ActionButton(L.Chat_Options, "Chat_Options", OpenActionsAsync);
+        var header = new Grid { ColumnSpacing = 12, Padding = new Thickness(16, 8) };
+        header.ColumnDefinitions.Add(new(GridLength.Auto));
+        header.ColumnDefinitions.Add(new(GridLength.Star));
+        header.ColumnDefinitions.Add(new(GridLength.Auto));
+        header.ColumnDefinitions.Add(new(GridLength.Auto));
+        header.Add(_avatar);
+        header.Add(new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center, Children = { _name, _state } }, 1);
+        header.Add(_call, 2);
+        header.Add(options, 3);
+
+        _older = ActionButton(L.Chat_Older, "Chat_Older", LoadOlderAsync);
+        _messages = new VerticalStackLayout { Spacing = 10 };
+        _messages.Add(_older);
+        Body.Add(_messages);
+        _scroll = PageScroll;
+        _scroll.Scrolled += (_, _) =>
+        {
+            _nearBottom = _scroll.ScrollY + _scroll.Height >= _scroll.ContentSize.Height - 48;
+            if (_nearBottom) _newMessages.IsVisible = false;
+            _ = AnnounceReadAsync();
+        };
+
+        _newMessages = GameStyle.Button(L.Chat_Latest, "Chat_Latest", ScrollToBottom, true);
+        _newMessages.IsVisible = false;
+        _replyText = GameStyle.Label("", 15, GameStyle.Muted);
+        _replyBar = new Grid { ColumnSpacing = 8, IsVisible = false };
+        _replyBar.ColumnDefinitions.Add(new(GridLength.Star));
+        _replyBar.ColumnDefinitions.Add(new(GridLength.Auto));
+        _replyBar.Add(_replyText);
+        _replyBar.Add(GameStyle.Button(L.Chat_CancelReply, "Chat_CancelReply", () => Model.ReplyTo(null), true), 1);
+        _input = new Editor { Placeholder = L.Chat_Draft, AutoSize = EditorAutoSizeOption.TextChanges, MaxLength = CommunityLimits.MessageLength, IsEnabled = false };
+        SemanticProperties.SetDescription(_input, L.Chat_InputSpeech);
+        _input.SetBinding(Editor.TextProperty, nameof(PrivateChatViewModel.Draft), BindingMode.TwoWay);
+        _send = ActionButton(L.Chat_Send, "Chat_Send", Model.SendAsync);
+        var inputRow = new Grid { ColumnSpacing = 8 };
+        inputRow.ColumnDefinitions.Add(new(GridLength.Star));
+        inputRow.ColumnDefinitions.Add(new(GridLength.Auto));
+        inputRow.Add(_input);
+        inputRow.Add(_send, 1);
+
+        _media = new PrivateMediaComposer(Model);
+        _media.PlaybackChanged += (_, _) => Render();
+        _quantity = new Picker { ItemsSource = new[] { "1", "5", "10", "20", "99" }, SelectedIndex = 0 };
+        _giftPanel = new VerticalStackLayout { Spacing = 10, IsVisible = false };
+        _giftButton = ActionButton(L.Chat_SendGift, "Chat_Gifts", GiftAsync);
+        _tools = new VerticalStackLayout { Spacing = 10, IsVisible = false, Children = { _media, _giftButton, _giftPanel } };
+        var attachments = GameStyle.Button(L.Chat_Attachments, "Chat_Attachments", () => _tools.IsVisible = !_tools.IsVisible, true);
+        var composer = new VerticalStackLayout
+        {
+            Spacing = 8, Padding = new Thickness(16, 8),
+            Children = { _newMessages, _replyBar, _tools, attachments, inputRow }
+        };
+        AddFrame(header, composer);
+        Model.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is nameof(PrivateChatViewModel.Messages) or nameof(PrivateChatViewModel.ReplyingTo)
+                or nameof(PrivateChatViewModel.Peer) or nameof(PrivateChatViewModel.Before) or nameof(PrivateChatViewModel.ReadThrough))
+                Dispatcher.Dispatch(Render);
+        };
+    }
+
+    private void Render()
+    {
+        if (_rendering) return;
+        _rendering = true;
+        try
+        {
+            var peer = Model.Peer;
+            if (peer is not null)
+            {
+                _name.Text = peer.Name;
+                _avatar.Source = GrowthVisual.AvatarArt(peer.Avatar);
+            }
+            _state.Text = !Model.IsFriend ? L.Chat_FriendsOnly
+                : peer is { Online: true, PlayingRules: not null } ? L.Chat_Playing
+                : peer?.Online == true ? L.Chat_Online : L.Chat_Offline;
+            _call.IsEnabled = Model.CanAct && Model.IsFriend;
+            _input.IsEnabled = _send.IsEnabled = Model.CanAct && Model.IsFriend;
+            _older.IsVisible = Model.Before is not null;
+            _replyBar.IsVisible = Model.ReplyingTo is not null;
+            _replyText.Text = Model.ReplyingTo is { } replying
+                ? L.Chat_Reply(replying.Sender == Model.ActorId ? L.Common_You : peer?.Name ?? "", PrivateChatText.Body(replying)) : "";
+            var messages = Model.Messages;
+            var kept = messages.Select(message => message.Sequence).ToHashSet();
+            foreach (var stale in _rows.Keys.Where(id => !kept.Contains(id)).ToArray())
+            {
+                _messages.Remove(_rows[stale].Layout);
+                _rows[stale].Actions.Dispose();
+                _rows.Remove(stale);
+            }
+            for (var index = 0; index < messages.Count; index++)
+            {
+                var message = messages[index];
+                if (!_rows.TryGetValue(message.Sequence, out var row)) _rows[message.Sequence] = row = CreateRow(message.Sequence);
+                if (_messages.IndexOf(row.Layout) != index + 1)
+                {
+                    _messages.Remove(row.Layout);
+                    _messages.Insert(Math.Min(index + 1, _messages.Count), row.Layout);
+                }
+                Fill(row, message);
+                Render(row, message);
+            }
+            RenderColleagues();
+            var latest = messages.Select(message => message.Sequence).DefaultIfEmpty().Max();
+            if (latest > _latest)
+            {
+                var fromPeer = messages.Any(message => message.Sequence > _latest && IsFromPeer(message));
+                _latest = latest;
+                if (_initial || _nearBottom) Dispatcher.Dispatch(ScrollToBottom);
+                else if (fromPeer) _newMessages.IsVisible = true;
+                _initial = false;
+                AcknowledgeLatest();
+            }
+        }
+        finally { _rendering = false; }
+    }
+
+    private Row CreateRow(long id)
+    {
+        var text = GameStyle.Button("", "Chat_Message_" + id, () => _ = OpenMessageActionsAsync(id), true);
+        text.LineBreakMode = LineBreakMode.WordWrap;
+        var quote = GameStyle.Button("", "Chat_Quote_" + id, () =>
+        {
+            if (Find(id)?.Reply is { } reply) _ = ScrollToMessageAsync(reply.Sequence);
+        }, true);
+        var reactions = GameStyle.Button("", "Chat_Reactions_" + id, () => _ = ShowReactionsAsync(id), true);
+        var time = GameStyle.Label("", 13, GameStyle.Muted);
+        AutomationProperties.SetIsInAccessibleTree(time, false);
+        var layout = new VerticalStackLayout { Spacing = 4, Children = { quote, text, reactions, time } };
+        var actions = new ItemActions(text);
+        return new Row(layout, text, quote, reactions, time, actions);
+    }
+
+    private void Fill(Row row, PrivateMessage message)
+    {
+        var own = message.Sender == Model.ActorId;
+        row.Layout.HorizontalOptions = own ? LayoutOptions.Start : LayoutOptions.End;
+        row.Text.Text = PrivateChatText.Body(message);
+        row.Quote.IsVisible = message.Reply is not null;
+        if (message.Reply is { } reply)
+            row.Quote.Text = L.Chat_Reply(reply.Sender == Model.ActorId ? L.Common_You : Model.Peer?.Name ?? "", PrivateChatText.Body(reply));
+        row.Reactions.IsVisible = message.Reactions.Length > 0;
+        row.Reactions.Text = string.Concat(message.Reactions.Select(reaction => reaction.Emoji));
+        SemanticProperties.SetDescription(row.Reactions, string.Join(L.Common_ListSeparator, message.Reactions.Select(ReactionText)));
+        var time = message.SentAt.ToLocalTime().ToString("t", UiText.Culture);
+        row.Time.Text = !own ? time : L.Chat_TimestampStatus(time, message.Sequence <= Model.ReadThrough ? L.Chat_Read
+            : message.Sequence <= Model.DeliveredThrough ? L.Chat_Delivered : L.Chat_SentStatus);
+        row.Actions.Set(L.Chat_MessageActions, MessageActions().Select(item =>
+            (item.Label, new Func<bool>(() => RunAction(message.Sequence, item.Action)))), message.Sequence);
+    }
+
     private Task StartCallAsync() => Model.CanAct && Model.IsFriend && PrivateCallSession.Current is { } session
         ? session.StartAsync(Model.PeerId)
         : Task.CompletedTask;
@@ -62,15 +224,15 @@ public sealed partial class PrivateChatPage : SocialPage
         base.OnAppearing();
         _media.Enter();
         if (Services.OnlineServices.Current.Player is { } player)
-            NotificationActivity.A(this, player.PlayerId, NotificationSource.PrivateMessage, Model.PeerId);
-        CallScreenPrompt.A(this);
+            NotificationActivity.Visible(this, player.PlayerId, NotificationKinds.Message, Model.PeerId);
+        _ = CallScreenPrompt.PromptAsync(this);
     }
 
     protected override void OnDisappearing()
     {
         _visible = false;
         _media.Leave();
-        NotificationActivity.A(this);
+        NotificationActivity.Leave(this);
         base.OnDisappearing();
     }
 
@@ -89,7 +251,7 @@ public sealed partial class PrivateChatPage : SocialPage
 
     private void Render(Row row, PrivateMessage message)
     {
-        var voice = message.Attachment?.Kind == PrivateAttachmentKind.Voice;
+        var voice = message.Attachment?.Kind == PrivateMedia.Voice;
         var playing = voice && message.Attachment!.Id == _media.PlayingAttachmentId;
         var icon = voice ? playing ? "stop_icon.png" : "play_icon.png" : null;
         if ((row.Text.ImageSource as FileImageSource)?.File != icon)
@@ -115,9 +277,9 @@ public sealed partial class PrivateChatPage : SocialPage
 
         switch (action)
         {
-            case PersonAction.Reply: Reply(id); break;
-            case PersonAction.Copy: _ = CopyAsync(id); break;
-            case PersonAction.React: _ = ReactAsync(id); break;
+            case PersonAction.ReplyMessage: Reply(id); break;
+            case PersonAction.CopyMessage: _ = CopyAsync(id); break;
+            case PersonAction.ReactMessage: _ = ReactAsync(id); break;
             default: return false;
         }
 
@@ -147,7 +309,7 @@ public sealed partial class PrivateChatPage : SocialPage
         var message = Find(id);
 		if (message?.Attachment is { } attachment)
 		{
-            if (attachment.Kind != PrivateAttachmentKind.Voice) _tools.IsVisible = true;
+            if (attachment.Kind != PrivateMedia.Voice) _tools.IsVisible = true;
 			await _media.OpenAsync(attachment);
 			return;
 		}
@@ -175,7 +337,7 @@ public sealed partial class PrivateChatPage : SocialPage
 	}
 
     private Task ShowReactionsAsync(long id) => DisplayAlertAsync(L.Chat_Reactions,
-        string.Join(Punctuation.SpaceBullet, (Find(id)?.Reactions ?? []).Select(ReactionLine)),
+        string.Join(UiText.SentenceSeparator, (Find(id)?.Reactions ?? []).Select(ReactionLine)),
         L.Common_Ok);
 
     private async Task ScrollToMessageAsync(long id)
@@ -222,10 +384,10 @@ public sealed partial class PrivateChatPage : SocialPage
             .DefaultIfEmpty()
             .Max();
 
-        if (Services.OnlineServices.Current.Player is { } player && NotificationActivity.A(player.PlayerId,
-                NotificationSource.PrivateMessage, Model.PeerId))
-            NotificationActivity.A(player.PlayerId,
-                NotificationSource.PrivateMessage, Model.PeerId, latest);
+        if (Services.OnlineServices.Current.Player is { } player && NotificationActivity.Suppressed(player.PlayerId,
+                NotificationKinds.Message, Model.PeerId))
+            NotificationActivity.Mark(player.PlayerId,
+                NotificationKinds.Message, Model.PeerId, latest);
 
         return Model.AcknowledgeAsync(latest, true);
     }
@@ -267,9 +429,9 @@ public sealed partial class PrivateChatPage : SocialPage
             var gift = gifts[index];
             VerticalStackLayout it = new() { Spacing = 8 };
             if (CouncilCatalog.Gifts.Any(item => item.Asset == gift.Asset))
-                it.Add(CouncilVisual.A(gift.Asset + ".png", 64));
+                it.Add(GrowthVisual.Art(gift.Asset + ".png", 64));
             it.Add(GameStyle.Label(GrowthCatalogText.Gift(gift), 17, null, true));
-            it.Add(CommunityButtonSemantics.A(
+            it.Add(CommunityButtonSemantics.WithSemanticDescription(
                 ActionButton(GrowthAmountText.Amount(gift.Currency, gift.Price), "council-gift-" + gift.Id,
                     () => Model.SendGiftAsync(gift, new[] { 1, 5, 10, 20, 99 }[Math.Clamp(_quantity.SelectedIndex, 0, 4)]), true),
                 L.Chat_GiftPrice(GrowthCatalogText.Gift(gift), GrowthAmountText.Amount(gift.Currency, gift.Price))));
@@ -280,7 +442,7 @@ public sealed partial class PrivateChatPage : SocialPage
 
     private string ReactionText(PrivateMessageReaction reaction) =>
         (reaction.Actor == Model.ActorId ? L.Common_You : Model.Peer?.Name)
-        + Punctuation.CommaSpace + PrivateChatText.Reaction(reaction.Emoji);
+        + L.Common_ListSeparator + PrivateChatText.Reaction(reaction.Emoji);
 
     private async void ScrollToBottom() => await ScrollToBottomAsync();
 
@@ -294,7 +456,7 @@ public sealed partial class PrivateChatPage : SocialPage
     private bool IsFromPeer(PrivateMessage message) => message.Sender == Model.PeerId;
 
     private string ReactionLine(PrivateMessageReaction reaction) => (reaction.Actor == Model.ActorId ? L.Common_You : Model.Peer?.Name)
-        + Punctuation.CommaSpace + PrivateChatText.Reaction(reaction.Emoji);
+        + L.Common_ListSeparator + PrivateChatText.Reaction(reaction.Emoji);
 
     private bool IsInView(PrivateMessage message) => _rows.TryGetValue(message.Sequence, out var row)
         && row.Layout.Y + row.Layout.Height >= _scroll.ScrollY

@@ -8,6 +8,8 @@ using Microsoft.Maui.Accessibility;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using Alsatix.Presentation;
+using Alsatix.Presentation.Services;
 using CommunityToolkit.Mvvm.Input;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -33,6 +35,114 @@ public sealed class PrivateTablePage : SocialPage
     Guid? _openedReplay;
     PrivateTableViewModel Model => (PrivateTableViewModel)ViewModel;
 
+    public PrivateTablePage(Guid? tableId = null, AccountProfile? friend = null, int? playerCount = null,
+        string? rulesVersion = null, bool managementFocus = false)
+        : base(dialogs => new PrivateTableViewModel((IOnlineServices)OnlineServices.Current, dialogs, tableId, friend,
+            action => MainThread.BeginInvokeOnMainThread(action), null, rulesVersion ?? DominoRules.Version,
+            preferredCount: playerCount))
+    {
+        Title = L.Private_Page_Title;
+        _replayVisit = managementFocus;
+        Model.OpenMatchRequested += session => OnlineGameNavigation.Navigate(Navigation, session);
+        Model.PreparingMatchNavigation += TableVoiceService.PrepareHandoff;
+        Button Command(string text, string id, System.Windows.Input.ICommand command, bool secondary = false)
+        {
+            var button = GameStyle.Button(text, id, static () => { }, secondary);
+            button.Command = command;
+            return button;
+        }
+
+        AddCentered(GameStyle.Title(L.Private_Page_Heading));
+        var intro = Label(L.Private_Page_Intro);
+        StyleMessage(intro);
+        AddCentered(intro);
+        _preferredHint = Label("");
+        StyleMessage(_preferredHint);
+        AddCentered(_preferredHint);
+        _missing = Label("");
+        _missing.IsVisible = false;
+        AddCentered(_missing);
+
+        var game = new Picker { Title = L.Private_TableGame, ItemsSource = PrivateTableViewModel.Games.Select(choice => choice.Label).ToArray() };
+        game.SetBinding(Picker.SelectedIndexProperty, nameof(PrivateTableViewModel.RulesIndex), BindingMode.TwoWay);
+        var clock = new Picker { Title = L.Private_OptionalClock };
+        clock.SetBinding(Picker.ItemsSourceProperty, nameof(PrivateTableViewModel.TimeControlLabels));
+        clock.SetBinding(Picker.SelectedIndexProperty, nameof(PrivateTableViewModel.TimeControlIndex), BindingMode.TwoWay);
+        _two = Command(L.Private_Two, "PrivateTable_Two", Model.CreateTwoCommand);
+        _two.SetBinding(IsVisibleProperty, nameof(PrivateTableViewModel.SupportsTwo));
+        var three = Command(L.Private_Three, "PrivateTable_Three", Model.CreateThreeCommand);
+        three.SetBinding(IsVisibleProperty, nameof(PrivateTableViewModel.SupportsThree));
+        three.SetBinding(Button.TextProperty, nameof(PrivateTableViewModel.ThreeText));
+        _four = Command(L.Private_Four, "PrivateTable_Four", Model.CreateFourCommand);
+        _four.SetBinding(IsVisibleProperty, nameof(PrivateTableViewModel.SupportsFour));
+        var creationHint = Label(L.Private_CreationHint);
+        StyleMessage(creationHint);
+        _create = new VerticalStackLayout
+        {
+            Spacing = Spacing,
+            Children = { GameStyle.SectionTitle(L.Private_YourTable), game, clock, Label(L.Private_HowMany), _two, three, _four, creationHint }
+        };
+        AddCentered(GameStyle.Surface(_create));
+
+        _title = GameStyle.SectionTitle("");
+        _state = Label("");
+        _detail = Label("");
+        StyleMessage(_detail);
+        _policy = Label("");
+        StyleMessage(_policy);
+        _members = new StableSocialList<PrivateTableMember>(L.Private_NoPlayers, member => member.Player.PlayerId, member =>
+        {
+            var card = new SocialCard("PrivateTable_Member_" + member.Player.PlayerId);
+            card.SetPrimary(L.Private_ManageSeat, () => Model.ManageMemberAsync(member));
+            return card;
+        }, (card, member) => card.Update(member.Player.Name,
+            Model.ShowSession ? Model.MemberSessionDetail(member) : Model.MemberDetail(member)));
+        _accept = Command(L.Private_Accept, "PrivateTable_Accept", Model.AcceptCommand);
+        _decline = Command(L.Private_Decline, "PrivateTable_Decline", Model.DeclineCommand, true);
+        _ready = ActionButton(L.Private_Ready, "PrivateTable_Ready", () => Model.SessionActionAsync(TableActions.Ready));
+        _start = Command(L.Private_Start, "PrivateTable_Start", Model.StartCommand);
+        _startWithBots = Command(L.Private_StartWithBots, "PrivateTable_StartWithBots", Model.StartWithBotsCommand, true);
+        _open = Command(L.Private_Enter, "PrivateTable_Open", Model.OpenCommand);
+        _rematch = ActionButton(L.Private_Replay, "PrivateTable_Rematch",
+            () => Model.ReplayConfiguration is { } configuration ? Model.StartReplayAsync(configuration) : Task.CompletedTask);
+        _replayOptions = new PrivateReplayOptions(Model);
+        _configure = ActionButton(L.Private_Configure, "PrivateTable_Configure", Model.ConfigureAsync);
+        _partner = ActionButton(L.Private_ChoosePartner, "PrivateTable_Partner", Model.ChoosePartnerAsync);
+        _sessionRetry = ActionButton(L.Private_CheckSession, "PrivateTable_SessionRetry", Model.RetrySessionAsync);
+        _leave = Command(L.Private_LeaveWaiting, "PrivateTable_Leave", Model.LeaveCommand, true);
+        _cancel = Command(L.Private_Cancel, "PrivateTable_Cancel", Model.CancelCommand, true);
+        _sessionLeave = ActionButton(L.Private_LeaveWaiting, "PrivateTable_SessionLeave", Model.LeaveSessionAsync, true);
+        _new = Command(L.Private_New, "PrivateTable_New", Model.NewCommand, true);
+        _conversation = new Grid();
+        _table = new VerticalStackLayout
+        {
+            Spacing = Spacing, IsVisible = false,
+            Children = { _title, _state, _detail, _policy, _members, _accept, _decline, _ready, _start, _startWithBots, _open,
+                _rematch, _replayOptions, _configure, _partner, _sessionRetry, _leave, _cancel, _sessionLeave, _conversation, _new }
+        };
+        AddCentered(_table);
+
+        var inviteHint = Label(L.Private_InviteHint);
+        StyleMessage(inviteHint);
+        _friends = new StableSocialList<AccountProfile>(L.Private_NoCandidates, person => person.PlayerId, person =>
+        {
+            var card = new SocialCard("PrivateTable_Invite_" + person.PlayerId);
+            card.SetPrimary(L.Private_InvitePlayer(person.Name), () => Model.InviteAsync(person));
+            return card;
+        }, (card, person) => card.Update(person.Name, Model.FriendDetail(person)));
+        _invite = new VerticalStackLayout
+        {
+            Spacing = Spacing, IsVisible = false,
+            Children = { GameStyle.SectionTitle(L.Private_InviteFriends), inviteHint, _friends }
+        };
+        AddCentered(_invite);
+        _recover = GameStyle.Button(L.Private_Recover, "PrivateTable_Recover",
+            () => Open(OnlineGameNavigation.Create(Model.RecoveryRulesVersion, Model.RecoveryPlayerCount)), true);
+        _recover.IsVisible = false;
+        AddCentered(_recover);
+        AddCentered(SecondaryActions());
+    }
+
     protected override void RenderSnapshot(SocialSnapshot snapshot)
     {
         _create.IsVisible = Model.ShowCreate;
@@ -49,7 +159,7 @@ public sealed class PrivateTablePage : SocialPage
         _startWithBots.IsVisible = Model.ShowStartWithBots;
         _open.IsVisible = Model.ShowOpen; _open.Text = Model.OpenText;
         _ready.IsVisible = Model.ShowReady; _rematch.IsVisible = Model.ShowRematch;
-        _replayOptions.Apply();
+        _replayOptions.UpdateFromModel();
         if (_replayOptions.IsVisible)
         {
             _start.IsVisible = false;
@@ -84,7 +194,7 @@ public sealed class PrivateTablePage : SocialPage
             }
             catch (Exception exception)
             {
-                AppFaultLog.Capture("Private table continue", exception);
+                AppFaultLog.Report("Private table continue", exception);
             }
         });
         if (Model.ShowInvite && Model.Table is { } invited && _lastInvitationTable != invited.TableId)
@@ -142,7 +252,7 @@ public sealed class PrivateTablePage : SocialPage
             _conversationTable = table.TableId;
             _sessionCommunication.Activate();
         }
-        catch (Exception exception) { AppFaultLog.Capture("Private table conversation", exception); }
+        catch (Exception exception) { AppFaultLog.Report("Private table conversation", exception); }
         finally { _creatingConversation = false; }
     }
 

@@ -1,6 +1,7 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Layouts;
 using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
 using Alsatix.Contracts;
@@ -49,7 +50,7 @@ public sealed class ProductPreviewPage : GrowthPage
     private readonly ContentView _context = new();
     private readonly Label _contextTitle = new()
     {
-        TextColor = GameStyle.Text,
+        TextColor = GameStyle.Ink,
         FontAttributes = FontAttributes.Bold
     };
     private readonly VerticalStackLayout _upgradeChoices = new() { Spacing = 8 };
@@ -57,10 +58,10 @@ public sealed class ProductPreviewPage : GrowthPage
     private string? _upgradeChoiceKey;
     private Grid? _entranceHost;
 
-    public ProductPreviewPage(string id)
+    public ProductPreviewPage(string id) : base(Alsatix.Localization.L.Preview_Title)
     {
         _id = id;
-        BackgroundColor = GameStyle.Background;
+        BackgroundColor = GameStyle.Paper;
         _context.Margin = new Thickness(0, 0, 0, 8);
         _contextTitle.Text = "";
         AutomationProperties.SetIsInAccessibleTree(_stickers, false);
@@ -78,8 +79,17 @@ public sealed class ProductPreviewPage : GrowthPage
         _upgrade.FontAttributes = FontAttributes.Bold;
         _upgrade.MinimumHeightRequest = 64;
         _upgrade.IsVisible = false;
-        _entrance = GameStyle.Button(Alsatix.Localization.L.Preview_Replay, "preview-replay", OnReplayClicked);
+        _entrance = GameStyle.Button(Alsatix.Localization.L.Preview_Entrance, "preview-replay", OnReplayClicked);
         _entrance.MinimumHeightRequest = 64;
+        foreach (var sticker in new[] { Alsatix.Localization.L.Preview_StickerCheer, Alsatix.Localization.L.Preview_StickerCoffee,
+                     Alsatix.Localization.L.Preview_StickerFlower, Alsatix.Localization.L.Preview_StickerTrophy })
+            _stickers.Add(GameStyle.Label(sticker, 15));
+        _entranceBanner.Content = new HorizontalStackLayout { Spacing = 8, Children = { _entranceArt, _entranceText } };
+        _entranceHost = new Grid { HeightRequest = 110, IsVisible = false, Children = { _entranceBanner } };
+        foreach (var view in new View[] { _name, _description, _balance, _image, _sample, _stickers, _entranceHost, _entrance,
+                     _contextTitle, _context, _buy, _redeem, _equip, _upgrade, _upgradeChoices,
+                     GameStyle.Button(Alsatix.Localization.L.Preview_Missions, "preview-missions", OpenRewards, true) })
+            Body.Add(view);
     }
 
     private void ShowContext(Alsatix.Contracts.GrowthProduct product)
@@ -91,8 +101,8 @@ public sealed class ProductPreviewPage : GrowthPage
         _context.Content = null;
         _contextTitle.Text = "";
         if (profile is null) return;
-        if (product.Category is CosmeticCategory.Avatar or CosmeticCategory.Frame
-            or CosmeticCategory.Title or CosmeticCategory.Badge)
+        if (product.Category is GrowthCategories.Avatar or GrowthCategories.Frame
+            or GrowthCategories.Title or GrowthCategories.Badge)
         {
             var equipped = (profile.Cosmetics ?? [])
                 .Where(id => CosmeticCatalog.Find(id)?.Slot != product.EquipSlot)
@@ -101,17 +111,17 @@ public sealed class ProductPreviewPage : GrowthPage
             var preview = profile with
             {
                 Cosmetics = equipped.ToArray(),
-                AvatarId = product.Category == CosmeticCategory.Avatar ? product.Id : profile.AvatarId,
-                FrameId = product.Category == CosmeticCategory.Frame ? product.Id : profile.FrameId
+                AvatarId = product.Category == GrowthCategories.Avatar ? product.Id : profile.AvatarId,
+                FrameId = product.Category == GrowthCategories.Frame ? product.Id : profile.FrameId
             };
-            var header = new Controls.PlayerProfileHeader(showWallet: false);
+            var header = new Controls.PlayerProfileHeader();
             header.Update(preview);
-            _context.Content = GrowthVisual.Frame(header, 16);
+            _context.Content = GrowthVisual.Card(header, 16);
             _contextTitle.Text = Alsatix.Localization.L.Preview_ProfileContext;
             return;
         }
-        if (product.Category is CosmeticCategory.Room or CosmeticCategory.Board
-            or CosmeticCategory.DominoSkin)
+        if (product.Category is GrowthCategories.Room or GrowthCategories.Board
+            or GrowthCategories.DominoSkin)
         {
             var sample = new GraphicsView
             {
@@ -120,24 +130,24 @@ public sealed class ProductPreviewPage : GrowthPage
                 InputTransparent = true
             };
             AutomationProperties.SetIsInAccessibleTree(sample, false);
-            if (product.Category == CosmeticCategory.Room)
+            if (product.Category == GrowthCategories.Room)
             {
                 var stage = new Grid { HeightRequest = 240 };
                 var art = new Image
                 {
-                    Source = Controls.CouncilVisual.Source(product.Id),
+                    Source = GrowthVisual.PurchaseArt(product.AssetId, product.Category),
                     Aspect = Aspect.AspectFill,
                     InputTransparent = true
                 };
                 AutomationProperties.SetIsInAccessibleTree(art, false);
                 stage.Add(art);
                 stage.Add(sample);
-                _context.Content = GrowthVisual.Frame(stage, 6);
+                _context.Content = GrowthVisual.Card(stage, 6);
             }
-            else _context.Content = GrowthVisual.Frame(sample, 6);
-            _contextTitle.Text = product.Category == CosmeticCategory.Room
+            else _context.Content = GrowthVisual.Card(sample, 6);
+            _contextTitle.Text = product.Category == GrowthCategories.Room
                 ? Alsatix.Localization.L.Preview_RoomContext
-                : product.Category == CosmeticCategory.DominoSkin
+                : product.Category == GrowthCategories.DominoSkin
                     ? Alsatix.Localization.L.Preview_DominoContext
                     : Alsatix.Localization.L.Preview_BoardContext;
         }
@@ -148,8 +158,8 @@ public sealed class ProductPreviewPage : GrowthPage
         if (_entrancePlaying) return;
         var style = CosmeticCatalog.Find(_id);
         if (style is null ||
-            (style.Category != CosmeticCategory.Tag &&
-             style.Category != CosmeticCategory.GameEntrance))
+            (style.Category != GrowthCategories.Tag &&
+             style.Category != GrowthCategories.GameEntrance))
             return;
         _entrancePlaying = true;
         try
@@ -165,10 +175,10 @@ public sealed class ProductPreviewPage : GrowthPage
             _entranceText.Text = Alsatix.Localization.L.Common_You + "  " +
                 Alsatix.Presentation.Services.GrowthCatalogText.Title(style.Id, style.Title);
             var giftSound = Alsatix.Presentation.Services.GiftSoundCatalog.ForEntrance(
-                style.Id);
+                style.Id, 0);
             if (giftSound is { } sound) SocialSoundSession.Play(sound);
             var reduced = CelebrationMotion.Reduced;
-            var entrance = style.Category == CosmeticCategory.GameEntrance;
+            var entrance = style.Category == GrowthCategories.GameEntrance;
             _entranceArt.TranslationX = reduced ? 0 : entrance ? 160 : 60;
             await Task.WhenAll(
                 _entranceBanner.FadeToAsync(1, 300),
@@ -218,23 +228,23 @@ public sealed class ProductPreviewPage : GrowthPage
         var fragments = Model.Inventory.FirstOrDefault(item => item.ItemId == "cosmetic_fragments");
         product = Alsatix.Presentation.Services.GrowthCatalogText.Localize(product);
         _name.Text = product.Title; _description.Text = product.Available ? product.Description : product.UnavailableReason ?? product.Description;
-        _image.Source = GrowthVisual.Image(product.AssetId, product.Category);
+        _image.Source = GrowthVisual.PurchaseArt(product.AssetId, product.Category);
         _balance.Text = Alsatix.Localization.L.Preview_Balance(
-                GrowthVisual.Money("gold", Model.Wallet?.Gold ?? 0),
-                GrowthVisual.Money("diamond", Model.Wallet?.Diamonds ?? 0),
+                GrowthVisual.Amount(GrowthCatalog.Gold, Model.Wallet?.Gold ?? 0),
+                GrowthVisual.Amount(GrowthCatalog.Diamonds, Model.Wallet?.Diamonds ?? 0),
                 Alsatix.Localization.L.Growth_Fragments(fragments?.Quantity ?? 0));
-        _sample.IsVisible = product.Category is CosmeticCategory.DiceStyle or CosmeticCategory.PieceStyle
-            or CosmeticCategory.ChatBubble;
-        _entrance.IsVisible = product.Category is CosmeticCategory.Tag
-            or CosmeticCategory.GameEntrance;
+        _sample.IsVisible = product.Category is GrowthCategories.DiceStyle or GrowthCategories.PieceStyle
+            or GrowthCategories.ChatBubble;
+        _entrance.IsVisible = product.Category is GrowthCategories.Tag
+            or GrowthCategories.GameEntrance;
         if (_entranceHost != null) _entranceHost.IsVisible = _entrance.IsVisible;
         _stickers.IsVisible = product.Id == "cosmetic_social_stickers";
         _image.IsVisible = !_sample.IsVisible && !_stickers.IsVisible;
         _sample.Drawable = new Sample(product.Id); _sample.Invalidate();
         _buy.IsVisible = product.UpgradeFrom is null;
         _buy.Text = Alsatix.Localization.L.Preview_BuyCost(
-            GrowthVisual.Money(product.Currency, product.Price));
-        _buy.IsEnabled = Model.CanAct && product.Available && (!owned || product.Category==CosmeticCategory.Sticker);
+            GrowthVisual.Amount(product.Currency, product.Price));
+        _buy.IsEnabled = Model.CanAct && product.Available && (!owned || product.Category==GrowthCategories.Sticker);
         _redeem.IsVisible = product.FragmentCost>0 && product.UpgradeFrom is null;
         _redeem.Text=Alsatix.Localization.L.Preview_RedeemCost(
             Alsatix.Localization.L.Growth_Fragments(product.FragmentCost));
@@ -276,11 +286,10 @@ public sealed class ProductPreviewPage : GrowthPage
                     Alsatix.Localization.L.Preview_Item(
                         Alsatix.Presentation.Services.GrowthCatalogText.Title(choice.Id, choice.Title)),
                     "preview-item-" + choice.Id,
-                    () => Open(new ProductPreviewPage(choice.Id)),
-                    selected: true));
+                    () => Open(new ProductPreviewPage(choice.Id))));
         }
         _equip.IsVisible = owned && product.EquipSlot != null; _equip.Text = inventory?.Equipped == true ? Alsatix.Localization.L.Inventory_Remove : Alsatix.Localization.L.Preview_Equip;
-        _equip.IsEnabled = Model.CanAct && (product.Category!=CosmeticCategory.Avatar || !(inventory?.Equipped ?? false));
+        _equip.IsEnabled = Model.CanAct && (product.Category!=GrowthCategories.Avatar || !(inventory?.Equipped ?? false));
     }
     private async void OnReplayClicked() => await PlayEntranceAsync();
     private async void OnBuyClicked() => await PurchaseAsync(false);
@@ -300,7 +309,7 @@ public sealed class ProductPreviewPage : GrowthPage
         var playerId=Model.Profile?.PlayerId; var policyVersion=Model.Catalog?.PolicyVersion; var server=OnlineServices.Current.Server;
         string price=fragments
             ? Alsatix.Localization.L.Growth_Fragments(product.FragmentCost)
-            : GrowthVisual.Money(product.Currency, product.Price);
+            : GrowthVisual.Amount(product.Currency, product.Price);
         if(!await DisplayAlertAsync(fragments?Alsatix.Localization.L.Preview_Redeem:Alsatix.Localization.L.Store_BuyTitle,
             Alsatix.Localization.L.Preview_ConfirmPurchaseDetails(Alsatix.Presentation.Services.GrowthCatalogText.Title(product.Id,product.Title), price,
                 product.EquipSlot!=null?Alsatix.Localization.L.Preview_Permanent:Alsatix.Presentation.Services.GrowthCatalogText.Localize(product).Description),
@@ -344,7 +353,7 @@ public sealed class ProductPreviewPage : GrowthPage
             var primary = style?.Primary ?? (_id == "" ? "" : "");
             var secondary = style?.Secondary ?? (_id == "" ? "" : "");
             var area = new RectF(4, 4, dirtyRect.Width - 8, dirtyRect.Height - 8);
-            if (_category != CosmeticCategory.Room)
+            if (_category != GrowthCategories.Room)
             {
                 canvas.SaveState();
                 canvas.SetFillPaint(new LinearGradientPaint
@@ -357,7 +366,7 @@ public sealed class ProductPreviewPage : GrowthPage
                 canvas.FillRoundedRectangle(area, 22);
                 canvas.RestoreState();
             }
-            if (_category == CosmeticCategory.Room)
+            if (_category == GrowthCategories.Room)
             {
                 for (var seat = 0; seat < 6; seat++)
                 {
@@ -382,7 +391,7 @@ public sealed class ProductPreviewPage : GrowthPage
                 .ToArray();
             new DominoTileArtwork
             {
-                Skin = () => _category == CosmeticCategory.DominoSkin ? _id : null,
+                Skin = () => _category == GrowthCategories.DominoSkin ? _id : null,
                 Faces = faces
             }.Draw(canvas, dirtyRect);
         }
@@ -398,16 +407,16 @@ public sealed class ProductPreviewPage : GrowthPage
         {
             var style = CosmeticCatalog.Find(_id);
             if (style is null) return;
-            if (style.Category == CosmeticCategory.DiceStyle)
+            if (style.Category == GrowthCategories.DiceStyle)
             {
                 DiceArt.Draw(canvas, dirtyRect.Center, Math.Min(145f, dirtyRect.Width - 24f), 5,
                     GameCosmetics.Dice(_id, Controls.DiceStyle.Ivory), 0d, 0d, -0.12, 0f, false, false, -1f);
                 return;
             }
-            if (style.Category == CosmeticCategory.PieceStyle)
+            if (style.Category == GrowthCategories.PieceStyle)
             {
                 for (var piece = 0; piece < 4; piece++)
-                    RaceBoardDrawable.DrawPiece(canvas,
+                    RaceBoardDrawable.DrawPawn(canvas,
                         dirtyRect.Center.X + (piece - 1.5f) * Math.Min(62f, dirtyRect.Width / 4f),
                         dirtyRect.Center.Y, Math.Min(24f, dirtyRect.Width / 11f), piece, false, false, _id);
                 return;

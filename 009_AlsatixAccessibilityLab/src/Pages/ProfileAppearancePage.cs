@@ -11,13 +11,13 @@ public sealed class ProfileAppearancePage : GrowthPage
 {
     private readonly PlayerProfileHeader _preview = new(true);
     private readonly VerticalStackLayout _form = [];
-    private readonly Label _notice = GrowthVisual.Notice();
-    private readonly Picker _avatar = new() { Title = L.Profile_Avatar, MinimumHeightRequest = 48 };
-    private readonly Picker _frame = new() { Title = L.Profile_Frame, MinimumHeightRequest = 48 };
-    private readonly Picker _title = new() { Title = L.Profile_LevelTitle, MinimumHeightRequest = 48 };
+    private readonly Label _notice = GameStyle.Label(string.Empty, 15, GameStyle.Muted);
+    private readonly Picker _avatar = new() { Title = L.Appearance_Avatar, MinimumHeightRequest = 48 };
+    private readonly Picker _frame = new() { Title = L.Appearance_Frame, MinimumHeightRequest = 48 };
+    private readonly Picker _title = new() { Title = L.Appearance_TitleLabel, MinimumHeightRequest = 48 };
     private readonly Picker[] _badges;
     private readonly Button _save = GrowthVisual.Primary(L.Appearance_Save, L.Appearance_Save_Help);
-    private readonly Button _reload = GrowthVisual.Command(L.Growth_Reload, L.Growth_Reload_Help);
+    private readonly Button _reload = GrowthVisual.Command(L.Appearance_Reload, L.Growth_Reload_Help);
     private string[] _avatars = [], _frames = [], _titles = [], _badgeIds = [];
     private PlayerProfileView? _baseline;
     private Uri? _server;
@@ -36,9 +36,9 @@ public sealed class ProfileAppearancePage : GrowthPage
             .ToArray();
         _form.IsEnabled = false;
         _save.IsEnabled = false;
-        Add(_avatar, L.Profile_Avatar);
-        Add(_frame, L.Profile_Frame);
-        Add(_title, L.Profile_LevelTitle);
+        Add(_avatar, L.Appearance_Avatar);
+        Add(_frame, L.Appearance_Frame);
+        Add(_title, L.Appearance_TitleLabel);
         foreach (var (index, picker) in _badges.Index()) Add(picker, L.Appearance_Badge(index + 1));
         VerticalStackLayout actions = [];
         actions.Spacing = 8;
@@ -67,8 +67,8 @@ public sealed class ProfileAppearancePage : GrowthPage
         {
             _baseline = profile;
             _server = OnlineServices.Current.Server;
-            _avatars = [.. (Model.Catalog?.FreeAvatarIds ?? []).Concat(Model.Inventory.Where(i => i.Category == GrowthCategory.Avatar && i.Usable && i.Quantity > 0).Select(i => i.ItemId)).Append(profile.AvatarId).Distinct()];
-            _frames = [.. new[] { ProfileAppearance.NoFrame }.Concat(Model.Inventory.Where(i => i.EquipSlot == GrowthEquipSlot.Avatar_Frame && i.Usable && i.Quantity > 0).Select(i => i.ItemId))];
+            _avatars = [.. (Model.Catalog?.FreeAvatarIds ?? []).Concat(Model.Inventory.Where(i => i.Category == GrowthCategories.Avatar && i.Usable && i.Quantity > 0).Select(i => i.ItemId)).Append(profile.AvatarId).Distinct()];
+            _frames = [.. new[] { ProfileAppearance.NoFrame }.Concat(Model.Inventory.Where(i => i.EquipSlot == GrowthItemSlots.Frame && i.Usable && i.Quantity > 0).Select(i => i.ItemId))];
             _titles = [.. new[] { ProfileAppearance.AutomaticTitle, ProfileAppearance.NoTitle }.Concat(LevelMilestones.All.Where(m => m.Level <= profile.Level).Select(m => ProfileCustomization.TitleId(m.Level)))];
             var available = ProfileBadgeText.For(profile).Where(b => b.Earned).ToArray();
             _badgeIds = [.. new[] { ProfileAppearance.NoBadge }.Concat(available.Select(b => b.Id))];

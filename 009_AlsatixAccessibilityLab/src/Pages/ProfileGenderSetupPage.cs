@@ -32,25 +32,25 @@ public sealed class ProfileGenderSetupPage : GrowthPage
     {
         _actor = actor;
         AutomationId = AutomationIds.GenderSetup_Root;
-        Body.Add(GameStyle.Title(L.GenderSetup_Gender));
+        Body.Add(GameStyle.Title(L.Profile_Edit_Gender));
         Body.Add(GameStyle.Label(L.GenderSetup_Intro));
         _gender.ItemsSource = ProfileGender.Selections.Select(LocalizedProfileGender.Label).ToArray();
         SemanticProperties.SetDescription(_gender, L.GenderSetup_Description);
         Body.Add(_gender);
-        SemanticProperties.SetDescription(_show, L.GenderSetup_Show);
+        SemanticProperties.SetDescription(_show, L.Profile_Edit_ShowGender);
         var visibility = new Grid
         {
             ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
             ColumnSpacing = 8
         };
         visibility.Add(_show);
-        visibility.Add(GameStyle.Label(L.GenderSetup_Show), 1);
+        visibility.Add(GameStyle.Label(L.Profile_Edit_ShowGender), 1);
         Body.Add(visibility);
-        _save = GameStyle.Button(L.GenderSetup_Save, AutomationIds.GenderSetup_Save, Save, false, true, false);
+        _save = GameStyle.Button(L.Common_Save, AutomationIds.GenderSetup_Save, Save, false, true, false);
         _gender.SelectedIndexChanged += Changed;
         Body.Add(_save);
-        Body.Add(GameStyle.Button(L.GenderSetup_Reload, AutomationIds.GenderSetup_Reload, Reload, true, false, false));
-        Body.Add(GameStyle.Button(L.GenderSetup_SignOut, AutomationIds.GenderSetup_SignOut, SignOutAsync, true, false, false));
+        Body.Add(GameStyle.Button(L.Common_Refresh, AutomationIds.GenderSetup_Reload, Reload, true, false, false));
+        Body.Add(GameStyle.Button(L.Account_SignOut, AutomationIds.GenderSetup_SignOut, SignOutAsync, true, false, false));
     }
     protected override bool OnBackButtonPressed() => true;
     protected override void Render()
@@ -88,7 +88,7 @@ public sealed class ProfileGenderSetupPage : GrowthPage
         }
         catch (Exception exception)
         {
-            await DisplayAlertAsync(L.GenderSetup_SignOut, OnlineText.Error(exception), L.GenderSetup_Okay);
+            await DisplayAlertAsync(L.Account_SignOut, Alsatix.Presentation.Services.OnlineText.Error(exception), L.Common_Ok);
         }
     }
     private async Task Complete(bool completed)

@@ -10,7 +10,7 @@ namespace Alsatix.AccessibilityLab.Pages;
 public sealed class ProfilePage : GrowthPage
 {
     private readonly View _profile;
-    private readonly PlayerProfileHeader _identity = new(editing: true);
+    private readonly PlayerProfileHeader _identity = new(true);
     private readonly Button _edit;
     private readonly Button _appearance;
     private readonly Button _levelRewards;
@@ -21,14 +21,14 @@ public sealed class ProfilePage : GrowthPage
     private readonly GrowthTile _inventory;
     private readonly StatsPanel _stats;
     private readonly Button _allGames;
-    private readonly Label _coverage = GameStyle.Label(Localization.L.Profile_Coverage, 13, GameStyle.Muted);
+    private readonly Label _coverage = GameStyle.Label(Alsatix.Localization.L.Profile_Coverage, 13, GameStyle.Muted);
     private bool _showAllGames;
 
     public ProfilePage() : base(Navigation_Profile)
     {
         GameStyle.BindLobbyBackground(this);
-        _edit = Secondary(GameStyle.Button(Profile_Edit, FontImageSource.FromGlyph(IconGlyphs.Org.GetProfile()), () => _ = Open(new EditProfilePage()), primary: true));
-        _appearance = Secondary(GameStyle.Button(Profile_Appearance, FontImageSource.FromGlyph(IconGlyphs.Org.GetPalette()), () => _ = Open(new ProfileAppearancePage()), primary: true));
+        _edit = Secondary(GameStyle.Button(Profile_Edit, IconGlyphs.Org.GetProfile(), () => Open(new EditProfilePage())));
+        _appearance = Secondary(GameStyle.Button(Profile_Appearance, IconGlyphs.Org.GetPalette(), () => Open(new ProfileAppearancePage())));
         SemanticProperties.SetDescription(_appearance, Profile_AppearanceDescription);
         var identityActions = new Grid { ColumnSpacing = 10 };
         identityActions.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
@@ -37,8 +37,8 @@ public sealed class ProfilePage : GrowthPage
         identityActions.Add(_appearance, 1, 0);
         _profile = new VerticalStackLayout { Spacing = 10, Children = { _identity, identityActions } };
         Body.Add(_profile);
-        _levelRewards = Secondary(GameStyle.Button(Profile_LevelRewards, FontImageSource.FromGlyph(IconGlyphs.Org.GetTrophy()), () => _ = Open(new RewardsPage(RewardsSection.Levels)), false, true));
-        var progressActions = Secondary(GameStyle.Button(Profile_XpCards, FontImageSource.FromGlyph(IconGlyphs.Org.GetScroll()), () => _ = Open(new StorePage(StoreCategory.Scroll)), primary: true));
+        _levelRewards = Secondary(GameStyle.Button(Profile_LevelRewards, IconGlyphs.Org.GetTrophy(), () => Open(new RewardsPage(RewardsSection.Levels)), false, true));
+        var progressActions = Secondary(GameStyle.Button(Profile_XpCards, IconGlyphs.Org.GetScroll(), () => Open(new StorePage(GrowthCategories.XpCards))));
         var progressGrid = new Grid { ColumnSpacing = 10 };
         progressGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         progressGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
@@ -46,49 +46,49 @@ public sealed class ProfilePage : GrowthPage
         progressGrid.Add(progressActions, 1, 0);
         _level = new LevelProgressCard(progressGrid);
         Body.Add(_level);
-        _rewards = new GrowthBanner(FontImageSource.FromGlyph(IconGlyphs.Org.GetTrophy()),
-            Profile_Rewards, FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()),
-            () => _ = Open(new RewardsPage()));
+        _rewards = new GrowthBanner(IconGlyphs.Org.GetTrophy(),
+            Profile_Rewards, IconGlyphs.Org.GetArrowForward(),
+            () => Open(new RewardsPage()));
         Body.Add(_rewards);
         Body.Add(Section(Profile_Possessions));
-        _wallet = new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetWallet()), Profile_Wallet,
-            FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new WalletPage()));
-        _inventory = new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetPack()), Profile_Inventory,
-            FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new InventoryPage()));
+        _wallet = new GrowthTile(IconGlyphs.Org.GetWallet(), Profile_Wallet,
+            IconGlyphs.Org.GetArrowForward(), () => Open(new WalletPage()));
+        _inventory = new GrowthTile(IconGlyphs.Org.GetPack(), Profile_Inventory,
+            IconGlyphs.Org.GetArrowForward(), () => Open(new InventoryPage()));
         Body.Add(GrowthTile.Group(
-            new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetTag()), Navigation_Store,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new StorePage())),
+            new GrowthTile(IconGlyphs.Org.GetTag(), Navigation_Store,
+                IconGlyphs.Org.GetArrowForward(), () => Open(new StorePage())),
             _inventory, _wallet,
-            new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetCrown()), Profile_Badges,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new BadgesPage())),
-            new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetBox()), Profile_Gifts,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new ProfileGiftsPage())),
-            new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetPhoto()), Profile_Moments,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new SocialMomentsPageView()))));
+            new GrowthTile(IconGlyphs.Org.GetCrown(), Profile_Badges,
+                IconGlyphs.Org.GetArrowForward(), () => Open(new BadgesPage())),
+            new GrowthTile(IconGlyphs.Org.GetBox(), Profile_Gifts,
+                IconGlyphs.Org.GetArrowForward(), () => Open(new ProfileGiftsPage())),
+            new GrowthTile(IconGlyphs.Org.GetPhoto(), Profile_Moments,
+                IconGlyphs.Org.GetArrowForward(), () => Open(new SocialMomentsPageView()))));
         Body.Add(Section(Profile_Play));
-        _allGames = GameStyle.Button(Profile_AllGames, FontImageSource.FromGlyph(IconGlyphs.Org.GetGlasses()), () =>
+        _allGames = GameStyle.Button(Profile_AllGames, IconGlyphs.Org.GetGlasses(), () =>
         {
             _showAllGames = !_showAllGames;
             Render();
-        }, primary: true);
+        });
         _allGames.FontSize = 13;
         _allGames.Padding = new Thickness(10, 4);
         _allGames.MinimumHeightRequest = 48;
         _stats = new(_coverage, _allGames);
         Body.Add(_stats);
         Body.Add(GrowthTile.Group(
-            new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetBook()), Profile_History,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new MatchHistoryPage())),
-            _tournaments = new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Nav.GetTrophy()), Profile_Tournaments,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new TournamentsPage())),
-            new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetBarChart()), Home_Ranking,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new LeaderboardPage()))));
+            new GrowthTile(IconGlyphs.Org.GetBook(), Profile_History,
+                IconGlyphs.Org.GetArrowForward(), () => Open(new MatchHistoryPage())),
+            _tournaments = new GrowthTile(IconGlyphs.Nav.GetTrophy(), Profile_Tournaments,
+                IconGlyphs.Org.GetArrowForward(), () => Open(new TournamentsPage())),
+            new GrowthTile(IconGlyphs.Org.GetBarChart(), Home_Ranking,
+                IconGlyphs.Org.GetArrowForward(), () => Open(new LeaderboardPage()))));
         Body.Add(Section(Profile_Application));
         Body.Add(GrowthTile.Group(
-            new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Org.GetSettings()), Navigation_Settings,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), () => _ = Open(new SettingsPage())),
-            new GrowthTile(FontImageSource.FromGlyph(IconGlyphs.Nav.GetShare()), About_Share,
-                FontImageSource.FromGlyph(IconGlyphs.Org.GetArrowForward()), static async () => await AppShare.ShareAsync())));
+            new GrowthTile(IconGlyphs.Org.GetSettings(), Navigation_Settings,
+                IconGlyphs.Org.GetArrowForward(), () => Open(new SettingsPage())),
+            new GrowthTile(IconGlyphs.Nav.GetShare(), About_Share,
+                IconGlyphs.Org.GetArrowForward(), static async () => await AppShare.ShareAsync())));
     }
 
     protected override void OnAppearing()
@@ -107,7 +107,7 @@ public sealed class ProfilePage : GrowthPage
     private void OnTournamentBadgeChanged()
     {
         var available = TournamentNotificationSession.Badge > 0;
-        _tournaments?.SetNote(available ? Localization.L.TournamentHub_JoinNow : null, available);
+        _tournaments?.SetNote(available ? Alsatix.Localization.L.TournamentHub_JoinNow : null, available);
     }
 
     private static Label Section(string text)
@@ -139,9 +139,9 @@ public sealed class ProfilePage : GrowthPage
         Grid.SetColumnSpan(_edit, appearanceEnabled ? 1 : 2);
         _level.Update(Model.Progress, Model.XpBoost);
         var ready = RewardSections.ReadyLevels(Model.LevelRewards).Count;
-        _levelRewards.Text = ready > 0 ? Profile_ReadyRewards(GrowthVisual.Integer(ready)) : Profile_LevelRewards;
+        _levelRewards.Text = ready > 0 ? Profile_ReadyRewards(GrowthVisual.FormatWhole(ready)) : Profile_LevelRewards;
         SemanticProperties.SetDescription(_levelRewards,
-            ready > 0 ? Profile_ReadyRewardsSpeech(GrowthVisual.Integer(ready)) : Profile_LevelRewards);
+            ready > 0 ? Profile_ReadyRewardsSpeech(GrowthVisual.FormatWhole(ready)) : Profile_LevelRewards);
         _rewards.IsVisible = Model.HasData;
         if (Model.Snapshot is { } reward)
         {
@@ -151,9 +151,9 @@ public sealed class ProfilePage : GrowthPage
                 : Profile_GiftClaimed(reward.Progress.ResetsAt.ToLocalTime()), pending);
         }
         _wallet.SetNote(Model.Wallet is { } wallet
-            ? Profile_WalletNote(GrowthVisual.Integer(wallet.Gold), GrowthVisual.Integer(wallet.Diamonds)) : null);
+            ? Profile_WalletNote(GrowthVisual.FormatWhole(wallet.Gold), GrowthVisual.FormatWhole(wallet.Diamonds)) : null);
         var itemsWithQuantity = Model.Inventory.Count(item => item.Quantity > 0);
-        _inventory.SetNote(itemsWithQuantity > 0 ? Profile_Owned(GrowthVisual.Integer(itemsWithQuantity)) : null);
+        _inventory.SetNote(itemsWithQuantity > 0 ? Profile_Owned(GrowthVisual.FormatWhole(itemsWithQuantity)) : null);
         _coverage.IsVisible = Model.Profile is { StatsComplete: false };
         _allGames.IsVisible = Model.Profile?.Stats.Any(game => game.Played == 0) == true;
         _allGames.Text = _showAllGames ? Profile_PlayedGames : Profile_AllGames;
@@ -188,12 +188,12 @@ public sealed class ProfilePage : GrowthPage
             _rows.Spacing = 0;
             _empty.HorizontalTextAlignment = TextAlignment.Center;
             toggle.HorizontalOptions = LayoutOptions.Center;
-            Content = new VerticalStackLayout { Spacing = 8, Children = { _totals, coverage, _rows, _empty, toggle } }.Padded(14);
+            Content = new VerticalStackLayout { Spacing = 8, Padding = 14, Children = { _totals, coverage, _rows, _empty, toggle } };
         }
 
         private static Label Number()
         {
-            var label = GameStyle.Label(Common_NoMoments, 22, semibold: true);
+            var label = GameStyle.Label(Common_NoMoments, 22, bold: true);
             label.HorizontalTextAlignment = TextAlignment.Center;
             return label;
         }
@@ -203,9 +203,9 @@ public sealed class ProfilePage : GrowthPage
             var played = stats.Sum(item => item.Played);
             var wins = stats.Sum(item => item.Wins);
             _totals.IsVisible = played > 0;
-            _played.Text = GrowthVisual.Integer(played);
-            _wins.Text = GrowthVisual.Integer(wins);
-            _rate.Text = played == 0 ? Common_NotAvailable
+            _played.Text = GrowthVisual.FormatWhole(played);
+            _wins.Text = GrowthVisual.FormatWhole(wins);
+            _rate.Text = played == 0 ? Common_UnavailableValue
                 : (wins / (double)played).ToString(GrowthVisual.Percent, UiText.Culture);
             SemanticProperties.SetDescription(_played, Profile_Stats_Played(_played.Text));
             SemanticProperties.SetDescription(_wins, Profile_Stats_Won(_wins.Text));
@@ -213,7 +213,7 @@ public sealed class ProfilePage : GrowthPage
                 ? Profile_Stats_NoRate
                 : Profile_Stats_Rate(_rate.Text));
             var detailed = stats.Where(item => showAll || item.Played > 0).ToArray();
-            _rows.Update(detailed);
+            _rows.Sync(detailed);
             _empty.Text = played == 0 ? Profile_Stats_Empty : Common_NoMoments;
             _empty.IsVisible = coverageComplete && detailed.Length == 0;
         }
@@ -221,7 +221,7 @@ public sealed class ProfilePage : GrowthPage
 
     private sealed class StatRow : ContentView
     {
-        private readonly Label _game = GameStyle.Label(Common_NoMoments, 15, semibold: true);
+        private readonly Label _game = GameStyle.Label(Common_NoMoments, 15, bold: true);
         private readonly Label _summary = GameStyle.Label(Common_NoMoments, 13, GameStyle.Muted);
 
         public StatRow()
@@ -243,12 +243,12 @@ public sealed class ProfilePage : GrowthPage
         {
             _game.Text = GrowthVisual.GameName(stats.GameCode);
             _summary.Text = stats.Played > 0
-                ? Profile_Stats_RowRate(GrowthVisual.Integer(stats.Played), GrowthVisual.Integer(stats.Wins),
+                ? Profile_Stats_RowRate(GrowthVisual.FormatWhole(stats.Played), GrowthVisual.FormatWhole(stats.Wins),
                     stats.Wins / (double)stats.Played)
-                : Profile_Stats_Row(GrowthVisual.Integer(stats.Played), GrowthVisual.Integer(stats.Wins));
-            var description = Profile_Stats_Description(_game.Text, GrowthVisual.Integer(stats.Played),
-                GrowthVisual.Integer(stats.Wins), GrowthVisual.Integer(stats.Draws), GrowthVisual.Integer(stats.Losses),
-                GrowthVisual.Integer(stats.Withdrawals));
+                : Profile_Stats_Row(GrowthVisual.FormatWhole(stats.Played), GrowthVisual.FormatWhole(stats.Wins));
+            var description = Profile_Stats_Description(_game.Text, GrowthVisual.FormatWhole(stats.Played),
+                GrowthVisual.FormatWhole(stats.Wins), GrowthVisual.FormatWhole(stats.Draws), GrowthVisual.FormatWhole(stats.Losses),
+                GrowthVisual.FormatWhole(stats.Withdrawals));
             if (stats.Played > 0)
                 description += Common_ListSeparator + Profile_Stats_Rate((stats.Wins / (double)stats.Played).ToString(GrowthVisual.Percent, UiText.Culture));
             SemanticProperties.SetDescription(_game, description);

@@ -38,6 +38,59 @@ public sealed partial class PublicPlayerPage : ClubPage
     bool _visible, _showAllGames;
     PlatformSession? _platform;
 
+    public PublicPlayerPage(SocialPerson person) : base(L.PublicProfile_Title)
+    {
+        _person = person;
+        _safety = new PlayerSafetyActions(this, () => _visible, text =>
+        {
+            _status.Text = text;
+            SemanticScreenReader.Default.Announce(text);
+        });
+        _identity = new PlayerProfileHeader();
+        _status = GameStyle.Label(L.PublicProfile_Loading, 17);
+        _retry = GameStyle.Button(L.PublicProfile_Refresh, "PublicProfile_Refresh", async () => await LoadAsync(), true);
+        _relationText = GameStyle.Label(string.Empty, 17);
+        _friendPrimary = GameStyle.Button(string.Empty, "PublicProfile_Friend", async () => await FriendActionAsync());
+        _friendSecondary = GameStyle.Button(string.Empty, "PublicProfile_FriendSecondary", async () => await RemoveFriendAsync(), true);
+        _relation = new VerticalStackLayout { Spacing = 12, IsVisible = false, Children = { _relationText, _friendPrimary, _friendSecondary } };
+        _unblock = GameStyle.Button(L.Friends_Unblock, "PublicProfile_Unblock", async () => await UnblockAsync(), true);
+        _unblock.IsVisible = false;
+        _gifts = GameStyle.Button(L.PublicProfile_Gifts, "PublicProfile_Gifts", () => Open(new ProfileGiftsPage(_person.PlayerId)), true);
+        _gifts.IsEnabled = false;
+        _badges = new BadgeCollection();
+        _stats = new VerticalStackLayout { Spacing = 8 };
+        _allGames = GameStyle.Button(L.PublicProfile_AllGames, "PublicProfile_AllGames", () =>
+        {
+            _showAllGames = !_showAllGames;
+            RenderStats();
+        }, true);
+        _allGames.IsVisible = false;
+        _safetyButtons = new VerticalStackLayout
+        {
+            Spacing = 12, IsVisible = false,
+            Children =
+            {
+                GameStyle.Button(L.PersonAction_Report, "PublicProfile_Report",
+                    async () => await _safety.ReportAsync(_person.PlayerId, _profile?.DisplayName ?? _person.Name), true),
+                GameStyle.Button(L.PersonAction_Block, "PublicProfile_Block", async () =>
+                {
+                    if (await _safety.BlockAsync(_person.PlayerId, _profile?.DisplayName ?? _person.Name)) await LoadAsync();
+                }, danger: true)
+            }
+        };
+        Body.Add(_identity);
+        Body.Add(_status);
+        Body.Add(_retry);
+        Body.Add(_relation);
+        Body.Add(_unblock);
+        Body.Add(_gifts);
+        Body.Add(GameStyle.SectionTitle(L.PublicProfile_Badges));
+        Body.Add(_badges);
+        Body.Add(_stats);
+        Body.Add(_allGames);
+        Body.Add(_safetyButtons);
+    }
+
     public PublicPlayerPage(Guid playerId, string name)
         : this(new SocialPerson(playerId, 0, "", name, "", 0, "", false, null))
     {
@@ -96,7 +149,7 @@ public sealed partial class PublicPlayerPage : ClubPage
         _profile = null;
         _identity.Update(null);
         _stats.Clear();
-        _badges.Update(null);
+        _badges.Set(null);
         _gifts.IsEnabled = false;
         _allGames.IsVisible = false;
         _social = null;
@@ -142,7 +195,7 @@ public sealed partial class PublicPlayerPage : ClubPage
                         _safetyButtons.IsVisible = _person.PlayerId != actor;
                         _profile = profile;
                         _identity.Update(profile);
-                        _badges.Update(profile);
+                        _badges.Set(profile);
                         _gifts.IsEnabled = true;
                         _ = LoadRelationshipAsync(lifetime);
                         _status.Text = profile.StatsComplete

@@ -11,15 +11,16 @@ namespace Alsatix.AccessibilityLab.Pages;
 public sealed class RaceGameEntryPage : ClubPage
 {
     public RaceGameEntryPage(RaceGameKind kind, bool boardRockets = false)
+        : base(kind == RaceGameKind.Ludo ? Alsatix.Localization.L.Games_Ludo : Alsatix.Localization.L.Games_Snakes)
     {
-        var model = new RaceSetupViewModel(kind);
+        var model = new RaceSetupViewModel();
         var prefix = "race." + kind;
         var rules = "racegame.rules." + kind;
         var timeKey = "racegame.time." + kind;
-        var rockets = kind == RaceGameKind.Tondiveeki && boardRockets;
-        var start = new MatchStartOptions();
-        var two = PlayerChoice(0, () => model.PlayersIndex = 0);
-        var four = PlayerChoice(1, () => model.PlayersIndex = 1);
+        var rockets = kind == RaceGameKind.Ludo && boardRockets;
+        var start = new MatchStartOptions(prefix);
+        var two = GameStyle.Button(Alsatix.Localization.L.RaceTable_Two, "RacePlayers2", () => model.PlayersIndex = 0);
+        var four = GameStyle.Button(Alsatix.Localization.L.RaceTable_Four, "RacePlayers4", () => model.PlayersIndex = 1);
 
         void UpdatePrivateButtons()
         {
@@ -42,22 +43,21 @@ public sealed class RaceGameEntryPage : ClubPage
             SemanticProperties.SetDescription(two, Alsatix.Localization.L.RaceTable_Two
                 + (model.PlayerCount == 2
                     ? Alsatix.Localization.L.RaceTable_Selected
-                    : AlsatixChar.Nbsp.ToString()));
+                    : "\u00A0"));
             SemanticProperties.SetDescription(four, Alsatix.Localization.L.RaceTable_Four
                 + (model.PlayerCount == 4
                     ? Alsatix.Localization.L.RaceTable_Selected
-                    : AlsatixChar.Nbsp.ToString()));
-            Preferences.Default.Set(prefix + AlsatixText.PlayercountSuffix, model.PlayerCount);
+                    : "\u00A0"));
+            Preferences.Default.Set(prefix + ".playercount", model.PlayerCount);
         }
 
-        var setup = new RadioGroup { Title = Alsatix.Localization.L.RaceTable_Players, BackgroundColor = GameStyle.Panel };
+        var setup = new VerticalStackLayout { Spacing = 12, BackgroundColor = GameStyle.Panel, Children = { GameStyle.SectionTitle(Alsatix.Localization.L.RaceTable_Players) } };
         UpdatePrivateButtons();
-        start.TimeControl = TimeControlStore.Load(timeKey);
         model.PropertyChanged += (_, _) => UpdatePrivateButtons();
-        setup.AddChoice(two);
-        setup.AddChoice(four);
+        setup.Add(two);
+        setup.Add(four);
         var play = rockets
-            ? GameStyle.TeamButton("", () =>
+            ? GameStyle.Button("", "RaceOnline", () =>
             {
                 Open(new OnlineRacePage(kind,
                     model.PlayerCount,
@@ -66,22 +66,22 @@ public sealed class RaceGameEntryPage : ClubPage
                     rules,
                     start.TimeControl));
             })
-            : GameStyle.TeamButton("", () =>
+            : GameStyle.Button("", "RacePrivate", () =>
             {
-                Open(new PrivateTablePage(playerCount: model.PlayerCount, specificGameRulesKey: rules));
+                Open(new PrivateTablePage(playerCount: model.PlayerCount, rulesVersion: rules));
             });
 
         void UpdatePlay()
         {
             play.Text = Alsatix.Localization.L.MatchStart_Play
-                      + AlsatixChar.Nbsp
+                      + "\u00A0"
                       + (model.PlayerCount == 2 ? Alsatix.Localization.L.RaceTable_Two : Alsatix.Localization.L.RaceTable_Four)
-                      + AlsatixChar.Nbsp
+                      + "\u00A0"
                       + LocalizedTimeControls.Label(start.TimeControl);
         }
 
         start.PropertyChanged += (_, _) => UpdatePlay();
-        var localPlay = GameStyle.TeamButton("", () =>
+        var localPlay = GameStyle.Button(Alsatix.Localization.L.PlayLocal, "RaceLocal", () =>
         {
             Open(new RaceGamePage(kind, model.PlayerCount, false, boardRockets));
         });
@@ -90,11 +90,12 @@ public sealed class RaceGameEntryPage : ClubPage
         var controls = rockets
             ? new VerticalStackLayout { Spacing = 12, Children =
             {
-                GameStyle.TeamButton(Alsatix.Localization.L.Rockets_ConfigureTeams, () => Open(new LudoTeamPage())),
+                GameStyle.Button(Alsatix.Localization.L.Rockets_ConfigureTeams, "RaceTeams", () => Open(new LudoTeamPage())),
                 play
             }}
             : new VerticalStackLayout { Spacing = 12, Children = { localPlay, play } };
 
-        BuildChrome(controls, setup, atTop: true);
+        Body.Add(setup);
+        Body.Add(controls);
     }
 }

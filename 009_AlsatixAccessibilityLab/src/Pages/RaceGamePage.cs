@@ -100,6 +100,198 @@ public sealed partial class RaceGamePage : ClubPage
     public RaceGamePage(PlatformSession online)
         : this(FromOnline(online), online.RaceSnapshot.View.PlayerCount, false, online, false) { }
 
+    private RaceGamePage(RaceGameKind kind, int players, bool againstBots, PlatformSession online, bool boardRockets)
+        : base(kind == RaceGameKind.Ludo ? L.Games_Ludo : L.Games_Snakes)
+    {
+        Shell.SetTabBarIsVisible(this, false);
+        Shell.SetNavBarIsVisible(this, false);
+        GameStyle.BindTableBackground(this, true);
+        var viewer = online?.RaceSnapshot?.View.ViewerId;
+        _model = online == null
+            ? new RaceGameViewModel(kind, players, againstBots, new PageDialogs(this), boardRockets: boardRockets)
+            : new RaceGameViewModel(online, new PageDialogs(this),
+                () => ReferenceEquals(online, OnlineServices.Current.Platform) && OnlineServices.Current.Player?.PlayerId == viewer,
+                MainThread.BeginInvokeOnMainThread);
+        _announcements = new LabAnnouncements();
+        _sounds = new GameSoundEffects([GameSound.Dice, GameSound.MagicDice, GameSound.Step, GameSound.Capture, GameSound.Home,
+            GameSound.Win, GameSound.Lose, GameSound.ThirdSix, GameSound.ExtraRoll, GameSound.OwnTurn, GameSound.Turn,
+            GameSound.RocketLaunch, GameSound.CueHomeLane, GameSound.CueSafe, .. LudoMotionPlayer.SnakesBank]);
+        _motion = new LudoMotionPlayer(_sounds, ResetThrowMotion, RefreshThrowFrame);
+        _model.PlayLudoAsync = _motion.PlayAsync;
+        _model.RollStarting += player =>
+        {
+            _throwRollCount = _model.RollCount;
+            _motion.BeginThrow(player);
+        };
+        _model.PlaybackFailed += exception => AppFaultLog.Report("RaceGamePage.Playback", exception);
+        _model.AnnouncementRequested += Announce;
+        _model.AlertRequested += message => { if (_visible) _status.Show(message); };
+        _model.PropertyChanged += (_, _) => RenderBoard();
+        _model.BoardChanged += RenderBoard;
+        _model.LeaveRequested += ExitTable;
+        _navigation = new GameNavigationGroup(() => Execute(_model.ReadStateCommand));
+        _communicationStop = Task.CompletedTask;
+        if (online != null)
+        {
+            _voiceService = new TableVoiceService(OnlineServices.Current);
+            _communication = new TableCommunicationViewModel(online, _voiceService, () => _model.IsCurrentSession,
+                MainThread.BeginInvokeOnMainThread);
+            _communication.AnnouncementRequested += Announce;
+            _communication.ReactionReceived += ShowReaction;
+            _communication.Voice.PropertyChanged += (_, _) => RefreshSeatVoices();
+        }
+
+        var name = kind == RaceGameKind.Ludo ? L.Games_Ludo : L.Games_Snakes;
+        _sheet = new TableOptionsSheet(kind == RaceGameKind.Ludo ? GameIds.Ludo : GameIds.Snakes, _communication);
+        _top = new TableTopBar(online == null ? L.RaceTable_Practice(name) : name, "Race", LeaveActiveGame,
+            () => _sheet.Toggle(_top.OptionsButton));
+        _sheet.OpenChanged += open =>
+        {
+            _top.SetOptionsOpen(open);
+            _navigation.Refresh();
+        };
+        _top.AddReadState(() => _model.StateDescription, Announce, (L.RaceTable_Pieces, () => ShowPieceList()));
+
+        Func<DiceStyle> diceStyle = () => GameCosmetics.Dice(GameCosmetics.Selected(this, GameCosmetics.DiceSet), DiceStyle.Photo);
+        _boardArea = new AbsoluteLayout { FlowDirection = FlowDirection.LeftToRight, HorizontalOptions = LayoutOptions.Center };
+        _board = new GraphicsView
+        {
+            InputTransparent = true,
+            Drawable = new RaceBoardDrawable(_model,
+                (player, number) => _tokens.TryGetValue((player, number), out var focused) && _navigation.IsFocused(focused),
+                side => _motion.Positions(side), () => GameCosmetics.Selected(this, GameCosmetics.TokenSet), SeatRotation)
+        };
+        AutomationProperties.SetIsInAccessibleTree(_board, false);
+        _boardArea.Add(_board);
+        if (kind == RaceGameKind.Ludo)
+            foreach (var token in _model.Tokens)
+            {
+                var button = PawnButton($"RaceToken{token.Player}.{token.Number}");
+                button.Command = _model.TokenCommand(token.Player, token.Number);
+                button.Focused += (_, _) => _board.Invalidate();
+                button.Unfocused += (_, _) => _board.Invalidate();
+                _tokens[(token.Player, token.Number)] = button;
+                _boardArea.Add(button);
+                _navigation.Add(button, 0, 0);
+            }
+        _colourChoice = BuildColourChoice();
+        _boardArea.Add(_colourChoice);
+
+        _die = new GraphicsView
+        {
+            InputTransparent = true,
+            Drawable = new PlayerDiceDrawable(() => TraySeatDice(ViewerSeat()), () => TrayThrowFor(ViewerSeat()),
+                () => _model.CanRoll, () => IsActiveSeat(ViewerSeat()), diceStyle)
+        };
+        AutomationProperties.SetIsInAccessibleTree(_die, false);
+        _roll = new Button { AutomationId = "RaceRoll", Text = "", BackgroundColor = Colors.Transparent, BorderWidth = 0 };
+        _roll.Clicked += (_, _) => Execute(_model.RollCommand);
+        _rollCaption = GameStyle.Label("", 13, GameStyle.OnFelt, true);
+        _rollCaption.HorizontalTextAlignment = TextAlignment.Center;
+        AutomationProperties.SetIsInAccessibleTree(_rollCaption, false);
+        _dieArea = new Grid { Children = { _die, _roll } };
+        _dieStack = new VerticalStackLayout { Spacing = 2, Children = { _dieArea, _rollCaption } };
+
+        _topSeats = new Grid { ColumnSpacing = SeatGap, ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) } };
+        _bottomSeats = new Grid
+        {
+            ColumnSpacing = SeatGap,
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) }
+        };
+        _leftSeats = new Grid { WidthRequest = SideColumn, RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) } };
+        _rightSeats = new Grid { WidthRequest = SideColumn, RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) } };
+        for (var seat = 0; seat < _model.PlayerCount; seat++)
+        {
+            var index = seat;
+            var card = new PlayerSeatView(true, RaceBoardDrawable.PlayerColours[_model.ColourOf(seat)]);
+            var dice = new DecorativeGraphicsView
+            {
+                Drawable = new PlayerDiceDrawable(() => TraySeatDice(index), () => TrayThrowFor(index), () => false,
+                    () => IsActiveSeat(index), diceStyle)
+            };
+            var slot = new Grid { VerticalOptions = LayoutOptions.Center, Children = { dice } };
+            _seats[seat] = card;
+            _seatDice[seat] = dice;
+            _seatDieSlots[seat] = slot;
+            _seatBoxes[seat] = new Grid { ColumnSpacing = SeatGap, RowSpacing = SeatGap, Children = { card, slot } };
+        }
+
+        _status = new TableStatusLine(44);
+        _notices = new VerticalStackLayout { Spacing = 8 };
+        if (kind == RaceGameKind.Snakes) _notices.Add(BuildBoard());
+        if (online != null) _notices.Add(new TableGrowthPanel(this, online, _boardArea));
+        _play = new Grid
+        {
+            RowSpacing = 6, ColumnSpacing = 8, HorizontalOptions = LayoutOptions.Center,
+            RowDefinitions =
+            {
+                new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto),
+                new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto)
+            }
+        };
+        _play.Add(_topSeats, 0, 0);
+        _play.Add(_boardArea, 0, 1);
+        _play.Add(_bottomSeats, 0, 2);
+        _play.Add(_status, 0, 3);
+        _play.Add(_notices, 0, 4);
+
+        _sheet.AddGameItem(new GameSoundToggle(_sounds, "RaceSounds", L.RaceTable_Sounds));
+        if (online == null)
+            _sheet.AddGameItem(GameStyle.Button(L.RaceTable_NewGame, "RaceNewGame", () =>
+            {
+                _sheet.Close(false);
+                Execute(_model.NewGameCommand);
+            }, true));
+        _sheet.AddGameItem(GameStyle.Button(L.RaceTable_History, "RaceHistory", () => Announce(_model.SpokenHistory), true));
+        if (online != null && !online.IsSpectating)
+            _sheet.AddGameItem(GameStyle.Button(L.RaceTable_Store, "RaceStore", OpenStore, true));
+        _sheet.AddRules(L.RaceTable_Rules, Rules(kind, homeBonus: _model.RewardsHome, colourSixPlays: _model.ColourSixPlays,
+            seatedColours: _model.SeatedColours));
+        if (online != null && !online.IsSpectating)
+        {
+            _resign = GameStyle.Button(L.RaceTable_Withdraw, "RaceWithdraw", () =>
+            {
+                _sheet.Close(false);
+                Execute(_model.ResignCommand);
+            }, true);
+            _sheet.AddEndItem(_resign);
+        }
+        _result = new TableResultCard("Race", online == null ? null : LeaveActiveGame);
+
+        Body.Add(_play);
+        if (_voiceService != null) Body.Add(_voiceService.Host);
+        _playScroll = PageScroll;
+        AddFrame(_top, _sheet);
+        AddOverlay(_result);
+        _overlayHost = new Grid();
+        _gameContent = Content;
+        Content = null;
+        _overlayHost.Add(_gameContent);
+        Content = _overlayHost;
+        SizeChanged += (_, _) => LayoutBoard();
+        _playScroll.SizeChanged += (_, _) => LayoutBoard();
+        _finish = new TableFinishExit(this, () => _model.IsOnline && _model.Completed,
+            () => _model.IsPresenting || _sheet.IsOpen || PieceListOpen || _leaving, ExitTable, _top);
+        GameInteractionSession.Attach(this, _model, () => _model.TurnAnnouncement, () => _model.IsActive && !_model.Completed,
+            () => _model.SummaryDescription, () => !PieceListOpen && _model.IsCurrentSession);
+        SetWide(false);
+    }
+
+    // The seat trays take the width the seats leave them, between the narrowest and widest tray.
+    private void LayoutSeatDice()
+    {
+        var row = _wide ? SideColumn : Math.Min(Width > 0 ? Width - 12 : 640, 640) / 2;
+        var room = _narrowSeats ? RollerChipRoom : SeatChipRoom;
+        var width = Math.Clamp(row - room - SeatGap, SeatTrayNarrowest, SeatTrayWidest);
+        var fitted = (width, SeatTrayHeight, SeatGap, room, row - room - SeatGap >= SeatTrayNarrowest);
+        if (_fittedDice == fitted) return;
+        _fittedDice = fitted;
+        foreach (var dice in _seatDice.Values) DiceTrayArt.Size(dice, width, SeatTrayHeight);
+        DiceTrayArt.Size(_die, width, SeatTrayHeight);
+        _roll.WidthRequest = _die.WidthRequest;
+        _roll.HeightRequest = _die.HeightRequest;
+    }
+
     private void UpdateTokenAccessibility()
     {
         if (_model.Kind != RaceGameKind.Ludo) return;
@@ -381,7 +573,7 @@ public sealed partial class RaceGamePage : ClubPage
         _visible = true;
         _windowStopped = false;
         TableArt.Loaded += ResetThrowMotion;
-        TableArt.EnsureLoaded();
+        TableArt.LoadDice();
         if (_model.IsOnline) OnlineServices.Current.Changed += OnAccountChanged;
         var shell = Shell.Current;
         if (shell != null) shell.Navigating += OnShellNavigating;
@@ -601,15 +793,15 @@ public sealed partial class RaceGamePage : ClubPage
         var choices = _model.MoveChoices;
         var choiceStamp = _model.PieceActionStamp;
         var signature = choiceStamp + string.Join('|',
-            choices.Select(choice => $"{choice.Owner},{choice.Number},{choice.Label}"));
+            choices.Select(choice => $"{choice.Player},{choice.Number},{choice.Description}"));
         if (signature == _dieSignature) return;
         _dieSignature = signature;
         _dieActions?.Dispose();
         _dieActions = null;
         if (_model.Kind != RaceGameKind.Ludo) return;
         var descriptions = choices.ToDictionary(
-            choice => _model.VisiblePieceInformation(choice.Owner, choice.Number),
-            choice => choice.Label);
+            choice => _model.VisiblePieceInformation(choice.Player, choice.Number),
+            choice => choice.Description);
         var legal = _model.Tokens.Where(token => token.Legal)
             .Select(token => (token.Player, token.Number)).ToHashSet();
         _dieActions = new PieceAccessibilityActions(
@@ -617,15 +809,15 @@ public sealed partial class RaceGamePage : ClubPage
             name => descriptions.GetValueOrDefault(name, name),
             choices.Select(choice =>
             {
-                var visibleLabel = _model.VisiblePieceInformation(choice.Owner, choice.Number);
+                var visibleLabel = _model.VisiblePieceInformation(choice.Player, choice.Number);
                 return (visibleLabel, (Func<bool>)(() =>
                 {
-                    if (legal.Contains((choice.Owner, choice.Number)))
+                    if (legal.Contains((choice.Player, choice.Number)))
                     {
-                        _model.ChoosePieceAsync(choice.Owner, choice.Number, choiceStamp);
+                        _model.ChoosePieceAsync(choice.Player, choice.Number, choiceStamp);
                         return true;
                     }
-                    return FocusPiece(choice.Owner, choice.Number);
+                    return FocusPiece(choice.Player, choice.Number);
                 }));
             }).Append((L.RaceTable_Pieces, () => ShowPieceList()))
             .ToArray());
@@ -639,12 +831,12 @@ public sealed partial class RaceGamePage : ClubPage
             _motion?.EndPendingThrow();
             _throwRollCount = null;
         }
-        using var focus = WindowsGameFocus.Preserve(this);
+        using var focus = WindowsGameFocus.Capture(this);
         using var liveRegionOperation = UiOperationTracker.Current.Begin(L.RaceTable_UpdateLiveRegion);
         RefreshPieceList();
         UpdateDieAccessibility();
         UpdateTokenAccessibility();
-        _finish?.Update();
+        _finish?.Check();
         var visible = !_model.IsOnline || _model.IsCurrentSession;
         _play.IsVisible = visible;
         _bottomSeats.IsVisible = visible && !_wide;
@@ -654,7 +846,7 @@ public sealed partial class RaceGamePage : ClubPage
         LayoutGameSurfaces();
         UpdateColourChoice(visible);
         _status.Prompt = _model.Prompt;
-        _result.Update(_model.Result);
+        _result.Show(_model.Result);
         if (visible && _model.IsPresenting) return;
         if (_resign != null)
             _resign.IsVisible = !_model.IsSpectator && visible && !_model.Completed && !_model.Preparing

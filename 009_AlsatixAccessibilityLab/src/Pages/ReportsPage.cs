@@ -9,6 +9,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
@@ -26,6 +27,31 @@ public sealed class ReportsPage : ClubPage
     bool _rendering, _visible, _foreground, _promptOpen;
     Window? _window;
     Guid? _firstReport;
+
+    public ReportsPage() : base(L.Reports_Title)
+    {
+        _model = new ReportsViewModel((IOnlineServices)OnlineServices.Current, new PageDialogs(this),
+            action => MainThread.BeginInvokeOnMainThread(action));
+        BindingContext = _model;
+        _model.PropertyChanged += OnModelChanged;
+        _model.AnnouncementRequested += Announce;
+        Body.Add(GameStyle.Title(L.Reports_Heading));
+        Body.Add(GameStyle.Label(L.Reports_Explanation, 17, GameStyle.Muted));
+        var feedback = GameStyle.Label(string.Empty, 17);
+        feedback.SetBinding(Label.TextProperty, nameof(ReportsViewModel.Feedback));
+        Body.Add(feedback);
+        _filter = new Picker { Title = L.Reports_Filter, ItemsSource = _filters.Select(ReportsViewModel.StatusText).ToArray() };
+        SemanticProperties.SetDescription(_filter, L.Reports_FilterSpeech);
+        _filter.SelectedIndexChanged += OnFilterChanged;
+        _retry = GameStyle.Button(L.Reports_Retry, "reports-retry", async () => await _model.RetryAsync());
+        _nextTop = GameStyle.Button(L.Reports_Older, "reports-next-top", async () => await _model.NextAsync(), true);
+        _list = new StableSocialList<SocialReport>(L.Reports_Empty, report => report.Id, CreateCard, UpdateCard);
+        _previous = GameStyle.Button(L.Reports_Previous, "reports-previous", async () => await _model.PreviousAsync(), true);
+        _next = GameStyle.Button(L.Reports_Older, "reports-next", async () => await _model.NextAsync(), true);
+        _content = new VerticalStackLayout { Spacing = 16, IsVisible = false, Children = { _filter, _retry, _nextTop, _list, _previous, _next } };
+        Body.Add(_content);
+        Body.Add(GameStyle.Button(L.Reports_Refresh, "reports-refresh", async () => await _model.RefreshAsync(), true));
+    }
 
     Button ReviewButton(string text, string speech, Func<Task> action)
     {
@@ -201,7 +227,7 @@ public sealed class ReportsPage : ClubPage
         readonly Uri _server = OnlineServices.Current.Server;
         public ReportEvidencePage(ReportedMomentEvidence evidence)
         {
-            LiveLanguage.A(this);
+            LiveLanguage.BindFlowDirection(this);
             GameStyle.BindLobbyBackground(this, false);
             _bytes = evidence.Image;
             _body.Add(GameStyle.Label(evidence.Text, 18, GameStyle.OnFelt));
@@ -214,7 +240,7 @@ public sealed class ReportsPage : ClubPage
                 _body.Add(_image);
             }
 
-            _body.Add(GameStyle.Button(L.Common_Close, L.Reports_CloseSpeech, async () =>
+            _body.Add(GameStyle.Button(L.Common_Close, "report-evidence-close", async () =>
                    await Navigation.PopModalAsync(), true));
             Content = new ScrollView { Content = _body };
         }

@@ -13,7 +13,7 @@ public sealed class RequiredUpdatePage : ContentPage
     {
         _status = GameStyle.Label(LibService.Enums.enu.nbe, 16, GameStyle.Muted, false);
         Title = L.RequiredUpdate_Title;
-        Services.LiveLanguage.Apply(this);
+        Services.LiveLanguage.BindFlowDirection(this);
         var open = GameStyle.Button(OperatingSystem.IsWindows() ? L.WindowsRelease_Download : L.RequiredUpdate_Store, LibService.Enums.enu.giy, async () =>
         {
             try { await Browser.Default.OpenAsync(ClientBuild.DownloadUrl, BrowserLaunchMode.External); }

@@ -22,7 +22,7 @@ internal sealed class RewardCard : ContentView
     public RewardCard(string rewardId, Func<string, Task> claim, bool compact = false)
     {
         _compact = compact;
-        _art = GrowthVisual.A("reward_level.png", compact ? 40 : 56);
+        _art = GrowthVisual.Art("reward_level.png", compact ? 40 : 56);
         var stack = new VerticalStackLayout { Spacing = 8 };
         var head = new Grid { ColumnSpacing = 10, ColumnDefinitions = new ColumnDefinitionCollection(new ColumnDefinition(new GridLength(compact ? 40 : 56)), new ColumnDefinition(GridLength.Star)) };
         head.Add(_art);
@@ -37,11 +37,11 @@ internal sealed class RewardCard : ContentView
         _claim = GameStyle.Button(L.Rewards_Claim, "RewardClaim-" + rewardId.Replace(':', '-'), async () =>
             await claim(_id), false, true);
         stack.Add(_claim);
-        CardButton.A(_description); CardButton.A(_state);
-        _card = GrowthVisual.A(stack, compact ? 12 : 14);
+        CardButton.Prepare(_description); CardButton.Prepare(_state);
+        _card = GrowthVisual.Card(stack, compact ? 12 : 14);
         Content = _card;
     }
-    public void A(GrowthRewardView view, bool eligible, GrowthCatalog catalog)
+    public void Show(GrowthRewardView view, bool eligible, GrowthCatalog catalog)
     {
         view = GrowthRewardText.Localize(view);
         _id = view.Id; _title.Text = view.Title;
@@ -50,7 +50,7 @@ internal sealed class RewardCard : ContentView
             ? view.Description : string.Empty;
         _description.Text = description; _description.IsVisible = description.Length > 0;
         _art.Source = view.RequiredLevel is null ? "reward_gift.png" : "reward_level.png";
-        if (!Equals(_lastReward, view.Reward)) { _lastReward = view.Reward; var items = _compact ? GrowthVisual.a(view.Reward, catalog) : GrowthVisual.B(view.Reward, catalog); CardButton.A(items); _items.Content = items; }
+        if (!Equals(_lastReward, view.Reward)) { _lastReward = view.Reward; var items = _compact ? GrowthVisual.RewardChips(view.Reward, catalog) : GrowthVisual.RewardGrid(view.Reward, catalog); CardButton.Prepare(items); _items.Content = items; }
         _claim.IsVisible = available; _claim.IsEnabled = eligible && available;
         _state.IsVisible = !available; _stateText.Text = view.Claimed ? L.Rewards_Collected
             : view.RequiredLevel is { } level ? L.Rewards_UnlockLevel(level) : L.Rewards_NotEligible;
@@ -58,7 +58,7 @@ internal sealed class RewardCard : ContentView
         if (available) _card.StrokeThickness = 2;
         else { _card.StrokeThickness = 1; GameStyle.BindBrush(_card, Border.StrokeProperty, GameStyle.Line); }
         _card.Opacity = view.Claimed ? 0.78 : 1;
-        var reward = GrowthVisual.A(view.Reward, catalog);
+        var reward = GrowthVisual.Speech(view.Reward, catalog);
         var state = available ? L.Rewards_Ready : description.Length > 0 ? _stateText.Text + L.Common_ListSeparator + description.TrimEnd('.') : _stateText.Text;
         SemanticProperties.SetDescription(_title, L.Rewards_MissionSpeech(view.Title!, state, reward));
         SemanticProperties.SetDescription(_claim, L.Rewards_ActionSpeech(L.Rewards_Claim, view.Title!, reward));

@@ -24,7 +24,7 @@ namespace Alsatix.AccessibilityLab.Pages;
 /// <summary>Daily and weekly game goals, periodic progress, and rewards.</summary>
 public sealed partial class RewardsPage : GrowthPage
 {
-	private readonly GrowthTabs _tabs = new();
+	private readonly GrowthTabs _tabs;
 	private readonly VerticalStackLayout _today = new();
 	private readonly VerticalStackLayout _week = new();
 	private readonly VerticalStackLayout _levels = new();
@@ -82,6 +82,64 @@ public sealed partial class RewardsPage : GrowthPage
 
 	public RewardsPage() : this(RewardsSection.Today) { }
 
+	public RewardsPage(RewardsSection section) : base(L.Rewards_Title)
+	{
+		_tabs = new GrowthTabs("Rewards", (int)section, L.Rewards_Today, L.Rewards_Week, L.Rewards_Levels);
+		_tabs.Changed += Render;
+		Body.Add(_tabs);
+		Body.Add(_today);
+		Body.Add(_week);
+		Body.Add(_levels);
+		_today.Spacing = _week.Spacing = _levels.Spacing = 12;
+
+		_daily = new RewardCard("daily", ClaimRewardAsync);
+		_activity = new MissionRow("activity", ClaimMissionAsync, Open);
+		_missionsSummary = GameStyle.Label(string.Empty, 13, GameStyle.Muted);
+		_missionsHead = Tracked(L.Rewards_DailyMissions, _missionsSummary, _missionsTrack);
+		_missions = new GrowthList<GrowthEventView>(item => item.Id, MissionRow, RenderMission) { Spacing = 10 };
+		_completionText = GameStyle.Label(string.Empty, 15);
+		_completeMissions = GameStyle.Button(L.Rewards_CompleteMissions, "RewardsCompleteMissions", CompleteMissions, false, true);
+		_completionCard = GrowthVisual.Card(new VerticalStackLayout
+		{
+			Spacing = 8,
+			Children = { GameStyle.SectionTitle(L.Rewards_CompleteHeading, 20), _completionText, _completeMissions }
+		}, 14);
+		_ad = new AdRewardCard(WatchAdAsync);
+		_rulesToggle = GameStyle.Button(L.Rewards_HowItCounts, "RewardsRules", ToggleRules, true);
+		_rules = GrowthVisual.Card(GameStyle.Label(L.Rewards_Details, 15), 14);
+		foreach (var view in new View[] { _daily, _activity, _missionsHead, _missions, _completionCard, _ad, _rulesToggle, _rules, RewardSoundToggle() })
+			_today.Add(view);
+
+		_trailSummary = GameStyle.Label(string.Empty, 13, GameStyle.Muted);
+		_trailHead = Tracked(L.Rewards_Trail, _trailSummary, _trailTrack);
+		_trail = new GrowthList<GrowthEventView>(item => item.Id, Row, RenderRow) { Spacing = 10 };
+		_goalsHead = GameStyle.SectionTitle(L.Rewards_WeeklyGoals, 20);
+		_goals = new GrowthList<GrowthEventView>(item => item.Id, GoalRow, RenderGoal) { Spacing = 10 };
+		_weekEmpty = GrowthVisual.EmptyState(L.Rewards_WeekEmpty);
+		foreach (var view in new View[] { _trailHead, _trail, _goalsHead, _goals, _weekEmpty,
+			GameStyle.Button(L.Rewards_Ranking, "RewardsRanking", ShowLeaderboard, true),
+			GameStyle.Button(L.Rewards_RocketMoments, "RewardsRocketMoments", ShowMoments, true) })
+			_week.Add(view);
+
+		_titlesScroll = new ScrollView { Orientation = ScrollOrientation.Horizontal, Content = _titles };
+		_readyTitle = GameStyle.SectionTitle(L.Rewards_Ready, 20);
+		_ready = new GrowthList<GrowthRewardView>(item => item.Id, Row, Render) { Spacing = 10 };
+		_comingTitle = GameStyle.SectionTitle(L.Rewards_Coming, 20);
+		_coming = new GrowthList<GrowthRewardView>(item => item.Id, XpCard, RenderXpCard) { Spacing = 10 };
+		_claimedToggle = GameStyle.Button(string.Empty, "RewardsClaimed", ToggleClaimed, true);
+		_claimed = new GrowthList<GrowthRewardView>(item => item.Id, Claimed, RenderClaimed) { Spacing = 10 };
+		_xpHelpToggle = GameStyle.Button(L.Rewards_XpHelpTitle, "RewardsXpHelp", ToggleXpHelp, true);
+		_xpHelp = GrowthVisual.Card(new VerticalStackLayout
+		{
+			Spacing = 8,
+			Children = { GameStyle.Label(L.Rewards_XpHelp, 15), GameStyle.Button(L.Rewards_XpCards, "RewardsXpCards", ShowStore, true) }
+		}, 14);
+		_levelsEmpty = GrowthVisual.EmptyState(L.Rewards_LevelsEmpty);
+		foreach (var view in new View[] { _level, _titlesScroll, _readyTitle, _ready, _comingTitle, _coming, _claimedToggle, _claimed,
+			_xpHelpToggle, _xpHelp, _levelsEmpty })
+			_levels.Add(view);
+	}
+
 	/// <summary>
 	/// Stacks a two-column header over a progress track: the title takes the star column and the
 	/// summary sits in the auto column at the right, aligned to the bottom so its text lines up
@@ -107,7 +165,7 @@ public sealed partial class RewardsPage : GrowthPage
 	/// <summary>
 	/// The council id opens CouncilsPage; any other destination falls back to LobbyPage.
 	/// </summary>
-	private void Open(string destination) => Open(destination == GameIds.Council ? new CouncilsPage(null) : new LobbyPage());
+	private void Open(string destination) => Open(destination == LabSection.Lounges ? new CouncilsPage(null) : new LobbyPage());
 
 	/// <summary>
 	/// Pays diamonds to finish the open missions. Does nothing while Model.CanAct is false, while a
@@ -129,8 +187,8 @@ public sealed partial class RewardsPage : GrowthPage
 		try
 		{
 			if (!await DisplayAlertAsync(L.Rewards_CompleteTitle,
-				L.Rewards_ConfirmCompletion(GrowthVisual.Amount(GameIds.Diamond, expected.Diamonds), expected.IncompleteCount,
-					expected.Reward.ToDescription(Model.Catalog)), L.Rewards_CompletePay, L.Common_Back))
+				L.Rewards_ConfirmCompletion(GrowthVisual.Amount(GrowthCatalog.Diamonds, expected.Diamonds), expected.IncompleteCount,
+					GrowthVisual.Speech(expected.Reward, Model.Catalog)), L.Rewards_CompletePay, L.Common_Back))
 				return;
 			// The buyer may switch accounts or servers while this confirmation
 			// is open. Complete only the state that was actually confirmed.
@@ -186,14 +244,14 @@ public sealed partial class RewardsPage : GrowthPage
 			// With progress loaded the summary adds the reset time, converted to local time;
 			// otherwise it shows only the done/total count.
 			_missionsSummary.Text = Model.Progress is { } progress
-				? L.Rewards_ProgressReset(L.Rewards_Progress(GrowthVisual.F(done), GrowthVisual.F(missions.Count)),
+				? L.Rewards_ProgressReset(L.Rewards_Progress(GrowthVisual.FormatWhole(done), GrowthVisual.FormatWhole(missions.Count)),
 					progress.ResetsAt.ToLocalTime())
-				: L.Rewards_Progress(GrowthVisual.F(done), GrowthVisual.F(missions.Count));
+				: L.Rewards_Progress(GrowthVisual.FormatWhole(done), GrowthVisual.FormatWhole(missions.Count));
 			// The cast avoids integer division: 3 claimed of 5 gives 0.6, where 3 / 5 would give
 			// 0.
 			_missionsTrack.Progress = (double)done / missions.Count;
 		}
-		_missions.Show(missions);
+		_missions.Sync(missions);
 		_completionCard.IsVisible = Model.MissionCompletion is not null;
 		if (Model.MissionCompletion is { } completion)
 		{
@@ -202,7 +260,7 @@ public sealed partial class RewardsPage : GrowthPage
 			var unaffordable = Model.Wallet is { } wallet && wallet.Diamonds < completion.Diamonds;
 			_completionText.Text = L.Rewards_CompletionBrief(completion.IncompleteCount) +
 				(unaffordable ? " " + L.Rewards_Insufficient : string.Empty);
-			_completeMissions.Text = L.Rewards_CompleteButton(GrowthVisual.Amount(GameIds.Diamond, completion.Diamonds));
+			_completeMissions.Text = L.Rewards_CompleteButton(GrowthVisual.Amount(GrowthCatalog.Diamonds, completion.Diamonds));
 			// The lifted comparison with a null wallet is false, so the button stays disabled
 			// until the wallet loads, even though no shortfall note is shown.
 			_completeMissions.IsEnabled = Model.CanAct &&
@@ -210,7 +268,7 @@ public sealed partial class RewardsPage : GrowthPage
 			// The spoken description repeats the cost and the count of unfinished missions, and
 			// adds the shortfall when diamonds are short, so screen reader users hear what sighted
 			// users see.
-			var speech = L.Rewards_CompleteSpeech(GrowthVisual.Amount(GameIds.Diamond, completion.Diamonds)) +
+			var speech = L.Rewards_CompleteSpeech(GrowthVisual.Amount(GrowthCatalog.Diamonds, completion.Diamonds)) +
 				L.Common_ListSeparator + L.Rewards_CompletionBrief(completion.IncompleteCount);
 			SemanticProperties.SetDescription(_completeMissions, unaffordable
 				? speech + L.Common_ListSeparator + L.Rewards_Insufficient : speech);
@@ -235,13 +293,13 @@ public sealed partial class RewardsPage : GrowthPage
 			var done = trail.Count(t => t.Claimed);
 			// The first trail entry's end time stands for the whole trail. Indexing is safe
 			// because this runs only when the trail is not empty.
-			_trailSummary.Text = L.Rewards_ProgressEnds(L.Rewards_Progress(GrowthVisual.F(done), GrowthVisual.F(trail.Count)),
+			_trailSummary.Text = L.Rewards_ProgressEnds(L.Rewards_Progress(GrowthVisual.FormatWhole(done), GrowthVisual.FormatWhole(trail.Count)),
 				trail[0].EndsAt.ToLocalTime());
 			_trailTrack.Progress = (double)done / trail.Count;
 		}
-		_trail.Show(trail);
+		_trail.Sync(trail);
 		_goalsHead.IsVisible = goals.Count > 0;
-		_goals.Show(goals);
+		_goals.Sync(goals);
 		// Requiring HasData keeps the empty message hidden until data has loaded.
 		_weekEmpty.IsVisible = Model.HasData && trail.Count == 0 && goals.Count == 0;
 	}
@@ -254,9 +312,9 @@ public sealed partial class RewardsPage : GrowthPage
 		var coming = RewardSections.ComingLevels(Model.LevelRewards);
 		var claimed = RewardSections.ClaimedLevels(Model.LevelRewards);
 		_readyTitle.IsVisible = ready.Count > 0;
-		_ready.Show(ready);
+		_ready.Sync(ready);
 		_comingTitle.IsVisible = coming.Count > 0;
-		_coming.Show(coming);
+		_coming.Sync(coming);
 		_claimedToggle.IsVisible = claimed.Count > 0;
 		// When collapsed, the toggle shows how many rewards were claimed; when expanded, it offers
 		// to hide them.
@@ -264,7 +322,7 @@ public sealed partial class RewardsPage : GrowthPage
 		_claimed.IsVisible = _showClaimed;
 		// An empty list is passed while collapsed, so no claimed rows are built until the user
 		// expands them.
-		_claimed.Show(_showClaimed ? claimed : []);
+		_claimed.Sync(_showClaimed ? claimed : []);
 		_xpHelpToggle.Text = _showXpHelp ? L.Rewards_HideXpHelp : L.Rewards_XpHelpTitle;
 		_xpHelp.IsVisible = _showXpHelp;
 		// As with the week tab, the empty note waits for HasData so it does not flash before
@@ -292,7 +350,7 @@ public sealed partial class RewardsPage : GrowthPage
 			// LevelMilestones.Next(level) is emphasised as the next one.
 			var earned = level >= milestone.Level;
 			var emphasised = milestone == next;
-			var glyph = GrowthVisual.Badge(GameIds.Icon, 38);
+			var glyph = GrowthVisual.Art(AlsatixAssets.Growth.LevelIcon, 38);
 			glyph.HorizontalOptions = LayoutOptions.Center;
 			// Full opacity for earned, 0.8 for the next milestone, 0.4 for later ones.
 			glyph.Opacity = earned ? 1.0 : emphasised ? 0.8 : 0.4;
@@ -355,7 +413,7 @@ public sealed partial class RewardsPage : GrowthPage
 	private void RenderGoal(View view, GrowthEventView item) => ((MissionRow)view).Show(item, Model.CanAct, Model.Catalog);
 	private void ShowLeaderboard() => Open(new LeaderboardPage());
 	private void ShowMoments() => Open(new RocketMomentsPageView());
-	private void ShowStore() => Open(new StorePage(GameIds.Store));
+	private void ShowStore() => Open(new StorePage(GrowthCategories.XpCards));
 	private View Row(GrowthRewardView id) => new RewardCard(id.Id, ClaimRewardAsync, false);
 	private void Render(View view, GrowthRewardView item) => ((RewardCard)view).Show(item, Model.CanAct, Model.Catalog);
 	private View Claimed(GrowthRewardView id) => new RewardCard(id.Id, ClaimRewardAsync, true);
@@ -390,7 +448,7 @@ public sealed partial class RewardsPage : GrowthPage
 			var header = new Grid { ColumnSpacing = 10 };
 			header.ColumnDefinitions.Add(new(new GridLength(52)));
 			header.ColumnDefinitions.Add(new(GridLength.Star));
-			header.Add(GrowthVisual.Badge(GameIds.Ad, 52));
+			header.Add(GrowthVisual.Art(AlsatixAssets.Growth.AdIcon, 52));
 			var text = new VerticalStackLayout
 			{
 				Spacing = 3,
@@ -398,7 +456,7 @@ public sealed partial class RewardsPage : GrowthPage
 				Children = { GameStyle.Label(L.Rewards_AdTitle(GrowthAmountText.AdReward), 17, bold: true), _summary }
 			};
 			header.Add(text, 1);
-			CardButton.Acknowledge(header);
+			CardButton.Prepare(header);
 			content.Add(header);
 			content.Add(_message);
 
@@ -421,7 +479,7 @@ public sealed partial class RewardsPage : GrowthPage
 					GameStyle.Label(L.Ads_MuteDescription, 13, GameStyle.Muted)
 				}
 			};
-			CardButton.Acknowledge(muteText);
+			CardButton.Prepare(muteText);
 			var muteRow = new Grid { ColumnSpacing = 8 };
 			muteRow.ColumnDefinitions.Add(new(GridLength.Star));
 			muteRow.ColumnDefinitions.Add(new(GridLength.Auto));
@@ -430,7 +488,7 @@ public sealed partial class RewardsPage : GrowthPage
 			content.Add(muteRow);
 
 			// The button starts with no text; Show sets its text and enabled state on every pass.
-			_watch = GameStyle.Button(string.Empty, GameStyle.AccentFallback, async () => await watch(), true);
+			_watch = GameStyle.Button(string.Empty, "RewardsAdWatch", async () => await watch(), true);
 			content.Add(_watch);
 			Content = GrowthVisual.Card(content, 14);
 		}

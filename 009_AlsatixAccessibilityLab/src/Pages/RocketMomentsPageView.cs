@@ -1,5 +1,4 @@
 using Alsatix.AccessibilityLab.Controls;
-using Alsatix.AccessibilityLab.Views;
 using Alsatix.Localization;
 
 namespace Alsatix.AccessibilityLab.Pages;
@@ -13,9 +12,14 @@ public sealed class RocketMomentsPageView : GrowthPage
     private readonly Dictionary<Guid, View> _rows = [];
     private readonly Dictionary<Guid, Contracts.RocketMoment> _rendered = [];
 
-    public RocketMomentsPageView()
+    public RocketMomentsPageView() : base(L.RocketMoments_Title)
     {
-        _more = GameStyle.Button(L.RocketMoments_Older, Handle(() => Open(new SocialMomentsPageView())));
+        _more = GameStyle.Button(L.RocketMoments_Older, "RocketMomentsOlder", Load, true);
+        Body.Add(GrowthVisual.Header(L.RocketMoments_Heading, L.RocketMoments_Explanation, null));
+        Body.Add(GameStyle.Button(L.RocketMoments_Social, "RocketMomentsSocial", () => Open(new SocialMomentsPageView()), true));
+        Body.Add(_empty);
+        Body.Add(_list);
+        Body.Add(_more);
     }
 
     protected override void Render()
@@ -43,7 +47,7 @@ public sealed class RocketMomentsPageView : GrowthPage
                                            moment.At.ToLocalTime().ToString("g", UiText.Culture), 15, GameStyle.Muted, false));
                 rocket.Add(GameStyle.Button(L.RocketMoments_Profile(moment.Name), "rocket-profile-" + moment.Id,
                     () => Open(new PublicPlayerPage(moment.Launcher, moment.Name)), true, false, false));
-                row = GrowthVisual.A(rocket, 16);
+                row = GrowthVisual.Card(rocket, 16);
                 _rows.Add(moment.Id, row);
                 _rendered[moment.Id] = moment;
                 _list.Add(row);

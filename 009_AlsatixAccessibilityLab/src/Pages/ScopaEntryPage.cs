@@ -1,7 +1,7 @@
 using System.Text.Json;
 using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Services;
-using Alsatix.AccessibilityLab.Views.Account;
+using GameIds = Alsatix.Presentation.GameIds;
 using Alsatix.Contracts;
 using Alsatix.Localization;
 using Alsatix.Scopa;
@@ -13,7 +13,7 @@ public sealed class ScopaEntryPage : ClubPage
 {
     internal const string SaveKey = "scopa.local.v1";
     private const string ModeKey = "scopa.mode";
-    private string Rules => _mode.SelectedIndex == 1 ? OnlineScopaRules.Fifteen : OnlineScopaRules.Default;
+    private string Rules => _mode.SelectedIndex == 1 ? OnlineScopaRules.FifteenVersion : OnlineScopaRules.Version;
     private readonly Button _online;
     private readonly Button _friends;
     private readonly Button _resume;
@@ -25,8 +25,8 @@ public sealed class ScopaEntryPage : ClubPage
 
     public ScopaEntryPage() : base(L.Games_Scopa)
     {
-        GameStyle.BindGameBackground(this, GameId.Scopa);
-        var art = new Image { Source = GameStyle.GameArt(GameId.Scopa), HeightRequest = 150, Aspect = Aspect.AspectFit };
+        GameStyle.BindGameBackground(this, GameIds.Scopa);
+        var art = new Image { Source = GameStyle.GameArt(GameIds.Scopa), HeightRequest = 150, Aspect = Aspect.AspectFit };
         AutomationProperties.SetIsInAccessibleTree(art, false);
         Body.Add(art);
         var heading = GameStyle.Title(L.ScopaEntry_Heading, 30);
@@ -52,28 +52,28 @@ public sealed class ScopaEntryPage : ClubPage
             _intro.Text = Intro();
             Availability();
         };
-        var start = new MatchStartOptions(GameId.Scopa, false);
+        var start = new MatchStartOptions(GameIds.Scopa, false);
         c.Add(start);
-        _online = MatchStartOptions.StartButton(L.NinetyNineEntry_Match, () =>
+        _online = MatchStartOptions.StartButton("Scopa.Online", () =>
             Open(OnlineGameNavigation.Quick(Rules, count.SelectedIndex + 2, true, true, start.TimeControl)));
-        _friends = GameStyle.Button(L.NinetyNineEntry_Friends, Handle(() => Open(new PrivateTablePage(null, null, count.SelectedIndex + 2, Rules, false))));
+        _friends = GameStyle.Button(L.NinetyNineEntry_Friends, "Scopa.Friends", () => Open(new PrivateTablePage(null, null, count.SelectedIndex + 2, Rules, false)));
         _online.IsEnabled = _friends.IsEnabled = false;
         c.Add(_online);
         c.Add(new TableStartNotice());
         c.Add(_friends);
         c.Add(_availability);
-        _resume = GameStyle.Button(L.NinetyNineEntry_Resume, Handle(Restore));
+        _resume = GameStyle.Button(L.NinetyNineEntry_Resume, "Scopa.Resume", Restore);
         c.Add(_resume);
-        c.Add(GameStyle.Button(L.NinetyNineEntry_NewPractice, Handle(async () =>
+        c.Add(GameStyle.Button(L.NinetyNineEntry_NewPractice, "Scopa.NewPractice", async () =>
         {
             if (Preferences.Default.ContainsKey(SaveKey) &&
                 !await DisplayAlertAsync(L.NinetyNineEntry_NewTitle, L.NinetyNineEntry_Replace, L.NinetyNineEntry_Yes, L.NinetyNineEntry_No))
                 return;
-            var deck = new ScopaGame(count.SelectedIndex + 2, rules: Rules).Save();
+            var deck = new ScopaGame(count.SelectedIndex + 2, rulesVersion: Rules).Save();
             Preferences.Default.Set(SaveKey, JsonSerializer.Serialize(deck));
             Open(new ScopaGamePage(deck));
-        })));
-        c.Add(GameStyle.Button(L.ScopaEntry_Rules, Handle(() => Open(new ScopaRulesPage(OnlineScopaRules.IsFifteen(Rules))))));
+        }));
+        c.Add(GameStyle.Button(L.ScopaEntry_Rules, "Scopa.Rules", () => Open(new ScopaRulesPage(OnlineScopaRules.IsFifteen(Rules)))));
         Body.Add(GameStyle.Surface(c, null, 18));
     }
 
@@ -118,7 +118,7 @@ public sealed class ScopaEntryPage : ClubPage
             var catalog = await GameCatalogService.RefreshAsync(server, visit.Token);
             if (visit.IsCancellationRequested || server != OnlineServices.Current.Server)
                 return;
-            _served = catalog.Games.Where(d => d.GameId is GameId.Scopa or GameId.ScopaSolo &&
+            _served = catalog.Games.Where(d => d.GameId is GameIds.Scopa or GameIds.ScopaFifteen &&
                     OnlineScopaRules.Supports(d.RulesVersion) && d.Online)
                 .Select(d => d.RulesVersion)
                 .ToHashSet();

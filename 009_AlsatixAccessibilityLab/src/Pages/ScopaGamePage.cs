@@ -23,6 +23,8 @@ using Alsatix.Contracts;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using Alsatix.Scopa;
+using ScopaStatus = Alsatix.Presentation.ScopaStatus;
+using GameIds = Alsatix.Presentation.GameIds;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -52,8 +54,9 @@ public sealed partial class ScopaGamePage : ClubPage
     readonly Grid _tableHost;
     readonly Border _tableSurface, _dock;
     readonly ScrollView _pageScroll;
-    readonly Button _retry, _withdraw;
-    readonly TableVoiceService _voice;
+    readonly Button _retry;
+    readonly Button? _withdraw;
+    readonly TableVoiceService? _voice;
     readonly TableCommunicationViewModel? _communication;
     Task _communicationStop = Task.CompletedTask;
     Task? _voiceDisposal;
@@ -73,6 +76,121 @@ public sealed partial class ScopaGamePage : ClubPage
     public ScopaGamePage(ScopaSavedState saved)
         : this(null, saved)
     {
+    }
+
+    ScopaGamePage(PlatformSession? online, ScopaSavedState? saved)
+        : base(Section(online, saved))
+    {
+        Shell.SetTabBarIsVisible(this, false);
+        Shell.SetNavBarIsVisible(this, false);
+        GameStyle.BindTableBackground(this);
+        var viewer = online?.ScopaSnapshot?.View.ViewerId;
+        bool Current() => online == OnlineServices.Current.Platform && viewer == OnlineServices.Current.Player?.PlayerId;
+        _model = online is null
+            ? new ScopaGameViewModel(saved!.Hands.Length, new PageDialogs(this), MainThread.BeginInvokeOnMainThread, saved)
+            : new ScopaGameViewModel(online, new PageDialogs(this), Current, MainThread.BeginInvokeOnMainThread);
+        _audio = new TableSoundPlayer(AdditionalGameSoundPlan.Bank);
+        _status = new TableStatusLine();
+        _model.LocalSaved += state =>
+        {
+            try { Preferences.Default.Set(ScopaEntryPage.SaveKey, JsonSerializer.Serialize(state)); }
+            catch { Announce(L.NinetyNineTable_SaveFailed); }
+        };
+        _model.AnnouncementRequested += Announce;
+        _model.AlertRequested += text =>
+        {
+            if (_visible) _status.Show(text);
+        };
+        _model.SoundRequested += steps =>
+        {
+            if (_visible && !_windowStopped && _model.IsCurrentSession) _audio.Play(steps);
+        };
+        _model.MoveShown += ShowMove;
+        _model.LeaveRequested += LeaveAsync;
+        _model.PropertyChanged += (_, _) => QueueRender();
+        _navigation = new GameNavigationGroup(() => { });
+        if (online is not null)
+        {
+            _voice = new TableVoiceService(OnlineServices.Current);
+            _communication = new TableCommunicationViewModel(online, _voice, Current, MainThread.BeginInvokeOnMainThread);
+            _communication.AnnouncementRequested += Announce;
+            _communication.ReactionReceived += reaction =>
+            {
+                if (!_visible || !_model.IsCurrentSession) return;
+                var sender = _communication.Binding.Players.FirstOrDefault(p => p.PlayerId == reaction.SenderId);
+                if (sender is not null && _seats!.Seats.TryGetValue(sender.SeatIndex, out var chip)) chip.ShowReaction(reaction.ImageName);
+            };
+            _communication.Voice.PropertyChanged += (_, _) => SyncVoicePeers();
+        }
+
+        _sheet = new TableOptionsSheet(GameIds.Scopa, _communication);
+        _top = new TableTopBar(Title, GameIds.Scopa, () => _ = _model.LeaveAsync(), () => _sheet.Toggle(_top!.OptionsButton));
+        _sheet.OpenChanged += open =>
+        {
+            _top.SetOptionsOpen(open);
+            _navigation.Refresh();
+            FitComponents();
+        };
+        _top.AddReadState(() => _model.StateDescription, Announce);
+        _seats = new TableSeatStrip(_model.View?.Players.Count ?? 2, index => JackarooBoardDrawable.Colours[index]);
+        foreach (var (index, chip) in _seats.Seats)
+            chip.Tapped += () => _sheet.OpenProfile(index);
+        _result = new TableResultCard(GameIds.Scopa, online is null ? null : () => _ = _model.LeaveAsync());
+        _roundCard = new ScopaRoundCard(() => _ = _model.RequestNextRoundAsync());
+        _retry = GameStyle.Button(L.NinetyNineTable_Retry, "Scopa.Retry", () => _ = _model.RetryAsync(), true);
+
+        _badge = GameStyle.Label(string.Empty, 15, GameStyle.OnFelt, true);
+        _info = GameStyle.Label(string.Empty, 15, GameStyle.OnFelt);
+        _empty = GameStyle.Label(L.ScopaTable_EmptyTable, 15, GameStyle.OnFelt);
+        _empty.HorizontalTextAlignment = TextAlignment.Center;
+        _empty.VerticalOptions = LayoutOptions.Center;
+        _tableHeading = new Grid { ColumnSpacing = 8 };
+        _tableHeading.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+        _tableHeading.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+        _tableHeading.Add(_info, 0, 0);
+        _tableHeading.Add(_badge, 1, 0);
+        _arena = new Grid { Children = { _empty, _cards, _ghosts } };
+        _table = new Grid { RowSpacing = 6 };
+        _table.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        _table.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        _table.Add(_tableHeading, 0, 0);
+        _table.Add(_arena, 0, 1);
+        _tableSurface = new Border { Content = _table, Padding = 8, StrokeThickness = 1, StrokeShape = new RoundRectangle { CornerRadius = 18 } };
+        _tableHost = new Grid { Children = { _tableSurface, _roundCard } };
+        _hand = new Grid { ColumnSpacing = HandGap, HorizontalOptions = LayoutOptions.Center, FlowDirection = FlowDirection.LeftToRight };
+        for (var column = 0; column < 3; column++)
+            _hand.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(HandCardMaximum)));
+        _dock = new Border { Content = _hand, Padding = 8, StrokeThickness = 1.5, Stroke = GameStyle.Gold.WithAlpha(0.3f), StrokeShape = new RoundRectangle { CornerRadius = 18 } };
+        _pageScroll = PageScroll;
+        Body.Spacing = 8;
+        Body.Add(_seats);
+        Body.Add(_tableHost);
+        Body.Add(_status);
+        Body.Add(_dock);
+        Body.Add(_retry);
+
+        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, "Scopa.Sounds"));
+        if (online is not null && !_model.IsSpectator)
+            _sheet.AddGameItem(GameStyle.Button(L.NinetyNineTable_Store, "Scopa.Store", ShowProfile, true));
+        _sheet.AddRules(L.ScopaTable_Rules, OnlineScopaRules.IsFifteen(_model.View?.RulesVersion) ? L.Scopa_RulesFifteen : L.Scopa_Rules);
+        if (online is not null && !_model.IsSpectator)
+        {
+            _withdraw = GameStyle.Button(L.NinetyNineTable_Withdraw, "Scopa.Withdraw", async () =>
+            {
+                _sheet.Close(false);
+                await _model.LeaveAsync();
+            }, danger: true);
+            _sheet.AddEndItem(_withdraw);
+        }
+        AddFrame(_top, _sheet);
+        AddOverlay(_result);
+        _finish = new TableFinishExit(this, () => !_model.IsLocal && _model.View?.Status is ScopaStatus.Complete or ScopaStatus.Cancelled,
+            () => _sheet.IsOpen || _leaving, () => _ = _model.LeaveAsync(), _top);
+        SizeChanged += (_, _) => PagePadding();
+        _arena.SizeChanged += (_, _) => LayoutTable();
+        GameInteractionSession.Attach(this, _model, () => _model.Status,
+            () => _model.IsCurrentSession && _model.View?.Status == ScopaStatus.Playing, () => _model.SummaryDescription);
+        Render();
     }
 
     static string Section(PlatformSession? online, ScopaSavedState? local)
@@ -102,8 +220,8 @@ public sealed partial class ScopaGamePage : ClubPage
 
     void Render()
     {
-        using var _ = WindowsGameFocus.Couple(this);
-        _finish?.SyncAfterRefresh();
+        using var _ = WindowsGameFocus.Capture(this);
+        _finish?.Check();
         var v = _model.View;
 
         _top.SetProblem(_model.ConnectionProblem);
@@ -117,7 +235,7 @@ public sealed partial class ScopaGamePage : ClubPage
 
         if (_withdraw is not null)
         {
-            _withdraw.IsVisible = v?.Status is ScopaGameState.InProgress or ScopaGameState.RoundComplete or ScopaGameState.Completed
+            _withdraw.IsVisible = v?.Status is ScopaStatus.Playing or ScopaStatus.AwaitingNextRound or ScopaStatus.Complete
                 && !v.Players.Any(p => p.ParticipantId == v.ViewerId && p.Withdrawn);
         }
 
@@ -125,7 +243,7 @@ public sealed partial class ScopaGamePage : ClubPage
 
         if (v is null)
         {
-            _badge.Text = _info.Text = L.TableProgress;
+            _badge.Text = _info.Text = string.Empty;
             _empty.IsVisible = false;
             _roundCard.Hide();
 
@@ -145,10 +263,10 @@ public sealed partial class ScopaGamePage : ClubPage
                 var partner = v.TeamPlay
                     && player.ParticipantId != v.ViewerId
                     && v.Players.FirstOrDefault(p => p.ParticipantId == v.ViewerId)?.Side == player.Side;
-                var team = string.Join(L.Common_ListSeparator, new[] { partner ? L.Scopa_Partner : L.TableProgress, player.Sweeps > 0 ? L.Scopa_SeatSweeps(player.Sweeps) : L.TableProgress }
+                var team = string.Join(L.Common_ListSeparator, new[] { partner ? L.Scopa_Partner : string.Empty, player.Sweeps > 0 ? L.Scopa_SeatSweeps(player.Sweeps) : string.Empty }
                     .Where(x => x.Length > 0));
                 seat.Update(_model.SeatIdentity(player.SeatIndex),
-                    L.ScopaTable_Seat(player.Points, player.Captured), player.SeatIndex == v.CurrentPlayer && v.Status == ScopaGameState.InProgress,
+                    L.ScopaTable_Seat(player.Points, player.Captured), player.SeatIndex == v.CurrentPlayer && v.Status == ScopaStatus.Playing,
                     player.Withdrawn, L.NinetyNineTable_Withdrawn, team);
             }
 
@@ -198,7 +316,7 @@ public sealed partial class ScopaGamePage : ClubPage
             }
 
             var cardId = card.Id;
-            var element = new PlayingCardView(card, () => _model.ActivateTableCard(cardId), L.NinetyNineTable_Table, true);
+            var element = new PlayingCardView(card, () => _model.ActivateTableCard(cardId), "scopa-table-", true);
             SemanticProperties.SetDescription(element.Button, ScopaGameViewModel.DescribeCard(card));
 
             _tableCards.Add(card.Id, element);
@@ -280,7 +398,7 @@ public sealed partial class ScopaGamePage : ClubPage
                     continue;
                 }
 
-                element = new PlayingCardView(card, () => ActivateCardAsync(cardId), L.NinetyNineTable_Hand, true);
+                element = new PlayingCardView(card, () => ActivateCardAsync(cardId), "scopa-hand-", true);
                 _handSlots[slot] = card.Id;
                 _handCards.Add(card.Id, element);
                 _hand.Add(element, slot, 0);
@@ -333,7 +451,7 @@ public sealed partial class ScopaGamePage : ClubPage
 
     void SyncCapturePlays(int cardId, Button button, IReadOnlyList<ScopaPlay> plays)
     {
-        var description = plays.Count < 2 ? L.TableProgress : string.Join('|', plays.Select(ScopaGameViewModel.DescribePlay));
+        var description = plays.Count < 2 ? string.Empty : string.Join('|', plays.Select(ScopaGameViewModel.DescribePlay));
         if (_cardActions.TryGetValue(cardId, out var existing) && existing.Description == description)
         {
             return;
@@ -567,7 +685,7 @@ public sealed partial class ScopaGamePage : ClubPage
         if (_visible && !_windowStopped)
         {
             _audio.Sounds.GiveSpeechPriority(text);
-            GameInteractionSession.Announce(text);
+            GameInteractionSession.Speak(text);
             SemanticScreenReader.Default.Announce(text);
         }
     }
@@ -629,7 +747,7 @@ public sealed partial class ScopaGamePage : ClubPage
     void HandleCountdownTick(object? sender, EventArgs e)
     {
         if (_visible && _model.SettledRound is not null)
-            _roundCard.UpdateClosedCountdown(L.ScopaTable_NextIn(_model.NextRoundSeconds));
+            _roundCard.Tick(L.ScopaTable_NextIn(_model.NextRoundSeconds));
     }
 
     protected override void OnNavigatedTo(NavigatedToEventArgs args)

@@ -30,13 +30,13 @@ namespace Alsatix.AccessibilityLab.Pages;
 /// of the accessibility tree when that text is empty or equals `L.Profile_Ready`. It runs on every
 /// view-model property change, plus once right after the button exists.
 /// </summary>
-public sealed class SettingsPage : ClubPage { private readonly ProfileViewModel _viewModel; private CancellationTokenSource _languageLife; private Action _languageChanged; private readonly ServerLatencyPanel _latency = new(); private readonly Label _accountName = GameStyle.Label(UiText.RightToLeftMark, 20, GameStyle.Ink, true); private readonly Label _accountInfo = GameStyle.Label(UiText.RightToLeftMark, 16, GameStyle.Muted, false); public SettingsPage() : base(L.Navigation_Settings) { _viewModel=new ProfileViewModel(OnlineServices.Current, MainThread.BeginInvokeOnMainThread); BindingContext=_viewModel; LiveLanguage.Set(_accountName, Label.TextProperty, UiText.RightToLeftMark); LiveLanguage.Set(_accountInfo, Label.TextProperty, UiText.RightToLeftMark); Body.Add(GameStyle.SeenOnly(GameStyle.Title(L.Settings_Title, 30))); var account=new VerticalStackLayout{Spacing=12}; account.Add(GameStyle.SeenOnly(_accountName)); account.Add(_accountInfo); Button accountButton=null; Action updateAccount=()=>{SemanticProperties.SetDescription(accountButton,string.IsNullOrEmpty(_viewModel.AccountName)?L.Settings_Account:L.Accessibility_Detail(L.Settings_Account,_viewModel.AccountName));AutomationProperties.SetIsInAccessibleTree(_accountInfo,_viewModel.AccountInfo.Length>0&&_viewModel.AccountInfo!=L.Profile_Ready);}; accountButton=GameStyle.Button(L.Settings_Account,"utility.account",()=>Open(new AccountPage()),false,false,false); _viewModel.PropertyChanged+=(_,_)=>updateAccount(); updateAccount(); account.Add(accountButton); Body.Add(GameStyle.Surface(account));
+public sealed class SettingsPage : ClubPage { private readonly ProfileViewModel _viewModel; private CancellationTokenSource _languageLife; private Action _languageChanged; private readonly ServerLatencyPanel _latency = new(); private readonly Label _accountName = GameStyle.Label(UiText.RightToLeftMark, 20, GameStyle.Ink, true); private readonly Label _accountInfo = GameStyle.Label(UiText.RightToLeftMark, 16, GameStyle.Muted, false); public SettingsPage() : base(L.Navigation_Settings) { _viewModel=new ProfileViewModel(OnlineServices.Current, MainThread.BeginInvokeOnMainThread); BindingContext=_viewModel; _accountName.SetLocalizedBinding(Label.TextProperty, nameof(ProfileViewModel.AccountName)); _accountInfo.SetLocalizedBinding(Label.TextProperty, nameof(ProfileViewModel.AccountInfo)); Body.Add(GameStyle.SeenOnly(GameStyle.Title(L.Settings_Title, 30))); var account=new VerticalStackLayout{Spacing=12}; account.Add(GameStyle.SeenOnly(_accountName)); account.Add(_accountInfo); Button accountButton=null; Action updateAccount=()=>{SemanticProperties.SetDescription(accountButton,string.IsNullOrEmpty(_viewModel.AccountName)?L.Settings_Account:L.Accessibility_Detail(L.Settings_Account,_viewModel.AccountName));AutomationProperties.SetIsInAccessibleTree(_accountInfo,_viewModel.AccountInfo.Length>0&&_viewModel.AccountInfo!=L.Profile_Ready);}; accountButton=GameStyle.Button(L.Settings_Account,"utility.account",()=>Open(new AccountPage()),false,false,false); _viewModel.PropertyChanged+=(_,_)=>updateAccount(); updateAccount(); account.Add(accountButton); Body.Add(GameStyle.Surface(account));
  Body.Add(GameStyle.Button(L.Settings_Security,"utility.securityOpen",()=>Open(new AccountSecurityPage()),true,false,false));
  Body.Add(GameStyle.Button(L.Settings_Privacy,"utility.privacy",()=>Open(new PrivacyPage()),true,false,false));
  Body.Add(GameStyle.Button(L.Blocked_Title,"utility.blocked",()=>Open(new BlockedPlayersPage()),true,false,false));
  Body.Add(GameStyle.Button(L.Notifications_Title,"utility.notifications",()=>Open(new NotificationSettingsPage()),true,false,false));
  // The lambda is static, so it captures nothing from the page and only starts the release share.
- Body.Add(GameStyle.Button(L.Settings_Share,"utility.share",static async()=>await AppShare.ShareCurrentReleaseAsync()));
+ Body.Add(GameStyle.Button(L.Settings_Share,"utility.share",static async()=>await AppShare.ShareAsync()));
  Body.Add(GameStyle.Button(L.Settings_About,"utility.about",()=>Open(new AboutPage())));
  // Called at this point so the language section appears between the About button and the latency
  // panel.
@@ -101,7 +101,7 @@ var choices=LanguageSettings.Options;
 // Item positions follow `choices`, so a picker index is used directly as an index into `choices`.
 var language=new Picker{Title=L.Settings_Language_Title,AutomationId="settings.language",MinimumHeightRequest=50,ItemsSource=choices.Select(static(Alsatix.AccessibilityLab.Services.LanguageSettings.Option option)=>option.Name).ToArray(),SelectedIndex=LanguageSettings.SelectedIndex};
 SemanticProperties.SetDescription(language,L.Settings_Language_Title);
-WindowsLanguagePicker.Prepare(language);
+WindowsLanguagePicker.Attach(language);
 var notice=GameStyle.Label(L.Settings_Language_Restart,17,GameStyle.Muted);
 // The notice starts out showing the restart message, and only when a restart is needed.
 notice.IsVisible=LanguageSettings.RequiresRestart;
@@ -251,13 +251,13 @@ void OnLanguageChanged()=>MainThread.BeginInvokeOnMainThread(()=>_languageChange
 /// </summary>
 protected override void OnDisappearing(){_languageLife?.Cancel();_languageLife=null;LanguageSettings.Changed-=OnLanguageChanged;_latency.Deactivate();_viewModel.Leave();base.OnDisappearing();}
 /// <summary>
-/// A null path from `PrepareAsync` means the diagnostics file could not be prepared. The user then
+/// A null path from `ExportAsync` means the diagnostics file could not be prepared. The user then
 /// gets an alert and no share sheet opens. Any exception from the share request is logged under its
 /// own key and reported with a separate alert instead of being thrown.
 /// </summary>
 async Task ShareDiagnosticsAsync()
 {
- var path=await PerformanceDiagnostics.PrepareAsync();
+ var path=await DeviceDiagnostics.ExportAsync();
  if(path==null)
  {
   await DisplayAlertAsync(L.Settings_Diagnostics_DialogTitle,L.Settings_Diagnostics_PrepareFailed,L.Common_Ok);

@@ -30,7 +30,7 @@ public sealed partial class SocialMomentsPageView : GrowthPage
     /// of replies and comment deletes.
     /// </summary>
     private readonly long? _post;
-    private readonly PlayerSafetyActions _safety = new();
+    private readonly PlayerSafetyActions _safety;
     private readonly Editor _text;
     private readonly Entry _description;
     private readonly Image _preview = new()
@@ -76,6 +76,33 @@ public sealed partial class SocialMomentsPageView : GrowthPage
     /// OnDisappearing from clearing the preview mid-pick.
     /// </summary>
     private bool _picking;
+
+    public SocialMomentsPageView() : this(null) { }
+
+    public SocialMomentsPageView(long? post) : base(post is null ? Moments_Title : Moments_Comments)
+    {
+        _post = post;
+        _safety = new PlayerSafetyActions(this, IsShown, Announce);
+        _text = new Editor { Placeholder = post is null ? Moments_Compose : Moments_WriteComment, AutomationId = "SocialText", AutoSize = EditorAutoSizeOption.TextChanges };
+        _text.TextChanged += OnTextChanged;
+        _description = new Entry { Placeholder = Moments_DescribeImage, AutomationId = "SocialImageDescription", IsVisible = false };
+        _description.TextChanged += OnDescriptionChanged;
+        _photo = GameStyle.Button(Moments_AddPhoto, "SocialPhoto", PickPhoto, true);
+        _removePhoto = GameStyle.Button(Moments_RemovePhoto, "SocialRemovePhoto", ClearPreview, true);
+        _removePhoto.IsVisible = false;
+        _publish = GameStyle.Button(post is null ? Moments_Publish : Moments_AddComment, "SocialPublish", Publish);
+        _retry = GameStyle.Button(Moments_ConfirmPrevious, "SocialRetrySend", Retry, true);
+        _more = GameStyle.Button(Moments_Older, "SocialMore", LoadMore, true);
+        _empty = GameStyle.Label(post is null ? Moments_Empty : Moments_NoComments, 18);
+        _hint = GameStyle.Label(string.Empty, 14, GameStyle.Muted);
+        Body.Add(GrowthVisual.Header(post is null ? Moments_Title : Moments_Comments, post is null ? Moments_Subtitle : Moments_CommentSubtitle, null));
+        foreach (var view in new View[] { _text, _photo, _preview, _description, _removePhoto, _hint, _publish, _retry })
+            Body.Add(view);
+        if (post is null) Body.Add(GameStyle.Button(Moments_RocketMoments, "SocialRocketMoments", OpenRocketMoments, true));
+        Body.Add(_empty);
+        Body.Add(_list);
+        Body.Add(_more);
+    }
 
     private void Controls()
     {
@@ -124,8 +151,8 @@ public sealed partial class SocialMomentsPageView : GrowthPage
         // The feed publishes and a thread replies to _post. ToArray copies the photo so clearing
         // the draft cannot zero bytes the command still holds; the description is sent only with a
         // photo.
-        var command = new MomentCommand(Guid.NewGuid(), _post == null ? MomentAction.Publish : MomentAction.Reply,
-            _post, null, _text.Text ?? Common_Optional, _image?.ToArray(),
+        var command = new MomentCommand(Guid.NewGuid(), _post == null ? MomentAction.Publish : MomentAction.Comment,
+            _post, null, _text.Text ?? string.Empty, _image?.ToArray(),
             _image == null ? null : _description.Text);
         // The draft is cleared only if the send succeeded and neither visit nor player changed
         // meanwhile, so a late success cannot wipe a newer draft.
@@ -281,8 +308,8 @@ public sealed partial class SocialMomentsPageView : GrowthPage
         var current = moment;
         var seq = moment.Sequence;
         var card = new VerticalStackLayout { Spacing = 10 };
-        var author = GameStyle.Button(moment.Name, Moments_OpenThread + seq,
-            () => Open(new PublicPlayerPage(current.Author, current.Name)), large: true);
+        var author = GameStyle.Button(moment.Name, "MomentAuthor" + seq,
+            () => Open(new PublicPlayerPage(current.Author, current.Name)));
         card.Add(author);
         // Times use a fixed offset of three hours from UTC, in the current culture's general short
         // date and time pattern.
@@ -307,8 +334,8 @@ public sealed partial class SocialMomentsPageView : GrowthPage
         }
         var open = new Button
         {
-            Text = Common_Optional,
-            AutomationId = Moments_Thread + seq,
+            Text = string.Empty,
+            AutomationId = "MomentThread" + seq,
             BackgroundColor = Colors.Transparent,
             BorderColor = Colors.Transparent,
             BorderWidth = 0,
@@ -326,20 +353,20 @@ public sealed partial class SocialMomentsPageView : GrowthPage
         if (image != null)
         {
             var shown = image;
-            photo = GameStyle.Button(Moments_OpenImage, Moments_ImageOpen + seq, async () =>
-                await LoadThumbnailAsync(shown, current), large: true);
+            photo = GameStyle.Button(Moments_OpenImage, "OpenMomentImage" + seq, async () =>
+                await LoadThumbnailAsync(shown, current));
             card.Add(photo);
         }
         var like = GameStyle.Button(string.Empty, Moments_Like + seq, async () =>
-            await ToggleLikeAsync(current), large: true);
+            await ToggleLikeAsync(current));
         var comments = GameStyle.Button(string.Empty, Moments_Comments + seq,
-            () => Open(new SocialMomentsPageView(seq)), large: true);
+            () => Open(new SocialMomentsPageView(seq)));
         var counters = new FlexLayout { Wrap = FlexWrap.Wrap, JustifyContent = FlexJustify.SpaceAround };
         counters.Children.Add(like);
         counters.Children.Add(comments);
         card.Add(counters);
         var options = GameStyle.Button(Moments_Options, Moments_Options + seq, async () =>
-            await ManageMomentAsync(current), large: true);
+            await ManageMomentAsync(current));
         card.Add(options);
         var quick = new ItemActions(open);
         // When quick actions are supported the separate buttons leave the accessibility tree,
@@ -364,7 +391,7 @@ public sealed partial class SocialMomentsPageView : GrowthPage
             // A blank description still announces an image, with trailing spaces and ASCII or
             // full-width colons trimmed off the label.
             if (shownMoment.HasImage) accessibleText.Add(string.IsNullOrWhiteSpace(shownMoment.ImageDescription)
-                ? Moments_ImageDescribed(Common_Optional).TrimEnd(' ', ':', '：')
+                ? Moments_ImageDescribed(string.Empty).TrimEnd(' ', ':', '：')
                 : Moments_ImageDescribed(shownMoment.ImageDescription.Trim()));
             if (shownMoment.PendingReview) accessibleText.Add(Safety_ImagePending);
             accessibleText.Add(like.Text + Common_ListSeparator + comments.Text);
@@ -392,7 +419,7 @@ public sealed partial class SocialMomentsPageView : GrowthPage
             // the chosen option.
             foreach (var choice in MomentChoices(shownMoment))
                 actions.Add((choice, Run(() => ManageMomentAsync(current, choice))));
-            quick.Show(shownMoment.Name, actions, seq);
+            quick.Set(shownMoment.Name, actions, seq);
         }
 
         // Only likes, comment counts and other unchecked fields change in place; a different
@@ -454,26 +481,26 @@ public sealed partial class SocialMomentsPageView : GrowthPage
     private Func<View> CommentView(MomentComment comment) => () =>
     {
         var card = new VerticalStackLayout { Spacing = 8 };
-        card.Add(GameStyle.Button(comment.Name, Moments_Open + comment.Sequence,
-            () => Open(new PublicPlayerPage(comment.Author, comment.Name)), large: true));
+        card.Add(GameStyle.Button(comment.Name, "CommentAuthor" + comment.Sequence,
+            () => Open(new PublicPlayerPage(comment.Author, comment.Name))));
         card.Add(GameStyle.Label(comment.Text, 17));
         card.Add(GameStyle.Label(comment.At.ToOffset(TimeSpan.FromHours(3)).ToString("g"),
             13, GameStyle.Muted));
         // Report and block are offered only on comments by other players.
         if (comment.Author != Model.Profile?.PlayerId)
         {
-            card.Add(GameStyle.Button(PersonAction_Report, Moments_ReportComment + comment.Sequence, async () =>
-                await _safety.ReportAsync(comment.Author, comment.Name, Moments_ReportComment,
-                    null, comment.Sequence, _post), large: true));
-            card.Add(GameStyle.Button(PersonAction_Block, Moments_BlockAuthor + comment.Sequence, async () =>
+            card.Add(GameStyle.Button(PersonAction_Report, "CommentReport" + comment.Sequence, async () =>
+                await _safety.ReportAsync(comment.Author, comment.Name, "comment",
+                    null, comment.Sequence, _post)));
+            card.Add(GameStyle.Button(PersonAction_Block, "CommentBlock" + comment.Sequence, async () =>
             {
                 // A successful block reloads the model data.
                 if (await _safety.BlockAsync(comment.Author, comment.Name))
                     await Model.RefreshAsync();
-            }, large: true, destructive: true));
+            }, false, false, true));
         }
         if (comment.CanDelete)
-            card.Add(GameStyle.Button(Moments_DeleteComment, Moments_DeleteCommentAction + comment.Sequence, async () =>
+            card.Add(GameStyle.Button(Moments_DeleteComment, "DeleteComment" + comment.Sequence, async () =>
             {
                 var mine = Model.Profile?.PlayerId;
                 // The player is rechecked after the dialog so a delete is not sent for someone who
@@ -482,7 +509,7 @@ public sealed partial class SocialMomentsPageView : GrowthPage
                         Moments_Delete, Moments_Back) && mine == Model.Profile?.PlayerId)
                     await Model.SendMomentAsync(new MomentCommand(Guid.NewGuid(), MomentAction.DeleteComment,
                         _post, comment.Sequence, null, null, null), false);
-            }, large: true));
+            }));
         return GrowthVisual.Card(card, 16);
     };
 
@@ -524,7 +551,7 @@ public sealed partial class SocialMomentsPageView : GrowthPage
         else if (choice == report)
         {
             var reason = await DisplayPromptAsync(Moments_ReportMoment, Moments_ReportReason,
-                Moments_SendReport, Moments_Back, maxLength: 500, initialValue: Common_Optional);
+                Moments_SendReport, Moments_Back, maxLength: 500, initialValue: string.Empty);
             // A blank reason, from a cleared prompt or cancel, sends nothing; the prompt caps
             // reasons at 500 characters.
             if (!string.IsNullOrWhiteSpace(reason) && mine == Model.Profile?.PlayerId)

@@ -26,6 +26,28 @@ public sealed class SpectatingPage : ClubPage
     private bool _visible;
     private bool _opening;
 
+    public SpectatingPage(Guid? target = null) : base(L.Spectating_Title)
+    {
+        _model = new SpectatingDirectoryViewModel(OnlineServices.Current.GetPlatformAsync,
+            session => ReferenceEquals(session, OnlineServices.Current.Platform) && !OnlineServices.Current.LoginExpired,
+            target);
+        _model.PropertyChanged += OnModelChanged;
+        _model.OpenRequested += OpenBoard;
+        Body.Add(GameStyle.Title(L.Spectating_Heading));
+        Body.Add(GameStyle.Label(L.Spectating_Intro, 17, GameStyle.Muted));
+        _status = GameStyle.Label(string.Empty, 17);
+        _resume = GameStyle.Button(L.Spectating_Resume, "Spectating_Resume", OnResume);
+        _giftRetry = GameStyle.Button(L.Spectating_VerifyGift, "Spectating_VerifyGift", OnGiftRetry, true);
+        _resume.IsVisible = _giftRetry.IsVisible = false;
+        _list = new VerticalStackLayout { Spacing = 12 };
+        _refresh = GameStyle.Button(L.Spectating_Refresh, "Spectating_Refresh", OnRefresh, true);
+        Body.Add(_status);
+        Body.Add(_resume);
+        Body.Add(_giftRetry);
+        Body.Add(_list);
+        Body.Add(_refresh);
+    }
+
     private async void OpenBoard(PlatformSession? session)
     {
         if (!_visible || _opening)
@@ -132,7 +154,7 @@ public sealed class SpectatingPage : ClubPage
     {
         if (!_visible)
             return;
-        _model.AccountChanged();
+        _model.OnlineChanged();
         _rows.Clear();
         _list.Clear();
         _ = _model.RefreshAsync();
@@ -142,14 +164,14 @@ public sealed class SpectatingPage : ClubPage
 internal sealed class TableRow
 {
     public CardButton Card { get; }
-    private readonly Image _art = GrowthVisual.Image(App.ScoreFields, 52);
+    private readonly Image _art = GrowthVisual.Art(string.Empty, 52);
     private readonly Label _players = GameStyle.Label(
-        App.ScoreFields, 17, bold: true);
+        string.Empty, 17, bold: true);
     private readonly Label _game = GameStyle.Label(
-        App.ScoreFields, 15, GameStyle.Muted);
+        string.Empty, 15, GameStyle.Muted);
     private readonly Border _tag = GameStyle.Badge(
-        App.ScoreFields, GameStyle.Mint, GameStyle.Ink);
-    private string _shownArt = App.ScoreFields;
+        string.Empty, GameStyle.Mint, GameStyle.Ink);
+    private string _shownArt = string.Empty;
 
     public TableRow(Guid match, Action join)
     {
@@ -175,13 +197,13 @@ internal sealed class TableRow
         grid.Add(_art);
         grid.Add(text, 1, 0);
         grid.Add(_tag, 2, 0);
-        Card = new CardButton(grid, L.Common_AccessibilityIdPrefix + match, join, 12);
+        Card = new CardButton(grid, "Spectating_" + match, join, 12);
     }
 
     public void Apply(SpectatingTable table, bool full)
     {
         var part = GameDisplayName.KeyForRules(table.RulesVersion);
-        var art = part.Length == 0 ? App.ScoreFields : GameStyle.GameArt(part);
+        var art = part.Length == 0 ? string.Empty : GameStyle.GameArt(part);
         if (art != _shownArt)
         {
             _shownArt = art;
@@ -195,7 +217,7 @@ internal sealed class TableRow
             ? L.Spectating_FullTag
             : table.EntryFee == 0 || table.HasTicket
                 ? L.Spectating_FreeTag
-                : App.ScoreFields;
+                : string.Empty;
         ((Label)_tag.Content).Text = tag;
         _tag.IsVisible = tag.Length > 0;
         var announcement = L.Spectating_Table(_players.Text, _game.Text);

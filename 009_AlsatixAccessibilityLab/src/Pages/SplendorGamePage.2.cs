@@ -240,7 +240,7 @@ public sealed class SplendorGamePage : ContentPage
 
     private void Render()
     {
-        using var hide = WindowsGameFocus.Start(this);
+        using var hide = WindowsGameFocus.Capture(this);
         _finish?.Update();
         (SplendorView? view, SplendorPlayerView? you) = (_model.View,
             _model.View?.Players.FirstOrDefault(candidate => candidate.ParticipantId == _model.View.ViewerId));

@@ -15,18 +15,18 @@ public sealed class SplendorEntryPage : ClubPage
     private readonly Button _online, _friends, _resume; private CancellationTokenSource? _visit; private readonly Label _availability = GameStyle.Label(L.SplendorEntry_Checking, 15, GameStyle.Muted);
     public SplendorEntryPage() : base(L.SplendorEntry_Name)
     {
-        GameStyle.BindGameBackground(this, TaboomIdentity.SplendorGameId);
-        Image emblem = new() { Source = SplendorPalette.EmblemSource(), HeightRequest = 150, Aspect = Aspect.AspectFit }; AutomationProperties.SetIsInAccessibleTree(emblem, false); Body.Add(emblem);
+        GameStyle.BindGameBackground(this, Alsatix.Presentation.GameIds.Splendor);
+        Image emblem = new() { Source = GameStyle.GameArt(Alsatix.Presentation.GameIds.Splendor), HeightRequest = 150, Aspect = Aspect.AspectFit }; AutomationProperties.SetIsInAccessibleTree(emblem, false); Body.Add(emblem);
         Label heading = GameStyle.Title(L.SplendorEntry_Heading, 30);
         heading.TextColor = GameStyle.GameTitle;
         Body.Add(heading);
         VerticalStackLayout panel = new() { Spacing = 12 };
         Picker count = new() { Title = L.SplendorEntry_Players, ItemsSource = new[] { L.SplendorEntry_Two, L.SplendorEntry_Three, L.SplendorEntry_Four }, SelectedIndex = 0, MinimumHeightRequest = 50 }; SemanticProperties.SetDescription(count, L.SplendorEntry_PlayersSpeech);
         panel.Add(count); panel.Add(GameStyle.Label(L.SplendorEntry_Intro, 17));
-        MatchStartOptions start = new(TaboomIdentity.SplendorGameId); panel.Add(start);
-        _online = MatchStartOptions.StartButton(() => Open(OnlineGameNavigation.CreatePublic(TaboomIdentity.RulesVersion, count.SelectedIndex + 2, shareLink: true, countdownEnabled: true, timeControl: start.TimeControl))); _friends = GameStyle.Button(L.SplendorEntry_Friends, () => Open(new PrivateTablePage(rulesVersion: TaboomIdentity.RulesVersion, requestedPlayerCount: count.SelectedIndex + 2))); _online.IsEnabled = _friends.IsEnabled = false; panel.Add(_online); panel.Add(new TableStartNotice()); panel.Add(_friends); panel.Add(_availability);
-        _resume = GameStyle.Button(L.SplendorEntry_Resume, ()=> { try { SplendorSavedState state=JsonSerializer.Deserialize<SplendorSavedState>(Preferences.Default.Get(SaveKey,(string?)null)!) ?? throw new JsonException(); SplendorGame.Restore(state); Open(new SplendorGamePage(state)); } catch { _availability.Text=L.SplendorEntry_RestoreFailed; } }); panel.Add(_resume);
-        panel.Add(GameStyle.Button(L.SplendorEntry_NewPractice, async()=> { if(Preferences.Default.ContainsKey(SaveKey) && !await DisplayAlertAsync(L.SplendorEntry_NewTitle,L.SplendorEntry_Replace,L.SplendorEntry_Yes,L.SplendorEntry_No)) return; SplendorGame game=new(count.SelectedIndex+2); SplendorSavedState state=game.Save(); Preferences.Default.Set(SaveKey,JsonSerializer.Serialize(state)); Open(new SplendorGamePage(state)); })); panel.Add(GameStyle.Button(L.SplendorEntry_Rules, () => Open(new SplendorRulesPage())));
+        MatchStartOptions start = new(Alsatix.Presentation.GameIds.Splendor); panel.Add(start);
+        _online = MatchStartOptions.StartButton("SplendorOnline", () => Open(OnlineGameNavigation.CreatePublic(OnlineSplendorRules.Version, count.SelectedIndex + 2, shareLink: true, countdownEnabled: true, timeControl: start.TimeControl))); _friends = GameStyle.Button(L.SplendorEntry_Friends, "SplendorFriends", () => Open(new PrivateTablePage(rulesVersion: OnlineSplendorRules.Version, playerCount: count.SelectedIndex + 2))); _online.IsEnabled = _friends.IsEnabled = false; panel.Add(_online); panel.Add(new TableStartNotice()); panel.Add(_friends); panel.Add(_availability);
+        _resume = GameStyle.Button(L.SplendorEntry_Resume, "SplendorResume", ()=> { try { SplendorSavedState state=JsonSerializer.Deserialize<SplendorSavedState>(Preferences.Default.Get(SaveKey,(string?)null)!) ?? throw new JsonException(); SplendorGame.Restore(state); Open(new SplendorGamePage(state)); } catch { _availability.Text=L.SplendorEntry_RestoreFailed; } }); panel.Add(_resume);
+        panel.Add(GameStyle.Button(L.SplendorEntry_NewPractice, "SplendorNewPractice", async()=> { if(Preferences.Default.ContainsKey(SaveKey) && !await DisplayAlertAsync(L.SplendorEntry_NewTitle,L.SplendorEntry_Replace,L.SplendorEntry_Yes,L.SplendorEntry_No)) return; SplendorGame game=new(count.SelectedIndex+2); SplendorSavedState state=game.Save(); Preferences.Default.Set(SaveKey,JsonSerializer.Serialize(state)); Open(new SplendorGamePage(state)); })); panel.Add(GameStyle.Button(L.SplendorEntry_Rules, "SplendorRules", () => Open(new SplendorRulesPage())));
         Body.Add(GameStyle.Surface(panel));
     }
     protected override async void OnAppearing()
@@ -45,7 +45,7 @@ public sealed class SplendorEntryPage : ClubPage
         {
             GameCatalog catalog = await GameCatalogService.RefreshAsync(server, visit.Token);
             if (visit.IsCancellationRequested || server != OnlineServices.Current.Server) return;
-            bool supported = catalog.Games.Any(c => c.GameId == TaboomIdentity.SplendorGameId && c.RulesVersion == TaboomIdentity.RulesVersion && c.Online);
+            bool supported = catalog.Games.Any(c => c.GameId == Alsatix.Presentation.GameIds.Splendor && c.RulesVersion == OnlineSplendorRules.Version && c.Online);
             _online.IsEnabled = _friends.IsEnabled = supported; _availability.Text = supported ? L.SplendorEntry_Online : L.SplendorEntry_Unsupported;
         }
         catch (Exception) { if (!visit.IsCancellationRequested) _availability.Text = L.SplendorEntry_CheckFailed; }

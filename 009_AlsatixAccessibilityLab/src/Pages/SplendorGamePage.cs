@@ -19,6 +19,7 @@ using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
 using Alsatix.Splendor;
+using SplendorStatus = Alsatix.Presentation.SplendorStatus;
 
 namespace Alsatix.AccessibilityLab.Pages;
 
@@ -56,7 +57,7 @@ public sealed class SplendorGamePage : ContentPage
     private readonly TableTopBar _top;
     private readonly TableOptionsSheet _sheet;
     private readonly TableFinishExit _finish;
-    private readonly Label _info = GameStyle.Label(GameStrings.SplendorTable_Connected, 15, GameStyle.Muted, false);
+    private readonly Label _info = GameStyle.Label(L.SplendorTable_Connected, 15, GameStyle.Muted, false);
     private readonly Button? _withdraw;
     private const double Gap = 6;
 
@@ -157,7 +158,7 @@ public sealed class SplendorGamePage : ContentPage
     private SplendorGamePage(PlatformSession? online, SplendorSavedState? saved)
     {
         Title = L.SplendorEntry_Name;
-        LiveLanguage.Attach(this);
+        LiveLanguage.BindFlowDirection(this);
         Shell.SetTabBarIsVisible(this, false);
         Shell.SetNavBarIsVisible(this, false);
         GameStyle.BindTableBackground(this, true);
@@ -172,18 +173,18 @@ public sealed class SplendorGamePage : ContentPage
         {
             // A local game is stored as JSON in preferences on every save; a serialisation or
             // storage failure is announced rather than thrown.
-            try { Preferences.Default.Set(GameKeys.SplendorSaved, JsonSerializer.Serialize(s)); }
+            try { Preferences.Default.Set(SplendorEntryPage.SaveKey, JsonSerializer.Serialize(s)); }
             catch { Announce(L.SplendorTable_SaveFailed); }
         };
         _model.AnnouncementRequested += Announce;
         _model.LeaveRequested += Leave;
         _model.AlertRequested += text =>
         {
-            if (_visible) _status.ShowMessage(text, 4500);
+            if (_visible) _status.Show(text, 4500);
         };
         // Only an online table gets a continue action that leaves; the local result card gets
         // none.
-        _result = new TableResultCard(GameStrings.Common_Continue, online == null ? null : () => _ = _model.LeaveAsync());
+        _result = new TableResultCard(L.Common_Continue, online == null ? null : () => _ = _model.LeaveAsync());
         _model.SoundRequested += steps =>
         {
             // Sounds are dropped while the page is hidden, the window is stopped or the session is
@@ -222,9 +223,9 @@ public sealed class SplendorGamePage : ContentPage
             };
             _communication.Voice.PropertyChanged += (_, _) => UpdateVoiceStates();
         }
-        _sheet = new TableOptionsSheet(GameStrings.SplendorTable_Info(1, GameStrings.Splendor_Connecting), _communication);
+        _sheet = new TableOptionsSheet(Alsatix.Presentation.GameIds.Splendor, _communication);
         _top = new TableTopBar(online == null ? L.SplendorTable_Practice : L.SplendorEntry_Name,
-            GameStrings.Common_Options, async () => await _model.LeaveAsync(), () => _sheet.Toggle(_top.OptionsButton));
+            Alsatix.Presentation.GameIds.Splendor, async () => await _model.LeaveAsync(), () => _sheet.Toggle(_top.OptionsButton));
         _sheet.OpenChanged += open =>
         {
             _top.SetOptionsOpen(open);
@@ -320,7 +321,7 @@ public sealed class SplendorGamePage : ContentPage
         _takeForTarget = GameStyle.Button(L.Splendor_TakeForTarget, GameActionPalette.Assist,
             async () => await _model.TakeForTargetAsync());
         // The Pass button is tied to the confirm-or-pass keyboard shortcut label.
-        WindowsKeyboardRegions.Alt(_pass, GameKeyLabels.ConfirmOrPass);
+        WindowsKeyboardRegions.RegisterCommands(_pass, AccessibilityRoles.RoundTimings);
         var actions = new FlexLayout
         {
             Wrap = Microsoft.Maui.Layouts.FlexWrap.Wrap,
@@ -335,7 +336,7 @@ public sealed class SplendorGamePage : ContentPage
         }
 
         root.Add(actions, 0, 3);
-        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds));
+        _sheet.AddGameItem(new GameSoundToggle(_audio.Sounds, "Splendor.Sounds"));
         // The store is offered only to a seated online player; the sheet is closed first, and a
         // failed push is logged rather than thrown.
         if (online != null && !_model.IsSpectator)
@@ -344,7 +345,7 @@ public sealed class SplendorGamePage : ContentPage
                 {
                     _sheet.Close(false);
                     try { await Navigation.PushAsync(new StorePage()); }
-                    catch (Exception ex) { AppFaultLog.Add("splendor store", ex); }
+                    catch (Exception ex) { AppFaultLog.Record("splendor store", ex); }
                 }));
         _sheet.AddGameItem(_info);
         var holdings = new VerticalStackLayout { Spacing = 8 };
@@ -366,7 +367,7 @@ public sealed class SplendorGamePage : ContentPage
                     var details = L.SplendorTable_HoldingsDetails(seat.Points, purchased.Length,
                         seat.ReservedCount, SplendorGameViewModel.DescribeTokens(seat.Tokens),
                         SplendorGameViewModel.DescribeTokens(seat.Bonuses), string.Join(L.Common_ListSeparator, nobles.Select(n => n + 1)))
-                        + string.Join(GameStrings.Splendor_ActionSeparator, purchased.Select(id => SplendorGameViewModel.DescribeCard(SplendorCatalog.Card(id))));
+                        + string.Join(L.Common_ListSeparator, purchased.Select(id => SplendorGameViewModel.DescribeCard(SplendorCatalog.Card(id))));
                     await DisplayAlertAsync(_model.PlayerName(player), details, L.SplendorTable_Close);
                 });
             // The spoken name uses the seat identity description, while the visible text uses the
@@ -397,13 +398,13 @@ public sealed class SplendorGamePage : ContentPage
         // Finishing exit applies only to an online game that is completed or abandoned, and is
         // held back while the sheet is open or a leave is already in progress.
         _finish = new TableFinishExit(this,
-            () => !_model.IsLocal && _model.View?.Status is GameViewStatus.Completed or GameViewStatus.Abandoned,
+            () => !_model.IsLocal && _model.View?.Status is SplendorStatus.Completed or SplendorStatus.Cancelled,
             () => _sheet.IsOpen || _leaving,
             () => _ = _model.LeaveAsync(), _top);
         // Builds the board once before the page is shown; later refreshes run only while visible.
         Refresh();
         GameInteractionSession.Attach(this, _model, () => _model.Status, () => _model.IsCurrentSession
-            && _model.View?.Status == GameViewStatus.Playing, () => _model.SummaryDescription);
+            && _model.View?.Status == SplendorStatus.Playing, () => _model.SummaryDescription);
     }
 
     /// <summary>Scales the card tiles and gem counters to the live width of the play area. Re-run whenever the page
@@ -450,8 +451,8 @@ public sealed class SplendorGamePage : ContentPage
     {
         // Focus handling on Windows is suppressed until this method returns and the using scope
         // disposes it.
-        using var window = WindowsGameFocus.Suppress(this);
-        _finish?.Restore();
+        using var window = WindowsGameFocus.Capture(this);
+        _finish?.Check();
         var v = _model.View;
         _top.SetProblem(_model.ConnectionProblem);
         _status.Prompt = _model.Prompt;
@@ -462,12 +463,12 @@ public sealed class SplendorGamePage : ContentPage
         if (social != null) social.IsVisible = _model.IsCurrentSession;
         // Withdrawing is offered only while the game is playing or finished.
         if (_withdraw != null)
-            _withdraw.IsVisible = v?.Status is GameViewStatus.Playing or GameViewStatus.Finished;
+            _withdraw.IsVisible = v?.Status is SplendorStatus.Playing or SplendorStatus.Completed;
         // With no view yet, the seats are hidden and every piece, navigation entry and action is
         // torn down.
         if (v == null)
         {
-            _info.Text = GameStrings.SplendorTable_Connected;
+            _info.Text = L.SplendorTable_Connected;
             foreach (var seat in _seats.Seats.Values) seat.IsVisible = false;
             ClearBoard();
             return;
@@ -484,7 +485,7 @@ public sealed class SplendorGamePage : ContentPage
             chip.IsVisible = true;
             chip.Update(_model.SeatIdentity(player.SeatIndex),
                 L.SplendorTable_Seat(player.Points, player.ReservedCount),
-                player.SeatIndex == v.CurrentPlayer && v.Status == GameViewStatus.Playing,
+                player.SeatIndex == v.CurrentPlayer && v.Status == SplendorStatus.Playing,
                 player.Withdrawn, L.SplendorTable_Withdrawn,
                 L.SplendorTable_SeatSpeech(SplendorGameViewModel.DescribeTokens(player.Tokens), SplendorGameViewModel.DescribeTokens(player.Bonuses)));
         }
@@ -497,8 +498,8 @@ public sealed class SplendorGamePage : ContentPage
             // Active only when the viewer can play. In Refund, any colour the viewer holds is
             // active; in Play, only colours 0 to 4 with a bank count above 0. A colour with bank 0
             // but 2 tokens held is therefore active only during Refund.
-            bool refund = _model.CanPlay && (v.Phase == SplendorPhase.Refund && mine is { Tokens: not null } && mine.Tokens[color] > 0
-                || v.Phase == SplendorPhase.Play && color < 5 && v.Bank[color] > 0);
+            bool refund = _model.CanPlay && (v.Phase == SplendorStatus.Returning && mine is { Tokens: not null } && mine.Tokens[color] > 0
+                || v.Phase == SplendorStatus.Action && color < 5 && v.Bank[color] > 0);
             _gems[color].Update(v.Bank[color], mine?.Tokens?[color] ?? 0, color < 5 ? mine?.Bonuses?[color] ?? 0 : 0,
                 _model.DraftCount(color), refund);
             SemanticProperties.SetDescription(_gems[color].Button, _model.GemSpeech(color));
@@ -528,7 +529,7 @@ public sealed class SplendorGamePage : ContentPage
         _pass.IsVisible = _model.CanPass;
         _closest.IsVisible = _model.CanAssist;
         // Take for target is offered only in the Play phase, not during a refund.
-        _takeForTarget.IsVisible = _model.CanPlay && v.Phase == SplendorPhase.Play;
+        _takeForTarget.IsVisible = _model.CanPlay && v.Phase == SplendorStatus.Action;
         UpdateVoiceStates();
     }
 
@@ -629,7 +630,7 @@ public sealed class SplendorGamePage : ContentPage
 
     private void SetButtonActions(Button button, IReadOnlyList<(string Label, System.Action Act)> actions)
     {
-        string label = string.Join(GameStrings.Splendor_ActionSeparator, actions.Select(a => a.Label));
+        string label = string.Join('|', actions.Select(a => a.Label));
         // When the joined labels are unchanged, the existing actions and their delegates are kept.
         if (_actions.TryGetValue(button, out var existing) && existing.Label == label) return;
         if (_actions.Remove(button, out existing)) existing.Actions.Dispose();
@@ -710,8 +711,8 @@ public sealed class SplendorGamePage : ContentPage
         if (!_visible || _windowStopped) return;
         // Gives the speech priority over table sounds before the screen reader receives it.
         _audio.Sounds.GiveSpeechPriority(text);
-        GameInteractionSession.Announce(text);
-        ScreenReaderAnnouncementDiagnostics.ReportForAudio(text, nameof(SplendorGamePage));
+        GameInteractionSession.Speak(text);
+        ScreenReaderAnnouncementDiagnostics.Announce(text, nameof(SplendorGamePage));
     }
 
     private void AccountChanged()

@@ -38,6 +38,59 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
     private TimeSpan _skew;
     private bool _act;
     private IDispatcherTimer? _clock;
+    public TournamentDetailsPage(Guid id, bool waiting = false) : base(L.Tournaments_DetailsTitle)
+    {
+        Id = id;
+        _act = waiting;
+        _name = GameStyle.Title(string.Empty);
+        _art = new Image { WidthRequest = 64, HeightRequest = 56, Aspect = Aspect.AspectFit };
+        AutomationProperties.SetIsInAccessibleTree(_art, false);
+        _myLine = CardLabel(string.Empty, 17, true);
+        _myTime = CardLabel(string.Empty, 15);
+        _myCard = Card(_art, new VerticalStackLayout { Spacing = 4, Children = { _myLine, _myTime } });
+        _main = GameStyle.Button(string.Empty, "Tournament_Main", OnMainClicked, false, true);
+        _main.IsVisible = false;
+        _checkIn = GameStyle.Button(L.Tournaments_CheckIn, "Tournament_CheckIn", OnCheckInClicked);
+        _checkIn.IsVisible = false;
+        _registration = GameStyle.Button(L.Tournaments_CancelRegistration, "Tournament_Registration", OnRegistrationClicked, true);
+        _registration.IsVisible = false;
+        _details = GameStyle.Label(string.Empty, 16);
+        _progress = GameStyle.Label(string.Empty, 16);
+        _prizes = GameStyle.Label(string.Empty, 16);
+        _bracket = new TournamentBracketView();
+        _round = new Picker { Title = L.Tournaments_Fixtures, ItemsSource = new[] { L.TournamentSchedule_AllRounds, L.TournamentSchedule_MyFixture }, SelectedIndex = 0 };
+        _round.SelectedIndexChanged += OnRoundChanged;
+        _fixtures = new StableSocialList<TournamentFixture>(L.Tournaments_NoFixtures, fixture => fixture.Id, CreateFixtureCard, UpdateFixtureCard);
+        _search = new Entry { Placeholder = L.TournamentSchedule_SearchParticipants, AutomationId = "Tournament_Search", IsVisible = false };
+        _search.TextChanged += OnSearchChanged;
+        _players = new StableSocialList<TournamentPlayer>(string.Empty, player => player.PlayerId,
+            player => new SocialCard("TournamentPlayer_" + player.PlayerId),
+            (card, player) => card.Update(player.Name, player.Place is int place ? L.Tournaments_Place(place) : string.Empty));
+        _previous = GameStyle.Button(L.TournamentSchedule_PreviousPage, "Tournament_Previous", PreviousPage, true);
+        _paging = GameStyle.Label(string.Empty, 15, GameStyle.Muted);
+        _next = GameStyle.Button(L.TournamentSchedule_NextPage, "Tournament_Next", NextPage, true);
+        Body.Add(_name);
+        Body.Add(Status);
+        Body.Add(_myCard);
+        Body.Add(_main);
+        Body.Add(_checkIn);
+        Body.Add(_registration);
+        Body.Add(_details);
+        Body.Add(_progress);
+        Body.Add(GameStyle.SectionTitle(L.Tournaments_Prizes));
+        Body.Add(_prizes);
+        Body.Add(GameStyle.SectionTitle(L.TournamentBracket_Title));
+        Body.Add(_bracket);
+        Body.Add(GameStyle.SectionTitle(L.Tournaments_Fixtures));
+        Body.Add(_round);
+        Body.Add(_fixtures);
+        Body.Add(GameStyle.SectionTitle(L.Tournaments_Participants));
+        Body.Add(_search);
+        Body.Add(_players);
+        Body.Add(new HorizontalStackLayout { Spacing = 12, Children = { _previous, _paging, _next } });
+        Body.Add(GameStyle.Button(L.Tournaments_Refresh, "Tournament_Refresh", async () => await RefreshAsync(), true));
+    }
+
     protected override TimeSpan PollEvery => MyFixture() is { } h
         && (h.Status == ada.ctq.Du() || h.Status == ada.ctq.acM() || h.Status == ada.ctq.DS())
         ? TimeSpan.FromSeconds(5)
@@ -83,11 +136,11 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         CancellationToken v = Visit;
         PlatformSession w = await OnlineServices.Current.GetPlatformAsync();
         if (!Current || v != Visit) return;
-        await w.DiscoverMatchAsync(q.Value, Visit);
+        await w.ResumeMatchAsync(q.Value, Visit);
         if (!Current || v != Visit) return;
         await OnlineGameNavigation.A(Navigation, w);
     }
-    internal void Act() { _act = true; _ = A(PerformMainAction); }
+    internal void Act() { _act = true; _ = RunAsync(PerformMainAction); }
     private async Task PerformMainAction()
     {
         if (_data is not TournamentDetail h) return;
@@ -98,13 +151,13 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
             if (!Current || i != Visit) return;
             SocialSoundSession.Play(GameSound.TournamentJoined);
             SemanticScreenReader.Default.Announce(L.Notifications_TournamentRegistration(h.Definition.Name));
-            await A();
+            await LoadAsync();
             return;
         }
         if (h.Summary.Progress is { } p && p.Phase == ada.ctq.acQ() && (p.MyState == ada.ctq.Ry() || p.MyState == ada.ctq.acq()))
         {
             await Client.CheckIn(Id, i);
-            await A();
+            await LoadAsync();
             return;
         }
         TournamentFixture? j = MyFixture();
@@ -112,7 +165,7 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         {
             await Client.Attend(Id, j.Id, i);
             if (!Current || i != Visit) return;
-            await A();
+            await LoadAsync();
         }
         else if (j != null && j.Status == ada.ctq.DS() && j.MatchId.HasValue)
         {
@@ -123,7 +176,7 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
             await Watch(k);
         }
     }
-    protected override async Task A()
+    protected override async Task LoadAsync()
     {
         CancellationToken h = Visit;
         TournamentDetail? i = await Client.Read(Id, h);
@@ -143,7 +196,7 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         CancellationToken i = Visit;
         PlatformSession h = await OnlineServices.Current.GetPlatformAsync();
         if (!Current || i != Visit) return;
-        SpectatingResult result = await h.JoinSpectatingAsync(match, Visit);
+        SpectatingResult result = await h.RequestSpectatingAsync(match, Visit);
         if (!result.Success) throw new InvalidOperationException(result.ErrorCode == ada.ctq.aDo()
             ? L.Tournaments_Full : L.Tournaments_WatchUnavailable);
         if (!Current || i != Visit) return;
@@ -156,16 +209,16 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         if (!await DisplayAlertAsync(L.Tournaments_WithdrawTitle, L.Tournaments_WithdrawQuestion,
             L.Tournaments_Withdraw, L.Tournaments_Back) || !Current || i != Visit) return;
         await Client.Register(Id, h.Summary.Version, true, Visit);
-        await A();
+        await LoadAsync();
     }
     private async Task CheckIn()
     {
         await Client.CheckIn(Id, Visit);
-        await A();
+        await LoadAsync();
     }
-    private async void OnMainClicked() => await A(PerformMainAction);
-    private async void OnRegistrationClicked() => await A(Withdraw);
-    private async void OnCheckInClicked() => await A(CheckIn);
+    private async void OnMainClicked() => await RunAsync(PerformMainAction);
+    private async void OnRegistrationClicked() => await RunAsync(Withdraw);
+    private async void OnCheckInClicked() => await RunAsync(CheckIn);
     protected override void OnAppearing()
     {
         base.OnAppearing();
@@ -195,27 +248,27 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         {
             if (!i.Joined)
             {
-                l = L.TournamentHub_Players(i.Registered, i.Capacity); m = A(h.Definition.StartsAt, Now);
+                l = L.TournamentHub_Players(i.Registered, i.Capacity); m = FormatStart(h.Definition.StartsAt, Now);
                 if (_registration != null && CanRegister(h)) n = L.TournamentHub_JoinNow;
             }
             else if (i.Progress is { } p && p.Phase == ada.ctq.acQ() && (p.MyState == ada.ctq.Ry() || p.MyState == ada.ctq.acq()))
             {
-                l = L.TournamentSchedule_ConfirmAttendance; m = p.CheckInEnds is { } t ? A(t - Now) : ada.ctq.an();
+                l = L.TournamentSchedule_ConfirmAttendance; m = p.CheckInEnds is { } t ? FormatCountdown(t - Now) : ada.ctq.an();
                 n = L.TournamentSchedule_ConfirmAttendance;
             }
-            else { l = L.TournamentHub_Joined; m = A(h.Definition.StartsAt, Now); }
+            else { l = L.TournamentHub_Joined; m = FormatStart(h.Definition.StartsAt, Now); }
         }
         else if ((i.Status == ada.ctq.dt() || i.Status == ada.ctq.HR()) && j != null)
         {
             if (j.Status == ada.ctq.DS())
             { l = L.TournamentMy_Playing; n = L.TournamentAlert_Enter; }
             else if (NeedsAttendance(j))
-            { l = FixtureTitle(j) + ada.ctq.CH() + PlayerName(j.First == Actor ? j.Second : j.First); m = L.TournamentMy_AttendBy(A(j.DueAt - Now));
+            { l = FixtureTitle(j) + ada.ctq.CH() + PlayerName(j.First == Actor ? j.Second : j.First); m = L.TournamentMy_AttendBy(FormatCountdown(j.DueAt - Now));
                 n = L.TournamentAlert_Attend; }
             else if (j.Status == ada.ctq.Du() && Actor is Guid o && j.Present.Contains(o))
             { l = L.TournamentMy_WaitingOpponent;
-                m = A(j.DueAt - Now); }
-            else if (j.Status == ada.ctq.Du() || j.Status == ada.ctq.acM()) l = L.TournamentMy_NextMatch(FixtureTitle(j), A(j.StartsAt - Now));
+                m = FormatCountdown(j.DueAt - Now); }
+            else if (j.Status == ada.ctq.Du() || j.Status == ada.ctq.acM()) l = L.TournamentMy_NextMatch(FixtureTitle(j), FormatCountdown(j.StartsAt - Now));
             else if (j.Status == ada.ctq.DW() && j.Winner != Actor) l = L.TournamentMy_Out;
             else l = L.Tournaments_Winner(PlayerName(Actor)) + ada.ctq.CH() + FixtureTitle(j);
         }
@@ -290,18 +343,18 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
                 : L.Tournaments_PrizeTitle(h.Title, h.TitleDays))));
         _registration.IsVisible = h.Summary.Status == ada.ctq.ack() && h.Summary.Joined;
         _registration.IsEnabled = k?.CanWithdraw ?? CanRegister(h) || h.Summary.Joined;
-        UpdateMine(); ShowPage(); _bracket.A(h.Fixtures, PlayerName, RoundName, Actor);
+        UpdateMine(); ShowPage(); _bracket.Update(h.Fixtures, PlayerName, RoundName, Actor);
     }
-    private Task OpenFixture(Guid id) => A(async () =>
+    private Task OpenFixture(Guid id) => RunAsync(async () =>
     {
         CancellationToken h = Visit;
-        await A();
+        await LoadAsync();
         if (!Current || h != Visit || _data?.Fixtures.FirstOrDefault(f => f.Id == id) is not TournamentFixture i) return;
         bool mine = i.First == Actor || i.Second == Actor;
         if (mine && NeedsAttendance(i))
         {
             await Client.Attend(Id, id, Actor is null ? CancellationToken.None : Visit);
-            await A();
+            await LoadAsync();
         }
         else if (i.Status != ada.ctq.DS() || i.MatchId is null)
         {

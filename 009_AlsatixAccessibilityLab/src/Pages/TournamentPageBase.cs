@@ -83,7 +83,7 @@ internal abstract class TournamentPageBase : ClubPage
         catch (OperationCanceledException) { }
     }
 
-    protected Task RefreshAsync() => RunAsync(LoadAsync);
+    protected internal Task RefreshAsync() => RunAsync(LoadAsync);
 
     protected async Task RunAsync(Func<Task> action)
     {
@@ -167,7 +167,7 @@ internal abstract class TournamentPageBase : ClubPage
             TextColor = ink ? GameStyle.Ink : Color.FromArgb(Palette.InkMuted),
             LineBreakMode = LineBreakMode.WordWrap
         };
-        if (ink) label.FontFamily = Typeface.Bebas;
+        if (ink) label.FontFamily = GameStyle.Fonts.Heavy;
         return label;
     }
 }

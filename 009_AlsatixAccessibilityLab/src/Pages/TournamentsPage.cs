@@ -22,7 +22,30 @@ internal sealed class TournamentsPage : TournamentPageBase
     private TournamentSummary? _shown;
     private IDispatcherTimer? _clock;
 
-    protected override async Task ReloadAsync()
+    public TournamentsPage() : base(L.Tournaments_Title)
+    {
+        Body.Add(GameStyle.Title(L.Tournaments_Title));
+        Body.Add(GameStyle.Label(L.Tournaments_Intro, 17, GameStyle.Muted));
+        Body.Add(Status);
+        _featuredTime = CardLabel(string.Empty, 15);
+        _featured = new VerticalStackLayout { Spacing = 12 };
+        _none = GameStyle.Label(L.TournamentHub_NoneOpen, 17, GameStyle.Muted);
+        _tabs = new GrowthTabs("Tournaments", 0, L.Tournaments_Upcoming, L.Tournaments_Running, L.Tournaments_Completed, L.Tournaments_Mine);
+        _tabs.Changed += Refresh;
+        _search = new Entry { Placeholder = L.Tournaments_Filter, AutomationId = "Tournaments_Filter", IsVisible = false };
+        _search.TextChanged += Changed;
+        _items = new StableSocialList<TournamentSummary>(L.Tournaments_Empty, c => c.Id, c => new SocialCard("Tournament_" + c.Id), Populate);
+        Body.Add(_featured);
+        Body.Add(_none);
+        Body.Add(_tabs);
+        Body.Add(_search);
+        Body.Add(_items);
+        Body.Add(GameStyle.Button(L.Tournaments_MyTitles, "Tournaments_Titles", Titles, true));
+        Body.Add(GameStyle.Button(L.TournamentHonors_Title, "Tournaments_Honors", Honors, true));
+        Body.Add(GameStyle.Button(L.Tournaments_RefreshList, "Tournaments_Refresh", async () => await RefreshAsync(), true));
+    }
+
+    protected override async Task LoadAsync()
     {
         var visit = Visit;
         var items = await Client.List(visit);
@@ -39,9 +62,9 @@ internal sealed class TournamentsPage : TournamentPageBase
         var visit = Visit;
         await Client.Register(c.Id, c.Version, false, visit);
         if (!Current || visit != Visit) return;
-        SocialSoundSession.Play(GameSound.Match);
+        SocialSoundSession.Play(GameSound.TournamentJoined);
         SemanticScreenReader.Default.Announce(L.Notifications_TournamentRegistration(c.Name));
-        await ReloadAsync();
+        await LoadAsync();
     });
 
     protected override void OnAppearing()
@@ -63,7 +86,7 @@ internal sealed class TournamentsPage : TournamentPageBase
     {
         var c = _shown;
         if (c != null) _featuredTime.Text = c.Status == "Registering"
-            ? StartDelay(c.StartsAt, DateTimeOffset.Now) : L.TournamentHub_Live;
+            ? FormatStart(c.StartsAt, DateTimeOffset.Now) : L.TournamentHub_Live;
     }
 
     private void Refresh()
@@ -96,16 +119,16 @@ internal sealed class TournamentsPage : TournamentPageBase
         _featured.Add(GameStyle.SectionTitle(L.TournamentHub_Featured, 22));
         var progress = new GrowthTrack(false, 8) { Progress = c.Capacity == 0 ? 0 : (double)c.Registered / c.Capacity };
         var title = new VerticalStackLayout { Spacing = 4, VerticalOptions = LayoutOptions.Center,
-            Children = { BodyLabel(c.Name, 20, true),
-            BodyLabel(OnlineGameNavigation.GameName(c.RulesVersion) + (c.Joined ? "  •  " + L.TournamentHub_Joined : ""), 15, false),
-            _featuredTime, progress, BodyLabel(L.TournamentHub_Players(c.Registered, c.Capacity), 13, false) } };
+            Children = { CardLabel(c.Name, 20, true),
+            CardLabel(OnlineGameNavigation.GameName(c.RulesVersion) + (c.Joined ? "  •  " + L.TournamentHub_Joined : ""), 15, false),
+            _featuredTime, progress, CardLabel(L.TournamentHub_Players(c.Registered, c.Capacity), 13, false) } };
         foreach (var view in title.Children.OfType<View>()) AutomationProperties.SetIsInAccessibleTree(view, false);
-        var card = BodyPanel(GameIcon(c.RulesVersion), title);
+        var card = Card(GameIcon(c.RulesVersion), title);
         Tick(null, EventArgs.Empty);
         var open = GameStyle.Button("", "", () => Open(new TournamentDetailsPage(c.Id, false)), false, false, false);
         open.SetAppThemeColor(VisualElement.BackgroundColorProperty, Colors.Transparent, Colors.Transparent);
         open.BorderWidth = 0; open.CornerRadius = 20;
-        SemanticProperties.SetDescription(open, c.Name + ", " + OnlineGameNavigation.GameName(c.RulesVersion) + ", " + L.TournamentHub_Players(c.Registered, c.Capacity) + ", " + (c.Status == "Registering" ? StartDelay(c.StartsAt, DateTimeOffset.Now) : L.TournamentHub_Live));
+        SemanticProperties.SetDescription(open, c.Name + ", " + OnlineGameNavigation.GameName(c.RulesVersion) + ", " + L.TournamentHub_Players(c.Registered, c.Capacity) + ", " + (c.Status == "Registering" ? FormatStart(c.StartsAt, DateTimeOffset.Now) : L.TournamentHub_Live));
         _featured.Add(new Grid { Children = { card, open } });
         if (CanCreate(c))
         {

@@ -9,20 +9,20 @@ namespace Alsatix.AccessibilityLab.Pages;
 /// <summary>Shows owned balances and recent balance movements per currency.</summary>
 public sealed class WalletPage : GrowthPage
 {
-    private readonly Label _gold = GrowthVisual.Label("—", 27, isBold: true);
-    private readonly Label _diamonds = GrowthVisual.Label("—", 27, isBold: true);
-    private readonly View _empty = GrowthVisual.Empty(L.Wallet_Empty);
-    private readonly Label _purchaseInfo = GrowthVisual.Label("", 15,
+    private readonly Label _gold = GameStyle.Label("—", 27, bold: true);
+    private readonly Label _diamonds = GameStyle.Label("—", 27, bold: true);
+    private readonly View _empty = GrowthVisual.EmptyState(L.Wallet_Empty);
+    private readonly Label _purchaseInfo = GameStyle.Label("", 15,
         color: GameStyle.OnFelt);
     private readonly GrowthList<WalletActivityEntry> _ledger;
     private readonly ContentView _firstRecharge = new();
     private readonly Button _goldTab, _diamondsTab, _more;
     private FirstRechargeOffer? _lastRecharge;
-    private string _currency = CurrencyIds.Gold;
+    private string _currency = GrowthCatalog.Gold;
 
     public WalletPage() : base(L.Wallet_Title)
     {
-        Body.Add(GrowthVisual.Section(L.Wallet_Heading));
+        Body.Add(GameStyle.SectionTitle(L.Wallet_Heading));
         var grid = new Grid { ColumnSpacing = 10 };
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
@@ -35,10 +35,9 @@ public sealed class WalletPage : GrowthPage
         if (WebsiteTopUp.Available)
             Body.Add(GameStyle.Button(L.TopUp_Website,
                 "coins.png",
-                async () => await WebsiteTopUp.OpenAsync()));
+                async () => await WebsiteTopUp.Open()));
         Body.Add(GameStyle.Button(L.Store_Title, "diamonds.png",
-                () => Open(new StorePage()), WebsiteTopUp.Available,
-                enabled: !WebsiteTopUp.Available));
+                () => Open(new StorePage()), WebsiteTopUp.Available));
         Body.Add(_purchaseInfo);
         Body.Add(_firstRecharge);
         var tabs = new Grid { ColumnSpacing = 8 };
@@ -46,10 +45,10 @@ public sealed class WalletPage : GrowthPage
         tabs.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         _goldTab = GameStyle.Button(L.Wallet_GoldHistory,
             "coins.png", () =>
-            { _currency = CurrencyIds.Gold; Render(); }, secondary: true, enabled: false);
+            { _currency = GrowthCatalog.Gold; Render(); }, secondary: true);
         _diamondsTab = GameStyle.Button(L.Wallet_DiamondHistory,
             "diamonds.png", () =>
-            { _currency = CurrencyIds.Diamonds; Render(); }, secondary: true, enabled: false);
+            { _currency = GrowthCatalog.Diamonds; Render(); }, secondary: true);
         tabs.Add(_goldTab);
         tabs.Add(_diamondsTab, 1, 0);
         Body.Add(tabs);
@@ -59,31 +58,31 @@ public sealed class WalletPage : GrowthPage
         Body.Add(_ledger);
         Body.Add(_empty);
         _more = GameStyle.Button(L.Wallet_Older,
-            "history.png", async () => await Model.LoadMoreLedgerAsync(), secondary: true, enabled: false);
+            "history.png", async () => await Model.LoadMoreLedgerAsync(), secondary: true);
         Body.Add(_more);
     }
 
     private static View Flag(string image, string name, Label amount)
     {
         var stack = new VerticalStackLayout { Spacing = 2 };
-        var icon = GrowthVisual.Image(image, 80);
+        var icon = GrowthVisual.Art(image, 80);
         icon.HorizontalOptions = LayoutOptions.Center;
         stack.Add(icon);
         stack.Add(amount);
-        stack.Add(GrowthVisual.Label(name, 16, color: GameStyle.Muted));
+        stack.Add(GameStyle.Label(name, 16, color: GameStyle.Muted));
         return GrowthVisual.Card(stack, 12);
     }
 
     protected override void Render()
     {
         _gold.Text = Model.Wallet is { } gold
-            ? GrowthVisual.Amount(gold.Gold) : "—";
+            ? GrowthVisual.FormatWhole(gold.Gold) : "—";
         _diamonds.Text = Model.Wallet is { } diamonds
-            ? GrowthVisual.Amount(diamonds.Diamonds) : "—";
+            ? GrowthVisual.FormatWhole(diamonds.Diamonds) : "—";
         _purchaseInfo.Text = Model.Snapshot?.Capabilities.RealPurchasesEnabled == true ||
             WebsiteTopUp.Available
             ? "" : L.Wallet_PaymentsUnavailable;
-        WebsiteTopUp.Synchronize(Model.Profile);
+        WebsiteTopUp.Observe(Model.Profile!);
         _purchaseInfo.IsVisible = Model.HasData && !string.IsNullOrEmpty(_purchaseInfo.Text);
         var recharge = Model.Catalog?.FirstRecharge is { } offer && !WebsiteTopUp.Available
             ? GrowthCatalogText.Localize(offer) : null;
@@ -95,9 +94,9 @@ public sealed class WalletPage : GrowthPage
             stack.Add(GameStyle.Label(recharge.Title, 21, GameStyle.Gold,
                 true));
             stack.Add(GameStyle.Label(recharge.Description, 15));
-            stack.Add(GrowthVisual.RewardsView(recharge.Reward, Model.Catalog));
+            stack.Add(GrowthVisual.RewardGrid(recharge.Reward, Model.Catalog));
             var action = GameStyle.Button(L.Wallet_RechargeUnavailable,
-                "reward-chest.png", static () => { }, secondary: true, enabled: false);
+                "reward-chest.png", static () => { }, secondary: true);
             action.IsEnabled = false;
             stack.Add(action);
             _firstRecharge.Content = GrowthVisual.Card(stack, 16);
@@ -107,14 +106,14 @@ public sealed class WalletPage : GrowthPage
             _lastRecharge = null;
             _firstRecharge.Content = null;
         }
-        _goldTab.Text = _currency == CurrencyIds.Gold
+        _goldTab.Text = _currency == GrowthCatalog.Gold
             ? L.Wallet_SelectedTab(L.Wallet_GoldHistory) : L.Wallet_GoldHistory;
-        _diamondsTab.Text = _currency == CurrencyIds.Diamonds
+        _diamondsTab.Text = _currency == GrowthCatalog.Diamonds
             ? L.Wallet_SelectedTab(L.Wallet_DiamondHistory) : L.Wallet_DiamondHistory;
         var entries = Model.Ledger
             .Where(item => item.Currency.Equals(_currency, StringComparison.OrdinalIgnoreCase))
             .ToArray();
-        _ledger.Replace(entries);
+        _ledger.Sync(entries);
         _empty.IsVisible = Model.HasData && entries.Length == 0;
         _more.IsVisible = Model.HasMoreLedger;
         _more.IsEnabled = !Model.IsBusy;
@@ -122,9 +121,9 @@ public sealed class WalletPage : GrowthPage
 
     private sealed class LedgerCard : ContentView
     {
-        private readonly Label _title = GameStyle.Label("", 17, isBold: true);
+        private readonly Label _title = GameStyle.Label("", 17, bold: true);
         private readonly Label _date = GameStyle.Label("", 13, GameStyle.Muted);
-        private readonly Label _amount = GameStyle.Label("", 20, isBold: true);
+        private readonly Label _amount = GameStyle.Label("", 20, bold: true);
 
         public LedgerCard()
         {
@@ -141,7 +140,7 @@ public sealed class WalletPage : GrowthPage
             _title.Text = GrowthCatalogText.Ledger(entry);
             _date.Text = entry.OccurredAt.ToLocalTime()
                 .ToString("d MMM yyyy, HH:mm", UiText.Culture);
-            _amount.Text = (entry.Delta > 0 ? "+" : "") + GrowthVisual.Amount(entry.Delta);
+            _amount.Text = (entry.Delta > 0 ? "+" : "") + GrowthVisual.FormatWhole(entry.Delta);
             GameStyle.BindColor(_amount, Label.TextColorProperty,
                 entry.Delta >= 0 ? GameStyle.Teal : GameStyle.Danger);
             SemanticProperties.SetDescription(_amount, entry.Delta >= 0

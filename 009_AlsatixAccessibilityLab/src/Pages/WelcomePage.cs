@@ -18,6 +18,9 @@ namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed class WelcomePage : ContentPage
 {
+    /// <summary>Automation id of the switch that mutes rewarded advertisements.</summary>
+    public const string AdMuteAutomationId = "AdMute";
+
     /// <summary>
     /// Single view model for the page's lifetime; it is the binding context and the source of
     /// announcement, authentication and property-change events.
@@ -62,12 +65,12 @@ public sealed class WelcomePage : ContentPage
     /// </summary>
     private string _providerLayout = string.Empty;
 
-    protected override bool OnBackButtonPressed() => GameExitSession.Exit(this);
+    protected override bool OnBackButtonPressed() => GameExitSession.Request(this);
 
     public WelcomePage()
     {
         Title = L.Welcome_Title;
-        LiveLanguage.Changed(this);
+        this.BindFlowDirection();
         GameStyle.BindLobbyBackground(this);
         _account = new AccountViewModel(OnlineServices.Current, new PageDialogs(this),
             MainThread.BeginInvokeOnMainThread);
@@ -102,17 +105,17 @@ public sealed class WelcomePage : ContentPage
 
         var privacy = Button(L.Onboarding_Privacy, GameArt.Privacy, async () =>
         {
-            await Browser.Default.OpenAsync("https://alsatix.org/privacy/accessibilitylab/");
+            await Browser.Default.OpenAsync(Endpoints.PrivacyUrl);
         });
         var retry = Button(L.Account_ReloadMethods, GameArt.Retry, () => { });
         retry.Command = _account.RetryMethodsCommand;
-        retry.SetBinding(IsVisibleProperty, nameof(AccountViewModel.Problem));
+        retry.SetBinding(IsVisibleProperty, nameof(AccountViewModel.MethodsFailed));
         var busy = new ActivityIndicator { AutomationId = "CredentialsBusy", Color = Ink };
         busy.SetBinding(ActivityIndicator.IsRunningProperty, nameof(AccountViewModel.IsBusy));
         busy.SetBinding(IsVisibleProperty, nameof(AccountViewModel.IsBusy));
         var message = Label(string.Empty, 15, Muted);
         message.HorizontalTextAlignment = TextAlignment.Center;
-        LiveLanguage.Bind(message, Label.TextProperty, nameof(AccountViewModel.Status));
+        message.SetLocalizedBinding(Microsoft.Maui.Controls.Label.TextProperty, nameof(AccountViewModel.Message));
         // Hidden until the first sign-in attempt so an idle status is not shown on arrival.
         message.IsVisible = false;
         _account.PropertyChanged += (_, e) =>
@@ -122,7 +125,7 @@ public sealed class WelcomePage : ContentPage
         };
         var cancel = Button(L.Account_CancelAttempt, GameArt.Cancel, () => { });
         cancel.Command = _account.CancelExternalCommand;
-        cancel.SetBinding(IsVisibleProperty, nameof(AccountViewModel.CanCancelExternal));
+        cancel.SetBinding(IsVisibleProperty, nameof(AccountViewModel.ExternalPending));
 
         _termsTitle = GameStyle.Title(L.Terms_Title, 20);
         _termsTitle.HorizontalTextAlignment = TextAlignment.Center;
@@ -182,9 +185,10 @@ public sealed class WelcomePage : ContentPage
             try
             {
                 await OnlineServices.Current.InitializeAsync();
-                // A signed-in player short-circuits the ||, so ConfirmAsync is awaited only when
+                // A signed-in player short-circuits the ||, so the declaration is read only when
                 // no player exists.
-                var skip = OnlineServices.Current.Player is not null || await AdultDeclaration.ConfirmAsync();
+                var skip = OnlineServices.Current.Player is not null || AdultDeclaration.Confirmed
+                    || await AdultDeclaration.Migrate();
                 // Both conditions met: the page swaps itself out and its content is never
                 // revealed.
                 if (skip && TermsAcceptance.Accepted) { OpenGames(); return; }
@@ -199,7 +203,7 @@ public sealed class WelcomePage : ContentPage
         {
             _signIn.IsVisible = false;
             _terms.IsVisible = true;
-            ScreenReaderFocus.AfterNavigation(_termsTitle);
+            ScreenReaderFocus.EnsureFocus(_termsTitle);
             return;
         }
         await ShowSignInAsync();
@@ -245,7 +249,7 @@ public sealed class WelcomePage : ContentPage
                 AdultDeclaration.Confirm();
                 return _account.ExternalAsync(id);
             });
-            button.SetBinding(IsEnabledProperty, nameof(AccountViewModel.CanRequestExternal));
+            button.SetBinding(IsEnabledProperty, nameof(AccountViewModel.CanEdit));
             _providers.Add(button);
         }
 
@@ -312,7 +316,7 @@ public sealed class WelcomePage : ContentPage
         ShowProviders();
         // Focus goes to the first provider button, or to the username button when there are no
         // providers.
-        ScreenReaderFocus.AfterNavigation(_providers.OfType<Button>().FirstOrDefault() ?? (View)_username);
+        ScreenReaderFocus.EnsureFocus(_providers.OfType<Button>().FirstOrDefault() ?? (View)_username);
     }
 
     private void Methods(object? s, System.ComponentModel.PropertyChangedEventArgs e)

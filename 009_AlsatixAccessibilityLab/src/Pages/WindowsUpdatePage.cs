@@ -52,7 +52,7 @@ internal sealed class WindowsUpdatePage : ClubPage
         Body.Add(_action); Body.Add(_cancel); Body.Add(_full); Body.Add(_later);
         Body.Add(GameStyle.Button(L.WindowsRelease_AboutDownload, "WindowsUpdateWebDownloadButton", async () =>
         { try { await Browser.OpenAsync(ClientBuild.DownloadUrl, BrowserLaunchMode.External); } catch (Exception ex) { AppFaultLog.Record("Window update web download", ex); Announce(L.WindowsRelease_OpenFailed); } }, true));
-        ScreenReaderFocus.Schedule(_action, 600);
+        ScreenReaderFocus.FocusIntent(_action, 600);
     }
 
     protected override async void OnAppearing()
@@ -94,7 +94,7 @@ internal sealed class WindowsUpdatePage : ClubPage
             _action.Text = L.WindowsUpdate_Check;
             return;
         }
-        _package = _release.Select(ClientBuild.Number, WindowsUpdates.Architecture());
+        _package = _release.Select(ClientBuild.Number, WindowsUpdates.RegisteredPackage());
         Show(_package);
     }
 
@@ -115,7 +115,7 @@ internal sealed class WindowsUpdatePage : ClubPage
         _operation = timeout;
         try
         {
-            using var client = WindowsUpdates.CreateHttpClient();
+            using var client = WindowsUpdates.CreateRedirectSafeClient();
             _release = await WindowsUpdateFeed.FetchAsync(client, timeout.Token);
             Show();
         }
@@ -130,7 +130,7 @@ internal sealed class WindowsUpdatePage : ClubPage
         SetBusy(true);
         try { _installing = true; await WindowsUpdates.InstallAsync(_download, _package); }
         catch (Exception exception)
-        { _installing = false; AppFaultLog.Trace("Window update handoff", exception); CleanupDownload(); Announce(L.WindowsUpdate_Failed); _action.Text = L.WindowsUpdate_Download; SetBusy(false); }
+        { _installing = false; AppFaultLog.Report("Window update handoff", exception); CleanupDownload(); Announce(L.WindowsUpdate_Failed); _action.Text = L.WindowsUpdate_Download; SetBusy(false); }
     }
 
     private async Task BeginDownloadAsync()
@@ -144,7 +144,7 @@ internal sealed class WindowsUpdatePage : ClubPage
         try
         {
             Directory.CreateDirectory(directory);
-            using var client = WindowsUpdates.CreateHttpClient();
+            using var client = WindowsUpdates.CreateRedirectSafeClient();
             var progress = new Progress<int>(value =>
             {
                 if (!_visible || _operation != download) return;
@@ -158,7 +158,7 @@ internal sealed class WindowsUpdatePage : ClubPage
         }
         catch (OperationCanceledException) { Announce(L.WindowsUpdate_Cancelled); }
         catch (Exception exception) { AppFaultLog.Record("Window update download", exception); Announce(L.WindowsUpdate_Failed); }
-        finally { _operation = null; _cancel.IsVisible = false; SetBusy(false); if (_download is null) try { if (File.Exists(target)) File.Delete(target); if (Directory.Exists(directory)) Directory.Delete(directory); } catch (IOException ex) { AppFaultLog.Trace("Window update cleanup", ex); } }
+        finally { _operation = null; _cancel.IsVisible = false; SetBusy(false); if (_download is null) try { if (File.Exists(target)) File.Delete(target); if (Directory.Exists(directory)) Directory.Delete(directory); } catch (IOException ex) { AppFaultLog.Report("Window update cleanup", ex); } }
     }
 
     private void SetBusy(bool value)

@@ -21,7 +21,7 @@ internal static class AdultAccess
 
             if ((await http.GetFromJsonAsync<Eligibility>(ProtectedStrings.EligibilityPath(), ct))?.Adult != true)
             {
-                string? text = await AdultDeclaration.Text();
+                string? text = await AdultDeclaration.LegacyCarrier();
                 object attestation = string.IsNullOrEmpty(text)
                     ? (AdultDeclaration.Confirmed ? new { confirmed = true } : throw UserFacingError.Create(L.Onboarding_Eligibility_Reopen))
                     : new { text };

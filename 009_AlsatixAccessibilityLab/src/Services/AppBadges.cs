@@ -81,8 +81,8 @@ sealed class AppBadges
 
     public static string SidebarText(int rewards) => rewards switch
     {
-        <= 99 => GrowthVisual.Count(rewards),
-        _ => GrowthVisual.Count(99) + "+",
+        <= 99 => GrowthVisual.FormatWhole(rewards),
+        _ => GrowthVisual.FormatWhole(99) + "+",
     };
 
     public void Refresh(bool rewards = false)

@@ -10,7 +10,7 @@ static class AppFaultLog
     public static string? ChessContext { get; set; }
 
     public static void Record(string id, Exception error) =>
-        DeviceDiagnostics.Publish(id, error);
+        DeviceDiagnostics.Fault(id, error);
 
     public static void Report(string id, Exception error)
     {
@@ -18,11 +18,11 @@ static class AppFaultLog
         // signatures. Normal announcements continue to use localized text.
         if (id.StartsWith("chess.", StringComparison.OrdinalIgnoreCase)
             && !string.IsNullOrEmpty(ChessContext))
-            DeviceDiagnostics.Publish("result.chess.protocol", "chess protocol failure",
-                data: ("chess_code",
+            DeviceDiagnostics.Record("result.chess.protocol", "chess protocol failure",
+                fields: ("chess_code",
                     (object)string.Join(';', ChessContext!.Split(';')
                         .Where(x => !x.TrimStart().StartsWith("match_identity_bound", StringComparison.Ordinal))
                         .Take(3))));
-        DeviceDiagnostics.Publish(id, error);
+        DeviceDiagnostics.Fault(id, error);
     }
 }

@@ -52,7 +52,7 @@ internal static class AppShare
         }
         catch (Exception error)
         {
-            AppFaultLog.a(afa.dav.pz(), error);
+            AppFaultLog.Report(afa.dav.pz(), error);
             return null;
         }
     }
@@ -84,7 +84,7 @@ internal static class AppShare
         }
         catch (Exception error)
         {
-            AppFaultLog.a(afa.dav.QA(), error);
+            AppFaultLog.Report(afa.dav.QA(), error);
         }
     }
 }

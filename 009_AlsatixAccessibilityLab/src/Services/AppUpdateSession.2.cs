@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using Alsatix.AccessibilityLab.Pages;
 using Alsatix.Client;
 using Alsatix.Contracts;
-using Alsatix.Presentation.Localization;
 
 namespace Alsatix.AccessibilityLab.Services;
 
@@ -17,6 +16,8 @@ internal sealed partial class AppUpdateSession
     // behavior across restarts instead of opening the app while unable to learn anything. Stored
     // per platform.
     private static string SavedMinimum => OperatingSystem.IsWindows() ? SavedMinimumWindows : SavedMinimumMacOs;
+    private const string SavedMinimumWindows = "update.minimum-build.windows";
+    private const string SavedMinimumMacOs = "update.minimum-build.macos";
 
     private readonly Microsoft.Maui.Controls.Window _window;
     private readonly Microsoft.Maui.Dispatching.IDispatcherTimer _timer;
@@ -55,7 +56,7 @@ internal sealed partial class AppUpdateSession
         ClientBuild.UpdateRequired += OnUpdateRequired;
 
         // A minimum saved above the build blocks at once, before any check has answered.
-        if (Preferences.Default.Get(SavedMinimum, 0) > ClientBuild.BuildNumber)
+        if (Preferences.Default.Get(SavedMinimum, 0) > ClientBuild.Number)
         {
             BlockForUpdate();
         }
@@ -98,7 +99,7 @@ internal sealed partial class AppUpdateSession
 
         _previous = _window.Page;
         _page = OperatingSystem.IsWindows()
-            ? new WindowsUpdatePage(forced: true)
+            ? new WindowsUpdatePage(required: true)
             : new RequiredUpdatePage(CheckNowAsync);
         _window.Page = _page;
     }
@@ -115,14 +116,14 @@ internal sealed partial class AppUpdateSession
         {
             using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
             {
-                BaseAddress = ServiceEndpoint.Production,
+                BaseAddress = ServiceEndpoint.Current,
                 Timeout = TimeSpan.FromSeconds(10),
             };
-            var policy = await ClientReleaseFetch.CheckAsync(http, ex => AppFaultLog.Write(AppText.AppFaultLogFile, ex));
+            var policy = await ClientReleaseFetch.FetchAsync(http, ex => AppFaultLog.Record(AppText.AppFaultLogFile, ex));
             if (policy is not null)
             {
                 Preferences.Default.Set(SavedMinimum, policy.MinimumBuild);
-                _forced = policy.RequiresUpdate(ClientBuild.BuildNumber);
+                _forced = policy.RequiresUpdate(ClientBuild.Number);
                 if (_forced)
                 {
                     BlockForUpdate();
@@ -138,7 +139,7 @@ internal sealed partial class AppUpdateSession
                     await WindowsUpdates.CheckAsync(_window);
                 }
             }
-            else if (_forced || Preferences.Default.Get(SavedMinimum, 0) > ClientBuild.BuildNumber)
+            else if (_forced || Preferences.Default.Get(SavedMinimum, 0) > ClientBuild.Number)
             {
                 BlockForUpdate();
                 (_page as RequiredUpdatePage)?.ShowRetryFailure();
@@ -146,8 +147,8 @@ internal sealed partial class AppUpdateSession
         }
         catch (Exception ex)
         {
-            AppFaultLog.Write(AppText.AppFaultLogPrefix, ex);
-            if (_forced || Preferences.Default.Get(SavedMinimum, 0) > ClientBuild.BuildNumber)
+            AppFaultLog.Record(AppText.AppFaultLogPrefix, ex);
+            if (_forced || Preferences.Default.Get(SavedMinimum, 0) > ClientBuild.Number)
             {
                 // A previously read minimum is no weaker for a failed read.
                 BlockForUpdate();

@@ -40,7 +40,7 @@ internal static class AudioShareLevel
             // The cached value takes effect even when saving fails; the failure only produces a
             // warning.
             try { Preferences.Default.Set(afa.dav.BD(), value); }
-            catch (Exception ex) { AppFaultLog.Warn(afa.dav.Bd(), ex); }
+            catch (Exception ex) { AppFaultLog.Record(afa.dav.Bd(), ex); }
         }
     }
 

@@ -53,7 +53,7 @@ internal abstract class AudioShareSource : IAsyncDisposable
 
     internal void Log(string what)
     {
-        DeviceDiagnostics.Write(AppText.AudioShareDiagnosticsSource, what, values: new (string, object)[]
+        DeviceDiagnostics.Record(AppText.AudioShareDiagnosticsSource, what, null, new (string, object?)[]
         {
             (AppText.AudioShareDiagnosticsBlocks, _blocks),
             (AppText.AudioShareDiagnosticsSilentBlocks, _silentBlocks),

@@ -26,8 +26,8 @@ public sealed class BackgroundMusicSession : IDisposable
         var calledIn = value && !_callActive;
         _callActive = value;
         if (calledIn)
-            GameSoundEffects.Called();
-        TableAmbience.CallStateChanged();
+            GameSoundEffects.StopAll();
+        TableAmbience.RefreshAll();
         foreach (var session in Sessions.ToArray())
             session.Update();
     }
@@ -207,11 +207,11 @@ public sealed class BackgroundMusicSession : IDisposable
         if (_window.Page is Shell shell && shell.CurrentPage is { } shellPage)
             yields |= (bool)shellPage.GetValue(BlockedProperty);
         _playback.Update(
-            wantsToPlay: Enabled,
-            windowFocused: _foreground,
-            allowed: !yields,
+            enabled: Enabled,
+            foreground: _foreground,
+            allowedPage: !yields,
             // A focused input only counts while it is actually on screen.
-            inputFocused: _inputs.Any(input => input.IsFocused && AreAncestorsVisible(input)));
+            writing: _inputs.Any(input => input.IsFocused && AreAncestorsVisible(input)));
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ public sealed class BotVoiceAudio (Func<bool, Task> suppressTable, int maxSecond
     {
         if (!CanRecord) throw new NotSupportedException();
         _finish = false;
-        if (await MicrophoneAccess.a() != PermissionStatus.Granted) { if (!ct.IsCancellationRequested) SocialSoundSession.Play(GameSound.voice_record_busy); throw new InvalidOperationException(ada.ctq.pl()); }
+        if (await MicrophoneAccess.CheckOrRequestAsync() != PermissionStatus.Granted) { if (!ct.IsCancellationRequested) SocialSoundSession.Play(GameSound.SocialMicError); throw new InvalidOperationException(ada.ctq.pl()); }
         ct.ThrowIfCancellationRequested();
         using var capture = _capture = CancellationTokenSource.CreateLinkedTokenSource(ct);
         _active = this;
@@ -32,7 +32,7 @@ public sealed class BotVoiceAudio (Func<bool, Task> suppressTable, int maxSecond
             try
             {
                 await _suppressTable(true);
-                if (call != null) await call.A(true);
+                if (call != null) await call.SetAudioInterruptedAsync(true);
                 await VoiceMicrophoneRoute.Shared.EnableAsync(this, YieldMicrophoneAsync, () =>
                 {
                     capture.Token.ThrowIfCancellationRequested();
@@ -43,7 +43,7 @@ public sealed class BotVoiceAudio (Func<bool, Task> suppressTable, int maxSecond
             }
             catch (Exception) when (!capture.IsCancellationRequested)
             {
-                SocialSoundSession.Play(GameSound.voice_note_failed);
+                SocialSoundSession.Play(GameSound.Rejected);
                 throw;
             }
         }
@@ -53,7 +53,7 @@ public sealed class BotVoiceAudio (Func<bool, Task> suppressTable, int maxSecond
             _capture = null; _captureTask = null; VoiceMicrophoneRoute.Shared.Release(this);
             if (_active == this) _active = null;
             try { await _suppressTable(false); }
-            finally { if (call != null) await call.A(false); }
+            finally { if (call != null) await call.SetAudioInterruptedAsync(false); }
         }
     }
     async Task<byte[]> CaptureAsync(CancellationToken ct)
@@ -77,7 +77,7 @@ public sealed class BotVoiceAudio (Func<bool, Task> suppressTable, int maxSecond
             profile.Audio = Windows.Media.MediaProperties.AudioEncodingProperties.CreatePcm(16_000, 1, 16);
             await capture.StartRecordToStreamAsync(profile, wave).AsTask(ct);
             isRecording = true;
-            SocialSoundSession.Play(GameSound.voice_note_record, () => !ct.IsCancellationRequested);
+            SocialSoundSession.Play(GameSound.CueRecordStart, () => !ct.IsCancellationRequested);
             var start = Stopwatch.GetTimestamp();
             while (!_finish && Stopwatch.GetElapsedTime(start).TotalSeconds < _maxSeconds)
             {
@@ -99,7 +99,7 @@ public sealed class BotVoiceAudio (Func<bool, Task> suppressTable, int maxSecond
             {
                 var buffer = Alsatix.Presentation.Services.RecordedVoiceWave.Normalize(pcm, _maxSeconds);
                 ct.ThrowIfCancellationRequested();
-                SocialSoundSession.Play(GameSound.voice_note_sent);
+                SocialSoundSession.Play(GameSound.CueRecordStop);
                 return buffer;
             }
             finally { Array.Clear(pcm); }
@@ -108,7 +108,7 @@ public sealed class BotVoiceAudio (Func<bool, Task> suppressTable, int maxSecond
         {
             if (isRecording)
                 try { await capture.StopRecordAsync(); }
-                catch (Exception ex) { AppFaultLog.a(ada.ctq.pj(), ex); }
+                catch (Exception ex) { AppFaultLog.Report(ada.ctq.pj(), ex); }
             capture.Failed -= OnFailed;
         }
     }
@@ -130,7 +130,7 @@ public sealed class BotVoiceAudio (Func<bool, Task> suppressTable, int maxSecond
             playback.Token.ThrowIfCancellationRequested();
             await File.WriteAllBytesAsync(path, wave, playback.Token);
             var call = CouncilCarrySession.Current;
-            if (call != null) call.A(length);
+            if (call != null) _ = call.DuckAsync(length);
             var player = new Windows.Media.Playback.MediaPlayer { Volume = 1, };
             try
             {

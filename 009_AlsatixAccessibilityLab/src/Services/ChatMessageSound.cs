@@ -21,7 +21,7 @@ public sealed class ChatMessageSound
     public void Activate()
     {
         if (_sounds is not null) return;
-        _sounds = new GameSoundEffects([GameSound.ChatMessageSent], afa.dav.BS());
+        _sounds = new GameSoundEffects([GameSound.ChatMessage], afa.dav.BS());
         // Preparation is started without waiting here; Play awaits PrepareAsync itself before
         // playing.
         _sounds.PrepareAsync();
@@ -50,7 +50,7 @@ public sealed class ChatMessageSound
             // The preference is read at each play, so a change applies to the next send without
             // reactivating.
             sounds.Enabled = global::Microsoft.Maui.Storage.Preferences.Default.Get(afa.dav.BS(), true);
-            sounds.Play(GameSound.ChatMessageSent);
+            sounds.Play(GameSound.ChatMessage);
         }
         catch (Exception e) { AppFaultLog.Record(afa.dav.Qh(), e); }
         finally { if (generation == _generation) _pending = false; }

@@ -24,7 +24,7 @@ public static class CommunityNavigation
         // A session already carried for this room is shown instead of joining again.
         var carried = CouncilCarrySession.Current;
         // Returns before a view model exists, so there is nothing to deactivate.
-        if (carried is { Present: true } && carried.RoomId == room) { await carried.ShowAsync(); return; }
+        if (carried is { Present: true } && carried.RoomId == room) { await carried.ReturnToRoomAsync(); return; }
         var model = CouncilServices.CreateViewModel();
         // Captured before any await, as the baseline for the later checks.
         var owner = OnlineServices.Current.Player?.PlayerId;
@@ -42,7 +42,7 @@ public static class CommunityNavigation
                 // Cancelling the prompt gives null and returns silently; a sign-in, sign-out,
                 // different player or different server during the prompt also abandons the retry.
                 if (password is null || (owner is null) != (OnlineServices.Current.Player?.PlayerId is null) || owner is not null && owner != OnlineServices.Current.Player?.PlayerId || server != OnlineServices.Current.Server) return;
-                result = await model.PerformAsync(new(Guid.NewGuid(), CouncilAction.Enter, room, Password: password));
+                result = await model.PerformAsync(new(Guid.NewGuid(), CouncilAction.Enter, room, Text: password));
             }
             // If the player or server changed while this was open, the result is dropped.
             if ((owner is null) != (OnlineServices.Current.Player?.PlayerId is null) || owner is not null && owner != OnlineServices.Current.Player?.PlayerId || server != OnlineServices.Current.Server) return;

@@ -75,7 +75,7 @@ internal sealed class CouncilBackgroundSession : IDisposable
     private async Task InterruptAsync(bool interrupted)
     {
         try { await interruptAudio(interrupted); }
-        catch (Exception ex) { AppFaultLog.a(AppFaultSource.CouncilBackground, ex); }
+        catch (Exception ex) { AppFaultLog.Record(AppFaultSource.CouncilBackground, ex); }
     }
 
     /// <summary>Stops keeping every carried room alive and disposes it.</summary>
@@ -91,7 +91,7 @@ internal sealed class CouncilBackgroundSession : IDisposable
     private async Task SuspendMicrophoneAsync()
     {
         try { await suspendMicrophone(); }
-        catch (Exception ex) { AppFaultLog.a(AppFaultSource.CouncilBackground, ex); }
+        catch (Exception ex) { AppFaultLog.Record(AppFaultSource.CouncilBackground, ex); }
     }
 
     /// <summary>Takes it off the list of carried rooms. Idempotent, so disposing a session

@@ -70,7 +70,7 @@ internal sealed class CouncilCarrySession
         Present = present;
         CanSpeak = canSpeak;
         Voice = voice;
-        BackgroundMusicSession.A(this, present && voice is { Joined: true, ListeningMuted: false });
+        BackgroundMusicSession.SetCouncilMusicGuard(this, present && voice is { Joined: true, ListeningMuted: false });
 
         if (ReferenceEquals(Current, this))
             Changed?.Invoke();
@@ -110,7 +110,7 @@ internal sealed class CouncilCarrySession
         _duck = null;
 
         Present = false;
-        BackgroundMusicSession.A(this, false);
+        BackgroundMusicSession.SetCouncilMusicGuard(this, false);
 
         if (ReferenceEquals(Current, this))
         {
@@ -132,18 +132,18 @@ internal sealed class CouncilCarrySession
         CancellationTokenSource duck = _duck = new();
         try
         {
-            await voice.A(0.22);
+            await voice.GainAsync(0.22);
             await Task.Delay(duration, duck.Token);
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { AppFaultLog.a(AppFaultSource.CouncilBackground, ex); }
+        catch (Exception ex) { AppFaultLog.Record(AppFaultSource.CouncilBackground, ex); }
         finally
         {
             if (ReferenceEquals(_duck, duck))
             {
                 _duck = null;
-                try { await voice.A(1d); }
-                catch (Exception ex) { AppFaultLog.a(AppFaultSource.CouncilBackground, ex); }
+                try { await voice.GainAsync(1d); }
+                catch (Exception ex) { AppFaultLog.Record(AppFaultSource.CouncilBackground, ex); }
             }
             duck.Dispose();
         }

@@ -64,7 +64,7 @@ public sealed class CouncilMediaService : IAsyncDisposable
         int epoch = ++_epoch;
 
         Listening = true;
-        BackgroundMusicSession.Set(this, true);
+        BackgroundMusicSession.SetCouncilMusicGuard(this, true);
         Status = L.LoungeMediaState_Preparing;
         Changed?.Invoke();
         try
@@ -76,11 +76,11 @@ public sealed class CouncilMediaService : IAsyncDisposable
             await _ready.Task.WaitAsync(TimeSpan.FromSeconds(20));
             if (!Current(epoch)) return;
             await Host.RunScriptAsync(
-                VoiceEngineScript.Command(new { type = VoiceEngineScript.SetListening, value = true }));
+                VoiceEngineScript.Evaluate(new { type = VoiceEngineScript.SetListening, value = true }));
             await Host.RunScriptAsync(
-                VoiceEngineScript.Command(new { type = VoiceEngineScript.SetVolume, value = Volume }));
+                VoiceEngineScript.Evaluate(new { type = VoiceEngineScript.SetVolume, value = Volume }));
             await Host.RunScriptAsync(
-                VoiceEngineScript.Command(new { type = VoiceEngineScript.SetInterrupted, value = _interrupted }));
+                VoiceEngineScript.Evaluate(new { type = VoiceEngineScript.SetInterrupted, value = _interrupted }));
             CouncilMediaSnapshot? latest = _state;
             if (latest is not null) await UpdateAsync(
                 latest, _stateAgeMs + Stopwatch.GetElapsedTime(_sampledAt).TotalMilliseconds);
@@ -93,7 +93,7 @@ public sealed class CouncilMediaService : IAsyncDisposable
                 Status = L.LoungeMediaState_StartFailed;
                 Changed?.Invoke();
             }
-            AppFaultLog.Write("Council audio", error);
+            AppFaultLog.Record("Council audio", error);
         }
     }
 
@@ -111,7 +111,7 @@ public sealed class CouncilMediaService : IAsyncDisposable
             string? token = await _online.AccessTokenAsync();
             if (!Current(epoch) || !Listening || !ReferenceEquals(_state, state) ||
                 string.IsNullOrEmpty(token)) return;
-            await Host.RunScriptAsync(VoiceEngineScript.Command(new
+            await Host.RunScriptAsync(VoiceEngineScript.Evaluate(new
             {
                 type = VoiceEngineScript.Media, room = _room.ToString(),
                 media = state, token, ageMs = ageMs + Stopwatch.GetElapsedTime(_sampledAt).TotalMilliseconds
@@ -129,7 +129,7 @@ public sealed class CouncilMediaService : IAsyncDisposable
                 Status = L.LoungeMediaState_UpdateFailed;
                 Changed?.Invoke();
             }
-            AppFaultLog.Write("Council audio update", error);
+            AppFaultLog.Record("Council audio update", error);
         }
     }
 
@@ -139,7 +139,7 @@ public sealed class CouncilMediaService : IAsyncDisposable
         Volume = Math.Clamp(volume, 0, 1);
         Preferences.Default.Set(VoiceEngineScript.VolumePreference, Volume);
         if (Listening) await Host.RunScriptAsync(
-            VoiceEngineScript.Command(new { type = VoiceEngineScript.SetVolume, value = Volume }));
+            VoiceEngineScript.Evaluate(new { type = VoiceEngineScript.SetVolume, value = Volume }));
         Changed?.Invoke();
     }
 
@@ -147,7 +147,7 @@ public sealed class CouncilMediaService : IAsyncDisposable
     public async Task SetInterruptedAsync(bool interrupted)
     {
         _interrupted = interrupted;
-        if (Listening) await Host.RunScriptAsync(VoiceEngineScript.Command(new
+        if (Listening) await Host.RunScriptAsync(VoiceEngineScript.Evaluate(new
             { type = VoiceEngineScript.SetInterrupted, value = interrupted }));
     }
 
@@ -156,14 +156,14 @@ public sealed class CouncilMediaService : IAsyncDisposable
     {
         _epoch++;
         Listening = false;
-        BackgroundMusicSession.Set(this, false);
+        BackgroundMusicSession.SetCouncilMusicGuard(this, false);
         _state = _sentState = null;
         _ready.TrySetCanceled();
         if (_document is not null)
         {
             try
             {
-                await Host.RunScriptAsync(VoiceEngineScript.Command(new
+                await Host.RunScriptAsync(VoiceEngineScript.Evaluate(new
                     { type = VoiceEngineScript.StopMedia }));
                 Host.Source = VoiceEngineScript.BlankPath;
             }
@@ -211,7 +211,7 @@ public sealed class CouncilMediaService : IAsyncDisposable
                 Changed?.Invoke();
             }
         }
-        catch (Exception error) { AppFaultLog.Write("Council audio", error); }
+        catch (Exception error) { AppFaultLog.Record("Council audio", error); }
         try { await Host.RunScriptAsync("window.history.replaceState(null,'','about:blank')"); }
         catch { }
     }
@@ -237,7 +237,7 @@ public sealed class CouncilMediaService : IAsyncDisposable
             }
             catch (Exception error)
             {
-                AppFaultLog.Write("Council audio permissions", error);
+                AppFaultLog.Record("Council audio permissions", error);
             }
         }
         await Task.CompletedTask;

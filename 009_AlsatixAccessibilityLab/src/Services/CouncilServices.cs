@@ -22,15 +22,15 @@ public static class CouncilServices
 
     /// <summary>Suspends council microphones.</summary>
     public static void SuspendMicrophones() =>
-        MainThread.BeginInvokeOnMainThread(CouncilBackgroundSession.Suspend);
+        MainThread.BeginInvokeOnMainThread(CouncilBackgroundSession.SuspendMicrophones);
 
     /// <summary>Changes external music when another role owns the radios.</summary>
     public static void SetAudioInterrupted(bool interrupted) =>
-        MainThread.BeginInvokeOnMainThread(() => CouncilBackgroundSession.SetInterrupted(interrupted));
+        MainThread.BeginInvokeOnMainThread(() => CouncilBackgroundSession.InterruptAll(interrupted));
 
     /// <summary>Stops remembered council audio after the task is removed.</summary>
     public static void StopAfterTaskRemoval() =>
-        MainThread.BeginInvokeOnMainThread(CouncilBackgroundSession.Stop);
+        MainThread.BeginInvokeOnMainThread(CouncilBackgroundSession.StopAll);
 
     /// <summary>Microphones are stopped instead of silently resuming from the operating system.</summary>
     public static void ResumeAudio()

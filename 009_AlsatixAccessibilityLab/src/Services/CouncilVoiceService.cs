@@ -185,7 +185,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
     /// </summary>
     private async Task SetPrivateEchoGuardAsync(bool open)
     {
-        try { await TableVoiceEngine.SetPrivateEchoGuardAsync(this, open); }
+        try { await TableVoiceEngine.A(this, open); }
         catch (Exception e) { AppFaultLog.Record("Private-call echo guard", e); }
     }
 
@@ -297,7 +297,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
             _connecting = false;
             Status = Alsatix.Localization.L.LoungeVoice_Connected;
             SetAwake(true);
-            DeviceDiagnostics.Record(Alsatix.Localization.L.DiagnosticCode_VoiceAvailable);
+            DeviceDiagnostics.RecordDeviceResources(Alsatix.Localization.L.DiagnosticCode_VoiceAvailable);
             // The loop gets its own token source so LeaveAsync can stop it; the loop task itself
             // is not awaited.
             var measurement = _measurementLoop = new();
@@ -437,19 +437,19 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
             // The reply arrived but capture did not start, for example because hadCapture was
             // false or _allowed was cleared meanwhile. Only the newest request plays the failure
             // sound.
-            if (epoch == _epoch && request == _microphoneRequest && enabled && !MicrophoneEnabled) SocialSoundSession.Play(GameSound.Failure);
+            if (epoch == _epoch && request == _microphoneRequest && enabled && !MicrophoneEnabled) SocialSoundSession.Play(GameSound.SocialMicError);
         }
         catch (OperationCanceledException) { }
         catch (Exception error)
         {
-            DeviceDiagnostics.Record(Alsatix.Localization.L.DiagnosticCode_VoiceMicrophoneRequestFailed, error, _diagnosticRoom?.ToString());
+            DeviceDiagnostics.Fault(Alsatix.Localization.L.DiagnosticCode_VoiceMicrophoneRequestFailed, error, _diagnosticRoom?.ToString());
             // A timeout or delivery error on a superseded request is only recorded. On the current
             // request the microphone is forced off under another request id, and the failure is
             // announced.
             if (epoch != _epoch || request != _microphoneRequest) return;
             _allowed = false;
             await PostControlAsync(new { type = "microphone", enabled = false, requestId = ++_microphoneRequest });
-            SocialSoundSession.Play(GameSound.Failure);
+            SocialSoundSession.Play(GameSound.SocialMicError);
             Status = Alsatix.Localization.L.LoungeVoice_MicFailed;
             Changed?.Invoke();
         }
@@ -487,7 +487,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
         }
         catch (Exception error)
         {
-            DeviceDiagnostics.Record(Alsatix.Localization.L.DiagnosticCode_VoiceDiagnosticsFailed, error, _diagnosticRoom?.ToString());
+            DeviceDiagnostics.Fault(Alsatix.Localization.L.DiagnosticCode_VoiceDiagnosticsFailed, error, _diagnosticRoom?.ToString());
             return Alsatix.Localization.L.LoungeVoice_DiagnosticsFailed;
         }
     }
@@ -512,7 +512,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-        catch (Exception error) { DeviceDiagnostics.Record(Alsatix.Localization.L.DiagnosticCode_VoiceMeasurementFailed, error, _diagnosticRoom?.ToString()); }
+        catch (Exception error) { DeviceDiagnostics.Fault(Alsatix.Localization.L.DiagnosticCode_VoiceMeasurementFailed, error, _diagnosticRoom?.ToString()); }
     }
 
     public async Task SetAudioInterruptedAsync(bool interrupted)
@@ -521,7 +521,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
         // captured even when not joined, but the page is told only while joined.
         if (_interrupted == interrupted) return;
         VoiceStatus(interrupted ? Alsatix.Localization.L.VoiceDiagnostic_RouteInterrupted : Alsatix.Localization.L.VoiceDiagnostic_RouteResumed);
-        DeviceDiagnostics.Record(Alsatix.Localization.L.DiagnosticCode_VoiceRouteChanged);
+        DeviceDiagnostics.RecordDeviceResources(Alsatix.Localization.L.DiagnosticCode_VoiceRouteChanged);
         if (interrupted) {_microphoneBeforeInterruption = MicrophoneEnabled; _interruptedAt = Environment.TickCount64; }
         _interrupted = interrupted;
         if (!Joined) return;
@@ -552,7 +552,64 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
     private async Task RestoreMicrophoneAfterRouteAsync()
     {
         try { await SetMicrophoneAsync(true); }
-        catch (Exception error) { DeviceDiagnostics.Record(Alsatix.Localization.L.DiagnosticCode_VoiceMicrophoneRequestFailed, error, _diagnosticRoom?.ToString()); }
+        catch (Exception error) { DeviceDiagnostics.Fault(Alsatix.Localization.L.DiagnosticCode_VoiceMicrophoneRequestFailed, error, _diagnosticRoom?.ToString()); }
+    }
+
+    /// <summary>
+    /// The page closed a joined session. A retryable close, at most three times a minute, joins the
+    /// same room again with a fresh ticket after the room presence is restored; any other close,
+    /// or a recovery that gives up, leaves the session.
+    /// </summary>
+    private async Task RecoverAsync(int? reason)
+    {
+        if (!Joined || _recoveryWork is not null || _diagnosticRoom is not { } room || _server is not { } server || _actor is not { } actor) return;
+        var epoch = _epoch;
+        var work = CouncilVoiceRecovery.CanRetryDisconnect(reason) && _recoveryWindow.TryBegin() ? _recoveryWork = new() : null;
+        var restored = false;
+        if (work is not null)
+        {
+            Reconnecting = true;
+            _microphoneIntent++;
+            _allowed = false;
+            MicrophoneEnabled = false;
+            Status = Alsatix.Localization.L.LoungeVoice_Restoring;
+            Changed?.Invoke();
+            try
+            {
+                restored = await CouncilVoiceRecovery.RunAsync(async (_, ct) =>
+                {
+                    if (RestorePresenceAsync is { } presence && !await presence(ct)) throw new CouncilClientException(Alsatix.Presentation.CouncilCode.NotPresent);
+                    CouncilVoiceTicket ticket;
+                    if (_privateCall)
+                    {
+                        using var privateClient = new SocialClient(server, () => ScopedAccessTokenAsync(actor, server));
+                        ticket = await privateClient.CallVoiceAsync(room, ct);
+                    }
+                    else
+                    {
+                        using var client = new CouncilClient(server, () => ScopedAccessTokenAsync(actor, server));
+                        ticket = await client.VoiceAsync(room, ct);
+                    }
+                    ValidateMediaUrl(ticket.Url, server);
+                    if (epoch != _epoch) throw new OperationCanceledException();
+                    _joined = new(TaskCreationOptions.RunContinuationsAsynchronously);
+                    await PostControlAsync(new { type = "join", ticket, epoch, noiseSuppression = NoiseSuppression, phoneCanceller = PhoneEchoCanceller.Available });
+                    await _joined.Task.WaitAsync(ct);
+                }, work.Token);
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                AppFaultLog.Record(Alsatix.Localization.L.DiagnosticAction_VoiceJoin, error);
+            }
+            catch (OperationCanceledException) { return; }
+            if (!ReferenceEquals(_recoveryWork, work) || epoch != _epoch) return;
+            _recoveryWork = null;
+        }
+        if (restored) return;
+        await LeaveAsync();
+        JoinFailureRetryable = true;
+        Status = Alsatix.Localization.L.LoungeVoice_Failed;
+        Changed?.Invoke();
     }
 
     /// <summary>
@@ -676,7 +733,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
     /// </summary>
     private async Task SendControlAsync(object value)
     {
-        try { await Host.RunScriptAsync(VoiceEngineScript.Command(value, "command")); }
+        try { await Host.RunScriptAsync(VoiceEngineScript.Evaluate(value)); }
         catch (Exception error)
         {
             VoiceStatus("Command delivery error " + (value.GetType().GetProperty("type")?.GetValue(value) ?? "unknown") + " " + error.GetType().Name);
@@ -705,7 +762,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
                 case "ready": _ready.TrySetResult(); break;
                 // Passes the page's echo value to the phone echo canceller, labelled as a private
                 // or normal session.
-                case "echo": PhoneEchoCanceller.Ensure(_privateCall ? Alsatix.Localization.L.VoiceSession_Private : Alsatix.Localization.L.VoiceSession_Normal, root.GetProperty("echo").GetString()); break;
+                case "echo": PhoneEchoCanceller.Attach(_privateCall ? Alsatix.Localization.L.VoiceSession_Private : Alsatix.Localization.L.VoiceSession_Normal, root.GetProperty("echo").GetString()); break;
                 case "diagnostics":
                 {
                     // Optional numeric fields go through Number, which yields null when a field is
@@ -766,7 +823,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
                     // hadCapture true after a revoke still leaves the microphone off.
                     MicrophoneEnabled = enabled && _allowed;
                     // A sound plays only on an actual change.
-                    if (MicrophoneEnabled != previouslyEnabled) SocialSoundSession.Play(MicrophoneEnabled ? GameSound.Loading : GameSound.Refill);
+                    if (MicrophoneEnabled != previouslyEnabled) SocialSoundSession.Play(MicrophoneEnabled ? GameSound.SocialMicOn : GameSound.SocialMicOff);
                     // Only replies that carry a request id complete the pending waiter.
                     if (requestValue.ValueKind == JsonValueKind.Number) _microphone?.TrySetResult();
                     Status = MicrophoneEnabled ? Alsatix.Localization.L.LoungeVoice_MicOn : Alsatix.Localization.L.LoungeVoice_MicOff;
@@ -971,7 +1028,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
         }
         catch (Exception error)
         {
-            DeviceDiagnostics.Record("VoiceShareFailed", error, room.ToString());
+            DeviceDiagnostics.Fault("VoiceShareFailed", error, room.ToString());
             if (request == _shareRequest)
             {
                 Sharing = false;
@@ -995,7 +1052,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
         _shareFeeding = true;
         var completion = _share = new(TaskCreationOptions.RunContinuationsAsynchronously);
         try { await PostControlAsync(new { type = "share", enabled = true, requestId = request }); await completion.Task.WaitAsync(TimeSpan.FromSeconds(20)); }
-        catch (Exception error) when (error is TimeoutException or OperationCanceledException) { DeviceDiagnostics.Record(Alsatix.Localization.L.DiagnosticCode_VoiceShareTimedOut, error, _diagnosticRoom?.ToString()); }
+        catch (Exception error) when (error is TimeoutException or OperationCanceledException) { DeviceDiagnostics.Fault(Alsatix.Localization.L.DiagnosticCode_VoiceShareTimedOut, error, _diagnosticRoom?.ToString()); }
         return request == _shareRequest && Sharing;
     }
     private void StopShareNative()

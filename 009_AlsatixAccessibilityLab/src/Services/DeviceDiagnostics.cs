@@ -1,6 +1,5 @@
 namespace Alsatix.AccessibilityLab.Services;
 
-using Alsatix.AccessibilityLab.Localization;
 using Alsatix.Client;
 
 internal static class DeviceDiagnostics

@@ -1,7 +1,6 @@
 namespace Alsatix.AccessibilityLab.Services;
 
 using System.Runtime.InteropServices;
-using Alsatix.AccessibilityLab.Localization;
 using Alsatix.Client;
 
 internal static class DeviceMemory

@@ -29,6 +29,13 @@ public sealed partial class DominoChainReading
         return DominoChainSummary.Describe(board, value);
     }
 
+    public bool Clear()
+    {
+        if (TileId is null) return false;
+        TileId = null;
+        return true;
+    }
+
     private static string Describe(PlacedDomino tile)
         => L.DominoChain_Prompt(
             DominoChainSpeech.Describe(tile),

@@ -9,25 +9,25 @@ public sealed class DominoSoundPlayer : IDisposable
         cancellation.ThrowIfCancellationRequested();
         Sounds.Play(step.Cue switch
         {
-            DominoCue.Choose => GameSound.Cursor,
-            DominoCue.Place => GameSound.PieceTurnUp,
-            DominoCue.Draw => GameSound.CardTurnUp,
-            DominoCue.Turn => GameSound.TurnChange,
-            DominoCue.Double => GameSound.DominoDouble,
-            DominoCue.Win => GameSound.Victory,
-            DominoCue.Lose => GameSound.TeamLost,
-            DominoCue.BlockedWin => GameSound.NextSuggested,
-            DominoCue.Block => GameSound.Blocked,
-            DominoCue.Pass => GameSound.PieceSlide,
-            _ => GameSound.PieceUnplace,
+            DominoCue.Deal => GameSound.DominoDeal,
+            DominoCue.Play => GameSound.DominoPlay,
+            DominoCue.Draw => GameSound.DominoDraw,
+            DominoCue.Turn => GameSound.Turn,
+            DominoCue.OwnTurn => GameSound.OwnTurn,
+            DominoCue.Win => GameSound.Win,
+            DominoCue.Lose => GameSound.DominoLose,
+            DominoCue.Tie => GameSound.DominoTie,
+            DominoCue.LastTile => GameSound.DominoLastTile,
+            DominoCue.Pass => GameSound.DominoPass,
+            _ => GameSound.CueFinish,
         }, () => !cancellation.IsCancellationRequested);
         await Task.Delay(step.Milliseconds, cancellation);
     }
 
     public GameSoundEffects Sounds { get; } = new(
-        [GameSound.PieceTurnUp, GameSound.CardTurnUp, GameSound.Cursor, GameSound.TurnChange,
-        GameSound.PieceSlide, GameSound.PieceUnplace, GameSound.VoteFlip, GameSound.DominoDouble,
-        GameSound.NextSuggested, GameSound.Victory, GameSound.TeamLost, GameSound.Blocked],
+        [GameSound.DominoDeal, GameSound.DominoPlay, GameSound.DominoDraw, GameSound.Turn,
+        GameSound.OwnTurn, GameSound.Win, GameSound.DominoLose, GameSound.DominoTie,
+        GameSound.DominoLastTile, GameSound.DominoPass, GameSound.DominoSelect, GameSound.CueFinish],
         "domino");
 
     public void Dispose() => Sounds.Dispose();

@@ -8,9 +8,9 @@ public static class GameControlHelp
 {
     public static GameActionPlatform ActionPlatform
         => OperatingSystem.IsAndroid() ? GameActionPlatform.Android
-            : OperatingSystem.IsIOS() || OperatingSystem.IsMacCatalyst() ? GameActionPlatform.AppleMobile
+            : OperatingSystem.IsIOS() || OperatingSystem.IsMacCatalyst() ? GameActionPlatform.Apple
             : OperatingSystem.IsWindows() ? GameActionPlatform.Windows
-            : GameActionPlatform.AppleDesktop;
+            : GameActionPlatform.Desktop;
 
     public static string Actions(string gameId) => GameActionHelp.Text(gameId, ActionPlatform);
 

@@ -12,6 +12,12 @@ public static class GameCosmetics
 {
     private static readonly ConditionalWeakTable<Page, Dictionary<string, string>> Equipped = new();
 
+    /// <summary>The equip slot of dice cosmetics.</summary>
+    public const string DiceSet = "dice";
+
+    /// <summary>The equip slot of board piece cosmetics.</summary>
+    public const string TokenSet = "token";
+
     public static string? Selected(Element element, string slot)
     {
         for (var current = element; current != null; current = current.Parent)

@@ -34,7 +34,7 @@ internal static class GameExitSession
                 && window != null && window.Page == expected)
                 Application.Current?.Quit();
         }
-        catch (Exception exception) { AppFaultLog.Write(AppSession.DataDirectory, exception); }
+        catch (Exception exception) { AppFaultLog.Record(nameof(GameExitSession), exception); }
         finally
         {
             _confirming = false;

@@ -18,7 +18,7 @@ public sealed class GameInteractionSession {
             ? DateTime.UtcNow.AddSeconds(Math.Clamp(text.Length / 9.0, 1, 20))
             : DateTime.UtcNow;
         if (CurrentScreenReaderDispatches()) {
-            CouncilCarrySession.Current?.Carry(TimeSpan.FromSeconds(
+            CouncilCarrySession.Current?.DuckAsync(TimeSpan.FromSeconds(
                 Math.Clamp(text.Length / 9.0, 3, 45)));
         }
     }
@@ -29,7 +29,7 @@ public sealed class GameInteractionSession {
     internal void Report(string text) {
         if (!CanRead || string.IsNullOrWhiteSpace(text)) return;
         if (_announce is not null) _announce(text);
-        else ScreenReaderAnnouncementDiagnostics.Report(text);
+        else ScreenReaderAnnouncementDiagnostics.Announce(text, null);
     }
 
     internal void AnnounceSocial(string text) {
@@ -59,7 +59,7 @@ public sealed class GameInteractionSession {
             while (_social.Count > 0) {
                 string text = _social.Dequeue();
                 Speak(text);
-                if (_announce is not null) _announce(text); else ScreenReaderAnnouncementDiagnostics.Report(text);
+                if (_announce is not null) _announce(text); else ScreenReaderAnnouncementDiagnostics.Announce(text, null);
                 while (DateTime.UtcNow < _speechUntil || TurnWaits) await Task.Delay(400, cancellation.Token);
             }
         } catch (OperationCanceledException) {
@@ -106,7 +106,7 @@ public sealed class GameInteractionSession {
         // the gate is raised and ride over the next hand or result.
         Speak(text);
         if (_announce is not null) _announce(text);
-        else ScreenReaderAnnouncementDiagnostics.Report(text);
+        else ScreenReaderAnnouncementDiagnostics.Announce(text, null);
         return true;
     }
 
@@ -168,5 +168,5 @@ public sealed class GameInteractionSession {
     private void OnModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         => MainThread.BeginInvokeOnMainThread(Refresh);
 
-    private static void Refresh() => ForegroundScreenSession.Refresh();
+    private static void Refresh() => ForegroundScreenSession.Apply();
 }

@@ -32,7 +32,7 @@ internal sealed class GameResumeSession {
     }
     private void Changed() => MainThread.BeginInvokeOnMainThread(Evaluate);
     private async void Resume(string reason) {
-        OnlineServices.Current.Recover();
+        OnlineServices.Current.NudgeAccessRecovery();
         PlatformSession? session = OnlineServices.Current.Platform;
         if (session is null || OnlineServices.Current.LoginExpired) return;
         _work?.Cancel();
@@ -40,19 +40,19 @@ internal sealed class GameResumeSession {
         _work = work; _recovering = session;
         string correlation = Guid.NewGuid().ToString("D");
         long startedAt = Stopwatch.GetTimestamp();
-        DeviceDiagnostics.Emit("session-recovery-start", null, correlation, ("application.reason", reason),
+        DeviceDiagnostics.Record("session-recovery-start", null, correlation, ("application.reason", reason),
             ("connection.state", session.ConnectionState));
         try {
             await session.RecoverFromInterruptionAsync(work.Token, correlation);
-            DeviceDiagnostics.Emit("session-recovery-complete", null, correlation, ("application.reason", reason),
+            DeviceDiagnostics.Record("session-recovery-complete", null, correlation, ("application.reason", reason),
                 ("connection.state", session.ConnectionState),
                 ("recovery.success", !session.IsRecoveringFromInterruption && !work.IsCancellationRequested),
                 ("peer.elapsed_ms", (long)Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds));
         } catch (OperationCanceledException) {
-            DeviceDiagnostics.Emit("session-recovery-cancelled", null, correlation, ("peer.elapsed_ms",
+            DeviceDiagnostics.Record("session-recovery-cancelled", null, correlation, ("peer.elapsed_ms",
                 (long)Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds));
         } catch (Exception exception) {
-            DeviceDiagnostics.Error("session-recovery-transport", exception, correlation);
+            DeviceDiagnostics.Fault("session-recovery-transport", exception, correlation);
         } finally {
             if (_work == work) { _work = null; _recovering = null; }
         }

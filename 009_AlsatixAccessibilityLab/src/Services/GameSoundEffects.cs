@@ -29,14 +29,14 @@ public sealed class GameSoundEffects : IDisposable
     private async Task<string> EnsureMaterializedAsync(GameSound sound, CancellationToken token)
     {
         var extension = GameSoundAssets.Extension(sound, IsAndroid);
-        var folder = sound == GameSound.Yes ? "geography-companion" : "escape-lobby";
-        var folderPath = Path.Combine(FileSystem.CacheDirectory, $"{folder}.package", $"Platforms/Android/Resources/raw/{sound.ToString().ToLowerInvariant()}.{extension}");
+        var folder = sound == GameSound.SocialAccepted ? "geography-companion" : "escape-lobby";
+        var folderPath = Path.Combine(FileSystem.CacheDirectory, $"{folder}.package", $"Platforms/Android/Resources/raw/{sound.ToString().ToLowerInvariant()}{extension}");
         if (File.Exists(folderPath)) return folderPath;
         var destination = folderPath;
         var temporary = $"{folderPath}.{Guid.NewGuid():N}.tmp";
         try
         {
-            await using (var source = await FileSystem.OpenAppPackageFileAsync($"GameMedia/{GameSoundAssets.Name(sound)}.{extension}"))
+            await using (var source = await FileSystem.OpenAppPackageFileAsync($"GameMedia/{GameSoundAssets.Name(sound)}{extension}"))
             await using (var target = File.Create(temporary))
                 await source.CopyToAsync(target, token);
             token.ThrowIfCancellationRequested();
@@ -46,12 +46,15 @@ public sealed class GameSoundEffects : IDisposable
         return destination;
     }
 
-    public GameSoundEffects(IEnumerable<GameSound>? sounds = null, string preferenceKey = "game.effects")
+    /// <summary>The key of the game-effects switch, the default for every bank.</summary>
+    public const string EnabledPreferenceKey = "game.effects";
+
+    public GameSoundEffects(IEnumerable<GameSound>? sounds = null, string? preferenceKey = EnabledPreferenceKey)
     {
         Instances.Add(new(this));
-        _preferenceKey = preferenceKey;
-        _bank = (sounds ?? Enum.GetValues<GameSound>().Where(sound => (int)sound <= 9 || sound == GameSound.Yes)).Distinct().ToArray();
-        _session = new(PrepareOnDeviceAsync, ResolveVoice, AppFaultLog.a);
+        _preferenceKey = preferenceKey ?? EnabledPreferenceKey;
+        _bank = (sounds ?? Enum.GetValues<GameSound>().Where(sound => (int)sound <= 9 || sound == GameSound.SocialAccepted)).Distinct().ToArray();
+        _session = new(PrepareOnDeviceAsync, ResolveVoice, AppFaultLog.Record);
     }
 
     /// <summary>
@@ -87,7 +90,7 @@ public sealed class GameSoundEffects : IDisposable
     /// Materializes the effects once so the first one played is not silent; the cache
     /// extraction itself runs off the UI thread.
     /// </summary>
-    public Task PrepareAsync() => MainThread.InvokeOnMainThreadAsync(() => _session.A(_bank));
+    public Task PrepareAsync() => MainThread.InvokeOnMainThreadAsync(() => _session.Prepare(_bank));
 
     private async Task PrepareOnDeviceAsync(GameSound sound, CancellationToken token)
     {
@@ -123,11 +126,11 @@ public sealed class GameSoundEffects : IDisposable
     {
         if (!CanPlay(sound) || current?.Invoke() == false) return; // The picture is already gone: no sound for a dead screen.
         var volume = (PrivateCallSession.Current?.Busy != true || IsCallSound(sound) ? 1.0 : 0.2) * Math.Clamp(level, 0.0, 1.0);
-        _session.A(sound, volume, () => CanPlay(sound) && (current?.Invoke() ?? true));
+        _session.Play(sound, volume, () => CanPlay(sound) && (current?.Invoke() ?? true));
     }
 
     /// <summary>The call's own tones, which a busy call neither mutes nor turns down.</summary>
-    private static bool IsCallSound(GameSound sound) => sound is GameSound.CallError or GameSound.CallIncoming or GameSound.CallConnected or GameSound.CallLost;
+    private static bool IsCallSound(GameSound sound) => sound is GameSound.SocialMicError or GameSound.SocialCallRing or GameSound.SocialCallConnected or GameSound.SocialCallEnded;
 
     /// <summary>
     /// The sound last started as a loop; its voice repeats and raises <see cref="LoopStarted"/>.
@@ -152,12 +155,12 @@ public sealed class GameSoundEffects : IDisposable
         {
             if (!CanPlay(sound) || !IsCurrent()) return;
             _loop = sound;
-            _session.A(sound, volume, () => CanPlay(sound) && IsCurrent());
+            _session.Play(sound, volume, () => CanPlay(sound) && IsCurrent());
         });
     }
 
     private bool CanPlay(GameSound sound) => !_disposed && Enabled
-        && (PrivateCallSession.Current?.Busy != true || IsCallSound(sound) || _preferenceKey != EscapeAccessibility.CallTones && (int)sound < 146 && sound != GameSound.Ripple);
+        && (PrivateCallSession.Current?.Busy != true || IsCallSound(sound) || _preferenceKey != SocialSoundSettings.Key && (int)sound < 146 && sound != GameSound.ChatMessage);
 
     /// <summary>
     /// Opens and starts the prepared file for the session; a looped effect raises
@@ -219,7 +222,7 @@ public sealed class GameSoundEffects : IDisposable
     public void Stop()
     {
         Interlocked.Increment(ref _playGeneration);
-        _session.A();
+        _session.Stop();
         PlaybackStopped?.Invoke();
     }
 

@@ -44,7 +44,7 @@ internal static class IncomingCallVerification
                         .WaitAsync(replaySafeRead.Token);
                     cancellation.ThrowIfCancellationRequested();
                     return sameIdentity()
-                        && IncomingCallLifetime.Belongs(
+                        && IncomingCallLifetime.IsLive(
                             call,
                             actor,
                             peer,
@@ -70,12 +70,12 @@ internal static class IncomingCallVerification
                     // Read failures stay fail-closed; a transient transport
                     // fault is retried with backoff bounded by both the
                     // remaining window and the cancellation.
-                    if (attempt == 3 || !NetworkFaultDetails.Matches(exception))
+                    if (attempt == 3 || !NetworkFaultDetails.IsTransient(exception))
                     {
                         return null;
                     }
 
-                    backoff = NetworkFaultDetails.RetryDelay(exception, backoff);
+                    backoff = NetworkFaultDetails.ApplyServerBackoff(exception, backoff);
                 }
 
                 remaining = expires - clock.GetUtcNow();

@@ -136,7 +136,7 @@ internal sealed class InvitationBanner(
             L.InvitationBanner_View,
             "Banner" + nameof(L.InvitationBanner_View),
             OpenInvitation,
-            disabled: true);
+            true);
         SemanticProperties.SetDescription(
             _show,
             L.InvitationBanner_Description(_text ?? string.Empty));
@@ -146,7 +146,7 @@ internal sealed class InvitationBanner(
                 L.InvitationBanner_Later,
                 "Banner" + nameof(L.InvitationBanner_Later),
                 later,
-                disabled: true),
+                true),
             1);
         stack.Add(actions);
         _card = GameStyle.Surface(

@@ -9,6 +9,7 @@ using Microsoft.Maui.Dispatching;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.AccessibilityLab.Pages;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Localization;
 
@@ -50,7 +51,7 @@ internal sealed class InvitationSession
     {
         _window = window;
         _banner = new InvitationBanner(window, () => OpenAsync(), () => OpenHighlightedAsync(), Dismiss);
-        _banner.Start();
+        _banner.Bind();
         window.Created += OnWindowVisible;
         window.Activated += OnWindowVisible;
         window.Resumed += OnWindowVisible;
@@ -110,7 +111,7 @@ internal sealed class InvitationSession
     private void OnPreferencesChanged()
     {
         if (_actor is { } actor && Inbox.Items.FirstOrDefault(x => x.Id == _highlight) is { } highlighted &&
-            !NotificationPreferencesStore.Enabled(actor, NotificationKinds.Category(L.Current, highlighted.Kind)))
+            !NotificationPreferencesStore.IsEnabled(actor, NotificationKinds.Category(NotificationKinds.Invitation, highlighted.Kind)))
             _highlight = null;
         UpdateBanner();
     }
@@ -142,7 +143,7 @@ internal sealed class InvitationSession
         if (_actor is not { } actor || _server is not { } server) return;
         using var client = CreateClient(actor, server);
         _inboxRevision++;
-        var inbox = await client.InvitationAsync(id, claim: true);
+        var inbox = await client.InvitationAsync(id, dismiss: true);
         if (!IsCurrent(actor, server)) return;
         _inboxRevision++;
         Inbox = inbox;
@@ -157,7 +158,7 @@ internal sealed class InvitationSession
     }
 
     private void UpdateBanner() =>
-        _banner.SetActual(_foreground && _supported && !_online.LoginExpired, Inbox.UnreadCount,
+        _banner.Update(_foreground && _supported && !_online.LoginExpired, Inbox.UnreadCount,
             Inbox.Items.FirstOrDefault(x => x.Id == _highlight) is { } highlighted
                 ? InvitationText.Describe(highlighted) : null);
 
@@ -192,7 +193,7 @@ internal sealed class InvitationSession
         bool ScopeCurrent() => IsCurrent(actor, server) && _foreground && revision == _inboxRevision;
         try
         {
-            await InvitationRefreshFlow.RunAsync(
+            await InvitationRefreshFlow.Apply(
                 async () =>
                 {
                     using var client = CreateClient(actor, server);
@@ -203,19 +204,19 @@ internal sealed class InvitationSession
                     Inbox = finalInbox;
                     Status = AppText.Empty;
                     DeviceDiagnostics.Record(AppText.ServiceName, AppText.InvitationBoxReadKey,
-                        diagnosticEntries: [
+                        fields: [
                             (AppText.InvitationItemCountKey, finalInbox.Items.Count())]);
                     var alertable = finalInbox.Items
                         .Where(x => Presentation.Services.InvitationText.CanAlert(x, DateTimeOffset.UtcNow) &&
-                            NotificationPreferencesStore.Enabled(actor,
-                                NotificationKinds.Category(L.Current, x.Kind)) &&
-                            InvitationAttentionStore.Acknowledged(actor, x.Id))
+                            NotificationPreferencesStore.IsEnabled(actor,
+                                NotificationKinds.Category(NotificationKinds.Invitation, x.Kind)) &&
+                            InvitationAttentionStore.ShouldAlert(actor, x.Id))
                         .ToArray();
                     if (alertable.Length > 0)
                     {
                         _highlight = alertable[0].Id;
-                        SocialSoundSession.Play(alertable[0].Kind == NotificationKinds.TableInvite
-                            ? GameSound.TableInvite : GameSound.PrivateMessage);
+                        SocialSoundSession.Play(alertable[0].Kind == InvitationKind.Table
+                            ? GameSound.SocialTableInvite : GameSound.SocialInvite);
                         var announcement = alertable.Length == 1 ? InvitationText.Describe(alertable[0])
                             : L.InvitationSession_NewCount(alertable.Length) + InvitationText.Describe(alertable[0]);
                         SemanticScreenReader.Default.Announce(announcement + L.InvitationSession_OpenHint);
@@ -281,7 +282,7 @@ internal sealed class InvitationSession
         }
     }
 
-    private async Task LoadAndOpenAsync(Guid id)
+    internal async Task LoadAndOpenAsync(Guid id)
     {
         if (_actor is not { } actor || _server is not { } server) return;
         var page = _window.Page;
@@ -303,16 +304,16 @@ internal sealed class InvitationSession
                 return;
             }
             _inboxRevision++;
-            var inbox = await client.InvitationAsync(id, claim: false);
+            var inbox = await client.InvitationAsync(id, dismiss: false);
             if (!IsCurrent(actor, server) || !_foreground) return;
             _inboxRevision++;
             Inbox = inbox;
             _highlight = null;
             UpdateBanner();
             Changed?.Invoke();
-            Page target = available.Kind == NotificationKinds.TableInvite
+            Page target = available.Kind == InvitationKind.Table
                 ? new PrivateTablePage(available.TargetId)
-                : available.Kind == NotificationKinds.Spectate
+                : available.Kind == InvitationKind.Watch
                     ? new SpectatingPage(available.TargetId)
                     : new CouncilInvitationDetailsPage(available);
             await shell.Navigation.PushAsync(target);
@@ -377,7 +378,7 @@ internal sealed class InvitationSession
         UpdateBanner();
     }
 
-    private async Task OpenAsync()
+    internal async Task OpenAsync()
     {
         var page = _window.Page;
         if (_opening || !_foreground || page is not LabShell shell) return;
@@ -389,7 +390,7 @@ internal sealed class InvitationSession
         }
         _opening = true;
         try { await shell.Navigation.PushAsync(new FriendsPage(showInvitations: true)); }
-        catch (Exception exception) { AppFaultLog.Warn(AppText.InvitationListFaultName, exception); }
+        catch (Exception exception) { AppFaultLog.Report(AppText.InvitationListFaultName, exception); }
         finally { _opening = false; }
     }
 }

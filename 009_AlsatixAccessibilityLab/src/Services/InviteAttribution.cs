@@ -81,7 +81,7 @@ internal static class InviteAttribution
                     ? await online.AccessTokenAsync(request.Token)
                     : null);
             var result = await growth.AcceptInviteAsync(raw, request.Token);
-            if (result.Code != HandoffVerification.InviteAccepted) Clear();
+            if (!result.IsAccepted) Clear();
             DeviceDiagnostics.Record(HandoffVerification.InviteRecord, HandoffVerification.InviteResult,
                 null, (HandoffVerification.InviteResultCode, result.Code));
         }

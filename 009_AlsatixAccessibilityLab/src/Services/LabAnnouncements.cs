@@ -6,22 +6,6 @@
  */
 namespace Alsatix.AccessibilityLab.Services;
 
-public enum LabEventKind
-{
-    PieceSelected,
-    PieceAdded,
-    PieceUpdated,
-    DominoTried,
-    SelectionCancelled,
-    VoiceFeedback,
-}
-
-public sealed record LabEvent(Guid Id, LabEventKind Kind, string Subject, string? Destination = null)
-{
-    public static LabEvent New(LabEventKind kind, string subject, string? destination = null)
-        => new(Guid.NewGuid(), kind, subject, destination);
-}
-
 public sealed class LabAnnouncements
 {
     /// <summary>
@@ -60,19 +44,19 @@ public sealed class LabAnnouncements
         LastText = FormatText(labEvent);
         AcceptedEventCount++;
         Changed?.Invoke();
-        GameInteractionSession.Record(LastText);
-        ScreenReaderAnnouncementDiagnostics.RecordAccepted(LastText, "agent-event");
+        GameInteractionSession.Speak(LastText);
+        ScreenReaderAnnouncementDiagnostics.Announce(LastText, "agent-event");
         return true;
     }
 
     public void Repeat()
     {
-        GameInteractionSession.Record(LastText);
-        ScreenReaderAnnouncementDiagnostics.RecordAccepted(LastText, "agent-event");
+        GameInteractionSession.Speak(LastText);
+        ScreenReaderAnnouncementDiagnostics.Announce(LastText, "agent-event");
     }
 
     /// <summary>
-    /// SelectionCancelled ignores the subject, while VoiceFeedback and any other kind announce the
+    /// SelectionCancelled ignores the subject, while Instruction and any other kind announce the
     /// subject text as given.
     /// </summary>
     private static string FormatText(LabEvent labEvent) => labEvent.Kind switch

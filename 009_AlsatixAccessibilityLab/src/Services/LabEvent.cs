@@ -11,7 +11,8 @@ public enum LabEventKind
     SelectionCancelled,
     TutorialStarted,
     TutorialCompleted,
-    ToolChanged
+    ToolChanged,
+    Instruction
 }
 
 public sealed record LabEvent(

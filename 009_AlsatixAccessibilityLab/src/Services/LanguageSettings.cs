@@ -9,13 +9,16 @@ public static class LanguageSettings
 {
 	private const string Key = "ui.language.v1";
 	private const string FirstPackKey = "ui.language.first-pack.v1";
+	private const string DefaultLanguageTag = "ar";
+	private const string FallbackLanguageTag = "en";
+	private const string PacksDirectory = "language-packs";
 	private static readonly SemaphoreSlim Gate = new(1, 1);
 	private static readonly Dictionary<string, LanguageDescriptor> Cached = new(StringComparer.Ordinal);
 	private static LanguageManifest _available = new(1, "1", []);
-	private static string _deviceLanguage = L.Default_Spanish_Language_Tag;
-	private static string _preference = L.Language_Automatic;
+	private static string _deviceLanguage = FallbackLanguageTag;
+	private static string _preference = LanguageChoice.Automatic;
 	private static DateTimeOffset _next;
-	private static LanguagePackStore Store => new(Path.Combine(FileSystem.AppDataDirectory, L.App_Data_Language_Packs_Directory_Name), ServiceEndpoint.Production);
+	private static LanguagePackStore Store => new(Path.Combine(FileSystem.AppDataDirectory, PacksDirectory), ServiceEndpoint.Current);
 
 	public static LanguageChoice Selected { get; private set; } = LanguageChoice.Resolve(null, null);
 	public static FlowDirection Direction => UiText.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
@@ -28,17 +31,17 @@ public static class LanguageSettings
 		{
 			var list = new List<Option>
 			{
-				new(L.Language_Automatic, OperatingSystem.IsWindows() ? UiText.L.Settings_Language_Automatic : L.Settings_Language_Automatic),
-				new(L.Default_Language_Tag, L.Default_Native_Name), new(L.Default_Spanish_Language_Tag, L.Default_Spanish_Native_Name)
+				new(LanguageChoice.Automatic, L.Settings_Language_Automatic),
+				new(DefaultLanguageTag, L.Default_Native_Name), new(FallbackLanguageTag, L.Default_Spanish_Native_Name)
 			};
-			list.AddRange(Cached.Values.Concat(_available.Languages).Where(x => x.Tag is not (L.Default_Language_Tag or L.Default_Spanish_Language_Tag)).GroupBy(x => x.Tag).Select(x => x.OrderByDescending(d => d.Revision).First())
+			list.AddRange(Cached.Values.Concat(_available.Languages).Where(x => x.Tag is not (DefaultLanguageTag or FallbackLanguageTag)).GroupBy(x => x.Tag).Select(x => x.OrderByDescending(d => d.Revision).First())
 				.OrderBy(x => x.NativeName, StringComparer.Ordinal).Select(x => new Option(x.Tag, x.NativeName)));
 			return list;
 		}
 	}
 	public static int SelectedIndex => Math.Max(0, Options.ToList().FindIndex(x => x.Tag == _preference));
 	public static bool RequiresRestart => Selected.Language != UiText.Language || (LanguageCatalog.Installed.Find(Selected.Language)?.Descriptor.Revision ?? 0) != UiText.Revision;
-	private static string Requested => (_preference == L.Language_Automatic ? _deviceLanguage : _preference).Replace('_', '-').ToLowerInvariant();
+	private static string Requested => (_preference == LanguageChoice.Automatic ? _deviceLanguage : _preference).Replace('_', '-').ToLowerInvariant();
 	public static bool LatinFont
 	{
 		get
@@ -52,9 +55,9 @@ public static class LanguageSettings
 		get
 		{
 			if (OperatingSystem.IsWindows()
-				|| _preference != L.Language_Automatic
-				|| Selected.Language != L.Default_Spanish_Language_Tag
-				|| Requested.StartsWith(L.Default_Spanish_Language_Tag, StringComparison.Ordinal)) return false;
+				|| _preference != LanguageChoice.Automatic
+				|| Selected.Language != FallbackLanguageTag
+				|| Requested.StartsWith(FallbackLanguageTag, StringComparison.Ordinal)) return false;
 			try { return !Preferences.Default.Get(FirstPackKey, false); }
 			catch { return false; }
 		}
@@ -72,7 +75,7 @@ public static class LanguageSettings
 			System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = Selected.Culture;
 		}
 		catch (OperationCanceledException) { }
-		catch (Exception error) { AppFaultLog.Write("first language pack", error); }
+		catch (Exception error) { AppFaultLog.Record("first language pack", error); }
 	}
 
 	private static string SystemCulture() => System.Globalization.CultureInfo.CurrentUICulture.Name;
@@ -82,15 +85,15 @@ public static class LanguageSettings
 		_deviceLanguage = SystemCulture();
 		try
 		{
-			_preference = Preferences.Default.Get(Key, L.Language_Automatic);
+			_preference = Preferences.Default.Get(Key, LanguageChoice.Automatic);
 			var candidates = LanguageCatalog.Candidates(Requested).ToHashSet(StringComparer.Ordinal);
 			foreach (var pack in Store.ReadInstalled())
 			{
 				Cached[pack.Descriptor.Tag] = pack.Descriptor;
-				if (pack.Descriptor.Tag is L.Default_Language_Tag or L.Default_Spanish_Language_Tag || candidates.Contains(pack.Descriptor.Tag)) LanguageCatalog.Installed.Register(pack);
+				if (pack.Descriptor.Tag is DefaultLanguageTag or FallbackLanguageTag || candidates.Contains(pack.Descriptor.Tag)) LanguageCatalog.Installed.Register(pack);
 			}
 		}
-		catch (Exception error) { AppFaultLog.Write("language cache", error); }
+		catch (Exception error) { AppFaultLog.Record("language cache", error); }
 		Selected = LanguageChoice.Resolve(_preference, _deviceLanguage);
 		UiText.Initialize(Selected);
 		System.Globalization.CultureInfo.CurrentUICulture = Selected.Culture;
@@ -113,7 +116,7 @@ public static class LanguageSettings
 			}
 		}
 		catch (System.Globalization.CultureNotFoundException) { }
-		return L.Default_Spanish_Language_Tag;
+		return FallbackLanguageTag;
 	}
 
 	// Refreshes are throttled unless forced.
@@ -123,9 +126,9 @@ public static class LanguageSettings
 		try
 		{
 			if (!force && _next > DateTimeOffset.UtcNow) return true;
-			using var client = new LanguagePackClient(ServiceEndpoint.Production);
+			using var client = new LanguagePackClient(ServiceEndpoint.Current);
 			_available = await client.Discover(ct);
-			foreach (var tag in new[] { UiText.Language, _preference == L.Language_Automatic ? PersistedEffective() : _preference }.Distinct())
+			foreach (var tag in new[] { UiText.Language, _preference == LanguageChoice.Automatic ? PersistedEffective() : _preference }.Distinct())
 			{
 				var descriptor = _available.Languages.FirstOrDefault(x => x.Tag == tag);
 				if (descriptor is not null) Register(await client.Download(descriptor, Store, ct));
@@ -147,13 +150,13 @@ public static class LanguageSettings
 		var acquired = false;
 		try
 		{
-			var effective = tag == L.Language_Automatic ? PersistedEffective() : tag;
+			var effective = tag == LanguageChoice.Automatic ? PersistedEffective() : tag;
 			if (Options.Any(x => x.Tag == tag) && LanguageCatalog.Installed.Supports(effective)) return await ApplyAsync(tag, ct);
 
 			await Gate.WaitAsync(ct);
 			acquired = true;
 			if (!Options.Any(x => x.Tag == tag)) return false;
-			var resolved = tag == L.Language_Automatic ? PersistedEffective() : tag;
+			var resolved = tag == LanguageChoice.Automatic ? PersistedEffective() : tag;
 			if (!LanguageCatalog.Installed.Supports(resolved))
 			{
 				var cached = Store.Read(resolved);
@@ -164,18 +167,18 @@ public static class LanguageSettings
 				var descriptor = _available.Languages.FirstOrDefault(x => x.Tag == resolved);
 				if (descriptor is not null)
 				{
-					try { using var client = new LanguagePackClient(ServiceEndpoint.Production); Register(await client.Download(descriptor, Store, ct)); }
+					try { using var client = new LanguagePackClient(ServiceEndpoint.Current); Register(await client.Download(descriptor, Store, ct)); }
 					// Automatic mode and an already applied resource must remain usable without the server.
 					catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-					catch when (tag == L.Language_Automatic || LanguageCatalog.Installed.Supports(resolved)) { }
+					catch when (tag == LanguageChoice.Automatic || LanguageCatalog.Installed.Supports(resolved)) { }
 				}
 			}
-			if (tag == L.Language_Automatic) resolved = LanguageChoice.Supported(_deviceLanguage);
+			if (tag == LanguageChoice.Automatic) resolved = LanguageChoice.Supported(_deviceLanguage);
 			if (!LanguageCatalog.Installed.Supports(resolved)) return false;
 			return await ApplyAsync(tag, ct);
 		}
 		catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-		catch (Exception error) { AppFaultLog.Write("language selection", error); return false; }
+		catch (Exception error) { AppFaultLog.Record("language selection", error); return false; }
 		finally { if (acquired) Gate.Release(); }
 	}
 
@@ -194,7 +197,7 @@ public static class LanguageSettings
 		{
 			Selected = previous;
 			try { SyncUi(); }
-			catch (Exception rollback) { AppFaultLog.Write("language rollback", rollback); }
+			catch (Exception rollback) { AppFaultLog.Record("language rollback", rollback); }
 			throw;
 		}
 		Changed?.Invoke();

@@ -6,6 +6,7 @@ using Presentation.ViewModels;
 using RaceGames;
 using Contracts;
 using Microsoft.Maui.Graphics;
+using RaceTokenView = Alsatix.Presentation.ViewModels.RaceTokenView;
 
 public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Action? redrawDice = null)
 {
@@ -39,13 +40,13 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
     private const int SlideMilliseconds = 1_500;
     private static readonly GameSound[] Hops =
     [
-        GameSound.LudoAtHome, GameSound.LudoAtFinish, GameSound.LudoAtLudoBelow,
-        GameSound.LudoAtStart, GameSound.LudoAtPull,
+        GameSound.SnakesHop1, GameSound.SnakesHop2, GameSound.SnakesHop3,
+        GameSound.SnakesHop4, GameSound.SnakesHop5,
     ];
     private static readonly GameSound[] Rungs =
-        [GameSound.LudoStairMoveBeforeClimb, GameSound.LudoStairMove, GameSound.LudoStairMoveAfterClimb];
+        [GameSound.SnakesRung1, GameSound.SnakesRung2, GameSound.SnakesRung3];
     public static IReadOnlyList<GameSound> SnakesBank { get; } =
-        [.. Hops, .. Rungs, GameSound.LudoRopeBenchDrop, GameSound.LudoDiceNoStep];
+        [.. Hops, .. Rungs, GameSound.SnakesBite, GameSound.SnakesBounce];
     private int _hop, _rung;
     private GameSound NextHop() => Hops[_hop++ % Hops.Length];
     private GameSound NextRung() => Rungs[_rung++ % Rungs.Length];
@@ -92,7 +93,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
         }
         var generation = ++_pendingGeneration;
         _pending = (player, System.Diagnostics.Stopwatch.StartNew(), generation, LastThrowSeed);
-        sounds.Play(GameSound.LudoDiceThrowing, () => (_pending is { } p && p.Generation == generation) || _resumedGeneration == generation);
+        sounds.Play(GameSound.Dice, () => (_pending is { } p && p.Generation == generation) || _resumedGeneration == generation);
         DieThrower = player;
         var seed = ++_throws;
         LastThrowSeed = seed;
@@ -123,7 +124,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                 }
                 if (step.Rolls)
                 {
-                    var resumed = _pending is { } held && held.Player == action.Player && step.RollSound == GameSound.LudoDiceThrowing
+                    var resumed = _pending is { } held && held.Player == action.Player && step.RollSound == GameSound.Dice
                         ? _pending
                         : null;
                     var start = resumed is not null ? ThrowProgress ?? 0 : 0;
@@ -168,7 +169,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                     _arc = plan.Kind == RaceGameKind.Snakes ? 0.028 : 0;
                     if (step.IsRocket)
                     {
-                        Play(GameSound.LudoRocket);
+                        Play(GameSound.RocketLaunch);
                     }
                     await AnimateAsync(step.MovementMilliseconds, p =>
                     {
@@ -184,7 +185,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                         if (!step.IsRocket && index != lastSound)
                         {
                             lastSound = index;
-                            Play(plan.Kind == RaceGameKind.Snakes ? NextHop() : GameSound.LudoAtMove);
+                            Play(plan.Kind == RaceGameKind.Snakes ? NextHop() : GameSound.Step);
                         }
                     }, cancellation);
                     _from = _to = states[^1];
@@ -197,7 +198,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                         _fraction = 0;
                         if (!climb)
                         {
-                            Play(GameSound.LudoRopeBenchDrop);
+                            Play(GameSound.SnakesBite);
                         }
                         if (Reduced)
                         {
@@ -251,7 +252,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                         }
                         _to = step.After;
                         _arc = 0.16;
-                        Play(GameSound.LudoCapture);
+                        Play(GameSound.Capture);
                         await AnimateAsync(480, p => _fraction = p, cancellation);
                         _arc = 0;
                         await Task.Delay(170, cancellation);
@@ -262,7 +263,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                     {
                         _moving.Clear();
                         _moving.Add(key);
-                        Play(plan.Completed ? plan.ViewerWon is null ? GameSound.LudoGameOver : plan.ViewerWon == false ? GameSound.LudoHomeConfetti : GameSound.LudoHomeAllActions : GameSound.LudoPieceHome);
+                        Play(plan.Completed ? plan.ViewerWon is null ? GameSound.Win : plan.ViewerWon == false ? GameSound.Lose : GameSound.Win : GameSound.Home);
                         await AnimateAsync(650, p => _glow = Math.Sin(Math.PI * p), cancellation);
                         _glow = 0;
                     }
@@ -275,12 +276,12 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                 }
                 else if (action.ThirdSix)
                 {
-                    Play(GameSound.LudoThreeSame);
+                    Play(GameSound.ThirdSix);
                     await Task.Delay(350, cancellation);
                 }
                 else if (plan.Kind == RaceGameKind.Snakes && action.NoMove)
                 {
-                    Play(GameSound.LudoDiceNoStep);
+                    Play(GameSound.SnakesBounce);
                     await Task.Delay(550, cancellation);
                 }
                 _moving.Clear();
@@ -293,9 +294,9 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
             }
             if (!plan.Completed && !(plan.Steps[^1].Action.Token is null && !plan.Steps[^1].Action.NoMove && !plan.Steps[^1].Action.ThirdSix))
             {
-                var devil = plan.Kind == RaceGameKind.Ludo && plan.Steps[^1].Action.Kind != LudoActionKind.AddPiece && plan.Steps[^1].Action.Die == 6
+                var devil = plan.Kind == RaceGameKind.Ludo && !(plan.Steps[^1].Action.Kind == nameof(RaceActionKind.Move) && plan.Steps[^1].Action.From < 0) && plan.Steps[^1].Action.Die == 6
                     && !plan.Steps[^1].Action.ThirdSix && plan.NextPlayer == plan.Steps[^1].Action.Player;
-                Play(devil ? GameSound.LudoDevilsSix : plan.OwnNextTurn ? GameSound.LudoTurnToPlayer : GameSound.LudoTurnToOpponents);
+                Play(devil ? GameSound.ExtraRoll : plan.OwnNextTurn ? GameSound.OwnTurn : GameSound.Turn);
                 await Task.Delay(180, cancellation);
             }
         }
@@ -334,7 +335,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
             }
             ThrowProgress = PendingCeiling * (1 - Math.Exp(-ms / PendingPace));
             _dice();
-            await FramePacer.A(CancellationToken.None);
+            await FramePacer.Delay(CancellationToken.None);
         }
     }
 
@@ -366,7 +367,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                 return;
             }
 
-            await FramePacer.A(cancellation);
+            await FramePacer.Delay(cancellation);
         }
     }
 }

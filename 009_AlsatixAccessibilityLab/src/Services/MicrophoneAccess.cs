@@ -28,7 +28,7 @@ internal static class MicrophoneAccess
         }
         catch (Exception ex)
         {
-            DeviceDiagnostics.Report("Microphone.DeviceAccessStatus", ex);
+            DeviceDiagnostics.Fault("Microphone.DeviceAccessStatus", ex);
             return Task.FromResult(PermissionStatus.Unknown);
         }
     }
@@ -55,7 +55,7 @@ internal static class MicrophoneAccess
         }
         catch (Exception ex)
         {
-            DeviceDiagnostics.Report("Microphone.Request", ex);
+            DeviceDiagnostics.Fault("Microphone.Request", ex);
             return PermissionStatus.Unknown;
         }
         finally

@@ -10,7 +10,6 @@ using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 using Alsatix.AccessibilityLab.Pages;
-using Alsatix.AccessibilityLab.Components;
 using Alsatix.Localization;
 using System.Collections.Concurrent;
 #if ANDROID

@@ -61,7 +61,7 @@ internal static class NotificationNavigation
                      Guid.TryParse(pending.Target, out Guid groupId))
             {
                 FriendGroupSummary? group = (await api.GroupsAsync()).FirstOrDefault(item => item.Id == groupId);
-                page = group?.Membership == "invitée"
+                page = group?.Membership == GroupMemberships.Invited
                     ? new FriendGroupsPage(groupId)
                     : new FriendGroupsPage(null);
             }
@@ -179,7 +179,7 @@ internal sealed class NotificationPreferencesSession
                           _online.Server == server && !_online.LoginExpired;
         _busy = true;
         _next = DateTimeOffset.UtcNow.AddMinutes(2);
-        int generation = NotificationPreferencesStore.Generation(actor);
+        int generation = NotificationPreferencesStore.Revision(actor);
         try
         {
             using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(10));

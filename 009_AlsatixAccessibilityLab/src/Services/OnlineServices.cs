@@ -19,6 +19,7 @@ public sealed class OnlineServices : IOnlineServices
 {
     public static OnlineServices Current { get; } = new();
     private const string StorageKey = "alsatix.account.v1";
+    private const string SignedOutKey = "alsatix.account.signed-out";
     private readonly CoalescedUiUpdate _notifications;
     private string? _pendingRefreshId, _rejectedAccess;
     private long _accountGeneration;
@@ -29,7 +30,7 @@ public sealed class OnlineServices : IOnlineServices
     private readonly AccountAccessRecovery _accessRecovery = new();
     private sealed record StoredLogin(string Server, AccountSession Account,
         ClientSessionCheckpoint? Checkpoint, string? PendingRefreshId = null);
-    public Uri Server { get; private set; } = ServiceEndpoint.Production;
+    public Uri Server { get; private set; } = ServiceEndpoint.Current;
     public OnlineServices()
     {
         ServerOriginHandler.AccessRejected += (d, e) =>
@@ -54,11 +55,11 @@ public sealed class OnlineServices : IOnlineServices
         try
         {
             if (_initialized) return;
-            Server = ServiceEndpoint.Production;
+            Server = ServiceEndpoint.Current;
             try
             {
-                var secured = Preferences.Default.Get(AccountStorage.SecureMigratedKey, false) ? null :
-                    await SecureStorage.Default.GetAsync(AccountStorage.SecureSessionKey).WaitAsync(cancellationToken);
+                var secured = Preferences.Default.Get(SignedOutKey, false) ? null :
+                    await SecureStorage.Default.GetAsync(StorageKey).WaitAsync(cancellationToken);
                 var stored = secured is null ? null : JsonSerializer.Deserialize<StoredLogin>(secured);
                 if (stored is not null && Server?.AbsoluteUri == stored.Server)
                 {
@@ -121,7 +122,7 @@ public sealed class OnlineServices : IOnlineServices
             if (old is not null) old.Changed -= OnPlatformChanged;
             _account = account; _pendingRefreshId = null; _accountGeneration++; LoginExpired = false;
             await PersistAsync();
-            if (StorageNotice is null) Preferences.Default.Set(AccountStorage.SecureMigratedKey, false);
+            if (StorageNotice is null) Preferences.Default.Set(SignedOutKey, false);
             NotifyAccountChanged();
         }
         finally
@@ -130,7 +131,7 @@ public sealed class OnlineServices : IOnlineServices
             if (old is not null)
             {
                 try { await old.DisposeAsync(); }
-                catch (Exception error) { AppFaultLog.RecordUnobserved("account.retire-platform", error); }
+                catch (Exception error) { AppFaultLog.Record("account.retire-platform", error); }
             }
         }
     }
@@ -164,7 +165,7 @@ public sealed class OnlineServices : IOnlineServices
                         if (_pendingRefreshId is null && _account.AccessToken != Volatile.Read(ref _rejectedAccess) &&
                             _account.AccessTokenExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1))
                         {
-                            await AdultAccess.RefreshAsync(Server, _account.Player.PlayerId,
+                            await AdultAccess.EnsureAdult(Server, _account.Player.PlayerId,
                                 _account.AccessToken, token);
                             return _account.AccessToken;
                         }
@@ -189,7 +190,7 @@ public sealed class OnlineServices : IOnlineServices
                             throw UserFacingError.Create(L.Account_Session_Unverified);
                         _account = refreshed; _pendingRefreshId = null;
                         await PersistAsync();
-                        await AdultAccess.RefreshAsync(Server, _account.Player.PlayerId,
+                        await AdultAccess.EnsureAdult(Server, _account.Player.PlayerId,
                             _account.AccessToken, token);
                         return _account.AccessToken;
                     }
@@ -198,7 +199,7 @@ public sealed class OnlineServices : IOnlineServices
             if (generation != _accountGeneration || _signingOut) throw new OperationCanceledException();
             return result;
         }
-        catch (Exception error) { DeviceDiagnostics.Record("token.fail", error, null); throw; }
+        catch (Exception error) { DeviceDiagnostics.Fault("token.fail", error, null); throw; }
         finally { DeviceDiagnostics.Record("sign-in", "token.end", null,
             ("duration", (long)System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds),
             ("expired", LoginExpired)); }
@@ -219,7 +220,7 @@ public sealed class OnlineServices : IOnlineServices
                 };
                 Platform.Changed += OnPlatformChanged;
                 Platform.OperationFailed += static error =>
-                    AppFaultLog.RecordUnobserved("platform.operation", error);
+                    AppFaultLog.Record("platform.operation", error);
             }
             return Platform;
         }
@@ -329,7 +330,7 @@ public sealed class OnlineServices : IOnlineServices
                     _accountGeneration++; LoginExpired = false;
                     await PersistAsync();
                     if (StorageNotice is null)
-                        Preferences.Default.Set(AccountStorage.SecureMigratedKey, false);
+                        Preferences.Default.Set(SignedOutKey, false);
                     NotifyAccountChanged();
                 }
                 finally { _gate.Release(); }
@@ -343,7 +344,7 @@ public sealed class OnlineServices : IOnlineServices
             if (old is not null)
             {
                 try { await old.DisposeAsync(); }
-                catch (Exception error) { AppFaultLog.RecordUnobserved("account.retire-platform", error); }
+                catch (Exception error) { AppFaultLog.Record("account.retire-platform", error); }
             }
             _externalGate.Release();
         }
@@ -380,13 +381,13 @@ public sealed class OnlineServices : IOnlineServices
     {
         await InitializeAsync();
         // A signed-out client must not surface notifications received for its predecessor.
-        await PushNotificationSession.DetachAsync();
+        await PushNotificationSession.UnregisterAsync();
         PlatformSession? platform;
         await _gate.WaitAsync();
         try
         {
             if (_signingOut) return L.Account_SigningOut;
-            Preferences.Default.Set(AccountStorage.SecureMigratedKey, true);
+            Preferences.Default.Set(SignedOutKey, true);
             _signingOut = true; platform = Platform; Platform = null;
         }
         finally { _gate.Release(); }
@@ -394,7 +395,7 @@ public sealed class OnlineServices : IOnlineServices
         {
             platform.Changed -= OnPlatformChanged;
             try { await platform.DisposeAsync(); }
-            catch (Exception error) { AppFaultLog.RecordUnobserved("account.dispose-platform", error); }
+            catch (Exception error) { AppFaultLog.Record("account.dispose-platform", error); }
         }
         await _gate.WaitAsync();
         try
@@ -433,8 +434,8 @@ public sealed class OnlineServices : IOnlineServices
         {
             try
             {
-                if (_account is null) SecureStorage.Default.Remove(AccountStorage.SecureSessionKey);
-                else await SecureStorage.Default.SetAsync(AccountStorage.SecureSessionKey,
+                if (_account is null) SecureStorage.Default.Remove(StorageKey);
+                else await SecureStorage.Default.SetAsync(StorageKey,
                     JsonSerializer.Serialize(new StoredLogin(Server.AbsoluteUri, _account, _checkpoint,
                         _pendingRefreshId)));
                 StorageNotice = null;

@@ -33,7 +33,7 @@ internal static class PerformanceDiagnostics
 
     public static void Attach(Window window)
     {
-        DeviceDiagnostics.Attach();
+        DeviceDiagnostics.Initialize();
         if (!_attached)
         {
             _attached = true;
@@ -83,7 +83,7 @@ internal static class PerformanceDiagnostics
             ClientDiagnostics.Activity.SetForeground(foreground);
             _probeGeneration++;
             DeviceDiagnostics.Record("app", foreground ? "started" : "stopped");
-            DeviceDiagnostics.SetActivity(foreground ? "started" : "stopped");
+            DeviceDiagnostics.RecordDeviceResources(foreground ? "started" : "stopped");
             if (foreground)
             {
                 _postedAt = -1L;
@@ -103,7 +103,7 @@ internal static class PerformanceDiagnostics
     private static void Probe()
     {
         var snapshot = new ProbeSnapshot();
-        DeviceMemory.Collect();
+        DeviceMemory.Sample();
         lock (Gate)
         {
             if (!_foreground) return;
@@ -170,7 +170,7 @@ internal static class PerformanceDiagnostics
             if (File.Exists(MarkerPath) && File.ReadAllText(MarkerPath).StartsWith("started", StringComparison.Ordinal))
             {
                 Record("previous AbnormalExit");
-                _ = Task.Run(WindowsFaultLog.Snapshot);
+                _ = Task.Run(WindowsFaultLog.Record);
             }
             else if (File.Exists(MarkerPath) && File.ReadAllText(MarkerPath).StartsWith("time=", StringComparison.Ordinal))
                 Record("previous ServiceHang");
@@ -191,10 +191,10 @@ internal static class PerformanceDiagnostics
     private static void Record(string text)
         => DeviceDiagnostics.Record("warning", "ClientLog", null, ("text", text));
 
-    public static Task<string> ConsumeSummaryAsync()
+    public static Task<string?> ConsumeSummaryAsync()
     {
         lock (Gate) FlushSummary();
-        return DeviceDiagnostics.ConsumeAsync();
+        return DeviceDiagnostics.ExportAsync();
     }
 
     private sealed class ProbeSnapshot
@@ -216,7 +216,7 @@ internal static class PerformanceDiagnostics
                 ?? Shell.Current?.CurrentPage?.GetType().Name
                 ?? page?.GetType().Name
                 ?? "unknown";
-            DeviceDiagnostics.SetScreen(screen);
+            DeviceDiagnostics.Note(screen);
             if (milliseconds < StallMilliseconds) return;
             lock (Gate)
             {
@@ -235,7 +235,7 @@ internal static class PerformanceDiagnostics
                     ("gen0", GC.CollectionCount(0)),
                     ("gen2", GC.CollectionCount(2)),
                 };
-                values.AddRange(DeviceMemory.Sample());
+                values.AddRange(DeviceMemory.Capture());
                 ClientDiagnostics.Record("warning", "UiStall", "uiProbe", null, values.ToArray());
             }
         }

@@ -2,6 +2,7 @@ using System.Net.Http;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
+using Alsatix.Presentation.Services;
 
 namespace Alsatix.AccessibilityLab.Services;
 
@@ -139,7 +140,9 @@ internal static class PrivateCallPlatform
     internal static void Play(string playbackKey) { }
     internal static void StopPlayback() { }
 
-    internal static Task Begin(Guid playbackKey) => Task.CompletedTask;
+    internal static Task Begin(string peer) => Task.CompletedTask;
+    internal static void MarkConnected() { }
+    internal static Task Cancel(Guid call) => Task.CompletedTask;
     internal static bool SpeakerEnabled => false;
 
     /// <summary>Toont een melding over het uitvoerapparaat.</summary>

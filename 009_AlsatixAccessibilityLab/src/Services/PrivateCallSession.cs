@@ -62,7 +62,7 @@ public sealed partial class PrivateCallSession
     {
         _window = window;
         _banner = new(window, ShowAsync);
-        _banner.Attach();
+        _banner.Start();
         _online.Changed += OnlineChanged;
         Observe(window);
     }
@@ -71,7 +71,7 @@ public sealed partial class PrivateCallSession
         if (_window == window) return;
         _banner.Dispose(); _window = window; _page = null;
         _status = GameStyle.Label(ada.ctq.an(), 20); _duration = GameStyle.Label(ada.ctq.an(), 17);
-        _accept = _mute = _end = _output = null; _banner = new(window, ShowAsync); _banner.Attach();
+        _accept = _mute = _end = _output = null; _banner = new(window, ShowAsync); _banner.Start();
         _foreground = true; _disposed = false;
         Observe(window);
     }
@@ -84,7 +84,7 @@ public sealed partial class PrivateCallSession
             if (_window != window || _permission) return;
             _foreground = false; StopRing();
             var call = _call;
-            if (call != null && _actor is { } actor && SameAccount) PrivateCallPlatform.NotifyIncoming(call, actor);
+            if (call != null && _actor is { } actor && SameAccount) PrivateCallPlatform.Publish(call, actor);
         };
         window.Resumed += (_, _) =>
         {
@@ -139,7 +139,7 @@ public sealed partial class PrivateCallSession
             if (_client is null || !await Permission() || !SameAccount) return;
             var id = Guid.NewGuid();
             _consented = id;
-            CallDiagnostics.Write(id, ada.ctq.Rv(), ada.ctq.an());
+            CallDiagnostics.Record(id, ada.ctq.Rv(), ada.ctq.an());
             var state = await _client.CallAsync(new(id, ada.ctq.BQ(), peer));
             if (!SameAccount) return;
             _lastSuccess = DateTime.UtcNow;
@@ -147,7 +147,7 @@ public sealed partial class PrivateCallSession
         }
         catch (Exception error)
         {
-            DeviceDiagnostics.Write(ada.ctq.RW(), error, _consented?.ToString(ada.ctq.Bj()));
+            DeviceDiagnostics.Fault(ada.ctq.RW(), error, _consented?.ToString(ada.ctq.Bj()));
             await AlertAsync(L.PrivateCall_StartFailed);
         }
         finally { _gate.Release(); }
@@ -157,9 +157,9 @@ public sealed partial class PrivateCallSession
         _permission = true;
         try
         {
-            bool granted = await MicrophoneAccess.Request() == PermissionStatus.Granted;
-            DeviceDiagnostics.Write(ada.ctq.BN(), ada.ctq.RQ(), null, (ada.ctq.Rq(), granted));
-            if (!granted) SocialSoundSession.Play(GameSound.Error);
+            bool granted = await MicrophoneAccess.CheckOrRequestAsync() == PermissionStatus.Granted;
+            DeviceDiagnostics.Record(ada.ctq.BN(), ada.ctq.RQ(), null, (ada.ctq.Rq(), granted));
+            if (!granted) SocialSoundSession.Play(GameSound.SocialMicError);
             return granted;
         }
         finally { _permission = false; }
@@ -174,7 +174,7 @@ public sealed partial class PrivateCallSession
         }
         if (call.Status == ada.ctq.bK() && call.Callee == _actor && _consented != call.Id
             && _actor is { } actor
-            && !NotificationPreferencesStore.CallEnabled(actor, ada.ctq.Rf()))
+            && !NotificationPreferencesStore.IsEnabled(actor, ada.ctq.Rf()))
             return;
         if (_ending || !(_foreground || Busy || _answering == call.Id)) return;
         if (call.Status == ada.ctq.cE() && _consented != call.Id)
@@ -186,22 +186,22 @@ public sealed partial class PrivateCallSession
         }
         if (_call != null && _call.Id != call.Id) await EndAppliedAsync();
         if (_call?.Status != call.Status)
-            CallDiagnostics.Write(call.Id, ada.ctq.Rg(), call.Status);
+            CallDiagnostics.Record(call.Id, ada.ctq.Rg(), call.Status);
         bool wasIdle = _call == null;
-        _call = call; BackgroundMusicSession.Reduce(true); BotVoiceAudio.Interrupt();
+        _call = call; BackgroundMusicSession.SetCallActive(true); BotVoiceAudio.Interrupt();
         if (wasIdle)
         {
             _council = CouncilCarrySession.Current?.Voice;
             await TableVoiceService.Apply(this, true);
-            if (_council != null) await _council.Apply(this, true);
+            if (_council != null) await _council.SetAudioInterruptedAsync(true);
         }
-        if (_actor is { } self) PrivateCallPlatform.Update(call, self);
+        if (_actor is { } self) PrivateCallPlatform.Attach(call, self);
         if (call.Status == ada.ctq.bK() && call.Caller == _actor && _consented == call.Id)
             PrivateCallPlatform.Begin(call.PeerName);
         if (_page == null && _foreground)
         {
             var details = new VerticalStackLayout { Padding = 28, Spacing = 24, VerticalOptions = LayoutOptions.Center };
-            var image = GrowthVisual.Image(ada.ctq.hj(), 112);
+            var image = GrowthVisual.Art(ada.ctq.hj(), 112);
             image.HorizontalOptions = LayoutOptions.Center;
             details.Add(image);
             _status.HorizontalTextAlignment = TextAlignment.Center;
@@ -254,7 +254,7 @@ public sealed partial class PrivateCallSession
         if (call.Status == ada.ctq.cE() && _voice == null)
         {
             _wantedMicrophone = true;
-            _voice = PrivateCallPlatform.CreateVoice(_online);
+            _voice = PrivateCallPlatform.Create(_online);
             _voice.Changed += OnVoiceChanged;
             _voice.AttachToWindow(_window);
             _retryAt = DateTimeOffset.MinValue;
@@ -298,7 +298,7 @@ public sealed partial class PrivateCallSession
         if (_voice is not { Joined: true } || _voice.MicrophoneEnabled == enabled) return;
         _wantedMicrophone = enabled;
         try { await _voice.SetMicrophoneAsync(_wantedMicrophone && !_audioInterrupted); }
-        catch (Exception error) { AppFaultLog.Write(ada.ctq.RV(), error); }
+        catch (Exception error) { AppFaultLog.Report(ada.ctq.RV(), error); }
         Render();
     }
     public async Task SetInterruptedAsync(bool interrupted)
@@ -319,7 +319,7 @@ public sealed partial class PrivateCallSession
             || _voice is not { Joined: true, MicrophoneEnabled: false, Reconnecting: false } voice) return;
         _restoringMicrophone = true;
         try { await voice.SetMicrophoneAsync(true); }
-        catch (Exception error) { AppFaultLog.Write(ada.ctq.Ru(), error); }
+        catch (Exception error) { AppFaultLog.Report(ada.ctq.Ru(), error); }
         finally { _restoringMicrophone = false; }
     }
     async Task ToggleOutputAsync()
@@ -328,11 +328,11 @@ public sealed partial class PrivateCallSession
         _switchingOutput = true; _output.IsEnabled = false;
         try
         {
-            await PrivateCallPlatform.ToggleSpeaker(_page);
+            await PrivateCallPlatform.OpenOutputSettings(_page);
         }
         catch (Exception error)
         {
-            AppFaultLog.Write(ada.ctq.Rw(), error);
+            AppFaultLog.Report(ada.ctq.Rw(), error);
             await AlertAsync(L.PrivateCall_OutputFailed);
         }
         finally { _switchingOutput = false; Render(); }
@@ -362,19 +362,19 @@ public sealed partial class PrivateCallSession
             _output.IsEnabled = Busy && !_switchingOutput;
         }
         if (_foreground)
-            _banner.Apply(L.PrivateCall_Return(call.PeerName, _duration.Text ?? ada.ctq.an()), _page);
+            _banner.Refresh(L.PrivateCall_Return(call.PeerName, _duration.Text ?? ada.ctq.an()), _page);
     }
 
     async Task ConnectAsync(IPrivateCallVoice voice, Guid callId)
     {
-        CallDiagnostics.Write(callId, ada.ctq.Rm(), ada.ctq.an());
+        CallDiagnostics.Record(callId, ada.ctq.Rm(), ada.ctq.an());
         _connecting = true;
         try
         {
             PrivateCallPlatform.Begin(_call?.PeerName ?? L.PrivateCall_Title);
             _council = CouncilCarrySession.Current?.Voice;
             await TableVoiceService.Apply(this, true);
-            if (_council != null) await _council.Apply(this, true);
+            if (_council != null) await _council.SetAudioInterruptedAsync(true);
             if (_voice != voice || _call?.Id != callId || _ending) return;
             await voice.JoinAsync(callId);
             if (_voice != voice || _call?.Id != callId || _ending) return;
@@ -385,13 +385,13 @@ public sealed partial class PrivateCallSession
             PrivateCallPlatform.MarkConnected();
             _recoveryAttempts = 0;
             _connectedAt ??= DateTimeOffset.UtcNow;
-            CallDiagnostics.Write(callId, ada.ctq.RN(), ada.ctq.an());
+            CallDiagnostics.Record(callId, ada.ctq.RN(), ada.ctq.an());
             if (_voice == voice && _call?.Id == callId && !_ending && SameAccount)
-                SocialSoundSession.Play(GameSound.CallConnected);
+                SocialSoundSession.Play(GameSound.SocialCallConnected);
         }
         catch (Exception error)
         {
-            AppFaultLog.Write(ada.ctq.Rn(), error);
+            AppFaultLog.Report(ada.ctq.Rn(), error);
             if (_voice == voice)
             {
                 _recoveryAttempts++;
@@ -414,13 +414,13 @@ public sealed partial class PrivateCallSession
             if (_ending || call is null || call.Status != ada.ctq.bK() || _client is null
                 || stillRequested?.Invoke() == false || !await ConsentAsync(call.Id)
                 || _ending || !SameAccount || _call?.Id != call.Id || stillRequested?.Invoke() == false) return;
-            _consented = call.Id; CallDiagnostics.Write(call.Id, ada.ctq.RE(), ada.ctq.an());
+            _consented = call.Id; CallDiagnostics.Record(call.Id, ada.ctq.RE(), ada.ctq.an());
             var state = await _client.CallAsync(new(Guid.NewGuid(), ada.ctq.Re(), call.Id));
             await ApplyAsync(state.Call);
         }
         catch (Exception error)
         {
-            DeviceDiagnostics.Write(ada.ctq.RF(), error, _call?.Id.ToString(ada.ctq.Bj()));
+            DeviceDiagnostics.Fault(ada.ctq.RF(), error, _call?.Id.ToString(ada.ctq.Bj()));
             await EndAppliedAsync();
             await AlertAsync(L.PrivateCall_Failed);
         }
@@ -430,13 +430,13 @@ public sealed partial class PrivateCallSession
     {
         _ending = true; StopRing();
         if (_call is { } active)
-            CallDiagnostics.Write(active.Id, ada.ctq.RO(), ada.ctq.an());
+            CallDiagnostics.Record(active.Id, ada.ctq.RO(), ada.ctq.an());
         if (_voice is { } voice)
         {
             try { await voice.SetMicrophoneAsync(false); }
             catch (Exception error)
             {
-                DeviceDiagnostics.Write(ada.ctq.Ro(), error, _call?.Id.ToString(ada.ctq.Bj()));
+                DeviceDiagnostics.Fault(ada.ctq.Ro(), error, _call?.Id.ToString(ada.ctq.Bj()));
             }
         }
         await _gate.WaitAsync();
@@ -453,7 +453,7 @@ public sealed partial class PrivateCallSession
                 }
                 catch (Exception error)
                 {
-                    DeviceDiagnostics.Write(ada.ctq.Rp(), error, call.Id.ToString(ada.ctq.Bj()));
+                    DeviceDiagnostics.Fault(ada.ctq.Rp(), error, call.Id.ToString(ada.ctq.Bj()));
                 }
             }
         }
@@ -462,27 +462,27 @@ public sealed partial class PrivateCallSession
     async Task EndAppliedAsync()
     {
         Guid? ended = _call?.Id;
-        if (ended is { } id) CallDiagnostics.Write(id, ada.ctq.RL(), ada.ctq.an());
+        if (ended is { } id) CallDiagnostics.Record(id, ada.ctq.RL(), ada.ctq.an());
         bool was = ended.HasValue;
         _call = null; _consented = null; StopRing();
         _connectedAt = null; _wantedMicrophone = false; _recoveryAttempts = 0; _connecting = false;
-        _audioInterrupted = false; _banner.Apply(null, _page);
+        _audioInterrupted = false; _banner.Refresh(null, _page);
         var voice = _voice; _voice = null;
         if (voice != null)
         {
             voice.Changed -= OnVoiceChanged;
-            try { await voice.DisposeAsync(); } catch (Exception error) { AppFaultLog.Write(ada.ctq.Rl(), error); }
+            try { await voice.DisposeAsync(); } catch (Exception error) { AppFaultLog.Report(ada.ctq.Rl(), error); }
         }
         if (ended is { } gone)
         {
-            try { await PrivateCallPlatform.Cancel(gone); } catch (Exception error) { AppFaultLog.Write(ada.ctq.RM(), error); }
+            try { await PrivateCallPlatform.Cancel(gone); } catch (Exception error) { AppFaultLog.Report(ada.ctq.RM(), error); }
         }
-        BackgroundMusicSession.Reduce(false);
+        BackgroundMusicSession.SetCallActive(false);
         if (was && _foreground && SameAccount && _disposed is false) PlayEndedSound();
         await TableVoiceService.Apply(this, false);
         if (_council != null)
         {
-            await _council.Apply(this, false);
+            await _council.SetAudioInterruptedAsync(false);
             _council = null;
         }
         var page = _page; _page = null;
@@ -490,7 +490,7 @@ public sealed partial class PrivateCallSession
             await _window.Page.Navigation.PopModalAsync();
         Changed?.Invoke();
     }
-    void PlayEndedSound() { SocialSoundSession.Play(GameSound.CallEnded); }
+    void PlayEndedSound() { SocialSoundSession.Play(GameSound.SocialCallEnded); }
     void StartRing(Guid callId)
     {
         StopRing();
@@ -512,7 +512,7 @@ public sealed partial class PrivateCallSession
             while (!token.IsCancellationRequested && !_ending && _foreground && SameAccount
                    && _call is { } call && call.Status == ada.ctq.bK() && call.Id == callId)
             {
-                SocialSoundSession.Play(GameSound.CallRing);
+                SocialSoundSession.Play(GameSound.SocialCallRing);
                 await Task.Delay(8000, token);
             }
         }

@@ -38,7 +38,7 @@ internal static class PushNotificationSession
         _ = new NotificationPreferencesSession(window);
         OnlineServices.Current.Changed += () => MainThread.BeginInvokeOnMainThread(IdentityChanged);
         window.Resumed += (_, _) => { _nextRegistration = DateTimeOffset.MinValue; IdentityChanged(); _ = OpenPendingInternalAsync(); };
-        window.Dispatcher.StartTimer(TimeSpan.FromSeconds(3), () => { IdentityChanged(); if (_pending != null) _ = OpenPendingInternalAsync(); TournamentNotificationSession.Process(window); NotificationNavigation.Request(window); return _window != null; });
+        window.Dispatcher.StartTimer(TimeSpan.FromSeconds(3), () => { IdentityChanged(); if (_pending != null) _ = OpenPendingInternalAsync(); _ = TournamentNotificationSession.OpenPendingAsync(window); _ = NotificationNavigation.OpenPendingAsync(window); return _window != null; });
         window.Destroying += (_, _) => _window = null;
         IdentityChanged();
     }
@@ -61,7 +61,7 @@ internal static class PushNotificationSession
     {
         _initializingIdentity = true;
         try { await OnlineServices.Current.InitializeAsync(); IdentityChanged(); }
-        catch (Exception error) { AppFaultLog.Append(ada.ctq.Rz(), error); }
+        catch (Exception error) { AppFaultLog.Report(ada.ctq.Rz(), error); }
         finally { _initializingIdentity = false; }
     }
 
@@ -80,20 +80,13 @@ internal static class PushNotificationSession
             if (generation != _generation || actor != online.Player?.PlayerId || server != online.Server || online.LoginExpired || token is null) { _registering = false; return; }
             string? auth = await online.AccessTokenAsync(request.Token);
             if (generation != _generation || actor != online.Player?.PlayerId || server != online.Server || online.LoginExpired || auth is null) { _registering = false; return; }
-            OfflineActionQueue.Sync(online);
             using var social = online.GetSocialClient();
-            var preferencesTask = social.ReadMyNotificationPreferencesAsync(request.Token);
-            var preferencesChanged = await NotificationPreferencesSession.SynchronizeAsync(online, social, generation, actor.Value, server, auth, request.Token);
+            var result = await social!.RegisterPushAsync(new(DeviceId, token), request.Token);
             if (generation != _generation || actor != online.Player?.PlayerId || server != online.Server || online.LoginExpired) { _registering = false; return; }
-            var preferences = await preferencesTask;
-            var result = await social.StorePushAsync(DeviceId, AndroidPushRegistration.Provider, token, PushNotificationDevice.AppVersion, Preferences.Default.Get(ada.ctq.cE(), false), preferences.Source, preferences.Opponents, preferences.DirectMessages, preferences.SecurityAdvisories, request.Token);
-            if (generation != _generation || actor != online.Player?.PlayerId || server != online.Server || online.LoginExpired) { _registering = false; return; }
-            if (result.Status == ada.ctq.cL()) Preferences.Default.Set(ada.ctq.cK(), actor.Value.ToString()); else Preferences.Default.Remove(ada.ctq.cK());
-            if (result.ServerDemo) await online.RefreshAsync();
-            if (preferencesChanged) await NotificationPreferencesSession.SynchronizeAsync(online, social, generation, actor.Value, server, auth, request.Token, true);
+            if (result.Registered) Preferences.Default.Set(ada.ctq.cK(), actor.Value.ToString()); else Preferences.Default.Remove(ada.ctq.cK());
             _registering = false; _nextRegistration = DateTimeOffset.UtcNow.AddHours(6);
         }
-        catch (Exception error) { DeviceDiagnostics.Append(ada.ctq.rA(), error); _registering = false; }
+        catch (Exception error) { DeviceDiagnostics.Fault(ada.ctq.rA(), error); _registering = false; }
         finally { request.Dispose(); }
     }
 
@@ -106,7 +99,7 @@ internal static class PushNotificationSession
             using var social = online.GetSocialClient();
             await social.RemovePushAsync(DeviceId).WaitAsync(TimeSpan.FromSeconds(3));
         }
-        catch (Exception error) { DeviceDiagnostics.Append(ada.ctq.rA(), error); }
+        catch (Exception error) { DeviceDiagnostics.Fault(ada.ctq.rA(), error); }
         _unregistering = false; _nextRegistration = DateTimeOffset.UtcNow.AddMinutes(5);
     }
 

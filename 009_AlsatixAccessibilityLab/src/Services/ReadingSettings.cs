@@ -9,6 +9,7 @@ public static class ReadingSettings
     private const string _dominoKey = "speech.domino.persian"; private const string _diceKey = "speech.dice.persian";
     private const string _playerColoursKey = "speech.players.colours";
     private const string _tableVoiceKey = "table.voice.listen";
+    private const string _botMessagesKey = "speech.bot.messages";
 
     public static bool PlayerColours
     {
@@ -33,6 +34,13 @@ public static class ReadingSettings
         get => GameNumberSpeech.PersianDice;
         set { Preferences.Default.Set(_diceKey, value);
             GameNumberSpeech.PersianDice = value; }
+    }
+
+    /// <summary>The bot-messages switch of Settings.</summary>
+    public static bool BotMessages
+    {
+        get => Preferences.Default.Get(_botMessagesKey, true);
+        set => Preferences.Default.Set(_botMessagesKey, value);
     }
 
     public static void Load()

@@ -8,6 +8,8 @@ internal static class ScreenReaderAnnouncementDiagnostics
     }
     internal static void RequestRead() {
     }
+    internal static void Flush() {
+    }
     internal static bool Enabled => false;
     internal static bool? VoiceOverRunning => null;
 }

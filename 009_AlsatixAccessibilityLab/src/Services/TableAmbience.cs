@@ -37,7 +37,7 @@ public sealed class TableAmbience(string asset, double volume, Func<bool> allowe
             return;
         }
         try { if (play) _player?.Play(); else _player?.Pause(); }
-        catch (Exception exception) { AppFaultLog.Add(AccessibilityLabStrings.Svc_TableAmbienceResumeFailed, exception); }
+        catch (Exception exception) { AppFaultLog.Record(AccessibilityLabStrings.Svc_TableAmbienceResumeFailed, exception); }
     }
 
     private async Task EnsurePackaged()
@@ -83,12 +83,12 @@ public sealed class TableAmbience(string asset, double volume, Func<bool> allowe
                 try { player.Pause(); (player.Source as IDisposable)?.Dispose(); }
                 finally { player.Dispose(); }
         }
-        catch (Exception exception) { AppFaultLog.Add(AccessibilityLabStrings.Svc_TableAmbienceClearFailed, exception); }
+        catch (Exception exception) { AppFaultLog.Record(AccessibilityLabStrings.Svc_TableAmbienceClearFailed, exception); }
     }
 
     private void Fault(Exception exception)
     {
         ClearPlayer();
-        AppFaultLog.Add(AccessibilityLabStrings.Svc_TableAmbienceLoadFailed, exception);
+        AppFaultLog.Record(AccessibilityLabStrings.Svc_TableAmbienceLoadFailed, exception);
     }
 }

@@ -1,4 +1,5 @@
 using Alsatix.AccessibilityLab.Controls;
+using IImage = Microsoft.Maui.Graphics.IImage;
 
 namespace Alsatix.AccessibilityLab.Services;
 
@@ -37,7 +38,7 @@ internal static class TableArt
                 await MainThread.InvokeOnMainThreadAsync(() => DiceThrows[index] = sheet);
             }
         }
-        catch (Exception ex) { AppFaultLog.Write("image.art", ex); }
+        catch (Exception ex) { AppFaultLog.Record("image.art", ex); }
     }
 
     private static DicePhotograph? DicePhoto(int value, int step)
@@ -64,7 +65,7 @@ internal static class TableArt
                 Loaded?.Invoke();
             });
         }
-        catch (Exception ex) { AppFaultLog.Write("image.art", ex); }
+        catch (Exception ex) { AppFaultLog.Record("image.art", ex); }
     }
 
     private static async Task<IImage> LoadBitmap(string path, ImageFormat format)
@@ -73,6 +74,6 @@ internal static class TableArt
         var buffer = new MemoryStream();
         await stream.CopyToAsync(buffer);
         buffer.Position = 0;
-        return await Task.Run(() => new Microsoft.Maui.Graphics.Platform.PlatformImageLoadingService().FromStream(buffer, format));
+        return await Task.Run(() => Microsoft.Maui.Graphics.Platform.PlatformImage.FromStream(buffer, format));
     }
 }

@@ -48,7 +48,7 @@ internal sealed class TableFinishExit
             ? platform.CurrentPrivateTableId
             : null;
         if (privateId is not { } id) return;
-        TableVoiceService.AnnounceActiveTable(id);
+        TableVoiceService.PrepareHandoff(id);
         await _page.Navigation.PushAsync(new PrivateTablePage(id, managementFocus: true));
     }
 
@@ -60,7 +60,7 @@ internal sealed class TableFinishExit
             return;
         }
         if (_busy()) { _page.Dispatcher.DispatchDelayed(Retry, () => Leave(visit)); return; }
-        try { _leave(); } catch (Exception ex) { AppFaultLog.Write("table.finish_leave", ex); }
+        try { _leave(); } catch (Exception ex) { AppFaultLog.Record("table.finish_leave", ex); }
     }
 
     private static bool PersistentPrivateMember => OnlineServices.Current.Platform is

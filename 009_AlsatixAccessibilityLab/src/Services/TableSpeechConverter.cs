@@ -1,5 +1,5 @@
 using System.Globalization;
-using Alsatix.Localization.Extensions;
+using Alsatix.Localization;
 using Alsatix.Presentation.Services;
 using Microsoft.Maui.Controls;
 namespace Alsatix.AccessibilityLab.Services;
@@ -8,7 +8,7 @@ namespace Alsatix.AccessibilityLab.Services;
 internal sealed class TableSpeechConverter(ITableSpeech table) : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => TableSpeech.SpeechText(table, value?.ToString() ?? L.Get("aria", "label"));
+        => TableSpeech.SpeechText(table, value?.ToString() ?? L.Aria_Label);
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();

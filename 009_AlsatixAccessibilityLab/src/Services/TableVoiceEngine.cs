@@ -32,6 +32,8 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
     private Guid? _diagnosticMatch;
     private Uri? _joinedServer;
     private CouncilVoiceService? _echoSalon;
+    private const string VoiceOffDocument = "about:blank";
+    private static string DiagnosticLabel => Alsatix.Localization.L.DiagnosticRoute_NormalTable;
 
     private static readonly List<WeakReference<TableVoiceEngine>> Instances = [];
     internal static bool AnyJoined
@@ -66,7 +68,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
         if (State.Joined)
             await SendAsync(new { type = "volume", production = suppressed || OutputSuppressors.Count > 0 ? 0 : 1 });
     }
-    private void Trace(string stage, string detail) => DeviceDiagnostics.A("voice", stage, _diagnosticMatch?.ToString("D"), ("peers", DiagnosticLabel), ("connection", _hub?.ConnectionId), ("error", detail));
+    private void Trace(string stage, string detail) => DeviceDiagnostics.Record("voice", stage, _diagnosticMatch?.ToString("D"), ("peers", DiagnosticLabel), ("connection", _hub?.ConnectionId), ("error", detail));
 
     public event Action? Changed;
     private void SyncEchoCarry()
@@ -84,7 +86,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
 
     private async Task SetEchoCarryAsync(CouncilVoiceService salon, bool open)
     {
-        try { await salon.A(this, open); } catch (Exception exception) { AppFaultLog.a(nameof(TableVoiceEngine), exception); }
+        try { await salon.SuppressAsync(this, open); } catch (Exception exception) { AppFaultLog.Record(nameof(TableVoiceEngine), exception); }
     }
     private readonly Dictionary<string, VoicePeer> _peers = [];
     private readonly HashSet<Guid> _muted = [];
@@ -148,7 +150,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
             Trace("signaling", "ready");
             var connection = new HubConnectionBuilder().WithUrl(new Uri(server, "hubs/voice"), options =>
             {
-                options.Headers[ProtocolHeaders.ProtocolVersion] = 49.ToString(CultureInfo.InvariantCulture);
+                options.Headers[AlsatixHeaders.Contract] = 49.ToString(CultureInfo.InvariantCulture);
                 options.AccessTokenProvider = () =>
                 {
                     var player = _online.Player;
@@ -250,7 +252,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
         }
         catch (Exception exception)
         {
-            DeviceDiagnostics.A("voice", exception, _diagnosticMatch?.ToString("D"));
+            DeviceDiagnostics.Fault("voice", exception, _diagnosticMatch?.ToString("D"));
             Trace("connect", exception.GetType().Name);
             if (generation != _generation)
                 return;
@@ -283,7 +285,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
         catch (OperationCanceledException) { }
         catch (Exception exception)
         {
-            DeviceDiagnostics.A("voice", exception, _diagnosticMatch?.ToString("D"));
+            DeviceDiagnostics.Fault("voice", exception, _diagnosticMatch?.ToString("D"));
             await OnMainThread(async () =>
             {
                 if (epoch != _generation) return;
@@ -450,7 +452,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
                     {
                         var detail = root.GetProperty("diagnosticDetail").GetString() ?? "";
                         Trace("diagnosticDetail", detail);
-                        PhoneEchoCanceller.A(DiagnosticLabel, detail);
+                        PhoneEchoCanceller.Attach(DiagnosticLabel, detail);
                     }
                     else if (type == "error" || type == "peerError")
                     {
@@ -468,7 +470,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
                 }
                 catch (Exception exception)
                 {
-                    DeviceDiagnostics.A("voice", exception, _diagnosticMatch?.ToString("D"));
+                    DeviceDiagnostics.Fault("voice", exception, _diagnosticMatch?.ToString("D"));
                     Trace("bridge", exception.GetType().Name);
                     await LeaveAsync();
                     Fail(Alsatix.Localization.L.TableVoice_BridgeFailed);
@@ -483,7 +485,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
     }
     private async Task SendAsync(object value)
     {
-        try { await Host.RunScriptAsync(VoiceEngineScript.A(value)); }
+        try { await Host.RunScriptAsync(VoiceEngineScript.Evaluate(value)); }
         catch (Exception exception)
         {
             var kind = value.GetType().GetProperty("type")?.GetValue(value) ?? "invoke";

@@ -78,6 +78,9 @@ public sealed class TableVoiceService : ITableVoiceService, IAsyncDisposable
                 await session.Handoff.ExpireAsync();
         });
     }
+    /// <summary>Quiets the shared table voice while a call or a voice note holds the audio.</summary>
+    internal static Task Apply(object owner, bool suppressed) =>
+        _session is { Closed: false } session ? session.Engine.SetOutputSuppressedAsync(suppressed) : Task.CompletedTask;
     public async Task<bool> UsePrivateSessionAsync(Guid tableId)
     {
         if (_disposed
@@ -96,7 +99,7 @@ public sealed class TableVoiceService : ITableVoiceService, IAsyncDisposable
         {
             var owned = new TableVoiceEngine(_online);
             var host = new PersistentVoiceHost(owned.Host, false);
-            try { host.A(window); }
+            try { host.Attach(window); }
             catch { host.Dispose(); await owned.DisposeAsync(); throw; }
             _session = new(tableId, actor.PlayerId, server, window, owned, host, _online);
         }

@@ -2,6 +2,7 @@ using Alsatix.AccessibilityLab.Controls;
 using Alsatix.AccessibilityLab.Pages;
 using Alsatix.Client;
 using Alsatix.Contracts;
+using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Localization;
 
@@ -99,7 +100,7 @@ internal static class TournamentNotificationSession
         SocialSoundSession.Play(Sound(kind));
         var text = PushContentText.Tournament(new Dictionary<string, string>
         {
-            [PushContentText.EventKey] = PushContentText.TournamentJoined,
+            [PushPayload.TypeKey] = PushPayload.TypeTournament,
             ["name"] = name,
             ["kind"] = kind,
         }).Body;
@@ -114,15 +115,15 @@ internal static class TournamentNotificationSession
 
     internal static GameSound Sound(string kind) => kind switch
     {
-        "new" => GameSound.NewTournament,
-        "turn" => GameSound.TurnReady,
-        "match" => GameSound.TableReady,
-        "promote" => GameSound.Promote,
-        "eliminate" => GameSound.Eliminated,
-        "checkin" => GameSound.CheckIn,
-        "won" => GameSound.Won,
-        "final" => GameSound.Champion,
-        _ => GameSound.Fanfare,
+        "new" => GameSound.TournamentNews,
+        "turn" => GameSound.TournamentTurn,
+        "match" => GameSound.TournamentMatch,
+        "promote" => GameSound.TournamentAdvance,
+        "eliminate" => GameSound.TournamentOut,
+        "checkin" => GameSound.TournamentReminder,
+        "won" => GameSound.TournamentChampion,
+        "final" => GameSound.TournamentFinal,
+        _ => GameSound.TournamentNews,
     };
 
     static async Task ShowWaitingAsync()
@@ -140,7 +141,7 @@ internal static class TournamentNotificationSession
             return;
         if (page is TournamentDetailsPage details && details.Id == tournament)
         {
-            details.Refresh();
+            _ = details.RefreshAsync();
             return;
         }
         _prompting = true;
@@ -167,7 +168,7 @@ internal static class TournamentNotificationSession
                 return;
             await shell.Navigation.PushAsync(new TournamentDetailsPage(tournament, kind is "turn" or "match" or "final"));
         }
-        catch (Exception x) { AppFaultLog.Write("Tournament prompt", new InvalidOperationException(x.GetType().Name)); }
+        catch (Exception x) { AppFaultLog.Report("Tournament prompt", new InvalidOperationException(x.GetType().Name)); }
         finally
         {
             _prompting = false;
@@ -207,7 +208,7 @@ internal static class TournamentNotificationSession
         catch (Exception x)
         {
             if (_pending == (actor, id)) _pending = null;
-            AppFaultLog.Write("Tournament reminder", new InvalidOperationException(x.GetType().Name));
+            AppFaultLog.Report("Tournament reminder", new InvalidOperationException(x.GetType().Name));
         }
         finally { _opening = false; }
     }

@@ -5,5 +5,5 @@ namespace Alsatix.AccessibilityLab.Services;
 /// </summary>
 internal static class VoiceDiagnostics
 {
-    public static void Record(string phase, string detail) => DeviceDiagnostics.Record(PlatformCapability.VoiceSettings, phase, null, (DeviceDiagnostics.Field.Detail, detail));
+    public static void Record(string phase, string detail) => DeviceDiagnostics.Record(PlatformCapability.VoiceSettings, phase, null, ("detail", detail));
 }

@@ -29,7 +29,7 @@ internal static class WebsiteTopUp
     /// The site page behind the purchase button, in the current language, narrowed to one account by its number when that is known
     /// </summary>
     public static Uri Destination(long number) => new Uri("https://site.example/" +
-        (UiText.Language == Alsatix.Languages.DefaultCode ? "web/games/casino/tablegames" : "web/en/games/casino/tablegames") +
+        (UiText.Language == "ar" ? "web/games/casino/tablegames" : "web/en/games/casino/tablegames") +
         (number > 0 ? "?player=" + number.ToString(System.Globalization.CultureInfo.InvariantCulture) : ""));
 
     /// <summary>Opens the purchase page for the signed-in account in the external browser</summary>
@@ -43,7 +43,7 @@ internal static class WebsiteTopUp
         }
         catch (Exception exception)
         {
-            AppFaultLog.Add("website-topup-open", exception);
+            AppFaultLog.Report("website-topup-open", exception);
         }
     }
 }

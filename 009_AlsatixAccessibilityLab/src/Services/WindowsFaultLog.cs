@@ -63,7 +63,7 @@ internal static class WindowsUiFaults
                 Interlocked.Increment(ref count);
                 ClientDiagnostics.Record(ProtectedStrings.FaultCategory(), ProtectedStrings.UiFaultDetected(), ProtectedStrings.DiagnosticsSource(), null,
                     ("error", $"{exception.GetType().FullName}{ProtectedStrings.AfterType()}{exception.HResult}{ProtectedStrings.AfterCode()}{exception.StackTrace}{ProtectedStrings.AfterStackTrace()}{caller}"));
-                DeviceDiagnostics.Persist();
+                DeviceDiagnostics.FlushQueued();
             }
             // Must not throw from the handler.
             catch { }

@@ -126,7 +126,7 @@ internal static class WindowsKeyboardRegions
         };
         Button Button = new()
         {
-            Text = R.Activate,
+            Text = Alsatix.Localization.L.Regions_Activate,
             BackgroundColor = Colors.Transparent,
             BorderColor = Colors.Transparent,
             Padding = 0,
@@ -180,13 +180,13 @@ internal static class WindowsKeyboardRegions
     }
 
     private static readonly Func<View, bool> IsRecordedWriting = Item =>
-        Writings.TryGetValue(Item, out _) && ScreenReaderFocus.IsReachable(Item) && Item.IsEnabled;
+        Writings.TryGetValue(Item, out _) && ScreenReaderFocus.IsEffectivelyVisible(Item) && Item.IsEnabled;
     private static readonly Func<View, Func<IReadOnlyList<LoggedMessage>>?> LatestSource =
-        Item => MessageLogs.TryGetValue(Item, out MessageLog? Log) && ScreenReaderFocus.IsReachable(Item) ? Log.Latest : null;
-    private static readonly Func<Button, bool> IsFocusable = Item => ScreenReaderFocus.IsReachable(Item);
+        Item => MessageLogs.TryGetValue(Item, out MessageLog? Log) && ScreenReaderFocus.IsEffectivelyVisible(Item) ? Log.Latest : null;
+    private static readonly Func<Button, bool> IsFocusable = Item => ScreenReaderFocus.IsEffectivelyVisible(Item);
     private static readonly Func<Label, bool> IsLabeled = Item =>
-        AutomationProperties.GetIsInAccessibleTree(Item) is not false && ScreenReaderFocus.IsReachable(Item);
-    private static readonly Func<View, bool> IsNativeSearch = Item => Item is SearchBar && ScreenReaderFocus.IsReachable(Item);
+        AutomationProperties.GetIsInAccessibleTree(Item) is not false && ScreenReaderFocus.IsEffectivelyVisible(Item);
+    private static readonly Func<View, bool> IsNativeSearch = Item => Item is SearchBar && ScreenReaderFocus.IsEffectivelyVisible(Item);
 
     internal sealed record TabGroup(Button[] Buttons);
 

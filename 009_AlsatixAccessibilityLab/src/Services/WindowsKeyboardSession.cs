@@ -81,7 +81,7 @@ internal sealed partial class WindowsKeyboardSession
 
 	private void OnPointerPressed(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
 	{
-		AccessibilityLab.Controls.ScreenReaderFocus.Commit();
+		ScreenReaderFocus.MarkKeyboardIntent();
 		_navigationVersion++;
 	}
 
@@ -105,6 +105,18 @@ internal sealed partial class WindowsKeyboardSession
 		_window.Destroying -= Detach;
 	}
 
+	/// <summary>The page the window shows on top: its last modal page, else the shell's or the navigation's current page.</summary>
+	private Microsoft.Maui.Controls.Page? Page()
+	{
+		var shown = _window.Page?.Navigation.ModalStack.LastOrDefault() ?? _window.Page;
+		return shown switch
+		{
+			Microsoft.Maui.Controls.Shell shell => shell.CurrentPage,
+			Microsoft.Maui.Controls.NavigationPage navigation => navigation.CurrentPage,
+			_ => shown
+		};
+	}
+
 	private static bool Pressed(Windows.System.VirtualKey key) =>
 		(InputKeyboardSource.GetKeyStateForCurrentThread(key) & Windows.UI.Core.CoreVirtualKeyStates.Down) != 0;
 
@@ -113,7 +125,7 @@ internal sealed partial class WindowsKeyboardSession
 		(Pressed(VirtualKey.Control) ? GameKeyModifiers.Control : 0) |
 		(Pressed(VirtualKey.Menu) ? GameKeyModifiers.Alt : 0) |
 		(Pressed(VirtualKey.LeftWindows) || Pressed(VirtualKey.RightWindows) ? GameKeyModifiers.Windows : 0) |
-		(Pressed(VirtualKey.Insert) || Pressed(VirtualKey.CapitalLock) ? GameKeyModifiers.ScreenReaderModifier : 0);
+		(Pressed(VirtualKey.Insert) || Pressed(VirtualKey.CapitalLock) ? GameKeyModifiers.ScreenReader : 0);
 
 	/// <summary>Yields a native element and its visual-tree ancestors.</summary>
 	private static System.Collections.Generic.IEnumerable<Microsoft.UI.Xaml.DependencyObject> Ancestors(
@@ -134,7 +146,7 @@ internal sealed partial class WindowsKeyboardSession
 	}
 
 	private static bool Enabled(Microsoft.Maui.Controls.View element) =>
-		AccessibilityLab.Controls.ScreenReaderFocus.Traversable(element) &&
+		ScreenReaderFocus.IsEffectivelyVisible(element) &&
 		element.IsLoaded && element.IsEnabled &&
 		element.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement platform &&
 		platform.Visibility == Microsoft.UI.Xaml.Visibility.Visible &&
@@ -172,7 +184,7 @@ internal sealed partial class WindowsKeyboardSession
 	private static Microsoft.Maui.Controls.View? FocusOf(Microsoft.Maui.Controls.Page page,
 		Microsoft.UI.Xaml.DependencyObject? native)
 	{
-		var views = WindowsKeyboardRegions.Descendants(page).ToArray();
+		var views = WindowsKeyboardRegions.FindRecursively(page).ToArray();
 		foreach (var ancestor in Ancestors(native))
 		{
 			var view = views.FirstOrDefault(candidate => candidate.Handler?.PlatformView == ancestor);
@@ -187,8 +199,8 @@ internal sealed partial class WindowsKeyboardSession
 		var page = Page();
 		if (page is null) return;
 		_foreground = true;
-		WindowsReadingStops.Cancel(page);
-		AccessibilityLab.Controls.ScreenReaderFocus.Commit();
+		WindowsReadingStops.ApplyPageLabels(page);
+		ScreenReaderFocus.MarkKeyboardIntent();
 		var native = Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(xaml) as Microsoft.UI.Xaml.DependencyObject;
 		var focused = FocusOf(page, native);
 		Remember(page, focused);
@@ -199,11 +211,11 @@ internal sealed partial class WindowsKeyboardSession
 		if (table?.Page != page || table?.CanUseKeyboard != true) table = null;
 		// An open popup or a running dialog-like command leaves the keys to the platform.
 		var sheetOpen = PopupOpen() || _busy.Any(busyCommand =>
-			busyCommand is GameKeyboardCommand.ShowHelp or GameKeyboardCommand.ActivatePiece or GameKeyboardCommand.ChessPointedGroup);
+			busyCommand is GameKeyboardCommand.Help or GameKeyboardCommand.Actions or GameKeyboardCommand.GoToSquare);
 		if (!sheetOpen && e.Key == VirtualKey.Tab && Modifiers() is GameKeyModifiers.Shift or GameKeyModifiers.None)
 		{
 			e.Handled = true;
-			WindowsReadingStops.Step(page, _root, Pressed(VirtualKey.Shift));
+			WindowsReadingStops.Navigate(page, _root, Pressed(VirtualKey.Shift));
 			return;
 		}
 		if (!owned && !sheetOpen && Modifiers() == GameKeyModifiers.None && e.Key is
@@ -243,7 +255,7 @@ internal sealed partial class WindowsKeyboardSession
 			if (e.Key == VirtualKey.Left || e.Key == VirtualKey.Right)
 			{
 				// A registered tab group moves to and activates the neighbouring button.
-				var group = WindowsKeyboardRegions.TabGroupOf(focused);
+				var group = WindowsKeyboardRegions.GetTabGroup(focused);
 				if (group is not null)
 				{
 					e.Handled = true;
@@ -264,7 +276,7 @@ internal sealed partial class WindowsKeyboardSession
 		// Arrow keys outside any navigation group move spatially between controls.
 		if (!owned && !sheetOpen && Modifiers() == GameKeyModifiers.None &&
 			e.Key is VirtualKey.Left or VirtualKey.Right or VirtualKey.Up or VirtualKey.Down &&
-			WindowsKeyboardRegions.NavigationGroupOf(focused) is null)
+			WindowsKeyboardRegions.GetButtonGroup(focused) is null)
 		{
 			if (!Ancestors(native).Any(HasDirectionalControl))
 			{
@@ -274,11 +286,11 @@ internal sealed partial class WindowsKeyboardSession
 			}
 		}
 		var message = GameKeyboardPolicy.MessageNumber((int)e.Key, Modifiers(), sheetOpen);
-		if (message > 0 && WindowsKeyboardRegions.Messages(page) is { } logged)
+		if (message > 0 && WindowsKeyboardRegions.GetLatestMessageLog(page) is { } logged)
 		{
 			e.Handled = true;
 			if (e.KeyStatus.WasKeyDown) return;
-			DeviceDiagnostics.Write("keyboard", "command", null, new (string, object)[]
+			DeviceDiagnostics.Record("keyboard", "command", null, new (string, object)[]
 			{
 				("command", "message_home_end"),
 				("page", page.GetType().Name)
@@ -290,35 +302,35 @@ internal sealed partial class WindowsKeyboardSession
 			(int)e.Key, Modifiers(), owned, sheetOpen,
 			table is not null, WindowsKeyboardSettings.TableLetters);
 		if (command == GameKeyboardCommand.None) return;
-		if (command == GameKeyboardCommand.ReadingTarget && !WindowsKeyboardRegions.HasPersistent(page))
+		if (command == GameKeyboardCommand.Search && !WindowsKeyboardRegions.CanSearch(page))
 			return;
-		if (command == GameKeyboardCommand.FocusEdit && WindowsKeyboardRegions.Edit(page) is null)
+		if (command == GameKeyboardCommand.Writing && WindowsKeyboardRegions.GetWriting(page) is null)
 			return;
 		if (IsShellCommand(command) &&
 			(_window.Page is not LabShell || page.Navigation.ModalStack.Count > 0))
 			return;
 		var pieceActions = focused is Microsoft.Maui.Controls.Button focusedButton ? PieceAccessibilityActions.For(focusedButton) : null;
-		if (command == GameKeyboardCommand.ActivatePiece && focused is not Microsoft.Maui.Controls.Button) return;
-		if (command == GameKeyboardCommand.ChessPointedGroup && page is not Pages.ChessLabPage) return;
+		if (command == GameKeyboardCommand.Actions && focused is not Microsoft.Maui.Controls.Button) return;
+		if (command == GameKeyboardCommand.GoToSquare && page is not Pages.ChessLabPage) return;
 		e.Handled = true;
 		if (e.KeyStatus.WasKeyDown || _busy.Contains(command)) return;
-		DeviceDiagnostics.Write("keyboard", "command", null, new (string, object)[]
+		DeviceDiagnostics.Record("keyboard", "command", null, new (string, object)[]
 		{
 			("command", command.ToString()),
 			("page", page.GetType().Name)
 		});
 		switch (command)
 		{
-		case GameKeyboardCommand.ReadPrevious:
-			table!.Read(GameReadingDirection.Previous, true);
+		case GameKeyboardCommand.Turn:
+			table!.Announce(GameReadingDirection.Turn, true);
 			return;
-		case GameKeyboardCommand.ReadNext:
-			table!.Read(GameReadingDirection.Next, true);
+		case GameKeyboardCommand.Summary:
+			table!.Announce(GameReadingDirection.Summary, true);
 			return;
-		case GameKeyboardCommand.Escape:
+		case GameKeyboardCommand.Cancel:
 			_ = Run(command, () => Escape(page, focused));
 			return;
-		case GameKeyboardCommand.ActivatePiece:
+		case GameKeyboardCommand.Actions:
 			if (pieceActions is null)
 			{
 				Say(L.WindowsKeyboard_NoActions);
@@ -326,19 +338,19 @@ internal sealed partial class WindowsKeyboardSession
 			}
 			_ = Run(command, () => ActivateChoice(page, (Microsoft.Maui.Controls.Button)focused!));
 			return;
-		case GameKeyboardCommand.ShowHelp:
+		case GameKeyboardCommand.Help:
 			_ = Run(command, () => ShowHelp(page, focused, table is not null));
 			return;
-		case GameKeyboardCommand.Latency:
+		case GameKeyboardCommand.Ping:
 			_ = Run(command, () => MeasureLatency(page));
 			return;
-		case GameKeyboardCommand.ChessPointedGroup:
-			_ = Run(command, ((Pages.ChessLabPage)page).TogglePointedGroup);
+		case GameKeyboardCommand.GoToSquare:
+			_ = Run(command, ((Pages.ChessLabPage)page).GoToSquareAsync);
 			return;
-		case GameKeyboardCommand.ToggleMicrophone:
+		case GameKeyboardCommand.Microphone:
 			_ = Run(command, () => ToggleMicrophone(page));
 			return;
-		case GameKeyboardCommand.FocusEdit:
+		case GameKeyboardCommand.Writing:
 			_ = Run(command, () => FocusEdit(page));
 			return;
 		default:
@@ -370,7 +382,7 @@ internal sealed partial class WindowsKeyboardSession
 
 	private static void Say(string text)
 	{
-		GameInteractionSession.NoteAnnouncement(text);
+		GameInteractionSession.Speak(text);
 		Microsoft.Maui.Accessibility.SemanticScreenReader.Default.Announce(text);
 	}
 
@@ -390,13 +402,13 @@ internal sealed partial class WindowsKeyboardSession
 	/// </summary>
 	private async Task Escape(Microsoft.Maui.Controls.Page page, Microsoft.Maui.Controls.View? focused)
 	{
-		if (page is Pages.RaceGamePage race && race.CancelPendingAction()) return;
-		if (page is Pages.JackarooGamePage jackaroo && jackaroo.CancelPendingAction()) return;
-		if (page is Pages.BackgammonGamePage backgammon && backgammon.CancelPendingAction()) return;
-		if (WindowsKeyboardRegions.Descendants(page).OfType<TableOptionsSheet>().Any(sheet => sheet.TryClose()))
+		if (page is Pages.RaceGamePage race && race.ProcessBack()) return;
+		if (page is Pages.JackarooGamePage jackaroo && jackaroo.GoBack()) return;
+		if (page is Pages.BackgammonGamePage backgammon && backgammon.TryClosePieceList()) return;
+		if (WindowsKeyboardRegions.FindRecursively(page).OfType<TableOptionsSheet>().Any(sheet => sheet.TryClose()))
 			return;
-		var selecting = WindowsKeyboardRegions.Descendants(page)
-			.Select(WindowsKeyboardRegions.NavigationGroupOf)
+		var selecting = WindowsKeyboardRegions.FindRecursively(page)
+			.Select(WindowsKeyboardRegions.GetButtonGroup)
 			.OfType<GameNavigationGroup>()
 			.Distinct()
 			.FirstOrDefault(group => group.HasSelection?.Invoke() ?? false);
@@ -415,18 +427,18 @@ internal sealed partial class WindowsKeyboardSession
 	{
 		var lines = new List<string> { L.WindowsKeyboard_HelpGeneral };
 		lines.Add(L.WindowsKeyboard_HelpNavigation);
-		if (WindowsKeyboardRegions.Edit(page) is not null) lines.Add(L.WindowsKeyboard_HelpWriting);
-		if (WindowsKeyboardRegions.Messages(page) is not null) lines.Add(L.WindowsKeyboard_HelpMessages);
+		if (WindowsKeyboardRegions.GetWriting(page) is not null) lines.Add(L.WindowsKeyboard_HelpWriting);
+		if (WindowsKeyboardRegions.GetLatestMessageLog(page) is not null) lines.Add(L.WindowsKeyboard_HelpMessages);
 		lines.Add(L.WindowsKeyboard_HelpMicrophoneEverywhere);
-		if (WindowsKeyboardRegions.Descendants(page).OfType<Microsoft.Maui.Controls.Button>().Any(button =>
+		if (WindowsKeyboardRegions.FindRecursively(page).OfType<Microsoft.Maui.Controls.Button>().Any(button =>
 			PieceAccessibilityActions.For(button) is not null &&
-			AccessibilityLab.Controls.ScreenReaderFocus.Traversable(button)))
+			ScreenReaderFocus.IsEffectivelyVisible(button)))
 			lines.Add(L.WindowsKeyboard_HelpActions);
 		if (table)
 		{
 			lines.Add(L.WindowsKeyboard_HelpTable);
 			lines.Add($"{L.WindowsKeyboard_SettingsTitle}: {L.WindowsKeyboard_LettersSwitch}, {L.WindowsKeyboard_LettersDescription}");
-			if (WindowsKeyboardRegions.Descendants(page).OfType<TableOptionsSheet>()
+			if (WindowsKeyboardRegions.FindRecursively(page).OfType<TableOptionsSheet>()
 				.Any(sheet => sheet.KeyboardVoice is not null))
 				lines.Add(L.WindowsKeyboard_HelpMicrophone);
 			if (page is Pages.ChessLabPage)
@@ -440,7 +452,7 @@ internal sealed partial class WindowsKeyboardSession
 	/// <summary>Joins or leaves the table's round voice, else the private call, else the council session.</summary>
 	private async Task ToggleMicrophone(Microsoft.Maui.Controls.Page page)
 	{
-		var roundVoice = WindowsKeyboardRegions.Descendants(page).OfType<TableOptionsSheet>()
+		var roundVoice = WindowsKeyboardRegions.FindRecursively(page).OfType<TableOptionsSheet>()
 			.Select(sheet => sheet.KeyboardVoice)
 			.FirstOrDefault(model => model is not null);
 		if (roundVoice is not null)
@@ -470,7 +482,7 @@ internal sealed partial class WindowsKeyboardSession
 				Say(L.WindowsKeyboard_MicrophoneNeedsSeat);
 				return;
 			}
-			await council.ToggleMicrophoneAsync();
+			await council.MicrophoneAsync();
 			if (page is not Pages.CouncilRoomPage)
 				Say(council.Voice?.MicrophoneEnabled == true
 					? L.LoungeVoice_MicOn : L.LoungeVoice_MicOff);
@@ -540,7 +552,7 @@ internal sealed partial class WindowsKeyboardSession
 		if (again)
 		{
 			var target = entry.Target();
-			if (target is not null && AccessibilityLab.Controls.ScreenReaderFocus.Traversable(target))
+			if (target is not null && ScreenReaderFocus.IsEffectivelyVisible(target))
 			{
 				var visit = _navigationVersion;
 				_ = Run(GameKeyboardCommand.None,
@@ -553,7 +565,7 @@ internal sealed partial class WindowsKeyboardSession
 	}
 
 	private static bool IsShellCommand(GameKeyboardCommand command) =>
-		command is >= GameKeyboardCommand.NextSection and <= GameKeyboardCommand.FourthSection;
+		command is >= GameKeyboardCommand.NextTab and <= GameKeyboardCommand.ProfileTab;
 
 	private async Task MoveVisits(Microsoft.Maui.Controls.Page page, Microsoft.Maui.Controls.View? focused, GameKeyboardCommand command)
 	{
@@ -562,14 +574,14 @@ internal sealed partial class WindowsKeyboardSession
 		if (IsShellCommand(command))
 		{
 			if (_window.Page is not LabShell shell || shell.Navigation.ModalStack.Count > 0) return;
-			var relative = command is GameKeyboardCommand.NextSection or GameKeyboardCommand.PreviousSection;
+			var relative = command is GameKeyboardCommand.NextTab or GameKeyboardCommand.PreviousTab;
 			var section = command switch
 			{
-				GameKeyboardCommand.NextSection => 1,
-				GameKeyboardCommand.PreviousSection => -1,
-				GameKeyboardCommand.FirstSection => 0,
-				GameKeyboardCommand.SecondSection => 1,
-				GameKeyboardCommand.ThirdSection => 2,
+				GameKeyboardCommand.NextTab => 1,
+				GameKeyboardCommand.PreviousTab => -1,
+				GameKeyboardCommand.GamesTab => 0,
+				GameKeyboardCommand.CouncilsTab => 1,
+				GameKeyboardCommand.FriendsTab => 2,
 				_ => 3
 			};
 			await shell.SelectSection(section, relative);
@@ -591,17 +603,17 @@ internal sealed partial class WindowsKeyboardSession
 		}
 		if (command == GameKeyboardCommand.Back)
 		{
-			if (WindowsKeyboardRegions.Descendants(page).OfType<TableOptionsSheet>().Any(sheet => sheet.TryClose()))
+			if (WindowsKeyboardRegions.FindRecursively(page).OfType<TableOptionsSheet>().Any(sheet => sheet.TryClose()))
 				return;
 			if (page.Navigation.ModalStack.Count > 0 ||
 				page.Navigation.NavigationStack.Count > 1 ||
-				WindowsKeyboardRegions.Descendants(page).OfType<TableTopBar>().Any())
+				WindowsKeyboardRegions.FindRecursively(page).OfType<TableTopBar>().Any())
 				_window.Page?.SendBackButtonPressed();
 			return;
 		}
-		if (command == GameKeyboardCommand.ReadingTarget)
+		if (command == GameKeyboardCommand.Search)
 		{
-			var persistent = WindowsKeyboardRegions.Persistent(page);
+			var persistent = WindowsKeyboardRegions.GetSearchEntry(page);
 			await Task.Yield();
 			if (persistent is not null) await MoveFocus(page, persistent, current);
 			return;
@@ -623,18 +635,18 @@ internal sealed partial class WindowsKeyboardSession
 				: (at + (backward ? -1 : 1) + regions.Length) % regions.Length;
 			next = Remembered(page, regions[index].Key, regions[index].ToArray());
 			break;
-		case GameKeyboardCommand.RegionFirst:
-		case GameKeyboardCommand.RegionLast:
+		case GameKeyboardCommand.FirstItem:
+		case GameKeyboardCommand.LastItem:
 			var inRegion = GroupBy(page, key is null
 				? visible
 				: visible.Where(view => object.Equals(Region(page, view), key)));
-			next = command == GameKeyboardCommand.RegionFirst
+			next = command == GameKeyboardCommand.FirstItem
 				? inRegion.FirstOrDefault() : inRegion.LastOrDefault();
 			break;
-		case GameKeyboardCommand.PageFirst:
+		case GameKeyboardCommand.PageStart:
 			next = GroupBy(page, visible, logical: true).FirstOrDefault();
 			break;
-		case GameKeyboardCommand.PageLast:
+		case GameKeyboardCommand.PageEnd:
 			next = GroupBy(page, visible, logical: true).LastOrDefault();
 			break;
 		// Page Up/Down move by one viewport inside the scroll view holding the focus.
@@ -658,23 +670,23 @@ internal sealed partial class WindowsKeyboardSession
 				command == GameKeyboardCommand.PageUp);
 			if (target >= 0) next = sequence[target];
 			break;
-		case GameKeyboardCommand.JumpTimings:
-		case GameKeyboardCommand.JumpPage:
-			var role = command == GameKeyboardCommand.JumpPage
+		case GameKeyboardCommand.TurnAction:
+		case GameKeyboardCommand.Players:
+			var role = command == GameKeyboardCommand.Players
 				? AccessibilityRoles.Page : AccessibilityRoles.RoundTimings;
 			next = Remembered(page, role,
-				visible.Where(view => object.Equals(WindowsKeyboardRegions.Role(view), role)).ToArray());
+				visible.Where(view => object.Equals(WindowsKeyboardRegions.FindCommand(view), role)).ToArray());
 			break;
-		case GameKeyboardCommand.Playing:
+		case GameKeyboardCommand.PlayingArea:
 			var playing = visible.Where(IsPlaying).ToArray();
 			next = Alive(_focusMemory.GetOrCreateValue(page).Playing, playing) ??
-				playing.FirstOrDefault(view => WindowsKeyboardRegions.Role(view) as string == AccessibilityRoles.RoundShot) ??
+				playing.FirstOrDefault(view => WindowsKeyboardRegions.FindCommand(view) as string == AccessibilityRoles.RoundShot) ??
 				playing.FirstOrDefault(view => view.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Control { IsTabStop: true }) ??
 				playing.FirstOrDefault();
 			break;
 		}
 		if (next is not null) await MoveFocus(page, next, current);
-		else if (command is GameKeyboardCommand.JumpTimings or GameKeyboardCommand.JumpPage or GameKeyboardCommand.Playing)
+		else if (command is GameKeyboardCommand.TurnAction or GameKeyboardCommand.Players or GameKeyboardCommand.PlayingArea)
 			Say(L.WindowsKeyboard_TargetUnavailable);
 	}
 
@@ -697,7 +709,7 @@ internal sealed partial class WindowsKeyboardSession
 	{
 		var visit = _navigationVersion;
 		await Task.Yield();
-		var target = WindowsKeyboardRegions.Edit(page);
+		var target = WindowsKeyboardRegions.GetWriting(page);
 		if (target is null) return;
 		await MoveFocus(page, target,
 			() => visit == _navigationVersion && _foreground && Page() == page && !PopupOpen());
@@ -706,15 +718,15 @@ internal sealed partial class WindowsKeyboardSession
 	private async Task MoveFocus(Microsoft.Maui.Controls.Page page, Microsoft.Maui.Controls.View target, Func<bool> current)
 	{
 		// A control that is still loading gets a few frames to become focusable.
-		for (var attempt = 0; current() && AccessibilityLab.Controls.ScreenReaderFocus.Traversable(target) &&
+		for (var attempt = 0; current() && ScreenReaderFocus.IsEffectivelyVisible(target) &&
 			!Enabled(target) && attempt < 12; attempt++)
 			await Task.Delay(25);
 		if (!current() || !Enabled(target)) return;
 		if (target.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement platform)
 			platform.StartBringIntoView(new Microsoft.UI.Xaml.BringIntoViewOptions { AnimationDesired = false });
-		AccessibilityLab.Controls.ScreenReaderFocus.Commit();
+		ScreenReaderFocus.MarkKeyboardIntent();
 		if (target is Microsoft.Maui.Controls.Button button &&
-			WindowsKeyboardRegions.NavigationGroupOf(button) is { } group)
+			WindowsKeyboardRegions.GetButtonGroup(button) is { } group)
 			group.Focus(button);
 		else if (!NativeFocus(target))
 			return;
@@ -736,11 +748,11 @@ internal sealed partial class WindowsKeyboardSession
 		if (!Enabled(view)) return false;
 		if (view.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement { IsTabStop: true }) return true;
 		if (view.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock { IsTextSelectionEnabled: true }) return true;
-		return WindowsKeyboardRegions.NavigationGroupOf(view) is not null;
+		return WindowsKeyboardRegions.GetButtonGroup(view) is not null;
 	}
 
 	private static Microsoft.Maui.Controls.View[] Visible(Microsoft.Maui.Controls.Page page) =>
-		WindowsKeyboardRegions.Descendants(page).Where(Focusable).ToArray();
+		WindowsKeyboardRegions.FindRecursively(page).Where(Focusable).ToArray();
 
 	/// <summary>
 	/// The region a control belongs to: its registered role, else the outermost container
@@ -748,14 +760,14 @@ internal sealed partial class WindowsKeyboardSession
 	/// </summary>
 	private static object Region(Microsoft.Maui.Controls.Page page, Microsoft.Maui.Controls.View view)
 	{
-		var role = WindowsKeyboardRegions.Role(view);
+		var role = WindowsKeyboardRegions.FindCommand(view);
 		if (role is not null) return role;
 		var container = Ancestors(view).OfType<Microsoft.Maui.Controls.ScrollView>().FirstOrDefault()?.Content ??
 			(page as Microsoft.Maui.Controls.ContentPage)?.Content;
 		while (container is Microsoft.Maui.Controls.Layout layout)
 		{
 			var children = layout.Children.OfType<Microsoft.Maui.Controls.View>()
-				.Where(child => WindowsKeyboardRegions.Descendants(child).Any(Focusable))
+				.Where(child => WindowsKeyboardRegions.FindRecursively(child).Any(Focusable))
 				.ToArray();
 			if (children.Length != 1 || children[0] is not Microsoft.Maui.Controls.Layout) break;
 			container = children[0];
@@ -770,9 +782,9 @@ internal sealed partial class WindowsKeyboardSession
 
 	private static bool IsPlaying(Microsoft.Maui.Controls.View view)
 	{
-		var role = WindowsKeyboardRegions.Role(view) as string;
+		var role = WindowsKeyboardRegions.FindCommand(view) as string;
 		if (role == AccessibilityRoles.RoundShot || role == AccessibilityRoles.Current) return true;
-		return WindowsKeyboardRegions.NavigationGroupOf(view) is not null &&
+		return WindowsKeyboardRegions.GetButtonGroup(view) is not null &&
 			!(role == AccessibilityRoles.Options || role == AccessibilityRoles.RoundTimings ||
 				role == AccessibilityRoles.Settings);
 	}

@@ -1,4 +1,3 @@
-using Alsatix.AccessibilityLab.Support;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Handlers;
@@ -34,7 +33,7 @@ internal static class WindowsReadingStops
             {
                 if (handler.VirtualView is not Label label)
                     return;
-                if (!Attached.TryGetValue(label, out _))
+                if (!Attached.TryGetValue(label, out var _))
                 {
                     Attached.Add(label, new());
                     label.Loaded += (_, _) => Update(label);
@@ -56,7 +55,7 @@ internal static class WindowsReadingStops
 
     internal static void ApplyPageLabels(Page page)
     {
-        foreach (var label in WindowsKeyboardRegions.Leaves(page).OfType<Label>())
+        foreach (var label in WindowsKeyboardRegions.FindRecursively(page).OfType<Label>())
             Update(label);
     }
 
@@ -68,7 +67,7 @@ internal static class WindowsReadingStops
         bool backward)
     {
         var leaves = WindowsKeyboardRegions
-            .Leaves(page)
+            .FindRecursively(page)
             .OfType<Label>()
             .ToArray();
         _tabNavigationDepth++;

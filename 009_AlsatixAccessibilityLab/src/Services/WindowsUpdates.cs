@@ -2,7 +2,6 @@ using Alsatix.Client;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using Alsatix.AccessibilityLab.Pages;
-using Alsatix.AccessibilityLab.Support;
 using Windows.System;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Win32;

@@ -4,4 +4,5 @@ namespace Alsatix.Presentation;
 public static class CouncilClockModes
 {
     public const string Timer = "timer";
+    public const string Stopwatch = "stopwatch";
 }

@@ -7,4 +7,6 @@ public static class Icons
     public const string MicOff = "microphone-off.png";
     public const string SoundOn = "sound-on.png";
     public const string SoundOff = "sound-off.png";
+    public const string Close = "close.png";
+    public const string Options = "options.png";
 }

@@ -7,6 +7,7 @@ public static class OpenCouncil
     public const string PhaseWriting = "Playing";
     public const string PhaseFinished = "Finished";
     public const string StatusLeft = "Left";
+    public const string StatusEliminated = "Eliminated";
     public const string OutcomeFinished = "finished";
     public const string OutcomeMax = "max";
     public const string OutcomeNone = "none";

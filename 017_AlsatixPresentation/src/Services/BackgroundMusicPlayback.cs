@@ -13,6 +13,9 @@ public sealed class BackgroundMusicPlayback : System.IDisposable {
 	public BackgroundMusicPlayback(IBackgroundMusicTrack track) => _track = track;
 
 	public const double Volume = 0.20;
+	public const string Asset = "GameMedia/background-music.mp3";
+	public const string ContentFileName = "background-music.mp3";
+	public const string TempExtension = ".partial";
 	public event System.Action<System.Exception>? Failed;
 	public System.Threading.Tasks.Task Preparation => _preparation ?? System.Threading.Tasks.Task.CompletedTask;
 

@@ -30,7 +30,7 @@ public static class GameSoundAssets
                 return prefix.ToLowerInvariant() + string.Concat(name[prefix.Length..].Select(c => char.IsUpper(c) ? "_" + char.ToLowerInvariant(c) : c.ToString()));
             }
         }
-        var match = Prefixes.FirstOrDefault(p => name.StartsWith(p, StringComparison.Ordinal));
+        var match = Prefixes.FirstOrDefault(p => name.StartsWith(p, StringComparison.Ordinal) && name.Length > p.Length);
         return match is null ? "audio_" + name.ToLowerInvariant() : match.ToLowerInvariant() + "_" + name[match.Length..].ToLowerInvariant();
     }
 

@@ -211,7 +211,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     public bool CanPlay => CanAct && MyTurn;
 
     /// <summary>The table is accusing and the viewer holds a live seat.</summary>
-    public bool Accusing => View is { Status: var s } && s == aua.Ea() && !IsSpectator && !Withdrawn && ViewerSeat >= 0;
+    public bool Accusing => View is { Status: var s } && s == InvestigationGame.Accusing && !IsSpectator && !Withdrawn && ViewerSeat >= 0;
 
     /// <summary>
     /// Accusations don't depend on a turn. Locally only visibility is required, so a bot move in
@@ -333,7 +333,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         { Status: var s } when s == MatchStatus.Waiting => L.NinetyNine_Waiting,
         { Status: var s } when s == MatchStatus.Cancelled => L.NinetyNine_Cancelled,
         { Status: var s } when s == MatchStatus.Completed => View.WinnerIds.Contains(_viewer) ? L.NinetyNine_Won : L.NinetyNine_WinnerStatus(WinnerNames),
-        { Status: var s } when s == aua.Ea() => View.MyAccusation is not null || ViewerSeat < 0 || Withdrawn ? L.Investigation_AccusationsWaiting : L.Investigation_PromptAccuse,
+        { Status: var s } when s == InvestigationGame.Accusing => View.MyAccusation is not null || ViewerSeat < 0 || Withdrawn ? L.Investigation_AccusationsWaiting : L.Investigation_PromptAccuse,
         _ => Withdrawn ? L.NinetyNine_EliminatedStatus : View.TurnPlayerId == _viewer ? L.Investigation_YourTurn(View.Round, RoundsEach) : L.NinetyNine_Turn(PlayerName(View.CurrentPlayer)),
     };
 
@@ -344,7 +344,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     public string Prompt => View is { } v ? v.Status switch
     {
         var s when s == MatchStatus.Active => MyTurn ? PhasePrompt : Withdrawn ? Status : aua.k(),
-        var s when s == aua.Ea() => Status,
+        var s when s == InvestigationGame.Accusing => Status,
         _ => Status,
     } : Status;
 
@@ -352,7 +352,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// Same division as in CanSeal. Zero when there is no view.
     /// </summary>
     public int RoundsEach => View is { } v ? v.TurnsTotal / Math.Max(1, v.PlayerCount) : 0;
-    public string Badge => View is { } v ? v.Status == aua.Ea() ? L.Investigation_BadgeAccusing : L.Investigation_Badge(v.Round, RoundsEach) : aua.k();
+    public string Badge => View is { } v ? v.Status == InvestigationGame.Accusing ? L.Investigation_BadgeAccusing : L.Investigation_Badge(v.Round, RoundsEach) : aua.k();
 
     /// <summary>
     /// Null while the game is running. A cancelled game ends with its status line. When the viewer
@@ -422,7 +422,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         L.Investigation_SeatTools(p.ToolCount),
         p.Exposed > 0 ? L.Investigation_SeatExposed(p.Exposed) : aua.k(),
         p.Sealed ? L.Investigation_SeatSealed : aua.k(),
-        View?.Status == aua.Ea() && p.Accused ? L.Investigation_SeatAccused : aua.k(),
+        View?.Status == InvestigationGame.Accusing && p.Accused ? L.Investigation_SeatAccused : aua.k(),
     }.Where(s => s.Length > 0));
 
     public string Title => View is { } v ? InvestigationText.Title(v.Scenario) : L.Games_Investigation;
@@ -690,7 +690,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// each phase listed; the keep-tool phase uses its own step key, and the other phases have no
     /// step.
     /// </summary>
-    private string? CoachStep => _guided && View is { } v ? v.Status == aua.Ea()
+    private string? CoachStep => _guided && View is { } v ? v.Status == InvestigationGame.Accusing
         ? Accusing && v.MyAccusation is null ? Actions.InvestigationFinalAccuse : null
         : !MyTurn ? null : Phase switch
         {
@@ -1133,7 +1133,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         // when accusing has just begun and the viewer still can, or the start of the viewer's
         // turn.
         if (v.Status == MatchStatus.Completed && previous.Status != MatchStatus.Completed) lines.Add($"{Status}{aua.s()}{TruthLine}");
-        else if (v.Status == aua.Ea() && previous.Status != aua.Ea() && v.MyAccusation is null && ViewerSeat >= 0 && !Withdrawn) lines.Add(L.Investigation_PromptAccuse);
+        else if (v.Status == InvestigationGame.Accusing && previous.Status != InvestigationGame.Accusing && v.MyAccusation is null && ViewerSeat >= 0 && !Withdrawn) lines.Add(L.Investigation_PromptAccuse);
         else if (MyTurn && (previous.TurnPlayerId != _viewer || previous.Status != MatchStatus.Active)) lines.Add(L.Investigation_YourTurn(v.Round, RoundsEach));
         return string.Join(aua.s(), lines);
     }
@@ -1169,7 +1169,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             seat == 0 ? _viewer : BotId(seat), seat, seat != 0, true, _local.IsOut(seat), 0, 0, 0, 0, 0, 0, false, false, false, 0, false,
             seat == 0 ? L.Common_You : L.NinetyNine_Bot(seat)))).ToArray();
         // Finished comes before accusing, and accusing before the ordinary in-play status.
-        var status = _local.Finished ? MatchStatus.Completed : _local.IsAccusing ? aua.Ea() : MatchStatus.Active;
+        var status = _local.Finished ? MatchStatus.Completed : _local.IsAccusing ? InvestigationGame.Accusing : MatchStatus.Active;
         // A turn player is named only while in play. The newest renumbered action serves as the
         // last action.
         return _local.View(_match, status, _viewer, 0, players, status == MatchStatus.Active ? players[_local.CurrentPlayer].ParticipantId : null, null, _localRecent.LastOrDefault(), [.. _localRecent]);

@@ -32,4 +32,7 @@ public static class dav
     public static string aDM() => "";
     public static string aDN() => "";
     public static string aDm() => "";
+    public static string BD() => "";
+    public static string Bd() => "";
+    public static string Bo() => "";
 }

@@ -1,0 +1,7 @@
+namespace Alsatix.AccessibilityLab;
+
+/// <summary>The card games whose faces have their own packaged set.</summary>
+internal enum GameKind
+{
+    NinetyNine
+}

@@ -1,0 +1,18 @@
+// Inert stand-in for the Windows App SDK / WinRT types that 009 calls; nothing here runs on this machine.
+namespace Microsoft.UI.Xaml.Automation.Peers;
+
+public class AutomationPeer : DependencyObject
+{
+    public static bool ListenerExists(AutomationEvents eventId) => false;
+}
+
+public enum AccessibilityView
+{
+    Content,
+    Raw,
+}
+
+public enum AutomationEvents
+{
+    LiveRegionChanged,
+}
