@@ -35,6 +35,8 @@ public class LocalizationTests
         _ when type == typeof(decimal) => (decimal)count,
         _ when type == typeof(double) => (double)count,
         _ when type == typeof(DateTimeOffset) => new DateTimeOffset(2025, 1, 2, 3, 4, 5, TimeSpan.Zero),
+        _ when type == typeof(DateOnly) => new DateOnly(2025, 1, 2),
+        _ when Nullable.GetUnderlyingType(type) is { } inner => Sample(inner, count),
         _ => throw new NotSupportedException(type.Name)
     };
 
