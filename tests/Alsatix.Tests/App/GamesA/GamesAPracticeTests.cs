@@ -1,0 +1,72 @@
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Alsatix.Localization;
+
+namespace Alsatix.Tests.App.GamesA;
+
+public class GamesAPracticeTests
+{
+    // Practice needs no server: point the app at a closed loopback port, never at the production address.
+    [ModuleInitializer]
+    internal static void Offline()
+    {
+        if (Environment.GetEnvironmentVariable("ALSATIX_SERVER") is null)
+            Environment.SetEnvironmentVariable("ALSATIX_SERVER", "http://127.0.0.1:9/");
+    }
+
+    // Chess practice from the chess card: White moves e2-e4 and the bot answers with a Black piece on rank 5 or 6.
+    [Fact]
+    public void ChessPracticeBotAnswers()
+    {
+        var screen = Play(L.Terms_Agree, L.Welcome_Guest, L.Games_Chess, L.GameEntry_ChessPractice, "@e2", "@e4", "=", "=");
+        Assert.Matches(new Regex($@"^\[\d+\] .*{Regex.Escape(L.Chess_BlackPiece)}[a-h][56]$", RegexOptions.Multiline), Last(screen));
+    }
+
+    // A new practice table opens; after leaving it, the entry page offers Resume, which reopens the saved table.
+    [Theory]
+    [InlineData("splendor")]
+    [InlineData("scopa")]
+    [InlineData("ninetynine")]
+    [InlineData("farkle")]
+    public void PracticeResumes(string game)
+    {
+        var (card, practice, resume, table) = game switch
+        {
+            "splendor" => (L.Games_Splendor, L.SplendorEntry_NewPractice, L.SplendorEntry_Resume, L.SplendorTable_Practice),
+            "scopa" => (L.Games_Scopa, L.NinetyNineEntry_NewPractice, L.NinetyNineEntry_Resume, L.ScopaTable_Practice),
+            "ninetynine" => (L.Games_NinetyNine, L.NinetyNineEntry_NewPractice, L.NinetyNineEntry_Resume, L.NinetyNineTable_Practice),
+            _ => (L.Games_Farkle, L.FarkleEntry_NewPractice, L.FarkleEntry_Resume, L.FarkleTable_Practice),
+        };
+        var screen = Play(L.Terms_Agree, L.Welcome_Guest, card, practice, "=back", "=1", resume);
+        Assert.Contains(table, Last(screen).Split('\n').Select(line => line.TrimEnd()));
+    }
+
+    private static string Last(string screen) => screen[screen.LastIndexOf("\n# ", StringComparison.Ordinal)..];
+
+    private static string Play(params string[] steps)
+    {
+        var screen = new StringWriter();
+        var output = TextWriter.Synchronized(screen);
+        var data = Directory.CreateTempSubdirectory("labhost").FullName;
+        try { Alsatix.LabHost.ConsoleHost.Run(new Steps(output, screen, steps), output, data); }
+        finally { Directory.Delete(data, true); }
+        return screen.ToString();
+    }
+
+    /// <summary>Taps the last shown button with the next name ("@x": whose label ends with x); "=x" sends x as it is.</summary>
+    private sealed class Steps(TextWriter output, StringWriter screen, string[] steps) : TextReader
+    {
+        private int _next;
+
+        public override string? ReadLine()
+        {
+            if (_next == steps.Length) return "quit";
+            var step = steps[_next++];
+            if (step.StartsWith('=')) return step[1..];
+            string shown;
+            lock (output) shown = screen.ToString();
+            var pattern = step.StartsWith('@') ? $@"^\[(\d+)\] .*{Regex.Escape(step[1..])}\r?$" : $@"^\[(\d+)\] {Regex.Escape(step)}";
+            return Regex.Matches(shown, pattern, RegexOptions.Multiline).LastOrDefault()?.Groups[1].Value ?? "quit";
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Alsatix.Localization;
+
+namespace Alsatix.Tests.App.Host;
+
+public class LabHostTests
+{
+    // The app reads its server once per process: point it at a closed loopback port (the guest path needs no server).
+    [ModuleInitializer]
+    internal static void Offline()
+    {
+        if (Environment.GetEnvironmentVariable("ALSATIX_SERVER") is null)
+            Environment.SetEnvironmentVariable("ALSATIX_SERVER", "http://127.0.0.1:9/");
+    }
+
+    [Fact]
+    public void GuestPathReachesTheShell()
+    {
+        var screen = new StringWriter();
+        var output = TextWriter.Synchronized(screen);
+        var data = Directory.CreateTempSubdirectory("labhost").FullName;
+
+        try { Alsatix.LabHost.ConsoleHost.Run(new Taps(output, screen, L.Terms_Agree, L.Welcome_Guest, $"tab: {L.Navigation_Profile}"), output, data); }
+        finally { Directory.Delete(data, true); }
+
+        Assert.Contains($"tab: {L.Navigation_Profile} (open)", screen.ToString());
+    }
+
+    /// <summary>Answers each prompt by tapping the button with the next name on the last screen shown, then quits.</summary>
+    private sealed class Taps(TextWriter output, StringWriter screen, params string[] names) : TextReader
+    {
+        private int _next;
+
+        public override string? ReadLine()
+        {
+            if (_next == names.Length) return "quit";
+            string shown;
+            lock (output) shown = screen.ToString();
+            var tap = Regex.Matches(shown, $@"^\[(\d+)\] {Regex.Escape(names[_next++])}", RegexOptions.Multiline).LastOrDefault();
+            return tap?.Groups[1].Value ?? "quit";
+        }
+    }
+}
