@@ -10,6 +10,7 @@ public static class MauiProgram
             fonts.AddFont("RyvoText.ttf", "RyvoText");
             fonts.AddFont("RyvoBold.ttf", "RyvoBold");
             fonts.AddFont("RyvoHeavy.ttf", "RyvoHeavy");
+            fonts.AddFont("RyvoDisplay.ttf", "RyvoDisplay");
             fonts.AddFont("RyvoMono.ttf", "RyvoMono");
             fonts.AddFont("RyvoText.ttf", "BodyFont");
             fonts.AddFont("RyvoBold.ttf", "ButtonFont");

@@ -10,6 +10,7 @@ public sealed class ConsoleHost
 {
     private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(300);
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(10);
+    private static readonly object OneApp = new();
 
     private readonly TextReader _input;
     private readonly TextWriter _output;
@@ -34,11 +35,15 @@ public sealed class ConsoleHost
     {
         data ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Alsatix.LabHost");
         Directory.CreateDirectory(data);
-        var previous = SynchronizationContext.Current;
-        var host = new ConsoleHost(input, output);
-        SynchronizationContext.SetSynchronizationContext(host._loop);
-        try { host.Run(data); }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        // MAUI keeps one application, dispatcher and set of device services per process: one run at a time.
+        lock (OneApp)
+        {
+            var previous = SynchronizationContext.Current;
+            var host = new ConsoleHost(input, output);
+            SynchronizationContext.SetSynchronizationContext(host._loop);
+            try { host.Run(data); }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
     }
 
     private void Run(string data)
