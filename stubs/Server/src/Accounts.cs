@@ -18,6 +18,8 @@ public sealed class Account(Guid id, string userName, string password, long publ
     public List<PlayerInvitation> Invitations { get; } = [];
     public Dictionary<string, bool> Notifications { get; } = [];
     public List<WalletActivityEntry> Ledger { get; } = [];
+    /// <summary>Set once the player has sent the app's adult declaration.</summary>
+    public bool Adult { get; set; }
     public long Gold { get; set; }
     public long WalletVersion { get; set; }
     public DateOnly? DailyClaimed { get; set; }
