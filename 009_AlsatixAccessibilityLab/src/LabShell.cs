@@ -16,7 +16,6 @@ public sealed class LabShell : Shell
 
     public LabShell()
     {
-        Model = new();
         FlyoutBehavior = FlyoutBehavior.Disabled;
         Add(LabSection.Games, L.Navigation_Games, new LobbyPage());
         Add(LabSection.Lounges, L.Navigation_Lounges, new CouncilsPage());
@@ -24,9 +23,6 @@ public sealed class LabShell : Shell
         Add(LabSection.Profile, L.Navigation_Profile, new ProfilePage());
         Items.Add(_tabs);
     }
-
-    /// <summary>Creates the view models the shell's pages start from; set once a shell exists.</summary>
-    public static ShellModel? Model { get; private set; }
 
     /// <summary>Shows one of the four tabs by position, or moves by <paramref name="section"/> tabs when relative.</summary>
     public Task SelectSection(int section, bool relative)
@@ -95,10 +91,5 @@ public sealed class LabShell : Shell
     {
         _tabs.CurrentItem = tab;
         CurrentItem = _tabs;
-    }
-
-    public sealed class ShellModel
-    {
-        public CouncilViewModel CreateCouncil() => CouncilServices.CreateViewModel();
     }
 }
