@@ -49,7 +49,7 @@ public class GamesAPracticeTests
         var output = TextWriter.Synchronized(screen);
         var data = Directory.CreateTempSubdirectory("labhost").FullName;
         try { Alsatix.LabHost.ConsoleHost.Run(new Steps(output, screen, steps), output, data); }
-        finally { Directory.Delete(data, true); }
+        finally { try { Directory.Delete(data, true); } catch (IOException) { } } // the app may still be writing diagnostics
         return screen.ToString();
     }
 

@@ -22,7 +22,7 @@ public class LabHostTests
         var data = Directory.CreateTempSubdirectory("labhost").FullName;
 
         try { Alsatix.LabHost.ConsoleHost.Run(new Taps(output, screen, L.Terms_Agree, L.Welcome_Guest, $"tab: {L.Navigation_Profile}"), output, data); }
-        finally { Directory.Delete(data, true); }
+        finally { try { Directory.Delete(data, true); } catch (IOException) { } } // the app may still be writing diagnostics
 
         Assert.Contains($"tab: {L.Navigation_Profile} (open)", screen.ToString());
     }
