@@ -84,7 +84,6 @@ public static class ctq
     public static string cG() => "";
     public static string cH() => "";
     public static string cK() => "";
-    public static string cL() => "";
     public static string ce() => "";
     public static string cf() => "";
     public static string cg() => "";
@@ -161,7 +160,6 @@ public static class ctq
     public static string oj() => "";
     public static string oK() => "";
     public static string aw() => "";
-    public static string Ch() => "";
     public static string EO() => "";
     public static string ER() => "";
     public static string EV() => "";
@@ -171,7 +169,6 @@ public static class ctq
     public static string GI() => "";
     public static string GJ() => "";
     public static string GK() => "";
-    public static string GR() => "";
     public static string Gg() => "";
     public static string Gh() => "";
     public static string Gi() => "";
@@ -183,7 +180,6 @@ public static class ctq
     public static string IE() => "";
     public static string ILp() => "";
     public static string IO() => "";
-    public static string IW() => "";
     public static string MQ() => "";
     public static string Nh() => "";
     public static string QV() => "";
@@ -203,15 +199,12 @@ public static class ctq
     public static string Ux() => "";
     public static string Uy() => "";
     public static string Uz() => "";
-    public static string aL() => "";
     public static string aaU() => "";
     public static string aau() => "";
     public static string aav() => "";
     public static string aax() => "";
     public static string ad() => "";
     public static string bF() => "";
-    public static string cc => "";
-    public static string cd => "";
     public static string dI() => "";
     public static string dJ() => "";
     public static string dK() => "";
@@ -227,7 +220,6 @@ public static class ctq
     public static string dU() => "";
     public static string dV() => "";
     public static string dW() => "";
-    public static string dd => "";
     public static string di() => "";
     public static string dj() => "";
     public static string dk() => "";
@@ -242,10 +234,6 @@ public static class ctq
     public static string du() => "";
     public static string dv() => "";
     public static string eZ() => "";
-    public static string et() => "";
-    public static string fL() => "";
-    public static string fi => "";
-    public static string fk() => "";
     public static string gR() => "";
     public static string hV() => "";
     public static string hW() => "";
@@ -262,7 +250,6 @@ public static class ctq
     public static string tg() => "";
     public static string th() => "";
     public static string ti() => "";
-    public static string tk() => "";
     public static string tl() => "";
     public static string tp() => "";
     public static string tq() => "";

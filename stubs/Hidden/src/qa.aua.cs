@@ -6,7 +6,6 @@ public static class aua
     public static string @is() => "";
     public static string Cb() => "";
     public static string Dn() => "";
-    public static string Ea() => "";
     public static string Ei() => "";
     public static string HF() => "";
     public static string bt() => "";

@@ -3,8 +3,4 @@ namespace Windows.UI;
 
 public struct Color
 {
-    public byte A { get; set; }
-    public byte R { get; set; }
-    public byte G { get; set; }
-    public byte B { get; set; }
 }
