@@ -57,7 +57,7 @@ public sealed class GrowthClient : IDisposable
     /// The string cursor is escaped, so characters such as &amp; or spaces cannot break the query.
     /// </summary>
     public Task<PlayerMatchHistoryPage> HistoryAsync(Guid id, string? before = null, CancellationToken token = default) =>
-        Get<PlayerMatchHistoryPage>($"v1/growth/profiles/{id}" + (before is null ? "" : "?before=" + Uri.EscapeDataString(before)), token);
+        Get<PlayerMatchHistoryPage>($"v1/growth/profiles/{id}/matches" + (before is null ? "" : "?before=" + Uri.EscapeDataString(before)), token);
     public Task<WalletActivityPage> LedgerAsync(long? before = null, CancellationToken token = default) =>
         Get<WalletActivityPage>("v1/growth/me/ledger" + (before is null ? "" : "?before=" + before.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)), token);
     /// <summary>

@@ -82,7 +82,7 @@ public sealed class SocialClient : IDisposable
     public Task<SocialSnapshot> TableSessionAsync(Guid tableId, PrivateTableSessionCommand command, CancellationToken token = default) => RequestAsync(HttpMethod.Post, $"api/account/social/tables/{tableId}/session", command, token);
 
     private static string Participation(string action)
-        => action is "cancel" or "accept" or "accept-home" or "accept-away" or "accept-both" or "decline" ? action
+        => action is "cancel" or "accept" or "accept-home" or "accept-away" or "accept-both" or "decline" or "start" or "start-bots" ? action
             : throw new ArgumentOutOfRangeException(nameof(action));
     private static string Path(string action)
         => action is "accept" or "cancel" or "decline" or "remove" or "block" or "unblock" ? action : throw new ArgumentOutOfRangeException(nameof(action));
