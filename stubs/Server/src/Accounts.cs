@@ -9,7 +9,7 @@ public sealed class Account(Guid id, string userName, string password, long publ
 {
     public Guid Id { get; } = id;
     public string UserName { get; } = userName;
-    public string Password { get; } = password;
+    public string Password { get; set; } = password;
     public long PublicNumber { get; } = publicNumber;
     public HashSet<Guid> Friends { get; } = [];
     public HashSet<Guid> Incoming { get; } = [];
@@ -46,11 +46,13 @@ public sealed partial class Store
     public Account? Find(Guid id) => _accounts.GetValueOrDefault(id);
 
     /// <summary>The account of the request's bearer token, from the Authorization header or the hub's access_token query.</summary>
-    public Account? Player(HttpContext http)
+    public Account? Player(HttpContext http) =>
+        _access.TryGetValue(Bearer(http), out var access) && access.Expires > DateTimeOffset.UtcNow ? Find(access.Player) : null;
+
+    static string Bearer(HttpContext http)
     {
         var header = http.Request.Headers.Authorization.ToString();
-        var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : http.Request.Query["access_token"].ToString();
-        return _access.TryGetValue(token, out var access) && access.Expires > DateTimeOffset.UtcNow ? Find(access.Player) : null;
+        return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : http.Request.Query["access_token"].ToString();
     }
 
     public IResult Register(AccountCredentials input)
@@ -88,6 +90,7 @@ public sealed partial class Store
         var now = DateTimeOffset.UtcNow;
         var access = NewToken();
         _access[access] = (account.Id, now + AccessLifetime);
+        Seen(access, refreshToken, now);
         if (!_refresh.ContainsKey(refreshToken)) _refresh[refreshToken] = (account.Id, now + RefreshLifetime);
         return new(account.Profile, access, refreshToken, now + AccessLifetime, _refresh[refreshToken].Expires);
     }

@@ -49,6 +49,9 @@ public static class Program
         AccountRoutes.Map(app, store);
         SocialRoutes.Map(app, store);
         GrowthRoutes.Map(app, store);
+        AccountSecurityRoutes.Map(app, store);
+        AccountRecoveryRoutes.Map(app, store);
+        AccountDeletionRoutes.Map(app, store);
         return app;
     }
 
