@@ -33,6 +33,8 @@ public sealed partial class Store
     readonly Lock _gate = new();
     readonly Dictionary<Guid, Account> _accounts = [];
     readonly Dictionary<string, Account> _names = new(StringComparer.OrdinalIgnoreCase);
+    // Public numbers count registrations, so a deleted account's number is never given again.
+    long _registered;
     readonly Dictionary<string, (Guid Player, DateTimeOffset Expires)> _access = [], _refresh = [];
 
     public T Locked<T>(Func<T> read) { lock (_gate) return read(); }
@@ -61,7 +63,7 @@ public sealed partial class Store
             return Results.BadRequest(new AccountError(AccountErrorCodes.InvalidCredentials, "A name and a password are required."));
         if (_names.ContainsKey(input.UserName.Trim()))
             return Results.Conflict(new AccountError(AccountErrorCodes.UserNameUnavailable, "That name is taken."));
-        var account = new Account(Guid.NewGuid(), input.UserName.Trim(), input.Password, _accounts.Count + 1);
+        var account = new Account(Guid.NewGuid(), input.UserName.Trim(), input.Password, ++_registered);
         _accounts[account.Id] = account;
         _names[account.UserName] = account;
         return Results.Ok(Issue(account, NewToken()));
