@@ -16,12 +16,12 @@ public sealed class PrivateTable(Guid id, Guid host, CreatePrivateTable settings
 }
 
 /// <summary>A lounge: its settings and who is present in it.</summary>
-public sealed class Lounge(Guid id, long number, Guid owner, CouncilSettings settings)
+public sealed partial class Lounge(Guid id, long number, Guid owner, CouncilSettings settings)
 {
     public Guid Id { get; } = id;
     public long Number { get; } = number;
     public Guid Owner { get; } = owner;
-    public CouncilSettings Settings { get; } = settings;
+    public CouncilSettings Settings { get; set; } = settings;
     public Dictionary<Guid, DateTimeOffset> Present { get; } = [];
 }
 
@@ -108,9 +108,10 @@ public sealed partial class Store
         }
     }
 
-    /// <summary>Sends a private message or moves the read mark; other community actions are not held here.</summary>
+    /// <summary>Sends a private message, moves the read mark or invites to a lounge; other community actions are not held here.</summary>
     public IResult Community(Account me, CommunityCommand command)
     {
+        if (command.Action is CommunityAction.InviteCouncil or CommunityAction.InviteCouncilMany) return InviteToLounge(me, command);
         if (Find(command.Target) is not { } other || other.Id == me.Id) return Results.NotFound();
         if (command.Action == CommunityAction.Read)
             _readThrough[(me.Id, other.Id)] = Math.Max(ReadThrough(me.Id, other.Id), command.Through);
@@ -214,7 +215,8 @@ public sealed partial class Store
     static IResult LoungeError(int status, string code) => Results.Json(new { error = code }, statusCode: status);
 
     CouncilCard Card(Lounge lounge, Guid viewer) => new(lounge.Id, lounge.Number, lounge.Owner, lounge.Settings.Name, lounge.Settings.Country,
-        lounge.Settings.Theme, lounge.Settings.Notice, lounge.Settings.Private, People(lounge).Length, 0, false, viewer == lounge.Owner, 1);
+        lounge.Settings.Theme, lounge.Settings.Notice, lounge.Settings.Private, People(lounge).Length, 0, false,
+        viewer == lounge.Owner || lounge.Members.Contains(viewer), lounge.Version);
 
     CouncilMember[] People(Lounge lounge)
     {
@@ -232,7 +234,7 @@ public sealed partial class Store
         return new(rooms.Take(20).Select(l => Card(l, me.Id)).ToArray(), own is null ? null : Card(own, me.Id), CouncilCatalog.Countries, rooms.Length > 20);
     }
 
-    /// <summary>Creates a lounge, or enters or leaves one; other lounge actions are not held here.</summary>
+    /// <summary>Creates a lounge, or enters or leaves one; <see cref="LoungeAction"/> takes the others.</summary>
     public IResult LoungeCommand(Account me, CouncilCommand command)
     {
         if (command.Action == CouncilAction.Create)
@@ -246,12 +248,12 @@ public sealed partial class Store
         else if (!_lounges.TryGetValue(command.CouncilId, out var lounge)) return LoungeError(StatusCodes.Status404NotFound, "not_found");
         else if (command.Action == CouncilAction.Enter) lounge.Present[me.Id] = DateTimeOffset.UtcNow;
         else if (command.Action == CouncilAction.Leave) lounge.Present.Remove(me.Id);
-        else return Results.BadRequest();
+        else return LoungeAction(me, lounge, command);
         return Results.Ok(new CouncilResult(command.RequestId, "Accepted", command.CouncilId, 1));
     }
 
     public IResult Lounge(Account me, Guid id) => _lounges.TryGetValue(id, out var lounge)
-        ? Results.Ok(new CouncilSnapshot(Card(lounge, me.Id), me.Id, People(lounge), new bool[CouncilCatalog.SeatCount], [], [], [],
+        ? Results.Ok(new CouncilSnapshot(Card(lounge, me.Id), me.Id, People(lounge), new bool[CouncilCatalog.SeatCount], LoungeMessages(lounge), [], [],
             CouncilCatalog.Gifts, lounge.Owner == me.Id, lounge.Owner == me.Id, false, null))
         : LoungeError(StatusCodes.Status404NotFound, "not_found");
 
