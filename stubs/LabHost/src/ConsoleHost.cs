@@ -1,7 +1,10 @@
 // Stand-in for the MAUI platform host (Windows/Android), which cannot run here. It does the host's part and no more:
 // supplies what plain net10.0 MAUI leaves unimplemented (dispatcher, device services, dialogs), opens the app's own
 // window from MauiProgram.CreateMauiApp(), and shows the current page as text. Input, one line at a time: a number
-// taps that button, "type N text" fills entry N, "back" goes back, "quit" ends. It adds nothing to the app.
+// taps that button (or toggles that switch or check box, checks that radio button, taps that view), "type N text" fills
+// entry N, "pick N K" chooses item K of picker N, "set N value" moves slider N, "back" goes back, "quit" ends.
+// It adds nothing to the app.
+using System.Globalization;
 using Alsatix.AccessibilityLab;
 
 namespace Alsatix.LabHost;
@@ -82,7 +85,15 @@ public sealed class ConsoleHost
             {
                 if (!_shown.Type(entry, parts.Length > 2 ? parts[2] : "")) Print($"(no entry {entry})");
             }
-            else Print("(a button number, type N text, back or quit)");
+            else if (line.Split(' ') is ["pick", var pickerText, var itemText] && int.TryParse(pickerText, out var picker) && int.TryParse(itemText, out var item))
+            {
+                if (!_shown.Pick(picker, item)) Print($"(no picker {picker} item {item})");
+            }
+            else if (line.Split(' ') is ["set", var sliderText, var valueText] && int.TryParse(sliderText, out var slider) && double.TryParse(valueText, CultureInfo.InvariantCulture, out var value))
+            {
+                if (!_shown.Set(slider, value)) Print($"(no slider {slider})");
+            }
+            else Print("(a button number, type N text, pick N K, set N value, back or quit)");
         }
         catch (Exception error) { Fault(error); }
     }

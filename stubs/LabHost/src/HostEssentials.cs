@@ -7,7 +7,8 @@ namespace Alsatix.LabHost;
 /// <summary>
 /// The device services that plain net10.0 MAUI leaves unimplemented and the app calls, installed through the
 /// Essentials classes' own (internal) SetDefault/SetCurrent hooks: settings and secure settings kept in files
-/// under the data folder, package files read from the app's Resources/Raw, and the rest printed.
+/// under the data folder, package files read from the app's Resources/Raw, the clipboard's text kept in memory (and
+/// printed when set), and the rest printed.
 /// </summary>
 internal static class HostEssentials
 {
@@ -24,6 +25,7 @@ internal static class HostEssentials
         Use(typeof(Browser), "SetDefault", new HostBrowser(print));
         Use(typeof(Launcher), "SetDefault", new HostLauncher(print));
         Use(typeof(Share), "SetDefault", new HostShare(print));
+        Use(typeof(Clipboard), "SetDefault", new HostClipboard(print));
     }
 
     private static void Use(Type essentials, string hook, params object[] implementation) =>
@@ -202,5 +204,23 @@ internal static class HostEssentials
             print($"(share) {request.Title} {string.Join(", ", request.Files?.Select(file => file.FullPath) ?? [])}");
             return Task.CompletedTask;
         }
+    }
+
+    private sealed class HostClipboard(Action<string> print) : IClipboard
+    {
+        private string? _text;
+
+        public bool HasText => !string.IsNullOrEmpty(_text);
+        public event EventHandler<EventArgs>? ClipboardContentChanged;
+
+        public Task SetTextAsync(string? text)
+        {
+            _text = text;
+            print($"(clipboard) {text}");
+            ClipboardContentChanged?.Invoke(this, EventArgs.Empty);
+            return Task.CompletedTask;
+        }
+
+        public Task<string?> GetTextAsync() => Task.FromResult(_text);
     }
 }
