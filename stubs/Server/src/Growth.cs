@@ -7,10 +7,10 @@ public sealed partial class Store
     public const string PolicyVersion = "stand-in-1";
     const string DailyRewardId = "daily", Gold = "gold";
     const long DailyGold = 100;
-    public static readonly GrowthCapabilities Capabilities = new(1, PolicyVersion, true, false, false);
+    public static readonly GrowthCapabilities Capabilities = new(1, PolicyVersion, true, false, false, ProfileAppearanceEnabled: true);
 
-    PlayerProfileView ProfileView(Account account) => new(account.Id, account.UserName, account.UserName, "", 0, 1, 0, [],
-        PublicNumber: account.PublicNumber);
+    PlayerProfileView ProfileView(Account account) => Kept(new(account.Id, account.UserName, account.UserName, "", 0, 1, 0, [],
+        PublicNumber: account.PublicNumber));
 
     public GrowthSnapshot Growth(Account me)
     {
@@ -39,7 +39,7 @@ public sealed partial class Store
         return new(starts, starts.AddDays(7), entries.Take(50).ToArray(), entries.First(e => e.PlayerId == me.Id));
     }
 
-    /// <summary>Claims the daily reward; a purchase is never paid for here, and other commands are not held.</summary>
+    /// <summary>Claims the daily reward and keeps profile edits; a purchase is never paid for here, and other commands are not held.</summary>
     public GrowthCommandResult Command(Account me, GrowthCommand command)
     {
         switch (command.Kind)
@@ -53,6 +53,8 @@ public sealed partial class Store
                 me.Ledger.Add(new(me.Ledger.Count + 1, command.RequestId, "daily_reward", "Daily reward", Gold, DailyGold,
                     me.Gold, DateTimeOffset.UtcNow, DailyRewardId));
                 return new(GrowthOutcome.Accepted, command.RequestId, me.WalletVersion);
+            case GrowthCommandKind.UpdateProfile or GrowthCommandKind.UpdateAppearance:
+                return UpdateProfile(me, command);
             case GrowthCommandKind.Purchase:
                 return new(GrowthOutcome.InsufficientFunds, command.RequestId, me.WalletVersion, "unpaid");
             default:
@@ -72,11 +74,11 @@ public static class GrowthRoutes
         app.MapGet(Growth + "/profiles/{id:guid}", (HttpContext http, Guid id) => store.Serve(http, _ => store.Profile(id)));
         app.MapGet(Growth + "/me/ledger", (HttpContext http, long? before) => store.Serve(http, me => Results.Ok(store.Ledger(me, before))));
         app.MapGet(Growth + "/me/inventory", (HttpContext http) => store.Serve(http, _ => Results.Ok(new InventorySnapshot(0, []))));
-        app.MapGet(Growth + "/catalog", (HttpContext http) => store.Serve(http, _ => Results.Ok(new GrowthCatalog(Store.PolicyVersion, [], []))));
+        app.MapGet(Growth + "/catalog", (HttpContext http) => store.Serve(http, _ => Results.Ok(Store.Shop)));
         app.MapGet(Growth + "/leaderboard", (HttpContext http) => store.Serve(http, me => Results.Ok(store.Leaderboard(me))));
         app.MapGet(Growth + "/events", (HttpContext http) => store.Serve(http, _ => Results.Ok(new GrowthEvents(Store.PolicyVersion, DateTimeOffset.UtcNow, []))));
         app.MapGet(Growth + "/me/progress-moments", (HttpContext http) => store.Serve(http, _ => Results.Ok(new RocketMomentsPage([], null))));
-        app.MapGet(Growth + "/feed", (HttpContext http) => store.Serve(http, _ => Results.Ok(new SocialMomentsPage([], null))));
+        app.MapGet(Growth + "/feed", (HttpContext http, long? before) => store.Serve(http, me => Results.Ok(store.Feed(me, before))));
         app.MapGet(Growth + "/ads/status", (HttpContext http) => store.Serve(http, _ => Results.Ok(new RewardedAdStatus(false, false, 0, 0, null))));
         app.MapPost(Growth + "/commands", (HttpContext http, GrowthCommand command) => store.Serve(http, me => Results.Ok(store.Command(me, command))));
     }

@@ -17,6 +17,7 @@ public sealed class Match(Guid id, string rulesVersion, Guid[] players)
     public Guid Id { get; } = id;
     public string RulesVersion { get; } = rulesVersion;
     public Guid[] Players { get; } = players;
+    public DateTimeOffset StartedAt { get; } = DateTimeOffset.UtcNow;
     public HashSet<Guid> Withdrawn { get; } = [];
     public List<TableChatMessage> Chat { get; } = [];
     public List<TableReaction> Reactions { get; } = [];

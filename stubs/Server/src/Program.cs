@@ -49,11 +49,13 @@ public static class Program
         AccountRoutes.Map(app, store);
         SocialRoutes.Map(app, store);
         GrowthRoutes.Map(app, store);
+        FriendRoutes.Map(app, store);
+        ProfileRoutes.Map(app, store);
         return app;
     }
 
     /// <summary>The games the app lists, at the rules versions it plays online.</summary>
-    static readonly GameCatalog Catalog = new(1, "stand-in-1",
+    internal static readonly GameCatalog Catalog = new(1, "stand-in-1",
     [
         Game("domino", DominoRules.Version, "Domino", [2, 4]),
         Game("chess", OnlineChessRules.Version, "Chess", [2]),

@@ -108,12 +108,13 @@ public sealed partial class Store
         }
     }
 
-    /// <summary>Sends a private message or moves the read mark; other community actions are not held here.</summary>
+    /// <summary>Sends a private message or moves the read or delivered mark; other community actions are not held here.</summary>
     public IResult Community(Account me, CommunityCommand command)
     {
         if (Find(command.Target) is not { } other || other.Id == me.Id) return Results.NotFound();
         if (command.Action == CommunityAction.Read)
             _readThrough[(me.Id, other.Id)] = Math.Max(ReadThrough(me.Id, other.Id), command.Through);
+        else if (command.Action == CommunityAction.Delivered) Delivered(me.Id, other.Id, command.Through);
         else if (command.Action == CommunityAction.Message)
         {
             if (Blocks(me, other)) return Results.StatusCode(StatusCodes.Status403Forbidden);
@@ -129,7 +130,7 @@ public sealed partial class Store
     {
         var page = (_messages.GetValueOrDefault(Pair(me.Id, other)) ?? []).Where(m => before is null || m.Sequence < before).TakeLast(50).ToArray();
         var read = ReadThrough(other, me.Id);
-        return new(page, page.Length > 0 && page[0].Sequence > 1 ? page[0].Sequence : null, read, read);
+        return new(page, page.Length > 0 && page[0].Sequence > 1 ? page[0].Sequence : null, read, Math.Max(read, DeliveredThrough(other, me.Id)));
     }
 
     public InvitationInbox Inbox(Account me, Guid? only = null) =>
