@@ -23,7 +23,7 @@ public sealed partial class Store
     }
 
     /// <summary>Forgets the account: its name, sessions, e-mail and privacy, its place in others' lists and conversations,
-    /// the tables it hosts, its presence in lounges and its waiting ticket.</summary>
+    /// the tables it hosts, its presence and membership in lounges and friend groups, and its waiting ticket.</summary>
     void Remove(Account gone)
     {
         _accounts.Remove(gone.Id);
@@ -39,7 +39,8 @@ public sealed partial class Store
         }
         foreach (var pair in _messages.Keys.Where(k => k.Item1 == gone.Id || k.Item2 == gone.Id).ToArray()) _messages.Remove(pair);
         foreach (var table in _tables.Values.Where(t => t.Host == gone.Id).ToArray()) _tables.Remove(table.Id);
-        foreach (var lounge in _lounges.Values) lounge.Present.Remove(gone.Id);
+        foreach (var lounge in _lounges.Values) { lounge.Present.Remove(gone.Id); lounge.Members.Remove(gone.Id); }
+        foreach (var group in _groups.Values) group.Members.Remove(gone.Id);
         Cancel(gone.Id, null);
     }
 }
