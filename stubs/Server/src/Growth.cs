@@ -7,7 +7,8 @@ public sealed partial class Store
     public const string PolicyVersion = "stand-in-1";
     const string DailyRewardId = "daily", Gold = "gold";
     const long DailyGold = 100;
-    public static readonly GrowthCapabilities Capabilities = new(1, PolicyVersion, true, false, false, ProfileAppearanceEnabled: true);
+    public static readonly GrowthCapabilities Capabilities = new(1, PolicyVersion, true, false, false, ProfileAppearanceEnabled: true,
+        ProfileGenderEnabled: true, ProfileGenderVisibilityEnabled: true);
 
     PlayerProfileView ProfileView(Account account) => Kept(new(account.Id, account.UserName, account.UserName, "", 0, 1, 0, [],
         PublicNumber: account.PublicNumber));

@@ -1,11 +1,11 @@
-// Stand-in (part of the server stand-in): what a player sets on their profile (bio, country, free avatar, appearance), the
+// Stand-in (part of the server stand-in): what a player sets on their profile (bio, country, gender, free avatar, appearance), the
 // profile showcase, the player's match history and the moments feed, held in memory.
 using Alsatix.Contracts;
 
 namespace Alsatix.Server;
 
 /// <summary>What the player has set on their profile, at its version.</summary>
-public sealed record KeptProfile(long Version, string AvatarId, string? CountryCode, string? Bio, string FrameId, string TitleSelection, string[] BadgeIds);
+public sealed record KeptProfile(long Version, string AvatarId, string? CountryCode, string? Bio, string FrameId, string TitleSelection, string[] BadgeIds, string? Gender, bool ShowGender);
 
 /// <summary>A published moment; the image, if any, is kept as sent.</summary>
 public sealed record Moment(long Sequence, Guid RequestId, Guid Author, string Text, byte[]? Image, string ImageDescription, DateTimeOffset At);
@@ -21,6 +21,7 @@ public sealed partial class Store
         {
             Version = kept.Version, AvatarId = kept.AvatarId, CountryCode = kept.CountryCode, Bio = kept.Bio, FrameId = kept.FrameId,
             TitleSelection = kept.TitleSelection, LevelTitle = ProfileCustomization.Title(kept.TitleSelection, fresh.Level), FeaturedBadgeIds = kept.BadgeIds,
+            Gender = kept.Gender, ShowGender = kept.ShowGender,
         }
         : fresh;
 
@@ -44,7 +45,7 @@ public sealed partial class Store
             command.Kind == GrowthCommandKind.UpdateProfile ? command.CountryCode : shown.CountryCode,
             command.Kind == GrowthCommandKind.UpdateProfile ? command.Bio : shown.Bio,
             appearance?.FrameId ?? shown.FrameId ?? ProfileAppearance.NoFrame, appearance?.TitleId ?? shown.TitleSelection,
-            appearance?.BadgeIds ?? shown.FeaturedBadgeIds ?? []);
+            appearance?.BadgeIds ?? shown.FeaturedBadgeIds ?? [], command.Gender ?? shown.Gender, command.ShowGender ?? shown.ShowGender);
         return new(GrowthOutcome.Accepted, command.RequestId, shown.Version + 1);
     }
 
