@@ -40,9 +40,7 @@ public static class Program
         app.MapGet("v1/catalog", () => Results.Ok(Catalog));
         // No language packs: GET /api/languages is left unmapped, and its 404 is the client's "none".
         app.MapGet("mobile/inbox", (HttpContext http) => store.Serve(http, _ => Results.Ok(new OfficialInbox([], 0, null))));
-        app.MapGet("api/tournaments", (HttpContext http) => store.Serve(http, _ => Results.Ok(Array.Empty<TournamentSummary>())));
-        app.MapMethods("api/tournaments/{**rest}", ["GET", "POST"], (HttpContext http) => store.Serve(http,
-            _ => Results.Json(new { error = "The requested record is missing." }, statusCode: StatusCodes.Status404NotFound)));
+        TournamentRoutes.Map(app, store);
         // The adult-eligibility check: the client hides its path (blank here), so it reaches the root.
         app.MapGet("/", (HttpContext http) => store.Serve(http, me => Results.Ok(new { adult = me.Adult })));
         app.MapPost("/", (HttpContext http) => store.Serve(http, me => { me.Adult = true; return Results.Ok(); }));
