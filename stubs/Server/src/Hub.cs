@@ -11,7 +11,7 @@ public sealed class Ticket(Guid player, QueueTicketSnapshot snapshot)
     public QueueTicketSnapshot Snapshot { get; set; } = snapshot;
 }
 
-/// <summary>A match made from the queue: its seats, and the table chat and reactions said at it. No game state is held.</summary>
+/// <summary>A match made from the queue or a private table: its seats, and the table chat and reactions said at it. Its starting position is held apart (src/Matches.cs).</summary>
 public sealed class Match(Guid id, string rulesVersion, Guid[] players)
 {
     public Guid Id { get; } = id;
@@ -132,7 +132,7 @@ public sealed partial class Store
 }
 
 /// <summary>The platform hub at <see cref="AlsatixRoutes.Hub"/>, its methods named by the client's own constants.</summary>
-public sealed class PlatformHub(Store store) : Hub
+public sealed partial class PlatformHub(Store store) : Hub
 {
     public const int KeepAliveSeconds = 10;
 
@@ -192,16 +192,16 @@ public sealed class PlatformHub(Store store) : Hub
         return result;
     }
 
-    // The stand-in runs no game and forms no team: these reads answer "none", the client's not-found path.
+    // The stand-in forms no team and plays no move: a held match answers its starting position (src/Matches.cs), the other games "none", the client's not-found path.
     [HubMethodName(AlsatixHubContract.ReadTeam)] public LudoTeamResult ReadTeam() => new(LudoTeamOutcome.NotFound, null, "not_found");
-    [HubMethodName(HubMethods.GetSnapshot)] public DominoSnapshot? GetSnapshot(Guid matchId) => null;
-    [HubMethodName(HubMethods.GetChess)] public ChessSnapshot? GetChess(Guid matchId) => null;
+    [HubMethodName(HubMethods.GetSnapshot)] public DominoSnapshot? GetSnapshot(Guid matchId) => store.Locked(() => store.Snapshot<DominoSnapshot>(Me, matchId));
+    [HubMethodName(HubMethods.GetChess)] public ChessSnapshot? GetChess(Guid matchId) => store.Locked(() => store.Snapshot<ChessSnapshot>(Me, matchId));
     [HubMethodName(HubMethods.GetRace)] public RaceSnapshot? GetRace(Guid matchId) => null;
-    [HubMethodName(HubMethods.GetJackaroo)] public JackarooSnapshot? GetJackaroo(Guid matchId) => null;
+    [HubMethodName(HubMethods.GetJackaroo)] public JackarooSnapshot? GetJackaroo(Guid matchId) => store.Locked(() => store.Snapshot<JackarooSnapshot>(Me, matchId));
     [HubMethodName(HubMethods.GetNinetyNine)] public NinetyNineSnapshot? GetNinetyNine(Guid matchId) => null;
     [HubMethodName(HubMethods.GetScopa)] public ScopaSnapshot? GetScopa(Guid matchId) => null;
     [HubMethodName(HubMethods.GetEstimation)] public EstimationSnapshot? GetEstimation(Guid matchId) => null;
-    [HubMethodName(HubMethods.GetMilleBornes)] public MilleBornesSnapshot? GetMilleBornes(Guid matchId) => null;
+    [HubMethodName(HubMethods.GetMilleBornes)] public MilleBornesSnapshot? GetMilleBornes(Guid matchId) => store.Locked(() => store.Snapshot<MilleBornesSnapshot>(Me, matchId));
     [HubMethodName(HubMethods.GetSplendor)] public SplendorSnapshot? GetSplendor(Guid matchId) => null;
     [HubMethodName(HubMethods.GetFarkle)] public FarkleSnapshot? GetFarkle(Guid matchId) => null;
     [HubMethodName(HubMethods.GetBackgammon)] public BackgammonSnapshot? GetBackgammon(Guid matchId) => null;
