@@ -36,6 +36,19 @@ public sealed partial class Store
         return match;
     }
 
+    /// <summary>Begins the table's match for its joined players, bots in the empty seats when <paramref name="bots"/>; false when a seat is empty otherwise.</summary>
+    bool StartTable(PrivateTable table, bool bots)
+    {
+        var seats = new Guid[table.Settings.PlayerCount];
+        foreach (var member in table.Members.Where(m => m.Status == "Joined")) seats[member.SeatIndex] = member.Player.PlayerId;
+        if (!bots && seats.Contains(Guid.Empty)) return false;
+        for (var seat = 0; seat < seats.Length; seat++)
+            if (seats[seat] == Guid.Empty) _bots.Add(seats[seat] = Guid.NewGuid());
+        table.MatchId = Begin(table.Settings.RulesVersion, table.Settings.TimeControl, seats).Id;
+        table.Status = "Started";
+        return true;
+    }
+
     T Game<T>(Match match, Func<T> start) where T : class =>
         (T)(_games.TryGetValue(match.Id, out var game) ? game : _games[match.Id] = start());
 

@@ -3,7 +3,7 @@ using Alsatix.Contracts;
 
 namespace Alsatix.Server;
 
-/// <summary>A private table one player opened for friends; it starts no match here.</summary>
+/// <summary>A private table one player opened for friends; its start begins a match (src/Matches.cs).</summary>
 public sealed class PrivateTable(Guid id, Guid host, CreatePrivateTable settings)
 {
     public Guid Id { get; } = id;
@@ -13,6 +13,7 @@ public sealed class PrivateTable(Guid id, Guid host, CreatePrivateTable settings
     public DateTimeOffset ExpiresAt { get; } = DateTimeOffset.UtcNow.AddHours(1);
     public List<PrivateTableMember> Members { get; } = [];
     public long Revision { get; set; }
+    public Guid? MatchId { get; set; }
 }
 
 /// <summary>A lounge: its settings and who is present in it.</summary>
@@ -156,7 +157,7 @@ public sealed partial class Store
     }
 
     PrivateTableSnapshot TableSnapshot(PrivateTable table) => new(table.Id, _accounts[table.Host].Profile, table.Settings.PlayerCount,
-        table.Status, table.ExpiresAt, null, table.Members.ToArray(), table.Settings.RulesVersion, table.Settings.TimeControl, table.Revision);
+        table.Status, table.ExpiresAt, table.MatchId, table.Members.ToArray(), table.Settings.RulesVersion, table.Settings.TimeControl, table.Revision);
 
     public IResult CreateTable(Account me, CreatePrivateTable input)
     {
@@ -182,7 +183,7 @@ public sealed partial class Store
         return Results.Ok(Social(me));
     }
 
-    /// <summary>accept and decline answer an invitation to the table; cancel closes it (host only).</summary>
+    /// <summary>accept and decline answer an invitation to the table; cancel closes it, start and start-bots begin its match (host only).</summary>
     public IResult TableAction(Account me, Guid tableId, string action)
     {
         if (!_tables.TryGetValue(tableId, out var table)) return Results.NotFound();
@@ -205,6 +206,11 @@ public sealed partial class Store
                 break;
             case "cancel":
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
+            case "start" or "start-bots" when table.Host != me.Id || table.Status != "Open":
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
+            case "start" or "start-bots":
+                if (!StartTable(table, action == "start-bots")) return Results.Conflict();
+                break;
             default:
                 return Results.NotFound();
         }
