@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
+using Microsoft.AspNetCore.SignalR;
 using Alsatix.Chess;
+using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Domino;
 using Alsatix.Jackaroo;
@@ -98,4 +100,10 @@ public sealed partial class Store
             game.CurrentPlayer, match.Players[game.CurrentPlayer], game.DealNumber, game.WinnerTeam, [], players, game.Tokens,
             seat < 0 ? [] : game.Hand(seat), seat == game.CurrentPlayer ? game.LegalPlays() : [], null, [], game.Shortcuts));
     }
+}
+
+public sealed partial class PlatformHub
+{
+    // No gift is ever sent at a table here (SendGiftToTable is not answered), so a held match's gift list is empty.
+    [HubMethodName(ClientEvents.GetTableGifts)] public TableGiftEntry[] GetTableGifts(Guid matchId) => [];
 }
