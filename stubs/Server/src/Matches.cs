@@ -73,7 +73,8 @@ public sealed partial class Store
         {
             var state = Game(match, () => DominoEngine.Create(match.Id, match.Players.Select((p, i) => new DominoParticipant(p, i, _bots.Contains(p))).ToArray(),
                 RandomNumberGenerator.GetBytes(32), rules));
-            return new DominoSnapshot(1, DominoEngine.View(state, viewer, seat < 0));
+            var view = DominoEngine.View(state, viewer, seat < 0);
+            return new DominoSnapshot(1, view with { Players = view.Players.Select(p => p with { DisplayName = Name(p.ParticipantId) }).ToArray() });
         }
         return null;
     }
