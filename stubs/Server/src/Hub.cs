@@ -202,8 +202,8 @@ public sealed partial class PlatformHub(Store store) : Hub
     [HubMethodName(HubMethods.GetScopa)] public ScopaSnapshot? GetScopa(Guid matchId) => null;
     [HubMethodName(HubMethods.GetEstimation)] public EstimationSnapshot? GetEstimation(Guid matchId) => null;
     [HubMethodName(HubMethods.GetMilleBornes)] public MilleBornesSnapshot? GetMilleBornes(Guid matchId) => store.Locked(() => store.Snapshot<MilleBornesSnapshot>(Me, matchId));
-    [HubMethodName(HubMethods.GetSplendor)] public SplendorSnapshot? GetSplendor(Guid matchId) => null;
-    [HubMethodName(HubMethods.GetFarkle)] public FarkleSnapshot? GetFarkle(Guid matchId) => null;
+    [HubMethodName(HubMethods.GetSplendor)] public SplendorSnapshot? GetSplendor(Guid matchId) => store.Locked(() => store.Snapshot<SplendorSnapshot>(Me, matchId));
+    [HubMethodName(HubMethods.GetFarkle)] public FarkleSnapshot? GetFarkle(Guid matchId) => store.Locked(() => store.Snapshot<FarkleSnapshot>(Me, matchId));
     [HubMethodName(HubMethods.GetBackgammon)] public BackgammonSnapshot? GetBackgammon(Guid matchId) => null;
     [HubMethodName(HubMethods.GetInvestigation)] public InvestigationSnapshot? GetInvestigation(Guid matchId) => null;
 }

@@ -4,8 +4,10 @@ using Alsatix.Chess;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Domino;
+using Alsatix.Farkle;
 using Alsatix.Jackaroo;
 using Alsatix.MilleBornes;
+using Alsatix.Splendor;
 
 namespace Alsatix.Server;
 
@@ -69,6 +71,12 @@ public sealed partial class Store
                 new MilleBornesPlayerView(p, i, _bots.Contains(p), true, match.Withdrawn.Contains(p), DisplayName: Name(p))).ToArray(), seat < 0 ? null : seat));
         }
         if (OnlineJackarooRules.Supports(rules)) return JackarooView(match, viewer, seat);
+        if (OnlineSplendorRules.Supports(rules))
+            return new SplendorSnapshot(1, Game(match, () => new SplendorGame(match.Players.Length)).Observe(match.Id, viewer, match.Players.Select((p, i) =>
+                new SplendorPlayerView(p, i, _bots.Contains(p), true, match.Withdrawn.Contains(p), DisplayName: Name(p))).ToArray(), seat));
+        if (OnlineFarkleRules.Supports(rules))
+            return new FarkleSnapshot(1, Game(match, () => new FarkleGame(match.Players.Length, null, rules)).Observe(match.Id, viewer, match.Players.Select((p, i) =>
+                new FarklePlayerView(p, i, _bots.Contains(p), true, match.Withdrawn.Contains(p), DisplayName: Name(p))).ToArray(), seat));
         if (DominoRules.Supports(rules))
         {
             var state = Game(match, () => DominoEngine.Create(match.Id, match.Players.Select((p, i) => new DominoParticipant(p, i, _bots.Contains(p))).ToArray(),
