@@ -71,7 +71,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
         {
             try
             {
-                _chatVersion = await _transport.InvokeAsync<int>("", Array.Empty<object>(), token).ConfigureAwait(false);
+                _chatVersion = await _transport.InvokeAsync<int>(HubMethods.GetCommunicationVersion, Array.Empty<object>(), token).ConfigureAwait(false);
             }
             catch (HubException)
             {
