@@ -43,9 +43,9 @@ public static class Program
         app.MapGet("api/tournaments", (HttpContext http) => store.Serve(http, _ => Results.Ok(Array.Empty<TournamentSummary>())));
         app.MapMethods("api/tournaments/{**rest}", ["GET", "POST"], (HttpContext http) => store.Serve(http,
             _ => Results.Json(new { error = "The requested record is missing." }, statusCode: StatusCodes.Status404NotFound)));
-        // The adult-eligibility check: the client hides its path (blank here), so it reaches the root.
-        app.MapGet("/", (HttpContext http) => store.Serve(http, me => Results.Ok(new { adult = me.Adult })));
-        app.MapPost("/", (HttpContext http) => store.Serve(http, me => { me.Adult = true; return Results.Ok(); }));
+        // The adult-eligibility check, at the path the client hides (its placeholder through stubs/Hidden).
+        app.MapGet(ProtectedStrings.EligibilityPath(), (HttpContext http) => store.Serve(http, me => Results.Ok(new { adult = me.Adult })));
+        app.MapPost(ProtectedStrings.EligibilityPath(), (HttpContext http) => store.Serve(http, me => { me.Adult = true; return Results.Ok(); }));
         AccountRoutes.Map(app, store);
         SocialRoutes.Map(app, store);
         GrowthRoutes.Map(app, store);
