@@ -15,11 +15,13 @@ public class GamesAPracticeTests
     }
 
     // Chess practice from the chess card: White moves e2-e4 and the bot answers with a Black piece on rank 5 or 6.
+    // A square's label joins its file and rank with a hidden separator and ends a piece's with three hidden suffixes.
     [Fact]
     public void ChessPracticeBotAnswers()
     {
-        var screen = Play(L.Terms_Agree, L.Welcome_Guest, L.Games_Chess, L.GameEntry_ChessPractice, "@e2", "@e4", "=", "=");
-        Assert.Matches(new Regex($@"^\[\d+\] .*{Regex.Escape(L.Chess_BlackPiece)}[a-h][56]$", RegexOptions.Multiline), Last(screen));
+        var (s, k) = (om.apj.s(), om.apj.k() + om.apj.k() + om.apj.k());
+        var screen = Play(L.Terms_Agree, L.Welcome_Guest, L.Games_Chess, L.GameEntry_ChessPractice, $"@e{s}2{k}", $"@e{s}4", "=", "=");
+        Assert.Matches(new Regex($@"^\[\d+\] .*{Regex.Escape(L.Chess_BlackPiece + s)}[a-h]{Regex.Escape(s)}[56]{Regex.Escape(k)}$", RegexOptions.Multiline), Last(screen));
     }
 
     // A new practice table opens; after leaving it, the entry page offers Resume, which reopens the saved table.
