@@ -1,4 +1,5 @@
 using Alsatix.Contracts;
+using Alsatix.Estimation;
 using Alsatix.MilleBornes;
 using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
@@ -87,14 +88,32 @@ public class Games2ViewModelTests
         Assert.Equal(model.View.DeckCount, resumed.View.DeckCount);
     }
 
+    // As the page drives it: the first bid, Leave and Resume from the saved state, then bids by chip and cards by tap to a winner.
     [Fact]
     public async Task EstimationPlaysFourRoundsToAWinner()
     {
-        var model = new EstimationGameViewModel(new Dialogs(), action => action()) { BotDelay = TimeSpan.Zero };
-        model.Enter();
+        EstimationSavedState? saved = null;
+        EstimationGameViewModel Open(EstimationSavedState? state)
+        {
+            var opened = new EstimationGameViewModel(new Dialogs(), action => action(), state) { BotDelay = TimeSpan.Zero };
+            opened.LocalSaved += next => saved = next;
+            opened.Enter();
+            return opened;
+        }
+        var model = Open(null);
+        await Until(() => model.CanPlay);
+        await model.PlayAsync(model.LegalMoves[0]);
+        await Until(() => model.CanPlay);
+        Assert.NotEqual(0, model.View!.LastAction.Player);
+        model.Leave();
+        var (hand, round) = (model.Hand.Select(card => card.Id).ToArray(), model.View.Round);
+        model = Open(saved);
+        Assert.Equal(hand, model.Hand.Select(card => card.Id));
+        Assert.Equal(round, model.View!.Round);
         for (var started = DateTime.UtcNow; model.Result is null && DateTime.UtcNow - started < TimeSpan.FromSeconds(30);)
         {
             if (model.CanRequestNextRound) await model.RequestNextRoundAsync();
+            else if (model.CanPlay && model.LegalMoves[0].Kind == EstimationMoveKind.Card) await model.ActivateCardAsync(model.LegalMoves[0].CardId);
             else if (model.CanPlay) await model.PlayAsync(model.LegalMoves[0]);
             await Task.Delay(1);
         }
