@@ -41,9 +41,9 @@ public static class Program
         // No language packs: GET /api/languages is left unmapped, and its 404 is the client's "none".
         app.MapGet("mobile/inbox", (HttpContext http) => store.Serve(http, _ => Results.Ok(new OfficialInbox([], 0, null))));
         TournamentRoutes.Map(app, store);
-        // The adult-eligibility check: the client hides its path (blank here), so it reaches the root.
-        app.MapGet("/", (HttpContext http) => store.Serve(http, me => Results.Ok(new { adult = me.Adult })));
-        app.MapPost("/", (HttpContext http) => store.Serve(http, me => { me.Adult = true; return Results.Ok(); }));
+        // The adult-eligibility check, at the path the client hides (its placeholder through stubs/Hidden).
+        app.MapGet(ProtectedStrings.EligibilityPath(), (HttpContext http) => store.Serve(http, me => Results.Ok(new { adult = me.Adult })));
+        app.MapPost(ProtectedStrings.EligibilityPath(), (HttpContext http) => store.Serve(http, me => { me.Adult = true; return Results.Ok(); }));
         AccountRoutes.Map(app, store);
         SocialRoutes.Map(app, store);
         GrowthRoutes.Map(app, store);
