@@ -11,7 +11,7 @@ using Alsatix.Presentation.ViewModels;
 namespace Alsatix.AccessibilityLab.Pages;
 
 /// <summary>
-/// Account screen that lists the external sign-in providers and binds them to
+/// Account screen: the credentials form, the external sign-in providers and sign-out, bound to
 /// the shared account presentation logic.
 /// </summary>
 public sealed class AccountPage : ClubPage
@@ -28,7 +28,18 @@ public sealed class AccountPage : ClubPage
             action => MainThread.BeginInvokeOnMainThread(action));
         _providers = new VerticalStackLayout { Spacing = 12 };
 #pragma warning restore MAUI0001
+        BindingContext = _viewModel;
+        _viewModel.AnnouncementRequested += Announce;
+        var form = GameStyle.Surface(new AccountCredentialsForm(_viewModel), padding: 16);
+        form.SetBinding(IsVisibleProperty, nameof(AccountViewModel.ShowForm));
+        var recovery = GameStyle.Button(L.Recovery_Forgot, "account.recovery", OpenRecovery, true);
+        recovery.SetBinding(IsVisibleProperty, nameof(AccountViewModel.ShowPasswordRecovery));
+        var signOut = Button(L.Account_SignOut, "account.signOut", _viewModel.LogoutCommand);
+        signOut.SetBinding(IsVisibleProperty, nameof(AccountViewModel.ShowLogout));
+        Body.Add(form);
+        Body.Add(recovery);
         Body.Add(_providers);
+        Body.Add(signOut);
         _viewModel.PropertyChanged += Changed;
         RebuildProviders();
     }
