@@ -11,6 +11,7 @@ namespace Alsatix.AccessibilityLab
         {
             InitializeComponent();
             ReadingSettings.Load();
+            LanguageSettings.Load();
             AppearanceSettings.ApplySavedTheme(this);
         }
 
