@@ -36,6 +36,7 @@ public sealed class GameSoundEffects : IDisposable
         var temporary = $"{folderPath}.{Guid.NewGuid():N}.tmp";
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             await using (var source = await FileSystem.OpenAppPackageFileAsync($"GameMedia/{GameSoundAssets.Name(sound)}{extension}"))
             await using (var target = File.Create(temporary))
                 await source.CopyToAsync(target, token);
