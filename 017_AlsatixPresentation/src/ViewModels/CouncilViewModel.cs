@@ -567,7 +567,7 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
                     Announcement?.Invoke(string.Join(UiText.SentenceSeparator, diceEvents));
                 foreach (var text in shareEvents) Announcement?.Invoke(text);
                 Sampled++;
-            } else Directory = (CouncilDirectory)view;
+            } else { Directory = (CouncilDirectory)view; Raise(nameof(Directory)); }
             if (_fingerprint != fingerprint) {
                 _fingerprint = fingerprint;
                 Raise(nameof(Snapshot));
