@@ -69,7 +69,7 @@ public sealed class MilleBornesEntryPage : ClubPage
         _online = MatchStartOptions.StartButton(L.Mille_Entry_Online, () =>
         {
             Open(OnlineGameNavigation.CreatePage(
-                mode.SelectedIndex == 1 ? "Team" : "Individual",
+                mode.SelectedIndex == 1 ? OnlineMilleBornesRules.TeamsVersion : OnlineMilleBornesRules.Version,
                 count.SelectedIndex + 2,
                 true,
                 true,
@@ -77,7 +77,7 @@ public sealed class MilleBornesEntryPage : ClubPage
         });
         _friends = GameStyle.Button(L.GameEntry_FriendTable, L.Mille_Entry_Friends, () => Open(new PrivateTablePage(
             null, null, count.SelectedIndex + 2,
-            mode.SelectedIndex == 1 ? "Team" : "Individual")));
+            mode.SelectedIndex == 1 ? OnlineMilleBornesRules.TeamsVersion : OnlineMilleBornesRules.Version)));
         _online.IsEnabled = _friends.IsEnabled = false;
         controls.Add(_online);
         controls.Add(new TableStartNotice());
