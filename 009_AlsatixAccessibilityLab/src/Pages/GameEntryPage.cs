@@ -75,8 +75,8 @@ public sealed class GameEntryPage : ClubPage
             WideButton(L.GameEntry_CreatePrivate, this, () => Open(new PrivateTablePage(
                 null,
                 null,
-                model.PlayerCount,
-                model.RulesVersion,
+                chess ? 2 : model.PlayerCount,
+                chess ? Alsatix.Contracts.OnlineChessRules.Version : model.RulesVersion,
                 false))),
             WideButton(L.GameEntry_ChessPractice, this, () =>
                 Open(new ChessLabPage(ChessTrainingMode.HumanWhite))),
