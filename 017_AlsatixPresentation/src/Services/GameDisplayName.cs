@@ -34,7 +34,7 @@ public static class GameDisplayName
         var r when Alsatix.Contracts.OnlineRaceRules.IsLudoTeams(r) => L.Games_LudoTeams,
         var r when Alsatix.Contracts.OnlineRaceRules.IsLudoSolo(r) => L.Games_Ludo,
         var r when Alsatix.Contracts.OnlineRaceRules.IsSnakes(r) => L.Games_Snakes,
-        "chess" => L.Games_Chess,
+        Alsatix.Contracts.OnlineChessRules.Version => L.Games_Chess,
         var r when Alsatix.Contracts.BackgammonRules.Supports(r) => Backgammon(r),
         var r when Alsatix.Contracts.OnlineMilleBornesRules.Supports(r) =>
             r == Alsatix.Contracts.OnlineMilleBornesRules.TeamsVersion ? L.Games_MilleTeams : L.Games_MilleBornes,
