@@ -60,9 +60,36 @@ public class ClientTests
         Assert.True(UserFacingError.IsKnown(error));
     }
 
+    [Fact]
+    public async Task MatchHistoryIsReadAtTheProfilesMatches()
+    {
+        var reply = new Reply(new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new PlayerMatchHistoryPage([], null)) });
+        using var client = new GrowthClient(new Uri("http://127.0.0.1:5080/"), () => Task.FromResult<string?>("token"), reply);
+        var id = Guid.NewGuid();
+        Assert.Empty((await client.HistoryAsync(id)).Matches);
+        Assert.Equal($"/v1/growth/profiles/{id}/matches", reply.Asked?.AbsolutePath);
+    }
+
+    [Theory]
+    [InlineData("start")]
+    [InlineData("start-bots")]
+    public async Task APrivateTableStartIsSent(string action)
+    {
+        var reply = new Reply(new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new SocialSnapshot([], [], [], [], [])) });
+        using var client = new SocialClient(new Uri("http://127.0.0.1:5080/"), () => Task.FromResult("token"), reply);
+        var table = Guid.NewGuid();
+        await client.TableActionAsync(table, action);
+        Assert.Equal($"/api/account/social/tables/{table}/{action}", reply.Asked?.AbsolutePath);
+    }
+
     sealed class Reply(HttpResponseMessage response) : HttpMessageHandler
     {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(response);
+        public Uri? Asked { get; private set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Asked = request.RequestUri;
+            return Task.FromResult(response);
+        }
     }
 }

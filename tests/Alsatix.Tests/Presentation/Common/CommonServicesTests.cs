@@ -69,6 +69,10 @@ public class CommonServicesTests
         Assert.Contains(GameSound.SplendorGem3, AdditionalGameSoundPlan.Bank);
     }
 
+    [Fact]
+    public void Chess_rules_are_named_chess()
+        => Assert.Equal(L.Games_Chess, GameDisplayName.ForRules(Alsatix.Contracts.OnlineChessRules.Version));
+
     [Theory]
     [InlineData(GameSound.NinetyNineReverse, "ninety_nine_reverse")]
     [InlineData(GameSound.MilleBornesDrive25A, "millebornes_drive25_a")]
