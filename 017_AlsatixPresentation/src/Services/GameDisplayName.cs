@@ -62,7 +62,7 @@ public static class GameDisplayName
         var r when Alsatix.Contracts.OnlineRaceRules.HasBoardRockets(r)
             || Alsatix.Contracts.OnlineRaceRules.IsLudoTeams(r)
             || Alsatix.Contracts.OnlineRaceRules.IsLudoSolo(r) => "ludo",
-        "chess" => "chess",
+        Alsatix.Contracts.OnlineChessRules.Version => "chess",
         var r when Alsatix.Contracts.BackgammonRules.Supports(r) => "backgammon",
         var r when Alsatix.Contracts.OnlineMilleBornesRules.Supports(r) => "millebornes",
         var r when Alsatix.Contracts.OnlineNinetyNineRules.Supports(r) => "ninetynine",

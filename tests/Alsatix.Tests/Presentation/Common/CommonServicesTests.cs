@@ -71,7 +71,10 @@ public class CommonServicesTests
 
     [Fact]
     public void Chess_rules_are_named_chess()
-        => Assert.Equal(L.Games_Chess, GameDisplayName.ForRules(Alsatix.Contracts.OnlineChessRules.Version));
+    {
+        Assert.Equal(L.Games_Chess, GameDisplayName.ForRules(Alsatix.Contracts.OnlineChessRules.Version));
+        Assert.Equal("chess", GameDisplayName.KeyForRules(Alsatix.Contracts.OnlineChessRules.Version));
+    }
 
     [Theory]
     [InlineData(GameSound.NinetyNineReverse, "ninety_nine_reverse")]
