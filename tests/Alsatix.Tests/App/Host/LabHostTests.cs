@@ -27,6 +27,21 @@ public class LabHostTests
         Assert.Contains($"tab: {L.Navigation_Profile} (open)", screen.ToString());
     }
 
+    // Profile's "Sign in" opens the account page, which holds the credentials form (sign in or register) for a guest.
+    [Fact]
+    public void GuestSignInOpensTheCredentialsForm()
+    {
+        var screen = new StringWriter();
+        var output = TextWriter.Synchronized(screen);
+        var data = Directory.CreateTempSubdirectory("labhost").FullName;
+
+        try { Alsatix.LabHost.ConsoleHost.Run(new Taps(output, screen, L.Terms_Agree, L.Welcome_Guest, $"tab: {L.Navigation_Profile}", L.Account_SignIn), output, data); }
+        finally { try { Directory.Delete(data, true); } catch (IOException) { } }
+
+        var shown = screen.ToString();
+        Assert.Matches($@"(?m)^\[\d+\] {Regex.Escape(L.Account_Register)}$", shown[shown.LastIndexOf("\n# ", StringComparison.Ordinal)..]);
+    }
+
     /// <summary>Answers each prompt by tapping the button with the next name on the last screen shown, then quits.</summary>
     private sealed class Taps(TextWriter output, StringWriter screen, params string[] names) : TextReader
     {
