@@ -1,3 +1,4 @@
+// Stand-in part (stubs/Server): the held matches' starting positions, built by the games' own engines; it plays no moves.
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.SignalR;
 using Alsatix.Chess;

@@ -1,3 +1,4 @@
+// Stand-in part (stubs/Server): spectating, answered from the live matches the stand-in holds; watchers see no hand.
 using Microsoft.AspNetCore.SignalR;
 using Alsatix.Client;
 using Alsatix.Contracts;
