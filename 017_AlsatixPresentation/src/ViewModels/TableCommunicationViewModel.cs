@@ -167,14 +167,14 @@ public sealed class TableCommunicationViewModel : ObservableViewModel
     public TableMatchBinding Binding => _binding;
     public static IReadOnlyList<TableReactionChoice> Choices => Array.AsReadOnly(new[]
     {
-        new TableReactionChoice("wave", L.Reaction_Hello, S.na()),
+        new TableReactionChoice(TableReactions.Hello, L.Reaction_Hello, S.na()),
         new TableReactionChoice("smile", L.Reaction_Smile, S.nB()),
         new TableReactionChoice("laugh", L.Reaction_Laugh, S.nb()),
         new TableReactionChoice("clap", L.Reaction_Clap, S.nC()),
         new TableReactionChoice("heart", L.Reaction_Heart, S.nc()),
         new TableReactionChoice("wow", L.Reaction_Wow, S.Ir()),
         new TableReactionChoice("thanks", L.Reaction_Thanks, S.Is()),
-        new TableReactionChoice("good_luck", L.Reaction_GoodLuck, S.nD()),
+        new TableReactionChoice(TableReactions.GoodLuck, L.Reaction_GoodLuck, S.nD()),
         new TableReactionChoice("cheer", L.Reaction_Cheer, S.nE()),
         new TableReactionChoice("trophy", L.Reaction_Trophy, S.nF()),
         new TableReactionChoice("coffee", L.Reaction_Coffee, S.nG()),

@@ -23,6 +23,10 @@ public class SocialRulesTests
     }
 
     [Fact]
+    public void EveryTableReactionChoiceIsACodeTheClientSends() =>
+        Assert.All(TableCommunicationViewModel.Choices, choice => Assert.True(TableReactions.Supports(choice.Code), choice.Code));
+
+    [Fact]
     public void InvitationAlertsClaimEachIdOnceAndForgetTheOldestAfter1000()
     {
         var first = Guid.NewGuid();
