@@ -20,7 +20,7 @@ public sealed class CouncilEditorPage : ClubPage
     private readonly Picker _theme = new();
     private readonly Label _status = new();
     private readonly Button _save;
-    private readonly CouncilGovernanceEditor _governance = new(null);
+    private readonly CouncilGovernanceEditor _governance;
     private bool _countrySelectedByPlayer;
     private bool _applyingSuggestedCountry;
     private string[] _countryCodes = [];
@@ -29,7 +29,14 @@ public sealed class CouncilEditorPage : ClubPage
         _model = model;
         _room = room;
         _expectedVersion = room?.Room.Version;
+        _governance = new(room?.Governance);
         _private.Toggled += (_, events) => _password.IsVisible = events.Value;
+        if (room is not null)
+        {
+            (_name.Text, _notice.Text, _private.IsToggled, _countryCodes) = (room.Room.Name, room.Room.Notice, room.Room.Private, [room.Room.Country]);
+            _country.ItemsSource = _countryCodes.Select(CouncilVisual.Country).ToArray();
+            _country.SelectedIndex = 0;
+        }
         _save = new() { Text = L.LoungeEditor_Save, AutomationId = "CouncilPrimaryAction" };
         _save.Clicked += async (_, _) => await SaveAsync();
         _country.SelectedIndexChanged += (_, _) => { if (!_applyingSuggestedCountry) _countrySelectedByPlayer = true; };
@@ -38,6 +45,7 @@ public sealed class CouncilEditorPage : ClubPage
         Body.Add(GameStyle.Title(_room is null ? L.LoungeEditor_Heading : L.LoungeEditor_Settings));
         var preview = new Image { WidthRequest = 152, HeightRequest = 76, Aspect = Aspect.AspectFill };
         _theme.SelectedIndexChanged += (_, _) => { if (_theme.SelectedIndex >= 0) preview.Source = CouncilVisual.Background(CouncilCatalog.Themes[_theme.SelectedIndex]); };
+        _theme.SelectedIndex = Array.IndexOf(CouncilCatalog.Themes, room?.Room.Theme);
         Body.Add(GameStyle.Label(L.Council_ThemeExplanation, 14, GameStyle.Muted, false));
         Body.Add(preview);
         Label(L.LoungeEditor_Notice, _notice); Label(L.LoungeEditor_PasswordPlaceholder, _password);
@@ -73,12 +81,12 @@ public sealed class CouncilEditorPage : ClubPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await _model.ActivateAsync(_room?.Room.Id);
+        if (_room is null) await _model.ActivateAsync();
     }
 
     protected override void OnDisappearing()
     {
-        _model.Deactivate();
+        if (_room is null) _model.Deactivate();
         base.OnDisappearing();
     }
 
