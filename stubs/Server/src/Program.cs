@@ -39,7 +39,7 @@ public static class Program
         app.MapGet(AlsatixRoutes.Ticks, () => Results.Ok(DateTimeOffset.UtcNow.UtcTicks));
         app.MapGet("v1/catalog", () => Results.Ok(Catalog));
         // No language packs: GET /api/languages is left unmapped, and its 404 is the client's "none".
-        app.MapGet("mobile/inbox", (HttpContext http) => store.Serve(http, _ => Results.Ok(new OfficialInbox([], 0, null))));
+        InboxRoutes.Map(app, store);
         TournamentRoutes.Map(app, store);
         // The adult-eligibility check, at the path the client hides (its placeholder through stubs/Hidden).
         app.MapGet(ProtectedStrings.EligibilityPath(), (HttpContext http) => store.Serve(http, me => Results.Ok(new { adult = me.Adult })));

@@ -153,7 +153,8 @@ public sealed partial class Store
     public NotificationPreferences Notifications(Account me, NotificationPreference? change = null)
     {
         if (change is not null) me.Notifications[change.Category] = change.Enabled;
-        return new(new(me.Notifications));
+        var categories = new Dictionary<string, bool>(me.Notifications);
+        return new(categories, categories.Remove(NotificationKinds.Preview, out var preview) && preview);
     }
 
     PrivateTableSnapshot TableSnapshot(PrivateTable table) => new(table.Id, _accounts[table.Host].Profile, table.Settings.PlayerCount,
