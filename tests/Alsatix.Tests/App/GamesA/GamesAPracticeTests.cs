@@ -65,10 +65,14 @@ public class GamesAPracticeTests
             if (_next == steps.Length) return "quit";
             var step = steps[_next++];
             if (step.StartsWith('=')) return step[1..];
-            string shown;
-            lock (output) shown = screen.ToString();
             var pattern = step.StartsWith('@') ? $@"^\[(\d+)\] .*{Regex.Escape(step[1..])}\r?$" : $@"^\[(\d+)\] {Regex.Escape(step)}";
-            return Regex.Matches(shown, pattern, RegexOptions.Multiline).LastOrDefault()?.Groups[1].Value ?? "quit";
+            for (var until = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(100)) // the app may still be drawing the page
+            {
+                string shown;
+                lock (output) shown = screen.ToString();
+                if (Regex.Matches(shown, pattern, RegexOptions.Multiline).LastOrDefault() is { } tap) return tap.Groups[1].Value;
+                if (DateTime.UtcNow > until) return "quit";
+            }
         }
     }
 }

@@ -50,10 +50,14 @@ public class LabHostTests
         public override string? ReadLine()
         {
             if (_next == names.Length) return "quit";
-            string shown;
-            lock (output) shown = screen.ToString();
-            var tap = Regex.Matches(shown, $@"^\[(\d+)\] {Regex.Escape(names[_next++])}", RegexOptions.Multiline).LastOrDefault();
-            return tap?.Groups[1].Value ?? "quit";
+            var name = names[_next++];
+            for (var until = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(100)) // the app may still be drawing the page
+            {
+                string shown;
+                lock (output) shown = screen.ToString();
+                if (Regex.Matches(shown, $@"^\[(\d+)\] {Regex.Escape(name)}", RegexOptions.Multiline).LastOrDefault() is { } tap) return tap.Groups[1].Value;
+                if (DateTime.UtcNow > until) return "quit";
+            }
         }
     }
 }
