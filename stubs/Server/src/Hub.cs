@@ -28,6 +28,16 @@ public sealed partial class Store
     readonly Dictionary<Guid, Ticket> _tickets = [];
     readonly Dictionary<Guid, Guid> _currentTicket = [];
     readonly Dictionary<Guid, Match> _matches = [];
+    readonly Dictionary<Guid, int> _connections = [];
+
+    /// <summary>Counts the player's hub connections by <paramref name="change"/>: a player is online while their app holds one.</summary>
+    public int Connections(Guid player, int change)
+    {
+        var count = _connections.GetValueOrDefault(player) + change;
+        if (count > 0) _connections[player] = count;
+        else _connections.Remove(player);
+        return count;
+    }
 
     Ticket? CurrentTicket(Guid player) => _currentTicket.TryGetValue(player, out var id) ? _tickets[id] : null;
 
@@ -93,7 +103,7 @@ public sealed partial class Store
     Match? Seat(Guid player, Guid matchId) =>
         _matches.TryGetValue(matchId, out var match) && match.Players.Contains(player) && !match.Withdrawn.Contains(player) ? match : null;
 
-    TableMatchBinding Binding(Match match, Guid viewer) => new(match.Id, match.RulesVersion, 0, viewer, "playing",
+    TableMatchBinding Binding(Match match, Guid viewer) => new(match.Id, match.RulesVersion, MatchVersion, viewer, "playing",
         match.Players.Select((p, seat) => new TableParticipantView(p, seat, false, true, match.Withdrawn.Contains(p), false, Find(p)?.UserName)).ToArray());
 
     public TableChatSnapshot? ChatSnapshot(Guid player, Guid matchId, long after) => Seat(player, matchId) is { } match
@@ -142,7 +152,14 @@ public sealed partial class PlatformHub(Store store) : Hub
     {
         if (store.Locked(() => store.Player(Context.GetHttpContext()!)) is not { } player) { Context.Abort(); return; }
         Context.Items[nameof(Me)] = player.Id;
+        store.Locked(() => store.Connections(player.Id, 1));
         await Groups.AddToGroupAsync(Context.ConnectionId, player.Id.ToString());
+    }
+
+    public override Task OnDisconnectedAsync(Exception? exception)
+    {
+        if (Context.Items.ContainsKey(nameof(Me))) store.Locked(() => store.Connections(Me, -1));
+        return base.OnDisconnectedAsync(exception);
     }
 
     /// <summary>Tells these players' connections that something they show has changed.</summary>

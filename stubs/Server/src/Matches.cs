@@ -18,6 +18,8 @@ namespace Alsatix.Server;
 /// </summary>
 public sealed partial class Store
 {
+    /// <summary>The version every held match's snapshot and table binding answer: no move is ever applied.</summary>
+    const long MatchVersion = 1;
     readonly Dictionary<Guid, object> _games = [];
     readonly HashSet<Guid> _bots = [];
 
@@ -68,22 +70,22 @@ public sealed partial class Store
         if (OnlineMilleBornesRules.Supports(rules))
         {
             var game = Game(match, () => new MilleBornesGame(match.Players.Length, null, rules));
-            return new MilleBornesSnapshot(1, game.Observe(match.Id, viewer, match.Players.Select((p, i) =>
+            return new MilleBornesSnapshot(MatchVersion, game.Observe(match.Id, viewer, match.Players.Select((p, i) =>
                 new MilleBornesPlayerView(p, i, _bots.Contains(p), true, match.Withdrawn.Contains(p), DisplayName: Name(p))).ToArray(), seat < 0 ? null : seat));
         }
         if (OnlineJackarooRules.Supports(rules)) return JackarooView(match, viewer, seat);
         if (OnlineSplendorRules.Supports(rules))
-            return new SplendorSnapshot(1, Game(match, () => new SplendorGame(match.Players.Length)).Observe(match.Id, viewer, match.Players.Select((p, i) =>
+            return new SplendorSnapshot(MatchVersion, Game(match, () => new SplendorGame(match.Players.Length)).Observe(match.Id, viewer, match.Players.Select((p, i) =>
                 new SplendorPlayerView(p, i, _bots.Contains(p), true, match.Withdrawn.Contains(p), DisplayName: Name(p))).ToArray(), seat));
         if (OnlineFarkleRules.Supports(rules))
-            return new FarkleSnapshot(1, Game(match, () => new FarkleGame(match.Players.Length, null, rules)).Observe(match.Id, viewer, match.Players.Select((p, i) =>
+            return new FarkleSnapshot(MatchVersion, Game(match, () => new FarkleGame(match.Players.Length, null, rules)).Observe(match.Id, viewer, match.Players.Select((p, i) =>
                 new FarklePlayerView(p, i, _bots.Contains(p), true, match.Withdrawn.Contains(p), DisplayName: Name(p))).ToArray(), seat));
         if (DominoRules.Supports(rules))
         {
             var state = Game(match, () => DominoEngine.Create(match.Id, match.Players.Select((p, i) => new DominoParticipant(p, i, _bots.Contains(p))).ToArray(),
                 RandomNumberGenerator.GetBytes(32), rules));
             var view = DominoEngine.View(state, viewer, seat < 0);
-            return new DominoSnapshot(1, view with { Players = view.Players.Select(p => p with { DisplayName = Name(p.ParticipantId) }).ToArray() });
+            return new DominoSnapshot(MatchVersion, view with { Players = view.Players.Select(p => p with { DisplayName = Name(p.ParticipantId) }).ToArray() });
         }
         return null;
     }
@@ -97,7 +99,7 @@ public sealed partial class Store
                      select new ChessPieceView(square, piece.Side.ToString(), piece.Kind.ToString())).ToArray();
         var moves = seat >= 0 && Side(seat) == game.Turn.ToString()
             ? game.LegalMoves().Select(m => new ChessMoveIntent(m.From, m.To, m.Promotion?.ToString())).ToArray() : [];
-        return new(1, new(match.Id, match.RulesVersion, "playing", viewer, Side(seat), game.Turn.ToString(), game.Outcome.Ending.ToString(),
+        return new(MatchVersion, new(match.Id, match.RulesVersion, "playing", viewer, Side(seat), game.Turn.ToString(), game.Outcome.Ending.ToString(),
             null!, game.IsCheck, match.Players.Select((p, i) => new ChessPlayerView(p, Side(i), true, Name(p), _bots.Contains(p))).ToArray(),
             board, moves, false, [], null, null!));
     }
@@ -106,7 +108,7 @@ public sealed partial class Store
     {
         var game = Game(match, () => new JackarooGame(match.RulesVersion));
         var players = match.Players.Select((p, i) => new JackarooPlayerView(p, i, _bots.Contains(p), true, match.Withdrawn.Contains(p), game.Hand(i).Count, Name(p))).ToArray();
-        return new(1, new(match.Id, match.RulesVersion, Contracts.JackarooView.StatusPlaying, viewer, game.PlayerCount, game.TrackLength, game.Goal,
+        return new(MatchVersion, new(match.Id, match.RulesVersion, Contracts.JackarooView.StatusPlaying, viewer, game.PlayerCount, game.TrackLength, game.Goal,
             game.CurrentPlayer, match.Players[game.CurrentPlayer], game.DealNumber, game.WinnerTeam, [], players, game.Tokens,
             seat < 0 ? [] : game.Hand(seat), seat == game.CurrentPlayer ? game.LegalPlays() : [], null, [], game.Shortcuts));
     }

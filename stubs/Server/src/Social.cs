@@ -42,13 +42,24 @@ public sealed partial class Store
     {
         var partners = _messages.Keys.Where(k => k.Item1 == me.Id || k.Item2 == me.Id).Select(k => k.Item1 == me.Id ? k.Item2 : k.Item1).ToArray();
         var people = me.Friends.Concat(me.Incoming).Concat(me.Outgoing).Concat(partners).Distinct()
-            .Select(id => _accounts[id]).Select(a => new SocialPerson(a.Id, a.PublicNumber, a.UserName, a.UserName, "", 1, "", false)).ToArray();
+            .Select(id => Person(_accounts[id])).ToArray();
         var conversations = partners.Select(other => (other, list: _messages[Pair(me.Id, other)]))
             .Select(c => new PrivateConversation(c.other, c.list[^1].Text, c.list[^1].SentAt,
                 c.list.Count(m => m.Sender == c.other && m.Sequence > ReadThrough(me.Id, c.other)))).ToArray();
         return new(Profiles(me.Friends), Profiles(me.Incoming), Profiles(me.Outgoing), Profiles(me.Blocked),
             _tables.Values.Where(t => t.Members.Any(m => m.Player.PlayerId == me.Id)).Select(TableSnapshot).ToArray(),
             new CommunitySnapshot(me.PublicNumber, people, [], conversations, []));
+    }
+
+    /// <summary>A player as others see them: online while their app holds a hub connection and their privacy choice shows presence,
+    /// then playing at the held match they sit at and in the lounge they are present in.</summary>
+    SocialPerson Person(Account a)
+    {
+        if (!_connections.ContainsKey(a.Id) || !Privacy(a).ShowPresence) return new(a.Id, a.PublicNumber, a.UserName, a.UserName, "", 1, "", false);
+        var match = _matches.Values.Where(m => Seat(a.Id, m.Id) is not null).MaxBy(m => m.StartedAt);
+        var lounge = _lounges.Values.FirstOrDefault(l => People(l).Any(p => p.PlayerId == a.Id));
+        return new(a.Id, a.PublicNumber, a.UserName, a.UserName, "", 1, "", false, lounge?.Id, lounge?.Settings.Name, Online: true,
+            PlayingRules: match?.RulesVersion, MatchId: match?.Id);
     }
 
     public SocialBadges Badges(Account me) => new(Social(me).Community!.Conversations.Sum(c => c.Unread), 0, me.Incoming.Count,
