@@ -16,15 +16,15 @@ public sealed partial class Store
     const int LoungeMessagesShown = 100;
 
     /// <summary>Edits the lounge (owner only), joins it (Enabled true or false also takes or ends membership) or says a
-    /// text message in it; other room activities are not held here.</summary>
+    /// text message in it; other room activities are not held here, and are refused.</summary>
     IResult LoungeAction(Account me, Lounge lounge, CouncilCommand command)
     {
         switch (command.Action)
         {
             case CouncilAction.Update when lounge.Owner != me.Id:
-                return LoungeError(StatusCodes.Status403Forbidden, "forbidden");
+                return Refused(command, "forbidden");
             case CouncilAction.Update when command.Settings is null || string.IsNullOrWhiteSpace(command.Settings.Name):
-                return Results.BadRequest();
+                return Refused(command, "forbidden");
             case CouncilAction.Update when command.ExpectedVersion is { } expected && expected != lounge.Version:
                 return Results.Ok(new CouncilResult(command.RequestId, "version_conflict", lounge.Id, lounge.Version));
             case CouncilAction.Update:
@@ -36,16 +36,16 @@ public sealed partial class Store
                 else if (command.Enabled == false) lounge.Members.Remove(me.Id);
                 break;
             case CouncilAction.Message when People(lounge).All(p => p.PlayerId != me.Id):
-                return LoungeError(StatusCodes.Status409Conflict, "not_present");
+                return Refused(command, "not_present");
             case CouncilAction.Message when string.IsNullOrWhiteSpace(command.Text) || command.Text.Length > CouncilCatalog.MessageLength:
-                return Results.BadRequest();
+                return Refused(command, "forbidden");
             case CouncilAction.Message:
                 var quoted = lounge.Messages.FirstOrDefault(m => m.Sequence == command.ReplyTo);
                 lounge.Messages.Add(new(lounge.Messages.Count + 1, me.Id, me.UserName, "chat", command.Text, null, null, 1, DateTimeOffset.UtcNow,
                     quoted is null ? null : new(quoted.Sequence, quoted.PlayerId, quoted.Name, quoted.Text)));
                 break;
             default:
-                return Results.BadRequest();
+                return Refused(command, "forbidden");
         }
         lounge.Version++;
         return Results.Ok(new CouncilResult(command.RequestId, "Accepted", lounge.Id, lounge.Version));

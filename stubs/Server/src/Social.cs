@@ -233,6 +233,9 @@ public sealed partial class Store
 
     static IResult LoungeError(int status, string code) => Results.Json(new { error = code }, statusCode: status);
 
+    /// <summary>A refused lounge command: answered, as the client reads a refusal, with the refusal code as its outcome.</summary>
+    static IResult Refused(CouncilCommand command, string code) => Results.Ok(new CouncilResult(command.RequestId, code, command.CouncilId));
+
     CouncilCard Card(Lounge lounge, Guid viewer) => new(lounge.Id, lounge.Number, lounge.Owner, lounge.Settings.Name, lounge.Settings.Country,
         lounge.Settings.Theme, lounge.Settings.Notice, lounge.Settings.Private, People(lounge).Length, 0, false,
         viewer == lounge.Owner || lounge.Members.Contains(viewer), lounge.Version);
@@ -259,12 +262,12 @@ public sealed partial class Store
         if (command.Action == CouncilAction.Create)
         {
             if (_lounges.TryGetValue(command.CouncilId, out var known))
-                return known.Owner == me.Id ? Results.Ok(new CouncilResult(command.RequestId, "Replayed", known.Id, 1)) : LoungeError(StatusCodes.Status409Conflict, "conflict");
-            if (command.Settings is null || string.IsNullOrWhiteSpace(command.Settings.Name)) return Results.BadRequest();
+                return known.Owner == me.Id ? Results.Ok(new CouncilResult(command.RequestId, "Replayed", known.Id, 1)) : Refused(command, "forbidden");
+            if (command.Settings is null || string.IsNullOrWhiteSpace(command.Settings.Name)) return Refused(command, "forbidden");
             _lounges[command.CouncilId] = new(command.CouncilId, _lounges.Count + 1, me.Id, command.Settings);
             _lounges[command.CouncilId].Present[me.Id] = DateTimeOffset.UtcNow;
         }
-        else if (!_lounges.TryGetValue(command.CouncilId, out var lounge)) return LoungeError(StatusCodes.Status404NotFound, "not_found");
+        else if (!_lounges.TryGetValue(command.CouncilId, out var lounge)) return Refused(command, "not_found");
         else if (command.Action == CouncilAction.Enter) lounge.Present[me.Id] = DateTimeOffset.UtcNow;
         else if (command.Action == CouncilAction.Leave) lounge.Present.Remove(me.Id);
         else return LoungeAction(me, lounge, command);

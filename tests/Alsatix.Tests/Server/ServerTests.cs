@@ -42,4 +42,33 @@ public class ServerTests
         await matched.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(paired.Ticket!.MatchId, first.Queue!.MatchId);
     }
+
+    // A refused lounge command comes back as a result carrying the refusal code, which the app shows and does not keep
+    // as an unconfirmed command; the same create with a name then goes through.
+    [Fact]
+    public async Task RefusedLoungeCommandsAnswerTheirCode()
+    {
+        await using var app = Alsatix.Server.Program.Build(["--urls", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        var server = new Uri(app.Urls.First().TrimEnd('/') + "/");
+        using var http = new HttpClient { BaseAddress = server };
+        async Task<CouncilClient> Register(string name)
+        {
+            using var response = await http.PostAsJsonAsync("api/account/register", new AccountCredentials(name, "secret"));
+            var session = (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<AccountSession>())!;
+            return new CouncilClient(server, () => Task.FromResult<string?>(session.AccessToken));
+        }
+        using var owner = await Register("ana");
+        using var guest = await Register("ben");
+        var room = Guid.NewGuid();
+        CouncilCommand Create(string name) => new(Guid.NewGuid(), CouncilAction.Create, room, Settings: new(name, "IQ", "garden", "", false, null));
+
+        var empty = await owner.CommandAsync(Create(""));
+        Assert.Equal(("forbidden", false), (empty.Outcome, empty.Success));
+        Assert.True((await owner.CommandAsync(Create("Ours"))).Success);
+        Assert.Equal("forbidden", (await guest.CommandAsync(Create("Theirs"))).Outcome);
+        Assert.Equal("forbidden", (await guest.CommandAsync(Create("Ours") with { Action = CouncilAction.Update })).Outcome);
+        Assert.Equal("not_present", (await guest.CommandAsync(new(Guid.NewGuid(), CouncilAction.Message, room, Text: "hi"))).Outcome);
+        Assert.Equal("not_found", (await guest.CommandAsync(new(Guid.NewGuid(), CouncilAction.Enter, Guid.NewGuid()))).Outcome);
+    }
 }
