@@ -54,7 +54,8 @@ public sealed class ScopaGame
             Enumerable.Range(0, players).Select(_ => Array.Empty<int>()).ToArray(), Array.Empty<int>(), Array.Empty<int>(),
             Enumerable.Range(0, sides).Select(_ => Array.Empty<int>()).ToArray(), new int[sides], new bool[players],
             Array.Empty<int>(), Convert.ToBase64String(seed), 0, null, false, null, null, 0);
-        _state = _state with { Dealer = NextRandom(players) };
+        var dealer = NextRandom(players);
+        _state = _state with { Dealer = dealer };
         StartRound(false);
     }
     private ScopaGame(ScopaSavedState state) { _state = Clone(state); Validate(); }
