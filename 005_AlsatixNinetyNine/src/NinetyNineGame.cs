@@ -27,7 +27,8 @@ public sealed class NinetyNineGame
         seed ??= System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
         if (seed.Length != 32) throw new ArgumentException("A 32-byte seed is required.", nameof(seed));
         _state = new NinetyNineSavedState(rulesVersion, 0, 0, 0, 1, 0, Enumerable.Repeat(10, players).ToArray(), Enumerable.Range(0, players).Select(_ => Array.Empty<int>()).ToArray(), Array.Empty<int>(), Array.Empty<int>(), Convert.ToBase64String(seed), 0, null, 0);
-        _state = _state with { Dealer = NextRandom(players) };
+        var dealer = NextRandom(players);
+        _state = _state with { Dealer = dealer };
         Deal(false);
     }
     private NinetyNineGame(NinetyNineSavedState state) { _state = Clone(state); Validate(); }
