@@ -279,5 +279,5 @@ public static class FarkleScoring
         return $"{part} • {score} نقطة";
     }
 
-    internal static string bn(int n) => n switch { 3 => "ثلاث", 4 => "أربع", 5 => "خمس", _ => "ست" };
+    internal static string bn(int n) => n switch { 2 => "اثنان", 3 => "ثلاث", 4 => "أربع", 5 => "خمس", _ => "ست" };
 }
