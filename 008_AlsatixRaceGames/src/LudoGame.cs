@@ -301,7 +301,7 @@ public sealed partial class LudoGame : RaceGame
         int captured = 0;
         if (to <= 50 && !IsSafe(TrackIndex(player, to)))
             for (int opponent = 0; opponent < PlayerCount; opponent++)
-                if (opponent != player && (TeamPlay || !IsWithdrawn(opponent)) &&
+                if (opponent != player && !(TeamPlay && opponent == (player + 2) % 4) && (TeamPlay || !IsWithdrawn(opponent)) &&
                     (!ProtectedStacks || _positions[opponent].Count(progress => progress is >= 0 and <= 50 &&
                     TrackIndex(opponent, progress) == TrackIndex(player, to)) < 2))
                     for (int piece = 0; piece < 4; piece++)
