@@ -79,7 +79,7 @@ public sealed class BotVoicePanel : ContentView
         };
         SemanticProperties.SetDescription(input, L.Bot_Chat_Description);
         input.SetBinding(Entry.TextProperty, nameof(BotVoiceViewModel.Draft), BindingMode.TwoWay);
-        input.SetBinding(IsEnabledProperty, nameof(BotVoiceViewModel.Busy));
+        input.SetBinding(IsEnabledProperty, nameof(BotVoiceViewModel.CanEdit));
         input.Completed += async (_, _) => { if (!model.Busy && TableChatRules.ValidText(model.Draft)) await SpeakAsync(model); };
         content.Add(input);
         var send = GameStyle.Button(L.Bot_Chat_Speak, nameof(BotVoiceViewModel.ActAsync), () => { }, false, false, false);
