@@ -376,7 +376,7 @@ public static class GameStyle
         else
         {
             button.SetAppThemeColor(Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, Teal, DarkAction);
-            button.SetAppThemeColor(Microsoft.Maui.Controls.Button.TextColorProperty, Microsoft.Maui.Graphics.Colors.White, Microsoft.Maui.Graphics.Colors.White);
+            button.SetAppThemeColor(Microsoft.Maui.Controls.Button.TextColorProperty, Microsoft.Maui.Graphics.Colors.White, Ink);
             button.SetAppThemeColor(Microsoft.Maui.Controls.Button.BorderColorProperty, Teal, DarkAction);
         }
         button.Clicked += (_, _) => action();
