@@ -70,6 +70,13 @@ internal sealed class GiftLaneView : Grid
             return;
         }
 
+        var pending = _queue.FindIndex(entry => entry.Key == gift.Key);
+        if (pending >= 0)
+        {
+            _queue[pending] = _queue[pending] with { Quantity = total };
+            return;
+        }
+
         ShowBanner(gift, total);
     }
 
