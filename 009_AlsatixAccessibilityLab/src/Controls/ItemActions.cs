@@ -18,10 +18,10 @@ internal sealed class ItemActions : IDisposable
         IEnumerable<(string Name, Func<bool> Run)> definitions, object? identity = null)
     {
         var actions = definitions.ToArray();
-        // The strings are joined with no separators, so identity 7, title "Move" and the names
-        // "Up" and "Down" give "7MoveUpDown".
-        var signature = identity + string.Empty + title + string.Empty
-            + string.Join(string.Empty, actions.Select(d => d.Name));
+        // The strings are joined with a unit separator between them, so identity 7, title "Move"
+        // and the names "Up" and "Down" give "7\u001FMove\u001FUp\u001FDown".
+        var signature = identity + "\u001F" + title + "\u001F"
+            + string.Join("\u001F", actions.Select(d => d.Name));
         if (signature == _signature)
             return;
         _actions?.Dispose();
