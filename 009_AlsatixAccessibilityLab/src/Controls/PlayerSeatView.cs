@@ -145,7 +145,7 @@ public sealed class PlayerSeatView : Border
     public void SetAccessory(View view)
     {
         _hasAccessory = true;
-        _state.IsVisible = !string.IsNullOrWhiteSpace(_state.Text);
+        _state.IsVisible = !string.IsNullOrWhiteSpace(_state.Text) && _state.Text != L.Common_ListSeparator;
         if (_body is Grid grid)
         {
             grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
