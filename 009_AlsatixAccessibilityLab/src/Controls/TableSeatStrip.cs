@@ -126,6 +126,8 @@ public sealed class TableSeatChip : Border
             return;
         _accent = accent;
         _avatar.BackgroundColor = accent;
+        if (!_active)
+            Stroke = accent.WithAlpha(.3f);
     }
 
     /// <summary>How many lines the seat's name may wrap over.</summary>
@@ -177,6 +179,7 @@ public sealed class TableSeatChip : Border
     private readonly Image _reaction;
     private long _reactionGeneration;
     private Color _accent;
+    private bool _active;
     private string _spoken = "";
     private string _voice = "";
 
@@ -187,6 +190,7 @@ public sealed class TableSeatChip : Border
     /// ring), so "whose turn" does not rest on colour alone.</summary>
     private void ApplyState(bool active, bool eliminated)
     {
+        _active = active;
         BackgroundColor = active ? Color.FromArgb(TablePresentationColor.FeltActiveCell) : GameStyle.FeltDeep.WithAlpha(.72f);
         Stroke = active ? GameStyle.Gold : _accent.WithAlpha(.3f);
         _avatar.Stroke = active ? GameStyle.Gold : GameStyle.OnFelt.WithAlpha(.5f);
