@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
@@ -107,7 +108,8 @@ public sealed class AccountSecurityPage : ClubPage
     {
         Guid identifier = session.Id;
         SessionCard card = new(identifier,
-            async () => await RevokeSessionAsync(session));
+            async () => await RevokeSessionAsync(
+                (_model.View?.Sessions ?? []).FirstOrDefault(s => s.Id == identifier) ?? session));
         return card;
     }
 
