@@ -760,6 +760,7 @@ public sealed class BackgammonGamePage : ContentPage
             AppFaultLog.Record("BackgammonLeave", faultValue);
             _leaving = false;
             _feedback.Text = L.BackgammonTable_LeaveFailed;
+            Announce(_feedback.Text);
         }
         finally { _exitPrompt = false; }
     }
