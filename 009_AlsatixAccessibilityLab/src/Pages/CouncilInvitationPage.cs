@@ -109,7 +109,7 @@ public sealed class CouncilInvitationPage : SocialPage
     protected override void ClearSnapshot(){_people.Clear();_choices.Clear();_sent.Clear();_status.Text=Empty;}
     Task SelectVisible()
     {
-        foreach(var value in _choices.Values)if(value.Item2.IsEnabled)value.Item2.IsChecked=true;
+        foreach(var value in _choices.Values)if(value.Item2.IsEnabled&&value.Item1.IsVisible)value.Item2.IsChecked=true;
         return Task.CompletedTask;
     }
 }
