@@ -47,6 +47,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             buttons[index].MinimumHeightRequest = 90;
             buttons[index].FontSize = 16;
             buttons[index].Padding = 12;
+            if (index % 2 == 0) grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            grid.Add(buttons[index], index % 2, index / 2);
         }
         content.Add(grid);
         var queue = GameStyle.Label("", 15);
@@ -92,8 +94,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             ending.IsVisible = stage.Completed is not null;
             if (stage.Completed is { } completed)
                 endingText.Text = L.LoungeSurprisePanel_Keeps(UiEnums.TicTacToeGift((int)completed));
-            var isWaiter = stage.IsWaiting && !join.IsEnabled;
-            join.IsVisible = isWaiter;
+            var isWaiter = stage.IsWaiting;
+            join.IsVisible = !isWaiter;
             leave.IsVisible = isWaiter;
             setup.IsVisible = stage.IsOwner;
             stop.IsVisible = stage.IsOwner;
@@ -173,6 +175,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 quantity.Text = new string((original ?? "").Where(char.IsAsciiDigit).Take(2).ToArray());
             };
             var frame = GameStyle.Surface(box, null, 12);
+            frame.IsVisible = no < count.SelectedIndex + 3;
             content.Add(frame);
             rows.Add((frame, gift, quantity));
         }
