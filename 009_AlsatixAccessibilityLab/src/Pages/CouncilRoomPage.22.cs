@@ -34,7 +34,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         Task Send()
         {
             var gift = s.Gifts.FirstOrDefault(item => item.Id == selected);
-            if (_visible && _model.Snapshot?.ViewerId == s.ViewerId && _model.CanGift && gift is not null)
+            if (_visible && _model.Snapshot?.ViewerId == s.ViewerId && _model.CanGift && gift is not null && recipients.Length > 0)
             {
                 var choice = new GiftComboKey(gift.Id, recipients[recipient].PlayerId, bag);
                 var stock = bag ? _model.Snapshot?.Progress?.Bag.FirstOrDefault(item => item.Gift.Id == gift.Id)?.Quantity ?? 0 : 0;
@@ -84,7 +84,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 }
             }
             foreach (var tile in tiles) tile.Refresh();
-            var wearing = s.Gifts.FirstOrDefault(gift => gift.Id == selected);
+            var wearing = recipients.Length == 0 ? null : s.Gifts.FirstOrDefault(gift => gift.Id == selected);
             send.IsEnabled = wearing is not null;
             SemanticProperties.SetDescription(send, wearing is null ? L.LoungeRoom_Send : L.LoungeGifts_SendSpeech(GrowthCatalogText.Gift(wearing), GiftCounts[count], recipients[recipient].Name));
             if (reflow) RefreshGifts();
