@@ -41,7 +41,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
             status.IsVisible = !ending.IsVisible;
             if (game is not null)
                 SemanticProperties.SetDescription(status, CouncilSpyText.Status(game, viewer));
-            status.IsVisible = game is not null;
+            status.IsVisible = game is not null && !ending.IsVisible;
 
             timer.IsVisible = registering || playing;
             timer.Text = registering
