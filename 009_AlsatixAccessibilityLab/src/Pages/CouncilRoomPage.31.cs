@@ -71,7 +71,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             bool confirmed = await ((Page)gge).DisplayAlertAsync(
                 L.LoungeCommunity_RecallTitle,
                 L.LoungeCommunity_RecallConfirmation,
-                L.LoungeRoom_Send, L.Common_Back);
+                L.LoungeCommunity_Recall, L.Common_Back);
             if (!confirmed)
             {
                 return;
