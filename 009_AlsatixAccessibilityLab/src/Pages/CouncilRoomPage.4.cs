@@ -150,6 +150,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             try { error = (await _model.Http.PostAsJsonAsync(url, move)).IsSuccessStatusCode ? null : L.LoungeCrocodileToothMoveRequired; }
             catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException) { error = L.SystemLanguage_ServerUnavailable; }
             if (error == null && MainPage?.CurrentPage == this) Opening(sender: tooth);
+            else if (error != null) SemanticScreenReader.Default.Announce(error);
         }
     }
     private async Task ChooseAsync(string action, string title, string text, string accept)
