@@ -387,7 +387,7 @@ public sealed partial class EstimationGamePage : ClubPage
             InputTransparent = true,
             StrokeShape = new RoundRectangle { CornerRadius = 7 },
             Shadow = GameStyle.Lift(new SolidColorBrush(Colors.Black), .28f, 5, new Point(0, 2)),
-            Content = new Image { Source = $"cards/back/{card.Suit.ToLowerInvariant()}_{card.Rank}_back.png", Aspect = Aspect.AspectFit },
+            Content = new Image { Source = $"{Core.CardAssets.Scheme}{card.Suit.ToLowerInvariant()}{Core.CardAssets.Separator}{card.Rank}{Core.CardAssets.Extension}", Aspect = Aspect.AspectFit },
         };
         return front;
     }
