@@ -271,9 +271,10 @@ public sealed partial class InvestigationGamePage : ClubPage
                     .All(card => card.Id != fact);
                 if (binding)
                     continue;
-                var chosen = kind;
+                var chosen = kind.Kind;
                 definitions.Add((Presentation.Services.InvestigationText.Tool(scenario, kind.Kind),
-                    () => LaunchOwn(chosen, fact)));
+                    () => _model.View?.Hand.FirstOrDefault(t => t.Kind == chosen && Usable(t)) is { } current
+                        && LaunchOwn(current, fact)));
             }
             // A fact with no usable tool publishes an empty list, which removes any actions it
             // had.
