@@ -399,7 +399,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         // The label is only set when the text really changes.
         if (_formTitle.Text != title)
             _formTitle.Text = title;
-        foreach (int mark in new[] { 15, 5 })
+        foreach (int mark in new[] { 5, 15 })
         {
             // _accusationSpoken records the last mark said; with ticks at 16 then 15, the 15 mark
             // is spoken and stored, so 14 and 13 stay silent until 5 is reached.
