@@ -119,9 +119,8 @@ public sealed class LobbyPage : ClubPage
         var games = new Grid { ColumnSpacing = 12, RowSpacing = 12 };
         games.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         games.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-        games.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        games.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        games.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        for (int row = 0; row < (_names.Length + 1) / 2; row++)
+            games.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
 
         var catalogue = new[]
         {
