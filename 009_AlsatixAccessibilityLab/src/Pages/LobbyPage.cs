@@ -210,7 +210,7 @@ public sealed class LobbyPage : ClubPage
             button.Padding = new Thickness(6, 3);
             button.MinimumHeightRequest = 44;
             button.SetAppThemeColor(Button.BackgroundColorProperty, Color.FromArgb("#3A352C"), Color.FromArgb("#F3E7C9"));
-            button.SetAppThemeColor(Button.TextColorProperty, Color.FromArgb("#F2E2BE"), Color.FromArgb("#F2E2BE"));
+            button.SetAppThemeColor(Button.TextColorProperty, Color.FromArgb("#F2E2BE"), Color.FromArgb("#3A352C"));
             button.SetAppThemeColor(Button.BorderColorProperty, Color.FromArgb("#60543C"), Color.FromArgb("#D8C6A3"));
         }
         // The badge starts hidden, and RenderRewardBadge alone toggles it. It is InputTransparent
@@ -255,10 +255,11 @@ public sealed class LobbyPage : ClubPage
         var games = new Grid { ColumnSpacing = 12, RowSpacing = 12, };
         games.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         games.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-        games.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        games.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        games.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         var items = Games;
+        for (var row = 0; row < (items.Length + 1) / 2; row++)
+        {
+            games.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        }
         var cards = new IllustratedGameCard[items.Length];
         for (var i = 0; i < items.Length; i++)
         {
@@ -354,9 +355,9 @@ public sealed class LobbyPage : ClubPage
     {
         var button = new Button
         {
-            Text = "1",
+            Text = System.IO.Path.HasExtension(image) ? "" : image,
             AutomationId = id,
-            ImageSource = string.IsNullOrEmpty(image) ? null : image,
+            ImageSource = string.IsNullOrEmpty(image) || !System.IO.Path.HasExtension(image) ? null : image,
             Padding = 0,
             BackgroundColor = Colors.Transparent, BorderColor = Colors.Transparent,
             BorderWidth = 2, CornerRadius = 12, MinimumHeightRequest = 48
@@ -462,7 +463,10 @@ public sealed class LobbyPage : ClubPage
             // Renders whatever is already known before EnterAsync, so the header fills in without
             // waiting for the refresh.
             QueueAccountRender();
-            await _growth.EnterAsync();
+            if (_visible)
+            {
+                await _growth.EnterAsync();
+            }
         }
         catch
         {
