@@ -231,6 +231,7 @@ public sealed class PrivateTablePage : SocialPage
             if (_sessionCommunication is not null) await _sessionCommunication.DeactivateAsync();
             if (_sessionVoice is not null) await _sessionVoice.DisposeAsync();
             _conversation.Clear();
+            _sessionCommunication = null; _sessionVoice = null; _conversationTable = null;
             var client = await OnlineServices.Current.GetPlatformAsync();
             if (!Model.Visible || Model.Table?.TableId != table.TableId || Model.ActorId != actor) return;
             _sessionVoice = new TableVoiceService(OnlineServices.Current);
