@@ -81,6 +81,7 @@ public sealed class RaceGameEntryPage : ClubPage
         }
 
         start.PropertyChanged += (_, _) => UpdatePlay();
+        model.PropertyChanged += (_, _) => UpdatePlay();
         var localPlay = GameStyle.Button(Alsatix.Localization.L.PlayLocal, "RaceLocal", () =>
         {
             Open(new RaceGamePage(kind, model.PlayerCount, false, boardRockets));
