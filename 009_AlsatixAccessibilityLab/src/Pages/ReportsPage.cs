@@ -259,6 +259,8 @@ public sealed class ReportsPage : ClubPage
                 {
                     _image.Source = null;
                     _body.Clear();
+                    _body.Add(GameStyle.Button(L.Common_Close, "report-evidence-close", async () =>
+                           await Navigation.PopModalAsync(), true));
 
                     if (_bytes is not null)
                     {
