@@ -54,7 +54,7 @@ internal abstract class AudioShareSource : IAsyncDisposable
     protected void Gain(byte[] buffer, int length)
     {
         var time = Environment.TickCount64;
-        if (time - _volumeReadAt >= 100)
+        if (_volumeReadAt == long.MinValue || time - _volumeReadAt >= 100)
         {
             _volumeReadAt = time;
             // A null reading counts as full volume, so only the share level scales the block.
