@@ -35,7 +35,7 @@ internal abstract class AudioShareSource : IAsyncDisposable
         int peak = 0;
         for (int k = 0; k + 1 < n; k += 2)
         {
-            peak = Math.Max(peak, Math.Abs((short)(pcm[k] | (pcm[k + 1] << 8))));
+            peak = Math.Max(peak, Math.Abs((int)(short)(pcm[k] | (pcm[k + 1] << 8))));
         }
 
         _peak = Math.Max(_peak, peak);
