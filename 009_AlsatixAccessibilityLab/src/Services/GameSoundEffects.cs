@@ -183,7 +183,7 @@ public sealed class GameSoundEffects : IDisposable
     {
         var completed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var player = new Windows.Media.Playback.MediaPlayer
-            { AutoPlay = false, AudioCategory = Windows.Media.Playback.MediaPlayerAudioCategory.GameChat, Volume = volume, IsLoopingEnabled = loop };
+            { AutoPlay = false, AudioCategory = Windows.Media.Playback.MediaPlayerAudioCategory.GameEffects, Volume = volume, IsLoopingEnabled = loop };
         Windows.Media.Core.MediaSource? source = null;
         try
         {
