@@ -54,7 +54,7 @@ internal static class PushNotificationSession
             if (!wasLoaded) Preferences.Default.Remove(ada.ctq.cK());
         }
         if (actor is null || _registering || _unregistering || DateTimeOffset.UtcNow < _nextRegistration) return;
-        _nextRegistration = DateTimeOffset.UtcNow.AddMinutes(5);
+        _ = RegisterAsync(null);
     }
 
     private static async Task InitializeIdentityAsync()
