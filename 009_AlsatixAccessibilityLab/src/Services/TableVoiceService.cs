@@ -57,7 +57,8 @@ public sealed class TableVoiceService : ITableVoiceService, IAsyncDisposable
     bool _attached;
     bool _disposed;
     public VoiceEngineWebView Host => _local.Host;
-    public TableVoiceState State => (_borrowed?.Engine ?? _local).State;
+    public TableVoiceState State => Active.State;
+    TableVoiceEngine Active => _borrowed is { Closed: false } session ? session.Engine : _local;
     public event Action? Changed;
     public TableVoiceService(OnlineServices online)
     {
@@ -107,7 +108,7 @@ public sealed class TableVoiceService : ITableVoiceService, IAsyncDisposable
         if (!ReferenceEquals(_borrowed, session))
         {
             await SuspendAsync();
-            if (_borrowed is not null) _borrowed.Engine.Changed -= OnEngineChanged;
+            if (_borrowed is not null) { _borrowed.Engine.Changed -= OnEngineChanged; _borrowed = null; }
             await _local.LeaveAsync();
             if (_disposed || session.Closed || actor.PlayerId != (_online.Player?.PlayerId)
                 || server != _online.Server) return false;
@@ -134,10 +135,10 @@ public sealed class TableVoiceService : ITableVoiceService, IAsyncDisposable
             await _local.JoinAsync(matchId);
         }
     }
-    public Task SetMicrophoneAsync(bool enabled) => (_borrowed?.Engine ?? _local).SetMicrophoneAsync(enabled);
-    public Task SetPeerMutedAsync(Guid playerId, bool muted) => (_borrowed?.Engine ?? _local).SetPeerMutedAsync(playerId, muted);
-    public Task SetOutputSuppressedAsync(bool suppressed) => (_borrowed?.Engine ?? _local).SetOutputSuppressedAsync(suppressed);
-    public Task LeaveAsync() => _borrowed is { } session ? session.Handoff.StopAsync() : _local.LeaveAsync();
+    public Task SetMicrophoneAsync(bool enabled) => Active.SetMicrophoneAsync(enabled);
+    public Task SetPeerMutedAsync(Guid playerId, bool muted) => Active.SetPeerMutedAsync(playerId, muted);
+    public Task SetOutputSuppressedAsync(bool suppressed) => Active.SetOutputSuppressedAsync(suppressed);
+    public Task LeaveAsync() => _borrowed is { Closed: false } session ? session.Handoff.StopAsync() : _local.LeaveAsync();
     public Task SuspendAsync()
     {
         if (_borrowed is not { } session) return _local.LeaveAsync();
