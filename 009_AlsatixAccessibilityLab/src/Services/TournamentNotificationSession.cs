@@ -137,7 +137,12 @@ internal static class TournamentNotificationSession
 
     static async Task PromptAsync(Guid actor, string kind, Guid tournament, string name, Guid? fixture, string text)
     {
-        if (_prompting || _window?.Page is not LabShell shell || Shell.Current?.CurrentPage is not { } page)
+        if (_prompting)
+        {
+            Waiting.Enqueue((actor, kind, tournament, name, fixture));
+            return;
+        }
+        if (_window?.Page is not LabShell shell || Shell.Current?.CurrentPage is not { } page)
             return;
         if (page is TournamentDetailsPage details && details.Id == tournament)
         {
