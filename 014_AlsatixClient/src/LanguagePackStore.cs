@@ -19,7 +19,7 @@ public sealed class LanguagePackStore {
             if (info.Length > 8L << 20) return null;
             var pack = LanguagePack.Read(File.ReadAllBytes(path));
             return pack.Descriptor.Tag == tag ? pack : null;
-        } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException) {
+        } catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or ArgumentException) {
             return null;
         }
     }
