@@ -115,8 +115,7 @@ public sealed record NetworkFailure(string Kind, string Stage)
         {
             Status: WebExceptionStatus.NameResolutionFailure
             or WebExceptionStatus.ProxyNameResolutionFailure
-        }
-        || Any(e, "System.Net.Http.HttpRequestException");
+        };
 
     static bool IsSecurity(Exception e) =>
         e is AuthenticationException
@@ -126,9 +125,7 @@ public sealed record NetworkFailure(string Kind, string Stage)
             Status: WebExceptionStatus.TrustFailure
             or WebExceptionStatus.SecureChannelFailure
         }
-        || Any(e, "System.Security.Authentication.AuthenticationException",
-            "System.Net.Http.HttpRequestException",
-            "System.Net.WebException");
+        || Any(e, "System.Security.Authentication.AuthenticationException");
 
     static bool IsTimeout(Exception e) =>
         e is TimeoutException
