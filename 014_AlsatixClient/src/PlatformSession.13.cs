@@ -38,7 +38,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
             bool redrawn = TryApplyReply(request, settlement);
             RaiseChanged();
             await AfterAccessCheckpointAsync().ConfigureAwait(false);
-            if (!redrawn)
+            if (!redrawn && settlement.Outcome != CommandOutcome.VersionConflict)
             {
                 await EnsureSettledAsync(token).ConfigureAwait(false);
             }
