@@ -207,6 +207,8 @@ public sealed partial class PlatformSession : IAsyncDisposable
             ConnectionState = SessionConnectionState.Connecting;
             RaiseChanged();
             await _transport.StartAsync(token).ConfigureAwait(false);
+            ConnectionState = _transport.State;
+            RaiseChanged();
         }
 
         if (!_protocolValidated)
