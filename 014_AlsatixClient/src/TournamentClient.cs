@@ -12,7 +12,7 @@ public static class TournamentErrorText
 {
     public static string Message(string message) => message switch
     {
-        "The selected scores are invalid." => L.TournamentError_AttendanceWindow,
+        "The selected scores are invalid." => L.TournamentError_InvalidRequest,
         "You are not in this tournament." => L.TournamentError_NotParticipant,
         "Selected match is unavailable." => L.TournamentError_Unavailable,
         "One of the selected matches is busy." => L.TournamentError_Busy,
