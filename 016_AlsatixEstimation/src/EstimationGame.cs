@@ -115,7 +115,7 @@ public sealed class EstimationGame {
     public EstimationResult Play(EstimationMove move) {
         int actor = CurrentPlayer;
         int round = Round;
-        if (!LegalMoves().Contains(move)) return new EstimationResult(false, actor, null, false, null, false, 1);
+        if (!LegalMoves().Contains(move)) return new EstimationResult(false, actor, null, false, null, false, round);
         _state = _state with { ActionCount = _state.ActionCount + 1 };
 
         switch (move.Kind) {
