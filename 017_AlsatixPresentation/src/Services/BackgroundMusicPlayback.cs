@@ -60,7 +60,7 @@ public sealed class BackgroundMusicPlayback : System.IDisposable {
 
 	private async System.Threading.Tasks.Task PrepareAsync() {
 		try {
-			await _track.PrepareAsync().ConfigureAwait(false);
+			await _track.PrepareAsync();
 			_ready = true;
 			Apply();
 		} catch (System.Exception ex) {
