@@ -11,7 +11,7 @@ namespace Alsatix.Presentation.Services;
 public static class GrowthRewardText
 {
     private static readonly Regex Activity = new(
-        @"^لقيت مكسباً قدره ([0-9]+) ذهبة من مستوى ([0-9]+) بعد خصم مكافأة ([0-9]+)%\. أدخلت ([0-9]+) من ([0-9]+) حركة مدفوعة حتى ([0-9]+) أيار\. المستويات والمكافآت:.*$",
+        @"^لقيت مكسباً قدره (?<gold>[0-9]+) ذهبة من مستوى (?<level>[0-9]+) بعد خصم مكافأة (?<bonus>[0-9]+)%\. أدخلت (?<paid>[0-9]+) من (?<progress>[0-9]+) حركة مدفوعة حتى ([0-9]+) أيار\. المستويات والمكافآت:.*$",
         RegexOptions.CultureInvariant | RegexOptions.NonBacktracking,
         TimeSpan.FromMilliseconds(50));
 
