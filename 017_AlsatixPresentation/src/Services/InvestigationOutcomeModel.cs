@@ -137,7 +137,7 @@ public static class InvestigationAssist
         // any.
         var broadcast = v.Announcements.Where(a => a.Kind == InvestigationFactKind.Liars).Select(a => InvestigationText.Fact(sc, a)).ToArray();
         if (broadcast.Length > 0) lines.Add(string.Join(" ", broadcast));
-        lines.Add(L.Investigation_KnowFacts(v.File.Count(b => b.Source == L.Common_UnavailableValue), v.Notes.Count(b => b.Source != L.Common_UnavailableValue)));
+        lines.Add(L.Investigation_KnowFacts(v.File.Count(), v.Notes.Count(b => b.Source != L.Common_UnavailableValue)));
         var suspected = Enumerable.Range(0, notebook.Suspects.Length).Where(i => notebook.Suspects[i] == InvestigationNotebook.Suspected).Select(i => InvestigationText.Suspect(sc, i)).ToArray();
         var cleared = Enumerable.Range(0, notebook.Suspects.Length).Where(i => notebook.Suspects[i] == InvestigationNotebook.Cleared).Select(i => InvestigationText.Suspect(sc, i)).ToArray();
         var motives = Enumerable.Range(0, notebook.MotivesOut.Length).Where(i => notebook.MotivesOut[i]).Select(i => InvestigationText.Motive(sc, i)).ToArray();
