@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
 
 namespace Alsatix.Presentation.Services;
 
@@ -15,6 +16,7 @@ public sealed class LiveAnnouncementQueue(
 {
 	private readonly Queue<string> _pending = new();
 	private readonly Queue<string> _priority = new();
+	private readonly object _gate = new();
 	private CancellationTokenSource _lifetime = new();
 	private bool _running;
 	private bool _disposed;
@@ -26,12 +28,25 @@ public sealed class LiveAnnouncementQueue(
 		if (_disposed || string.IsNullOrWhiteSpace(text))
 			return;
 
-		(priority ? _priority : _pending).Enqueue(text);
-		if (_running)
-			return;
+		lock (_gate)
+		{
+			(priority ? _priority : _pending).Enqueue(text);
+			if (_running)
+				return;
 
-		_running = true;
-		_ = DeliverAsync(_lifetime.Token);
+			_running = true;
+			_ = DeliverAsync(_lifetime.Token);
+		}
+	}
+
+	private bool TryTake(CancellationToken token, [MaybeNullWhen(false)] out string text)
+	{
+		lock (_gate)
+		{
+			text = null;
+			return !token.IsCancellationRequested &&
+				(_priority.TryDequeue(out text) || _pending.TryDequeue(out text));
+		}
 	}
 
 	private async Task DeliverAsync(CancellationToken token)
@@ -45,7 +60,7 @@ public sealed class LiveAnnouncementQueue(
 				await (delay ?? Task.Delay)(settle, token).ConfigureAwait(false);
 
 			while (!token.IsCancellationRequested &&
-				(_priority.TryDequeue(out var text) || _pending.TryDequeue(out text)))
+				TryTake(token, out var text))
 			{
 				speak.Invoke(text);
 				// Wait roughly as long as the text takes to read, at about eleven
@@ -60,19 +75,29 @@ public sealed class LiveAnnouncementQueue(
 		}
 		finally
 		{
-			if (!token.IsCancellationRequested)
-				_running = false;
+			lock (_gate)
+			{
+				if (!token.IsCancellationRequested)
+				{
+					_running = _priority.Count > 0 || _pending.Count > 0;
+					if (_running)
+						_ = DeliverAsync(token);
+				}
+			}
 		}
 	}
 
 	public void Clear()
 	{
-		_lifetime.Cancel();
-		_lifetime.Dispose();
-		_pending.Clear();
-		_priority.Clear();
-		_running = false;
-		_lifetime = new();
+		lock (_gate)
+		{
+			_lifetime.Cancel();
+			_lifetime.Dispose();
+			_pending.Clear();
+			_priority.Clear();
+			_running = false;
+			_lifetime = new();
+		}
 	}
 
 	public void Dispose()
