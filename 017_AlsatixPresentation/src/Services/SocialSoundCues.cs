@@ -65,7 +65,8 @@ public static class SocialSoundCues
             cues.Add(GameSound.SocialSeated);
         }
         if (previous.Members.Any(member => member.Seat is not null &&
-                !current.Members.Any(next => next.PlayerId == member.PlayerId)))
+                !current.Members.Any(next => next.PlayerId == member.PlayerId && next.Seat is not null) &&
+                (!current.MembersTruncated || current.Members.Any(next => next.PlayerId == member.PlayerId))))
         {
             cues.Add(GameSound.SocialSeatLeft);
         }
