@@ -83,7 +83,7 @@ public static class CouncilFruitText
         var messages = new List<string>();
         if (game.LastCut is { } cut && cut.Step != before.LastCut?.Step) messages.Add(L.LoungeFruit_Cut(FruitName(game.Fruits[cut.Fruit].Name), Name(game, cut.Eliminated)));
         foreach (var player in game.Players)
-            if (player.Status == OpenCouncil.StatusLeft && before.Players.Any(value => value.PlayerId == player.PlayerId && value.Status == OpenCouncil.PhaseWriting) && game.Fruits.First(value => value.RevealedPlayer == player.PlayerId) is { } fruit) messages.Add(L.LoungeFruit_Left(player.Name, FruitName(fruit.Name)));
+            if (player.Status == OpenCouncil.StatusLeft && before.Players.Any(value => value.PlayerId == player.PlayerId && value.Status == OpenCouncil.PhaseWriting) && game.Fruits.FirstOrDefault(value => value.RevealedPlayer == player.PlayerId) is { } fruit) messages.Add(L.LoungeFruit_Left(player.Name, FruitName(fruit.Name)));
         if (game.Proposed is { } proposal && (before.Step != game.Step || before.Proposed != proposal)) messages.Add(L.LoungeFruit_Proposed(FruitName(game.Fruits[proposal].Name)));
         else if (before.Step == game.Step && before.Proposed is not null && game.Proposed is null) messages.Add(L.LoungeFruit_ProposalRemoved);
         if (game.Step != before.Step) messages.Add(Status(game, current.ViewerId));
