@@ -19,6 +19,6 @@ public static class CouncilTicTacToeText
 		if(game.Outcome==Wire.Draw) return L.LoungeTicTacToe_Draw;
 		if(game.Outcome==Wire.Cancelled) return L.LoungeTicTacToe_Cancelled;
 		var name=Array.Find(game.Players,player=>player?.PlayerId==game.Winner)?.Name??L.LoungeTicTacToe_Player;
-		return game.Outcome==Wire.Won?L.LoungeTicTacToe_WonTimeout(name):game.Outcome==Wire.AbandonedLoss?L.LoungeTicTacToe_WonForfeit(name):L.LoungeTicTacToe_Won(name);
+		return game.Outcome==Wire.Won?L.LoungeTicTacToe_Won(name):game.Outcome==Wire.AbandonedLoss?L.LoungeTicTacToe_WonForfeit(name):L.LoungeTicTacToe_WonTimeout(name);
 	}
 }
