@@ -243,7 +243,9 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
         try {
             Pending = await commands.ReadAsync(_server!, _actor!.Value);
             if (!Owns(epoch)) return;
-            _platform = await auth.GetPlatformAsync();
+            var platform = await auth.GetPlatformAsync();
+            if (!Owns(epoch)) return;
+            _platform = platform;
             _platform.CouncilChanged += OnCouncilChanged;
             _platform.PublicIdentityChanged += OnPublicIdentityChanged;
             if (room is null) {
@@ -823,7 +825,7 @@ public sealed partial class CouncilViewModel : ObservableViewModel {
                 var merged = current;
                 merged = merged with {
                     Messages = [.. page.Messages.Concat(current.Messages).Where(message => message.Sequence > cleared && !(current.BlockedPlayers ?? []).Contains(message.PlayerId))
-                    .DistinctBy(message => message.Sequence).OrderBy(message => message.Sequence).TakeLast(RetainedMessages)],
+                    .DistinctBy(message => message.Sequence).OrderBy(message => message.Sequence)],
                     OlderMessages = page.OlderMessages is { } olderBefore && olderBefore > cleared ? page.OlderMessages : null,
                     ClearedThrough = cleared
                 };
