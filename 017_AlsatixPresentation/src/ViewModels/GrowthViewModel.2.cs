@@ -227,7 +227,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
                 (PlatformCapabilities.Economy, IncludeCatalog), (PlatformCapabilities.Ledger, IncludeLedger), (PlatformCapabilities.MatchHistory, IncludeHistory), (PlatformCapabilities.Leaderboards, IncludeLeaderboard), (PlatformCapabilities.Moments, IncludeMoments),
                 (PlatformCapabilities.Friends, IncludeInvites)))
             {
-                _readMark = (_platform, _platform.GrowthSignals, ReadShape, Environment.TickCount64);
+                _readMark = (_platform, readSignal, readShape, Environment.TickCount64);
                 MarkRead();
             }
             else _readMark = default;
@@ -305,7 +305,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
     /// quote id with that policy.
     /// </summary>
     public Task CompleteMissionsAsync(DailyMissionCompletion? quote) =>
-        quote != MissionCompletion || _eventsPolicy is null ? Task.CompletedTask :
+        quote is null || quote != MissionCompletion || _eventsPolicy is null ? Task.CompletedTask :
         DispatchAsync(new(Guid.NewGuid(), GrowthCommandKind.CompleteMissions, quote!.QuoteId, null,
             null, null, _eventsPolicy));
 
@@ -402,6 +402,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
         _pending = command;
         Announce();
         AdWatch? watch = null;
+        bool refresh = false, resend = false;
         try
         {
             using var client = Client(actor, server);
@@ -442,9 +443,10 @@ public sealed partial class GrowthViewModel : ObservableViewModel
             // A receipt that was fully applied ends here. Otherwise a full refresh reloads the
             // state the command changed.
             if (await ApplyReceiptAsync(result, command, actor, server, epoch, retry).ConfigureAwait(false)) return;
-            await RefreshAsync().ConfigureAwait(false);
+            refresh = true;
         }
-        catch (Exception ex) when (watch is not null && ex is not OperationCanceledException)
+        catch (Exception ex) when (watch is not null && ex is not OperationCanceledException &&
+                                   ex is not AlsatixRequestException { Outcome: GrowthOutcome.Conflict })
         {
             require(_lifetime!.Token).Cancel();
             try { await watch.DiscardAsync().ConfigureAwait(false); } catch (Exception discard) { Debug.WriteLine(discard); }
@@ -472,7 +474,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
         catch (Exception ex) when (ex is AlsatixRequestException replaced && replaced.Outcome == GrowthOutcome.Replaced)
         {
             if (epoch == _epoch) NoteStandalonePowerPlayDeferral();
-            await DispatchAsync(command, true).ConfigureAwait(false);
+            resend = true;
         }
         catch (Exception ex) when (AlsatixError.IsTransient(ex))
         {
@@ -483,6 +485,8 @@ public sealed partial class GrowthViewModel : ObservableViewModel
         }
         catch (Exception ex) { if (epoch == _epoch) _error = OnlineText.Error(ex); }
         finally { if (epoch == _epoch) { _busy = false; Announce(); } }
+        if (refresh) await RefreshAsync().ConfigureAwait(false);
+        if (resend) await DispatchAsync(command, true).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -695,6 +699,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
     {
         // The first page is anchored on the opened post, and later pages continue from the cursor.
         var page = await client.SocialMomentsAsync(more ? _socialMomentCursor : MomentPost, token: token).ConfigureAwait(false);
+        if (!IsCurrent(epoch)) return;
         // The opened post is released once it appears in a page, so later first-page loads are no
         // longer anchored to it.
         if (MomentPost is { } opened && page.Items.Any(m => m.Post == opened)) MomentPost = null;
