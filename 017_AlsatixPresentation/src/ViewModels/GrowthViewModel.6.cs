@@ -152,7 +152,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
         catch (Exception ex)
         {
             if (!IsCurrent(epoch)) return;
-            ClientDiagnostics.Record(ClientDiagnostics.GrowthModule, ClientDiagnostics.RefreshOperation, "message", input: new("exception", ex.GetType().Name));
+            ClientDiagnostics.Record(ClientDiagnostics.GrowthModule, ClientDiagnostics.AdRecoveryOperation, "message", input: new("exception", ex.GetType().Name));
             // Rescheduling here keeps recovery going when client creation, or anything that
             // CheckAdTicketAsync does not handle itself, throws.
             ScheduleAdRecovery(epoch, token);
