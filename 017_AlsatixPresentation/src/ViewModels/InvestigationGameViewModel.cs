@@ -1012,6 +1012,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         _lifetime?.Cancel();
         _lifetime?.Dispose();
         _lifetime = null;
+        _botRunning = false;
         if (_online is not null) _online.Changed -= Update;
         // Busy is cleared unconditionally, because the visit that set it will no longer clear it
         // itself.
@@ -1219,7 +1220,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
             }
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
-        finally { _botRunning = false; }
+        finally { if (!cancellation.IsCancellationRequested) _botRunning = false; }
     }
 
 }
