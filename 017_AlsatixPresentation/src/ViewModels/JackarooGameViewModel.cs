@@ -163,7 +163,7 @@ public sealed class JackarooGameViewModel : ObservableViewModel, ITableSpeech
         // At the same version only the players are refreshed; the board stays as it is.
         if (snapshot.Version == Version && View is not null)
             View = View with { Players = snapshot.View.Players };
-        if (snapshot.Version > Version)
+        if (snapshot.Version > Version || View is null)
         {
             var previous = View;
             var steps = _visible && _audioReady && Connected && previous is not null ? JackarooSoundPlan.Create(previous, snapshot.View) : Array.Empty<GameSoundStep>();
