@@ -59,10 +59,11 @@ public sealed class PrivateChatViewModel : SocialViewModel
     public async Task<PrivateMessage?> FindMessageAsync(long sequence)
     {
         if (Messages.FirstOrDefault(m => m.Sequence == sequence) is { } local) return local;
+        long epoch = LifecycleVersion;
         var found = await QueryAsync((c, ct) => c.MessageAsync(PeerId, sequence, ct));
-        if (found is not null)
+        if (found is not null && epoch == LifecycleVersion)
         {
-            Messages = [.. Messages.Append(found).OrderBy(m => m.Sequence)];
+            Messages = [.. Messages.Append(found).DistinctBy(m => m.Sequence).OrderBy(m => m.Sequence)];
             Raise(nameof(Messages));
         }
         return found;
