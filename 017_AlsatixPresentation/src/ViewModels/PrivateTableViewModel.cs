@@ -555,6 +555,7 @@ public sealed class PrivateTableViewModel : SocialViewModel
         _ => throw new ArgumentOutOfRangeException(nameof(count))
     };
     public static int[] Counts(string rules) => OnlineRaceRules.IsTeams(rules)
+        || OnlineEstimationRules.Supports(rules) || rules == TableRulesVersion.EstimationTeams
         || OnlineJackarooRules.Supports(rules) && rules != TableRulesVersion.JackarooClassic ? [4]
         : BackgammonRules.Supports(rules) || rules is TableRulesVersion.Chess or TableRulesVersion.JackarooClassic ? [2] : [2, 3, 4];
 }
