@@ -143,7 +143,12 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
             {
                 return;
             }
+            if (Session is not null)
+            {
+                Session.SocialChanged -= SocialChanged;
+            }
             Session = session;
+            Session.SocialChanged += SocialChanged;
             if (result.Success && session.TableBinding is not null)
             {
                 Status = result.Charged ? L.Spectating_Charged : L.Spectating_Returned;
@@ -189,7 +194,12 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
             {
                 return;
             }
+            if (Session is not null)
+            {
+                Session.SocialChanged -= SocialChanged;
+            }
             Session = session;
+            Session.SocialChanged += SocialChanged;
             Status = result.Success ? L.Spectating_GiftConfirmed : L.Spectating_GiftRejected;
         }
         catch
