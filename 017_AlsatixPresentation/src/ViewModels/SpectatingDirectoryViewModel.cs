@@ -226,10 +226,14 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
             if (_target is { } match)
             {
                 IReadOnlyList<SpectatingTable> single = await session.RefreshSpectatableTablesAsync(match);
-                // Returning here skips the retry scheduling further down, although the `finally`
-                // block still records the attempt as failed.
+                // A changed visit jumps to the rerun below; otherwise returning here skips the retry
+                // scheduling further down, although the `finally` block still records the attempt as failed.
                 if (!_active || visit != _visit || !_current(session))
+                {
+                    if (visit != _visit)
+                        goto Rerun;
                     return;
+                }
                 loaded = true;
                 _failed = false;
                 _failures = 0;
@@ -250,7 +254,11 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
             {
                 IReadOnlyList<SpectatingTable> listed = await session.ListSpectatingTablesAsync();
                 if (!_active || visit != _visit || !_current(session))
+                {
+                    if (visit != _visit)
+                        goto Rerun;
                     return;
+                }
                 loaded = true;
                 _failed = false;
                 _failures = 0;
@@ -283,6 +291,7 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
             Busy = false;
             Raise(null);
         }
+    Rerun:
         if (loaded || !_active)
             return;
         // The visit changed during a failed load, and any refresh the new visit asked for was
@@ -336,6 +345,8 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
                 return;
             // The session is recorded even when the join is refused, but it is not subscribed to
             // `SocialChanged` here.
+            if (Session is not null && !ReferenceEquals(Session, session))
+                Session.SocialChanged -= this.OnRefreshSignal;
             Session = session;
             // Success alone is not enough: the session must also carry a table binding before the
             // table screen is opened.
@@ -383,6 +394,8 @@ public sealed class SpectatingDirectoryViewModel : ObservableViewModel
             TableGiftResult result = await session.SendTableGiftAsync(request);
             if (!_active || visit != _visit || !_current(session))
                 return;
+            if (Session is not null && !ReferenceEquals(Session, session))
+                Session.SocialChanged -= this.OnRefreshSignal;
             Session = session;
             Status = result.Success
                 ? Alsatix.Localization.L.Spectating_GiftConfirmed
