@@ -225,7 +225,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
         if (_visible && _audioReady && Connected && next.LastAction is { } action
             && action.Sequence > (previous?.LastAction?.Sequence ?? 0))
         {
-            var announcement = (action.Play is { } play ? global::Alsatix.Localization.L.Splendor_Move(PlayerName(action.Player), AnnounceMove(play)) : action.Kind == "Return" ? global::Alsatix.Localization.L.Splendor_Resigned(PlayerName(action.Player)) : "")
+            var announcement = (action.Play is { } play ? global::Alsatix.Localization.L.Splendor_Move(PlayerName(action.Player), AnnounceMove(play)) : action.Kind == nameof(SplendorActionKind.Resign) ? global::Alsatix.Localization.L.Splendor_Resigned(PlayerName(action.Player)) : "")
                 + " " + string.Join(" ", next.Players.SelectMany(delegate(global::Alsatix.Contracts.SplendorPlayerView p)
                     { return (p.Nobles ?? []).Where(delegate(int id) { return previous?.Players[p.SeatIndex].Nobles?.Contains(id) != true; }).Select(delegate(int id) { return global::Alsatix.Localization.L.Splendor_NobleVisit(PlayerName(p.SeatIndex)); }); }))
                 + (next.FinalRound && previous?.FinalRound != true ? global::Alsatix.Localization.L.Splendor_FinalRoundStarted : "")
