@@ -42,6 +42,32 @@ public class LabHostTests
         Assert.Matches($@"(?m)^\[\d+\] {Regex.Escape(L.Account_Register)}$", shown[shown.LastIndexOf("\n# ", StringComparison.Ordinal)..]);
     }
 
+    // The lobby's store tile shows its glyph, not the digit one.
+    [Fact]
+    public void LobbyStoreTileShowsItsGlyph()
+    {
+        var shown = Shown(L.Terms_Agree, L.Welcome_Guest);
+        Assert.Matches(@"(?m)^\[\d+\] 𐇴$", shown[shown.LastIndexOf("\n# ", StringComparison.Ordinal)..]);
+    }
+
+    // Choosing four players on the race entry page names four players on its Play button.
+    [Fact]
+    public void RaceEntryPlayNamesThePlayerCount()
+    {
+        var shown = Shown(L.Terms_Agree, L.Welcome_Guest, L.Games_Ludo, L.RaceTable_Four);
+        Assert.Matches($@"(?m)^\[\d+\] {Regex.Escape(L.MatchStart_Play + "\u00A0" + L.RaceTable_Four + "\u00A0")}", shown[shown.LastIndexOf("\n# ", StringComparison.Ordinal)..]);
+    }
+
+    private static string Shown(params string[] names)
+    {
+        var screen = new StringWriter();
+        var output = TextWriter.Synchronized(screen);
+        var data = Directory.CreateTempSubdirectory("labhost").FullName;
+        try { Alsatix.LabHost.ConsoleHost.Run(new Taps(output, screen, names), output, data); }
+        finally { try { Directory.Delete(data, true); } catch (IOException) { } }
+        return screen.ToString();
+    }
+
     /// <summary>Answers each prompt by tapping the button with the next name on the last screen shown, then quits.</summary>
     private sealed class Taps(TextWriter output, StringWriter screen, params string[] names) : TextReader
     {
