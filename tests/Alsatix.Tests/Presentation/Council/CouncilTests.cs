@@ -41,4 +41,27 @@ public class CouncilTests
         Assert.Equal([L.LoungeShare_Ended, L.LoungeShare_Started("Sam")],
             CouncilShareText.Changes(first, Room(CouncilActivityPhases.Stopped, 0, 0, Share(Guid.NewGuid()))));
     }
+
+    [Fact]
+    public void APlainTicTacToeWinIsNotCalledATimeout()
+    {
+        var sam = new CouncilActivityPerson(Guid.NewGuid(), "Sam");
+        var game = new CouncilTicTacToe(Guid.Empty, 1, "", CouncilTicTacToePhases.Won, sam, [], [sam, new(Guid.NewGuid(), "Omar")],
+            new int[9], 0, null, sam.PlayerId, Wire.Won, [0, 1, 2], 2);
+        Assert.Equal(L.LoungeTicTacToe_Won("Sam"), CouncilTicTacToeText.Status(game, Guid.Empty));
+    }
+
+    [Fact]
+    public void AFruitPlayerLeavingWithAHiddenFruitIsNoCrash()
+    {
+        var sam = new CouncilActivityPerson(Guid.NewGuid(), "Sam");
+        CouncilSnapshot Fruit(string status)
+        {
+            var room = Room(CouncilActivityPhases.Stopped, 0, 0);
+            return room with { Activities = room.Activities! with { Fruit = new(Guid.Empty, 1, "", OpenCouncil.PhaseWriting, sam, [sam],
+                [new(sam.PlayerId, "Sam", status), new(Guid.NewGuid(), "Omar", OpenCouncil.PhaseWriting)], [new(0, "Apple", false, null)],
+                1, sam.PlayerId, null, null, null, null, null, null) } };
+        }
+        Assert.Empty(CouncilFruitText.Changes(Fruit(OpenCouncil.PhaseWriting), Fruit(OpenCouncil.StatusLeft)));
+    }
 }
