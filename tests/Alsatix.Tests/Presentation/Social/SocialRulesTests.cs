@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Localization;
@@ -61,5 +62,49 @@ public class SocialRulesTests
         Assert.Equal([2, 4, 8, 15, 15], waits.Select(wait => wait.TotalSeconds));
         Assert.Equal(L.Errors_Network, directory.Status);
         Assert.Equal(L.Spectating_Unavailable, SpectatingDirectoryViewModel.Error(null));
+    }
+
+    [Fact]
+    public void SeatLeftSoundsForAnUnseatedMemberButNotForOneHiddenByTruncation()
+    {
+        static CouncilSnapshot Room(bool truncated, params CouncilMember[] members) => new(
+            new CouncilCard(Guid.Empty, 1, Guid.Empty, "Room", "IQ", "moon", "", false, 1, 0, false, true, 1),
+            Guid.Empty, members, [], [], [], [], [], false, false, false, null, MembersTruncated: truncated);
+        var sam = new CouncilMember(Guid.NewGuid(), "Sam", "", "member", 0, false, false, true);
+        Assert.Contains(GameSound.SocialSeatLeft, SocialSoundCues.CouncilChanges(Room(false, sam), Room(false, sam with { Seat = null })));
+        Assert.DoesNotContain(GameSound.SocialSeatLeft, SocialSoundCues.CouncilChanges(Room(false, sam), Room(true)));
+    }
+
+    sealed class Online : IOnlineServices
+    {
+        public Uri Server { get; } = new("http://127.0.0.1:5080/");
+        public AccountProfile? Player { get; } = new(Guid.NewGuid(), "player");
+        public PlatformSession? Platform => null;
+        public bool LoginExpired => false;
+        public string? StorageNotice => null;
+        public event Action? Changed { add { } remove { } }
+        public Task InitializeAsync() => Task.CompletedTask;
+        public Task SetServerAsync(string address) => Task.CompletedTask;
+        public Task SignInAsync(string name, string password, bool register) => Task.CompletedTask;
+        public Task<string?> SignOutAsync() => Task.FromResult<string?>(null);
+        public Task<string?> AccessTokenAsync() => Task.FromResult<string?>("token");
+        public Task<PlatformSession?> GetPlatformAsync() => Task.FromResult<PlatformSession?>(null);
+        public SocialClient? GetSocialClient() => null;
+    }
+
+    sealed class Answer(object body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+            => Task.FromResult(new HttpResponseMessage { Content = JsonContent.Create(body) });
+    }
+
+    [Fact]
+    public async Task LoadedAccountSecurityNoLongerSaysLoading()
+    {
+        var view = new AccountSecurityView(new(1, true, true), []);
+        var model = new AccountSecurityViewModel(new Online(), factory: (server, token) => new AccountSecurityClient(server, token, new Answer(view)));
+        await model.EnterAsync();
+        Assert.NotNull(model.View);
+        Assert.Equal("", model.Status);
     }
 }
