@@ -56,10 +56,11 @@ public sealed class PrivateChatViewModel:SocialViewModel{
  {
   var local=Messages.FirstOrDefault(message=>message.Sequence==sequence);
   if(local is not null)return local;
+  long epoch=LifecycleVersion;
   var remote=await QueryAsync((client,token)=>client.MessageAsync(PeerId,sequence,token));
-  if(remote is null)return null;
+  if(remote is null || epoch!=LifecycleVersion)return remote;
   // A message fetched remotely is inserted in sequence order, so later lookups find it locally.
-  Messages=Messages.Append(remote).OrderBy(message=>message.Sequence).ToArray();
+  Messages=Messages.Append(remote).DistinctBy(message=>message.Sequence).OrderBy(message=>message.Sequence).ToArray();
   Raise(nameof(Messages));
   return remote;
  }
