@@ -31,6 +31,34 @@ public class InvestigationViewModelTests
         };
     }
 
+    // The app's main thread: a posted continuation waits here until the thread gets to it.
+    sealed class MainThread : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Run, object? State)> _posted = new();
+        public bool Waiting => !_posted.IsEmpty;
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+        public void RunPosted() { while (_posted.TryDequeue(out var next)) next.Run(next.State); }
+    }
+
+    [Fact]
+    public void BotsPlayOnWhenTheScreenIsLeftAndEnteredAgainAsABotMoveIsDue()
+    {
+        var previous = SynchronizationContext.Current;
+        var main = new MainThread();
+        SynchronizationContext.SetSynchronizationContext(main);
+        try
+        {
+            var model = new InvestigationGameViewModel(new Dialogs(), action => action(), InvestigationGameViewModel.NewPractice(2, OnlineInvestigationRules.Version)) { BotDelay = TimeSpan.FromMilliseconds(10) };
+            model.Enter();
+            while (model.CanPlay) { var step = Step(model); while (!step.IsCompleted) main.RunPosted(); }
+            Assert.True(SpinWait.SpinUntil(() => main.Waiting, 5000));
+            model.Leave();
+            model.Enter();
+            Assert.True(SpinWait.SpinUntil(() => { main.RunPosted(); return model.CanPlay; }, 5000));
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
     [Fact]
     public async Task PracticeTurnIsAnsweredByTheBotThenSavedResumedAndPlayedToTheEnd()
     {
