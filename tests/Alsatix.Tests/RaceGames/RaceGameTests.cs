@@ -43,6 +43,20 @@ public class RaceGameTests
     }
 
     [Fact]
+    public void TeamLudoCapturesTheOpponentButNotThePartner()
+    {
+        var saved = new LudoGame(4, new Dice(), true).Save();
+        int[] start = [28, 17, 4];
+        var game = RaceGame.Restore(saved with
+        {
+            DieValue = 2, AwaitingMove = true,
+            Tokens = saved.Tokens.Select(t => t.Number == 0 && t.Player < 3 ? t with { Progress = start[t.Player] } : t).ToArray()
+        });
+        Assert.Equal(1, game.Move(0).Captured);
+        Assert.Equal([30, -1, 4], game.Tokens.Where(t => t.Number == 0 && t.Player < 3).Select(t => t.Progress));
+    }
+
+    [Fact]
     public void BotsPlaySnakesToAWinnerAndPiecesDoNotMoveByHand()
     {
         var game = new SnakesGame(4, new Dice(), 4);
