@@ -82,6 +82,22 @@ public class ClientTests
         Assert.Equal($"/api/account/social/tables/{table}/{action}", reply.Asked?.AbsolutePath);
     }
 
+    [Fact]
+    public void InvalidScoresAreNotShownAsTheAttendanceWindow() =>
+        Assert.Equal(L.TournamentError_InvalidRequest, TournamentErrorText.Message("The selected scores are invalid."));
+
+    [Fact]
+    public void AnEmptyCachedLanguagePackReadsAsMissing()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var origin = new Uri("http://127.0.0.1:5080/");
+        var folder = Path.Combine(root, LanguagePack.Hash(System.Text.Encoding.UTF8.GetBytes(origin.GetLeftPart(UriPartial.Authority))), "languages");
+        Directory.CreateDirectory(folder);
+        File.WriteAllBytes(Path.Combine(folder, "fr.langpack.zip"), []);
+        Assert.Null(new LanguagePackStore(root, origin).Read("fr"));
+        Directory.Delete(root, true);
+    }
+
     sealed class Reply(HttpResponseMessage response) : HttpMessageHandler
     {
         public Uri? Asked { get; private set; }
