@@ -38,7 +38,8 @@ public sealed class JackarooGame
         _state = new JackarooSavedState(rulesVersion, 0, 0, 0, positions, new bool[players * 4],
             Enumerable.Range(0, players).Select(_ => Array.Empty<int>()).ToArray(), [], 0,
             Convert.ToBase64String(seed), 0, null, 0);
-        _state = _state with { Dealer = NextRandom(players) };
+        var dealer = NextRandom(players);
+        _state = _state with { Dealer = dealer };
         Deal();
     }
 
