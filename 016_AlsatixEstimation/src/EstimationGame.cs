@@ -53,7 +53,8 @@ public sealed class EstimationGame {
         _state = new EstimationSavedState(rulesVersion, 0, 0, 0, Calling, new int[4] { 0, 0, 0, 0 },
             new int[4], Empty(), new int[4], new bool[4], -1, 0, 0, new[] { 0, 0, 0, 0 },
             Array.Empty<int>(), 0, new bool[4], Convert.ToBase64String(seed), 0L);
-        _state = _state with { Dealer = NextRandom(4) };
+        var dealer = NextRandom(4);
+        _state = _state with { Dealer = dealer };
         StartRound(rotate: false);
     }
 
