@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Alsatix.Contracts;
 using Alsatix.Investigation;
+using Alsatix.Localization;
 using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
@@ -72,6 +73,8 @@ public class InvestigationViewModelTests
         do await Step(model); while (model.View!.Turn < 2);
         Assert.True(model.CanPlay);
         Assert.Contains(model.View.RecentActions, action => action.Player == 1);
+        Assert.Contains(L.Investigation_KnowFacts(model.View.File.Count, model.View.Notes.Count(note => note.Source != L.Common_UnavailableValue)),
+            model.WhatIKnow);
         model.Leave();
 
         var resumed = new InvestigationGameViewModel(new Dialogs(), action => action(), JsonSerializer.Deserialize<InvestigationLocalSave>(JsonSerializer.Serialize(saved))!) { BotDelay = TimeSpan.Zero };
