@@ -11,6 +11,10 @@ namespace Alsatix.Tests.Presentation.Social;
 public class SocialRulesTests
 {
     [Fact]
+    public void PrivateEstimationTablesOfferOnlyFourPlayers() =>
+        Assert.Equal([4], PrivateTableViewModel.Counts(OnlineEstimationRules.Version));
+
+    [Fact]
     public void ConnectionCuesSoundOnlyForALostConnectionAndItsReturn()
     {
         var cues = new SocialConnectionCues();
