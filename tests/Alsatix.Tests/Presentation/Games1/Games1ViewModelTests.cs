@@ -57,7 +57,7 @@ public class Games1ViewModelTests
         var bot = model.View.Players[1].Tokens!.ToArray();
         foreach (var colour in new[] { 0, 1, 2 }) await model.PressGemAsync(colour);
         Assert.Equal([1, 1, 1, 0, 0, 0], model.View.Players[0].Tokens!);
-        await Until(() => model.View.LastAction?.Player == 1 && model.CanPlay, 10);
+        await Until(() => model.View.LastAction?.Player == 1 && model.CanPlay && saved?.CurrentPlayer == 0, 10);
         Assert.NotEqual(bot, model.View.Players[1].Tokens!);
         model.Leave();
         var resumed = new SplendorGameViewModel(2, new Dialogs(), action => action(), saved!);
