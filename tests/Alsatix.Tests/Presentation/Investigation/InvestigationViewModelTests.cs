@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Alsatix.Contracts;
 using Alsatix.Investigation;
+using Alsatix.Localization;
 using Alsatix.Presentation;
 using Alsatix.Presentation.Services;
 using Alsatix.Presentation.ViewModels;
@@ -31,6 +32,34 @@ public class InvestigationViewModelTests
         };
     }
 
+    // The app's main thread: a posted continuation waits here until the thread gets to it.
+    sealed class MainThread : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Run, object? State)> _posted = new();
+        public bool Waiting => !_posted.IsEmpty;
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+        public void RunPosted() { while (_posted.TryDequeue(out var next)) next.Run(next.State); }
+    }
+
+    [Fact]
+    public void BotsPlayOnWhenTheScreenIsLeftAndEnteredAgainAsABotMoveIsDue()
+    {
+        var previous = SynchronizationContext.Current;
+        var main = new MainThread();
+        SynchronizationContext.SetSynchronizationContext(main);
+        try
+        {
+            var model = new InvestigationGameViewModel(new Dialogs(), action => action(), InvestigationGameViewModel.NewPractice(2, OnlineInvestigationRules.Version)) { BotDelay = TimeSpan.FromMilliseconds(10) };
+            model.Enter();
+            while (model.CanPlay) { var step = Step(model); while (!step.IsCompleted) main.RunPosted(); }
+            Assert.True(SpinWait.SpinUntil(() => main.Waiting, 5000));
+            model.Leave();
+            model.Enter();
+            Assert.True(SpinWait.SpinUntil(() => { main.RunPosted(); return model.CanPlay; }, 5000));
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
     [Fact]
     public async Task PracticeTurnIsAnsweredByTheBotThenSavedResumedAndPlayedToTheEnd()
     {
@@ -44,6 +73,8 @@ public class InvestigationViewModelTests
         do await Step(model); while (model.View!.Turn < 2);
         Assert.True(model.CanPlay);
         Assert.Contains(model.View.RecentActions, action => action.Player == 1);
+        Assert.Contains(L.Investigation_KnowFacts(model.View.File.Count, model.View.Notes.Count(note => note.Source != L.Common_UnavailableValue)),
+            model.WhatIKnow);
         model.Leave();
 
         var resumed = new InvestigationGameViewModel(new Dialogs(), action => action(), JsonSerializer.Deserialize<InvestigationLocalSave>(JsonSerializer.Serialize(saved))!) { BotDelay = TimeSpan.Zero };
