@@ -45,7 +45,7 @@ public static class TournamentRoutes
 public sealed partial class Store
 {
     const string Registering = "Registering", PhaseRegistration = "registration", PhaseCheckIn = "checkIn", PhaseClosed = "closed";
-    // The entrant states, statuses and notice keys the app reads (its own constants sit in 017, which the stand-in does not reference).
+    // The entrant states, statuses and notice keys the app reads (its own constants sit in Alsatix.Presentation, which the stand-in does not reference).
     const string Registered = "registered", Ready = "ready", Waitlist = "waitlist", WaitlistReady = "waitlistReady";
     readonly Dictionary<Guid, Tournament> _tournaments = [];
 

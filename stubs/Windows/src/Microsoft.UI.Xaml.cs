@@ -1,4 +1,4 @@
-// Inert stand-in for the Windows App SDK / WinRT types that 009 calls; nothing here runs on this machine.
+// Inert stand-in for the Windows App SDK / WinRT types that Alsatix.AccessibilityLab calls; nothing here runs on this machine.
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;

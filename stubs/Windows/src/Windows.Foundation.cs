@@ -1,4 +1,4 @@
-// Inert stand-in for the Windows App SDK / WinRT types that 009 calls; nothing here runs on this machine.
+// Inert stand-in for the Windows App SDK / WinRT types that Alsatix.AccessibilityLab calls; nothing here runs on this machine.
 namespace Windows.Foundation;
 
 public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
