@@ -36,13 +36,13 @@ internal static class AlsatixText
 
 internal static class PlatformClientText
 {
-    public static string PLATFORM_INVALID_OPERATION0 => L.Client_Session_ReactionPending;
-    public static string PLATFORM_INVALID_OPERATION1 => L.Client_Session_TableClosed;
-    public static string PLATFORM_INVALID_OPERATION2 => L.Client_Session_ChatPending;
-    public static string PLATFORM_ARGUMENT0 => L.Client_Session_ReactionUnsupported;
-    public static string PLATFORM_ARGUMENT1 => L.Client_Session_ChatInvalid;
-    public static string PLATFORM_STILL_RECONNECTING => L.Connection_Reconnecting;
-    public static string PLATFORM_PROTOCOL_UNSUPPORTED => L.Errors_Protocol;
+    public static string ReactionPending => L.Client_Session_ReactionPending;
+    public static string TableClosed => L.Client_Session_TableClosed;
+    public static string ChatPending => L.Client_Session_ChatPending;
+    public static string ReactionUnsupported => L.Client_Session_ReactionUnsupported;
+    public static string ChatInvalid => L.Client_Session_ChatInvalid;
+    public static string StillReconnecting => L.Connection_Reconnecting;
+    public static string ProtocolUnsupported => L.Errors_Protocol;
 }
 
 internal static class SessionStrings

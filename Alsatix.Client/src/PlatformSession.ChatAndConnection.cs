@@ -14,18 +14,18 @@ public sealed partial class PlatformSession : IAsyncDisposable
     {
         if (PendingReaction is not null)
         {
-            throw new InvalidOperationException(PlatformClientText.PLATFORM_INVALID_OPERATION0);
+            throw new InvalidOperationException(PlatformClientText.ReactionPending);
         }
 
         if (!TableReactions.Supports(code))
         {
-            throw new ArgumentException(PlatformClientText.PLATFORM_ARGUMENT0, nameof(code));
+            throw new ArgumentException(PlatformClientText.ReactionUnsupported, nameof(code));
         }
 
         var binding = scope ?? TableBinding;
         if (binding is null || !binding.CanCommunicate)
         {
-            throw new InvalidOperationException(PlatformClientText.PLATFORM_INVALID_OPERATION1);
+            throw new InvalidOperationException(PlatformClientText.TableClosed);
         }
         await EnsureConnectedAsync(cancellationToken).ConfigureAwait(false);
         PendingReaction = new TableReactionRequest(Guid.NewGuid(), binding.MatchId, binding.RulesVersion, binding.Version, code);
@@ -37,18 +37,18 @@ public sealed partial class PlatformSession : IAsyncDisposable
     {
         if (PendingChat is not null)
         {
-            throw new InvalidOperationException(PlatformClientText.PLATFORM_INVALID_OPERATION2);
+            throw new InvalidOperationException(PlatformClientText.ChatPending);
         }
 
         if (!TableChatRules.ValidText(text))
         {
-            throw new ArgumentException(PlatformClientText.PLATFORM_ARGUMENT1, nameof(text));
+            throw new ArgumentException(PlatformClientText.ChatInvalid, nameof(text));
         }
 
         var binding = scope ?? TableBinding;
         if (binding is null || !binding.CanCommunicate)
         {
-            throw new InvalidOperationException(PlatformClientText.PLATFORM_INVALID_OPERATION1);
+            throw new InvalidOperationException(PlatformClientText.TableClosed);
         }
         await EnsureConnectedAsync(cancellationToken).ConfigureAwait(false);
         PendingChat = new TableChatRequest(Guid.NewGuid(), binding.MatchId, binding.RulesVersion, text);
@@ -198,7 +198,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
 
             if (_transport.State == SessionConnectionState.Reconnecting)
             {
-                throw new InvalidOperationException(PlatformClientText.PLATFORM_STILL_RECONNECTING);
+                throw new InvalidOperationException(PlatformClientText.StillReconnecting);
             }
         }
 
@@ -219,7 +219,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 token).ConfigureAwait(false);
             if (protocol != 1)
             {
-                throw new InvalidOperationException(PlatformClientText.PLATFORM_PROTOCOL_UNSUPPORTED);
+                throw new InvalidOperationException(PlatformClientText.ProtocolUnsupported);
             }
 
             _protocolValidated = true;
