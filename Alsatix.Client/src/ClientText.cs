@@ -78,9 +78,9 @@ internal static class Strings
     };
 }
 
-internal static class Tr
+internal static class UpdateFeedText
 {
-    public static string S(string key) => key switch
+    public static string Get(string key) => key switch
     {
         "connect.invalidUpdateSignature" => L.Client_Update_InvalidSignature,
         "connect.updateIntegrityFailed" => L.Client_Update_IntegrityFailed,

@@ -35,21 +35,21 @@ public static class WindowsUpdateFeed
     public static WindowsUpdateRelease Read(ReadOnlyMemory<byte> envelope, string publicKey = PublicKey)
     {
         if (envelope.Length > MaximumManifestBytes)
-            throw new InvalidDataException(Tr.S("connect.invalidUpdateManifest"));
+            throw new InvalidDataException(UpdateFeedText.Get("connect.invalidUpdateManifest"));
         using var document = JsonDocument.Parse(envelope);
         byte[] payload = Convert.FromBase64String(document.RootElement.GetProperty("payload").GetString()!);
         byte[] signature = Convert.FromBase64String(document.RootElement.GetProperty("signature").GetString()!);
         using var key = RSA.Create();
         key.ImportFromPem(publicKey.AsSpan());
         if (!key.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-            throw new CryptographicException(Tr.S("connect.invalidUpdateSignature"));
+            throw new CryptographicException(UpdateFeedText.Get("connect.invalidUpdateSignature"));
         using var root = JsonDocument.Parse(payload);
         JsonElement manifest = root.RootElement;
         int build = manifest.GetProperty("build").GetInt32();
         string version = manifest.GetProperty("version").GetString()!;
         if (manifest.GetProperty("schema").GetInt32() != 1 || build is < 29 or > 1_000_000 ||
             version != $"0.1.0.{build}")
-            throw new InvalidDataException(Tr.S("connect.invalidUpdateManifest"));
+            throw new InvalidDataException(UpdateFeedText.Get("connect.invalidUpdateManifest"));
         WindowsUpdatePackage installer = Package(manifest.GetProperty("installer"), version);
         WindowsUpdatePackage[] patches = manifest.GetProperty("patches").EnumerateArray()
             .Select(element => Package(element, version, element.GetProperty("fromBuild").GetInt32()))
@@ -60,7 +60,7 @@ public static class WindowsUpdateFeed
         if (patches.Length > 100 ||
             patches.Any(patch => patch.FromBuild < 29 || patch.FromBuild >= build) ||
             patches.Select(patch => patch.FromBuild).Distinct().Count() != patches.Length)
-            throw new InvalidDataException(Tr.S("connect.invalidUpdateManifest"));
+            throw new InvalidDataException(UpdateFeedText.Get("connect.invalidUpdateManifest"));
         return new(build, version, installer, patches);
     }
 
@@ -74,7 +74,7 @@ public static class WindowsUpdateFeed
             : $"https://updates.example/downloads/ryvo/windows/patches/ryvo-{version}-from-{fromBuild}-x64.ryvopatch";
         if (url != expectedUrl || bytes <= 0 || bytes > MaximumPackageBytes ||
             sha256.Length != 64 || !sha256.All(Uri.IsHexDigit))
-            throw new InvalidDataException(Tr.S("connect.invalidUpdateManifest"));
+            throw new InvalidDataException(UpdateFeedText.Get("connect.invalidUpdateManifest"));
         return new(url, bytes, sha256.ToLowerInvariant(), fromBuild);
     }
 
@@ -86,7 +86,7 @@ public static class WindowsUpdateFeed
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength is > MaximumManifestBytes)
-            throw new InvalidDataException(Tr.S("connect.invalidUpdateManifest"));
+            throw new InvalidDataException(UpdateFeedText.Get("connect.invalidUpdateManifest"));
         await using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
         using var output = new MemoryStream();
         byte[] buffer = new byte[8192];
@@ -94,7 +94,7 @@ public static class WindowsUpdateFeed
         while ((count = await input.ReadAsync(buffer, token).ConfigureAwait(false)) != 0)
         {
             if (output.Length + count > MaximumManifestBytes)
-                throw new InvalidDataException(Tr.S("connect.invalidUpdateManifest"));
+                throw new InvalidDataException(UpdateFeedText.Get("connect.invalidUpdateManifest"));
             output.Write(buffer, 0, count);
         }
 
@@ -112,7 +112,7 @@ public static class WindowsUpdateFeed
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength is { } length && length != package.Bytes)
-            throw new InvalidDataException(Tr.S("connect.invalidUpdateManifest"));
+            throw new InvalidDataException(UpdateFeedText.Get("connect.invalidUpdateManifest"));
 
         await using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
         bool created = false;
@@ -130,7 +130,7 @@ public static class WindowsUpdateFeed
             {
                 total += count;
                 if (total > package.Bytes)
-                    throw new InvalidDataException(Tr.S("connect.invalidUpdateManifest"));
+                    throw new InvalidDataException(UpdateFeedText.Get("connect.invalidUpdateManifest"));
                 hash.AppendData(buffer, 0, count);
                 await output.WriteAsync(buffer.AsMemory(0, count), token).ConfigureAwait(false);
                 int percent = (int)(total * 100 / package.Bytes);
@@ -139,7 +139,7 @@ public static class WindowsUpdateFeed
 
             if (total != package.Bytes || !CryptographicOperations.FixedTimeEquals(
                     hash.GetHashAndReset(), Convert.FromHexString(package.Sha256)))
-                throw new InvalidDataException(Tr.S("connect.updateIntegrityFailed"));
+                throw new InvalidDataException(UpdateFeedText.Get("connect.updateIntegrityFailed"));
         }
         catch
         {
