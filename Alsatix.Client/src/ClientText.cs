@@ -17,7 +17,7 @@ internal static class AlsatixMessages
     public static string ObserveBeforeGameCommands() => L.Client_Session_SpectatorCommands;
     public static string QueueRetryPreferencesChanged() => L.Errors_PendingSearch;
     public static string UnknownQueueResult() => L.Errors_NoMatch;
-    public static string ResolveDominoCommandFirst() => L.Errors_PendingMove;
+    public static string ResolvePendingCommandFirst() => L.Errors_PendingMove;
     public static string ResolveRaceCommandFirst() => L.Errors_PendingMove;
     public static string ReadRaceSnapshotFirst() => L.Errors_MatchViewMissing;
 }

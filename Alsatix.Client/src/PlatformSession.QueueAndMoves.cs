@@ -112,7 +112,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
 
         if (PendingCommand is not null)
         {
-            throw new InvalidOperationException(AlsatixMessages.ResolveDominoCommandFirst());
+            throw new InvalidOperationException(AlsatixMessages.ResolvePendingCommandFirst());
         }
 
         var snapshot = Snapshot ?? throw new InvalidOperationException(AlsatixMessages.UnknownQueueResult());
@@ -141,7 +141,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
 
         if (PendingCommand is not null)
         {
-            throw new InvalidOperationException(AlsatixMessages.ResolveDominoCommandFirst());
+            throw new InvalidOperationException(AlsatixMessages.ResolvePendingCommandFirst());
         }
 
         var snapshot = ChessSnapshot ?? throw new InvalidOperationException(AlsatixMessages.UnknownQueueResult());
@@ -170,7 +170,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
 
         if (PendingCommand is not null)
         {
-            throw new InvalidOperationException(AlsatixMessages.ResolveDominoCommandFirst());
+            throw new InvalidOperationException(AlsatixMessages.ResolvePendingCommandFirst());
         }
 
         var snapshot = RaceSnapshot ?? throw new InvalidOperationException(AlsatixMessages.ReadRaceSnapshotFirst());
