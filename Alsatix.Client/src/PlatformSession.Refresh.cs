@@ -20,7 +20,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
 
     public async Task RefreshAsync(CancellationToken token = default)
     {
-        if (_eliminatedObservation is { } observedEliminatedMatchId)
+        if (_eliminatedObservation is not null)
         {
             await RefreshEliminatedObservationAsync(token).ConfigureAwait(false);
         }
