@@ -28,7 +28,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
                 .ConfigureAwait(false);
             hub = total.Elapsed;
             outcome = settlement.Outcome.ToString();
-            // WrongVersion is retryable, not settlement.
+            // VersionConflict is retryable, not settlement.
             if (settlement.Outcome != CommandOutcome.VersionConflict)
             {
                 PendingCommand = null;
