@@ -43,7 +43,7 @@ public sealed partial class PlatformSession : IAsyncDisposable
     {
         await EnsureConnectedAsync(token).ConfigureAwait(false);
         var result = await _transport.InvokeAsync<LudoTeamResult>(
-            AlsatixHubContract.JoinQueue,
+            AlsatixHubContract.JoinTeamQueue,
             [teamId],
             token).ConfigureAwait(false);
         var ticket = result.Team?.Ticket;

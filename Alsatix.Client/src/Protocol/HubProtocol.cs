@@ -65,7 +65,7 @@ public static class ClientEvents
 public static class AlsatixHubContract
 {
     public const string SendGiftToTable = "SendGiftToTable";
-    public const string JoinQueue = "JoinTeamQueue";
+    public const string JoinTeamQueue = "JoinTeamQueue";
     public const string CreateTeam = "CreateTeam";
     public const string JoinTeam = "JoinTeam";
     public const string StartTeamSearch = "StartTeamSearch";
