@@ -1,7 +1,7 @@
 namespace Alsatix.Presentation;
 
 /// <summary>The social service's error codes and messages (SocialRequestException.Code and Message).</summary>
-public static class Osn
+public static class SocialErrorCodes
 {
     public const string Login = "login";
     public const string ContentRejected = "content-rejected";
