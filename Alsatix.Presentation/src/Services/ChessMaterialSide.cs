@@ -4,5 +4,5 @@ namespace Alsatix.Presentation.Services;
 
 public sealed partial record ChessMaterialSide
 {
-    private static string A(ChessCaptureGroup group) => L.ChessMaterial_Group(ChessMaterialSummary.Name(group.Kind), group.Count);
+    private static string GroupText(ChessCaptureGroup group) => L.ChessMaterial_Group(ChessMaterialSummary.Name(group.Kind), group.Count);
 }

@@ -9,7 +9,7 @@ public sealed partial record ChessMaterialSide(ChessSide Side, IReadOnlyList<Che
 {
     public string CaptureText => CapturesKnown
         ? Captured.Count == 0 ? L.ChessMaterial_NoCaptures
-            : $"{L.ChessMaterial_Captured}{string.Join(L.Common_ListSeparator, Captured.Select(A))}"
+            : $"{L.ChessMaterial_Captured}{string.Join(L.Common_ListSeparator, Captured.Select(GroupText))}"
         : L.ChessMaterial_Unknown;
 
     public string Description => CaptureText + (Advantage > 0 ? L.ChessMaterial_Advantage(Advantage) : string.Empty);
