@@ -180,7 +180,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
         };
     public string RoundInfo => L.Domino_RoundInfo(View.RoundNumber, View.StockCount) +
         (AllFives ? L.Domino_FivesTarget(DominoRules.WinningTarget(View.RulesVersion))
-                  : View.TeamPlay ? L.Domino_TeamLimit : L.Domino_EliminationLimit(100));
+                  : View.TeamPlay ? L.Domino_TeamLimit : L.Domino_EliminationLimit(DominoRules.EliminationScore));
     public string HandInfo => IsSpectator ? L.Domino_HiddenHands
         : L.Domino_HandInfo(View.Hand.Count, View.TeamPlay && !DominoRules.RoundThirtyOne(View.RulesVersion) ? L.Domino_TeamTotal : L.Domino_YourTotal, Self.Score) + (Self.Eliminated ? L.Domino_SpectatorSuffix : string.Empty);
     public string EndsDescription => View.Board.Count == 0 ? L.Domino_EmptyChain :
@@ -251,7 +251,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
                 : result.ClosedById is { } closer ? L.Domino_Closer(PlayerName(closer))
                 : DominoRules.RoundThirtyOne(View.RulesVersion) && result.WinnerId is null && !result.IsTie
                     ? L.Domino_ClosedDeducted : result.IsTie ? L.Domino_TieNote
-                : !Completed ? AllFives ? L.Domino_Target(DominoRules.WinningTarget(View.RulesVersion)) : L.Domino_Elimination(100) : string.Empty;
+                : !Completed ? AllFives ? L.Domino_Target(DominoRules.WinningTarget(View.RulesVersion)) : L.Domino_Elimination(DominoRules.EliminationScore) : string.Empty;
         }
     }
     private void UpdateRoundTimer()
@@ -270,7 +270,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
     }
     private async Task AutoStartOfflineRoundAsync(int round, int generation)
     {
-        await Task.Delay(TimeSpan.FromSeconds(8));
+        await Task.Delay(TimeSpan.FromSeconds(DominoRules.NextRoundDelaySeconds));
         while (_active && generation == _generation && View.Status == DominoStatus.RoundCompleted &&
                View.RoundNumber == round && (_dialog || _busy))
             await Task.Delay(500);
@@ -296,11 +296,11 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
             string scoring = AllFives ? result.IsTie ? L.Domino_FivesTie
                     : View.RulesVersion == DominoRules.LegacyAllFivesVersion ? L.Domino_FivesScoring : L.Domino_ThirtyOneScoring
                 : View.TeamPlay ? result.IsTie ? L.Domino_TeamTie : L.Domino_TeamScoring
-                : result.IsTie ? L.Domino_LowestTie : L.Domino_ScoringNote(100);
+                : result.IsTie ? L.Domino_LowestTie : L.Domino_ScoringNote(DominoRules.EliminationScore);
             if (DominoRules.RoundThirtyOne(View.RulesVersion))
                 scoring += L.Domino_SettlementTarget;
             if (View.Status == DominoStatus.RoundCompleted)
-                scoring += L.Domino_NextRoundNote(8);
+                scoring += L.Domino_NextRoundNote(DominoRules.NextRoundDelaySeconds);
             if (DominoRules.RoundThirtyOne(View.RulesVersion) && result.WinnerId is null && !result.IsTie)
                 return L.Domino_ThirtyOneSettlement;
             return result.ClosedById is { } closer ? L.Domino_CloserNote(PlayerName(closer)) + scoring : scoring;

@@ -479,7 +479,7 @@ public sealed class FarkleGameViewModel : ObservableViewModel, ITableSpeech
     {
         try {
             while (_local?.RevealPending == true) {
-                await Task.Delay(900, token);
+                await Task.Delay(OnlineFarkleRules.RevealStepMilliseconds, token);
                 if (!_visible || token.IsCancellationRequested) return;
                 if (_local.AdvanceReveal()) {
                     ReplaceView(Observe(_localAction));

@@ -80,7 +80,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
             return status.Unlimited
                 ? L.Growth_Ads_DiamondProgress(status.TowardDiamond, status.DiamondEvery)
                 : status.RemainingThisHour > 0 ? L.Growth_Ads_Remaining(
-                    status.RemainingThisHour, 10)
+                    status.RemainingThisHour, RewardedAdRules.HourlyLimit)
                     : L.Growth_Ads_Limit(AdWindowText(status.NextAvailableAt));
         }
     }
@@ -129,7 +129,7 @@ public sealed partial class GrowthViewModel : ObservableViewModel
                 AdStatus = new(ticket.ErrorCode != Codes.NotAuthorized, false, ticket.Gold,
                     ticket.RemainingThisHour, ticket.NextAvailableAt, ticket.Diamonds, ticket.Unlimited,
                     ticket.DiamondEvery, ticket.TowardDiamond, 0);
-                ShowAdMessage(ticket.ErrorCode == Codes.AdLimit ? L.Growth_Ads_LimitCount(10, AdWindowText(ticket.NextAvailableAt))
+                ShowAdMessage(ticket.ErrorCode == Codes.AdLimit ? L.Growth_Ads_LimitCount(RewardedAdRules.HourlyLimit, AdWindowText(ticket.NextAvailableAt))
                     : ticket.ErrorCode == Codes.Integrity ? L.Growth_Error_Integrity : L.Growth_Ads_Unavailable);
                 return;
             }
