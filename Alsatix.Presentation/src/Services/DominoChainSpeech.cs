@@ -4,7 +4,7 @@ using Alsatix.Localization;
 namespace Alsatix.Presentation.Services;
 
 /// <summary>The reading order of a board: the main line first, then a cross's two arms, and
-/// <see cref="Describe"/> names each arm tile (#187).</summary>
+/// <see cref="Describe"/> names each arm tile.</summary>
 public static class DominoChainSpeech
 {
     /// <summary>The board in narration order: tiles off any arm first, then the upper arm, then the lower arm, then
