@@ -20,7 +20,7 @@ public static class RewardSections
 
     /// <summary>Whether the event belongs to the standing all-session activity counter row.</summary>
     public static bool IsActivity(GrowthEventView item) =>
-        item.Group?.StartsWith("activity-gold-", StringComparison.Ordinal) ?? false;
+        item.Group?.StartsWith(ActivityGroupPrefix, StringComparison.Ordinal) ?? false;
 
     /// <summary>Whether the event is a trail stage, which keeps its own reveal order instead of sorting.</summary>
     public static bool IsTrail(GrowthEventView item) =>

@@ -28,7 +28,7 @@ public sealed class BackgammonViewModel : ObservableViewModel, ITableSpeech
     private IReadOnlyList<BackgammonMove> _targets = Array.Empty<BackgammonMove>();
     public IEnumerable<TablePlayerIdentity> TablePlayers => View?.Players.Select(Identity) ?? [];
 
-    public BackgammonViewModel(bool bot = true, byte[]? seed = null, string rulesVersion = "backgammon-standard-v1")
+    public BackgammonViewModel(bool bot = true, byte[]? seed = null, string rulesVersion = BackgammonRules.Version)
     {
         _current = () => true;
         _dispatch = action => action();

@@ -55,7 +55,7 @@ public sealed class DominoViewModel : ObservableViewModel, ITableSpeech
     public DominoViewModel(IUserDialogs dialogs, int playerCount = 2, PlatformSession? online = null,
         Func<bool>? isCurrentSession = null, Action<Action>? dispatch = null, Func<Exception, string>? errorMessage = null,
         bool keyboardHints = false, string controlHelp = "", Func<byte[]>? secretFactory = null,
-        string rulesVersion = "domino-double6-loss100-v1", bool manualDraw = false)
+        string rulesVersion = DominoRules.Version, bool manualDraw = false)
     {
         if (playerCount is < 2 or > 4)
             throw new ArgumentOutOfRangeException(nameof(playerCount));

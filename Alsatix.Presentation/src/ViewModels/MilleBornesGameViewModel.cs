@@ -132,7 +132,7 @@ public sealed class MilleBornesGameViewModel : ObservableViewModel, ITableSpeech
     }
 
     /// <summary>Creates or restores a private automatic-bot table.</summary>
-    public MilleBornesGameViewModel(int count, IUserDialogs dialogs, Action<Action> dispatch, MilleBornesSavedState? saved = null, string rulesVersion = "mille-bornes-v1")
+    public MilleBornesGameViewModel(int count, IUserDialogs dialogs, Action<Action> dispatch, MilleBornesSavedState? saved = null, string rulesVersion = OnlineMilleBornesRules.Current)
     {
         _dialogs = dialogs;
         _dispatch = dispatch;

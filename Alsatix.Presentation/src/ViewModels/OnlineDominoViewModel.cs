@@ -69,7 +69,7 @@ public sealed class OnlineDominoViewModel : ObservableViewModel
     public OnlineDominoViewModel(int count, IOnlineServices services,
         Action<Action>? dispatch = null, bool allowBots = false,
         bool startImmediately = false,
-        string rulesVersion = "domino-double6-loss100-v1",
+        string rulesVersion = DominoRules.Version,
         string? timeControl = null, bool manualDominoDraw = false)
     {
         if (count is not 2 and not 4 and not 3

@@ -154,7 +154,7 @@ public sealed class PrivateTableViewModel : SocialViewModel
     public event Func<PlatformSession, Task>? OpenMatchRequested;
     public event Action<Guid>? PreparingMatchNavigation;
     public PrivateTableViewModel(IOnlineServices services, IUserDialogs dialogs, Guid? tableId = null, AccountProfile? preferredFriend = null,
-        Action<Action>? dispatch = null, TimeSpan? pollInterval = null, string rulesVersion = "domino-double6-loss100-v1",
+        Action<Action>? dispatch = null, TimeSpan? pollInterval = null, string rulesVersion = DominoRules.Version,
         Guid? matchId = null, Func<bool>? manualDominoDraw = null, int? preferredCount = null)
         : base(services, dialogs, dispatch, pollInterval)
     {
