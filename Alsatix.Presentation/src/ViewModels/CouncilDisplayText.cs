@@ -122,13 +122,13 @@ public static class CouncilEconomyText
     /// <summary>One-line localized capacity and popularity summary.</summary>
     public static string Capacity(CouncilTier tier) => tier.Id == EconomyTiers.LegacySevenDayPaid
         ? Strings.LoungeEconomy_LegacyCapacity(tier.Guests, tier.Microphones,
-            (decimal)tier.PopularityPercent / 100m)
+            tier.PopularityPercent / 100m)
         : Strings.LoungeEconomy_Capacity(tier.Guests, tier.Microphones,
-            (decimal)tier.PopularityPercent / 100m);
+            tier.PopularityPercent / 100m);
 
     /// <summary>Localized complete seat, operator, and popularity tier description.</summary>
     public static string UpgradeDetails(CouncilTier tier) => Strings.LoungeEconomy_UpgradeDetails(tier.Guests, tier.Microphones,
-        tier.Moderators, tier.Members, (decimal)tier.PopularityPercent / 100m);
+        tier.Moderators, tier.Members, tier.PopularityPercent / 100m);
 
     /// <summary>Accessible exact-cost confirmation for one catalog-backed upgrade tier.</summary>
     public static string UpgradeConfirmation(CouncilUpgradeQuote quote) =>
