@@ -786,7 +786,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
     /// its reason.
     /// </summary>
     public Task InvestigateAsync(InvestigationDeck deck) => !CanInvestigate(deck)
-        ? Refuse(View?.ObstructedTo is { } b && Phase == InvestigationGame.Draw ? L.Investigation_RefuseObstructed : NextStep())
+        ? Refuse(View?.ObstructedTo is not null && Phase == InvestigationGame.Draw ? L.Investigation_RefuseObstructed : NextStep())
         : SubmitAsync(new InvestigationMove(InvestigationMoveKind.Investigate, deck));
 
     public Task EquipAsync() => !CanEquip
@@ -1046,7 +1046,7 @@ public sealed class InvestigationGameViewModel : ObservableViewModel, ITableSpee
         }
         // At the same version, only the player list is taken from the session, so seat presence
         // updates without a new snapshot replacing the view.
-        if (View is { } held && _online?.InvestigationSnapshot is { Version: var held_version } surfaced && held_version == Version) View = View with { Players = surfaced.View.Players };
+        if (View is not null && _online?.InvestigationSnapshot is { Version: var heldVersion } surfaced && heldVersion == Version) View = View with { Players = surfaced.View.Players };
         // Only a newer version is absorbed, so repeated change events don't repeat announcements.
         // Locally both checks skip because _online is null.
         if (_online?.InvestigationSnapshot is { Version: var seen } server && seen > Version)

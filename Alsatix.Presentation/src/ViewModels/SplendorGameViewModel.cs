@@ -1267,7 +1267,7 @@ public sealed class SplendorGameViewModel : ObservableViewModel, ITableSpeech
             // Covers a Leave then Enter during a delay: Enter's call returned early while
             // _botRunning was still true, so the cancelled loop starts a new one on the new
             // lifetime if a bot is to move.
-            if (_visible && _local is { Completed: false, CurrentPlayer: not 0 } && _lifetime is { } present
+            if (_visible && _local is { Completed: false, CurrentPlayer: not 0 } && _lifetime is not null
                 && cancel.IsCancellationRequested)
                 RunLocalBots();
         }
