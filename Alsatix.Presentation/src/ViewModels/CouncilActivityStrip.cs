@@ -3,17 +3,17 @@ using Alsatix.Localization;
 
 namespace Alsatix.Presentation.ViewModels;
 
-/// <summary>One chip of the <b>Is anything happening?</b> strip (DESIGN.md §33.2):
+/// <summary>One chip of the <b>Is anything happening?</b> strip:
 /// a kind and the chip's text.</summary>
 public sealed record CouncilActivityChip(string Kind, string Text);
 
-/// <summary>Turns the exception-activity roll-up (DESIGN.md §33.2) into the strip's
+/// <summary>Turns the exception-activity roll-up into the strip's
 /// chips — one per activity that is not at rest, in a fixed order, so the strip
 /// reads the same on every client. The mapping is testable on its own: the view
 /// model holds the snapshot, this turns it into text.</summary>
 public static class CouncilActivityStrip
 {
-    /// <summary>An open topic keeps a 40-character cut of itself (DESIGN.md §33.2).</summary>
+    /// <summary>An open topic keeps a 40-character cut of itself.</summary>
     public const int TopicLength = 40;
 
     /// <param name="viewer">The player looking at the strip — a mini-game still taking
