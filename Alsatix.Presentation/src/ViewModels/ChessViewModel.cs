@@ -3,7 +3,7 @@ using Alsatix.Chess;
 using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Presentation.Services;
-using LN = Alsatix.Localization;
+using Alsatix.Localization;
 
 namespace Alsatix.Presentation.ViewModels;
 
@@ -17,7 +17,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         var player = _view?.Players.FirstOrDefault(player => player.Side == side);
         var team =  player?.DisplayName;
         var country = player?.CountryCode;
-        var kind = side == om.apj!.ki() ? LN.L.Chess_White : LN.L.Chess_Black;
+        var kind = side == om.apj!.ki() ? L.Chess_White : L.Chess_Black;
         var own = player is not null && player.ParticipantId == _viewerId;
         return TablePlayerIdentity.Create(team, country, kind, own, champion: player?.Champion);
     }
@@ -32,7 +32,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
     private long _version = -1;
     private ChessView? _view;
     private IReadOnlyList<ChessMove> _legal = [];
-    private string _selection = LN.L.Chess_SelectionPrompt;
+    private string _selection = L.Chess_SelectionPrompt;
     private bool _busy;
     private bool _leaving;
     private string _connectionNotice = om.apj!.k();
@@ -122,7 +122,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
     private AsyncCommand Async(Func<Task> action, Func<bool>? enabled = null) => new(action, () => _visible && !_dialog && (enabled?.Invoke() ?? true), ex =>
     {
         ErrorReported?.Invoke(om.apj!.nS()!, ex);
-        Notice(LN.L.Chess_RequestFailed);
+        Notice(L.Chess_RequestFailed);
     });
     public AsyncCommand SquareCommand(string coordinate) => _squareCommands[coordinate];
     public async Task ActivateAsync()
@@ -161,7 +161,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         catch (Exception exception)
         {
             ErrorReported?.Invoke(om.apj.LC()!, exception);
-            Notice(LN.L.Chess_MoveFailed);
+            Notice(L.Chess_MoveFailed);
             Refresh();
         }
     }
@@ -184,13 +184,13 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         if (coordinate == _source) { ClearSelection(); return; }
         if (_source is null || piece?.Side == Turn)
         {
-            if (piece is null) { Announce(LN.L.Chess_EmptyPrompt); return; }
-            if (piece.Side != Turn) { Announce(LN.L.Chess_OpponentPiece); return; }
+            if (piece is null) { Announce(L.Chess_EmptyPrompt); return; }
+            if (piece.Side != Turn) { Announce(L.Chess_OpponentPiece); return; }
             _source = coordinate;
             Refresh();
             var destinations = _legal.Where(move => move.From == coordinate).Select(move => move.To).Distinct().ToArray();
-            Announce(LN.L.Chess_Selected(PieceName(piece), coordinate) + (destinations.Length == 0
-                ? LN.L.Chess_NoLegalMove : LN.L.Chess_Destinations + string.Join(LN.L.Common_ListSeparator, destinations) + om.apj.GW()!));
+            Announce(L.Chess_Selected(PieceName(piece), coordinate) + (destinations.Length == 0
+                ? L.Chess_NoLegalMove : L.Chess_Destinations + string.Join(L.Common_ListSeparator, destinations) + om.apj.GW()!));
             return;
         }
         var candidate = new ChessMove(_source!, coordinate, null);
@@ -203,7 +203,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             string? selection;
             try
             {
-                selection = await _dialogs.ChooseAsync(LN.L.Chess_PromotionTitle, LN.L.Common_Cancel, labels); }
+                selection = await _dialogs.ChooseAsync(L.Chess_PromotionTitle, L.Common_Cancel, labels); }
             finally
             {
                 SetDialog(false);
@@ -211,7 +211,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             if (!_visible || generation != _generation) return;
             var index = Array.IndexOf(labels, selection);
             ChessPieceKind? promotion = index < 0 ? null : pieces[index];
-            if (promotion is null) { Announce(LN.L.Chess_PromotionCancelled); FocusRequested?.Invoke(coordinate); return; }
+            if (promotion is null) { Announce(L.Chess_PromotionCancelled); FocusRequested?.Invoke(coordinate); return; }
             candidate = candidate with { Promotion = promotion };
             FocusRequested?.Invoke(coordinate);
         }
@@ -250,7 +250,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             ErrorReported?.Invoke(om.apj!.nU()!, exception);
             if (!_visible || generation != _generation) return;
             Refresh();
-            Notice(LN.L.Chess_BotFailed);
+            Notice(L.Chess_BotFailed);
         }
     }
     private static ChessSide Side(string value) => Enum.Parse<ChessSide>(value);
@@ -261,7 +261,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         snapshot.IsCastling, snapshot.IsEnPassant, om.apj!.k());
 
     private string WithState(string p) =>
-        p + (Completed ? om.apj!.s()! + Status : IsCheck ? LN.L.Chess_InCheck : om.apj!.k());
+        p + (Completed ? om.apj!.s()! + Status : IsCheck ? L.Chess_InCheck : om.apj!.k());
 
     private void Announce(string text)
     {
@@ -293,13 +293,13 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             return;
         }
         var moves = IsOnline ? _view!.DrawClaimMoves.Select(ToMove).ToArray() : _legal.Where(move => _session!.Game.ClaimableDraw(move) is not ChessEnding.None).ToArray();
-        if (moves.Length == 0) { Notice(LN.L.Chess_NoClaim); return; }
+        if (moves.Length == 0) { Notice(L.Chess_NoClaim); return; }
         var generation = _generation;
         SetDialog(true);
         try
         {
             var labels = moves.Select(ClaimDescription).ToArray();
-            var selection = await _dialogs.ChooseAsync(LN.L.Chess_ClaimTitle, LN.L.Chess_Cancel, labels);
+            var selection = await _dialogs.ChooseAsync(L.Chess_ClaimTitle, L.Chess_Cancel, labels);
             var index = Array.IndexOf(labels, selection);
             if (index < 0 || !_visible || generation != _generation) return;
             if (IsOnline)
@@ -322,8 +322,8 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             SetDialog(true);
             try
             {
-                var confirmed = await _dialogs.ConfirmAsync(accepting ? LN.L.Chess_AcceptDraw : LN.L.Chess_OfferDraw, accepting
-                ? LN.L.Chess_AcceptDrawQuestion : LN.L.Chess_OfferDrawQuestion, accepting ? LN.L.Chess_Accept : LN.L.Chess_SendOffer, LN.L.Chess_Continue);
+                var confirmed = await _dialogs.ConfirmAsync(accepting ? L.Chess_AcceptDraw : L.Chess_OfferDraw, accepting
+                ? L.Chess_AcceptDrawQuestion : L.Chess_OfferDrawQuestion, accepting ? L.Chess_Accept : L.Chess_SendOffer, L.Chess_Continue);
                 if (confirmed && _visible && generation == _generation)
                     await SubmitOnlineAsync(new(accepting ? ChessActionKind.AcceptDraw : ChessActionKind.OfferDraw));
             }
@@ -337,7 +337,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         SetDialog(true);
         try
         {
-            var result = await _dialogs.ConfirmAsync(LN.L.Chess_AgreementTitle, LN.L.Chess_AgreementQuestion, LN.L.Chess_Agree, LN.L.Chess_Continue);
+            var result = await _dialogs.ConfirmAsync(L.Chess_AgreementTitle, L.Chess_AgreementQuestion, L.Chess_Agree, L.Chess_Continue);
             if (!result || !_visible || oldGeneration != _generation) return;
             _session!.Game.AgreeDraw();
             _source = null;
@@ -364,8 +364,8 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
                 Announce(action.Kind == ChessActionKind.Move ? WithState(LastMove) : Status);
                 return true;
             }
-            Notice(result.Outcome is CommandOutcome.VersionConflict ? LN.L.Chess_VersionConflict
-                : result.Outcome is CommandOutcome.TransportError ? LN.L.Chess_Pending
+            Notice(result.Outcome is CommandOutcome.VersionConflict ? L.Chess_VersionConflict
+                : result.Outcome is CommandOutcome.TransportError ? L.Chess_Pending
                 : OnlineText.CommandError(result.ErrorCode) ?? Rejection(result.ErrorCode)); return false;
         }
         catch (Exception exception)
@@ -394,13 +394,13 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         try
         {
             if (_session!.Game.History.Count > 0 && !_session.Game.Outcome.IsFinished &&
-                !await _dialogs.ConfirmAsync(LN.L.Chess_NewGame, LN.L.Chess_ReplaceGame, LN.L.Chess_Start, LN.L.Chess_Cancel)) return;
+                !await _dialogs.ConfirmAsync(L.Chess_NewGame, L.Chess_ReplaceGame, L.Chess_Start, L.Chess_Cancel)) return;
             if (!_visible || generation != _generation) return;
             _generation++;
             _session.Reset(mode);
             _source = null;
             Refresh();
-            Announce(LN.L.Chess_Started + Status);
+            Announce(L.Chess_Started + Status);
             FocusRequested?.Invoke(mode == ChessTrainingMode.HumanBlack ? om.apj.nt()! : om.apj.nT()!);
         }
         finally
@@ -436,7 +436,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         SetDialog(true);
         try
         {
-            var confirmed = await _dialogs.ConfirmAsync(LN.L.Chess_Resign, LN.L.Chess_ConfirmResign, LN.L.Chess_Yes, LN.L.Chess_No);
+            var confirmed = await _dialogs.ConfirmAsync(L.Chess_Resign, L.Chess_ConfirmResign, L.Chess_Yes, L.Chess_No);
             if (!confirmed || !_visible || generation != _generation) return;
             if (IsOnline)
             {
@@ -461,7 +461,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         SetDialog(true);
         try
         {
-            if (confirm && !await _dialogs.ConfirmAsync(LN.L.Chess_LeaveMatch, LN.L.Chess_DeclineQuestion, LN.L.Chess_Yes, LN.L.Chess_No)) return;
+            if (confirm && !await _dialogs.ConfirmAsync(L.Chess_LeaveMatch, L.Chess_DeclineQuestion, L.Chess_Yes, L.Chess_No)) return;
             if (!_visible || generation != _generation) return;
             if (await SubmitOnlineAsync(new(ChessActionKind.Decline))) LeaveSession();
         }
@@ -488,8 +488,8 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             SetDialog(true);
             try
             {
-                if (!await _dialogs.ConfirmAsync(LN.L.Chess_LeaveTitle, !IsOnline
-                    ? LN.L.Chess_LeavePractice : LN.L.Chess_LeaveOffline, LN.L.Chess_Yes, LN.L.Chess_No)) return;
+                if (!await _dialogs.ConfirmAsync(L.Chess_LeaveTitle, !IsOnline
+                    ? L.Chess_LeavePractice : L.Chess_LeaveOffline, L.Chess_Yes, L.Chess_No)) return;
                 if (_visible && generation == _generation) LeaveSession();
             }
             finally
@@ -505,8 +505,8 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             bool confirmed;
             try
             {
-                confirmed = await _dialogs.ConfirmAsync(Preparing ? LN.L.Chess_LeaveMatch : LN.L.Chess_Resign, Preparing
-                    ? LN.L.Chess_DeclineQuestion : LN.L.Chess_ConfirmResign, LN.L.Chess_Yes, LN.L.Chess_No); }
+                confirmed = await _dialogs.ConfirmAsync(Preparing ? L.Chess_LeaveMatch : L.Chess_Resign, Preparing
+                    ? L.Chess_DeclineQuestion : L.Chess_ConfirmResign, L.Chess_Yes, L.Chess_No); }
             finally
             {
                 SetDialog(false);
@@ -516,7 +516,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             var disposed = _visible && generation == _generation && _online?.ChessSnapshot?.View is { } view
                 && (view.Status == om.apj!.BG() || view.Status == om.apj!.bW());
             if (disposed) LeaveSession();
-            else if (_visible) Notice(LN.L.Chess_WithdrawalPending);
+            else if (_visible) Notice(L.Chess_WithdrawalPending);
             return;
         }
         if (Preparing) await ConfirmResignAsync(confirm: true);
@@ -538,7 +538,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
     {
         _source = null;
         Refresh();
-        Announce(LN.L.Chess_SelectionCleared + Status);
+        Announce(L.Chess_SelectionCleared + Status);
     }
 
     private void Publish() => _dispatch(() => { if (_visible) Absorb(true); });
@@ -559,7 +559,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             _view = null;
             _source = null;
             _generation++;
-            Selection = LN.L.Chess_ChangedRecover;
+            Selection = L.Chess_ChangedRecover;
             Refresh();
             return;
         }
@@ -619,18 +619,18 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             : (8 - (coordinate[1] - '0'), coordinate[0] - 'a');
     }
     public string TurnAnnouncement => IsCurrentSession
-        ? (IsOnline && !Connected ? LN.L.Chess_DisconnectedState : om.apj!.k()) + TurnDescription : Status;
+        ? (IsOnline && !Connected ? L.Chess_DisconnectedState : om.apj!.k()) + TurnDescription : Status;
     private string TurnDescription => !Preparing && !Completed ? IsOnline
         ? IsSpectator || _view!.ViewerSide != _view.Turn
-        ? LN.L.Chess_Turn(_view!.Players.First(player => player.Side == _view.Turn).DisplayName ?? PieceName(Turn))
-        : LN.L.Chess_YourTurn
-        : _session!.Mode == ChessTrainingMode.TwoPlayers || _session.HumanSide != Turn ? LN.L.Chess_Turn(PieceName(Turn)) : LN.L.Chess_YourTurn : Status;
+        ? L.Chess_Turn(_view!.Players.First(player => player.Side == _view.Turn).DisplayName ?? PieceName(Turn))
+        : L.Chess_YourTurn
+        : _session!.Mode == ChessTrainingMode.TwoPlayers || _session.HumanSide != Turn ? L.Chess_Turn(PieceName(Turn)) : L.Chess_YourTurn : Status;
     public string Selection { get => _selection; private set => Set(ref _selection, value); }
     public string Status => ChessStatus();
     public string Prompt => (IsOnline && !IsCurrentSession) || Completed ? Status
         : Preparing ? ReadyText
-        : IsSpectator ? LN.L.Chess_Spectating : ShowDeclineDraw ? LN.L.Chess_OpponentDraw : IsOnline &&
-        _view?.DrawOfferedBy == _viewerId ? LN.L.Chess_DrawSent : om.apj!.k()!;
+        : IsSpectator ? L.Chess_Spectating : ShowDeclineDraw ? L.Chess_OpponentDraw : IsOnline &&
+        _view?.DrawOfferedBy == _viewerId ? L.Chess_DrawSent : om.apj!.k()!;
     public TableResult? Result
     {
         get
@@ -647,7 +647,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
         }
     }
     public string LastMove => (IsOnline ? ToPly(_view?.LastMove) : _session!.Game.History.LastOrDefault()) is { } ply
-        ? MoveDescription(ply) : LN.L.Chess_NoMove;
+        ? MoveDescription(ply) : L.Chess_NoMove;
     public bool AgreementVisible => !IsSpectator && (IsOnline ? _view?.Status == om.apj!.Q() : _session!.Mode == ChessTrainingMode.TwoPlayers);
     public bool RetryVisible => !IsOnline && _session!.IsBotTurn && !_session.IsThinking;
     public bool Preparing => IsOnline && _view?.Status == om.apj!.gs();
@@ -659,13 +659,13 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
     public bool ShowOnlineRetry => _online?.IsRecoveringFromInterruption != true && IsOnline && IsCurrentSession && (!Connected || _online.PendingCommand is not null);
     public bool ShowDeclineDraw => IsOnline && _view?.DrawOfferedBy is { } offeredBy && offeredBy != _viewerId && !Completed;
     public bool ShowAgreementOption => AgreementVisible && !ShowDeclineDraw;
-    public string ReadyText => LN.L.Chess_Preparing;
-    public string AgreementText => ShowDeclineDraw ? LN.L.Chess_AcceptDraw : !IsOnline ? LN.L.Chess_Agreement : LN.L.Chess_OfferDraw;
+    public string ReadyText => L.Chess_Preparing;
+    public string AgreementText => ShowDeclineDraw ? L.Chess_AcceptDraw : !IsOnline ? L.Chess_Agreement : L.Chess_OfferDraw;
     public string ConnectionProblem => OnlineText.ConnectionProblem(_online, IsCurrentSession);
-    public string ConnectionText => IsOnline ? !IsCurrentSession ? LN.L.Chess_SessionChanged
-        : _online!.IsRecoveringFromInterruption ? LN.L.Chess_Recovering
-        : _online.PendingCommand is not null ? LN.L.Chess_Confirming
-        : Connected ? LN.L.Chess_Connected : LN.L.Chess_Disconnected : om.apj!.k()!;
+    public string ConnectionText => IsOnline ? !IsCurrentSession ? L.Chess_SessionChanged
+        : _online!.IsRecoveringFromInterruption ? L.Chess_Recovering
+        : _online.PendingCommand is not null ? L.Chess_Confirming
+        : Connected ? L.Chess_Connected : L.Chess_Disconnected : om.apj!.k()!;
     public IReadOnlyDictionary<string, ChessSquareState> Squares => _squares;
     public int NewGameModeIndex { get => _newGameModeIndex; set { if (value is >= 0 and <= 2) Set(ref _newGameModeIndex, value); } }
     public AsyncCommand ReadStateCommand { get; }
@@ -680,28 +680,28 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
     public AsyncCommand DeclineDrawCommand { get; }
     public AsyncCommand RetryOnlineCommand { get; }
     public AsyncCommand LeaveCommand { get; }
-    private static string ClaimDescription(ChessMove move) => LN.L.Chess_ClaimMove(move.From, move.To)
-        + (move.Promotion is { } p ? LN.L.Chess_PromotionSuffix + PieceName(p) : om.apj!.k());
+    private static string ClaimDescription(ChessMove move) => L.Chess_ClaimMove(move.From, move.To)
+        + (move.Promotion is { } p ? L.Chess_PromotionSuffix + PieceName(p) : om.apj!.k());
     private static string Rejection(string? error) => error switch
     {
-        _ when error == om.apj!.kz() => LN.L.Chess_IllegalMove,
-        _ when error == om.apj!.gW() => LN.L.Chess_NotYourTurn,
-        _ when error == om.apj!.kZ() => LN.L.Chess_KingInCheck,
-        _ when error == om.apj!.La() => LN.L.Chess_DrawNotClaimable,
-        _ when error == om.apj!.Hc() => LN.L.Chess_Finished,
-        _ when error == om.apj!.LA() => LN.L.Chess_NotYourPiece,
-        _ when error == om.apj!.HJ() => LN.L.Chess_WaitingAcceptance,
-        _ when error == om.apj!.LB() => LN.L.Chess_NoDrawOffer,
-        _ when error == om.apj!.Lb() => LN.L.Chess_WaitBot,
-        _ => LN.L.Chess_MoveError,
+        _ when error == om.apj!.kz() => L.Chess_IllegalMove,
+        _ when error == om.apj!.gW() => L.Chess_NotYourTurn,
+        _ when error == om.apj!.kZ() => L.Chess_KingInCheck,
+        _ when error == om.apj!.La() => L.Chess_DrawNotClaimable,
+        _ when error == om.apj!.Hc() => L.Chess_Finished,
+        _ when error == om.apj!.LA() => L.Chess_NotYourPiece,
+        _ when error == om.apj!.HJ() => L.Chess_WaitingAcceptance,
+        _ when error == om.apj!.LB() => L.Chess_NoDrawOffer,
+        _ when error == om.apj!.Lb() => L.Chess_WaitBot,
+        _ => L.Chess_MoveError,
     };
-    private static string PieceName(ChessSide side) => side == ChessSide.White ? LN.L.Chess_White : LN.L.Chess_Black;
+    private static string PieceName(ChessSide side) => side == ChessSide.White ? L.Chess_White : L.Chess_Black;
     private static string PieceName(ChessPieceKind kind) => ChessMaterialSummary.Name(kind);
-    private static string PieceName(ChessPiece piece) => LN.L.Chess_Piece(PieceName(piece.Kind), piece.Side == ChessSide.White ? LN.L.Chess_WhitePiece : LN.L.Chess_BlackPiece);
-    private static string MoveDescription(ChessPly ply) => LN.L.Chess_Move(PieceName(ply.Piece), ply.Move.From, ply.Move.To)
-        + (ply.Captured is not null ? LN.L.Chess_Captured(PieceName(ply.Captured)) : om.apj!.k()) + (ply.IsCastling ? LN.L.Chess_Castling : om.apj.k())
-        + (ply.IsEnPassant ? LN.L.Chess_EnPassant : om.apj.k()) + (ply.Move.Promotion is { } p
-            ? LN.L.Chess_Promotion + PieceName(p) + om.apj!.GW() : om.apj!.k()!);
+    private static string PieceName(ChessPiece piece) => L.Chess_Piece(PieceName(piece.Kind), piece.Side == ChessSide.White ? L.Chess_WhitePiece : L.Chess_BlackPiece);
+    private static string MoveDescription(ChessPly ply) => L.Chess_Move(PieceName(ply.Piece), ply.Move.From, ply.Move.To)
+        + (ply.Captured is not null ? L.Chess_Captured(PieceName(ply.Captured)) : om.apj!.k()) + (ply.IsCastling ? L.Chess_Castling : om.apj.k())
+        + (ply.IsEnPassant ? L.Chess_EnPassant : om.apj.k()) + (ply.Move.Promotion is { } p
+            ? L.Chess_Promotion + PieceName(p) + om.apj!.GW() : om.apj!.k()!);
     private bool _audioAllowed;
     private bool _audioConnected;
     private long _audioVersion = -1;
@@ -721,7 +721,7 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
             var checkPiece = piece?.Kind == ChessPieceKind.King && piece.Side == Turn && IsCheck;
             _squares[coordinate] = new(coordinate, piece, selected, selectable, checkPiece,
                 coordinate + (selected ? om.apj.kn() : checkPiece ? om.apj.kN() : selectable ? om.apj.km() : om.apj.k()),
-                piece is not null ? $"{PieceName(piece)}{om.apj.s()}{coordinate[0]}{om.apj.s()}{coordinate[1]}{(selected ? LN.L.Chess_SelectedSuffix : om.apj.k())}{(selectable ? LN.L.Chess_LegalSuffix : om.apj.k())}{(checkPiece ? LN.L.Chess_CheckSuffix : om.apj.k())}" : $"{coordinate[0]}{om.apj.s()}{coordinate[1]}",
+                piece is not null ? $"{PieceName(piece)}{om.apj.s()}{coordinate[0]}{om.apj.s()}{coordinate[1]}{(selected ? L.Chess_SelectedSuffix : om.apj.k())}{(selectable ? L.Chess_LegalSuffix : om.apj.k())}{(checkPiece ? L.Chess_CheckSuffix : om.apj.k())}" : $"{coordinate[0]}{om.apj.s()}{coordinate[1]}",
                 last is not null && (last.Move.From == coordinate || last.Move.To == coordinate));
         }
         var captured = IsOnline ? _view?.CapturedPieces
@@ -764,33 +764,33 @@ public sealed class ChessViewModel : ObservableViewModel, ITableSpeech
 
     private string ChessStatus()
     {
-        if (IsOnline && !IsCurrentSession) return LN.L.Chess_UnavailableAccount;
-        if (_view?.Status == om.apj.bW()) return LN.L.Chess_MatchDeclined;
+        if (IsOnline && !IsCurrentSession) return L.Chess_UnavailableAccount;
+        if (_view?.Status == om.apj.bW()) return L.Chess_MatchDeclined;
         var outcome = Outcome;
         if (outcome.IsFinished) return outcome.Ending switch
         {
-            ChessEnding.Checkmate => LN.L.Chess_Checkmate(PieceName(outcome.Winner!.Value)),
-            ChessEnding.Timeout => LN.L.Chess_Timeout(PieceName(outcome.Winner!.Value)),
-            ChessEnding.DrawOnTime => LN.L.Chess_DrawOnTime,
-            ChessEnding.Resignation => LN.L.Chess_Resignation(PieceName(outcome.Winner!.Value)),
-            ChessEnding.DrawAfterResignation => LN.L.Chess_DrawAfterResign,
-            ChessEnding.Stalemate => LN.L.Chess_Stalemate,
-            ChessEnding.InsufficientMaterial => LN.L.Chess_Insufficient,
-            ChessEnding.ThreefoldRepetition => LN.L.Chess_Threefold,
-            ChessEnding.FivefoldRepetition => LN.L.Chess_Fivefold,
-            ChessEnding.FiftyMoves => LN.L.Chess_FiftyMoves,
-            ChessEnding.SeventyFiveMoves => LN.L.Chess_SeventyFive,
-            _ => LN.L.Chess_DrawAgreed
+            ChessEnding.Checkmate => L.Chess_Checkmate(PieceName(outcome.Winner!.Value)),
+            ChessEnding.Timeout => L.Chess_Timeout(PieceName(outcome.Winner!.Value)),
+            ChessEnding.DrawOnTime => L.Chess_DrawOnTime,
+            ChessEnding.Resignation => L.Chess_Resignation(PieceName(outcome.Winner!.Value)),
+            ChessEnding.DrawAfterResignation => L.Chess_DrawAfterResign,
+            ChessEnding.Stalemate => L.Chess_Stalemate,
+            ChessEnding.InsufficientMaterial => L.Chess_Insufficient,
+            ChessEnding.ThreefoldRepetition => L.Chess_Threefold,
+            ChessEnding.FivefoldRepetition => L.Chess_Fivefold,
+            ChessEnding.FiftyMoves => L.Chess_FiftyMoves,
+            ChessEnding.SeventyFiveMoves => L.Chess_SeventyFive,
+            _ => L.Chess_DrawAgreed
         };
         if (IsOnline)
         {
-            var opponentName = _view!.Players.First(p => p.ParticipantId != _viewerId).DisplayName ?? LN.L.Chess_Player;
-            var owner = IsSpectator ? LN.L.Chess_Watching : LN.L.Chess_OnlineOwnership(PieceName(Side(_view.ViewerSide)), opponentName);
-            return Preparing ? owner + LN.L.Chess_PreparingFull
-                : owner + LN.L.Chess_Turn(PieceName(Turn)) + (IsCheck ? LN.L.Chess_InCheck : om.apj.k()) +
-                (ShowDeclineDraw ? LN.L.Chess_OpponentDrawSentence : _view.DrawOfferedBy == _viewerId ? LN.L.Chess_DrawSentSentence : om.apj.k());
+            var opponentName = _view!.Players.First(p => p.ParticipantId != _viewerId).DisplayName ?? L.Chess_Player;
+            var owner = IsSpectator ? L.Chess_Watching : L.Chess_OnlineOwnership(PieceName(Side(_view.ViewerSide)), opponentName);
+            return Preparing ? owner + L.Chess_PreparingFull
+                : owner + L.Chess_Turn(PieceName(Turn)) + (IsCheck ? L.Chess_InCheck : om.apj.k()) +
+                (ShowDeclineDraw ? L.Chess_OpponentDrawSentence : _view.DrawOfferedBy == _viewerId ? L.Chess_DrawSentSentence : om.apj.k());
         }
-        return (_session!.Mode == ChessTrainingMode.TwoPlayers ? LN.L.Chess_TwoPlayers : LN.L.Chess_Ownership(PieceName(_session.HumanSide))) +
-            LN.L.Chess_Turn(PieceName(Turn)) + (IsCheck ? LN.L.Chess_InCheck : om.apj!.k()) + (_session.IsThinking ? LN.L.Chess_BotThinking : om.apj!.k());
+        return (_session!.Mode == ChessTrainingMode.TwoPlayers ? L.Chess_TwoPlayers : L.Chess_Ownership(PieceName(_session.HumanSide))) +
+            L.Chess_Turn(PieceName(Turn)) + (IsCheck ? L.Chess_InCheck : om.apj!.k()) + (_session.IsThinking ? L.Chess_BotThinking : om.apj!.k());
     }
 }
