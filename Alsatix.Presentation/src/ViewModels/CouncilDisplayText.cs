@@ -4,7 +4,7 @@ using Alsatix.Presentation.Services;
 
 namespace Alsatix.Presentation.ViewModels;
 
-using Strings = Alsatix.Localization.L;
+using L = Alsatix.Localization.L;
 
 /// <summary>Reusable public wording for club feeds, seats, members, and gifts.</summary>
 public static class CouncilDisplayText
@@ -12,13 +12,13 @@ public static class CouncilDisplayText
     /// <summary>Translates canonical feed modes; unknown server text remains visible.</summary>
     public static string Mode(string code) => code switch
     {
-        CouncilModes.Chat5 => Strings.LoungeDisplay_Chat5,
-        CouncilModes.Chat7 => Strings.LoungeDisplay_Chat7,
-        CouncilModes.Chat10 => Strings.LoungeDisplay_Chat10,
-        CouncilModes.Chat15 => Strings.LoungeDisplay_Chat15,
-        CouncilModes.Broadcast5 => Strings.LoungeDisplay_Broadcast5,
-        CouncilModes.Broadcast11 => Strings.LoungeDisplay_Broadcast11,
-        CouncilModes.Team10 => Strings.LoungeDisplay_Team10,
+        CouncilModes.Chat5 => L.LoungeDisplay_Chat5,
+        CouncilModes.Chat7 => L.LoungeDisplay_Chat7,
+        CouncilModes.Chat10 => L.LoungeDisplay_Chat10,
+        CouncilModes.Chat15 => L.LoungeDisplay_Chat15,
+        CouncilModes.Broadcast5 => L.LoungeDisplay_Broadcast5,
+        CouncilModes.Broadcast11 => L.LoungeDisplay_Broadcast11,
+        CouncilModes.Team10 => L.LoungeDisplay_Team10,
         _ => code
     };
 
@@ -28,36 +28,36 @@ public static class CouncilDisplayText
         if (source != CouncilProgressCatalog.Badge(level)) return source;
         return level switch
         {
-            >= 27 => Strings.LoungeDisplay_BadgeElite,
-            >= 18 => Strings.LoungeDisplay_BadgeAmbassador,
-            >= 13 => Strings.LoungeDisplay_BadgeSenior,
-            >= 7 => Strings.LoungeDisplay_BadgeAdvanced,
-            _ => Strings.LoungeDisplay_BadgeMember
+            >= 27 => L.LoungeDisplay_BadgeElite,
+            >= 18 => L.LoungeDisplay_BadgeAmbassador,
+            >= 13 => L.LoungeDisplay_BadgeSenior,
+            >= 7 => L.LoungeDisplay_BadgeAdvanced,
+            _ => L.LoungeDisplay_BadgeMember
         };
     }
 
     /// <summary>Localized role preserving deputy information for moderators.</summary>
     public static string Role(CouncilMember member) =>
-        member.Role == CouncilRole.Owner ? Strings.LoungeDisplay_Owner
-        : member.IsDeputy ? Strings.LoungeDisplay_Deputy
-        : member.Role == CouncilRole.Moderator ? Strings.LoungeDisplay_Moderator
-        : Strings.LoungeDisplay_Member;
+        member.Role == CouncilRole.Owner ? L.LoungeDisplay_Owner
+        : member.IsDeputy ? L.LoungeDisplay_Deputy
+        : member.Role == CouncilRole.Moderator ? L.LoungeDisplay_Moderator
+        : L.LoungeDisplay_Member;
 
     /// <summary>Distinguishes open seats from seats locked by management.</summary>
     public static string MicState(CouncilMember member) => member.Muted
-        ? Strings.LoungeDisplay_Muted
-        : member.VoiceMuted ? Strings.LoungeDisplay_VoiceMutedByManagement
-        : Strings.LoungeDisplay_OnMic;
+        ? L.LoungeDisplay_Muted
+        : member.VoiceMuted ? L.LoungeDisplay_VoiceMutedByManagement
+        : L.LoungeDisplay_OnMic;
 
     /// <summary>Localized administrative restriction suffix, owned by the client.</summary>
     public static string MuteSuffix(CouncilMember member)
     {
-        string state = member.Muted ? Strings.LoungeDisplay_Muted
-            : member.VoiceMuted && member.TextMuted ? Strings.LoungeDisplay_VoiceTextMuted
-            : member.VoiceMuted ? Strings.LoungeDisplay_VoiceMuted
-            : member.TextMuted ? Strings.LoungeDisplay_TextMuted
+        string state = member.Muted ? L.LoungeDisplay_Muted
+            : member.VoiceMuted && member.TextMuted ? L.LoungeDisplay_VoiceTextMuted
+            : member.VoiceMuted ? L.LoungeDisplay_VoiceMuted
+            : member.TextMuted ? L.LoungeDisplay_TextMuted
             : "";
-        return state.Length == 0 ? "" : Strings.LoungeDisplay_MutedState(state);
+        return state.Length == 0 ? "" : L.LoungeDisplay_MutedState(state);
     }
 
     /// <summary>Formats an occupied seat with optional club-progression state.</summary>
@@ -65,36 +65,36 @@ public static class CouncilDisplayText
     {
         if (member is null)
             return locked
-                ? Strings.LoungeDisplay_LockedSeat(index + 1)
-                : Strings.LoungeDisplay_EmptySeat(index + 1);
-        string text = Strings.LoungeDisplay_OccupiedSeat(index + 1, member.Name,
+                ? L.LoungeDisplay_LockedSeat(index + 1)
+                : L.LoungeDisplay_EmptySeat(index + 1);
+        string text = L.LoungeDisplay_OccupiedSeat(index + 1, member.Name,
             MicState(member), Role(member));
         CouncilLevelProgress? club = member.Club;
-        return club is null ? text : Strings.LoungeDisplay_ClubSeat(text, club.Level,
+        return club is null ? text : L.LoungeDisplay_ClubSeat(text, club.Level,
             Badge(club.Level, club.Badge),
-            club.Lit ? Strings.LoungeDisplay_Lit : Strings.LoungeDisplay_Dim);
+            club.Lit ? L.LoungeDisplay_Lit : L.LoungeDisplay_Dim);
     }
 
     /// <summary>Localized line under a finished council gift.</summary>
     public static string GiftLine(CouncilMessage message, string recipient) =>
-        Strings.LoungeDisplay_GiftLine(GrowthCatalogText.Title(
+        L.LoungeDisplay_GiftLine(GrowthCatalogText.Title(
             CouncilProgressCatalog.InventoryId(message.Item ?? ""), message.Text), message.Quantity, recipient);
 
     /// <summary>Confirmation for one catalog-validated council gift.</summary>
     public static string GiftConfirmation(CouncilGift gift, int quantity, string recipient, bool fromBag) =>
         fromBag
-            ? Strings.LoungeDisplay_GiftFromBag(GrowthCatalogText.Gift(gift), quantity, recipient,
+            ? L.LoungeDisplay_GiftFromBag(GrowthCatalogText.Gift(gift), quantity, recipient,
                 GiftText.CouncilSettlement)
-            : Strings.LoungeDisplay_GiftPurchase(GrowthCatalogText.Gift(gift), quantity, recipient,
+            : L.LoungeDisplay_GiftPurchase(GrowthCatalogText.Gift(gift), quantity, recipient,
                 GrowthAmountText.Amount(gift.Currency, (decimal)gift.Price * quantity), GiftText.CouncilSettlement);
 
     /// <summary>Accessible price label for one catalog-backed council gift.</summary>
     public static string GiftPrice(CouncilGift gift) =>
-        Strings.LoungeDisplay_GiftPrice(GrowthCatalogText.Gift(gift), GrowthAmountText.Amount(gift.Currency, gift.Price));
+        L.LoungeDisplay_GiftPrice(GrowthCatalogText.Gift(gift), GrowthAmountText.Amount(gift.Currency, gift.Price));
 
     /// <summary>Compact warehouse label for one catalog-backed held gift.</summary>
     public static string GiftBag(CouncilGift gift, int quantity) =>
-        Strings.LoungeDisplay_GiftBag(GrowthCatalogText.Gift(gift), quantity);
+        L.LoungeDisplay_GiftBag(GrowthCatalogText.Gift(gift), quantity);
 }
 
 /// <summary>Presentation text for club room upgrade tiers.</summary>
@@ -106,32 +106,32 @@ public static class CouncilEconomyText
             ? CouncilEconomy.Legacy
             : CouncilEconomy.Tiers.FirstOrDefault(item => item.Id == tier.Id))?.Name == tier.Name ? tier.Id switch
         {
-            EconomyTiers.FiveDayLimited => Strings.LoungeTier_Start5,
-            EconomyTiers.SevenDayLimited => Strings.LoungeTier_Start7,
-            EconomyTiers.TenDayLimited => Strings.LoungeTier_Start10,
-            EconomyTiers.Standard => Strings.LoungeTier_Standard,
-            EconomyTiers.Superior => Strings.LoungeTier_Superior,
-            EconomyTiers.Luxury => Strings.LoungeTier_Luxury,
-            EconomyTiers.Premium => Strings.LoungeTier_Premium,
-            EconomyTiers.Suite => Strings.LoungeTier_Suite,
-            EconomyTiers.Villa => Strings.LoungeTier_Villa,
-            _ when tier.Id == EconomyTiers.LegacySevenDayPaid => Strings.LoungeTier_Legacy,
+            EconomyTiers.FiveDayLimited => L.LoungeTier_Start5,
+            EconomyTiers.SevenDayLimited => L.LoungeTier_Start7,
+            EconomyTiers.TenDayLimited => L.LoungeTier_Start10,
+            EconomyTiers.Standard => L.LoungeTier_Standard,
+            EconomyTiers.Superior => L.LoungeTier_Superior,
+            EconomyTiers.Luxury => L.LoungeTier_Luxury,
+            EconomyTiers.Premium => L.LoungeTier_Premium,
+            EconomyTiers.Suite => L.LoungeTier_Suite,
+            EconomyTiers.Villa => L.LoungeTier_Villa,
+            _ when tier.Id == EconomyTiers.LegacySevenDayPaid => L.LoungeTier_Legacy,
             _ => tier.Name
         } : tier.Name;
 
     /// <summary>One-line localized capacity and popularity summary.</summary>
     public static string Capacity(CouncilTier tier) => tier.Id == EconomyTiers.LegacySevenDayPaid
-        ? Strings.LoungeEconomy_LegacyCapacity(tier.Guests, tier.Microphones,
+        ? L.LoungeEconomy_LegacyCapacity(tier.Guests, tier.Microphones,
             tier.PopularityPercent / 100m)
-        : Strings.LoungeEconomy_Capacity(tier.Guests, tier.Microphones,
+        : L.LoungeEconomy_Capacity(tier.Guests, tier.Microphones,
             tier.PopularityPercent / 100m);
 
     /// <summary>Localized complete seat, operator, and popularity tier description.</summary>
-    public static string UpgradeDetails(CouncilTier tier) => Strings.LoungeEconomy_UpgradeDetails(tier.Guests, tier.Microphones,
+    public static string UpgradeDetails(CouncilTier tier) => L.LoungeEconomy_UpgradeDetails(tier.Guests, tier.Microphones,
         tier.Moderators, tier.Members, tier.PopularityPercent / 100m);
 
     /// <summary>Accessible exact-cost confirmation for one catalog-backed upgrade tier.</summary>
     public static string UpgradeConfirmation(CouncilUpgradeQuote quote) =>
-        Strings.LoungeEconomy_UpgradeConfirmation(TierName(quote.Tier), quote.Tier.Guests,
+        L.LoungeEconomy_UpgradeConfirmation(TierName(quote.Tier), quote.Tier.Guests,
             GrowthAmountText.Amount(GrowthCatalog.Diamonds, quote.Diamonds));
 }
