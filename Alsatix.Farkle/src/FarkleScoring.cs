@@ -170,7 +170,7 @@ public static class FarkleScoring
     /// </summary>
     public static IReadOnlyList<FarkleGroup> Groups(IReadOnlyList<int> dice, int rolledMask)
     {
-        static int Mask(IEnumerable<int> indices) => indices.Aggregate(0, (mask, fc) => mask | (1 << fc));
+        static int Mask(IEnumerable<int> indices) => indices.Aggregate(0, (mask, index) => mask | (1 << index));
 
         if (dice.Count != 6)
         {
@@ -199,10 +199,10 @@ public static class FarkleScoring
         }
 
         // Single-face triples and more, per face present.
-        foreach (var fg in positions.GroupBy(i => dice[i]).Where(g => g.Count() >= 3))
+        foreach (var faceGroup in positions.GroupBy(i => dice[i]).Where(g => g.Count() >= 3))
         {
-            var mask = Mask(fg);
-            Add(mask, fg.Count() is 3 ? 1 : fg.Count() is 4 or 5 ? 2 : 3);
+            var mask = Mask(faceGroup);
+            Add(mask, faceGroup.Count() is 3 ? 1 : faceGroup.Count() is 4 or 5 ? 2 : 3);
         }
 
         // A full straight over all six dice, else any five-straight.
@@ -269,7 +269,7 @@ public static class FarkleScoring
         };
 
         string part = faces.Length == 1 ? $"واحد {Face(faces[0])}"
-            : groups.Length == 1 ? $"{bn(faces.Length)} {Plural(faces[0])}"
+            : groups.Length == 1 ? $"{CountWord(faces.Length)} {Plural(faces[0])}"
             : faces.Length == 6 && groups.Length == 6 ? "تسلسل كبير من 1 إلى 6"
             : faces.Length == 5 && groups.Length == 5 ? $"تسلسل صغير من {faces.Min()} إلى {faces.Max()}"
             : groups.SequenceEqual(new[] { 2, 2, 2 }) ? "ثلاثة أزواج"
@@ -279,5 +279,5 @@ public static class FarkleScoring
         return $"{part} • {score} نقطة";
     }
 
-    internal static string bn(int n) => n switch { 2 => "اثنان", 3 => "ثلاث", 4 => "أربع", 5 => "خمس", _ => "ست" };
+    internal static string CountWord(int n) => n switch { 2 => "اثنان", 3 => "ثلاث", 4 => "أربع", 5 => "خمس", _ => "ست" };
 }
