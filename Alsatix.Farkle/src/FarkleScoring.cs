@@ -209,7 +209,7 @@ public static class FarkleScoring
         var faces = positions.GroupBy(i => dice[i]).Select(f => f.Key).ToHashSet();
         if (positions.Length == 6 && faces.Count == 6)
         {
-            Add(63, 3); // 1–2–3–4–5–6
+            Add(63, FinalStage); // 1–2–3–4–5–6
         }
         else
         {
@@ -229,7 +229,7 @@ public static class FarkleScoring
             if (counts.SequenceEqual(new[] { 2, 2, 2 }) || counts.SequenceEqual(new[] { 2, 4 })
                 || counts.SequenceEqual(new[] { 3, 3 }))
             {
-                Add(63, 3);
+                Add(63, FinalStage);
             }
         }
 
