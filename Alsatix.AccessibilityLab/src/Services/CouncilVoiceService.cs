@@ -185,7 +185,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
     /// </summary>
     private async Task SetPrivateEchoGuardAsync(bool open)
     {
-        try { await TableVoiceEngine.A(this, open); }
+        try { await TableVoiceEngine.SuppressOutputAsync(this, open); }
         catch (Exception e) { AppFaultLog.Record("Private-call echo guard", e); }
     }
 

@@ -41,7 +41,7 @@ public sealed partial class TableVoiceEngine : ITableVoiceService, IAsyncDisposa
 
     private static readonly HashSet<object> OutputSuppressors = [];
 
-    internal static async Task A(object owner, bool suppress)
+    internal static async Task SuppressOutputAsync(object owner, bool suppress)
     {
         if (suppress)
         {

@@ -67,7 +67,7 @@ public sealed class TableVoiceService : ITableVoiceService, IAsyncDisposable
         _local.Changed += OnEngineChanged;
     }
     void OnEngineChanged() => Changed?.Invoke();
-    internal static Task ConfigureRendererAsync(object renderer, bool forced) => TableVoiceEngine.A(renderer, forced);
+    internal static Task ConfigureRendererAsync(object renderer, bool forced) => TableVoiceEngine.SuppressOutputAsync(renderer, forced);
     internal static void PrepareHandoff(Guid table)
     {
         var session = _session;
