@@ -35,9 +35,5 @@ internal static partial class OnlineGameNavigation
     public static Task OpenAsync(INavigation navigation, PlatformSession? session) =>
         Navigate(navigation, session ?? throw UserFacingError.Create(L.Errors_MatchViewMissing));
 
-    public static Task A(INavigation navigation, PlatformSession session) => Navigate(navigation, session);
-
-    public static string A(string rulesVersion) => DisplayName(rulesVersion);
-
     public static string GameName(string rulesVersion) => DisplayName(rulesVersion);
 }

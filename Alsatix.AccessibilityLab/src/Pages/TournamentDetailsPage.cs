@@ -138,7 +138,7 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         if (!Current || v != Visit) return;
         await w.ResumeMatchAsync(q.Value, Visit);
         if (!Current || v != Visit) return;
-        await OnlineGameNavigation.A(Navigation, w);
+        await OnlineGameNavigation.Navigate(Navigation, w);
     }
     internal void Act() { _act = true; _ = RunAsync(PerformMainAction); }
     private async Task PerformMainAction()
@@ -200,7 +200,7 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         if (!result.Success) throw new InvalidOperationException(result.ErrorCode == ada.ctq.aDo()
             ? L.Tournaments_Full : L.Tournaments_WatchUnavailable);
         if (!Current || i != Visit) return;
-        await OnlineGameNavigation.A(Navigation, h);
+        await OnlineGameNavigation.Navigate(Navigation, h);
     }
     private async Task Withdraw()
     {
@@ -325,7 +325,7 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
             + (k.MyWaitlistPosition is int p ? ada.ctq.aV() + L.TournamentSchedule_WaitPosition(p) : ada.ctq.an());
         _progress.IsVisible = k != null;
         _checkIn.IsVisible = false;
-        _details.Text = L.Tournaments_Details(LocalizedTournamentText.Status(h.Summary.Status), OnlineGameNavigation.A(j.RulesVersion),
+        _details.Text = L.Tournaments_Details(LocalizedTournamentText.Status(h.Summary.Status), OnlineGameNavigation.GameName(j.RulesVersion),
             j.Description, LocalizedTimeControls.Label(j.TimeControl), j.RegistrationOpens.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture),
             j.RegistrationCloses.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture), j.StartsAt.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture),
             j.MinimumPlayers, j.MinimumLevel, j.AttendanceMinutes, j.RoundBreakMinutes, j.DrawRetries)
