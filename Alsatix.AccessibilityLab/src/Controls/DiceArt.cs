@@ -148,7 +148,7 @@ namespace Alsatix.AccessibilityLab.Controls
             bool Faces(Vec point, Vec normal) => Orient(normal).Dot(eye - Orient(point)) > 0;
 
             // How one point is shaded with the die's fake lighting.
-            Color S(Vec n, Color tone, float boost = 0)
+            Color ShadeAt(Vec n, Color tone, float boost = 0)
             {
                 Vec s = Orient(n);
                 double lit = Math.Max(0, s.Dot(Light));
@@ -179,7 +179,7 @@ namespace Alsatix.AccessibilityLab.Controls
                 path.LineTo(Screen(f.Normal + f.U * Inner + f.V * Inner));
                 path.LineTo(Screen(f.Normal + f.U * -Inner + f.V * Inner));
                 path.Close();
-                var facet = S(f.Normal, body);
+                var facet = ShadeAt(f.Normal, body);
                 var bounds = path.Bounds;
                 canvas.SaveState();
                 canvas.SetFillPaint(new LinearGradientPaint
@@ -234,7 +234,7 @@ namespace Alsatix.AccessibilityLab.Controls
                             EdgeDirection(b, n1, n2) + pivot * -Inner,
                             EdgeDirection(b, n1, n2) + pivot * Inner,
                             EdgeDirection(a, n1, n2) + pivot * Inner,
-                            S(centroid, body, 0.04f));
+                            ShadeAt(centroid, body, 0.04f));
                     }
                 }
 
@@ -251,11 +251,11 @@ namespace Alsatix.AccessibilityLab.Controls
                             {
                                 Quad(canvas, Screen, Faces,
                                     apex, Corner(a, b, ref grid), Corner(a + 1, b, ref grid), Corner(a, b + 1, ref grid),
-                                    normal => S(normal, body, 0.04f));
+                                    normal => ShadeAt(normal, body, 0.04f));
                                 if (a + b < cornerSteps - 1)
                                     Quad(canvas, Screen, Faces,
                                         apex, Corner(a + 1, b, ref grid), Corner(a + 1, b + 1, ref grid), Corner(a, b + 1, ref grid),
-                                        normal => S(normal, body, 0.04f));
+                                        normal => ShadeAt(normal, body, 0.04f));
                             }
                     }
 

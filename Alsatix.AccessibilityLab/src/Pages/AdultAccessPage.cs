@@ -38,7 +38,7 @@ public sealed class AdultAccessPage : ContentPage
         _day.ItemsSource = Days(31);
         _month.ItemsSource = BirthDateSelection.MonthNames(UiText.Culture);
         _years = BirthDateSelection.Years(Today);
-        _year.ItemsSource = _years.Select(year => year.ToString(strings.M002, UiText.Culture)).ToArray();
+        _year.ItemsSource = _years.Select(year => year.ToString(strings.YearFormat, UiText.Culture)).ToArray();
         _day.SelectedIndexChanged += (_, _) => ValidateAndSync(_day);
         _month.SelectedIndexChanged += (_, _) => ValidateAndSync(_month);
         _year.SelectedIndexChanged += (_, _) => ValidateAndSync(_year);

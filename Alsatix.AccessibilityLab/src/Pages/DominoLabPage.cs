@@ -283,7 +283,7 @@ public sealed partial class DominoLabPage : ClubPage
     }
 
     /// <summary>Shows the end choices while a playable tile is selected.</summary>
-    void J()
+    void ShowEndChoices()
     {
         var ends = _vm.PlayChoices.Select(choice => choice.End).ToHashSet();
         _left.IsVisible = ends.Contains(DominoEnd.Left);
@@ -629,7 +629,7 @@ public sealed partial class DominoLabPage : ClubPage
             {
                 if (_vm.SelectedTileId is not null) _soundPlayer.Sounds.Play(GameSound.DominoSelect);
             }
-            J();
+            ShowEndChoices();
             RestoreFocus();
         }
     }
@@ -913,7 +913,7 @@ public sealed partial class DominoLabPage : ClubPage
             LayoutBoard();
             RenderStandings();
         }
-        J();
+        ShowEndChoices();
         RestoreFocus();
     }
 

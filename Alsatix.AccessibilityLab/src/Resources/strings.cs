@@ -11,5 +11,5 @@ internal static class strings
     public const string BirthMonth = "onboarding.birthMonth";
     public const string BirthYear = "onboarding.birthYear";
     public const string Privacy = "onboarding.privacy";
-    public const string M002 = "0";
+    public const string YearFormat = "0";
 }
