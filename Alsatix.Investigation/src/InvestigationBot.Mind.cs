@@ -29,7 +29,7 @@ public static partial class InvestigationBot
                 // Answer fact with Yes set.
                 var fact = kind == InvestigationToolKind.Interrogation
                     ? suspect >= 0 && suspect2 >= 0 && suspect != suspect2 && place > 0 && value < 0 ? new InvestigationFact(InvestigationFactKind.Answer, suspect, suspect2, place) : null
-                    : _g.Question(kind, move);
+                    : _game.Question(kind, move);
                 if (fact is null || !asked.Add(fact)) continue;
                 // A count question is answered with the number of suspects at the place.
                 var score = 1 - _worlds.GroupBy(w => fact.Kind == InvestigationFactKind.Count ? w.Location.Count(l => l == fact.A) : _logic.Holds(fact, w) ? 1 : 0)

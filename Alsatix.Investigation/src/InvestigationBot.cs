@@ -47,7 +47,7 @@ public static partial class InvestigationBot
 
     private sealed partial class Mind
     {
-        private readonly InvestigationGame _g;
+        private readonly InvestigationGame _game;
         private readonly int _seat;
         private readonly InvestigationBotLevel _level;
         private readonly InvestigationLogic _logic;
@@ -57,12 +57,12 @@ public static partial class InvestigationBot
         /// Candidate table from propagation, or null for Chief. When it is null, the candidate
         /// properties scan _worlds instead.
         /// </summary>
-        private readonly int[]? _dom;
+        private readonly int[]? _domains;
         private readonly InvestigationWorld[] _worlds;
 
         public Mind(InvestigationGame game, int seat, InvestigationBotLevel level)
         {
-            _g = game;
+            _game = game;
             _seat = seat;
             _level = level;
             _logic = game.Logic;
@@ -72,7 +72,7 @@ public static partial class InvestigationBot
             _bits = _logic.Knowledge(_known);
             // Each world left in the bitset is one full solution that is still possible.
             _worlds = _logic.In(_bits).ToArray();
-            _dom = level switch
+            _domains = level switch
             {
                 InvestigationBotLevel.Novice => _logic.Propagate(_known),
                 InvestigationBotLevel.Detective => _logic.HumanSolve(_known),
@@ -86,15 +86,15 @@ public static partial class InvestigationBot
         /// and n = 3 give (7 + 26 + 5) % 3 = 2. For n of 0 or 1 it returns 0.
         /// </summary>
         private int Tie(int n)
-        => n <= 1 ? 0 : (_seat * 7 + _g.Turn * 13 + _g.Case.Claims.Sum()) % n;
-        private IReadOnlyList<int> Culprits => _dom is not null
-            ? InvestigationLogic.CulpritCandidates(_dom)
+        => n <= 1 ? 0 : (_seat * 7 + _game.Turn * 13 + _game.Case.Claims.Sum()) % n;
+        private IReadOnlyList<int> Culprits => _domains is not null
+            ? InvestigationLogic.CulpritCandidates(_domains)
             : _worlds.Select(w => w.Culprit).Distinct().Order().ToArray();
-        private IReadOnlyList<int> MethodsLeft => _dom is not null
-            ? InvestigationLogic.MethodCandidates(_dom)
+        private IReadOnlyList<int> MethodsLeft => _domains is not null
+            ? InvestigationLogic.MethodCandidates(_domains)
             : _worlds.Select(w => w.Method).Distinct().Order().ToArray();
-        private IReadOnlyList<int> MotivesOf(int culprit) => _dom is not null
-            ? InvestigationLogic.MotiveCandidates(_dom, culprit)
+        private IReadOnlyList<int> MotivesOf(int culprit) => _domains is not null
+            ? InvestigationLogic.MotiveCandidates(_domains, culprit)
             : _worlds.Where(w => w.Culprit == culprit).Select(w => w.Motive[culprit]).Distinct().Order().ToArray();
         private bool CulpritKnown => Culprits.Count == 1;
         private bool MethodKnown => MethodsLeft.Count == 1;
@@ -117,18 +117,18 @@ public static partial class InvestigationBot
                     : new[] { InvestigationDeck.Motive, InvestigationDeck.Where, InvestigationDeck.Scene };
             // Takes the first deck in that order that still has cards. If every deck is empty it
             // returns Suspect anyway.
-            return order.Where(d => _g.DeckCount(d) > 0).DefaultIfEmpty(InvestigationDeck.Where).First();
+            return order.Where(d => _game.DeckCount(d) > 0).DefaultIfEmpty(InvestigationDeck.Where).First();
         }
 
         public InvestigationMove Draw()
         {
             // An obstruction forces a draw from that deck while it still has cards.
-            if (_g.ObstructedTo(_seat) is { } from && _g.DeckCount(from) > 0) return new(InvestigationMoveKind.Investigate, from);
+            if (_game.ObstructedTo(_seat) is { } from && _game.DeckCount(from) > 0) return new(InvestigationMoveKind.Investigate, from);
             // Draws a tool instead when all decks are empty, when the hand is empty with two or
             // more turns left, or when the case is solved and already sealed.
-            if (!Enum.GetValues<InvestigationDeck>().Any(d => _g.DeckCount(d) > 0) ||
-                (_g.Hand(_seat).Count == 0 && _g.TurnsLeft(_seat) >= 2) ||
-                (Solved && _g.Sealed(_seat)))
+            if (!Enum.GetValues<InvestigationDeck>().Any(d => _game.DeckCount(d) > 0) ||
+                (_game.Hand(_seat).Count == 0 && _game.TurnsLeft(_seat) >= 2) ||
+                (Solved && _game.Sealed(_seat)))
                 return new(InvestigationMoveKind.Equip, default);
             return new(InvestigationMoveKind.Investigate, Wanted());
         }
@@ -140,7 +140,7 @@ public static partial class InvestigationBot
         public int BestFact(IReadOnlyList<int> cards)
         => _level == InvestigationBotLevel.Novice
             ? cards[0]
-            : cards.OrderBy(c => Remaining(_g.Fact(c))).ThenBy(c => c).First();
+            : cards.OrderBy(c => Remaining(_game.Fact(c))).ThenBy(c => c).First();
 
         private int Remaining(InvestigationFact fact)
         {
@@ -173,23 +173,23 @@ public static partial class InvestigationBot
         {
             // A confrontation is tried only while none has been used, and it comes before sealing
             // or tools.
-            if (!_g.UsedConfrontation && Confrontation() is { } confrontation) return confrontation;
+            if (!_game.UsedConfrontation && Confrontation() is { } confrontation) return confrontation;
             // Seals only with at least one turn left and a fully solved case, and only when
             // SureEnoughToSeal also agrees.
-            if (!_g.Sealed(_seat) && _g.TurnsLeft(_seat) >= 1 && Solved && SureEnoughToSeal())
+            if (!_game.Sealed(_seat) && _game.TurnsLeft(_seat) >= 1 && Solved && SureEnoughToSeal())
                 return Accuse(InvestigationMoveKind.Seal);
-            if (!_g.UsedTool && Tool() is { } tool) return tool;
+            if (!_game.UsedTool && Tool() is { } tool) return tool;
             return new(InvestigationMoveKind.EndTurn, default);
         }
 
         private InvestigationMove? Confrontation()
         {
-            var proved = _g.Provable(_seat);
+            var proved = _game.Provable(_seat);
             // Suspects are checked in order 0 to 3, and the first one the seat can show to be a
             // liar is used.
             for (var suspect = 0; suspect < 4; suspect++)
             {
-                if (_g.Proved(_seat).Contains(suspect)) continue;
+                if (_game.Proved(_seat).Contains(suspect)) continue;
                 // The proof uses only provable facts, not everything the seat knows. Chief checks
                 // against the world bitset, while the other levels use the propagation map; if
                 // that map is null, the suspect is treated as not proved.
@@ -209,7 +209,7 @@ public static partial class InvestigationBot
 
         private InvestigationMove? Tool()
         {
-            var hand = _g.Hand(_seat);
+            var hand = _game.Hand(_seat);
             InvestigationMove? best = null;
             var score = 0d;
             // Scores one card per tool kind. A new option replaces the best only if its score is
@@ -227,13 +227,13 @@ public static partial class InvestigationBot
         {
             var kind = InvestigationGame.ToolKind(tool);
             // Rivals are other seats that are still in and not already attacked.
-            var rivals = Enumerable.Range(0, _g.PlayerCount).Where(s => s != _seat && !_g.IsOut(s) && !_g.Attacked(s)).ToArray();
+            var rivals = Enumerable.Range(0, _game.PlayerCount).Where(s => s != _seat && !_game.IsOut(s) && !_game.Attacked(s)).ToArray();
             switch (kind)
             {
                 case InvestigationToolKind.Search:
                     // Scores highest of all options, but only while unsolved and while the wanted
                     // deck has cards.
-                    if (!Solved && _g.DeckCount(Wanted()) > 0)
+                    if (!Solved && _game.DeckCount(Wanted()) > 0)
                         return (new(InvestigationMoveKind.PlayTool, Wanted(), tool), 10);
                     break;
                 case InvestigationToolKind.LabReport:
@@ -249,13 +249,13 @@ public static partial class InvestigationBot
                     if (!Solved) { var q = Questions(tool, kind).OrderByDescending(x => x.Score).FirstOrDefault(); return q.Move is null ? (null, 0) : (q.Move, 3 + 5 * q.Score); }
                     break;
                 case InvestigationToolKind.Surveillance:
-                    if (!_g.Blackout && !Solved && rivals.Length > 0)
+                    if (!_game.Blackout && !Solved && rivals.Length > 0)
                     {
                         var deck = Wanted();
                         // Targets the rival holding the most file cards from the wanted deck; if
                         // even that rival has none, Surveillance is not played.
-                        var target = rivals.OrderByDescending(r => _g.File(r).Count(c => _g.Fact(c).Deck == deck)).First();
-                        if (!_g.File(target).Any(c => _g.Fact(c).Deck == deck)) return (null, 0);
+                        var target = rivals.OrderByDescending(r => _game.File(r).Count(c => _game.Fact(c).Deck == deck)).First();
+                        if (!_game.File(target).Any(c => _game.Fact(c).Deck == deck)) return (null, 0);
                         return (new(InvestigationMoveKind.PlayTool, deck, tool, target), 4);
                     }
                     break;
@@ -264,19 +264,19 @@ public static partial class InvestigationBot
                     // Obstruction binds the rival with the largest file, on the non-empty deck where
                     // that rival holds the most cards. If every deck is empty, FirstOrDefault
                     // falls back to the default deck.
-                    var target = rivals.OrderByDescending(r => _g.File(r).Count).First();
-                    var watched = Enum.GetValues<InvestigationDeck>().Where(d => _g.DeckCount(d) > 0).OrderByDescending(d => _g.File(target).Count(c => _g.Fact(c).Deck == d)).FirstOrDefault();
+                    var target = rivals.OrderByDescending(r => _game.File(r).Count).First();
+                    var watched = Enum.GetValues<InvestigationDeck>().Where(d => _game.DeckCount(d) > 0).OrderByDescending(d => _game.File(target).Count(c => _game.Fact(c).Deck == d)).FirstOrDefault();
                     return (new(InvestigationMoveKind.PlayTool, watched, tool, target), 2);
                 }
                 case InvestigationToolKind.Bait:
-                    if (_g.BaitCard(_seat) < 0 && _g.File(_seat).Count > 0)
-                        return (new(InvestigationMoveKind.PlayTool, default, tool, -1, _g.File(_seat).OrderByDescending(c => Remaining(_g.Fact(c))).First()), 1.5);
+                    if (_game.BaitCard(_seat) < 0 && _game.File(_seat).Count > 0)
+                        return (new(InvestigationMoveKind.PlayTool, default, tool, -1, _game.File(_seat).OrderByDescending(c => Remaining(_game.Fact(c))).First()), 1.5);
                     break;
-                case InvestigationToolKind.TipOff when _g.Hand(_seat).Count >= 5:
+                case InvestigationToolKind.TipOff when _game.Hand(_seat).Count >= 5:
                 {
                     // Needs at least five tool cards in hand. It removes the least informative
                     // file card that is not already public.
-                    var remove = _g.File(_seat).Where(c => !_g.PublicFacts.Contains(c)).OrderByDescending(c => Remaining(_g.Fact(c))).ToArray();
+                    var remove = _game.File(_seat).Where(c => !_game.PublicFacts.Contains(c)).OrderByDescending(c => Remaining(_game.Fact(c))).ToArray();
                     return remove.Length > 0 ? (new(InvestigationMoveKind.PlayTool, default, tool, -1, remove[0]), 1) : (null, 0);
                 }
             }
@@ -287,10 +287,10 @@ public static partial class InvestigationBot
         {
             // Once a seal exists, a final accusation repeats it exactly, and the current knowledge
             // is ignored.
-            if (_g.Seal(_seat) is { } seal && kind == InvestigationMoveKind.Accuse)
+            if (_game.Seal(_seat) is { } seal && kind == InvestigationMoveKind.Accuse)
                 return new(kind, default, Suspect: seal.Culprit, Value: seal.Motive, Place: seal.Method);
             int culprit, motive, method;
-            if (_dom is not null)
+            if (_domains is not null)
             {
                 var cs = Culprits;
                 // A culprit is named only when one or two candidates remain, and with two, Tie
