@@ -51,7 +51,7 @@ public sealed class InvestigationLogic
     /// Role values; a suspect's role variable has index equal to the suspect, so dom[x] &amp; 1
     /// means "x may still be the culprit".
     /// </summary>
-    private const int C = 0, K = 1, H = 2;
+    private const int CulpritRole = 0, KnaveRole = 1, HonestRole = 2;
 
     public static IEnumerable<InvestigationWorld> Enumerate(InvestigationPublic pub, InvestigationDifficulty difficulty)
     {
@@ -135,8 +135,8 @@ public sealed class InvestigationLogic
         for (int k = 0; k < 4; k++) { dom[Role + k] = 7; dom[Loc + k] = 31; dom[Mot + k] = 15; dom[Hold + k] = 15; }
         dom[Mu] = 15;
         // forcedCulprit doubles as a role-variable index because Role is 0.
-        if (forcedCulprit >= 0) dom[forcedCulprit] = 1 << C;
-        foreach (int suspect in notCulprit ?? []) dom[suspect] &= ~(1 << C);
+        if (forcedCulprit >= 0) dom[forcedCulprit] = 1 << CulpritRole;
+        foreach (int suspect in notCulprit ?? []) dom[suspect] &= ~(1 << CulpritRole);
         var claims = Public.Claims;
         bool training = Difficulty == InvestigationDifficulty.Training;
         var cons = new List<Constraint>();
@@ -147,9 +147,9 @@ public sealed class InvestigationLogic
             int initial = s;
             // A culprit has location 0, an honest suspect is at its claim, and a knave is
             // somewhere nonzero other than its claim.
-            cons.Add(new([s, Loc + s], v => v[0] switch { C => v[1] == 0, H => v[1] == claims[initial], _ => v[1] != 0 && v[1] != claims[initial] }));
+            cons.Add(new([s, Loc + s], v => v[0] switch { CulpritRole => v[1] == 0, HonestRole => v[1] == claims[initial], _ => v[1] != 0 && v[1] != claims[initial] }));
         }
-        cons.Add(new([Role, Role + 1, Role + 2, Role + 3], v => v.Count(r => r == C) == 1 && v.Count(r => r == K) == (training ? 0 : 1)));
+        cons.Add(new([Role, Role + 1, Role + 2, Role + 3], v => v.Count(r => r == CulpritRole) == 1 && v.Count(r => r == KnaveRole) == (training ? 0 : 1)));
         for (int method = 0; method < 4; method++)
             for (int object_ = 0; object_ < 4; object_++)
             {
@@ -160,15 +160,15 @@ public sealed class InvestigationLogic
             }
         cons.Add(new([Mot, Mot+1, Mot+2, Mot+3], v => v.Distinct().Count() == 4));
         cons.Add(new([Hold, Hold+1, Hold+2, Hold+3], v => v.Distinct().Count() == 4));
-        // Whichever suspect has role C must be able to use the chosen method.
-        for (int s = 0; s < 4; s++) { int initial = s; cons.Add(new([Mu, initial], v => v[1] != 0 || Public.CanUse(initial, v[0]))); }
+        // Whichever suspect has the culprit role must be able to use the chosen method.
+        for (int s = 0; s < 4; s++) { int initial = s; cons.Add(new([Mu, initial], v => v[1] != CulpritRole || Public.CanUse(initial, v[0]))); }
         for (int speaker = 0; speaker < 4; speaker++)
         {
             var st = Public.Statements[speaker];
             var (vars, test) = Clue(st);
-            // The clue must hold exactly when the speaker's role is not C, which matches
+            // The clue must hold exactly when the speaker's role is not the culprit one, which matches
             // Enumerate's rule.
-            cons.Add(new([speaker, ..vars], v => test([..v[1..]]) == (v[0] != 0)));
+            cons.Add(new([speaker, ..vars], v => test([..v[1..]]) == (v[0] != CulpritRole)));
         }
         foreach (var extra in _extra)
         {
@@ -251,8 +251,8 @@ public sealed class InvestigationLogic
             InvestigationFactKind.MotiveCannot => ([Hold + f.A], v => !Public.CanUse(v[0], f.B)),
             InvestigationFactKind.MotiveSecret => ([Hold + f.A, ..locations], v => v[1 + v[0]] == f.B),
             InvestigationFactKind.MotiveAmong => ([Hold + f.A], v => v[0] == f.B || v[0] == f.C),
-            InvestigationFactKind.Answer => ([f.A, Loc + f.B], v => ((v[1] == f.C) != (v[0] == C)) == f.Yes),
-            InvestigationFactKind.Liars => ([f.A, f.B], v => v[0] != H || v[1] != H),
+            InvestigationFactKind.Answer => ([f.A, Loc + f.B], v => ((v[1] == f.C) != (v[0] == CulpritRole)) == f.Yes),
+            InvestigationFactKind.Liars => ([f.A, f.B], v => v[0] != HonestRole || v[1] != HonestRole),
             _ => throw new ArgumentOutOfRangeException(nameof(f)),
         };
     }
@@ -272,7 +272,7 @@ public sealed class InvestigationLogic
     /// <summary>
     /// True when honesty is excluded, so a knave counts as a liar here as well.
     /// </summary>
-    public static bool IsLiar(int[] dom, int suspect) => (dom[suspect] & (1 << H)) == 0;
+    public static bool IsLiar(int[] dom, int suspect) => (dom[suspect] & (1 << HonestRole)) == 0;
     public static IReadOnlyList<int> CulpritCandidates(int[] dom) => Enumerable.Range(0, 4).Where(x => (dom[x] & 1) != 0).ToArray();
     public static IReadOnlyList<int> MotiveCandidates(int[] dom, int suspect) => Values(dom[Mot + suspect]);
     public static IReadOnlyList<int> MethodCandidates(int[] dom) => Values(dom[Mu]);
