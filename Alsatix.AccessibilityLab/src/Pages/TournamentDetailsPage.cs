@@ -91,124 +91,124 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         Body.Add(GameStyle.Button(L.Tournaments_Refresh, "Tournament_Refresh", async () => await RefreshAsync(), true));
     }
 
-    protected override TimeSpan PollEvery => MyFixture() is { } h
-        && (h.Status == ada.ctq.Du() || h.Status == ada.ctq.acM() || h.Status == ada.ctq.DS())
+    protected override TimeSpan PollEvery => MyFixture() is { } fixture
+        && (fixture.Status == ada.ctq.Du() || fixture.Status == ada.ctq.acM() || fixture.Status == ada.ctq.DS())
         ? TimeSpan.FromSeconds(5)
         : TimeSpan.FromSeconds(15);
     private DateTimeOffset Now => DateTimeOffset.UtcNow + _skew;
-    private string PlayerName(Guid? h) => h is Guid i ? _names.GetValueOrDefault(i, L.Tournaments_Player) : L.Tournaments_Bye;
-    private static string FormatTime(DateTimeOffset h)
+    private string PlayerName(Guid? id) => id is Guid player ? _names.GetValueOrDefault(player, L.Tournaments_Player) : L.Tournaments_Bye;
+    private static string FormatTime(DateTimeOffset time)
     {
-        DateTimeOffset i = h.ToLocalTime();
-        return i.ToString((h.ToLocalTime().Date == DateTimeOffset.Now.Date ? ada.ctq.aBE() : ada.ctq.YM()), UiText.Culture);
+        DateTimeOffset local = time.ToLocalTime();
+        return local.ToString((time.ToLocalTime().Date == DateTimeOffset.Now.Date ? ada.ctq.aBE() : ada.ctq.YM()), UiText.Culture);
     }
-    private bool NeedsAttendance(TournamentFixture h)
+    private bool NeedsAttendance(TournamentFixture fixture)
     {
-        if (_data is TournamentDetail i && i.Summary.Status == ada.ctq.dt() && h.Status == ada.ctq.Du()
-            && Now >= h.StartsAt && Now < h.DueAt && Actor is Guid j) return !h.Present.Contains(j);
+        if (_data is TournamentDetail detail && detail.Summary.Status == ada.ctq.dt() && fixture.Status == ada.ctq.Du()
+            && Now >= fixture.StartsAt && Now < fixture.DueAt && Actor is Guid actor) return !fixture.Present.Contains(actor);
         return false;
     }
     private TournamentFixture? MyFixture()
     {
-        if (_data is not TournamentDetail h) return null;
-        return h.Fixtures.Where(IsMine).OrderByDescending(h => h.Round).ThenBy(h => h.Bronze).FirstOrDefault();
+        if (_data is not TournamentDetail detail) return null;
+        return detail.Fixtures.Where(IsMine).OrderByDescending(f => f.Round).ThenBy(f => f.Bronze).FirstOrDefault();
     }
-    private string FixtureTitle(TournamentFixture h) => h.Bronze ? L.Tournaments_BronzeFixture : RoundName(h.Round);
-    private string RoundName(int h)
+    private string FixtureTitle(TournamentFixture fixture) => fixture.Bronze ? L.Tournaments_BronzeFixture : RoundName(fixture.Round);
+    private string RoundName(int round)
     {
-        int i = _data?.Fixtures.Count(h => h.Round == 1 && !h.Bronze) ?? 0;
-        int j = i <= 0 ? 0 : (int)Math.Round(Math.Log2(i * 2));
-        return (j - h) switch { 0 => L.TournamentRound_Final, 1 => L.TournamentRound_Semi, 2 => L.TournamentRound_Quarter, _ => L.Tournaments_Round(h) };
+        int firstRound = _data?.Fixtures.Count(f => f.Round == 1 && !f.Bronze) ?? 0;
+        int rounds = firstRound <= 0 ? 0 : (int)Math.Round(Math.Log2(firstRound * 2));
+        return (rounds - round) switch { 0 => L.TournamentRound_Final, 1 => L.TournamentRound_Semi, 2 => L.TournamentRound_Quarter, _ => L.Tournaments_Round(round) };
     }
     // Финал, который идет сейчас и в котором игрок не участвует.
     private TournamentFixture? LiveFinal()
     {
-        if (_data is not TournamentDetail h || h.Summary.Status != ada.ctq.dt() && h.Summary.Status != ada.ctq.HR()) return null;
-        int i = h.Fixtures.Count(h => h.Round == 1 && !h.Bronze), rounds = i <= 0 ? 0 : (int)Math.Round(Math.Log2(i * 2));
-        TournamentFixture? j = h.Fixtures.FirstOrDefault(h => !h.Bronze && h.Round == rounds && rounds > 1);
-        if (j is null || j.Status != ada.ctq.DS() || j.MatchId is null || j.First == Actor || j.Second == Actor) return null;
-        return j;
+        if (_data is not TournamentDetail detail || detail.Summary.Status != ada.ctq.dt() && detail.Summary.Status != ada.ctq.HR()) return null;
+        int firstRound = detail.Fixtures.Count(f => f.Round == 1 && !f.Bronze), rounds = firstRound <= 0 ? 0 : (int)Math.Round(Math.Log2(firstRound * 2));
+        TournamentFixture? final = detail.Fixtures.FirstOrDefault(f => !f.Bronze && f.Round == rounds && rounds > 1);
+        if (final is null || final.Status != ada.ctq.DS() || final.MatchId is null || final.First == Actor || final.Second == Actor) return null;
+        return final;
     }
-    private async Task Enter(TournamentFixture h)
+    private async Task Enter(TournamentFixture fixture)
     {
-        Guid? q = h.MatchId;
-        if (q is null || !_entered.Add(h.Id)) return;
-        CancellationToken v = Visit;
-        PlatformSession w = await OnlineServices.Current.GetPlatformAsync();
-        if (!Current || v != Visit) return;
-        await w.ResumeMatchAsync(q.Value, Visit);
-        if (!Current || v != Visit) return;
-        await OnlineGameNavigation.Navigate(Navigation, w);
+        Guid? match = fixture.MatchId;
+        if (match is null || !_entered.Add(fixture.Id)) return;
+        CancellationToken visit = Visit;
+        PlatformSession platform = await OnlineServices.Current.GetPlatformAsync();
+        if (!Current || visit != Visit) return;
+        await platform.ResumeMatchAsync(match.Value, Visit);
+        if (!Current || visit != Visit) return;
+        await OnlineGameNavigation.Navigate(Navigation, platform);
     }
     internal void Act() { _act = true; _ = RunAsync(PerformMainAction); }
     private async Task PerformMainAction()
     {
-        if (_data is not TournamentDetail h) return;
-        CancellationToken i = Visit;
-        if (h.Summary.Status == ada.ctq.ack() && !h.Summary.Joined)
+        if (_data is not TournamentDetail detail) return;
+        CancellationToken visit = Visit;
+        if (detail.Summary.Status == ada.ctq.ack() && !detail.Summary.Joined)
         {
-            await Client.Register(Id, h.Summary.Version, false, i);
-            if (!Current || i != Visit) return;
+            await Client.Register(Id, detail.Summary.Version, false, visit);
+            if (!Current || visit != Visit) return;
             SocialSoundSession.Play(GameSound.TournamentJoined);
-            SemanticScreenReader.Default.Announce(L.Notifications_TournamentRegistration(h.Definition.Name));
+            SemanticScreenReader.Default.Announce(L.Notifications_TournamentRegistration(detail.Definition.Name));
             await LoadAsync();
             return;
         }
-        if (h.Summary.Progress is { } p && p.Phase == ada.ctq.acQ() && (p.MyState == ada.ctq.Ry() || p.MyState == ada.ctq.acq()))
+        if (detail.Summary.Progress is { } p && p.Phase == ada.ctq.acQ() && (p.MyState == ada.ctq.Ry() || p.MyState == ada.ctq.acq()))
         {
-            await Client.CheckIn(Id, i);
+            await Client.CheckIn(Id, visit);
             await LoadAsync();
             return;
         }
-        TournamentFixture? j = MyFixture();
-        if (j != null && NeedsAttendance(j))
+        TournamentFixture? fixture = MyFixture();
+        if (fixture != null && NeedsAttendance(fixture))
         {
-            await Client.Attend(Id, j.Id, i);
-            if (!Current || i != Visit) return;
+            await Client.Attend(Id, fixture.Id, visit);
+            if (!Current || visit != Visit) return;
             await LoadAsync();
         }
-        else if (j != null && j.Status == ada.ctq.DS() && j.MatchId.HasValue)
+        else if (fixture != null && fixture.Status == ada.ctq.DS() && fixture.MatchId.HasValue)
         {
-            await Enter(j);
+            await Enter(fixture);
         }
-        else if (LiveFinal() is TournamentFixture k)
+        else if (LiveFinal() is TournamentFixture final)
         {
-            await Watch(k);
+            await Watch(final);
         }
     }
     protected override async Task LoadAsync()
     {
-        CancellationToken h = Visit;
-        TournamentDetail? i = await Client.Read(Id, h);
-        if (!Current || h != Visit) return;
-        Apply(i!);
-        TournamentFixture? j = MyFixture();
-        if (_act && (j != null && (NeedsAttendance(j) || j.Status == ada.ctq.DS()) || LiveFinal() != null))
+        CancellationToken visit = Visit;
+        TournamentDetail? detail = await Client.Read(Id, visit);
+        if (!Current || visit != Visit) return;
+        Apply(detail!);
+        TournamentFixture? fixture = MyFixture();
+        if (_act && (fixture != null && (NeedsAttendance(fixture) || fixture.Status == ada.ctq.DS()) || LiveFinal() != null))
         {
             _act = false;
             await PerformMainAction();
         }
-        else if (j != null && j.Status == ada.ctq.DS() && j.Present.Contains(Actor!.Value)) await Enter(j);
+        else if (fixture != null && fixture.Status == ada.ctq.DS() && fixture.Present.Contains(Actor!.Value)) await Enter(fixture);
     }
     private async Task Watch(TournamentFixture f)
     {
         if (f.MatchId is not Guid match) return;
-        CancellationToken i = Visit;
-        PlatformSession h = await OnlineServices.Current.GetPlatformAsync();
-        if (!Current || i != Visit) return;
-        SpectatingResult result = await h.RequestSpectatingAsync(match, Visit);
+        CancellationToken visit = Visit;
+        PlatformSession platform = await OnlineServices.Current.GetPlatformAsync();
+        if (!Current || visit != Visit) return;
+        SpectatingResult result = await platform.RequestSpectatingAsync(match, Visit);
         if (!result.Success) throw new InvalidOperationException(result.ErrorCode == ada.ctq.aDo()
             ? L.Tournaments_Full : L.Tournaments_WatchUnavailable);
-        if (!Current || i != Visit) return;
-        await OnlineGameNavigation.Navigate(Navigation, h);
+        if (!Current || visit != Visit) return;
+        await OnlineGameNavigation.Navigate(Navigation, platform);
     }
     private async Task Withdraw()
     {
-        if (_data is not { Summary.Joined: true } h) return;
-        CancellationToken i = Visit;
+        if (_data is not { Summary.Joined: true } detail) return;
+        CancellationToken visit = Visit;
         if (!await DisplayAlertAsync(L.Tournaments_WithdrawTitle, L.Tournaments_WithdrawQuestion,
-            L.Tournaments_Withdraw, L.Tournaments_Back) || !Current || i != Visit) return;
-        await Client.Register(Id, h.Summary.Version, true, Visit);
+            L.Tournaments_Withdraw, L.Tournaments_Back) || !Current || visit != Visit) return;
+        await Client.Register(Id, detail.Summary.Version, true, Visit);
         await LoadAsync();
     }
     private async Task CheckIn()
@@ -233,165 +233,165 @@ internal sealed class TournamentDetailsPage : TournamentPageBase
         _clock?.Stop();
         base.OnDisappearing();
     }
-    private void OnTick(object? sender, EventArgs h) => UpdateMine();
+    private void OnTick(object? sender, EventArgs e) => UpdateMine();
     // Только обратный отсчет и состояние, без обращений к серверу.
     private void UpdateMine()
     {
-        if (_data is not TournamentDetail h) return;
-        TournamentSummary i = h.Summary;
-        TournamentFixture? j = MyFixture();
-        TournamentPlayer? k = h.Players.FirstOrDefault(IsMe);
-        string l;
-        string m = ada.ctq.an();
-        string? n = null;
-        if (i.Status == ada.ctq.ack())
+        if (_data is not TournamentDetail detail) return;
+        TournamentSummary summary = detail.Summary;
+        TournamentFixture? fixture = MyFixture();
+        TournamentPlayer? me = detail.Players.FirstOrDefault(IsMe);
+        string line;
+        string time = ada.ctq.an();
+        string? action = null;
+        if (summary.Status == ada.ctq.ack())
         {
-            if (!i.Joined)
+            if (!summary.Joined)
             {
-                l = L.TournamentHub_Players(i.Registered, i.Capacity); m = FormatStart(h.Definition.StartsAt, Now);
-                if (_registration != null && CanRegister(h)) n = L.TournamentHub_JoinNow;
+                line = L.TournamentHub_Players(summary.Registered, summary.Capacity); time = FormatStart(detail.Definition.StartsAt, Now);
+                if (_registration != null && CanRegister(detail)) action = L.TournamentHub_JoinNow;
             }
-            else if (i.Progress is { } p && p.Phase == ada.ctq.acQ() && (p.MyState == ada.ctq.Ry() || p.MyState == ada.ctq.acq()))
+            else if (summary.Progress is { } p && p.Phase == ada.ctq.acQ() && (p.MyState == ada.ctq.Ry() || p.MyState == ada.ctq.acq()))
             {
-                l = L.TournamentSchedule_ConfirmAttendance; m = p.CheckInEnds is { } t ? FormatCountdown(t - Now) : ada.ctq.an();
-                n = L.TournamentSchedule_ConfirmAttendance;
+                line = L.TournamentSchedule_ConfirmAttendance; time = p.CheckInEnds is { } t ? FormatCountdown(t - Now) : ada.ctq.an();
+                action = L.TournamentSchedule_ConfirmAttendance;
             }
-            else { l = L.TournamentHub_Joined; m = FormatStart(h.Definition.StartsAt, Now); }
+            else { line = L.TournamentHub_Joined; time = FormatStart(detail.Definition.StartsAt, Now); }
         }
-        else if ((i.Status == ada.ctq.dt() || i.Status == ada.ctq.HR()) && j != null)
+        else if ((summary.Status == ada.ctq.dt() || summary.Status == ada.ctq.HR()) && fixture != null)
         {
-            if (j.Status == ada.ctq.DS())
-            { l = L.TournamentMy_Playing; n = L.TournamentAlert_Enter; }
-            else if (NeedsAttendance(j))
-            { l = FixtureTitle(j) + ada.ctq.CH() + PlayerName(j.First == Actor ? j.Second : j.First); m = L.TournamentMy_AttendBy(FormatCountdown(j.DueAt - Now));
-                n = L.TournamentAlert_Attend; }
-            else if (j.Status == ada.ctq.Du() && Actor is Guid o && j.Present.Contains(o))
-            { l = L.TournamentMy_WaitingOpponent;
-                m = FormatCountdown(j.DueAt - Now); }
-            else if (j.Status == ada.ctq.Du() || j.Status == ada.ctq.acM()) l = L.TournamentMy_NextMatch(FixtureTitle(j), FormatCountdown(j.StartsAt - Now));
-            else if (j.Status == ada.ctq.DW() && j.Winner != Actor) l = L.TournamentMy_Out;
-            else l = L.Tournaments_Winner(PlayerName(Actor)) + ada.ctq.CH() + FixtureTitle(j);
+            if (fixture.Status == ada.ctq.DS())
+            { line = L.TournamentMy_Playing; action = L.TournamentAlert_Enter; }
+            else if (NeedsAttendance(fixture))
+            { line = FixtureTitle(fixture) + ada.ctq.CH() + PlayerName(fixture.First == Actor ? fixture.Second : fixture.First); time = L.TournamentMy_AttendBy(FormatCountdown(fixture.DueAt - Now));
+                action = L.TournamentAlert_Attend; }
+            else if (fixture.Status == ada.ctq.Du() && Actor is Guid actor && fixture.Present.Contains(actor))
+            { line = L.TournamentMy_WaitingOpponent;
+                time = FormatCountdown(fixture.DueAt - Now); }
+            else if (fixture.Status == ada.ctq.Du() || fixture.Status == ada.ctq.acM()) line = L.TournamentMy_NextMatch(FixtureTitle(fixture), FormatCountdown(fixture.StartsAt - Now));
+            else if (fixture.Status == ada.ctq.DW() && fixture.Winner != Actor) line = L.TournamentMy_Out;
+            else line = L.Tournaments_Winner(PlayerName(Actor)) + ada.ctq.CH() + FixtureTitle(fixture);
         }
-        else if (i.Status == ada.ctq.dt() || i.Status == ada.ctq.HR()) l = LocalizedTournamentText.Status(i.Status);
-        else if (k is { Place: 1 }) l = L.TournamentMy_Champion;
-        else if (k?.Place is int q) l = L.TournamentMy_Place(q);
-        else l = LocalizedTournamentText.Status(i.Status);
-        if (n == null && (j == null || j.Status == ada.ctq.DW()) && LiveFinal() != null)
+        else if (summary.Status == ada.ctq.dt() || summary.Status == ada.ctq.HR()) line = LocalizedTournamentText.Status(summary.Status);
+        else if (me is { Place: 1 }) line = L.TournamentMy_Champion;
+        else if (me?.Place is int place) line = L.TournamentMy_Place(place);
+        else line = LocalizedTournamentText.Status(summary.Status);
+        if (action == null && (fixture == null || fixture.Status == ada.ctq.DW()) && LiveFinal() != null)
         {
-            m = L.TournamentMy_FinalLive;
-            n = L.TournamentAlert_Watch;
+            time = L.TournamentMy_FinalLive;
+            action = L.TournamentAlert_Watch;
         }
-        if (_myLine.Text != l) _myLine.Text = l;
-        if (_myTime.Text != m) { _myTime.Text = m; _myTime.IsVisible = m.Length > 0; }
-        _main.IsVisible = n != null;
-        if (n != null && _main.Text != n) _main.Text = n;
-        string r = string.Join(ada.ctq.IJ(), new[] { l, m }.Where(h => h.Length > 0));
-        SemanticProperties.SetDescription(_main, n == null ? r : n + ada.ctq.IJ() + r);
-        AutomationProperties.SetIsInAccessibleTree(_myCard, n == null); SemanticProperties.SetDescription(_myCard, r);
+        if (_myLine.Text != line) _myLine.Text = line;
+        if (_myTime.Text != time) { _myTime.Text = time; _myTime.IsVisible = time.Length > 0; }
+        _main.IsVisible = action != null;
+        if (action != null && _main.Text != action) _main.Text = action;
+        string spoken = string.Join(ada.ctq.IJ(), new[] { line, time }.Where(text => text.Length > 0));
+        SemanticProperties.SetDescription(_main, action == null ? spoken : action + ada.ctq.IJ() + spoken);
+        AutomationProperties.SetIsInAccessibleTree(_myCard, action == null); SemanticProperties.SetDescription(_myCard, spoken);
     }
-    private static bool CanRegister(TournamentDetail h)
+    private static bool CanRegister(TournamentDetail detail)
     {
-        TournamentProgress? i = h.Summary.Progress;
-        TournamentDefinition j = h.Definition;
-        bool k = h.ServerNow >= j.RegistrationOpens && h.ServerNow < j.RegistrationCloses
-            && h.ServerNow < (i?.CheckInEnds ?? j.RegistrationCloses);
-        return k && (h.Summary.Registered < j.Capacity || j.Schedule is { } l && i!.Waitlisted < l.WaitlistCapacity);
+        TournamentProgress? progress = detail.Summary.Progress;
+        TournamentDefinition definition = detail.Definition;
+        bool open = detail.ServerNow >= definition.RegistrationOpens && detail.ServerNow < definition.RegistrationCloses
+            && detail.ServerNow < (progress?.CheckInEnds ?? definition.RegistrationCloses);
+        return open && (detail.Summary.Registered < definition.Capacity || definition.Schedule is { } schedule && progress!.Waitlisted < schedule.WaitlistCapacity);
     }
     private void ShowPage()
     {
-        if (_data is not TournamentDetail h) return;
+        if (_data is not TournamentDetail detail) return;
         string query = _search.Text?.Trim() ?? ada.ctq.an();
-        TournamentFixture[] i = h.Fixtures.Where(h => _round.SelectedIndex switch { <= 0 => true, 1 => h.First == Actor || h.Second == Actor, _ => h.Round == _round.SelectedIndex - 1 }).OrderByDescending(h => h.Round).ThenBy(h => h.Bronze).ToArray();
-        TournamentPlayer[] j = h.Players.Where(h => query.Length == 0 || h.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase)).OrderBy(h => h.Place ?? int.MaxValue).ToArray();
-        int k = Math.Max(1, (Math.Max(i.Length, j.Length) + PageSize - 1) / PageSize);
-        _page = Math.Clamp(_page, 0, k - 1);
-        _paging.Text = L.TournamentSchedule_Page(_page + 1, k);
-        _previous.IsEnabled = _page > 0; _next.IsEnabled = _page < k - 1;
-        _previous.IsVisible = _next.IsVisible = _paging.IsVisible = k > 1; _search.IsVisible = h.Players.Length > 12;
-        _fixtures.Update(i.Skip(_page * PageSize).Take(PageSize)); _players.Update(j.Skip(_page * PageSize).Take(PageSize));
+        TournamentFixture[] fixtures = detail.Fixtures.Where(f => _round.SelectedIndex switch { <= 0 => true, 1 => f.First == Actor || f.Second == Actor, _ => f.Round == _round.SelectedIndex - 1 }).OrderByDescending(f => f.Round).ThenBy(f => f.Bronze).ToArray();
+        TournamentPlayer[] players = detail.Players.Where(p => query.Length == 0 || p.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase)).OrderBy(p => p.Place ?? int.MaxValue).ToArray();
+        int pages = Math.Max(1, (Math.Max(fixtures.Length, players.Length) + PageSize - 1) / PageSize);
+        _page = Math.Clamp(_page, 0, pages - 1);
+        _paging.Text = L.TournamentSchedule_Page(_page + 1, pages);
+        _previous.IsEnabled = _page > 0; _next.IsEnabled = _page < pages - 1;
+        _previous.IsVisible = _next.IsVisible = _paging.IsVisible = pages > 1; _search.IsVisible = detail.Players.Length > 12;
+        _fixtures.Update(fixtures.Skip(_page * PageSize).Take(PageSize)); _players.Update(players.Skip(_page * PageSize).Take(PageSize));
     }
-    private void Apply(TournamentDetail h)
+    private void Apply(TournamentDetail detail)
     {
-        _data = h;
-        _skew = h.ServerNow - DateTimeOffset.UtcNow;
+        _data = detail;
+        _skew = detail.ServerNow - DateTimeOffset.UtcNow;
         _names.Clear();
-        foreach (TournamentPlayer o in h.Players) _names[o.PlayerId] = o.Name;
-        TournamentDefinition j = h.Definition;
-        _name.Text = j.Name;
-        _art.Source = GameStyle.GameArt(GameDisplayName.KeyForRules(j.RulesVersion));
-        TournamentProgress? k = h.Summary.Progress;
-        _progress.Text = k == null ? ada.ctq.an() : L.TournamentSchedule_Progress(h.Summary.Registered,
-            k.TargetPlayers, Math.Max(0, k.TargetPlayers - h.Summary.Registered), k.Ready, k.Waitlisted)
-            + (k.MyWaitlistPosition is int p ? ada.ctq.aV() + L.TournamentSchedule_WaitPosition(p) : ada.ctq.an());
-        _progress.IsVisible = k != null;
+        foreach (TournamentPlayer player in detail.Players) _names[player.PlayerId] = player.Name;
+        TournamentDefinition definition = detail.Definition;
+        _name.Text = definition.Name;
+        _art.Source = GameStyle.GameArt(GameDisplayName.KeyForRules(definition.RulesVersion));
+        TournamentProgress? progress = detail.Summary.Progress;
+        _progress.Text = progress == null ? ada.ctq.an() : L.TournamentSchedule_Progress(detail.Summary.Registered,
+            progress.TargetPlayers, Math.Max(0, progress.TargetPlayers - detail.Summary.Registered), progress.Ready, progress.Waitlisted)
+            + (progress.MyWaitlistPosition is int p ? ada.ctq.aV() + L.TournamentSchedule_WaitPosition(p) : ada.ctq.an());
+        _progress.IsVisible = progress != null;
         _checkIn.IsVisible = false;
-        _details.Text = L.Tournaments_Details(LocalizedTournamentText.Status(h.Summary.Status), OnlineGameNavigation.GameName(j.RulesVersion),
-            j.Description, LocalizedTimeControls.Label(j.TimeControl), j.RegistrationOpens.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture),
-            j.RegistrationCloses.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture), j.StartsAt.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture),
-            j.MinimumPlayers, j.MinimumLevel, j.AttendanceMinutes, j.RoundBreakMinutes, j.DrawRetries)
-            + (j.BronzeMatch ? L.Tournaments_HasBronze : L.Tournaments_SharedThird) + L.Tournaments_FreeNote
-            + LocalizedTournamentText.Notice(h.Notice);
-        if (j.Schedule is { } i)
+        _details.Text = L.Tournaments_Details(LocalizedTournamentText.Status(detail.Summary.Status), OnlineGameNavigation.GameName(definition.RulesVersion),
+            definition.Description, LocalizedTimeControls.Label(definition.TimeControl), definition.RegistrationOpens.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture),
+            definition.RegistrationCloses.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture), definition.StartsAt.ToLocalTime().ToString(ada.ctq.YM(), UiText.Culture),
+            definition.MinimumPlayers, definition.MinimumLevel, definition.AttendanceMinutes, definition.RoundBreakMinutes, definition.DrawRetries)
+            + (definition.BronzeMatch ? L.Tournaments_HasBronze : L.Tournaments_SharedThird) + L.Tournaments_FreeNote
+            + LocalizedTournamentText.Notice(detail.Notice);
+        if (definition.Schedule is { } schedule)
             _details.Text += ada.ctq.aV()
-                + L.TournamentSchedule_Policy(LocalizedTournamentText.Mode(i.Mode), j.MinimumPlayers,
-                    i.CheckInMinutes, FormatTime(i.Deadline), i.MaxConcurrentMatches) + ada.ctq.aV()
-                + (i.ShortfallAction == ada.ctq.acR() ? L.TournamentSchedule_ExtensionPolicy(
-                    i.ExtensionMinutes, i.MaxExtensions, k?.Extensions ?? 0) : L.TournamentSchedule_CancelPolicy);
-        _prizes.Text = j.Prizes.Length == 0 ? L.Tournaments_NoPrizes : string.Join(ada.ctq.aV(), j.Prizes.OrderBy(h => h.Place)
-            .Select(h => L.Tournaments_Prize(h.Place, h.Gold, h.Diamonds) + (h.ItemId == null ? ada.ctq.an()
-                : L.Tournaments_PrizeItems(h.Quantity, h.ItemName ?? L.Tournaments_CosmeticItem)) + (h.Title == null ? ada.ctq.an()
-                : L.Tournaments_PrizeTitle(h.Title, h.TitleDays))));
-        _registration.IsVisible = h.Summary.Status == ada.ctq.ack() && h.Summary.Joined;
-        _registration.IsEnabled = k?.CanWithdraw ?? CanRegister(h) || h.Summary.Joined;
-        UpdateMine(); ShowPage(); _bracket.Update(h.Fixtures, PlayerName, RoundName, Actor);
+                + L.TournamentSchedule_Policy(LocalizedTournamentText.Mode(schedule.Mode), definition.MinimumPlayers,
+                    schedule.CheckInMinutes, FormatTime(schedule.Deadline), schedule.MaxConcurrentMatches) + ada.ctq.aV()
+                + (schedule.ShortfallAction == ada.ctq.acR() ? L.TournamentSchedule_ExtensionPolicy(
+                    schedule.ExtensionMinutes, schedule.MaxExtensions, progress?.Extensions ?? 0) : L.TournamentSchedule_CancelPolicy);
+        _prizes.Text = definition.Prizes.Length == 0 ? L.Tournaments_NoPrizes : string.Join(ada.ctq.aV(), definition.Prizes.OrderBy(prize => prize.Place)
+            .Select(prize => L.Tournaments_Prize(prize.Place, prize.Gold, prize.Diamonds) + (prize.ItemId == null ? ada.ctq.an()
+                : L.Tournaments_PrizeItems(prize.Quantity, prize.ItemName ?? L.Tournaments_CosmeticItem)) + (prize.Title == null ? ada.ctq.an()
+                : L.Tournaments_PrizeTitle(prize.Title, prize.TitleDays))));
+        _registration.IsVisible = detail.Summary.Status == ada.ctq.ack() && detail.Summary.Joined;
+        _registration.IsEnabled = progress?.CanWithdraw ?? CanRegister(detail) || detail.Summary.Joined;
+        UpdateMine(); ShowPage(); _bracket.Update(detail.Fixtures, PlayerName, RoundName, Actor);
     }
     private Task OpenFixture(Guid id) => RunAsync(async () =>
     {
-        CancellationToken h = Visit;
+        CancellationToken visit = Visit;
         await LoadAsync();
-        if (!Current || h != Visit || _data?.Fixtures.FirstOrDefault(f => f.Id == id) is not TournamentFixture i) return;
-        bool mine = i.First == Actor || i.Second == Actor;
-        if (mine && NeedsAttendance(i))
+        if (!Current || visit != Visit || _data?.Fixtures.FirstOrDefault(f => f.Id == id) is not TournamentFixture fixture) return;
+        bool mine = fixture.First == Actor || fixture.Second == Actor;
+        if (mine && NeedsAttendance(fixture))
         {
             await Client.Attend(Id, id, Actor is null ? CancellationToken.None : Visit);
             await LoadAsync();
         }
-        else if (i.Status != ada.ctq.DS() || i.MatchId is null)
+        else if (fixture.Status != ada.ctq.DS() || fixture.MatchId is null)
         {
-            await DisplayAlertAsync(L.Tournaments_FixtureTitle, LocalizedTournamentText.Fixture(i.Status), L.Tournaments_Okay);
+            await DisplayAlertAsync(L.Tournaments_FixtureTitle, LocalizedTournamentText.Fixture(fixture.Status), L.Tournaments_Okay);
         }
         else if (mine)
         {
-            _entered.Remove(i.Id);
-            await Enter(i);
+            _entered.Remove(fixture.Id);
+            await Enter(fixture);
         }
         else
         {
-            await Watch(i);
+            await Watch(fixture);
         }
     });
-    private void OnRoundChanged(object? h, EventArgs i) { _page = 0; ShowPage(); }
-    private SocialCard CreateFixtureCard(TournamentFixture h)
+    private void OnRoundChanged(object? sender, EventArgs e) { _page = 0; ShowPage(); }
+    private SocialCard CreateFixtureCard(TournamentFixture fixture)
     {
-        SocialCard card = new(ada.ctq.acr() + h.Id);
-        card.SetPrimary(L.Tournaments_FixtureOptions, () => OpenFixture(h.Id));
+        SocialCard card = new(ada.ctq.acr() + fixture.Id);
+        card.SetPrimary(L.Tournaments_FixtureOptions, () => OpenFixture(fixture.Id));
         return card;
     }
-    private void UpdateFixtureCard(SocialCard h, TournamentFixture i)
+    private void UpdateFixtureCard(SocialCard card, TournamentFixture fixture)
     {
-        bool card = i.First == Actor || i.Second == Actor; string main =
-            i.Status == ada.ctq.DS() ? card ? L.Tournaments_EnterMatch : L.Tournaments_WatchFree
-            : NeedsAttendance(i) && card ? L.TournamentAlert_Attend : L.Tournaments_ViewFixture;
-        h.SetPrimary(main, () => OpenFixture(i.Id));
-        h.Update(FixtureTitle(i) + ada.ctq.NW() + LocalizedTournamentText.Fixture(i.Status),
-            (i.Status == ada.ctq.acM() ? PlayerName(i.First) + L.Common_ListSeparator + PlayerName(i.Second)
-            : L.Tournaments_Fixture(PlayerName(i.First), PlayerName(i.Second), FormatTime(i.StartsAt), FormatTime(i.DueAt)))
-            + (i.Winner is Guid j ? L.Tournaments_Winner(PlayerName(j)) : ada.ctq.an())
-            + (Actor is Guid k && i.Present.Contains(k) ? L.Tournaments_CheckedIn : ada.ctq.an()));
+        bool mine = fixture.First == Actor || fixture.Second == Actor; string main =
+            fixture.Status == ada.ctq.DS() ? mine ? L.Tournaments_EnterMatch : L.Tournaments_WatchFree
+            : NeedsAttendance(fixture) && mine ? L.TournamentAlert_Attend : L.Tournaments_ViewFixture;
+        card.SetPrimary(main, () => OpenFixture(fixture.Id));
+        card.Update(FixtureTitle(fixture) + ada.ctq.NW() + LocalizedTournamentText.Fixture(fixture.Status),
+            (fixture.Status == ada.ctq.acM() ? PlayerName(fixture.First) + L.Common_ListSeparator + PlayerName(fixture.Second)
+            : L.Tournaments_Fixture(PlayerName(fixture.First), PlayerName(fixture.Second), FormatTime(fixture.StartsAt), FormatTime(fixture.DueAt)))
+            + (fixture.Winner is Guid winner ? L.Tournaments_Winner(PlayerName(winner)) : ada.ctq.an())
+            + (Actor is Guid actor && fixture.Present.Contains(actor) ? L.Tournaments_CheckedIn : ada.ctq.an()));
     }
     private void PreviousPage() { _page = Math.Max(0, _page - 1); ShowPage(); }
     private void NextPage() { _page++; ShowPage(); }
-    private void OnSearchChanged(object? h, TextChangedEventArgs i) { _page = 0; ShowPage(); }
-    private bool IsMine(TournamentFixture h) => Actor is Guid i && (h.First == i || h.Second == i);
-    private bool IsMe(TournamentPlayer h) => h.PlayerId == Actor;
+    private void OnSearchChanged(object? sender, TextChangedEventArgs e) { _page = 0; ShowPage(); }
+    private bool IsMine(TournamentFixture fixture) => Actor is Guid actor && (fixture.First == actor || fixture.Second == actor);
+    private bool IsMe(TournamentPlayer player) => player.PlayerId == Actor;
 }
