@@ -82,7 +82,7 @@ internal static class ChessRules
         {
             for (int x = 0; x < 8; x++)
             {
-                if (board[x, y] is not { Type: var type } piece || type == PieceType.King)
+                if (board[x, y] is not { Type: var type } || type == PieceType.King)
                 {
                     continue;
                 }

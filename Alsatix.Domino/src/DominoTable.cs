@@ -140,7 +140,7 @@ public static class DominoTable
             ? new PlacedDomino(tile.Id, tile.A, tile.B, default, spinner)
             : end == DominoEnd.Left
                 ? new PlacedDomino(tile.Id, tile.B == requested!.Value ? tile.A : tile.B, tile.B == requested!.Value ? tile.B : tile.A, default, spinner)
-                : new PlacedDomino(tile.Id, tile.A == requested!.Value ? tile.A : tile.B, tile.A == requested!.Value ? tile.B : tile.A, end is DominoEnd.Up or DominoEnd.Down ? (DominoEnd?)end : null, spinner);
+                : new PlacedDomino(tile.Id, tile.A == requested!.Value ? tile.A : tile.B, tile.A == requested!.Value ? tile.B : tile.A, end is DominoEnd.Up or DominoEnd.Down ? end : null, spinner);
         Insert(board, placed, end);
         return placed;
     }

@@ -54,7 +54,7 @@ public sealed class NinetyNineGame
             ? Hand(CurrentPlayer).SelectMany(c => c.Rank switch
             {
                 1 => Array.Empty<NinetyNinePlay>().Append(new NinetyNinePlay(c.Id, 1)).Append(new NinetyNinePlay(c.Id, 11)),
-                10 => Total >= 10 ? (IEnumerable<NinetyNinePlay>)new[] { new NinetyNinePlay(c.Id, 10), new NinetyNinePlay(c.Id, -10) } : new[] { new NinetyNinePlay(c.Id, 10) },
+                10 => Total >= 10 ? new[] { new NinetyNinePlay(c.Id, 10), new NinetyNinePlay(c.Id, -10) } : new[] { new NinetyNinePlay(c.Id, 10) },
                 _ => new[] { new NinetyNinePlay(c.Id, 0) }
             }).ToArray()
             : Array.Empty<NinetyNinePlay>();

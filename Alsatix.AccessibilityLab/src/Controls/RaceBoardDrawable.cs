@@ -100,7 +100,7 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
                     return (Token: token, Row: yardRow + (token.Number < 2 ? 2 : 4) - 0.5f, Column: yardColumn + (token.Number % 2 == 0 ? 2 : 4) - 0.5f);
                 }
                 var (trackRow, trackColumn) = token.Progress <= 50 ? Track[(token.Colour * 13 + token.Progress) % Track.Length] : LudoPosition(token.Colour, token.Progress);
-                return (Token: token, Row: (float)trackRow, Column: (float)trackColumn);
+                return (Token: token, Row: trackRow, Column: trackColumn);
             })
             .GroupBy(item => (item.Row, item.Column)))
         {

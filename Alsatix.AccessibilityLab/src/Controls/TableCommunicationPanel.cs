@@ -141,7 +141,7 @@ public sealed class TableCommunicationPanel : ContentView
         {
             if (_showingInvitations) Measure();
         };
-        ((Grid)content).Add(GameStyle.Surface(_social.InvitationPicker, null, 12));
+        content.Add(GameStyle.Surface(_social.InvitationPicker, null, 12));
         _social.InvitationPicker.Parent!.SetBinding(IsVisibleProperty, new Binding("ShowSocialOptions", source: _social.InvitationPicker));
         var socialStatus = GameStyle.Label("", 14, GameStyle.OnFelt, false);
         LiveLanguage.SetLocalizedBinding(socialStatus, Label.TextProperty, nameof(TableCommunicationViewModel.Status));

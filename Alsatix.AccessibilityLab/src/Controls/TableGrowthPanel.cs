@@ -248,8 +248,8 @@ public sealed class TableGrowthPanel : VerticalStackLayout
 
     private static void ApplySkin(VisualElement element, string item) =>
         element.SetAppTheme(VisualElement.BackgroundProperty,
-            (Brush)GameStyle.Gradient(item == PresentationCatalogV1.ElegantWalnutSkinId ? "#3B2416" : "#123A34", item == PresentationCatalogV1.ElegantWalnutSkinId ? "#0F0C0A" : "#051F1B"),
-            (Brush)GameStyle.Gradient(item == PresentationCatalogV1.ElegantWalnutSkinId ? "#E4C18E" : "#B8D9C4", item == PresentationCatalogV1.ElegantWalnutSkinId ? "#918170" : "#789E8B"));
+            GameStyle.Gradient(item == PresentationCatalogV1.ElegantWalnutSkinId ? "#3B2416" : "#123A34", item == PresentationCatalogV1.ElegantWalnutSkinId ? "#0F0C0A" : "#051F1B"),
+            GameStyle.Gradient(item == PresentationCatalogV1.ElegantWalnutSkinId ? "#E4C18E" : "#B8D9C4", item == PresentationCatalogV1.ElegantWalnutSkinId ? "#918170" : "#789E8B"));
 
     private void ClearCosmetics()
     {

@@ -148,7 +148,7 @@ public sealed class TableTopBar : Grid
         {
             return;
         }
-        var voice = ((IVisualTreeElement)page)
+        var voice = page
             .GetVisualTreeDescendants()
             .OfType<TableOptionsSheet>()
             .FirstOrDefault()?

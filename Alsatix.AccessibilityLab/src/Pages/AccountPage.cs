@@ -24,7 +24,7 @@ public sealed class AccountPage : ClubPage
     public AccountPage() : base(L.Settings_Account)
     {
 #pragma warning disable MAUI0001
-        _viewModel = new AccountViewModel((IOnlineServices)OnlineServices.Current, new PageDialogs(this),
+        _viewModel = new AccountViewModel(OnlineServices.Current, new PageDialogs(this),
             action => MainThread.BeginInvokeOnMainThread(action));
         _providers = new VerticalStackLayout { Spacing = 12 };
 #pragma warning restore MAUI0001

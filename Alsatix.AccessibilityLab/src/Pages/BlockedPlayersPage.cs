@@ -19,7 +19,7 @@ public sealed class BlockedPlayersPage : SocialPage
     private BlockedPlayersViewModel Model => (BlockedPlayersViewModel)ViewModel;
 
     public BlockedPlayersPage()
-        : base(dialogs => new BlockedPlayersViewModel((IOnlineServices)OnlineServices.Current, dialogs,
+        : base(dialogs => new BlockedPlayersViewModel(OnlineServices.Current, dialogs,
             action => MainThread.BeginInvokeOnMainThread(action)))
     {
         Title = L.Friends_Blocked;

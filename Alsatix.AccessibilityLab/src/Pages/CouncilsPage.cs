@@ -419,7 +419,7 @@ public sealed class CouncilsPage : ContentPage
             null, null, null, null, null, null, null, null, null, null, null, null, null, null, null), false, false, false);
         if (result is null || !result.Success) return;
         DeviceDiagnostics.Record(Brand.DiagnosticsCouncils, Brand.DiagnosticsJoined, room.Id.ToString(Brand.GuidFormat),
-            (Brand.DiagnosticsVoice, (object)(result.Voice is not null)));
+            (Brand.DiagnosticsVoice, result.Voice is not null));
         await Open(room.Id, result.Voice);
     }
 

@@ -742,8 +742,8 @@ public sealed partial class EstimationGamePage : ClubPage
         // The arena's cap is the page minus the heading, the table's frame and
         // every other visible part of the body.
         double above = _tableSurface.Padding.VerticalThickness + 2 * _tableSurface.StrokeThickness + _table.RowSpacing + _tableHeading.Height;
-        foreach (var child in ((Layout)Body).Children.OfType<View>())
-            if (!ReferenceEquals(child, _tableHost) && child.IsVisible) above += Math.Max(0, child.Height) + child.Margin.VerticalThickness + ((StackBase)Body).Spacing;
+        foreach (var child in Body.Children.OfType<View>())
+            if (!ReferenceEquals(child, _tableHost) && child.IsVisible) above += Math.Max(0, child.Height) + child.Margin.VerticalThickness + Body.Spacing;
         double fit = GameViewportLayout.DominoArenaFit(page, above, 0);
         if (Math.Abs(fit - _arenaHeight) < .5) return;
         _arenaHeight = fit;

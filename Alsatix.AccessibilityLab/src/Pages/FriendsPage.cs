@@ -50,7 +50,7 @@ public sealed partial class FriendsPage : SocialPage
     FriendsViewModel Model => (FriendsViewModel)ViewModel;
 
     public FriendsPage(bool showInvitations = false)
-        : base(dialogs => new FriendsViewModel((IOnlineServices)OnlineServices.Current, dialogs,
+        : base(dialogs => new FriendsViewModel(OnlineServices.Current, dialogs,
             action => MainThread.BeginInvokeOnMainThread(action), null, CommunityServices.Store))
     {
         Title = L.Friends_PageTitle;

@@ -196,8 +196,8 @@ public sealed partial class InvestigationGamePage : ClubPage
             // While discarding, a card offers discard and the exit; otherwise it offers play and
             // the exit.
             var definitions = _model.Discarding
-                ? new[] { (Alsatix.Localization.L.Mille_Action_DiscardThis, (System.Func<bool>)(() => DiscardOne(chosen))), exit }
-                : new[] { (Alsatix.Localization.L.Mille_Action_Play, (System.Func<bool>)(() => PlayOne(chosen))), exit };
+                ? new[] { (Alsatix.Localization.L.Mille_Action_DiscardThis, () => DiscardOne(chosen)), exit }
+                : new[] { (Alsatix.Localization.L.Mille_Action_Play, () => PlayOne(chosen)), exit };
             PublishPieceActions(PieceKeys.Hand + o.Id, element.Button, definitions);
         }
 

@@ -42,7 +42,7 @@ public sealed partial class PrivateChatPage : SocialPage
     private long _latest;
 
     public PrivateChatPage(AccountProfile peer)
-        : base(dialogs => new PrivateChatViewModel((IOnlineServices)Services.OnlineServices.Current, dialogs, peer.PlayerId,
+        : base(dialogs => new PrivateChatViewModel(Services.OnlineServices.Current, dialogs, peer.PlayerId,
             action => MainThread.BeginInvokeOnMainThread(action), null, CommunityServices.Store))
     {
         Title = L.Chat_Title;

@@ -37,7 +37,7 @@ public sealed class PrivateTablePage : SocialPage
 
     public PrivateTablePage(Guid? tableId = null, AccountProfile? friend = null, int? playerCount = null,
         string? rulesVersion = null, bool managementFocus = false)
-        : base(dialogs => new PrivateTableViewModel((IOnlineServices)OnlineServices.Current, dialogs, tableId, friend,
+        : base(dialogs => new PrivateTableViewModel(OnlineServices.Current, dialogs, tableId, friend,
             action => MainThread.BeginInvokeOnMainThread(action), null, rulesVersion ?? DominoRules.Version,
             preferredCount: playerCount))
     {

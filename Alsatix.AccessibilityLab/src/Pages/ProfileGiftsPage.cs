@@ -17,7 +17,7 @@ public sealed class ProfileGiftsPage : SocialPage
     private ProfileGiftsViewModel Model => (ProfileGiftsViewModel)ViewModel;
 
     public ProfileGiftsPage(Guid? player = null)
-        : base(dialogs => new ProfileGiftsViewModel((IOnlineServices)OnlineServices.Current, dialogs,
+        : base(dialogs => new ProfileGiftsViewModel(OnlineServices.Current, dialogs,
             action => MainThread.BeginInvokeOnMainThread(action), player))
     {
         Title = L.ProfileGifts_Title;

@@ -30,7 +30,7 @@ public sealed class ReportsPage : ClubPage
 
     public ReportsPage() : base(L.Reports_Title)
     {
-        _model = new ReportsViewModel((IOnlineServices)OnlineServices.Current, new PageDialogs(this),
+        _model = new ReportsViewModel(OnlineServices.Current, new PageDialogs(this),
             action => MainThread.BeginInvokeOnMainThread(action));
         BindingContext = _model;
         _model.PropertyChanged += OnModelChanged;

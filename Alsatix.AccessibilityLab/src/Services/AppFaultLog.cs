@@ -20,7 +20,7 @@ static class AppFaultLog
             && !string.IsNullOrEmpty(ChessContext))
             DeviceDiagnostics.Record("result.chess.protocol", "chess protocol failure",
                 fields: ("chess_code",
-                    (object)string.Join(';', ChessContext!.Split(';')
+                    string.Join(';', ChessContext!.Split(';')
                         .Where(x => !x.TrimStart().StartsWith("match_identity_bound", StringComparison.Ordinal))
                         .Take(3))));
         DeviceDiagnostics.Fault(id, error);

@@ -851,7 +851,7 @@ public sealed partial class CouncilVoiceService : IAsyncDisposable, IPrivateCall
                 {
                     // The numeric reason, or null, is passed to RecoverAsync, which is not
                     // awaited.
-                    _ = RecoverAsync(root.TryGetProperty("reason", out var reason) && reason.ValueKind == JsonValueKind.Number ? (int?)reason.GetInt32() : null);
+                    _ = RecoverAsync(root.TryGetProperty("reason", out var reason) && reason.ValueKind == JsonValueKind.Number ? reason.GetInt32() : null);
                     break;
                 }
                 case "ended":

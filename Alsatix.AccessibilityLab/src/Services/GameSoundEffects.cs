@@ -109,7 +109,7 @@ public sealed class GameSoundEffects : IDisposable
     /// <summary>
     /// Plays one effect to the end, without interrupting what is already being spoken.
     /// </summary>
-    public void Play(GameSound sound) => Play(sound, (Func<bool>?)null);
+    public void Play(GameSound sound) => Play(sound, null);
 
     public void Play(GameSound sound, Func<bool>? current) => Play(sound, 1, current);
 

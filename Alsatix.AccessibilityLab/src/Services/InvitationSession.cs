@@ -226,7 +226,7 @@ internal sealed class InvitationSession
                         _highlight = null;
                     UpdateBanner();
                     Changed?.Invoke();
-                    if (_pending is { } pending && !_opening && ((NavigableElement)_window.Page!).Navigation.ModalStack.Count == 0)
+                    if (_pending is { } pending && !_opening && _window.Page!.Navigation.ModalStack.Count == 0)
                     {
                         _pending = null;
                         if (pending.Actor == actor)

@@ -38,7 +38,7 @@ internal static class NetworkFaultDetails
     {
         var retryable = exception switch
         {
-            HttpRequestException request => (int?)request.StatusCode is not { } status || IsRetryable((int)status),
+            HttpRequestException request => (int?)request.StatusCode is not { } status || IsRetryable(status),
             SocialRequestException social => social.StatusCode is { } status && IsRetryable((int)status),
             WebException { Response: HttpWebResponse response } => IsRetryable((int)response.StatusCode),
             WebException { Status: not (WebExceptionStatus.ProtocolError or
