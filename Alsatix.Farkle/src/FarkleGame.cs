@@ -62,8 +62,7 @@ public sealed partial class FarkleGame
 			}
 		}
 		var v=new FarkleView(match,_s.RulesVersion,status??(Completed?"completed":"playing"),viewer,PlayerCount,CurrentPlayer,Completed||status is "waiting" or "cancelled"?null:players[CurrentPlayer].ParticipantId,_s.Round,_s.Phase,OnlineFarkleRules.Target(_s.RulesVersion),_s.TurnPoints,dice,_s.HeldMask,_s.RollNumber,_s.Winner,_s.Winner is int winner?[players[winner].ParticipantId]:Array.Empty<Guid>(),players,Array.Empty<FarkleMove>(),last,recent??Array.Empty<FarkleLastActionView>(),null,hidden,_s.RevealStage,_s.RevealPending);
-		var u=v with{LegalPlays=viewerSeat==CurrentPlayer&&v.Status=="playing"?LegalMoves(v):Array.Empty<FarkleMove>()};
-		return u;
+		return v with{LegalPlays=viewerSeat==CurrentPlayer&&v.Status=="playing"?LegalMoves(v):Array.Empty<FarkleMove>()};
 	}
 	private IReadOnlyList<FarkleMove> LegalMoves(FarkleView v)
 	{

@@ -151,8 +151,7 @@ public sealed partial class InvestigationGamePage : ClubPage
         // The two null checks add True or False, so keeping a seal or making an accusation changes
         // the string just as a new turn or phase does; RenderForms closes a non-keep form when
         // this string differs from the one it was built with.
-        string source = view.Status + InvestigationWords.PartSeparator + view.Turn + InvestigationWords.PartSeparator + view.Phase + InvestigationWords.PartSeparator + view.UsedTool + InvestigationWords.PartSeparator + view.UsedConfrontation + InvestigationWords.PartSeparator + (view.MySeal is null) + InvestigationWords.PartSeparator + (view.MyAccusation is null);
-        return source;
+        return view.Status + InvestigationWords.PartSeparator + view.Turn + InvestigationWords.PartSeparator + view.Phase + InvestigationWords.PartSeparator + view.UsedTool + InvestigationWords.PartSeparator + view.UsedConfrontation + InvestigationWords.PartSeparator + (view.MySeal is null) + InvestigationWords.PartSeparator + (view.MyAccusation is null);
     }
 
     /// <summary>Opens a form of picker groups; confirming runs the validation, and a message keeps the form open with that said.</summary>
