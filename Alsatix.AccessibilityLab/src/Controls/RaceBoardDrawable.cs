@@ -242,7 +242,7 @@ public sealed class RaceBoardDrawable(RaceGameViewModel model, Func<int, int, bo
         }
         for (var colour = 0; colour < 4; colour++)
         {
-            for (var progress = 51; progress <= 56; progress++)
+            for (var progress = 51; progress <= LudoGame.Home; progress++)
             {
                 var (row, column) = LudoPosition(colour, progress);
                 canvas.FillColor = PlayerColours[colour]; canvas.FillRectangle(column*cell,row*cell,cell,cell); canvas.StrokeColor=Color.FromArgb(BoardHues.dotinhaA());canvas.DrawRectangle(column*cell,row*cell,cell,cell);

@@ -259,7 +259,7 @@ public sealed class LudoMotionPlayer(GameSoundEffects sounds, Action redraw, Act
                     }
                     _from = _to = step.After;
                     _fraction = 1;
-                    if (action.To == (plan.Kind == RaceGameKind.Ludo ? 56 : 100))
+                    if (action.To == (plan.Kind == RaceGameKind.Ludo ? LudoGame.Home : 100))
                     {
                         _moving.Clear();
                         _moving.Add(key);
