@@ -308,7 +308,7 @@ public sealed partial class InvestigationGamePage : ClubPage
     // The choices a tool card asks for, or null for a card played as it is.
     private Plan? ToolPlan(InvestigationView view, InvestigationToolCardView tool)
     {
-        var targets = new ToolTargets { Page = this, v = view, Card = tool.Id };
+        var targets = new ToolTargets { Page = this, View = view, Card = tool.Id };
         var scenario = view.Scenario;
         Pick Trait() => new(L.Investigation_PickTrait, [new Choice(InvestigationText.Trait(scenario, 0), 0), new Choice(InvestigationText.Trait(scenario, 1), 1)], int.MinValue, false);
         (Pick[] Picks, Func<int[], InvestigationMove> Move, Func<int[], string?> Validate)? asked = tool.Kind switch
@@ -331,7 +331,7 @@ public sealed partial class InvestigationGamePage : ClubPage
             _ => null,
         };
         if (asked is not { } plan) return null;
-        var play = new ToolPlay { move = plan.Move, targets = targets };
+        var play = new ToolPlay { Move = plan.Move, Targets = targets };
         return new Plan("tool" + tool.Id, InvestigationText.Tool(scenario, tool.Kind), InvestigationText.ToolHelp(scenario, tool.Kind),
             plan.Picks, plan.Validate, play.Confirm);
     }
@@ -384,7 +384,7 @@ public sealed partial class InvestigationGamePage : ClubPage
     private sealed partial class ToolTargets
     {
         internal InvestigationGamePage Page = null!;
-        internal InvestigationView v = null!;
+        internal InvestigationView View = null!;
         internal int Card;
 
         private InvestigationMove Move(InvestigationDeck deck, int target, int card2, int suspect, int suspect2, int place, int value) =>

@@ -23,31 +23,31 @@ public sealed partial class InvestigationGamePage : ClubPage
         /// passes -1 for every unused position; for example ByDeckAndFirst with answers {4, 2}
         /// passes deck 2 and puts 4 in the first slot.
         /// </summary>
-        internal InvestigationMove ByDeck(int[] w) => Move((InvestigationDeck)w[0], -1, -1, -1, -1, -1, -1);
+        internal InvestigationMove ByDeck(int[] answers) => Move((InvestigationDeck)answers[0], -1, -1, -1, -1, -1, -1);
 
-        internal InvestigationMove ByThree(int[] w) => Move(default, -1, -1, w[0], w[1], w[2], -1);
+        internal InvestigationMove ByThree(int[] answers) => Move(default, -1, -1, answers[0], answers[1], answers[2], -1);
 
-        internal InvestigationMove ByDeckAndFirst(int[] w) => Move((InvestigationDeck)w[1], w[0], -1, -1, -1, -1, -1);
+        internal InvestigationMove ByDeckAndFirst(int[] answers) => Move((InvestigationDeck)answers[1], answers[0], -1, -1, -1, -1, -1);
 
-        internal InvestigationMove BySecond(int[] w) => Move(default, -1, w[0], -1, -1, -1, -1);
+        internal InvestigationMove BySecond(int[] answers) => Move(default, -1, answers[0], -1, -1, -1, -1);
 
-        internal InvestigationMove BySecondSlot(int[] w) => Move(default, -1, w[0], -1, -1, -1, -1);
+        internal InvestigationMove BySecondSlot(int[] answers) => Move(default, -1, answers[0], -1, -1, -1, -1);
 
-        internal InvestigationMove ByFifth(int[] w) => Move(default, -1, -1, -1, -1, w[0], -1);
+        internal InvestigationMove ByFifth(int[] answers) => Move(default, -1, -1, -1, -1, answers[0], -1);
 
-        internal InvestigationMove ByPair(int[] w) => Move(default, -1, -1, w[0], w[1], -1, -1);
+        internal InvestigationMove ByPair(int[] answers) => Move(default, -1, -1, answers[0], answers[1], -1, -1);
 
-        internal InvestigationMove BySixth(int[] w) => Move(default, -1, -1, -1, -1, -1, w[0]);
+        internal InvestigationMove BySixth(int[] answers) => Move(default, -1, -1, -1, -1, -1, answers[0]);
 
-        internal InvestigationMove ByPairAndSixth(int[] w) => Move(default, -1, -1, w[1], w[2], -1, w[0]);
+        internal InvestigationMove ByPairAndSixth(int[] answers) => Move(default, -1, -1, answers[1], answers[2], -1, answers[0]);
 
         /// <summary>
         /// A validator, not a move: it returns null, which RunPlanAsync treats as valid, when
-        /// v.Claims at answer 0 differs from answer 1, and returns the message when they are equal.
+        /// View.Claims at answer 0 differs from answer 1, and returns the message when they are equal.
         /// </summary>
-        internal string? NotOwnClaim(int[] w) => v.Claims[w[0]] != w[1] ? null : L.Investigation_PickOwnClaim;
+        internal string? NotOwnClaim(int[] answers) => View.Claims[answers[0]] != answers[1] ? null : L.Investigation_PickOwnClaim;
 
-        internal InvestigationMove ByThirdAndFifth(int[] w) => Move(default, -1, -1, w[0], -1, w[1], -1);
+        internal InvestigationMove ByThirdAndFifth(int[] answers) => Move(default, -1, -1, answers[0], -1, answers[1], -1);
     }
 
     /// <summary>
@@ -56,14 +56,14 @@ public sealed partial class InvestigationGamePage : ClubPage
     /// </summary>
     private sealed class ToolPlay
     {
-        public Func<int[], InvestigationMove> move = null!;
-        public ToolTargets targets = null!;
+        public Func<int[], InvestigationMove> Move = null!;
+        public ToolTargets Targets = null!;
 
         /// <summary>
         /// Builds the move from the answers and reaches the model through the page that owns the
         /// targets.
         /// </summary>
-        internal Task Confirm(int[] w) => targets.Page._model.PlayToolAsync(move(w));
+        internal Task Confirm(int[] answers) => Targets.Page._model.PlayToolAsync(Move(answers));
     }
 
     /// <summary>
