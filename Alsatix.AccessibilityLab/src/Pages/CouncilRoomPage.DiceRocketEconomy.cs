@@ -15,7 +15,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 {
     private sealed partial class DicePanelScope
     {
-        internal void A (Alsatix.Contracts.CouncilActivitiesSnapshot activities)
+        internal void Render (Alsatix.Contracts.CouncilActivitiesSnapshot activities)
         {
             Alsatix.Contracts.CouncilDice dice = activities.Dice;
             bool rolling = dice?.Phase == ada.ctq.th();
@@ -61,7 +61,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                     }
 
                     if (changed && !Alsatix.AccessibilityLab.Controls.CelebrationMotion.Reduced)
-                        new Microsoft.Maui.Controls.Animation (new System.Action<double> (A), 0.0, 1.0, Microsoft.Maui.Easing.CubicOut, (System.Action) null).Commit ((Microsoft.Maui.Controls.IAnimatable) faces, ada.ctq.tI(), 16u, 420u, (Microsoft.Maui.Easing) null, new System.Action<double, bool> (A), (System.Func<bool>) null);
+                        new Microsoft.Maui.Controls.Animation (new System.Action<double> (AnimateRoll), 0.0, 1.0, Microsoft.Maui.Easing.CubicOut, (System.Action) null).Commit ((Microsoft.Maui.Controls.IAnimatable) faces, ada.ctq.tI(), 16u, 420u, (Microsoft.Maui.Easing) null, new System.Action<double, bool> (FinishRoll), (System.Func<bool>) null);
                 }
             }
             else
@@ -88,98 +88,98 @@ public sealed partial class CouncilRoomPage : ContentPage
             if (key != layoutKey)
             {
                 layoutKey = key;
-                ((Microsoft.Maui.Controls.BindableObject) page).Dispatcher.Dispatch (new System.Action (C));
+                ((Microsoft.Maui.Controls.BindableObject) page).Dispatcher.Dispatch (new System.Action (RefreshSheet));
             }
         }
 
-        internal void A (double progress)
+        internal void AnimateRoll (double progress)
         {
             table.Turn = (1.0 - progress) * -2.4;
             table.Scale = (float) (0.55 + 0.45 * progress);
             faces.Invalidate();
         }
 
-        internal void A (double progress, bool cancelled)
+        internal void FinishRoll (double progress, bool cancelled)
         {
             table.Turn = 0.0;
             table.Scale = 1f;
             faces.Invalidate();
         }
 
-        internal void C ()
+        internal void RefreshSheet ()
         {
             if (page._sheetGeneration == generation)
                 page.SizeActivitySheet();
         }
 
-        internal void c ()
+        internal void Close ()
         {
             page.CloseSheet (true);
         }
     }
 
-    private sealed class ayv
+    private sealed class DiceRollChoice
     {
         public int index;
 
-        public CouncilRoomPage.DicePanelScope fvs;
+        public CouncilRoomPage.DicePanelScope panel;
 
-        internal System.Threading.Tasks.Task A ()
+        internal System.Threading.Tasks.Task RollAsync ()
         {
-            return fvs.page.RollDiceAsync (index);
+            return panel.page.RollDiceAsync (index);
         }
     }
 
-    private sealed class ayw
+    private sealed class NewChestFilter
     {
         public System.Collections.Generic.HashSet<System.Guid> previous;
 
-        internal bool A (Alsatix.Contracts.CouncilRocketChest chest)
+        internal bool IsNew (Alsatix.Contracts.CouncilRocketChest chest)
         {
             return !previous.Contains (chest.Id);
         }
     }
 
-    private sealed class ayx
+    private sealed class MenuSectionScope
     {
         public System.Func<Alsatix.Presentation.Services.PersonActionItem, System.Threading.Tasks.Task> perform;
     }
 
-    private sealed class ayy
+    private sealed class MenuGroupScope
     {
         public Alsatix.Presentation.Services.PersonActionGroup group;
 
-        public CouncilRoomPage.ayx fvt;
+        public CouncilRoomPage.MenuSectionScope section;
 
-        internal bool A (Alsatix.Presentation.Services.PersonActionItem item)
+        internal bool IsInGroup (Alsatix.Presentation.Services.PersonActionItem item)
         {
             return item.Group == group;
         }
     }
 
-    private sealed class ayz
+    private sealed class MenuItemScope
     {
         public Alsatix.Presentation.Services.PersonActionItem item;
 
-        public CouncilRoomPage.ayy fvu;
+        public CouncilRoomPage.MenuGroupScope groupScope;
 
-        internal System.Threading.Tasks.Task A ()
+        internal System.Threading.Tasks.Task PerformAsync ()
         {
-            return fvu.fvt.perform (item);
+            return groupScope.section.perform (item);
         }
     }
 
-    private sealed class aza
+    private sealed class RocketFlightScope
     {
         public int epoch;
 
-        public CouncilRoomPage fvv;
+        public CouncilRoomPage page;
 
-        internal bool A ()
+        internal bool IsCurrent ()
         {
-            if (epoch == fvv._rocketEpoch && fvv._visible && fvv._rewardForeground)
+            if (epoch == page._rocketEpoch && page._visible && page._rewardForeground)
             {
-                Alsatix.Contracts.CouncilSnapshot snapshot = fvv._model.Snapshot;
+                Alsatix.Contracts.CouncilSnapshot snapshot = page._model.Snapshot;
                 if ((object) snapshot == null)
                     return true;
                 System.Nullable<bool> giftEffects = snapshot.Governance?.GiftEffects;
@@ -190,15 +190,15 @@ public sealed partial class CouncilRoomPage : ContentPage
                 return false;
         }
 
-        internal void A (double progress)
+        internal void Wobble (double progress)
         {
-            ((Microsoft.Maui.Controls.VisualElement) fvv._rocketFlight).Rotation = 2.2 * System.Math.Sin (progress * 3.1415926535897931 * 6.0) * (1.0 - progress);
+            ((Microsoft.Maui.Controls.VisualElement) page._rocketFlight).Rotation = 2.2 * System.Math.Sin (progress * 3.1415926535897931 * 6.0) * (1.0 - progress);
         }
     }
 
-    private sealed class azb
+    private sealed class EconomySheet
     {
-        public CouncilRoomPage fvw;
+        public CouncilRoomPage page;
 
         public Alsatix.Contracts.CouncilSnapshot snapshot;
 
@@ -208,27 +208,27 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         public System.Collections.Generic.List<Microsoft.Maui.Controls.Button> buttons;
 
-        internal async void A ()
+        internal async void OpenPromotion ()
         {
-            this.fvw.CloseSheet (true);
-            await ((Microsoft.Maui.Controls.NavigableElement) this.fvw).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new ProductPreviewPage (ada.ctq.aaU()));
+            this.page.CloseSheet (true);
+            await ((Microsoft.Maui.Controls.NavigableElement) this.page).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new ProductPreviewPage (ada.ctq.aaU()));
         }
 
-        internal async void a ()
+        internal async void OpenSkins ()
         {
-            this.fvw.CloseSheet (true);
-            await ((Microsoft.Maui.Controls.NavigableElement) this.fvw).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new StorePage (ada.ctq.hW()));
+            this.page.CloseSheet (true);
+            await ((Microsoft.Maui.Controls.NavigableElement) this.page).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new StorePage (ada.ctq.hW()));
         }
 
-        internal void B ()
+        internal void Refresh ()
         {
-            this.status.Text = this.fvw._model.Status;
+            this.status.Text = this.page._model.Status;
             foreach (Microsoft.Maui.Controls.Button button in this.buttons)
             {
                 bool enabled;
-                if (this.fvw._model.CanAct)
+                if (this.page._model.CanAct)
                 {
-                    Alsatix.Contracts.CouncilSnapshot current = this.fvw._model.Snapshot;
+                    Alsatix.Contracts.CouncilSnapshot current = this.page._model.Snapshot;
                     if ((object) current == null)
                         enabled = false;
                     else
@@ -241,36 +241,36 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
     }
 
-    private sealed class aze
+    private sealed class UpgradeChoice
     {
         public Alsatix.Contracts.CouncilUpgradeQuote quote;
 
-        public CouncilRoomPage.azb fwf;
+        public CouncilRoomPage.EconomySheet sheet;
 
-        internal async System.Threading.Tasks.Task A ()
+        internal async System.Threading.Tasks.Task UpgradeAsync ()
         {
-            if (this.fwf.fvw._model.CanAct && this.fwf.snapshot.IsOwner && await ((Microsoft.Maui.Controls.Page) this.fwf.fvw).DisplayAlertAsync (Alsatix.Localization.L.LoungeEconomy_Title, Alsatix.Presentation.ViewModels.CouncilEconomyText.UpgradeConfirmation (this.quote), Alsatix.Localization.L.LoungeEconomy_Upgrade, Alsatix.Localization.L.Common_Back))
+            if (this.sheet.page._model.CanAct && this.sheet.snapshot.IsOwner && await ((Microsoft.Maui.Controls.Page) this.sheet.page).DisplayAlertAsync (Alsatix.Localization.L.LoungeEconomy_Title, Alsatix.Presentation.ViewModels.CouncilEconomyText.UpgradeConfirmation (this.quote), Alsatix.Localization.L.LoungeEconomy_Upgrade, Alsatix.Localization.L.Common_Back))
             {
-                System.Nullable<System.Guid> viewer = this.fwf.fvw._visible ? this.fwf.fvw._model.Snapshot?.ViewerId : new System.Nullable<System.Guid>();
-                System.Guid viewerId = this.fwf.snapshot.ViewerId;
-                if ((viewer.HasValue ? viewer.GetValueOrDefault() == viewerId : false) && this.fwf.fvw._model.CanAct)
+                System.Nullable<System.Guid> viewer = this.sheet.page._visible ? this.sheet.page._model.Snapshot?.ViewerId : new System.Nullable<System.Guid>();
+                System.Guid viewerId = this.sheet.snapshot.ViewerId;
+                if ((viewer.HasValue ? viewer.GetValueOrDefault() == viewerId : false) && this.sheet.page._model.CanAct)
                 {
-                    Alsatix.Presentation.ViewModels.CouncilViewModel model = this.fwf.fvw._model;
-                    Alsatix.Contracts.CouncilCommand command = new Alsatix.Contracts.CouncilCommand(System.Guid.NewGuid(), Alsatix.Contracts.CouncilAction.Upgrade, this.fwf.fvw._id, null, null, null, null, this.quote.Tier.Id, 1, null, null, null, null, null, null, null, null, null, null, null, this.fwf.economy.Policy, this.quote.Diamonds, null, null);
+                    Alsatix.Presentation.ViewModels.CouncilViewModel model = this.sheet.page._model;
+                    Alsatix.Contracts.CouncilCommand command = new Alsatix.Contracts.CouncilCommand(System.Guid.NewGuid(), Alsatix.Contracts.CouncilAction.Upgrade, this.sheet.page._id, null, null, null, null, this.quote.Tier.Id, 1, null, null, null, null, null, null, null, null, null, null, null, this.sheet.economy.Policy, this.quote.Diamonds, null, null);
                     Alsatix.Contracts.CouncilResult result = await model.PerformAsync(command, false, false, true);
                     if ((object) result != null && result.Success)
                     {
-                        this.fwf.fvw.CloseSheet (true);
-                        await this.fwf.fvw.RefreshAfterCommandAsync();
+                        this.sheet.page.CloseSheet (true);
+                        await this.sheet.page.RefreshAfterCommandAsync();
                     }
                 }
             }
         }
     }
 
-    private sealed partial class azg
+    private sealed partial class RocketPanel
     {
-        public CouncilRoomPage fwm;
+        public CouncilRoomPage page;
 
         public Alsatix.Contracts.CouncilSnapshot snapshot;
 
@@ -300,9 +300,9 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         public Microsoft.Maui.Controls.Label discoveryEmpty;
 
-        internal void B ()
+        internal void Refresh ()
         {
-            Alsatix.Contracts.CouncilRocketSnapshot current = this.fwm._model.Snapshot?.Rocket;
+            Alsatix.Contracts.CouncilRocketSnapshot current = this.page._model.Snapshot?.Rocket;
             if ((object) current == null)
                 return;
             this.fuel.Text = Alsatix.Localization.L.LoungeRocket_Fuel (current.Fuel, current.Launched, 3);
@@ -317,8 +317,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             else
                 text = ada.ctq.an();
             this.title.Text = text;
-            ((Microsoft.Maui.Controls.VisualElement) this.launch).IsEnabled = this.fwm._model.CanAct && current.Fuel >= 200000L && current.Launched < 3;
-            this.status.Text = this.fwm._model.Status;
+            ((Microsoft.Maui.Controls.VisualElement) this.launch).IsEnabled = this.page._model.CanAct && current.Fuel >= 200000L && current.Launched < 3;
+            this.status.Text = this.page._model.Status;
             foreach (System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button> row in this.rows.Values)
             {
                 ((Microsoft.Maui.Controls.VisualElement) row.Item1).IsVisible = false;
@@ -332,7 +332,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 if (!this.rows.TryGetValue(chest.Id, out tuple))
                 {
                     Microsoft.Maui.Controls.Label label = Alsatix.AccessibilityLab.Controls.GameStyle.Label(ada.ctq.an(), 16.0, null, true);
-                    Microsoft.Maui.Controls.Button button = Alsatix.AccessibilityLab.Controls.CouncilVisual.Button(Alsatix.Localization.L.LoungeRocket_Claim, string.Concat(ada.ctq.ti(), chest.Id.ToString()), () => this.fwm.OpenRocketChestAsync(current, chest), true, false);
+                    Microsoft.Maui.Controls.Button button = Alsatix.AccessibilityLab.Controls.CouncilVisual.Button(Alsatix.Localization.L.LoungeRocket_Claim, string.Concat(ada.ctq.ti(), chest.Id.ToString()), () => this.page.OpenRocketChestAsync(current, chest), true, false);
                     tuple = new System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button>(label, button);
                     this.rows.Add(chest.Id, tuple);
                     ((Microsoft.Maui.Controls.Layout) this.chests).Add((Microsoft.Maui.IView) label);
@@ -342,7 +342,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 System.DateTimeOffset expiresAt = chest.ExpiresAt;
                 tuple.Item1.Text = Alsatix.Localization.L.LoungeRocket_Chest(chest.LauncherName, chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
                 tuple.Item2.Text = chest.Claimed ? Alsatix.Localization.L.LoungeRocket_Claimed : Alsatix.Localization.L.LoungeRocket_ClaimChest;
-                ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsEnabled = this.fwm._model.CanAct && !chest.Claimed && chest.Remaining > 0 && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
+                ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsEnabled = this.page._model.CanAct && !chest.Claimed && chest.Remaining > 0 && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
             }
             ((Microsoft.Maui.Controls.VisualElement) this.empty).IsVisible = current.Chests.Length == 0;
             foreach (Microsoft.Maui.Controls.Button button in this.discovered.Values)
@@ -354,21 +354,21 @@ public sealed partial class CouncilRoomPage : ContentPage
                 Microsoft.Maui.Controls.Button button;
                 if (!this.discovered.TryGetValue(chest.Id, out button))
                 {
-                    button = Alsatix.AccessibilityLab.Controls.CouncilVisual.Button(ada.ctq.an(), string.Concat(ada.ctq.tJ(), chest.Id.ToString()), () => this.fwm.EnterChestCouncilAsync(chest), false, false);
+                    button = Alsatix.AccessibilityLab.Controls.CouncilVisual.Button(ada.ctq.an(), string.Concat(ada.ctq.tJ(), chest.Id.ToString()), () => this.page.EnterChestCouncilAsync(chest), false, false);
                     this.discovered.Add(chest.Id, button);
                     ((Microsoft.Maui.Controls.Layout) this.discover).Add((Microsoft.Maui.IView) button);
                 }
                 ((Microsoft.Maui.Controls.VisualElement) button).IsVisible = true;
-                ((Microsoft.Maui.Controls.VisualElement) button).IsEnabled = this.fwm._model.CanAct && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
+                ((Microsoft.Maui.Controls.VisualElement) button).IsEnabled = this.page._model.CanAct && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
                 System.DateTimeOffset expiresAt = chest.ExpiresAt;
                 button.Text = Alsatix.Localization.L.LoungeRocket_Visit(chest.RoomName, chest.LauncherName, chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
             }
             ((Microsoft.Maui.Controls.VisualElement) this.discoveryEmpty).IsVisible = current.Discover.Length == 0;
         }
 
-        internal void A (object sender, EventArgs args)
+        internal void OnClockTick (object sender, EventArgs args)
         {
-            this.fwm._economyUpdate?.Invoke();
+            this.page._economyUpdate?.Invoke();
         }
     }
 }

@@ -28,7 +28,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         public UiButton join = null!, leave = null!, begin = null!, start = null!, stop = null!;
         public string? layoutKey;
         public int generation;
-        internal void A(CouncilActivitiesSnapshot activities)
+        internal void Render(CouncilActivitiesSnapshot activities)
         {
             FruitViewerScope scope = new();
             scope.game = activities.Fruit;
@@ -127,17 +127,17 @@ public sealed partial class CouncilRoomPage : ContentPage
             if (key != layoutKey)
             {
                 layoutKey = key;
-                ((BindableObject)page).Dispatcher.Dispatch(new Action(D));
+                ((BindableObject)page).Dispatcher.Dispatch(new Action(RefreshSheet));
             }
         }
-        internal void D()
+        internal void RefreshSheet()
         {
             if (page._sheetGeneration == generation)
             {
                 page.SizeActivitySheet();
             }
         }
-        internal void d()
+        internal void ApplyLayout()
         {
             bool compact = page.Height < 500;
             Grid.SetColumnSpan(status, compact ? 1 : 2);
@@ -145,18 +145,18 @@ public sealed partial class CouncilRoomPage : ContentPage
             Grid.SetRow(timer, compact ? 0 : 1);
             status.Text = CouncilFruitText.Status(page._model.Snapshot?.Activities?.Fruit, page._model.Snapshot.ViewerId, compact);
         }
-        internal void E()
+        internal void Close()
         {
             page.CloseSheet(true);
         }
     }
-    sealed class azp
+    sealed class FruitCutChoice
     {
         public int index;
-        public FruitPanelScope fxk = null!;
-        internal Task A()
+        public FruitPanelScope panel = null!;
+        internal Task CutAsync()
         {
-            return fxk.page.CutFruitAsync(index);
+            return panel.page.CutFruitAsync(index);
         }
     }
     sealed class FruitViewerScope

@@ -352,7 +352,7 @@ public sealed partial class CouncilRoomPage
         {
             return Task.CompletedTask;
         }
-        var scope = new azb { fvw = this, snapshot = snapshot, economy = economy };
+        var scope = new EconomySheet { page = this, snapshot = snapshot, economy = economy };
         var body = new VerticalStackLayout { Spacing = 14 };
         if (snapshot.IsOwner)
         {
@@ -360,8 +360,8 @@ public sealed partial class CouncilRoomPage
             {
                 body.Add(GameStyle.Label(L.LoungeEconomy_PromotedUntil(promotedUntil.ToOffset(TimeSpan.FromHours(3))), 16, GameStyle.Gold, false));
             }
-            body.Add(GameStyle.Button(L.LoungeEconomy_Promote, "", scope.A, true, false, false));
-            body.Add(GameStyle.Button(L.LoungeEconomy_Skins, "", scope.a, true, false, false));
+            body.Add(GameStyle.Button(L.LoungeEconomy_Promote, "", scope.OpenPromotion, true, false, false));
+            body.Add(GameStyle.Button(L.LoungeEconomy_Skins, "", scope.OpenSkins, true, false, false));
         }
         body.Add(GameStyle.Label(L.LoungeEconomy_CurrentPlan(CouncilEconomyText.TierName(economy.Tier)), 22, null, true));
         body.Add(GameStyle.Label(CouncilEconomyText.Capacity(economy.Tier), 16, null, false));
@@ -382,7 +382,7 @@ public sealed partial class CouncilRoomPage
             }
             var upgrade = CouncilVisual.Button(
                 L.LoungeEconomy_UpgradeCost(GrowthAmountText.Amount("", (decimal)quote.Diamonds)),
-                "" + quote.Tier.Id, new aze { quote = quote, fwf = scope }.A, true, false);
+                "" + quote.Tier.Id, new UpgradeChoice { quote = quote, sheet = scope }.UpgradeAsync, true, false);
             card.Add(upgrade);
             buttons.Add(upgrade);
             body.Add(GameStyle.Surface(card, null, 14));
@@ -394,7 +394,7 @@ public sealed partial class CouncilRoomPage
         var status = scope.status = GameStyle.Label("", 14, GameStyle.Muted, false);
         body.Add(status);
         Sheet(L.LoungeEconomy_Title, body, null, null, null);
-        _economyUpdate = scope.B;
+        _economyUpdate = scope.Refresh;
         _economyUpdate();
         return Task.CompletedTask;
     }

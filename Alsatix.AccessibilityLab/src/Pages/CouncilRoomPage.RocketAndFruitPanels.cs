@@ -56,12 +56,12 @@ public sealed partial class CouncilRoomPage : ContentPage
         view.Add(status = GameStyle.Label(Speak.An, 14, GameStyle.Muted));
         Sheet(L.LoungeRocket_Title, view, null, null, null);
 
-        var scope = new azg { fwm = this, snapshot = snapshot!, rocket = rocket, fuel = fuel, meter = meter, reset = reset, title = title, launch = launch, status = status, rows = rows, chests = chests, empty = empty, discovered = discovered, discover = discover, discoveryEmpty = discoveryEmpty };
-        _economyUpdate = scope.B;
+        var scope = new RocketPanel { page = this, snapshot = snapshot!, rocket = rocket, fuel = fuel, meter = meter, reset = reset, title = title, launch = launch, status = status, rows = rows, chests = chests, empty = empty, discovered = discovered, discover = discover, discoveryEmpty = discoveryEmpty };
+        _economyUpdate = scope.Refresh;
         _economyUpdate();
         _activityClock = Dispatcher.CreateTimer();
         _activityClock.Interval = TimeSpan.FromSeconds(1);
-        _activityClock.Tick += scope.A;
+        _activityClock.Tick += scope.OnClockTick;
         _activityClock.Start();
         return Task.CompletedTask;
     }
@@ -102,7 +102,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         for (var i = 0; i < buttons.Length; i++)
         {
             var index = i;
-            buttons[i] = CouncilVisual.Button(Speak.An, Speak.Fd + index, new azp { index = index, fxk = scope }.A, false);
+            buttons[i] = CouncilVisual.Button(Speak.An, Speak.Fd + index, new FruitCutChoice { index = index, panel = scope }.CutAsync, false);
             buttons[i].FontSize = 17;
             buttons[i].Padding = 10;
             buttons[i].MinimumHeightRequest = 76;
@@ -126,13 +126,13 @@ public sealed partial class CouncilRoomPage : ContentPage
         view.Add(rules);
         (scope.status, scope.timer, scope.artwork, scope.host, scope.hint, scope.proposal, scope.grid, scope.buttons, scope.result, scope.ending, scope.endingText, scope.players) = (status, timer, artwork, host, hint, proposal, grid, buttons, result, ending, endingText, players);
         (scope.join, scope.leave, scope.begin, scope.start, scope.stop) = (join, leave, begin, start, stop);
-        layout.Add(scope.A);
+        layout.Add(scope.Render);
         ShowActivityPanel(L.LoungeFruitPanel_Title, view, layout, panel);
         _activityGameSheet = true;
         scope.generation = _sheetGeneration;
-        _arrangeActivityGame = scope.d;
+        _arrangeActivityGame = scope.ApplyLayout;
         _activityCells = buttons;
-        _activityNavigation = new GameNavigationGroup(scope.E);
+        _activityNavigation = new GameNavigationGroup(scope.Close);
         for (var i = 0; i < buttons.Length; i++)
         {
             _activityNavigation.Add(buttons[i], i / 2, 1 - (i % 2));
