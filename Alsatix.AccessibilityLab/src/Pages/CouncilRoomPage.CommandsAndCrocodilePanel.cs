@@ -55,11 +55,11 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
     }
 
-    private sealed partial class beg
+    private sealed partial class CrocodilePanel
     {
-        internal void A(CouncilActivitiesSnapshot activities)
+        internal void Render(CouncilActivitiesSnapshot activities)
         {
-            var match = new bei();
+            var match = new CrocodileViewerMatch();
             var crocodile = activities.Crocodile;
             match.viewer = page._model.Snapshot.ViewerId;
             var now = page.EstimatedServerNow(activities);
@@ -68,7 +68,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             var secondsLeft = crocodile?.EndsAt is { } endsAt
                 ? Math.Max(0, (int)Math.Ceiling((endsAt - now).TotalSeconds))
                 : 0;
-            var self = crocodile?.Players.FirstOrDefault(match.A);
+            var self = crocodile?.Players.FirstOrDefault(match.IsViewer);
             status.Text = CouncilCrocodileText.Status(crocodile, match.viewer, page.Height < 500);
             SemanticProperties.SetDescription(status, CouncilCrocodileText.Status(crocodile, match.viewer, false));
             timer.IsVisible = registering | playing;
@@ -150,10 +150,10 @@ public sealed partial class CouncilRoomPage : ContentPage
                                 : L.LoungeCrocodilePanel_Participant
                         : L.LoungeCrocodilePanel_Left);
             }
-            var registered = crocodile?.Registered.Any(match.A) == true;
+            var registered = crocodile?.Registered.Any(match.IsViewer) == true;
             join.IsVisible = registering && !registered;
             join.IsEnabled = page._model.CanAct && crocodile?.Registered.Length < 4 && secondsLeft > 0
-                && page._model.Snapshot.Members.FirstOrDefault(match.A) is { Muted: false };
+                && page._model.Snapshot.Members.FirstOrDefault(match.IsViewer) is { Muted: false };
             if (autoJoin && registering)
             {
                 autoJoin = false;
@@ -180,11 +180,11 @@ public sealed partial class CouncilRoomPage : ContentPage
             if (key != layoutKey)
             {
                 layoutKey = key;
-                page.Dispatcher.Dispatch(update ??= D);
+                page.Dispatcher.Dispatch(update ??= RefreshSheet);
             }
         }
 
-        internal void D()
+        internal void RefreshSheet()
         {
             if (page._sheetGeneration == generation)
             {
@@ -192,7 +192,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             }
         }
 
-        internal void d()
+        internal void ApplyLayout()
         {
             var compact = page.Height < 500;
             Grid.SetColumnSpan(status, compact ? 1 : 2);
@@ -202,18 +202,18 @@ public sealed partial class CouncilRoomPage : ContentPage
                 page._model.Snapshot.ViewerId, compact);
         }
 
-        internal void E() => page.CloseSheet(true);
+        internal void Close() => page.CloseSheet(true);
     }
 
-    private sealed class beh
+    private sealed class CrocodileToothChoice
     {
         public int index;
         public Button cell;
-        public CouncilRoomPage.beg ghb;
+        public CouncilRoomPage.CrocodilePanel panel;
 
-        internal Task A() => ghb.page.PressCrocodileToothAsync(index);
+        internal Task PressAsync() => panel.page.PressCrocodileToothAsync(index);
 
-        internal void A(object sender, EventArgs e)
+        internal void OnHandlerChanged(object sender, EventArgs e)
         {
             var native = ((Microsoft.Maui.IElementHandler?)cell.Handler)?.PlatformView as Microsoft.UI.Xaml.Controls.Button;
             if (native is not null)
@@ -225,98 +225,98 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
     }
 
-    private sealed class bei
+    private sealed class CrocodileViewerMatch
     {
         public System.Guid viewer;
 
-        internal bool A(Alsatix.Contracts.CouncilCrocodilePlayer player) => player.PlayerId == viewer;
+        internal bool IsViewer(Alsatix.Contracts.CouncilCrocodilePlayer player) => player.PlayerId == viewer;
 
-        internal bool A(Alsatix.Contracts.CouncilActivityPerson person) => person.PlayerId == viewer;
+        internal bool IsViewer(Alsatix.Contracts.CouncilActivityPerson person) => person.PlayerId == viewer;
 
-        internal bool A(Alsatix.Contracts.CouncilMember member) => member.PlayerId == viewer;
+        internal bool IsViewer(Alsatix.Contracts.CouncilMember member) => member.PlayerId == viewer;
     }
 
-    private sealed class bej
+    private sealed class ShownMemberMatch
     {
         public CouncilMember shown;
 
-        internal bool A(CouncilMember member) => member.PlayerId == shown.PlayerId;
+        internal bool Matches(CouncilMember member) => member.PlayerId == shown.PlayerId;
     }
 
-    private sealed class bek
+    private sealed class MemberMenuEntries
     {
-        public CouncilRoomPage ghc;
+        public CouncilRoomPage page;
         public CouncilMember member;
         public View origin;
 
-        internal (string Label, Func<bool> Run) A(PersonActionItem action)
+        internal (string Label, Func<bool> Run) ToEntry(PersonActionItem action)
         {
-            var entry = new bel();
-            entry.ghd = this;
+            var entry = new MemberMenuEntry();
+            entry.menu = this;
             entry.item = action;
-            return (entry.item.Label, new Func<bool>(entry.A));
+            return (entry.item.Label, new Func<bool>(entry.Choose));
         }
     }
 
-    private sealed class bel
+    private sealed class MemberMenuEntry
     {
         public PersonActionItem item;
-        public CouncilRoomPage.bek ghd;
-        public Func<Task> ghe;
+        public CouncilRoomPage.MemberMenuEntries menu;
+        public Func<Task> run;
 
-        internal bool A() => CouncilRoomPage.Queue(ghe ??= new Func<Task>(a));
+        internal bool Choose() => CouncilRoomPage.Queue(run ??= new Func<Task>(RunAsync));
 
-        internal Task a() => ghd.ghc.RunMemberActionAsync(ghd.member, item, ghd.origin);
+        internal Task RunAsync() => menu.page.RunMemberActionAsync(menu.member, item, menu.origin);
     }
 
-    private sealed class bem
+    private sealed class SeatMenuEntries
     {
-        public CouncilRoomPage ghf;
+        public CouncilRoomPage page;
         public int seat;
 
-        internal (string Label, Func<bool> Run) A(PersonActionItem action)
+        internal (string Label, Func<bool> Run) ToEntry(PersonActionItem action)
         {
-            var entry = new ben();
-            entry.ghg = this;
+            var entry = new SeatMenuEntry();
+            entry.menu = this;
             entry.item = action;
-            return (entry.item.Label, new Func<bool>(entry.A));
+            return (entry.item.Label, new Func<bool>(entry.Choose));
         }
     }
 
-    private sealed class ben
+    private sealed class SeatMenuEntry
     {
         public PersonActionItem item;
-        public CouncilRoomPage.bem ghg;
-        public Func<Task> ghh;
+        public CouncilRoomPage.SeatMenuEntries menu;
+        public Func<Task> run;
 
-        internal bool A() => CouncilRoomPage.Queue(ghh ??= new Func<Task>(a));
+        internal bool Choose() => CouncilRoomPage.Queue(run ??= new Func<Task>(RunAsync));
 
-        internal Task a() => ghg.ghf.ApplySeatActionAsync(ghg.seat, item);
+        internal Task RunAsync() => menu.page.ApplySeatActionAsync(menu.seat, item);
     }
 
-    private sealed class beo
+    private sealed class MessageMenuEntries
     {
-        public CouncilRoomPage ghi;
+        public CouncilRoomPage page;
         public CouncilMessage message;
         public View origin;
 
-        internal (string Label, Func<bool> Run) A(PersonActionItem action)
+        internal (string Label, Func<bool> Run) ToEntry(PersonActionItem action)
         {
-            var entry = new bep();
-            entry.ghj = this;
+            var entry = new MessageMenuEntry();
+            entry.menu = this;
             entry.item = action;
-            return (entry.item.Label, new Func<bool>(entry.A));
+            return (entry.item.Label, new Func<bool>(entry.Choose));
         }
     }
 
-    private sealed class bep
+    private sealed class MessageMenuEntry
     {
         public PersonActionItem item;
-        public CouncilRoomPage.beo ghj;
-        public Func<Task> ghk;
+        public CouncilRoomPage.MessageMenuEntries menu;
+        public Func<Task> run;
 
-        internal bool A() => CouncilRoomPage.Queue(ghk ??= new Func<Task>(a));
+        internal bool Choose() => CouncilRoomPage.Queue(run ??= new Func<Task>(RunAsync));
 
-        internal Task a() => ghj.ghi.RunMessageActionAsync(ghj.message, item, ghj.origin);
+        internal Task RunAsync() => menu.page.RunMessageActionAsync(menu.message, item, menu.origin);
     }
 }

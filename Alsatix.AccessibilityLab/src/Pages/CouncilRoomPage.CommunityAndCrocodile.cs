@@ -95,7 +95,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
     }
 
-    private sealed partial class beg
+    private sealed partial class CrocodilePanel
     {
         internal Task JoinAsync()
         {
