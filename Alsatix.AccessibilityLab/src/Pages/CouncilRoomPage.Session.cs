@@ -11,78 +11,78 @@ namespace Alsatix.AccessibilityLab.Pages
 {
 public sealed partial class CouncilRoomPage : ContentPage
 {
-    private sealed partial class bba
+    private sealed partial class AudioSettingsScope
     {
-        internal async void A(object? sender, ToggledEventArgs e)
+        internal async void OnNoiseToggled(object? sender, ToggledEventArgs e)
         {
             Preferences.Default.Set(ada.ctq.Gg(), e.Value);
-            if (gai._voice != null)
-                await gai._voice.SetNoiseSuppressionAsync(e.Value);
+            if (page._voice != null)
+                await page._voice.SetNoiseSuppressionAsync(e.Value);
         }
 
-        internal async Task A()
+        internal async Task DiagnoseAsync()
         {
             diagnostics.Text = L.LoungeMedia_ReadingConnection;
-            diagnostics.Text = gai._voice == null ? L.LoungeMedia_ListenFirst : await gai._voice.DiagnoseAsync();
+            diagnostics.Text = page._voice == null ? L.LoungeMedia_ListenFirst : await page._voice.DiagnoseAsync();
             SemanticScreenReader.Default.Announce(diagnostics.Text);
-            gai.SizeActivitySheet();
+            page.SizeActivitySheet();
         }
 
-        internal async Task a()
+        internal async Task ReconnectAsync()
         {
-            await gai.LeaveRoomCoreAsync();
-            if (gai._model.Present)
-                await gai.RetryListenAsync();
+            await page.LeaveRoomCoreAsync();
+            if (page._model.Present)
+                await page.RetryListenAsync();
         }
     }
 
-    private sealed class bbe
+    private sealed class BrowsePeopleChoice
     {
         public string kind;
-        public CouncilRoomPage gax;
+        public CouncilRoomPage page;
 
-        internal Task A() => gax.BrowsePeopleAsync(kind);
+        internal Task BrowseAsync() => page.BrowsePeopleAsync(kind);
     }
 
-    private sealed class bbf
+    private sealed class SpeechChoices
     {
         public List<(CouncilSpeech Speech, Button Button)> choices;
-        public CouncilRoomPage gay;
+        public CouncilRoomPage page;
 
-        internal void A()
+        internal void Refresh()
         {
             foreach (var (choice, button) in choices)
             {
-                var selected = choice == gay._model.Speech;
+                var selected = choice == page._model.Speech;
                 CouncilVisual.Accent(button, selected);
                 SemanticProperties.SetDescription(button, selected ? L.Growth_Controls_Selected(CouncilRoomPage.SpeechLabel(choice)) : CouncilRoomPage.SpeechLabel(choice));
             }
         }
     }
 
-    private sealed class bbg
+    private sealed class SpeechChoice
     {
         public CouncilSpeech choice;
-        public CouncilRoomPage.bbf gaz;
+        public CouncilRoomPage.SpeechChoices owner;
 
-        internal Task A()
+        internal Task ChooseAsync()
         {
-            gaz.gay._model.Speech = choice;
+            owner.page._model.Speech = choice;
             try { Preferences.Default.Set(ada.ctq.Gi(), (int)choice); } catch { }
-            gaz.A();
+            owner.Refresh();
             SemanticScreenReader.Default.Announce(L.LoungeSpeech_Chosen(CouncilRoomPage.SpeechLabel(choice)));
             return Task.CompletedTask;
         }
     }
 
-    private sealed class bbh
+    private sealed class MembershipFeeForm
     {
         public Entry fee;
         public Label status;
-        public CouncilRoomPage gba;
+        public CouncilRoomPage page;
         public CouncilSnapshot s;
 
-        internal async Task A()
+        internal async Task SaveAsync()
         {
             int amount;
             if (
@@ -102,53 +102,53 @@ public sealed partial class CouncilRoomPage : ContentPage
                 SemanticScreenReader.Default.Announce(status.Text);
                 return;
             }
-            if (gba._model.Snapshot?.ViewerId != s.ViewerId || !gba._model.CanAct)
+            if (page._model.Snapshot?.ViewerId != s.ViewerId || !page._model.CanAct)
                 return;
-            var result = await gba._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.SetMembershipFee, gba._id, MembershipFee: amount, ExpectedMembershipFee: s.MembershipFee), false, false, true);
+            var result = await page._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.SetMembershipFee, page._id, MembershipFee: amount, ExpectedMembershipFee: s.MembershipFee), false, false, true);
             if (result is { Success: true })
-                gba.CloseSheet(true);
+                page.CloseSheet(true);
             else
             {
-                status.Text = gba._model.Status;
+                status.Text = page._model.Status;
                 if (result?.Outcome == ada.ctq.UG())
-                    await gba._model.RefreshAsync();
+                    await page._model.RefreshAsync();
             }
         }
     }
 
-    private sealed class bbj
+    private sealed class MessageTaps
     {
-        public CouncilRoomPage gbg;
+        public CouncilRoomPage page;
         public CouncilMessage message;
 
-        internal void A(object? sender, EventArgs e)
+        internal void OnTapped(object? sender, EventArgs e)
         {
-            if (gbg._messageFolds.ContainsKey(message.Sequence))
-                gbg.ToggleFold(message.Sequence);
-            else if (gbg.VisibleReply(message) is { } quote)
-                _ = gbg.JumpToMessageAsync(quote.Sequence);
+            if (page._messageFolds.ContainsKey(message.Sequence))
+                page.ToggleFold(message.Sequence);
+            else if (page.VisibleReply(message) is { } quote)
+                _ = page.JumpToMessageAsync(quote.Sequence);
         }
 
-        internal void A(object? sender, TappedEventArgs e) => _ = gbg.ShowMessageActionsAsync(message);
+        internal void OnActionsTapped(object? sender, TappedEventArgs e) => _ = page.ShowMessageActionsAsync(message);
     }
 
-    private sealed class bbk
+    private sealed class PeopleList
     {
         public Func<Task> loadMore;
         public bool loading;
         public Button more;
         public SearchBar search;
         public Label status;
-        public CouncilRoomPage gbh;
+        public CouncilRoomPage room;
         public string kind;
         public Guid? next;
         public int generation;
         public VerticalStackLayout rows;
         public HashSet<Guid> loaded;
 
-        internal Task A() => loadMore();
+        internal Task LoadMoreAsync() => loadMore();
 
-        internal async Task A(bool reset)
+        internal async Task LoadAsync(bool reset)
         {
             if (loading)
                 return;
@@ -157,12 +157,12 @@ public sealed partial class CouncilRoomPage : ContentPage
             status.Text = L.LoungePeople_Loading;
             try
             {
-                var page = await gbh._model.ReadPeopleAsync(kind, search.Text, reset ? null : next);
-                if (generation != gbh._sheetGeneration || !gbh._visible)
+                var page = await room._model.ReadPeopleAsync(kind, search.Text, reset ? null : next);
+                if (generation != room._sheetGeneration || !room._visible)
                     return;
                 if (page is null)
                 {
-                    status.Text = gbh._model.Status;
+                    status.Text = room._model.Status;
                     more.IsVisible = true;
                     more.Text = L.LoungePeople_Retry;
                     return;
@@ -174,14 +174,14 @@ public sealed partial class CouncilRoomPage : ContentPage
                 }
                 foreach (var candidate in page.Members)
                 {
-                    var person = new bbn { gbq = this, member = candidate };
+                    var person = new PeopleListEntry { list = this, member = candidate };
                     if (loaded.Add(person.member.PlayerId))
                     {
                         var name = person.member.Name;
                         var suffix = person.member.RequestedSeatIndex is not int seatIndex ? ada.ctq.an() : L.LoungePeople_SeatRequested(seatIndex + 1);
-                        var seat = CouncilVisual.Button(name + suffix, ada.ctq.aax() + person.member.PlayerId, new Func<Task>(person.A), false, false);
+                        var seat = CouncilVisual.Button(name + suffix, ada.ctq.aax() + person.member.PlayerId, new Func<Task>(person.RemoveAsync), false, false);
                         if (kind == ada.ctq.IE())
-                            gbh.AddCouncilMemberAction(seat, person.member);
+                            room.AddCouncilMemberAction(seat, person.member);
                         rows.Add(seat);
                     }
                 }
@@ -189,7 +189,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 more.IsVisible = next != null;
                 more.Text = L.LoungePeople_More;
                 status.Text = loaded.Count == 0 ? L.LoungePeople_Empty : L.LoungePeople_Loaded(loaded.Count);
-                gbh.SizeActivitySheet();
+                room.SizeActivitySheet();
             }
             finally
             {
@@ -198,66 +198,66 @@ public sealed partial class CouncilRoomPage : ContentPage
             }
         }
 
-        internal Task a() => A(false);
+        internal Task LoadNextAsync() => LoadAsync(false);
 
-        internal async void A(object? sender, EventArgs e) => await A(true);
+        internal async void OnSearch(object? sender, EventArgs e) => await LoadAsync(true);
     }
 
-    private sealed partial class bbn
+    private sealed partial class PeopleListEntry
     {
         public CouncilMember member;
-        public CouncilRoomPage.bbk gbq;
+        public CouncilRoomPage.PeopleList list;
         public Func<Task> gbr;
         public Func<Task> gbs;
 
-        internal async Task A()
+        internal async Task RemoveAsync()
         {
-            var confirmed = await gbq.gbh.DisplayAlertAsync(string.Empty, L.LoungePeople_RemoveConfirmation(member.Name), ada.ctq.IO(), ada.ctq.Ty());
+            var confirmed = await list.room.DisplayAlertAsync(string.Empty, L.LoungePeople_RemoveConfirmation(member.Name), ada.ctq.IO(), ada.ctq.Ty());
             if (!confirmed)
                 return;
-            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.RemoveMember, gbq.gbh._id, Target: member.PlayerId));
+            var result = await list.room._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.RemoveMember, list.room._id, Target: member.PlayerId));
             if (result is { Success: true })
             {
-                gbq.next = null;
-                await gbq.A(true);
+                list.next = null;
+                await list.LoadAsync(true);
             }
             else
             {
-                gbq.status.Text = gbq.gbh._model.Status;
+                list.status.Text = list.room._model.Status;
             }
         }
 
-        internal async Task a()
+        internal async Task RemoveFromSeatAsync()
         {
-            var confirmed = await gbq.gbh.DisplayAlertAsync(string.Empty, L.LoungePeople_KickConfirm, ada.ctq.HD() + ada.ctq.Nh(), ada.ctq.Ty());
+            var confirmed = await list.room.DisplayAlertAsync(string.Empty, L.LoungePeople_KickConfirm, ada.ctq.HD() + ada.ctq.Nh(), ada.ctq.Ty());
             if (!confirmed)
                 return;
-            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.RemoveFromSeat, gbq.gbh._id, Target: member.PlayerId));
+            var result = await list.room._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.RemoveFromSeat, list.room._id, Target: member.PlayerId));
             if (result is { Success: true })
             {
-                gbq.next = null;
-                await gbq.A(true);
+                list.next = null;
+                await list.LoadAsync(true);
             }
             else
             {
-                gbq.status.Text = gbq.gbh._model.Status;
+                list.status.Text = list.room._model.Status;
             }
         }
 
-        internal async Task B()
+        internal async Task DenySeatAsync()
         {
-            var confirmed = await gbq.gbh.DisplayAlertAsync(string.Empty, L.LoungePeople_RejectConfirm, ada.ctq.ILp(), ada.ctq.Ty());
+            var confirmed = await list.room.DisplayAlertAsync(string.Empty, L.LoungePeople_RejectConfirm, ada.ctq.ILp(), ada.ctq.Ty());
             if (!confirmed)
                 return;
-            var result = await gbq.gbh._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.DenySeat, gbq.gbh._id, Target: member.PlayerId));
+            var result = await list.room._model.PerformAsync(new CouncilCommand(Guid.NewGuid(), CouncilAction.DenySeat, list.room._id, Target: member.PlayerId));
             if (result is { Success: true })
             {
-                gbq.next = null;
-                await gbq.A(true);
+                list.next = null;
+                await list.LoadAsync(true);
             }
             else
             {
-                gbq.status.Text = gbq.gbh._model.Status;
+                list.status.Text = list.room._model.Status;
             }
         }
     }

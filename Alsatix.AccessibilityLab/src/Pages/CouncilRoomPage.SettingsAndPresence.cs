@@ -105,7 +105,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 		content.Add(GameStyle.Label(L.LoungeMembership_VirtualCurrency, 14, GameStyle.Muted));
 		var status = GameStyle.Label(ada.ctq.an(), 14, GameStyle.Muted);
 		content.Add(status);
-		content.Add(CouncilVisual.Button(L.LoungeMembership_SaveFee, ada.ctq.GK(), new bbh { fee = fee, status = status, gba = this, s = snapshot }.A, true));
+		content.Add(CouncilVisual.Button(L.LoungeMembership_SaveFee, ada.ctq.GK(), new MembershipFeeForm { fee = fee, status = status, page = this, s = snapshot }.SaveAsync, true));
 		Sheet(L.LoungeMembership_FeeTitle, content, null, null, null);
 		return Task.CompletedTask;
 	}

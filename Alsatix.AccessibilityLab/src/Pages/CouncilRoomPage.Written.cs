@@ -184,9 +184,9 @@ public sealed partial class CouncilRoomPage
         public int generation;
     }
 
-    private sealed partial class bba
+    private sealed partial class AudioSettingsScope
     {
-        public CouncilRoomPage gai;
+        public CouncilRoomPage page;
         public Label diagnostics;
     }
 
