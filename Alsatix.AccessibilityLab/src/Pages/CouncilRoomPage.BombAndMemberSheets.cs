@@ -206,7 +206,7 @@ public sealed partial class CouncilRoomPage
             {
                 stack.Add(AccessibilityLab.Controls.GameStyle.Label(m.Name + (m.Role == CouncilRole.Owner ? UiText.LabelSeparator + L.LoungeRoom_OwnerLabel : m.IsDeputy ? UiText.LabelSeparator + L.LoungeDisplay_Deputy : m.Role == CouncilRole.Moderator ? UiText.LabelSeparator + L.LoungeDisplay_Moderator : string.Empty), 17, bold: true));
                 if (m.PlayerId != s.ViewerId && m.PlayerId != s.Room.OwnerId && CanManage(s, m))
-                    stack.Add(AccessibilityLab.Controls.CouncilVisual.Button(L.LoungeCommunity_RemoveNamed(m.Name), "css:" + m.PlayerId, new MemberRemovalScope { member = m, owner = new bdz { gge = this } }.RemoveAsync, false, false));
+                    stack.Add(AccessibilityLab.Controls.CouncilVisual.Button(L.LoungeCommunity_RemoveNamed(m.Name), "css:" + m.PlayerId, new MemberRemovalScope { member = m, owner = new CommunityActions { page = this } }.RemoveAsync, false, false));
             }
             if ((s.RegisteredMembers?.Length ?? 0) == 0) stack.Add(AccessibilityLab.Controls.GameStyle.Label(L.LoungeCommunity_NoMembers, 17));
             Sheet(L.LoungeCommunity_Members, stack, null, null, null);

@@ -14,7 +14,7 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         internal async Task RemoveAsync()
         {
-            bool confirmed = await ((Page)owner.gge).DisplayAlertAsync(
+            bool confirmed = await ((Page)owner.page).DisplayAlertAsync(
                 L.LoungeCommunity_RemoveMember,
                 L.LoungeCommunity_RemoveConfirmation,
                 L.LoungePeople_Remove, L.Common_Back);
@@ -22,13 +22,13 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 return;
             }
-            await owner.gge.PerformAsync(CouncilAction.RemoveMember, new Guid?(member.PlayerId), null, null, null, null, 1, null);
-            owner.gge.CloseSheet(true);
+            await owner.page.PerformAsync(CouncilAction.RemoveMember, new Guid?(member.PlayerId), null, null, null, null, 1, null);
+            owner.page.CloseSheet(true);
         }
 
         public CouncilMember member;
 
-        public CouncilRoomPage.bdz owner;
+        public CouncilRoomPage.CommunityActions owner;
     }
 
     private sealed class CooperationPanel
@@ -62,13 +62,13 @@ public sealed partial class CouncilRoomPage : ContentPage
         public Label trophies;
     }
 
-    private sealed partial class bdz
+    private sealed partial class CommunityActions
     {
-        public CouncilRoomPage gge;
+        public CouncilRoomPage page;
 
         internal async Task RecallInvitationAsync()
         {
-            bool confirmed = await ((Page)gge).DisplayAlertAsync(
+            bool confirmed = await ((Page)page).DisplayAlertAsync(
                 L.LoungeCommunity_RecallTitle,
                 L.LoungeCommunity_RecallConfirmation,
                 L.LoungeCommunity_Recall, L.Common_Back);
@@ -76,13 +76,13 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 return;
             }
-            await gge.PerformAsync(CouncilAction.RecallMembers, null, null, null, null, null, 1, null);
-            gge.CloseSheet(true);
+            await page.PerformAsync(CouncilAction.RecallMembers, null, null, null, null, null, 1, null);
+            page.CloseSheet(true);
         }
 
         internal async Task ClearArchiveAsync()
         {
-            bool confirmed = await ((Page)gge).DisplayAlertAsync(
+            bool confirmed = await ((Page)page).DisplayAlertAsync(
                 L.LoungeCommunity_ClearTitle,
                 L.LoungeCommunity_ClearConfirmation,
                 L.LoungeCommunity_Clear, L.Common_Back);
@@ -90,8 +90,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 return;
             }
-            await gge.PerformAsync(CouncilAction.ClearChat, null, null, null, null, null, 1, null);
-            gge.CloseSheet(true);
+            await page.PerformAsync(CouncilAction.ClearChat, null, null, null, null, null, 1, null);
+            page.CloseSheet(true);
         }
     }
 

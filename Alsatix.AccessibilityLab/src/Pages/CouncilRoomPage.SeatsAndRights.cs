@@ -78,10 +78,10 @@ public sealed partial class CouncilRoomPage : ContentPage
         if (May(s, CouncilPermission.Members))
         {
             target.Add(CouncilVisual.Button(L.LoungeCommunity_Members, string.Empty, () => ShowMembersSheet(s)));
-            target.Add(CouncilVisual.Button(L.LoungeCommunity_Recall, string.Empty, new bdz { gge = this }.RecallInvitationAsync));
+            target.Add(CouncilVisual.Button(L.LoungeCommunity_Recall, string.Empty, new CommunityActions { page = this }.RecallInvitationAsync));
         }
         if (May(s, CouncilPermission.ClearChat))
-            target.Add(CouncilVisual.Button(L.LoungeCommunity_ClearChat, string.Empty, new bdz { gge = this }.ClearArchiveAsync));
+            target.Add(CouncilVisual.Button(L.LoungeCommunity_ClearChat, string.Empty, new CommunityActions { page = this }.ClearArchiveAsync));
         if (s.CanManage)
             target.Add(CouncilVisual.Button(L.LoungeCommunity_Audit, string.Empty, () => ShowAuditSheet(s)));
     }

@@ -63,5 +63,5 @@ public sealed partial class CouncilRoomPage
             await page.ApplyActivityEditAsync(new CouncilActivityEdit(CouncilActivityCatalog.Surprise, CouncilActivityActions.Start, Seconds: 180, Boxes: prizes), page.ShowActivities); }
     }
 
-    private sealed partial class bcy { public Entry quantity; public Picker gift; public SurpriseSetup owner; }
+    private sealed partial class SurprisePrizeRow { public Entry quantity; public Picker gift; public SurpriseSetup owner; }
 }

@@ -13,7 +13,7 @@ namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed partial class CouncilRoomPage : ContentPage
 {
-    private sealed partial class bcy
+    private sealed partial class SurprisePrizeRow
     {
         internal void OnGiftChanged(object sender, System.EventArgs e) { ((Microsoft.Maui.Controls.VisualElement)quantity).IsVisible = gift.SelectedIndex > 0; owner.page.RefreshActivities(); }
     }
@@ -173,7 +173,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         internal void RenderEnd(Alsatix.Contracts.CouncilActivitiesSnapshot activities) => end.IsVisible = sheet.page.ActivityManager && activities.Poll?.Id == sheet.poll.Id && !activities.Poll.Finished && activities.Poll.EndsAt > sheet.page.EstimatedServerNow(activities);
     }
 
-    private sealed partial class bdk
+    private sealed partial class PollOptionRow
     {
         public Alsatix.Contracts.CouncilPollOption option;
         public int choice;
