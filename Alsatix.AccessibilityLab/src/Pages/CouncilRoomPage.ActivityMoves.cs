@@ -151,7 +151,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         await ApplyActivityEditAsync(new CouncilActivityEdit("dice-stop", "dice-stop", dice.Id, dice.Revision), RefreshAsync);
     }
 
-    async Task BrakeBombAsync(string action, string title, string text, string accept)
+    async Task ConfirmBombActionAsync(string action, string title, string text, string accept)
     {
         CouncilBomb? bomb = _model.Snapshot?.Activities?.Bomb;
         if (bomb is null || !_model.CanAct)
@@ -173,7 +173,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         await ApplyActivityEditAsync(new CouncilActivityEdit("bomb-edit", action, bomb.Id, bomb.Revision, Step: bomb.Step), null);
     }
 
-    async Task CutCrocodileAsync(string action, string title, string text, string accept)
+    async Task ConfirmCrocodileActionAsync(string action, string title, string text, string accept)
     {
         CouncilCrocodile? crocodile = _model.Snapshot?.Activities?.Crocodile;
         if (crocodile is null || !_model.CanAct)

@@ -21,10 +21,10 @@ public sealed partial class CouncilRoomPage
         }
 
         /// <summary>Asks before leaving registration or withdrawing from play.</summary>
-        internal Task Leave() => pg.BrakeBombAsync(CouncilActivityActions.Leave, L.LoungeBombPanel_LeaveTitle, L.LoungeBombPanel_LeaveConfirm, L.LoungeBombPanel_Leave);
+        internal Task Leave() => pg.ConfirmBombActionAsync(CouncilActivityActions.Leave, L.LoungeBombPanel_LeaveTitle, L.LoungeBombPanel_LeaveConfirm, L.LoungeBombPanel_Leave);
 
         /// <summary>Asks before closing registration and starting play.</summary>
-        internal Task Begin() => pg.BrakeBombAsync(CouncilActivityActions.Begin, L.LoungeBombPanel_BeginTitle, L.LoungeBombPanel_BeginConfirm, L.LoungeBombPanel_Begin);
+        internal Task Begin() => pg.ConfirmBombActionAsync(CouncilActivityActions.Begin, L.LoungeBombPanel_BeginTitle, L.LoungeBombPanel_BeginConfirm, L.LoungeBombPanel_Begin);
 
         /// <summary>Opens registration and joins it once it is visible.</summary>
         internal Task Join()
@@ -34,7 +34,7 @@ public sealed partial class CouncilRoomPage
         }
 
         /// <summary>Asks before cancelling the registration.</summary>
-        internal Task Cancel() => pg.BrakeBombAsync(CouncilActivityActions.Cancel, L.LoungeBombPanel_CancelTitle, L.LoungeBombPanel_CancelConfirm, L.LoungeBombPanel_Cancel);
+        internal Task Cancel() => pg.ConfirmBombActionAsync(CouncilActivityActions.Cancel, L.LoungeBombPanel_CancelTitle, L.LoungeBombPanel_CancelConfirm, L.LoungeBombPanel_Cancel);
 
         /// <summary>Shows the game rules.</summary>
         internal Task Rules() => pg.DisplayAlertAsync(L.LoungeBombPanel_RyvoRules, L.LoungeBombPanel_RulesJoin + L.LoungeBombPanel_RulesFuse + L.LoungeBombPanel_RulesPass + L.LoungeBombPanel_RulesLeave + L.LoungeBombPanel_RulesInput, L.LoungeBombPanel_Understood);

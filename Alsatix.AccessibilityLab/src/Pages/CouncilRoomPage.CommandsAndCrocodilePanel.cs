@@ -35,7 +35,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             return;
         }
-        _answeredInvite = GuessKey(invite);
+        _answeredInvite = InviteKey(invite);
         HideInviteCard();
         ModalAccessibilityScope.A(accept ? _microphone : _listen);
         if (!await WaitUntilReadyAsync())

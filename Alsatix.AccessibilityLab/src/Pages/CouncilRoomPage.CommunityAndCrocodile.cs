@@ -114,7 +114,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task LeaveAsync()
         {
-            return this.page.CutCrocodileAsync(CouncilActivityActions.Leave,
+            return this.page.ConfirmCrocodileActionAsync(CouncilActivityActions.Leave,
                 L.LoungeCrocodilePanel_LeaveTitle,
                 L.LoungeCrocodilePanel_LeaveConfirm,
                 L.LoungeCrocodilePanel_Leave);
@@ -122,7 +122,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task BeginAsync()
         {
-            return this.page.CutCrocodileAsync(CouncilActivityActions.Begin,
+            return this.page.ConfirmCrocodileActionAsync(CouncilActivityActions.Begin,
                 L.LoungeCrocodilePanel_BeginTitle,
                 L.LoungeCrocodilePanel_BeginConfirm,
                 L.LoungeCrocodilePanel_Begin);
@@ -140,7 +140,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task CancelAsync()
         {
-            return this.page.CutCrocodileAsync(CouncilActivityActions.Cancel,
+            return this.page.ConfirmCrocodileActionAsync(CouncilActivityActions.Cancel,
                 L.LoungeCrocodilePanel_CancelTitle,
                 L.LoungeCrocodilePanel_CancelConfirm,
                 L.LoungeCrocodilePanel_Cancel);

@@ -282,7 +282,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         for (int look = 0; look < _seats.Length; look++)
         {
             int seat = look;
-            _seats[look] = new CouncilSeatView(seat, () => Perch(seat));
+            _seats[look] = new CouncilSeatView(seat, () => ShowSeat(seat));
             _seatGrid.Add(_seats[look], look % 5, look / 5);
             _seats[look].SetSeat(seat, null, false, false);
             _seats[look].IsVisible = seat < 10;

@@ -51,7 +51,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             _inviteTrack.WidthRequest = track.Width * Math.Clamp((_inviteDeadline - now).TotalSeconds / total, 0, 1);
         }
         if (seconds > 0) { return; }
-        _answeredInvite = GuessKey(_invite);
+        _answeredInvite = InviteKey(_invite);
         HideInviteCard();
         if (_visible && _rewardForeground) { _announcements.Enqueue(L.LoungeInvite_Ended); }
     }

@@ -207,7 +207,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
     private void OnGiftRunEnd(object? sender, EventArgs e) => _giftCombo.EndRun();
 
-    private Task Perch(int seat)
+    private Task ShowSeat(int seat)
     {
         var snap = _model.Snapshot;
         if (snap is null) return Task.CompletedTask;

@@ -23,7 +23,7 @@ using GridUnitType = Microsoft.Maui.GridUnitType;
 
 public sealed partial class CouncilRoomPage : ContentPage
 {
-    static string GuessKey(CouncilSeatInvite invite)
+    static string InviteKey(CouncilSeatInvite invite)
         => invite.InviterId + ":" + invite.ExpiresAt.UtcTicks;
 
     void Invite(CouncilSeatInvite? invite, bool cleared)
@@ -49,9 +49,9 @@ public sealed partial class CouncilRoomPage : ContentPage
             return;
         }
 
-        if (GuessKey(pending) == _answeredInvite) return;
+        if (InviteKey(pending) == _answeredInvite) return;
 
-        bool changed = _invite is null || GuessKey(_invite) != GuessKey(pending);
+        bool changed = _invite is null || InviteKey(_invite) != InviteKey(pending);
         if (changed)
             ShowCouncilSeatInvitation(pending, false);
     }
@@ -60,10 +60,10 @@ public sealed partial class CouncilRoomPage : ContentPage
         CouncilSeatInvite invite,
         bool announceArrival)
     {
-        if (GuessKey(invite) == _answeredInvite)
+        if (InviteKey(invite) == _answeredInvite)
             return;
 
-        bool changed = _invite is null || GuessKey(_invite) != GuessKey(invite);
+        bool changed = _invite is null || InviteKey(_invite) != InviteKey(invite);
         _invite = invite;
 
         if (changed)
