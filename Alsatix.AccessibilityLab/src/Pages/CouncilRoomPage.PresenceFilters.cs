@@ -6,7 +6,7 @@ namespace Alsatix.AccessibilityLab.Pages;
 
 public sealed partial class CouncilRoomPage
 {
-    bool NewMember(Alsatix.Contracts.CouncilSnapshot a, Dictionary<Guid, string> before, Alsatix.Contracts.CouncilMember c) => c.PlayerId != a.ViewerId && !before.ContainsKey(c.PlayerId) && !_blockedPeers.Contains(c.PlayerId);
+    bool NewMember(Alsatix.Contracts.CouncilSnapshot snapshot, Dictionary<Guid, string> before, Alsatix.Contracts.CouncilMember member) => member.PlayerId != snapshot.ViewerId && !before.ContainsKey(member.PlayerId) && !_blockedPeers.Contains(member.PlayerId);
 
-    bool NewPresence(Alsatix.Contracts.CouncilSnapshot a, KeyValuePair<Guid, string> d) => d.Key != a.ViewerId && !_presenceBefore.ContainsKey(d.Key) && !_blockedPeers.Contains(d.Key);
+    bool NewPresence(Alsatix.Contracts.CouncilSnapshot snapshot, KeyValuePair<Guid, string> entry) => entry.Key != snapshot.ViewerId && !_presenceBefore.ContainsKey(entry.Key) && !_blockedPeers.Contains(entry.Key);
 }
