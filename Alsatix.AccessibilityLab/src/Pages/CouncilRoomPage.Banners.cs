@@ -40,7 +40,7 @@ public sealed partial class CouncilRoomPage
             {
                 var id = style?.Id;
                 bool hideArt = id == ada.ctq.tp() || id == ada.ctq.tP();
-                _entryArt.TranslationX = hideArt ? 240 : ceremony ? 160 : MessageStep;
+                _entryArt.TranslationX = hideArt ? 240 : ceremony ? 160 : 60;
                 _entryArt.Scale = .86;
                 new Animation(
                     x => _entryArt.TranslationX = x,

@@ -56,7 +56,7 @@ public sealed partial class CouncilRoomPage
             int cooldownRemaining = bomb?.PassAvailableAt is { } available ? Math.Max(0, (int)Math.Ceiling((available - now).TotalSeconds)) : 0;
             timer.IsVisible = inRegistration || playing;
             timer.Text = inRegistration
-                ? L.LoungeBombPanel_RegistrationTime(registrationRemaining / MessageStep, registrationRemaining % MessageStep)
+                ? L.LoungeBombPanel_RegistrationTime(registrationRemaining / 60, registrationRemaining % 60)
                 : viewerHolds
                     ? cooldownRemaining > 0 ? L.LoungeBombPanel_Cooldown(cooldownRemaining) : L.LoungeBombPanel_Ready
                     : L.LoungeBombPanel_HiddenFuse;

@@ -72,7 +72,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             status.Text = CouncilCrocodileText.Status(crocodile, match.viewer, page.Height < 500);
             SemanticProperties.SetDescription(status, CouncilCrocodileText.Status(crocodile, match.viewer, false));
             timer.IsVisible = registering | playing;
-            timer.Text = registering ? L.LoungeCrocodilePanel_RegistrationTime(secondsLeft / MessageStep, secondsLeft % MessageStep)
+            timer.Text = registering ? L.LoungeCrocodilePanel_RegistrationTime(secondsLeft / 60, secondsLeft % 60)
                 : secondsLeft > 0 ? L.LoungeCrocodilePanel_Seconds(secondsLeft) : L.LoungeCrocodilePanel_Resolving;
             jaw.IsVisible = crocodile is not null && !registering;
             result.IsVisible = crocodile?.Phase == ada.ctq.QV();
@@ -87,7 +87,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 ? Math.Max(0, (int)Math.Ceiling((gameEndsAt - now).TotalSeconds))
                 : 0;
             total.IsVisible = playing;
-            total.Text = L.LoungeCrocodilePanel_TimeLimit(gameSecondsLeft / MessageStep, gameSecondsLeft % MessageStep);
+            total.Text = L.LoungeCrocodilePanel_TimeLimit(gameSecondsLeft / 60, gameSecondsLeft % 60);
             remaining.Text = crocodile?.Outcome == ada.ctq.tz()
                 ? L.LoungeCrocodilePanel_MouthClosed
                 : L.LoungeCrocodilePanel_TeethLeft(10 - (crocodile?.Pressed.Length ?? 0));

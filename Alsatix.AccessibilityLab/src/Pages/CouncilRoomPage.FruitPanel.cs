@@ -45,7 +45,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                 : 0;
             timer.IsVisible = registering || publishing;
             timer.Text = registering
-            ? L.LoungeFruitPanel_RegistrationTime(seconds / MessageStep, seconds % MessageStep)
+            ? L.LoungeFruitPanel_RegistrationTime(seconds / 60, seconds % 60)
             : seconds > 0 ? L.LoungeFruitPanel_Seconds(seconds) : L.LoungeFruitPanel_Resolving;
             artwork.IsVisible = !publishing;
             host.IsVisible = scope.game is not null;

@@ -107,7 +107,7 @@ public sealed partial class CouncilRoomPage:ContentPage{
    status.IsVisible=!ending.IsVisible;
    if(g!=null)SemanticProperties.SetDescription(status,CouncilGuessText.Status(g,viewer,false));
    timer.IsVisible=registering||playing;
-   timer.Text=registering?L.LoungeGuessPanel_RegistrationTime(seconds/MessageStep,seconds%MessageStep):playing?seconds>0?L.LoungeGuessPanel_Seconds(seconds):L.LoungeGuessPanel_Resolving:CA.an();
+   timer.Text=registering?L.LoungeGuessPanel_RegistrationTime(seconds/60,seconds%60):playing?seconds>0?L.LoungeGuessPanel_Seconds(seconds):L.LoungeGuessPanel_Resolving:CA.an();
    showWord.IsVisible=describing&&g?.Word!=null;
    showWord.Text=reveal?L.LoungeGuessPanel_HideWord:L.LoungeGuessPanel_ShowWord;
    word.IsVisible=reveal&&showWord.IsVisible;

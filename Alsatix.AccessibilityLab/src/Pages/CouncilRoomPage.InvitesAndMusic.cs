@@ -69,7 +69,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             choices.Add(GameStyle.Label(L.LoungeInvite_Nobody, 15, GameStyle.Muted));
         }
-        foreach (var member in candidates.Take(MessageStep))
+        foreach (var member in candidates.Take(60))
         {
             var button = CouncilVisual.Button(member.Name, L.Friends_PlayerId(member.PlayerId.ToString()), async () =>
             {

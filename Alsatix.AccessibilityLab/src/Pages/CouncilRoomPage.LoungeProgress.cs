@@ -247,7 +247,7 @@ public sealed partial class CouncilRoomPage
     SparkleLayer Sparkles()
     {
         _sparkles ??= new SparkleLayer();
-        _sparkles.ZIndex = MessageStep;
+        _sparkles.ZIndex = 60;
         if (!ReferenceEquals(_root.Children.LastOrDefault(), _sparkles))
         {
             _root.Remove(_sparkles);
@@ -269,7 +269,7 @@ public sealed partial class CouncilRoomPage
                 Color.FromArgb("#118AB2")
             ];
             _giftLane = new GiftLaneView(new CelebrationBurst { page = this, palette = palette }.Play);
-            _giftLane.ZIndex = MessageStep - 5;
+            _giftLane.ZIndex = 55;
             _giftLane.Margin = new Thickness(12, 0, 12, 0);
             _giftLane.MaximumWidthRequest = 380;
             _root.Add(_giftLane);

@@ -148,7 +148,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         var content = new Grid { RowSpacing=12 }; content.RowDefinitions.Add(new RowDefinition(GridLength.Auto)); content.RowDefinitions.Add(new RowDefinition(GridLength.Auto)); content.Add(row); content.Add(actions,0,1);
         _inviteCard = new Border { Content=content, Padding=new Thickness(14,14,14,12), StrokeThickness=1.2,
             Stroke=new LinearGradientBrush(new GradientStopCollection { new(Microsoft.Maui.Graphics.Color.FromArgb("#4FE8FF"),0), new(Microsoft.Maui.Graphics.Color.FromArgb("#C9A0FF"),1) },new(0,0),new(1,1)),
-            Background=new LinearGradientBrush(new GradientStopCollection { new(Microsoft.Maui.Graphics.Color.FromArgb("#27F7FA"),0), new(Microsoft.Maui.Graphics.Color.FromArgb("#8E61D9"),0.55f), new(Microsoft.Maui.Graphics.Color.FromArgb("#C9926E"),1) },new(0,0),new(1,1)),StrokeShape=new RoundRectangle{CornerRadius=24},Shadow=GameStyle.Lift(Microsoft.Maui.Graphics.Color.FromArgb("#A8D6F7"),0.55f,18,new(0,6)), HorizontalOptions=LayoutOptions.Fill, VerticalOptions=LayoutOptions.End, MaximumWidthRequest=440, ZIndex=MessageStep, IsVisible=false };
+            Background=new LinearGradientBrush(new GradientStopCollection { new(Microsoft.Maui.Graphics.Color.FromArgb("#27F7FA"),0), new(Microsoft.Maui.Graphics.Color.FromArgb("#8E61D9"),0.55f), new(Microsoft.Maui.Graphics.Color.FromArgb("#C9926E"),1) },new(0,0),new(1,1)),StrokeShape=new RoundRectangle{CornerRadius=24},Shadow=GameStyle.Lift(Microsoft.Maui.Graphics.Color.FromArgb("#A8D6F7"),0.55f,18,new(0,6)), HorizontalOptions=LayoutOptions.Fill, VerticalOptions=LayoutOptions.End, MaximumWidthRequest=440, ZIndex=60, IsVisible=false };
         _root.Add(_inviteCard);
         return _inviteCard;
     }

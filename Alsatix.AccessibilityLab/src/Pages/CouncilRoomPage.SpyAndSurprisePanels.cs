@@ -45,7 +45,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
 
             timer.IsVisible = registering || playing;
             timer.Text = registering
-                ? L.LoungeSpyPanel_RegistrationTime(remaining / MessageStep, remaining % MessageStep)
+                ? L.LoungeSpyPanel_RegistrationTime(remaining / 60, remaining % 60)
                 : playing
                     ? remaining > 0 ? L.LoungeSpyPanel_Seconds(remaining) : L.LoungeSpyPanel_Resolving
                     : ada.ctq.an();

@@ -44,7 +44,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
       foreach (var player in _model.Snapshot!.Members) { var check = new CheckBox { IsChecked = true }; SemanticProperties.SetDescription(check, L.LoungeActivity_VotePerson(player.Name)); var line = new HorizontalStackLayout { Spacing = 8 }; line.Add(check); line.Add(GameStyle.Label(player.Name, 16)); people.Add(line); selected.Add((player.PlayerId, check)); }
       if (selected.Count < 2) people.Add(GameStyle.Label(L.LoungeActivity_NeedTwo, 14, GameStyle.Muted)); form.Add(people);
       mode.SelectedIndexChanged += (_, _) => people.IsVisible = mode.SelectedIndex == 1;
-      var minutes = new[] { 1, 3, 5, 10, 15, 30, MessageStep };
+      var minutes = new[] { 1, 3, 5, 10, 15, 30, 60 };
       var duration = new Picker { Title = L.LoungeActivity_PollMinutes, ItemsSource = minutes.Select(L.LoungeActivity_Minutes).ToArray(), SelectedIndex = 1 }; form.Add(duration);
       var multiple = new Picker { Title = L.LoungeActivity_ChoicesPerPerson, ItemsSource = new[] { L.LoungeActivity_OneOption, L.LoungeActivity_MultipleOptions }, SelectedIndex = 0 }; form.Add(multiple);
       var cost = new Picker { Title = L.LoungeActivity_VoteFee, ItemsSource = new[] { L.LoungeActivity_Free, L.LoungeActivity_FiveDiamonds }, SelectedIndex = 0 }; form.Add(cost);
