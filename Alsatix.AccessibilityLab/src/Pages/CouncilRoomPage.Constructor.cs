@@ -266,8 +266,8 @@ public sealed partial class CouncilRoomPage : ContentPage
         _seatGrid = new Grid
         {
             FlowDirection = FlowDirection.RightToLeft,
-            ColumnSpacing = 8,
-            RowSpacing = 8,
+            ColumnSpacing = SeatGap,
+            RowSpacing = SeatGap,
             Margin = new Thickness(0, 6, 0, 4),
             HorizontalOptions = LayoutOptions.Center,
             RowDefinitions =

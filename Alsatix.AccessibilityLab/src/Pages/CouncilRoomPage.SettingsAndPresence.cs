@@ -198,7 +198,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 		else if (arrivals.Length == 1) _presenceLines.Enqueue(L.LoungeAnnouncement_Entered(arrivals[0]));
 		if (departures.Length > 1) _presenceLines.Enqueue(L.LoungeAnnouncement_LeftMany(departures.Length));
 		else if (departures.Length == 1) _presenceLines.Enqueue(L.LoungeAnnouncement_Left(departures[0]));
-		while (_presenceLines.Count > 3) _presenceLines.Dequeue();
+		while (_presenceLines.Count > PresenceQueueLimit) _presenceLines.Dequeue();
 		if (!_presenceRunning && _presenceLines.Count > 0) _ = ShowPresenceLinesAsync();
 	}
 
