@@ -85,7 +85,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
     }
 
-    /// <summary>Spec 22 RULE 8 — deactivate, stop interactive audio, dispose; never delete.</summary>
+    /// <summary>Deactivates, stops interactive audio and disposes; never deletes.</summary>
     private async Task StopSessionAsync()
     {
         if (_sessionStopped)
