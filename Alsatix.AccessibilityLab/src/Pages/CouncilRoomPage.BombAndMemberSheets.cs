@@ -146,7 +146,7 @@ public sealed partial class CouncilRoomPage
             join.IsEnabled = pg._model.CanAct
                 && seatRef?.Seat != null
                 && !seatRef.Muted
-                && bomb?.Registered.Length < 15
+                && bomb?.Registered.Length < CouncilActivityCatalog.BombMaximumPlayers
                 && registrationRemaining > 0;
             if (autoJoin && inRegistration)
             {

@@ -90,7 +90,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             total.Text = L.LoungeCrocodilePanel_TimeLimit(gameSecondsLeft / 60, gameSecondsLeft % 60);
             remaining.Text = crocodile?.Outcome == ada.ctq.tz()
                 ? L.LoungeCrocodilePanel_MouthClosed
-                : L.LoungeCrocodilePanel_TeethLeft(10 - (crocodile?.Pressed.Length ?? 0));
+                : L.LoungeCrocodilePanel_TeethLeft(CouncilActivityCatalog.CrocodileTeeth - (crocodile?.Pressed.Length ?? 0));
             if (crocodile is not null)
             {
                 for (var tooth = 0; tooth < cells.Length; tooth++)
@@ -152,7 +152,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             }
             var registered = crocodile?.Registered.Any(match.IsViewer) == true;
             join.IsVisible = registering && !registered;
-            join.IsEnabled = page._model.CanAct && crocodile?.Registered.Length < 4 && secondsLeft > 0
+            join.IsEnabled = page._model.CanAct && crocodile?.Registered.Length < CouncilActivityCatalog.CrocodileMaximumPlayers && secondsLeft > 0
                 && page._model.Snapshot.Members.FirstOrDefault(match.IsViewer) is { Muted: false };
             if (autoJoin && registering)
             {

@@ -43,7 +43,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             }
             summary.Text = L.LoungeCooperation_Summary(
                 cooperation.Points, cooperation.Contributors,
-                cooperation.Contribution, 2000L);
+                cooperation.Contribution, CouncilCooperationRules.MemberCap);
             goals.Sync(cooperation.Goals);
             trophies.Text = cooperation.TrophyCount == 0L
                 ? L.LoungeCooperation_First

@@ -30,7 +30,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             Aspect = Aspect.AspectFill,
             InputTransparent = true
         };
-        _seats = new CouncilSeatView[15];
+        _seats = new CouncilSeatView[CouncilCatalog.MaximumSeats];
         _name = GameStyle.Label(L.LoungeDisplay_Title, 17, CouncilVisual.Cream, true);
         _number = GameStyle.Label(string.Empty, 13, Color.FromArgb("#B8A98A"), true);
         _status = GameStyle.Label(string.Empty, 13, CouncilVisual.Cream);
@@ -41,7 +41,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         {
             Placeholder = L.LoungeRoom_Compose,
             FontSize = 15,
-            MaxLength = 1000,
+            MaxLength = CouncilCatalog.MessageLength,
             AutoSize = EditorAutoSizeOption.TextChanges,
             MinimumHeightRequest = 44,
             MaximumHeightRequest = 112,
@@ -285,7 +285,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             _seats[look] = new CouncilSeatView(seat, () => ShowSeat(seat));
             _seatGrid.Add(_seats[look], look % 5, look / 5);
             _seats[look].SetSeat(seat, null, false, false);
-            _seats[look].IsVisible = seat < 10;
+            _seats[look].IsVisible = seat < CouncilCatalog.SeatCount;
         }
         _older = CouncilVisual.Button(L.LoungeRoom_Older, "collapse.png", () => LoadOlderMessagesAsync(), compact: true);
         _older.FontSize = 13;

@@ -305,9 +305,9 @@ public sealed partial class CouncilRoomPage : ContentPage
             Alsatix.Contracts.CouncilRocketSnapshot current = this.page._model.Snapshot?.Rocket;
             if ((object) current == null)
                 return;
-            this.fuel.Text = Alsatix.Localization.L.LoungeRocket_Fuel (current.Fuel, current.Launched, 3);
-            this.meter.Progress = System.Math.Clamp ((double) current.Fuel / 200000.0, 0.0, 1.0);
-            Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) this.meter, Alsatix.Localization.L.LoungeRocket_FuelSpeech (current.Fuel, 200000));
+            this.fuel.Text = Alsatix.Localization.L.LoungeRocket_Fuel (current.Fuel, current.Launched, Alsatix.Contracts.CouncilEconomy.DailyRockets);
+            this.meter.Progress = System.Math.Clamp ((double) current.Fuel / Alsatix.Contracts.CouncilEconomy.RocketFuel, 0.0, 1.0);
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) this.meter, Alsatix.Localization.L.LoungeRocket_FuelSpeech (current.Fuel, Alsatix.Contracts.CouncilEconomy.RocketFuel));
             System.DateTimeOffset resetsAt = current.ResetsAt;
             this.reset.Text = Alsatix.Localization.L.LoungeRocket_Reset(resetsAt.ToOffset(System.TimeSpan.FromHours(3.0)));
             System.Nullable<System.DateTimeOffset> titleUntil = current.TitleUntil;
@@ -317,7 +317,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             else
                 text = ada.ctq.an();
             this.title.Text = text;
-            ((Microsoft.Maui.Controls.VisualElement) this.launch).IsEnabled = this.page._model.CanAct && current.Fuel >= 200000L && current.Launched < 3;
+            ((Microsoft.Maui.Controls.VisualElement) this.launch).IsEnabled = this.page._model.CanAct && current.Fuel >= Alsatix.Contracts.CouncilEconomy.RocketFuel && current.Launched < Alsatix.Contracts.CouncilEconomy.DailyRockets;
             this.status.Text = this.page._model.Status;
             foreach (System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button> row in this.rows.Values)
             {

@@ -83,7 +83,7 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         int length = e.NewTextValue?.Length ?? 0;
         _composeCount.IsVisible = length >= 800;
-        _composeCount.Text = string.Create(UiText.Culture, $"{length}/{1000}");
+        _composeCount.Text = string.Create(UiText.Culture, $"{length}/{CouncilCatalog.MessageLength}");
     }
     void OnComposeHandlerChanged(object? sender, EventArgs e)
     {

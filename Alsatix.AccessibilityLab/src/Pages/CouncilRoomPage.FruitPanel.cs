@@ -108,7 +108,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             bool registered = scope.game?.Registered.Any(scope.IsViewer) == true;
             join.IsVisible = registering && !registered;
             join.IsEnabled = page._model.CanAct
-            && scope.game?.Registered.Length < 25 && seconds > 0
+            && scope.game?.Registered.Length < CouncilActivityCatalog.FruitMaximumPlayers && seconds > 0
             && page._model.Snapshot.Members.FirstOrDefault(scope.IsViewer) is { Muted: false };
             leave.IsVisible = registering && registered || publishing && scope.game?.Players.Any(scope.IsActiveViewer) == true;
             leave.IsEnabled = page._model.CanAct;

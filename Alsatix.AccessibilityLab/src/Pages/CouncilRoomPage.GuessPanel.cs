@@ -138,7 +138,7 @@ public sealed partial class CouncilRoomPage:ContentPage{
    }
    var registered=g!=null&&g.Registered.Any(p=>p.PlayerId==viewer);
    join.IsVisible=registering&&!registered;
-   join.IsEnabled=page._model.CanAct&&member!=null&&member.Seat.HasValue&&!member.Muted&&g?.Registered.Length<10&&seconds>0;
+   join.IsEnabled=page._model.CanAct&&member!=null&&member.Seat.HasValue&&!member.Muted&&g?.Registered.Length<CouncilActivityCatalog.GuessMaximumPlayers&&seconds>0;
    if(autoJoin&&registering){
     autoJoin=false;
     if(join.IsVisible&&join.IsEnabled)join.SendClicked();

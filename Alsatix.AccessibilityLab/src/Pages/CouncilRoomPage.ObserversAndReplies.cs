@@ -189,7 +189,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 	static string Excerpt(string text)
 	{
 		var clean = text.ReplaceLineEndings(" ").Trim();
-		return clean.Length <= 140 ? clean : clean[..140].TrimEnd() + "…";
+		return clean.Length <= CouncilCatalog.QuoteLength ? clean : clean[..CouncilCatalog.QuoteLength].TrimEnd() + "…";
 	}
 
 	CouncilMessageQuote? VisibleReply(CouncilMessage message)

@@ -72,8 +72,8 @@ public sealed partial class CouncilRoomPage : ContentPage
             var remaining = invite.ExpiresAt - _inviteShownAt;
             _inviteDeadline = _inviteShownAt + (
                 remaining < TimeSpan.FromSeconds(5) ||
-                remaining > TimeSpan.FromSeconds(60)
-                    ? TimeSpan.FromSeconds(60)
+                remaining > TimeSpan.FromSeconds(CouncilCatalog.InviteSeconds)
+                    ? TimeSpan.FromSeconds(CouncilCatalog.InviteSeconds)
                     : remaining);
         }
 

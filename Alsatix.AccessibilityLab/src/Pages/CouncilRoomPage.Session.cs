@@ -95,7 +95,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                     out amount
                 )
                 || amount < 0
-                || amount > 2000
+                || amount > CouncilCatalog.MaximumMembershipFee
             )
             {
                 status.Text = L.LoungeMembership_InvalidFee;

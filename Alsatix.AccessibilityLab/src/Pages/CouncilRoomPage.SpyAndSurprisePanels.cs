@@ -98,7 +98,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
             join.IsEnabled = registering
                 && page._model.CanAct
                 && member is { Seat: not null, Muted: false }
-                && game!.Registered.Length < 10
+                && game!.Registered.Length < CouncilActivityCatalog.SpyMaximumPlayers
                 && remaining > 0;
             if (autoJoin && registering) {
                 autoJoin = false;
@@ -111,7 +111,7 @@ public sealed partial class CouncilRoomPage : ContentPage {
             leave.Text = registering ? L.LoungeSpyPanel_CancelRegistration : L.LoungeSpyPanel_Withdraw;
             begin.IsVisible = registering && page.ActivityManager
                 && (game?.Organizer.PlayerId == viewer || page._model.Snapshot.IsOwner);
-            begin.IsEnabled = registering && page._model.CanAct && game!.Registered.Length >= 4 && remaining > 0;
+            begin.IsEnabled = registering && page._model.CanAct && game!.Registered.Length >= CouncilActivityCatalog.SpyMinimumPlayers && remaining > 0;
             start.IsVisible = !registering && !playing && page.ActivityManager;
             start.IsEnabled = page._model.CanAct;
             start.Text = game?.Phase == ada.ctq.QV() ? L.LoungeGame_NewRound : L.LoungeGame_Open;
