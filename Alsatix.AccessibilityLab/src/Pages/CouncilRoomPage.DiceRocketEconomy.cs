@@ -20,19 +20,19 @@ public sealed partial class CouncilRoomPage : ContentPage
             Alsatix.Contracts.CouncilDice dice = activities.Dice;
             bool rolling = dice?.Phase == ada.ctq.th();
             status.Text = Alsatix.Presentation.ViewModels.CouncilDiceText.Status(dice);
-            Microsoft.Maui.Controls.SemanticProperties.SetDescription((Microsoft.Maui.Controls.BindableObject) status, status.Text);
-            ((Microsoft.Maui.Controls.VisualElement) last).IsVisible = !((object) dice?.LastRoll == null);
-            ((Microsoft.Maui.Controls.VisualElement) player).IsVisible = ((Microsoft.Maui.Controls.VisualElement) last).IsVisible;
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription(status, status.Text);
+            last.IsVisible = dice?.LastRoll is not null;
+            player.IsVisible = last.IsVisible;
             player.Text = dice?.LastRoll?.PlayerName ?? ada.ctq.an();
             Microsoft.Maui.Controls.Label lastLabel = last;
             Alsatix.Contracts.CouncilDiceRoll roll = dice?.LastRoll;
-            lastLabel.Text = (object) roll != null ? string.Concat (new string[] {Alsatix.Presentation.ViewModels.CouncilDiceText.Variant (roll.Variant), ada.ctq.Gk (), string.Join<int> (Alsatix.Localization.L.Common_ListSeparator, (System.Collections.Generic.IEnumerable<int>) roll.Values), ada.ctq.aV (), roll.Free ? Alsatix.Localization.L.LoungeDicePanel_FreeRoll : Alsatix.Localization.L.LoungeDicePanel_Cost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), (decimal) roll.Cost))}) : ada.ctq.an();
+            lastLabel.Text = roll is not null ? string.Concat (new string[] {Alsatix.Presentation.ViewModels.CouncilDiceText.Variant (roll.Variant), ada.ctq.Gk (), string.Join<int> (Alsatix.Localization.L.Common_ListSeparator, roll.Values), ada.ctq.aV (), roll.Free ? Alsatix.Localization.L.LoungeDicePanel_FreeRoll : Alsatix.Localization.L.LoungeDicePanel_Cost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), roll.Cost))}) : ada.ctq.an();
             Microsoft.Maui.Controls.Label speechLabel = last;
             Alsatix.Contracts.CouncilDiceRoll spokenRoll = dice?.LastRoll;
-            Microsoft.Maui.Controls.SemanticProperties.SetDescription((Microsoft.Maui.Controls.BindableObject) speechLabel, (object) spokenRoll != null ? Alsatix.Presentation.ViewModels.CouncilDiceText.Roll (dice, spokenRoll) : ada.ctq.an());
-            ((Microsoft.Maui.Controls.VisualElement) bombIcon).IsVisible = dice?.LastRoll?.Variant == ada.ctq.dn();
-            int[] values = System.Linq.Enumerable.ToArray<int> (System.Linq.Enumerable.Take<int> (System.Linq.Enumerable.Where<int> ((System.Collections.Generic.IEnumerable<int>) (dice?.LastRoll?.Values ?? System.Array.Empty<int>()), static value => value is >= 1 and <= 6), 3));
-            ((Microsoft.Maui.Controls.VisualElement) faces).IsVisible = values.Length != 0;
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription(speechLabel, spokenRoll is not null ? Alsatix.Presentation.ViewModels.CouncilDiceText.Roll (dice, spokenRoll) : ada.ctq.an());
+            bombIcon.IsVisible = dice?.LastRoll?.Variant == ada.ctq.dn();
+            int[] values = System.Linq.Enumerable.ToArray<int> (System.Linq.Enumerable.Take<int> (System.Linq.Enumerable.Where<int> (dice?.LastRoll?.Values ?? System.Array.Empty<int>(), static value => value is >= 1 and <= 6), 3));
+            faces.IsVisible = values.Length != 0;
             if (!System.MemoryExtensions.SequenceEqual<int> ((System.ReadOnlySpan<int>) table.Values, (System.ReadOnlySpan<int>) values))
             {
                 table.Values = values;
@@ -41,7 +41,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
             Alsatix.Contracts.CouncilDiceRoll currentRoll = dice?.LastRoll;
             string key;
-            if ((object) currentRoll != null)
+            if (currentRoll is not null)
             {
                 System.Nullable<System.ValueTuple<System.Guid, int>> previous = shownRoll;
                 shownRoll = new System.Nullable<System.ValueTuple<System.Guid, int>> (new System.ValueTuple<System.Guid, int> (dice.Id, currentRoll.Step));
@@ -61,34 +61,34 @@ public sealed partial class CouncilRoomPage : ContentPage
                     }
 
                     if (changed && !Alsatix.AccessibilityLab.Controls.CelebrationMotion.Reduced)
-                        new Microsoft.Maui.Controls.Animation (new System.Action<double> (AnimateRoll), 0.0, 1.0, Microsoft.Maui.Easing.CubicOut, (System.Action) null).Commit ((Microsoft.Maui.Controls.IAnimatable) faces, ada.ctq.tI(), 16u, 420u, (Microsoft.Maui.Easing) null, new System.Action<double, bool> (FinishRoll), (System.Func<bool>) null);
+                        new Microsoft.Maui.Controls.Animation (new System.Action<double> (AnimateRoll), 0.0, 1.0, Microsoft.Maui.Easing.CubicOut, null).Commit (faces, ada.ctq.tI(), 16u, 420u, null, new System.Action<double, bool> (FinishRoll), null);
                 }
             }
             else
                 shownRoll = new System.Nullable<System.ValueTuple<System.Guid, int>> ();
 
-            ((Microsoft.Maui.Controls.VisualElement) help).IsVisible = (object) dice != null && (object) dice.LastRoll == null;
+            help.IsVisible = dice is not null && dice.LastRoll is null;
             for (int index = 0; index < buttons.Length; index++)
             {
-                bool free = (object) dice != null ? System.Linq.Enumerable.ElementAtOrDefault<bool> ((System.Collections.Generic.IEnumerable<bool>) dice.FreeAvailable, index) : false;
-                int price = (object) dice != null ? System.Linq.Enumerable.ElementAtOrDefault<int> ((System.Collections.Generic.IEnumerable<int>) dice.Prices, index) : Alsatix.Contracts.CouncilActivityCatalog.DicePrices[index];
-                buttons[index].Text = string.Concat (labels[index], free ? Alsatix.Localization.L.LoungeDicePanel_FreeSuffix : Alsatix.Localization.L.LoungeDicePanel_CostSuffix (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), (decimal) price)));
-                Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) buttons[index], string.Concat (labels[index], free ? Alsatix.Localization.L.LoungeDicePanel_FirstFreeSpeech : Alsatix.Localization.L.LoungeDicePanel_NextCost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), (decimal) price))));
-                ((Microsoft.Maui.Controls.VisualElement) buttons[index]).IsVisible = rolling;
-                ((Microsoft.Maui.Controls.VisualElement) buttons[index]).IsEnabled = page._model.CanAct;
+                bool free = dice is not null ? System.Linq.Enumerable.ElementAtOrDefault<bool> (dice.FreeAvailable, index) : false;
+                int price = dice is not null ? System.Linq.Enumerable.ElementAtOrDefault<int> (dice.Prices, index) : Alsatix.Contracts.CouncilActivityCatalog.DicePrices[index];
+                buttons[index].Text = string.Concat (labels[index], free ? Alsatix.Localization.L.LoungeDicePanel_FreeSuffix : Alsatix.Localization.L.LoungeDicePanel_CostSuffix (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), price)));
+                Microsoft.Maui.Controls.SemanticProperties.SetDescription (buttons[index], string.Concat (labels[index], free ? Alsatix.Localization.L.LoungeDicePanel_FirstFreeSpeech : Alsatix.Localization.L.LoungeDicePanel_NextCost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), price))));
+                buttons[index].IsVisible = rolling;
+                buttons[index].IsEnabled = page._model.CanAct;
             }
 
-            ((Microsoft.Maui.Controls.VisualElement) start).IsVisible = !rolling && page.ActivityManager;
-            ((Microsoft.Maui.Controls.VisualElement) start).IsEnabled = page._model.CanAct;
-            ((Microsoft.Maui.Controls.VisualElement) stop).IsVisible = rolling && page.ActivityManager;
-            ((Microsoft.Maui.Controls.VisualElement) stop).IsEnabled = page._model.CanAct;
+            start.IsVisible = !rolling && page.ActivityManager;
+            start.IsEnabled = page._model.CanAct;
+            stop.IsVisible = rolling && page.ActivityManager;
+            stop.IsEnabled = page._model.CanAct;
             page._activityNavigation?.Refresh();
 
             key = $"{dice?.Id}{ada.ctq.Ii()}{dice?.Revision}";
             if (key != layoutKey)
             {
                 layoutKey = key;
-                ((Microsoft.Maui.Controls.BindableObject) page).Dispatcher.Dispatch (new System.Action (RefreshSheet));
+                page.Dispatcher.Dispatch (new System.Action (RefreshSheet));
             }
         }
 
@@ -180,7 +180,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             if (epoch == page._rocketEpoch && page._visible && page._rewardForeground)
             {
                 Alsatix.Contracts.CouncilSnapshot snapshot = page._model.Snapshot;
-                if ((object) snapshot == null)
+                if (snapshot is null)
                     return true;
                 System.Nullable<bool> giftEffects = snapshot.Governance?.GiftEffects;
                 bool disabled = false;
@@ -192,7 +192,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal void Wobble (double progress)
         {
-            ((Microsoft.Maui.Controls.VisualElement) page._rocketFlight).Rotation = 2.2 * System.Math.Sin (progress * 3.1415926535897931 * 6.0) * (1.0 - progress);
+            page._rocketFlight.Rotation = 2.2 * System.Math.Sin (progress * 3.1415926535897931 * 6.0) * (1.0 - progress);
         }
     }
 
@@ -211,13 +211,13 @@ public sealed partial class CouncilRoomPage : ContentPage
         internal async void OpenPromotion ()
         {
             this.page.CloseSheet (true);
-            await ((Microsoft.Maui.Controls.NavigableElement) this.page).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new ProductPreviewPage (ada.ctq.aaU()));
+            await this.page.Navigation.PushAsync (new ProductPreviewPage (ada.ctq.aaU()));
         }
 
         internal async void OpenSkins ()
         {
             this.page.CloseSheet (true);
-            await ((Microsoft.Maui.Controls.NavigableElement) this.page).Navigation.PushAsync ((Microsoft.Maui.Controls.Page) new StorePage (ada.ctq.hW()));
+            await this.page.Navigation.PushAsync (new StorePage (ada.ctq.hW()));
         }
 
         internal void Refresh ()
@@ -229,14 +229,14 @@ public sealed partial class CouncilRoomPage : ContentPage
                 if (this.page._model.CanAct)
                 {
                     Alsatix.Contracts.CouncilSnapshot current = this.page._model.Snapshot;
-                    if ((object) current == null)
+                    if (current is null)
                         enabled = false;
                     else
                         enabled = current.IsOwner;
                 }
                 else
                     enabled = false;
-                ((Microsoft.Maui.Controls.VisualElement) button).IsEnabled = enabled;
+                button.IsEnabled = enabled;
             }
         }
     }
@@ -249,7 +249,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async System.Threading.Tasks.Task UpgradeAsync ()
         {
-            if (this.sheet.page._model.CanAct && this.sheet.snapshot.IsOwner && await ((Microsoft.Maui.Controls.Page) this.sheet.page).DisplayAlertAsync (Alsatix.Localization.L.LoungeEconomy_Title, Alsatix.Presentation.ViewModels.CouncilEconomyText.UpgradeConfirmation (this.quote), Alsatix.Localization.L.LoungeEconomy_Upgrade, Alsatix.Localization.L.Common_Back))
+            if (this.sheet.page._model.CanAct && this.sheet.snapshot.IsOwner && await this.sheet.page.DisplayAlertAsync (Alsatix.Localization.L.LoungeEconomy_Title, Alsatix.Presentation.ViewModels.CouncilEconomyText.UpgradeConfirmation (this.quote), Alsatix.Localization.L.LoungeEconomy_Upgrade, Alsatix.Localization.L.Common_Back))
             {
                 System.Nullable<System.Guid> viewer = this.sheet.page._visible ? this.sheet.page._model.Snapshot?.ViewerId : new System.Nullable<System.Guid>();
                 System.Guid viewerId = this.sheet.snapshot.ViewerId;
@@ -258,7 +258,7 @@ public sealed partial class CouncilRoomPage : ContentPage
                     Alsatix.Presentation.ViewModels.CouncilViewModel model = this.sheet.page._model;
                     Alsatix.Contracts.CouncilCommand command = new Alsatix.Contracts.CouncilCommand(System.Guid.NewGuid(), Alsatix.Contracts.CouncilAction.Upgrade, this.sheet.page._id, null, null, null, null, this.quote.Tier.Id, 1, null, null, null, null, null, null, null, null, null, null, null, this.sheet.economy.Policy, this.quote.Diamonds, null, null);
                     Alsatix.Contracts.CouncilResult result = await model.PerformAsync(command, false, false, true);
-                    if ((object) result != null && result.Success)
+                    if (result is not null && result.Success)
                     {
                         this.sheet.page.CloseSheet (true);
                         await this.sheet.page.RefreshAfterCommandAsync();
@@ -303,11 +303,11 @@ public sealed partial class CouncilRoomPage : ContentPage
         internal void Refresh ()
         {
             Alsatix.Contracts.CouncilRocketSnapshot current = this.page._model.Snapshot?.Rocket;
-            if ((object) current == null)
+            if (current is null)
                 return;
             this.fuel.Text = Alsatix.Localization.L.LoungeRocket_Fuel (current.Fuel, current.Launched, Alsatix.Contracts.CouncilEconomy.DailyRockets);
             this.meter.Progress = System.Math.Clamp ((double) current.Fuel / Alsatix.Contracts.CouncilEconomy.RocketFuel, 0.0, 1.0);
-            Microsoft.Maui.Controls.SemanticProperties.SetDescription ((Microsoft.Maui.Controls.BindableObject) this.meter, Alsatix.Localization.L.LoungeRocket_FuelSpeech (current.Fuel, Alsatix.Contracts.CouncilEconomy.RocketFuel));
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription (this.meter, Alsatix.Localization.L.LoungeRocket_FuelSpeech (current.Fuel, Alsatix.Contracts.CouncilEconomy.RocketFuel));
             System.DateTimeOffset resetsAt = current.ResetsAt;
             this.reset.Text = Alsatix.Localization.L.LoungeRocket_Reset(resetsAt.ToOffset(System.TimeSpan.FromHours(3.0)));
             System.Nullable<System.DateTimeOffset> titleUntil = current.TitleUntil;
@@ -317,12 +317,12 @@ public sealed partial class CouncilRoomPage : ContentPage
             else
                 text = ada.ctq.an();
             this.title.Text = text;
-            ((Microsoft.Maui.Controls.VisualElement) this.launch).IsEnabled = this.page._model.CanAct && current.Fuel >= Alsatix.Contracts.CouncilEconomy.RocketFuel && current.Launched < Alsatix.Contracts.CouncilEconomy.DailyRockets;
+            this.launch.IsEnabled = this.page._model.CanAct && current.Fuel >= Alsatix.Contracts.CouncilEconomy.RocketFuel && current.Launched < Alsatix.Contracts.CouncilEconomy.DailyRockets;
             this.status.Text = this.page._model.Status;
             foreach (System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button> row in this.rows.Values)
             {
-                ((Microsoft.Maui.Controls.VisualElement) row.Item1).IsVisible = false;
-                ((Microsoft.Maui.Controls.VisualElement) row.Item2).IsVisible = false;
+                row.Item1.IsVisible = false;
+                row.Item2.IsVisible = false;
             }
             Alsatix.Contracts.CouncilRocketChest[] list = current.Chests;
             for (int index = 0; index < list.Length; ++index)
@@ -335,18 +335,18 @@ public sealed partial class CouncilRoomPage : ContentPage
                     Microsoft.Maui.Controls.Button button = Alsatix.AccessibilityLab.Controls.CouncilVisual.Button(Alsatix.Localization.L.LoungeRocket_Claim, string.Concat(ada.ctq.ti(), chest.Id.ToString()), () => this.page.OpenRocketChestAsync(current, chest), true, false);
                     tuple = new System.ValueTuple<Microsoft.Maui.Controls.Label, Microsoft.Maui.Controls.Button>(label, button);
                     this.rows.Add(chest.Id, tuple);
-                    ((Microsoft.Maui.Controls.Layout) this.chests).Add((Microsoft.Maui.IView) label);
-                    ((Microsoft.Maui.Controls.Layout) this.chests).Add((Microsoft.Maui.IView) button);
+                    this.chests.Add(label);
+                    this.chests.Add(button);
                 }
-                ((Microsoft.Maui.Controls.VisualElement) tuple.Item1).IsVisible = ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsVisible = true;
+                tuple.Item1.IsVisible = tuple.Item2.IsVisible = true;
                 System.DateTimeOffset expiresAt = chest.ExpiresAt;
                 tuple.Item1.Text = Alsatix.Localization.L.LoungeRocket_Chest(chest.LauncherName, chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
                 tuple.Item2.Text = chest.Claimed ? Alsatix.Localization.L.LoungeRocket_Claimed : Alsatix.Localization.L.LoungeRocket_ClaimChest;
-                ((Microsoft.Maui.Controls.VisualElement) tuple.Item2).IsEnabled = this.page._model.CanAct && !chest.Claimed && chest.Remaining > 0 && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
+                tuple.Item2.IsEnabled = this.page._model.CanAct && !chest.Claimed && chest.Remaining > 0 && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
             }
-            ((Microsoft.Maui.Controls.VisualElement) this.empty).IsVisible = current.Chests.Length == 0;
+            this.empty.IsVisible = current.Chests.Length == 0;
             foreach (Microsoft.Maui.Controls.Button button in this.discovered.Values)
-                ((Microsoft.Maui.Controls.VisualElement) button).IsVisible = false;
+                button.IsVisible = false;
             list = current.Discover;
             for (int index = 0; index < list.Length; ++index)
             {
@@ -356,14 +356,14 @@ public sealed partial class CouncilRoomPage : ContentPage
                 {
                     button = Alsatix.AccessibilityLab.Controls.CouncilVisual.Button(ada.ctq.an(), string.Concat(ada.ctq.tJ(), chest.Id.ToString()), () => this.page.EnterChestCouncilAsync(chest), false, false);
                     this.discovered.Add(chest.Id, button);
-                    ((Microsoft.Maui.Controls.Layout) this.discover).Add((Microsoft.Maui.IView) button);
+                    this.discover.Add(button);
                 }
-                ((Microsoft.Maui.Controls.VisualElement) button).IsVisible = true;
-                ((Microsoft.Maui.Controls.VisualElement) button).IsEnabled = this.page._model.CanAct && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
+                button.IsVisible = true;
+                button.IsEnabled = this.page._model.CanAct && chest.ExpiresAt > System.DateTimeOffset.UtcNow;
                 System.DateTimeOffset expiresAt = chest.ExpiresAt;
                 button.Text = Alsatix.Localization.L.LoungeRocket_Visit(chest.RoomName, chest.LauncherName, chest.Remaining, expiresAt.ToOffset(System.TimeSpan.FromHours(3.0)));
             }
-            ((Microsoft.Maui.Controls.VisualElement) this.discoveryEmpty).IsVisible = current.Discover.Length == 0;
+            this.discoveryEmpty.IsVisible = current.Discover.Length == 0;
         }
 
         internal void OnClockTick (object sender, EventArgs args)
