@@ -24,12 +24,9 @@ public sealed partial class CouncilRoomPage : ContentPage
             last.IsVisible = dice?.LastRoll is not null;
             player.IsVisible = last.IsVisible;
             player.Text = dice?.LastRoll?.PlayerName ?? ada.ctq.an();
-            Microsoft.Maui.Controls.Label lastLabel = last;
             Alsatix.Contracts.CouncilDiceRoll roll = dice?.LastRoll;
-            lastLabel.Text = roll is not null ? string.Concat (new string[] {Alsatix.Presentation.ViewModels.CouncilDiceText.Variant (roll.Variant), ada.ctq.Gk (), string.Join<int> (Alsatix.Localization.L.Common_ListSeparator, roll.Values), ada.ctq.aV (), roll.Free ? Alsatix.Localization.L.LoungeDicePanel_FreeRoll : Alsatix.Localization.L.LoungeDicePanel_Cost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), roll.Cost))}) : ada.ctq.an();
-            Microsoft.Maui.Controls.Label speechLabel = last;
-            Alsatix.Contracts.CouncilDiceRoll spokenRoll = dice?.LastRoll;
-            Microsoft.Maui.Controls.SemanticProperties.SetDescription(speechLabel, spokenRoll is not null ? Alsatix.Presentation.ViewModels.CouncilDiceText.Roll (dice, spokenRoll) : ada.ctq.an());
+            last.Text = roll is not null ? string.Concat (new string[] {Alsatix.Presentation.ViewModels.CouncilDiceText.Variant (roll.Variant), ada.ctq.Gk (), string.Join<int> (Alsatix.Localization.L.Common_ListSeparator, roll.Values), ada.ctq.aV (), roll.Free ? Alsatix.Localization.L.LoungeDicePanel_FreeRoll : Alsatix.Localization.L.LoungeDicePanel_Cost (Alsatix.Presentation.Services.GrowthAmountText.Amount (ada.ctq.dW(), roll.Cost))}) : ada.ctq.an();
+            Microsoft.Maui.Controls.SemanticProperties.SetDescription(last, roll is not null ? Alsatix.Presentation.ViewModels.CouncilDiceText.Roll (dice, roll) : ada.ctq.an());
             bombIcon.IsVisible = dice?.LastRoll?.Variant == ada.ctq.dn();
             int[] values = System.Linq.Enumerable.ToArray<int> (System.Linq.Enumerable.Take<int> (System.Linq.Enumerable.Where<int> (dice?.LastRoll?.Values ?? System.Array.Empty<int>(), static value => value is >= 1 and <= 6), 3));
             faces.IsVisible = values.Length != 0;

@@ -48,9 +48,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal bool IsInSeat(CouncilMember member)
         {
-            int? nullable = member.Seat;
-            int num = seat;
-            return (nullable.GetValueOrDefault() == num) & nullable.HasValue;
+            return member.Seat == seat;
         }
     }
     private sealed class SeatMenuScope
@@ -61,9 +59,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal bool IsInSeat(CouncilMember member)
         {
-            int? nullable = member.Seat;
-            int num = seat;
-            return (nullable.GetValueOrDefault() == num) & nullable.HasValue;
+            return member.Seat == seat;
         }
 
         internal Task RunAction(PersonActionItem item)
@@ -195,9 +191,8 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         internal Task ShowBanned()
         {
-            VerticalStackLayout bf = new VerticalStackLayout();
-            bf.Spacing = 8;
-            VerticalStackLayout content = bf;
+            VerticalStackLayout content = new VerticalStackLayout();
+            content.Spacing = 8;
             if (s.Banned.Length == 0)
             {
                 content.Add(GameStyle.Label(L.LoungeRoom_NoBans, 17.0));
@@ -220,9 +215,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal bool IsNotInSeat(CouncilMember member)
         {
-            int? nullable = member.Seat;
-            int num = i;
-            return !(nullable.GetValueOrDefault() == num && nullable.HasValue);
+            return member.Seat != i;
         }
     }
     private sealed class UnbanScope
