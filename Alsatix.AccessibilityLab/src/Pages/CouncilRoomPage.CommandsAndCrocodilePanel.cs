@@ -215,7 +215,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal void OnHandlerChanged(object sender, EventArgs e)
         {
-            var native = ((Microsoft.Maui.IElementHandler?)cell.Handler)?.PlatformView as Microsoft.UI.Xaml.Controls.Button;
+            var native = cell.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.Button;
             if (native is not null)
             {
                 native.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch;

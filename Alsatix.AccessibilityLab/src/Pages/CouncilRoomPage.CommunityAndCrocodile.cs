@@ -14,7 +14,7 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         internal async Task RemoveAsync()
         {
-            bool confirmed = await ((Page)owner.page).DisplayAlertAsync(
+            bool confirmed = await owner.page.DisplayAlertAsync(
                 L.LoungeCommunity_RemoveMember,
                 L.LoungeCommunity_RemoveConfirmation,
                 L.LoungePeople_Remove, L.Common_Back);
@@ -22,7 +22,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             {
                 return;
             }
-            await owner.page.PerformAsync(CouncilAction.RemoveMember, new Guid?(member.PlayerId), null, null, null, null, 1, null);
+            await owner.page.PerformAsync(CouncilAction.RemoveMember, member.PlayerId, null, null, null, null, 1, null);
             owner.page.CloseSheet(true);
         }
 
@@ -68,7 +68,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async Task RecallInvitationAsync()
         {
-            bool confirmed = await ((Page)page).DisplayAlertAsync(
+            bool confirmed = await page.DisplayAlertAsync(
                 L.LoungeCommunity_RecallTitle,
                 L.LoungeCommunity_RecallConfirmation,
                 L.LoungeCommunity_Recall, L.Common_Back);
@@ -82,7 +82,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal async Task ClearArchiveAsync()
         {
-            bool confirmed = await ((Page)page).DisplayAlertAsync(
+            bool confirmed = await page.DisplayAlertAsync(
                 L.LoungeCommunity_ClearTitle,
                 L.LoungeCommunity_ClearConfirmation,
                 L.LoungeCommunity_Clear, L.Common_Back);
@@ -148,7 +148,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal Task ShowRulesAsync()
         {
-            return ((Page)this.page).DisplayAlertAsync(
+            return this.page.DisplayAlertAsync(
                 L.LoungeCrocodilePanel_RyvoRules,
                 L.LoungeCrocodilePanel_RulesJoin + L.LoungeCrocodilePanel_RulesTeeth +
                 L.LoungeCrocodilePanel_RulesTime + L.LoungeCrocodilePanel_RulesLeave +

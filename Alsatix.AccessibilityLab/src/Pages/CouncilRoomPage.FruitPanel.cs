@@ -127,7 +127,7 @@ public sealed partial class CouncilRoomPage : ContentPage
             if (key != layoutKey)
             {
                 layoutKey = key;
-                ((BindableObject)page).Dispatcher.Dispatch(new Action(RefreshSheet));
+                page.Dispatcher.Dispatch(new Action(RefreshSheet));
             }
         }
         internal void RefreshSheet()

@@ -15,7 +15,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 {
     private sealed partial class SurprisePrizeRow
     {
-        internal void OnGiftChanged(object sender, System.EventArgs e) { ((Microsoft.Maui.Controls.VisualElement)quantity).IsVisible = gift.SelectedIndex > 0; owner.page.RefreshActivities(); }
+        internal void OnGiftChanged(object sender, System.EventArgs e) { quantity.IsVisible = gift.SelectedIndex > 0; owner.page.RefreshActivities(); }
     }
 
     private sealed class PrizeGroupStock
@@ -50,7 +50,7 @@ public sealed partial class CouncilRoomPage : ContentPage
 
         internal System.Threading.Tasks.Task Delete() { var game = page._model.Snapshot?.Activities?.TicTacToe; return game is null ? System.Threading.Tasks.Task.CompletedTask : page.ApplyActivityEditAsync(new CouncilActivityEdit(CouncilActivityCatalog.TicTacToe, CouncilActivityActions.Clear, game.Id, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null); }
         internal System.Threading.Tasks.Task Open() => page.ApplyActivityEditAsync(new CouncilActivityEdit(CouncilActivityCatalog.TicTacToe, CouncilActivityActions.Start, null, null, null, null, null, 180, false, 0, null, null, null, null, null, null), null);
-        internal System.Threading.Tasks.Task ShowRules() => ((Microsoft.Maui.Controls.Page)page).DisplayAlertAsync(L.LoungeTicTacToePanel_Title, L.LoungeTicTacToePanel_Rules, L.Common_Ok);
+        internal System.Threading.Tasks.Task ShowRules() => page.DisplayAlertAsync(L.LoungeTicTacToePanel_Title, L.LoungeTicTacToePanel_Rules, L.Common_Ok);
 
         internal void Render(CouncilActivitiesSnapshot activities)
         {
