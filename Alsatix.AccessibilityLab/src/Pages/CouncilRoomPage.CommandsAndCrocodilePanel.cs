@@ -37,7 +37,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         }
         _answeredInvite = InviteKey(invite);
         HideInviteCard();
-        ModalAccessibilityScope.A(accept ? _microphone : _listen);
+        ModalAccessibilityScope.Focus(accept ? _microphone : _listen);
         if (!await WaitUntilReadyAsync())
         {
             return;
