@@ -26,7 +26,7 @@ internal sealed class TableSocialActions : VerticalStackLayout
         _picker.IsVisible = false;
         _selected.Clear(); _friendNames.Clear();
         _showInvites(false);
-        ModalAccessibilityScope.A(_invite);
+        ModalAccessibilityScope.Focus(_invite);
         return true;
     }
     private readonly Dictionary<Guid, Action<AccountProfile>> _friendNames = [];
@@ -69,7 +69,7 @@ internal sealed class TableSocialActions : VerticalStackLayout
         _picker.Add(heading);
         _picker.Add(GameStyle.Label(L.Table_Invite_Description, 14));
         _picker.Add(status);
-        _showInvites(true); _ = Dispatcher.Dispatch(() => { if (generation == _inviteGeneration) ModalAccessibilityScope.A(heading); });
+        _showInvites(true); _ = Dispatcher.Dispatch(() => { if (generation == _inviteGeneration) ModalAccessibilityScope.Focus(heading); });
         try
         {
             var friends = await _model.InviteFriendsAsync();
