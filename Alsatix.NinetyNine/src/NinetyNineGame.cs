@@ -83,7 +83,7 @@ public sealed class NinetyNineGame
     public NinetyNineResult Play(NinetyNinePlay play)
     {
         var player = CurrentPlayer;
-        if (!LegalPlays().Contains(play)) return new NinetyNineResult(false, player, null, 0, 0, null, false, 1);
+        if (!LegalPlays().Contains(play)) return new NinetyNineResult(false, player, null, 0, 0, null, false, Round);
         var oldTotal = Total;
         var newTotal = PreviewTotal(oldTotal, play);
         var completedRound = Round;

@@ -100,7 +100,7 @@ public sealed class ScopaGame
     public ScopaResult Play(ScopaPlay play)
     {
         var seat = CurrentPlayer;
-        if (!LegalPlays().Contains(play)) return new(false, seat, null, false, false, 1, 0, null);
+        if (!LegalPlays().Contains(play)) return new(false, seat, null, false, false, Round, 0, null);
         var side = Side(seat);
         var roundBeforeSettling = Round;
         _state.Hands[seat] = _state.Hands[seat].Where(c => c != play.CardId).ToArray();
