@@ -21,7 +21,7 @@ public sealed class AccountSecurityClient : IDisposable
 
     public async Task<AccountSecurityView> ReadAsync(CancellationToken ct = default)
     {
-        using var response = await SendAsync(HttpMethod.Get, "", null, ct);
+        using var response = await SendAsync(HttpMethod.Get, "/v1/account/security", null, ct);
         return await response.Content.ReadFromJsonAsync<AccountSecurityView>(ct) ?? throw new HttpRequestException(EnglishMessages.Security_Missing);
     }
     public async Task NameDeviceAsync(string name, CancellationToken ct = default)

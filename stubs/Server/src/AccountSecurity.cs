@@ -86,8 +86,7 @@ public static class AccountSecurityRoutes
 
     public static void Map(WebApplication app, Store store)
     {
-        // AccountSecurityClient reads the view at the public API's root.
-        app.MapGet("api", (HttpContext http) => store.Serve(http, me => Results.Ok(store.Security(me, http))));
+        app.MapGet(Account + "/security", (HttpContext http) => store.Serve(http, me => Results.Ok(store.Security(me, http))));
         app.MapPut(Account + "/device", (HttpContext http, AccountDeviceLabel input) => store.Serve(http, _ => store.NameDevice(http, input)));
         app.MapPut(Account + "/privacy", (HttpContext http, AccountPrivacyUpdate input) => store.Serve(http, me => store.SavePrivacy(me, input)));
         app.MapDelete(Account + "/sessions/{id:guid}", (HttpContext http, Guid id) => store.Serve(http, me => store.Revoke(me, http, id)));

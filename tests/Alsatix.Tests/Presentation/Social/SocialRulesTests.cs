@@ -98,16 +98,22 @@ public class SocialRulesTests
 
     sealed class Answer(object body) : HttpMessageHandler
     {
+        public string? Path;
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
-            => Task.FromResult(new HttpResponseMessage { Content = JsonContent.Create(body) });
+        {
+            Path = request.RequestUri!.AbsolutePath;
+            return Task.FromResult(new HttpResponseMessage { Content = JsonContent.Create(body) });
+        }
     }
 
     [Fact]
     public async Task LoadedAccountSecurityNoLongerSaysLoading()
     {
         var view = new AccountSecurityView(new(1, true, true), []);
-        var model = new AccountSecurityViewModel(new Online(), factory: (server, token) => new AccountSecurityClient(server, token, new Answer(view)));
+        var answer = new Answer(view);
+        var model = new AccountSecurityViewModel(new Online(), factory: (server, token) => new AccountSecurityClient(server, token, answer));
         await model.EnterAsync();
+        Assert.Equal("/api/v1/account/security", answer.Path);
         Assert.NotNull(model.View);
         Assert.Equal("", model.Status);
     }
