@@ -24,6 +24,7 @@ public static class TableAdPolicy
 			session.NinetyNineSnapshot?.View is { MatchId: var nm } ninety && nm == match ? (ninety.Status, ninety.TurnPlayerId) :
 			session.ScopaSnapshot?.View is { MatchId: var sm } scopa && sm == match ? (scopa.Status, scopa.TurnPlayerId) :
 			session.EstimationSnapshot?.View is { MatchId: var em } estimation && em == match ? (estimation.Status, estimation.TurnPlayerId) :
+			session.InvestigationSnapshot?.View is { MatchId: var im } investigation && im == match ? (investigation.Status, investigation.TurnPlayerId) :
 			session.SplendorSnapshot?.View is { MatchId: var spm } splendor && spm == match ? (splendor.Status, splendor.TurnPlayerId) :
 			session.FarkleSnapshot?.View is { MatchId: var frm } farkle && frm == match ? (farkle.Status, farkle.TurnPlayerId) :
 			null;

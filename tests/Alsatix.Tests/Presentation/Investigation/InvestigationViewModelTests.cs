@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Alsatix.Client;
 using Alsatix.Contracts;
 using Alsatix.Investigation;
 using Alsatix.Localization;
@@ -87,5 +88,21 @@ public class InvestigationViewModelTests
         Assert.Equal(MatchStatus.Completed, resumed.View.Status);
         Assert.Equal(2, resumed.View.Scores.Count);
         Assert.NotNull(resumed.View.Truth);
+    }
+
+    // The table's rewarded ad waits while it is the viewer's turn at an online investigation, and is offered once it ends.
+    [Fact]
+    public async Task NoAdIsOfferedOnTheViewersInvestigationTurn()
+    {
+        var viewer = Guid.NewGuid();
+        var game = new InvestigationGame(2, rulesVersion: OnlineInvestigationRules.Version);
+        InvestigationView View(string status) => game.View(Guid.NewGuid(), status, viewer, 0,
+            [new InvestigationPlayerView(viewer, 0, false, true, false), new InvestigationPlayerView(Guid.NewGuid(), 1, true, true, false)], viewer, null, null, []);
+        await using var session = new PlatformSession(new Uri("http://127.0.0.1:5080/"), () => Task.FromResult<string?>(null));
+        var snapshot = typeof(PlatformSession).GetProperty(nameof(PlatformSession.InvestigationSnapshot))!;
+        snapshot.SetValue(session, new InvestigationSnapshot(1, View(MatchStatus.Active.ToString())));
+        Assert.False(TableAdPolicy.ViewerMayWatch(session));
+        snapshot.SetValue(session, new InvestigationSnapshot(2, View(MatchStatus.Completed.ToString())));
+        Assert.True(TableAdPolicy.ViewerMayWatch(session));
     }
 }
