@@ -160,7 +160,7 @@ public sealed partial class CouncilRoomPage : ContentPage
     {
         public Alsatix.Contracts.CouncilPoll poll;
         public Alsatix.AccessibilityLab.Pages.CouncilRoomPage page;
-        internal async System.Threading.Tasks.Task EndAsync() { if (page._model.Snapshot?.Activities?.Poll is Alsatix.Contracts.CouncilPoll current && current.Id == poll.Id) { var viewer = page._model.Snapshot.ViewerId; var generation = page._sheetGeneration; if (await page.DisplayAlertAsync(L.LoungeActivity_EndPoll, L.LoungeActivity_EndRules, L.LoungeActivity_End, L.Common_Back) && page._visible && page._sheetGeneration == generation && page._model.Snapshot?.ViewerId == viewer) await page.ApplyActivityEditAsync(new CouncilActivityEdit(CouncilActivityCatalog.Poll, CouncilActivityActions.Respond, current.Id, current.Revision, null, null, null, 180, false, 0, null, null, null, null, null, null), page.ShowPoll); } }
+        internal async System.Threading.Tasks.Task EndAsync() { if (page._model.Snapshot?.Activities?.Poll is Alsatix.Contracts.CouncilPoll current && current.Id == poll.Id) { var viewer = page._model.Snapshot.ViewerId; var generation = page._sheetGeneration; if (await page.DisplayAlertAsync(L.LoungeActivity_EndPoll, L.LoungeActivity_EndRules, L.LoungeActivity_End, L.Common_Back) && page._visible && page._sheetGeneration == generation && page._model.Snapshot?.ViewerId == viewer) await page.ApplyActivityEditAsync(new CouncilActivityEdit(CouncilActivityCatalog.Poll, CouncilActivityActions.Stop, current.Id, current.Revision, null, null, null, 180, false, 0, null, null, null, null, null, null), page.ShowPoll); } }
         internal System.Threading.Tasks.Task GoBack() => page.RefreshAndOpenAsync(page.ShowPoll);
     }
 
