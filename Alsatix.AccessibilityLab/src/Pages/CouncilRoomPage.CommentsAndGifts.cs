@@ -51,7 +51,7 @@ public sealed partial class CouncilRoomPage : ContentPage
         CouncilResult? result = await _model.PerformAsync(new CouncilCommand(Guid.NewGuid(), key.FromBag ? CouncilAction.SendBagGift : CouncilAction.Gift, _id, key.Recipient, Item: gift.Id, Quantity: count, ExpectedGiftPrice: gift.Price, ExpectedGiftCurrency: gift.Currency, GiftFromBag: key.FromBag, ExpectedProgressPolicy: snapshot.Progress?.PolicyVersion), false, true, true);
         if (result is null || !result.Success)
         {
-            _giftLane?.Close(string.Format("{0}/{1}/{2}", snapshot.ViewerId, key.GiftId, key.Recipient));
+            _giftLane?.Close($"{snapshot.ViewerId:N}:{key.GiftId}:{key.Recipient:N}");
             return false;
         }
         string line = L.LoungeRoom_GiftSent(GrowthCatalogText.Gift(gift), count, recipient);
