@@ -82,7 +82,7 @@ public sealed partial class RewardsPage : GrowthPage
     // the lobby for everything else.
     void OpenMissionTarget(string target)
     {
-        Open(target == ContentRoutes.HydrationCounter ? new CouncilsPage(null) : new LobbyPage());
+        Open(target == LabSection.Lounges ? new CouncilsPage(null) : new LobbyPage());
     }
 
     // Paying to finish the day's missions asks first. The answer only counts
