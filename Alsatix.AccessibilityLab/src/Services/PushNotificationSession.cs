@@ -103,10 +103,10 @@ internal static class PushNotificationSession
         _unregistering = false; _nextRegistration = DateTimeOffset.UtcNow.AddMinutes(5);
     }
 
-    internal static void Open(Guid notificationId, Guid callerId, Guid? callId, bool resume)
+    internal static void Open(Guid actor, Guid callerId, Guid? callId, bool resume)
     {
         _openGeneration++;
-        _pending = (notificationId, callerId, callId, resume);
+        _pending = (actor, callerId, callId, resume);
         MainThread.BeginInvokeOnMainThread(() => _ = OpenPendingInternalAsync());
     }
     internal static void RetryPendingOpen() { _nextRegistration = DateTimeOffset.MinValue; MainThread.BeginInvokeOnMainThread(IdentityChanged); }
