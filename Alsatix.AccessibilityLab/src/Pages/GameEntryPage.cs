@@ -78,8 +78,8 @@ public sealed class GameEntryPage : ClubPage
                 chess ? 2 : model.PlayerCount,
                 chess ? Alsatix.Contracts.OnlineChessRules.Version : model.RulesVersion,
                 false))),
-            WideButton(L.GameEntry_ChessPractice, this, () =>
-                Open(new ChessLabPage(ChessTrainingMode.HumanWhite))),
+            WideButton(chess ? L.GameEntry_ChessPractice : L.GameEntry_DominoPractice, this, () =>
+                Open(chess ? new ChessLabPage(ChessTrainingMode.HumanWhite) : new DominoLabPage(model.PlayerCount, null, "domino"))),
             WideButton(L.GameEntry_HostTournament, this, () =>
                 LabShell.NavigateToSectionAsync(LabSection.Tournaments))
         } } };

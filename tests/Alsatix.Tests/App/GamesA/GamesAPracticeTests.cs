@@ -24,6 +24,14 @@ public class GamesAPracticeTests
         Assert.Matches(new Regex($@"^\[\d+\] .*{Regex.Escape(L.Chess_BlackPiece + s)}[a-h]{Regex.Escape(s)}[56]{Regex.Escape(k)}$", RegexOptions.Multiline), Last(screen));
     }
 
+    // Domino practice from the domino card opens the domino practice table, not chess.
+    [Fact]
+    public void DominoPracticeOpensTheDominoTable()
+    {
+        var screen = Play(L.Terms_Agree, L.Welcome_Guest, L.Games_Domino, L.GameEntry_DominoPractice);
+        Assert.StartsWith($"\n# {L.DominoTable_PracticeTitle}", Last(screen));
+    }
+
     // A new practice table opens; after leaving it, the entry page offers Resume, which reopens the saved table.
     [Theory]
     [InlineData("splendor")]
